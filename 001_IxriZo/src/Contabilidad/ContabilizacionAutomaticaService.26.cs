@@ -1,0 +1,6 @@
+namespace IxriZo.Contabilidad
+{
+    public static partial class ContabilizacionAutomaticaService
+    {
+    }
+}

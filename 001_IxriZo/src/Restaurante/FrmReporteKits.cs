@@ -1,0 +1,10 @@
+using DevExpress.XtraBars.Ribbon;
+using DevExpress.XtraCharts;
+using DevExpress.XtraGrid.Columns;
+using IxriZo.Restaurante.Services;
+using Microsoft.Data.SqlClient;
+using System.Text.Json;
+
+namespace IxriZo.Restaurante
+{
+}

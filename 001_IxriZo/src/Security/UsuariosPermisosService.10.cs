@@ -1,0 +1,7 @@
+namespace IxriZo.Security
+{
+    public static partial class UsuariosPermisosService
+    {
+        public enum FiltroEstado { Activos, Inactivos, Todos }
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+
+namespace IxriZo.Core.Contabilidad
+{
+    #region Acumuladores
+
+    /// <summary>Desglose de un IVA en exclusivo, proporcional y no acreditable.</summary>
+    public readonly record struct IvaPartido(
+        decimal Exclusivo, decimal Proporcional, decimal NoAcreditable)
+    {
+        public decimal Total => Exclusivo + Proporcional + NoAcreditable;
+
+        public static IvaPartido operator +(IvaPartido a, IvaPartido b) =>
+            new(a.Exclusivo + b.Exclusivo, a.Proporcional + b.Proporcional,
+                a.NoAcreditable + b.NoAcreditable);
+
+        /// <summary>
+        /// With p at 1 or more, all VAT is exclusive. Below 1, a negative p counts as 0. Example:
+        /// iva 100, p 0.75 gives (0, 75, 25).
+        /// </summary>
+        public static IvaPartido Con(decimal iva, decimal p) => p >= 1m
+            ? new IvaPartido(iva, 0m, 0m)
+            : new IvaPartido(0m, iva * Math.Max(0m, p), iva * (1m - Math.Max(0m, p)));
+
+        internal IvaPartido Entero()
+        {
+            decimal total = DiotCalculo.EnteroPublico(Total);
+            decimal exc = DiotCalculo.EnteroPublico(Exclusivo);
+            decimal prop = DiotCalculo.EnteroPublico(Proporcional);
+            // NoAcreditable is taken as the remainder, so the three rounded parts always add up to
+            // the rounded Total, and any rounding difference lands there.
+            return new IvaPartido(exc, prop, total - exc - prop);
+        }
+    }
+
+    /// <summary>IVA propio de la DIOT, clasificado por tasa y tipo de operación.</summary>
+    public readonly record struct IvaPropioDiot(
+        IvaPartido Iva16, IvaPartido Iva8, IvaPartido Importacion, IvaPartido Intangible)
+    {
+        public decimal Total => Iva16.Total + Iva8.Total + Importacion.Total + Intangible.Total;
+
+        public static IvaPropioDiot operator +(IvaPropioDiot a, IvaPropioDiot b) =>
+            new(a.Iva16 + b.Iva16, a.Iva8 + b.Iva8, a.Importacion + b.Importacion, a.Intangible + b.Intangible);
+
+        /// <summary>
+        /// Each rate is rounded separately, so the result's Total is the sum of the rounded
+        /// per-rate totals.
+        /// </summary>
+        internal IvaPropioDiot Entero() =>
+            new(Iva16.Entero(), Iva8.Entero(), Importacion.Entero(), Intangible.Entero());
+    }
+
+    /// <summary>IVA de uso exclusivo en medios electrónicos: se consume tal cual (sin partición).</summary>
+    public readonly record struct IvaUsoExclusivo(
+        decimal Iva16, decimal Iva8, decimal Importacion, decimal Intangible)
+    {
+        public decimal Total => Iva16 + Iva8 + Importacion + Intangible;
+
+        public static IvaUsoExclusivo operator +(IvaUsoExclusivo a, IvaUsoExclusivo b) =>
+            new(a.Iva16 + b.Iva16, a.Iva8 + b.Iva8, a.Importacion + b.Importacion, a.Intangible + b.Intangible);
+
+        /// <summary>
+        /// Each field is rounded on its own, so the Total of the result may differ from the rounded
+        /// Total of the unrounded values.
+        /// </summary>
+        internal IvaUsoExclusivo Entero() => new(
+            DiotCalculo.EnteroPublico(Iva16), DiotCalculo.EnteroPublico(Iva8),
+            DiotCalculo.EnteroPublico(Importacion), DiotCalculo.EnteroPublico(Intangible));
+    }
+    #endregion
+}

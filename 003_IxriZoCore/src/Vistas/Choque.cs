@@ -1,0 +1,4 @@
+namespace IxriZo.Core.Vistas;
+
+/// <summary>Describe un choque con un renglón del menú.</summary>
+public sealed record Choque(ClaseChoque Clase, RenglonMenu Renglon);
