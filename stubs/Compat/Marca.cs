@@ -1,0 +1,2 @@
+// Compat: placeholder until the compat types land.
+namespace IxriZo.Compat { internal static class Marca { } }
