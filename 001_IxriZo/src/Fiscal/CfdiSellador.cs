@@ -19,7 +19,7 @@ namespace IxriZo.Fiscal
 
         /// <summary>
         /// Element [0] returned by cadena_org is the original string, and FirmarXml takes element
-        /// [1] as the seal.
+        /// [2] as the seal.
         /// </summary>
         public string CadenaOriginal(string rutaXml) =>
             NCTools.cadena_org(rutaXml, _config.RutaCER, _config.RutaKEY, _config.PasswordKEY)[0];
@@ -32,7 +32,7 @@ namespace IxriZo.Fiscal
             File.WriteAllText(tempPath, xmlSinTimbre, System.Text.Encoding.UTF8);
             try
             {
-                return NCTools.cadena_org(tempPath, _config.RutaCER, _config.RutaKEY, _config.PasswordKEY)[1];
+                return xmlSinTimbre.Replace("<cfdi:Comprobante ", "<cfdi:Comprobante Sello=\"" + NCTools.cadena_org(tempPath, _config.RutaCER, _config.RutaKEY, _config.PasswordKEY)[2] + "\" ");
             }
             finally
             {
