@@ -449,7 +449,7 @@ namespace IxriZo
                 string version = Program.VersionLicencia();
                 // soloInterno: false, the same flag passed by the startup check; a false result or
                 // any exception closes the app.
-                bool ok = RenraVan.Licenciamiento.LicenseManager.AsegurarActivacion(Program.CrearServicioLicencia(), version, soloInterno: false);
+                bool ok = RenraVan.Licenciamiento.LicenseManager.AsegurarActivacion(Program.CrearServicioLicencia(), version, forzarRevalidacionSincrona: false);
                 if (!ok)
                 {
                     System.Windows.Forms.MessageBox.Show(
