@@ -489,7 +489,7 @@ namespace IxriZo.CFDI
                     "así que la factura NO se generó (se habría timbrado con los datos " +
                     "anteriores del catálogo). Los datos siguen capturados en pantalla: " +
                     "vuelva a presionar «Facturar».", ex,
-                    detalleTecnico: $"IdCliente={idCliente}; cambios={ReceptorFactura.DetalleBitacora(cambios)}");
+                    contexto: $"IdCliente={idCliente}; cambios={ReceptorFactura.DetalleBitacora(cambios)}");
                 return false;
             }
 

@@ -1392,7 +1392,7 @@ namespace IxriZo.Cajas
                 // y reintentar es seguro. Se reporta con su causa real.
                 IxriZo.Diagnostico.ErroresUi.Mostrar(this, "FrmCorteCaja.EjecutarCorteZ",
                     "No se pudo generar el Corte Z. NO cierre la caja: revise el corte antes de reintentar.", ex,
-                    detalle: $"caja={_idCajaCorte} etapa=pre-commit");
+                    contexto: $"caja={_idCajaCorte} etapa=pre-commit");
             }
             catch (Exception ex)
             {
@@ -1404,7 +1404,7 @@ namespace IxriZo.Cajas
                     "Lo que falló fue guardar el histórico del cierre y/o imprimir su ticket.\n" +
                     "NO vuelva a hacer el corte. Anote el folio de incidente, repórtelo y verifique el cierre " +
                     "en Caja → Consulta de cierres.", ex,
-                    detalle: $"caja={_idCajaCorte} folio={folio} etapa=post-commit");
+                    contexto: $"caja={_idCajaCorte} folio={folio} etapa=post-commit");
                 // The form still closes with OK even though the history record or the ticket
                 // failed. The register is already closed, so leaving this screen open would only
                 // invite a second close.

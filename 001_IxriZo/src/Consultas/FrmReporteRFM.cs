@@ -151,7 +151,7 @@ namespace IxriZo.Consultas
                 grid.DataSource = null;
                 string folio = ErroresUi.Mostrar(this, "FrmReporteRFM.Consultar",
                     "No se pudo consultar la segmentación de clientes.", ex,
-                    detalle: $"desde {desde:yyyy-MM-dd} hasta {hasta:yyyy-MM-dd} tipo {tipo ?? "(todos)"}");
+                    contexto: $"desde {desde:yyyy-MM-dd} hasta {hasta:yyyy-MM-dd} tipo {tipo ?? "(todos)"}");
                 Estado("No se pudo consultar (folio " + folio + "). Revise la conexión y vuelva a presionar Consultar.", ColorSemantico.Neutro);
             }
             finally

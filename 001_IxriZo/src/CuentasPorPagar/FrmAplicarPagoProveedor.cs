@@ -226,7 +226,7 @@ namespace IxriZo.CuentasPorPagar
                     "FrmAplicarPagoProveedor.Cargar",
                     "No se pudieron consultar los datos del proveedor para registrar el pago.",
                     ex,
-                    detalle: $"IdProveedor={_idProveedor}");
+                    contexto: $"IdProveedor={_idProveedor}");
             }
             finally
             {
@@ -838,7 +838,7 @@ namespace IxriZo.CuentasPorPagar
                     "FrmAplicarPagoProveedor.RegistrarPago",
                     "No se pudo registrar el pago al proveedor.",
                     ex,
-                    detalle: $"IdProveedor={_idProveedor} Monto={dto.Monto} Moneda={dto.Moneda} TC={dto.TipoCambio}");
+                    contexto: $"IdProveedor={_idProveedor} Monto={dto.Monto} Moneda={dto.Moneda} TC={dto.TipoCambio}");
                 return;
             }
             finally
@@ -999,7 +999,7 @@ namespace IxriZo.CuentasPorPagar
                     "FrmAplicarPagoProveedor.AplicarCredito",
                     "No se pudo aplicar el crédito de la devolución.",
                     ex,
-                    detalle: $"IdProveedor={_idProveedor} Folio={aplicacion.Folio} Monto={aplicacion.Monto}");
+                    contexto: $"IdProveedor={_idProveedor} Folio={aplicacion.Folio} Monto={aplicacion.Monto}");
                 return;
             }
             finally

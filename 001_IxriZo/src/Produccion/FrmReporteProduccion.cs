@@ -176,7 +176,7 @@ namespace IxriZo.Produccion
                     "FrmReporteProduccion.Consultar",
                     "No se pudo consultar el reporte de producción del periodo.",
                     ex,
-                    datos: $"desde {desde:yyyy-MM-dd} hasta {hasta:yyyy-MM-dd}");
+                    contexto: $"desde {desde:yyyy-MM-dd} hasta {hasta:yyyy-MM-dd}");
 
                 lblResumen.Text = "No se pudo consultar (folio " + folio + "). Vuelva a presionar Consultar.";
             }

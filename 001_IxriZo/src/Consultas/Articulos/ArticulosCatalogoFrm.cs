@@ -411,7 +411,7 @@ namespace IxriZo.Consultas.Articulos
                 grid.DataSource = null;
                 var folio = Diagnostico.ErroresUi.Mostrar(this, "ArticulosCatalogoFrm.Consultar",
                     "No se pudo consultar el catálogo de artículos.", ex,
-                    detalle: $"categoría '{cat}', familia '{fam}', subfamilia '{sub}', " +
+                    contexto: $"categoría '{cat}', familia '{fam}', subfamilia '{sub}', " +
                              $"buscar '{buscar}', tienda {idTienda}");
                 Pie("No se pudo consultar (folio " + folio + "). " +
                     "Revise la conexión y vuelva a presionar Buscar.", alerta: true);
@@ -789,7 +789,7 @@ ORDER BY Categoria, Familia, Subfamilia, Nombre";
                         ? "No se pudo exportar a PDF la cuadrícula del catálogo."
                         : "No se pudo generar la vista de cuadrícula del catálogo.",
                     ex,
-                    detalle: $"categoría '{cat}', familia '{fam}', subfamilia '{sub}', " +
+                    contexto: $"categoría '{cat}', familia '{fam}', subfamilia '{sub}', " +
                              $"buscar '{buscar}', agrupar por {campo}");
             }
             finally

@@ -246,7 +246,7 @@ namespace IxriZo.Consultas.Ventas
                 grid.DataSource = null;
                 string folio = ErroresUi.Mostrar(this, "FrmResumenVentasDiario.Consultar",
                     "No se pudo consultar el resumen de ventas del periodo.", ex,
-                    extra: $"desde {f.Desde:yyyy-MM-dd} hasta {f.Hasta:yyyy-MM-dd}");
+                    contexto: $"desde {f.Desde:yyyy-MM-dd} hasta {f.Hasta:yyyy-MM-dd}");
                 Estado($"No se pudo consultar (folio {folio}). Revise la conexión y vuelva a presionar Consultar.",
                     ColorSemantico.Neutro);
             }
@@ -439,7 +439,7 @@ ORDER BY Fecha DESC, Tienda, Caja";
             catch (Exception ex)
             {
                 ErroresUi.Mostrar(this, "FrmResumenVentasDiario.Exportar",
-                    "No se pudo exportar el resumen de ventas a Excel.", ex, extra: path);
+                    "No se pudo exportar el resumen de ventas a Excel.", ex, contexto: path);
             }
         }
 

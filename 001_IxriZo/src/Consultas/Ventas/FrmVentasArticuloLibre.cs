@@ -139,7 +139,7 @@ public sealed partial class FrmVentasArticuloLibre : XtraForm
             grid.DataSource = null;
             string folio = ErroresUi.Mostrar(this, "FrmVentasArticuloLibre.Consultar",
                 "No se pudieron consultar las ventas de artículo libre del periodo.", ex,
-                detalle: $"desde {filtros.Desde:yyyy-MM-dd} hasta {filtros.Hasta:yyyy-MM-dd}");
+                contexto: $"desde {filtros.Desde:yyyy-MM-dd} hasta {filtros.Hasta:yyyy-MM-dd}");
             Estado("No se pudo consultar (folio " + folio + "). Revise la conexión y vuelva a presionar Consultar.", ColorSemantico.Neutro);
         }
         finally
@@ -345,7 +345,7 @@ ORDER BY val.Fecha DESC, val.IdVentaArticuloLibre DESC";
         catch (Exception ex)
         {
             ErroresUi.Mostrar(this, "FrmVentasArticuloLibre.Exportar",
-                "No se pudo exportar la lista de ventas de artículo libre a Excel.", ex, detalle: dlg.FileName);
+                "No se pudo exportar la lista de ventas de artículo libre a Excel.", ex, contexto: dlg.FileName);
         }
     }
 
