@@ -39,7 +39,7 @@ namespace IxriZo
 
             var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(20), AutoScroll = true };
             var usuario = Program.UsuarioActual;
-            panel.Controls.Add(new LabelControl { Text = "Bienvenido, " + (usuario?.NombreCompleto ?? string.Empty), AutoSizeMode = LabelAutoSizeMode.Default });
+            panel.Controls.Add(new LabelControl { Text = "Bienvenido, " + (usuario?.NombreCompleto ?? string.Empty) });
             foreach (var m in _visibles)
             {
                 var b = new SimpleButton { Text = Titulo(m), Width = 400, Height = 36, Tag = m };
