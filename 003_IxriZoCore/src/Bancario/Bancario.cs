@@ -23,6 +23,8 @@ public enum AccionReverso
     YaReembolsada
 }
 
+// Segunda copia de ClaseResultadoNetPay: la completa está en NetPayResultado.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
 /// <summary>
 /// Clase de resultado que devolvió la terminal NetPay.
 /// </summary>
@@ -39,6 +41,7 @@ public enum ClaseResultadoNetPay
     Cancelacion,
     Reimpresion
 }
+#endif
 
 /// <summary>
 /// Cuál de los dos comprobantes de NetPay se reproduce.

@@ -262,6 +262,8 @@ public static class PolizaAnulacionPlan
     }
 }
 
+// Segunda copia de PlanAnulacion: la completa está en PolizaAnulacion.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
 /// Resultado del cálculo. Puro: la base de datos y el reloj se resuelven afuera.
 public sealed record PlanAnulacion(
     IReadOnlyList<PartidaIngreso> Partidas,
@@ -271,3 +273,4 @@ public sealed record PlanAnulacion(
     decimal Abonos,
     bool FechaAjustada,
     string Justificacion);
+#endif

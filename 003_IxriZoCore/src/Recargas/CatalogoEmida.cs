@@ -506,4 +506,4 @@ public static class CatalogoEmida
 }
 
 /// <summary>Resultado de validar una referencia contra las reglas del proveedor.</summary>
-public readonly record struct ReferenciaValidada(bool Valida, ReglaReferencia? Regla, string Detalle);
+public readonly record struct ReferenciaValidada(bool Valida, ReglaReferencia? Regla, string Motivo);

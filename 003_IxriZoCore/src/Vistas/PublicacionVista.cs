@@ -675,13 +675,13 @@ public static class PublicacionVista
 }
 
 /// <summary>Un filtro que la vista admite: el catálogo, su etiqueta, la columna con que filtra y si es de fechas.</summary>
-public sealed record FiltroOfrecido(string Tipo, string Texto, string Columna, bool Fecha);
+public sealed record FiltroOfrecido(string Tipo, string Etiqueta, string ColumnaPropuesta, bool MarcadoPorOmision);
 
-/// <summary>Resultado de validar un cajón tecleado; <see cref="Nombre"/> queda reemplazado por el existente cuando el tecleado coincide normalizado.</summary>
-public sealed record ResultadoCajon(bool Valido, string Nombre, string Mensaje);
+/// <summary>Resultado de validar un cajón tecleado; <see cref="Cajon"/> queda reemplazado por el existente cuando el tecleado coincide normalizado.</summary>
+public sealed record ResultadoCajon(bool Valido, string Cajon, string Motivo);
 
 /// <summary>
 /// Resultado de calcular el orden de un renglón: su <c>orden_item</c> y los renglones del cajón
 /// que hay que renumerar para hacerle lugar.
 /// </summary>
-public sealed record PlanOrden(int Orden, IReadOnlyList<(int Id, int Orden)> CorreccionDeCajon);
+public sealed record PlanOrden(int OrdenItem, IReadOnlyList<(int Id, int Orden)> Corrimientos);
