@@ -176,7 +176,7 @@ public static class PlanOrdenPlataforma
 
         var plu = PluDeliverect.Interpretar((a.Plu ?? string.Empty).Trim());
         // Dentro de un platillo, un código que no es de artículo es una opción de ese platillo.
-        if (destinoNotas is not null && plu.Tipo is not (TipoPlu.Desconocido or TipoPlu.Artículo))
+        if (destinoNotas is not null && plu.Tipo is not (TipoPlu.Desconocido or TipoPlu.Articulo))
         {
             ProcesarOpcion(a, plu, nombre, factor, destinoNotas, ranuraPadre: null, ctx);
             return;
@@ -211,7 +211,7 @@ public static class PlanOrdenPlataforma
         }
 
         // Una opción que llega suelta, fuera de un platillo, se explica como tal.
-        var motivoReal = destinoNotas is null && plu.Tipo is not (TipoPlu.Desconocido or TipoPlu.Artículo)
+        var motivoReal = destinoNotas is null && plu.Tipo is not (TipoPlu.Desconocido or TipoPlu.Articulo)
             ? $"«{nombre}» ({a.Plu}) es una opción de un platillo, no un platillo: tiene que venir dentro de él."
             : motivo;
         ctx.NoReconocidos.Add(new NoReconocido(a.Plu ?? string.Empty, nombre, a.PrecioUnitario, motivoReal));
@@ -329,7 +329,7 @@ public static class PlanOrdenPlataforma
                 // Articles and unknown codes inside a group become their own lines or notes under
                 // this dish. Everything else is validated here, because ProcesarOpcion does not
                 // validate.
-                if (pluSub.Tipo is TipoPlu.Artículo or TipoPlu.Desconocido)
+                if (pluSub.Tipo is TipoPlu.Articulo or TipoPlu.Desconocido)
                 {
                     Procesar(sub, b.Cantidad, b, b.Descripcion, ctx);
                     continue;

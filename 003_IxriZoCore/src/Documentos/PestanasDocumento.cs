@@ -1,0 +1,6 @@
+namespace IxriZo.Core.Documentos;
+
+/// <summary>Las pestañas que mueve un tipo de documento.</summary>
+public enum PestanasDocumento
+{
+}

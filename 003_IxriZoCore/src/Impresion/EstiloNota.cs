@@ -1,0 +1,9 @@
+namespace IxriZo.Core.Impresion;
+
+/// <summary>Cómo se imprime una nota del papel.</summary>
+public enum EstiloNota
+{
+    Normal,
+    Alerta,
+    Tenue,
+}

@@ -1,0 +1,8 @@
+namespace IxriZo.Core.Recargas;
+
+/// <summary>Si lo que se cobra es una recarga de tiempo aire o el pago de un servicio.</summary>
+public enum CategoriaRecarga
+{
+    Recarga,
+    Servicio,
+}

@@ -1,0 +1,9 @@
+namespace IxriZo.Core.Reportes;
+
+/// <summary>Tipos de gráfica.</summary>
+public enum TipoGrafica
+{
+    Barras,
+    Lineas,
+    Pastel,
+}
