@@ -119,10 +119,10 @@ public static class PuntosPorAgrupacion
     {
         // The marker check is ordinal on the trimmed raw text, so "(sin tipo)" in other casing is
         // shown as an ordinary type name.
-        var sinTipo = IxriZo.Core.Sugerencias.TipoClienteNormalizador.Normalizar(nombre).Length == 0
+        var sinTipo = TipoClienteNormalizador.Normalizar(nombre).Length == 0
                       || string.Equals((nombre ?? string.Empty).Trim(), "(Sin tipo)", StringComparison.Ordinal);
         // The id is always 0 on this axis, so callers must group these rows by Nombre.
-        return new GrupoPuntos(0, sinTipo ? TextoSinAgrupar : IxriZo.Core.Sugerencias.TipoClienteNormalizador.ParaMostrar(nombre),
+        return new GrupoPuntos(0, sinTipo ? TextoSinAgrupar : TipoClienteNormalizador.ParaMostrar(nombre),
             importe, puntos, sinTipo);
     }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using IxriZo.Core.Sugerencias;
 
 namespace IxriZo.Core.Clientes;
 
