@@ -418,7 +418,7 @@ public static class TraspasoGenericoPlan
         var distintas = ligadas.Select(c => c.IdCategoria).Distinct().Count();
         // Checks whether any link has a category name; without one the message avoids listing
         // empty names.
-        var conNombre = ligadas.Any(c => c.Categoria.Length > 0);
+        var conNombre = ligadas.Any(c => c.NombreCategoria.Length > 0);
 
         if (a.IdCategoria <= 0)
         {
