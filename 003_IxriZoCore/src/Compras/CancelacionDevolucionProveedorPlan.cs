@@ -230,8 +230,8 @@ namespace IxriZo.Core.Compras
                 // A return with no channel recorded reverses nothing on the channel side.
                 case null:
                     return new ReversaCanal(false, false, false);
-                case CanalCreditoProveedor.Cuenta:
-                case CanalCreditoProveedor.Caja:
+                case CanalCreditoProveedor.NotaCredito:
+                case CanalCreditoProveedor.SaldoFavor:
                     return new ReversaCanal(false, false, true);
                 case CanalCreditoProveedor.FormaPago:
                     return new ReversaCanal(true, true, false);
@@ -263,7 +263,7 @@ namespace IxriZo.Core.Compras
                     + " en " + (forma.Length > 0 ? forma : "la forma con que los entregó")
                     + ": ese dinero SALIÓ del cajón. El saldo del proveedor queda igual, porque el cargo de"
                     + " la cancelación y el dinero devuelto se cancelan entre sí.";
-            else if ((canal == CanalCreditoProveedor.Cuenta || canal == CanalCreditoProveedor.Caja) && f.Length > 0)
+            else if ((canal == CanalCreditoProveedor.NotaCredito || canal == CanalCreditoProveedor.SaldoFavor) && f.Length > 0)
                 efecto = "La mercancía volvió al almacén de donde salió y se le volvió a cargar al proveedor: su saldo"
                     + " subió por ese importe. El crédito de la devolución " + f
                     + " queda cancelado y ya no se puede usar para pagarle.";

@@ -65,7 +65,7 @@ public static class ReferenciaPago
         // filler into a valid reference.
         CalidadReferencia calidad = ReferenciaCompra.Calificar(limpia);
 
-        if (calidad == CalidadReferencia.Capturada)
+        if (calidad == CalidadReferencia.Buena)
             return new VeredictoReferenciaPago(AccionReferenciaPago.Capturada, limpia,
                 "La referencia queda en el ticket y en el cobro: con ella se casa este pago contra el estado de cuenta.");
 
