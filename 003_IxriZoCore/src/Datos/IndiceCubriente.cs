@@ -171,7 +171,7 @@ public static class IndiceCubriente
         {
             return new PlanIndice
             {
-                Estado = EstadoIndice.NoExiste,
+                Estado = EstadoIndice.Ausente,
                 Clave = enBase,
                 Incluidas = jalar,
                 Omitidas = omitidas,

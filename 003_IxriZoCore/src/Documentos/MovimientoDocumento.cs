@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using IxriZo.Core.Contabilidad;
+using IxriZo.Core.Produccion;
 
 namespace IxriZo.Core.Documentos;
 
