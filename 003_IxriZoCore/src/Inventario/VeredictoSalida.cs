@@ -1,0 +1,9 @@
+namespace IxriZo.Core.Inventario;
+
+/// <summary>Si una salida procede.</summary>
+public enum VeredictoSalida
+{
+    Libre,
+    Bloqueado,
+    RequiereAutorizacion,
+}
