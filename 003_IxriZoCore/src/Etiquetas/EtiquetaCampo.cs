@@ -26,12 +26,10 @@ public enum EtiquetaCampo
     Empresa,
     /// <summary>Fecha de impresión.</summary>
     Fecha,
-    /// <summary>Foto del empleado</summary>
+    /// <summary>Foto del empleado, usuario o artículo.</summary>
     Foto,
-    usuario o artículo.,
-    /// <summary>Imagen fija (logo</summary>
+    /// <summary>Imagen fija (logo, sello).</summary>
     ImagenFija,
-    sello).,
     /// <summary>Logotipo de la empresa.</summary>
     ImagenEmpresa,
     /// <summary>Firma de la empresa.</summary>

@@ -7,7 +7,6 @@ public enum MetodoCosteo
     Promedio,
     /// <summary>Último costo.</summary>
     Ultimo,
-    /// <summary>Primeras entradas</summary>
+    /// <summary>Primeras entradas, primeras salidas.</summary>
     Peps,
-    primeras salidas.,
 }
