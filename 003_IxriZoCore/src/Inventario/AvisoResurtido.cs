@@ -100,7 +100,7 @@ namespace IxriZo.Core.Inventario
                         " en Inventarios → ",
                         ModuloSurtir,
                         "."),
-                    ignorada ? NivelAviso.Warning : NivelAviso.Informative,
+                    ignorada ? NivelAviso.Advertencia : NivelAviso.Info,
                     ModuloSurtir));
             }
 
@@ -135,7 +135,7 @@ namespace IxriZo.Core.Inventario
                         " en Inventarios → ",
                         ModuloEnCamino,
                         "."),
-                    perdido ? NivelAviso.Critical : NivelAviso.Warning,
+                    perdido ? NivelAviso.Critico : NivelAviso.Advertencia,
                     ModuloEnCamino));
             }
 

@@ -1,3 +1,5 @@
+using IxriZo.Core.Contabilidad;
+
 namespace IxriZo.Core.Inventario;
 
 /// <summary>

@@ -75,7 +75,7 @@ public static class AvisoCotizacion
                     : $"{porVencer} cotizaciones vigentes{deEstas} están por vencer: {quedan}. Al vencer, " +
                       "el precio deja de estar congelado y hay que volver a cotizar.",
                 // Vence HOY -> alerta; mañana -> advertencia; más adelante todavía hay margen: información.
-                diasMasCercana <= 0 ? NivelAviso.Alerta : diasMasCercana == 1 ? NivelAviso.Advertencia : NivelAviso.Info,
+                diasMasCercana <= 0 ? NivelAviso.Critico : diasMasCercana == 1 ? NivelAviso.Advertencia : NivelAviso.Info,
                 Modulo));
         }
 
