@@ -30,7 +30,7 @@ public static class AbonosEnLibroProveedor
     /// <param name="PorCompra">Compra (<c>null</c> = la columna global) y neto de cada columna, en el orden en que aparecen sus renglones.</param>
     /// <param name="TiendaRegistro">La tienda del primer renglón que no es saldo a favor y que trae tienda.</param>
     public sealed record Resultado(
-        IReadOnlyList<(int? IdCompra, decimal Monto)> PorCompra,
+        IReadOnlyList<(int? IdCompra, decimal Abono)> PorCompra,
         int? TiendaRegistro)
     {
         /// <summary>Neto de todas las columnas devueltas.</summary>

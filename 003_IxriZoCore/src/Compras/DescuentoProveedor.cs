@@ -104,8 +104,8 @@ public static class DescuentoProveedor
 
             // Example: base 200 at 10% gives 20.00, then turned into the unit the line's price is
             // captured in.
-            var descuentoBase = Math.Round(Base(origen[i]) * pct / 100m, 2, MidpointRounding.AwayFromZero);
-            agregado[i] = EnUnidadesDeCaptura(origen[i], descuentoBase);
+            var descuentoLinea = Math.Round(Base(origen[i]) * pct / 100m, 2, MidpointRounding.AwayFromZero);
+            agregado[i] = EnUnidadesDeCaptura(origen[i], descuentoLinea);
         }
 
         // Weights for the amount are measured after the percentage, so the amount applies to what

@@ -74,7 +74,7 @@ public static class PagoCompraCfdiSql
               FROM dbo.Compras c
              WHERE ISNULL(c.Cancelada, 0) = 0
                AND EXISTS (SELECT 1 FROM dbo.MovimientosProveedores m
-                            WHERE m.IdCompra = c.IdCompra AND m.Concepto = N'{IxriZo.Core.Contabilidad.MovimientoProveedorEfectoPago.CompraContado}'
+                            WHERE m.IdCompra = c.IdCompra AND m.Concepto = N'{IxriZo.Core.Compras.TipoMovimientoProveedor.CompraContado}'
                               AND ISNULL(m.Activo, 1) = 1){excl}{exclPagoIdCompra}
              ORDER BY c.Fecha, c.IdCompra
             """;

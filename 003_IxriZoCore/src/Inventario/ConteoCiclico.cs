@@ -3,7 +3,7 @@ using System;
 namespace IxriZo.Core.Inventario;
 
 /// <summary>Clase ABC de un artículo para el conteo cíclico.</summary>
-public enum ClaseAbc { A, B, C }
+public enum ClaseAbc { A, B, C, SinClasificar }
 
 /// <param name="IdArticulo">El artículo.</param>
 /// <param name="Clase">Su clase ABC.</param>

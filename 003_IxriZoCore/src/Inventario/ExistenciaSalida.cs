@@ -29,6 +29,14 @@ public readonly struct RequerimientoSalida
     public int? IdArticuloTalla { get; }
     public decimal Cantidad { get; }
     public string Descripcion { get; }
+
+    public RequerimientoSalida(int idArticulo, decimal cantidad, int? idArticuloTalla, string descripcion)
+    {
+        IdArticulo = idArticulo;
+        Cantidad = cantidad;
+        IdArticuloTalla = idArticuloTalla;
+        Descripcion = descripcion;
+    }
 }
 
 public readonly struct FaltanteExistencia
@@ -43,6 +51,15 @@ public readonly struct FaltanteExistencia
     /// minus zero. E.g. available -2, required 5 gives 5.
     /// </summary>
     public decimal Falta => Requerido - (Disponible > 0m ? Disponible : 0m);
+
+    public FaltanteExistencia(int idArticulo, int? idArticuloTalla, string descripcion, decimal disponible, decimal requerido)
+    {
+        IdArticulo = idArticulo;
+        IdArticuloTalla = idArticuloTalla;
+        Descripcion = descripcion;
+        Disponible = disponible;
+        Requerido = requerido;
+    }
 }
 
 public readonly struct NegativoAsentado

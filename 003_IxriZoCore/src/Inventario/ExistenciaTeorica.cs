@@ -270,7 +270,7 @@ namespace IxriZo.Core.Inventario
             {
                 // Each dish starts from a fresh copy of the stock, so deductions for one dish
                 // never leak into another dish's calculation.
-                Dictionary<int, decimal> restante = new(existencias);
+                Dictionary<int, decimal> restante = new(existencias.ToDictionary(p => p.Key, p => p.Value));
 
                 // Only the other dishes' quantities are deducted; the dish itself is measured
                 // against what remains, with its own quantity ignored.

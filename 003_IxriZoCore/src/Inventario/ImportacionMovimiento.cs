@@ -319,7 +319,7 @@ public static class ImportacionMovimiento
         // A factor of 0, negative or 1 means the cost is already per base unit; only a real
         // conversion factor goes through CostoABase.
         return factor > 0m && factor != 1m
-            ? IxriZo.Core.Articulos.UnidadEntradaCalculo.CostoABase(costoArchivo.Value, factor, aRenglon: true)
+            ? IxriZo.Core.Articulos.UnidadEntradaCalculo.CostoABase(costoArchivo.Value, factor, esEntrada: true)
             : Redondear(costoArchivo.Value);
     }
 

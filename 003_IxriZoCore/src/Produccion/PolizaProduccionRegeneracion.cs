@@ -189,7 +189,7 @@ public static class PolizaProduccionRegeneracion
         // The entry is built before the accounts are checked, using empty accounts if none were
         // given. This way a zero cost is reported as SinImporte even when accounts are also
         // missing. Moving the account check above this would change which reason the user sees.
-        var poliza = ProduccionPoliza.Construir(costo, valorSubproductos, cos);
+        var poliza = ProduccionPoliza.Construir(costo ?? default, valorSubproductos, cos);
         // An entry with no lines is taken to mean no stored cost; no separate null check on costo
         // is made here.
         if (poliza.Partidas.Count == 0)
@@ -203,8 +203,8 @@ public static class PolizaProduccionRegeneracion
         if (Vacia(cos.MateriaPrima)) faltan.Add("Materia prima");
         // La mano de obra, los indirectos y los subproductos solo faltan si hay
         // importe que las use.
-        if (Math.Round(costo!.ManoObra, 2) != 0m && Vacia(cos.ManoObra)) faltan.Add("Mano de obra");
-        if (Math.Round(costo!.Indirectos, 2) != 0m && Vacia(cos.Indirectos)) faltan.Add("Gastos indirectos");
+        if (Math.Round(costo!.Value.ManoObra, 2) != 0m && Vacia(cos.ManoObra)) faltan.Add("Mano de obra");
+        if (Math.Round(costo!.Value.Indirectos, 2) != 0m && Vacia(cos.Indirectos)) faltan.Add("Gastos indirectos");
         // The by-products account is only required when their value rounds to something other than
         // zero.
         if (Math.Round(valorSubproductos, 2) != 0m && Vacia(cos.Subproductos)) faltan.Add("Subproductos");

@@ -34,6 +34,6 @@ public static class RecargoDomicilio
             return precio;
         if (RecargoCliente.Normalizar(pct) <= 0m)
             return precio;
-        return RecargoCliente.Aplicar(precio, pct).PrecioUnitario;
+        return RecargoCliente.Aplicar(precio, pct, null).PrecioUnitario;
     }
 }

@@ -462,8 +462,8 @@ public static class ReporteMeseroPapel
                 Columnas = new[]
                 {
                     new ColumnaPapel("Folio", 150f), new ColumnaPapel("Mesa", 150f, false, true, false),
-                    new ColumnaPapel("Consumo", 120f, derecha: true), new ColumnaPapel("Propina", 110f, derecha: true),
-                    new ColumnaPapel("Total", 120f, derecha: true), new ColumnaPapel("F.P.", 60f)
+                    new ColumnaPapel("Consumo", 120f, Derecha: true), new ColumnaPapel("Propina", 110f, Derecha: true),
+                    new ColumnaPapel("Total", 120f, Derecha: true), new ColumnaPapel("F.P.", 60f)
                 },
                 Renglones = filas,
                 SiVacia = "Sin cuentas cobradas"
@@ -608,8 +608,8 @@ public static class ReporteMeseroPapel
             Titulo = titulo,
             Columnas = new[]
             {
-                new ColumnaPapel(encabezado, 470f, false, true, false), new ColumnaPapel("Cantidad", 130f, derecha: true),
-                new ColumnaPapel("Monto", 170f, derecha: true)
+                new ColumnaPapel(encabezado, 470f, false, true, false), new ColumnaPapel("Cantidad", 130f, Derecha: true),
+                new ColumnaPapel("Monto", 170f, Derecha: true)
             },
             // El nombre no se parte a mano: la impresora lo envuelve al ancho real del rollo.
             Renglones = renglones.Select(x => new RenglonPapel(new[]
