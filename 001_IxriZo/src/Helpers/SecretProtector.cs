@@ -2,6 +2,7 @@ using System;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
+using IxriZo.Configuracion;
 
 namespace IxriZo.Helpers;
 
