@@ -11,7 +11,7 @@ using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Articulos;
 using IxriZo.Configuracion;
 using IxriZo.Consultas;
-using IxriZo.Core.Articulos.ListaPreciosCosto;
+using static IxriZo.Core.Articulos.ListaPreciosCosto;
 using IxriZo.Core.Catalogos;
 using IxriZo.Core.Compras;
 using IxriZo.Core.Franquicias;
