@@ -286,7 +286,7 @@ namespace IxriZo.Consultas.Precios
                 // An article missing from the fiscal detail gets a default Fiscal, and Calcular
                 // still runs for that row.
                 ListaPreciosCosto.Fiscal fiscal = detalle.TryGetValue(id, out var tupla)
-                    ? new ListaPreciosCosto.Fiscal(tupla.Iva, tupla.TasaIva, tupla.TasaIeps, tupla.Prendido)
+                    ? new ListaPreciosCosto.Fiscal(tupla.Item1, tupla.Item2, tupla.Item3, tupla.Item4)
                     : default;
 
                 var calc = ListaPreciosCosto.Calcular(Dec(row, "PrecioCapturado"), Dec(row, "CostoUltimo"),
