@@ -1,4 +1,3 @@
-using IxriZo.Core.Horarios;
 
 namespace IxriZo.Core.Asistencia;
 

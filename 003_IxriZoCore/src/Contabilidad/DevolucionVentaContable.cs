@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using IxriZo.Core.Caja;
 
 namespace IxriZo.Core.Contabilidad;
 

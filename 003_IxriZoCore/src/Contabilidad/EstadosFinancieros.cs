@@ -1,4 +1,3 @@
-using IxriZo.Core.Models;
 
 namespace IxriZo.Core.Contabilidad;
 

@@ -1,5 +1,4 @@
 using IxriZo.Core.Compras;
-using IxriZo.Core.Comun;
 
 namespace IxriZo.Core.Contabilidad;
 

@@ -1,4 +1,3 @@
-using IxriZo.Core.Modelos;
 
 namespace IxriZo.Core.Contabilidad;
 

@@ -1,4 +1,3 @@
-using IxriZo.Core.Cfdi;
 
 namespace IxriZo.Core.Contabilidad;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using IxriZo.Core.Fiscal;
-using IxriZo.Core.Sat;
 
 namespace IxriZo.Core.Contabilidad
 {

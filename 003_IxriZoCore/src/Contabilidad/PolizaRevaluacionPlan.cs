@@ -1,6 +1,5 @@
 using System.Globalization;
 using IxriZo.Core.Compras;
-using IxriZo.Core.Comun;
 
 namespace IxriZo.Core.Contabilidad;
 

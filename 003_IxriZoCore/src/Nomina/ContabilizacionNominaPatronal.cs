@@ -1,4 +1,3 @@
-using IxriZo.Core.Empleados;
 using IxriZo.Core.Fiscal;
 
 namespace IxriZo.Core.Nomina;
