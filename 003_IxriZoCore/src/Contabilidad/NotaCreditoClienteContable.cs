@@ -1,4 +1,5 @@
 using IxriZo.Fiscal;
+using IxriZo.Core.Inventario;
 
 namespace IxriZo.Core.Contabilidad;
 

@@ -1,0 +1,9 @@
+namespace IxriZo.Core.Contabilidad;
+
+/// <summary>Naturaleza contable de un movimiento de inventario por su origen.</summary>
+public enum NaturalezaInventario
+{
+    Merma,
+    Diferencia,
+    Apertura
+}

@@ -1,0 +1,12 @@
+namespace IxriZo.Core.Franquicias;
+
+/// <summary>Qué es una promoción para el usuario: suya, una que le aplica o ajena.</summary>
+public enum PropiedadPromocion
+{
+    /// <summary>La dio de alta su franquicia: la puede editar.</summary>
+    Propia,
+    /// <summary>Alcanza a sus tiendas, pero no es suya.</summary>
+    LeAplica,
+    /// <summary>No le toca.</summary>
+    Ajena
+}
