@@ -35,7 +35,16 @@ public enum EstadoDia
     /// <summary>
     /// Checked in and the day is closed.
     /// </summary>
-    Trabajado
+    Trabajado,
+
+    /// <summary>Nombres con que el juicio del día nombra a los estados de arriba.</summary>
+    EnCurso = SinJuzgar,
+    Vacio = SinJuzgar,
+    Observado = SinHorario,
+    Cubierto = CubiertoEnRecibo,
+    FestivoObligatorio = Festivo,
+    DescansoTrabajado = Descanso,
+    Incompleto = Pendiente
 }
 
 /// <summary>

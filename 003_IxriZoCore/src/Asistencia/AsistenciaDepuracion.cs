@@ -7,7 +7,7 @@ public static class AsistenciaDepuracion
         FormattableString.Invariant($"Duplicada: a menos de {minutosDuplicado} min de la anterior.");
 
     /// <summary>La marca truncada al minuto: descarta los segundos y también las décimas.</summary>
-    public static DateTime AlMinuto(DateTime t) => t.AddTicks(-(t.Ticks % TimeSpan.TicksPerMinute));
+    public static DateTime AlMinuto(this DateTime t) => t.AddTicks(-(t.Ticks % TimeSpan.TicksPerMinute));
 
     /// <summary>
     /// Lo que dice vigente la bitácora de ajustes de un empleado: lo que se agregó, lo que está anulado,

@@ -36,7 +36,7 @@ public static class AsistenciaDevengado
     private static bool SinGoce(DiaAsistencia d) => d.Estado switch
     {
         EstadoDia.Falta => true,
-        EstadoDia.CubiertoEnRecibo => d.Cobertura is (CoberturaRecibo.None or CoberturaRecibo.PermisoSinGoce),
+        EstadoDia.CubiertoEnRecibo => d.Cobertura is (CoberturaRecibo.Falta or CoberturaRecibo.PermisoSinGoce),
         EstadoDia.Justificado => d.Justificacion == TipoJustificacion.PermisoSinGoce,
         _ => false,
     };

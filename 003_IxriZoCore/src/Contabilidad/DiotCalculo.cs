@@ -69,4 +69,26 @@ namespace IxriZo.Core.Contabilidad
             DiotCalculo.EnteroPublico(Importacion), DiotCalculo.EnteroPublico(Intangible));
     }
     #endregion
+
+    /// <summary>Reglas de cifras y claves que comparten la DIOT y las declaraciones.</summary>
+    public static class DiotCalculo
+    {
+        /// <summary>
+        /// Ajuste al peso del art. 20 CFF: de 1 a 50 centavos baja a la unidad anterior; de 51 a 99
+        /// sube a la siguiente. El signo se conserva.
+        /// </summary>
+        public static decimal AjustePesos(decimal importe)
+        {
+            decimal centavos = Math.Round(Math.Abs(importe), 2, MidpointRounding.AwayFromZero);
+            decimal pesos = Math.Truncate(centavos);
+            decimal ajustado = centavos - pesos > 0.50m ? pesos + 1m : pesos;
+            return importe < 0 ? -ajustado : ajustado;
+        }
+
+        /// <summary>Una cifra de la DIOT en pesos enteros, con el ajuste del art. 20 CFF.</summary>
+        public static decimal EnteroPublico(decimal importe) => AjustePesos(importe);
+
+        /// <summary>Si el valor tiene forma de RFC de persona física (13) o moral (12).</summary>
+        public static bool RfcTieneForma(string? rfc) => IxriZo.Core.Fiscal.ReceptorFactura.RfcConFormatoValido(rfc);
+    }
 }

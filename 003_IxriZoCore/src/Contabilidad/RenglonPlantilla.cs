@@ -12,6 +12,8 @@ public enum LadoPlantilla
     /// Abono is the credit side of the entry.
     /// </summary>
     Abono,
+    /// <summary>Cargo o abono según el signo del importe (la diferencia de redondeo).</summary>
+    SegunSigno,
 }
 
 
