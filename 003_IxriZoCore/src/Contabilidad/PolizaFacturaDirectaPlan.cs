@@ -240,4 +240,13 @@ public static partial class PolizaFacturaDirectaPlan
             })
             .ToList();
     }
+
+    /// <summary>La salida trae su costo unitario congelado; en cero es que todavía no se sabe.</summary>
+    private static bool TieneCostoCongelado(SalidaFacturaDirecta s) => s.CostoUnitario is > 0m;
+
+    /// <summary>Una salida de la factura directa como línea de la póliza de costo: cantidad por costo congelado.</summary>
+    private static LineaCosto LineaDeCosto(int idFactura, string folio, SalidaFacturaDirecta s)
+        => new(idFactura, folio, s.IdAlmacen,
+               TieneCostoCongelado(s) ? R(Math.Abs(s.Cantidad) * s.CostoUnitario!.Value) : 0m,
+               TieneCostoCongelado(s), 0m);
 }
