@@ -4,7 +4,7 @@ namespace IxriZo.Core.Contabilidad;
 /// Un cobro de un documento ya resuelto a su destino contable: el importe, la forma de pago
 /// y, si va a Bancos, la cuenta bancaria que lo recibió.
 /// </summary>
-public sealed record Cobro(
+public record struct Cobro(
     DestinoCobro Destino,
     decimal Importe,
     string FormaPago,

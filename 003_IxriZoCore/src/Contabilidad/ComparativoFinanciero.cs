@@ -46,7 +46,7 @@ public static class ComparativoFinanciero
     /// dice los saldos al «al», no tiene un acumulado aparte.</para>
     /// </summary>
     public static IReadOnlyList<(Comparacion Modo, string Etiqueta)> Opciones(bool esBalance) =>
-        new[]
+        new (Comparacion Modo, string Etiqueta)[]
         {
             (Comparacion.Ninguna, "Sin comparar"),
             (Comparacion.PeriodoAnterior, "Periodo anterior"),

@@ -71,15 +71,15 @@ public static class PolizaPasivoClientePlan
         // El movimiento se presenta al plan de ingresos como un documento sin impuestos
         // con un solo cobro por el importe del movimiento.
         DocumentoIngreso doc = new(
-            IdVenta: d.IdMovimiento,
+            IdDocumento: d.IdMovimiento,
             Folio: "MOV-" + d.IdMovimiento,
             Fecha: d.Fecha,
-            Agrupada: false,
             Cancelada: false,
-            TotalDocumento: monto,
-            IvaDocumento: 0m,
-            Traslados: [],
-            RetencionesIva: [],
+            Facturada: false,
+            BaseGravable: monto,
+            Descuento: 0m,
+            Iva: [],
+            Ieps: [],
             Cobros: [d.Cobro with { Importe = monto }],
             IdTienda: d.IdTienda,
             IdCaja: d.IdCaja);

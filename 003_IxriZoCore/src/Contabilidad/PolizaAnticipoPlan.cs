@@ -171,18 +171,18 @@ public static class PolizaAnticipoPlan {
             Folio:            "MOV-" + m.IdMovimiento.ToString(CultureInfo.InvariantCulture),
             Fecha:            m.Fecha,
                               false,
-            EnDevolucion:     false,
-            BaseGravada:      importe - ivaAnticipo,
-            BaseExcenta:      0m,
-            Traslados:        traslados as IReadOnlyList<ImpuestoTrasladado> ?? Array.Empty<ImpuestoTrasladado>(),
+            Facturada:     false,
+            BaseGravable:      importe - ivaAnticipo,
+            Descuento:      0m,
+            Iva:        traslados as IReadOnlyList<ImpuestoTrasladado> ?? Array.Empty<ImpuestoTrasladado>(),
                               Array.Empty<ImpuestoTrasladado>(),
             Cobros:           new[] { cobro } as IReadOnlyList<Cobro> ?? Array.Empty<Cobro>(),
             IdTienda:         m.IdTienda,
             IdCaja:           m.IdCaja,
-            TrasladosBitacora: null,
-            RetencionIva:     0m,
-            CobrosBitacora:   null,
-            BasesBitacora:    null);
+            IvaYaCausado: null,
+            DeTerceros:     0m,
+            Propinas:   null,
+            Clases:    null);
 
         // Las cuentas de venta APUNTAN a la de anticipos; la devolución invierte el debe y el haber.
         var plan = PolizaIngresosPlan.Construir(

@@ -279,11 +279,11 @@ public static class PolizaPuntosLealtadPlan
             // A positive net debits contra-sales and credits the liability. A negative net
             // reverses both sides, so each pair balances.
             partidas.Add(pasivo > 0
-                ? new PartidaIngreso(cuentas.Otorgados, ConceptoOtorgados, Debe: pasivo, Haber: 0)
-                : new PartidaIngreso(cuentas.Otorgados, ConceptoLiberados, Debe: 0, Haber: -pasivo));
+                ? new PartidaIngreso(cuentas.Otorgados, ConceptoOtorgados, Cargo: pasivo, Abono: 0)
+                : new PartidaIngreso(cuentas.Otorgados, ConceptoLiberados, Cargo: 0, Abono: -pasivo));
             partidas.Add(pasivo > 0
-                ? new PartidaIngreso(cuentas.PorRedimir, ConceptoOtorgados, Debe: 0, Haber: pasivo)
-                : new PartidaIngreso(cuentas.PorRedimir, ConceptoLiberados, Debe: -pasivo, Haber: 0));
+                ? new PartidaIngreso(cuentas.PorRedimir, ConceptoOtorgados, Cargo: 0, Abono: pasivo)
+                : new PartidaIngreso(cuentas.PorRedimir, ConceptoLiberados, Cargo: -pasivo, Abono: 0));
         }
 
         // Lo caducado sale del pasivo a la cuenta de puntos caducados.
