@@ -243,7 +243,7 @@ public static class MercadoPagoOrden
 
             return new PagoOrdenMp(
                 Id: Texto(pago, "id").Trim(),
-                Referencia: referencia.Trim(),
+                Operacion: referencia.Trim(),
                 Estado: Texto(pago, "status").Trim().ToLowerInvariant(),
                 Importe: Importe(pago, "amount"),
                 Pagado: Importe(pago, "paid_amount"),

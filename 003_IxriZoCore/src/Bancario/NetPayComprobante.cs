@@ -68,8 +68,8 @@ public static class NetPayComprobante
     /// que comprobar y no se arma nada (spec v1.8 §14.1.2 #12).
     /// </summary>
     public static bool SePuedeArmar(NetPayResultado r) =>
-        r is not null && (r.Clase is ClaseResultadoNetPay.Aprobada
-            or ClaseResultadoNetPay.Cancelacion or ClaseResultadoNetPay.Reimpresion);
+        r is not null && (r.Aprobada || r.Clase is
+            ClaseResultadoNetPay.Cancelacion or ClaseResultadoNetPay.Reimpresion);
 
     /// <summary>Variante fiscal del ticket físico (spec v1.8 §9.6).</summary>
     public static VarianteComprobanteNetPay Variante(NetPayResultado r)
@@ -132,7 +132,7 @@ public static class NetPayComprobante
             int asteriscos = EsAmex(r.CardTypeName) ? 11 : 12;
             lineas.Add(new LineaComprobanteNetPay(
                 "NÚMERO DE CUENTA: " + new string('*', asteriscos) + digitos,
-                Destacada: false, Centrada: false));
+                Fuerte: false, Centrada: false));
         }
         Adicionar(RenglonTarjeta(r));
 
@@ -168,7 +168,7 @@ public static class NetPayComprobante
         if (total is not null)
             lineas.Add(new LineaComprobanteNetPay(
                 "TOTAL: M.N. " + (variante == VarianteComprobanteNetPay.Cancelacion ? "-" : "")
-                + Dinero(Math.Abs(total.Value)), Destacada: true, Centrada: true));
+                + Dinero(Math.Abs(total.Value)), Fuerte: true, Centrada: true));
 
         // ---- Identificadores --------------------------------------------
         Etiqueta("FOLIO", r.FolioNumber);
@@ -231,13 +231,13 @@ public static class NetPayComprobante
         void Adicionar(string? linea)
         {
             string t = Limpio(linea);
-            if (t.Length > 0) lineas.Add(new LineaComprobanteNetPay(t, Destacada: false, Centrada: true));
+            if (t.Length > 0) lineas.Add(new LineaComprobanteNetPay(t, Fuerte: false, Centrada: true));
         }
 
         void Etiqueta(string rotulo, string? valor)
         {
             string t = Limpio(valor);
-            if (t.Length > 0) lineas.Add(new LineaComprobanteNetPay(rotulo + ": " + t, Destacada: false, Centrada: false));
+            if (t.Length > 0) lineas.Add(new LineaComprobanteNetPay(rotulo + ": " + t, Fuerte: false, Centrada: false));
         }
     }
 

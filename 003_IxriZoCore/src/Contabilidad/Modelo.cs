@@ -9,7 +9,7 @@ public enum NaturalezaCuenta
 }
 
 /// <summary>Tipo de póliza.</summary>
-public enum TipoPoliza { Diario, Egresos, Normal, Ventas, Compras, Renovacion }
+public enum TipoPoliza { Diario, Egresos, Normal, Ventas, Compras, Renovacion, Ingreso, Orden, Egreso = Egresos }
 
 /// <summary>Partida de póliza.</summary>
 /// <param name="MontoCfdi">Monto del CFDI relacionado con la partida, cuando se conoce.</param>

@@ -148,7 +148,7 @@ public static class RazonSocialContable
         var quedan = existentes
             .Where(r => r.IdRazonSocial != p.IdRazonSocial)
             .Select(r => (r.Nombre, Rfc: NormalizarRfc(r.Rfc)))
-            .Append((nombre, rfc))
+            .Append((Nombre: nombre, Rfc: rfc))
             .ToList();
         // A single entity may keep an empty RFC; the rule only applies once there are two or more.
         if (quedan.Count > 1)

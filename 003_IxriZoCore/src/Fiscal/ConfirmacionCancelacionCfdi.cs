@@ -64,7 +64,7 @@ public static class ConfirmacionCancelacionCfdi
     {
         // Not being able to ask, or receiving an unknown state, is checked first. The cancellation
         // status text is never trusted without a confirmed query.
-        if (!consultado || estado == EstadoCfdiSat.Desconocido)
+        if (!consultado || estado == EstadoCfdiSat.Indeterminado)
         {
             return Desenlace.SinRespuesta;
         }

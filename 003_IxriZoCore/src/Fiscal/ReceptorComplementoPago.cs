@@ -267,7 +267,7 @@ public static class ReceptorComplementoPago
     /// no aplica.
     /// </summary>
     public static IReadOnlyList<ReceptorFactura.Hallazgo> RevisarCaptura(string? rfc, string? nombre, string? cp, string? regimen)
-        => ReceptorFactura.Revisar(new ReceptorFactura.Datos(nombre, rfc, cp, regimen, "CP01"))
+        => ReceptorFactura.Revisar(new ReceptorFactura.Datos(nombre, rfc, cp, regimen, "CP01", "", ""))
             .Where(h => h.Campo is ReceptorFactura.Campo.Nombre
                 or ReceptorFactura.Campo.CodigoPostal or ReceptorFactura.Campo.Regimen)
             .ToList();

@@ -107,16 +107,16 @@ namespace IxriZo.Core.Nomina
             // salary is low. Cesantia receives the capped SBC, so the 25 UMA cap also limits the
             // bracket. A negative risk premium is treated as zero.
             return new CuotasPatronales(
-                cuotaFija: Pct(uma, PctCuotaFijaSobreUma),
-                excedente: Pct(excedente, PctExcedenteEnfermedad),
-                prestacionesEnDinero: Pct(sbcTope, PctPrestacionesEnDinero),
-                gastosMedicosPensionados: Pct(sbcTope, PctGastosMedicosPensionados),
-                invalidezVida: Pct(sbcTope, PctInvalidezYVida),
-                riesgoTrabajo: Pct(sbcTope, Math.Max(0m, primaRiesgoPct)),
-                guarderias: Pct(sbcTope, PctGuarderias),
-                retiro: Pct(sbcTope, PctRetiro),
-                cesantiaVejez: Pct(sbcTope, TasaCesantiaYVejez(anio, sbcTope, uma, salarioMinimo)),
-                infonavit: Pct(sbcTope, PctInfonavit));
+                CuotaFijaEnfermedad: Pct(uma, PctCuotaFijaSobreUma),
+                ExcedenteEnfermedad: Pct(excedente, PctExcedenteEnfermedad),
+                PrestacionesEnDinero: Pct(sbcTope, PctPrestacionesEnDinero),
+                GastosMedicosPensionados: Pct(sbcTope, PctGastosMedicosPensionados),
+                InvalidezYVida: Pct(sbcTope, PctInvalidezYVida),
+                RiesgosDeTrabajo: Pct(sbcTope, Math.Max(0m, primaRiesgoPct)),
+                Guarderias: Pct(sbcTope, PctGuarderias),
+                Retiro: Pct(sbcTope, PctRetiro),
+                CesantiaYVejez: Pct(sbcTope, TasaCesantiaYVejez(anio, sbcTope, uma, salarioMinimo)),
+                Infonavit: Pct(sbcTope, PctInfonavit));
         }
 
         /// <summary>
