@@ -248,10 +248,10 @@ public static class MercadoPagoOrden
                 Importe: Importe(pago, "amount"),
                 Pagado: Importe(pago, "paid_amount"),
                 Propina: Importe(pago, "tip_amount"),
-                Cuotas: cuotas,
+                Meses: cuotas,
                 Marca: marca.Trim(),
-                Tipo: mtipo.Trim(),
-                Digitos: digitos,
+                TipoTarjeta: mtipo.Trim(),
+                Ultimos4: digitos,
                 Autorizacion: Primero(pago, "authorization_code", "auth_code").Trim());
         }
         catch (JsonException)
