@@ -243,15 +243,15 @@ public static class MercadoPagoOrden
 
             return new PagoOrdenMp(
                 Id: Texto(pago, "id").Trim(),
-                Referencia: referencia.Trim(),
+                Operacion: referencia.Trim(),
                 Estado: Texto(pago, "status").Trim().ToLowerInvariant(),
                 Importe: Importe(pago, "amount"),
                 Pagado: Importe(pago, "paid_amount"),
                 Propina: Importe(pago, "tip_amount"),
-                Cuotas: cuotas,
+                Meses: cuotas,
                 Marca: marca.Trim(),
-                Tipo: mtipo.Trim(),
-                Digitos: digitos,
+                TipoTarjeta: mtipo.Trim(),
+                Ultimos4: digitos,
                 Autorizacion: Primero(pago, "authorization_code", "auth_code").Trim());
         }
         catch (JsonException)
