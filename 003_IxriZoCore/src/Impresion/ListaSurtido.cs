@@ -254,7 +254,7 @@ public static class ListaSurtido
                 Pares = new[]
                 {
                     new ParPapel("Renglones", lineas.Count.ToString(Cultura)),
-                    new ParPapel("Unidades", Cantidad(unidades), Resaltar: true),
+                    new ParPapel("Unidades", Cantidad(unidades), Fuerte: true),
                 },
             },
         };

@@ -226,7 +226,7 @@ public static class LecturaDeliverect
     private static TipoOrdenPlataforma TipoDe(int? n)
     {
         if (n is >= 1 and <= 4)
-            return (TipoOrdenPlataforma)n.Value;
+            return new[] { TipoOrdenPlataforma.Pickup, TipoOrdenPlataforma.Delivery, TipoOrdenPlataforma.DineIn, TipoOrdenPlataforma.CurbsidePickup }[n.Value - 1];
 
         // Ni el número ausente ni uno desconocido se vuelven un tipo conocido.
         return TipoOrdenPlataforma.Desconocido;
@@ -343,12 +343,12 @@ public static class LecturaDeliverect
                 articulos.Add(new ArticuloOrden(
                     Plu: LecturaDeliverect.TextoONumero(a, "plu"),
                     Nombre: nombre,
-                    Precio: Monto(a, "price"),
+                    PrecioUnitario: Monto(a, "price"),
                     Cantidad: Cantidad(a, nombre),
-                    Remark: LecturaDeliverect.Texto(a, "remark"),
+                    Nota: LecturaDeliverect.Texto(a, "remark"),
                     Accion: LecturaDeliverect.AccionDe(LecturaDeliverect.Texto(a, "modifierAction")),
-                    ReferenciasDescuento: ReferenciasDescuento(a),
-                    Subitems: Articulos(a, "subItems", nivel + 1)));
+                    Descuentos: ReferenciasDescuento(a),
+                    Subarticulos: Articulos(a, "subItems", nivel + 1)));
             }
 
             return articulos;

@@ -16,6 +16,12 @@ public enum TipoOrdenPlataforma
     /// numbers as they are.
     /// </summary>
     Comanda,
+    /// <summary>Tipo ausente o que no se reconoce.</summary>
+    Desconocido = 4,
+    /// <summary>Se entrega en el auto, afuera de la sucursal.</summary>
+    CurbsidePickup = 5,
+    /// <summary>Otro nombre de <see cref="Dinein"/>.</summary>
+    DineIn = Dinein,
 }
 
 /// <summary>

@@ -146,12 +146,12 @@ public static class PlanOrdenPlataforma
         return new PlanComandaPlataforma(
             Renglones: lineas,
             NoReconocidos: noReconocidos,
-            DiferenciasLista: porLista,
+            Diferencias: porLista,
             Cargos: orden.Cargos,
             DescuentoRestaurante: descuentoRest,
             DescuentoPlataforma: descuentoPlat,
             RebajaPlataforma: Redondear(orden.RebajaPlataforma),
-            Cobrado: cobradoRedondeado,
+            TotalCobrado: cobradoRedondeado,
             Impedimentos: impedimentos.Distinct().ToList(),
             Avisos: avisos.Distinct().ToList());
     }

@@ -31,8 +31,8 @@ public sealed record ProductoDeliverect(
 
     IReadOnlyDictionary<string, long> NivelesPrecio,
 
-    int? Minimo,
+    int? Minimo = null,
 
-    int? Maximo,
+    int? Maximo = null,
 
-    int? MaximoPorOpcion);
+    int? MaximoPorOpcion = null);

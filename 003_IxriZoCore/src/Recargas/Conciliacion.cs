@@ -9,7 +9,7 @@ public sealed record RenglonConciliacion(string Concepto, int? Cuantos, decimal 
 /// <summary>
 /// SaldoEsperado and Diferencia are nullable, so a result may carry no expected balance.
 /// </summary>
-public sealed record ResultadoConciliacion(IReadOnlyList<RenglonConciliacion> Renglones, decimal? SaldoEsperado, decimal? Diferencia, bool Concluyente, string Conclusion, decimal AjusteSugerido)
+public sealed record ResultadoConciliacion(IReadOnlyList<RenglonConciliacion> Renglones, decimal? SaldoEsperado, decimal? Diferencia, bool Concluyente, string Conclusion, decimal AjusteSugerido = 0m)
 {
     /// <summary>
     /// A proposal needs both a conclusive result and a nonzero adjustment, so a conclusive result

@@ -32,7 +32,17 @@ public enum OrigenAsientoRecargas
 	/// <summary>Un pago de servicio.</summary>
 	PagoServicio,
 	/// <summary>Una carga manual.</summary>
-	CargaManual
+	CargaManual,
+	/// <summary>Ligadas a un ticket cuya póliza ya se contabilizó.</summary>
+	TicketContabilizado,
+	/// <summary>Ligadas a una venta de un periodo ya asentado.</summary>
+	PeriodoContabilizado,
+	/// <summary>Ligadas a una venta vigente que todavía no se contabiliza.</summary>
+	TicketSinContabilizar,
+	/// <summary>Cobradas sin venta a la cual imputarlas.</summary>
+	SinTicket,
+	/// <summary>Ligadas a una venta que se canceló sin contabilizarse.</summary>
+	TicketCancelado
 }
 
 /// <summary>El desglose de las recargas por origen.</summary>

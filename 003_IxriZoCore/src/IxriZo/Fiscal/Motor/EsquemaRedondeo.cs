@@ -8,4 +8,7 @@ public enum EsquemaRedondeo
 
     /// <summary>El impuesto se redondea a seis decimales y el total del concepto a dos.</summary>
     DosDecimalesPorConcepto = 1,
+
+    /// <summary>Otro nombre de <see cref="SeisDecimalesPorConcepto"/>: el redondeo a la moneda queda para el comprobante.</summary>
+    PorComprobante = SeisDecimalesPorConcepto,
 }
