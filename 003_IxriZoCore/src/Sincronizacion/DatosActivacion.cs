@@ -34,14 +34,14 @@ public sealed class DatosActivacion
     /// <summary>
     /// Cajas de otras tiendas, como (StorePosLocalId, IdTienda que dice su caja).
     /// </summary>
-    public IReadOnlyList<(int StorePosLocalId, int IdTienda)> CajasDeOtrasTiendas { get; init; }
+    public IReadOnlyList<(int IdCaja, int IdTienda)> CajasDeOtrasTiendas { get; init; }
         = Array.Empty<(int, int)>();
 
     /// <summary>Almacenes que pertenecen a otras tiendas.</summary>
     public IReadOnlyCollection<int> AlmacenesDeOtrasTiendas { get; init; } = Array.Empty<int>();
 
     /// <summary>Tiendas con su nombre.</summary>
-    public IReadOnlyList<(int IdTienda, string Nombre)> Tiendas { get; init; }
+    public IReadOnlyList<(int IdTienda, string Serie)> Tiendas { get; init; }
         = Array.Empty<(int, string)>();
 
     /// <summary><c>version</c> de cada tabla de catálogo en Azure.</summary>
@@ -53,7 +53,7 @@ public sealed class DatosActivacion
     /// <summary>
     /// Modo de sincronización vigente en Azure y el alcance guardado con él.
     /// </summary>
-    public IReadOnlyList<(int? VirtualBranchId, int? POSControlId, string DeviceModeSync)>
+    public IReadOnlyList<(int? IdTienda, int? IdCaja, string Valor)>
         ModoConAlcance { get; init; } = Array.Empty<(int?, int?, string)>();
 
     /// <summary>

@@ -22,7 +22,7 @@ public static class ImpuestoIncluido
         bool precioIncluyeImpuesto,
         decimal tasaIva,
         decimal iepsValor,
-        bool ventaPorImporte)
+        bool ventaPorImporte = false)
     {
         // Purchases, prices that already exclude tax, and items sold by amount keep their captured
         // value, and so does an item with no VAT and no excise.

@@ -25,7 +25,7 @@ public readonly record struct MiembroPaquete(
     decimal PrecioConImpuestos);
 
 /// <summary>Una línea del ticket vista para armar kits.</summary>
-public readonly record struct LineaPaquete(
+public record struct LineaPaquete(
     int Indice,
     int IdArticulo,
     decimal Cantidad,

@@ -76,13 +76,13 @@ namespace IxriZo.Core.Ventas
 
             // El motor cobra los impuestos: se reconstruye con el MISMO cálculo que la venta.
             var linea = new VentaCalculo.LineaInput(
-                cantidad: 1m,
-                precioUnitario: precioLista,
-                descuentoPct: 0m,
-                tasaIva: tasas.Iva,
-                iepsTipoFactor: tipo,
-                iepsValor: tasas.Ieps,
-                precioIncluyeImpuesto: precioIncluyeImpuesto);
+                Cantidad: 1m,
+                PrecioUnitario: precioLista,
+                DescuentoLinea: 0m,
+                TasaIva: tasas.Iva,
+                IepsTipoFactor: tipo,
+                IepsValor: tasas.Ieps,
+                PrecioIncluyeImpuesto: precioIncluyeImpuesto);
             // A single line of quantity 1 with no discount makes the line Total the price of one
             // piece, rounded just as the sale rounds it.
             return VentaCalculo.Calcular(new[] { linea }).Total;

@@ -34,13 +34,13 @@ namespace IxriZo.Core.Ventas
             {
                 // La caja cobra los impuestos aparte: el precio sale del mismo cálculo de la venta con IVA/IEPS.
                 var lineaC = new VentaCalculo.LineaInput(
-                    cantidad: 1m,
-                    precioUnitario: precioGuardado,
-                    descuentoPct: 0m,
-                    tasaIva: tasaIvaSeguro,
-                    iepsTipoFactor: tipo,
-                    iepsValor: iepsSeguro,
-                    precioIncluyeImpuesto: precioIncluyeImpuesto);
+                    Cantidad: 1m,
+                    PrecioUnitario: precioGuardado,
+                    DescuentoLinea: 0m,
+                    TasaIva: tasaIvaSeguro,
+                    IepsTipoFactor: tipo,
+                    IepsValor: iepsSeguro,
+                    PrecioIncluyeImpuesto: precioIncluyeImpuesto);
                 return VentaCalculo.Calcular(new[] { lineaC }).Total;
             }
 
@@ -50,13 +50,13 @@ namespace IxriZo.Core.Ventas
                 ? ImpuestoIncluido.PrecioDelRenglon(precioGuardado, tasaIvaSeguro, tipo, iepsSeguro)
                 : precioGuardado;
             var linea = new VentaCalculo.LineaInput(
-                cantidad: 1m,
-                precioUnitario: porPieza,
-                descuentoPct: 0m,
-                tasaIva: 0m,
-                iepsTipoFactor: string.Empty,
-                iepsValor: 0m,
-                precioIncluyeImpuesto: false);
+                Cantidad: 1m,
+                PrecioUnitario: porPieza,
+                DescuentoLinea: 0m,
+                TasaIva: 0m,
+                IepsTipoFactor: string.Empty,
+                IepsValor: 0m,
+                PrecioIncluyeImpuesto: false);
             return VentaCalculo.Calcular(new[] { linea }).Total;
         }
 

@@ -17,4 +17,10 @@ public enum ClaseChoque
 
     /// <summary>Choca con otra lápida: nada se pierde, y el arrastre no cae ahí.</summary>
     Lapida,
+
+    /// <summary>Choca con una marca: una lápida o una versión ya sustituida.</summary>
+    Marca,
+
+    /// <summary>Choca con un renglón apagado que no es marca: una propuesta rechazada.</summary>
+    Rechazado,
 }
