@@ -1,0 +1,32 @@
+// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+using System.ComponentModel;
+
+namespace DevExpress.LookAndFeel
+{
+    public enum LookAndFeelStyle { Flat = 0, UltraFlat = 1, Style3D = 2, Office2003 = 3, Skin = 4 }
+
+    /// <summary>Estilo visual (piel); se guarda y no se dibuja.</summary>
+    public partial class UserLookAndFeel
+    {
+        public static UserLookAndFeel Default { get; } = new UserLookAndFeel();
+
+        public string SkinName { get; set; } = "";
+        public LookAndFeelStyle Style { get; set; } = LookAndFeelStyle.Skin;
+        public bool UseDefaultLookAndFeel { get; set; } = true;
+        public bool UseWindowsXPTheme { get; set; }
+        public string ActiveSkinName => SkinName;
+
+        public event EventHandler StyleChanged;
+
+        public void SetSkinStyle(string skin) { SkinName = skin; StyleChanged?.Invoke(this, EventArgs.Empty); }
+    }
+
+    /// <summary>Componente con el estilo por omisión de la aplicación.</summary>
+    public partial class DefaultLookAndFeel : Component
+    {
+        public DefaultLookAndFeel() { }
+        public DefaultLookAndFeel(IContainer contenedor) { contenedor?.Add(this); }
+
+        public UserLookAndFeel LookAndFeel => UserLookAndFeel.Default;
+    }
+}

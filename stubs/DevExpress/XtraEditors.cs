@@ -1,0 +1,256 @@
+// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+using System.ComponentModel;
+using DevExpress.LookAndFeel;
+using DevExpress.Utils;
+using DevExpress.XtraEditors.Controls;
+using DevExpress.XtraEditors.Repository;
+
+namespace DevExpress.XtraEditors
+{
+    public enum LabelAutoSizeMode { Default = 0, None = 1, Horizontal = 2, Vertical = 3 }
+
+    /// <summary>Base de los controles con apariencia, ayuda emergente y estilo.</summary>
+    public partial class BaseControl : Control
+    {
+        public BaseControl() { Appearance = new AppearanceObject(this); }
+
+        public AppearanceObject Appearance { get; }
+        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
+        public SuperToolTip SuperTip { get; set; }
+        public string ToolTip { get; set; }
+        public ToolTipController ToolTipController { get; set; }
+        public BorderStyles BorderStyle { get; set; }
+    }
+
+    /// <summary>Editor con valor (EditValue) y propiedades (Properties); muestra un control nativo dentro.</summary>
+    public partial class BaseEdit : BaseControl, ISupportInitialize
+    {
+        private object _valor;
+        private bool _pintando;
+
+        public BaseEdit()
+        {
+            Properties = CrearPropiedades();
+            Properties.OwnerEdit = this;
+            Interno = CrearInterno();
+            if (Interno != null)
+            {
+                Interno.Dock = DockStyle.Fill;
+                Interno.KeyDown += (s, e) => OnKeyDown(e);
+                Interno.KeyUp += (s, e) => OnKeyUp(e);
+                Interno.KeyPress += (s, e) => OnKeyPress(e);
+                Interno.Click += (s, e) => OnClick(e);
+                Interno.DoubleClick += (s, e) => OnDoubleClick(e);
+                Interno.MouseDown += (s, e) => OnMouseDown(e);
+                Interno.MouseUp += (s, e) => OnMouseUp(e);
+                Interno.PreviewKeyDown += (s, e) => OnPreviewKeyDown(e);
+                Controls.Add(Interno);
+            }
+            Size = new Size(100, 20);
+        }
+
+        /// <summary>Control nativo que muestra y captura el valor.</summary>
+        protected Control Interno { get; }
+        protected virtual RepositoryItem CrearPropiedades() => new RepositoryItem();
+        protected virtual Control CrearInterno() => null;
+
+        public RepositoryItem Properties { get; }
+        public string EditorTypeName => GetType().Name;
+        public object OldEditValue { get; private set; }
+        public bool IsModified { get; set; }
+        public string ErrorText { get; set; }
+        public ErrorIconAlignment ErrorIconAlignment { get; set; }
+        public Image ErrorImage { get; set; }
+        public bool ReadOnly { get => Properties.ReadOnly; set => Properties.ReadOnly = value; }
+        public new bool Focused => ContainsFocus;
+        public override string Text { get => Interno != null ? Interno.Text : base.Text; set => EditValue = value; }
+
+        public event ChangingEventHandler EditValueChanging;
+        public event EventHandler EditValueChanged;
+        public event EventHandler Modified;
+        public event ConvertEditValueEventHandler ParseEditValue;
+        public event CustomDisplayTextEventHandler CustomDisplayText;
+
+        /// <summary>Valor del editor; al cambiar avisa antes (cancelable) y después.</summary>
+        public virtual object EditValue
+        {
+            get => _valor;
+            set
+            {
+                if (Equals(_valor, value)) { MostrarValor(); return; }
+                var a = new ChangingEventArgs(_valor, value);
+                EditValueChanging?.Invoke(this, a);
+                if (a.Cancel) { MostrarValor(); return; }
+                OldEditValue = _valor;
+                _valor = a.NewValue;
+                MostrarValor();
+                OnEditValueChanged();
+            }
+        }
+
+        protected virtual void OnEditValueChanged()
+        {
+            Properties.RaiseEditValueChanged(this);
+            EditValueChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>Pone el valor que el usuario capturó en el control nativo.</summary>
+        protected void ValorCapturado(object valor)
+        {
+            if (_pintando) return;
+            var e = new ConvertEditValueEventArgs(valor);
+            ParseEditValue?.Invoke(this, e);
+            IsModified = true;
+            Modified?.Invoke(this, EventArgs.Empty);
+            EditValue = e.Value;
+        }
+
+        /// <summary>Texto para mostrar el valor, con el formato y el evento CustomDisplayText.</summary>
+        public virtual string TextoDe(object valor)
+        {
+            var texto = (valor == null || valor is DBNull) ? "" : Properties.DisplayFormat.GetDisplayText(valor);
+            if (CustomDisplayText == null) return texto;
+            var e = new CustomDisplayTextEventArgs(valor, texto);
+            CustomDisplayText(this, e);
+            return e.DisplayText;
+        }
+
+        private void MostrarValor()
+        {
+            _pintando = true;
+            try { PintarValor(); } finally { _pintando = false; }
+        }
+
+        /// <summary>Lleva el valor actual al control nativo.</summary>
+        protected virtual void PintarValor() { if (Interno != null) Interno.Text = TextoDe(_valor); }
+
+        /// <summary>Aplica al control nativo las propiedades que cambiaron.</summary>
+        public virtual void AplicarPropiedades() { if (Interno != null) Interno.Enabled = Enabled; }
+
+        public new bool Focus() => Interno != null ? Interno.Focus() : base.Focus();
+        public virtual void SelectAll() { }
+        public void Reset() => EditValue = null;
+        public bool DoValidate() { var e = new CancelEventArgs(); OnValidating(e); if (!e.Cancel) OnValidated(EventArgs.Empty); return !e.Cancel; }
+        public virtual void BeginInit() { }
+        public virtual void EndInit() => AplicarPropiedades();
+        public void RefreshEditValue() => MostrarValor();
+    }
+
+    /// <summary>Caja de texto: el valor es el texto de un TextBox interno.</summary>
+    public partial class TextEdit : BaseEdit
+    {
+        public TextEdit()
+        {
+            MaskBox.TextChanged += (s, e) => ValorCapturado(MaskBox.Text);
+            MaskBox.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+        }
+
+        protected override Control CrearInterno() => new TextBox();
+        protected override RepositoryItem CrearPropiedades() => new RepositoryItemTextEdit();
+
+        public new RepositoryItemTextEdit Properties => (RepositoryItemTextEdit)base.Properties;
+        /// <summary>TextBox interno donde se escribe.</summary>
+        public TextBox MaskBox => (TextBox)Interno;
+        public int SelectionStart { get => MaskBox.SelectionStart; set => MaskBox.SelectionStart = value; }
+        public int SelectionLength { get => MaskBox.SelectionLength; set => MaskBox.SelectionLength = value; }
+        public string SelectedText { get => MaskBox.SelectedText; set => MaskBox.SelectedText = value; }
+        public int MaxLength { get => Properties.MaxLength; set => Properties.MaxLength = value; }
+
+        public override void SelectAll() => MaskBox.SelectAll();
+        public void Select(int inicio, int largo) => MaskBox.Select(inicio, largo);
+        public void DeselectAll() => MaskBox.DeselectAll();
+        public void ScrollToCaret() => MaskBox.ScrollToCaret();
+
+        public override void AplicarPropiedades()
+        {
+            var p = Properties;
+            MaskBox.ReadOnly = p.ReadOnly;
+            MaskBox.MaxLength = p.MaxLength > 0 ? p.MaxLength : 32767;
+            MaskBox.CharacterCasing = p.CharacterCasing;
+            MaskBox.UseSystemPasswordChar = p.UseSystemPasswordChar;
+            if (p.PasswordChar != '\0') MaskBox.PasswordChar = p.PasswordChar;
+        }
+    }
+
+    /// <summary>Formulario base.</summary>
+    public partial class XtraForm : Form
+    {
+        public XtraForm() { Appearance = new AppearanceObject(this); }
+
+        public AppearanceObject Appearance { get; }
+        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
+    }
+
+    /// <summary>Control de usuario base.</summary>
+    public partial class XtraUserControl : UserControl
+    {
+        public XtraUserControl() { Appearance = new AppearanceObject(this); }
+
+        public AppearanceObject Appearance { get; }
+        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
+    }
+
+    /// <summary>Panel con borde al estilo DevExpress.</summary>
+    public partial class PanelControl : Panel, ISupportInitialize
+    {
+        public PanelControl() { Appearance = new AppearanceObject(this); }
+
+        public AppearanceObject Appearance { get; }
+        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
+        public new BorderStyles BorderStyle
+        {
+            get => base.BorderStyle == System.Windows.Forms.BorderStyle.None ? BorderStyles.NoBorder : BorderStyles.Default;
+            set => base.BorderStyle = value == BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.None : System.Windows.Forms.BorderStyle.FixedSingle;
+        }
+        public void BeginInit() { }
+        public void EndInit() { }
+    }
+
+    /// <summary>Marco con título.</summary>
+    public partial class GroupControl : GroupBox, ISupportInitialize
+    {
+        public GroupControl() { Appearance = new AppearanceObject(this); AppearanceCaption = new AppearanceObject(); }
+
+        public AppearanceObject Appearance { get; }
+        public AppearanceObject AppearanceCaption { get; }
+        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
+        public BorderStyles BorderStyle { get; set; }
+        public bool ShowCaption { get; set; } = true;
+        public void BeginInit() { }
+        public void EndInit() { }
+    }
+
+    /// <summary>Etiqueta.</summary>
+    public partial class LabelControl : Label
+    {
+        private LabelAutoSizeMode _modo;
+
+        public LabelControl() { Appearance = new AppearanceObject(this); AutoSize = true; }
+
+        public AppearanceObject Appearance { get; }
+        public bool AllowHtmlString { get; set; }
+        /// <summary>None: tamaño fijo; Horizontal: crece a lo ancho; Vertical: ancho fijo, el texto se parte.</summary>
+        public LabelAutoSizeMode AutoSizeMode
+        {
+            get => _modo;
+            set { _modo = value; AutoSize = value == LabelAutoSizeMode.Default || value == LabelAutoSizeMode.Horizontal; }
+        }
+        public bool LineVisible { get; set; }
+        public ToolTipController ToolTipController { get; set; }
+        public SuperToolTip SuperTip { get; set; }
+        public string ToolTip { get; set; }
+    }
+
+    /// <summary>Botón.</summary>
+    public partial class SimpleButton : Button
+    {
+        public SimpleButton() { Appearance = new AppearanceObject(this); }
+
+        public AppearanceObject Appearance { get; }
+        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
+        public bool AllowFocus { get; set; } = true;
+        public SuperToolTip SuperTip { get; set; }
+        public string ToolTip { get; set; }
+        public ToolTipController ToolTipController { get; set; }
+    }
+}
