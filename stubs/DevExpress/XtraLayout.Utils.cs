@@ -1,0 +1,24 @@
+// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+namespace DevExpress.XtraLayout.Utils
+{
+    public enum LayoutVisibility { Always, Never, OnlyInCustomization, OnlyInRuntime }
+
+    public enum InsertType { Left, Right, Top, Bottom }
+
+    public enum LayoutMode { Regular, Flow, Table }
+
+    /// <summary>Márgenes de un elemento del layout.</summary>
+    public partial struct Padding
+    {
+        public Padding(int all) : this(all, all, all, all) { }
+        public Padding(int left, int right, int top, int bottom) { Left = left; Right = right; Top = top; Bottom = bottom; }
+        public int Left { get; set; }
+        public int Right { get; set; }
+        public int Top { get; set; }
+        public int Bottom { get; set; }
+        public int All { get => Left; set { Left = Right = Top = Bottom = value; } }
+        public int Width => Left + Right;
+        public int Height => Top + Bottom;
+        public static Padding Empty => new Padding(0);
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+using System.Drawing;
+using DevExpress.Drawing;
+
+namespace DevExpress.XtraPrinting.Drawing
+{
+    /// <summary>Imagen de un control de informe.</summary>
+    public partial class ImageSource
+    {
+        public ImageSource(Image image) { Image = image; }
+        public ImageSource(DXImage image) { DXImage = image; }
+        public Image Image { get; }
+        public DXImage DXImage { get; }
+    }
+}
