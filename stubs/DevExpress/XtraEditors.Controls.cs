@@ -85,4 +85,168 @@ namespace DevExpress.XtraEditors.Controls
         public string DisplayText { get; set; }
     }
     public delegate void CustomDisplayTextEventHandler(object sender, CustomDisplayTextEventArgs e);
+
+    public enum SearchMode { Default = 0, OnlyInPopup = 1, AutoComplete = 2, AutoFilter = 3, AutoSearch = 4 }
+    public enum ShowDropDown { Never = 0, SingleClick = 1, DoubleClick = 2 }
+    public enum BestFitMode { None = 0, BestFit = 1, BestFitResizePopup = 2 }
+    public enum PictureSizeMode { Clip = 0, Stretch = 1, Zoom = 2, Squeeze = 3, StretchHorizontal = 4, StretchVertical = 5 }
+
+    /// <summary>Lista con aviso de cambio y actualización por lotes.</summary>
+    public partial class ItemCollectionBase<T> : Collection<T>
+    {
+        private int _lote;
+
+        public event EventHandler CollectionChanged;
+
+        public void AddRange(T[] items) { BeginUpdate(); foreach (var i in items) Add(i); EndUpdate(); }
+        public void AddRange(IEnumerable<T> items) => AddRange(items.ToArray());
+        public void BeginUpdate() => _lote++;
+        public void EndUpdate() { if (--_lote <= 0) { _lote = 0; Avisar(); } }
+
+        protected void Avisar() { if (_lote == 0) CollectionChanged?.Invoke(this, EventArgs.Empty); }
+        protected override void InsertItem(int index, T item) { base.InsertItem(index, item); Avisar(); }
+        protected override void RemoveItem(int index) { base.RemoveItem(index); Avisar(); }
+        protected override void SetItem(int index, T item) { base.SetItem(index, item); Avisar(); }
+        protected override void ClearItems() { base.ClearItems(); Avisar(); }
+    }
+
+    /// <summary>Elementos de un ComboBoxEdit.</summary>
+    public partial class ComboBoxItemCollection : ItemCollectionBase<object> { }
+
+    /// <summary>Columna que muestra la lista de un LookUpEdit.</summary>
+    public partial class LookUpColumnInfo
+    {
+        public LookUpColumnInfo() { }
+        public LookUpColumnInfo(string fieldName) { FieldName = fieldName; Caption = fieldName; }
+        public LookUpColumnInfo(string fieldName, int width) : this(fieldName) { Width = width; }
+        public LookUpColumnInfo(string fieldName, string caption) { FieldName = fieldName; Caption = caption; }
+        public LookUpColumnInfo(string fieldName, string caption, int width) : this(fieldName, caption) { Width = width; }
+
+        public string FieldName { get; set; }
+        public string Caption { get; set; }
+        public int Width { get; set; } = 20;
+        public bool Visible { get; set; } = true;
+        public FormatType FormatType { get; set; }
+        public string FormatString { get; set; }
+        public HorzAlignment Alignment { get; set; }
+        public DevExpress.Data.ColumnSortOrder SortOrder { get; set; }
+    }
+
+    /// <summary>Columnas de un LookUpEdit, también por nombre de campo.</summary>
+    public partial class LookUpColumnInfoCollection : ItemCollectionBase<LookUpColumnInfo>
+    {
+        public LookUpColumnInfo this[string fieldName] => this.FirstOrDefault(c => c.FieldName == fieldName);
+        public int VisibleCount => this.Count(c => c.Visible);
+    }
+
+    /// <summary>Opción de un RadioGroup: valor y texto.</summary>
+    public partial class RadioGroupItem
+    {
+        public RadioGroupItem() { }
+        public RadioGroupItem(object value, string description) { Value = value; Description = description; }
+        public RadioGroupItem(object value, string description, bool enabled) : this(value, description) { Enabled = enabled; }
+
+        public object Value { get; set; }
+        public string Description { get; set; }
+        public bool Enabled { get; set; } = true;
+        public object Tag { get; set; }
+        public override string ToString() => Description;
+    }
+    public partial class RadioGroupItemCollection : ItemCollectionBase<RadioGroupItem>
+    {
+        public int GetItemIndexByValue(object value) { for (int i = 0; i < Count; i++) if (Equals(this[i].Value, value)) return i; return -1; }
+    }
+
+    /// <summary>Elemento con casilla de una lista o combo de casillas.</summary>
+    public partial class CheckedListBoxItem
+    {
+        public CheckedListBoxItem() { }
+        public CheckedListBoxItem(object value) { Value = value; }
+        public CheckedListBoxItem(object value, bool isChecked) { Value = value; CheckState = isChecked ? CheckState.Checked : CheckState.Unchecked; }
+        public CheckedListBoxItem(object value, string description) { Value = value; Description = description; }
+        public CheckedListBoxItem(object value, string description, CheckState checkState) : this(value, description) { CheckState = checkState; }
+        public CheckedListBoxItem(object value, string description, CheckState checkState, bool enabled) : this(value, description, checkState) { Enabled = enabled; }
+
+        public object Value { get; set; }
+        public string Description { get; set; }
+        public CheckState CheckState { get; set; }
+        public bool Enabled { get; set; } = true;
+        public object Tag { get; set; }
+        public bool Checked { get => CheckState == CheckState.Checked; set => CheckState = value ? CheckState.Checked : CheckState.Unchecked; }
+        public override string ToString() => Description ?? Convert.ToString(Value);
+    }
+    public partial class CheckedListBoxItemCollection : ItemCollectionBase<CheckedListBoxItem>
+    {
+        public void Add(object value) => Add(new CheckedListBoxItem(value));
+        public void Add(object value, string description) => Add(new CheckedListBoxItem(value, description));
+        public void Add(object value, bool isChecked) => Add(new CheckedListBoxItem(value, isChecked));
+        public void Add(object value, string description, CheckState checkState, bool enabled) => Add(new CheckedListBoxItem(value, description, checkState, enabled));
+        public CheckedListBoxItem this[object value] => this.FirstOrDefault(i => Equals(i.Value, value));
+    }
+
+    /// <summary>Elemento con imagen de un ImageComboBoxEdit.</summary>
+    public partial class ImageComboBoxItem
+    {
+        public ImageComboBoxItem() { }
+        public ImageComboBoxItem(object value) { Value = value; Description = Convert.ToString(value); }
+        public ImageComboBoxItem(string description, object value) { Description = description; Value = value; }
+        public ImageComboBoxItem(string description, object value, int imageIndex) : this(description, value) { ImageIndex = imageIndex; }
+
+        public string Description { get; set; }
+        public object Value { get; set; }
+        public int ImageIndex { get; set; } = -1;
+        public override string ToString() => Description;
+    }
+    public partial class ImageComboBoxItemCollection : ItemCollectionBase<ImageComboBoxItem>
+    {
+        public void Add(string description, object value, int imageIndex) => Add(new ImageComboBoxItem(description, value, imageIndex));
+        public ImageComboBoxItem GetItem(object value) => this.FirstOrDefault(i => Equals(i.Value, value));
+    }
+
+    /// <summary>Casilla marcada o desmarcada en una lista.</summary>
+    public partial class ItemCheckEventArgs : EventArgs
+    {
+        public ItemCheckEventArgs(int index, CheckState state) { Index = index; State = state; }
+        public int Index { get; }
+        public CheckState State { get; }
+    }
+    public delegate void ItemCheckEventHandler(object sender, ItemCheckEventArgs e);
+
+    /// <summary>Casilla por marcar; se puede cambiar el estado nuevo.</summary>
+    public partial class ItemCheckingEventArgs : System.ComponentModel.CancelEventArgs
+    {
+        public ItemCheckingEventArgs(int index, CheckState newValue, CheckState oldValue) { Index = index; NewValue = newValue; OldValue = oldValue; }
+        public int Index { get; }
+        public CheckState NewValue { get; set; }
+        public CheckState OldValue { get; }
+    }
+    public delegate void ItemCheckingEventHandler(object sender, ItemCheckingEventArgs e);
+
+    /// <summary>Validación del valor de un editor en una rejilla.</summary>
+    public partial class BaseContainerValidateEditorEventArgs : EventArgs
+    {
+        public BaseContainerValidateEditorEventArgs(object value) { Value = value; }
+        public object Value { get; set; }
+        public bool Valid { get; set; } = true;
+        public string ErrorText { get; set; }
+    }
+    public delegate void BaseContainerValidateEditorEventHandler(object sender, BaseContainerValidateEditorEventArgs e);
+
+    /// <summary>Valor escrito que no está en la lista.</summary>
+    public partial class ProcessNewValueEventArgs : EventArgs
+    {
+        public ProcessNewValueEventArgs(object displayValue) { DisplayValue = displayValue; }
+        public object DisplayValue { get; set; }
+        public bool Handled { get; set; }
+    }
+    public delegate void ProcessNewValueEventHandler(object sender, ProcessNewValueEventArgs e);
+
+    /// <summary>Cierre de una lista desplegable.</summary>
+    public partial class CloseUpEventArgs : EventArgs
+    {
+        public CloseUpEventArgs(bool acceptValue) { AcceptValue = acceptValue; }
+        public object Value { get; set; }
+        public bool AcceptValue { get; set; }
+    }
+    public delegate void CloseUpEventHandler(object sender, CloseUpEventArgs e);
 }

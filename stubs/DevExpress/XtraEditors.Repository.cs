@@ -1,4 +1,5 @@
 // Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+using System.Collections;
 using System.ComponentModel;
 using DevExpress.Utils;
 using DevExpress.XtraEditors.Controls;
@@ -64,4 +65,345 @@ namespace DevExpress.XtraEditors.Repository
         public DefaultBoolean AllowNullInput { get; set; }
         public HorzAlignment TextAlignment { get; set; }
     }
+
+    /// <summary>Ajustes de la caja con botones.</summary>
+    public partial class RepositoryItemButtonEdit : RepositoryItemTextEdit
+    {
+        public RepositoryItemButtonEdit() { Buttons.CollectionChanged += (s, e) => Cambio(); }
+
+        public EditorButtonCollection Buttons { get; } = new EditorButtonCollection();
+        public TextEditStyles TextEditStyle { get; set; }
+
+        public event ButtonPressedEventHandler ButtonClick;
+        public event ButtonPressedEventHandler ButtonPressed;
+
+        internal void RaiseButtonClick(object editor, ButtonPressedEventArgs e)
+        {
+            ButtonPressed?.Invoke(editor, e);
+            ButtonClick?.Invoke(editor, e);
+        }
+    }
+
+    /// <summary>Ajustes de los editores con lista desplegable.</summary>
+    public partial class RepositoryItemPopupBase : RepositoryItemButtonEdit
+    {
+        public ShowDropDown ShowDropDown { get; set; } = ShowDropDown.SingleClick;
+        public int PopupWidth { get; set; }
+        public Size PopupFormMinSize { get; set; }
+        public bool CloseOnOuterMouseClick { get; set; } = true;
+
+        public event EventHandler Popup;
+        public event CloseUpEventHandler CloseUp;
+        public event EventHandler Closed;
+        public event System.ComponentModel.CancelEventHandler QueryPopUp;
+
+        internal void RaisePopup(object editor) => Popup?.Invoke(editor, EventArgs.Empty);
+        internal void RaiseClosed(object editor, CloseUpEventArgs e) { CloseUp?.Invoke(editor, e); Closed?.Invoke(editor, EventArgs.Empty); }
+    }
+
+    /// <summary>Ajustes del combo de elementos.</summary>
+    public partial class RepositoryItemComboBox : RepositoryItemPopupBase
+    {
+        public RepositoryItemComboBox() { Items.CollectionChanged += (s, e) => Cambio(); }
+
+        public ComboBoxItemCollection Items { get; } = new ComboBoxItemCollection();
+        public int DropDownRows { get; set; } = 7;
+        public bool ImmediatePopup { get; set; }
+        public bool Sorted { get; set; }
+        public bool CycleOnDblClick { get; set; } = true;
+        public bool AutoComplete { get; set; } = true;
+        public bool HighlightedItemStyle { get; set; }
+
+        public event EventHandler SelectedIndexChanged;
+        public event EventHandler SelectedValueChanged;
+
+        internal void RaiseSelectedIndexChanged(object editor)
+        {
+            SelectedIndexChanged?.Invoke(editor, EventArgs.Empty);
+            SelectedValueChanged?.Invoke(editor, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>Ajustes del combo con imágenes.</summary>
+    public partial class RepositoryItemImageComboBox : RepositoryItemPopupBase
+    {
+        public RepositoryItemImageComboBox() { Items.CollectionChanged += (s, e) => Cambio(); }
+
+        public ImageComboBoxItemCollection Items { get; } = new ImageComboBoxItemCollection();
+        public object SmallImages { get; set; }
+        public object LargeImages { get; set; }
+        public int DropDownRows { get; set; } = 7;
+
+        public override string GetDisplayText(object editValue) =>
+            Items.GetItem(editValue)?.Description ?? base.GetDisplayText(editValue);
+    }
+
+    /// <summary>Ajustes comunes de los editores que buscan en un origen de datos.</summary>
+    public partial class RepositoryItemLookUpEditBase : RepositoryItemPopupBase
+    {
+        private object _origen;
+        private string _valor = "", _texto = "";
+
+        public object DataSource { get => _origen; set { _origen = value; Cambio(); } }
+        public string ValueMember { get => _valor; set { _valor = value ?? ""; Cambio(); } }
+        public string DisplayMember { get => _texto; set { _texto = value ?? ""; Cambio(); } }
+        public string KeyMember { get; set; }
+        public int DropDownRows { get; set; } = 7;
+        public BestFitMode BestFitMode { get; set; }
+        public bool ImmediatePopup { get; set; }
+
+        public event ProcessNewValueEventHandler ProcessNewValue;
+
+        internal bool RaiseProcessNewValue(object editor, ProcessNewValueEventArgs e) { ProcessNewValue?.Invoke(editor, e); return e.Handled; }
+
+        /// <summary>Renglones del origen de datos (DataTable, DataView, listas).</summary>
+        public IList Filas() => _origen == null ? new object[0] : (ListBindingHelper.GetList(_origen) as IList ?? new object[0]);
+
+        /// <summary>Valor de un campo de un renglón; sin nombre, el renglón mismo.</summary>
+        public static object ValorDe(object fila, string campo)
+        {
+            if (fila == null || string.IsNullOrEmpty(campo)) return fila;
+            var p = TypeDescriptor.GetProperties(fila)[campo];
+            return p?.GetValue(fila);
+        }
+
+        /// <summary>Compara dos valores tolerando tipos numéricos distintos.</summary>
+        public static bool MismoValor(object a, object b)
+        {
+            if (a is DBNull) a = null;
+            if (b is DBNull) b = null;
+            if (Equals(a, b)) return true;
+            if (a == null || b == null) return false;
+            if (a is IConvertible && b is IConvertible && !(a is string) && !(b is string))
+                try { return Convert.ToDecimal(a) == Convert.ToDecimal(b); } catch { }
+            return string.Equals(Convert.ToString(a), Convert.ToString(b));
+        }
+
+        public int IndiceDe(object valor)
+        {
+            var filas = Filas();
+            for (int i = 0; i < filas.Count; i++)
+                if (MismoValor(ValorDe(filas[i], ValueMember), valor)) return i;
+            return -1;
+        }
+
+        public string TextoDeFila(object fila) => Convert.ToString(ValorDe(fila, DisplayMember)) ?? "";
+
+        public object GetDataSourceRowByKeyValue(object keyValue) { int i = IndiceDe(keyValue); return i < 0 ? null : Filas()[i]; }
+        public object GetDataSourceValue(string fieldName, int rowIndex) { var f = Filas(); return rowIndex >= 0 && rowIndex < f.Count ? ValorDe(f[rowIndex], fieldName) : null; }
+        public object GetDataSourceValue(LookUpColumnInfo column, int rowIndex) => GetDataSourceValue(column.FieldName, rowIndex);
+        public int GetDataSourceRowIndex(string fieldName, object value)
+        {
+            var filas = Filas();
+            for (int i = 0; i < filas.Count; i++) if (MismoValor(ValorDe(filas[i], fieldName), value)) return i;
+            return -1;
+        }
+        public object GetKeyValueByDisplayText(string displayText)
+        {
+            foreach (var f in Filas()) if (TextoDeFila(f) == displayText) return ValorDe(f, ValueMember);
+            return null;
+        }
+        public object GetKeyValueByDisplayValue(object displayValue) => GetKeyValueByDisplayText(Convert.ToString(displayValue));
+        public object GetDisplayValueByKeyValue(object keyValue) { var f = GetDataSourceRowByKeyValue(keyValue); return f == null ? null : ValorDe(f, DisplayMember); }
+
+        public override string GetDisplayText(object editValue)
+        {
+            var f = GetDataSourceRowByKeyValue(editValue);
+            return f == null ? base.GetDisplayText(editValue) : TextoDeFila(f);
+        }
+
+        public void ForceInitialize() { }
+    }
+
+    /// <summary>Ajustes del LookUpEdit.</summary>
+    public partial class RepositoryItemLookUpEdit : RepositoryItemLookUpEditBase
+    {
+        public RepositoryItemLookUpEdit() { Columns.CollectionChanged += (s, e) => Cambio(); }
+
+        public LookUpColumnInfoCollection Columns { get; } = new LookUpColumnInfoCollection();
+        public bool ShowHeader { get; set; } = true;
+        public bool ShowFooter { get; set; } = true;
+        public bool ShowLines { get; set; } = true;
+        public SearchMode SearchMode { get; set; }
+        public int AutoSearchColumnIndex { get; set; }
+        public bool CaseSensitiveSearch { get; set; }
+        public HeaderClickMode HeaderClickMode { get; set; }
+        public PopupWidthMode PopupWidthMode { get; set; }
+
+        /// <summary>Una columna por cada campo del origen de datos.</summary>
+        public void PopulateColumns()
+        {
+            Columns.Clear();
+            foreach (PropertyDescriptor p in ListBindingHelper.GetListItemProperties(DataSource))
+                Columns.Add(new LookUpColumnInfo(p.Name, p.Name));
+        }
+    }
+
+    public enum HeaderClickMode { Default = 0, AutoSearch = 1, Sorting = 2 }
+    public enum PopupWidthMode { Default = 0, ContentWidth = 1, UseEditorWidth = 2 }
+
+    /// <summary>Ajustes del GridLookUpEdit: busca en una rejilla (View).</summary>
+    public partial class RepositoryItemGridLookUpEdit : RepositoryItemLookUpEditBase
+    {
+        public DevExpress.XtraGrid.Views.Grid.GridView View { get; set; } = new DevExpress.XtraGrid.Views.Grid.GridView();
+        public DevExpress.XtraGrid.Views.Grid.GridView PopupView { get => View; set => View = value; }
+        public SearchMode SearchMode { get; set; }
+        public bool AutoComplete { get; set; }
+        public PopupFilterMode PopupFilterMode { get; set; }
+    }
+
+    public enum PopupFilterMode { Default = 0, StartsWith = 1, Contains = 2 }
+
+    /// <summary>Ajustes del SearchLookUpEdit.</summary>
+    public partial class RepositoryItemSearchLookUpEdit : RepositoryItemGridLookUpEdit
+    {
+        public bool ShowClearButton { get; set; } = true;
+        public bool ShowAddNewButton { get; set; }
+        public bool ShowFindButton { get; set; } = true;
+    }
+
+    /// <summary>Ajustes del editor numérico.</summary>
+    public partial class RepositoryItemSpinEdit : RepositoryItemButtonEdit
+    {
+        private decimal _min, _max, _paso = 1;
+        private bool _decimales;
+
+        public decimal MinValue { get => _min; set { _min = value; Cambio(); } }
+        public decimal MaxValue { get => _max; set { _max = value; Cambio(); } }
+        public decimal Increment { get => _paso; set { _paso = value; Cambio(); } }
+        public bool IsFloatValue { get => _decimales; set { _decimales = value; Cambio(); } }
+        public bool AllowMouseWheel { get; set; } = true;
+        public SpinStyles SpinStyle { get; set; }
+        public bool UseCtrlIncrement { get; set; }
+    }
+
+    public enum SpinStyles { Vertical = 0, Horizontal = 1 }
+
+    /// <summary>Ajustes de la calculadora.</summary>
+    public partial class RepositoryItemCalcEdit : RepositoryItemPopupBase
+    {
+        public int Precision { get; set; } = 6;
+        public bool ShowCloseButton { get; set; }
+    }
+
+    /// <summary>Ajustes del editor de hora.</summary>
+    public partial class RepositoryItemTimeEdit : RepositoryItemButtonEdit
+    {
+        public TimeEditStyle TimeEditStyle { get; set; }
+    }
+
+    public enum TimeEditStyle { SpinButtons = 0, TouchUI = 1 }
+
+    /// <summary>Ajustes del editor de fecha.</summary>
+    public partial class RepositoryItemDateEdit : RepositoryItemPopupBase
+    {
+        public RepositoryItemTimeEdit CalendarTimeProperties { get; } = new RepositoryItemTimeEdit();
+        public DateTime MinValue { get; set; }
+        public DateTime MaxValue { get; set; }
+        public DefaultBoolean CalendarTimeEditing { get; set; }
+        public DefaultBoolean VistaDisplayMode { get; set; }
+        public DefaultBoolean VistaEditTime { get; set; }
+        public bool ShowClear { get; set; } = true;
+        public bool ShowToday { get; set; } = true;
+        public DateTime NullDate { get; set; }
+    }
+
+    /// <summary>Ajustes del texto de varias líneas.</summary>
+    public partial class RepositoryItemMemoEdit : RepositoryItemTextEdit
+    {
+        private ScrollBars _barras;
+        private bool _partir = true;
+
+        public ScrollBars ScrollBars { get => _barras; set { _barras = value; Cambio(); } }
+        public bool WordWrap { get => _partir; set { _partir = value; Cambio(); } }
+        public bool AcceptsReturn { get; set; } = true;
+        public bool AcceptsTab { get; set; }
+        public int LinesCount { get; set; }
+    }
+
+    /// <summary>Ajustes de la casilla.</summary>
+    public partial class RepositoryItemCheckEdit : RepositoryItem
+    {
+        private string _titulo = "";
+
+        public string Caption { get => _titulo; set { _titulo = value; Cambio(); } }
+        public object ValueChecked { get; set; } = true;
+        public object ValueUnchecked { get; set; } = false;
+        public object ValueGrayed { get; set; }
+        public bool AllowGrayed { get; set; }
+        public HorzAlignment GlyphAlignment { get; set; }
+        public int RadioGroupIndex { get; set; } = -1;
+        public bool FullFocusRect { get; set; }
+
+        public event EventHandler CheckedChanged;
+        public event EventHandler CheckStateChanged;
+
+        internal void RaiseCheckedChanged(object editor) { CheckedChanged?.Invoke(editor, EventArgs.Empty); CheckStateChanged?.Invoke(editor, EventArgs.Empty); }
+    }
+
+    /// <summary>Ajustes del grupo de opciones.</summary>
+    public partial class RepositoryItemRadioGroup : RepositoryItem
+    {
+        private int _columnas;
+
+        public RepositoryItemRadioGroup() { Items.CollectionChanged += (s, e) => Cambio(); }
+
+        public RadioGroupItemCollection Items { get; } = new RadioGroupItemCollection();
+        public int Columns { get => _columnas; set { _columnas = value; Cambio(); } }
+        public bool EnableFocusRect { get; set; }
+        public RadioGroupItemsLayout ItemsLayout { get; set; }
+
+        public event EventHandler SelectedIndexChanged;
+
+        internal void RaiseSelectedIndexChanged(object editor) => SelectedIndexChanged?.Invoke(editor, EventArgs.Empty);
+    }
+
+    public enum RadioGroupItemsLayout { Default = 0, Column = 1, Flow = 2 }
+
+    /// <summary>Ajustes del editor de imagen.</summary>
+    public partial class RepositoryItemPictureEdit : RepositoryItem
+    {
+        private PictureSizeMode _modo;
+
+        public PictureSizeMode SizeMode { get => _modo; set { _modo = value; Cambio(); } }
+        public bool ShowMenu { get; set; } = true;
+        public bool ShowCameraMenuItem { get; set; }
+        public bool ShowZoomSubMenu { get; set; }
+        public ContentAlignment PictureAlignment { get; set; } = ContentAlignment.MiddleCenter;
+        public PictureStoreMode PictureStoreMode { get; set; }
+        public int ZoomPercent { get; set; } = 100;
+    }
+
+    public enum PictureStoreMode { Default = 0, Image = 1, ByteArray = 2 }
+
+    /// <summary>Ajustes del combo de casillas.</summary>
+    public partial class RepositoryItemCheckedComboBoxEdit : RepositoryItemPopupBase
+    {
+        public RepositoryItemCheckedComboBoxEdit() { Items.CollectionChanged += (s, e) => Cambio(); }
+
+        public CheckedListBoxItemCollection Items { get; } = new CheckedListBoxItemCollection();
+        public object DataSource { get; set; }
+        public string ValueMember { get; set; } = "";
+        public string DisplayMember { get; set; } = "";
+        public char SeparatorChar { get; set; } = ',';
+        public bool SelectAllItemVisible { get; set; } = true;
+        public string SelectAllItemCaption { get; set; }
+        public bool ShowButtons { get; set; } = true;
+        public int DropDownRows { get; set; } = 7;
+        public bool IncrementalSearch { get; set; }
+        public bool AllowMultiSelect { get; set; }
+        public EditValueTypeCollection EditValueType { get; set; }
+    }
+
+    public enum EditValueTypeCollection { CSV = 0, List = 1 }
+
+    /// <summary>Ajustes del selector de color.</summary>
+    public partial class RepositoryItemColorEdit : RepositoryItemPopupBase
+    {
+        public bool ShowColorDialog { get; set; } = true;
+        public bool StoreColorAsInteger { get; set; }
+    }
+
+    /// <summary>Ajustes del selector de color con paleta.</summary>
+    public partial class RepositoryItemColorPickEdit : RepositoryItemColorEdit { }
 }

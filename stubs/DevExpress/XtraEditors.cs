@@ -26,7 +26,7 @@ namespace DevExpress.XtraEditors
     public partial class BaseEdit : BaseControl, ISupportInitialize
     {
         private object _valor;
-        private bool _pintando;
+        private bool _pintando, _capturando;
 
         public BaseEdit()
         {
@@ -102,7 +102,8 @@ namespace DevExpress.XtraEditors
             ParseEditValue?.Invoke(this, e);
             IsModified = true;
             Modified?.Invoke(this, EventArgs.Empty);
-            EditValue = e.Value;
+            _capturando = true;
+            try { EditValue = e.Value; } finally { _capturando = false; }
         }
 
         /// <summary>Texto para mostrar el valor, con el formato y el evento CustomDisplayText.</summary>
@@ -117,6 +118,7 @@ namespace DevExpress.XtraEditors
 
         private void MostrarValor()
         {
+            if (_capturando) return;
             _pintando = true;
             try { PintarValor(); } finally { _pintando = false; }
         }
@@ -141,29 +143,49 @@ namespace DevExpress.XtraEditors
     {
         public TextEdit()
         {
-            MaskBox.TextChanged += (s, e) => ValorCapturado(MaskBox.Text);
-            MaskBox.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+            Interno.TextChanged += (s, e) => ValorCapturado(ValorDelInterno());
+            if (MaskBox != null) MaskBox.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
         }
 
         protected override Control CrearInterno() => new TextBox();
         protected override RepositoryItem CrearPropiedades() => new RepositoryItemTextEdit();
+        /// <summary>Valor que el usuario dejó en el control nativo.</summary>
+        protected virtual object ValorDelInterno() => Interno.Text;
 
         public new RepositoryItemTextEdit Properties => (RepositoryItemTextEdit)base.Properties;
-        /// <summary>TextBox interno donde se escribe.</summary>
-        public TextBox MaskBox => (TextBox)Interno;
-        public int SelectionStart { get => MaskBox.SelectionStart; set => MaskBox.SelectionStart = value; }
-        public int SelectionLength { get => MaskBox.SelectionLength; set => MaskBox.SelectionLength = value; }
-        public string SelectedText { get => MaskBox.SelectedText; set => MaskBox.SelectedText = value; }
+        /// <summary>TextBox interno donde se escribe (null si el nativo es otro control).</summary>
+        public TextBox MaskBox => Interno as TextBox;
+        public int SelectionStart
+        {
+            get => Interno is TextBoxBase t ? t.SelectionStart : Interno is ComboBox c ? c.SelectionStart : 0;
+            set { if (Interno is TextBoxBase t) t.SelectionStart = value; else if (Interno is ComboBox c) c.SelectionStart = value; }
+        }
+        public int SelectionLength
+        {
+            get => Interno is TextBoxBase t ? t.SelectionLength : Interno is ComboBox c ? c.SelectionLength : 0;
+            set { if (Interno is TextBoxBase t) t.SelectionLength = value; else if (Interno is ComboBox c) c.SelectionLength = value; }
+        }
+        public string SelectedText
+        {
+            get => Interno is TextBoxBase t ? t.SelectedText : Interno is ComboBox c ? c.SelectedText : "";
+            set { if (Interno is TextBoxBase t) t.SelectedText = value; else if (Interno is ComboBox c) c.SelectedText = value; }
+        }
         public int MaxLength { get => Properties.MaxLength; set => Properties.MaxLength = value; }
 
-        public override void SelectAll() => MaskBox.SelectAll();
-        public void Select(int inicio, int largo) => MaskBox.Select(inicio, largo);
-        public void DeselectAll() => MaskBox.DeselectAll();
-        public void ScrollToCaret() => MaskBox.ScrollToCaret();
+        public override void SelectAll() => Select(0, Interno.Text.Length);
+        public void Select(int inicio, int largo)
+        {
+            if (Interno is TextBoxBase t) t.Select(inicio, largo);
+            else if (Interno is ComboBox c) c.Select(inicio, largo);
+            else if (Interno is UpDownBase u) u.Select(inicio, largo);
+        }
+        public void DeselectAll() => SelectionLength = 0;
+        public void ScrollToCaret() => MaskBox?.ScrollToCaret();
 
         public override void AplicarPropiedades()
         {
             var p = Properties;
+            if (MaskBox == null) return;
             MaskBox.ReadOnly = p.ReadOnly;
             MaskBox.MaxLength = p.MaxLength > 0 ? p.MaxLength : 32767;
             MaskBox.CharacterCasing = p.CharacterCasing;
