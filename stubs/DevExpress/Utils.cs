@@ -140,4 +140,7 @@ namespace DevExpress.Utils
         public void BeginInit() { }
         public void EndInit() { }
     }
+
+    public enum Locations { Default = 0, Top = 1, Bottom = 2, Left = 3, Right = 4 }
+    public enum EditorShowMode { Default = 0, MouseDown = 1, MouseUp = 2, Click = 3, MouseDownFocused = 4, DoubleClick = 5 }
 }

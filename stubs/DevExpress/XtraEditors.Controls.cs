@@ -249,4 +249,18 @@ namespace DevExpress.XtraEditors.Controls
         public bool AcceptValue { get; set; }
     }
     public delegate void CloseUpEventHandler(object sender, CloseUpEventArgs e);
+
+    public enum ExceptionMode { DisplayError = 0, ThrowException = 1, NoAction = 2, Ignore = 3 }
+
+    /// <summary>Valor inválido en un editor de rejilla: qué hacer con el error.</summary>
+    public partial class InvalidValueExceptionEventArgs : EventArgs
+    {
+        public InvalidValueExceptionEventArgs(string errorText, object value) { ErrorText = errorText; Value = value; }
+        public string ErrorText { get; set; }
+        public object Value { get; }
+        public Exception Exception { get; set; }
+        public string WindowCaption { get; set; }
+        public ExceptionMode ExceptionMode { get; set; }
+    }
+    public delegate void InvalidValueExceptionEventHandler(object sender, InvalidValueExceptionEventArgs e);
 }

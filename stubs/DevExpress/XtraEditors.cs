@@ -275,4 +275,6 @@ namespace DevExpress.XtraEditors
         public string ToolTip { get; set; }
         public ToolTipController ToolTipController { get; set; }
     }
+
+    public enum FindMode { Default = 0, Always = 1, FindClick = 2 }
 }
