@@ -374,7 +374,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public void PopulateColumns()
         {
             Columns.Clear();
-            foreach (var campo in Campos()) Columns.AddVisible(campo.Name, campo.Name).Caption = campo.DisplayName;
+            foreach (PropertyDescriptor campo in Campos()) Columns.AddVisible(campo.Name, campo.Name).Caption = campo.DisplayName;
         }
 
         public void PopulateColumns(object dataSource) => PopulateColumns();

@@ -1,0 +1,15 @@
+// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+namespace DevExpress.XtraPivotGrid.Localization
+{
+    /// <summary>Textos de la tabla dinámica; Active es el localizador en uso.</summary>
+    public partial class PivotGridLocalizer
+    {
+        public static PivotGridLocalizer Active { get; set; } = new PivotGridLocalizer();
+
+        /// <summary>Texto de un identificador; el localizador base devuelve el nombre del identificador.</summary>
+        public virtual string GetLocalizedString(PivotGridStringId id) => id.ToString();
+    }
+
+    /// <summary>Identificadores de los textos de la tabla dinámica que el programa traduce.</summary>
+    public enum PivotGridStringId { CaptionErrorCaption, ColumnArea, ColumnHeadersCustomization, CustomizationFormAddTo, CustomizationFormBottomPanelOnly1by4, CustomizationFormBottomPanelOnly2by2, CustomizationFormCaption, CustomizationFormDeferLayoutUpdate, CustomizationFormHiddenFields, CustomizationFormHint, CustomizationFormLayoutButtonTooltip, CustomizationFormListBoxText, CustomizationFormStackedDefault, CustomizationFormStackedSideBySide, CustomizationFormText, CustomizationFormTopPanelOnly, CustomizationFormUpdate, DataArea, DataFieldCaption, DataHeadersCustomization, DateTimeQuarterFormat, EditPrefilter, ErrorCaption, FieldListColumnAreaText, FieldListMoreLink, FieldListNoFieldsToDisplay, FilterArea, FilterBlank, FilterCancel, FilterHeadersCustomization, FilterInvert, FilterOk, FilterShowAll, FilterShowBlanks, GrandTotal, GroupIntervalDateAndMonth, GroupIntervalDateAndMonthAndYear, GroupIntervalDateOnly, GroupIntervalDateShortAndTime, GroupIntervalDayOfWeek, GroupIntervalDayOfYear, GroupIntervalMonthAndYear, GroupIntervalMonthOnly, GroupIntervalQuarterAndYear, GroupIntervalQuarterOnly, GroupIntervalWeekOfMonth, GroupIntervalWeekOfYear, GroupIntervalYear, MenuBestFit, MenuDockColumnLeft, MenuDockColumnRight, MenuDockRowBottom, MenuDockRowTop, MenuSortBySummary, MenuUndockColumn, MenuUndockColumnCustomDock, MenuUndockRow, MenuUndockRowCustomDock, PCTooltipCellDetailValue, PopupMenuClearSorting, PopupMenuCollapse, PopupMenuCollapseAll, PopupMenuExpand, PopupMenuExpandAll, PopupMenuFieldOrder, PopupMenuHideField, PopupMenuHideFieldList, PopupMenuHidePrefilter, PopupMenuMovetoBeginning, PopupMenuMovetoEnd, PopupMenuMovetoLeft, PopupMenuMovetoRight, PopupMenuRefreshData, PopupMenuRemoveAllSortByColumn, PopupMenuShowFieldList, PopupMenuShowPrefilter, PopupMenuSortAscending, PopupMenuSortDescending, PopupMenuSortFieldByColumn, PopupMenuSortFieldByRow, PopupMenuSummaryType, PrefilterFormCaption, RowArea, RowHeadersCustomization, SearchPopupEditNullValuePromt, SearchText, SummaryAverage, SummaryCount, SummaryCountDistinct, SummaryCustom, SummaryMax, SummaryMedian, SummaryMin, SummaryMode, SummarySum, TopValueOthersRow, Total, TotalFormat, TotalFormatAverage, TotalFormatCount, TotalFormatCountDistinct, TotalFormatCustom, TotalFormatMax, TotalFormatMedian, TotalFormatMin, TotalFormatMode, TotalFormatSum }
+}
