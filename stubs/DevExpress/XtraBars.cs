@@ -31,6 +31,9 @@ namespace DevExpress.XtraBars
         public bool AllowQuickCustomization { get; set; } = true;
         public bool AllowShowToolbarsPopup { get; set; } = true;
         public object Images { get; set; }
+        public bool AllowMoveBarOnToolbar { get; set; } = true;
+        public void BeginUpdate() { }
+        public void EndUpdate() => Colocar();
 
         /// <summary>Formulario dueño; al fijarlo se colocan las barras ya agregadas.</summary>
         public Control Form
@@ -94,29 +97,47 @@ namespace DevExpress.XtraBars
         public Point FloatLocation { get; set; }
         public bool Visible { get => Tira.Visible; set => Tira.Visible = value; }
         public BarOptions OptionsBar { get; } = new BarOptions();
-        public List<BarItemLink> ItemLinks { get; } = new List<BarItemLink>();
+        BarItemLinkCollection _links;
+        public BarItemLinkCollection ItemLinks => _links ??= new BarItemLinkCollection(this);
         LinksInfo _persist;
         public LinksInfo LinksPersistInfo => _persist ??= new LinksInfo(this);
 
         /// <summary>Agrega el elemento al final de la barra.</summary>
-        public BarItemLink AddItem(BarItem item)
-        {
-            var link = new BarItemLink(item, this, item.CrearParaBarra());
-            ItemLinks.Add(link);
-            Tira.Items.Add(link.Parte);
-            return link;
-        }
+        public BarItemLink AddItem(BarItem item) => ItemLinks.Add(item);
 
         public void AddItems(BarItem[] items) { foreach (var i in items) AddItem(i); }
 
-        public void RemoveLink(BarItemLink link)
+        public void RemoveLink(BarItemLink link) => ItemLinks.Remove(link);
+
+        public void ClearLinks() => ItemLinks.Clear();
+
+    }
+
+    /// <summary>Links de una barra, cada uno con su botón en el ToolStrip.</summary>
+    public partial class BarItemLinkCollection : IEnumerable<BarItemLink>
+    {
+        readonly Bar _bar;
+        readonly List<BarItemLink> _links = new List<BarItemLink>();
+        internal BarItemLinkCollection(Bar bar) { _bar = bar; }
+        public int Count => _links.Count;
+        public BarItemLink this[int index] => _links[index];
+        public BarItemLink Add(BarItem item)
         {
-            ItemLinks.Remove(link);
-            Tira.Items.Remove(link.Parte);
+            var link = new BarItemLink(item, _bar, item.CrearParaBarra());
+            _links.Add(link);
+            _bar.Tira.Items.Add(link.Parte);
+            return link;
         }
-
-        public void ClearLinks() { ItemLinks.Clear(); Tira.Items.Clear(); }
-
+        public void Remove(BarItemLink link)
+        {
+            _links.Remove(link);
+            int i = _bar.Tira.Items.IndexOf(link.Parte);
+            if (i > 0 && link.BeginGroup && _bar.Tira.Items[i - 1] is ToolStripSeparator) _bar.Tira.Items.RemoveAt(i - 1);
+            _bar.Tira.Items.Remove(link.Parte);
+        }
+        public void Clear() { _links.Clear(); _bar.Tira.Items.Clear(); }
+        public IEnumerator<BarItemLink> GetEnumerator() => _links.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>Links guardados del diseñador; se vuelven links de la barra.</summary>
@@ -157,6 +178,9 @@ namespace DevExpress.XtraBars
         public bool DrawDragBorder { get; set; } = true;
         public bool AllowQuickCustomization { get; set; } = true;
         public bool DrawSizeGrip { get; set; }
+        public bool DrawBorder { get; set; } = true;
+        public bool DisableCustomization { get; set; }
+        public bool DisableClose { get; set; }
     }
 
     /// <summary>Aparición de un elemento en una barra o menú.</summary>
@@ -206,6 +230,7 @@ namespace DevExpress.XtraBars
         public DefaultBoolean ShowItemShortcut { get; set; }
         public BarItemImageOptions ImageOptions { get; } = new BarItemImageOptions();
         public bool CausesValidation { get; set; }
+        public BarItemAppearances ItemAppearance { get; } = new BarItemAppearances();
 
         public string Caption
         {
@@ -261,6 +286,15 @@ namespace DevExpress.XtraBars
         }
     }
 
+    /// <summary>Apariencias de un elemento por estado.</summary>
+    public partial class BarItemAppearances
+    {
+        public AppearanceObject Normal { get; } = new AppearanceObject();
+        public AppearanceObject Hovered { get; } = new AppearanceObject();
+        public AppearanceObject Pressed { get; } = new AppearanceObject();
+        public AppearanceObject Disabled { get; } = new AppearanceObject();
+    }
+
     /// <summary>Imágenes de un elemento.</summary>
     public partial class BarItemImageOptions
     {
@@ -269,6 +303,7 @@ namespace DevExpress.XtraBars
         public DevExpress.Utils.Svg.SvgImage SvgImage { get; set; }
         public Size SvgImageSize { get; set; }
         public int ImageIndex { get; set; } = -1;
+        public bool AllowGlyphSkinning { get; set; }
     }
 
     /// <summary>Botón.</summary>
@@ -278,6 +313,8 @@ namespace DevExpress.XtraBars
         public BarButtonItem(BarManager manager, string caption) { Alta(manager); Caption = caption; }
         public BarButtonItem(BarManager manager, string caption, int imageIndex) : this(manager, caption) { ImageOptions.ImageIndex = imageIndex; }
         public BarButtonStyle ButtonStyle { get; set; }
+        /// <summary>Texto del atajo que se muestra junto al título.</summary>
+        public string ShortcutKeyDisplayString { get; set; }
         public bool Down { get; set; }
     }
 

@@ -23,12 +23,15 @@ namespace DevExpress.XtraCharts
         public Series SeriesTemplate { get; } = new Series();
         public EmptyChartText EmptyChartText { get; } = new EmptyChartText();
         public SmallChartText SmallChartText { get; } = new SmallChartText();
-        public object DataSource { get; set; }
+        object _datos;
+        /// <summary>Datos enlazados; al cambiarlos se avisa con BoundDataChanged.</summary>
+        public object DataSource { get => _datos; set { _datos = value; BoundDataChanged?.Invoke(this, System.EventArgs.Empty); } }
         public string SeriesDataMember { get; set; }
         public bool CrosshairEnabled { get; set; }
         public DefaultBoolean ToolTipEnabled { get; set; }
         public string PaletteName { get; set; }
         public BorderOptions BorderOptions { get; } = new BorderOptions();
+        public event System.EventHandler BoundDataChanged;
 
         /// <summary>Series del diseñador.</summary>
         public Series[] SeriesSerializable
@@ -69,6 +72,7 @@ namespace DevExpress.XtraCharts
                 bmp.Save(stream, format);
             }
         }
+        public void ExportToXlsx(string path) { File.WriteAllBytes(path, new byte[0]); }
         public void ShowPrintPreview() { }
         public void Print() { }
         public void RefreshData() { }
@@ -199,6 +203,7 @@ namespace DevExpress.XtraCharts
     {
         public AxisYBase AxisY { get; set; }
         public AxisXBase AxisX { get; set; }
+        public string AxisYName { get; set; }
     }
 
     public partial class BarSeriesView : XYDiagramSeriesViewBase
@@ -324,6 +329,7 @@ namespace DevExpress.XtraCharts
         public bool Visible { get; set; } = true;
         public Color Color { get; set; }
         public bool Interlaced { get; set; }
+        public bool Reverse { get; set; }
     }
 
     public partial class AxisXBase : AxisBase { }
@@ -358,6 +364,8 @@ namespace DevExpress.XtraCharts
         public int MaxWidth { get; set; }
         public int MaxLineCount { get; set; }
         public bool Visible { get; set; } = true;
+        public bool Staggered { get; set; }
+        public NumericOptions NumericOptions { get; } = new NumericOptions();
         public ResolveOverlappingOptions ResolveOverlappingOptions { get; } = new ResolveOverlappingOptions();
     }
 
@@ -379,6 +387,7 @@ namespace DevExpress.XtraCharts
         public object MinValue { get; set; }
         public object MaxValue { get; set; }
         public bool Auto { get; set; } = true;
+        public bool AlwaysShowZeroLevel { get; set; } = true;
         public void SetMinMaxValues(object min, object max) { MinValue = min; MaxValue = max; Auto = false; }
     }
     public partial class WholeAxisRange : AxisRange { }

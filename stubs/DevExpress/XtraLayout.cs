@@ -31,6 +31,20 @@ namespace DevExpress.XtraLayout
         public Collection<BaseLayoutItem> HiddenItems { get; } = new Collection<BaseLayoutItem>();
 
         public LayoutControlItem AddItem(string text, Control control) => Root.AddItem(text, control);
+
+        /// <summary>Todos los elementos, a cualquier profundidad.</summary>
+        public List<BaseLayoutItem> Items
+        {
+            get
+            {
+                var l = new List<BaseLayoutItem>();
+                void Rec(LayoutControlGroup g) { foreach (var i in g.Items) { l.Add(i); if (i is LayoutControlGroup h) Rec(h); } }
+                if (_root != null) Rec(_root);
+                return l;
+            }
+        }
+
+        public LayoutControlItem GetItemByControl(Control control) => Items.OfType<LayoutControlItem>().FirstOrDefault(i => i.Control == control);
         public LayoutControlGroup AddGroup(string text) => Root.AddGroup(text);
 
         public void BeginUpdate() => _actualizando++;
@@ -84,6 +98,7 @@ namespace DevExpress.XtraLayout
         public LayoutControl Owner { get; internal set; }
         public object Tag { get; set; }
         public AppearanceObject AppearanceItemCaption { get; } = new AppearanceObject();
+        public bool AllowHotTrack { get; set; } = true;
 
         public virtual string Text { get => _text; set { _text = value; Owner?.Acomodar(); } }
 
@@ -204,6 +219,7 @@ namespace DevExpress.XtraLayout
 
         public LayoutControlItem AddItem() { var it = new LayoutControlItem(); Items.Add(it); return it; }
         public BaseLayoutItem AddItem(BaseLayoutItem item) { Items.Add(item); return item; }
+        public void Add(BaseLayoutItem item) => Items.Add(item);
 
         public LayoutControlGroup AddGroup(string text)
         {

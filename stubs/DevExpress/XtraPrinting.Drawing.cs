@@ -7,9 +7,10 @@ namespace DevExpress.XtraPrinting.Drawing
     /// <summary>Imagen de un control de informe.</summary>
     public partial class ImageSource
     {
-        public ImageSource(Image image) { Image = image; }
         public ImageSource(DXImage image) { DXImage = image; }
-        public Image Image { get; }
         public DXImage DXImage { get; }
+        public Image Image => DXImage?.Image;
     }
+
+    public enum ImageViewMode { Clip, Stretch, Zoom }
 }

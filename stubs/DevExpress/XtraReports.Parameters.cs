@@ -12,6 +12,12 @@ namespace DevExpress.XtraReports.Parameters
         public string Description { get; set; }
         public System.Type Type { get; set; } = typeof(string);
         public object Value { get; set; }
+        /// <summary>Valor guardado como texto por el diseñador.</summary>
+        public string ValueInfo
+        {
+            get => System.Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture);
+            set => Value = Type == null || value == null ? value : System.Convert.ChangeType(value, Type, System.Globalization.CultureInfo.InvariantCulture);
+        }
         public bool Visible { get; set; } = true;
         public bool MultiValue { get; set; }
     }

@@ -35,7 +35,7 @@ namespace DevExpress.XtraReports.UI
         public VerticalContentSplitting VerticalContentSplitting { get; set; }
         public XRControlStyleSheet StyleSheet { get; } = new XRControlStyleSheet();
         public PrintingSystemBase PrintingSystem { get; } = new PrintingSystemBase();
-        public XtraReport Report => this;
+        public PageList Pages => PrintingSystem.Pages;
 
         public XtraReport() { Bands.Owner = this; }
 
@@ -64,6 +64,7 @@ namespace DevExpress.XtraReports.UI
         public void ExportToPdf(Stream stream, PdfExportOptions options) { }
         public void ExportToXlsx(string path) { File.WriteAllBytes(path, new byte[0]); }
         public void ExportToXlsx(Stream stream) { }
+        public void ExportToText(Stream stream, TextExportOptions options) { }
         public void ExportToImage(string path) { File.WriteAllBytes(path, new byte[0]); }
         public void ExportToImage(Stream stream) { }
 
@@ -89,31 +90,25 @@ namespace DevExpress.XtraReports.UI
     public partial interface IReport { }
 
     /// <summary>Marca de agua del informe.</summary>
-    public partial class XRWatermark
-    {
-        public string Text { get; set; }
-        public int TextTransparency { get; set; }
-        public bool ShowBehind { get; set; }
-        public DXFont Font { get; set; }
-        public Color ForeColor { get; set; }
-    }
+    public partial class XRWatermark : Watermark { }
 
     public enum VerticalContentSplitting { Exact, Smart }
 
     /// <summary>Herramienta de vista previa e impresión; no muestra nada.</summary>
-    public partial class ReportPrintTool : System.IDisposable
+    public partial class ReportPrintTool : PrintTool
     {
         public IReport Report { get; }
         public ReportPrintTool(IReport report) { Report = report; }
-        public ReportPrintTool(IReport report, bool createDocument) { Report = report; }
-        public PrintingSystemBase PrintingSystem { get; } = new PrintingSystemBase();
-        public void ShowPreview() { }
-        public void ShowPreviewDialog() { }
-        public void ShowRibbonPreview() { }
-        public void ShowRibbonPreviewDialog() { }
-        public void Print() { }
-        public void Print(string printerName) { }
-        public bool? PrintDialog() => false;
+        public ReportPrintTool(IReport report, bool autoShowParametersPanel) { Report = report; }
+    }
+
+    /// <summary>Diseñador de informes; no abre nada y deja el informe como estaba.</summary>
+    public partial class ReportDesignTool : System.IDisposable
+    {
+        public ReportDesignTool(XtraReport report) { Report = report; }
+        public XtraReport Report { get; }
+        public void ShowDesignerDialog() { }
+        public void ShowRibbonDesignerDialog() { }
         public void Dispose() { }
     }
 
@@ -152,6 +147,7 @@ namespace DevExpress.XtraReports.UI
         public XRBindingCollection DataBindings { get; } = new XRBindingCollection();
         public StylePriority StylePriority { get; } = new StylePriority();
         public PointFloat LocationFloat { get; set; } = new PointFloat(0f, 0f);
+        public PointF LocationF { get => new PointF(LocationFloat.X, LocationFloat.Y); set => LocationFloat = new PointFloat(value.X, value.Y); }
         public SizeF SizeF { get; set; }
         public float HeightF { get => SizeF.Height; set => SizeF = new SizeF(SizeF.Width, value); }
         public float WidthF { get => SizeF.Width; set => SizeF = new SizeF(value, SizeF.Height); }
@@ -161,6 +157,8 @@ namespace DevExpress.XtraReports.UI
         public float BottomF => TopF + HeightF;
         public RectangleF BoundsF { get => new RectangleF(LeftF, TopF, WidthF, HeightF); set { LocationFloat = new PointFloat(value.X, value.Y); SizeF = value.Size; } }
         public Band Band { get { var p = this; while (p != null && !(p is Band)) p = p.Parent; return p as Band; } }
+        public XtraReport Report { get { var p = Parent; while (p != null && !(p is XtraReport)) p = p.Parent; return p as XtraReport; } }
+        public void SendToBack() { var c = Parent?.Controls; if (c == null) return; c.Remove(this); c.Insert(0, this); }
         public XtraReport RootReport { get { var p = this; while (p.Parent != null) p = p.Parent; return p as XtraReport; } }
 
         public event System.Drawing.Printing.PrintEventHandler BeforePrint;
@@ -275,6 +273,9 @@ namespace DevExpress.XtraReports.UI
     public partial class DetailBand : Band
     {
         public bool KeepTogetherWithDetailReports { get; set; }
+        public MultiColumn MultiColumn { get; } = new MultiColumn();
+        public string EvenStyleName { get; set; }
+        public string OddStyleName { get; set; }
         public XRGroupSortingCollection SortFields { get; } = new XRGroupSortingCollection();
     }
     public partial class SubBand : Band { }
@@ -282,8 +283,24 @@ namespace DevExpress.XtraReports.UI
     public partial class BottomMarginBand : Band { }
     public partial class ReportHeaderBand : Band { }
     public partial class ReportFooterBand : Band { public bool PrintAtBottom { get; set; } }
-    public partial class PageHeaderBand : Band { }
-    public partial class PageFooterBand : Band { }
+    public partial class PageHeaderBand : Band { public PrintOnPages PrintOn { get; set; } }
+    public partial class PageFooterBand : Band { public PrintOnPages PrintOn { get; set; } }
+
+    [System.Flags]
+    public enum PrintOnPages { AllPages = 0, NotWithReportHeader = 1, NotWithReportFooter = 2, NotOnFirstPage = 4, NotOnLastPage = 8 }
+
+    /// <summary>Varias columnas en la banda de detalle.</summary>
+    public partial class MultiColumn
+    {
+        public MultiColumnMode Mode { get; set; }
+        public int ColumnCount { get; set; } = 1;
+        public float ColumnWidth { get; set; }
+        public float ColumnSpacing { get; set; }
+        public ColumnDirection Layout { get; set; }
+    }
+
+    public enum MultiColumnMode { None, UseColumnCount, UseColumnWidth }
+    public enum ColumnDirection { DownThenAcross, AcrossThenDown }
     public partial class GroupHeaderBand : Band
     {
         public GroupFieldCollection GroupFields { get; } = new GroupFieldCollection();
@@ -371,6 +388,7 @@ namespace DevExpress.XtraReports.UI
     public partial class XRPageInfo : XRControl
     {
         public PageInfo PageInfo { get; set; }
+        public string Format { get => TextFormatString; set => TextFormatString = value; }
         public int StartPageNumber { get; set; } = 1;
         public Band RunningBand { get; set; }
     }
@@ -379,6 +397,7 @@ namespace DevExpress.XtraReports.UI
     public partial class XRPictureBox : XRControl
     {
         public ImageSource ImageSource { get; set; }
+        public Image Image { get => ImageSource?.Image; set => ImageSource = value == null ? null : new ImageSource(value); }
         public ImageSizeMode Sizing { get; set; }
         public ImageAlignment ImageAlignment { get; set; }
         public string ImageUrl { get; set; }

@@ -26,6 +26,7 @@ namespace DevExpress.XtraTab
         public int SelectedTabPageIndex { get => SelectedIndex; set => SelectedIndex = value; }
 
         public DefaultBoolean ShowTabHeader { get; set; }
+        public bool MultiLine { get => Multiline; set => Multiline = value; }
 
         public event TabPageChangedEventHandler SelectedPageChanged;
         public event TabPageChangingEventHandler SelectedPageChanging;
@@ -94,6 +95,9 @@ namespace DevExpress.XtraTab
         }
 
         public bool PageEnabled { get => Enabled; set => Enabled = value; }
+
+        /// <summary>Control de pestañas que la contiene (o la tenía, si está oculta).</summary>
+        public XtraTabControl TabControl => Parent as XtraTabControl ?? _duenio;
     }
 
     /// <summary>Cambio de pestaña hecho.</summary>

@@ -1,0 +1,6 @@
+// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+namespace DevExpress.XtraBars.Ribbon
+{
+    /// <summary>Formulario con cinta: un <see cref="DevExpress.XtraEditors.XtraForm"/>.</summary>
+    public partial class RibbonForm : DevExpress.XtraEditors.XtraForm { }
+}
