@@ -92,6 +92,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         }
 
         public GridHitInfo CalcHitInfo(int x, int y) => CalcHitInfo(new Point(x, y));
+        public GridViewInfo GetViewInfo() => new GridViewInfo(this);
 
         public bool IsGroupRow(int rowHandle) => rowHandle < 0 && rowHandle != GridControl.InvalidRowHandle && rowHandle != GridControl.NewItemRowHandle && rowHandle != GridControl.AutoFilterRowHandle;
         public bool IsRowVisible(int rowHandle) => IsValidRowHandle(rowHandle);

@@ -109,7 +109,7 @@ namespace DevExpress.XtraPivotGrid
         public bool AllowDrag { get; set; } = true;
         public bool AllowFilter { get; set; } = true;
         public bool AllowSort { get; set; } = true;
-        public CustomizationFormStyle CustomizationFormStyle { get; set; }
+        public Customization.CustomizationFormStyle CustomizationFormStyle { get; set; }
     }
 
     /// <summary>Filas del origen que forman una celda.</summary>
