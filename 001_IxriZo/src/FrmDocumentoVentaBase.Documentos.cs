@@ -40,7 +40,6 @@ using IxriZo.Consignacion;
 using IxriZo.Ventas.Cobro;
 using IxriZo.Inventario.Universal;
 using DevExpress.Utils;
-using DevExpress.XtraReports.Printing;
 
 namespace IxriZo
 {

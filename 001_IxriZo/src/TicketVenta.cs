@@ -8,7 +8,6 @@ using System.Linq;
 using DevExpress.Drawing;
 using DevExpress.Utils;
 using DevExpress.XtraPrinting;
-using DevExpress.XtraReports.Expressions;
 using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraPrinting.Drawing;

@@ -17,7 +17,6 @@ using System.Windows.Forms;
 using IxriZo.Agent;
 using DevExpress.Data.Services;
 using DevExpress.Data.Summary;
-using DevExpress.Printing;
 using Dapper;
 using Microsoft.AspNetCore.SignalR.Client;
 using IxriZo.Exceptions;

@@ -3,8 +3,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using DevExpress.XtraBars;
-using DevExpress.XtraBars.Docking2010.Views.WindowsUI;
-using DevExpress.XtraBars.Docking2010.Views.Widget;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors.Repository;

@@ -1,4 +1,3 @@
-using DevExpress.XtraBars.Docking.Helpers;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors.Repository;

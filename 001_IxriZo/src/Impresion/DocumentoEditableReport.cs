@@ -1,6 +1,5 @@
 using DevExpress.Drawing;
 using DevExpress.XtraPrinting;
-using DevExpress.XtraReports.Expressions;
 using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.UI;
 using IxriZo.Helpers;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Xml.Linq;
 using DevExpress.Drawing;
 using DevExpress.XtraPrinting;
-using DevExpress.XtraReports.Expressions;
 using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.UI;
 using IxriZo.CFDI;

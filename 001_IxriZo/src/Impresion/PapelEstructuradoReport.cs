@@ -1,7 +1,6 @@
 using DevExpress.Drawing;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraPrinting.Drawing;
-using DevExpress.XtraReports.Extensions;
 using DevExpress.XtraReports.UI;
 using IxriZo.Core.Impresion;
 using IxriZo.Helpers;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using DevExpress.XtraReports.Expressions;
 using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.UI;
 using IxriZo.Helpers;

@@ -11,7 +11,6 @@ using DevExpress.Drawing.Printing;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraPrinting.Drawing;
 using DevExpress.XtraPrinting.Preview;
-using DevExpress.XtraPrinting.Shape;
 using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.UI;
 using IxriZo.Core.Reportes;

@@ -23,7 +23,6 @@ using DevExpress.XtraGrid.Views.Layout;
 using DevExpress.XtraGrid.Views.WinExplorer;
 using DevExpress.XtraPivotGrid;
 using DevExpress.XtraPivotGrid.Selection;
-using DevExpress.XtraReports.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace IxriZo.Restaurante;
