@@ -20,6 +20,8 @@ namespace DevExpress.XtraEditors
         public string ToolTip { get; set; }
         public ToolTipController ToolTipController { get; set; }
         public BorderStyles BorderStyle { get; set; }
+        public IStyleController StyleController { get; set; }
+        public bool EnterMoveNextControl { get; set; }
     }
 
     /// <summary>Editor con valor (EditValue) y propiedades (Properties); muestra un control nativo dentro.</summary>
@@ -258,6 +260,10 @@ namespace DevExpress.XtraEditors
             set { _modo = value; AutoSize = value == LabelAutoSizeMode.Default || value == LabelAutoSizeMode.Horizontal; }
         }
         public bool LineVisible { get; set; }
+        public LineLocation LineLocation { get; set; }
+        public ImageAlignToText ImageAlignToText { get; set; }
+        public int IndentBetweenImageAndText { get; set; }
+        public IStyleController StyleController { get; set; }
         public ToolTipController ToolTipController { get; set; }
         public SuperToolTip SuperTip { get; set; }
         public string ToolTip { get; set; }
@@ -271,6 +277,8 @@ namespace DevExpress.XtraEditors
         public AppearanceObject Appearance { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public bool AllowFocus { get; set; } = true;
+        public bool AllowHtmlDraw { get; set; }
+        public IStyleController StyleController { get; set; }
         public SuperToolTip SuperTip { get; set; }
         public string ToolTip { get; set; }
         public ToolTipController ToolTipController { get; set; }
