@@ -146,6 +146,9 @@ namespace DevExpress.XtraGrid.Views.Base
         };
 
         public DataRow? GetFocusedDataRow() => GetDataRow(FocusedRowHandle);
+        public int GetFocusedDataSourceRowIndex() => GetDataSourceRowIndex(FocusedRowHandle);
+        /// <summary>Fila de la vista maestra de la que cuelga esta vista de detalle (la suplente no tiene detalles).</summary>
+        public int SourceRowHandle => GridControl.InvalidRowHandle;
 
         public object? GetRowCellValue(int rowHandle, string fieldName)
         {

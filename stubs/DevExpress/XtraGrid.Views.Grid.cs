@@ -48,6 +48,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public int LevelIndent { get; set; } = -1;
         public int PreviewIndent { get; set; } = -1;
         public int TopRowIndex { get; set; }
+        public int ViewCaptionHeight { get; set; } = -1;
         public int GroupCount => SortInfo.GroupCount;
         public string PreviewFieldName { get; set; } = string.Empty;
         public bool IsFindPanelVisible => OptionsFind.AlwaysVisible;

@@ -10,6 +10,8 @@ namespace DevExpress.XtraGrid.Views.BandedGrid
     /// <summary>Vista de tabla con bandas (grupos de columnas bajo un título común).</summary>
     public partial class BandedGridView : GridView
     {
+        public BandedGridView() { }
+        public BandedGridView(GridControl ownerGrid) : base(ownerGrid) { }
         public GridBandCollection Bands { get; } = new GridBandCollection();
     }
 
@@ -36,7 +38,7 @@ namespace DevExpress.XtraGrid.Views.BandedGrid
         public void AddRange(GridBand[] bands) { foreach (var b in bands) Add(b); }
     }
 
-    public partial class GridBandColumnCollection : Collection<BandedGridColumn>
+    public partial class GridBandColumnCollection : Collection<GridColumn>
     {
     }
 

@@ -55,6 +55,11 @@ namespace DevExpress.XtraTreeList
         public ScrollVisibility VertScrollVisibility { get; set; }
         public int TreeLevelWidth { get; set; } = 18;
         public object? MenuManager { get; set; }
+        public TreeListColumn? FocusedColumn { get; set; }
+        public int TopVisibleNodeIndex { get; set; }
+        public void ForceInitialize() { }
+        public bool PostEditor() => true;
+        public int GetVisibleIndexByNode(TreeListNode? node) => node == null ? -1 : Todos(Nodes).ToList().IndexOf(node);
 
         public List<TreeListColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex).ToList();
 
@@ -446,6 +451,9 @@ namespace DevExpress.XtraTreeList.Columns
         public RepositoryItem? ColumnEdit { get; set; }
         public SummaryItemType SummaryFooter { get; set; } = SummaryItemType.None;
         public string SummaryFooterStrFormat { get; set; } = string.Empty;
+        public Data.ColumnSortOrder SortOrder { get; set; }
+        public int SortIndex { get; set; } = -1;
+        public int GetHeaderBestWidth() => Width;
         public TreeList? TreeList { get; internal set; }
         public int AbsoluteIndex => TreeList?.Columns.IndexOf(this) ?? -1;
 
