@@ -29,4 +29,10 @@ namespace DevExpress.LookAndFeel
 
         public UserLookAndFeel LookAndFeel => UserLookAndFeel.Default;
     }
+
+    /// <summary>Colores del estilo visual; sin pieles, los del sistema.</summary>
+    public static partial class LookAndFeelHelper
+    {
+        public static Color GetSystemColor(UserLookAndFeel lookAndFeel, Color color) => color;
+    }
 }

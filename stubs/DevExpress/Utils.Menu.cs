@@ -77,4 +77,13 @@ namespace DevExpress.Utils.Menu
             m.Show(control, posicion);
         }
     }
+
+    /// <summary>Quien administra los menús emergentes.</summary>
+    public interface IDXMenuManager { }
+
+    /// <summary>Muestra menús emergentes.</summary>
+    public static partial class MenuManagerHelper
+    {
+        public static void ShowMenu(DXPopupMenu menu, DevExpress.LookAndFeel.UserLookAndFeel lookAndFeel, IDXMenuManager manager, Control control, Point pos) => menu.ShowPopup(control, pos);
+    }
 }

@@ -143,4 +143,20 @@ namespace DevExpress.Utils
 
     public enum Locations { Default = 0, Top = 1, Bottom = 2, Left = 3, Right = 4 }
     public enum EditorShowMode { Default = 0, MouseDown = 1, MouseUp = 2, Click = 3, MouseDownFocused = 4, DoubleClick = 5 }
+
+    /// <summary>Punto con coordenadas de punto flotante.</summary>
+    public partial struct PointFloat
+    {
+        public PointFloat(float x, float y) { X = x; Y = y; }
+        public float X { get; set; }
+        public float Y { get; set; }
+    }
+
+    /// <summary>Clases y ensamblados de confianza al leer datos guardados.</summary>
+    public static partial class DeserializationSettings
+    {
+        public static HashSet<string> Confiables { get; } = new HashSet<string>();
+        public static void RegisterTrustedClass(Type tipo) => Confiables.Add(tipo.FullName);
+        public static void RegisterTrustedAssembly(string ensamblado) => Confiables.Add(ensamblado);
+    }
 }

@@ -19,6 +19,10 @@ namespace DevExpress.XtraEditors.Controls
         public EditorButton() { }
         public EditorButton(ButtonPredefines kind) { Kind = kind; }
         public EditorButton(ButtonPredefines kind, string caption) { Kind = kind; Caption = caption; }
+        public EditorButton(ButtonPredefines kind, string caption, int width, bool enabled, bool visible, bool isLeft, DevExpress.XtraEditors.ImageLocation imageLocation, Image image)
+        {
+            Kind = kind; Caption = caption; Width = width; Enabled = enabled; Visible = visible; IsLeft = isLeft; Image = image;
+        }
 
         public ButtonPredefines Kind { get; set; }
         public string Caption { get; set; } = "";
@@ -28,6 +32,7 @@ namespace DevExpress.XtraEditors.Controls
         public string ToolTip { get; set; }
         public SuperToolTip SuperTip { get; set; }
         public int Width { get; set; } = -1;
+        public Image Image { get; set; }
         public bool IsLeft { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
         public int Index { get; internal set; }
@@ -263,4 +268,6 @@ namespace DevExpress.XtraEditors.Controls
         public ExceptionMode ExceptionMode { get; set; }
     }
     public delegate void InvalidValueExceptionEventHandler(object sender, InvalidValueExceptionEventArgs e);
+
+    public enum CameraMenuItemVisibility { Auto = 0, Always = 1, Never = 2 }
 }

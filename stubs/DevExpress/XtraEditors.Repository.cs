@@ -57,7 +57,11 @@ namespace DevExpress.XtraEditors.Repository
         public char PasswordChar { get => _clave; set { _clave = value; Cambio(); } }
         public bool UseSystemPasswordChar { get => _claveSistema; set { _claveSistema = value; Cambio(); } }
         public CharacterCasing CharacterCasing { get => _mayus; set { _mayus = value; Cambio(); } }
+        public RepositoryItemTextEdit() { MaskSettings = new DevExpress.Data.Mask.Internal.MaskSettings<MaskType>(Mask); }
+
         public MaskProperties Mask { get; } = new MaskProperties();
+        public DevExpress.Data.Mask.Internal.MaskSettings<MaskType> MaskSettings { get; }
+        public bool UseMaskAsDisplayFormat { get => Mask.UseMaskAsDisplayFormat; set => Mask.UseMaskAsDisplayFormat = value; }
         public string EditMask { get => Mask.EditMask; set => Mask.EditMask = value; }
         public string NullValuePrompt { get; set; }
         public bool NullValuePromptShowForEmptyValue { get; set; }
@@ -306,6 +310,7 @@ namespace DevExpress.XtraEditors.Repository
         public bool ShowClear { get; set; } = true;
         public bool ShowToday { get; set; } = true;
         public DateTime NullDate { get; set; }
+        public CalendarView CalendarView { get; set; }
     }
 
     /// <summary>Ajustes del texto de varias líneas.</summary>
@@ -351,6 +356,8 @@ namespace DevExpress.XtraEditors.Repository
         public RadioGroupItemCollection Items { get; } = new RadioGroupItemCollection();
         public int Columns { get => _columnas; set { _columnas = value; Cambio(); } }
         public bool EnableFocusRect { get; set; }
+        public RadioItemHorzAlignment ItemHorzAlignment { get; set; }
+        public HorzAlignment GlyphAlignment { get; set; }
         public RadioGroupItemsLayout ItemsLayout { get; set; }
 
         public event EventHandler SelectedIndexChanged;
@@ -406,4 +413,12 @@ namespace DevExpress.XtraEditors.Repository
 
     /// <summary>Ajustes del selector de color con paleta.</summary>
     public partial class RepositoryItemColorPickEdit : RepositoryItemColorEdit { }
+
+    public enum CalendarView { Default = 0, Classic = 1, Vista = 2, TouchUI = 3, Fluent = 4 }
+
+    /// <summary>Botón de buscar de un SearchControl.</summary>
+    public partial class SearchButton : EditorButton { public SearchButton() : base(ButtonPredefines.Search) { } }
+
+    /// <summary>Botón de limpiar de un SearchControl.</summary>
+    public partial class ClearButton : EditorButton { public ClearButton() : base(ButtonPredefines.Clear) { } }
 }

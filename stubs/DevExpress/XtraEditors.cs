@@ -285,4 +285,15 @@ namespace DevExpress.XtraEditors
     }
 
     public enum FindMode { Default = 0, Always = 1, FindClick = 2 }
+
+    public enum FormatConditionValueType { Automatic = 0, Number = 1, Percent = 2 }
+    public enum RadioItemHorzAlignment { Near = 0, Center = 1, Far = 2 }
+    public enum ImageLocation { Default = 0, TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
+
+    /// <summary>Ajustes de toda la aplicación.</summary>
+    public static partial class WindowsFormsSettings
+    {
+        public static Font DefaultFont { get; set; } = Control.DefaultFont;
+        public static UserLookAndFeel DefaultLookAndFeel => UserLookAndFeel.Default;
+    }
 }
