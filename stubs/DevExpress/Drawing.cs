@@ -35,6 +35,8 @@ namespace DevExpress.Drawing
         public float Right { get; set; }
         public float Top { get; set; }
         public float Bottom { get; set; }
+
+        public static implicit operator DXMargins(System.Drawing.Printing.Margins m) => m == null ? null : new DXMargins(m.Left, m.Right, m.Top, m.Bottom);
     }
 
     /// <summary>Imagen de los reportes sobre una imagen de System.Drawing.</summary>
@@ -57,6 +59,8 @@ namespace DevExpress.Drawing
         public System.Drawing.Imaging.ImageFormat Formato { get; }
         public static DXImageFormat Png { get; } = new DXImageFormat(System.Drawing.Imaging.ImageFormat.Png);
         public static DXImageFormat Jpeg { get; } = new DXImageFormat(System.Drawing.Imaging.ImageFormat.Jpeg);
+
+        public static implicit operator System.Drawing.Imaging.ImageFormat(DXImageFormat f) => f?.Formato;
     }
 }
 

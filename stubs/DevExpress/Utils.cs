@@ -74,6 +74,24 @@ namespace DevExpress.Utils
         public Image Image { get; set; }
         public System.Drawing.Drawing2D.LinearGradientMode GradientMode { get; set; }
 
+        public Font GetFont() => Font;
+
+        /// <summary>Escribe el texto en el área con la letra, el color y la alineación de esta apariencia.</summary>
+        public void DrawString(DevExpress.Utils.Drawing.GraphicsCache cache, string texto, Rectangle area)
+        {
+            using var b = new SolidBrush(_fore.IsEmpty ? SystemColors.ControlText : _fore);
+            using var f = new StringFormat
+            {
+                Alignment = TextOptions.HAlignment == HorzAlignment.Center ? StringAlignment.Center : TextOptions.HAlignment == HorzAlignment.Far ? StringAlignment.Far : StringAlignment.Near,
+                LineAlignment = TextOptions.VAlignment == VertAlignment.Top ? StringAlignment.Near : TextOptions.VAlignment == VertAlignment.Bottom ? StringAlignment.Far : StringAlignment.Center,
+            };
+            if (TextOptions.WordWrap == WordWrap.NoWrap) f.FormatFlags |= StringFormatFlags.NoWrap;
+            cache.Graphics.DrawString(texto, Font, b, area, f);
+        }
+
+        /// <summary>Rellena el área con el color de fondo.</summary>
+        public void FillRectangle(DevExpress.Utils.Drawing.GraphicsCache cache, Rectangle area) => cache.FillRectangle(_back.IsEmpty ? SystemColors.Window : _back, area);
+
         public void Assign(AppearanceObject otra)
         {
             _fore = otra._fore; _back = otra._back; _border = otra._border; _font = otra._font;
@@ -110,6 +128,26 @@ namespace DevExpress.Utils
         public int AutoPopDelay { get => _tip.AutoPopDelay; set => _tip.AutoPopDelay = value; }
 
         public void SetToolTip(Control control, string texto) => _tip.SetToolTip(control, texto);
+
+        public event ToolTipControllerGetActiveObjectInfoEventHandler GetActiveObjectInfo;
+
+        /// <summary>Muestra el texto en un punto de la pantalla.</summary>
+        public void ShowHint(string texto, Point puntoPantalla) => ShowHint(texto, null, puntoPantalla);
+        public void ShowHint(string texto, string titulo, Point puntoPantalla)
+        {
+            var f = Form.ActiveForm;
+            if (f == null) return;
+            _tip.ToolTipTitle = titulo ?? "";
+            _tip.Show(texto, f, f.PointToClient(puntoPantalla), _tip.AutoPopDelay);
+        }
+
+        /// <summary>Pregunta qué ayuda mostrar sobre un control en la posición del ratón.</summary>
+        public ToolTipControlInfo ObtenerInfo(Control control, Point posicion)
+        {
+            var e = new ToolTipControllerGetActiveObjectInfoEventArgs(control, posicion);
+            GetActiveObjectInfo?.Invoke(this, e);
+            return e.Info;
+        }
         public void SetSuperTip(Control control, SuperToolTip tip) => _tip.SetToolTip(control, tip?.ToString());
         public void HideHint() => _tip.Hide(Form.ActiveForm ?? new Form());
     }
@@ -150,6 +188,9 @@ namespace DevExpress.Utils
         public PointFloat(float x, float y) { X = x; Y = y; }
         public float X { get; set; }
         public float Y { get; set; }
+
+        public static implicit operator PointF(PointFloat p) => new PointF(p.X, p.Y);
+        public static implicit operator PointFloat(PointF p) => new PointFloat(p.X, p.Y);
     }
 
     /// <summary>Clases y ensamblados de confianza al leer datos guardados.</summary>
@@ -158,5 +199,43 @@ namespace DevExpress.Utils
         public static HashSet<string> Confiables { get; } = new HashSet<string>();
         public static void RegisterTrustedClass(Type tipo) => Confiables.Add(tipo.FullName);
         public static void RegisterTrustedAssembly(string ensamblado) => Confiables.Add(ensamblado);
+    }
+
+    /// <summary>Ayuda que corresponde a un objeto bajo el ratón.</summary>
+    public partial class ToolTipControlInfo
+    {
+        public ToolTipControlInfo(object obj, string text) { Object = obj; Text = text; }
+        public ToolTipControlInfo(object obj, string text, string title) : this(obj, text) { Title = title; }
+        public object Object { get; }
+        public string Text { get; set; }
+        public string Title { get; set; }
+    }
+
+    /// <summary>Control y posición por los que se pide la ayuda.</summary>
+    public partial class ToolTipControllerGetActiveObjectInfoEventArgs : EventArgs
+    {
+        public ToolTipControllerGetActiveObjectInfoEventArgs(Control control, Point posicion) { SelectedControl = control; ControlMousePosition = posicion; }
+        public Control SelectedControl { get; }
+        public Point ControlMousePosition { get; }
+        public ToolTipControlInfo Info { get; set; }
+    }
+    public delegate void ToolTipControllerGetActiveObjectInfoEventHandler(object sender, ToolTipControllerGetActiveObjectInfoEventArgs e);
+
+    /// <summary>Imagen de un control: mapa de bits o SVG; la imagen se pasa al dueño.</summary>
+    public partial class ImageOptions
+    {
+        private readonly Action<Image> _aplicar;
+        private Image _imagen;
+
+        public ImageOptions() { }
+        public ImageOptions(Action<Image> aplicar) { _aplicar = aplicar; }
+
+        public Image Image { get => _imagen; set { _imagen = value; _aplicar?.Invoke(value); } }
+        public DevExpress.Utils.Svg.SvgImage SvgImage { get; set; }
+        public Size SvgImageSize { get; set; }
+        public int ImageIndex { get; set; } = -1;
+        public object Images { get; set; }
+        public DevExpress.XtraEditors.ImageAlignToText ImageToTextAlignment { get; set; }
+        public int ImageToTextIndent { get; set; }
     }
 }

@@ -163,7 +163,7 @@ namespace DevExpress.XtraEditors.Controls
     }
 
     /// <summary>Elemento con casilla de una lista o combo de casillas.</summary>
-    public partial class CheckedListBoxItem
+    public partial class CheckedListBoxItem : ListBoxItem
     {
         public CheckedListBoxItem() { }
         public CheckedListBoxItem(object value) { Value = value; }
@@ -172,7 +172,6 @@ namespace DevExpress.XtraEditors.Controls
         public CheckedListBoxItem(object value, string description, CheckState checkState) : this(value, description) { CheckState = checkState; }
         public CheckedListBoxItem(object value, string description, CheckState checkState, bool enabled) : this(value, description, checkState) { Enabled = enabled; }
 
-        public object Value { get; set; }
         public string Description { get; set; }
         public CheckState CheckState { get; set; }
         public bool Enabled { get; set; } = true;
@@ -270,4 +269,30 @@ namespace DevExpress.XtraEditors.Controls
     public delegate void InvalidValueExceptionEventHandler(object sender, InvalidValueExceptionEventArgs e);
 
     public enum CameraMenuItemVisibility { Auto = 0, Always = 1, Never = 2 }
+
+    public enum CheckBoxStyle { Default = 0, Check = 1, Radio = 2, Custom = 3, SvgCheckBox1 = 4, SvgToggle1 = 5 }
+    public enum StyleIndeterminate { Unchecked = 0, Grayed = 1, Inactive = 2, InactiveChecked = 3 }
+
+    /// <summary>Elemento de una lista: su valor.</summary>
+    public partial class ListBoxItem
+    {
+        public ListBoxItem() { }
+        public ListBoxItem(object value) { Value = value; }
+        public object Value { get; set; }
+        public override string ToString() => Convert.ToString(Value);
+    }
+
+    /// <summary>Estilo de la casilla.</summary>
+    public partial class CheckBoxOptions
+    {
+        public CheckBoxStyle Style { get; set; }
+    }
+
+    /// <summary>Giro del editor numérico; Handled lo detiene.</summary>
+    public partial class SpinEventArgs : System.ComponentModel.HandledEventArgs
+    {
+        public SpinEventArgs(bool isSpinUp) { IsSpinUp = isSpinUp; }
+        public bool IsSpinUp { get; }
+    }
+    public delegate void SpinEventHandler(object sender, SpinEventArgs e);
 }

@@ -256,6 +256,9 @@ namespace DevExpress.XtraEditors
     {
         protected override RepositoryItem CrearPropiedades() => new RepositoryItemSearchLookUpEdit();
         public new RepositoryItemSearchLookUpEdit Properties => (RepositoryItemSearchLookUpEdit)base.Properties;
+
+        /// <summary>Ventana de la lista desplegada; aquí la lista es la del combo nativo, sin ventana propia.</summary>
+        public Control GetPopupEditForm() => null;
     }
 
     /// <summary>Editor numérico sobre un NumericUpDown: el valor es decimal.</summary>
@@ -268,8 +271,21 @@ namespace DevExpress.XtraEditors
             n.ValueChanged += (s, e) => ValorCapturado(n.Value);
         }
 
-        protected override Control CrearInterno() => new NumericUpDown { Minimum = decimal.MinValue, Maximum = decimal.MaxValue, TextAlign = HorizontalAlignment.Right };
+        protected override Control CrearInterno() => new CajaNumerica { Minimum = decimal.MinValue, Maximum = decimal.MaxValue, TextAlign = HorizontalAlignment.Right, Girar = Girar };
         protected override RepositoryItem CrearPropiedades() => new RepositoryItemSpinEdit();
+
+        public event SpinEventHandler Spin;
+
+        /// <summary>Avisa el giro; devuelve true si alguien lo detuvo.</summary>
+        private bool Girar(bool arriba) { var e = new SpinEventArgs(arriba); Spin?.Invoke(this, e); return e.Handled; }
+
+        /// <summary>NumericUpDown que pregunta antes de girar.</summary>
+        private sealed class CajaNumerica : NumericUpDown
+        {
+            public Func<bool, bool> Girar;
+            public override void UpButton() { if (Girar?.Invoke(true) != true) base.UpButton(); }
+            public override void DownButton() { if (Girar?.Invoke(false) != true) base.DownButton(); }
+        }
         public new RepositoryItemSpinEdit Properties => (RepositoryItemSpinEdit)base.Properties;
         private NumericUpDown Numero => (NumericUpDown)Interno;
 

@@ -70,6 +70,9 @@ namespace DevExpress.XtraEditors
     /// <summary>Lista de elementos.</summary>
     public partial class ListBoxControl : ListBox
     {
+        public ListBoxControl() { Appearance = new AppearanceObject(this); }
+
+        public AppearanceObject Appearance { get; }
         public int ItemCount => Items.Count;
         public bool HotTrackItems { get; set; }
         public object GetItem(int index) => Items[index];
@@ -77,15 +80,15 @@ namespace DevExpress.XtraEditors
     }
 
     /// <summary>Elemento con imagen de una lista.</summary>
-    public partial class ImageListBoxItem
+    public partial class ImageListBoxItem : ListBoxItem
     {
         public ImageListBoxItem() { }
         public ImageListBoxItem(object value, string description) { Value = value; Description = description; }
         public ImageListBoxItem(object value, int imageIndex) { Value = value; ImageIndex = imageIndex; }
 
-        public object Value { get; set; }
         public string Description { get; set; }
         public int ImageIndex { get; set; } = -1;
+        public ImageOptions ImageOptions { get; } = new ImageOptions();
         public override string ToString() => Description ?? Convert.ToString(Value);
     }
 
@@ -165,6 +168,16 @@ namespace DevExpress.XtraEditors
     public partial class CheckButton : CheckBox
     {
         public CheckButton() { Appearance = System.Windows.Forms.Appearance.Button; }
+
+        /// <summary>Botones del mismo grupo (distinto de 0): sólo uno queda oprimido.</summary>
+        public int GroupIndex { get; set; }
+
+        protected override void OnCheckedChanged(EventArgs e)
+        {
+            if (Checked && GroupIndex != 0 && Parent != null)
+                foreach (var b in Parent.Controls.OfType<CheckButton>()) if (b != this && b.GroupIndex == GroupIndex) b.Checked = false;
+            base.OnCheckedChanged(e);
+        }
     }
 
     /// <summary>Editor de lapso de tiempo.</summary>

@@ -95,6 +95,7 @@ namespace DevExpress.XtraEditors.Repository
         public int PopupWidth { get; set; }
         public Size PopupFormMinSize { get; set; }
         public bool CloseOnOuterMouseClick { get; set; } = true;
+        public Size PopupFormSize { get; set; }
 
         public event EventHandler Popup;
         public event CloseUpEventHandler CloseUp;
@@ -233,6 +234,10 @@ namespace DevExpress.XtraEditors.Repository
         public bool CaseSensitiveSearch { get; set; }
         public HeaderClickMode HeaderClickMode { get; set; }
         public PopupWidthMode PopupWidthMode { get; set; }
+        public PopupFilterMode PopupFilterMode { get; set; }
+
+        public void BeginUpdate() => Columns.BeginUpdate();
+        public void EndUpdate() => Columns.EndUpdate();
 
         /// <summary>Una columna por cada campo del origen de datos.</summary>
         public void PopulateColumns()
@@ -264,6 +269,10 @@ namespace DevExpress.XtraEditors.Repository
         public bool ShowClearButton { get; set; } = true;
         public bool ShowAddNewButton { get; set; }
         public bool ShowFindButton { get; set; } = true;
+        public bool SelectFirstRowOnEnterKey { get; set; }
+
+        /// <summary>Una columna de la vista por cada campo del origen de datos.</summary>
+        public void PopulateViewColumns() => View.PopulateColumns(DataSource);
     }
 
     /// <summary>Ajustes del editor numérico.</summary>
@@ -339,6 +348,9 @@ namespace DevExpress.XtraEditors.Repository
         public HorzAlignment GlyphAlignment { get; set; }
         public int RadioGroupIndex { get; set; } = -1;
         public bool FullFocusRect { get; set; }
+        public bool AutoWidth { get; set; }
+        public CheckBoxOptions CheckBoxOptions { get; } = new CheckBoxOptions();
+        public StyleIndeterminate NullStyle { get; set; }
 
         public event EventHandler CheckedChanged;
         public event EventHandler CheckStateChanged;
@@ -374,7 +386,7 @@ namespace DevExpress.XtraEditors.Repository
 
         public PictureSizeMode SizeMode { get => _modo; set { _modo = value; Cambio(); } }
         public bool ShowMenu { get; set; } = true;
-        public bool ShowCameraMenuItem { get; set; }
+        public CameraMenuItemVisibility ShowCameraMenuItem { get; set; }
         public bool ShowZoomSubMenu { get; set; }
         public ContentAlignment PictureAlignment { get; set; } = ContentAlignment.MiddleCenter;
         public PictureStoreMode PictureStoreMode { get; set; }
@@ -409,6 +421,10 @@ namespace DevExpress.XtraEditors.Repository
     {
         public bool ShowColorDialog { get; set; } = true;
         public bool StoreColorAsInteger { get; set; }
+        public bool ShowWebColors { get; set; } = true;
+        public bool ShowSystemColors { get; set; } = true;
+        public bool ShowCustomColors { get; set; } = true;
+        public HorzAlignment ColorAlignment { get; set; }
     }
 
     /// <summary>Ajustes del selector de color con paleta.</summary>

@@ -22,6 +22,10 @@ namespace DevExpress.XtraEditors
         public BorderStyles BorderStyle { get; set; }
         public IStyleController StyleController { get; set; }
         public bool EnterMoveNextControl { get; set; }
+        public bool AutoSizeInLayoutControl { get; set; }
+
+        /// <summary>Tamaño que pide el contenido con la letra actual.</summary>
+        public Size CalcBestSize() => new Size(Width, Font.Height + 8);
     }
 
     /// <summary>Editor con valor (EditValue) y propiedades (Properties); muestra un control nativo dentro.</summary>
@@ -249,7 +253,10 @@ namespace DevExpress.XtraEditors
     {
         private LabelAutoSizeMode _modo;
 
-        public LabelControl() { Appearance = new AppearanceObject(this); AutoSize = true; }
+        public LabelControl() { Appearance = new AppearanceObject(this); AutoSize = true; ImageOptions = new ImageOptions(i => Image = i); }
+
+        public ImageOptions ImageOptions { get; }
+        public Size CalcBestSize() => GetPreferredSize(Size.Empty);
 
         public AppearanceObject Appearance { get; }
         public bool AllowHtmlString { get; set; }
@@ -272,7 +279,10 @@ namespace DevExpress.XtraEditors
     /// <summary>Botón.</summary>
     public partial class SimpleButton : Button
     {
-        public SimpleButton() { Appearance = new AppearanceObject(this); }
+        public SimpleButton() { Appearance = new AppearanceObject(this); ImageOptions = new ImageOptions(i => Image = i); }
+
+        public ImageOptions ImageOptions { get; }
+        public bool AutoWidthInLayoutControl { get; set; }
 
         public AppearanceObject Appearance { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
