@@ -40,4 +40,12 @@ namespace DevExpress.Data
         public int ControllerRow { get; }
     }
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
+
+    /// <summary>Tramo resaltado de un texto: inicio y largo.</summary>
+    public partial struct DisplayTextHighlightRange
+    {
+        public DisplayTextHighlightRange(int start, int length) { Start = start; Length = length; }
+        public int Start { get; }
+        public int Length { get; }
+    }
 }

@@ -295,4 +295,20 @@ namespace DevExpress.XtraEditors.Controls
         public bool IsSpinUp { get; }
     }
     public delegate void SpinEventHandler(object sender, SpinEventArgs e);
+
+    /// <summary>Identificadores de los textos de los editores que el programa traduce.</summary>
+    public enum StringId { ApplyButtonText, Cancel, CheckChecked, CheckedListBoxSelectAllItem, DataEmpty, DateEditClear, DateEditToday, FilterClauseAnyOf, FilterClauseBeginsWith, FilterClauseBetween, FilterClauseBetweenAnd, FilterClauseContains, FilterClauseDoesNotContain, FilterClauseDoesNotEqual, FilterClauseEndsWith, FilterClauseEquals, FilterClauseGreater, FilterClauseGreaterOrEqual, FilterClauseIsNotNull, FilterClauseIsNotNullOrEmpty, FilterClauseIsNull, FilterClauseIsNullOrEmpty, FilterClauseLess, FilterClauseLessOrEqual, FilterClauseLike, FilterClauseNoneOf, FilterClauseNotBetween, FilterClauseNotLike, FilterCriteriaToStringBinaryOperatorLike, FilterCriteriaToStringGroupOperatorAnd, FilterCriteriaToStringGroupOperatorOr, FilterCriteriaToStringUnaryOperatorIsNull, FilterCriteriaToStringUnaryOperatorNot, FilterEditorTabText, FilterEditorTabVisual, FilterEmptyEnter, FilterEmptyValue, FilterGroupAnd, FilterGroupNotAnd, FilterGroupNotOr, FilterGroupOr, FilterMenuClearAll, FilterMenuConditionAdd, FilterMenuGroupAdd, FilterMenuRowRemove, FilterToolTipNodeAction, FilterToolTipNodeAdd, FilterToolTipNodeRemove, ImagePopupEmpty, InvalidValueText, Loading, LoadingData, LookUpColumnDefaultName, LookUpEditDefaultNullText, LookUpEditValueIsNull, NavigatorAppendButtonHint, NavigatorEditButtonHint, NavigatorFirstButtonHint, NavigatorLastButtonHint, NavigatorNextButtonHint, NavigatorPreviousButtonHint, NavigatorRemoveButtonHint, NavigatorTextStringFormat, OK, PictureEditMenuCopy, PictureEditMenuCut, PictureEditMenuDelete, PictureEditMenuLoad, PictureEditMenuPaste, PictureEditMenuSave, PictureEditOpenFileError, PictureEditOpenFileErrorCaption, PictureEditOpenFileTitle, PictureEditSaveFileTitle, PopupEditFindButtonCaption, TabHeaderButtonClose, TabHeaderButtonNext, TabHeaderButtonPrev, TabHeaderSelectorButton, TextEditMenuCopy, TextEditMenuCut, TextEditMenuDelete, TextEditMenuPaste, TextEditMenuSelectAll, TextEditMenuUndo, XtraMessageBoxAbortButtonText, XtraMessageBoxCancelButtonText, XtraMessageBoxDoNotShowAgainCheckBoxText, XtraMessageBoxIgnoreButtonText, XtraMessageBoxNoButtonText, XtraMessageBoxOkButtonText, XtraMessageBoxRetryButtonText, XtraMessageBoxYesButtonText }
+
+    /// <summary>Textos de los editores; el programa pone el suyo en Active.</summary>
+    public partial class Localizer
+    {
+        public static Localizer Active { get; set; } = new Localizer();
+
+        /// <summary>Texto de un identificador: el del botón del cuadro de mensaje, o el nombre del identificador.</summary>
+        public virtual string GetLocalizedString(StringId id)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(id.ToString(), "^XtraMessageBox(\\w+)ButtonText$");
+            return m.Success ? "&" + m.Groups[1].Value : id.ToString();
+        }
+    }
 }

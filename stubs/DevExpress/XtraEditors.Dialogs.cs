@@ -28,7 +28,7 @@ namespace DevExpress.XtraEditors
             var botones = new Dictionary<DialogResult, SimpleButton>();
             foreach (var r in (args.Buttons ?? new[] { DialogResult.OK }).Reverse())
             {
-                var b = new SimpleButton { Text = r.ToString(), DialogResult = r, AutoSize = true };
+                var b = new SimpleButton { Text = TextoBoton(r), DialogResult = r, AutoSize = true };
                 botones[r] = b;
                 pie.Controls.Add(b);
             }
@@ -47,6 +47,22 @@ namespace DevExpress.XtraEditors
             }
             return args.Owner != null ? f.ShowDialog(args.Owner) : f.ShowDialog();
         }
+    }
+
+    public static partial class XtraMessageBox
+    {
+        /// <summary>Texto del botón de una respuesta, del localizador activo.</summary>
+        private static string TextoBoton(DialogResult r) => r switch
+        {
+            DialogResult.OK => Controls.Localizer.Active.GetLocalizedString(Controls.StringId.XtraMessageBoxOkButtonText),
+            DialogResult.Cancel => Controls.Localizer.Active.GetLocalizedString(Controls.StringId.XtraMessageBoxCancelButtonText),
+            DialogResult.Yes => Controls.Localizer.Active.GetLocalizedString(Controls.StringId.XtraMessageBoxYesButtonText),
+            DialogResult.No => Controls.Localizer.Active.GetLocalizedString(Controls.StringId.XtraMessageBoxNoButtonText),
+            DialogResult.Abort => Controls.Localizer.Active.GetLocalizedString(Controls.StringId.XtraMessageBoxAbortButtonText),
+            DialogResult.Retry => Controls.Localizer.Active.GetLocalizedString(Controls.StringId.XtraMessageBoxRetryButtonText),
+            DialogResult.Ignore => Controls.Localizer.Active.GetLocalizedString(Controls.StringId.XtraMessageBoxIgnoreButtonText),
+            _ => r.ToString()
+        };
     }
 
     /// <summary>Cierre automático del cuadro de mensaje.</summary>

@@ -261,8 +261,11 @@ namespace DevExpress.XtraEditors
         public Control GetPopupEditForm() => null;
     }
 
+    /// <summary>Base de los editores numéricos con giro.</summary>
+    public partial class BaseSpinEdit : ButtonEdit { }
+
     /// <summary>Editor numérico sobre un NumericUpDown: el valor es decimal.</summary>
-    public partial class SpinEdit : ButtonEdit
+    public partial class SpinEdit : BaseSpinEdit
     {
         public SpinEdit()
         {

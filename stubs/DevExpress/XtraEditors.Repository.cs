@@ -437,4 +437,11 @@ namespace DevExpress.XtraEditors.Repository
 
     /// <summary>Botón de limpiar de un SearchControl.</summary>
     public partial class ClearButton : EditorButton { public ClearButton() : base(ButtonPredefines.Clear) { } }
+
+    /// <summary>Ajustes del texto de varias líneas en ventana desplegable.</summary>
+    public partial class RepositoryItemMemoExEdit : RepositoryItemMemoEdit
+    {
+        public bool ShowIcon { get; set; } = true;
+        public Size PopupFormSize { get; set; }
+    }
 }

@@ -203,7 +203,14 @@ namespace DevExpress.XtraEditors
     /// <summary>Formulario base.</summary>
     public partial class XtraForm : Form
     {
-        public XtraForm() { Appearance = new AppearanceObject(this); }
+        public XtraForm()
+        {
+            Appearance = new AppearanceObject(this);
+            IconOptions = new ImageOptions(i => { if (i is Bitmap b) Icon = Icon.FromHandle(b.GetHicon()); });
+        }
+
+        /// <summary>Ícono de la ventana.</summary>
+        public ImageOptions IconOptions { get; }
 
         public AppearanceObject Appearance { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
