@@ -42,8 +42,14 @@ namespace DevExpress.Utils
     /// <summary>Alineación, ajuste y recorte del texto.</summary>
     public partial class TextOptions
     {
-        public HorzAlignment HAlignment { get; set; }
-        public VertAlignment VAlignment { get; set; }
+        private HorzAlignment _h;
+        private VertAlignment _v;
+
+        /// <summary>Se llama al cambiar la alineación.</summary>
+        internal Action Cambio;
+
+        public HorzAlignment HAlignment { get => _h; set { _h = value; Cambio?.Invoke(); } }
+        public VertAlignment VAlignment { get => _v; set { _v = value; Cambio?.Invoke(); } }
         public WordWrap WordWrap { get; set; }
         public Trimming Trimming { get; set; }
     }
@@ -51,12 +57,39 @@ namespace DevExpress.Utils
     /// <summary>Apariencia (colores, letra, texto); si pertenece a un control, le pasa colores y letra.</summary>
     public partial class AppearanceObject
     {
-        private readonly Control _dueno;
+        private Control _dueno;
         private Color _fore, _back, _border;
         private Font _font;
+        private int _delta;
 
-        public AppearanceObject() { }
-        public AppearanceObject(Control dueno) { _dueno = dueno; }
+        public AppearanceObject() { TextOptions.Cambio = Alinear; }
+        public AppearanceObject(Control dueno) : this() { _dueno = dueno; }
+
+        /// <summary>Pasa esta apariencia (la ya puesta y la que se ponga) a un control.</summary>
+        public void Enlazar(Control dueno)
+        {
+            _dueno = dueno;
+            if (!_fore.IsEmpty) dueno.ForeColor = _fore;
+            if (!_back.IsEmpty) dueno.BackColor = _back;
+            if (_font != null) dueno.Font = _font;
+            Alinear();
+        }
+
+        /// <summary>Lleva la alineación del texto a etiquetas, cajas y botones.</summary>
+        private void Alinear()
+        {
+            var h = TextOptions.HAlignment;
+            var v = TextOptions.VAlignment;
+            if (_dueno is TextBox t && h != HorzAlignment.Default)
+                t.TextAlign = h == HorzAlignment.Center ? HorizontalAlignment.Center : h == HorzAlignment.Far ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+            else if ((_dueno is Label || _dueno is ButtonBase) && (h != HorzAlignment.Default || v != VertAlignment.Default))
+            {
+                int col = h == HorzAlignment.Center ? 1 : h == HorzAlignment.Far ? 2 : 0;
+                int fila = v == VertAlignment.Center ? 1 : v == VertAlignment.Bottom ? 2 : v == VertAlignment.Top ? 0 : (_dueno is Label ? 0 : 1);
+                var a = (ContentAlignment)(1 << (fila * 4 + col));
+                if (_dueno is Label l) l.TextAlign = a; else ((ButtonBase)_dueno).TextAlign = a;
+            }
+        }
 
         public AppearanceOptions Options { get; } = new AppearanceOptions();
         public TextOptions TextOptions { get; } = new TextOptions();
@@ -70,7 +103,8 @@ namespace DevExpress.Utils
             set { _font = value; Options.UseFont = true; if (_dueno != null && value != null) _dueno.Font = value; }
         }
         public FontStyle FontStyleDelta { get => Font.Style; set => Font = new Font(Font, value); }
-        public int FontSizeDelta { get; set; }
+        /// <summary>Puntos que se suman al tamaño de la letra.</summary>
+        public int FontSizeDelta { get => _delta; set { var f = Font; Font = new Font(f.FontFamily, Math.Max(1f, f.Size - _delta + value), f.Style); _delta = value; } }
         public Image Image { get; set; }
         public System.Drawing.Drawing2D.LinearGradientMode GradientMode { get; set; }
 

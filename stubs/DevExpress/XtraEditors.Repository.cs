@@ -35,7 +35,7 @@ namespace DevExpress.XtraEditors.Repository
         internal void RaiseEditValueChanged(object editor) => EditValueChanged?.Invoke(editor, EventArgs.Empty);
 
         /// <summary>Avisa al editor dueño que un ajuste cambió.</summary>
-        protected void Cambio() => OwnerEdit?.AplicarPropiedades();
+        protected void Cambio() => OwnerEdit?.AplicarSinCapturar();
 
         /// <summary>Texto que mostraría el editor para un valor.</summary>
         public virtual string GetDisplayText(object editValue) =>

@@ -51,6 +51,8 @@ namespace DevExpress.XtraEditors
                 Interno.MouseUp += (s, e) => OnMouseUp(e);
                 Interno.PreviewKeyDown += (s, e) => OnPreviewKeyDown(e);
                 Controls.Add(Interno);
+                Appearance.Enlazar(Interno);
+                Properties.Appearance.Enlazar(Interno);
             }
             Size = new Size(100, 20);
         }
@@ -125,12 +127,21 @@ namespace DevExpress.XtraEditors
         private void MostrarValor()
         {
             if (_capturando) return;
+            bool antes = _pintando;
             _pintando = true;
-            try { PintarValor(); } finally { _pintando = false; }
+            try { PintarValor(); } finally { _pintando = antes; }
         }
 
         /// <summary>Lleva el valor actual al control nativo.</summary>
         protected virtual void PintarValor() { if (Interno != null) Interno.Text = TextoDe(_valor); }
+
+        /// <summary>Aplica las propiedades sin tomar como captura lo que cambie en el control nativo.</summary>
+        public void AplicarSinCapturar()
+        {
+            bool antes = _pintando;
+            _pintando = true;
+            try { AplicarPropiedades(); } finally { _pintando = antes; }
+        }
 
         /// <summary>Aplica al control nativo las propiedades que cambiaron.</summary>
         public virtual void AplicarPropiedades() { if (Interno != null) Interno.Enabled = Enabled; }
@@ -140,7 +151,7 @@ namespace DevExpress.XtraEditors
         public void Reset() => EditValue = null;
         public bool DoValidate() { var e = new CancelEventArgs(); OnValidating(e); if (!e.Cancel) OnValidated(EventArgs.Empty); return !e.Cancel; }
         public virtual void BeginInit() { }
-        public virtual void EndInit() => AplicarPropiedades();
+        public virtual void EndInit() => AplicarSinCapturar();
         public void RefreshEditValue() => MostrarValor();
     }
 
@@ -228,7 +239,7 @@ namespace DevExpress.XtraEditors
     /// <summary>Panel con borde al estilo DevExpress.</summary>
     public partial class PanelControl : Panel, ISupportInitialize
     {
-        public PanelControl() { Appearance = new AppearanceObject(this); }
+        public PanelControl() { Appearance = new AppearanceObject(this); base.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle; }
 
         public AppearanceObject Appearance { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
