@@ -40,7 +40,7 @@ namespace DevExpress.XtraEditors
             args.RaiseShowing(new XtraMessageShowingArgs(f, botones));
             if (args.AutoCloseOptions.Delay > 0)
             {
-                var t = new Timer { Interval = args.AutoCloseOptions.Delay };
+                var t = new System.Windows.Forms.Timer { Interval = args.AutoCloseOptions.Delay };
                 t.Tick += (s, e) => { t.Stop(); f.DialogResult = f.AcceptButton?.DialogResult ?? orden[0]; };
                 f.Shown += (s, e) => t.Start();
                 f.FormClosed += (s, e) => t.Dispose();
