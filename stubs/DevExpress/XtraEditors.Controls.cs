@@ -181,10 +181,11 @@ namespace DevExpress.XtraEditors.Controls
     }
     public partial class CheckedListBoxItemCollection : ItemCollectionBase<CheckedListBoxItem>
     {
-        public void Add(object value) => Add(new CheckedListBoxItem(value));
-        public void Add(object value, string description) => Add(new CheckedListBoxItem(value, description));
-        public void Add(object value, bool isChecked) => Add(new CheckedListBoxItem(value, isChecked));
-        public void Add(object value, string description, CheckState checkState, bool enabled) => Add(new CheckedListBoxItem(value, description, checkState, enabled));
+        /// <summary>Agrega el elemento, o uno nuevo con ese valor.</summary>
+        public void Add(object value) => base.Add(value as CheckedListBoxItem ?? new CheckedListBoxItem(value));
+        public void Add(object value, string description) => base.Add(new CheckedListBoxItem(value, description));
+        public void Add(object value, bool isChecked) => base.Add(new CheckedListBoxItem(value, isChecked));
+        public void Add(object value, string description, CheckState checkState, bool enabled) => base.Add(new CheckedListBoxItem(value, description, checkState, enabled));
         public CheckedListBoxItem this[object value] => this.FirstOrDefault(i => Equals(i.Value, value));
     }
 
