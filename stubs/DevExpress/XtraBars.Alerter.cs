@@ -56,5 +56,5 @@ namespace DevExpress.XtraBars.Alerter
 
     public delegate void AlertClickEventHandler(object sender, AlertClickEventArgs e);
 
-    public enum AlertFormShowingEffect { FadeIn, MoveHorizontal, MoveVertical, SlideHorizontal, SlideVertical }
+    public enum AlertFormShowingEffect {  }
 }

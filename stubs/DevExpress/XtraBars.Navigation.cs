@@ -94,5 +94,5 @@ namespace DevExpress.XtraBars.Navigation
 
     public enum ElementStyle { Group, Item }
 
-    public enum ScrollBarMode { Default, Auto, Touch, Hidden }
+    public enum ScrollBarMode { Touch }
 }

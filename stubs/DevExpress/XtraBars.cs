@@ -29,7 +29,6 @@ namespace DevExpress.XtraBars
         public Bar StatusBar { get; set; }
         public bool AllowCustomization { get; set; } = true;
         public bool AllowQuickCustomization { get; set; } = true;
-        public bool AllowShowToolbarsPopup { get; set; } = true;
         public object Images { get; set; }
         public bool AllowMoveBarOnToolbar { get; set; } = true;
         public void BeginUpdate() { }
@@ -53,9 +52,7 @@ namespace DevExpress.XtraBars
             {
                 b.Manager = this;
                 if (b.Tira.Parent == _form) continue;
-                b.Tira.Dock = b.DockStyle == BarDockStyle.Bottom ? DockStyle.Bottom
-                    : b.DockStyle == BarDockStyle.Left ? DockStyle.Left
-                    : b.DockStyle == BarDockStyle.Right ? DockStyle.Right : DockStyle.Top;
+                b.Tira.Dock = b.DockStyle == BarDockStyle.Bottom ? DockStyle.Bottom : DockStyle.Top;
                 _form.Controls.Add(b.Tira);
             }
         }
@@ -94,7 +91,6 @@ namespace DevExpress.XtraBars
         public BarCanDockStyle CanDockStyle { get; set; }
         public int DockCol { get; set; }
         public int DockRow { get; set; }
-        public Point FloatLocation { get; set; }
         public bool Visible { get => Tira.Visible; set => Tira.Visible = value; }
         public BarOptions OptionsBar { get; } = new BarOptions();
         BarItemLinkCollection _links;
@@ -105,11 +101,7 @@ namespace DevExpress.XtraBars
         /// <summary>Agrega el elemento al final de la barra.</summary>
         public BarItemLink AddItem(BarItem item) => ItemLinks.Add(item);
 
-        public void AddItems(BarItem[] items) { foreach (var i in items) AddItem(i); }
-
         public void RemoveLink(BarItemLink link) => ItemLinks.Remove(link);
-
-        public void ClearLinks() => ItemLinks.Clear();
 
     }
 
@@ -158,17 +150,9 @@ namespace DevExpress.XtraBars
     {
         public LinkPersistInfo(BarItem item) : this(item, false) { }
         public LinkPersistInfo(BarItem item, bool beginGroup) { Item = item; BeginGroup = beginGroup; }
-        public LinkPersistInfo(BarLinkUserDefines userDefine, BarItem item, string caption, bool beginGroup, bool visible, bool visibleWhenInactive, int width, Image glyph, BarItemPaintStyle paintStyle)
-        { Item = item; BeginGroup = beginGroup; PaintStyle = paintStyle; }
-        public LinkPersistInfo(BarLinkUserDefines userDefine, BarItem item, bool beginGroup, BarItemPaintStyle paintStyle)
-        { Item = item; BeginGroup = beginGroup; PaintStyle = paintStyle; }
         public BarItem Item { get; }
         public bool BeginGroup { get; }
-        public BarItemPaintStyle PaintStyle { get; }
     }
-
-    [System.Flags]
-    public enum BarLinkUserDefines { None = 0, Caption = 1, PaintStyle = 2, Glyph = 4, Width = 8 }
 
     /// <summary>Opciones de una barra.</summary>
     public partial class BarOptions
@@ -177,7 +161,6 @@ namespace DevExpress.XtraBars
         public bool MultiLine { get; set; }
         public bool DrawDragBorder { get; set; } = true;
         public bool AllowQuickCustomization { get; set; } = true;
-        public bool DrawSizeGrip { get; set; }
         public bool DrawBorder { get; set; } = true;
         public bool DisableCustomization { get; set; }
         public bool DisableClose { get; set; }
@@ -223,7 +206,6 @@ namespace DevExpress.XtraBars
         public int Id { get; set; }
         public object Tag { get; set; }
         public string Hint { get; set; }
-        public SuperToolTip SuperTip { get; set; }
         public BarItemPaintStyle PaintStyle { get; set; }
         public BarItemLinkAlignment Alignment { get; set; }
         public BarShortcut ItemShortcut { get; set; }
@@ -290,9 +272,6 @@ namespace DevExpress.XtraBars
     public partial class BarItemAppearances
     {
         public AppearanceObject Normal { get; } = new AppearanceObject();
-        public AppearanceObject Hovered { get; } = new AppearanceObject();
-        public AppearanceObject Pressed { get; } = new AppearanceObject();
-        public AppearanceObject Disabled { get; } = new AppearanceObject();
     }
 
     /// <summary>Imágenes de un elemento.</summary>
@@ -302,7 +281,6 @@ namespace DevExpress.XtraBars
         public Image LargeImage { get; set; }
         public DevExpress.Utils.Svg.SvgImage SvgImage { get; set; }
         public Size SvgImageSize { get; set; }
-        public int ImageIndex { get; set; } = -1;
         public bool AllowGlyphSkinning { get; set; }
     }
 
@@ -311,14 +289,10 @@ namespace DevExpress.XtraBars
     {
         public BarButtonItem() { }
         public BarButtonItem(BarManager manager, string caption) { Alta(manager); Caption = caption; }
-        public BarButtonItem(BarManager manager, string caption, int imageIndex) : this(manager, caption) { ImageOptions.ImageIndex = imageIndex; }
-        public BarButtonStyle ButtonStyle { get; set; }
         /// <summary>Texto del atajo que se muestra junto al título.</summary>
         public string ShortcutKeyDisplayString { get; set; }
         public bool Down { get; set; }
     }
-
-    public enum BarButtonStyle { Default, DropDown, Check, CheckDropDown }
 
     /// <summary>Casilla: alterna <see cref="Checked"/> al pulsarse.</summary>
     public partial class BarCheckItem : BarItem
@@ -434,8 +408,6 @@ namespace DevExpress.XtraBars
             return link;
         }
 
-        public void AddItems(BarItem[] items) { foreach (var i in items) AddItem(i); }
-        public void ClearLinks() => _links.Clear();
 
         public void ShowPopup(Point screenPoint)
         {
@@ -472,16 +444,15 @@ namespace DevExpress.XtraBars
         public Keys Key { get; }
     }
 
-    public enum BarDockStyle { None, Left, Top, Right, Bottom, Standalone }
+    public enum BarDockStyle { Top, Bottom, Standalone }
 
-    [System.Flags]
-    public enum BarCanDockStyle { None = 0, Floating = 1, Left = 2, Top = 4, Right = 8, Bottom = 16, Standalone = 32, All = 63 }
+    public enum BarCanDockStyle { Bottom }
 
-    public enum BarItemVisibility { Always, Never, OnlyInCustomizing, OnlyInRuntime }
+    public enum BarItemVisibility { Always, Never }
 
-    public enum BarItemPaintStyle { Standard, Caption, CaptionInMenu, CaptionGlyph }
+    public enum BarItemPaintStyle { Caption, CaptionInMenu, CaptionGlyph }
 
-    public enum BarItemLinkAlignment { Default, Left, Right }
+    public enum BarItemLinkAlignment { Default, Right }
 
     /// <summary>Contenedor que se abre como ventana emergente.</summary>
     public partial class PopupControlContainer : Panel

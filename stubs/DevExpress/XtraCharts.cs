@@ -22,14 +22,11 @@ namespace DevExpress.XtraCharts
         public Legend Legend { get; } = new Legend();
         public Series SeriesTemplate { get; } = new Series();
         public EmptyChartText EmptyChartText { get; } = new EmptyChartText();
-        public SmallChartText SmallChartText { get; } = new SmallChartText();
         object _datos;
         /// <summary>Datos enlazados; al cambiarlos se avisa con BoundDataChanged.</summary>
         public object DataSource { get => _datos; set { _datos = value; BoundDataChanged?.Invoke(this, System.EventArgs.Empty); } }
         public string SeriesDataMember { get; set; }
-        public bool CrosshairEnabled { get; set; }
         public DefaultBoolean ToolTipEnabled { get; set; }
-        public string PaletteName { get; set; }
         public BorderOptions BorderOptions { get; } = new BorderOptions();
         public event System.EventHandler BoundDataChanged;
 
@@ -76,7 +73,6 @@ namespace DevExpress.XtraCharts
         public void ShowPrintPreview() { }
         public void Print() { }
         public void RefreshData() { }
-        public void ClearCache() { }
         public void BeginInit() { }
         public void EndInit() { }
     }
@@ -96,7 +92,6 @@ namespace DevExpress.XtraCharts
         public Font Font { get; set; }
     }
 
-    public partial class SmallChartText : EmptyChartText { }
 
     public partial class SeriesCollection : Collection<Series>
     {
@@ -137,15 +132,10 @@ namespace DevExpress.XtraCharts
         {
             switch (viewType)
             {
-                case ViewType.Bar: View = new SideBySideBarSeriesView(); break;
                 case ViewType.Line: View = new LineSeriesView(); break;
                 case ViewType.Pie: View = new PieSeriesView(); break;
-                case ViewType.Doughnut: View = new DoughnutSeriesView(); break;
                 case ViewType.Area: View = new AreaSeriesView(); break;
-                case ViewType.Spline: View = new SplineSeriesView(); break;
-                case ViewType.Point: View = new PointSeriesView(); break;
-                case ViewType.StackedBar: View = new StackedBarSeriesView(); break;
-                default: View = new SideBySideBarSeriesView(); break;
+                default: View = new BarSeriesView(); break;
             }
         }
     }
@@ -159,10 +149,9 @@ namespace DevExpress.XtraCharts
     public partial class SeriesPoint
     {
         public SeriesPoint() { }
-        public SeriesPoint(object argument, params double[] values) { Argument = argument?.ToString(); ArgumentObject = argument; Values = values; }
+        public SeriesPoint(object argument, params double[] values) { Argument = argument?.ToString(); Values = values; }
         public SeriesPoint(System.DateTime argument, params double[] values) : this((object)argument, values) { }
         public string Argument { get; set; }
-        public object ArgumentObject { get; }
         public double[] Values { get; set; }
         public Color Color { get; set; }
         public object Tag { get; set; }
@@ -206,66 +195,37 @@ namespace DevExpress.XtraCharts
         public string AxisYName { get; set; }
     }
 
-    public partial class BarSeriesView : XYDiagramSeriesViewBase
-    {
-        public double BarWidth { get; set; } = 0.6;
-    }
-    public partial class SideBySideBarSeriesView : BarSeriesView { }
-    public partial class StackedBarSeriesView : BarSeriesView { }
+    public partial class BarSeriesView : XYDiagramSeriesViewBase { }
 
-    public partial class PointSeriesView : XYDiagramSeriesViewBase
-    {
-        public Marker PointMarkerOptions { get; } = new Marker();
-    }
-
-    public partial class LineSeriesView : PointSeriesView
+    public partial class LineSeriesView : XYDiagramSeriesViewBase
     {
         public LineStyle LineStyle { get; } = new LineStyle();
-        public DefaultBoolean MarkerVisibility { get; set; }
-        public Marker LineMarkerOptions { get; } = new Marker();
-    }
-    public partial class SplineSeriesView : LineSeriesView { }
-    public partial class AreaSeriesView : XYDiagramSeriesViewBase
-    {
-        public byte Transparency { get; set; }
     }
 
-    public partial class Marker
-    {
-        public int Size { get; set; }
-        public MarkerKind Kind { get; set; }
-        public Color Color { get; set; }
-    }
-
-    public enum MarkerKind { Square, Diamond, Triangle, InvertedTriangle, Circle, Plus, Cross, Star, Pentagon, Hexagon }
+    public partial class AreaSeriesView : XYDiagramSeriesViewBase { }
 
     /// <summary>Vista circular.</summary>
     public partial class PieSeriesView : SeriesViewBase
     {
         public PieExplodeMode ExplodeMode { get; set; }
         public List<SeriesPoint> ExplodedPoints { get; } = new List<SeriesPoint>();
-        public int ExplodedDistancePercentage { get; set; }
-    }
-    public partial class DoughnutSeriesView : PieSeriesView
-    {
-        public int HoleRadiusPercent { get; set; } = 60;
     }
 
-    public enum PieExplodeMode { None, All, MinValue, MaxValue, UseFilters, UsePoints, Others }
+    public enum PieExplodeMode { None, UsePoints }
 
-    public enum ViewType { Bar, StackedBar, FullStackedBar, SideBySideStackedBar, Point, Line, StepLine, Spline, Area, StackedArea, Pie, Doughnut, Bubble }
+    public enum ViewType { Bar, Line, Area, Pie }
 
-    public enum ScaleType { Auto, Qualitative, Numerical, DateTime, TimeSpan }
+    public enum ScaleType { Auto, Qualitative, Numerical, DateTime }
 
-    public enum DashStyle { Empty, Solid, Dash, Dot, DashDot, DashDotDot }
+    public enum DashStyle { Solid, Dash }
 
-    public enum DateTimeMeasureUnit { Millisecond, Second, Minute, Hour, Day, Week, Month, Quarter, Year }
+    public enum DateTimeMeasureUnit { Day }
 
-    public enum NumericFormat { General, Scientific, FixedPoint, Currency, Percent, Number }
+    public enum NumericFormat { General, Currency, Percent }
 
-    public enum AxisAlignment { Near, Far, Zero }
+    public enum AxisAlignment { Near, Far }
 
-    public enum ChartTitleDockStyle { Top, Bottom, Left, Right }
+    public enum ChartTitleDockStyle { Top }
 
     /// <summary>Título de la gráfica.</summary>
     public partial class ChartTitle
@@ -285,17 +245,11 @@ namespace DevExpress.XtraCharts
     {
         public string Name { get; set; }
         public DefaultBoolean Visibility { get; set; }
-        public LegendAlignmentHorizontal AlignmentHorizontal { get; set; }
-        public LegendAlignmentVertical AlignmentVertical { get; set; }
-        public LegendDirection Direction { get; set; }
         public Font Font { get; set; }
         public Color TextColor { get; set; }
         public Color BackColor { get; set; }
     }
 
-    public enum LegendAlignmentHorizontal { LeftOutside, Left, Center, Right, RightOutside }
-    public enum LegendAlignmentVertical { TopOutside, Top, Center, Bottom, BottomOutside }
-    public enum LegendDirection { TopToBottom, BottomToTop, LeftToRight, RightToLeft }
 
     /// <summary>Diagrama de la gráfica.</summary>
     public partial class Diagram { }
@@ -307,9 +261,6 @@ namespace DevExpress.XtraCharts
         public AxisX AxisX { get; } = new AxisX();
         public AxisY AxisY { get; } = new AxisY();
         public Collection<SecondaryAxisY> SecondaryAxesY { get; } = new Collection<SecondaryAxisY>();
-        public bool Rotated { get; set; }
-        public bool EnableAxisXScrolling { get; set; }
-        public bool EnableAxisXZooming { get; set; }
     }
 
     /// <summary>Eje.</summary>
@@ -320,7 +271,6 @@ namespace DevExpress.XtraCharts
         public DateTimeScaleOptions DateTimeScaleOptions { get; } = new DateTimeScaleOptions();
         public NumericOptions NumericOptions { get; } = new NumericOptions();
         public WholeAxisRange WholeRange { get; } = new WholeAxisRange();
-        public VisualAxisRange VisualRange { get; } = new VisualAxisRange();
         public GridLines GridLines { get; } = new GridLines();
         public Tickmarks Tickmarks { get; } = new Tickmarks();
         public Collection<ConstantLine> ConstantLines { get; } = new Collection<ConstantLine>();
@@ -328,7 +278,6 @@ namespace DevExpress.XtraCharts
         public DefaultBoolean Visibility { get; set; }
         public bool Visible { get; set; } = true;
         public Color Color { get; set; }
-        public bool Interlaced { get; set; }
         public bool Reverse { get; set; }
     }
 
@@ -391,7 +340,6 @@ namespace DevExpress.XtraCharts
         public void SetMinMaxValues(object min, object max) { MinValue = min; MaxValue = max; Auto = false; }
     }
     public partial class WholeAxisRange : AxisRange { }
-    public partial class VisualAxisRange : AxisRange { }
 
     public partial class GridLines
     {
@@ -427,10 +375,7 @@ namespace DevExpress.XtraCharts
         public Color TextColor { get; set; }
         public Font Font { get; set; }
         public bool Visible { get; set; } = true;
-        public ConstantLineTitleAlignment Alignment { get; set; }
     }
-
-    public enum ConstantLineTitleAlignment { Near, Far, Center }
 
     public partial class LineStyle
     {

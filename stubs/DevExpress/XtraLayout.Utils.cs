@@ -3,9 +3,8 @@ namespace DevExpress.XtraLayout.Utils
 {
     public enum LayoutVisibility { Always, Never, OnlyInCustomization, OnlyInRuntime }
 
-    public enum InsertType { Left, Right, Top, Bottom }
-
-    public enum LayoutMode { Regular, Flow, Table }
+    /// <summary>Dónde va un elemento movido: después del de referencia.</summary>
+    public enum InsertType { Right, Bottom }
 
     /// <summary>Márgenes de un elemento del layout.</summary>
     public partial struct Padding

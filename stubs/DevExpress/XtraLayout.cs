@@ -25,10 +25,7 @@ namespace DevExpress.XtraLayout
             set { _root = value; if (value != null) value.Owner = this; Acomodar(); }
         }
 
-        public OptionsView OptionsView { get; } = new OptionsView();
-        public OptionsCustomizationForm OptionsCustomizationForm { get; } = new OptionsCustomizationForm();
         public bool AllowCustomization { get; set; } = true;
-        public Collection<BaseLayoutItem> HiddenItems { get; } = new Collection<BaseLayoutItem>();
 
         public LayoutControlItem AddItem(string text, Control control) => Root.AddItem(text, control);
 
@@ -62,18 +59,6 @@ namespace DevExpress.XtraLayout
         }
     }
 
-    /// <summary>Opciones de vista del layout.</summary>
-    public partial class OptionsView
-    {
-        public bool UseDefaultDragAndDropRendering { get; set; } = true;
-        public bool AlwaysScrollActiveControlIntoView { get; set; } = true;
-    }
-
-    public partial class OptionsCustomizationForm
-    {
-        public bool ShowPropertyGrid { get; set; }
-    }
-
     /// <summary>Elemento del layout: posición, tamaño, texto y visibilidad.</summary>
     public partial class BaseLayoutItem : Component
     {
@@ -97,7 +82,6 @@ namespace DevExpress.XtraLayout
         public LayoutControlGroup Parent { get; internal set; }
         public LayoutControl Owner { get; internal set; }
         public object Tag { get; set; }
-        public AppearanceObject AppearanceItemCaption { get; } = new AppearanceObject();
         public bool AllowHotTrack { get; set; } = true;
 
         public virtual string Text { get => _text; set { _text = value; Owner?.Acomodar(); } }
@@ -119,7 +103,7 @@ namespace DevExpress.XtraLayout
             if (grupo == null) return;
             Parent?.Items.Remove(this);
             int i = grupo.Items.IndexOf(baseItem);
-            grupo.Items.Insert(insertType == InsertType.Top || insertType == InsertType.Left ? i : i + 1, this);
+            grupo.Items.Insert(i + 1, this);
             Size = Size.Empty; Location = Point.Empty;
             grupo.Owner?.Acomodar();
         }
@@ -142,8 +126,6 @@ namespace DevExpress.XtraLayout
             get => _control;
             set { _control = value; AlCambiarVisibilidad(); Owner?.Acomodar(); }
         }
-
-        public string ControlName => _control?.Name;
 
         internal override void AlCambiarVisibilidad()
         {
@@ -194,10 +176,6 @@ namespace DevExpress.XtraLayout
         public LayoutGroupItemCollection Items { get; }
         public bool GroupBordersVisible { get; set; } = true;
         public DefaultBoolean EnableIndentsWithoutBorders { get; set; }
-        public bool ExpandButtonVisible { get; set; }
-        public bool Expanded { get; set; } = true;
-        public LayoutMode LayoutMode { get; set; }
-        public AppearanceObject AppearanceGroup { get; } = new AppearanceObject();
 
         internal new LayoutControl Owner
         {
@@ -276,5 +254,5 @@ namespace DevExpress.XtraLayout
         }
     }
 
-    public enum SizeConstraintsType { Default, SupportHorzAlignment, Custom }
+    public enum SizeConstraintsType { Default, Custom }
 }

@@ -20,5 +20,5 @@ namespace DevExpress.XtraPrinting.BarCode
         public Code128Charset CharacterSet { get; set; }
     }
 
-    public enum Code128Charset { CharsetA, CharsetB, CharsetC, CharsetAuto }
+    public enum Code128Charset { CharsetAuto }
 }

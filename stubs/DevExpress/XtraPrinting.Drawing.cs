@@ -12,5 +12,5 @@ namespace DevExpress.XtraPrinting.Drawing
         public Image Image => DXImage?.Image;
     }
 
-    public enum ImageViewMode { Clip, Stretch, Zoom }
+    public enum ImageViewMode { Clip, Zoom }
 }

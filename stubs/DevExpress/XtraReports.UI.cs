@@ -54,14 +54,11 @@ namespace DevExpress.XtraReports.UI
 
         public void CreateDocument() { }
         public void CreateDocument(bool buildPagesInBackground) { }
-        public void ShowPreview() { }
         public void ShowPreviewDialog() { }
         public void Print() { }
         public void Print(string printerName) { }
         public void ExportToPdf(string path) { File.WriteAllBytes(path, new byte[0]); }
         public void ExportToPdf(Stream stream) { }
-        public void ExportToPdf(string path, PdfExportOptions options) { ExportToPdf(path); }
-        public void ExportToPdf(Stream stream, PdfExportOptions options) { }
         public void ExportToXlsx(string path) { File.WriteAllBytes(path, new byte[0]); }
         public void ExportToXlsx(Stream stream) { }
         public void ExportToText(Stream stream, TextExportOptions options) { }
@@ -107,7 +104,6 @@ namespace DevExpress.XtraReports.UI
     {
         public ReportDesignTool(XtraReport report) { Report = report; }
         public XtraReport Report { get; }
-        public void ShowDesignerDialog() { }
         public void ShowRibbonDesignerDialog() { }
         public void Dispose() { }
     }
@@ -124,7 +120,6 @@ namespace DevExpress.XtraReports.UI
         public Color BorderColor { get; set; }
         public BorderSide Borders { get; set; }
         public float BorderWidth { get; set; }
-        public BorderDashStyle BorderDashStyle { get; set; }
         public PaddingInfo Padding { get; set; }
         public TextAlignment TextAlignment { get; set; }
         public bool Visible { get; set; } = true;
@@ -136,16 +131,13 @@ namespace DevExpress.XtraReports.UI
         public string TextFormatString { get; set; }
         public TextFitMode TextFitMode { get; set; }
         public AnchorStyles Anchor { get; set; }
-        public AnchorStyles AnchorVertical { get; set; }
         public int TabIndex { get; set; }
         public object Tag { get; set; }
         public float Dpi { get; set; } = 100f;
-        public string StyleName { get; set; }
         public XRControl Parent { get; internal set; }
         public XRControlCollection Controls { get; }
         public ExpressionBindingCollection ExpressionBindings { get; } = new ExpressionBindingCollection();
         public XRBindingCollection DataBindings { get; } = new XRBindingCollection();
-        public StylePriority StylePriority { get; } = new StylePriority();
         public PointFloat LocationFloat { get; set; } = new PointFloat(0f, 0f);
         public PointF LocationF { get => new PointF(LocationFloat.X, LocationFloat.Y); set => LocationFloat = new PointFloat(value.X, value.Y); }
         public SizeF SizeF { get; set; }
@@ -153,38 +145,12 @@ namespace DevExpress.XtraReports.UI
         public float WidthF { get => SizeF.Width; set => SizeF = new SizeF(value, SizeF.Height); }
         public float LeftF { get => LocationFloat.X; set => LocationFloat = new PointFloat(value, LocationFloat.Y); }
         public float TopF { get => LocationFloat.Y; set => LocationFloat = new PointFloat(LocationFloat.X, value); }
-        public float RightF => LeftF + WidthF;
         public float BottomF => TopF + HeightF;
         public RectangleF BoundsF { get => new RectangleF(LeftF, TopF, WidthF, HeightF); set { LocationFloat = new PointFloat(value.X, value.Y); SizeF = value.Size; } }
         public Band Band { get { var p = this; while (p != null && !(p is Band)) p = p.Parent; return p as Band; } }
         public XtraReport Report { get { var p = Parent; while (p != null && !(p is XtraReport)) p = p.Parent; return p as XtraReport; } }
         public void SendToBack() { var c = Parent?.Controls; if (c == null) return; c.Remove(this); c.Insert(0, this); }
-        public XtraReport RootReport { get { var p = this; while (p.Parent != null) p = p.Parent; return p as XtraReport; } }
-
         public event System.Drawing.Printing.PrintEventHandler BeforePrint;
-        public event System.EventHandler<PrintOnPageEventArgs> PrintOnPage;
-        public event System.EventHandler AfterPrint;
-    }
-
-    public partial class PrintOnPageEventArgs : System.EventArgs
-    {
-        public int PageIndex { get; set; }
-        public int PageCount { get; set; }
-        public bool Cancel { get; set; }
-    }
-
-    /// <summary>Qué propiedades del control mandan sobre el estilo.</summary>
-    public partial class StylePriority
-    {
-        public bool UseFont { get; set; } = true;
-        public bool UseTextAlignment { get; set; } = true;
-        public bool UseBorders { get; set; } = true;
-        public bool UseBorderColor { get; set; } = true;
-        public bool UseBorderWidth { get; set; } = true;
-        public bool UseBackColor { get; set; } = true;
-        public bool UseForeColor { get; set; } = true;
-        public bool UsePadding { get; set; } = true;
-        public bool UseBorderDashStyle { get; set; } = true;
     }
 
     /// <summary>Controles hijos de un control de informe.</summary>
@@ -272,35 +238,33 @@ namespace DevExpress.XtraReports.UI
 
     public partial class DetailBand : Band
     {
-        public bool KeepTogetherWithDetailReports { get; set; }
         public MultiColumn MultiColumn { get; } = new MultiColumn();
         public string EvenStyleName { get; set; }
-        public string OddStyleName { get; set; }
-        public XRGroupSortingCollection SortFields { get; } = new XRGroupSortingCollection();
     }
     public partial class SubBand : Band { }
     public partial class TopMarginBand : Band { }
     public partial class BottomMarginBand : Band { }
     public partial class ReportHeaderBand : Band { }
-    public partial class ReportFooterBand : Band { public bool PrintAtBottom { get; set; } }
+    public partial class ReportFooterBand : Band { }
     public partial class PageHeaderBand : Band { public PrintOnPages PrintOn { get; set; } }
     public partial class PageFooterBand : Band { public PrintOnPages PrintOn { get; set; } }
 
     [System.Flags]
-    public enum PrintOnPages { AllPages = 0, NotWithReportHeader = 1, NotWithReportFooter = 2, NotOnFirstPage = 4, NotOnLastPage = 8 }
+    public enum PrintOnPages { AllPages = 0, NotOnFirstPage = 4 }
 
     /// <summary>Varias columnas en la banda de detalle.</summary>
     public partial class MultiColumn
     {
         public MultiColumnMode Mode { get; set; }
         public int ColumnCount { get; set; } = 1;
-        public float ColumnWidth { get; set; }
         public float ColumnSpacing { get; set; }
-        public ColumnDirection Layout { get; set; }
+        public ColumnLayout Layout { get; set; }
     }
 
-    public enum MultiColumnMode { None, UseColumnCount, UseColumnWidth }
-    public enum ColumnDirection { DownThenAcross, AcrossThenDown }
+    public enum ColumnLayout { DownThenAcross, AcrossThenDown }
+
+    public enum MultiColumnMode { None, UseColumnCount }
+
     public partial class GroupHeaderBand : Band
     {
         public GroupFieldCollection GroupFields { get; } = new GroupFieldCollection();
@@ -310,9 +274,7 @@ namespace DevExpress.XtraReports.UI
     }
     public partial class GroupFooterBand : Band
     {
-        public GroupFooterUnion GroupUnion { get; set; }
         public int Level { get; set; }
-        public bool PrintAtBottom { get; set; }
     }
     /// <summary>Informe de detalle anidado.</summary>
     public partial class DetailReportBand : Band
@@ -323,8 +285,7 @@ namespace DevExpress.XtraReports.UI
         public int Level { get; set; }
     }
 
-    public enum GroupUnion { None, WholePage, WithFirstDetail }
-    public enum GroupFooterUnion { None, WithLastDetail }
+    public enum GroupUnion { None, WithFirstDetail }
 
     /// <summary>Campo de agrupación u orden.</summary>
     public partial class GroupField
@@ -339,11 +300,10 @@ namespace DevExpress.XtraReports.UI
     {
         public void AddRange(GroupField[] items) { foreach (var i in items) Add(i); }
     }
-    public partial class XRGroupSortingCollection : GroupFieldCollection { }
 
-    public enum XRColumnSortOrder { None, Ascending, Descending }
+    public enum XRColumnSortOrder { None, Ascending }
 
-    public enum TextFitMode { None, GrowOnly, ShrinkOnly, ShrinkAndGrow }
+    public enum TextFitMode { None, ShrinkOnly }
 
     public enum ReportUnit { HundredthsOfAnInch, TenthsOfAMillimeter, Pixels }
 
@@ -351,17 +311,6 @@ namespace DevExpress.XtraReports.UI
     public partial class XRLabel : XRControl
     {
         public XRSummary Summary { get; set; } = new XRSummary();
-        public string NullValueText { get; set; }
-        public bool AutoWidth { get; set; }
-        public XRTextAngle Angle { get; set; }
-    }
-
-    public partial struct XRTextAngle
-    {
-        readonly float _v;
-        public XRTextAngle(float v) { _v = v; }
-        public static implicit operator XRTextAngle(float v) => new XRTextAngle(v);
-        public static implicit operator float(XRTextAngle a) => a._v;
     }
 
     /// <summary>Resumen calculado por una etiqueta.</summary>
@@ -373,8 +322,8 @@ namespace DevExpress.XtraReports.UI
         public string FormatString { get; set; }
     }
 
-    public enum SummaryRunning { None, Group, Page, Report }
-    public enum SummaryFunc { Sum, Avg, Count, Min, Max, Median, Var, VarP, StdDev, StdDevP, DCount, DSum, DAvg, DVar, DVarP, DStdDev, DStdDevP, RecordNumber, Percentage, Custom, RunningSum }
+    public enum SummaryRunning { None, Group }
+    public enum SummaryFunc { Sum }
 
     public partial class XRPanel : XRControl { }
 
@@ -389,7 +338,6 @@ namespace DevExpress.XtraReports.UI
     {
         public PageInfo PageInfo { get; set; }
         public string Format { get => TextFormatString; set => TextFormatString = value; }
-        public int StartPageNumber { get; set; } = 1;
         public Band RunningBand { get; set; }
     }
 
@@ -403,7 +351,7 @@ namespace DevExpress.XtraReports.UI
         public string ImageUrl { get; set; }
     }
 
-    public enum ImageAlignment { Default, TopLeft, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
+    public enum ImageAlignment { Default, MiddleLeft, MiddleCenter }
 
     /// <summary>Código de barras.</summary>
     public partial class XRBarCode : XRControl
@@ -429,8 +377,6 @@ namespace DevExpress.XtraReports.UI
         readonly XRTable _owner;
         public XRTableRowCollection(XRTable owner) { _owner = owner; }
         public XRTableRow this[int index] => (XRTableRow)List[index];
-        public XRTableRow FirstRow => Count > 0 ? this[0] : null;
-        public XRTableRow LastRow => Count > 0 ? this[Count - 1] : null;
         public int Add(XRTableRow r) { r.Parent = _owner; _owner.Controls.Add(r); return List.Add(r); }
         public void AddRange(XRTableRow[] rows) { foreach (var r in rows) Add(r); }
         public void Remove(XRTableRow r) { List.Remove(r); _owner.Controls.Remove(r); }
@@ -460,7 +406,6 @@ namespace DevExpress.XtraReports.UI
     {
         public double Weight { get; set; } = 1d;
         public XRTableRow Row => Parent as XRTableRow;
-        public int RowSpan { get; set; } = 1;
     }
 
     /// <summary>Estilo con nombre.</summary>

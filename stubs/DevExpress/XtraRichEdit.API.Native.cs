@@ -48,7 +48,7 @@ namespace DevExpress.XtraRichEdit.API.Native
             var sb = new StringBuilder();
             foreach (var fila in Filas(options.DataSource))
             {
-                if (sb.Length > 0) sb.Append(options.MergeMode == MergeMode.NewParagraph ? "\r\n" : "\r\n\f");
+                if (sb.Length > 0) sb.Append("\r\n\f");
                 string t = Text;
                 foreach (var campo in Fields.Nombres) t = t.Replace("«" + campo + "»", System.Convert.ToString(fila(campo)));
                 sb.Append(t);
@@ -131,7 +131,7 @@ namespace DevExpress.XtraRichEdit.API.Native
         public MergeMode MergeMode { get; set; }
     }
 
-    public enum MergeMode { NewParagraph, NewSection, JoinTables }
+    public enum MergeMode { NewSection }
 
     /// <summary>Hipervínculo del documento.</summary>
     public partial class Hyperlink

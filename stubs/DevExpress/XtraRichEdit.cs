@@ -68,11 +68,11 @@ namespace DevExpress.XtraRichEdit
         public bool ViewMergedData { get; set; }
     }
 
-    public enum RichEditViewType { Simple, Draft, PrintLayout }
+    public enum RichEditViewType { Simple }
 
-    public enum RichEditRulerVisibility { Auto, Visible, Hidden }
+    public enum RichEditRulerVisibility { Auto, Hidden }
 
-    public enum DocumentFormat { Undefined, PlainText, Rtf, Html, OpenXml, Mht, WordML, OpenDocument, Doc }
+    public enum DocumentFormat { Rtf, OpenXml }
 
     /// <summary>Clic en un hipervínculo.</summary>
     public partial class HyperlinkClickEventArgs : System.EventArgs
