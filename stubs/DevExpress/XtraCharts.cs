@@ -221,6 +221,8 @@ namespace DevExpress.XtraCharts
 
     public enum DateTimeMeasureUnit { Day }
 
+    public enum DateTimeGridAlignment { Day }
+
     public enum NumericFormat { General, Currency, Percent }
 
     public enum AxisAlignment { Near, Far }
@@ -321,7 +323,7 @@ namespace DevExpress.XtraCharts
     public partial class DateTimeScaleOptions
     {
         public DateTimeMeasureUnit MeasureUnit { get; set; }
-        public DateTimeMeasureUnit GridAlignment { get; set; }
+        public DateTimeGridAlignment GridAlignment { get; set; }
     }
 
     public partial class NumericOptions

@@ -52,6 +52,9 @@ namespace DevExpress.XtraReports.UI
             if (c is Band b) foreach (Band s in b.SubBands) { yield return s; foreach (var n in Recorrer(s)) yield return n; }
         }
 
+        /// <summary>Valor del renglón en curso al imprimir; sin documento generado no hay renglón.</summary>
+        public object GetCurrentColumnValue(string fieldName) => null;
+
         public void CreateDocument() { }
         public void CreateDocument(bool buildPagesInBackground) { }
         public void ShowPreviewDialog() { }
@@ -151,6 +154,20 @@ namespace DevExpress.XtraReports.UI
         public XtraReport Report { get { var p = Parent; while (p != null && !(p is XtraReport)) p = p.Parent; return p as XtraReport; } }
         public void SendToBack() { var c = Parent?.Controls; if (c == null) return; c.Remove(this); c.Insert(0, this); }
         public event System.Drawing.Printing.PrintEventHandler BeforePrint;
+
+        /// <summary>Busca un control hijo por nombre (en toda la rama si <paramref name="recursive"/>).</summary>
+        public XRControl FindControl(string name, bool recursive)
+        {
+            foreach (XRControl c in Controls)
+            {
+                if (c.Name == name) return c;
+                var h = recursive ? c.FindControl(name, true) : null;
+                if (h != null) return h;
+            }
+            if (recursive && this is XtraReport r)
+                foreach (Band b in r.Bands) { if (b.Name == name) return b; var h = b.FindControl(name, true); if (h != null) return h; }
+            return null;
+        }
     }
 
     /// <summary>Controles hijos de un control de informe.</summary>
