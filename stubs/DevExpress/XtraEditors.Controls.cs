@@ -186,6 +186,8 @@ namespace DevExpress.XtraEditors.Controls
         public void Add(object value, string description) => base.Add(new CheckedListBoxItem(value, description));
         public void Add(object value, bool isChecked) => base.Add(new CheckedListBoxItem(value, isChecked));
         public void Add(object value, string description, CheckState checkState, bool enabled) => base.Add(new CheckedListBoxItem(value, description, checkState, enabled));
+        public new CheckedListBoxItem this[int index] { get => base[index]; set => base[index] = value; }
+        /// <summary>Elemento con ese valor.</summary>
         public CheckedListBoxItem this[object value] => this.FirstOrDefault(i => Equals(i.Value, value));
     }
 
