@@ -210,8 +210,7 @@ public class FiscalTests
             "601 - General de Ley", "G03 - Gastos en general", "x@y", "64000"));
 
         // El RFC se normaliza a ABC010101AB1 y pasa; el régimen de capital y el correo solo avisan.
-        Assert.Equal(new[] { ReceptorFactura.Campo.Nombre, ReceptorFactura.Campo.CodigoPostal, ReceptorFactura.Campo.Correo },
-            h.Select(x => x.Campo));
+        Assert.Equal("Nombre,CodigoPostal,Correo", string.Join(",", h.Select(x => x.Campo)));
         Assert.Equal(ReceptorFactura.Campo.CodigoPostal, h.Single(x => x.Bloquea).Campo); // 4 dígitos
     }
 
