@@ -131,6 +131,20 @@ public class FiscalTests
         Assert.Equal(0.02m, seis.TotalTraslados); // 0.008 * 3 = 0.024 -> 0.02 al sumar
     }
 
+    [Fact]
+    public void CfdiAgregacion_ProrrateaImpuestosDeLaFacturaAlPagoParcial()
+    {
+        // Se paga la mitad de 316.40: factor 0.5 sobre las bases de la factura.
+        var imp = CfdiAgregacion.ProrratearImpuestosFactura(Xml(Factura()), 158.20m, 316.40m);
+
+        var iva = imp.Single(i => i.Tipo == "Traslado" && i.Impuesto == "002");
+        Assert.Equal(145m, iva.Base);     // 290 * 0.5
+        Assert.Equal(23.20m, iva.Importe); // 145 * 0.16
+        var isr = imp.Single(i => i.Tipo == "Retencion" && i.Impuesto == "001");
+        Assert.Equal(10m, isr.Importe);   // 200 * 0.5 * 0.10
+        Assert.Empty(CfdiAgregacion.ProrratearImpuestosFactura(Xml(Factura()), 0m, 316.40m));
+    }
+
     // Job #22: Payroll CFDI (nómina 1.2) XML and stamping decisions
     [Fact]
     public void TotalesPercepcionesNomina_SueldosSeparacionYGravadoExento()
