@@ -1,4 +1,3 @@
-using IxriZo.Core.Cfdi;
 
 namespace IxriZo.Core.Contabilidad;
 
@@ -262,6 +261,8 @@ public static class PolizaAnulacionPlan
     }
 }
 
+// Segunda copia de PlanAnulacion: la completa está en PolizaAnulacion.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
 /// Resultado del cálculo. Puro: la base de datos y el reloj se resuelven afuera.
 public sealed record PlanAnulacion(
     IReadOnlyList<PartidaIngreso> Partidas,
@@ -271,3 +272,4 @@ public sealed record PlanAnulacion(
     decimal Abonos,
     bool FechaAjustada,
     string Justificacion);
+#endif
