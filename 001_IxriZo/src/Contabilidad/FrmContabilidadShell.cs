@@ -26,7 +26,7 @@ namespace IxriZo.Contabilidad
         protected override string GrupoMenu => "Contabilidad";
 
         protected override string NamespaceFormularios
-            => "IxriZo.Contabilidad";
+            => "IxriZo";
 
         protected override string VersionMigracion => "1.9.316";
 
