@@ -408,6 +408,7 @@ namespace IxriZo
             string TransactionId,
             OrigenCobroRecarga Origen);
 
+#if false // CapturaFranjaEnCurso está completa en FrmDocumentoVentaBase.4.cs
         private sealed class CapturaFranjaEnCurso
         {
             public Articulo Articulo;
@@ -429,6 +430,7 @@ namespace IxriZo
             public long EnfocadoEn = -1L;
             public string TextoAlEnfocar = string.Empty;
         }
+#endif
 
         private readonly partial struct SaleTotals : IEquatable<SaleTotals>
         {
