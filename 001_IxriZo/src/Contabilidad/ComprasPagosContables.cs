@@ -106,7 +106,7 @@ public static class ComprasPagosContables
 				{
 					// El documento YA tiene su póliza vigente: se ve y no se emite.
 					renglones.Add(new RenglonLote(docRef, c.IdCompra, c.Folio,
-						c.Fecha, c.TotalEncabezado, ResultadoRenglon.Ya,
+						c.Fecha, c.TotalEncabezado, ResultadoRenglon.YaEstaba,
 						$"Ya contabilizada (póliza #{idPoliza}).",
 						idPoliza));
 					continue;
@@ -118,8 +118,8 @@ public static class ComprasPagosContables
 					// por el motivo que trae.
 					renglones.Add(new RenglonLote(docRef, c.IdCompra, c.Folio,
 						c.Fecha, c.TotalEncabezado,
-						c.Cancelada ? ResultadoRenglon.Omitida
-							: ResultadoRenglon.Fallo,
+						c.Cancelada ? ResultadoRenglon.Omitido
+							: ResultadoRenglon.Fallido,
 						c.Cancelada ? "Cancelada antes de contabilizarse: no hay nada que asentar."
 									: cp.Plan.Motivo));
 					continue;
@@ -136,7 +136,7 @@ public static class ComprasPagosContables
 				{
 					// Sin razón social resuelta no se asienta la compra.
 					renglones.Add(new RenglonLote(docRef, c.IdCompra, c.Folio,
-						c.Fecha, c.TotalEncabezado, ResultadoRenglon.Fallo,
+						c.Fecha, c.TotalEncabezado, ResultadoRenglon.Fallido,
 						resolverRazon.Error));
 					continue;
 				}
@@ -146,7 +146,7 @@ public static class ComprasPagosContables
 					// Simulación: se planea sin escribir y, si la compra deja
 					// IVA pendiente, se guarda para el pago del mismo lote.
 					renglones.Add(new RenglonLote(docRef, c.IdCompra, c.Folio,
-						c.Fecha, c.TotalEncabezado, ResultadoRenglon.Pendiente,
+						c.Fecha, c.TotalEncabezado, ResultadoRenglon.PorContabilizar,
 						"Se asienta: inventario e IVA contra Proveedores."));
 
 					// Only a purchase with a positive "IVA pendiente de acreditar" charge leaves a
@@ -166,12 +166,12 @@ public static class ComprasPagosContables
 						? new RenglonLote(docRef, c.IdCompra, c.Folio,
 							c.Fecha, c.TotalEncabezado,
 							PolizaLibro.YaEstaba(aviso2)
-								? ResultadoRenglon.Ya : ResultadoRenglon.Correcta,
+								? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
 							PolizaLibro.YaEstaba(aviso2) ? aviso2 : "",
 							idNueva)
 						: new RenglonLote(docRef, c.IdCompra, c.Folio,
 							c.Fecha, c.TotalEncabezado,
-							ResultadoRenglon.Fallo, aviso2));
+							ResultadoRenglon.Fallido, aviso2));
 				}
 			}
 		}
@@ -190,7 +190,7 @@ public static class ComprasPagosContables
 			if (pp.IdPolizaExistente.HasValue)
 			{
 				renglones.Add(new RenglonLote(docRef, p.IdPago, p.Folio,
-					p.Fecha, p.ImporteMxn, ResultadoRenglon.Ya,
+					p.Fecha, p.ImporteMxn, ResultadoRenglon.YaEstaba,
 					$"Ya contabilizado (póliza #{pp.IdPolizaExistente.Value}).",
 					pp.IdPolizaExistente.Value));
 				continue;
@@ -202,7 +202,7 @@ public static class ComprasPagosContables
 			if (pp.Cancelado)
 			{
 				renglones.Add(new RenglonLote(docRef, p.IdPago, p.Folio,
-					p.Fecha, p.ImporteMxn, ResultadoRenglon.Omitida,
+					p.Fecha, p.ImporteMxn, ResultadoRenglon.Omitido,
 					pp.Estado));
 				continue;
 			}
@@ -210,7 +210,7 @@ public static class ComprasPagosContables
 			if (!pp.Registrable)
 			{
 				renglones.Add(new RenglonLote(docRef, p.IdPago, p.Folio,
-					p.Fecha, p.ImporteMxn, ResultadoRenglon.Fallo,
+					p.Fecha, p.ImporteMxn, ResultadoRenglon.Fallido,
 					pp.Estado));
 				continue;
 			}
@@ -219,7 +219,7 @@ public static class ComprasPagosContables
 			{
 				// Simulación: se plantea sin registrar.
 				renglones.Add(new RenglonLote(docRef, p.IdPago, p.Folio,
-					p.Fecha, p.ImporteMxn, ResultadoRenglon.Pendiente,
+					p.Fecha, p.ImporteMxn, ResultadoRenglon.PorContabilizar,
 					$"Se asienta: Proveedores contra {(p.Destino == DestinoPagoProveedor.Caja ? "Caja." : "Bancos.")}"));
 			}
 			else
@@ -230,11 +230,11 @@ public static class ComprasPagosContables
 					? new RenglonLote(docRef, p.IdPago, p.Folio,
 						p.Fecha, p.ImporteMxn,
 						PolizaLibro.YaEstaba(avisoReg)
-							? ResultadoRenglon.Ya : ResultadoRenglon.Correcta,
+							? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
 						PolizaLibro.YaEstaba(avisoReg) ? avisoReg : "",
 						idPoliza)
 					: new RenglonLote(docRef, p.IdPago, p.Folio,
-						p.Fecha, p.ImporteMxn, ResultadoRenglon.Fallo,
+						p.Fecha, p.ImporteMxn, ResultadoRenglon.Fallido,
 						avisoReg));
 			}
 		}
@@ -249,7 +249,7 @@ public static class ComprasPagosContables
 				// In void rows the id column carries the entry id, not the document id, and the
 				// amount is always zero.
 				renglones.Add(new RenglonLote(docRef, an.IdPoliza, an.Folio,
-					an.FechaCancelacion, 0m, ResultadoRenglon.Pendiente,
+					an.FechaCancelacion, 0m, ResultadoRenglon.PorContabilizar,
 					$"{an.Motivo}: se anula su póliza #{an.IdPoliza.ToString(CultureInfo.InvariantCulture)}."));
 			}
 			else
@@ -257,7 +257,7 @@ public static class ComprasPagosContables
 				var idAnulacion = PolizaPagoProveedorService.Anular(an, out var avisoAnular);
 				renglones.Add(new RenglonLote(docRef, an.IdPoliza, an.Folio,
 					an.FechaCancelacion, 0m,
-					idAnulacion.HasValue ? ResultadoRenglon.Correcta : ResultadoRenglon.Fallo,
+					idAnulacion.HasValue ? ResultadoRenglon.Contabilizado : ResultadoRenglon.Fallido,
 					idAnulacion.HasValue ? an.Motivo : $"{an.Motivo}: {avisoAnular}",
 					idAnulacion));
 			}

@@ -84,12 +84,12 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
 
                 // Movements already posted are reported and skipped, so rerunning a range never
                 // duplicates entries.
-                if (cap.Ya) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.YaContabilizado, "Ya está contabilizado.", IdTienda: cap.IdTienda)); continue; }
+                if (cap.Ya) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.YaEstaba, "Ya está contabilizado.", IdTienda: cap.IdTienda)); continue; }
 
                 // A missing, zero or negative document id blocks the row, because the VAT share
                 // cannot be known.
                 if (!(cap.IdDocumento.HasValue && cap.IdDocumento.Value > 0))
-                { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Bloqueado, "El renglón de caja del anticipo no dice de qué pedido u orden es: no se sabe qué parte es IVA. Capture la póliza a mano.", IdTienda: cap.IdTienda)); continue; }
+                { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Fallido, "El renglón de caja del anticipo no dice de qué pedido u orden es: no se sabe qué parte es IVA. Capture la póliza a mano.", IdTienda: cap.IdTienda)); continue; }
                 int idDoc = cap.IdDocumento.Value;
 
                 string a1 = "";
@@ -107,7 +107,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                         // Any warning from the document's proportion blocks the row, so no entry
                         // is posted with a guessed VAT split.
                         var (alic, cuota, adv) = PolizaAnticipoPlan.ProporcionDelDocumento(DocumentoDe(cnn, o, docCache, cap.Sello, idDoc));
-                        if (adv.Length > 0) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Bloqueado, adv, IdTienda: cap.IdTienda)); continue; }
+                        if (adv.Length > 0) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Fallido, adv, IdTienda: cap.IdTienda)); continue; }
                         // The VAT share is applied to the amount and rounded to cents, with
                         // midpoints going away from zero. For example, 116.00 × 0.137931 gives
                         // 15.999996, which becomes 16.00. The excise value is taken as returned,
@@ -135,22 +135,22 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                 var (destino, listo, aviso, fallo, referencia) = DestinoDe(cap.IdFormaPago, formas, bancos, lector(cap.Fecha.Year));
                 // Without a destination it is unknown whether the money went to the cash drawer or
                 // the bank.
-                if (!destino.HasValue) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Bloqueado, "El anticipo no tiene forma de pago: no se sabe si entró al cajón o al banco. Capture la póliza a mano.", IdTienda: cap.IdTienda)); continue; }
+                if (!destino.HasValue) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Fallido, "El anticipo no tiene forma de pago: no se sabe si entró al cajón o al banco. Capture la póliza a mano.", IdTienda: cap.IdTienda)); continue; }
                 // A non-null reason here blocks the row, using the redemption settings for the
                 // movement's year.
                 string parcial = MotivoCanjeParcial(destino, lectorCanje(cap.Fecha.Year));
-                if (parcial != null) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Bloqueado, parcial, IdTienda: cap.IdTienda)); continue; }
+                if (parcial != null) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Fallido, parcial, IdTienda: cap.IdTienda)); continue; }
                 // The legal entity is resolved from register, store and date. Any warning is
                 // reported even when resolution succeeds.
                 ResolucionRazonSocial rs = rc.Rs.DeDocumento(cap.IdCaja, null, cap.IdTienda, cap.Fecha);
                 RazonSocialDeDocumentos.Avisar(r.Avisos, rs);
-                if (!rs.Resuelta) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Bloqueado, rs.Error, IdTienda: cap.IdTienda)); continue; }
+                if (!rs.Resuelta) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Fallido, rs.Error, IdTienda: cap.IdTienda)); continue; }
                 var (cuentas, margen) = Sucursal(cnn, cache, cap.IdTienda);
                 var poliza = PolizaAnticipoPlan.Construir(
                     new MovimientoAnticipo(cap.IdMov, cap.Fecha, cap.Monto, devolucion, new Cobro(destino.Value, cap.Monto, aviso, fallo, referencia), cap.IdTienda, cap.IdCaja),
                     (alicVal, cuotaVal), cuentas, margen);
                 // The plan itself may refuse to emit. Its reason is reported as a blocked row.
-                if (!poliza.Emite) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Bloqueado, poliza.Motivo, IdTienda: cap.IdTienda)); continue; }
+                if (!poliza.Emite) { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Fallido, poliza.Motivo, IdTienda: cap.IdTienda)); continue; }
 
                 // Any seal other than "AnticipoPedido" is described as a laundry order.
                 string tag = cap.Sello == "AnticipoPedido" ? $"del pedido {idDoc}" : $"de la orden de lavandería {idDoc}";

@@ -89,7 +89,7 @@ SELECT pd.IdDocumento AS IdMov
                 // o capturada a mano): no se genera.
                 if (esCancelacion && !asentadas.Contains(d.IdMovCancelado!.Value))
                 {
-                    r.Renglones.Add(new RenglonLote(tipo, aPoliza, origen, d.Fecha.Date, d.Monto, ResultadoRenglon.Error,
+                    r.Renglones.Add(new RenglonLote(tipo, aPoliza, origen, d.Fecha.Date, d.Monto, ResultadoRenglon.Fallido,
                         $"Cancela la devolución {PolizaDevolucionSaldoPlan.Folio(d.IdMovCancelado.Value)}, que no está en el libro (anterior a la fecha de inicio, o se capturó a mano): la cancelación tampoco se asienta sola.", null, 1, d.IdTienda));
                     continue;
                 }
@@ -112,7 +112,7 @@ SELECT pd.IdDocumento AS IdMov
                 // warnings.
                 if (sinCanje != null)
                 {
-                    r.Renglones.Add(new RenglonLote(tipo, aPoliza, origen, d.Fecha.Date, d.Monto, ResultadoRenglon.SinDatos, sinCanje, null, 1, d.IdTienda));
+                    r.Renglones.Add(new RenglonLote(tipo, aPoliza, origen, d.Fecha.Date, d.Monto, ResultadoRenglon.Omitido, sinCanje, null, 1, d.IdTienda));
                     continue;
                 }
 
@@ -122,7 +122,7 @@ SELECT pd.IdDocumento AS IdMov
                 RazonSocialDeDocumentos.Avisar(r.Avisos, rzD);
                 if (!rzD.Resuelta)
                 {
-                    r.Renglones.Add(new RenglonLote(tipo, aPoliza, origen, d.Fecha.Date, d.Monto, ResultadoRenglon.SinDatos, rzD.Error, null, 1, d.IdTienda));
+                    r.Renglones.Add(new RenglonLote(tipo, aPoliza, origen, d.Fecha.Date, d.Monto, ResultadoRenglon.Omitido, rzD.Error, null, 1, d.IdTienda));
                     continue;
                 }
 
@@ -134,7 +134,7 @@ SELECT pd.IdDocumento AS IdMov
                 // Sin plan, o un número de movimiento fuera de int: se avisa y no se asienta.
                 if (!plan.Emite || aPoliza is not int porNumero)
                 {
-                    r.Renglones.Add(new RenglonLote(tipo, aPoliza, origen, d.Fecha.Date, d.Monto, ResultadoRenglon.SinDatos,
+                    r.Renglones.Add(new RenglonLote(tipo, aPoliza, origen, d.Fecha.Date, d.Monto, ResultadoRenglon.Omitido,
                         !plan.Emite ? plan.Motivo : "El número del movimiento no cabe en el libro de pólizas; capture su póliza a mano.", null, 1, d.IdTienda));
                     continue;
                 }

@@ -148,7 +148,7 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
                     yaContabilizados.Add((mov.Id, mov.Fecha, d.IdTienda));
                 else if (aviso.Length > 0)
                     r.Renglones.Add(new RenglonLote("PuntosLealtad", mov.Id, folio, mov.Fecha.Date, importe,
-                        ResultadoRenglon.Invalido, aviso, null, 1, d.IdTienda));
+                        ResultadoRenglon.Fallido, aviso, null, 1, d.IdTienda));
                 else
                 {
                     // Razón social de la caja de la venta de los puntos; si no se resuelve, el
@@ -159,7 +159,7 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
                     RazonSocialDeDocumentos.Avisar(r.Avisos, rs);
                     if (!rs.Resuelta)
                         r.Renglones.Add(new RenglonLote("PuntosLealtad", mov.Id, folio, mov.Fecha.Date, importe,
-                            ResultadoRenglon.Invalido, rs.Error, null, 1, d.IdTienda));
+                            ResultadoRenglon.Fallido, rs.Error, null, 1, d.IdTienda));
                     else
                         dependientes.Add((mov.Id, mov.Fecha, d.IdTienda, rs.IdRazonSocial, partidas));
                 }
@@ -173,7 +173,7 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
             // Movimientos ya contabilizados: un renglón informativo por día y tienda.
             foreach (var g in ContabilizacionAutomatica.AgruparPorDia(yaContabilizados, x => x.Fecha, x => x.Tienda))
             r.Renglones.Add(new RenglonLote("PuntosLealtad", null, ContabilizacionAutomatica.FolioDia("PTS", g.Dia, g.TiendaId), g.Dia, 0m,
-                ResultadoRenglon.SinDatos, $"{g.Items.Count} movimiento(s) de puntos ya contabilizado(s).", null, g.Items.Count, g.TiendaId));
+                ResultadoRenglon.Omitido, $"{g.Items.Count} movimiento(s) de puntos ya contabilizado(s).", null, g.Items.Count, g.TiendaId));
             // Grouping by legal entity first keeps one daily entry per entity. Two entities on the
             // same day and store never share an entry, and the suffix keeps their folios apart.
             foreach (var g in dependientes.GroupBy(x => x.Nit))

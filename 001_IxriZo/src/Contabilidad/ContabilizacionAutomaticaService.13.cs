@@ -73,7 +73,7 @@ namespace IxriZo.Contabilidad
                     if (!ContabilizacionAutomatica.Cuadra(partidas))
                     {
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, v.fecha,
-                            v.importe, ResultadoRenglon.Revision,
+                            v.importe, ResultadoRenglon.Fallido,
                             "La venta se canceló y no se pudo leer el asiento de su " + descripcion
                             + " que se guardó al contabilizarla: no se revierte a ciegas. " +
                             "Capture el contra-asiento a mano.", idTienda: v.idTienda));
@@ -94,7 +94,7 @@ namespace IxriZo.Contabilidad
                     if (pagosProveedor != 0m)
                     {
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, v.fecha,
-                            v.importe, ResultadoRenglon.Revision,
+                            v.importe, ResultadoRenglon.Fallido,
                             $"El ticket se canceló y cobró recargas o pagos de servicio por {pagosProveedor:N2} que el proveedor no reversa: " +
                             "su contra-asiento le devolvería al saldo de recargas un dinero que ya se consumió. " +
                             "Capture la cancelación a mano: la comisión y el IVA al revés, y el monto de la recarga " +
@@ -118,7 +118,7 @@ namespace IxriZo.Contabilidad
                     if (restoDeVenta.Count == 0)
                     {
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, v.fecha, 0m,
-                            ResultadoRenglon.Excepcion,
+                            ResultadoRenglon.Fallido,
                             "El ticket se canceló después de devolverse completo: su " + descripcion
                             + " ya lo regresaron sus devoluciones y no queda nada que revertir.",
                             idTienda: v.idTienda));
@@ -130,7 +130,7 @@ namespace IxriZo.Contabilidad
                     if (!ContabilizacionAutomatica.Cuadra(restoDeVenta))
                     {
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, v.fecha,
-                            v.importe, ResultadoRenglon.Revision,
+                            v.importe, ResultadoRenglon.Fallido,
                             "La venta se canceló y lo que queda de su " + descripcion
                             + ", restando sus devoluciones, no cuadra: no se revierte a ciegas. " +
                             "Capture el contra-asiento a mano.", idTienda: v.idTienda));
@@ -142,7 +142,7 @@ namespace IxriZo.Contabilidad
                     catch (Exception ex)
                     {
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, v.fecha,
-                            v.importe, ResultadoRenglon.Revision,
+                            v.importe, ResultadoRenglon.Fallido,
                             "No se pudo leer la fecha en que se canceló el ticket, así que no se sabe en qué mes va su reversa: "
                             + ex.Message, idTienda: v.idTienda));
                         continue;
@@ -160,7 +160,7 @@ namespace IxriZo.Contabilidad
                     if (!escribir)
                     {
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, fechaReversa,
-                            v.importe, ResultadoRenglon.PorAplicar, concepto + ": se invierte lo que se asentó.",
+                            v.importe, ResultadoRenglon.PorContabilizar, concepto + ": se invierte lo que se asentó.",
                             idTienda: v.idTienda));
                         continue;
                     }
@@ -174,8 +174,8 @@ namespace IxriZo.Contabilidad
                     // La reversa lleva a quién se asentó su venta, no el destinatario
                     // vigente: la del agente, cuando la venta se cobró a la agencia.
                     r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, fechaReversa, v.importe,
-                        idAsiento is null ? ResultadoRenglon.Revision
-                        : PolizaLibro.YaEstaba(mensaje) ? ResultadoRenglon.YaEsta : ResultadoRenglon.Aplica,
+                        idAsiento is null ? ResultadoRenglon.Fallido
+                        : PolizaLibro.YaEstaba(mensaje) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                         idAsiento is null ? mensaje : concepto, idAsiento, idTienda: v.idTienda));
                 }
 
@@ -201,14 +201,14 @@ namespace IxriZo.Contabilidad
                     if (!escribir)
                     {
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", idVenta, folio, fecha, 0m,
-                            ResultadoRenglon.PorAplicar, $"Se anula la póliza #{idPoliza}: {motivoPolizaHuerfana}"));
+                            ResultadoRenglon.PorContabilizar, $"Se anula la póliza #{idPoliza}: {motivoPolizaHuerfana}"));
                         continue;
                     }
                     // A null id means the void failed, and the message returned through m is shown
                     // for manual review.
                     var idAnulada = PolizaLibro.Anular(idPoliza, motivoPolizaHuerfana, out var m);
                     r.Renglones.Add(new RenglonLote("CancelacionVenta", idVenta, folio, fecha, 0m,
-                        idAnulada is null ? ResultadoRenglon.Revision : ResultadoRenglon.Aplica,
+                        idAnulada is null ? ResultadoRenglon.Fallido : ResultadoRenglon.Contabilizado,
                         idAnulada is null ? m : $"Se anuló la póliza #{idPoliza}: {motivoPolizaHuerfana}", idAnulada));
                 }
             }
@@ -338,7 +338,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.MovimientosClientes','U') IS NULL THEN 0 ELSE 1 
                 if (!disponibles)
                 {
                     r.Renglones.Add(new RenglonLote("CobroCliente", idOrigen, folio, fecha.Date, total,
-                        ResultadoRenglon.Excepcion, concepto + ": lo asienta la póliza de ventas de ese día, no se asienta como cobro.",
+                        ResultadoRenglon.Fallido, concepto + ": lo asienta la póliza de ventas de ese día, no se asienta como cobro.",
                         idTienda: idTienda));
                     continue;
                 }
@@ -363,12 +363,12 @@ SELECT CASE WHEN OBJECT_ID('dbo.MovimientosClientes','U') IS NULL THEN 0 ELSE 1 
                     if (!escribir)
                     {
                         r.Renglones.Add(new RenglonLote("CobroCliente", idOrigen, folio, fecha.Date, total,
-                            ResultadoRenglon.PorAplicar, motivo + ": se anula.", idTienda: idTienda));
+                            ResultadoRenglon.PorContabilizar, motivo + ": se anula.", idTienda: idTienda));
                         continue;
                     }
                     var anulada = PolizaLibro.Anular(idPoliza, motivo, out var mensaje);
                     r.Renglones.Add(new RenglonLote("CobroCliente", idOrigen, folio, fecha.Date, total,
-                        anulada is null ? ResultadoRenglon.Revision : ResultadoRenglon.Aplica,
+                        anulada is null ? ResultadoRenglon.Fallido : ResultadoRenglon.Contabilizado,
                         anulada is null ? motivo + ": " + mensaje : motivo + ": se anuló.", anulada,
                         idTienda: idTienda));
                 }

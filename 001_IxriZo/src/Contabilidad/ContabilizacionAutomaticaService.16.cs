@@ -240,7 +240,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             // folio, stops the invoice. The entry then has to be captured by hand.
             if (tickets.Any(id => !venta.TryGetValue(id, out var vt) || vt.Folio.Length == 0))
             {
-                Avisar(ResultadoRenglon.Advertencia,
+                Avisar(ResultadoRenglon.Fallido,
                     "Un ticket de la factura ya no está en la base: capture la póliza del descuento a mano.",
                     null, null, null);
                 continue;
@@ -265,7 +265,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             string foliosVenta = string.Join(", ", tickets.Select(id => venta[id].Folio));
             if (pendiente)
             {
-                Avisar(ResultadoRenglon.Advertencia,
+                Avisar(ResultadoRenglon.Fallido,
                     "Sus ventas (ticket " + foliosVenta + ") todavía no están contabilizadas: el descuento revertiría un ingreso que el libro no tiene. Contabilice esos días y vuelva a correr éste.",
                     null, null, null);
                 continue;
@@ -279,7 +279,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             int? idTd = f.IdTienda ?? primero.IdTienda;
             RazonSocialDeDocumentos.Avisar(r.Avisos, dr);
 
-            if (!dr.Resuelta) { Avisar(ResultadoRenglon.Advertencia, dr.Error!, null, null, idTd); continue; }
+            if (!dr.Resuelta) { Avisar(ResultadoRenglon.Fallido, dr.Error!, null, null, idTd); continue; }
 
             // Cuenta de Descuentos sobre ventas.
             (CuentasIngresos cuentas, string faltaCuenta) = CuentasDelRenglon(cnn, tasas, cache, idTd);
@@ -287,7 +287,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             // posted.
             if (faltaCuenta.Length > 0)
             {
-                Avisar(ResultadoRenglon.Advertencia,
+                Avisar(ResultadoRenglon.Fallido,
                     "Falta capturar la cuenta de Descuentos sobre ventas (rol " + faltaCuenta + "): el descuento no se asienta contra Ventas.",
                     null, null, idTd); continue;
             }
@@ -299,7 +299,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 // Only this exact text is reported as Omitido and every other error as
                 // Advertencia. The text must stay identical to the one returned by Construir and
                 // the one at the earlier check, or the outcome changes.
-                Avisar(errL == "El descuento de la factura ya no tiene abono vivo en la cuenta del cliente (su venta se canceló): no lleva póliza." ? ResultadoRenglon.Omitido : ResultadoRenglon.Advertencia,
+                Avisar(errL == "El descuento de la factura ya no tiene abono vivo en la cuenta del cliente (su venta se canceló): no lleva póliza." ? ResultadoRenglon.Omitido : ResultadoRenglon.Fallido,
                     errL.Length > 0 ? errL : "La devolución no regresó dinero ni costo: no hay nada que asentar.",
                     null, null, idTd); continue;
             }
@@ -313,7 +313,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             // instead.
             if (!escribir)
             {
-                Avisar(ResultadoRenglon.Previsto, concepto, null, folioBase, idTd);
+                Avisar(ResultadoRenglon.PorContabilizar, concepto, null, folioBase, idTd);
                 continue;
             }
 
@@ -322,7 +322,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 TipoPoliza.Ingreso, "DescuentoPactadoCliente", r.IdLote, out string clave, dr.IdRazonSocial);
             // A null id means the write failed, and clave then carries the message. Otherwise
             // YaEstaba on clave tells an entry that already existed from a new one.
-            Avisar(idPoliza is null ? ResultadoRenglon.Advertencia : (PolizaLibro.YaEstaba(clave) ? ResultadoRenglon.Yacontabilizado : ResultadoRenglon.Escrito),
+            Avisar(idPoliza is null ? ResultadoRenglon.Fallido : (PolizaLibro.YaEstaba(clave) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado),
                 idPoliza is null ? clave : concepto, idPoliza, folioBase, idTd);
         }
 
@@ -332,7 +332,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             // The summary row has no document id, uses "DSC" as its folio and 'hasta' as its date,
             // and carries the count with a zero amount.
             r.Renglones.Add(new RenglonLote("DescuentoPactadoCliente", null, "DSC", hasta, 0m,
-                ResultadoRenglon.Yacontabilizado, $"{yaAsentados} descuento(s) pactado(s) ya contabilizado(s).",
+                ResultadoRenglon.YaEstaba, $"{yaAsentados} descuento(s) pactado(s) ya contabilizado(s).",
                 null, yaAsentados, null));
         }
     }

@@ -53,7 +53,7 @@ namespace IxriZo.Contabilidad
 				// the inverted entry balances.
 				if (inv.Count == 0 || !ContabilizacionAutomatica.Cuadra(inv))
 				{ // ilegible o no cuadra -> aviso, nunca a ciegas
-					r.Renglones.Add(new RenglonLote("DescuentoPactadoCliente", c.IdFactura, c.Folio, c.FechaFactura, c.Importe, ResultadoRenglon.NoCuadra, "La factura con descuento se canceló y no se pudo leer el asiento que se guardó al contabilizarlo: no se revierte a ciegas. Capture el contra-asiento a mano.", IdTienda: c.IdTienda));
+					r.Renglones.Add(new RenglonLote("DescuentoPactadoCliente", c.IdFactura, c.Folio, c.FechaFactura, c.Importe, ResultadoRenglon.Fallido, "La factura con descuento se canceló y no se pudo leer el asiento que se guardó al contabilizarlo: no se revierte a ciegas. Capture el contra-asiento a mano.", IdTienda: c.IdTienda));
 					continue;
 				}
 				// With no cancellation date, today's date is used. Only the date part is kept.
@@ -74,7 +74,7 @@ namespace IxriZo.Contabilidad
 				int? idPoliza = PolizaLibro.Registrar("Ingresos", "CancelacionDescuentoPactado", c.IdFactura, "CAN-" + c.Folio, concepto, inv.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(), out string detalle, c.IdTienda, fecha, TipoPoliza.Icingreso, idLiga: rc.DeLiga(cnn, "DescuentoPactadoCliente", c.IdFactura));
 				// A null id means the entry could not be posted, and the detail text explains why.
 				// A detail recognised by YaEstaba means the entry was already in the book.
-				r.Renglones.Add(new RenglonLote("DescuentoPactadoCliente", c.IdFactura, c.Folio, fecha, c.Importe, idPoliza == null ? ResultadoRenglon.NoCuadra : PolizaLibro.YaEstaba(detalle) ? ResultadoRenglon.YaContabilizada : ResultadoRenglon.Contabilizada, idPoliza == null ? detalle : concepto, idPoliza, IdTienda: c.IdTienda));
+				r.Renglones.Add(new RenglonLote("DescuentoPactadoCliente", c.IdFactura, c.Folio, fecha, c.Importe, idPoliza == null ? ResultadoRenglon.Fallido : PolizaLibro.YaEstaba(detalle) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado, idPoliza == null ? detalle : concepto, idPoliza, IdTienda: c.IdTienda));
 			}
 		}
 		private static ContabilizacionAutomaticaSql.OpcionesFacturasDirectas SondearFacturasDirectas(SqlConnection cnn)

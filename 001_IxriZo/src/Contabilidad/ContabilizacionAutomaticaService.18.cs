@@ -54,12 +54,12 @@ public static partial class ContabilizacionAutomaticaService
 			if (f.Cancelada)
 				// se canceló antes de contabilizar: no hay nada que asentar.
 				r.Renglones.Add(new RenglonLote("FacturaDirecta", f.Id,
-					folio, f.Fecha.Date, f.Total, ResultadoRenglon.Error,
+					folio, f.Fecha.Date, f.Total, ResultadoRenglon.Fallido,
 					"La factura se canceló antes de contabilizarse: su mercancía regresó al almacén y su dinero salió de la caja; no hay nada que asentar.",
 					null, 1, f.Tienda));
 			else if (!f.Timbrada)
 				r.Renglones.Add(new RenglonLote("FacturaDirecta", f.Id,
-					folio, f.Fecha.Date, f.Total, ResultadoRenglon.Aviso,
+					folio, f.Fecha.Date, f.Total, ResultadoRenglon.Fallido,
 					"La factura no se ha timbrado: su póliza lleva el IVA de su XML y se asienta al timbrarla. Mientras tanto el dinero y la mercancía que movió no están en el libro: timbre la factura (o cancélela) y vuelva a contabilizar ese día.",
 					null, 1, f.Tienda));
 			else timbradas.Add(f);
@@ -129,7 +129,7 @@ public static partial class ContabilizacionAutomaticaService
 				// Sin CFDI no hay de dónde saber el IVA: la factura queda anotada.
 				if (im.AvisoXml.Length > 0 || im.Xml == null)
 				{
-					Fin(ResultadoRenglon.Aviso, im.AvisoXml, null, null);
+					Fin(ResultadoRenglon.Fallido, im.AvisoXml, null, null);
 					continue;
 				}
 				var m = im.Xml;
@@ -182,7 +182,7 @@ public static partial class ContabilizacionAutomaticaService
 				RazonSocialDeDocumentos.Avisar(r.Avisos, resuelta);
 				if (!resuelta.Resuelta)
 				{
-					Fin(ResultadoRenglon.Aviso, resuelta.Error, null, null);
+					Fin(ResultadoRenglon.Fallido, resuelta.Error, null, null);
 					continue;
 				}
 
@@ -196,7 +196,7 @@ public static partial class ContabilizacionAutomaticaService
 				// Plan warnings are added once per run, even when many invoices raise the same
 				// one.
 				foreach (var a in plan.Avisos) if (!r.Avisos.Contains(a)) r.Avisos.Add(a);
-				if (!plan.Emite) { Fin(ResultadoRenglon.Aviso, plan.Motivo, null, null); continue; }
+				if (!plan.Emite) { Fin(ResultadoRenglon.Fallido, plan.Motivo, null, null); continue; }
 
 				// `resuelta.IdRazonSocial`, no la activa: el RFC del CFDI decide.
 				var folioPoliza = PolizaFacturaDirectaPlan.Folio(f.Serie, f.Folio) + rc.Sufijo(resuelta.IdRazonSocial, f.Fecha);
@@ -207,7 +207,7 @@ public static partial class ContabilizacionAutomaticaService
 				// later passes still see these invoices as pending.
 				if (!escribir)
 				{
-					Fin(ResultadoRenglon.Simulacion, concepto, null, folioPoliza);
+					Fin(ResultadoRenglon.PorContabilizar, concepto, null, folioPoliza);
 					continue;
 				}
 
@@ -217,7 +217,7 @@ public static partial class ContabilizacionAutomaticaService
 				// A null id means nothing was posted, and soporte then carries the reason shown in
 				// the row. If the entry already existed in the ledger, the row is marked Existente
 				// rather than Contabilizada.
-				Fin(id == null ? ResultadoRenglon.Aviso : PolizaLibro.YaEstaba(soporte) ? ResultadoRenglon.Existente : ResultadoRenglon.Contabilizada,
+				Fin(id == null ? ResultadoRenglon.Fallido : PolizaLibro.YaEstaba(soporte) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
 					id == null ? soporte : concepto, id, folioPoliza);
 				if (id != null)
 				{
@@ -233,7 +233,7 @@ public static partial class ContabilizacionAutomaticaService
 		// of already-posted invoices.
 		if (ya > 0)
 			r.Renglones.Add(new RenglonLote("FacturaDirecta", null, "FD", hasta,
-				0m, ResultadoRenglon.Existente,
+				0m, ResultadoRenglon.YaEstaba,
 				$"{ya} factura(s) directa(s) ya contabilizada(s).", null, ya, null));
 	}
 }

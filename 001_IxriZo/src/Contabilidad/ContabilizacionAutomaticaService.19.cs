@@ -72,7 +72,7 @@ namespace IxriZo.Contabilidad
                 if (!ContabilizacionAutomatica.Cuadra(original))
                 {
                     r.Renglones.Add(new RenglonLote("FacturaDirecta", f.Id, f.Folio, f.El, f.Total,
-                        ResultadoRenglon.Observada,
+                        ResultadoRenglon.Fallido,
                         "La factura se canceló y no se pudo leer el asiento que se guardó al contabilizarla: " +
                         "no se revierte a ciegas. Capture el contra-asiento a mano.", null, 1, f.Tienda));
                     continue;
@@ -103,7 +103,7 @@ namespace IxriZo.Contabilidad
                 if (plan.Count == 0)
                 {
                     r.Renglones.Add(new RenglonLote("FacturaDirecta", f.Id, f.Folio, f.El, 0m,
-                        ResultadoRenglon.OmitidaOrigenCancelado,
+                        ResultadoRenglon.Omitido,
                         "La factura se canceló después de acreditarse completa con sus notas de crédito: " +
                         "no queda nada que revertir.", null, 1, f.Tienda));
                     continue;
@@ -114,7 +114,7 @@ namespace IxriZo.Contabilidad
                 if (!ContabilizacionAutomatica.Cuadra(plan))
                 {
                     r.Renglones.Add(new RenglonLote("FacturaDirecta", f.Id, f.Folio, f.El, f.Total,
-                        ResultadoRenglon.Observada,
+                        ResultadoRenglon.Fallido,
                         "La factura se canceló y lo que queda de su asiento, restando sus notas de crédito, " +
                         "no cuadra: no se revierte a ciegas. Capture el contra-asiento a mano.", null, 1, f.Tienda));
                     continue;
@@ -137,7 +137,7 @@ namespace IxriZo.Contabilidad
                 if (!escribir)
                 {
                     r.Renglones.Add(new RenglonLote("FacturaDirecta", f.Id, f.Folio, fechaCancel, f.Total,
-                        ResultadoRenglon.Pendiente, concepto + ": se invierte lo que se asentó.", null, 1, f.Tienda));
+                        ResultadoRenglon.PorContabilizar, concepto + ": se invierte lo que se asentó.", null, 1, f.Tienda));
                     continue;
                 }
 
@@ -154,8 +154,8 @@ namespace IxriZo.Contabilidad
                 // A null id means the entry was not registered. The row is then flagged and
                 // carries the message returned by the registration instead of the description.
                 r.Renglones.Add(new RenglonLote("FacturaDirecta", f.Id, f.Folio, fechaCancel, f.Total,
-                    idP == null ? ResultadoRenglon.Observada
-                    : PolizaLibro.YaEstaba(yaQueda) ? ResultadoRenglon.YaContabilizada : ResultadoRenglon.Contabilizada,
+                    idP == null ? ResultadoRenglon.Fallido
+                    : PolizaLibro.YaEstaba(yaQueda) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                     idP == null ? yaQueda : concepto, idP, 1, f.Tienda));
             }
         }

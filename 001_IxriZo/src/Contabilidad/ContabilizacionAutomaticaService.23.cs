@@ -193,7 +193,7 @@ namespace IxriZo.Contabilidad
                 // for that exact message is reported as "no movement" and any other reason as
                 // "omitted". Changing either wording breaks this split.
                 AgregarRenglonDevolucion(r, dv,
-                    plan.Motivo == NadaQueAsentar ? ResultadoRenglon.SinMovimiento : ResultadoRenglon.Omitida,
+                    plan.Motivo == NadaQueAsentar ? ResultadoRenglon.Omitido : ResultadoRenglon.Omitido,
                     plan.Motivo, idDoc, null, tienda);
                 return;
             }
@@ -207,7 +207,7 @@ namespace IxriZo.Contabilidad
             // to emit. This is then reported like a refund with nothing to post.
             if (ingreso.Count == 0 && costo.Count == 0)
             {
-                AgregarRenglonDevolucion(r, dv, ResultadoRenglon.SinMovimiento, NadaQueAsentar, idDoc, null, tienda);
+                AgregarRenglonDevolucion(r, dv, ResultadoRenglon.Omitido, NadaQueAsentar, idDoc, null, tienda);
                 return;
             }
             var partidas = ContabilizacionAutomatica.Sumar(new[] { ingreso, costo });
@@ -223,7 +223,7 @@ namespace IxriZo.Contabilidad
             // Nothing is written.
             if (!escribir)
             {
-                AgregarRenglonDevolucion(r, dv, ResultadoRenglon.Pendiente, concepto, idDoc, null, tienda, folio);
+                AgregarRenglonDevolucion(r, dv, ResultadoRenglon.PorContabilizar, concepto, idDoc, null, tienda, folio);
                 return;
             }
             var idPoliza = RegistrarDevolucion(idDoc, folio, concepto, partidas, ingreso, costo, dv.Inicio.Date,
@@ -232,8 +232,8 @@ namespace IxriZo.Contabilidad
             // reason. Otherwise the message decides whether the voucher was already posted or
             // newly posted.
             AgregarRenglonDevolucion(r, dv,
-                idPoliza is null ? ResultadoRenglon.Omitida
-                    : PolizaLibro.YaEstaba(mensaje) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Asentada,
+                idPoliza is null ? ResultadoRenglon.Omitido
+                    : PolizaLibro.YaEstaba(mensaje) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                 idPoliza is null ? mensaje : concepto, idDoc, idPoliza, tienda, folio);
         }
 

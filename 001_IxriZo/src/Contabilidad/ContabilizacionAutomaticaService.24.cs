@@ -311,7 +311,7 @@ public static partial class ContabilizacionAutomaticaService
             // When neither source resolves it, an unlinked row is recorded and int.MinValue is
             // returned as a marker that the caller must check before using the value as an id.
             r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote(tipo, idDoc, folio, fecha.Date, importe,
-                IxriZo.Core.Contabilidad.ResultadoRenglon.NoLigado, res.Error, null, 1, tienda));
+                IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido, res.Error, null, 1, tienda));
             return int.MinValue;
         }
 

@@ -357,7 +357,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             int? tiendaK = dev.Piezas[0].IdTienda;
             if (dev.IdPrimero > int.MaxValue)
             {
-                Avisar(r, escribir, dev.IdPrimero, null, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, null, null, null, ResultadoRenglon.Fallido,
                     "El número del movimiento no cabe en el libro de pólizas; captúrela a mano.",
                     "Devolución " + dev.FolioVisible);
                 continue;
@@ -371,7 +371,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             if (!venta.TryGetValue(dev.IdVenta, out var vi))
             {
                 Avisar(r, escribir, dev.IdPrimero, null, null, null,
-                    ResultadoRenglon.FaltaInformacion,
+                    ResultadoRenglon.Fallido,
                     $"El ticket {dev.IdVenta} de esta devolución ya no está en la base: no se sabe qué "
                     + "se le cobró. Capture su póliza a mano.", "Devolución " + dev.FolioVisible);
                 continue;
@@ -390,7 +390,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             // reverses what was left of the sale.
             if (acciones == AccionDevolucion.Nada)
             {
-                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.YaContabilizado,
+                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.YaEstaba,
                     $"El ticket {vi.Folio} se canceló: su cancelación revierte lo que quedó de "
                     + "la venta (y resta lo que ya se devolvió), así que esta devolución no se "
                     + "asienta aparte.", "Devolución " + dev.FolioVisible);
@@ -398,7 +398,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             }
             if (acciones == AccionDevolucion.Reclasificar)
             {
-                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.Fallido,
                     $"Su venta (ticket {vi.Folio}, del {vi.Inicio:dd/MM/yyyy}) todavía no está "
                     + "contabilizada: la devolución revertiría un ingreso que el libro no tiene. "
                     + "Contabilice ese día y vuelva a correr éste.", "Devolución " + dev.FolioVisible);
@@ -406,7 +406,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             }
             if (dev.Problemas.Count > 0)
             {
-                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.Fallido,
                     "La devolución tiene " + string.Join(", ", dev.Problemas)
                     + ": no se sabe si salió del cajón o del banco. Capture su póliza a mano.",
                     "Devolución " + dev.FolioVisible);
@@ -414,7 +414,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             }
             if (sinTasa.Contains(dev.IdVenta))
             {
-                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.Fallido,
                     $"El ticket {vi.Folio} trae un impuesto que ninguna tasa del catálogo explica: no se "
                     + "sabe a qué tasa devolverlo. Capture su póliza a mano.", "Devolución " + dev.FolioVisible);
                 continue;
@@ -426,7 +426,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             RazonSocialDeDocumentos.Avisar(r.Avisos, rs);
             if (!rs.Resuelta)
             {
-                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.Fallido,
                     rs.Error!, "Devolución " + dev.FolioVisible);
                 continue;
             }
@@ -436,7 +436,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             // refund can still post its cost.
             if (salio != 0m && cuentas.Ing.Ventas.Length == 0)
             {
-                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.Fallido,
                     "Falta capturar la cuenta de Devoluciones y notas de crédito sobre ventas " +
                     "(rol DEVOLUCIONES_VENTAS): la devolución no se asienta contra Ventas ni contra " +
                     "Descuentos, porque mezclarlas no dejaría saber cuánto se devolvió.", "Devolución " + dev.FolioVisible);
@@ -467,7 +467,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             int? caja = dev.Piezas[0].IdCaja;
             if (dev.IdPrimero > int.MaxValue)
             {
-                Avisar(r, escribir, dev.IdPrimero, null, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, null, null, null, ResultadoRenglon.Fallido,
                     "El número del movimiento no cabe en el libro de pólizas; captúrela a mano.",
                     "Devolución sin ticket " + dev.FolioVisible);
                 continue;
@@ -480,14 +480,14 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             }
             if (problemasDevolucion.TryGetValue(dev.IdPrimero, out string? motivo))
             {
-                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.Fallido,
                     "Devolución sin ticket: " + motivo + ". Capture su póliza a mano.",
                     "Devolución sin ticket " + dev.FolioVisible);
                 continue;
             }
             if (dev.Problemas.Count > 0)
             {
-                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.Fallido,
                     "La devolución tiene " + string.Join(", ", dev.Problemas)
                     + ": no se sabe si salió del cajón o del banco. Capture su póliza a mano.",
                     "Devolución sin ticket " + dev.FolioVisible);
@@ -501,7 +501,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             decimal inventario = Math.Round(rendibles.Sum(x => x.Total), 2);
             if (dev.Reintegros.Count == 0 && (inventario > 0 || sinPrecioPieza.Contains(dev.IdPrimero)))
             {
-                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.Fallido,
                     "Devolución sin ticket: ningún dinero quedó ligado a ella (se registró antes " +
                     "de que la devolución ligara su dinero, o no se le regresó nada al cliente). Si " +
                     "se le regresó dinero, capture su póliza a mano.", "Devolución sin ticket " + dev.FolioVisible);
@@ -511,7 +511,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             RazonSocialDeDocumentos.Avisar(r.Avisos, r2);
             if (!r2.Resuelta)
             {
-                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.Fallido,
                     r2.Error!, "Devolución sin ticket " + dev.FolioVisible);
                 continue;
             }
@@ -520,7 +520,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
             (CuentasIngresos Ing, CuentasCosto Cos) s = CuentasDeTienda(tienda);
             if (salio != 0m && s.Ing.Ventas.Length == 0)
             {
-                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.FaltaInformacion,
+                Avisar(r, escribir, dev.IdPrimero, tienda, null, null, ResultadoRenglon.Fallido,
                     "Falta capturar la cuenta de Devoluciones y notas de crédito sobre ventas " +
                     "(rol DEVOLUCIONES_VENTAS): la devolución no se asienta contra Ventas ni contra " +
                     "Descuentos, porque mezclarlas no dejaría saber cuánto se devolvió.", "Devolución sin ticket " + dev.FolioVisible);

@@ -160,7 +160,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             if (ligas.Contains(n.IdFactura))
             { yaHechas++; continue; }
             if (n.Cancelada)
-            { r.Anotar(ResultadoRenglon.SinMovimiento, "La nota se canceló antes de contabilizarse: no hay nada que asentar.", detalle: folioNota); continue; }
+            { r.Anotar(ResultadoRenglon.Omitido, "La nota se canceló antes de contabilizarse: no hay nada que asentar.", detalle: folioNota); continue; }
             // The moment of the last credit is used when there is one. Otherwise the note date is
             // used. It sets the cut-off for the live credit of a direct invoice.
             var momento = abono.TryGetValue(n.IdFactura, out var a2) ? a2.Ultimo : n.Fecha;
@@ -176,16 +176,16 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 // Factura directa: la nota es de una factura que no pasó por punto de venta; la de origen va por
                 // la liga entre FACTURAS y no tiene ticket que la amarre.
                 if (n.IdOrigen is not { } idOrigen || !facturaDirecta.TryGetValue(idOrigen, out var origen))
-                { r.Anotar(ResultadoRenglon.Falla, "La nota no es de un ticket ni de una factura directa (o su factura de origen no se encontró): capture su póliza a mano.", detalle: folioNota); continue; }
+                { r.Anotar(ResultadoRenglon.Fallido, "La nota no es de un ticket ni de una factura directa (o su factura de origen no se encontró): capture su póliza a mano.", detalle: folioNota); continue; }
                 if (origen.Cancelada)
-                { r.Anotar(ResultadoRenglon.SinMovimiento, $"La factura directa {origen.Folio} se canceló: su cancelación revierte lo que quedó en el libro.", detalle: folioNota); continue; }
+                { r.Anotar(ResultadoRenglon.Omitido, $"La factura directa {origen.Folio} se canceló: su cancelación revierte lo que quedó en el libro.", detalle: folioNota); continue; }
                 // An origin invoice without a stored entry blocks the note unless it was posted
                 // earlier in this batch (facturaListo). The message changes depending on whether
                 // the invoice falls on or after inicioFacturas.
                 if (origen.Asiento.Length == 0 && !facturaListo.Contains(origen.IdFactura))
                 {
                     bool ejec = inicioFacturas is { } fec && origen.Fecha.Date >= fec.Date;
-                    r.Anotar(ResultadoRenglon.Falla, ejec
+                    r.Anotar(ResultadoRenglon.Fallido, ejec
                         ? $"Su factura directa {origen.Folio} todavía no está contabilizada: la nota revertiría un ingreso que el libro no tiene. Contabilice ese día y vuelva a correr éste."
                         : $"La nota es de la factura directa {origen.Folio}, que la contabilización automática no asienta (es anterior a la fecha de inicio de «Facturas directas», o ésta no se ha capturado): capture la póliza de la nota a mano, como la de su factura.", detalle: folioNota);
                     continue;
@@ -212,7 +212,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             {
                 // Every ticket must still exist in venta. One missing ticket fails the whole note.
                 if (ids.Any(x => !venta.ContainsKey(x)))
-                { r.Anotar(ResultadoRenglon.Falla, "Un ticket de la factura de origen ya no está en la base: capture su póliza a mano.", detalle: folioNota); continue; }
+                { r.Anotar(ResultadoRenglon.Fallido, "Un ticket de la factura de origen ya no está en la base: capture su póliza a mano.", detalle: folioNota); continue; }
                 // Una nota de crédito puede abarcar varios tickets: basta que uno deba esperar para que la nota
                 // espere; si no, basta que uno se haya cancelado para que no haya nada que asentar.
                 var accion = AccionDevolucion.Contabilizar;
@@ -237,12 +237,12 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 serie = $"del ticket {folio}";
                 if (accion == AccionDevolucion.Rebotar)
                 {
-                    r.Anotar(ResultadoRenglon.Falla, $"Su venta (ticket {folio}) todavía no está contabilizada: la nota revertiría un ingreso que el libro no tiene. Contabilice ese día y vuelva a correr éste.", detalle: folioNota);
+                    r.Anotar(ResultadoRenglon.Fallido, $"Su venta (ticket {folio}) todavía no está contabilizada: la nota revertiría un ingreso que el libro no tiene. Contabilice ese día y vuelva a correr éste.", detalle: folioNota);
                     continue;
                 }
                 if (accion == AccionDevolucion.SinMovimiento)
                 {
-                    r.Anotar(ResultadoRenglon.SinMovimiento, $"El ticket {folio} se canceló: su cancelación revierte lo que quedó de la venta.", detalle: folioNota);
+                    r.Anotar(ResultadoRenglon.Omitido, $"El ticket {folio} se canceló: su cancelación revierte lo que quedó de la venta.", detalle: folioNota);
                     continue;
                 }
                 // The legal entity and the fallback store come from the first ticket, even when
@@ -265,17 +265,17 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
             }
             var imp = impuestos[n.IdFactura];
             if (imp.Aviso.Length > 0)
-            { r.Anotar(ResultadoRenglon.Falla, imp.Aviso, detalle: folioNota); continue; }
+            { r.Anotar(ResultadoRenglon.Fallido, imp.Aviso, detalle: folioNota); continue; }
             // Warnings from resolving the legal entity are added to r.Avisos even when the
             // resolution then fails.
             RazonSocialDeDocumentos.Avisar(r.Avisos, rs);
             if (!rs.Resuelta)
-            { r.Anotar(ResultadoRenglon.Falla, rs.Error!, detalle: folioNota); continue; }
+            { r.Anotar(ResultadoRenglon.Fallido, rs.Error!, detalle: folioNota); continue; }
             var ctas = ObtenerCuentas(cnn, cache, tienda);
             // A note that credited the customer's account needs the DEVOLUCIONES_VENTAS account.
             // Without it the note fails, with no fallback to Sales or Discounts.
             if (abonado != 0 && ctas.Ingresos.Ventas.Length == 0)
-            { r.Anotar(ResultadoRenglon.Falla, "Falta capturar la cuenta de Devoluciones y notas de crédito sobre ventas (rol DEVOLUCIONES_VENTAS): la nota no se asienta contra Ventas ni contra Descuentos.", tienda: tienda); continue; }
+            { r.Anotar(ResultadoRenglon.Fallido, "Falta capturar la cuenta de Devoluciones y notas de crédito sobre ventas (rol DEVOLUCIONES_VENTAS): la nota no se asienta contra Ventas ni contra Descuentos.", tienda: tienda); continue; }
             var plan = PolizaNotaCreditoClientePlan.Construir(new NotaCreditoClienteContable(n.IdFactura, folioNota,
                 n.Fecha.Date, tienda, folio, n.Total, imp.Iva, imp.Ieps, abonado, notaTotal, tickt,
                 clasesIva.TryGetValue(n.IdFactura, out var cls) ? cls : null), ctas.Ingresos, ctas.Costo);
@@ -289,7 +289,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 // que revertir: se despacha sin movimiento.
                 bool esDuplicada = plan.Motivo == "La nota no abonó la cuenta del cliente ni regresó mercancía: es el comprobante fiscal de una devolución que ya asentó su propia póliza (o de algo que ya se había regresado). No lleva póliza."
                                    || plan.Motivo == "La devolución no regresó dinero ni costo: no hay nada que asentar.";
-                r.Anotar(esDuplicada ? ResultadoRenglon.SinMovimiento : ResultadoRenglon.Falla, plan.Motivo, tienda: tienda);
+                r.Anotar(esDuplicada ? ResultadoRenglon.Omitido : ResultadoRenglon.Fallido, plan.Motivo, tienda: tienda);
                 continue;
             }
             var doc = plan.Ingreso;
@@ -302,19 +302,19 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 r.Avisos.Add($"Nota de crédito {folioNota}: el costo de su venta ({(ids.Count == 0 ? "factura directa" : "ticket")} {folio}) " +
                     "no está en el libro, así que el costo de lo que regresó con ella tampoco vuelve al inventario en su póliza.");
             if (doc.Count == 0 && costoNOta.Count == 0)
-            { r.Anotar(ResultadoRenglon.SinMovimiento, "La devolución no regresó dinero ni costo: no hay nada que asentar.", tienda: tienda); continue; }
+            { r.Anotar(ResultadoRenglon.Omitido, "La devolución no regresó dinero ni costo: no hay nada que asentar.", tienda: tienda); continue; }
             var suma = ContabilizacionAutomatica.Sumar(new[] { doc, costoNOta });
             // The posting folio gets the legal entity's suffix for the note date.
             var folioPoliza = PolizaNotaCreditoClientePlan.Folio(n.Serie, n.Folio) + rc.Sufijo(rs.IdRazonSocial, n.Fecha);
             var concepto = $"Nota de crédito {folioNota} {serie}{(tienda is { } nn ? $", tienda {nn}" : "")}" + rc.EnConcepto(rs.IdRazonSocial, n.Fecha);
             if (!escribir)
-            { r.Anotar(ResultadoRenglon.Simulada, concepto, tienda: tienda, origen: folioPoliza); continue; }
+            { r.Anotar(ResultadoRenglon.PorContabilizar, concepto, tienda: tienda, origen: folioPoliza); continue; }
             // RegistrarConLigas returns null on failure. In that case marca holds the error text,
             // and PolizaLibro.YaEstaba(marca) tells an existing posting apart from a new one.
             var p = RegistrarConLigas("NotaCreditoCliente", n.IdFactura, folioPoliza, concepto, suma,
                 "NotaCreditoCliente", doc, "NotaCreditoClienteCosto", costoNOta, n.Fecha.Date, tienda,
                 TipoPoliza.Diario, r.IdLote, out var marca, rs.IdRazonSocial);
-            r.Anotar(p is null ? ResultadoRenglon.Falla : PolizaLibro.YaEstaba(marca) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Generada,
+            r.Anotar(p is null ? ResultadoRenglon.Fallido : PolizaLibro.YaEstaba(marca) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                 p is null ? marca : concepto, tienda: tienda, origen: folioPoliza, idPoliza: p);
         }
 

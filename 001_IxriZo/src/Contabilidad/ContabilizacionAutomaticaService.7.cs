@@ -65,7 +65,7 @@ public static partial class ContabilizacionAutomaticaService
             // contra-asiento manual.
             if (!ContabilizacionAutomatica.Cuadra(inv)) {
                 r.Renglones.Add(new RenglonLote("NotaCreditoCliente", nc.Id, nc.Folio,
-                    nc.FechaNota, nc.Imp, ResultadoRenglon.RevisarManual,
+                    nc.FechaNota, nc.Imp, ResultadoRenglon.Fallido,
                     "La nota se canceló y no se pudo leer el asiento que se guardó al "
                     + "contabilizarla: no se revierte a ciegas. Capture el contra-asiento a mano.", null,
                     EtapaDocumento.Timbrado, nc.Tienda));
@@ -88,7 +88,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!escribir)
             {
                 r.Renglones.Add(new RenglonLote("NotaCreditoCliente", nc.Id, nc.Folio,
-                    fechaContable, nc.Imp, ResultadoRenglon.Pendiente,
+                    fechaContable, nc.Imp, ResultadoRenglon.PorContabilizar,
                     concepto + ": se invierte lo que se asentó.", null,
                     EtapaDocumento.Timbrado, nc.Tienda));
                 continue;
@@ -109,8 +109,8 @@ public static partial class ContabilizacionAutomaticaService
             // already existed is reported as already posted, not as new, so repeated runs do not
             // look like new postings.
             r.Renglones.Add(new RenglonLote("NotaCreditoCliente", nc.Id, nc.Folio, fechaContable, nc.Imp,
-                idPol is null ? ResultadoRenglon.RevisarManual
-                : PolizaLibro.YaEstaba(motivo) ? ResultadoRenglon.YaContabilizado : ResultadoRenglon.Contabilizado,
+                idPol is null ? ResultadoRenglon.Fallido
+                : PolizaLibro.YaEstaba(motivo) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                 idPol is null ? motivo : concepto, idPol,
                 EtapaDocumento.Timbrado, nc.Tienda));
         }

@@ -97,13 +97,13 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NOT NULL
                 var (destino, _, forma, refe, cuenta) = DestinoDe(x.IdFormaPago, flags, bancos, metodoPuntos(x.Fecha.Year));
                 if (destino == null)
                 {
-                    r.Renglones.Add(new RenglonLote("RecargaMonedero", x.IdMov, folio, x.Fecha.Date, x.Monto, ResultadoRenglon.Manual, "La recarga no tiene forma de pago: no se sabe si entró al cajón o al banco. Capture su póliza a mano.", null, 1, x.IdTienda));
+                    r.Renglones.Add(new RenglonLote("RecargaMonedero", x.IdMov, folio, x.Fecha.Date, x.Monto, ResultadoRenglon.Fallido, "La recarga no tiene forma de pago: no se sabe si entró al cajón o al banco. Capture su póliza a mano.", null, 1, x.IdTienda));
                     continue;
                 }
                 var canje = MotivoCanjeParcial(destino, canjeDe(x.Fecha.Year));
                 if (canje != null)
                 {
-                    r.Renglones.Add(new RenglonLote("RecargaMonedero", x.IdMov, folio, x.Fecha.Date, x.Monto, ResultadoRenglon.Manual, canje, null, 1, x.IdTienda));
+                    r.Renglones.Add(new RenglonLote("RecargaMonedero", x.IdMov, folio, x.Fecha.Date, x.Monto, ResultadoRenglon.Fallido, canje, null, 1, x.IdTienda));
                     continue;
                 }
                 // The legal entity is resolved per top-up from its till, store and date; an
@@ -112,7 +112,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NOT NULL
                 RazonSocialDeDocumentos.Avisar(r.Avisos, rs);
                 if (!rs.Resuelta)
                 {
-                    r.Renglones.Add(new RenglonLote("RecargaMonedero", x.IdMov, folio, x.Fecha.Date, x.Monto, ResultadoRenglon.Manual, rs.Error, null, 1, x.IdTienda));
+                    r.Renglones.Add(new RenglonLote("RecargaMonedero", x.IdMov, folio, x.Fecha.Date, x.Monto, ResultadoRenglon.Fallido, rs.Error, null, 1, x.IdTienda));
                     continue;
                 }
                 // Pasivo con el cliente: la recarga es un encargo que la tienda no ha devengado.
@@ -123,7 +123,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NOT NULL
                     new Core.Contabilidad.DineroCliente(x.IdMov, x.Fecha, x.IdTienda, x.IdCaja, x.Monto,
                         new Core.Contabilidad.Cobro(destino.Value, x.Monto, forma, refe, cuenta), false),
                     cuentasR.Item1, cuentasR.Item2, "Recargas de monedero");
-                if (!planR.Emite) { r.Renglones.Add(new RenglonLote("RecargaMonedero", x.IdMov, folio, x.Fecha.Date, x.Monto, ResultadoRenglon.Manual, planR.Motivo, null, 1, x.IdTienda)); continue; }
+                if (!planR.Emite) { r.Renglones.Add(new RenglonLote("RecargaMonedero", x.IdMov, folio, x.Fecha.Date, x.Monto, ResultadoRenglon.Fallido, planR.Motivo, null, 1, x.IdTienda)); continue; }
                 planes.Add((x.IdMov, x.Fecha, x.IdTienda, rs.IdRazonSocial, planR));
             }
 
@@ -131,7 +131,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NOT NULL
             // combined amount and count.
             foreach (var (dia, tienda, piezas) in Core.Contabilidad.ContabilizacionAutomatica.AgruparPorDia(pendientes, static p => p.Fecha, static p => p.IdTienda))
                 r.Renglones.Add(new RenglonLote("RecargaMonedero", null, Core.Contabilidad.ContabilizacionAutomatica.FolioDia("REC", dia, tienda), dia,
-                    piezas.Sum(static x => x.Monto), ResultadoRenglon.YaContabilizado, $"{piezas.Count} recarga(s) de monedero ya contabilizada(s).", null, piezas.Count, tienda));
+                    piezas.Sum(static x => x.Monto), ResultadoRenglon.YaEstaba, $"{piezas.Count} recarga(s) de monedero ya contabilizada(s).", null, piezas.Count, tienda));
 
             // Grouping by legal entity before day and store keeps one journal entry from mixing
             // entities, and the folio suffix keeps their folios apart.

@@ -141,7 +141,7 @@ SELECT MIN(id) FROM dbo.movimientos_inventario WHERE CostoPromedioSnap IS NOT NU
                     if (plan.Motivo.Contains("SALDOS INICIALES")) r.RolesFaltantes.Add("SALDOS_INICIALES");
                     // A blocked row is reported with amount zero because its plan has no entries
                     // to total.
-                    r.Renglones.Add(new RenglonLote(clase, etq, folio, mov.Fecha.Date, 0m, ResultadoRenglon.Bloqueado,
+                    r.Renglones.Add(new RenglonLote(clase, etq, folio, mov.Fecha.Date, 0m, ResultadoRenglon.Fallido,
                         plan.Motivo, null, 1, mov.IdTienda));
                     continue;
                 }
@@ -154,7 +154,7 @@ SELECT MIN(id) FROM dbo.movimientos_inventario WHERE CostoPromedioSnap IS NOT NU
                 // is visible; the movement is left out of every entry.
                 if (!de.Resuelta)
                     r.Renglones.Add(new RenglonLote(clase, etq, folio, mov.Fecha.Date, ContabilizacionAutomatica.Importe(plan.Partidas),
-                        ResultadoRenglon.Bloqueado, de.Error, null, 1, mov.IdTienda));
+                        ResultadoRenglon.Fallido, de.Error, null, 1, mov.IdTienda));
                 else
                     emite.Add((mov, de.IdRazonSocial, plan));
             }
@@ -168,7 +168,7 @@ SELECT MIN(id) FROM dbo.movimientos_inventario WHERE CostoPromedioSnap IS NOT NU
                 .OrderBy(g => g.Key.Date).ThenBy(g => g.Key.IdAlmacen))
                     r.Renglones.Add(new RenglonLote(clase, null, FolioGrupo(g.Key.Date, g.Key.IdAlmacen),
                         g.Key.Date, 0m,
-                        ResultadoRenglon.YaCorrecto,
+                        ResultadoRenglon.YaEstaba,
                         $"{g.Count()} movimiento(s) de inventario ya contabilizado(s).",
                         null, g.Count(), g.First().IdTienda));
 
@@ -202,7 +202,7 @@ SELECT MIN(id) FROM dbo.movimientos_inventario WHERE CostoPromedioSnap IS NOT NU
                 if (partidas.Count == 0)
                     foreach (var (movId, folio, importe, serie) in docsG)
                         r.Renglones.Add(new RenglonLote(clase, movId, folio,
-                            g.Key.Date, importe, ResultadoRenglon.SinAsiento,
+                            g.Key.Date, importe, ResultadoRenglon.Omitido,
                             "Lo que salió y lo que entró en ese almacén ese día se compensa al centavo: no hay " +
                             "asiento que registrar.", null, 1, tienda));
                 else RegistrarGrupo(r, escribir,

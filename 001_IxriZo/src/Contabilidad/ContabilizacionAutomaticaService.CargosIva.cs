@@ -92,7 +92,7 @@ public static partial class ContabilizacionAutomaticaService
             if (c.IdMovimiento > int.MaxValue)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, null, folio,
-                    c.Fecha.Date, c.Monto, ResultadoRenglon.Error,
+                    c.Fecha.Date, c.Monto, ResultadoRenglon.Fallido,
                     "El número del renglón no cabe en el libro de pólizas; capture su póliza a mano.",
                     Prioridad: 1, Tienda: f.Tienda));
                 continue;
@@ -117,7 +117,7 @@ public static partial class ContabilizacionAutomaticaService
             if (plan.Count == 0)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.Error, error, Prioridad: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.Fallido, error, Prioridad: 1, Tienda: f.Tienda));
                 continue;
             }
 
@@ -127,7 +127,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!rs.Resuelta)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.Error, rs.Error, Prioridad: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.Fallido, rs.Error, Prioridad: 1, Tienda: f.Tienda));
                 continue;
             }
 
@@ -144,7 +144,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!escribir)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.Listo, concepto, Prioridad: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.PorContabilizar, concepto, Prioridad: 1, Tienda: f.Tienda));
                 continue;
             }
 
@@ -156,8 +156,8 @@ public static partial class ContabilizacionAutomaticaService
             // A null id means registering failed and y then holds the reason; otherwise y tells
             // whether the entry already existed.
             r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                id == null ? ResultadoRenglon.Error
-                    : PolizaLibro.YaEstaba(y) ? ResultadoRenglon.YaRegistrada : ResultadoRenglon.Generada,
+                id == null ? ResultadoRenglon.Fallido
+                    : PolizaLibro.YaEstaba(y) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                 id == null ? y : concepto, id, Prioridad: 1, Tienda: f.Tienda));
         }
 
@@ -165,7 +165,7 @@ public static partial class ContabilizacionAutomaticaService
         // and prioritised by their count.
         if (ya > 0)
             r.Renglones.Add(new RenglonLote(tipoPlan, null,
-                cliente ? "CGC" : "CGP", hasta, 0m, ResultadoRenglon.YaRegistrada,
+                cliente ? "CGC" : "CGP", hasta, 0m, ResultadoRenglon.YaEstaba,
                 ya + " cargo(s) con IVA ya contabilizado(s).", Prioridad: ya));
     }
 
@@ -218,7 +218,7 @@ public static partial class ContabilizacionAutomaticaService
             if (al.Count == 0 || !ContabilizacionAutomatica.Cuadra(al))
             {
                 r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, x.Fecha, x.Importe,
-                    ResultadoRenglon.Error,
+                    ResultadoRenglon.Fallido,
                     "El cargo se desactivó y no se pudo leer el asiento que se guardó al contabilizarlo: no se revierte a ciegas. Capture el contra-asiento a mano.",
                     Prioridad: 1, Tienda: x.Tienda));
                 continue;
@@ -232,7 +232,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!escribir)
             {
                 r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, f, x.Importe,
-                    ResultadoRenglon.Listo, con + ": se invierte lo que se asentó.", Prioridad: 1, Tienda: x.Tienda));
+                    ResultadoRenglon.PorContabilizar, con + ": se invierte lo que se asentó.", Prioridad: 1, Tienda: x.Tienda));
                 continue;
             }
 
@@ -241,8 +241,8 @@ public static partial class ContabilizacionAutomaticaService
                 al.Select(z => new PolizaLibro.Partida(z.Cuenta, z.Concepto, z.Cargo, z.Abono)).ToList(),
                 out var yp, x.Tienda, f, TipoPoliza.Diario, IdRazonSocial: x.IdRazonSocial);
             r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, f, x.Importe,
-                idp == null ? ResultadoRenglon.Error
-                    : PolizaLibro.YaEstaba(yp) ? ResultadoRenglon.YaRegistrada : ResultadoRenglon.Generada,
+                idp == null ? ResultadoRenglon.Fallido
+                    : PolizaLibro.YaEstaba(yp) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                 idp == null ? yp : con, idp, Prioridad: 1, Tienda: x.Tienda));
         }
     }

@@ -95,7 +95,7 @@ namespace IxriZo.Contabilidad
                 if (a.Ya)
                 {
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
-                        IxriZo.Core.Contabilidad.ResultadoRenglon.YaContabilizada, "Ya contabilizada."));
+                        IxriZo.Core.Contabilidad.ResultadoRenglon.YaEstaba, "Ya contabilizada."));
                     continue;
                 }
                 // Un número de aplicación que no cabe en la clave del documento no puede ligarse a
@@ -103,21 +103,21 @@ namespace IxriZo.Contabilidad
                 if (idPolizaCr == null)
                 {
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", null, pdrCr, a.Fecha.Date, a.Aplicado,
-                        IxriZo.Core.Contabilidad.ResultadoRenglon.Revision,
+                        IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido,
                         "El número de la aplicación del crédito no cabe en la clave con que se liga una póliza a su documento: capture su póliza a mano."));
                     continue;
                 }
                 if (!compra.TryGetValue(a.IdCompra, out var compraAp))
                 {
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
-                        IxriZo.Core.Contabilidad.ResultadoRenglon.Revision, $"No se encontró la compra {a.IdCompra.ToString(CultureInfo.InvariantCulture)} que este crédito cubrió."));
+                        IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido, $"No se encontró la compra {a.IdCompra.ToString(CultureInfo.InvariantCulture)} que este crédito cubrió."));
                     continue;
                 }
                 if (compraAp.Cancelada)
                 {
                     // El contra-asiento de la compra cancelada ya revierte su IVA pendiente.
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
-                        IxriZo.Core.Contabilidad.ResultadoRenglon.Omitida,
+                        IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
                         $"La compra {compraAp.Folio} está CANCELADA: el contra-asiento de su póliza ya revierte su IVA pendiente, así que lo que el crédito le pagó no se acredita aparte.", idTienda: compraAp.IdTienda));
                     continue;
                 }
@@ -126,7 +126,7 @@ namespace IxriZo.Contabilidad
                 if (compraAp.IdPoliza == null && inicioPagos != null && compraAp.Fecha.Date >= inicioPagos.Value.Date)
                 {
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
-                        IxriZo.Core.Contabilidad.ResultadoRenglon.Omitida,
+                        IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
                         $"La compra {compraAp.Folio} todavía no tiene su póliza: se asienta después de ella (su IVA pendiente sale de ahí).", idTienda: compraAp.IdTienda));
                     continue;
                 }
@@ -151,7 +151,7 @@ namespace IxriZo.Contabilidad
                         foreach (var rol in new[] { ("IVA_ACREDITABLE", "IVA ACREDITABLE"), ("IVA_PENDIENTE_ACREDITAR", "IVA PENDIENTE") })
                             Nombrar(rol);
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
-                        porCuenta ? IxriZo.Core.Contabilidad.ResultadoRenglon.Revision : IxriZo.Core.Contabilidad.ResultadoRenglon.Omitida,
+                        porCuenta ? IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido : IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
                         plan.Motivo, idTienda: compraAp.IdTienda));
                     continue;
                 }
@@ -169,7 +169,7 @@ namespace IxriZo.Contabilidad
                     if (!dsCr.Resuelta)
                     {
                         r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, importeTot,
-                            IxriZo.Core.Contabilidad.ResultadoRenglon.Revision, dsCr.Error, idTienda: compraAp.IdTienda));
+                            IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido, dsCr.Error, idTienda: compraAp.IdTienda));
                         continue;
                     }
                     idRaCr = dsCr.IdRazonSocial;
@@ -249,7 +249,7 @@ namespace IxriZo.Contabilidad
                     // descontaría lo que sigue vigente.
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("DocumentoCancelado",
                         lote.Item2, lote.Item3, lote.Item5, 0m,
-                        IxriZo.Core.Contabilidad.ResultadoRenglon.Revision,
+                        IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido,
                         $"La nota {lote.Item3} se aplicó a la compra {lote.Item4}, que se canceló, y además a otra compra o con remanente: " +
                         $"su póliza {z} no se anula a ciegas. Capture a mano el contra-asiento de lo que se aplicó a la compra cancelada."));
                     continue;
@@ -260,7 +260,7 @@ namespace IxriZo.Contabilidad
                 if (!escribir)
                 {
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("DocumentoCancelado",
-                        lote.Item2, lote.Item3, lote.Item5, 0m, IxriZo.Core.Contabilidad.ResultadoRenglon.Simulada,
+                        lote.Item2, lote.Item3, lote.Item5, 0m, IxriZo.Core.Contabilidad.ResultadoRenglon.PorContabilizar,
                         $"{detalle}: se anula su póliza {z}."));
                     continue;
                 }
@@ -269,8 +269,8 @@ namespace IxriZo.Contabilidad
                 int? resultado = PolizaLibro.Anular(lote.Item2, detalle, out var errorAnular, lote.Item5);
                 r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("DocumentoCancelado",
                     lote.Item2, lote.Item3, lote.Item5, 0m,
-                    resultado == null ? IxriZo.Core.Contabilidad.ResultadoRenglon.Revision
-                                      : IxriZo.Core.Contabilidad.ResultadoRenglon.Registrada,
+                    resultado == null ? IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido
+                                      : IxriZo.Core.Contabilidad.ResultadoRenglon.Contabilizado,
                     resultado == null ? $"{detalle}: {errorAnular}" : detalle, resultado));
             }
         }
@@ -305,7 +305,7 @@ namespace IxriZo.Contabilidad
                 if (!escribir)
                 {
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("NotaCreditoProveedor", lote.Item1,
-                        lote.Item4, lote.Item5, 0m, IxriZo.Core.Contabilidad.ResultadoRenglon.Simulada, $"{detalle}."));
+                        lote.Item4, lote.Item5, 0m, IxriZo.Core.Contabilidad.ResultadoRenglon.PorContabilizar, $"{detalle}."));
                     continue;
                 }
                 // A null result means the void failed; the row then goes to review with the
@@ -313,8 +313,8 @@ namespace IxriZo.Contabilidad
                 int? resultado = PolizaLibro.Anular(lote.Item3, detalle, out var errorAnular, lote.Item5);
                 r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("NotaCreditoProveedor", lote.Item1,
                     lote.Item4, lote.Item5, 0m,
-                    resultado == null ? IxriZo.Core.Contabilidad.ResultadoRenglon.Revision
-                                      : IxriZo.Core.Contabilidad.ResultadoRenglon.Registrada,
+                    resultado == null ? IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido
+                                      : IxriZo.Core.Contabilidad.ResultadoRenglon.Contabilizado,
                     resultado == null ? $"{detalle}: {errorAnular}" : $"{detalle}.", resultado));
             }
         }

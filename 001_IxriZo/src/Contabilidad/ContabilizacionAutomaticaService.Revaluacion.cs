@@ -91,7 +91,7 @@ SELECT mp.IdCompra AS IdCompra, ISNULL(MAX({c}.Folio), N'') AS Folio, {eTienda} 
                     if (doc == null)
                     {
                         r.Renglones.Add(new RenglonLote("RevaluacionCambiaria", null, folio, cierre, reval,
-                            ResultadoRenglon.NoPosible, "La tienda " + idTienda + " no cabe en el número de la liga: capture la revaluación a mano.", null, 1, idTienda));
+                            ResultadoRenglon.Fallido, "La tienda " + idTienda + " no cabe en el número de la liga: capture la revaluación a mano.", null, 1, idTienda));
                         continue;
                     }
                     int liga = (int)doc;
@@ -100,7 +100,7 @@ SELECT mp.IdCompra AS IdCompra, ISNULL(MAX({c}.Folio), N'') AS Folio, {eTienda} 
                     if (LigaVigente(cnn, "RevaluacionCambiaria", liga) is int yaEsta)
                     {
                         r.Renglones.Add(new RenglonLote("RevaluacionCambiaria", liga, folio, cierre, reval,
-                            ResultadoRenglon.YaContabilizada, "Ya está contabilizada.", null, 1, idTienda));
+                            ResultadoRenglon.YaEstaba, "Ya está contabilizada.", null, 1, idTienda));
                         continue;
                     }
 
@@ -112,7 +112,7 @@ SELECT mp.IdCompra AS IdCompra, ISNULL(MAX({c}.Folio), N'') AS Folio, {eTienda} 
                     if (!rsVig.Resuelta)
                     {
                         r.Renglones.Add(new RenglonLote("RevaluacionCambiaria", liga, folio, cierre, reval,
-                            ResultadoRenglon.NoPosible, rsVig.Error, null, 1, idTienda));
+                            ResultadoRenglon.Fallido, rsVig.Error, null, 1, idTienda));
                         continue;
                     }
                     var cuentasRev = PolizaPeriodoService.LeerCuentasDeTienda(cnn, null, idTienda, out var pend);
@@ -129,7 +129,7 @@ SELECT mp.IdCompra AS IdCompra, ISNULL(MAX({c}.Folio), N'') AS Folio, {eTienda} 
                         // an exchange rate is missing. Otherwise there simply was no difference to
                         // post.
                         r.Renglones.Add(new RenglonLote("RevaluacionCambiaria", liga, folio, cierre, reval,
-                            plan.RolesFaltantes.Count > 0 || plan.SinTipoCambio.Count > 0 ? ResultadoRenglon.NoPosible : ResultadoRenglon.SinMovimientos,
+                            plan.RolesFaltantes.Count > 0 || plan.SinTipoCambio.Count > 0 ? ResultadoRenglon.Fallido : ResultadoRenglon.Omitido,
                             plan.Motivo, null, 1, idTienda));
                         continue;
                     }
@@ -179,7 +179,7 @@ SELECT pd.IdDocumento, pd.IdPoliza, p.IdTienda, " + (ReporteFiltros.ColExiste(cn
                         // The amount is 0 because the original lines are not read when the
                         // reversal already exists.
                         r.Renglones.Add(new RenglonLote("ReversionRevaluacionCambiaria", p.LigaDoc, folioRev, cierre.AddDays(1), 0m,
-                            ResultadoRenglon.YaContabilizada, "Ya está contabilizada.", null, 1, p.IdTienda));
+                            ResultadoRenglon.YaEstaba, "Ya está contabilizada.", null, 1, p.IdTienda));
                         continue;
                     }
                     var originales = new List<PartidaIngreso>();

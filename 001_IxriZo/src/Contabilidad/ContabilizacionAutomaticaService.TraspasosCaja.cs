@@ -100,25 +100,25 @@ SELECT t.IdTraspasoCaja AS Id, t.Folio AS Folio, t.FechaResolucion AS Fecha,
             {
                 // A plan that emits nothing is reported as having no movements when there is
                 // nothing to post, otherwise as skipped with its reason.
-                r.Renglones.Add(Renglon(plan.NadaQueAsentar ? ResultadoRenglon.SinMovimientos : ResultadoRenglon.Omitido, plan.Motivo, null, t, folio, dia));
+                r.Renglones.Add(Renglon(plan.NadaQueAsentar ? ResultadoRenglon.Omitido : ResultadoRenglon.Omitido, plan.Motivo, null, t, folio, dia));
                 continue;
             }
             var concepto = PolizaTraspasoCajaPlan.Concepto(t) + rc.EnConcepto(rsDestino.IdRazonSocial, dia);
             // In preview mode the row shows the concept it would carry, and no id is returned.
-            if (!escribir) { r.Renglones.Add(Renglon(ResultadoRenglon.Emitida, concepto, null, t, folio, dia)); continue; }
+            if (!escribir) { r.Renglones.Add(Renglon(ResultadoRenglon.Contabilizado, concepto, null, t, folio, dia)); continue; }
             // The posting belongs to the destination store and the destination company, as an
             // income journal entry.
             var id = RegistrarDocumento("Caja", "TraspasoCaja", t.Id, folio, concepto, plan.Partidas, dia, t.IdTiendaDestino, TipoPoliza.Ingreso, "TraspasoCaja", r.IdLote, out var avisoFolio, rsDestino.IdRazonSocial);
             // A null id means registration was refused and the row shows the folio notice; a
             // notice saying it was already there marks it as already booked rather than newly
             // booked.
-            r.Renglones.Add(Renglon(id == null ? ResultadoRenglon.Omitido : (PolizaLibro.YaEstaba(avisoFolio) ? ResultadoRenglon.YaContabilizado : ResultadoRenglon.Contabilizado), id == null ? avisoFolio : concepto, id, t, folio, dia));
+            r.Renglones.Add(Renglon(id == null ? ResultadoRenglon.Omitido : (PolizaLibro.YaEstaba(avisoFolio) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado), id == null ? avisoFolio : concepto, id, t, folio, dia));
         }
         // One row per day and store, with zero amount and the count of transfers, instead of one
         // row per already booked transfer.
         foreach (var (dia, tienda, ids) in ContabilizacionAutomatica.AgruparPorDia(aTotal, x => x.dia, x => x.tienda))
         {
-            r.Renglones.Add(new RenglonLote("TraspasoCaja", null, ContabilizacionAutomatica.FolioDia("TC", dia, tienda), dia, 0m, ResultadoRenglon.YaContabilizado, $"{ids.Count} traspaso(s) entre cajas ya contabilizado(s).", null, ids.Count, tienda));
+            r.Renglones.Add(new RenglonLote("TraspasoCaja", null, ContabilizacionAutomatica.FolioDia("TC", dia, tienda), dia, 0m, ResultadoRenglon.YaEstaba, $"{ids.Count} traspaso(s) entre cajas ya contabilizado(s).", null, ids.Count, tienda));
         }
     }
 }

@@ -152,8 +152,8 @@ public static partial class ContabilizacionAutomaticaService
             if (cuentasCompra is not null)
             {
                 r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto,
-                    compra?.Cancelada == true ? ResultadoRenglon.Cancelado
-                        : compra is null ? ResultadoRenglon.Fallado : ResultadoRenglon.Cancelado,
+                    compra?.Cancelada == true ? ResultadoRenglon.Omitido
+                        : compra is null ? ResultadoRenglon.Fallido : ResultadoRenglon.Omitido,
                     cuentasCompra, idTienda: compra?.IdTienda));
                 continue;
             }
@@ -175,7 +175,7 @@ public static partial class ContabilizacionAutomaticaService
             {
                 // Accounts missing from the plan are flagged before the row is marked failed.
                 IndicarFaltanCuentas(res.Motivo);
-                r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto, ResultadoRenglon.Fallado, res.Motivo, idTienda: compra.IdTienda));
+                r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto, ResultadoRenglon.Fallido, res.Motivo, idTienda: compra.IdTienda));
                 continue;
             }
 
@@ -217,7 +217,7 @@ public static partial class ContabilizacionAutomaticaService
             if (motivoRepartoNota.Length > 0)
             {
                 r.Renglones.Add(new RenglonLote("NotaCreditoProveedor", idRef, dn.Folio, dn.Fecha.Date, dn.Importe,
-                    ResultadoRenglon.Fallado, motivoRepartoNota));
+                    ResultadoRenglon.Fallido, motivoRepartoNota));
                 continue;
             }
 
@@ -242,7 +242,7 @@ public static partial class ContabilizacionAutomaticaService
             if (motivoCuentaNota is not null)
             {
                 r.Renglones.Add(new RenglonLote("NotaCreditoProveedor", idRef, dn.Folio, dn.Fecha.Date, dn.Importe,
-                    ResultadoRenglon.Cancelado, motivoCuentaNota));
+                    ResultadoRenglon.Omitido, motivoCuentaNota));
                 continue;
             }
             var nres = PolizaCreditoProveedorPlan.Construir(new CreditoProveedorContable(ClaseCreditoProveedor.Nota,
@@ -252,7 +252,7 @@ public static partial class ContabilizacionAutomaticaService
             {
                 IndicarFaltanCuentas(nres.Motivo);
                 r.Renglones.Add(new RenglonLote("NotaCreditoProveedor", idRef, dn.Folio, dn.Fecha.Date, dn.Importe,
-                    ResultadoRenglon.Fallado, nres.Motivo, idTienda: sucursalNota));
+                    ResultadoRenglon.Fallido, nres.Motivo, idTienda: sucursalNota));
                 continue;
             }
 

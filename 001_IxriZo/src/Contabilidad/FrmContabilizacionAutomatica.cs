@@ -282,7 +282,7 @@ public class FrmContabilizacionAutomatica : XtraForm
                 return "Se contabiliza";
             case ResultadoRenglon.Contabilizado:
                 return "Contabilizado";
-            case ResultadoRenglon.YaContabilizado:
+            case ResultadoRenglon.YaEstaba:
                 return "Ya estaba";
             case ResultadoRenglon.Fallido:
                 return "NO se contabiliza";

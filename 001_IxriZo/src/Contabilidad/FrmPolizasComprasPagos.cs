@@ -410,9 +410,9 @@ public class FrmPolizasComprasPagos : DevExpress.XtraEditors.XtraForm
             void Etapa(string tipo, string etiqueta, string verbo)
             {
                 var renglones = tEnvio.Where(x => x.TipoDocumento == tipo).ToList();
-                var creadas = renglones.Count(x => x.Resultado == ResultadoRenglon.Creada);
-                var existentes = renglones.Count(x => x.Resultado == ResultadoRenglon.Existente);
-                var problemas = renglones.Where(x => x.Resultado == ResultadoRenglon.NoSeRegistro).ToList();
+                var creadas = renglones.Count(x => x.Resultado == ResultadoRenglon.Contabilizado);
+                var existentes = renglones.Count(x => x.Resultado == ResultadoRenglon.YaEstaba);
+                var problemas = renglones.Where(x => x.Resultado == ResultadoRenglon.Fallido).ToList();
                 // Created, existing and failed are the only results counted. Rows with any other
                 // result do not make a section appear.
                 if (creadas + existentes + problemas.Count == 0)
