@@ -8,6 +8,7 @@ using Microsoft.Data.SqlClient;
 using System.Windows.Forms;
 using IxriZo.Configuracion;
 using IxriZo.Helpers;
+using ConceptoMovimiento = IxriZo.Core.Cobranza.CobranzaSaldoCalculo;
 
 namespace IxriZo.Clientes
 {

@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Concurrent;
+
+namespace IxriZo.Cajas
+{
+    public static partial class CajaService
+    {
+        /// <summary>Sondas de esquema (columnas y tablas) que dieron sí, por servidor y base.</summary>
+        private static readonly ConcurrentDictionary<string, bool> _sondasConSi = new ConcurrentDictionary<string, bool>();
+
+        /// <summary>Rubro de una forma de pago en el corte.</summary>
+        private enum CategoriaFormaPago { Efectivo, Tarjeta, Transferencia, Otros }
+
+        /// <summary>Resultado de pedir el candado del corte de la tienda.</summary>
+        public enum EstadoCandadoCorte { Adquirido, Ocupado, NoDisponible }
+
+        /// <summary>Qué movimientos de caja busca la reimpresión.</summary>
+        public enum TipoBusquedaMovimiento { Retiro, Incremento, Gasto }
+
+        /// <summary>Un movimiento de caja (retiro, incremento o gasto) que se puede volver a imprimir.</summary>
+        public sealed class MovimientoReimprimible
+        {
+            public int IdMovimiento { get; set; }
+            public string Tipo { get; set; } = "";
+            public decimal Monto { get; set; }
+            public string Motivo { get; set; } = "";
+            public DateTime Fecha { get; set; }
+            public int? AperturaId { get; set; }
+            public int? IdFormaPago { get; set; }
+            public int? FolioForma { get; set; }
+            public int? IdTienda { get; set; }
+            public int? IdCaja { get; set; }
+            public string FormaPago { get; set; } = "";
+            public string Tienda { get; set; } = "";
+            public string Caja { get; set; } = "";
+            public string Usuario { get; set; } = "";
+            public string FolioGasto { get; set; } = "";
+            public string CategoriaGasto { get; set; } = "";
+            /// <summary>Si el retiro quedó asentado como gasto.</summary>
+            public bool EsGasto => FolioGasto.Length > 0;
+        }
+
+        /// <summary>Una caja con turno abierto en la tienda.</summary>
+        public sealed class CajaAbiertaInfo
+        {
+            public int IdCorteCaja { get; set; }
+            public int? IdCaja { get; set; }
+            public string Caja { get; set; } = "";
+            public string Folio { get; set; } = "";
+            public string Cajero { get; set; } = "";
+            public DateTime? Apertura { get; set; }
+            /// <summary>Texto para elegirla en la lista.</summary>
+            public string Descripcion =>
+                Caja + (Cajero.Length > 0 ? " — " + Cajero : "") + (Apertura.HasValue ? $" ({Apertura:dd/MM/yyyy HH:mm})" : "");
+        }
+
+        /// <summary>Saldo de una forma de pago en el turno: fondo, entradas, salidas y lo apartado.</summary>
+        public sealed class SaldoCajaForma
+        {
+            public string Nombre { get; set; } = "";
+            public bool EsEfectivo { get; set; }
+            public decimal FondoInicial { get; set; }
+            public decimal Ventas { get; set; }
+            public decimal Retiros { get; set; }
+            public decimal Incrementos { get; set; }
+            public decimal Cobranza { get; set; }
+            public decimal Anticipos { get; set; }
+            public decimal Monedero { get; set; }
+            public decimal Devuelto { get; set; }
+            /// <summary>Apartado por traspasos pendientes.</summary>
+            public decimal Apartado { get; set; }
+            /// <summary>Saldo disponible.</summary>
+            public decimal Saldo { get; set; }
+        }
+    }
+}
