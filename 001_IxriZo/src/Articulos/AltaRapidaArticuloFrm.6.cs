@@ -16,6 +16,8 @@ namespace IxriZo.Articulos
 {
     public partial class AltaRapidaArticuloFrm : DevExpress.XtraEditors.XtraForm
     {
+        // Segunda declaración de estos campos: ya están en AltaRapidaArticuloFrm.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
         private DevExpress.XtraEditors.SpinEdit _txtIeps;
         private DevExpress.XtraEditors.CheckEdit _chkPrecioSiempreLibre;
         private DevExpress.XtraEditors.CheckEdit _chkManejaPrecioMinimo;
@@ -58,6 +60,7 @@ namespace IxriZo.Articulos
         private DevExpress.XtraEditors.CheckEdit chkManejaTara;
         private DevExpress.XtraEditors.TextEdit txtTaraDefault;
         private DevExpress.XtraEditors.CheckEdit chkEsProductoTerminado;
+#endif
         private readonly Dictionary<string, string> _colsArticulos;
 
         #region Duplicidad

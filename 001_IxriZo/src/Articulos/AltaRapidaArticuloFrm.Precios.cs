@@ -238,7 +238,10 @@ ORDER BY NivelPrecio ASC, [{colCantidad}] ASC", cn))
             }
         }
 
+        // Segunda declaración: el campo ya está en AltaRapidaArticuloFrm.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
         private bool? _configPreciosConIva;
+#endif
 
         /// <summary>Modo global resuelto una vez por ficha (ver ConvencionPrecioVenta).</summary>
         private bool ConfigPreciosConIva()
@@ -361,7 +364,10 @@ ORDER BY NivelPrecio ASC, [{colCantidad}] ASC", cn))
                 4, MidpointRounding.AwayFromZero);
         }
 
+        // Segunda declaración: el campo ya está en AltaRapidaArticuloFrm.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
         private bool _recalcMargenGuard;
+#endif
 
         /// <summary>Refresca MargenReal y CostoConImpuestos de TODAS las filas.
         /// Se llama al cambiar costo/impuestos de la ficha — el margen de la fila base debe seguirlos en vivo sin reabrir el artículo.</summary>

@@ -214,7 +214,10 @@ public static partial class InventarioService
     /// Cached for the life of the process after the first check; a column added later is not seen
     /// until restart.
     /// </summary>
+    // Segunda declaración: el campo ya está en InventarioService.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
     private static bool? _detTransfTieneTalla;
+#endif
 
     private static bool DetalleTransferenciasTieneTalla(SqlConnection cnn, SqlTransaction trx)
     {
