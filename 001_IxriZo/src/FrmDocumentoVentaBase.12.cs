@@ -16,15 +16,9 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Configuracion;
 using IxriZo.Core.Ventas;
-using IxriZo.Services;
-using IxriZo.Taller;
 using IxriZo.Helpers;
 using IxriZo.Security;
-using IxriZo.Wifi;
 using IxriZo.Recargas;
-using IxriZo.Admin;
-using IxriZo.Integraciones;
-using IxriZo.Utils;
 using IxriZo.Inventario;
 using IxriZo.Ventas;
 

@@ -7,28 +7,20 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
-using IxriZo.Operaciones;
 using IxriZo.Trazabilidad;
-using IxriZo.Cxc;
 using IxriZo.Core.Models;
 using IxriZo.Core.Services;
 using IxriZo.Configuracion;
 using IxriZo.Recargas;
 using IxriZo.Helpers;
 using IxriZo.Clientes;
-using IxriZo.Cteco;
 using IxriZo.Inventario;
 using IxriZo.Actualizacion;
-using IxriZo.Estaciones;
 using System.Diagnostics;
 using System.Runtime.Versioning;
 using IxriZo.Articulos;
-using IxriZo.Seguridad;
-using IxriZo.Agente;
-using IxriZo.Cortinas;
 using IxriZo.Cajas;
 using IxriZo.Core.Inventario;
-using IxriZo.Lealtad;
 
 namespace IxriZo
 {

@@ -11,13 +11,10 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraTab;
 
 using IxriZo.Actualizacion;
-using IxriZo.Auxiliares;
 using IxriZo.Helpers;
-using IxriZo.Properties;
 using IxriZo.Restaurante;
 using ExcelDataReader;
 using IxriZo.Restaurante.Models;
-using IxriZo.Seguridad;
 using IxriZo.Core.Extensions;
 using FontFamily = System.Drawing.FontFamily;  // para WYSIWYG exacto
 using IxriZo.Recargas;

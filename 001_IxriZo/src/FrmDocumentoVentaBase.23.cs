@@ -13,7 +13,6 @@ using DevExpress.XtraGrid.Views.BandedGrid;
 using DevExpress.XtraGrid.Views.Grid;
 using Microsoft.Data.SqlClient;
 using IxriZo.Helpers;
-using IxriZo.Services;
 using IxriZo.Core.Ventas;
 using IxriZo.Articulos;
 using IxriZo.Inventario;

@@ -13,14 +13,10 @@ using DevExpress.XtraBars;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Views.Grid;
-using IxriZo.Constants;
 using IxriZo.Recargas;
 using IxriZo.Core.Recargas;
-using IxriZo.Facturacion;
 using IxriZo.Inventario;
-using IxriZo.Ordenes;
 using IxriZo.Ventas;
-using IxriZo.Ventas.Terminal;
 using IxriZo.Actualizacion;
 
 namespace IxriZo

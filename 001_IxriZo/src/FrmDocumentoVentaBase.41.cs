@@ -12,13 +12,7 @@ using IxriZo.Impresion;
 using IxriZo.Helpers;
 using IxriZo.Actualizacion;
 using IxriZo.Clientes;
-using IxriZo.Productos;
-using IxriZo.Pagos.Controles;
 using IxriZo.Recargas;
-using IxriZo.Reportes.Servicios;
-using IxriZo.Rollos;
-using IxriZo.Taller;
-using IxriZo.Ventas.Documentos;
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
@@ -31,8 +25,6 @@ using System.Net.Mail;
 using System.Text.Json;
 using System.Windows.Forms;
 using IxriZo.Security;
-using IxriZo.Pagos.Documentos;
-using IxriZo.Ventas.Impresion;
 
 
 namespace IxriZo

@@ -14,8 +14,6 @@ using IxriZo.Clientes;
 using IxriZo.Pagos;
 using IxriZo.Ventas;
 using IxriZo.Faltantes;
-using IxriZo.Productos;
-using IxriZo.Servicios.Ventas;
 using IxriZo.Servicios;
 using DevExpress.Utils;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;

@@ -19,22 +19,11 @@ using IxriZo.Clientes;
 using IxriZo.Cobranza;
 using IxriZo.Configuracion;
 using IxriZo.Recargas;
-using IxriZo.Documentos;
-using IxriZo.Facturacion;
-using IxriZo.Ia;
 using IxriZo.Inventario;
-using IxriZo.Monedero;
-using IxriZo.Ordenes;
-using IxriZo.Productos;
-using IxriZo.Puntos;
 using IxriZo.Servicios;
-using IxriZo.Tickets;
 using IxriZo.Ventas;
 using IxriZo.Helpers;
 using IxriZo.Helpers.Venta;
-using IxriZo.CodigosBarras;
-using IxriZo.Rondines.Verificacion;
-using IxriZo.Ventas.Vista;
 using DevExpress.Utils.Menu;
 
 namespace IxriZo

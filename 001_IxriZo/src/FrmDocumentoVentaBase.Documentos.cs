@@ -23,22 +23,11 @@ using System.Globalization;
 using System.Text;
 using DevExpress.XtraEditors.Controls;
 using IxriZo.Configuracion;
-using IxriZo.DataAccess;
-using IxriZo.Facturacion;
 using IxriZo.Helpers;
-using IxriZo.POSIntegration;
-using IxriZo.POSIntegration.Models;
-using IxriZo.POSIntegration.Services;
 using IxriZo.Recargas;
-using IxriZo.Reports;
 using IxriZo.Servicios;
-using IxriZo.UI;
 using IxriZo.Ventas;
-using IxriZo.Devices;
 using IxriZo.Cajas;
-using IxriZo.Consignacion;
-using IxriZo.Ventas.Cobro;
-using IxriZo.Inventario.Universal;
 using DevExpress.Utils;
 
 namespace IxriZo

@@ -16,7 +16,6 @@ using Microsoft.Data.SqlClient;
 using IxriZo.Clientes;
 using IxriZo.Helpers;
 using static IxriZo.Helpers.Formatters;
-using IxriZo.Dtos;
 
 namespace IxriZo
 {

@@ -3,8 +3,6 @@ using System.Windows.Forms;
 using IxriZo.Configuracion;
 using IxriZo.Diagnostico;
 using IxriZo.Helpers;
-using IxriZo.Recibos;
-using IxriZo.Servicios.AutoPrint;
 using DevExpress.XtraEditors;
 
 namespace IxriZo.Cajas;

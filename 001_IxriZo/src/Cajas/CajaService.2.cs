@@ -1,8 +1,5 @@
 using Dapper;
-using IxriZo.Contpaqi.Models;
-using IxriZo.DataAccess;
 using IxriZo.Helpers;
-using IxriZo.PuntoVenta;
 using IxriZo.Security;
 using System;
 using System.Collections.Generic;

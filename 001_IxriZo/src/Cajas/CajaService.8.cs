@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using Microsoft.Data.SqlClient;
-using IxriZo.Conexion;
 using IxriZo.Notificaciones;
 using IxriZo.Helpers;
 using IxriZo.Servicios;

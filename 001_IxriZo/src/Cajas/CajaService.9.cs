@@ -1,4 +1,3 @@
-using IxriZo.Printing;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Concurrent;
@@ -7,10 +6,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using IxriZo.Core.Models.DTOs.Caja;
-using IxriZo.DevExpress.Properties;
 using IxriZo.Helpers;
-using IxriZo.Infrastructure.Data.Repositories;
-using IxriZo.Printing.Services.Base;
 
 
 namespace IxriZo.Cajas

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Linq;
-using IxriZo.Facturacion;
 using Microsoft.Data.SqlClient;
 using IxriZo.Helpers;
 using System.Collections.Concurrent;

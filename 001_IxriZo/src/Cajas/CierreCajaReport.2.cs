@@ -9,7 +9,6 @@ using DevExpress.XtraPrinting;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Caja;
 using IxriZo.Core.Cajas;
-using IxriZo.Catalogos;
 using IxriZo.Helpers.Extensions;
 using IxriZo.Core.Ventas;
 using IxriZo.Core.Impresion;

@@ -3,7 +3,6 @@ using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;
 using IxriZo.Configuracion;
 using IxriZo.Core.Impresion;
-using IxriZo.Data;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;

@@ -2,8 +2,6 @@ using System.Data;
 using DevExpress.XtraReports.UI;
 using IxriZo.Core.Cajas;
 using IxriZo.Core.Reports;
-using IxriZo.Reports;
-using IxriZo.Services;
 
 namespace IxriZo.Cajas
 {

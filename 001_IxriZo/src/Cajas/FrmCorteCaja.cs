@@ -1,5 +1,4 @@
 using IxriZo.Helpers;
-using IxriZo.UI;
 using DevExpress.XtraEditors;
 using System;
 using System.Collections.Generic;

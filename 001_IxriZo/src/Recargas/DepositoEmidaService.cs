@@ -3,7 +3,6 @@ using System.Globalization;
 using Microsoft.Data.SqlClient;
 using IxriZo.Configuracion;
 using IxriZo.Core.Recargas;
-using IxriZo.DataAccess;
 using IxriZo.Recargas.Models;
 using IxriZo.Sincronizacion;
 

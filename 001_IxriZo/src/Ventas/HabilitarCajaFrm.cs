@@ -7,7 +7,6 @@ using Microsoft.Data.SqlClient;
 using IxriZo.Helpers;
 using IxriZo.Impresion;
 using IxriZo.Cajas;
-using IxriZo.Controls;
 using IxriZo.Configuracion;
 
 namespace IxriZo.Ventas

@@ -8,7 +8,6 @@ using IxriZo.Configuracion;
 using IxriZo.Core.Bancario;
 using IxriZo.Core.Impresion;
 using IxriZo.Helpers;
-using IxriZo.UI;
 
 namespace IxriZo.Pagos.NetPay;
 
