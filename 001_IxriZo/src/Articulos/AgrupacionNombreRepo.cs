@@ -25,7 +25,7 @@ namespace IxriZo.Articulos
             var nombres = new Dictionary<int, string>();
             // These cases aren't failures: nothing was asked for, so the empty map goes back with
             // Fallo = false.
-            if (agrupador == AgrupadorPropuesta.Nada || ids == null || ids.Length == 0)
+            if (agrupador == AgrupadorPropuesta.Ninguno || ids == null || ids.Length == 0)
                 return new Resultado(nombres, false);
 
             try
@@ -165,7 +165,7 @@ WHERE a.IdArticulo IN ({ph})";
             string aliasArticulo, string aliasCatalogo, out string motivo)
         {
             motivo = string.Empty;
-            if (agrupador == AgrupadorPropuesta.Nada)
+            if (agrupador == AgrupadorPropuesta.Ninguno)
             {
                 motivo = "No se pidió agrupar.";
                 return null;

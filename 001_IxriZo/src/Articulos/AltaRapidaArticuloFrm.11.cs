@@ -333,7 +333,7 @@ namespace IxriZo.Articulos
         {
             BaseMargen metodo = _metodoUtilidad;
             // Any method other than Mark Down is treated as Mark Up for the labels.
-            bool mup = metodo != BaseMargen.MarkDown;
+            bool mup = metodo != BaseMargen.SobreVenta;
             lblMargenVenta.Text = MargenBase.RotuloCorto(metodo);
             ((BaseControl)txtMargenVenta).ToolTip = mup
                 ? "Utilidad sobre el último costo (Mark Up). Tecléela para calcular el precio de venta: costo × (1 + %)."
@@ -360,7 +360,7 @@ namespace IxriZo.Articulos
         {
             // Only Mark Down has margins that cannot be entered (under 100 %); empty values and
             // other columns pass through.
-            if (_metodoUtilidad != BaseMargen.MarkDown || viewPreciosVolumen.FocusedColumn is not { FieldName: "Margen" } || e.Value is null || e.Value == DBNull.Value)
+            if (_metodoUtilidad != BaseMargen.SobreVenta || viewPreciosVolumen.FocusedColumn is not { FieldName: "Margen" } || e.Value is null || e.Value == DBNull.Value)
             {
                 return;
             }
@@ -516,7 +516,7 @@ namespace IxriZo.Articulos
                 PintarResumenPrecio("Capture el último costo para calcular el precio con un margen.", malo: true);
                 return;
             }
-            string motivo = _metodoUtilidad == BaseMargen.MarkDown
+            string motivo = _metodoUtilidad == BaseMargen.SobreVenta
                 ? MargenBase.MotivoNoCapturable(margen.Value, _metodoUtilidad)
                 : null;
             if (motivo is not null)

@@ -129,7 +129,7 @@ namespace IxriZo.Articulos
             // The FIFO unit cost depends on the quantity, because the layers are used up oldest
             // first. Layers are only loaded under Pepsm, so for the other methods this stays 0.
             decimal peps =
-                Metodo == MetodoCosteo.Pepsm &&
+                Metodo == MetodoCosteo.Peps &&
                 _capasAlmacen.TryGetValue(idArticulo, out List<ConsumoFifoCalc.CapaConId> capas)
                     ? CostoCompuesto.PepsUnitario(capas, cantidad)
                     : 0m;
@@ -162,7 +162,7 @@ namespace IxriZo.Articulos
             {
                 CargarCostosDeExistencias(idAlmacen);
                 // Layers are only needed for FIFO, which saves a query under the other methods.
-                if (Metodo == MetodoCosteo.Pepsm)
+                if (Metodo == MetodoCosteo.Peps)
                 {
                     CargarCapasDelAlmacen(idAlmacen);
                 }
@@ -297,7 +297,7 @@ namespace IxriZo.Articulos
         private decimal? LeerCostoGuardadoCompuesto(int idArticulo, int idAlmacen)
         {
             // Con PEPS no se lee un costo guardado de Existencias.
-            if (idArticulo <= 0 || idAlmacen <= 0 || Metodo == MetodoCosteo.Pepsm)
+            if (idArticulo <= 0 || idAlmacen <= 0 || Metodo == MetodoCosteo.Peps)
             {
                 return null;
             }

@@ -134,7 +134,7 @@ ORDER BY NivelPrecio ASC, [{colCantidad}] ASC", cn))
                     // Lo que el usuario confirmó: la columna Precio en su convención.
                     newRow["Precio"] = conversion switch
                     {
-                        ConversionPrecioVenta.AñadirImpuestos => CalculosPrecio.AplicarImpuestos(precioGuardado, ivaPct, iepsPct),
+                        ConversionPrecioVenta.PonerImpuestos => CalculosPrecio.AplicarImpuestos(precioGuardado, ivaPct, iepsPct),
                         ConversionPrecioVenta.Desglosar => precioBase,
                         _ => precioGuardado
                     };

@@ -44,7 +44,7 @@ namespace IxriZo.Articulos
         ///   Gross Profit: precio = costo ÷ (1 − % s/precio); el % se capa a 99.99 para no dividir entre 0.
         /// </summary>
         public static decimal PrecioConMargen(decimal costo, decimal margenPct)
-            => PrecioConMargen(costo, margenPct, BaseMargen.MarkupSobreCosto);
+            => PrecioConMargen(costo, margenPct, BaseMargen.SobreCosto);
 
         /// <summary>
         /// A negative percent is treated as 0. The 99.99 cap applies only to margin on price, where
@@ -55,7 +55,7 @@ namespace IxriZo.Articulos
             // With margin on price, 25% on a cost of 75 gives 75 ÷ 0.75 = 100; with markup on
             // cost, the same 25% gives 93.75.
             decimal p = pct < 0 ? 0 : pct;
-            if (metodo == BaseMargen.MargenSobrePrecio && p > 99.99m) p = 99.99m;   // tope 99.99%
+            if (metodo == BaseMargen.SobreVenta && p > 99.99m) p = 99.99m;   // tope 99.99%
             var v = MargenBase.Precio(costo, p, metodo);
             return v.HasValue ? Math.Round(v.Value, 4, MidpointRounding.AwayFromZero) : 0m;
         }
@@ -77,7 +77,7 @@ namespace IxriZo.Articulos
         ///   Markup     : (precio − costo) ÷ costo × 100 (LVGlobales.CalculaUtilidad).
         /// </summary>
         public static decimal MargenReal(decimal baseSinImpuesto, decimal costo)
-            => MargenReal(baseSinImpuesto, costo, BaseMargen.MarkupSobreCosto);
+            => MargenReal(baseSinImpuesto, costo, BaseMargen.SobreCosto);
 
         /// <summary>
         /// The single-argument overload always uses markup on cost, so a store set to margin on
@@ -105,7 +105,7 @@ namespace IxriZo.Articulos
             if (!markUpGuardado.HasValue) return null;
             // For markup the stored value already is the captured one, so it is returned unrounded
             // and unchanged.
-            if (metodo == BaseMargen.MarkupSobreCosto) return markUpGuardado;   // compat exacta con Markup
+            if (metodo == BaseMargen.SobreCosto) return markUpGuardado;   // compat exacta con Markup
             var m = MargenBase.DesdeMarkup(markUpGuardado.Value, metodo);
             return m.HasValue ? Math.Round(m.Value, 2, MidpointRounding.AwayFromZero) : null;
         }

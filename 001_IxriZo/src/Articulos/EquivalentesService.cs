@@ -85,7 +85,7 @@ public static class EquivalentesService
                 Clave = rd["Clave"]?.ToString() ?? "",
                 Nombre = rd["Nombre"]?.ToString() ?? "",
                 Codigo = codigo.Trim(),
-                Activo = CodigoEquivalente.Clasificar(true, esActivo) == EstadoEquivalente.Activo,
+                Activo = CodigoEquivalente.Clasificar(true, esActivo) == EstadoEquivalente.Resuelve,
             };
         }
         catch (Exception ex)

@@ -69,7 +69,7 @@ internal sealed class FrmActualizarPrecioCosto : XtraForm
 
         // Base de margen vigente: todo el cálculo y la edición de margen
         // trabajan contra ella.
-        private BaseMargen _base = BaseMargen.SobreBase;
+        private BaseMargen _base = BaseMargen.SobreVenta;
 
         // Suprime el evento del selector mientras se fija por código.
         private bool _cambiandoBase;
@@ -154,7 +154,7 @@ internal sealed class FrmActualizarPrecioCosto : XtraForm
 
             var nueva = _rgBaseMargen.SelectedIndex == 1
                 ? BaseMargen.SobreCosto
-                : BaseMargen.SobreBase;
+                : BaseMargen.SobreVenta;
             if (nueva == _base) return;
 
             _base = nueva;
@@ -190,7 +190,7 @@ internal sealed class FrmActualizarPrecioCosto : XtraForm
         /// </summary>
         private void AplicarRangoMargen()
         {
-            var sobreBase = _base == BaseMargen.SobreBase;
+            var sobreBase = _base == BaseMargen.SobreVenta;
             // Sobre precio hasta 99.99 %; sobre costo hasta 9,999,999.99 %.
             // Con -100 sobre costo, "vender a cero" sí se teclea.
             _spnMargen.Properties.MaxValue = sobreBase ? 99.99m : 9_999_999.99m;

@@ -248,7 +248,7 @@ namespace IxriZo.Compras
 
             AsignacionSaldoService.ParEntreTiendas(cnn, trx, idProveedor,
                 new AsignacionSaldoProveedor.Asignacion(
-                    OrigenSaldoProveedor.CreditoDevolucion, Convert.ToInt32(leido), idCompra, eleccion.Monto, false));
+                    OrigenSaldoProveedor.Devolucion, Convert.ToInt32(leido), idCompra, eleccion.Monto, false));
 
             // Read after the inserts above, so the audit text carries the stored folio when there
             // is one.

@@ -416,7 +416,7 @@ ORDER BY mp.Fecha DESC, mp.IdMovimientoProveedor DESC";
             CanalCreditoProveedor? canalBase = CreditoDevolucionProveedor.CanalDeLetra(rd.IsDBNull(8) ? null : rd.GetString(8));
             // Only these two channels are returned, so a Folio/Concepto match with another
             // channel, or with none, is silently skipped.
-            if (canalBase is CanalCreditoProveedor.NotaCredito or CanalCreditoProveedor.SaldoAFavor)
+            if (canalBase is CanalCreditoProveedor.NotaCredito or CanalCreditoProveedor.SaldoFavor)
             {
                 decimal total = rd.GetDecimal(4);
                 decimal usado = rd.GetDecimal(5);

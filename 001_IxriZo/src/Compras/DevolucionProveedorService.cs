@@ -580,7 +580,7 @@ WHERE c.IdCompra = @c", cnn, trx))
             }
             // A cash refund needs a payment form, because the till entry is booked under it. A
             // null or non-positive id is rejected before anything is read.
-            if (canal == CanalCreditoProveedor.Efectivo &&
+            if (canal == CanalCreditoProveedor.FormaPago &&
                 (idFormaPagoReintegro ?? 0) <= 0)
             {
                 motivo = "Elija la forma de pago por la que el proveedor regresa el dinero: sin ella, el ingreso no tiene cuenta a la que entrar y el corte no lo contaría.";
@@ -644,7 +644,7 @@ WHERE c.IdCompra = @c", cnn, trx))
                 desglose, true, null, null, null,
                 string.IsNullOrEmpty(folioDoc) ? null : folioDoc,
                 canal,
-                canal == CanalCreditoProveedor.Efectivo ? idFormaPagoReintegro : null,
+                canal == CanalCreditoProveedor.FormaPago ? idFormaPagoReintegro : null,
                 recibo);
 
             folio = folioDoc;
@@ -661,7 +661,7 @@ WHERE c.IdCompra = @c", cnn, trx))
 
             // Un reembolso en efectivo no procede mientras la compra tenga
             // saldo pendiente.
-            if (canal == CanalCreditoProveedor.Efectivo && quitado > 0m)
+            if (canal == CanalCreditoProveedor.FormaPago && quitado > 0m)
                 throw new DevolucionProveedorRevertidaException(
                     CreditoDevolucionProveedor.TextoFacturaAbierta(recibo.SaldoDeLaCompraAntes) +
                     "\n\nNo salió mercancía del almacén ni se le abonó nada al proveedor.");
@@ -671,7 +671,7 @@ WHERE c.IdCompra = @c", cnn, trx))
             // does nothing.
             AnotarLoQueCubreSuFactura(idMovimiento, idCompra, quitado, canal, cnn, trx);
 
-            if (canal == CanalCreditoProveedor.Efectivo)
+            if (canal == CanalCreditoProveedor.FormaPago)
             {
                 // The till stamp only holds an int. An id above int.MaxValue could collide with
                 // another document's stamp, so the return is reverted rather than recorded.
@@ -744,7 +744,7 @@ WHERE c.IdCompra = @c", cnn, trx))
             // The cash channel is excluded here, because a cash refund is refused whenever the
             // credit took anything off the purchase balance.
             if (canal != CanalCreditoProveedor.NotaCredito &&
-                canal != CanalCreditoProveedor.CreditoFacturaAbierta) return;
+                canal != CanalCreditoProveedor.NotaCredito) return;
 
             CreditoProveedorRepo.AplicarEnTx(idMovimiento, "COMPRA", idCompra, absorbe, cnn, trx);
         }
@@ -778,8 +778,8 @@ WHERE c.IdCompra = @c", cnn, trx))
             string letras = string.Join(", ", new[]
                 {
                     CanalCreditoProveedor.NotaCredito,
-                    CanalCreditoProveedor.Efectivo,
-                    CanalCreditoProveedor.CreditoFacturaAbierta
+                    CanalCreditoProveedor.FormaPago,
+                    CanalCreditoProveedor.NotaCredito
                 }.Select(c => "N'" + CreditoDevolucionProveedor.LetraDe(c) + "'"));
 
             // An empty string means this database has no way to mark a return as cancelled, so no
@@ -1157,7 +1157,7 @@ WHERE m.IdProveedor = @p AND m.Referencia = @folio AND m.Concepto IN (@oc, @oa)"
                           (string.IsNullOrWhiteSpace(referencia) ? string.Empty : " — " + referencia)
                         : $"Cancelación de la devolución de la compra {idCompra}";
                     bool eraEfectivo = elegida.HasValue &&
-                                       elegida.Value.Canal == CanalCreditoProveedor.Efectivo;
+                                       elegida.Value.Canal == CanalCreditoProveedor.FormaPago;
                     MovimientosProveedoresService.RegistrarMovimiento(
                         idProveedor, "CancelacionDevolucion", plan.ImporteCargo,
                         idCompra, null,
@@ -1310,7 +1310,7 @@ WHERE m.IdProveedor = @p AND m.Referencia = @folio AND m.Concepto IN (@oc, @oa)"
                             // quantities.
                             if (!MismasLineas(renglones, suyas))
                                 return $"La devolución {dev.Folio} se cancela COMPLETA: " +
-                                       (dev.Canal == CanalCreditoProveedor.Efectivo
+                                       (dev.Canal == CanalCreditoProveedor.FormaPago
                                            ? "el proveedor reembolsó su importe en dinero y ese dinero sale del cajón de una sola vez"
                                            : "dejó un crédito a su folio, y un crédito no se parte") +
                                        $". Capture en «DEVOLVER» exactamente lo que esa devolución sacó del almacén ({Cantidades(suyas)}) y vuelva a intentarlo.";

@@ -237,8 +237,8 @@ namespace IxriZo.Compras
         private static string NombreCanal(CanalCreditoProveedor? canal) => canal switch
         {
             CanalCreditoProveedor.NotaCredito => "nota de crédito",
-            CanalCreditoProveedor.DineroDevuelto => "dinero devuelto",
-            CanalCreditoProveedor.SaldoAFavor => "saldo a favor",
+            CanalCreditoProveedor.FormaPago => "dinero devuelto",
+            CanalCreditoProveedor.SaldoFavor => "saldo a favor",
             null => "canal sin declarar",
             _ => "canal sin declarar",
         };

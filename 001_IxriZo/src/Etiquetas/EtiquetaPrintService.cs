@@ -42,7 +42,7 @@ namespace IxriZo.Etiquetas
 
             // V59.29: enrutar al lenguaje de la plantilla. Si es comandos, NO se usa
             // PrintDocument: se manda por la MISMA cola RAW que los tickets.
-            if (plantilla.Lenguaje != EtiquetaLenguaje.Grafico)
+            if (plantilla.Lenguaje != EtiquetaLenguaje.WindowsDriver)
             {
                 // Command-language templates skip page drawing; their bytes go to the printer
                 // unchanged.

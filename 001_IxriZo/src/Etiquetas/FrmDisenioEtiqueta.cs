@@ -469,7 +469,7 @@ namespace IxriZo.Etiquetas
             _spSeparacion.Value = (decimal)Math.Clamp(_plantilla.SeparacionMm, 0f, 20f);
             // DPI only matters when ZPL or EPL commands are generated. Label gap (separación) is
             // used only by EPL.
-            _cmbDpi.Enabled = _plantilla.Lenguaje != EtiquetaLenguaje.Driver;
+            _cmbDpi.Enabled = _plantilla.Lenguaje != EtiquetaLenguaje.WindowsDriver;
             _spSeparacion.Enabled = _plantilla.Lenguaje == EtiquetaLenguaje.Epl;
         }
 
@@ -480,7 +480,7 @@ namespace IxriZo.Etiquetas
             if (_cargando) return;
             // Math.Max turns a -1 from an empty selection into 0, which is the Windows driver.
             var lenguaje = (EtiquetaLenguaje)Math.Max(0, _cmbLenguaje.SelectedIndex);
-            if (lenguaje != EtiquetaLenguaje.Driver && _plantilla.ModoHoja)
+            if (lenguaje != EtiquetaLenguaje.WindowsDriver && _plantilla.ModoHoja)
             {
                 var r = XtraMessageBox.Show(
                     $"Esta plantilla imprime VARIAS etiquetas por hoja, y {lenguaje} imprime en rollo, una a la vez.\n\n" +
@@ -619,7 +619,7 @@ namespace IxriZo.Etiquetas
             bool nivel = el.Campo == EtiquetaCampo.PrecioPorNivel || el.Campo == EtiquetaCampo.EscalaPrecios;
             _txtTexto.Enabled = el.Campo == EtiquetaCampo.Texto || el.Campo == EtiquetaCampo.FechaImpresion
                 || el.Campo == EtiquetaCampo.FechaIngreso || el.Campo == EtiquetaCampo.Vigencia
-                || (codigo && el.OrigenCodigo == EtiquetaOrigenCodigo.TextoElemento);
+                || (codigo && el.OrigenCodigo == EtiquetaOrigenCodigo.Texto);
             _txtPrefijo.Enabled = texto;
             _txtSufijo.Enabled = texto;
             // El código legible se dibuja en la fuente y el tamaño del elemento, así
@@ -771,7 +771,7 @@ namespace IxriZo.Etiquetas
             // Any index other than 1 or 2, including -1, is saved as 203.
             _plantilla.Dpi = _cmbDpi.SelectedIndex switch { 1 => 300, 2 => 600, _ => 203 };
             _plantilla.SeparacionMm = (float)_spSeparacion.Value;
-            _cmbDpi.Enabled = _plantilla.Lenguaje != EtiquetaLenguaje.Driver;
+            _cmbDpi.Enabled = _plantilla.Lenguaje != EtiquetaLenguaje.WindowsDriver;
             _spSeparacion.Enabled = _plantilla.Lenguaje == EtiquetaLenguaje.Epl;
 
             // All elements are normalized because a smaller label or a larger margin can leave

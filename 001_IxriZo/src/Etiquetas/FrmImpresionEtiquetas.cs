@@ -1120,7 +1120,7 @@ ORDER BY pr.ArticuloId, Nivel, Cant";
 
         string msg = $"Se enviaron {etiquetas.Count} etiqueta(s) de {registros.Count} renglón(es) con la plantilla "
             + $"\"{_plantilla.Nombre}\" a la impresora '{impresora}'";
-        msg += _plantilla.Lenguaje == EtiquetaLenguaje.Windows ? "." : $" en {_plantilla.Lenguaje}.";
+        msg += _plantilla.Lenguaje == EtiquetaLenguaje.WindowsDriver ? "." : $" en {_plantilla.Lenguaje}.";
         if (usaFolio)
         {
             msg += Environment.NewLine

@@ -57,7 +57,7 @@ namespace IxriZo.Inventario
                     exigir,
                     (cfg.Get(ClaveAlcance) ?? string.Empty).Trim()
                         .StartsWith("TODO", StringComparison.OrdinalIgnoreCase)
-                        ? AlcanceDobleConteo.TodoConteo
+                        ? AlcanceDobleConteo.Todo
                         : AlcanceDobleConteo.ArticulosConCostoAlto,
                     LeerDecimal(cfg.Get(ClaveTolerancia)),
                     // La colaboración arranca APAGADA: hay que activarla a propósito.

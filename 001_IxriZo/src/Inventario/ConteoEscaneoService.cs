@@ -165,8 +165,8 @@ namespace IxriZo.Inventario
             if (pasada != 1) return "";
             if (!DetalleTieneSegundaPasada(cnn, tx)) return "";
 
-            var mag = esAuxiliar ? MagnitudCaptura.Auxiliar : MagnitudCaptura.Principal;
-            var magMismo = esAuxiliar ? MagnitudCaptura.Principal : MagnitudCaptura.Auxiliar;
+            var mag = esAuxiliar ? MagnitudCaptura.Auxiliar : MagnitudCaptura.Base;
+            var magMismo = esAuxiliar ? MagnitudCaptura.Base : MagnitudCaptura.Auxiliar;
 
             string colQ = ConteoDobleCaptura.ColumnaDeCaptura(mag, 2);
             string colMismo = ConteoDobleCaptura.ColumnaDeCaptura(magMismo, 2);
@@ -529,7 +529,7 @@ namespace IxriZo.Inventario
             try
             {
                 // ── Acumular en el renglón ──
-                var magRenglon = esAuxiliar ? MagnitudCaptura.Auxiliar : MagnitudCaptura.Principal;
+                var magRenglon = esAuxiliar ? MagnitudCaptura.Auxiliar : MagnitudCaptura.Base;
 
                 // Con la segunda captura en la BD, se guarda también a qué usuario se atribuye cada pasada.
                 string? colUsr = hasDouble ? (pasada == 2 ? "IdUsuarioConteo2" : "IdUsuarioConteo1") : null;
@@ -639,7 +639,7 @@ namespace IxriZo.Inventario
                     anuladas = cmd.ExecuteNonQuery();
                 }
 
-                string colq = ConteoDobleCaptura.ColumnaDeCaptura(esAuxiliar ? MagnitudCaptura.Auxiliar : MagnitudCaptura.Principal, pasada);
+                string colq = ConteoDobleCaptura.ColumnaDeCaptura(esAuxiliar ? MagnitudCaptura.Auxiliar : MagnitudCaptura.Base, pasada);
                 // The total becomes NULL rather than 0, marking the row as not counted instead of
                 // counted as zero.
                 using (var upd = new SqlCommand(
@@ -670,7 +670,7 @@ namespace IxriZo.Inventario
             using var cnn = SqlConnectionFactory.OpenNew();
             // No schema check is made here. With pasada 2 or auxiliar on a layout without those
             // columns, the UPDATE fails and the transaction rolls back.
-            string colq = ConteoDobleCaptura.ColumnaDeCaptura(esAuxiliar ? MagnitudCaptura.Auxiliar : MagnitudCaptura.Principal, pasada);
+            string colq = ConteoDobleCaptura.ColumnaDeCaptura(esAuxiliar ? MagnitudCaptura.Auxiliar : MagnitudCaptura.Base, pasada);
             using var tx = cnn.BeginTransaction();
             try
             {

@@ -25,7 +25,7 @@ public static class CosteoService
         }
         catch
         {
-            return MetodoCosteo.PromedioPonderado;
+            return MetodoCosteo.Promedio;
         }
     }
 
@@ -55,7 +55,7 @@ public static class CosteoService
     {
         // MetodoActual is read again on the next line; a configuration change between the two
         // reads can make this check and the fallback disagree.
-        if (MetodoActual() == MetodoCosteo.Fifo && CapasCostoExiste(cnn))
+        if (MetodoActual() == MetodoCosteo.Peps && CapasCostoExiste(cnn))
         {
             // NULLIF turns zero stock into NULL, so an item with no stock falls through to the
             // average instead of dividing by zero. The alias pa exists only when JoinCosteo
@@ -65,7 +65,7 @@ public static class CosteoService
         }
         // FIFO without a CapasCosto table has no layers to value, so it is valued as weighted
         // average.
-        var metodo = MetodoActual() == MetodoCosteo.Fifo ? MetodoCosteo.PromedioPonderado : MetodoActual();
+        var metodo = MetodoActual() == MetodoCosteo.Peps ? MetodoCosteo.Promedio : MetodoActual();
         var col = MetodoCosteoHelper.ColumnaCosto(metodo);
         var otra = col == "CostoUltimo" ? "CostoPromedio" : "CostoUltimo";
         return $"ISNULL({aliasE}.{col}, ISNULL({aliasE}.{otra}, {aliasA}.Costo))";
@@ -81,7 +81,7 @@ public static class CosteoService
     {
         // An empty string lets callers append the join unconditionally; ExprCostoUnitario(cnn)
         // only references pa under this same FIFO-and-table condition.
-        if (MetodoActual() != MetodoCosteo.Fifo || !CapasCostoExiste(cnn))
+        if (MetodoActual() != MetodoCosteo.Peps || !CapasCostoExiste(cnn))
         {
             return string.Empty;
         }

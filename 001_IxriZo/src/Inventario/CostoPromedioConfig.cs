@@ -26,7 +26,7 @@ public static class CostoPromedioConfig
     /// </summary>
     public static MetodoCostoPromedio Metodo => Ponderado()
         ? MetodoCostoPromedio.Ponderado
-        : MetodoCostoPromedio.MediaSimple;
+        : MetodoCostoPromedio.Simple;
 
     /// <summary>
     /// Vuelve a leer la conmutadora en el próximo acceso. Pensado para llamarlo al guardar

@@ -263,8 +263,8 @@ public static class CostoSnapshotService
             var cp = rdr["CP"] == DBNull.Value ? 0m : Convert.ToDecimal(rdr["CP"]);
             // Each leaf is resolved once per method, and only positive costs are kept, so a leaf
             // missing from the dictionaries has no usable cost.
-            var unitUltimo = CostoCompuesto.Insumo(MetodoCosteo.CostoUltimo, cu, cp, 0m).Unitario;
-            var unitPromedio = CostoCompuesto.Insumo(MetodoCosteo.PromedioPonderado, cu, cp, 0m).Unitario;
+            var unitUltimo = CostoCompuesto.Insumo(MetodoCosteo.Ultimo, cu, cp, 0m).Unitario;
+            var unitPromedio = CostoCompuesto.Insumo(MetodoCosteo.Promedio, cu, cp, 0m).Unitario;
             if (unitUltimo > 0m)
             {
                 costoUltimo[idArt] = unitUltimo;

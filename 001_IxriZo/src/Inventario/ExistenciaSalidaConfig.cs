@@ -26,7 +26,7 @@ public static class ExistenciaSalidaConfig
     }
 
     public static DecisionExistencia Decidir(int idArticulo,
-        MomentoSalida momento = MomentoSalida.VentaYaCapturada)
+        MomentoSalida momento = MomentoSalida.ConsumoOcurrido)
     {
         // Defaults used if the item cannot be read: stock is managed and selling without stock is
         // not allowed.
@@ -48,5 +48,5 @@ public static class ExistenciaSalidaConfig
     }
 
     public static bool PermiteSacarSinExistencia(int idArticulo)
-        => !Decidir(idArticulo, MomentoSalida.VentaYaCapturada).Exige;
+        => !Decidir(idArticulo, MomentoSalida.ConsumoOcurrido).Exige;
 }

@@ -379,7 +379,7 @@ namespace IxriZo.Inventario
             decimal? unidades = conTraduccion ? null : (decimal?)capturada;
             PlanCantidadUnidad plan = ConteoEscaneoCalculo.ResolverUnidades(piezas, unidades,
                 _factorEntradaPendiente,
-                ContandoAuxiliar ? DimensionConteo.Auxiliar : DimensionConteo.Fisico);
+                ContandoAuxiliar ? DimensionConteo.Auxiliar : DimensionConteo.Base);
             motivo = plan.Motivo;
             usoEntrada = plan.UsoEntrada;
             factorAplicado = plan.FactorAplicado;

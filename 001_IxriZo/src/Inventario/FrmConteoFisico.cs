@@ -459,7 +459,7 @@ namespace IxriZo.Inventario
             lueAlmacen.Properties.AutoSearchColumnIndex = 1;
             if (dt.Rows.Count > 0)
             {
-                AlmacenPredeterminado.Aplicar(lueAlmacen, dt, "IdAlmacen", IxriZo.Core.Inventario.RolAlmacen.General);
+                AlmacenPredeterminado.Aplicar(lueAlmacen, dt, "IdAlmacen", IxriZo.Core.Inventario.RolAlmacen.CualquieraOperable);
                 return;
             }
             // With no warehouses left, the form is reset so no count stays loaded.

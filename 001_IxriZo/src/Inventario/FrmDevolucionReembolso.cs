@@ -224,7 +224,7 @@ namespace IxriZo.Inventario
             // carries over. It stays null on the voucher and account channels.
             Reintegro = null;
 
-            bool formaLibre = CanalElegido == CanalReembolso.SalidaCajaSinCobro;
+            bool formaLibre = CanalElegido == CanalReembolso.FormaOriginal;
             // The free-form picker only appears when the ticket has no charges. Otherwise the
             // ticket's own charges decide the forms.
             flpFormaLibre.Visible = !HayCobros && formaLibre;
@@ -268,7 +268,7 @@ namespace IxriZo.Inventario
         }
 
         private bool HaySaldoExterno
-            => _cobros.Any(c => c != null && c.Destino == DestinoReintegro.SaldoExterno);
+            => _cobros.Any(c => c != null && c.Destino == DestinoReintegro.Externo);
 
         /// <summary>Reintegro del canal "mismo método": los cobros reales de la venta o, si no
         /// los hay, la forma que elija el cajero.</summary>
@@ -304,7 +304,7 @@ namespace IxriZo.Inventario
                     idForma,
                     lueFormaLibre.Text,
                     porCanal,
-                    DestinoReintegro.FormaPago),
+                    DestinoReintegro.Caja),
                 0m,
                 _yaReintegrado);
         }
@@ -320,7 +320,7 @@ namespace IxriZo.Inventario
                 return lanvevik + "Vale interno: " + Pesos(Plan.PorCanal);
             }
 
-            if (CanalElegido == CanalReembolso.DevolucionCuenta)
+            if (CanalElegido == CanalReembolso.AbonoCuenta)
             {
                 return lanvevik + "Abono a su cuenta: " + Pesos(Plan.PorCanal);
             }
@@ -476,8 +476,8 @@ namespace IxriZo.Inventario
             rgCanal.Properties.Items.AddRange(new RadioGroupItem[]
             {
                 new RadioGroupItem(CanalReembolso.ValeInterno, "Vale interno — el folio de esta devolución se gasta en otra compra"),
-                new RadioGroupItem(CanalReembolso.DevolucionCuenta, "Abono a la cuenta del cliente"),
-                new RadioGroupItem(CanalReembolso.SalidaCajaSinCobro, "Regresarlo por la forma de pago con que se cobró el ticket")
+                new RadioGroupItem(CanalReembolso.AbonoCuenta, "Abono a la cuenta del cliente"),
+                new RadioGroupItem(CanalReembolso.FormaOriginal, "Regresarlo por la forma de pago con que se cobró el ticket")
             });
             rgCanal.Size = new Size(510, 86);
             rgCanal.TabIndex = 4;

@@ -85,11 +85,11 @@ namespace IxriZo.Inventario
             {
                 switch (plan.Canal)
                 {
-                    case IxriZo.Core.Devoluciones.CanalReembolso.SaldoACuenta:
+                    case IxriZo.Core.Devoluciones.CanalReembolso.AbonoCuenta:
                         AbonarDevolucionAlClienteEnTrx(trxMov, idClienteDev, plan.PorCanal, refDev, obsDev, origenDev);
                         break;
 
-                    case IxriZo.Core.Devoluciones.CanalReembolso.Vale:
+                    case IxriZo.Core.Devoluciones.CanalReembolso.ValeInterno:
                         var vale = IxriZo.Clientes.MonederoService.CrearValeDevolucion(
                             plan.PorCanal,
                             idClienteDev > 0 ? idClienteDev : (int?)null,
@@ -102,7 +102,7 @@ namespace IxriZo.Inventario
                         _valeImporte  = plan.PorCanal;
                         break;
 
-                    case IxriZo.Core.Devoluciones.CanalReembolso.Efectivo:
+                    case IxriZo.Core.Devoluciones.CanalReembolso.FormaOriginal:
                         // Si hay un reintegro planeado, solo se abona a la cuenta la parte que
                         // ese plan indica; si no, se abona todo lo del canal.
                         if (_reintegroPendiente != null)

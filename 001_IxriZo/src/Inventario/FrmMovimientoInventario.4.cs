@@ -143,7 +143,7 @@ namespace IxriZo.Inventario
                 costoCampo, _costoTecleado);
             switch (d.Accion)
             {
-                case AccionCaptura.IrACosto:
+                case AccionCaptura.PedirCosto:
                     // Without a cost field the rule cannot be followed, so the caller falls back
                     // to focusing quantity.
                     if (_spnCosto != null) // compra: falta costo → El enfoque salta al campo Costo

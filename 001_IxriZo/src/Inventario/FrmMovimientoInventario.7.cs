@@ -138,7 +138,7 @@ namespace IxriZo.Inventario
                     lineasSalida.Add(new IxriZo.Core.Inventario.LineaSalida(cant, costo));
                 }
                 var plan = IxriZo.Core.Inventario.SalidaAlmacenPolitica.Evaluar(lineasSalida, SalidaAlmacenConfig.Politica);
-                if (plan.Veredicto == IxriZo.Core.Inventario.VeredictoSalida.Bloqueada)
+                if (plan.Veredicto == IxriZo.Core.Inventario.VeredictoSalida.Bloqueado)
                 {
                     XtraMessageBox.Show(plan.Motivo, "Salida de almacén", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
@@ -149,7 +149,7 @@ namespace IxriZo.Inventario
                 // Even when the movement is allowed, the user is told if the lines could not all
                 // be valued.
                 if (!plan.ValorCompleto && plan.Motivo.Length > 0
-                    && plan.Veredicto == IxriZo.Core.Inventario.VeredictoSalida.Permitida)
+                    && plan.Veredicto == IxriZo.Core.Inventario.VeredictoSalida.Libre)
                 {
                     XtraMessageBox.Show(plan.Motivo, "Salida de almacén", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }

@@ -389,7 +389,7 @@ ORDER BY Nombre", cnn);
         try
         {
             var cobrosLanvevik = VentasPagosHelper.ObtenerCobrosPorForma(_idVentaDevolucion, null, null)
-                .Where(c => c.Destino == DestinoReintegro.Lanvevik)
+                .Where(c => c.Destino == DestinoReintegro.Externo)
                 .Select(c => c with { Destino = DestinoReintegro.Caja })
                 .ToList();
             if (cobrosLanvevik.Count == 0)

@@ -81,7 +81,7 @@ public static partial class InventarioService
                 // origin may go negative.
                 if (existOrigen < item.Cantidad
                     && ExistenciaSalidaConfig.Decidir(item.IdArticulo,
-                        MomentoSalida.TransferenciaInmediata).Exige)
+                        MomentoSalida.Compromiso).Exige)
                     throw ExistenciaInsuficienteException.DeUna(trx, item.IdArticulo,
                         item.IdArticuloTalla, existOrigen, item.Cantidad);
 
@@ -314,7 +314,7 @@ public static partial class InventarioService
                 decimal existDest = ExistenciaDeLaFila(item, idAlmacenDestino, trx);
                 if (existOrigen < item.Cantidad
                     && ExistenciaSalidaConfig.Decidir(item.IdArticulo,
-                        MomentoSalida.TransferenciaInmediata).Exige)
+                        MomentoSalida.Compromiso).Exige)
                     throw ExistenciaInsuficienteException.DeUna(trx, item.IdArticulo,
                         item.IdArticuloTalla, existOrigen, item.Cantidad);
                 string motivoCosto = string.IsNullOrWhiteSpace(observaciones)

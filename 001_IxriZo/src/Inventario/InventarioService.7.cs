@@ -142,7 +142,7 @@ namespace IxriZo.Inventario
             return ExistenciaSalidaConfig.Decidir(idArticulo,
                 momento: consumo != null
                     ? IxriZo.Core.Inventario.MomentoSalida.ConDescuentoPOS
-                    : IxriZo.Core.Inventario.MomentoSalida.Directo);
+                    : IxriZo.Core.Inventario.MomentoSalida.Compromiso);
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace IxriZo.Inventario
         private static bool DebeValidarExistenciaSalidaSinLock(int idArticulo)
         {
             return ExistenciaSalidaConfig.Decidir(idArticulo,
-                momento: IxriZo.Core.Inventario.MomentoSalida.Directo).Exige;
+                momento: IxriZo.Core.Inventario.MomentoSalida.Compromiso).Exige;
         }
 
         internal static bool DebeEscribirLegacyMovAlmacen()

@@ -1444,7 +1444,7 @@ public static class DocumentoProduccionService
         {
             salida[id] = new ExistenciaInsumo(
                 id, hay[id],
-                ExistenciaSalidaConfig.Decidir(id, Core.Inventario.MomentoSalida.Consumo).Exige);
+                ExistenciaSalidaConfig.Decidir(id, Core.Inventario.MomentoSalida.ConsumoOcurrido).Exige);
         }
 
         return salida;

@@ -275,7 +275,7 @@ namespace IxriZo.Produccion
 
         private void PintarEstados(IReadOnlyDictionary<ImportacionRecetasPT.Estado, int> totales, int total)
         {
-            JuicioEstadoUi.Pintar(lblTodas, $"Todos  {total:N0}", JuicioEstado.Neutral);
+            JuicioEstadoUi.Pintar(lblTodas, $"Todos  {total:N0}", JuicioEstado.Neutro);
             Chip(lblSinReceta, ImportacionRecetasPT.Estado.SinReceta, totales);
             Chip(lblDistintas, ImportacionRecetasPT.Estado.Distintas, totales);
             Chip(lblCoinciden, ImportacionRecetasPT.Estado.Coinciden, totales);

@@ -269,7 +269,7 @@ public class FrmOrdenesProduccion : XtraForm
                 if (e != null) conteo[e]++;
             }
 
-        JuicioEstadoUi.Pintar(lblTodas, $"Todas  {total:N0}", JuicioEstado.Normal);
+        JuicioEstadoUi.Pintar(lblTodas, $"Todas  {total:N0}", JuicioEstado.Neutro);
         Negritas(lblTodas, _filtroEstado == null);
         foreach (var (label, estado) in ChipsDeEstado())
         {

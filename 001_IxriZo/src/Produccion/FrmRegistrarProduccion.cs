@@ -494,7 +494,7 @@ public partial class FrmRegistrarProduccion : XtraForm, ConsultaVistasLayoutHelp
                 return;
             }
             var revision = CaducidadCapturada.Revisar(fecha, IxriZo.Configuracion.HorarioSistema.Ahora());
-            if (revision.Veredicto == VeredictoCaducidad.Invalida)
+            if (revision.Veredicto == VeredictoCaducidad.Imposible)
             {
                 Rechazar(e, revision.Mensaje);
                 return;
@@ -567,7 +567,7 @@ public partial class FrmRegistrarProduccion : XtraForm, ConsultaVistasLayoutHelp
 
         // Una fecha que pide confirmación: si no se acepta, el renglón vuelve a la que tenía.
         if (fila.Caducidad is DateTime nueva
-            && CaducidadCapturada.Revisar(nueva, IxriZo.Configuracion.HorarioSistema.Ahora()).Veredicto == VeredictoCaducidad.Confirmar)
+            && CaducidadCapturada.Revisar(nueva, IxriZo.Configuracion.HorarioSistema.Ahora()).Veredicto == VeredictoCaducidad.Vencida)
         {
             // The previous date is captured now. The next time the date editor opens it overwrites
             // _caducidadAntes before the deferred confirmation runs.

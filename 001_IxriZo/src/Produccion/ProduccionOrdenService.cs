@@ -237,7 +237,7 @@ ORDER BY o.FechaFin DESC", cnn);
             if (!verCostos)
                 foreach (var c in new[] { "Costo material", "Costo estándar", "Var. material",
                     "Mano de obra", "Indirectos", "Costo total", "Costo unitario",
-                    MargenBase.Rotulo(BaseMargen.SobrePrecio), MargenBase.Rotulo(BaseMargen.SobreCosto) })
+                    MargenBase.Rotulo(BaseMargen.SobreVenta), MargenBase.Rotulo(BaseMargen.SobreCosto) })
                     if (dt.Columns.Contains(c))
                         dt.Columns.Remove(c);
             return dt;
@@ -262,7 +262,7 @@ ORDER BY o.FechaFin DESC", cnn);
                 ? PrecioNetoSqlHelper.ObtenerFiscalArticulosDetalle(cnn, ids)
                 : new Dictionary<int, (decimal Iva, decimal Ieps1, decimal Ieps2, bool IncluirImp)>();
 
-            string rb = MargenBase.Rotulo(BaseMargen.SobrePrecio);
+            string rb = MargenBase.Rotulo(BaseMargen.SobreVenta);
             string rc = MargenBase.Rotulo(BaseMargen.SobreCosto);
 
             // El precio y los márgenes van junto al costo unitario (o al final si no está).
@@ -276,7 +276,7 @@ ORDER BY o.FechaFin DESC", cnn);
             colPrecio.SetOrdinal(posCosto);
             // La base de margen preferida queda junto al precio.
             bool primeroPreferido =
-                IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte(BaseMargen.SobrePrecio) == BaseMargen.SobreCosto;
+                IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte(BaseMargen.SobreVenta) == BaseMargen.SobreCosto;
             // Whichever margin basis is configured as preferred goes right after the price.
             dt.Columns.Add(primeroPreferido ? (DataColumn)colM2 : colM1);
             (primeroPreferido ? colM2 : colM1).SetOrdinal(posCosto + 1);
@@ -306,7 +306,7 @@ ORDER BY o.FechaFin DESC", cnn);
                 if (producida <= 0) continue;
                 decimal costoUnit = row["Costo unitario"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Costo unitario"]);
                 // Los márgenes se calculan sobre el precio BASE.
-                var margenBase = MargenBase.Porcentaje(precioBase, costoUnit, BaseMargen.SobrePrecio);
+                var margenBase = MargenBase.Porcentaje(precioBase, costoUnit, BaseMargen.SobreVenta);
                 var margenCosto = MargenBase.Porcentaje(precioBase, costoUnit, BaseMargen.SobreCosto);
                 row[colM1] = margenBase.HasValue ? (object)decimal.Round(margenBase.Value, 2, MidpointRounding.AwayFromZero) : DBNull.Value;
                 row[colM2] = margenCosto.HasValue ? (object)decimal.Round(margenCosto.Value, 2, MidpointRounding.AwayFromZero) : DBNull.Value;
@@ -1673,7 +1673,7 @@ ORDER BY o.FechaFin DESC", cnn);
         {
             var metodo = MetodoConfigurado();
             // Por capas (PEPS): el costo de la CANTIDAD que se va a consumir.
-            if (metodo == MetodoCosteo.PorCapas && cantidad > 0m)
+            if (metodo == MetodoCosteo.Peps && cantidad > 0m)
             {
                 var porCapas = CapasCostoService.CostoUnitarioConsumoPeps(cnn, trx, idArticulo, idAlmacen, cantidad);
                 if (porCapas > 0m) return porCapas;

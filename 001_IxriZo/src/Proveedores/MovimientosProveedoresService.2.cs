@@ -248,7 +248,7 @@ namespace IxriZo.Proveedores
                     long idMov = Convert.ToInt64(cmd.ExecuteScalar());
                     if (recibo != null) recibo.IdMovimiento = idMov;
                     if (conIva)
-                        CargosIvaService.RegistrarEnTx(cnn, trx!, LibroTercero.Compras, idMov,
+                        CargosIvaService.RegistrarEnTx(cnn, trx!, LibroTercero.Proveedores, idMov,
                             monto, tasaIva.Value, idUsuarioFinal);
                 }
                 else cmd.ExecuteNonQuery();
@@ -427,8 +427,8 @@ namespace IxriZo.Proveedores
                 ? FormaPagoProveedor.AlCapturarCompra(nombre, casillas)
                 : FormaPagoProveedor.AlPagar(nombre, casillas);
 
-            if (veredicto.Uso == UsoFormaProveedor.Libre) return;
-            if (veredicto.Uso == UsoFormaProveedor.AnticipoAFavor)
+            if (veredicto.Uso == UsoFormaProveedor.Dinero) return;
+            if (veredicto.Uso == UsoFormaProveedor.CreditoAFavorNuestro)
                 throw new PagoProveedorRechazadoException(FormaPagoProveedor.MotivoCreditoAFavorNoEsPago(nombre));
             // Any verdict that is not a rejection but also not free is reported using the payment
             // diagnosis, even when the capture-time rule was the one evaluated.

@@ -34,7 +34,7 @@ namespace IxriZo.Trazabilidad
                         MessageBoxButtons.YesNo, MessageBoxIcon.Warning,
                         MessageBoxDefaultButton.Button2) == DialogResult.Yes;
 
-                case VeredictoCaducidad.RevisarFecha:
+                case VeredictoCaducidad.Imposible:
                     XtraMessageBox.Show(owner, rev.Mensaje, "Fecha de caducidad",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     // Odd or unreadable dates cannot be accepted from here; the operator must

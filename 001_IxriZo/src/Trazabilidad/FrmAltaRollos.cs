@@ -409,7 +409,7 @@ namespace IxriZo.Trazabilidad
 
             // Only a meter difference asks for confirmation. Any other accepted verdict goes
             // straight on to save.
-            if (v.Veredicto == VeredictoCaptura.FaltanMetros || v.Veredicto == VeredictoCaptura.SobranMetros)
+            if (v.Veredicto == VeredictoCaptura.Falta || v.Veredicto == VeredictoCaptura.Sobra)
             {
                 if (_soloCaptura)
                 {

@@ -98,7 +98,7 @@ public sealed partial class FrmCantidadRollo : DevExpress.XtraEditors.XtraForm
 
         // Cutting is allowed only when the plan is possible with exactly one cut; any other result
         // shows the calculator's reason and blocks OK.
-        if (_plan.Resultado == ResultadoCorte.Posible && _plan.NumeroDeCortes == 1)
+        if (_plan.Resultado == ResultadoCorte.Ok && _plan.NumeroDeCortes == 1)
         {
             CorteRollo corte = _plan.Cortes[0];
 
@@ -129,7 +129,7 @@ public sealed partial class FrmCantidadRollo : DevExpress.XtraEditors.XtraForm
         // The shortfall is offered only when a single cut covers part of the request; with 0 m
         // covered there is nothing to take from this roll.
         bool ofrecerCompletar =
-            _plan.Resultado == ResultadoCorte.Incompleto
+            _plan.Resultado == ResultadoCorte.Parcial
             && _plan.NumeroDeCortes == 1
             && _plan.Cubierto > 0;
 

@@ -276,7 +276,7 @@ namespace IxriZo.Trazabilidad
                     return true;
                 }
 
-                if (lectura.SinLotes != MotivoSinCifras.NoAplica)
+                if (lectura.SinLotes != MotivoSinCifras.Ninguno)
                 {
                     // No es una falla: el aviso explica por qué no hay lotes que mostrar.
                     _lotesActuales = new List<Lote>();
@@ -385,7 +385,7 @@ namespace IxriZo.Trazabilidad
                     return; // otra consulta ya cargó una lista más reciente
                 }
 
-                if (lectura.SinLotes != MotivoSinCifras.NoAplica)
+                if (lectura.SinLotes != MotivoSinCifras.Ninguno)
                 {
                     // No es una falla: el aviso explica por qué no hay alertas que mostrar.
                     _gridAlertas.DataSource = null;

@@ -424,7 +424,7 @@ public sealed class FrmSeleccionarRollo : XtraForm
     {
         switch (_plan.Resultado)
         {
-            case ResultadoCorte.Completo:
+            case ResultadoCorte.Ok:
                 lblPlan.Text = _plan.NumeroDeCortes == 1
                     ? $"Se cortan {_plan.Cortes[0].Metros:N2} m del rollo {_plan.Cortes[0].NumeroRollo}"
                       + $"  →  le quedan {_plan.Cortes[0].RemanenteResultante:N2} m"
@@ -456,7 +456,7 @@ public sealed class FrmSeleccionarRollo : XtraForm
         var avisos = new List<string>();
         // Motivo is listed as a warning only when the plan is not complete. For a complete plan,
         // lblPlan already says everything.
-        if (_plan.Motivo.Length > 0 && _plan.Resultado != ResultadoCorte.Completo)
+        if (_plan.Motivo.Length > 0 && _plan.Resultado != ResultadoCorte.Ok)
             avisos.Add(_plan.Motivo);
         avisos.AddRange(_plan.Avisos);
         foreach (var c in _plan.Cortes)

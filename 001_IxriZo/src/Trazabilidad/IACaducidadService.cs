@@ -192,7 +192,7 @@ public sealed class IACaducidadService
                 IdLote = l.IdLote,
                 Confianza = 0.6
             };
-            if (nivel == NivelCaducidad.YaCaducado)
+            if (nivel == NivelCaducidad.Caducado)
             {
                 rec.Accion = "MERMA";
                 rec.PerdidaEstimada = l.ValorEnRiesgo;

@@ -118,8 +118,8 @@ public sealed class Lote
     internal static SemaforoCaducidad SemaforoDe(Inventario.NivelCaducidad nivel) => nivel switch
     {
         Inventario.NivelCaducidad.SinFecha => SemaforoCaducidad.SinFecha,
-        Inventario.NivelCaducidad.Amarillo => SemaforoCaducidad.Proximo,
-        Inventario.NivelCaducidad.Rojo     => SemaforoCaducidad.Critico,
+        Inventario.NivelCaducidad.Proximo => SemaforoCaducidad.Proximo,
+        Inventario.NivelCaducidad.Critico     => SemaforoCaducidad.Critico,
         Inventario.NivelCaducidad.Caducado => SemaforoCaducidad.Caducado,
         _                                  => SemaforoCaducidad.Ok,
     };

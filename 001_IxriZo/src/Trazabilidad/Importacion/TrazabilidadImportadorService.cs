@@ -439,7 +439,7 @@ public sealed class TrazabilidadImportadorService
                     // already-past date only a warning, and only a still-valid date is checked for
                     // the 7-day margin.
                     if (revision.Veredicto ==
-                        IxriZo.Core.Inventario.VeredictoCaducidad.AnteriorALaFabricacion)
+                        IxriZo.Core.Inventario.VeredictoCaducidad.Imposible)
                     {
                         // Error, no advertencia: un lote caducado de origen no puede crearse sin
                         // marcar el rechazo, y en importación no hay marca.
