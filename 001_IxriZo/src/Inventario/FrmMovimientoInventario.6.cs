@@ -205,7 +205,7 @@ namespace IxriZo.Inventario
             // Talla (si el artículo maneja tallas) — va primero: el inventario es por artículo+talla, así que la existencia anterior/nueva depende de la talla elegida.
             int? idArticuloTallaMov = null;
             string tallaMov = "";
-            if (IxriZo.Articulos.ArticulosTallaService.ArticuloManejaTallas(idArticulo))
+            if (IxriZo.Inventario.ArticulosTallaService.ArticuloManejaTallas(idArticulo))
             {
                 TallaElegida tSel;
                 if (_tallaPreset == null)
@@ -586,7 +586,7 @@ namespace IxriZo.Inventario
                 string nombre  = r["Nombre"]?.ToString() ?? string.Empty;
                 decimal cant   = r["Cantidad"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Cantidad"]);
 
-                if (IxriZo.Articulos.ArticulosTallaService.ArticuloManejaTallas(idArticulo))
+                if (IxriZo.Inventario.ArticulosTallaService.ArticuloManejaTallas(idArticulo))
                 {
                     var ts = SelectorTalla.Elegir(this, idArticulo, $"{clave} - {nombre}  ({cant:0.####})", idAlmacen);
                     // Cancelling on any row aborts the save. Rows already resolved keep their
