@@ -36,7 +36,7 @@ namespace IxriZo.Contabilidad
                 _banda.Enabled = false;
                 return;
             }
-            IxriZo.Contabilidad.SelectorRazonSocial.Cargar(_lkpRazon, _pzRazon, incluirAmbas: true);
+            IxriZo.Contabilidad.SelectorRazonSocial.Cargar(_lkpRazon, _pzRazon, soloActivas: false);
             Recargar();
             Limpiar();
         }

@@ -71,7 +71,7 @@ public class FrmDescargaMasiva : XtraForm
             return;
         }
 
-        SelectorRazonSocial.Cargar(lkpRazon, flpRazon, incluirTodas: true);
+        SelectorRazonSocial.Cargar(lkpRazon, flpRazon, soloActivas: false);
         Recargar();
     }
 

@@ -88,7 +88,7 @@ public class FrmPagosProvisionalesIsr : XtraForm
         spnEjercicio.EditValue = (decimal)anterior.Year;
         cmbMes.SelectedIndex = anterior.Month - 1;
 
-        SelectorRazonSocial.Cargar(lkpRazon, flpRazon, leerTodas: false);
+        SelectorRazonSocial.Cargar(lkpRazon, flpRazon, soloActivas: true);
         // This only flips after the filters and the razón selector are filled. The assignments
         // above fire EditValueChanged, and until now they skip Limpiar and a history load per
         // control.

@@ -127,7 +127,7 @@ public class FrmPresupuestos : XtraForm
         _cargando = true;
         try
         {
-            SelectorRazonSocial.Cargar(lkpRazon, flpRazon, soloConPantallaContable: false);
+            SelectorRazonSocial.Cargar(lkpRazon, flpRazon, soloActivas: false);
 
             var centros = new List<CentroCostoOpcion>
             {

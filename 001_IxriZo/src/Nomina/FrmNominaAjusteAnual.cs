@@ -55,7 +55,7 @@ public class FrmNominaAjusteAnual : XtraForm
 
     private void FrmNominaAjusteAnual_Load(object? sender, EventArgs e)
     {
-        try { _luEmpleado.Properties.DataSource = EmpleadosService.Listar(incluirInactivos: false); }
+        try { _luEmpleado.Properties.DataSource = EmpleadosService.Listar(soloActivos: true); }
         catch (Exception ex)
         { IxriZo.Diagnostico.ErroresUi.Mostrar(this, nameof(FrmNominaAjusteAnual) + ".Load", "No se pudo cargar la lista de empleados: sin ella no se puede calcular un ajuste ni generar una constancia.", ex); }
         // Load the adjustments even if the employee list failed, because the list, PDF-independent

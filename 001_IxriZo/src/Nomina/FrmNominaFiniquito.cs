@@ -37,7 +37,7 @@ public class FrmNominaFiniquito : XtraForm
         new(FiniquitoCalculo.TipoSeparacion.RenunciaVoluntaria, "Renuncia voluntaria"),
         new(FiniquitoCalculo.TipoSeparacion.DespidoJustificado, "Despido justificado"),
         new(FiniquitoCalculo.TipoSeparacion.DespidoInjustificado, "Despido injustificado"),
-        new(FiniquitoCalculo.TipoSeparacion.TerminoDeContrato, "Término de contrato"),
+        new(FiniquitoCalculo.TipoSeparacion.TerminoContrato, "Término de contrato"),
         new(FiniquitoCalculo.TipoSeparacion.MutuoAcuerdo, "Mutuo acuerdo"),
         new(FiniquitoCalculo.TipoSeparacion.Fallecimiento, "Fallecimiento"),
     ];
@@ -304,18 +304,18 @@ public class FrmNominaFiniquito : XtraForm
         var cancelarSellado = false;
         switch (decision.Accion)
         {
-            case AccionFiniquito.NoProcede:
+            case AccionFiniquito.Negar:
                 XtraMessageBox.Show(this, decision.Mensaje, Titulo, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
 
-            case AccionFiniquito.Regenerar:
+            case AccionFiniquito.Reemplazar:
                 if (XtraMessageBox.Show(this, decision.Mensaje, Titulo,
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                     return;
                 reemplazar = decision.IdRecibo;
                 break;
 
-            case AccionFiniquito.ReemplazarIncompleto:
+            case AccionFiniquito.Preguntar:
                 if (XtraMessageBox.Show(this, decision.Mensaje, Titulo,
                         MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                     return;

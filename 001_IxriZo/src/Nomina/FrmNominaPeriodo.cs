@@ -85,8 +85,8 @@ namespace IxriZo.Nomina
                 luPeriodicidad.Properties.DataSource = EmpleadosService.ListarPeriodicidadPago();
                 // Inactive employees and concepts are loaded too, so that existing receipts and
                 // detail lines that refer to them can still be displayed.
-                luEmpleado.Properties.DataSource = EmpleadosService.Listar(incluirInactivos: true);
-                luConcepto.Properties.DataSource = NominaConceptosService.Listar(incluirInactivos: true);
+                luEmpleado.Properties.DataSource = EmpleadosService.Listar(soloActivos: false);
+                luConcepto.Properties.DataSource = NominaConceptosService.Listar(soloActivos: false);
             }
             catch (Exception ex)
             {
@@ -839,7 +839,7 @@ namespace IxriZo.Nomina
                 // The catalogue is queried again, including inactive concepts, so the name and the
                 // perception flag come from the current data and not from the lookup's cached
                 // list.
-                var concepto = NominaConceptosService.Listar(incluirInactivos: true).Find(c => c.IdConcepto == idConcepto);
+                var concepto = NominaConceptosService.Listar(soloActivos: false).Find(c => c.IdConcepto == idConcepto);
                 // If the concept no longer exists, nothing is added and no message is shown.
                 if (concepto == null) return;
 
@@ -885,7 +885,7 @@ namespace IxriZo.Nomina
             try
             {
                 // Se consulta aparte por si el campo EsPercepcion que trae el grid está vacío o desfasado.
-                var conceptos = NominaConceptosService.Listar(incluirInactivos: false)
+                var conceptos = NominaConceptosService.Listar(soloActivos: true)
                     .ToDictionary(c => c.IdConcepto, c => c.EsPercepcion);
 
                 // Deleted rows and rows without a concept are left out. Since saving replaces the

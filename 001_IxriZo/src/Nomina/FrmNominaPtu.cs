@@ -75,7 +75,7 @@ public class FrmNominaPtu : XtraForm
     private void FrmNominaPtu_Load(object? sender, EventArgs e)
     {
         // La razón social del reparto es obligatoria y se captura aquí.
-        SelectorRazonSocial.Cargar(lkpRazon, tlpCeldaRazon, obligatoria: true);
+        SelectorRazonSocial.Cargar(lkpRazon, tlpCeldaRazon, soloActivas: true);
 
         // Qué celdas del detalle se pueden editar se decide antes de que el grid
         // abra su editor.
@@ -199,7 +199,7 @@ public class FrmNominaPtu : XtraForm
             // The spin editor allows only whole years from 2000 to 2100, so the cast to int does
             // not lose a fraction.
             int id = NominaPtuService.CrearReparto((int)spnEjercicio.Value, spnMontoTotal.Value,
-                                                   SelectorRazonSocial.Elegida(lkpRazon));
+                                                   SelectorRazonSocial.Elegida(lkpRazon), null);
             // The list is reloaded before the message so the new reparto is already focused and
             // its suggested detail shown while the message is up.
             CargarRepartos(id);
@@ -387,7 +387,7 @@ public class FrmNominaPtu : XtraForm
                 var salario = Convert.ToDecimal(row["Salario"]);
                 decimal? diario = row["SalarioDiario"] != DBNull.Value ? Convert.ToDecimal(row["SalarioDiario"]) : null;
                 // El monto calculado y el tope no se mandan: salen del recálculo.
-                NominaPtuService.ActualizarBaseLinea(idDet, dias, salario, diario, validarSalario: true);
+                NominaPtuService.ActualizarBaseLinea(idDet, dias, salario, diario, conSalarioDiario: true);
             }
             // Recalcular runs only after every line has been saved; if a save throws, the
             // recalculation is skipped, but changes already written stay written.

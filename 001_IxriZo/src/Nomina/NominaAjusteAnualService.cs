@@ -78,7 +78,7 @@ public static class NominaAjusteAnualService
     {
         // Only active employees are searched, so calculating for an employee who has left fails
         // with "not found".
-        var empleado = EmpleadosService.Listar(incluirInactivos: false)
+        var empleado = EmpleadosService.Listar(soloActivos: true)
             .Find(e => e.IdEmpleado == idEmpleado)
             ?? throw new InvalidOperationException("Empleado no encontrado.");
 

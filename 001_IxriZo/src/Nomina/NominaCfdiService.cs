@@ -86,7 +86,7 @@ public static class NominaCfdiService
         // validation or rebuild, so the provider sees the same document and can return the same
         // stamp. Serie and folio keep their defaults "N" and the receipt id, which match what
         // CargarDatosRecibo sets, so the file name comes out the same on both paths.
-        if (TimbradoReciboNomina.Decidir(pendiente) == TimbradoReciboNomina.Paso.Reintentar)
+        if (TimbradoReciboNomina.Decidir(pendiente) == TimbradoReciboNomina.Paso.Reenviar)
         {
             xmlParaPac = pendiente!;
         }
