@@ -313,7 +313,7 @@ VALUES (@r, @e, @d, @s, @sd)", cnn, trx);
             ?? throw new InvalidOperationException(
                 $"El ejercicio {ejercicio} no tiene un cálculo anual guardado: guárdelo primero.");
         // A missing PtuAPagar is treated the same as zero.
-        if (vigente.PtuAPagar is not { } monto || monto <= 0m)
+        if (vigente.ptu is not { } monto || monto <= 0m)
             throw new InvalidOperationException(
                 "El cálculo anual vigente no deja PTU a repartir.");
 
@@ -346,7 +346,7 @@ SELECT TOP 1 r.IdReparto, r.MontoTotalARepartir,
         {
             // se crea igual que uno capturado a mano: con los trabajadores de la razón social.
             var creado = CrearRepartoEnTrx(
-                cnn, trx, ejercicio, monto, idRazonSocial, vigente.IdCalculoAnual);
+                cnn, trx, ejercicio, monto, idRazonSocial, vigente.id);
             return $"Quedó el reparto de PTU {ejercicio} por {monto.ToString("C2", Mx)} en Nómina → Reparto de PTU (reparto {creado}). Revise los días, " +
                    "el salario y las exclusiones de cada trabajador antes de generar los recibos.";
         }
@@ -367,14 +367,14 @@ SELECT TOP 1 r.IdReparto, r.MontoTotalARepartir,
             "UPDATE dbo.NominaPtuRepartos SET MontoTotalARepartir = @m, IdCalculoAnual = @ca WHERE IdReparto = @id", cnn, trx))
         {
             cmd.Parameters.AddWithValue("@m", monto);
-            cmd.Parameters.AddWithValue("@ca", vigente.IdCalculoAnual);
+            cmd.Parameters.AddWithValue("@ca", vigente.id);
             cmd.Parameters.AddWithValue("@id", idReparto.Value);
             cmd.ExecuteNonQuery();
         }
         RecalcularEnTrx(cnn, trx, idReparto.Value);
         IxriZo.Helpers.AuditLogService.LogEnTrx(cnn, trx, "Nomina", "Reparto de PTU",
             $"Reparto {idReparto} del ejercicio {ejercicio}: {montoViejo.ToString("C2", Mx)} → {monto.ToString("C2", Mx)} " +
-            $"(del cálculo anual {vigente.IdCalculoAnual})",
+            $"(del cálculo anual {vigente.id})",
             "NominaPtuReparto", idReparto.Value.ToString(CultureInfo.InvariantCulture), "Info", "NominaPtuService");
         return $"El reparto de PTU {ejercicio} pasó de {montoViejo.ToString("C2", Mx)} a {monto.ToString("C2", Mx)} y se recalculó.";
     }
@@ -821,7 +821,7 @@ UPDATE dbo.NominaPtuDetalle SET MontoPorDias=@pd, MontoPorSalario=@ps, MontoTota
 
         int idReciboNuevo;
         // Each PTU recibo gets its own period, with start, end and payment all on fechaPago.
-        int idPeriodo = NominaPeriodoService.CrearPeriodo(fechaPago, fechaPago, fechaPago);
+        int idPeriodo = NominaPeriodoService.CrearPeriodo(fechaPago, fechaPago, fechaPago, "99");
         using (var cmd = new SqlCommand(@"
                 INSERT INTO dbo.NominaRecibos (IdPeriodo, IdEmpleado, Estado)
                 OUTPUT INSERTED.IdRecibo VALUES (@p, @e, N'Borrador')", cnn))
