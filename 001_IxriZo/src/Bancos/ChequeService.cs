@@ -473,7 +473,7 @@ public static class ChequeService
         // Cheques with no payment end here: nothing is cancelled or reissued.
         if (idPago is null) return null;
 
-        if (opcion == OpcionCancelacionCheque.SoloCancelar)
+        if (opcion == OpcionCancelacionCheque.CancelarPago)
         {
             // El pago se cancela junto con el cheque.
             MovimientosProveedoresService.CancelarPagoProveedor(idUsuarioPago,

@@ -433,7 +433,7 @@ SELECT c.IdConciliacion AS Numero, c.Fecha, c.SaldoProveedor, c.SaldoLibro, c.Sa
             plan.Partidas[0].Concepto,
             plan.Partidas.Select(p => new PolizaLibro.Partida(p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
             out motivo,
-            idTiendaOrigen: null, fecha: Configuracion.HorarioSistema.Ahora(),
+            idTienda: null, fecha: Configuracion.HorarioSistema.Ahora(),
             tipo: TipoPoliza.Diario, idRazonSocial: idRazonSocial);
         if (id == null) return null;
 

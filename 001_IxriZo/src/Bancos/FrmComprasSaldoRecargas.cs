@@ -295,7 +295,7 @@ namespace IxriZo.Bancos
             if (motivo == null) return false;
             // yaTimbrado is always false for this path, so the validation runs as for an unstamped
             // document.
-            string? error = TesoreriaReglas.ValidarCancelacion(Documento, yaTimbrado: false, motivo);
+            string? error = TesoreriaReglas.ValidarCancelacion(Documento, yaCancelado: false, motivo);
             if (error is not null)
             {
                 XtraMessageBox.Show(this, error, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -101,7 +101,7 @@ namespace IxriZo.Bancos
 
             try
             {
-                var cuentas = ChequeService.Cuentas(incluirBajas: false);
+                var cuentas = ChequeService.Cuentas(soloActivas: true);
                 _lkpCuenta.Properties.DataSource = cuentas;
                 // Una sola cuenta activa: se elige sola (misma regla que el depósito en el corte).
                 if (cuentas.Count(c => c.Activo) == 1)

@@ -96,7 +96,7 @@ public partial class FrmImportarEstadoCuenta : DevExpress.XtraEditors.XtraForm
         var sep = Convert.ToString(this._rgDecimal.EditValue,
             System.Globalization.CultureInfo.InvariantCulture) ?? ".";
         return new IxriZo.Core.Bancos.FormatoEstadoCuenta(
-            FilaEncabezado: ValorEntero(this._spinEncabezado),
+            FilasEncabezado: ValorEntero(this._spinEncabezado),
             ColFecha: ValorEntero(this._spinColFecha),
             ColDescripcion: ValorEntero(this._spinColDescripcion),
             ColReferencia: refCol == 0 ? (int?)null : refCol,

@@ -107,7 +107,7 @@ namespace IxriZo.Bancos
 
             try
             {
-                cuenta.Properties.DataSource = ChequeService.Cuentas(incluirInactivas: false);
+                cuenta.Properties.DataSource = ChequeService.Cuentas(soloActivas: true);
             }
             catch (Exception ex)
             {

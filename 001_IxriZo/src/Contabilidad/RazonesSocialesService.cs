@@ -49,7 +49,7 @@ public static class RazonesSocialesService
         return Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 1;
     }
 
-    public static List<RazonSocial> Leer(SqlConnection cnn, SqlTransaction? trx)
+    public static List<RazonSocial> Leer(SqlConnection cnn, SqlTransaction? trx = null)
     {
         var lista = new List<RazonSocial>();
         // A database without this module returns an empty list instead of failing, so callers can
