@@ -798,7 +798,7 @@ namespace IxriZo
                 var auth = new AuthService();
                 // permitirTerminal is true only in identification mode, so that mode can accept
                 // users the normal login would reject for this terminal.
-                var login = auth.Login(usuario, password, permitirTerminal: _identificar != null);
+                var login = auth.Login(usuario, password, soloIdentificar: _identificar != null);
 
                 if (!login.ok || login.usuario == null)
                 {

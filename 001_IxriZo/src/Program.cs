@@ -345,7 +345,7 @@ namespace IxriZo
                     alcance: AlcanceMigracion.SoloLigeras);
                 // The SQL time settings are applied in the app only here (aplicarEnBase: false),
                 // not written to the database.
-                IxriZo.Configuracion.HorarioSqlHelper.Aplicar(aplicarEnBase: false);
+                IxriZo.Configuracion.HorarioSqlHelper.Aplicar(explicito: false);
             }
             catch (Exception ex)
             {
@@ -606,7 +606,7 @@ namespace IxriZo
             var ef = ContextoEfectivo();
             // Any state other than Listo counts as not usable, so the properties below return
             // their empty value.
-            return ef.Estado != IxriZo.Core.Configuracion.EstadoCaja.Listo
+            return ef.Estado != IxriZo.Core.Configuracion.EstadoCaja.Usable
                 ? null
                 : ef;
         }

@@ -120,7 +120,7 @@ namespace IxriZo.Configuracion
             Asegurar(new FuentesArranqueCaja
             {
                 BaseAlcanzable = baseAlcanzable,
-                AbrirSelector = () => FrmElegirCaja.Elegir(null, ModoEleccionCaja.AntesDelLogin, null),
+                AbrirSelector = () => FrmElegirCaja.Elegir(null, ModoEleccionCaja.AntesDelLogin),
                 PreguntarSinCaja = motivo => Preguntar(
                     motivo + "\n\nSin una caja asignada IxriZo no puede abrir: la caja decide la tienda, el almacén, los folios y el corte. La asigna un usuario con permiso de configuración del sistema.",
                     "Caja de esta computadora", "Elegir la caja", "Salir de IxriZo"),

@@ -112,7 +112,7 @@ ELSE
         return GetConContexto(clave, idTienda, idCaja);
     }
 
-    public string GetScoped(string clave, int? idTienda, int? idCaja)
+    public string GetScoped(string clave, int? idTienda = null, int? idCaja = null)
     {
         if (string.IsNullOrWhiteSpace(clave))
             return string.Empty;

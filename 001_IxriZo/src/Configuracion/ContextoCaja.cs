@@ -281,7 +281,7 @@ namespace IxriZo.Configuracion
             ResultadoContextoCaja actual = Actual();
             // Reuses the main context when it is the same register, unless it is ConAviso, which
             // is resolved again from its own record.
-            if (actual.IdCaja == idCaja && actual.Estado != EstadoCaja.ConAviso) return actual;
+            if (actual.IdCaja == idCaja && actual.Estado != EstadoCaja.AlmacenDeOtraTienda) return actual;
 
             string texto = idCaja.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
@@ -410,7 +410,7 @@ namespace IxriZo.Configuracion
             pendiente = false;
             // Only a missing or inactive record with a numeric id is filled in; any other state is
             // returned unchanged.
-            if (r.Estado != EstadoCaja.CajaInexistente && r.Estado != EstadoCaja.CajaInactiva || r.IdCaja == null) return r;
+            if (r.Estado != EstadoCaja.NoExiste && r.Estado != EstadoCaja.Inactiva || r.IdCaja == null) return r;
             int idCaja = r.IdCaja.Value;
 
             string t = ini.Read(Seccion, ClaveTiendaVieja, "\0");
@@ -427,7 +427,7 @@ namespace IxriZo.Configuracion
                 if (fallo || cuando == null) return r;
 
                 var alm = Cajas.CatalogoCajas.SondearAlmacenes(cnn, tx);
-                string tablaAlm = alm.Tabla, colIdAlm = alm.Id, colTiendaAlm = alm.Tienda;
+                string tablaAlm = alm.tabla, colIdAlm = alm.colId, colTiendaAlm = alm.colTienda;
                 bool TiendaExiste(int tid) { return cols.IdTienda && ContextoCaja.TiendaExiste(cnn, tx, tid); }
                 AlmacenDeLaFicha AlmacenDe(int aid)
                 {
@@ -667,7 +667,7 @@ namespace IxriZo.Configuracion
         {
             string cajaIni = LeerCajaIni();
             ResultadoContextoCaja r = ContextoCajaRegla.Resolver(cajaIni, false, null);
-            if (r.Estado == EstadoCaja.SinConfigurar) return r;
+            if (r.Estado == EstadoCaja.SinCajaEnIni) return r;
 
             if (!PuedeIntentarBase()) return r;
 
@@ -726,7 +726,7 @@ namespace IxriZo.Configuracion
         private static ResultadoContextoCaja ResolverFicha(SqlConnection cnn, SqlTransaction tx, string cajaIni)
         {
             ResultadoContextoCaja r = ContextoCajaRegla.Resolver(cajaIni, true, null);
-            if (r.Estado == EstadoCaja.SinConfigurar || r.IdCaja == null) return r;
+            if (r.Estado == EstadoCaja.SinCajaEnIni || r.IdCaja == null) return r;
 
             FichaCaja ficha = LeerFicha(cnn, tx, r.IdCaja.Value, out bool fallo);
             if (fallo) return ContextoCajaRegla.FichaIlegible(cajaIni);

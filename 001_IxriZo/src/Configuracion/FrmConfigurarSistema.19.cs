@@ -448,7 +448,7 @@ namespace IxriZo.Configuracion
             CajaDelCatalogo caja = null;
             // The catalog is not queried when there is no register id or the state is SinConexion.
             // The register number is shown instead.
-            if (contexto.IdCaja.HasValue && contexto.Estado != EstadoCaja.SinConexion) {
+            if (contexto.IdCaja.HasValue && contexto.Estado != EstadoCaja.SinBase) {
                 try {
                     using (var cn = SqlConnectionFactory.OpenNew()) {
                         caja = CatalogoCajas.Buscar(cn, null, contexto.IdCaja.Value, out _);
@@ -470,7 +470,7 @@ namespace IxriZo.Configuracion
 
         internal static string DescribirCajaDeEstaComputadora(ResultadoContextoCaja r, CajaDelCatalogo c) {
             // Any state other than Ok shows the reason, even if there is a register id.
-            if (r.Estado != EstadoCaja.Ok) {
+            if (r.Estado != EstadoCaja.Usable) {
                 return "Sin caja usable. " + r.Motivo;
             }
             // The catalog row is used only if its id matches. Otherwise the number is shown with a

@@ -563,7 +563,7 @@ namespace IxriZo.Configuracion
             {
                 case EstadoCaja.Lista:
                     return null;
-                case EstadoCaja.Desactivada:
+                case EstadoCaja.Inactiva:
                     return "está desactivada. Reactívela en Catálogos → Cajas o elija otra caja.";
                 case EstadoCaja.SinTienda:
                     // An IdAlmacen that is missing, zero or negative counts as no warehouse, so

@@ -32,11 +32,11 @@ namespace IxriZo.Configuracion
                     try
                     {
                         using var cn = cadenaConexion == null
-                            ? SqlConnectionFactory.OpenNew(origen: "DeLaBase")
+                            ? SqlConnectionFactory.OpenNew(quien: "DeLaBase")
                             : AbrirDireccionada(cadenaConexion);
                         // A missing catalog (falta) is reported as null, not an empty list, so the
                         // dialog can tell "could not read" from "no tills".
-                        return CatalogoCajas.Listar(cn, null, tolerarFalta: true, out bool falta) is var l && falta ? null : l;
+                        return CatalogoCajas.Listar(cn, null, soloActivas: false, out bool falta) is var l && falta ? null : l;
                     }
                     catch (Exception ex)
                     {
@@ -52,7 +52,7 @@ namespace IxriZo.Configuracion
                     // with an invalid id.
                     if (c.IdTienda is not int idTienda || idTienda <= 0) return [];
                     using var cn = cadenaConexion == null
-                        ? SqlConnectionFactory.OpenNew(origen: "DeLaBase")
+                        ? SqlConnectionFactory.OpenNew(quien: "DeLaBase")
                         : AbrirDireccionada(cadenaConexion);
                     // The machine name is trimmed so this computer is excluded from its own
                     // duplicates; 7 is passed through as given to the lookup.
@@ -71,7 +71,7 @@ namespace IxriZo.Configuracion
                     try
                     {
                         using var cn = cadenaConexion == null
-                            ? SqlConnectionFactory.OpenNew(origen: "DeLaBase")
+                            ? SqlConnectionFactory.OpenNew(quien: "DeLaBase")
                             : AbrirDireccionada(cadenaConexion);
                         return FrmElegirCaja.ValidarEn(cn, usuario, password);
                     }
@@ -88,7 +88,7 @@ namespace IxriZo.Configuracion
                     try
                     {
                         using var cn = cadenaConexion == null
-                            ? SqlConnectionFactory.OpenNew(origen: "DeLaBase")
+                            ? SqlConnectionFactory.OpenNew(quien: "DeLaBase")
                             : AbrirDireccionada(cadenaConexion);
                         return FrmElegirCaja.TienePermisoEstricto(u, permiso, cn);
                     }
@@ -124,7 +124,7 @@ namespace IxriZo.Configuracion
                         return;
                     // Pairing is skipped while running against the local store server; any warning
                     // returned is logged, not shown.
-                    string? aviso = ContextoCaja.TrasCambiarCaja(emparejar: !ConexionRouter.EnModoLocal);
+                    string? aviso = ContextoCaja.TrasCambiarCaja(copiarIni: !ConexionRouter.EnModoLocal);
                     if (aviso != null) AppLogger.Warn("[FrmElegirCaja] tras asignar la caja: " + aviso);
                 },
                 // El alta y la corrección son de la base principal.

@@ -12,7 +12,7 @@ namespace IxriZo.Configuracion
     /// </summary>
     internal static class ReinicioApp
     {
-        internal static void Reiniciar(IWin32Window owner)
+        internal static void Reiniciar(IWin32Window owner = null)
         {
             try
             {
