@@ -85,7 +85,7 @@ ORDER BY p.Fecha, p.IdPagoProveedor",cnn){CommandTimeout=30};
             cmdP.Parameters.AddWithValue("@id",idProveedor);
             using var rP=cmdP.ExecuteReader();
             while(rP.Read())
-                saldos.Add(new AsignacionSaldoProveedor.SaldoAFavor(OrigenSaldoProveedor.AnticipoEnPesos,rP.GetInt32(0),
+                saldos.Add(new AsignacionSaldoProveedor.SaldoAFavor(OrigenSaldoProveedor.Anticipo,rP.GetInt32(0),
                     rP.GetString(1),rP.GetDateTime(2),rP.GetDecimal(3),rP.GetDecimal(4)));
             } // el using se cierra antes de la otra consulta: no se anidan
             // In this listing returns are placed between payments and credit notes. SaldosAFavorEn
@@ -105,7 +105,7 @@ ORDER BY ISNULL(n.Fecha, n.FechaRegistro), n.IdNotaCredito",cnn){CommandTimeout=
             cmdN.Parameters.AddWithValue("@id",idProveedor);
             using var rN=cmdN.ExecuteReader();
             while(rN.Read())
-                saldos.Add(new AsignacionSaldoProveedor.SaldoAFavor(OrigenSaldoProveedor.NotaDeCredito,rN.GetInt32(0),
+                saldos.Add(new AsignacionSaldoProveedor.SaldoAFavor(OrigenSaldoProveedor.NotaCredito,rN.GetInt32(0),
                     rN.GetString(1),rN.GetDateTime(2),rN.GetDecimal(3),rN.GetDecimal(4)));
             }
             }
@@ -197,7 +197,7 @@ ORDER BY c.Fecha, c.IdCompra",cnn){CommandTimeout=30};
                         CreditoProveedorRepo.AplicarEnTx(a.IdOrigen,
                             "COMPRA",a.IdCompra,a.Importe,cnn,trx);
                     }
-                    else if(a.Origen==OrigenSaldoProveedor.AnticipoEnPesos)
+                    else if(a.Origen==OrigenSaldoProveedor.Anticipo)
                     {
                         using var cmdP=new SqlCommand(
                            "INSERT INTO dbo.PagosProveedoresAplicaciones (IdPagoProveedor, TipoDocumento, IdDocumento, ImporteAplicado) "+
@@ -478,7 +478,7 @@ ORDER BY c.Fecha, c.IdCompra",cnn){CommandTimeout=30};
                 || !Columna(cnn,trx,"MovimientosProveedores","Concepto")
                 || !Columna(cnn,trx,"MovimientosProveedores","IdCompra")
                 || !Columna(cnn,trx,"Compras","IdTienda"))return;
-            bool esPago=a.Origen==OrigenSaldoProveedor.AnticipoEnPesos;
+            bool esPago=a.Origen==OrigenSaldoProveedor.Anticipo;
             // A payment's store is located through MovimientosProveedores.IdPagoProveedor, so
             // without that column payments get no pair.
             if(esPago&&!Columna(cnn,trx,"MovimientosProveedores","IdPagoProveedor"))return;
@@ -577,7 +577,7 @@ ORDER BY p.Fecha, p.IdPagoProveedor",cnn,trx){CommandTimeout=30};
             cmdP.Parameters.AddWithValue("@id",idProveedor);
             using var rP=cmdP.ExecuteReader();
             while(rP.Read())
-                saldos.Add(new AsignacionSaldoProveedor.SaldoAFavor(OrigenSaldoProveedor.AnticipoEnPesos,rP.GetInt32(0),
+                saldos.Add(new AsignacionSaldoProveedor.SaldoAFavor(OrigenSaldoProveedor.Anticipo,rP.GetInt32(0),
                     rP.GetString(1),rP.GetDateTime(2),rP.GetDecimal(3),rP.GetDecimal(4)));
             } // el reader se cierra antes de la siguiente consulta: dos lectores en una transacción no se anidan
             if(Tabla(cnn,trx,"dbo.NotasCreditoProveedor"))
@@ -593,7 +593,7 @@ ORDER BY ISNULL(n.Fecha, n.FechaRegistro), n.IdNotaCredito",cnn,trx){CommandTime
             cmdN.Parameters.AddWithValue("@id",idProveedor);
             using var rN=cmdN.ExecuteReader();
             while(rN.Read())
-                saldos.Add(new AsignacionSaldoProveedor.SaldoAFavor(OrigenSaldoProveedor.NotaDeCredito,rN.GetInt32(0),
+                saldos.Add(new AsignacionSaldoProveedor.SaldoAFavor(OrigenSaldoProveedor.NotaCredito,rN.GetInt32(0),
                     rN.GetString(1),rN.GetDateTime(2),rN.GetDecimal(3),rN.GetDecimal(4)));
             }
             // La devolución que ya está en la cuenta a su favor y aún no se gastó, después del pago y de la nota.
@@ -629,7 +629,7 @@ FROM dbo.MovimientosProveedores mp{(trx!=null?" WITH (UPDLOCK)":"")}
 WHERE mp.IdProveedor = @id
   AND mp.Concepto = @concepto
   AND mp.Folio IS NOT NULL
-  AND UPPER(ISNULL(mp.CanalCredito, N'')) = N'{Core.Compras.CreditoDevolucionProveedor.LetraDe(Core.Compras.CanalCreditoProveedor.Dos)}'
+  AND UPPER(ISNULL(mp.CanalCredito, N'')) = N'{Core.Compras.CreditoDevolucionProveedor.LetraDe(Core.Compras.CanalCreditoProveedor.SaldoFavor)}'
   AND ISNULL(mp.Monto,0) - ISNULL((SELECT SUM(a.ImporteAplicado) FROM dbo.DevolucionProveedorAplicaciones a
                                     WHERE a.IdMovimientoProveedor = mp.IdMovimientoProveedor), 0) > 0{soloActivas}{f.Devolucion}
 ORDER BY mp.Fecha, mp.IdMovimientoProveedor",cnn,trx){CommandTimeout=30};

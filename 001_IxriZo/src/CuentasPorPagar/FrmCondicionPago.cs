@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
-using IxriZo.Core.Modelos;
-using IxriZo.Core.Servicios;
 using IxriZo.Diagnostico;
 
 namespace IxriZo.CuentasPorPagar;
