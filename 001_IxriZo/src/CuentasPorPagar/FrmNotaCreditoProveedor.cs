@@ -166,7 +166,7 @@ public sealed class FrmNotaCreditoProveedor : XtraForm
             // listan todas.
             bool conVinculo = Col(cnn, "NotasCreditoProveedor", "IdMovimientoDevolucion");
             bool conDesglose = Col(cnn, "MovimientosProveedores", "ImporteBase");
-            string cancelada = Compras.CreditoProveedorRepo.CanceladaSql("m", cnn);
+            string cancelada = Compras.CreditoProveedorRepo.CanceladaSql("m", cnn, null);
             // CanceladaSql may return an empty string. In that case no cancellation filter is
             // added.
             string movCancelada = cancelada.Length > 0 ? "AND NOT " + cancelada : "";

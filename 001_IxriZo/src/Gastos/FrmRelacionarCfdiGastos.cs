@@ -96,8 +96,8 @@ namespace IxriZo.Gastos
             // The layout panel is brought to the front after the filter bar is mounted. The filled
             // panel then takes only the space the bar leaves.
             tlpPrincipal.BringToFront();
-            _filtros.MostrarFiltros(ciclo: true, tiendas: false,
-                cajas: true, cajeros: true, ventaFilas: false);
+            _filtros.MostrarFiltros(tienda: false, almacen: false,
+                caja: true, cajero: true, vendedor: false);
             _filtros.Consultar += Consultar;
             _filtros.Limpiado += Vaciar;
 

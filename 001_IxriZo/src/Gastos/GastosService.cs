@@ -456,7 +456,7 @@ SELECT SCOPE_IDENTITY();"), cnn, trx);
             }
 
             // El folio exacto BLOQUEA: un CFDI ya registrado no puede amparar un segundo gasto.
-            var ocupacion = CfdiRecibidosService.RegistrarEnTx(trx, uuid, g.Factura, idUsuario);
+            var ocupacion = CfdiRecibidosService.RegistrarEnTx(trx, uuid, g.Factura, idUsuario, null);
             if (ocupacion is { } ocupado)
                 throw new InvalidOperationException(ocupado.Motivo(revision.Uuid));
             // The normalized folio, not the captured text, is what gets stored.
@@ -928,9 +928,9 @@ SELECT ISNULL(g.Folio, N'G-' + CAST(g.IdGasto AS NVARCHAR(20))) AS Folio, g.Fech
             // to be deposited.
             ContrapartidaGasto contra = pago switch
             {
-                FormaPagoGasto.Efectivo      => ContrapartidaGasto.CajaOEfectivo,
-                FormaPagoGasto.Credito       => ContrapartidaGasto.Proveedor,
-                _                            => ContrapartidaGasto.BancoOPorDepositar
+                FormaPagoGasto.Efectivo      => ContrapartidaGasto.Caja,
+                FormaPagoGasto.Credito       => ContrapartidaGasto.Proveedores,
+                _                            => ContrapartidaGasto.Bancos
             };
             // El plan decide las partidas: la póliza nace completa o no nace, nunca medio asentada.
             PlanPolizaGasto plan = PolizaGastoPlan.Construir(new GastoContable(idGasto, folio, categoria + ": " + concepto,
