@@ -192,7 +192,7 @@ ELSE
 
         string tipoTxt = res.Tipo.ToString();
         // Un traspaso interno va a costo: no se muestran totales de transferencia ni IVA.
-        string montos = res.Tipo == Core.Franquicias.TraspasoPoliza.TipoTraspaso.Traspaso
+        string montos = res.Tipo == Core.Franquicias.TraspasoPoliza.TipoTraspaso.TraspasoInterno
             ? "(traspaso interno, a costo)"
             : $"Transferencia: {Pesos(res.TotalTransferencia)}  ·  IVA: {Pesos(res.TotalIva)}  ·  Total: {Pesos(res.TotalConIva)}  ·  Utilidad: {Pesos(res.Utilidad)}" + (res.PolizaCuadra ? "" : "  ·  (la póliza NO cuadró: revise las cuentas contables)");
         // Si hay aviso contable, se muestra abiertamente en vez de fingir éxito.

@@ -37,7 +37,7 @@ namespace IxriZo.Franquicias
         /// <summary>Cláusula IN sobre la columna de almacén indicada, limitada a los
         /// almacenes permitidos.</summary>
         public string ClausulaAlmacen(string colIdAlmacen) =>
-            FranquiciaAlcance.ClausulaIn(colIdAlmacen, Restringido, AlmacenesPermitidos);
+            FranquiciaAlcance.ClausulaIn(colIdAlmacen, Restringido, AlmacenesPermitidos, null);
 
         /// <summary>Filtro para informes sin dimensión de tienda/almacén, según el alcance.</summary>
         public string SinDimension => FranquiciaAlcance.SinDimension(Restringido);

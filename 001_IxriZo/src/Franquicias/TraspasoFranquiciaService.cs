@@ -90,7 +90,7 @@ namespace IxriZo.Franquicias
             TipoTraspaso tipo = DeterminarTipo(tipoAlmacen, modoDefault);
             // Only internal moves skip transfer pricing and VAT. Any sale type applies the
             // franchisee's margin and the item's VAT rate.
-            bool transferencia = tipo != TipoTraspaso.TrasladoInterno;
+            bool transferencia = tipo != TipoTraspaso.TraspasoInterno;
 
             var calc = new List<IxriZo.Core.Franquicias.TraspasoCalculo.LineaTraspaso>();
             foreach (var l in lineas)
@@ -705,7 +705,7 @@ ELSE SELECT CAST(NULL AS INT);",
                 string tipoTxt = rd.GetString(2);
                 // Unrecognized text falls back to TrasladoInterno. The strings must match
                 // NombreTipo.
-                TipoTraspaso tipo = tipoTxt switch { "VENTA_FIRME" => TipoTraspaso.VentaFirme, "VENTA_CONSIGNACION" => TipoTraspaso.VentaConsignacion, _ => TipoTraspaso.TrasladoInterno };
+                TipoTraspaso tipo = tipoTxt switch { "VENTA_FIRME" => TipoTraspaso.VentaFirme, "VENTA_CONSIGNACION" => TipoTraspaso.VentaConsignacion, _ => TipoTraspaso.TraspasoInterno };
                 return new Resultado { IdTraspaso = Convert.ToInt32(rd.GetValue(0)), Folio = rd.GetString(1), Tipo = tipo,
                     TotalCostoReal = Convert.ToDecimal(rd.GetValue(3)), TotalTransferencia = Convert.ToDecimal(rd.GetValue(4)),
                     TotalIva = Convert.ToDecimal(rd.GetValue(5)), TotalConIva = Convert.ToDecimal(rd.GetValue(6)),
