@@ -1,4 +1,3 @@
-using IxriZo.Restaurante.Services;
 
 namespace IxriZo.Restaurante
 {

@@ -19,8 +19,6 @@ using IxriZo.Security;
 using IxriZo.Core.Models;
 using IxriZo.Core.Services;
 using IxriZo.Printing;
-using IxriZo.Restaurante.Services;
-using RestaurantePosService = IxriZo.Restaurante.Services.PosService;
 using IxriZo.Core.Mercury;
 using IxriZo.Diseno;
 
@@ -708,14 +706,6 @@ namespace IxriZo.Restaurante
             Trimming = StringTrimming.EllipsisCharacter,
             FormatFlags = StringFormatFlags.NoWrap,
         };
-
-        /// <summary>Un grupo de la barra: su caja, su título y los botones que contiene.</summary>
-        private sealed class CajonBarra
-        {
-            public System.Windows.Forms.Panel Caja;
-            public LabelControl Titulo;
-            public readonly List<System.Windows.Forms.Control> Botones = new List<System.Windows.Forms.Control>();
-        }
 
         /// <summary>Avisa de actividad del usuario (teclado o ratón) sin consumir el mensaje.</summary>
         private sealed class FiltroActividad : System.Windows.Forms.IMessageFilter

@@ -25,18 +25,9 @@ namespace IxriZo.Restaurante
     {
         #region Las dos barras de botones
 
-        private SimpleButton _btnDescuento;
-        private SimpleButton _btnJuntar;
-        private SimpleButton _btnPreCuenta;
-        private SimpleButton _btnTerminar;
-        private SimpleButton _btnDividir;
-        private SimpleButton _btnMesero;
 
-        private Panel _bandaBarra;
-        private Panel _hostBarra;
 
         // Cerrojo para que el acomodo de la barra no se vuelva a disparar a sí mismo.
-        private bool _acomodandoBarra;
         private bool _barraSucia;
 
         // Dimensiones de la barra de abajo.
@@ -52,7 +43,6 @@ namespace IxriZo.Restaurante
 
         #region Cobro directo
 
-        private bool _cobroDirectoLanzado;
 
         #endregion
 
@@ -123,21 +113,6 @@ namespace IxriZo.Restaurante
         private LabelControl _lblClienteLealtad;
 
         private System.ComponentModel.IContainer components;
-        private PanelControl pnlIzq;
-        private PanelControl pnlCategoriasWrap;
-        private LabelControl lblCategoriaTitulo;
-        private Panel pnlGrupos;
-        private Panel pnlFlechasGrupos;
-        private SimpleButton btnGruposArriba;
-        private SimpleButton btnGruposAbajo;
-        private FlowLayoutPanel flowCategorias;
-        private SeparatorControl separadorH;
-        private LabelControl lblArticulosTitulo;
-        private FlowLayoutPanel flowArticulos;
-        private PanelControl pnlDer;
-        private LabelControl lblMesa;
-        private LabelControl lblAtiende;
-        private LabelControl lblObsCliente;
         private GridControl gridComanda;
         private GridView gridViewComanda;
         private PanelControl pnlTotales;
@@ -152,7 +127,6 @@ namespace IxriZo.Restaurante
         private SimpleButton btnReimprimir;
         private SimpleButton btnCancelarCom;
         private SimpleButton btnCobrar;
-        private Splitter splitter1;
 
         private int? _idFamiliaAbierta;
         private const int TagRegresarFamilias = int.MinValue;

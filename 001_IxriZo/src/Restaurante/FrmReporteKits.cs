@@ -1,7 +1,6 @@
 using DevExpress.XtraBars.Ribbon;
 using DevExpress.XtraCharts;
 using DevExpress.XtraGrid.Columns;
-using IxriZo.Restaurante.Services;
 using Microsoft.Data.SqlClient;
 using System.Text.Json;
 
