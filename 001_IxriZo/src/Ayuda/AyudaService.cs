@@ -117,8 +117,8 @@ public static class AyudaService
         return l.Veredicto switch
         {
             AyudaPermiso.Veredicto.Permitido => true,
-            AyudaPermiso.Veredicto.SinComprobar => true,
-            AyudaPermiso.Veredicto.NoPermitido => false,
+            AyudaPermiso.Veredicto.Libre => true,
+            AyudaPermiso.Veredicto.NoDelegable => false,
             _ => IxriZo.Security.RoleGuard.RequirePermission(
                 owner,
                 l.Clave,

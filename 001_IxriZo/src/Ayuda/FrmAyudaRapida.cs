@@ -138,14 +138,14 @@ namespace IxriZo.Ayuda
 
             switch (respuesta.Veredicto)
             {
-                case Core.Ayuda.AyudaBusqueda.Veredicto.ManualAusente:
+                case Core.Ayuda.AyudaBusqueda.Veredicto.SinIndice:
                     Estado("La ayuda no está disponible en esta caja.");
                     // Es un problema de la instalación, no de la pregunta: se avisa y se remite
                     // a soporte en vez de dejar la ventana muda.
                     Aviso("No se pudo cargar el manual.", "Es un problema de la instalación, no de la pregunta. " +
                         "Repórtelo a soporte y, mientras tanto, escríbale por WhatsApp con el botón de arriba.");
                     break;
-                case Core.Ayuda.AyudaBusqueda.Veredicto.SinPregunta:
+                case Core.Ayuda.AyudaBusqueda.Veredicto.PreguntaVacia:
                     Estado(respuesta.Motivo);
                     MostrarBienvenida();
                     break;
@@ -158,7 +158,7 @@ namespace IxriZo.Ayuda
                 default:
                     // A suggested result shows the service's explanation instead of the result
                     // count.
-                    Estado(respuesta.Veredicto == Core.Ayuda.AyudaBusqueda.Veredicto.Sugerido
+                    Estado(respuesta.Veredicto == Core.Ayuda.AyudaBusqueda.Veredicto.Dudoso
                         ? respuesta.Motivo
                         : $"{respuesta.Items.Count} resultado(s).");
                     // Cards are stacked top to bottom. Each call returns the y where the next card
