@@ -53,7 +53,7 @@ public sealed class BoletoEstacionamientoReport : DocumentoEditableReport
         detalle.Controls.Add(Texto("'RFC: ' + [Parameters.EmpresaRFC]", 0, y, Util, 8)); y += 14;
         // Narrow paper wraps the address into a taller box, so the cursor advances 34 instead of
         // 22.
-        detalle.Controls.Add(Texto("[Parameters.EmpresaDireccion]", 0, y, Util, 8, wrap: true, alto: EsAngosto ? 30 : 18)); y += EsAngosto ? 34 : 22;
+        detalle.Controls.Add(Texto("[Parameters.EmpresaDireccion]", 0, y, Util, 8, multilinea: true, alto: EsAngosto ? 30 : 18)); y += EsAngosto ? 34 : 22;
         detalle.Controls.Add(Texto("'BOLETO DE ESTACIONAMIENTO'", 0, y, Util, EsAngosto ? 10 : 11, true)); y += 20;
         detalle.Controls.Add(Linea(y)); y += 6;
 
@@ -84,11 +84,11 @@ public sealed class BoletoEstacionamientoReport : DocumentoEditableReport
 
         detalle.Controls.Add(Linea(y)); y += 6;
         // Only narrow paper wraps the rate name; on wide paper it stays on one 20-high line.
-        detalle.Controls.Add(Texto("'TARIFA: ' + [Parameters.Tarifa]", 0, y, Util, 9, true, wrap: EsAngosto, alto: EsAngosto ? 26 : 20)); y += EsAngosto ? 28 : 16;
-        detalle.Controls.Add(Texto("[Parameters.TarifaDetalle]", 0, y, Util, 8.5f, wrap: true, alto: EsAngosto ? 46 : 32)); y += EsAngosto ? 50 : 36;
-        detalle.Controls.Add(Texto("[Parameters.Observaciones]", 0, y, Util, 8.5f, wrap: true, alto: EsAngosto ? 34 : 24)); y += EsAngosto ? 38 : 28;
-        detalle.Controls.Add(Texto("[Parameters.ValoresDeclarados]", 0, y, Util, 8.5f, wrap: true, alto: EsAngosto ? 26 : 18)); y += EsAngosto ? 30 : 22;
-        detalle.Controls.Add(Texto("[Parameters.Conceptos]", 0, y, Util, 8.5f, wrap: true, alto: EsAngosto ? 26 : 18)); y += EsAngosto ? 30 : 22;
+        detalle.Controls.Add(Texto("'TARIFA: ' + [Parameters.Tarifa]", 0, y, Util, 9, true, multilinea: EsAngosto, alto: EsAngosto ? 26 : 20)); y += EsAngosto ? 28 : 16;
+        detalle.Controls.Add(Texto("[Parameters.TarifaDetalle]", 0, y, Util, 8.5f, multilinea: true, alto: EsAngosto ? 46 : 32)); y += EsAngosto ? 50 : 36;
+        detalle.Controls.Add(Texto("[Parameters.Observaciones]", 0, y, Util, 8.5f, multilinea: true, alto: EsAngosto ? 34 : 24)); y += EsAngosto ? 38 : 28;
+        detalle.Controls.Add(Texto("[Parameters.ValoresDeclarados]", 0, y, Util, 8.5f, multilinea: true, alto: EsAngosto ? 26 : 18)); y += EsAngosto ? 30 : 22;
+        detalle.Controls.Add(Texto("[Parameters.Conceptos]", 0, y, Util, 8.5f, multilinea: true, alto: EsAngosto ? 26 : 18)); y += EsAngosto ? 30 : 22;
         detalle.Controls.Add(Linea(y)); y += 8;
 
         // Folio como código de barras grande (lo que lee el pistolazo en la salida), con el mismo
@@ -113,7 +113,7 @@ public sealed class BoletoEstacionamientoReport : DocumentoEditableReport
 
         detalle.Controls.Add(Linea(y)); y += 6;
         detalle.Controls.Add(Texto("[Parameters.TelefonoQuejas]", 0, y, Util, 8)); y += 14;
-        detalle.Controls.Add(Texto("[Parameters.Leyenda]", 0, y, Util, 8, wrap: true,
+        detalle.Controls.Add(Texto("[Parameters.Leyenda]", 0, y, Util, 8, multilinea: true,
             alto: EsAngosto ? 46 : 32)); y += EsAngosto ? 50 : 36;
 
         var pie = PieSistema(y);

@@ -181,22 +181,22 @@ public sealed class ChequeReport : DocumentoEditableReport
         float y = 0f;
 
         // Banco a la izquierda, # cheque y fecha a la derecha.
-        detail.Controls.Add(Texto("[Parameters.Banco]", 0, y, anchoBanco, 10f, negritas: true, multiline: false));
-        detail.Controls.Add(Texto("'No. ' + [Parameters.Numero]", anchoBanco, y, anchoNum, 10f, negritas: true, alinearDer: true));
+        detail.Controls.Add(Texto("[Parameters.Banco]", 0, y, anchoBanco, 10f, negrita: true, multilinea: false));
+        detail.Controls.Add(Texto("'No. ' + [Parameters.Numero]", anchoBanco, y, anchoNum, 10f, negrita: true, derecha: true));
         // Each y increment leaves room for the control just placed plus a gap; changing a control
         // height requires adjusting the following increment.
         y += 26f;
-        detail.Controls.Add(Texto("[Parameters.FechaCheque]", anchoBanco, y, anchoNum, 10f, alinearDer: true));
+        detail.Controls.Add(Texto("[Parameters.FechaCheque]", anchoBanco, y, anchoNum, 10f, derecha: true));
         y += 40f;
 
         detail.Controls.Add(Fijo("Páguese este cheque a la orden de", 0, y, anchoBanco, 9f));
         y += 20f;
-        detail.Controls.Add(Texto("[Parameters.Beneficiario]", 0, y, anchoBanco, 11f, negritas: true, multiline: true, alto: 22f));
-        detail.Controls.Add(Texto("'$ ' + [Parameters.ImporteTexto]", anchoBanco, y, anchoNum, 12f, negritas: true, alinearDer: true));
+        detail.Controls.Add(Texto("[Parameters.Beneficiario]", 0, y, anchoBanco, 11f, negrita: true, multilinea: true, alto: 22f));
+        detail.Controls.Add(Texto("'$ ' + [Parameters.ImporteTexto]", anchoBanco, y, anchoNum, 12f, negrita: true, derecha: true));
         y += 34f;
-        detail.Controls.Add(Texto("[Parameters.ImporteLetra]", 0, y, Util, 10f, multiline: true, alto: 34f));
+        detail.Controls.Add(Texto("[Parameters.ImporteLetra]", 0, y, Util, 10f, multilinea: true, alto: 34f));
         y += 44f;
-        detail.Controls.Add(Texto("[Parameters.Leyenda]", 0, y, anchoBanco, 10f, negritas: true));
+        detail.Controls.Add(Texto("[Parameters.Leyenda]", 0, y, anchoBanco, 10f, negrita: true));
         y += 50f;
 
         // Firma autorizada del cheque.
@@ -206,7 +206,7 @@ public sealed class ChequeReport : DocumentoEditableReport
         // ----- Póliza del cheque -----
         detail.Controls.Add(Linea(y));
         y += 10f;
-        detail.Controls.Add(Fijo("PÓLIZA DEL CHEQUE", 0, y, Util, 11f, negritas: true));
+        detail.Controls.Add(Fijo("PÓLIZA DEL CHEQUE", 0, y, Util, 11f, negrita: true));
         y += 28f;
         detail.Controls.AddRange(Par("Cuenta bancaria:", "[Parameters.CuentaBancaria]", 0, y));
         detail.Controls.AddRange(Par("Cheque:", "[Parameters.Numero]", Col2, y));
@@ -217,17 +217,17 @@ public sealed class ChequeReport : DocumentoEditableReport
         detail.Controls.AddRange(Par("Beneficiario:", "[Parameters.Beneficiario]", 0, y));
         detail.Controls.AddRange(Par("RFC:", "[Parameters.RfcBeneficiario]", Col2, y));
         y += 22f;
-        detail.Controls.AddRange(Par("Importe:", "'$ ' + [Parameters.ImporteTexto] + ' ' + [Parameters.Moneda]", 0, y, negritas: true));
+        detail.Controls.AddRange(Par("Importe:", "'$ ' + [Parameters.ImporteTexto] + ' ' + [Parameters.Moneda]", 0, y, negrita: true));
         detail.Controls.AddRange(Par("Pago:", "[Parameters.FolioPago]", Col2, y));
         y += 22f;
         detail.Controls.AddRange(Par("Forma de pago:", "[Parameters.FormaPago]", 0, y));
         detail.Controls.AddRange(Par("Cuenta contable:", "[Parameters.CuentaContable]", Col2, y));
         y += 28f;
-        detail.Controls.Add(Fijo("Concepto:", 0, y, AnchoCaption, 9f, negritas: true));
-        detail.Controls.Add(Texto("[Parameters.Concepto]", AnchoCaption, y, Util - AnchoCaption, 9f, multiline: true, alto: 34f));
+        detail.Controls.Add(Fijo("Concepto:", 0, y, AnchoCaption, 9f, negrita: true));
+        detail.Controls.Add(Texto("[Parameters.Concepto]", AnchoCaption, y, Util - AnchoCaption, 9f, multilinea: true, alto: 34f));
         y += 40f;
-        detail.Controls.Add(Fijo("Facturas que paga:", 0, y, AnchoCaption, 9f, negritas: true));
-        detail.Controls.Add(Texto("[Parameters.Facturas]", AnchoCaption, y, Util - AnchoCaption, 9f, multiline: true, alto: 34f));
+        detail.Controls.Add(Fijo("Facturas que paga:", 0, y, AnchoCaption, 9f, negrita: true));
+        detail.Controls.Add(Texto("[Parameters.Facturas]", AnchoCaption, y, Util - AnchoCaption, 9f, multilinea: true, alto: 34f));
         y += 70f;
 
         // Firmas de la póliza.

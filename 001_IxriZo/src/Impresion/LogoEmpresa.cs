@@ -89,7 +89,7 @@ namespace IxriZo.Impresion
             if (origen == null) return null;
             try
             {
-                if (ajuste.Tratamiento == TratamientoImagen.Omision)
+                if (ajuste.Tratamiento == TratamientoImagen.Original)
                 {
                     // Comportamiento original: intacta, al tama\u00f1o de la caja en el reporte.
                     var intacta = new System.Drawing.Bitmap(
@@ -166,7 +166,7 @@ namespace IxriZo.Impresion
         {
             // Null input becomes an empty array. Omision and empty input skip decoding and are
             // returned unchanged.
-            if (datos == null || datos.Length == 0 || ajuste.Tratamiento == TratamientoImagen.Omision)
+            if (datos == null || datos.Length == 0 || ajuste.Tratamiento == TratamientoImagen.Original)
                 return datos ?? Array.Empty<byte>();
             using var bmp = PrepararImagen(datos, ajuste, anchoCajaCentesimas, 1100);
             // If preparation fails, the original bytes are returned, so the caller still prints

@@ -224,7 +224,7 @@ namespace IxriZo.Impresion
                     salida.Copias, false, titulo, out error, forzarTexto: true);
             }
             // Only a successful print is logged; OPOS output is logged with no printer name.
-            if (resultado == ResultadoTexto.Ok)
+            if (resultado == ResultadoTexto.Impreso)
                 BitacoraImpresionService.Registrar(registro,
                     modo == ModoImpresora.Opos ? null : impresora, salida.Copias, previa: false);
             else if (resultado == ResultadoTexto.Fallo)

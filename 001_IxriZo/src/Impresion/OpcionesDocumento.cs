@@ -149,7 +149,7 @@ namespace IxriZo.Impresion
             // A document that is not wired for sending is always Nunca, before any stored setting
             // is read.
             if (!EnvioDocumento.EstaCableado(idDocumento))
-                return ModoEnvioDocumento.Nunca;
+                return ModoEnvioDocumento.Imprimir;
 
             ModoEnvioDocumento modo = EnvioDocumento.ModoDeFabrica(idDocumento);
 
@@ -159,7 +159,7 @@ namespace IxriZo.Impresion
             {
                 modo = CotizacionOpciones.PreguntaCorreo()
                     ? ModoEnvioDocumento.Preguntar
-                    : ModoEnvioDocumento.Nunca;
+                    : ModoEnvioDocumento.Imprimir;
             }
 
             // Igual que la cotización: el ticket tiene su propia casilla
@@ -170,7 +170,7 @@ namespace IxriZo.Impresion
                 // absent, the empty string is not a yes, so the mode is Nunca.
                 modo = EsSi(Leer(ClaveTicketPreguntarEmail) ?? string.Empty)
                     ? ModoEnvioDocumento.Preguntar
-                    : ModoEnvioDocumento.Nunca;
+                    : ModoEnvioDocumento.Imprimir;
             }
 
             // The stored ENVIO text is handed over together with the mode worked out above, which

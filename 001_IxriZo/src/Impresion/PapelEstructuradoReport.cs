@@ -649,10 +649,10 @@ namespace IxriZo.Impresion
                 string texto = nota.Texto.Trim();
                 if (texto.Length == 0) return;
 
-                float pt = nota.Estilo == EstiloNota.Chico  ? _pt - 1f
+                float pt = nota.Estilo == EstiloNota.Tenue  ? _pt - 1f
                          : nota.Estilo == EstiloNota.Grande ? _pt + 1f : _pt;
                 bool bold = nota.Estilo is EstiloNota.Alerta or EstiloNota.Grande;
-                var color = nota.Estilo == EstiloNota.Chico ? Tenue : Color.Black;
+                var color = nota.Estilo == EstiloNota.Tenue ? Tenue : Color.Black;
                 var alin = nota.Estilo == EstiloNota.Grande ? TextAlignment.MiddleCenter : TextAlignment.TopLeft;
 
                 var (tintaAleta, fondoAleta) = ColorSemantico.Suave(ColorSemantico.Alerta);

@@ -71,7 +71,7 @@ namespace IxriZo.Impresion
             if (printTool.Report is XtraReport reportePapel && EnvioDePrueba == null)
             {
                 var camino = ConversionDe(reportePapel, impresora, yaDecidido);
-                if (camino == Core.Impresion.ConversionReporte.OposTexto)
+                if (camino == Core.Impresion.ConversionReporte.TextoPorOpos)
                 {
                     // If OPOS fails before the first copy, execution falls through to the normal
                     // driver. If it fails after some copies, the copies already printed count as
@@ -82,7 +82,7 @@ namespace IxriZo.Impresion
                         return;
                     }
                 }
-                else if (camino == Core.Impresion.ConversionReporte.DriverSoloTexto)
+                else if (camino == Core.Impresion.ConversionReporte.TextoCrudo)
                 {
                     // With no explicit printer, the text path is used only when the Windows
                     // default driver is itself text-only. Otherwise the name stays empty and the
@@ -129,8 +129,8 @@ namespace IxriZo.Impresion
                 // When the caller has already chosen the path, only the driver type matters, so
                 // OPOS is never used.
                 if (yaDecidido) return driverSoloTexto
-                    ? Core.Impresion.ConversionReporte.DriverSoloTexto
-                    : Core.Impresion.ConversionReporte.Directa;
+                    ? Core.Impresion.ConversionReporte.TextoCrudo
+                    : Core.Impresion.ConversionReporte.Ninguna;
 
                 bool tieneCodigoDeBarras = OpcionesTicket.Buscar(report, c => c is XRBarCode).Count > 0;
                 return Core.Impresion.CaminoPapelRegla.Conversion(
@@ -141,7 +141,7 @@ namespace IxriZo.Impresion
             {
                 AppLogger.Debug("[PrintCopiesHelper] camino del papel: " + ex.Message);
                 // Any error while choosing the path falls back to normal driver printing.
-                return Core.Impresion.ConversionReporte.Directa;
+                return Core.Impresion.ConversionReporte.Ninguna;
             }
         }
 

@@ -336,7 +336,7 @@ namespace IxriZo.Impresion
             // The print is logged only on success. For OPOS no printer name is stored, because the
             // name used there is not a Windows printer. Any result other than success or failure,
             // such as a cancelled preview, shows nothing.
-            if (r == ResultadoTexto.Ok)
+            if (r == ResultadoTexto.Impreso)
                 BitacoraImpresionService.Registrar(registro, modo == ModoImpresora.Opos ? null : nombre, salida.Copias, false);
             else if (r == ResultadoTexto.Fallo)
                 XtraMessageBox.Show(owner, "No se pudo imprimir el documento de producción " + det.Folio + ": " + aviso,

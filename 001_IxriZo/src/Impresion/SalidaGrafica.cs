@@ -39,22 +39,22 @@ internal static class SalidaGrafica
     public static ModoImpresora ModoEfectivo(string? impresora)
     {
         ModoImpresora modo = ModoConfigurado();
-        return CaminoPapelRegla.ModoEfectivo(modo, modo == ModoImpresora.Automatico && DriverSoloTexto(impresora));
+        return CaminoPapelRegla.ModoEfectivo(modo, modo == ModoImpresora.Windows && DriverSoloTexto(impresora));
     }
 
     /// <summary>
     /// El modo y la impresora con que se imprime el TEXTO. Si el modo automático se convirtió en
-    /// <see cref="ModoImpresora.SoloTexto"/> por el driver, la impresora es la de Windows (la dada o la
+    /// <see cref="ModoImpresora.Texto"/> por el driver, la impresora es la de Windows (la dada o la
     /// predeterminada).
     /// </summary>
     public static (ModoImpresora Modo, bool SeConvirtio, string? Impresora) CaminoTexto(string? impresora)
     {
         ModoImpresora modo = ModoConfigurado();
         ModoImpresora efectivo = CaminoPapelRegla.ModoEfectivo(
-            modo, modo == ModoImpresora.Automatico && DriverSoloTexto(impresora));
+            modo, modo == ModoImpresora.Windows && DriverSoloTexto(impresora));
         // True only when automatic mode was turned into text mode by the driver; an explicit text
         // setting does not count.
-        bool seConvirtio = modo == ModoImpresora.Automatico && efectivo == ModoImpresora.SoloTexto;
+        bool seConvirtio = modo == ModoImpresora.Windows && efectivo == ModoImpresora.Texto;
         string? destino = seConvirtio ? ImpresoraDeWindows(impresora) : impresora;
         return (efectivo, seConvirtio, destino);
     }
@@ -71,7 +71,7 @@ internal static class SalidaGrafica
         catch (Exception exc)
         {
             AppLogger.Debug($"[SalidaGrafica] modo de la impresora: {exc.Message}");
-            return ModoImpresora.Automatico;
+            return ModoImpresora.Windows;
         }
     }
 

@@ -15,7 +15,7 @@ namespace IxriZo.Impresion;
 
 /// <summary>
 /// La salida en TEXTO: por OPOS, como ESC/POS crudo a una impresora de Windows
-/// (<see cref="ModoImpresora.SoloTexto"/>) o dibujada por el driver.
+/// (<see cref="ModoImpresora.Texto"/>) o dibujada por el driver.
 /// </summary>
 public static class SalidaTexto
 {
@@ -66,7 +66,7 @@ public static class SalidaTexto
 
             // In automatic mode the preview needs no warning; in the other modes the barcode and
             // QR are drawn by the printer and cannot be shown.
-            string? aviso = modo != ModoImpresora.Automatico && (!string.IsNullOrWhiteSpace(folioCodigo) || !string.IsNullOrWhiteSpace(qrDatos))
+            string? aviso = modo != ModoImpresora.Windows && (!string.IsNullOrWhiteSpace(folioCodigo) || !string.IsNullOrWhiteSpace(qrDatos))
                 ? "El código de barras del folio y el QR los dibuja la impresora: aquí no se ven." : null;
             if (copias > 1)
             {
@@ -108,7 +108,7 @@ public static class SalidaTexto
                         return ResultadoTexto.Impreso;
                     }
 
-                case ModoImpresora.SoloTexto:
+                case ModoImpresora.Texto:
                     {
                         if (string.IsNullOrWhiteSpace(impresora))
                         {

@@ -128,7 +128,7 @@ namespace IxriZo.Impresion
             var (modo, copiasArchivo, opos) = SalidaGrafica.CaminoTexto(
                 salida.Hay ? salida.Impresora : ImpresoraPorDocumento.DelTicketEnRollo());
             // A printer with a driver prints the report, so the text path is skipped.
-            if (modo == ModoImpresora.Driver) return null;
+            if (modo == ModoImpresora.Windows) return null;
 
             string mensaje, opposResumen;
             ResultadoTexto resultado;
@@ -175,7 +175,7 @@ namespace IxriZo.Impresion
                 case ResultadoTexto.Impreso:
                     // The OPOS summary is logged only for the Puerto mode; other modes log null.
                     BitacoraImpresionService.Registrar(registro,
-                        modo == ModoImpresora.Puerto ? opposResumen : null,
+                        modo == ModoImpresora.Opos ? opposResumen : null,
                         salida.Copias,
                         false);
                     return true;
@@ -1522,7 +1522,7 @@ ORDER BY p.IdPago", cnn, tx);
 
         private static string LogoTratadoBase64(string logoBase64, AjusteImagen ajuste, float anchoUtil)
         {
-            if (string.IsNullOrWhiteSpace(logoBase64) || ajuste.Tratamiento == TratamientoImagen.Ninguno)
+            if (string.IsNullOrWhiteSpace(logoBase64) || ajuste.Tratamiento == TratamientoImagen.Original)
                 return logoBase64;
             try
             {

@@ -1,0 +1,11 @@
+namespace IxriZo.Impresion;
+
+/// <summary>
+/// Cómo terminó la impresión de un documento en texto.
+/// </summary>
+public enum ResultadoTexto
+{
+    Impreso,
+    Cancelado,
+    Fallo,
+}
