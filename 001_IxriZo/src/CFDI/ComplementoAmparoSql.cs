@@ -26,7 +26,7 @@ namespace IxriZo.CFDI {
         /// <c>PagosCFDIDetalle</c> — y qué columnas opcionales trae: la cancelación, la tabla de pagos, la
         /// parcialidad y los datos del documento. Una columna que falta no rompe la consulta.
         /// </summary>
-        internal static Esquema Detectar(SqlConnection cnn, SqlTransaction trx) {
+        internal static Esquema Detectar(SqlConnection cnn, SqlTransaction trx = null) {
             // COL_LENGTH and OBJECT_ID return NULL for a missing table or column instead of
             // raising an error, so this one SELECT works on every schema generation. There is no
             // FROM, so it always yields exactly one row.

@@ -19,7 +19,7 @@ internal static class NotaCreditoAmparoSql
     /// Confirma qué tablas y columnas existen en la base, para no armar SQL sobre lo
     /// que falta.
     /// </summary>
-    internal static Esquema Detectar(SqlConnection cnn, SqlTransaction trx)
+    internal static Esquema Detectar(SqlConnection cnn, SqlTransaction trx = null)
     {
         const string sql = @"
 SELECT CASE WHEN OBJECT_ID('dbo.RelacionCFDI','U') IS NOT NULL

@@ -243,7 +243,7 @@ namespace IxriZo.Fiscal
                         // Si el SAT ya la tiene cancelada, se termina en IxriZo como una respuesta positiva.
                         // Si el PAC no contestó, la solicitud pudo haber llegado: se deja EN PROCESO para reconciliar.
                         var consultaTrasRechazo = await ConsultarAlSatAsync(datos, recienSolicitada: false, timeoutSegundos: 8);
-                        if (consultaTrasRechazo.Desenlace == ConfirmacionCancelacionCfdi.Desenlace.YaCancelada)
+                        if (consultaTrasRechazo.Desenlace == ConfirmacionCancelacionCfdi.Desenlace.Firme)
                         {
                             AppLogger.Info(
                                 $"[CFDICancelService] factura {datos.Documento} (IdFactura={idFactura}): el PAC rechazó la " +
@@ -456,7 +456,7 @@ namespace IxriZo.Fiscal
 
                 switch (desenlace)
                 {
-                    case ConfirmacionCancelacionCfdi.Desenlace.YaCancelada:
+                    case ConfirmacionCancelacionCfdi.Desenlace.Firme:
                         // El SAT ya confirmó. Antes de liberar nada se revisa que esta terminal pueda devolver el dinero.
                         var motivoDinero = MotivoSinCajaParaDevolver(idFactura, puedeMoverCaja);
                         if (motivoDinero != null)

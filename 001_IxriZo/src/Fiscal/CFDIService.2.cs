@@ -9,7 +9,6 @@ using Microsoft.Data.SqlClient;
 using IxriZo.CFDI;
 using IxriZo.Configuracion;
 using IxriZo.Helpers;
-using IxriZo.Models;
 
 namespace IxriZo.Fiscal
 {
@@ -32,7 +31,7 @@ namespace IxriZo.Fiscal
             string monedaPExpr = ColumnaExiste("dbo.PagosCFDI", "Moneda") ? "ISNULL(p.Moneda, 'MXN')" : "'MXN'";
             string monedaFExpr = ColumnaExiste("dbo.Facturas", "Moneda") ? "ISNULL(f.Moneda,'MXN')" : "'MXN'";
             string lugarExpr = ColumnaExiste("dbo.Facturas", "LugarExpedicion") ? "ISNULL(f.LugarExpedicion,'')" : "''";
-            string cpExpr = CfdiSchemaResolver.ObtenerExpresionCodigoPostalCliente("c");
+            string cpExpr = CfdiSchemaResolver.ObtenerExpresionCodigoPostalCliente("c", null);
             string regimenExpr = ColumnaExiste("dbo.Clientes", "RegimenFiscalReceptor") ? "ISNULL(c.RegimenFiscalReceptor,'')" : (ColumnaExiste("dbo.Clientes", "RegimenFiscal") ? "ISNULL(c.RegimenFiscal,'')" : "''");
             string razonExpr = ColumnaExiste("dbo.Clientes", "RazonSocial") ? "ISNULL(NULLIF(c.RazonSocial,''), ISNULL(c.Nombre,''))" : "ISNULL(c.Nombre,'')";
             string rfcExpr = ColumnaExiste("dbo.Clientes", "RFC") ? "ISNULL(c.RFC,'')" : (ColumnaExiste("dbo.Clientes", "rfc") ? "ISNULL(c.rfc,'')" : "''");

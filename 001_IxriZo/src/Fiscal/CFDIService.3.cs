@@ -156,7 +156,7 @@ namespace IxriZo.Fiscal
             IxriZo.Fiscal.Motor.ResultadoImpuestos ir;
             try
             {
-                var motorInputsP = fmEsq.Conceptos.Select(c => CfdiMotorMapper.AConcepto(c, cfgP)).ToList();
+                var motorInputsP = fmEsq.Conceptos.Select(c => CfdiMotorMapper.ToInput(c, cfgP)).ToList();
                 ir = IxriZo.Fiscal.Motor.MotorImpuestos.Calcular(
                     motorInputsP, CfdiMotorMapper.Config(DecimalesMoneda(moneda)));
             }

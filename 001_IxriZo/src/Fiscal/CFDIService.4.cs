@@ -5,8 +5,6 @@ using Microsoft.Data.SqlClient;
 using IxriZo.Core.Fiscal;
 using IxriZo.Core.Ventas;
 using IxriZo.CFDI;
-using IxriZo.CFDI.Models;
-using IxriZo.CFDI.Services;
 using IxriZo.Configuracion;
 using IxriZo.Helpers;
 using IxriZo.Fiscal.Motor;
@@ -39,7 +37,7 @@ internal sealed partial class CFDIService
 
         // Factura GLOBAL + "Incluir": los conceptos entran con su impuesto adentro.
         // Se deja la marca, que el cálculo de impuestos respeta al desglosar.
-        if (data.EsFacturaGlobal && modoGlobal == TicketSinImpuestos.EnLaGlobal.Incluido)
+        if (data.EsFacturaGlobal && modoGlobal == TicketSinImpuestos.EnLaGlobal.Incluir)
         {
             // In a global invoice set to "Incluir", concepts are marked and the method returns
             // without throwing. The tax calculation then extracts the tax from the importe.

@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using IxriZo.Core.Recargas;
 using System.Windows.Forms;
-using Capa_Conexion_Datos;
 using Microsoft.Data.SqlClient;
 using IxriZo.CFDI;
 using IxriZo.Helpers;
-using IxriZo.Hardware.Contracts.Fiscal;
-using Microsoft.Extensions.DependencyInjection;
-using IxriZo.Core.Branding;
-using IxriZo.Modules.Configuracion;
 
 namespace IxriZo.Fiscal
 {

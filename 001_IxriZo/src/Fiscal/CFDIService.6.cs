@@ -1,5 +1,3 @@
-using Anthropic.SDK;
-using Anthropic.SDK.Messages;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
@@ -380,7 +378,7 @@ ORDER BY f.IdFactura DESC";
         private static void InsertarCFDILog(
             string tipoDocumento, int idDocumento, string folioDocumento,
             string xmlEnviado, bool exitoso, string uuid,
-            string xmlTimbrado, string error, long tiempoRespuestaMs, string? codigoError = null)
+            string xmlTimbrado, string error, long tiempoMs, string? codigoError = null)
         {
             try
             {
@@ -411,7 +409,7 @@ VALUES
                 cmd.Parameters.AddWithValue("@error", error.Length > 500 ? error.Substring(0, 497) + "..." : error);
                 // Clamped so a response time beyond int range does not overflow the int
                 // conversion.
-                cmd.Parameters.AddWithValue("@tiempoMs", (int)Math.Min(tiempoRespuestaMs, int.MaxValue));
+                cmd.Parameters.AddWithValue("@tiempoMs", (int)Math.Min(tiempoMs, int.MaxValue));
                 cmd.Parameters.AddWithValue("@codigo", codigoError ?? string.Empty);
                 // Any insert failure is swallowed so auditing never interrupts stamping.
                 cmd.ExecuteNonQuery();

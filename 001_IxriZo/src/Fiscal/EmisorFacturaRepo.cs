@@ -208,7 +208,7 @@ FROM dbo.Facturas WHERE UUID = @u ORDER BY IdFactura", cnn))
         internal static IxriZo.Core.Fiscal.RevisionEmisor RevisarCancelacionFactura(
             string rfcQueEmite, int idFactura, string documento)
             => IxriZo.Core.Fiscal.EmisorFactura.Revisar(
-                IxriZo.Core.Fiscal.DocumentoConEmisor.ComplementoIngresosCfdi,
+                IxriZo.Core.Fiscal.DocumentoConEmisor.CancelacionFactura,
                 rfcQueEmite,
                 new[] { new IxriZo.Core.Fiscal.EmisorOrigen(documento, RfcDeFactura(idFactura)) });
 
