@@ -5,6 +5,7 @@ using IxriZo.Configuracion;
 using IxriZo.Core.Dispositivos;
 using IxriZo.Dispositivos.Opos;
 using IxriZo.Helpers;
+using IxriZo.Ventas;
 
 namespace IxriZo.Dispositivos
 {
