@@ -1,6 +1,5 @@
 using DevExpress.XtraEditors;
 using Microsoft.Data.SqlClient;
-using IxriZo.Core.Data;
 using System;
 using System.ComponentModel;
 using System.Drawing;

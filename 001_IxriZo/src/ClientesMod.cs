@@ -1,4 +1,3 @@
-using IxriZo.Core.Data;
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;

@@ -10,7 +10,6 @@ using DevExpress.XtraLayout.Utils;
 using IxriZo.Configuracion;
 using IxriZo.Core.Configuracion;
 using IxriZo.Helpers;
-using IxriZo.Services;
 
 namespace IxriZo.Configuracion
 {

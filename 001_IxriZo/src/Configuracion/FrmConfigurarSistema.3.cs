@@ -12,17 +12,6 @@ using IOPath = System.IO.Path;
 using IxriZo.Helpers;
 using IxriZo.Bancario;
 using IxriZo.Core.Bancario;
-using IxriZo.Core.Configuration;
-using IxriZo.Core.Delivery.Platforms;
-using IxriZo.Core.Facturacion;
-using IxriZo.Data;
-using IxriZo.Services.Fiscal;
-using IxriZo.POS.Sesiones;
-using IxriZo.Comprobaciones;
-using IxriZo.Hardware;
-using IxriZo.Facturacion;
-using IxriZo.Printing;
-using IxriZo.Configuracion.WizardInicial;
 using ZaltanexAdmin = IxriZo.Administracion;
 using RC = IxriZo.RestaurantModule.CloudSync.RestauranteConfig;
 

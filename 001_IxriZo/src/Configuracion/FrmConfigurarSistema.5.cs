@@ -6,14 +6,7 @@ using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraLayout;
 using DevExpress.XtraTab;
 using DevExpress.XtraTreeList.Nodes;
-using IxriZo.Data;
-using IxriZo.Domain.Entities;
-using IxriZo.Data.Repositories;
-using IxriZo.Facturacion;
 using IxriZo.Helpers;
-using IxriZo.Services;
-using IxriZo.Services.Logging;
-using IxriZo.UI.Helpers;
 
 namespace IxriZo.Configuracion
 {

@@ -5,7 +5,6 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using IxriZo.Helpers;
-using IxriZo.Models;
 using IxriZo.Ventas;
 
 namespace IxriZo.Configuracion

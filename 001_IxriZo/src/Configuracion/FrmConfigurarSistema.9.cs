@@ -16,11 +16,8 @@ using DevExpress.XtraLayout.Utils;
 using IxriZo.Dispositivos.Opos;
 using IxriZo.Dispositivos;
 using IxriZo.Security.Huella;
-using IxriZo.Security.Seguridad;
 using DevExpress.XtraTab;
 using IxriZo.Inventario;
-using IxriZo.Security.Licencias;
-using IxriZo.Security.LAN;
 
 namespace IxriZo.Configuracion
 {

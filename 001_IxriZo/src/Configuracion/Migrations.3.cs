@@ -1,8 +1,4 @@
 using Microsoft.Data.SqlClient;
-using IxriZo.Helpers.Sucursal;
-using IxriZo.Helpers.Database;
-using IxriZo.Helpers.Contabilidad;
-using IxriZo.Helpers.Seguridad;
 using IxriZo.Helpers;
 using System;
 using System.Collections.Generic;

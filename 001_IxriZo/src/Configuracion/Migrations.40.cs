@@ -2,7 +2,6 @@ using System;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Datos;
 using IxriZo.Helpers;
-using IxriZo.Resilience;
 
 namespace IxriZo.Configuracion;
 

@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Data.SqlClient;
-using IxriZo.Core.Utils;
 
 namespace IxriZo.Configuracion;
 

@@ -1,6 +1,5 @@
 using Microsoft.Data.SqlClient;
 using Dapper;
-using IxriZo.Aplicacion;
 using IxriZo.Core.Sincronizacion;
 
 namespace IxriZo.Configuracion;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
-using IxriZo.Managers;
 
 namespace IxriZo.Configuracion
 {
