@@ -435,7 +435,7 @@ namespace IxriZo.CFDI
                     // Imposible with PersonaPuedeCancelar true does not hit continue. The sale
                     // falls through into procesables and the user is asked about it like any
                     // other.
-                    if (decision.Accion == CancelacionDiferida.Accion.Imposible)
+                    if (decision.Accion == CancelacionDiferida.Accion.EsperarPersona)
                     {
                         // Sales that no one can cancel are left out of the list and only mentioned
                         // in the first notice. Their pending item is not closed.
@@ -445,7 +445,7 @@ namespace IxriZo.CFDI
                             continue;
                         }
                     }
-                    else if (decision.Accion == CancelacionDiferida.Accion.Desmarcar)
+                    else if (decision.Accion == CancelacionDiferida.Accion.Omitir)
                     {
                         // Termina SIN cancelar: se cierra como omitida con su motivo.
                         if (CancelacionVentaPendienteService.Cerrar(p.Id, "Omitida", decision.Motivo, Program.UsuarioActual?.IdUsuario))
