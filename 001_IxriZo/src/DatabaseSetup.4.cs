@@ -396,8 +396,8 @@ END");
             EjecutarHelper("Hora local (zona horaria)", () =>
             {
                 var rHorario = Configuracion.HorarioSqlHelper.Aplicar(
-                    forzar: false,
-                    segundosPorLote: SegundosPorLoteMainScript);
+                    explicito: false,
+                    segundosRecorrido: SegundosPorLoteMainScript);
                 if (!rHorario.SinFallas)
                 {
                     // Throwing turns partial failures into a "FALLO" line through EjecutarHelper,

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
+using Timer = System.Threading.Timer;
 
 namespace IxriZo.Sincronizacion
 {
