@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices.ComTypes;
 using IxriZo.Helpers;
 
 namespace IxriZo.Dispositivos.Opos
