@@ -12,7 +12,7 @@ namespace IxriZo.Security
     /// Cambiar de puesto —o cerrar la ventana— con cambios sin guardar pregunta; guardar afecta
     /// únicamente al puesto seleccionado.
     /// </summary>
-    public class FrmPuestos : XtraForm
+    public partial class FrmPuestos : XtraForm
     {
         /// <summary>La BD declara los puestos que infirió del nombre; el aviso sirve para revisarlos.</summary>
         internal const string ClaveRolesInferidos = "RBAC_ROLES_INFERIDOS";

@@ -21,7 +21,7 @@ namespace IxriZo.Security
         /// <summary>
         /// Null cells come back as an empty string, so callers never receive null.
         /// </summary>
-        private string fco(int i, GridColumn c) => viewHistorial.GetRowCellValue(i, c)?.ToString() ?? string.Empty;
+        private string VistaDato(int i, GridColumn c) => viewHistorial.GetRowCellValue(i, c)?.ToString() ?? string.Empty;
 
         private sealed record PuestoItem(int IdRol, string Nombre);
 

@@ -37,7 +37,7 @@ public static partial class UsuariosPermisosService
     /// piezas de la pestaña Otros datos. Al convertirse en texto la
     /// contraseña nunca se muestra.
     /// </summary>
-    public sealed record CambiosUsuario(int? IdPuestoElegido, bool AtiendeMesas,
+    public sealed partial record CambiosUsuario(int? IdPuestoElegido, bool AtiendeMesas,
         PlanUsuario Plan, IReadOnlySet<int> CajasElegidas, IReadOnlySet<int> CajasOfrecidas,
         int? IdFranquiciatario, bool FranquiciaEnPantalla,
         IReadOnlyDictionary<string, EstadoUsuario> Elegidos = null,
