@@ -107,8 +107,8 @@ namespace IxriZo.Consultas {
                 // El color de la variación sale del juicio del indicador (bueno / malo / neutro).
                 System.Drawing.Color relleno, letra;
                 switch (ind.Juicio) {
-                    case JuicioIndicador.Bueno: letra = ColorSemantico.Bueno; break;
-                    case JuicioIndicador.Malo: letra = ColorSemantico.Malo; break;
+                    case JuicioIndicador.Mejora: letra = ColorSemantico.Bueno; break;
+                    case JuicioIndicador.Empeora: letra = ColorSemantico.Malo; break;
                     default: letra = ColorSemantico.Neutro; break;
                 }
                 (relleno, letra) = ColorSemantico.Suave(letra);

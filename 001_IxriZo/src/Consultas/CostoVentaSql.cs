@@ -17,7 +17,7 @@ public static class CostoVentaSql
     {
         string c = metodo switch
         {
-            MetodoCosteo.UltimoCosto => "CostoUltimoSnap",
+            MetodoCosteo.Ultimo => "CostoUltimoSnap",
             MetodoCosteo.Peps        => "CostoPepsSnap",
             _                        => "CostoPromedioSnap"
         };

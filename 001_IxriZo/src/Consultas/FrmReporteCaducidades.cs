@@ -83,7 +83,7 @@ public sealed class FrmReporteCaducidades : XtraForm
             // The notice is updated before the early return, so it is also hidden again after an
             // unrestricted query.
             AvisoFranquicia(leido.motivo);
-            if (leido.motivo != MotivoSinCifras.Cifras)
+            if (leido.motivo != MotivoSinCifras.Ninguno)
             {
                 // Unbinding keeps the grid from still showing the previous result next to the
                 // notice.
@@ -136,7 +136,7 @@ public sealed class FrmReporteCaducidades : XtraForm
         // expiry control.
         if (!TablaExiste(cnn, "Lotes")
             || !ReporteFiltros.ColExiste(cnn, "Lotes", "FechaCaducidad"))
-            return (false, MotivoSinCifras.Cifras);
+            return (false, MotivoSinCifras.Ninguno);
 
         var tieneEstado = ReporteFiltros.ColExiste(cnn, "Lotes", "Estado");
         var tieneAlmacen = ReporteFiltros.ColExiste(cnn, "Lotes", "Almacen");
@@ -147,7 +147,7 @@ public sealed class FrmReporteCaducidades : XtraForm
         if (candado.Restringido)
         {
             var motivo = candado.Motivo(tieneAlmacen);
-            if (motivo != MotivoSinCifras.Cifras)
+            if (motivo != MotivoSinCifras.Ninguno)
             {
                 // The shared table is emptied here too, so rows from an earlier unrestricted query
                 // do not survive while no figures may be shown.
@@ -167,7 +167,7 @@ public sealed class FrmReporteCaducidades : XtraForm
             Sql(tieneEstado, tieneAlmacen, incluirVencidos, filtroAlmacen), cnn);
         cmd.Parameters.AddWithValue("@dias", dias);
         new SqlDataAdapter(cmd).Fill(destino);
-        return (true, MotivoSinCifras.Cifras);
+        return (true, MotivoSinCifras.Ninguno);
     }
 
     private static string Sql(bool tieneEstado, bool tieneAlmacen,
@@ -205,7 +205,7 @@ public sealed class FrmReporteCaducidades : XtraForm
     /// </summary>
     private void AvisoFranquicia(MotivoSinCifras motivo)
     {
-        if (motivo == MotivoSinCifras.Cifras)
+        if (motivo == MotivoSinCifras.Ninguno)
         {
             lblAvisoFranquicia.Text = string.Empty;
             lblAvisoFranquicia.Visible = false;

@@ -720,7 +720,7 @@ WHERE UPPER(ISNULL(f.Serie,'')) LIKE 'NC%'
             }
 
             // El orden y el nombre de las columnas de utilidad y margen los fija el método de utilidad.
-            MetodoUtilidadColumnas.Acomodar(view, "Utilidad s/costo %", "Margen %", BaseMargen.Precio,
+            MetodoUtilidadColumnas.Acomodar(view, "Utilidad s/costo %", "Margen %", BaseMargen.SobreVenta,
                 $"(Importe − Costo) ÷ Costo; el importe lleva impuestos.", $"(Importe − Costo) ÷ Importe; el importe lleva impuestos.", "");
 
             view.BestFitColumns();

@@ -156,7 +156,7 @@ public sealed class FrmReporteVentasHorario : XtraForm
 
             // Any reason other than SinFiltro means the scope allows no figures. Show the notice
             // instead of a grid.
-            if (lectura.SinVentas != MotivoSinCifras.SinFiltro)
+            if (lectura.SinVentas != MotivoSinCifras.Ninguno)
             {
                 MostrarSinVentas(lectura.SinVentas, desde, hasta);
                 return;
@@ -198,7 +198,7 @@ public sealed class FrmReporteVentasHorario : XtraForm
         MotivoSinCifras faltaTienda = tieneVtaIdTienda ? f.MotivoConTienda : f.MotivoSinTienda;
         // When the store scope leaves nothing to show, return before any query runs. Tabla is null
         // in that case.
-        if (faltaTienda != MotivoSinCifras.SinFiltro)
+        if (faltaTienda != MotivoSinCifras.Ninguno)
             return new Lectura(null, faltaTienda);
 
         // El periodo cubre el día completo: desde medianoche y antes del día siguiente. Se compara
@@ -250,7 +250,7 @@ public sealed class FrmReporteVentasHorario : XtraForm
             // over 3 sales gives 333.50.
             resultado.Rows.Add(franja, num, total, num > 0 ? decimal.Round(total / num, 2) : 0m);
         }
-        return new Lectura(resultado, MotivoSinCifras.SinFiltro);
+        return new Lectura(resultado, MotivoSinCifras.Ninguno);
     }
 
     private void MostrarSinVentas(MotivoSinCifras motivo, DateTime desde, DateTime hasta)

@@ -117,8 +117,8 @@ public sealed class FrmVentasCruzadas : PantallaConsultaForm
         Formato(fldParticipacion, FormatoFraccionComoPorcentaje);
         Formato(fldMargenVenta, FormatoFraccionComoPorcentaje);
         Formato(fldUtilidadCosto, FormatoFraccionComoPorcentaje);
-        fldMargenVenta.Caption = MetodoUtilidadColumnas.Rotulo(BaseMargen.Venta);
-        fldUtilidadCosto.Caption = MetodoUtilidadColumnas.Rotulo(BaseMargen.Costo);
+        fldMargenVenta.Caption = MetodoUtilidadColumnas.Rotulo(BaseMargen.SobreVenta);
+        fldUtilidadCosto.Caption = MetodoUtilidadColumnas.Rotulo(BaseMargen.SobreCosto);
         fldDia.ValueFormat.FormatType = FormatType.DateTime;
         fldDia.ValueFormat.FormatString = "dd/MM/yyyy";
         var ayudas = new Dictionary<PivotGridField, string>
@@ -150,8 +150,8 @@ public sealed class FrmVentasCruzadas : PantallaConsultaForm
             [fldVentaNeta] = "La venta sin impuestos menos lo devuelto. Es la base de la utilidad.",
             [fldCosto] = "El costo de lo vendido menos el de lo devuelto, con el costo que cada venta guardó y el método de costeo de la empresa.",
             [fldUtilidad] = "La venta neta menos su costo. Es la misma regla de «Utilidad por ventas».",
-            [fldMargenVenta] = MargenBase.NombreLargo(BaseMargen.Venta) + ": la utilidad de la celda entre su venta neta.",
-            [fldUtilidadCosto] = MargenBase.NombreLargo(BaseMargen.Costo) + ": la utilidad de la celda entre su costo.",
+            [fldMargenVenta] = MargenBase.NombreLargo(BaseMargen.SobreVenta) + ": la utilidad de la celda entre su venta neta.",
+            [fldUtilidadCosto] = MargenBase.NombreLargo(BaseMargen.SobreCosto) + ": la utilidad de la celda entre su costo.",
             [fldCostoDeHoy] = "Las partidas que se costearon con el costo de HOY porque la venta no guardó el suyo: su utilidad es aproximada.",
         };
         foreach (var (campo, texto) in ayudas)

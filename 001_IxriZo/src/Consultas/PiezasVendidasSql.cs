@@ -113,7 +113,7 @@ namespace IxriZo.Consultas
         /// <c>true</c> si esta base ya tiene la dimensión del compuesto en su kardex.
         /// Mismo criterio de cache que <c>Disponible(...)</c> y la misma vigencia de 60 s.
         /// </summary>
-        public static bool HayCompuestoEnKardex(SqlConnection c, SqlTransaction? tx)
+        public static bool HayCompuestoEnKardex(SqlConnection c, SqlTransaction? tx = null)
         {
             var llave = c.DataSource + "|" + c.Database;
             var ahora = Environment.TickCount64;
@@ -145,7 +145,7 @@ namespace IxriZo.Consultas
         /// <summary>
         /// ¿Se usa la vista? Solo si está habilitada, no se fuerza el respaldo y existe en esta base.
         /// </summary>
-        public static bool UsarVista(SqlConnection c, SqlTransaction? tx)
+        public static bool UsarVista(SqlConnection c, SqlTransaction? tx = null)
             => VistaHabilitada && !ForzarRespaldo && Disponible(c, tx);
 
         /// <summary>

@@ -78,7 +78,7 @@ internal static class BiSql
         // average comes next; for the default method the last cost comes next.
         var (unoDelModo, otroDelPromedio, restoDelUltimo) = IxriZo.Inventario.CosteoService.MetodoActual() switch
         {
-            IxriZo.Core.Inventario.MetodoCosteo.PEPS      => ("CostoPepsSnap",     "CostoPromedioSnap", "CostoUltimoSnap"),
+            IxriZo.Core.Inventario.MetodoCosteo.Peps      => ("CostoPepsSnap",     "CostoPromedioSnap", "CostoUltimoSnap"),
             IxriZo.Core.Inventario.MetodoCosteo.Ultimo    => ("CostoUltimoSnap",   "CostoPromedioSnap", "CostoPepsSnap"),
             _                                              => ("CostoPromedioSnap", "CostoUltimoSnap",   "CostoPepsSnap"),
         };

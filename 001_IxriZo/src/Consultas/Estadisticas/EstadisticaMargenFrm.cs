@@ -432,7 +432,7 @@ ORDER BY a.[{schema.ArticulosNombreCol}]
                 if (dt.Columns.Contains("Costo") && dt.Columns.Contains("UtilidadCostoPct"))
                 {
                     var umc = IxriZo.Core.Compras.MargenBase.Porcentaje(precio, ComoDecimal(r["Costo"]),
-                        IxriZo.Core.Compras.BaseMargen.UltimoCosto);
+                        IxriZo.Core.Compras.BaseMargen.SobreCosto);
                     // Rounded to 2 decimals with midpoints away from zero, so 12.345 becomes
                     // 12.35. When Porcentaje returns no value, the cell is set to DBNull instead
                     // of 0.
@@ -474,7 +474,7 @@ ORDER BY a.[{schema.ArticulosNombreCol}]
             // Acomoda las columnas de %: el margen sobre el precio cobrado (MargenPct) y la
             // utilidad sobre el costo (UtilidadCostoPct).
             IxriZo.Articulos.MetodoUtilidadColumnas.Acomodar(gridView1,
-                "UtilidadCostoPct", "MargenPct", IxriZo.Core.Compras.BaseMargen.Promedio,
+                "UtilidadCostoPct", "MargenPct", IxriZo.Core.Compras.BaseMargen.SobreVenta,
                 "(Precio cobrado − Último costo) ÷ Último costo.",
                 "(Precio cobrado − Último costo) ÷ Precio cobrado.",
                 "Esta tabla calcula ambos.");

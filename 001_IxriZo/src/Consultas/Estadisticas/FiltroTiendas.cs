@@ -140,7 +140,7 @@ internal static class FiltroTiendas
     /// <summary>La negativa que acompaña a Clausula.</summary>
     public static MotivoSinCifras Motivo(EstadisticasSchemaHelper.SchemaMap schema,
                                          CheckedComboBoxEdit? combo)
-        => schema is null ? MotivoSinCifras.None : Candado(schema, combo, "v").Motivo;
+        => schema is null ? MotivoSinCifras.Ninguno : Candado(schema, combo, "v").Motivo;
 
     // Cálculo único de la cláusula y su negativa.
     private static (string Clausula, MotivoSinCifras Motivo) Candado(
@@ -168,10 +168,10 @@ internal static class FiltroTiendas
     /// Filtro de tiendas + detección del caso franquicia en un paso, para los reportes de VENTA:
     /// agrega la cláusula a la condición de ventas del schema.
     /// </summary>
-    /// <returns><see cref="MotivoSinCifras.None"/> = va con cifras; el resto, la negativa que hay que pintar.</returns>
+    /// <returns><see cref="MotivoSinCifras.Ninguno"/> = va con cifras; el resto, la negativa que hay que pintar.</returns>
     public static MotivoSinCifras Aplicar(EstadisticasSchemaHelper.SchemaMap schema, CheckedComboBoxEdit? combo)
     {
-        if (schema is null) return MotivoSinCifras.None;
+        if (schema is null) return MotivoSinCifras.Ninguno;
         var (condicion, motivo) = Candado(schema, combo, "v");
         if (!string.IsNullOrEmpty(condicion))
             schema.VentasNoCancelCondition = $"({schema.VentasNoCancelCondition}){condicion}";
@@ -186,7 +186,7 @@ internal static class FiltroTiendas
     {
         // With no form there is nothing to draw, but callers still learn whether figures are
         // refused.
-        if (form is null) return motivo != MotivoSinCifras.None;
+        if (form is null) return motivo != MotivoSinCifras.Ninguno;
 
         LabelControl? aviso = null;
         foreach (Control c in form.Controls)
@@ -194,7 +194,7 @@ internal static class FiltroTiendas
 
         // Hides, rather than removes, a notice left from an earlier run, so it can be shown again
         // later.
-        if (motivo == MotivoSinCifras.None)
+        if (motivo == MotivoSinCifras.Ninguno)
         {
             if (aviso != null) aviso.Visible = false;
             return false;

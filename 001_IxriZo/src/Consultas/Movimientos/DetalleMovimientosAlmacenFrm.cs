@@ -649,7 +649,7 @@ ORDER BY ma.Fecha DESC, ma.IdMovimiento DESC";
             ConfigurarColumna("UtilidadCostoPct", "Utilidad %", "n2", HorzAlignment.Far, true);
             // Los dos % de utilidad: sobre costo (principal) y sobre venta (secundaria).
             IxriZo.Articulos.MetodoUtilidadColumnas.Acomodar(gridView1,
-                "UtilidadCostoPct", "MargenPct", BaseMargen.Costo,
+                "UtilidadCostoPct", "MargenPct", BaseMargen.SobreCosto,
                 "(Subtotal − Costo) ÷ Costo.",
                 "(Subtotal − Costo) ÷ Subtotal.", "");
             ConfigurarColumna("Observaciones", "Observaciones", "", HorzAlignment.Near, true);

@@ -360,7 +360,7 @@ namespace IxriZo.Consultas.Precios
                 foreach (var (up, down, titulo, cons) in ListaPreciosCosto.ParesUtilidad)
                 {
                     MetodoUtilidadColumnas.Acomodar(gridView1, up, down,
-                        BaseMargen.PrecioDeVenta, $"(Precio sin impuestos − {cons}) ÷ {cons}.", "(Precio sin impuestos − " + cons + ") ÷ Precio sin impuestos.", titulo);
+                        BaseMargen.SobreVenta, $"(Precio sin impuestos − {cons}) ÷ {cons}.", "(Precio sin impuestos − " + cons + ") ÷ Precio sin impuestos.", titulo);
                 }
             }
 

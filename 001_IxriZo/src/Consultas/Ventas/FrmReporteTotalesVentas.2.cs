@@ -277,7 +277,7 @@ namespace IxriZo.Consultas.Ventas
             // Resumir picks its main base with MetodoUtilidadConfig.ParaReporte and a
             // BaseMargen.DelVenta default, while this call passes BaseMargen.DelCosto.
             IxriZo.Articulos.MetodoUtilidadColumnas.Acomodar(_view, "UtCostoPct", "UtVentaPct",
-                BaseMargen.DelCosto, "Utilidad ÷ Costo.", "Utilidad ÷ Subtotal.", "");
+                BaseMargen.SobreCosto, "Utilidad ÷ Costo.", "Utilidad ÷ Subtotal.", "");
 
             // Cada columna del comparativo se pone junto a su hermana.
             foreach ((string ancla, string[] hermanas) in new (string, string[])[]
@@ -389,7 +389,7 @@ namespace IxriZo.Consultas.Ventas
             long totalTks = Contar("Tickets");
             long sinPlan = Contar("RenglonesCostoHoy");
             long devSinTicket    = Contar("DevSinTicket");
-            IxriZo.Core.Compras.BaseMargen medida = IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte(IxriZo.Core.Compras.BaseMargen.DelVenta);
+            IxriZo.Core.Compras.BaseMargen medida = IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte(IxriZo.Core.Compras.BaseMargen.SobreVenta);
             IxriZo.Core.Compras.BaseMargen otra   = IxriZo.Core.Compras.MargenBase.Otra(medida);
             // Both percentages go through DeVenta with opposite bases; a null result, such as a
             // zero base, is shown as 0.00.
@@ -503,7 +503,7 @@ if (_hayMeta && dt.Columns.Contains("Meta") && dt.Rows.Count > 0)
                     decimal? anteriorMargen = IxriZo.Core.Compras.MargenBase.DeVenta(subAnt, subAnt - totalAntUtad, medida);
                     decimal anteriorPct = Math.Round(anteriorMargen ?? 0m, 2);
 
-                    string nomMargen = medida == IxriZo.Core.Compras.BaseMargen.DelVenta ? "Margen s/venta" : "Utilidad s/costo";
+                    string nomMargen = medida == IxriZo.Core.Compras.BaseMargen.SobreVenta ? "Margen s/venta" : "Utilidad s/costo";
                     // The points difference is today's minus the earlier percentage, shown with an
                     // explicit sign, for example 31.20 vs 29.70 gives +1.50 pts.
                     resultadoComparativo += anteriorMargen.HasValue
