@@ -103,7 +103,7 @@ public partial class FrmImportarEstadoCuenta : DevExpress.XtraEditors.XtraForm
             ColCargo: this.ConSigno ? (int?)null : ValorEntero(this._spinColCargo),
             ColAbono: this.ConSigno ? (int?)null : ValorEntero(this._spinColAbono),
             ColImporte: this.ConSigno ? ValorEntero(this._spinColImporte) : (int?)null,
-            NegativoEsCargo: this._chkNegativoCargo.Checked,
+            ImporteNegativoEsCargo: this._chkNegativoCargo.Checked,
             FormatoFecha: (this._cboFormatoFecha.Text ?? "").Trim(),
             SeparadorDecimal: sep.Length > 0 ? sep[0] : '.');
     }

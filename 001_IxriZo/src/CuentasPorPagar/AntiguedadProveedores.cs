@@ -76,8 +76,8 @@ internal static class AntiguedadProveedores
             return AntiguedadSaldoUi.Envejecer(
                 tbl, corte, "IdProveedor", "Proveedor",
                 "Proveedor", "IdMovimientoProveedor",
-                AntiguedadSaldoUi.Libro.Proveedores, ordenarPor: true,
-                copiarColumnas: new[] { "IdProveedor", "Clave" });
+                AntiguedadSaldoUi.Libro.Proveedores, incluirPorVencer: true,
+                extras: new[] { "IdProveedor", "Clave" });
         }
     }
 

@@ -342,7 +342,7 @@ internal sealed partial class CFDIService
                 error: ex.Message,
                 tiempoMs: sw.ElapsedMilliseconds,
                 // El caso ambiguo queda en el log con Estatus='AMBIGUO'.
-                estatus: amb != null ? "AMBIGUO" : null);
+                codigoError: amb != null ? "AMBIGUO" : null);
             // El UUID (si llegó a asignarse) se devuelve para que el llamador pueda alertar al cajero
             // con aviso fuerte — no solo un mensaje genérico.
             return new CFDIProcessResult

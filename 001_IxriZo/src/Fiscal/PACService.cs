@@ -294,7 +294,7 @@ internal sealed partial class PACService
         if (campos.Contains("sin aceptaci") || campos.Contains("plazo vencido")
             || campos.Contains("cancelado") || campos.Contains("cancelada"))
         {
-            return EstadoCancelacionPac.Cancelada;
+            return EstadoCancelacionPac.ConfirmadaInmediata;
         }
 
         // Anything unrecognised is treated as still in process, never as cancelled.
@@ -380,10 +380,10 @@ internal sealed partial class PACService
                     ? EstadoCfdiSat.Vigente
                     : estado.IndexOf("no encontrado", StringComparison.OrdinalIgnoreCase) >= 0
                         ? EstadoCfdiSat.NoEncontrado
-                        : EstadoCfdiSat.Desconocido;
+                        : EstadoCfdiSat.Indeterminado;
 
             // "Consultado" = el SAT dio un estado reconocible.
-            var consultado = mapped != EstadoCfdiSat.Desconocido;
+            var consultado = mapped != EstadoCfdiSat.Indeterminado;
             return new ConsultaEstatusCfdiResultado
             {
                 Estado = mapped,
