@@ -17,6 +17,9 @@ namespace IxriZo.Helpers
     /// </summary>
     public static class VistasClaveHelper
     {
+        /// <summary>La clave de un solo nombre (p. ej. un grupo de vistas), con las mismas reglas.</summary>
+        public static string GenerarClave(string nombre) => GenerarClave(nombre, string.Empty);
+
         /// <summary>
         /// Genera una VistaKey estable a partir del módulo y nombre del ítem.
         /// Reemplaza caracteres no-permitidos por _, normaliza acentos a ASCII equivalente,

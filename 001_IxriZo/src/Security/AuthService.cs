@@ -323,7 +323,7 @@ internal sealed class AuthService
     {
         var ctx = Configuracion.ContextoCaja.Para(idCajaCandidata);
         // The local till context must report Ok before the database is consulted at all.
-        if (ctx.Estado != Core.Configuracion.EstadoCaja.Ok)
+        if (ctx.Estado != Core.Configuracion.EstadoCaja.Usable)
             return false;
 
         int idCajaValida;

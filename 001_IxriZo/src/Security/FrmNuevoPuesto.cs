@@ -23,7 +23,7 @@ public class FrmNuevoPuesto : XtraForm
 
     private void ConfigurarUi()
     {
-        lblError.Appearance.ForeColor = ColorSemantico.Suave(ColorSemantico.Malo).Texto;
+        lblError.Appearance.ForeColor = ColorSemantico.Suave(ColorSemantico.Malo).Letra;
         lblError.Appearance.Options.UseForeColor = true;
     }
 
@@ -42,7 +42,7 @@ public class FrmNuevoPuesto : XtraForm
             return radioBase.SelectedIndex switch
             {
                 0 => new PuestosService.OrigenPuesto(
-                    PuestosService.TipoOrigen.PuestoExistente,
+                    PuestosService.TipoOrigen.Puesto,
                     cboPuestoBase.EditValue is int id ? id : null,
                     null),
                 1 => new PuestosService.OrigenPuesto(

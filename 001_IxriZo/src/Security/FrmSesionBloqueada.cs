@@ -52,8 +52,8 @@ internal sealed class FrmSesionBloqueada : XtraForm
         lblError.Appearance.ForeColor = ColorSemantico.Malo;
         lblError.Appearance.Options.UseForeColor = true;
 
-        TemaTouch.Estilo(btnContinuar, TemaTouch.Acento, System.Drawing.Color.White, fuente: 12f, negrita: true);
-        TemaTouch.Estilo(btnCerrarSesion, TemaTouch.Neutro, TemaTouch.Texto, fuente: 12f, negrita: true);
+        TemaTouch.Estilo(btnContinuar, TemaTouch.Acento, System.Drawing.Color.White, sz: 12f, bold: true);
+        TemaTouch.Estilo(btnCerrarSesion, TemaTouch.Neutro, TemaTouch.Texto, sz: 12f, bold: true);
     }
 
     private void FrmSesionBloqueada_Shown(object? sender, System.EventArgs e)
@@ -96,7 +96,7 @@ internal sealed class FrmSesionBloqueada : XtraForm
         try
         {
             var auth = new AuthService();
-            var (ok, _, user) = auth.Login(_usuario, password, actualizarUltimoAcceso: false);
+            var (ok, _, user) = auth.Login(_usuario, password, soloIdentificar: true);
 
             // Solo se desbloquea como el dueño de la sesión: no vale entrar con la cuenta de otro cajero.
             bool esMismoUsuario = user is not null && user.IdUsuario == (Program.UsuarioActual?.IdUsuario ?? -1);

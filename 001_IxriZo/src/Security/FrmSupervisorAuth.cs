@@ -206,14 +206,14 @@ namespace IxriZo.Security
 
         private void TecladoUsuario()
         {
-            using var frm = new FrmTecladoAlfanumerico(txtUsuario.Text, "Usuario del supervisor", esPassword: false);
+            using var frm = new FrmTecladoAlfanumerico(txtUsuario.Text, "Usuario del supervisor", enmascarar: false);
             if (frm.ShowDialog(this) == DialogResult.OK)
                 txtUsuario.Text = frm.Texto;
         }
 
         private void TecladoContrasena()
         {
-            using var frm = new FrmTecladoAlfanumerico("", "Contraseña del supervisor", esPassword: true);
+            using var frm = new FrmTecladoAlfanumerico("", "Contraseña del supervisor", enmascarar: true);
             if (frm.ShowDialog(this) == DialogResult.OK)
             {
                 txtPassword.Text = frm.Texto;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
-using IxriZo.Avisos;
 using IxriZo.Configuracion;
 using IxriZo.Core.Catalogos;
 using IxriZo.Core.Security;

@@ -167,7 +167,7 @@ namespace IxriZo.Security
 
             // Los roles recién creados deben aparecer en el combo sin reiniciar.
             RoleGuard.InvalidarCache();
-            Releer(idUsuario, soloSeguridad: true, queSeleccionar: null, idRolAlLlegar: idRolEntrada);
+            Releer(idUsuario, true, null, idRolEntrada);
         }
 
         /// <summary>

@@ -589,7 +589,7 @@ public partial class PermisosPorAreaControl : DevExpress.XtraEditors.XtraUserCon
                     n.CheckState = estado switch
                     {
                         EstadoConjunto.Todo => CheckState.Checked,
-                        EstadoConjunto.Parcial => CheckState.Indeterminate,
+                        EstadoConjunto.Parte => CheckState.Indeterminate,
                         _ => CheckState.Unchecked,
                     };
                     n.SetValue("Conteo", ConteoDe(nodo));

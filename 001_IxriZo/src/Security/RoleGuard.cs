@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 using DevExpress.XtraEditors;
-using IxriZo.Management;
 using IxriZo.Helpers;
 using IxriZo.Core.Ayuda;
 using IxriZo.Core.Security;              // Fase C · AreasPermiso  
@@ -381,7 +380,7 @@ END;";
         // Y si no está en el catálogo, lo resuelve la fuente única de áreas
         if (permiso.StartsWith("FUNC_VISTA_",
                 System.StringComparison.OrdinalIgnoreCase))
-            return IxriZo.Core.Security.AreasPermiso.TextoSinCatalogo(permiso);
+            return IxriZo.Core.Security.AreasPermiso.TextoSinCatalogo(permiso, null);
         // Unknown codes outside the FUNC_VISTA_ family fall back to generic wording.
         return "esta función";
     }
