@@ -11,8 +11,6 @@ using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Helpers;
-using IxriZo.Core.Entities;
-using IxriZo.Services;
 using Microsoft.Data.SqlClient;
 
 namespace IxriZo.Consultas;

@@ -11,7 +11,6 @@ using IxriZo.Reportes;
 using IxriZo.Franquicias;
 using IxriZo.Consultas.Estadisticas;
 using IxriZo.Helpers;
-using IxriZo.Modelos;
 
 namespace IxriZo.Consultas
 {
@@ -332,12 +331,12 @@ namespace IxriZo.Consultas
             if (ccTiendas != null)
                 foreach (var f in _palFiltros)
                     if (f.Tipo == "caja" && f.Control is CheckedComboBoxEdit ccCaja)
-                        ccTiendas.EditValueChanged += (_, __) => IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarCajas(ccCaja, IxriZo.Consultas.Estadisticas.ReporteFiltros.Seleccionados(ccTiendas));
+                        ccTiendas.EditValueChanged += (_, __) => IxriZo.Consultas.ReporteFiltros.CargarCajas(ccCaja, IxriZo.Consultas.ReporteFiltros.Seleccionados(ccTiendas));
 
             if (ccFamilias != null)
                 foreach (var f in _palFiltros)
                     if (f.Tipo == "subfamilia" && f.Control is CheckedComboBoxEdit ccSub)
-                        ccFamilias.EditValueChanged += (_, __) => IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarSubfamilias(ccSub, IxriZo.Consultas.Estadisticas.ReporteFiltros.Seleccionados(ccFamilias));
+                        ccFamilias.EditValueChanged += (_, __) => IxriZo.Consultas.ReporteFiltros.CargarSubfamilias(ccSub, IxriZo.Consultas.ReporteFiltros.Seleccionados(ccFamilias));
         }
 
         /// <summary>Carga el checked-combo con la misma lista maestra que Estadísticas.</summary>
@@ -346,16 +345,16 @@ namespace IxriZo.Consultas
         {
             switch (tipo)
             {
-                case "tienda": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarTiendas(cc); break;
+                case "tienda": IxriZo.Consultas.ReporteFiltros.CargarTiendas(cc); break;
                 // With no store combo yet, the box list is loaded for an empty store selection.
-                case "caja": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarCajas(cc, tiendas == null ? (IEnumerable<int>)Array.Empty<int>() : IxriZo.Consultas.Estadisticas.ReporteFiltros.Seleccionados(tiendas)); break;
-                case "categoria": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarCategorias(cc); break;
-                case "familia": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarFamilias(cc); break;
-                case "subfamilia": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarSubfamilias(cc, familias == null ? (IEnumerable<int>)Array.Empty<int>() : IxriZo.Consultas.Estadisticas.ReporteFiltros.Seleccionados(familias)); break;
-                case "cajero": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarCajeros(cc); break;
-                case "vendedor": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarVendedores(cc); break;
-                case "almacen": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarAlmacenes(cc); break;
-                case "proveedor": IxriZo.Consultas.Estadisticas.ReporteFiltros.CargarProveedores(cc); break;
+                case "caja": IxriZo.Consultas.ReporteFiltros.CargarCajas(cc, tiendas == null ? (IEnumerable<int>)Array.Empty<int>() : IxriZo.Consultas.ReporteFiltros.Seleccionados(tiendas)); break;
+                case "categoria": IxriZo.Consultas.ReporteFiltros.CargarCategorias(cc); break;
+                case "familia": IxriZo.Consultas.ReporteFiltros.CargarFamilias(cc); break;
+                case "subfamilia": IxriZo.Consultas.ReporteFiltros.CargarSubfamilias(cc, familias == null ? (IEnumerable<int>)Array.Empty<int>() : IxriZo.Consultas.ReporteFiltros.Seleccionados(familias)); break;
+                case "cajero": IxriZo.Consultas.ReporteFiltros.CargarCajeros(cc); break;
+                case "vendedor": IxriZo.Consultas.ReporteFiltros.CargarVendedores(cc); break;
+                case "almacen": IxriZo.Consultas.ReporteFiltros.CargarAlmacenes(cc); break;
+                case "proveedor": IxriZo.Consultas.ReporteFiltros.CargarProveedores(cc); break;
             }
         }
 
@@ -401,7 +400,7 @@ namespace IxriZo.Consultas
                 }
                 else if (f.Control is CheckedComboBoxEdit cc)
                 {
-                    var ids = IxriZo.Consultas.Estadisticas.ReporteFiltros.Seleccionados(cc);
+                    var ids = IxriZo.Consultas.ReporteFiltros.Seleccionados(cc);
                     if (ids.Count > 0)
                         tokens.Add(colRef + " IN (" + string.Join(",", ids) + ")");
                 }

@@ -11,7 +11,6 @@ using IxriZo.Core.Reportes;
 using IxriZo.Helpers;
 using IxriZo.Inventario;
 using IxriZo.Reportes;
-using IxriZo.Reportes.Tema;
 
 using DevExpress.Data;
 using DevExpress.Utils;

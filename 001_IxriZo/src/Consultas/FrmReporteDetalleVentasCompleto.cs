@@ -18,7 +18,7 @@ namespace IxriZo.Consultas;
 /// Cuando el proveedor sale de un puente articulo-proveedor, el artículo con varios
 /// proveedores muestra uno.
 /// </summary>
-public sealed class FrmReporteDetalleVentasCompleto : XtraForm
+public sealed partial class FrmReporteDetalleVentasCompleto : XtraForm
 {
     private FiltroMovimientosBar? _barra;
     private bool _consultando;

@@ -6,8 +6,6 @@ using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
-using IxriZo.BL;
-using IxriZo.BL.Reporteria;
 using IxriZo.Configuracion;
 using IxriZo.Diagnostico;
 using IxriZo.Helpers;

@@ -44,8 +44,8 @@ namespace IxriZo.Consultas
         {
             ReporteFiltros.CargarAlmacenes(_cboAlmacenes);
             _barCatalogo.CargarCatalogos();
-            _barCatalogo.MostrarFiltros(mostrarCategoria: true, mostrarFamilia: true,
-                mostrarSubfamilia: true, mostrarProveedor: true, mostrarTipoArticulo: true);
+            _barCatalogo.MostrarFiltros(categoria: true, familia: true,
+                subfamilia: true, proveedor: true, tipoArticulo: true);
 
             try
             {

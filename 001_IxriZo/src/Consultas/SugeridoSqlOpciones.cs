@@ -1,5 +1,3 @@
-using IxriZo.Infraestructura;
-using IxriZo.Infraestructura.ControlPresupuesto;
 namespace IxriZo.Consultas
 {
     /// <summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;
-using IxriZo.Core.Models;
 using IxriZo.Helpers;
 
 namespace IxriZo.Impresion

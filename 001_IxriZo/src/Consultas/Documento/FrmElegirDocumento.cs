@@ -1,7 +1,6 @@
 using System.Data;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid.Columns;
-using IxriZo.Consultas.Tableros;
 using IxriZo.Core.Impresion;
 using IxriZo.Core.Reportes;
 using IxriZo.Helpers;

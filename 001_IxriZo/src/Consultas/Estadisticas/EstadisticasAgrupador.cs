@@ -5,7 +5,6 @@ using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Articulos;
 using IxriZo.Core.Articulos;
 using IxriZo.Helpers;
-using IxriZo.Informes;
 using System.Data;
 
 namespace IxriZo.Consultas.Estadisticas

@@ -1,4 +1,3 @@
-using IxriZo.Extensiones;
 using System.ComponentModel;
 
 namespace IxriZo.Consultas.Estadisticas;

@@ -1,6 +1,7 @@
 using DevExpress.XtraEditors;
 namespace IxriZo.Consultas.Estadisticas
 {
+    using Ventas = IxriZo.Ventas;
     /// <summary>
     /// Resumen ejecutivo del negocio: al presionar Actualizar pinta KPIs, ventas por día y top de artículos
     /// para el periodo y las tiendas elegidas (vacío = todas las del alcance del usuario). Ventas incluyen

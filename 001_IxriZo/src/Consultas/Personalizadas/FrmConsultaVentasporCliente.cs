@@ -1,5 +1,4 @@
 using System.Data;
-using IxriZo.Consultas.Rankings;
 using IxriZo.Helpers;
 using IxriZo.Reportes;
 using Microsoft.Data.SqlClient;

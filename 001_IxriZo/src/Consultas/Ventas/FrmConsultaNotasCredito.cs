@@ -11,7 +11,6 @@ using IxriZo.Reportes;
 using System;
 using System.Data;
 using System.IO;
-using IxriZo.Logs;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;

@@ -20,7 +20,6 @@ using IxriZo.Core.Franquicias;
 using IxriZo.Core.Inventario;
 using IxriZo.Core.Security;
 using IxriZo.Diagnostico;
-using IxriZo.Formularios.MdiPadre;
 using IxriZo.Franquicias;
 using IxriZo.Helpers;
 using IxriZo.Inventario;
