@@ -8,13 +8,9 @@ using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using IxriZo.Configuracion;
 using IxriZo.Helpers;
-using IxriZo.Models;
-using IxriZo.Core.CFDI;
 using IxriZo.Core.Fiscal;
-using IxriZo.Core.Sat;
 using IxriZo.Fiscal;
 using CfdiClient = IxriZo.Fiscal.CFDIService;
-using SatCatalogos = IxriZo.Core.Sat.SatCatalogosService;
 
 namespace IxriZo.CFDI;
 
@@ -34,7 +30,7 @@ internal sealed partial class CfdiService
             // A quick read before any lock rejects receipts that are already stamped or cancelled;
             // it is checked again under the lock below, since the state can change between the two
             // reads.
-            if (existente.Error == null && existente.Estado != EstadoComplemento.Borrador)
+            if (existente.Error == null && existente.Estado != EstadoComplemento.Pendiente)
                 return Task.FromResult(new CfdiOperacionResult { Exitoso = false,
                     Error = existente.Estado == EstadoComplemento.Cancelado
                         ? "Este complemento está cancelado ante el SAT: no se puede modificar ni timbrar."

@@ -1,7 +1,6 @@
 using Dapper;
 using System.Data;
 using Microsoft.Data.SqlClient;
-using IxriZo.Configuration;
 using IxriZo.Core;
 using IxriZo.Core.Cobranza;
 using IxriZo.Helpers;
@@ -254,7 +253,7 @@ WHERE IdVenta = @IdVenta", cnn, trx);
             // each capped payment; for example, paying 500 on an invoice that owes 300 adds 200.
             decimal diferido = 0m;
             foreach (var omitida in plan.Omitidos)
-                if (omitida.Motivo == ComplementoAbonoPlan.Omision.SaldoLibroCero)
+                if (omitida.Motivo == ComplementoAbonoPlan.Omision.DocumentoSinAdeudo)
                     diferido += omitida.Aplicacion.Monto;
             foreach (var recorte in plan.Recortes)
                 diferido += recorte.Diferencia;

@@ -207,8 +207,8 @@ SELECT @r;", cnn))
             string detalle = $"${omitido.Cobro.ImporteAsentado:N2}: {CancelacionComplementoPlan.DescribirMotivo(omitido)}";
             // Zero-amount and already-reversed entries need no action and are only logged at debug
             // level; any other omission reason is listed for the user as money left in the till.
-            if (omitido.Motivo == CancelacionComplementoPlan.Motivo.SinImporte
-                || omitido.Motivo == CancelacionComplementoPlan.Motivo.YaRevertido)
+            if (omitido.Motivo == CancelacionComplementoPlan.Motivo.ImporteNoPositivo
+                || omitido.Motivo == CancelacionComplementoPlan.Motivo.YaReversado)
             {
                 AppLogger.Debug($"[ComplementoCancelService] Complemento {idPagoCfdi}: {detalle}");
             }
@@ -333,7 +333,7 @@ SELECT @r;", cnn))
                 };
             // Not found or invalid does not count as a rejection: the status stays in process and
             // the next pass asks again.
-            if (cons.Estado == EstadoCfdiSat.NoEncontrada || cons.Estado == EstadoCfdiSat.Inválida)
+            if (cons.Estado == EstadoCfdiSat.NoEncontrado || cons.Estado == EstadoCfdiSat.Indeterminado)
                 return new ResultadoReconciliacion
                 {
                     PudoConsultar = false,

@@ -1,4 +1,3 @@
-using IxriZo.Analisis;
 using IxriZo.Cobranza;
 using IxriZo.Consultas;
 using IxriZo.Core.Fiscal;
@@ -391,7 +390,7 @@ SELECT DISTINCT f2.IdFactura,
                                                     f.Estatus);
     // Other invoices are searched only for a vigent invoice that has tickets. A cancelled invoice
     // sharing sales with others is expected, and with no tickets there is nothing to join.
-    var sqlOtras = estadoPpd == EstadoFiscalFactura.Vigente && tickets.Count > 0
+    var sqlOtras = estadoPpd == EstadoFiscalFactura.Timbrada && tickets.Count > 0
       ? SqlOtras(e, candado) : string.Empty;
     if (sqlOtras.Length > 0)
       using (var cmd = Comando(cnn, trx, sqlOtras, idFactura))

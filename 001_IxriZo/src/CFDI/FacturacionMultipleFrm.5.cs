@@ -9,7 +9,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
 using Microsoft.Data.SqlClient;
-using IxriZo.Repositories;
 using Logger = IxriZo.Helpers.AppLogger;
 using SqlConnectionFactory = IxriZo.Helpers.SqlConnectionFactory;
 
@@ -134,7 +133,7 @@ namespace IxriZo.CFDI
             var renglones = CalcularRenglonesFiscalesDesdeVenta(trx, idVenta);
 
             // Con el impuesto adentro, los renglones se recalculan a partir del importe del ticket.
-            if (TicketSinImpuestosConfig.EnLaGlobal == IxriZo.Core.Fiscal.TicketSinImpuestos.EnLaGlobal.ConImpuestoAdentro)
+            if (TicketSinImpuestosConfig.EnLaGlobal == IxriZo.Core.Fiscal.TicketSinImpuestos.EnLaGlobal.Incluir)
                 renglones = ConImpuestoAdentro(trx, idVenta, renglones);
 
             // Se agrupa por impuesto; el descuento se resta de la base y el concepto va sin descuento.

@@ -236,11 +236,11 @@ namespace IxriZo.CFDI
                     && string.IsNullOrWhiteSpace(txtNumeroCertificado.Text))
                     txtNumeroCertificado.Text = informe.NumeroCertificado;
 
-                string titulo = informe.Nivel == NivelCsd.Correcto ? "Los sellos están correctos"
+                string titulo = informe.Nivel == NivelCsd.Ok ? "Los sellos están correctos"
                     : informe.Nivel == NivelCsd.Advertencia ? "Los sellos sirven, pero hay avisos"
                     : "Los sellos NO sirven para timbrar";
 
-                MessageBoxIcon icono = informe.Nivel == NivelCsd.Correcto ? MessageBoxIcon.Information
+                MessageBoxIcon icono = informe.Nivel == NivelCsd.Ok ? MessageBoxIcon.Information
                     : informe.Nivel == NivelCsd.Advertencia ? MessageBoxIcon.Warning
                     : MessageBoxIcon.Error;
 
@@ -532,7 +532,7 @@ ELSE
 
             MostrarDiagnostico(informe);
 
-            if (informe.Nivel == NivelCsd.Correcto)
+            if (informe.Nivel == NivelCsd.Ok)
                 return true;
 
             // The number is filled in only when the seals are not fully correct and the box is

@@ -109,7 +109,7 @@ namespace IxriZo.CFDI
                     switch (plan.Accion)
                     {
                         case TicketEnGlobal.Accion.Esperar:
-                        case TicketEnGlobal.Accion.Incluido:
+                        case TicketEnGlobal.Accion.NoSePuede:
                             // El estado y el aviso se dicen en pantalla.
                             aviso = TicketEnGlobalUi.Aviso(g);
                             break;
@@ -461,7 +461,7 @@ namespace IxriZo.CFDI
                 case ReceptorFactura.Campo.Nombre: return txtClienteNombre;
                 case ReceptorFactura.Campo.Rfc: return txtRFC;
                 case ReceptorFactura.Campo.CodigoPostal: return txtCP;
-                case ReceptorFactura.Campo.Email: return txtEmail;
+                case ReceptorFactura.Campo.Correo: return txtEmail;
                 case ReceptorFactura.Campo.Regimen: return cmbRegimenReceptor;
                 case ReceptorFactura.Campo.UsoCfdi: return cmbUsoCFDI;
                 case ReceptorFactura.Campo.FormaPago: return cmbFormaPago;

@@ -119,8 +119,8 @@ namespace IxriZo.CFDI
                     planGlobal = TicketEnGlobalUi.Plan(glob);
                     // Only the two "remove from global" actions continue. Every other plan is
                     // shown as information, and nothing is changed.
-                    if (planGlobal.Accion != IxriZo.Core.Fiscal.TicketEnGlobal.Accion.SacarDeLaGlobalYFacturar
-                        && planGlobal.Accion != IxriZo.Core.Fiscal.TicketEnGlobal.Accion.SacarDeLaGlobalYReemplazarFactura)
+                    if (planGlobal.Accion != IxriZo.Core.Fiscal.TicketEnGlobal.Accion.Reexpedir
+                        && planGlobal.Accion != IxriZo.Core.Fiscal.TicketEnGlobal.Accion.NotaCredito)
                     {
                         XtraMessageBox.Show(planGlobal.Mensaje, "Ticket en una factura global",
                                             MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -299,7 +299,7 @@ namespace IxriZo.CFDI
                     UUID = f.Uuid,
                     CancelacionEnProceso = f.CancelacionEnProceso,
                     Motivo = IxriZo.Core.Fiscal.VentaFacturada.Describir(
-                        new IxriZo.Core.Fiscal.VeredictoFacturado(true, IxriZo.Core.Fiscal.RazonFacturado.UnaEntera, f.IdFactura),
+                        new IxriZo.Core.Fiscal.VeredictoFacturado(true, IxriZo.Core.Fiscal.RazonFacturado.FacturaViva, f.IdFactura),
                         f.Documento, f.Uuid, f.CancelacionEnProceso)
                 };
             }

@@ -6,8 +6,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Fiscal;
-using IxriZo.CFDI.Models;
-using IxriZo.CFDI.Models.Enums;
 
 namespace IxriZo.CFDI
 {
@@ -137,7 +135,7 @@ namespace IxriZo.CFDI
                 encabezado + "\n\n" + ReceptorFactura.Redactar(diag, incluirFactura: true),
                 diag.Titulo,
                 MessageBoxButtons.OK,
-                diag.Naturaleza == ReceptorFactura.Naturaleza.Propio ? MessageBoxIcon.Warning : MessageBoxIcon.Error);
+                diag.Naturaleza == ReceptorFactura.Naturaleza.DatoCorregible ? MessageBoxIcon.Warning : MessageBoxIcon.Error);
 
             if (diag.SeCorrigeAqui)
             {

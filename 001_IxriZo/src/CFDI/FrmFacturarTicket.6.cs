@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using IxriZo.Helpers;
-using IxriZo.Licencias;
 
 namespace IxriZo.CFDI
 {

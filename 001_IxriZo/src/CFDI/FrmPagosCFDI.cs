@@ -102,7 +102,7 @@ namespace IxriZo.CFDI
 
             _guardado = g;
             // No se recalcula con lo que la factura debe HOY: un complemento ya timbrado no se toca.
-            _soloLectura = g.Estado != CfdiService.EstadoComplemento.Borrador;
+            _soloLectura = g.Estado != CfdiService.EstadoComplemento.Pendiente;
 
             // While the saved client and date are placed in the editors, CambioDeCliente must not
             // run: it would ask to discard payments and reload invoices before _pagos is filled

@@ -137,7 +137,7 @@ public sealed class FrmReceptorComplementoPago : XtraForm
 
         // The stamp-only caption is used only for a blocking review with no rejection. Every other
         // case says the entry will also be saved to the client record.
-        btnAceptar.Text = revision is { Veredicto: ReceptorComplementoPago.Veredicto.Bloquea }
+        btnAceptar.Text = revision is { Veredicto: ReceptorComplementoPago.Veredicto.FaltanDatos }
                           && rechazo == null
             ? "Aceptar y timbrar"
             : "Guardar en la ficha y timbrar";
@@ -172,7 +172,7 @@ public sealed class FrmReceptorComplementoPago : XtraForm
         }
 
         // A blocking review with no field to mark still sends focus to the postal code.
-        if (primerEditor == null && revision is { Veredicto: ReceptorComplementoPago.Veredicto.Bloquea })
+        if (primerEditor == null && revision is { Veredicto: ReceptorComplementoPago.Veredicto.FaltanDatos })
             primerEditor = txtCp;
 
         ActiveControl = primerEditor ?? txtCp;
