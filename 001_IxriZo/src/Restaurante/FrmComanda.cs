@@ -18,6 +18,7 @@ using IxriZo.Configuracion;
 using IxriZo.Helpers;
 using IxriZo.Security;
 using IxriZo.Sincronizacion;
+using Timer = System.Windows.Forms.Timer;
 
 namespace IxriZo.Restaurante
 {
