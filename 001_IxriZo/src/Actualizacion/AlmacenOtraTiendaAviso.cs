@@ -31,7 +31,7 @@ internal static class AlmacenOtraTiendaAviso
     /// </summary>
     internal static void VerificarEnSegundoPlano(Control owner)
     {
-        if (Volatile.Read(in _mostrado) == 1) return;
+        if (Volatile.Read(ref _mostrado) == 1) return;
         // Only one check runs at a time; a call made meanwhile is dropped, not queued.
         if (Interlocked.Exchange(ref _enCurso, 1) == 1) return;
 

@@ -73,7 +73,7 @@ SELECT TOP 1 Detalle
     internal static void VerificarEnSegundoPlano(Control owner)
     {
         // Ya se mostró, o ya hay otra verificación en curso.
-        if (Volatile.Read(in _mostrado) == 1) return;
+        if (Volatile.Read(ref _mostrado) == 1) return;
         if (Interlocked.Exchange(ref _enCurso, 1) == 1) return;
 
         _ = Task.Run(() =>

@@ -83,7 +83,7 @@ SELECT DISTINCT Equipo
 
     internal static void VerificarEnSegundoPlano(Control owner)
     {
-        if (Volatile.Read(in _mostrado) == 1) return;
+        if (Volatile.Read(ref _mostrado) == 1) return;
         if (Interlocked.Exchange(ref _enCurso, 1) == 1) return;
 
         _ = Task.Run(() =>

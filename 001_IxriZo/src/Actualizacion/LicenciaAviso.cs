@@ -1,6 +1,5 @@
 using IxriZo.Configuracion;
 using IxriZo.Core.Licencias;
-using IxriZo.EmisionSat;
 using IxriZo.Helpers;
 using RenraVan.Licenciamiento;
 using System;

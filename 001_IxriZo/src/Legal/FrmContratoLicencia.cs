@@ -122,7 +122,7 @@ namespace IxriZo.Legal
                     // Any value that is missing or not stored as a string comes through as null.
                     return new AceptacionContrato(
                         Version: clave.GetValue("Version") as string,
-                        FechaUtc: clave.GetValue("Fecha") as string,
+                        Fecha: clave.GetValue("Fecha") as string,
                         Usuario: clave.GetValue("Usuario") as string,
                         Equipo: clave.GetValue("Equipo") as string,
                         Modo: clave.GetValue("Modo") as string);

@@ -24,7 +24,7 @@ namespace IxriZo.Security
         {
             using var cnn = SqlConnectionFactory.OpenNew();
 
-            Sondeo s = Sondear(cnn, tx: null);
+            Esquema s = Sondear(cnn, tx: null);
             var defaultsUsuario = new DatosUsuario(
                 "", "", true, null, null, null, false);
             var defaultsFoto = new DatosFoto(

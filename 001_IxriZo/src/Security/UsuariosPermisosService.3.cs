@@ -30,7 +30,7 @@ public static partial class UsuariosPermisosService
         ArgumentNullException.ThrowIfNull(alCargar);
 
         SqlConnection cnn = tx.Connection;
-        Sondeo e = Sondear(cnn, tx);
+        Esquema e = Sondear(cnn, tx);
 
         // 1. La foto de lo guardado va AHORA, en la transacción: quien guarda gana y el otro se
         //    entera aquí.

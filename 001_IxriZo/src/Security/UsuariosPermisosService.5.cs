@@ -183,7 +183,7 @@ ORDER BY CASE c.name WHEN N'IdUsuario' THEN 0 ELSE 1 END;", cnn, tx);
         catch (Exception ex)
         {
             AppLogger.Error("[UsuariosPermisosService] buscar referencias de la baja", ex);
-            return new BusquedaBaja(BorradoCatalogoPlan.Veredicto.Incompleto, string.Empty);
+            return new BusquedaBaja(BorradoCatalogoPlan.Veredicto.NoVerificable, string.Empty);
         }
     }
 
@@ -197,8 +197,8 @@ ORDER BY CASE c.name WHEN N'IdUsuario' THEN 0 ELSE 1 END;", cnn, tx);
     {
         BusquedaBaja Resumir(BorradoCatalogoPlan.Resultado u) =>
             new(u.Veredicto, u.EnUsoPor.Count > 0 ? u.EnUsoPor[0].Titulo : string.Empty);
-        const BorradoCatalogoPlan.Veredicto referenciado = BorradoCatalogoPlan.Veredicto.Referenciado;
-        const BorradoCatalogoPlan.Veredicto sinPoder = BorradoCatalogoPlan.Veredicto.Incompleto;
+        const BorradoCatalogoPlan.Veredicto referenciado = BorradoCatalogoPlan.Veredicto.EnUso;
+        const BorradoCatalogoPlan.Veredicto sinPoder = BorradoCatalogoPlan.Veredicto.NoVerificable;
         var etiquetados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The user's own rows are checked first. A referenced verdict ends the search without
         // touching Meseros.
@@ -235,7 +235,7 @@ ORDER BY CASE c.name WHEN N'IdUsuario' THEN 0 ELSE 1 END;", cnn, tx);
                     if (renglon.Veredicto == referenciado) return Resumir(renglon);
                     // A Meseros row that cannot be checked downgrades the verdict to Incompleto.
                     // Only Referenciado returns immediately.
-                    if (renglon.Veredicto != BorradoCatalogoPlan.Veredicto.Sin) veredicto = sinPoder;
+                    if (renglon.Veredicto != BorradoCatalogoPlan.Veredicto.Puede) veredicto = sinPoder;
                 }
             }
         }
@@ -372,12 +372,12 @@ ORDER BY CASE c.name WHEN N'IdUsuario' THEN 0 ELSE 1 END;", cnn, tx);
         string? estorbo = ProblemaBajaDe(cnn, tx, e, actual, idUsuario, idSesion, true);
         if (estorbo != null)
             return new ResultadoBaja(false, estorbo, false);
-        if (busqueda.Veredicto == BorradoCatalogoPlan.Veredicto.Referenciado)
+        if (busqueda.Veredicto == BorradoCatalogoPlan.Veredicto.EnUso)
             return new ResultadoBaja(false, ReglasUsuarios.MensajeBajaConOperacion(
                 string.IsNullOrWhiteSpace(busqueda.Donde) ? "otros registros" : busqueda.Donde), actual.Activo);
         // Any verdict other than Sin, including Incompleto from a failed search, blocks the
         // delete.
-        if (busqueda.Veredicto != BorradoCatalogoPlan.Veredicto.Sin)
+        if (busqueda.Veredicto != BorradoCatalogoPlan.Veredicto.Puede)
             return new ResultadoBaja(false,
                 "No fue posible comprobar si el usuario tiene registros en el sistema; no se eliminó.", actual.Activo);
         string usuario = ReglasUsuarios.NormalizarUsuario(actual.Usuario);

@@ -2,8 +2,8 @@ using System.Collections.Frozen;
 using IxriZo.Core.Sales;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Security;
-using IxriZo.Core.Security.PermisosPorArea;
-using IxriZo.Core.Security.ReglasUsuarios;
+using static IxriZo.Core.Security.PermisosPorArea;
+using static IxriZo.Core.Security.ReglasUsuarios;
 using IxriZo.Core.Users;
 
 namespace IxriZo.Security;

@@ -1,7 +1,7 @@
 using System.Data;
 using IxriZo.Cajas;
 using IxriZo.Core.Security;
-using IxriZo.Core.Security.ReglasUsuarios;
+using static IxriZo.Core.Security.ReglasUsuarios;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
 

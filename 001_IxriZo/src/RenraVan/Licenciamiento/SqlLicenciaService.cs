@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using Microsoft.Data.SqlClient;
 using RenraVan.Licenciamiento;
-using RenraVan.Licenciamiento.Firma;
 
 namespace RenraVan.Licenciamiento
 {
