@@ -82,7 +82,7 @@ namespace IxriZo.Impresion
         /// El valor de la opción para un documento: lo que haya guardado, y si
         /// no, el de fábrica del documento.
         /// </summary>
-        public static bool Bandera(string idDocumento, string sufijo, bool defecto)
+        public static bool Bandera(string idDocumento, string sufijo, bool defecto = false)
         {
             string v = Leer(Clave(idDocumento, sufijo));
             // Any non-empty stored value wins, even when it is not a yes. Something like "no" or
@@ -180,7 +180,7 @@ namespace IxriZo.Impresion
 
 
         /// <summary>Entero asociado a una opción (líneas finales).</summary>
-        public static int Numero(string idDocumento, string sufijo, int defecto)
+        public static int Numero(string idDocumento, string sufijo, int defecto = 0)
         {
             string v = Leer(Clave(idDocumento, sufijo));
             int n;

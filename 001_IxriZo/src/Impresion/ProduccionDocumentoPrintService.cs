@@ -18,7 +18,7 @@ using IxriZo.Helpers;
 using IxriZo.Inventario;
 using IxriZo.Produccion;
 using IxriZo.Reportes;
-using PrintCopies = IxriZo.Reportes.PrintCopiesHelper;
+using PrintCopies = IxriZo.Impresion.PrintCopiesHelper;
 
 namespace IxriZo.Impresion
 {

@@ -78,7 +78,7 @@ internal static class SalidaGrafica
     /// <summary>
     /// ¿La impresora (la dada o, si no, la predeterminada de Windows) tiene un driver de solo texto?
     /// </summary>
-    public static bool DriverSoloTexto(string? impresora)
+    public static bool DriverSoloTexto(string? impresora = null)
     {
         string nombre = ImpresoraDeWindows(impresora);
         // With no name at all, neither given nor a Windows default, the driver is not treated as
@@ -89,7 +89,7 @@ internal static class SalidaGrafica
     /// <summary>
     /// La impresora dada o, si no hay ninguna, la predeterminada de Windows.
     /// </summary>
-    public static string ImpresoraDeWindows(string? impresora)
+    public static string ImpresoraDeWindows(string? impresora = null)
     {
         if (!string.IsNullOrWhiteSpace(impresora))
         {

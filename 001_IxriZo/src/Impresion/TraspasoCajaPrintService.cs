@@ -20,7 +20,7 @@ internal sealed class TraspasoCajaPrintService
     {
         // Only a resolved register context gives an id; any other state counts as no register.
         ResultadoContextoCaja contexto = Program.ContextoEfectivo();
-        return contexto.Estado == EstadoCaja.Resuelta ? (int?)contexto.IdCaja : null;
+        return contexto.Estado == EstadoCaja.Usable ? (int?)contexto.IdCaja : null;
     };
 
     /// <summary>Marca que acompaña al folio en el lado que recibe.</summary>

@@ -234,13 +234,13 @@ internal static class EstiloImpreso
         // The logo is loaded only when it could win, which avoids reading an image that would be
         // thrown away.
         if (string.IsNullOrWhiteSpace(estado) &&
-            MarcaAguaImpresa.LeerTipo(cfg.MarcaAguaTipo) == TipoMarcaAgua.Logotipo) logo = Logo();
+            MarcaAguaImpresa.LeerTipo(cfg.MarcaAguaTipo) == TipoMarcaAgua.Logo) logo = Logo();
 
         var decidida = MarcaAguaImpresa.Decidir(cfg.MarcaAguaTipo, cfg.MarcaAguaTexto,
                                                 cfg.MarcaAguaIntensidad, logo != null, estado);
         // A loaded logo that did not win is disposed here, so the caller owns logo only when Tipo
         // is Logotipo.
-        if (decidida.Tipo != TipoMarcaAgua.Logotipo && logo != null) { logo.Dispose(); logo = null; }
+        if (decidida.Tipo != TipoMarcaAgua.Logo && logo != null) { logo.Dispose(); logo = null; }
         return decidida;
     }
     // ---- Marca de agua ------------------------------------------------------
@@ -267,7 +267,7 @@ internal static class EstiloImpreso
             // ShowBehind keeps the watermark under the content so it does not hide printed data.
             wm.ShowBehind = true;
 
-            if (decidida.Tipo == TipoMarcaAgua.Logotipo && logo != null)
+            if (decidida.Tipo == TipoMarcaAgua.Logo && logo != null)
             {
                 wm.ImageSource = new ImageSource(logo);
                 wm.ImageViewMode = ImageViewMode.Zoom;
@@ -304,7 +304,7 @@ internal static class EstiloImpreso
             var wm = report.Watermark;
             wm.ShowBehind = true;
 
-            if (decidida.Tipo == TipoMarcaAgua.Logotipo && logo != null)
+            if (decidida.Tipo == TipoMarcaAgua.Logo && logo != null)
             {
                 wm.ImageSource = new ImageSource(logo);
                 wm.ImageViewMode = ImageViewMode.Zoom;
