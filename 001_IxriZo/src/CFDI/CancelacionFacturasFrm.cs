@@ -1393,7 +1393,7 @@ public partial class CancelacionFacturasFrm : XtraForm
         {
             using var cn = SqlConnectionFactory.OpenNew();
             // If the partial-invoice table is absent, every invoice counts as non-partial.
-            if (!FacturaParcialService.Existe(cn)) return false;
+            if (!FacturaParcialService.Existe(cn, null)) return false;
             using var cmd = new SqlCommand(
                 "SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.FacturasVentasDetalle "
                 + "WHERE IdFactura = @f) THEN 1 ELSE 0 END", cn);

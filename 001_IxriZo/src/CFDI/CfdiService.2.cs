@@ -239,7 +239,7 @@ ELSE
             motivo,
             retencionResico,
             regresarArticulosInventario,
-            detallesSeleccionados: null,
-            montoOverride: null,
-            tipoRelacionSat: null);
+            detalleSeleccionado: null,
+            montoManual: null,
+            extras: null);
 }

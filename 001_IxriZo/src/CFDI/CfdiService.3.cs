@@ -401,13 +401,13 @@ VALUES (@IdFacturaOrigen, @IdFacturaRelacionada, @UUIDOrigen, NULL, '01', @Reten
             {
                 IxriZo.Clientes.MovimientosClientesService.RegistrarMovimiento(
                     idCliente,
-                    tipoMovimiento: "NotaCredito",
+                    concepto: "NotaCredito",
                     monto: montoAbono,
                     idVenta: idVentaOrigen > 0 ? idVentaOrigen : (int?)null,
                     referencia: $"NC-{folioNC}",
                     observaciones: $"Abono por nota de crédito #{nuevaIdFactura} (factura {idFacturaOrigen})",
                     idUsuario: Program.UsuarioActual?.IdUsuario,
-                    tx: trx);
+                    trx: trx);
             }
 
             trx.Commit();

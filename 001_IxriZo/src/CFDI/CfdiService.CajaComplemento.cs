@@ -69,7 +69,7 @@ namespace IxriZo.CFDI
                 {
                     CajaService.RegistrarMovimientoCaja(
                         "Incremento", m.Importe, motivo,
-                        idFormaPago: m.IdFormaPago, idPago: m.IdPago,
+                        idFormaPago: m.IdFormaPago, idDocumento: m.IdPago,
                         origenDocumento: origen);
                     movidos++;
                     totalMovido += m.Importe;
@@ -288,7 +288,7 @@ WHERE p.IdPagoCFDI = @Id", cnn);
                 }
                 pagos.Add(new ComplementoCajaPlan.PagoRecibido(
                     p.IdDetalle, p.Fecha, p.FormaPago, forma, p.Monto, p.Moneda, p.TipoCambio,
-                    YaRegistrado: yaRegistrado));
+                    yaEnCaja: yaRegistrado));
             }
 
             return pagos;

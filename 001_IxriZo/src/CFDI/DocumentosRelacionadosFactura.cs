@@ -155,7 +155,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.RelacionCFDI','U') IS NOT NULL
                 dr["Importe"] is DBNull ? null : Convert.ToDecimal(dr["Importe"]),
                 LigasFactura.EstadoCfdi(ClaseRelacionado.ComplementoPago, uuid,
                     cancelada, enProceso, Texto(dr["Estatus"])),
-                LigasFactura.Detalle(ClaseRelacionado.ComplementoPago, parcialidad),
+                LigasFactura.Detalle(ClaseRelacionado.ComplementoPago, parcialidad, null),
                 Uuid(uuid)));
         }
     }
@@ -269,7 +269,7 @@ SELECT cp.IdCartaPorte AS Id,
                 dr["Fecha"] as DateTime?,
                 null,
                 LigasFactura.EstadoCartaPorte(Texto(dr["Estatus"]), uuid),
-                LigasFactura.Detalle(ClaseRelacionado.CartaPorte),
+                LigasFactura.Detalle(ClaseRelacionado.CartaPorte, null, null),
                 Uuid(uuid)));
         }
     }

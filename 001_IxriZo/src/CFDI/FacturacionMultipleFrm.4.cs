@@ -410,7 +410,7 @@ namespace IxriZo.CFDI
                 // The transaction is opened only so that the same line-building code as the save
                 // can be reused. It is always rolled back, and a rollback failure is ignored.
                 using var trx = cn.BeginTransaction();
-                List<Core.Fiscal.ConceptoCfdi> conceptos;
+                int conceptos;
                 try
                 {
                     var renglones = new List<RenglonFacturaFiscal>();
@@ -537,7 +537,7 @@ ORDER BY dv.Linea";
         private static List<RenglonFacturaFiscal> ConImpuestoAdentro(SqlTransaction trx, int idVenta,
             List<RenglonFacturaFiscal> renglones)
         {
-            var lineas = TicketSinImpuestosService.LineasSinImpuestos(trx.Connection, trx, idVenta);
+            var lineas = TicketSinImpuestosService.LineasSinImpuestos(trx.Connection, trx, idVenta, null);
             if (lineas.Count == 0) return renglones;
 
             var fiscal = IxriZo.Fiscal.DetalleFiscalSnapshot.Resolver(trx.Connection, trx,

@@ -93,7 +93,7 @@ namespace IxriZo.CFDI
 
             var agrupacion = IxriZo.Core.Fiscal.PartidasFacturaConsolidada.Agrupar(
                 renglones.Select(r => new IxriZo.Core.Fiscal.ConceptoCfdi(r.IdArticulo, r.ClaveProdServ, r.ClaveUnidad, r.Descripcion,
-                    r.Cantidad, r.PrecioUnitario, r.Descuento, r.Base, r.Iva, r.ObjetoImp, r.TasaIva)), incluirCeros: true);
+                    r.Cantidad, r.PrecioUnitario, r.Descuento, r.Base, r.Iva, r.ObjetoImp, r.TasaIva)), agrupar: true);
 
             // Lines with no article map to id 0. TryGetValue then leaves snap null, and the row is
             // inserted without snapshot data.

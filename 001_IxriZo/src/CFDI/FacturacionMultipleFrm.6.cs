@@ -58,9 +58,9 @@ namespace IxriZo.CFDI
                     IdCliente: fila != null && _dtVentas.Columns.Contains("IdCliente")
                                && fila["IdCliente"] != DBNull.Value
                         ? Convert.ToInt32(fila["IdCliente"]) : 0,
-                    Cliente: fila?["Cliente"]?.ToString() ?? string.Empty,
+                    NombreCliente: fila?["Cliente"]?.ToString() ?? string.Empty,
                     Total: fila != null && fila["Total"] != DBNull.Value ? ToDecimal(fila["Total"]) : 0m,
-                    Saldo: saldos.TryGetValue(id, out var sl) ? sl : 0m,
+                    SaldoPendiente: saldos.TryGetValue(id, out var sl) ? sl : 0m,
                     Cobros: cobros.TryGetValue(id, out var cb) ? cb : null));
             }
             return lote;

@@ -120,7 +120,7 @@ namespace IxriZo.CFDI
 
             SatComboHelper.Cargar(
                 _cmbUso,
-                s => s.ObtenerUsosCfdi(tipo),
+                s => s.ObtenerUsosCfdi(tipo, null),
                 new object[] { "G01 - Adquisición de mercancías", "G02 - Devoluciones, descuentos o bonificaciones", "G03 - Gastos en general", "S01 - Sin efectos fiscales" },
                 "G03");
         }

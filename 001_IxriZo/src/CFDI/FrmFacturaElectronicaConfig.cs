@@ -227,7 +227,7 @@ namespace IxriZo.CFDI
                 InformeCsd informe = ValidacionCsd.Validar(
                     txtCertificadoCER.Text.Trim(), txtCertificadoKEY.Text.Trim(), txtCertificadoPassword.Text,
                     txtRFC.Text.Trim(), HorarioSistema.Ahora(),
-                    consultarRevocacion: true);
+                    consultarSat: true);
 
                 MostrarDiagnostico(informe);
 
@@ -528,7 +528,7 @@ ELSE
             // does not wait on that lookup.
             InformeCsd informe = ValidacionCsd.Validar(
                 txtCertificadoCER.Text.Trim(), txtCertificadoKEY.Text.Trim(), txtCertificadoPassword.Text,
-                txtRFC.Text.Trim(), HorarioSistema.Ahora(), consultarRevocacion: false);
+                txtRFC.Text.Trim(), HorarioSistema.Ahora(), consultarSat: false);
 
             MostrarDiagnostico(informe);
 

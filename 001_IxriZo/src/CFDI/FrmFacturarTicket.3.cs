@@ -409,7 +409,7 @@ namespace IxriZo.CFDI
             try
             {
                 using var cn = SqlConnectionFactory.OpenNew();
-                (deuda, _) = Cobranza.CesionFacturaService.LeerDeudaDelDocumento(_ventaIdSeleccionada.Value, cn);
+                (deuda, _) = Cobranza.CesionFacturaService.LeerDeudaDelDocumento(_ventaIdSeleccionada.Value, cn, null);
             }
             catch (Exception ex)
             {

@@ -123,7 +123,7 @@ namespace IxriZo.CFDI
 
             // Se redacta el porqué y se resalta el campo.
             if (diag.SeCorrigeAqui)
-                MarcarCampo(diag.Campo, diag.Titulo + ". " + diag.QueHacer, puntoInicial: false);
+                MarcarCampo(diag.Campo, diag.Titulo + ". " + diag.QueHacer, enfocar: false);
 
             // The field is marked without focus before the modal dialog. After the dialog it is
             // marked again with puntoInicial true so the cashier lands on it once the box closes.
@@ -132,7 +132,7 @@ namespace IxriZo.CFDI
                 : "No se timbró: " + diag.Titulo.ToLowerInvariant() + ".";
 
             XtraMessageBox.Show(this,
-                encabezado + "\n\n" + ReceptorFactura.Redactar(diag, incluirFactura: true),
+                encabezado + "\n\n" + ReceptorFactura.Redactar(diag, reintentaConMismoFolio: true),
                 diag.Titulo,
                 MessageBoxButtons.OK,
                 diag.Naturaleza == ReceptorFactura.Naturaleza.DatoCorregible ? MessageBoxIcon.Warning : MessageBoxIcon.Error);
@@ -142,7 +142,7 @@ namespace IxriZo.CFDI
                 // The finding is added to the error list only when it can be fixed on this screen.
                 // Otherwise the message alone explains the rejection.
                 AgregarError(diag.Campo, diag.Titulo + ". " + diag.QueHacer);
-                MarcarCampo(diag.Campo, diag.Titulo + ". " + diag.QueHacer, puntoInicial: true);
+                MarcarCampo(diag.Campo, diag.Titulo + ". " + diag.QueHacer, enfocar: true);
             }
 
             return false;
@@ -337,7 +337,7 @@ namespace IxriZo.CFDI
                 // Every finding is marked without focus. The chosen one is marked again with focus
                 // at the end of each exit path.
                 foreach (var h in hallazgos)
-                    MarcarCampo(h.Campo, h.Mensaje, puntoInicial: false);
+                    MarcarCampo(h.Campo, h.Mensaje, enfocar: false);
 
                 var aCorregir = hallazgos.Where(h => h.Bloquea).ToList();
                 if (aCorregir.Count > 0)
@@ -346,7 +346,7 @@ namespace IxriZo.CFDI
                     lblMensaje.Text = aCorregir.Count == 1
                         ? "No se generó la factura: falta corregir un dato (está abajo de los datos del cliente)."
                         : $"No se generó la factura: faltan corregir {aCorregir.Count} datos (están abajo de los datos del cliente).";
-                    MarcarCampo(primero.Campo, primero.Mensaje, puntoInicial: true);
+                    MarcarCampo(primero.Campo, primero.Mensaje, enfocar: true);
                     return false;
                 }
 
@@ -362,7 +362,7 @@ namespace IxriZo.CFDI
 
                 if (confirmar != DialogResult.Yes)
                 {
-                    MarcarCampo(primero.Campo, primero.Mensaje, puntoInicial: true);
+                    MarcarCampo(primero.Campo, primero.Mensaje, enfocar: true);
                     return false;
                 }
             }

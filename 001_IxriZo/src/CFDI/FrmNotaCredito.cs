@@ -326,19 +326,19 @@ namespace IxriZo.CFDI
             // Only the listed keys are accepted for a credit note. The default is used when the
             // catalog gives nothing valid.
             SatComboHelper.Cargar(_cmbFormaPago, s => s.ObtenerFormasPago(),
-                prioridades: new object[] { "15 - Condonación", "30 - Aplicación de anticipos" },
-                valorDefecto: "15",
-                clavesAceptadas: new[] { "15", "30" });
+                fallback: new object[] { "15 - Condonación", "30 - Aplicación de anticipos" },
+                clavePreferida: "15",
+                clavesPermitidas: new[] { "15", "30" });
 
             SatComboHelper.Cargar(_cmbMetodoPago, s => s.ObtenerMetodosPago(),
-                prioridades: new object[] { "PUE - Pago en una sola exhibición" },
-                valorDefecto: "PUE",
-                clavesAceptadas: new[] { "PUE" });
+                fallback: new object[] { "PUE - Pago en una sola exhibición" },
+                clavePreferida: "PUE",
+                clavesPermitidas: new[] { "PUE" });
 
             SatComboHelper.Cargar(_cmbUsoCfdi, s => s.ObtenerUsosCfdi(),
-                prioridades: new object[] { "G02 - Devoluciones, descuentos o bonificaciones", "G01 - Adquisición de mercancías", "G03 - Gastos en general", "S01 - Sin efectos fiscales" },
-                valorDefecto: "G02",
-                clavesAceptadas: new[] { "G01", "G02", "G03", "S01" });
+                fallback: new object[] { "G02 - Devoluciones, descuentos o bonificaciones", "G01 - Adquisición de mercancías", "G03 - Gastos en general", "S01 - Sin efectos fiscales" },
+                clavePreferida: "G02",
+                clavesPermitidas: new[] { "G01", "G02", "G03", "S01" });
         }
 
         private void CargarFacturasTimbradas()
@@ -776,14 +776,14 @@ ORDER BY IdFacturaDetalle";
                 var gen = await _cfdiService.GenerarNotaCredito(
                     idFacturaOrigen: idFactura,
                     motivo: motivo,
-                    monto: 0m,
-                    regresarArticulos: _chkRegresarArticulos.Checked,
-                    detalle: _detalleSeleccionado.Count > 0 ? _detalleSeleccionado : null,
-                    montoInput: montoInput,
+                    retencionResico: 0m,
+                    regresarArticulosInventario: _chkRegresarArticulos.Checked,
+                    detalleSeleccionado: _detalleSeleccionado.Count > 0 ? _detalleSeleccionado : null,
+                    montoManual: montoInput,
                     formaPago: formaPagoClave,
                     metodoPago: metodoPagoClave,
                     usoCfdi: usoCfdiClave,
-                    revertirSaldoCliente: _idFacturaPrecargada <= 0); // devolución → la caja ya descontó
+                    registrarAbonoCliente: _idFacturaPrecargada <= 0); // devolución → la caja ya descontó
 
                 if (!gen.Exitoso || gen.IdGenerado == null)
                 {

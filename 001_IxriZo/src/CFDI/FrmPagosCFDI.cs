@@ -286,7 +286,7 @@ namespace IxriZo.CFDI
             try
             {
                 new IxriZo.Impresion.ComplementoPagoPrintService()
-                    .ImprimirComplementoPago(_idComplemento, soloVistaPrevia: true);
+                    .ImprimirComplementoPago(_idComplemento, mostrarPreview: true);
             }
             catch (Exception ex)
             {
@@ -1177,7 +1177,7 @@ ORDER BY f.Fecha DESC, f.IdFactura DESC";
                 try
                 {
                     new IxriZo.Impresion.ComplementoPagoPrintService()
-                        .ImprimirComplementoPago(idGenerado, soloVistaPrevia: true);
+                        .ImprimirComplementoPago(idGenerado, mostrarPreview: true);
                 }
                 catch (Exception exImp)
                 {
