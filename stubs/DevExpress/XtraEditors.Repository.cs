@@ -269,7 +269,7 @@ namespace DevExpress.XtraEditors.Repository
         public bool ShowClearButton { get; set; } = true;
         public bool ShowAddNewButton { get; set; }
         public bool ShowFindButton { get; set; } = true;
-        public bool SelectFirstRowOnEnterKey { get; set; }
+        public DevExpress.Utils.DefaultBoolean SelectFirstRowOnEnterKey { get; set; }
 
         /// <summary>Una columna de la vista por cada campo del origen de datos.</summary>
         public void PopulateViewColumns() => View.PopulateColumns(DataSource);

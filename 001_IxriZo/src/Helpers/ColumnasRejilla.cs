@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using SortOrder = System.Windows.Forms.SortOrder;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
@@ -162,7 +163,7 @@ public static class ColumnasRejilla
 
         var resultado = publicados is null
             ? new Dictionary<string, string?>(StringComparer.Ordinal)
-            : new Dictionary<string, string?>(publicados, StringComparer.Ordinal);
+            : publicados.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
         foreach (var (campo, encabezado) in pendientes)
         {
             if (encabezado is null) resultado.Remove(campo);
@@ -309,7 +310,7 @@ public static class ColumnasRejilla
         {
             string clave = ClaveVista.DeRejilla(ventana.GetType().Name, NombreDeRejilla(ventana, rejilla));
             new VistasPublicadasService().Publicar(
-                [(clave, null, new Dictionary<string, string?>(pend, StringComparer.Ordinal))],
+                [(clave, null, pend.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal))],
                 Program.UsuarioActual?.IdUsuario ?? 0,
                 Program.IdCaja);
             LimpiarPendientes(rejilla);

@@ -10,14 +10,10 @@ using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraEditors.Controls;
-using DevExpress.XtraGrid.Controls;
-using DevExpress.XtraGrid.Editors;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
-using IxriZo.Controls;
 using IxriZo.Core.Datos;
-using IxriZo.Core.Tipos;
 using IxriZo.Helpers;
 namespace IxriZo.Helpers
 {

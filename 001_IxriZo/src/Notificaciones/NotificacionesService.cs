@@ -630,7 +630,7 @@ WHERE ISNULL(c.Cancelada,0)=0 AND v.Vence IS NOT NULL AND {saldoDoc} > 0{w.Compr
                 case Core.Franquicias.AvisoCampana.FuenteMeta.Catalogo:
                     MetaVentasDelCatalogo(l, candado);
                     break;
-                case Core.Franquicias.AvisoCampana.FuenteMeta.ValorGlobal:
+                case Core.Franquicias.AvisoCampana.FuenteMeta.Casilla:
                     MetaVentasContra(l, candado, Dec("NOTIF_META_MENSUAL", 0));
                     break;
             }
@@ -645,10 +645,10 @@ WHERE ISNULL(c.Cancelada,0)=0 AND v.Vence IS NOT NULL AND {saldoDoc} > 0{w.Compr
         // El alcance lo decide QUIÉN pregunta: si el que lee es restringido, la meta se
         // vuelve la de sus tiendas; si no, la consolidada.
         var m = Consultas.Estadisticas.MetasVentasService.ObtenerVigente("Mensual",
-                    candado.Tiendas, consolidado: !candado.Restringido);
+                    candado.Tiendas, todasLasTiendas: !candado.Restringido);
         // Returning here skips a non-current goal and keeps a zero amount out of the percentage
         // division.
-        if (m.Estado != Core.Estadisticas.EstadoMeta.Vigente || m.Monto <= 0) return;
+        if (m.Estado != Core.Estadisticas.EstadoMeta.Hay || m.Monto <= 0) return;
         AvanceMeta(l, candado, m.VentasReales, m.Monto);
     }
 
