@@ -109,7 +109,7 @@ namespace IxriZo.CFDI
             }
         }
 
-        private static void InsertarDetalleFacturaDesdeVenta(SqlTransaction trx, int idFactura, int idVenta)
+        internal static void InsertarDetalleFacturaDesdeVenta(SqlTransaction trx, int idFactura, int idVenta)
         {
             var renglones = CalcularRenglonesFiscalesDesdeVenta(trx, idVenta);
             var snaps = IxriZo.Fiscal.DetalleFiscalSnapshot.Resolver(trx.Connection, trx, renglones.Select(x => x.IdArticulo));
@@ -167,7 +167,7 @@ namespace IxriZo.CFDI
             return cmd.ExecuteScalar()?.ToString() ?? string.Empty;
         }
 
-        private static void RecalcularTotalesFacturaDesdeDetalle(SqlTransaction trx, int idFactura)
+        internal static void RecalcularTotalesFacturaDesdeDetalle(SqlTransaction trx, int idFactura)
         {
             // Totals are always rebuilt from the saved lines. An invoice with no lines ends with 0
             // in all three fields.

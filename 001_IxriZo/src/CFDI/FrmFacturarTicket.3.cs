@@ -572,11 +572,11 @@ namespace IxriZo.CFDI
                 cmdLink.ExecuteNonQuery();
 
                 // Detalle de la factura a partir de la venta.
-                InsertarDetalleFacturaDesdeVenta(trx, idFactura, _ventaIdSeleccionada.Value);
+                FacturacionMultipleFrm.InsertarDetalleFacturaDesdeVenta(trx, idFactura, _ventaIdSeleccionada.Value);
                 // El importe del detalle se redondea a 2 decimales y en tickets grandes el
                 // total difiere; se recalcula el total de la factura a partir de su propio
                 // detalle.
-                RecalcularTotalesFacturaDesdeDetalle(trx, idFactura);
+                FacturacionMultipleFrm.RecalcularTotalesFacturaDesdeDetalle(trx, idFactura);
                 // Deudor elegido, en la misma transacción que la factura.
                 AplicarDeudorDeLaFactura(idFactura, trx);
                 trx.Commit();
