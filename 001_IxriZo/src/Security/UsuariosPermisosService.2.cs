@@ -1,7 +1,6 @@
 using Microsoft.Data.SqlClient;
 using System.Data;
 using IxriZo.Core.Security;
-using IxriZo.Core.Licensing;
 using IxriZo.Cajas;
 using IxriZo.Helpers;
 using IxriZo.Restaurante;

@@ -34,7 +34,7 @@ public static partial class UsuariosPermisosService
 
         // 1. La foto de lo guardado va AHORA, en la transacción: quien guarda gana y el otro se
         //    entera aquí.
-        FotoUsuario actual = LeerConAviso(cnn, tx, idUsuario, cambios.IdPuestoMostrado, sesionAdmin: true);
+        FichaUsuario actual = LeerConAviso(cnn, tx, idUsuario, cambios.IdPuestoMostrado, bloquear: true);
         // The snapshot taken when the screen loaded is compared with one read inside this
         // transaction, so whoever commits first wins and the later save is rejected before
         // anything is written.
@@ -74,7 +74,7 @@ public static partial class UsuariosPermisosService
         if (datos != null)
         {
             string? problema = ReglasUsuarios.ValidarDatos(
-                datos, cambios.ContrasenaNueva, esCreacion: false, exigirValores: true,
+                datos, cambios.ContrasenaNueva, esAlta: false, tienePuesto: true,
                 actual.Datos.LargoUsuario, actual.Datos.LargoNombre);
             if (problema != null) { throw new UsuarioPermisosException(problema); }
 
@@ -171,8 +171,8 @@ public static partial class UsuariosPermisosService
         int? otrosAdmins = null;
         // Both lookups are lazy and cached through ??=, so each query runs at most once, and only
         // when a rule really needs its answer.
-        bool SesionEsAdmin() => sesionAdmin ??= EsSesionAdmin(cnn, tx, e, idSesion);
-        int OtrosAdmins() => otrosAdmins ??= ContarOtrosAdmins(cnn, tx, e, idUsuario);
+        bool SesionEsAdmin() => sesionAdmin ??= SesionEsAdministrador(cnn, tx, e, idSesion);
+        int OtrosAdmins() => otrosAdmins ??= ContarOtrosAdministradoresActivos(cnn, tx, e, idUsuario);
 
         // Whether the user stays active after the save: the requested value when data came in,
         // otherwise the current one. The last-administrator check depends on it.
@@ -222,7 +222,7 @@ public static partial class UsuariosPermisosService
         // Insertions for functions outside the catalog are dropped here, so they are never written
         // and never trip the table checks below.
         List<(string funcion, bool conceder)> insertadas = planFinal.Insertar
-            .Where(f => cambiadasOrdenadas.Contains(f.funcion.Trim(), StringComparer.OrdinalIgnoreCase)).ToList();
+            .Where(f => cambiadasOrdenadas.Contains(f.Clave.Trim(), StringComparer.OrdinalIgnoreCase)).ToList();
         if (insertadas.Count > 0 && !e.Autorizaciones)
         {
             throw new UsuarioPermisosException(SinTablaDeExcepciones);
@@ -389,7 +389,7 @@ public static partial class UsuariosPermisosService
         IReadOnlyList<string> piezasDatos = datos != null
             ? ReglasUsuarios.PiezasCambioDatos(
                 actualDatos, datos, contrasena, cambios.ExigirCambioContrasena,
-                id => NombreTienda(cnn, tx, id),
+                id => NombreTienda(cnn, tx, e, id),
                 id => NombreCaja(cnn, tx, id),
                 id => NombreVendedor(cnn, tx, id))
             : Array.Empty<string>();

@@ -115,8 +115,8 @@ public static partial class UsuariosPermisosService
         // validated.
         var esquema = Sondear(cnn, tx);
 
-        string? error = ReglasUsuarios.ValidarDatos(datos, contrasena, capturarContrasena: true,
-            esPuestoReal: permisos.IdPuestoElegido is > 0, esquema.LargoUsuario, esquema.LargoNombre);
+        string? error = ReglasUsuarios.ValidarDatos(datos, contrasena, esAlta: true,
+            tienePuesto: permisos.IdPuestoElegido is > 0, esquema.LargoUsuario, esquema.LargoNombre);
         if (error != null) throw new UsuarioPermisosException(error);
 
         // El alta escribe usuario, nombre, contraseña cifrada, estado, tienda, y de existir las

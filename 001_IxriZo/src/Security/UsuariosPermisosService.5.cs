@@ -421,7 +421,7 @@ ORDER BY CASE c.name WHEN N'IdUsuario' THEN 0 ELSE 1 END;", cnn, tx);
         string cambiaba = $"baja: usuario «{usuario}», nombre «{nombre}» (sin registros en el sistema)";
         AutorizacionAuditoria.RegistrarConContinuacionesEnTx(tx, "USUARIO_BAJA", usuario,
             BitacoraPermisos.Unir(200, cambiaba) ?? cambiaba,
-            BitacoraPermisos.Continuaciones(PartirPiezasLargas("usuario «" + usuario + "»", "nombre «" + nombre + "»"),
+            BitacoraPermisos.Continuaciones(PartirPiezasLargas(new[] { "usuario «" + usuario + "»", "nombre «" + nombre + "»" }),
                 200, cambiaba), idUsuario);
         return new ResultadoBaja(true, null, false);
     }

@@ -4,8 +4,6 @@ using System.Linq;
 using IxriZo.Configuracion;
 using IxriZo.Core.Catalogos;
 using IxriZo.Core.Datos;
-using IxriZo.Core.Formularios;
-using IxriZo.Core.Productos;
 using IxriZo.Core.Security;
 using IxriZo.Edicion;
 using Microsoft.Data.SqlClient;

@@ -1,10 +1,7 @@
-using System.Collections.Frozen;
-using IxriZo.Core.Sales;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Security;
 using static IxriZo.Core.Security.PermisosPorArea;
 using static IxriZo.Core.Security.ReglasUsuarios;
-using IxriZo.Core.Users;
 
 namespace IxriZo.Security;
 
