@@ -17,7 +17,7 @@ namespace IxriZo.CFDI
     public partial class FacturacionMultipleFrm : DevExpress.XtraEditors.XtraForm
     {
         /// <summary>Inserta un renglón en FacturasDetalle. <paramref name="snap"/> es el fiscal del artículo resuelto en lote; si <see langword="null"/> queda el comportamiento de antes.</summary>
-        private static void InsertarRenglonFacturaDetalle(
+        internal static void InsertarRenglonFacturaDetalle(
             SqlTransaction trx,
             int idFactura,
             int? idArticulo,
