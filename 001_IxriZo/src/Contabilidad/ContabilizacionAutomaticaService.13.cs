@@ -76,7 +76,7 @@ namespace IxriZo.Contabilidad
                             v.importe, ResultadoRenglon.Fallido,
                             "La venta se canceló y no se pudo leer el asiento de su " + descripcion
                             + " que se guardó al contabilizarla: no se revierte a ciegas. " +
-                            "Capture el contra-asiento a mano.", idTienda: v.idTienda));
+                            "Capture el contra-asiento a mano.", IdTienda: v.idTienda));
                         continue;
                     }
 
@@ -98,7 +98,7 @@ namespace IxriZo.Contabilidad
                             $"El ticket se canceló y cobró recargas o pagos de servicio por {pagosProveedor:N2} que el proveedor no reversa: " +
                             "su contra-asiento le devolvería al saldo de recargas un dinero que ya se consumió. " +
                             "Capture la cancelación a mano: la comisión y el IVA al revés, y el monto de la recarga " +
-                            "como pérdida o como reclamo al proveedor.", idTienda: v.idTienda));
+                            "como pérdida o como reclamo al proveedor.", IdTienda: v.idTienda));
                         continue;
                     }
 
@@ -121,7 +121,7 @@ namespace IxriZo.Contabilidad
                             ResultadoRenglon.Fallido,
                             "El ticket se canceló después de devolverse completo: su " + descripcion
                             + " ya lo regresaron sus devoluciones y no queda nada que revertir.",
-                            idTienda: v.idTienda));
+                            IdTienda: v.idTienda));
                         continue;
                     }
 
@@ -133,7 +133,7 @@ namespace IxriZo.Contabilidad
                             v.importe, ResultadoRenglon.Fallido,
                             "La venta se canceló y lo que queda de su " + descripcion
                             + ", restando sus devoluciones, no cuadra: no se revierte a ciegas. " +
-                            "Capture el contra-asiento a mano.", idTienda: v.idTienda));
+                            "Capture el contra-asiento a mano.", IdTienda: v.idTienda));
                         continue;
                     }
 
@@ -144,7 +144,7 @@ namespace IxriZo.Contabilidad
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, v.fecha,
                             v.importe, ResultadoRenglon.Fallido,
                             "No se pudo leer la fecha en que se canceló el ticket, así que no se sabe en qué mes va su reversa: "
-                            + ex.Message, idTienda: v.idTienda));
+                            + ex.Message, IdTienda: v.idTienda));
                         continue;
                     }
                     // Without a cancellation date in the log, the reversal is dated today. This
@@ -161,7 +161,7 @@ namespace IxriZo.Contabilidad
                     {
                         r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, fechaReversa,
                             v.importe, ResultadoRenglon.PorContabilizar, concepto + ": se invierte lo que se asentó.",
-                            idTienda: v.idTienda));
+                            IdTienda: v.idTienda));
                         continue;
                     }
 
@@ -176,7 +176,7 @@ namespace IxriZo.Contabilidad
                     r.Renglones.Add(new RenglonLote("CancelacionVenta", v.idVenta, v.folio, fechaReversa, v.importe,
                         idAsiento is null ? ResultadoRenglon.Fallido
                         : PolizaLibro.YaEstaba(mensaje) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
-                        idAsiento is null ? mensaje : concepto, idAsiento, idTienda: v.idTienda));
+                        idAsiento is null ? mensaje : concepto, idAsiento, IdTienda: v.idTienda));
                 }
 
                 // Un contra-asiento de cancelación cuya póliza del día de la venta ya se
@@ -339,7 +339,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.MovimientosClientes','U') IS NULL THEN 0 ELSE 1 
                 {
                     r.Renglones.Add(new RenglonLote("CobroCliente", idOrigen, folio, fecha.Date, total,
                         ResultadoRenglon.Fallido, concepto + ": lo asienta la póliza de ventas de ese día, no se asienta como cobro.",
-                        idTienda: idTienda));
+                        IdTienda: idTienda));
                     continue;
                 }
                 var pendientes = new List<int>();
@@ -363,14 +363,14 @@ SELECT CASE WHEN OBJECT_ID('dbo.MovimientosClientes','U') IS NULL THEN 0 ELSE 1 
                     if (!escribir)
                     {
                         r.Renglones.Add(new RenglonLote("CobroCliente", idOrigen, folio, fecha.Date, total,
-                            ResultadoRenglon.PorContabilizar, motivo + ": se anula.", idTienda: idTienda));
+                            ResultadoRenglon.PorContabilizar, motivo + ": se anula.", IdTienda: idTienda));
                         continue;
                     }
                     var anulada = PolizaLibro.Anular(idPoliza, motivo, out var mensaje);
                     r.Renglones.Add(new RenglonLote("CobroCliente", idOrigen, folio, fecha.Date, total,
                         anulada is null ? ResultadoRenglon.Fallido : ResultadoRenglon.Contabilizado,
                         anulada is null ? motivo + ": " + mensaje : motivo + ": se anuló.", anulada,
-                        idTienda: idTienda));
+                        IdTienda: idTienda));
                 }
             }
         }

@@ -103,7 +103,7 @@ namespace IxriZo.Contabilidad
                 r.Renglones.Add(new RenglonLote("CancelacionCobro", idRenglon, c.Folio, c.Fecha, c.Monto,
                     ok == null ? ResultadoRenglon.Fallido : ResultadoRenglon.Contabilizado,
                     ok == null ? razon : $"Se anuló la póliza #{c.IdPoliza}. El cobro se canceló: su renglón del libro de clientes se desactivó.",
-                    Id: ok));
+                    IdPoliza: ok));
             }
         }
 
@@ -218,7 +218,7 @@ namespace IxriZo.Contabilidad
                         : !escribir ? ResultadoRenglon.Omitido
                         : PolizaLibro.YaEstaba(motivo) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                     id == null ? motivo : "Se asienta el gasto que se quedó sin póliza al capturarlo.",
-                    Id: escribir ? id : null));
+                    IdPoliza: escribir ? id : null));
             }
         }
 
@@ -254,7 +254,7 @@ namespace IxriZo.Contabilidad
                     id == null ? motivo
                         : esDeposito ? "Se asienta el depósito que se quedó sin póliza al guardarlo."
                         : "Se asienta la compra de saldo que se quedó sin póliza al guardarla.",
-                    Id: escribir ? id : null));
+                    IdPoliza: escribir ? id : null));
             }
         }
 

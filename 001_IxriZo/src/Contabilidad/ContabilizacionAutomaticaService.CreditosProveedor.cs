@@ -118,7 +118,7 @@ namespace IxriZo.Contabilidad
                     // El contra-asiento de la compra cancelada ya revierte su IVA pendiente.
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
                         IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
-                        $"La compra {compraAp.Folio} está CANCELADA: el contra-asiento de su póliza ya revierte su IVA pendiente, así que lo que el crédito le pagó no se acredita aparte.", idTienda: compraAp.IdTienda));
+                        $"La compra {compraAp.Folio} está CANCELADA: el contra-asiento de su póliza ya revierte su IVA pendiente, así que lo que el crédito le pagó no se acredita aparte.", IdTienda: compraAp.IdTienda));
                     continue;
                 }
                 // Skipped rather than sent to review, since it is expected to be recorded on a
@@ -127,7 +127,7 @@ namespace IxriZo.Contabilidad
                 {
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
                         IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
-                        $"La compra {compraAp.Folio} todavía no tiene su póliza: se asienta después de ella (su IVA pendiente sale de ahí).", idTienda: compraAp.IdTienda));
+                        $"La compra {compraAp.Folio} todavía no tiene su póliza: se asienta después de ella (su IVA pendiente sale de ahí).", IdTienda: compraAp.IdTienda));
                     continue;
                 }
                 // When no effect was kept for this application, efIva stays at the default value
@@ -152,7 +152,7 @@ namespace IxriZo.Contabilidad
                             Nombrar(rol);
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
                         porCuenta ? IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido : IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
-                        plan.Motivo, idTienda: compraAp.IdTienda));
+                        plan.Motivo, IdTienda: compraAp.IdTienda));
                     continue;
                 }
                 // From here on the row's amount is the total of the plan's lines, not the raw
@@ -169,7 +169,7 @@ namespace IxriZo.Contabilidad
                     if (!dsCr.Resuelta)
                     {
                         r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, importeTot,
-                            IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido, dsCr.Error, idTienda: compraAp.IdTienda));
+                            IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido, dsCr.Error, IdTienda: compraAp.IdTienda));
                         continue;
                     }
                     idRaCr = dsCr.IdRazonSocial;

@@ -154,7 +154,7 @@ public static partial class ContabilizacionAutomaticaService
                 r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto,
                     compra?.Cancelada == true ? ResultadoRenglon.Omitido
                         : compra is null ? ResultadoRenglon.Fallido : ResultadoRenglon.Omitido,
-                    cuentasCompra, idTienda: compra?.IdTienda));
+                    cuentasCompra, IdTienda: compra?.IdTienda));
                 continue;
             }
 
@@ -175,7 +175,7 @@ public static partial class ContabilizacionAutomaticaService
             {
                 // Accounts missing from the plan are flagged before the row is marked failed.
                 IndicarFaltanCuentas(res.Motivo);
-                r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto, ResultadoRenglon.Fallido, res.Motivo, idTienda: compra.IdTienda));
+                r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto, ResultadoRenglon.Fallido, res.Motivo, IdTienda: compra.IdTienda));
                 continue;
             }
 
@@ -252,7 +252,7 @@ public static partial class ContabilizacionAutomaticaService
             {
                 IndicarFaltanCuentas(nres.Motivo);
                 r.Renglones.Add(new RenglonLote("NotaCreditoProveedor", idRef, dn.Folio, dn.Fecha.Date, dn.Importe,
-                    ResultadoRenglon.Fallido, nres.Motivo, idTienda: sucursalNota));
+                    ResultadoRenglon.Fallido, nres.Motivo, IdTienda: sucursalNota));
                 continue;
             }
 
