@@ -451,7 +451,7 @@ namespace DevExpress.XtraTreeList.Columns
         public RepositoryItem? ColumnEdit { get; set; }
         public SummaryItemType SummaryFooter { get; set; } = SummaryItemType.None;
         public string SummaryFooterStrFormat { get; set; } = string.Empty;
-        public Data.ColumnSortOrder SortOrder { get; set; }
+        public System.Windows.Forms.SortOrder SortOrder { get; set; }
         public int SortIndex { get; set; } = -1;
         public int GetHeaderBestWidth() => Width;
         public TreeList? TreeList { get; internal set; }
