@@ -353,7 +353,7 @@ public static partial class UsuariosPermisosService
         if (cambiadasConExcepcion.Count > 0 || insertadas.Count > 0)
         {
             EscribirExcepciones(cnn, tx, idUsuario, cambiadasConExcepcion, insertadas,
-                hayEstado: e.AutorizacionesActivo);
+                conActivo: e.AutorizacionesActivo);
         }
 
         if (cajasCambia)
