@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Anthropic.SDK;
 using Anthropic.SDK.Common;
 using Anthropic.SDK.Messaging;
+using Message = Anthropic.SDK.Messaging.Message;
 using IxriZo.Config;
 using Microsoft.Data.SqlClient;
 

@@ -18,6 +18,7 @@ using IxriZo.Diagnostico;
 using IxriZo.Helpers;
 using IxriZo.Sincronizacion;
 using XtraMessageBox = DevExpress.XtraEditors.XtraMessageBox;
+using Padding = System.Windows.Forms.Padding;
 
 namespace IxriZo.Edicion;
 

@@ -169,7 +169,7 @@ namespace IxriZo.Edicion.Personalizadas
             // Each item is moved below the previous one, and the returned item becomes the next
             // anchor. AgregarCasilla returns the old anchor on failure, so one missing checkbox
             // does not break the order of the rest.
-            var anterior = layoutControlItemCreditoClientes;
+            DevExpress.XtraLayout.BaseLayoutItem anterior = layoutControlItemCreditoClientes;
             anterior = AgregarCasilla(chkCreditoProveedores, "chkCreditoProveedores", "Crédito a proveedores", "Marcada, comprar con esta forma deja la compra A CRÉDITO: es el crédito que el proveedor NOS OTORGA, así que se le debe MÁS y la compra aparece en su estado de cuenta y en Cuentas por pagar. No se confunda con «Es el crédito que el proveedor ya nos debe», que es lo contrario.", anterior, "no se podrá marcar la forma de pago como crédito de proveedores");
             anterior = AgregarCasilla(chkEsCreditoDevolucionProveedor, "chkEsCreditoDevolucionProveedor", "Es el crédito que el proveedor ya nos debe (devoluciones)",
                 "Marcada, con esta forma se GASTA el crédito que dejó una devolución de mercancía al proveedor: baja lo que se le debe contra lo que él ya nos debía, y NO sale un peso del cajón. Por eso no puede ser efectivo, ni ser al mismo tiempo «Crédito a proveedores», que es lo contrario: aquélla es el crédito que él NOS OTORGA.\n\nEl crédito de una devolución se aplica al pagarle al proveedor, no se captura como forma de pago en la compra: ahí se rechaza y se dice por qué.", anterior, "no se podrá declarar con qué forma se gasta el crédito de una devolución al proveedor");
