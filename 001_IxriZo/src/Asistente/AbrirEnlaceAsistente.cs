@@ -14,7 +14,7 @@ internal static class AbrirEnlaceAsistente
         // Only unknown destinations return false.
         switch (e.Destino)
         {
-            case DestinoEnlace.EstadoCuenta:
+            case DestinoEnlace.EstadoCuentaCliente:
                 // The statement belongs to a customer, so it uses IdCliente when it is positive
                 // and otherwise treats Id as the customer id.
                 GridDobleClic.AbrirEstadoCuentaCliente(owner, e.IdCliente > 0 ? e.IdCliente : e.Id);
@@ -22,19 +22,19 @@ internal static class AbrirEnlaceAsistente
             case DestinoEnlace.FichaCliente:
                 GridDobleClic.AbrirFichaCliente(owner, e.Id);
                 return true;
-            case DestinoEnlace.NotaVenta:
+            case DestinoEnlace.Venta:
                 GridDobleClic.AbrirVenta(owner, e.Id);
                 return true;
             case DestinoEnlace.Factura:
                 GridDobleClic.AbrirFactura(owner, e.Id);
                 return true;
-            case DestinoEnlace.FacturaParaTimbrar:
+            case DestinoEnlace.RetimbrarFactura:
                 GridDobleClic.AbrirFacturaParaTimbrar(owner, e.Id);
                 return true;
-            case DestinoEnlace.Cfdi:
+            case DestinoEnlace.Complemento:
                 GridDobleClic.AbrirComplemento(owner, e.Id);
                 return true;
-            case DestinoEnlace.NuevoPago:
+            case DestinoEnlace.TimbrarComplemento:
                 // A new payment opens with a zero amount and a trailing 0, so the user fills them
                 // in.
                 ComplementoPagoUi.Abrir(owner, e.IdCliente, e.Id, 0m, 0);

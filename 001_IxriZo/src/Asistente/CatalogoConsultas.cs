@@ -588,7 +588,7 @@ namespace IxriZo.Asistente
             // Los enlaces se ofrecen TODOS: el usuario no tiene por qué saberse el orden en que salieron.
             foreach (var c in muestra)
                 r.Enlaces.Add(new Core.Asistente.EnlaceSugerido(
-                    Core.Asistente.DestinoEnlace.SaldoCliente,
+                    Core.Asistente.DestinoEnlace.ConsultarSaldoCliente,
                     "Cuánto me debe " + c.Nombre + (c.Clave.Length > 0 ? " (" + c.Clave + ")" : ""),
                     c.IdCliente, c.IdCliente, 0m,
                     c.Nombre + (c.Clave.Length > 0 ? " (clave " + c.Clave + ")" : "")));
@@ -2274,7 +2274,7 @@ ORDER BY Importe ASC, Unidades ASC";
                   .Append(TextoAsistente.Dinero(h.Total)).Append(" (")
                   .Append(EstadoFactura(h)).Append(')');
                 r.Enlaces.Add(new Core.Asistente.EnlaceSugerido(
-                    Core.Asistente.DestinoEnlace.DiagnosticoFactura,
+                    Core.Asistente.DestinoEnlace.ConsultarFactura,
                     "Qué pasó con la factura " + h.Documento, h.IdFactura, 0, 0m, ancla));
             }
             if (halladas.Count > muestra.Count)

@@ -304,8 +304,8 @@ public sealed partial class FrmAsistente : XtraForm
         // en el chat, como un turno más de la conversación.
         var consulta = enlace.Destino switch
         {
-            DestinoEnlace.CuentaCobrarCliente => ("SaldoCliente",   "idCliente"),
-            DestinoEnlace.VentasCliente       => ("ExplicarFactura", "idFactura"),
+            DestinoEnlace.ConsultarSaldoCliente => ("SaldoCliente",   "idCliente"),
+            DestinoEnlace.ConsultarFactura => ("ExplicarFactura", "idFactura"),
             _ => ((string, string)?)null
         };
         // Balance and invoice links become a direct query in the chat and need a free turn; other
