@@ -95,6 +95,11 @@ public class CatalogoEditorFrm : XtraForm
     {
     }
 
+    /// <summary>Tras guardar con éxito el registro <paramref name="id"/>.</summary>
+    protected virtual void Guardado(int id)
+    {
+    }
+
     /// <summary>
     /// Lee el esquema de la primera tabla candidata, crea el servicio, construye los campos, monta la
     /// barra y navega al registro inicial (o al alta).
@@ -359,6 +364,7 @@ public class CatalogoEditorFrm : XtraForm
         _sucio = false;
         Ir(nuevo.Value);
         _barra?.Refrescar();
+        Guardado(nuevo.Value);
         return true;
     }
 
