@@ -22,9 +22,6 @@ namespace DevExpress.Data
         public object Item { get; set; }
         public object FieldValue { get; set; }
         public object TotalValue { get; set; }
-        public bool TotalValueReady { get; set; }
-        public bool IsTotalSummary { get; set; } = true;
-        public bool IsGroupSummary => !IsTotalSummary;
         public int GroupRowHandle { get; set; }
         public object Row { get; set; }
     }

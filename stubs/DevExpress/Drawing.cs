@@ -19,7 +19,6 @@ namespace DevExpress.Drawing
         public DXGraphicsUnit Unit { get; }
         public bool Bold => (Style & DXFontStyle.Bold) != 0;
         public bool Italic => (Style & DXFontStyle.Italic) != 0;
-        public bool Underline => (Style & DXFontStyle.Underline) != 0;
 
         public static implicit operator DXFont(Font f) => f == null ? null : new DXFont(f.Name, f.Size, (DXFontStyle)(int)f.Style, (DXGraphicsUnit)(int)f.Unit);
         public static implicit operator Font(DXFont f) => f == null ? null : new Font(f.Name, f.Size, (FontStyle)(int)f.Style, (GraphicsUnit)(int)f.Unit);

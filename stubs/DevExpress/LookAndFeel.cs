@@ -3,7 +3,7 @@ using System.ComponentModel;
 
 namespace DevExpress.LookAndFeel
 {
-    public enum LookAndFeelStyle { Flat = 0, UltraFlat = 1, Style3D = 2, Office2003 = 3, Skin = 4 }
+    public enum LookAndFeelStyle { Flat = 0, Skin = 4 }
 
     /// <summary>Estilo visual (piel); se guarda y no se dibuja.</summary>
     public partial class UserLookAndFeel
@@ -13,12 +13,9 @@ namespace DevExpress.LookAndFeel
         public string SkinName { get; set; } = "";
         public LookAndFeelStyle Style { get; set; } = LookAndFeelStyle.Skin;
         public bool UseDefaultLookAndFeel { get; set; } = true;
-        public bool UseWindowsXPTheme { get; set; }
-        public string ActiveSkinName => SkinName;
 
-        public event EventHandler StyleChanged;
 
-        public void SetSkinStyle(string skin) { SkinName = skin; StyleChanged?.Invoke(this, EventArgs.Empty); }
+        public void SetSkinStyle(string skin) => SkinName = skin;
     }
 
     /// <summary>Componente con el estilo por omisión de la aplicación.</summary>

@@ -13,6 +13,5 @@ namespace DevExpress.Utils.Drawing
         public void DrawString(string texto, Font letra, Brush brocha, Rectangle area) => Graphics.DrawString(texto, letra, brocha, area);
         public void FillRectangle(Brush brocha, Rectangle area) => Graphics.FillRectangle(brocha, area);
         public void FillRectangle(Color color, Rectangle area) { using var b = new SolidBrush(color); Graphics.FillRectangle(b, area); }
-        public Brush GetSolidBrush(Color color) => new SolidBrush(color);
     }
 }

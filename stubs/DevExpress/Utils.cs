@@ -8,7 +8,7 @@ namespace DevExpress.Utils
     public enum HorzAlignment { Default = 0, Near = 1, Center = 2, Far = 3 }
     public enum VertAlignment { Default = 0, Top = 1, Center = 2, Bottom = 3 }
     public enum WordWrap { Default = 0, Wrap = 1, NoWrap = 2 }
-    public enum Trimming { Default = 0, None = 1, Character = 2, Word = 3, EllipsisCharacter = 4, EllipsisWord = 5, EllipsisPath = 6 }
+    public enum Trimming { Default = 0, None = 1, Word = 3, EllipsisCharacter = 4, EllipsisWord = 5 }
     public enum FormatType { None = 0, Numeric = 1, DateTime = 2, Custom = 3 }
 
     /// <summary>Formato de despliegue: tipo y cadena de formato.</summary>
@@ -36,7 +36,6 @@ namespace DevExpress.Utils
         public bool UseBackColor { get; set; }
         public bool UseTextOptions { get; set; }
         public bool UseBorderColor { get; set; }
-        public bool UseImage { get; set; }
     }
 
     /// <summary>Alineación, ajuste y recorte del texto.</summary>
@@ -95,7 +94,6 @@ namespace DevExpress.Utils
         public TextOptions TextOptions { get; } = new TextOptions();
         public Color ForeColor { get => _fore; set { _fore = value; Options.UseForeColor = true; if (_dueno != null) _dueno.ForeColor = value; } }
         public Color BackColor { get => _back; set { _back = value; Options.UseBackColor = true; if (_dueno != null) _dueno.BackColor = value; } }
-        public Color BackColor2 { get; set; }
         public Color BorderColor { get => _border; set { _border = value; Options.UseBorderColor = true; } }
         public Font Font
         {
@@ -106,7 +104,6 @@ namespace DevExpress.Utils
         /// <summary>Puntos que se suman al tamaño de la letra.</summary>
         public int FontSizeDelta { get => _delta; set { var f = Font; Font = new Font(f.FontFamily, Math.Max(1f, f.Size - _delta + value), f.Style); _delta = value; } }
         public Image Image { get; set; }
-        public System.Drawing.Drawing2D.LinearGradientMode GradientMode { get; set; }
 
         public Font GetFont() => Font;
 
@@ -158,10 +155,7 @@ namespace DevExpress.Utils
         public ToolTipController() { }
         public ToolTipController(IContainer contenedor) { contenedor?.Add(this); }
 
-        public int InitialDelay { get => _tip.InitialDelay; set => _tip.InitialDelay = value; }
-        public int AutoPopDelay { get => _tip.AutoPopDelay; set => _tip.AutoPopDelay = value; }
 
-        public void SetToolTip(Control control, string texto) => _tip.SetToolTip(control, texto);
 
         public event ToolTipControllerGetActiveObjectInfoEventHandler GetActiveObjectInfo;
 
@@ -172,17 +166,8 @@ namespace DevExpress.Utils
             var f = Form.ActiveForm;
             if (f == null) return;
             _tip.ToolTipTitle = titulo ?? "";
-            _tip.Show(texto, f, f.PointToClient(puntoPantalla), _tip.AutoPopDelay);
+            _tip.Show(texto, f, f.PointToClient(puntoPantalla), 5000);
         }
-
-        /// <summary>Pregunta qué ayuda mostrar sobre un control en la posición del ratón.</summary>
-        public ToolTipControlInfo ObtenerInfo(Control control, Point posicion)
-        {
-            var e = new ToolTipControllerGetActiveObjectInfoEventArgs(control, posicion);
-            GetActiveObjectInfo?.Invoke(this, e);
-            return e.Info;
-        }
-        public void SetSuperTip(Control control, SuperToolTip tip) => _tip.SetToolTip(control, tip?.ToString());
         public void HideHint() => _tip.Hide(Form.ActiveForm ?? new Form());
     }
 
@@ -193,9 +178,6 @@ namespace DevExpress.Utils
 
         public bool Handled { get; set; }
 
-        /// <summary>Devuelve los mismos argumentos si ya son DXMouseEventArgs, o una copia.</summary>
-        public static DXMouseEventArgs GetMouseArgs(MouseEventArgs e) =>
-            e as DXMouseEventArgs ?? new DXMouseEventArgs(e.Button, e.Clicks, e.X, e.Y, e.Delta);
     }
 
     /// <summary>Lista de imágenes de un tamaño.</summary>
@@ -205,10 +187,7 @@ namespace DevExpress.Utils
         public ImageCollection(IContainer contenedor) { contenedor?.Add(this); }
 
         public List<Image> Images { get; } = new List<Image>();
-        public Size ImageSize { get; set; } = new Size(16, 16);
-        public object ImageStream { get; set; }
 
-        public void AddImage(Image imagen) => Images.Add(imagen);
         public void BeginInit() { }
         public void EndInit() { }
     }
@@ -267,7 +246,6 @@ namespace DevExpress.Utils
         public Image Image { get => _imagen; set { _imagen = value; _aplicar?.Invoke(value); } }
         public DevExpress.Utils.Svg.SvgImage SvgImage { get; set; }
         public Size SvgImageSize { get; set; }
-        public int ImageIndex { get; set; } = -1;
         public object Images { get; set; }
         public DevExpress.XtraEditors.ImageAlignToText ImageToTextAlignment { get; set; }
         public int ImageToTextIndent { get; set; }

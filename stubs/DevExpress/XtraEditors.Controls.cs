@@ -4,7 +4,7 @@ using DevExpress.Utils;
 
 namespace DevExpress.XtraEditors.Controls
 {
-    public enum BorderStyles { Default = 0, NoBorder = 1, Simple = 2, Flat = 3, HotFlat = 4, UltraFlat = 5, Style3D = 6, Office2003 = 7 }
+    public enum BorderStyles { Default = 0, NoBorder = 1, Simple = 2, Flat = 3, HotFlat = 4 }
     public enum TextEditStyles { Standard = 0, DisableTextEditor = 1, HideTextEditor = 2 }
     public enum ButtonPredefines
     {
@@ -73,28 +73,12 @@ namespace DevExpress.XtraEditors.Controls
     }
     public delegate void ChangingEventHandler(object sender, ChangingEventArgs e);
 
-    /// <summary>Conversión del valor capturado o mostrado.</summary>
-    public partial class ConvertEditValueEventArgs : EventArgs
-    {
-        public ConvertEditValueEventArgs(object value) { Value = value; }
-        public object Value { get; set; }
-        public bool Handled { get; set; }
-    }
-    public delegate void ConvertEditValueEventHandler(object sender, ConvertEditValueEventArgs e);
 
-    /// <summary>Texto que se muestra para un valor.</summary>
-    public partial class CustomDisplayTextEventArgs : EventArgs
-    {
-        public CustomDisplayTextEventArgs(object value, string displayText) { Value = value; DisplayText = displayText; }
-        public object Value { get; }
-        public string DisplayText { get; set; }
-    }
-    public delegate void CustomDisplayTextEventHandler(object sender, CustomDisplayTextEventArgs e);
 
     public enum SearchMode { Default = 0, OnlyInPopup = 1, AutoComplete = 2, AutoFilter = 3, AutoSearch = 4 }
     public enum ShowDropDown { Never = 0, SingleClick = 1, DoubleClick = 2 }
     public enum BestFitMode { None = 0, BestFit = 1, BestFitResizePopup = 2 }
-    public enum PictureSizeMode { Clip = 0, Stretch = 1, Zoom = 2, Squeeze = 3, StretchHorizontal = 4, StretchVertical = 5 }
+    public enum PictureSizeMode { Clip = 0, Stretch = 1, Zoom = 2, Squeeze = 3 }
 
     /// <summary>Lista con aviso de cambio y actualización por lotes.</summary>
     public partial class ItemCollectionBase<T> : Collection<T>
@@ -141,7 +125,6 @@ namespace DevExpress.XtraEditors.Controls
     public partial class LookUpColumnInfoCollection : ItemCollectionBase<LookUpColumnInfo>
     {
         public LookUpColumnInfo this[string fieldName] => this.FirstOrDefault(c => c.FieldName == fieldName);
-        public int VisibleCount => this.Count(c => c.Visible);
     }
 
     /// <summary>Opción de un RadioGroup: valor y texto.</summary>
@@ -159,7 +142,6 @@ namespace DevExpress.XtraEditors.Controls
     }
     public partial class RadioGroupItemCollection : ItemCollectionBase<RadioGroupItem>
     {
-        public int GetItemIndexByValue(object value) { for (int i = 0; i < Count; i++) if (Equals(this[i].Value, value)) return i; return -1; }
     }
 
     /// <summary>Elemento con casilla de una lista o combo de casillas.</summary>
@@ -219,15 +201,6 @@ namespace DevExpress.XtraEditors.Controls
     }
     public delegate void ItemCheckEventHandler(object sender, ItemCheckEventArgs e);
 
-    /// <summary>Casilla por marcar; se puede cambiar el estado nuevo.</summary>
-    public partial class ItemCheckingEventArgs : System.ComponentModel.CancelEventArgs
-    {
-        public ItemCheckingEventArgs(int index, CheckState newValue, CheckState oldValue) { Index = index; NewValue = newValue; OldValue = oldValue; }
-        public int Index { get; }
-        public CheckState NewValue { get; set; }
-        public CheckState OldValue { get; }
-    }
-    public delegate void ItemCheckingEventHandler(object sender, ItemCheckingEventArgs e);
 
     /// <summary>Validación del valor de un editor en una rejilla.</summary>
     public partial class BaseContainerValidateEditorEventArgs : EventArgs
@@ -239,25 +212,9 @@ namespace DevExpress.XtraEditors.Controls
     }
     public delegate void BaseContainerValidateEditorEventHandler(object sender, BaseContainerValidateEditorEventArgs e);
 
-    /// <summary>Valor escrito que no está en la lista.</summary>
-    public partial class ProcessNewValueEventArgs : EventArgs
-    {
-        public ProcessNewValueEventArgs(object displayValue) { DisplayValue = displayValue; }
-        public object DisplayValue { get; set; }
-        public bool Handled { get; set; }
-    }
-    public delegate void ProcessNewValueEventHandler(object sender, ProcessNewValueEventArgs e);
 
-    /// <summary>Cierre de una lista desplegable.</summary>
-    public partial class CloseUpEventArgs : EventArgs
-    {
-        public CloseUpEventArgs(bool acceptValue) { AcceptValue = acceptValue; }
-        public object Value { get; set; }
-        public bool AcceptValue { get; set; }
-    }
-    public delegate void CloseUpEventHandler(object sender, CloseUpEventArgs e);
 
-    public enum ExceptionMode { DisplayError = 0, ThrowException = 1, NoAction = 2, Ignore = 3 }
+    public enum ExceptionMode { ThrowException = 1, Ignore = 3 }
 
     /// <summary>Valor inválido en un editor de rejilla: qué hacer con el error.</summary>
     public partial class InvalidValueExceptionEventArgs : EventArgs
@@ -266,15 +223,14 @@ namespace DevExpress.XtraEditors.Controls
         public string ErrorText { get; set; }
         public object Value { get; }
         public Exception Exception { get; set; }
-        public string WindowCaption { get; set; }
         public ExceptionMode ExceptionMode { get; set; }
     }
     public delegate void InvalidValueExceptionEventHandler(object sender, InvalidValueExceptionEventArgs e);
 
     public enum CameraMenuItemVisibility { Auto = 0, Always = 1, Never = 2 }
 
-    public enum CheckBoxStyle { Default = 0, Check = 1, Radio = 2, Custom = 3, SvgCheckBox1 = 4, SvgToggle1 = 5 }
-    public enum StyleIndeterminate { Unchecked = 0, Grayed = 1, Inactive = 2, InactiveChecked = 3 }
+    public enum CheckBoxStyle { Default = 0, Check = 1, Radio = 2 }
+    public enum StyleIndeterminate { Unchecked = 0, Inactive = 2 }
 
     /// <summary>Elemento de una lista: su valor.</summary>
     public partial class ListBoxItem

@@ -62,7 +62,6 @@ namespace DevExpress.XtraEditors
         public bool IsPopupOpen => Interno is ComboBox c && c.DroppedDown;
 
         public event EventHandler Popup;
-        public event CloseUpEventHandler CloseUp;
         public event EventHandler Closed;
         public event System.ComponentModel.CancelEventHandler QueryPopUp;
 
@@ -79,10 +78,8 @@ namespace DevExpress.XtraEditors
         protected void AlAbrir() { Popup?.Invoke(this, EventArgs.Empty); Properties.RaisePopup(this); }
         protected void AlCerrar()
         {
-            var e = new CloseUpEventArgs(true) { Value = EditValue };
-            CloseUp?.Invoke(this, e);
             Closed?.Invoke(this, EventArgs.Empty);
-            Properties.RaiseClosed(this, e);
+            Properties.RaiseClosed(this);
         }
 
         /// <summary>Engancha los avisos de apertura y cierre del ComboBox nativo.</summary>
@@ -200,11 +197,8 @@ namespace DevExpress.XtraEditors
         private ComboBox Combo => (ComboBox)Interno;
 
         /// <summary>Posición del renglón elegido en el origen de datos.</summary>
-        public int ItemIndex { get => Properties.IndiceDe(EditValue); set => EditValue = Properties.GetDataSourceValue(Properties.ValueMember, value); }
 
         public object GetSelectedDataRow() => Properties.GetDataSourceRowByKeyValue(EditValue);
-        public object GetColumnValue(string fieldName) { var f = GetSelectedDataRow(); return f == null ? null : RepositoryItemLookUpEditBase.ValorDe(f, fieldName); }
-        public object GetColumnValue(LookUpColumnInfo column) => GetColumnValue(column.FieldName);
 
         public override string TextoDe(object valor) => Properties.GetDisplayText(valor);
 
@@ -570,7 +564,6 @@ namespace DevExpress.XtraEditors
             };
         }
 
-        public void LoadImage() { using var d = new OpenFileDialog(); if (d.ShowDialog() == DialogResult.OK) EditValue = Image.FromFile(d.FileName); }
     }
 
     /// <summary>Combo de casillas: el valor es el texto de los valores marcados separados por SeparatorChar.</summary>
@@ -611,10 +604,7 @@ namespace DevExpress.XtraEditors
         private void TomarMarcados(IEnumerable<CheckedListBoxItem> marcados) =>
             ValorCapturado(string.Join(Properties.SeparatorChar + " ", marcados.Select(i => Convert.ToString(i.Value))));
 
-        public object GetCheckedItems() => EditValue;
         public void SetEditValue(object valor) => EditValue = valor;
-        public void CheckAll() => TomarMarcados(Elementos());
-        public void UnCheckAll() => TomarMarcados(new CheckedListBoxItem[0]);
 
         /// <summary>Muestra la lista de casillas debajo del editor.</summary>
         public override void ShowPopup()

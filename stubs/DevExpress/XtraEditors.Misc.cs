@@ -10,7 +10,7 @@ namespace DevExpress.XtraEditors
     public enum SplitPanelVisibility { Both = 0, Panel1 = 1, Panel2 = 2 }
     public enum SplitCollapsePanel { None = 0, Panel1 = 1, Panel2 = 2 }
     public enum LineLocation { Default = 0, Top = 1, Bottom = 2, Left = 3, Right = 4, Center = 5 }
-    public enum ImageAlignToText { None = 0, LeftTop = 1, LeftCenter = 2, LeftBottom = 3, RightTop = 4, RightCenter = 5, RightBottom = 6, TopLeft = 7, TopCenter = 8, TopRight = 9, BottomLeft = 10, BottomCenter = 11, BottomRight = 12 }
+    public enum ImageAlignToText { None = 0, LeftCenter = 2, TopCenter = 8 }
 
     /// <summary>Quien da estilo a varios controles (un LayoutControl, por ejemplo).</summary>
     public interface IStyleController { }
@@ -114,10 +114,7 @@ namespace DevExpress.XtraEditors
         public CheckedListBoxItem GetItem(int index) => Items[index];
         public object GetItemValue(int index) => Items[index].Value;
         public new CheckState GetItemCheckState(int index) => Items[index].CheckState;
-        public new void SetItemCheckState(int index, CheckState state) => base.SetItemCheckState(index, state);
         public new void SetItemChecked(int index, bool value) => base.SetItemChecked(index, value);
-        public void CheckAll() { for (int i = 0; i < Items.Count; i++) SetItemChecked(i, true); }
-        public void UnCheckAll() { for (int i = 0; i < Items.Count; i++) SetItemChecked(i, false); }
 
         /// <summary>Copia los elementos a la lista nativa.</summary>
         private void Llenar()
@@ -202,7 +199,6 @@ namespace DevExpress.XtraEditors
         protected override void PintarValor() { int v = EditValue == null ? 0 : Convert.ToInt32(EditValue); Barra.Value = Math.Max(Barra.Minimum, Math.Min(Barra.Maximum, v)); }
         public override void AplicarPropiedades() { Barra.Minimum = Properties.Minimum; Barra.Maximum = Properties.Maximum; }
         public void Increment(int paso) => Position += paso;
-        public void PerformStep() => Position += Properties.Step;
     }
 
     /// <summary>Barra de avance continua (marquesina).</summary>
@@ -218,16 +214,11 @@ namespace DevExpress.XtraEditors
     /// <summary>Línea separadora.</summary>
     public partial class SeparatorControl : Control
     {
-        public Color LineColor { get; set; } = SystemColors.ControlDark;
-        public Orientation LineOrientation { get; set; }
-        public int LineThickness { get; set; } = 1;
-
+        /// <summary>Dibuja una línea horizontal a media altura.</summary>
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            using var p = new Pen(LineColor, LineThickness);
-            if (LineOrientation == Orientation.Horizontal) e.Graphics.DrawLine(p, 0, Height / 2, Width, Height / 2);
-            else e.Graphics.DrawLine(p, Width / 2, 0, Width / 2, Height);
+            e.Graphics.DrawLine(SystemPens.ControlDark, 0, Height / 2, Width, Height / 2);
         }
     }
 

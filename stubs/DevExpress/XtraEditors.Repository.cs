@@ -25,9 +25,7 @@ namespace DevExpress.XtraEditors.Repository
         public FormatInfo EditFormat { get; } = new FormatInfo();
         public AppearanceObject Appearance { get; } = new AppearanceObject();
         public AppearanceObject AppearanceReadOnly { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceFocused { get; } = new AppearanceObject();
         public AppearanceObject AppearanceDisabled { get; } = new AppearanceObject();
-        public string EditorTypeName => GetType().Name.Replace("RepositoryItem", "");
 
         public event EventHandler EditValueChanged;
         public event ChangingEventHandler EditValueChanging;
@@ -94,16 +92,14 @@ namespace DevExpress.XtraEditors.Repository
         public ShowDropDown ShowDropDown { get; set; } = ShowDropDown.SingleClick;
         public int PopupWidth { get; set; }
         public Size PopupFormMinSize { get; set; }
-        public bool CloseOnOuterMouseClick { get; set; } = true;
         public Size PopupFormSize { get; set; }
 
         public event EventHandler Popup;
-        public event CloseUpEventHandler CloseUp;
         public event EventHandler Closed;
         public event System.ComponentModel.CancelEventHandler QueryPopUp;
 
         internal void RaisePopup(object editor) => Popup?.Invoke(editor, EventArgs.Empty);
-        internal void RaiseClosed(object editor, CloseUpEventArgs e) { CloseUp?.Invoke(editor, e); Closed?.Invoke(editor, EventArgs.Empty); }
+        internal void RaiseClosed(object editor) => Closed?.Invoke(editor, EventArgs.Empty);
     }
 
     /// <summary>Ajustes del combo de elementos.</summary>
@@ -115,17 +111,13 @@ namespace DevExpress.XtraEditors.Repository
         public int DropDownRows { get; set; } = 7;
         public bool ImmediatePopup { get; set; }
         public bool Sorted { get; set; }
-        public bool CycleOnDblClick { get; set; } = true;
         public bool AutoComplete { get; set; } = true;
-        public bool HighlightedItemStyle { get; set; }
 
         public event EventHandler SelectedIndexChanged;
-        public event EventHandler SelectedValueChanged;
 
         internal void RaiseSelectedIndexChanged(object editor)
         {
             SelectedIndexChanged?.Invoke(editor, EventArgs.Empty);
-            SelectedValueChanged?.Invoke(editor, EventArgs.Empty);
         }
     }
 
@@ -135,8 +127,6 @@ namespace DevExpress.XtraEditors.Repository
         public RepositoryItemImageComboBox() { Items.CollectionChanged += (s, e) => Cambio(); }
 
         public ImageComboBoxItemCollection Items { get; } = new ImageComboBoxItemCollection();
-        public object SmallImages { get; set; }
-        public object LargeImages { get; set; }
         public int DropDownRows { get; set; } = 7;
 
         public override string GetDisplayText(object editValue) =>
@@ -152,14 +142,11 @@ namespace DevExpress.XtraEditors.Repository
         public object DataSource { get => _origen; set { _origen = value; Cambio(); } }
         public string ValueMember { get => _valor; set { _valor = value ?? ""; Cambio(); } }
         public string DisplayMember { get => _texto; set { _texto = value ?? ""; Cambio(); } }
-        public string KeyMember { get; set; }
         public int DropDownRows { get; set; } = 7;
         public BestFitMode BestFitMode { get; set; }
         public bool ImmediatePopup { get; set; }
 
-        public event ProcessNewValueEventHandler ProcessNewValue;
 
-        internal bool RaiseProcessNewValue(object editor, ProcessNewValueEventArgs e) { ProcessNewValue?.Invoke(editor, e); return e.Handled; }
 
         /// <summary>Renglones del origen de datos (DataTable, DataView, listas).</summary>
         public IList Filas() => _origen == null ? new object[0] : (ListBindingHelper.GetList(_origen) as IList ?? new object[0]);
@@ -203,12 +190,6 @@ namespace DevExpress.XtraEditors.Repository
             for (int i = 0; i < filas.Count; i++) if (MismoValor(ValorDe(filas[i], fieldName), value)) return i;
             return -1;
         }
-        public object GetKeyValueByDisplayText(string displayText)
-        {
-            foreach (var f in Filas()) if (TextoDeFila(f) == displayText) return ValorDe(f, ValueMember);
-            return null;
-        }
-        public object GetKeyValueByDisplayValue(object displayValue) => GetKeyValueByDisplayText(Convert.ToString(displayValue));
         public object GetDisplayValueByKeyValue(object keyValue) { var f = GetDataSourceRowByKeyValue(keyValue); return f == null ? null : ValorDe(f, DisplayMember); }
 
         public override string GetDisplayText(object editValue)
@@ -231,8 +212,6 @@ namespace DevExpress.XtraEditors.Repository
         public bool ShowLines { get; set; } = true;
         public SearchMode SearchMode { get; set; }
         public int AutoSearchColumnIndex { get; set; }
-        public bool CaseSensitiveSearch { get; set; }
-        public HeaderClickMode HeaderClickMode { get; set; }
         public PopupWidthMode PopupWidthMode { get; set; }
         public PopupFilterMode PopupFilterMode { get; set; }
 
@@ -248,8 +227,7 @@ namespace DevExpress.XtraEditors.Repository
         }
     }
 
-    public enum HeaderClickMode { Default = 0, AutoSearch = 1, Sorting = 2 }
-    public enum PopupWidthMode { Default = 0, ContentWidth = 1, UseEditorWidth = 2 }
+    public enum PopupWidthMode { Default = 0, UseEditorWidth = 2 }
 
     /// <summary>Ajustes del GridLookUpEdit: busca en una rejilla (View).</summary>
     public partial class RepositoryItemGridLookUpEdit : RepositoryItemLookUpEditBase
@@ -266,7 +244,6 @@ namespace DevExpress.XtraEditors.Repository
     /// <summary>Ajustes del SearchLookUpEdit.</summary>
     public partial class RepositoryItemSearchLookUpEdit : RepositoryItemGridLookUpEdit
     {
-        public bool ShowClearButton { get; set; } = true;
         public bool ShowAddNewButton { get; set; }
         public bool ShowFindButton { get; set; } = true;
         public bool SelectFirstRowOnEnterKey { get; set; }
@@ -285,12 +262,8 @@ namespace DevExpress.XtraEditors.Repository
         public decimal MaxValue { get => _max; set { _max = value; Cambio(); } }
         public decimal Increment { get => _paso; set { _paso = value; Cambio(); } }
         public bool IsFloatValue { get => _decimales; set { _decimales = value; Cambio(); } }
-        public bool AllowMouseWheel { get; set; } = true;
-        public SpinStyles SpinStyle { get; set; }
-        public bool UseCtrlIncrement { get; set; }
     }
 
-    public enum SpinStyles { Vertical = 0, Horizontal = 1 }
 
     /// <summary>Ajustes de la calculadora.</summary>
     public partial class RepositoryItemCalcEdit : RepositoryItemPopupBase
@@ -302,10 +275,8 @@ namespace DevExpress.XtraEditors.Repository
     /// <summary>Ajustes del editor de hora.</summary>
     public partial class RepositoryItemTimeEdit : RepositoryItemButtonEdit
     {
-        public TimeEditStyle TimeEditStyle { get; set; }
     }
 
-    public enum TimeEditStyle { SpinButtons = 0, TouchUI = 1 }
 
     /// <summary>Ajustes del editor de fecha.</summary>
     public partial class RepositoryItemDateEdit : RepositoryItemPopupBase
@@ -315,10 +286,6 @@ namespace DevExpress.XtraEditors.Repository
         public DateTime MaxValue { get; set; }
         public DefaultBoolean CalendarTimeEditing { get; set; }
         public DefaultBoolean VistaDisplayMode { get; set; }
-        public DefaultBoolean VistaEditTime { get; set; }
-        public bool ShowClear { get; set; } = true;
-        public bool ShowToday { get; set; } = true;
-        public DateTime NullDate { get; set; }
         public CalendarView CalendarView { get; set; }
     }
 
@@ -330,9 +297,7 @@ namespace DevExpress.XtraEditors.Repository
 
         public ScrollBars ScrollBars { get => _barras; set { _barras = value; Cambio(); } }
         public bool WordWrap { get => _partir; set { _partir = value; Cambio(); } }
-        public bool AcceptsReturn { get; set; } = true;
         public bool AcceptsTab { get; set; }
-        public int LinesCount { get; set; }
     }
 
     /// <summary>Ajustes de la casilla.</summary>
@@ -347,7 +312,6 @@ namespace DevExpress.XtraEditors.Repository
         public bool AllowGrayed { get; set; }
         public HorzAlignment GlyphAlignment { get; set; }
         public int RadioGroupIndex { get; set; } = -1;
-        public bool FullFocusRect { get; set; }
         public bool AutoWidth { get; set; }
         public CheckBoxOptions CheckBoxOptions { get; } = new CheckBoxOptions();
         public StyleIndeterminate NullStyle { get; set; }
@@ -367,17 +331,14 @@ namespace DevExpress.XtraEditors.Repository
 
         public RadioGroupItemCollection Items { get; } = new RadioGroupItemCollection();
         public int Columns { get => _columnas; set { _columnas = value; Cambio(); } }
-        public bool EnableFocusRect { get; set; }
         public RadioItemHorzAlignment ItemHorzAlignment { get; set; }
         public HorzAlignment GlyphAlignment { get; set; }
-        public RadioGroupItemsLayout ItemsLayout { get; set; }
 
         public event EventHandler SelectedIndexChanged;
 
         internal void RaiseSelectedIndexChanged(object editor) => SelectedIndexChanged?.Invoke(editor, EventArgs.Empty);
     }
 
-    public enum RadioGroupItemsLayout { Default = 0, Column = 1, Flow = 2 }
 
     /// <summary>Ajustes del editor de imagen.</summary>
     public partial class RepositoryItemPictureEdit : RepositoryItem
@@ -387,13 +348,9 @@ namespace DevExpress.XtraEditors.Repository
         public PictureSizeMode SizeMode { get => _modo; set { _modo = value; Cambio(); } }
         public bool ShowMenu { get; set; } = true;
         public CameraMenuItemVisibility ShowCameraMenuItem { get; set; }
-        public bool ShowZoomSubMenu { get; set; }
-        public ContentAlignment PictureAlignment { get; set; } = ContentAlignment.MiddleCenter;
-        public PictureStoreMode PictureStoreMode { get; set; }
         public int ZoomPercent { get; set; } = 100;
     }
 
-    public enum PictureStoreMode { Default = 0, Image = 1, ByteArray = 2 }
 
     /// <summary>Ajustes del combo de casillas.</summary>
     public partial class RepositoryItemCheckedComboBoxEdit : RepositoryItemPopupBase
@@ -410,7 +367,6 @@ namespace DevExpress.XtraEditors.Repository
         public bool ShowButtons { get; set; } = true;
         public int DropDownRows { get; set; } = 7;
         public bool IncrementalSearch { get; set; }
-        public bool AllowMultiSelect { get; set; }
         public EditValueTypeCollection EditValueType { get; set; }
     }
 
@@ -419,7 +375,6 @@ namespace DevExpress.XtraEditors.Repository
     /// <summary>Ajustes del selector de color.</summary>
     public partial class RepositoryItemColorEdit : RepositoryItemPopupBase
     {
-        public bool ShowColorDialog { get; set; } = true;
         public bool StoreColorAsInteger { get; set; }
         public bool ShowWebColors { get; set; } = true;
         public bool ShowSystemColors { get; set; } = true;
@@ -430,7 +385,7 @@ namespace DevExpress.XtraEditors.Repository
     /// <summary>Ajustes del selector de color con paleta.</summary>
     public partial class RepositoryItemColorPickEdit : RepositoryItemColorEdit { }
 
-    public enum CalendarView { Default = 0, Classic = 1, Vista = 2, TouchUI = 3, Fluent = 4 }
+    public enum CalendarView { Default = 0, Vista = 2 }
 
     /// <summary>Botón de buscar de un SearchControl.</summary>
     public partial class SearchButton : EditorButton { public SearchButton() : base(ButtonPredefines.Search) { } }

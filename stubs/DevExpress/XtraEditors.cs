@@ -63,12 +63,8 @@ namespace DevExpress.XtraEditors
         protected virtual Control CrearInterno() => null;
 
         public RepositoryItem Properties { get; }
-        public string EditorTypeName => GetType().Name;
-        public object OldEditValue { get; private set; }
         public bool IsModified { get; set; }
         public string ErrorText { get; set; }
-        public ErrorIconAlignment ErrorIconAlignment { get; set; }
-        public Image ErrorImage { get; set; }
         public bool ReadOnly { get => Properties.ReadOnly; set => Properties.ReadOnly = value; }
         public new bool Focused => ContainsFocus;
         public override string Text { get => Interno != null ? Interno.Text : base.Text; set => EditValue = value; }
@@ -76,8 +72,6 @@ namespace DevExpress.XtraEditors
         public event ChangingEventHandler EditValueChanging;
         public event EventHandler EditValueChanged;
         public event EventHandler Modified;
-        public event ConvertEditValueEventHandler ParseEditValue;
-        public event CustomDisplayTextEventHandler CustomDisplayText;
 
         /// <summary>Valor del editor; al cambiar avisa antes (cancelable) y después.</summary>
         public virtual object EditValue
@@ -89,7 +83,6 @@ namespace DevExpress.XtraEditors
                 var a = new ChangingEventArgs(_valor, value);
                 EditValueChanging?.Invoke(this, a);
                 if (a.Cancel) { MostrarValor(); return; }
-                OldEditValue = _valor;
                 _valor = a.NewValue;
                 MostrarValor();
                 OnEditValueChanged();
@@ -106,23 +99,14 @@ namespace DevExpress.XtraEditors
         protected void ValorCapturado(object valor)
         {
             if (_pintando) return;
-            var e = new ConvertEditValueEventArgs(valor);
-            ParseEditValue?.Invoke(this, e);
             IsModified = true;
             Modified?.Invoke(this, EventArgs.Empty);
             _capturando = true;
-            try { EditValue = e.Value; } finally { _capturando = false; }
+            try { EditValue = valor; } finally { _capturando = false; }
         }
 
-        /// <summary>Texto para mostrar el valor, con el formato y el evento CustomDisplayText.</summary>
-        public virtual string TextoDe(object valor)
-        {
-            var texto = (valor == null || valor is DBNull) ? "" : Properties.DisplayFormat.GetDisplayText(valor);
-            if (CustomDisplayText == null) return texto;
-            var e = new CustomDisplayTextEventArgs(valor, texto);
-            CustomDisplayText(this, e);
-            return e.DisplayText;
-        }
+        /// <summary>Texto para mostrar el valor, con el formato.</summary>
+        public virtual string TextoDe(object valor) => (valor == null || valor is DBNull) ? "" : Properties.DisplayFormat.GetDisplayText(valor);
 
         private void MostrarValor()
         {
@@ -196,7 +180,6 @@ namespace DevExpress.XtraEditors
             else if (Interno is ComboBox c) c.Select(inicio, largo);
             else if (Interno is UpDownBase u) u.Select(inicio, largo);
         }
-        public void DeselectAll() => SelectionLength = 0;
         public void ScrollToCaret() => MaskBox?.ScrollToCaret();
 
         public override void AplicarPropiedades()
@@ -312,7 +295,7 @@ namespace DevExpress.XtraEditors
         public ToolTipController ToolTipController { get; set; }
     }
 
-    public enum FindMode { Default = 0, Always = 1, FindClick = 2 }
+    public enum FindMode { Default = 0, Always = 1 }
 
     public enum FormatConditionValueType { Automatic = 0, Number = 1, Percent = 2 }
     public enum RadioItemHorzAlignment { Near = 0, Center = 1, Far = 2 }
