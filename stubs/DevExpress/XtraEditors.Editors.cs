@@ -349,7 +349,11 @@ namespace DevExpress.XtraEditors
         public DateEdit()
         {
             var d = Fecha;
-            d.ValueChanged += (s, e) => ValorCapturado(d.Value);
+            d.ValueChanged += (s, e) =>
+            {
+                ValorCapturado(d.Format == DateTimePickerFormat.Custom && d.CustomFormat.IndexOfAny(new[] { 'H', 'h' }) >= 0 ? d.Value : d.Value.Date);
+                if (EditValue != null && !(EditValue is DBNull)) AplicarFormato();
+            };
             d.DropDown += (s, e) => AlAbrir();
             d.CloseUp += (s, e) => AlCerrar();
             PintarValor();
