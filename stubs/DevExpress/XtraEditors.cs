@@ -42,7 +42,15 @@ namespace DevExpress.XtraEditors
             if (Interno != null)
             {
                 Interno.Dock = DockStyle.Fill;
-                Interno.KeyDown += (s, e) => OnKeyDown(e);
+                Interno.KeyDown += (s, e) =>
+                {
+                    OnKeyDown(e);
+                    if (!e.Handled && EnterMoveNextControl && e.KeyCode == Keys.Enter && Parent != null)
+                    {
+                        Parent.SelectNextControl(this, true, true, false, true);
+                        e.Handled = e.SuppressKeyPress = true;
+                    }
+                };
                 Interno.KeyUp += (s, e) => OnKeyUp(e);
                 Interno.KeyPress += (s, e) => OnKeyPress(e);
                 Interno.Click += (s, e) => OnClick(e);
@@ -131,6 +139,9 @@ namespace DevExpress.XtraEditors
         public virtual void AplicarPropiedades() { if (Interno != null) Interno.Enabled = Enabled; }
 
         public new bool Focus() => Interno != null ? Interno.Focus() : base.Focus();
+
+        /// <summary>El foco pasa al control nativo, donde se escribe.</summary>
+        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Interno?.Focus(); }
         public virtual void SelectAll() { }
         public void Reset() => EditValue = null;
         public bool DoValidate() { var e = new CancelEventArgs(); OnValidating(e); if (!e.Cancel) OnValidated(EventArgs.Empty); return !e.Cancel; }
