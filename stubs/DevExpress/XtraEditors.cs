@@ -255,7 +255,13 @@ namespace DevExpress.XtraEditors
         public AppearanceObject AppearanceCaption { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public BorderStyles BorderStyle { get; set; }
-        public bool ShowCaption { get; set; } = true;
+
+        private string _titulo = "";
+        private bool _conTitulo = true;
+
+        /// <summary>Título del marco; no se dibuja si ShowCaption es false.</summary>
+        public override string Text { get => _titulo; set { _titulo = value ?? ""; base.Text = _conTitulo ? _titulo : ""; } }
+        public bool ShowCaption { get => _conTitulo; set { _conTitulo = value; Text = _titulo; } }
         public void BeginInit() { }
         public void EndInit() { }
     }
