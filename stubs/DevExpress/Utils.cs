@@ -129,28 +129,13 @@ namespace DevExpress.Utils
         }
     }
 
-    /// <summary>Una línea de texto de la ayuda emergente.</summary>
-    public partial class ToolTipItem
-    {
-        public string Text { get; set; }
-    }
-
-    /// <summary>Título de la ayuda emergente.</summary>
-    public partial class ToolTipTitleItem : ToolTipItem { }
-
-    /// <summary>Ayuda emergente con título y líneas.</summary>
-    public partial class SuperToolTip
-    {
-        public List<ToolTipItem> Items { get; } = new List<ToolTipItem>();
-
-        /// <summary>Texto de todas las líneas, una por renglón.</summary>
-        public override string ToString() => string.Join(Environment.NewLine, Items.Select(i => i.Text));
-    }
-
     /// <summary>Muestra ayudas emergentes sobre un ToolTip de Windows Forms.</summary>
     public partial class ToolTipController : Component
     {
         private readonly ToolTip _tip = new ToolTip();
+
+        /// <summary>El que muestra la propiedad ToolTip de los controles.</summary>
+        public static ToolTipController DefaultController { get; } = new ToolTipController();
 
         public ToolTipController() { }
         public ToolTipController(IContainer contenedor) { contenedor?.Add(this); }
@@ -158,6 +143,13 @@ namespace DevExpress.Utils
 
 
         public event ToolTipControllerGetActiveObjectInfoEventHandler GetActiveObjectInfo;
+
+        /// <summary>Pone el texto de ayuda a un control y a los que contiene.</summary>
+        public void SetToolTip(Control control, string texto)
+        {
+            _tip.SetToolTip(control, texto);
+            foreach (Control c in control.Controls) SetToolTip(c, texto);
+        }
 
         /// <summary>Muestra el texto en un punto de la pantalla.</summary>
         public void ShowHint(string texto, Point puntoPantalla) => ShowHint(texto, null, puntoPantalla);

@@ -30,7 +30,6 @@ namespace DevExpress.XtraEditors.Controls
         public bool Enabled { get; set; } = true;
         public object Tag { get; set; }
         public string ToolTip { get; set; }
-        public SuperToolTip SuperTip { get; set; }
         public int Width { get; set; } = -1;
         public Image Image { get; set; }
         public bool IsLeft { get; set; }

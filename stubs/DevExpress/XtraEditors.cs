@@ -16,8 +16,9 @@ namespace DevExpress.XtraEditors
 
         public AppearanceObject Appearance { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-        public SuperToolTip SuperTip { get; set; }
-        public string ToolTip { get; set; }
+        private string _ayuda;
+        /// <summary>Texto de ayuda al pasar el ratón.</summary>
+        public string ToolTip { get => _ayuda; set { _ayuda = value; ToolTipController.DefaultController.SetToolTip(this, value); } }
         public ToolTipController ToolTipController { get; set; }
         public BorderStyles BorderStyle { get; set; }
         public IStyleController StyleController { get; set; }
@@ -290,8 +291,9 @@ namespace DevExpress.XtraEditors
         public int IndentBetweenImageAndText { get; set; }
         public IStyleController StyleController { get; set; }
         public ToolTipController ToolTipController { get; set; }
-        public SuperToolTip SuperTip { get; set; }
-        public string ToolTip { get; set; }
+        private string _ayuda;
+        /// <summary>Texto de ayuda al pasar el ratón.</summary>
+        public string ToolTip { get => _ayuda; set { _ayuda = value; ToolTipController.DefaultController.SetToolTip(this, value); } }
     }
 
     /// <summary>Botón.</summary>
@@ -307,8 +309,9 @@ namespace DevExpress.XtraEditors
         public bool AllowFocus { get; set; } = true;
         public bool AllowHtmlDraw { get; set; }
         public IStyleController StyleController { get; set; }
-        public SuperToolTip SuperTip { get; set; }
-        public string ToolTip { get; set; }
+        private string _ayuda;
+        /// <summary>Texto de ayuda al pasar el ratón.</summary>
+        public string ToolTip { get => _ayuda; set { _ayuda = value; ToolTipController.DefaultController.SetToolTip(this, value); } }
         public ToolTipController ToolTipController { get; set; }
     }
 
