@@ -137,7 +137,7 @@ public static partial class UsuariosPermisosService
         }
 
         Dictionary<string, bool> explicitosDespues =
-            new(actual.Explicitos, StringComparer.OrdinalIgnoreCase);
+            actual.Explicitos.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         // Deletions are applied before insertions, so a function that appears in both ends up with
         // the inserted value.
         foreach (string b in planFinal.Borrar) { explicitosDespues.Remove(b.Trim()); }
@@ -242,7 +242,7 @@ public static partial class UsuariosPermisosService
         // Tills are counted only if the screen offered them and they still exist for this user in
         // the database. A till removed in the meantime is ignored rather than inserted or deleted.
         HashSet<int> ofrecidas = cambios.CajasOfrecidas.Where(cajasVigentesYa.Contains).ToHashSet();
-        HashSet<int> cajasYa = actual.Cajas.Where(c => c.Marcada && ofrecidas.Contains(c.IdCaja)).Select(c => c.IdCaja).ToHashSet();
+        HashSet<int> cajasYa = actual.Cajas.Where(c => c.Asignada && ofrecidas.Contains(c.IdCaja)).Select(c => c.IdCaja).ToHashSet();
         HashSet<int> cajasElegidas = cambios.CajasElegidas.Where(ofrecidas.Contains).ToHashSet();
         // Both lists are sorted so writes happen in a stable order. Example: already marked {2,5},
         // chosen {5,7} gives insert [7] and delete [2].
