@@ -73,6 +73,16 @@ internal static class CrmUi
         return false;
     }
 
+    /// <summary>
+    /// Como <see cref="Intentar"/>, pero cede primero el turno para que la ventana se pinte antes
+    /// de la carga; la acción corre en el hilo de la pantalla.
+    /// </summary>
+    public static async Task<bool> IntentarAsync(IWin32Window owner, string titulo, Action accion)
+    {
+        await Task.Yield();
+        return Intentar(owner, titulo, accion);
+    }
+
     /// <summary>Fondo y letra suaves de una etapa, según si está ganada o perdida.</summary>
     public static (Color Fondo, Color Letra) ColorEtapa(EtapaDef? e)
     {
@@ -91,7 +101,7 @@ internal static class CrmUi
     /// </summary>
     public static Color? ColorDe(SenalCrm senal) => senal switch
     {
-        SenalCrm.Bueno => ColorSemantico.Bueno,
+        SenalCrm.Informativa => ColorSemantico.Bueno,
         SenalCrm.Alerta => ColorSemantico.Alerta,
         SenalCrm.Malo => ColorSemantico.Malo,
         _ => null,
@@ -210,12 +220,12 @@ internal static class CrmUi
 
     /// <summary>Abre la ficha de un prospecto (nuevo si no hay id), con una
     /// etapa inicial opcional. Devuelve si hubo cambios.</summary>
-    public static bool AbrirProspecto(IWin32Window owner, int? idProspecto,
-        int? etapaInicial = null)
+    public static bool AbrirProspecto(IWin32Window owner, int? idProspecto = null,
+        int? etapa = null)
     {
         // The using disposes the form after the modal dialog closes; HuboCambios is still read
         // before disposal happens at the end of the method.
-        using var f = new FrmCrmProspecto(idProspecto ?? 0) { EtapaInicial = etapaInicial };
+        using var f = new FrmCrmProspecto(idProspecto ?? 0) { EtapaInicial = etapa };
         f.ShowDialog(owner);
         return f.HuboCambios;
     }

@@ -11,7 +11,7 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Tile;
 using IxriZo.Consultas;
 using IxriZo.Core.Crm;
-using IxriZo.Helpers.Diseno;
+using static IxriZo.Helpers.Diseno;
 using static IxriZo.Core.Crm.EtapaCrm;
 using static IxriZo.Core.Crm.PresentacionCrm;
 using static IxriZo.Core.Crm.TableroCrm;
@@ -322,7 +322,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
                 return;
             using var dlg = new FrmCrmMoverEtapa();
             dlg.Preparar("Pasar «" + t.Nombre + "» a otra etapa", _etapas.Values,
-                         destino, motivos, pedirMotivos: true, pedirEtapa: false);
+                         destino, motivos, true, false);
             if (dlg.ShowDialog(this) != DialogResult.OK || dlg.IdEtapa is not int d) return;
             destino = d;
             idMotivo = dlg.IdMotivo;
@@ -337,7 +337,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
             return;
         // A won close still needs the prospect turned into a customer, which is done from its
         // form.
-        if (mov.Resultado == Resultado.CerrarGanada)
+        if (mov.Resultado == Resultado.FaltaCliente)
         {
             if (XtraMessageBox.Show(this, mov.Motivo + "\n\n¿Abre su ficha para convertirlo en cliente?",
                 "Ganar la venta", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
@@ -365,7 +365,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
             {
                 using var dlg = new FrmCrmMoverEtapa();
                 dlg.Preparar("Etapa de «" + t.Nombre + "»", _etapas.Values,
-                             t.IdEtapa, [], pedirMotivos: false, pedirEtapa: true);
+                             t.IdEtapa, [], false, true);
                 if (dlg.ShowDialog(this) == DialogResult.OK && dlg.IdEtapa is int d)
                     Mover(t, d, preguntar: false);
                 return;

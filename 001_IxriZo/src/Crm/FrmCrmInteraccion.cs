@@ -73,7 +73,7 @@ public sealed class FrmCrmInteraccion : XtraForm
     /// <summary>
     /// Indica el prospecto y, si la interacción atiende un seguimiento, cuál es.
     /// </summary>
-    public void Preparar(int idProspecto, string nombreProspecto, int? idSeguimientoQueAtiende)
+    public void Preparar(int idProspecto, string nombreProspecto, int? idSeguimientoQueAtiende = null)
     {
         // Call this before showing the form, because Load reads _idProspecto and _atiende to fill
         // the lists.

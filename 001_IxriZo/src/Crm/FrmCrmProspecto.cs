@@ -309,10 +309,10 @@ public sealed class FrmCrmProspecto : XtraForm
         CrmUi.Chip(lblChipActividad, actividadTexto, actividadSenal);
 
         if (d.NombreCliente is not null)
-            CrmUi.Chip(lblChipCliente, "Cliente: " + d.NombreCliente, SenalCrm.Ganada);
+            CrmUi.Chip(lblChipCliente, "Cliente: " + d.NombreCliente, SenalCrm.Informativa);
         else
-            CrmUi.Chip(lblChipCliente, "Todavía no es cliente", SenalCrm.Neutral);
-        CrmUi.Chip(lblChipAlta, "Alta: " + FormatoFechaDocumento.SoloFecha(registro.FechaAlta), SenalCrm.Neutral);
+            CrmUi.Chip(lblChipCliente, "Todavía no es cliente", SenalCrm.Ninguna);
+        CrmUi.Chip(lblChipAlta, "Alta: " + FormatoFechaDocumento.SoloFecha(registro.FechaAlta), SenalCrm.Ninguna);
 
         // The Convert button is hidden as soon as a client is linked.
         btnConvertir.Visible = d.NombreCliente is null;
@@ -469,14 +469,14 @@ public sealed class FrmCrmProspecto : XtraForm
         ProspectoCrm.Campo.NombreComercial => txtNombreComercial,
         ProspectoCrm.Campo.RazonSocial => txtRazonSocial,
         ProspectoCrm.Campo.Rfc => txtRfc,
-        ProspectoCrm.Campo.ContactoPrincipal => txtContacto,
+        ProspectoCrm.Campo.Contacto => txtContacto,
         ProspectoCrm.Campo.Telefono => txtTelefono,
         ProspectoCrm.Campo.Correo => txtCorreo,
-        ProspectoCrm.Campo.IdOrigen => lueOrigen,
-        ProspectoCrm.Campo.IdVendedor => lueVendedor,
+        ProspectoCrm.Campo.Origen => lueOrigen,
+        ProspectoCrm.Campo.Vendedor => lueVendedor,
         ProspectoCrm.Campo.CodigoPostal => txtCodigoPostal,
-        ProspectoCrm.Campo.NumSucursales => spnSucursales,
-        ProspectoCrm.Campo.NumCajas => spnCajas,
+        ProspectoCrm.Campo.Sucursales => spnSucursales,
+        ProspectoCrm.Campo.Cajas => spnCajas,
         _ => null
     };
 
@@ -594,7 +594,7 @@ public sealed class FrmCrmProspecto : XtraForm
 
         // Winning requires a linked client. The service reports this instead of moving, and the
         // user may convert here.
-        if (mov!.Resultado == EtapaCrm.Resultado.ConvertirAlGanar)
+        if (mov!.Resultado == EtapaCrm.Resultado.FaltaCliente)
         {
             if (XtraMessageBox.Show(this, mov.Motivo + "\n\n¿Lo convierte en cliente ahora?", "Ganar la venta",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes && Convertir())

@@ -119,7 +119,7 @@ internal static class TarjetaEmbudoCrm
         // The footer is pinned to the card bottom, not placed after the text, so it stays in place
         // whatever the card height.
         int yPie = r.Bottom - S(10) - altoChip;
-        if (senial == SenalCrm.Atencion)
+        if (senial == SenalCrm.Alerta)
         {
             var (fondo, textoSemantico) = ColorSemantico.Suave(ColorSemantico.Alerta);
             GraphicsState cortar = g.Save();
