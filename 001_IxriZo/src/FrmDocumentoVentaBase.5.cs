@@ -480,7 +480,7 @@ namespace IxriZo
                 clienteAcumula,
                 origen != null);
 
-            if (accion == Core.Crm.CotizacionCrm.Accion.Preguntar)
+            if (accion == Core.Crm.CotizacionCrm.Accion.PreguntarDestino)
             {
                 // Without the role or permission the question is skipped and the quote saves with
                 // no prospect.
@@ -495,7 +495,7 @@ namespace IxriZo
                 _crmDestino = dlg.Destino;
                 return true;
             }
-            if (accion == Core.Crm.CotizacionCrm.Accion.LigarExistente)
+            if (accion == Core.Crm.CotizacionCrm.Accion.ConservarOportunidad)
             {
                 _crmDestino = origen;
                 // When reusing the origin, _crmRecotiza decides whether a new quote is made

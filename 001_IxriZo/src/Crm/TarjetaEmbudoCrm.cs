@@ -161,6 +161,20 @@ internal static class TarjetaEmbudoCrm
                               TextFormatFlags.WordBreak | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
     }
 
+    /// <summary>Una píldora de fondo <paramref name="fondo"/> con su texto, de alto fijo y ancho del texto.</summary>
+    private static void Chip(Graphics g, Point p, string texto, Font fuente, Color fondo, Color letra, int alto)
+    {
+        int ancho = TextRenderer.MeasureText(g, texto, fuente, Size.Empty, TextFormatFlags.NoPadding).Width + alto;
+        var r = new Rectangle(p.X, p.Y, ancho, alto);
+        using (var camino = Camino(r, alto / 2))
+        using (var pincel = new SolidBrush(fondo))
+        {
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            g.FillPath(pincel, camino);
+        }
+        TextRenderer.DrawText(g, texto, fuente, r, letra, Linea | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+    }
+
     /// <summary>Una línea de texto, con puntos suspensivos si no cabe.</summary>
     private static void Texto(Graphics g, string texto, Font fuente, Color color, int x, int y, int w)
     {
