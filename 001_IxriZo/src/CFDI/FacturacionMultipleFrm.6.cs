@@ -77,7 +77,7 @@ namespace IxriZo.CFDI
             // With the other-customer warning turned off, only findings that carry a real warning
             // are kept.
             if (!ConsolidadaConfig.AvisaTicketDeOtroCliente)
-                hallazgos = hallazgos.Where(h => h.Aviso != AvisoConsolidada.Ninguno).ToList();
+                hallazgos = hallazgos.Where(h => h.Aviso != AvisoConsolidacion.TicketDeOtroCliente).ToList();
             if (hallazgos.Count == 0) return true;
 
             // At most ten findings are listed so the dialog stays readable; with 13 findings the

@@ -91,7 +91,7 @@ public sealed class FrmReceptorComplementoPago : XtraForm
         // shown.
         bool cpMalo = revision != null && revision.Faltan.Contains(ReceptorFactura.Campo.CodigoPostal);
         bool nombreMalo = revision != null && revision.Faltan.Contains(ReceptorFactura.Campo.Nombre);
-        bool regimenMalo = revision != null && revision.Faltan.Contains(ReceptorFactura.Campo.RegimenFiscal);
+        bool regimenMalo = revision != null && revision.Faltan.Contains(ReceptorFactura.Campo.Regimen);
 
         txtNombre.Text = nombreMalo && revision?.NombrePropuesto != null
             ? revision.NombrePropuesto
@@ -165,7 +165,7 @@ public sealed class FrmReceptorComplementoPago : XtraForm
             {
                 ReceptorFactura.Campo.CodigoPostal => "Falta el código postal del domicilio fiscal del cliente (5 dígitos).",
                 ReceptorFactura.Campo.Nombre => "Falta el nombre o razón social del cliente.",
-                ReceptorFactura.Campo.RegimenFiscal => "Falta el régimen fiscal del cliente.",
+                ReceptorFactura.Campo.Regimen => "Falta el régimen fiscal del cliente.",
                 _ => editor.ErrorText
             };
             primerEditor ??= editor;
@@ -193,7 +193,7 @@ public sealed class FrmReceptorComplementoPago : XtraForm
         // El nombre o el régimen de la factura se muestran solo si el dato rechazado es ese.
         if (rechazo?.Campo == ReceptorFactura.Campo.Nombre && referencia.Nombre.Length > 0)
             aceptado += "\nNombre con el que el SAT aceptó esa factura: «" + referencia.Nombre + "».";
-        else if (rechazo?.Campo == ReceptorFactura.Campo.RegimenFiscal && referencia.Regimen.Length > 0)
+        else if (rechazo?.Campo == ReceptorFactura.Campo.Regimen && referencia.Regimen.Length > 0)
             aceptado += "\nRégimen con el que el SAT aceptó esa factura: " + referencia.Regimen + ".";
         return aceptado;
     }
@@ -227,7 +227,7 @@ public sealed class FrmReceptorComplementoPago : XtraForm
     {
         ReceptorFactura.Campo.Nombre => txtNombre,
         ReceptorFactura.Campo.CodigoPostal => txtCp,
-        ReceptorFactura.Campo.RegimenFiscal => cmbRegimen,
+        ReceptorFactura.Campo.Regimen => cmbRegimen,
         _ => null
     };
 
@@ -329,7 +329,7 @@ public sealed class FrmReceptorComplementoPago : XtraForm
         {
             ReceptorFactura.Campo.CodigoPostal => !string.Equals(CodigoPostalCapturado, _cpFicha, StringComparison.Ordinal),
             ReceptorFactura.Campo.Nombre => !string.Equals(NombreCapturado, _nombreFicha, StringComparison.Ordinal),
-            ReceptorFactura.Campo.RegimenFiscal => !string.Equals(RegimenCapturado, _regimenFicha, StringComparison.OrdinalIgnoreCase),
+            ReceptorFactura.Campo.Regimen => !string.Equals(RegimenCapturado, _regimenFicha, StringComparison.OrdinalIgnoreCase),
             _ => true
         };
     }

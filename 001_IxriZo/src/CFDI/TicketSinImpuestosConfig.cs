@@ -47,7 +47,7 @@ public static class TicketSinImpuestosConfig
         {
             AppLogger.Debug($"[{nameof(TicketSinImpuestosConfig)}] {ex.Message}");
             // If the setting cannot be read, such tickets are excluded from the global.
-            return TicketSinImpuestos.EnLaGlobal.Excluir;
+            return TicketSinImpuestos.EnLaGlobal.Quitar;
         }
     }
 }

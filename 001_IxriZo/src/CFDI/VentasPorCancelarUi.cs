@@ -165,10 +165,10 @@ namespace IxriZo.CFDI
                 "CancelarVentaLigada.Inicio",
                 $"Factura {referencia} (Id={idFactura}) cancelada ante el SAT. " +
                 $"Se procede a cancelar la(s) venta(s): {string.Join(", ", folios)}. Motivo: {motivoCancelacion}",
-                entidad: "Factura",
+                entidadTipo: "Factura",
                 entidadId: idFactura.ToString(),
                 severidad: "Warning",
-                modulo: nameof(VentasPorCancelarUi));
+                origen: nameof(VentasPorCancelarUi));
 
             List<string> canceladas = new List<string>();
             List<string> sinCancelar = new List<string>();
@@ -209,10 +209,10 @@ namespace IxriZo.CFDI
                         "CancelarVentaLigada.OK",
                         $"Venta {resultado.Folio} (Id={resultado.IdVenta}) cancelada por cancelación de la factura {referencia}. " +
                         $"Reintegros: {resultado.Reintegros.Count}. Saldo cliente {resultado.SaldoClienteAnterior:C2} → {resultado.SaldoClienteNuevo:C2}.",
-                        entidad: "Venta",
+                        entidadTipo: "Venta",
                         entidadId: resultado.IdVenta.ToString(),
                         severidad: "Warning",
-                        modulo: nameof(VentasPorCancelarUi));
+                        origen: nameof(VentasPorCancelarUi));
                 }
                 catch (Exception ex)
                 {
@@ -247,10 +247,10 @@ namespace IxriZo.CFDI
                             : ex is VentaConFacturaVigenteException
                                 ? "Primero se cancela la otra factura."
                                 : "Terminar a mano en Ventas → Eliminar venta."),
-                        entidad: "Venta",
+                        entidadTipo: "Venta",
                         entidadId: item.IdVenta.ToString(),
                         severidad: "Critical",
-                        modulo: nameof(VentasPorCancelarUi));
+                        origen: nameof(VentasPorCancelarUi));
                     // Besides the audit log, the exception goes to the error log with the stack
                     // that the audit message leaves out.
                     ErroresUi.Registrar("VentasPorCancelarUi.CancelarVentas", ex);
@@ -601,7 +601,7 @@ namespace IxriZo.CFDI
                 AuditLogService.Log("CFDI", "CancelarVentaLigada.Descartada",
                     $"La venta {Venta(p)} (Id={p.IdVenta}), pedida al cancelar la factura {p.Factura} (Id={p.IdFactura}), se quitó de " +
                     $"«Ventas por cancelar» y no se cancelará. Motivo: {motivo}",
-                    entidad: "Venta", entidadId: p.IdVenta.ToString(), severidad: "Warning", modulo: nameof(VentasPorCancelarUi));
+                    entidadTipo: "Venta", entidadId: p.IdVenta.ToString(), severidad: "Warning", origen: nameof(VentasPorCancelarUi));
             }
 
             // Alguien pudo terminarla entre que se abrió la pantalla y este clic; no

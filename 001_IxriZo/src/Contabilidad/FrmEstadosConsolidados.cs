@@ -116,7 +116,7 @@ public sealed class FrmEstadosConsolidados : FrmReporteContableBase
 
         _ultimo = ConsolidacionService.Consolidar(
             elegidas, ejercicio, desde, hasta,
-            _estado.Text == VerBalanza ? CierreEnBalanza.ComoUnaBalanza : CierreEnBalanza.EnComentarios);
+            _estado.Text == VerBalanza ? CierreEnBalanza.Incluir : CierreEnBalanza.Excluir);
 
         var arbol = ContabilidadService.LeerArbol();
         // Any text other than the two statement names falls through to the trial balance.
