@@ -334,7 +334,7 @@ public sealed class CatalogoCrudBar
             };
 
             // Al mostrarse, un catálogo de la central pone su aviso y sus candados.
-            _form.Shown += (_, _) => { if (Edicion() != EdicionEnTienda.Local) Refrescar(); };
+            _form.Shown += (_, _) => { if (Edicion() != EdicionEnTienda.Libre) Refrescar(); };
 
             // Edicion has not been called yet, so this first refresh leaves the central-catalog
             // locks alone.
@@ -357,10 +357,10 @@ public sealed class CatalogoCrudBar
             // treated as Local.
             var tabla = _op.Tabla ?? _op.Servicio?.Esquema.Tabla;
             var e = string.IsNullOrWhiteSpace(tabla)
-                ? EdicionEnTienda.Local
+                ? EdicionEnTienda.Libre
                 : SiempreLocalTienda.EdicionDe(tabla!);
             _edicion = e;
-            if (e == EdicionEnTienda.Local) return e;
+            if (e == EdicionEnTienda.Libre) return e;
 
             // Un aviso visible explica que el catálogo lo administra la central.
             var (suave, letra) = ColorSemantico.Suave(ColorSemantico.Neutro);
@@ -381,7 +381,7 @@ public sealed class CatalogoCrudBar
             _aviso.SendToBack();
             _form.PerformLayout();
 
-            if (e == EdicionEnTienda.Consulta) BtnNuevo.Visible = false;
+            if (e == EdicionEnTienda.SoloConsulta) BtnNuevo.Visible = false;
             // Delete is hidden for every mode other than Local, while New is hidden only in
             // Consulta.
             BtnEliminar.Visible = false;
@@ -389,11 +389,11 @@ public sealed class CatalogoCrudBar
         }
 
         private bool SoloConsulta
-            => _op.SoloConsulta || _edicion == EdicionEnTienda.Consulta;
+            => _op.SoloConsulta || _edicion == EdicionEnTienda.SoloConsulta;
 
         // En PermiteAltas solo se guarda un alta: el registro existente lo administra la central.
         private bool SinGuardar
-            => SoloConsulta || (_edicion == EdicionEnTienda.PermiteAltas && _op.IdActual() != null);
+            => SoloConsulta || (_edicion == EdicionEnTienda.SoloAltas && _op.IdActual() != null);
 
         private bool _capturaBloqueada;
         private List<Action<bool>>? _candadoCaptura;   // inferido y cerrado: true = bloquear la captura de esta pantalla
@@ -632,7 +632,7 @@ public sealed class CatalogoCrudBar
         internal void Nuevo()
         {
             // En solo consulta no hay altas.
-            if (_op.SoloConsulta || Edicion() == EdicionEnTienda.Consulta) return;
+            if (_op.SoloConsulta || Edicion() == EdicionEnTienda.SoloConsulta) return;
             if (HayCambios())
             {
                 var decision = Preguntar(_form, "¿Guardar los cambios antes de capturar uno nuevo?",
@@ -683,7 +683,7 @@ public sealed class CatalogoCrudBar
             }
 
             // Catálogo que administra la central: la tienda consulta y no graba lo que el guardado rechazaría.
-            if (_edicion is { } e && e != EdicionEnTienda.Local)
+            if (_edicion is { } e && e != EdicionEnTienda.Libre)
             {
                 BtnGuardar.Visible = !SinGuardar;
                 // Locks while the record cannot be saved and releases when moving to a new record

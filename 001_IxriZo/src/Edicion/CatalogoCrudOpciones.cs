@@ -34,7 +34,7 @@ public sealed class CatalogoCrudOpciones
     public Func<bool>? HayCambios { get; init; }
 
     /// <summary>Catálogo de solo consulta.</summary>
-    public bool SoloConsulta { get; init; }
+    public bool SoloConsulta { get; set; }
 
     public string Tabla { get; init; }
 

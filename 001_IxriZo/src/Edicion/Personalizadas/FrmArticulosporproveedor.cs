@@ -67,8 +67,8 @@ namespace IxriZo.Edicion.Personalizadas
             try
             {
                 using var cnn = SqlConnectionFactory.OpenNew(
-                    memberName: nameof(FrmArticulosporproveedor_Load),
-                    filePath: @"C:\ixrizo-inst\IxriZo\Edicion\Personalizadas\FrmArticulosporproveedor.cs");
+                    quien: nameof(FrmArticulosporproveedor_Load),
+                    archivo: @"C:\ixrizo-inst\IxriZo\Edicion\Personalizadas\FrmArticulosporproveedor.cs");
                 if (!TablaExiste(cnn))
                 {
                     // El aviso va ANTES de mostrar la ventana (que aún no es visible): así jamás
@@ -133,7 +133,7 @@ namespace IxriZo.Edicion.Personalizadas
             var regla = IxriZo.Sincronizacion.SiempreLocalTienda.EdicionDe("ArticulosProveedor");
             // A new link counts as a local addition. Whether that may be saved depends on the
             // rule, so the same screen can allow new links but not edits, or the other way round.
-            _soloConsulta = !IxriZo.Core.Sincronizacion.CatalogoDeLaCentral.PuedeGuardar(regla, esAltaLocal: !EsEdicion);
+            _soloConsulta = !IxriZo.Core.Sincronizacion.CatalogoDeLaCentral.PuedeGuardar(regla, esAlta: !EsEdicion);
             if (!_soloConsulta)
                 return;
 
@@ -281,7 +281,7 @@ namespace IxriZo.Edicion.Personalizadas
         /// <param name="datos">Lo que se guarda; lo lee <see cref="GuardarEnTx"/>.</param>
         internal static CodigoOcupado? GuardarEnBase(DatosLiga datos)
         {
-            using var cnn = SqlConnectionFactory.OpenNew(memberName: nameof(GuardarEnBase), filePath: @"C:\ixrizo-inst\IxriZo\Edicion\Personalizadas\FrmArticulosporproveedor.cs");
+            using var cnn = SqlConnectionFactory.OpenNew(quien: nameof(GuardarEnBase), archivo: @"C:\ixrizo-inst\IxriZo\Edicion\Personalizadas\FrmArticulosporproveedor.cs");
             // A transaction of its own, so a duplicate code or an error leaves the link and the
             // log as they were.
             using var trx = cnn.BeginTransaction();

@@ -63,14 +63,14 @@ namespace IxriZo.Edicion.Personalizadas
             // and the caption in sync.
             CatalogoCrudEnganche.Montar(
                 this,
-                tableNames: new[] { "EsquemasImpuesto", "esquemas_impuesto" },
-                getId: () => _id,
-                onSave: Guardar,
-                onId: Ir,
-                fields: new[] { "Clave", "Nombre", "ObjetoImp", "TasaIVA", "TasaIEPS",
+                tablas: new[] { "EsquemasImpuesto", "esquemas_impuesto" },
+                idActual: () => _id,
+                guardar: Guardar,
+                ir: Ir,
+                yaCubiertas: new[] { "Clave", "Nombre", "ObjetoImp", "TasaIVA", "TasaIEPS",
                                 "TasaRetencionISR", "TasaRetencionIVA", "Activo" },
-                mensajes: null,
-                camposTexto: new Control[] { btnGuardar, btnCancelar }
+                puedeEliminar: null,
+                botonesPropios: new Control[] { btnGuardar, btnCancelar }
             );
         }
 

@@ -122,7 +122,7 @@ namespace IxriZo.Edicion.Personalizadas
                 return;
             }
 
-            using (var cn = SqlConnectionFactory.OpenNew(metodo: "CargarRegistro"))
+            using (var cn = SqlConnectionFactory.OpenNew(quien: "CargarRegistro"))
             using (var cmd = new SqlCommand("SELECT Clave, Nombre, ISNULL(Serie,'') AS Serie, Activo, ISNULL(EsFranquicia,0) AS EsFranquicia, ISNULL(IdFranquiciatario,0) AS IdFranquiciatario FROM dbo.Tiendas WHERE IdTienda = @id", cn))
             {
                 cmd.Parameters.AddWithValue("@id", _id.Value);
@@ -193,7 +193,7 @@ namespace IxriZo.Edicion.Personalizadas
                 txtNombre.Focus();
                 return null;
             }
-            using (var cn = SqlConnectionFactory.OpenNew(metodo: "Guardar"))
+            using (var cn = SqlConnectionFactory.OpenNew(quien: "Guardar"))
             {
                 // Validación de serie única entre tiendas.
                 if (!string.IsNullOrWhiteSpace(serie))

@@ -54,12 +54,12 @@ namespace IxriZo.Edicion.Personalizadas
             // The field names passed here include IdTienda even when the column does not exist.
             CatalogoCrudEnganche.Montar(
                 this,
-                tabId: new[] { "Vendedores", "vendedores" },
-                get: () => _id,
+                tablas: new[] { "Vendedores", "vendedores" },
+                idActual: () => _id,
                 guardar: Guardar,
                 ir: Ir,
-                campos: new[] { "Nombre", "PorcentajeComision", "Activo", "IdTienda" },
-                botones: new Control[] { btnGuardar, btnCancelar });
+                yaCubiertas: new[] { "Nombre", "PorcentajeComision", "Activo", "IdTienda" }, puedeEliminar: null,
+                botonesPropios: new Control[] { btnGuardar, btnCancelar });
         }
 
         /// <summary>
