@@ -221,8 +221,7 @@ public static partial class UsuariosPermisosService
         };
         // No store, register or seller is written here, so a 547 error is left untranslated.
         TraducirErroresDeUsuarios(
-            () => RegistrarYLiberarCuentas(cnn, tx, idSesion, idNuevo, esquema,
-                              AplicarCambios(cnn, tx, esquema, fotoVacia, soloPermisos, fila, release: false)),
+            () => GuardarEnTx(tx, idNuevo, soloPermisos, fotoVacia, idSesion),
             usuario, llaveForanea: false);
         return idNuevo;
     }
