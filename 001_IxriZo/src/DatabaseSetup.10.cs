@@ -13,7 +13,10 @@ namespace IxriZo
 {
     public partial class DatabaseSetup
     {
+        // Copia repetida: RutaVistasPerRelativa ya está en DatabaseSetup.cs (mismo valor).
+#if COPIA_REPETIDA
         private const string RutaVistasPerRelativa = @"Resources\Excel\VistasPer.xlsx";
+#endif
 
         /// <summary>
         /// Each column is added only if missing, so this can run on every start without error.

@@ -6,6 +6,7 @@ using RenraVan.Licenciamiento;
 using IxriZo.Bancario;
 using IxriZo.Cajas;
 using IxriZo.CartaPorte;
+using IxriZo.Clientes;
 using IxriZo.Cobranza;
 using IxriZo.Configuracion;
 using IxriZo.CFDI;

@@ -178,7 +178,7 @@ internal static class MigracionesDiferidas
 
             // SoloDiferibles limits this pass to deferrable migrations; the others stay with the
             // normal path when the database is opened.
-            MigrationRunner.EjecutarPendientes(cn, silencioso: true, AlcanceMigracion.SoloDiferibles);
+            MigrationRunner.EjecutarPendientes(cn, verbose: false, AlcanceMigracion.SoloDiferibles);
         }
         catch (Exception ex)
         {

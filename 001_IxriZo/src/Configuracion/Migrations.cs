@@ -1180,8 +1180,11 @@ IF OBJECT_ID(N'dbo.NotasCreditoProveedor','U') IS NOT NULL
     EXEC sp_executesql N'CREATE UNIQUE INDEX UX_NotasCreditoProveedor_Devolucion
         ON dbo.NotasCreditoProveedor (IdMovimientoDevolucion) WHERE IdMovimientoDevolucion IS NOT NULL';";
 
+    // Copia repetida: GrupoMenuCrm y VersionRbacCompleto ya están en Migrations.7.cs y Migrations.9.cs (mismo valor).
+#if COPIA_REPETIDA
     internal const string GrupoMenuCrm = "Prospectos";
     internal const string VersionRbacCompleto = "1.7.5";
+#endif
     internal const string VersionDatosSemillaBase = "1.9.64";
     internal const string ClaveCentinelaDiferida = "RBAC_V311_DIFERIDA";
     internal const string ClaveCentinelaMigracion = "RBAC_V311_APLICADA";
