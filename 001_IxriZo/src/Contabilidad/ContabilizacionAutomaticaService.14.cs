@@ -302,7 +302,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                         r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioResidual, c.Fecha, c.Monto, ResultadoRenglon.PorContabilizar, rsResidual.Error!, null, 1, leido.IdTienda));
                         continue;
                     }
-                    var (partidasResidual, motivoResidual) = SaldoResidualPlan.Poliza(c.Monto, CuentaDeRol(roles, "AJUSTE_REDONDEO"), CuentaDeRol(roles, "CLIENTES"));
+                    var (partidasResidual, motivoResidual) = SaldoResidualPlan.Poliza(c.Monto, Cuenta(roles, "AJUSTE_REDONDEO"), Cuenta(roles, "CLIENTES"));
                     string conceptoResidual = "Saldo residual de " + (!string.IsNullOrWhiteSpace(c.Cliente) ? c.Cliente.Trim() : $"cliente {c.IdCliente}")
                         + " dado por pagado" + (string.IsNullOrWhiteSpace(c.Referencia) ? "" : " (" + c.Referencia.Trim() + ")");
                     if (partidasResidual.Count == 0)
@@ -364,10 +364,10 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                 // receivable account replaces the store's CLIENTES role only when it is not blank,
                 // and only when the document entry did not already name a customer account.
                 DeudaFranquicia? deuda = leido.IdVenta == null && facturaDelCobro == null && deudasFranquicia.TryGetValue(c.IdCliente, out var df) ? df : null;
-                cuentaClientes ??= (string.IsNullOrWhiteSpace(deuda?.CuentaCxc) ? null : deuda.CuentaCxc) ?? CuentaDeRol(roles, "CLIENTES");
-                var cc = new CuentasCobro(cuentaClientes, CuentaDeRol(roles, "CAJA"), CuentaDeRol(roles, "BANCOS"), CuentaDeRol(roles, "TPV_POR_COBRAR"),
-                    CuentaDeRol(roles, "PLATAFORMA_EXTERNA"), CuentaDeRol(roles, "ANTICIPOS_CLIENTES"), CuentaDeRol(roles, "MONEDERO_CLIENTES"),
-                    CuentaDeRol(roles, "PUNTOS_CANJEADOS"), CuentaDeRol(roles, "PUNTOS_POR_REDIMIR"));
+                cuentaClientes ??= (string.IsNullOrWhiteSpace(deuda?.CuentaCxc) ? null : deuda.CuentaCxc) ?? Cuenta(roles, "CLIENTES");
+                var cc = new CuentasCobro(cuentaClientes, Cuenta(roles, "CAJA"), Cuenta(roles, "BANCOS"), Cuenta(roles, "TPV_POR_COBRAR"),
+                    Cuenta(roles, "PLATAFORMA_EXTERNA"), Cuenta(roles, "ANTICIPOS_CLIENTES"), Cuenta(roles, "MONEDERO_CLIENTES"),
+                    Cuenta(roles, "PUNTOS_CANJEADOS"), Cuenta(roles, "PUNTOS_POR_REDIMIR"));
 
                 // El IVA que este cobro pasa de «por cobrar» a «cobrado».
                 var reclasDeVenta = new List<IxriZo.Core.Contabilidad.ReclasificacionIva>();
@@ -384,14 +384,14 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                     foreach (var (tasa, cuentaPendiente, importe) in PolizaCobroClientePlan.IvaQueSeCobra(
                         IvaNoCobradoDeVenta(facturas, ventaDelCobro, ivaEnEsta),
                         baseVenta, cobradoEnEsta.TryGetValue(ventaDelCobro, out var pagadoEnEl) ? pagadoEnEl : 0m, c.Monto))
-                        reclasDeVenta.Add(new IxriZo.Core.Contabilidad.ReclasificacionIva(tasa, cuentaPendiente, CuentaDeRol(roles, RolesCuenta.IvaTrasladado(tasa)), importe));
+                        reclasDeVenta.Add(new IxriZo.Core.Contabilidad.ReclasificacionIva(tasa, cuentaPendiente, Cuenta(roles, RolesCuenta.IvaTrasladado(tasa)), importe));
                 }
                 else if (deuda is not null)
                 {
                     foreach (var (tasa, cuentaPendiente, importe) in deuda.IvaQueSeCobra(
                              cobradoPorFranquicia.TryGetValue(c.IdCliente, out var cobradoF) ? cobradoF : 0m, c.Monto,
                              ivaPorFranquicia.TryGetValue(c.IdCliente, out var ivaF) ? ivaF : null))
-                        reclasDeVenta.Add(new IxriZo.Core.Contabilidad.ReclasificacionIva(tasa, cuentaPendiente, CuentaDeRol(roles, RolesCuenta.IvaTrasladado(tasa)), importe));
+                        reclasDeVenta.Add(new IxriZo.Core.Contabilidad.ReclasificacionIva(tasa, cuentaPendiente, Cuenta(roles, RolesCuenta.IvaTrasladado(tasa)), importe));
                 }
 
                 // Un cobro sin venta ni factura se reparte como anticipo entre las ventas del cliente con IVA pendiente.
@@ -406,7 +406,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                                  VentasPendientesDeIva(cnn, c, rs.IdRazonSocial, cobradoAntes, reclasAntes, repartidoEnVista, reclasEnVista, conceptoCliVenta, hayCargosIva)))
                     {
                         var reclasAnticipo = aplicacion.Iva.Select(iva => new IxriZo.Core.Contabilidad.ReclasificacionIva(
-                            iva.Item1, iva.Item2, CuentaDeRol(roles, RolesCuenta.IvaTrasladado(iva.Item1)), iva.Item3)).ToList();
+                            iva.Item1, iva.Item2, Cuenta(roles, RolesCuenta.IvaTrasladado(iva.Item1)), iva.Item3)).ToList();
                         aplicaciones.Add((aplicacion, reclasAnticipo));
                         reclasDeVenta.AddRange(reclasAnticipo);
                     }
@@ -422,7 +422,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                 if (plan.Emite && entroPor is int otra)
                 {
                     cruce = IxriZo.Core.Contabilidad.CruceRazonSocial.Partir(plan.Partidas, p => EsPartidaDeDinero(p, roles),
-                        new CuentasPartesRelacionadas(CuentaDeRol(roles, "DEUDORES_PARTES_RELACIONADAS"), CuentaDeRol(roles, "ACREEDORES_PARTES_RELACIONADAS")),
+                        new CuentasPartesRelacionadas(Cuenta(roles, "DEUDORES_PARTES_RELACIONADAS"), Cuenta(roles, "ACREEDORES_PARTES_RELACIONADAS")),
                         CuentasDeRazonSocial(cnn, rs.IdRazonSocial), CuentasDeRazonSocial(cnn, otra));
                     if (!cruce.Emite)
                     {

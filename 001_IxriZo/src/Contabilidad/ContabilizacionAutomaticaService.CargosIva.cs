@@ -103,13 +103,13 @@ public static partial class ContabilizacionAutomaticaService
 
             var roles = RolesDe(f.Tienda);
             var cuentas = cliente
-                ? new CuentasCargoIva(Gi(roles, "CLIENTES"),
-                    Gi(roles, "OTROS_CARGOS_CLIENTES") ?? Gi(roles, "OTROS_CARGOS"),
-                    Gi(roles, RolesCuenta.IvaNoCobrado(c.Tasa)))
+                ? new CuentasCargoIva(Cuenta(roles, "CLIENTES"),
+                    Cuenta(roles, "OTROS_CARGOS_CLIENTES") ?? Cuenta(roles, "OTROS_CARGOS"),
+                    Cuenta(roles, RolesCuenta.IvaNoCobrado(c.Tasa)))
                 // Rol propio: no cae en la "Otro cargo" de cliente.
-                : new CuentasCargoIva(Gi(roles, "PROVEEDORES"),
-                    Gi(roles, "OTROS_CARGOS_PROVEEDORES") ?? Gi(roles, "OTROS_CARGOS"),
-                    Gi(roles, "IVA_PENDIENTE_ACREDITAR"));
+                : new CuentasCargoIva(Cuenta(roles, "PROVEEDORES"),
+                    Cuenta(roles, "OTROS_CARGOS_PROVEEDORES") ?? Cuenta(roles, "OTROS_CARGOS"),
+                    Cuenta(roles, "IVA_PENDIENTE_ACREDITAR"));
 
             var (plan, error) = PolizaCargoTerceroIvaPlan.Construir(c, cuentas);
             // An empty plan means the accounts could not build a balanced entry; the error text
