@@ -19,6 +19,9 @@ public static class SqlConnectionFactory
         [System.Runtime.CompilerServices.CallerFilePath]   string? archivo = null)
         => AbrirRuteado(commandTimeoutSeg, SqlDiagnostico.Origen(quien, archivo));
 
+    /// <summary>La ruta del archivo de quien llama, para pasarla como origen de la conexión.</summary>
+    public static string Here([System.Runtime.CompilerServices.CallerFilePath] string archivo = "") => archivo;
+
     private static SqlConnection AbrirRuteado(int? commandTimeoutSeg, string origen)
     {
         var cnn = AbrirRuteadoSinMarca(commandTimeoutSeg, origen);
