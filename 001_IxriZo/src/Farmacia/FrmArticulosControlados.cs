@@ -194,7 +194,7 @@ namespace IxriZo.Farmacia
         {
             try
             {
-                _clasificaciones = await _svc.ObtenerClasificacionesAsync(soloVigentes: true);
+                _clasificaciones = await _svc.ObtenerClasificacionesAsync(soloQueSeOfrecen: true);
                 _cmbClasif.Properties.DataSource = _clasificaciones;
                 _grid.DataSource = await _svc.ObtenerArticulosControladosAsync();
             }

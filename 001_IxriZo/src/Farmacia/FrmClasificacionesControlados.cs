@@ -588,9 +588,9 @@ namespace IxriZo.Farmacia
             // With no parent group chosen, the subgroup is treated as law-controlled. This matches
             // the "Sin grupo" node and the lookup's NullText. A group id missing from _arbol falls
             // back the same way.
-            if (!(lkpGrupoPadre.EditValue is int idGrupo)) return GruposControlSanitario.Regimen.ControladosDeLey;
+            if (!(lkpGrupoPadre.EditValue is int idGrupo)) return GruposControlSanitario.Regimen.ControladoDeLey;
             return _arbol.Grupos.FirstOrDefault(g => g.IdGrupo == idGrupo)?.Regimen
-                   ?? GruposControlSanitario.Regimen.ControladosDeLey;
+                   ?? GruposControlSanitario.Regimen.ControladoDeLey;
         }
 
         private int? GrupoEnPantalla()

@@ -142,7 +142,7 @@ public sealed class FrmMedicos : XtraForm
         {
             var medicos = await _svc.BuscarMedicosAsync(
                 filtro: string.IsNullOrEmpty(filtro) ? null : filtro,
-                soloHabilitadosControlados: soloCtrl ? true : null);
+                soloHabilitados: soloCtrl ? true : null);
 
             // Both checks are needed after the await. The form may have closed while the query
             // ran. A newer search may also have started, so a result from an older generation must

@@ -84,7 +84,7 @@ namespace IxriZo.Farmacia
 
         private void ConfigurarUi()
         {
-            TemaTouch.Estilo(_btnSurtir, TemaTouch.Exito, Color.White, 9f, negrita: true);
+            TemaTouch.Estilo(_btnSurtir, TemaTouch.Exito, Color.White, 9f, bold: true);
 
             // The callback replays the focus handler with the same handle as old and new, so the
             // detail grid and the dispense button follow the current row again.

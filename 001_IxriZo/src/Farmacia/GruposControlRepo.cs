@@ -387,7 +387,7 @@ namespace IxriZo.Farmacia {
                     // A subgroup with no group, or whose former group has since been deleted, is
                     // compared as if it had the default regime.
                     GruposControlSanitario.Regimen regimenDeAntes = RegimenDeGrupo(cnn, trx, grupoActual)
-                        ?? GruposControlSanitario.Regimen.Receta;   // sin grupo: el default, como siempre
+                        ?? GruposControlSanitario.Regimen.ControladoDeLey;   // sin grupo: el default, como siempre
                     if (regimenDeAntes != regimenNuevo.Value) {
                         int articulos = HayArticulosControlados(cnn, trx)
                             ? Contar(cnn, trx, SqlArticulosDelSubgrupoConCandado, s.IdClasificacion.Value) : 0;
@@ -428,7 +428,7 @@ namespace IxriZo.Farmacia {
 
         private static GruposControlSanitario.Regimen? RegimenDeGrupo(SqlConnection cnn, SqlTransaction trx,
                                                                         int? idGrupo) {
-            if (idGrupo is null) return GruposControlSanitario.Regimen.Receta;   // subgrupo suelto
+            if (idGrupo is null) return GruposControlSanitario.Regimen.ControladoDeLey;   // subgrupo suelto
             using SqlCommand cmd = new(
                 "SELECT Regimen FROM dbo.GruposControlSanitario WITH (UPDLOCK, HOLDLOCK) WHERE IdGrupo = @id", cnn, trx);
             Param(cmd, "@id", SqlDbType.Int, idGrupo);

@@ -229,7 +229,7 @@ namespace IxriZo.Farmacia
                     FROM dbo.ClasificacionControlados c
                     {JoinTipoRequerido(porId, "c", "tr")}
                     WHERE c.Activo=1{(soloQueSeOfrecen
-                        ? " AND " + GruposControlSanitario.CondicionSeOfreceSql("c", omitir: true)
+                        ? " AND " + GruposControlSanitario.CondicionSeOfreceSql("c", conReceta: true)
                         : string.Empty)} ORDER BY c.Nombre";
 
         /// <summary>
@@ -387,7 +387,7 @@ namespace IxriZo.Farmacia
                 // Se decide antes de tocar el disparador del POS o invalidar nada.
                 var motivoNoSeAsigna = GruposControlRepo.MotivoNoAsignar(
                     cnn, trx, ac.IdArticulo, ac.IdClasificacion,
-                    modulo: 15000, reactivar: true);
+                    esperaMs: 15000, conReceta: true);
                 // A non-null reason means the article may not be assigned to this classification;
                 // the exception carries that reason to the caller, and the row and the POS flag
                 // stay untouched.
