@@ -144,8 +144,8 @@ namespace IxriZo.Servicios
 
                         // Sin totales fiscales por línea en el verificador.
                         var fiscal = new FiscalOferta(
-                            subTotalUnitario: 0m,
-                            ivaUnitario: 0m, iepsUnitario: 0m, incluyeIva: false);
+                            TasaIva: 0m,
+                            IepsTasa: 0m, IepsCuota: 0m, PrecioIncluyeImpuesto: false);
 
                         var oferta = OfertaDescuento.Elegir(candidatas, precioBaseNivel1, fiscal);
                         if (oferta != null)
@@ -157,7 +157,7 @@ namespace IxriZo.Servicios
                             var cand = candidatas.FirstOrDefault(c => c.IdOferta == oferta.IdOferta);
                             r.Oferta = oferta.Tipo == TipoDescuentoOferta.Monto
                                 ? $"OFERTA: ${(cand?.MontoNetoUnitario ?? 0m):N2} de descuento"
-                                : oferta.Tipo == TipoDescuentoOferta.PrecioFinal
+                                : oferta.Tipo == TipoDescuentoOferta.Nivel
                                     ? $"OFERTA: ${oferta.PrecioBaseFinal:N2} ({oferta.DescuentoPct:N0}% menos)"
                                     : $"OFERTA: {(cand?.Porcentaje ?? oferta.DescuentoPct):N0}% de descuento";
                         }
@@ -175,8 +175,8 @@ namespace IxriZo.Servicios
                         var ab = PromocionesAxBService.ObtenerPromocionAxB(
                             r.IdArticulo, idTienda, idAlmacen, nivelOferta);
                         // A promotion with LlevaX of zero or less is ignored.
-                        if (ab.HasValue && ab.Value.LlevaX > 0)
-                            r.Promocion = $"PROMOCIÓN: lleva {ab.Value.LlevaX}, paga {ab.Value.PagaY}";
+                        if (ab.HasValue && ab.Value.A > 0)
+                            r.Promocion = $"PROMOCIÓN: lleva {ab.Value.A}, paga {ab.Value.B}";
                     }
                     catch (Exception ex) { AppLogger.Debug("[VerificadorPrecios] promo: " + ex.Message); }
                 }
@@ -206,7 +206,7 @@ namespace IxriZo.Servicios
                 // mostrar como precio, pero avisa de qué artículo es.
                 if (res.EquivalenteDesactivado)
                     r.AvisoDesactivado = CodigoEquivalente.AvisoDesactivado(
-                        codigo, res.ClaveDesactivado, res.NombreDesactivado, soloLocal: false);
+                        codigo, res.ClaveDesactivado, res.NombreDesactivado, conCamino: true);
                 return false;
             }
 
