@@ -661,7 +661,7 @@ UPDATE dbo.ActivosFijos
                                 $"{etiq} del activo fijo «{activo.Descripcion}»: {motivoBaja.Trim()}",
                                 partidas.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(),
                                 out string detMsg, idTienda: idTienda, fecha: fechaBaja.Date,
-                                tipo: TipoPoliza.Diario, forzarEgreso: false, forzarIngreso: false,
+                                tipo: TipoPoliza.Diario,
                                 idRazonSocial: idRazonSocial);
 
                             // A null id means the ledger refused the entry. The state change is

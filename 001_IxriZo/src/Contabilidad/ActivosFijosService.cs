@@ -253,7 +253,7 @@ SELECT CASE WHEN COL_LENGTH('dbo.ActivosFijos','IdRazonSocial') IS NULL THEN 0 E
             int? v = PolizaLibro.RegistrarEnTrx(cnn, trx, "ActivosFijos", "Depreciacion",
                 ejercicio * 100 + mes, $"DEP-{ejercicio:0000}{mes:00}{(varias && idRazonSocial != null ? $"-RS{idRazonSocial}" : "")}",
                 $"Depreciación de {mes:00}/{ejercicio}", partidas, out motivo, fecha: ultimoDia,
-                tipo: TipoPoliza.Diario, forzarEgreso: false, forzarIngreso: false, idRazonSocial: idRazonSocial);
+                tipo: TipoPoliza.Diario, idRazonSocial: idRazonSocial);
             // When the ledger reports the entry as already there, no rows are written. The unique
             // index on asset and month would reject them anyway.
             if (v == null || PolizaLibro.YaEstaba(motivo)) return v;

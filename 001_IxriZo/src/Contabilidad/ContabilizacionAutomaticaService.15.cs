@@ -133,7 +133,7 @@ namespace IxriZo.Contabilidad
                 {
                     var id = PolizaLibro.RegistrarEnTrx(cnn, trx, modulo, origen, idDoc, folio, concepto,
                         partidas.Select(p => new PolizaLibro.Partida(p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
-                        out motivo, tienda: tienda, fechaPoliza: fecha, tipo: tipo, idRazonSocial: idRazonSocial);
+                        out motivo, idTienda: tienda, fecha: fecha, tipo: tipo, idRazonSocial: idRazonSocial);
                     // A null id means the ledger refused the entry; the reason is already in
                     // motivo and nothing else in the transaction is kept.
                     if (id == null)
@@ -157,7 +157,7 @@ namespace IxriZo.Contabilidad
                     {
                         var m = PolizaLibro.RegistrarEnTrx(cnn, trx, modulo, origen, idDoc, folio, libroDinero.Value.Concepto,
                             libroDinero.Value.Partidas.Select(p => new PolizaLibro.Partida(p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
-                            out string mDin, tienda: tienda, fechaPoliza: fecha, tipo: tipo, idRazonSocial: libroDinero.Value.CtaLib);
+                            out string mDin, idTienda: tienda, fecha: fecha, tipo: tipo, idRazonSocial: libroDinero.Value.CtaLib);
                         if (m == null)
                         {
                             motivo = mDin;

@@ -83,7 +83,7 @@ public static partial class ContabilizacionAutomaticaService
             res, motivo, idPoliza, 1, a.t.IdTiendaDestino);
 
     /// <summary>Resultado de la automatización. «init»: lo arma el servicio.</summary>
-    public sealed class Resultado
+    public sealed partial class Resultado
     {
         /// <summary>Id del lote</summary>
         public int? IdLote { get; set; }

@@ -144,7 +144,7 @@ public static partial class ContabilizacionAutomaticaService
                     cn, trx, "Ingresos", origen, idDoc, folio,
                     concepto, partidas.Select(p => new PolizaLibro.Partida(
                         p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
-                    out motivo, tienda: tienda, fecha: fecha, tipo: tipo, razonSocial: idRazonSocial);
+                    out motivo, idTienda: tienda, fecha: fecha, tipo: tipo, idRazonSocial: idRazonSocial);
                 // A null policy means it was not registered. Rolling back here leaves no links
                 // written without their policy, and the reason is already in motivo.
                 if (pol is null) { trx.Rollback(); return null; }
