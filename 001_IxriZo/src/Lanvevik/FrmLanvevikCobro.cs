@@ -194,7 +194,7 @@ namespace IxriZo.Lanvevik
                     Aviso(r.Resultado.Mensaje, true);
                     // Only for invalid data is focus sent back to the PIN, because that is the
                     // field to correct.
-                    if (r.Resultado.Tipo == LanvevikResultadoTipo.DatosInvalidos)
+                    if (r.Resultado.Tipo == LanvevikResultadoTipo.PinInvalido)
                     {
                         txtPin.Focus();
                         txtPin.SelectAll();
@@ -398,7 +398,7 @@ namespace IxriZo.Lanvevik
                 }
                 // Any result that is not success and not uncertain falls through and is treated as
                 // a denial. An uncertain result is handled the same way as an exception.
-                if (cargo.Tipo == LanvevikResultadoTipo.Incierto)
+                if (cargo.Tipo == LanvevikResultadoTipo.Ambiguo)
                 {
                     TransaccionLanvevikRepo.MarcarIncierto(idLocal, cargo.Mensaje, resp.Raw);
                     QuedoIncierto = true;

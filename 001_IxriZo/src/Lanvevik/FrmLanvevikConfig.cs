@@ -197,16 +197,16 @@ namespace IxriZo.Lanvevik
                 // the same configuration level.
                 var ctx = ConfigService.ContextoScope();
                 config.SetScoped("LANVEVIK_HABILITADA",
-                    chkHabilitada.Checked ? "1" : "0", ctx.Item1);
-                config.SetScoped("LANVEVIK_BASE_URL", baseUrl, ctx.Item1);
+                    chkHabilitada.Checked ? "1" : "0", ctx.Item1, ctx.Item2);
+                config.SetScoped("LANVEVIK_BASE_URL", baseUrl, ctx.Item1, ctx.Item2);
                 config.SetScoped("LANVEVIK_API_KEY",
-                    apiKey.Length == 0 ? "" : SecretProtector.Protect(apiKey), ctx.Item1);
+                    apiKey.Length == 0 ? "" : SecretProtector.Protect(apiKey), ctx.Item1, ctx.Item2);
                 config.SetScoped("LANVEVIK_NEGOCIO",
-                    (txtNegocio.Text ?? "").Trim(), ctx.Item1);
+                    (txtNegocio.Text ?? "").Trim(), ctx.Item1, ctx.Item2);
                 config.SetScoped("LANVEVIK_TIMEOUT_SEG",
                     Convert.ToInt32(spnTimeout.EditValue ?? 30)
                         .ToString(),
-                    ctx.Item1);
+                    ctx.Item1, ctx.Item2);
 
                 XtraMessageBox.Show(this, "Configuración guardada.",
                     "Lanvevik Mivimex", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -126,12 +126,12 @@ namespace IxriZo.Lanvevik
                 // The total is taken as reported and never recomputed from the templates.
                 var saldo = new LanvevikSaldo(
                     Socio: LeerTexto(user, "socio"),
-                    NombreSocio: LeerTexto(user, "name"),
+                    Nombre: LeerTexto(user, "name"),
                     CardNumber: LeerTexto(card, "card_number"),
-                    StatusTarjeta: LeerTexto(card, "status"),
-                    Expiracion: LeerFecha(card, "expiration_date"),
-                    SaldoTotal: LeerDecimal(bal, "total"),
-                    Plantillas: plantillas);
+                    Estatus: LeerTexto(card, "status"),
+                    Expira: LeerFecha(card, "expiration_date"),
+                    Total: LeerDecimal(bal, "total"),
+                    Templates: plantillas);
 
                 // El número de tarjeta es imprescindible: sin él NO se puede cobrar
                 // (la ruta del cargo usa el mismo valor que se busca aquí).
@@ -139,7 +139,7 @@ namespace IxriZo.Lanvevik
                 {
                     // This is classified as an unexpected format even though the HTTP call
                     // succeeded, because a balance without a card number cannot be charged.
-                    var s = new LanvevikClasificacion(LanvevikResultadoTipo.FormatoInesperado, true, true,
+                    var s = new LanvevikClasificacion(LanvevikResultadoTipo.ErrorPlataforma, true, true,
                         "Lanvevik Mivimex no devolvió el número de tarjeta del socio.");
                     return new LanvevikSaldoRespuesta(null, s, Redactar(raw));
                 }
@@ -150,7 +150,7 @@ namespace IxriZo.Lanvevik
                 // Any exception from parsing (for example a missing "data" property, which
                 // GetProperty throws on) lands here.
                 AppLogger.Warn("[Lanvevik] no se pudo interpretar la respuesta de saldo", ex);
-                var s = new LanvevikClasificacion(LanvevikResultadoTipo.FormatoInesperado, true, true,
+                var s = new LanvevikClasificacion(LanvevikResultadoTipo.ErrorPlataforma, true, true,
                     "Lanvevik Mivimex respondió en un formato que no se pudo interpretar.");
                 return new LanvevikSaldoRespuesta(null, s, Redactar(raw));
             }
@@ -214,7 +214,7 @@ namespace IxriZo.Lanvevik
             if (string.IsNullOrWhiteSpace(chargeId))
             {
                 var malo = new LanvevikClasificacion(
-                    LanvevikResultadoTipo.CargoSinIdentificador, false, false,
+                    LanvevikResultadoTipo.Ambiguo, false, false,
                     "Lanvevik Mivimex aceptó el cargo pero no devolvió su identificador, así que el "
                     + "sistema no podría devolverlo. Verifique el saldo del socio con Lanvevik Mivimex.");
                 // The total is still returned (possibly 0 if unreadable) so the operator sees what
@@ -257,7 +257,7 @@ namespace IxriZo.Lanvevik
             }
             catch
             {
-                var s = new LanvevikClasificacion(LanvevikResultadoTipo.FormatoInesperado, true, true,
+                var s = new LanvevikClasificacion(LanvevikResultadoTipo.ErrorPlataforma, true, true,
                     "No se pudo interpretar el detalle del cargo.");
                 return new LanvevikCargoDetalle(chargeId, 0m, 0m, false, "", "", s, Redactar(raw));
             }
@@ -302,11 +302,11 @@ namespace IxriZo.Lanvevik
             switch (det.Resultado.Tipo)
             {
                 case LanvevikResultadoTipo.NoEncontrado:
-                case LanvevikResultadoTipo.PeticionInvalida:
+                case LanvevikResultadoTipo.CargoNoEncontrado:
                     return (true, "Conexión correcta. Lanvevik Mivimex aceptó la API key.\n\nAmbiente: " + AmbienteLegible());
-                case LanvevikResultadoTipo.ErrorAutenticacion:
+                case LanvevikResultadoTipo.ConfiguracionInvalida:
                     return (false, det.Resultado.Mensaje);
-                case LanvevikResultadoTipo.SinConexion:
+                case LanvevikResultadoTipo.ErrorPlataforma:
                     return (false, det.Resultado.Mensaje);
                 // Success on an id that should not exist is still taken as proof the key works.
                 case LanvevikResultadoTipo.Exito:

@@ -113,14 +113,14 @@ namespace IxriZo.Lanvevik
                         LanvevikDevolucion plan = LanvevikDevolucionPlan.Planear(
                             totalActual, yaDevuelto, montoADevolver ?? totalActual, devolvible, true);
 
-                        if (plan.Accion == LanvevikDevolucionAccion.AplicarLocal)
+                        if (plan.Accion == LanvevikDevolucionAccion.NadaQueHacer)
                         {
                             // Solo se registra localmente lo que Lanvevik ya devolvió.
                             if (yaDevuelto > 0) TransaccionLanvevikRepo.MarcarDevuelto(cargo.Id, yaDevuelto);
                             continue;
                         }
 
-                        if (plan.Accion == LanvevikDevolucionAccion.RegistrarAvisoLocal)
+                        if (plan.Accion == LanvevikDevolucionAccion.Bloqueada)
                         {
                             avisos.Add(plan.Motivo);
                             continue;
@@ -131,7 +131,7 @@ namespace IxriZo.Lanvevik
 
                         // Se reconcilia cuando la devolución quedó confirmada O cuando
                         // ya lo estaba (un "ya devuelto" no es falla).
-                        if (resultado.EsExito || resultado.Tipo == LanvevikResultadoTipo.CargoYaDevuelto)
+                        if (resultado.EsExito || resultado.Tipo == LanvevikResultadoTipo.YaDevuelto)
                         {
                             TransaccionLanvevikRepo.MarcarDevuelto(cargo.Id, plan.Monto);
                             devueltos++;

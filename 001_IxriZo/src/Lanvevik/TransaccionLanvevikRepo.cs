@@ -200,7 +200,7 @@ UPDATE dbo.TransaccionesLanvevik
     /// Registra una devolución: marca el cargo como devuelto con el monto
     /// devuelto y la fecha de la devolución.
     /// </summary>
-    public static void MarcarDevuelto(int id, decimal montoDevuelto, string? raw)
+    public static void MarcarDevuelto(int id, decimal montoDevuelto, string? raw = null)
     {
         // Only Estado, MontoDevuelto and the refund date change; Monto stays as charged, so
         // TotalAplicado would subtract MontoDevuelto if the state were still APLICADO.
