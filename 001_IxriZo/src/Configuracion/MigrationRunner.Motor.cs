@@ -175,8 +175,8 @@ CREATE TABLE dbo.DbVersion (
         /// La lista en orden. La versión de cada método es la de la constante <c>Version…</c> que lo
         /// nombra (V582_PreguntaAlImprimirSinHerencia → VersionPreguntaAlImprimir); sin constante,
         /// V100–V189 dan «1.d.u» (V175 → 1.7.5, <see cref="Migrations.VersionRbacCompleto"/>) y las
-        /// demás se registran con su propio nombre. Las entradas de sólo SQL (<c>Version…</c> con su
-        /// <c>Sql…</c>, o <c>SqlV###</c> sin método) entran en su lugar: en la serie 1.9.320.x la V
+        /// demás se registran con su propio nombre. Las entradas de sólo SQL (<c>Version…</c> con sus
+        /// <c>Sql…</c>/<c>Ddl…</c>, o <c>SqlV###</c> sin método) entran en su lugar: en la serie 1.9.320.x la V
         /// lleva 504 más que la versión (V746_Consolidador es la 1.9.320.242).
         /// </summary>
         private static List<MigrationEntry> ArmarLista()
@@ -213,7 +213,8 @@ CREATE TABLE dbo.DbVersion (
             // Entradas de sólo SQL.
             foreach (var kv in versiones.Where(kv => !nombres.Contains(kv.Key)))
             {
-                var sqls = campos.Where(f => f.Name.StartsWith("Sql" + kv.Key, StringComparison.Ordinal))
+                var sqls = campos.Where(f => f.Name.StartsWith("Sql" + kv.Key, StringComparison.Ordinal)
+                        || f.Name.StartsWith("Ddl" + kv.Key, StringComparison.Ordinal))
                     .Select(f => (string)f.GetRawConstantValue()).ToList();
                 var partes = kv.Value.Split('.');
                 if (sqls.Count == 0 || partes.Length != 4 || partes[2] != "320") continue;
