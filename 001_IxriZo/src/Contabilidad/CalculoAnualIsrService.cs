@@ -559,7 +559,7 @@ SELECT g.Fecha, g.IdTienda, g.IdCaja, ISNULL(g.Subtotal, 0) + ISNULL(g.Iva, 0) "
                 + ": lo que se haya pagado esos meses no se acredita. Guárdelos en «Pagos provisionales de ISR».");
 
         decimal noDeducibleExentos = 0m;
-        if (reg != RegimenPagoProvisional.Resico)
+        if (reg != RegimenPagoProvisional.ResicoPersonaFisica)
         {
             // Payroll exemptions apply outside RESICO, and only when they are positive. The
             // previous year is passed only if it is also positive.
@@ -571,7 +571,7 @@ SELECT g.Fecha, g.IdTienda, g.IdCaja, ISNULL(g.Subtotal, 0) + ISNULL(g.Iva, 0) "
             }
         }
 
-        if (reg == RegimenPagoProvisional.RegimenGeneral)
+        if (reg == RegimenPagoProvisional.PersonaMoralGeneral)
         {
             // Utilidad contable del libro: cuentas de resultados (agrupador 4 a 7), antes del ISR.
             var bal = ContabilidadService.ArmarBalanza(cnn, trx, ejercicio, desde, hasta,
@@ -673,15 +673,15 @@ SELECT g.Fecha, g.IdTienda, g.IdCaja, ISNULL(g.Subtotal, 0) + ISNULL(g.Iva, 0) "
         foreach (var p in partidas) lista.Add(new(p.Concepto, p.Importe, false, p.EsIngreso));
 
         // ── Tarifas ──────────────────────────────────────────────────────────
-        IReadOnlyList<IsrCalculo.Rango> tarifa = reg == RegimenPagoProvisional.PersonaFisicaActividad
+        IReadOnlyList<IsrCalculo.Rango> tarifa = reg == RegimenPagoProvisional.PersonaFisicaEmpresarial
             ? TarifaAnual(cnn, trx, ejercicio) : new List<IsrCalculo.Rango>();
         int? dePorTabla = null;
-        IReadOnlyList<TramoResico> tablaResico = reg == RegimenPagoProvisional.Resico
+        IReadOnlyList<TramoResico> tablaResico = reg == RegimenPagoProvisional.ResicoPersonaFisica
             ? TablaResicoAnual(cnn, trx, ejercicio, out dePorTabla) : new List<TramoResico>();
         // The user is warned when the RESICO table belongs to an earlier year.
-        if (reg == RegimenPagoProvisional.Resico && tablaResico.Count > 0 && dePorTabla != ejercicio)
+        if (reg == RegimenPagoProvisional.ResicoPersonaFisica && tablaResico.Count > 0 && dePorTabla != ejercicio)
             avisos.Add($"El ejercicio {ejercicio} no tiene tabla anual propia del RESICO: se usó la de {dePorTabla}.");
-        if (reg != RegimenPagoProvisional.PersonaFisicaActividad)
+        if (reg != RegimenPagoProvisional.PersonaFisicaEmpresarial)
         {
             if (otrosIngresosPersona > 0 || deduccionesPersonales > 0)
                 avisos.Add("Los ingresos de otros capítulos y las deducciones personales son de la persona física con actividad empresarial: no se usan.");
@@ -692,15 +692,15 @@ SELECT g.Fecha, g.IdTienda, g.IdCaja, ISNULL(g.Subtotal, 0) + ISNULL(g.Iva, 0) "
         var entrada = new EntradaCalculoAnual(reg.Value, utilidadContable, ingresos, deducciones, lista,
             ajuste?.AjusteAcumulable ?? 0m, ajuste?.AjusteDeducible ?? 0m, noDeducibleExentos,
             datos.PtuPagada, datos.PerdidasPorAmortizar, pagosEnterados, retenciones,
-            reg == RegimenPagoProvisional.PersonaFisicaActividad ? otrosIngresosPersona : 0m,
-            reg == RegimenPagoProvisional.PersonaFisicaActividad ? deduccionesPersonales : 0m,
+            reg == RegimenPagoProvisional.PersonaFisicaEmpresarial ? otrosIngresosPersona : 0m,
+            reg == RegimenPagoProvisional.PersonaFisicaEmpresarial ? deduccionesPersonales : 0m,
             tarifa, tablaResico, 0.30m);
 
         var resC = CalculoAnualIsr.Calcular(entrada);
         avisos.AddRange(resC.Avisos);
 
         // Only the general regime with a start month other than January gets this warning.
-        if (mesInicio > 1 && reg == RegimenPagoProvisional.RegimenGeneral)
+        if (mesInicio > 1 && reg == RegimenPagoProvisional.PersonaMoralGeneral)
             avisos.Add("Ejercicio irregular: el coeficiente de utilidad que propone solo vale si el ejercicio fue de doce meses; con uno irregular, su contador decide cuál usar.");
 
         return new(idRazonSocial, nombre, ejercicio, mesInicio, datos, reg, entrada, resC, ajuste, partidas, retencionesAdicionales, avisos, resC.Rechazo);

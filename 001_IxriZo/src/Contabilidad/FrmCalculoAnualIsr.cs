@@ -346,7 +346,7 @@ namespace IxriZo.Contabilidad
             _calculo = calc;
 
             // The editable table only matters for RESICO, so it is hidden for any other regime.
-            grpTabla.Visible = calc.Regimen == RegimenPagoProvisional.Resico;
+            grpTabla.Visible = calc.Regimen == RegimenPagoProvisional.ResicoPersonaFisica;
             // With no regime, only the rejection text, if any, is shown.
             lblRegimen.Text = calc.Regimen is RegimenPagoProvisional regimen
                 ? $"{PagoProvisionalIsr.Texto(regimen)} · " +

@@ -191,8 +191,8 @@ public partial class FrmDatosEjercicioIsr : XtraForm
     {
         // The explanation is discarded here; it only matters when saving.
         var regimen = PagoProvisionalIsr.RegimenDe(lkpRegimen.EditValue as string, Rfc, out _);
-        bool incorporadas = regimen == RegimenPagoProvisional.Incorporadas;
-        bool resicoPf = regimen == RegimenPagoProvisional.ResicoPf;
+        bool incorporadas = regimen == RegimenPagoProvisional.PersonaMoralGeneral;
+        bool resicoPf = regimen == RegimenPagoProvisional.ResicoPersonaFisica;
 
         lblCoeficiente.Visible = spnCoeficiente.Visible = incorporadas;
         lblResico.Visible = gridResico.Visible = resicoPf;
@@ -244,7 +244,7 @@ public partial class FrmDatosEjercicioIsr : XtraForm
             return;
         }
 
-        bool aplicaCoeficiente = regimen == RegimenPagoProvisional.Incorporadas;
+        bool aplicaCoeficiente = regimen == RegimenPagoProvisional.PersonaMoralGeneral;
         // A null spin value counts as 0.
         decimal coeficiente = Convert.ToDecimal(spnCoeficiente.EditValue ?? 0m);
         int mesPtu = cmbMesPtu.SelectedIndex;
@@ -263,7 +263,7 @@ public partial class FrmDatosEjercicioIsr : XtraForm
         {
             // La tabla del RESICO se escribe primero y queda en la bitácora con su
             // motivo: si el ejercicio no tenía tabla propia, esto la siembra.
-            if (regimen == RegimenPagoProvisional.ResicoPf && HuellaTabla() != _tablaOriginal)
+            if (regimen == RegimenPagoProvisional.ResicoPersonaFisica && HuellaTabla() != _tablaOriginal)
             {
                 PagosProvisionalesService.GuardarTablaResico(
                     Ejercicio,

@@ -370,7 +370,7 @@ IF OBJECT_ID(N'dbo.NominaTablaIsr', N'U') IS NOT NULL
             var desde = PagoProvisionalIsr.Acumula(regimen.Value) ? new DateTime(ejercicio, 1, 1) : periodo;
             // Every regime except PersonaMoral takes income only when collected. PersonaMoral
             // counts it when issued.
-            bool cobrado = regimen.Value != RegimenPagoProvisional.PersonaMoral;
+            bool cobrado = regimen.Value != RegimenPagoProvisional.PersonaMoralGeneral;
 
             var ingresos = Ingresos(cnn, trx, idRazonSocial, ejercicio, datos.Fuente, desde, hasta, cobrado, avisos);
             // Only earlier months of the same year count as previous payments. A stored Vigente
@@ -403,10 +403,10 @@ IF OBJECT_ID(N'dbo.NominaTablaIsr', N'U') IS NOT NULL
             decimal previasRetenciones = (PagoProvisionalIsr.Acumula(regimen.Value) ? previos.Sum(p => p.RetencionMes) : 0m)
                 + retencionMes;
 
-            var tarifa = regimen == RegimenPagoProvisional.PersonaFisicaMensual
+            var tarifa = regimen == RegimenPagoProvisional.PersonaFisicaEmpresarial
                 ? TarifaMensual(cnn, trx, ejercicio) : new List<IsrCalculo.Rango>();
             int? deTabla = null;
-            var tabla = regimen == RegimenPagoProvisional.ResicoPf
+            var tabla = regimen == RegimenPagoProvisional.ResicoPersonaFisica
                 ? TablaResico(cnn, trx, ejercicio, out deTabla) : new List<TramoResico>();
 
             if (PagoProvisionalIsr.Acumula(regimen.Value))
@@ -419,7 +419,7 @@ IF OBJECT_ID(N'dbo.NominaTablaIsr', N'U') IS NOT NULL
             }
             // TablaResico may return an earlier year's table. deTabla tells which one, and the
             // warning fires only when it is not this year's.
-            if (regimen == RegimenPagoProvisional.ResicoPf && tabla.Count > 0 && deTabla != ejercicio)
+            if (regimen == RegimenPagoProvisional.ResicoPersonaFisica && tabla.Count > 0 && deTabla != ejercicio)
                 avisos.Add($"El ejercicio {ejercicio} no tiene tabla propia del RESICO: se usó la de {deTabla}.");
 
             // Negative income is clamped to zero before calculating, and the warning below reports
@@ -433,7 +433,7 @@ IF OBJECT_ID(N'dbo.NominaTablaIsr', N'U') IS NOT NULL
 
             var resultado = PagoProvisionalIsr.Calcular(entrada);
             avisos.AddRange(resultado.Avisos);
-            if (regimen == RegimenPagoProvisional.ResicoPf)
+            if (regimen == RegimenPagoProvisional.ResicoPersonaFisica)
             {
                 // The year-to-date figure is earlier saved months' income plus this month's.
                 // Unsaved months are missing from it, so the total can fall short.
