@@ -184,8 +184,8 @@ namespace IxriZo.Consultas
             {
                 // la vista del formulario y la de cada rejilla se publican juntas, en una sola operación
                 vistasPub.Publicar(rejillas.Select(r => (r.clave, LayoutParaGuardar(r.gv),
-                    (System.Collections.Generic.IReadOnlyDictionary<string, string>)new Dictionary<string, string>(
-                        IxriZo.Helpers.ColumnasRejilla.Pendientes(r.gv), StringComparer.Ordinal))).ToList(),
+                    (System.Collections.Generic.IReadOnlyDictionary<string, string>)
+                        IxriZo.Helpers.ColumnasRejilla.Pendientes(r.gv).ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal))).ToList(),
                     usuarioId, Program.IdCaja);
             }
             catch (VistaRechazadaException)
@@ -226,7 +226,7 @@ namespace IxriZo.Consultas
                 catch (Exception ex) { IxriZo.Helpers.AppLogger.Debug($"[ConsultaVistasLayoutHelper] {formularioKey}: versión anterior: {ex.Message}"); }
 
             var opciones = PrecedenciaVista.Opciones(permiso, enLinea,
-                hayPersonales: paquete.Personales.Count > 0, hayCompartidas: hayPublicadas, fueAyer);
+                hayPersonal: paquete.Personales.Count > 0, hayTodos: hayPublicadas, fueAyer);
             // False tells the caller there is nothing to ask, so the caller uses its direct
             // restore.
             if (!PrecedenciaVista.PreguntarAlRestablecer(opciones)) return false;
@@ -247,12 +247,12 @@ namespace IxriZo.Consultas
                 var rejillas = ClavesDeRejillas(form, formularioKey);
                 switch (eleccion.Value)
                 {
-                    case PrecedenciaVista.OpcionRestablecer.SoloSuyos:
+                    case PrecedenciaVista.OpcionRestablecer.QuitarPersonal:
                         // quedan sin Default personal: la compartida y la vista por defecto
                         foreach (var r in rejillas)
                             vistasService.LimpiarVistaDefault(usuarioId, r.clave);
                         break;
-                    case PrecedenciaVista.OpcionRestablecer.VersionAnterior:
+                    case PrecedenciaVista.OpcionRestablecer.RegresarAnteriorParaTodos:
                         // Going back to the previous version for everyone needs the strict
                         // permission again. A denial returns true with nothing changed.
                         if (!IxriZo.Security.RoleGuard.RequirePermissionEstricto(form, "FUNC_CFG_VISTAS", "Regresar la versión anterior de la vista para todos"))

@@ -109,7 +109,7 @@ public static partial class ConsultaVistasLayoutHelper
     private static readonly ConditionalWeakTable<BarItem, object> BotonesCerrarVentana = new();
     private static readonly object MarcaCerrarVentana = new();
 
-    private static readonly (string, string)[] OperadoresFiltro =
+    private static readonly (string Clave, string Texto)[] OperadoresFiltro =
     {
         ("contiene", "Contiene"),
         ("igual", "Igual a"),

@@ -122,7 +122,7 @@ public static class VistaActiva
     /// Clave del formulario: la registrada, si la tiene; si no, el override; si tampoco, el
     /// nombre del tipo del formulario (vacío si no hay formulario).
     /// </summary>
-    public static string? Clave(Form? form, string? formularioOverride)
+    public static string? Clave(Form? form, string? formularioOverride = null)
     {
         // A registered key always takes precedence; the override only applies to forms that were
         // never registered.

@@ -138,7 +138,7 @@ VALUES (@b, @n, @o, 1, @u, {Configuracion.HorarioSistema.SqlAhora()});", cnn, tx
             // grupo al mismo tiempo puede chocar.
             var claveDeseada = Helpers.VistasClaveHelper.GenerarClave(modulo, nombre);
             var claveTomada = false;
-            if (columnas.Any(p => p.Columna == "clave"))
+            if (columnas.Any(p => p.columna == "clave"))
             {
                 // The UPDLOCK/HOLDLOCK on the clave lookup keeps that key range locked until
                 // commit. A concurrent creation that derives the same clave then waits here
@@ -149,9 +149,9 @@ VALUES (@b, @n, @o, 1, @u, {Configuracion.HorarioSistema.SqlAhora()});", cnn, tx
                 claveTomada = Convert.ToInt32(existe.ExecuteScalar()) > 0;
             }
 
-            var columnasSql = string.Join(", ", columnas.Select(p => $"[{p.Columna}]"));
+            var columnasSql = string.Join(", ", columnas.Select(p => $"[{p.columna}]"));
             var seleccion = string.Join(", ", columnas.Select(p =>
-                p.Columna == "clave" && claveTomada ? "NULL" : p.Condicion));
+                p.columna == "clave" && claveTomada ? "NULL" : p.valorSql));
 
             using var ins = new SqlCommand($@"
 INSERT INTO dbo.VistasPersonalizadas ({columnasSql})
@@ -184,7 +184,7 @@ SELECT {seleccion} FROM dbo.VistasPersonalizadas WHERE id = @origen;", cnn, tx);
         }
 
         /// <summary>Grupo de un renglón del menú y su subgrupo real.</summary>
-        public (string Modulo, string? Subgrupo)? GrupoDeRenglon(int idVistaMenu)
+        public (string grupo, string? ventana)? GrupoDeRenglon(int idVistaMenu)
         {
             using var cnn = SqlConnectionFactory.OpenNew("GrupoDeRenglon");
             // Un SELECT que nombra una columna que no existe falla aunque el IF la pida

@@ -16,7 +16,7 @@ namespace IxriZo.Consultas.Articulos
         public ArticulosFrm()
         {
             InitializeComponent();
-            Reportes.ConsultaVistasLayoutHelper.Attach(this);
+            Consultas.ConsultaVistasLayoutHelper.Attach(this);
         }
 
         private void ArticulosFrm_Load(object sender, EventArgs e)
@@ -40,7 +40,7 @@ namespace IxriZo.Consultas.Articulos
             using SqlDataAdapter adapter = new SqlDataAdapter(new SqlCommand(sql, conn));
             adapter.Fill(dtbl);
 
-            bool tieneVista = IxriZo.Reportes.ConsultaVistasLayoutHelper.TieneVistaGuardada(this);
+            bool tieneVista = IxriZo.Consultas.ConsultaVistasLayoutHelper.TieneVistaGuardada(this);
 
             gridControl1.DataSource = dtbl;
             // A saved view keeps the user's column layout; only search and conditional formatting
