@@ -30,7 +30,7 @@ public sealed class Boleto
     /// <summary>
     /// The default is the same zero-amount single-tier rate used by TarifaVigente.
     /// </summary>
-    public TarifaEstacionamiento Tarifa { get; set; } = TarifaEstacionamiento.UnTramo(0m, 60, 0, 0, 0, ModoRedondeo.MinuteToMinute);
+    public TarifaEstacionamiento Tarifa { get; set; } = TarifaEstacionamiento.UnTramo(0m, 60, 0, 0, 0, ModoRedondeo.Exacto);
 
     /// <summary>La tarifa con la que se cotizó; <c>null</c> si no tiene una.</summary>
     public int? IdTarifa { get; set; }

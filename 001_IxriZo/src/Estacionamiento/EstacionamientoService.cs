@@ -596,10 +596,10 @@ VALUES
 SELECT CAST(SCOPE_IDENTITY() AS INT);";
 
                     int idVenta;
-                    using (var cmd = new SqlCommand(string.Format(sqlVenta, colCaja, turnoVenta.Columns, valCaja, turnoVenta.Values), cnn, tx))
+                    using (var cmd = new SqlCommand(string.Format(sqlVenta, colCaja, turnoVenta.colSql, valCaja, turnoVenta.colParam), cnn, tx))
                     {
-                        if (turnoVenta.IdTurno.HasValue)
-                            cmd.Parameters.AddWithValue(turnoVenta.IdTurnoParam, turnoVenta.IdTurno.Value);
+                        if (turnoVenta.aperturaId.HasValue)
+                            cmd.Parameters.AddWithValue(turnoVenta.parametroNombre, turnoVenta.aperturaId.Value);
                         cmd.Parameters.AddWithValue("@Folio",       folio);
                         cmd.Parameters.AddWithValue("@IdTienda",    idTienda);
                         cmd.Parameters.AddWithValue("@IdFormaPago", idFormaPago);
@@ -726,12 +726,12 @@ WHERE  IdBoleto = @id AND ISNULL(Activo,1) = 1 ORDER BY Linea, IdConcepto";
                 var turnoPago = Cajas.CajaService.FragmentoTurnoPago(
                     cnn, tx, Program.IdTienda, idCaja > 0 ? (int?)idCaja : null);
                 using (var c = new SqlCommand(
-                    $"INSERT INTO dbo.Pagos (IdVenta, IdFormaPago, IdUsuario, Monto, Moneda, Referencia, Tipo, Fecha, IdCaja{turnoPago.Columns}) " +
+                    $"INSERT INTO dbo.Pagos (IdVenta, IdFormaPago, IdUsuario, Monto, Moneda, Referencia, Tipo, Fecha, IdCaja{turnoPago.colSql}) " +
                     "VALUES (@v, @fp, @u, @m, 'MXN', 'Estacionamiento', 'Pago', "
-                    + HorarioSistema.SqlAhora() + $", @caja{turnoPago.Values})", cnn, tx))
+                    + HorarioSistema.SqlAhora() + $", @caja{turnoPago.colParam})", cnn, tx))
                 {
-                    if (turnoPago.IdTurno.HasValue)
-                        c.Parameters.AddWithValue(turnoPago.IdTurnoParam, turnoPago.IdTurno.Value);
+                    if (turnoPago.aperturaId.HasValue)
+                        c.Parameters.AddWithValue(turnoPago.parametroNombre, turnoPago.aperturaId.Value);
                     c.Parameters.AddWithValue("@v", idVenta);
                     c.Parameters.AddWithValue("@fp", idFormaPago);
                     c.Parameters.AddWithValue("@u", idUsuario);
@@ -874,7 +874,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);";
             public int Modo { get; set; } = (int)ModoRedondeo.Exacto;
             public decimal TopeDiario { get; set; }
             public decimal Extraviado { get; set; }
-            public int ModoExtraviado { get; set; } = (int)ModoBoletoExtraviado.Unico;
+            public int ModoExtraviado { get; set; } = (int)ModoBoletoExtraviado.TarifaFija;
             public int ToleranciaSalida { get; set; }
             public int? IdArticuloServicio { get; set; }
             public List<TramoDto> Tramos { get; set; } = new List<TramoDto>();
@@ -909,13 +909,13 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);";
         {
             // A missing snapshot gives a tariff with no sections and zero limits.
             if (string.IsNullOrWhiteSpace(json))
-                return (new TarifaEstacionamiento(Array.Empty<TramoTarifa>(), 0, 0, 0, ModoRedondeo.Exacto, 0m, 0m, ModoBoletoExtraviado.Unico, 0), null);
+                return (new TarifaEstacionamiento(Array.Empty<TramoTarifa>(), 0, 0, 0, ModoRedondeo.Exacto, 0m, 0m, ModoBoletoExtraviado.TarifaFija, 0), null);
             try
             {
                 var dto = System.Text.Json.JsonSerializer.Deserialize<TarifaDto>(json);
                 // The JSON literal "null" deserialises to null and gets the same empty tariff.
                 if (dto == null)
-                    return (new TarifaEstacionamiento(Array.Empty<TramoTarifa>(), 0, 0, 0, ModoRedondeo.Exacto, 0m, 0m, ModoBoletoExtraviado.Unico, 0), null);
+                    return (new TarifaEstacionamiento(Array.Empty<TramoTarifa>(), 0, 0, 0, ModoRedondeo.Exacto, 0m, 0m, ModoBoletoExtraviado.TarifaFija, 0), null);
                 var tramos = new List<TramoTarifa>();
                 foreach (var t in dto.Tramos)
                     tramos.Add(new TramoTarifa(t.Desde, t.Fraccion, t.Importe));
@@ -931,7 +931,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);";
                 AppLogger.Debug($"[EstacionamientoService] snapshot ilegible: {ex.Message}");
                 // Same empty tariff as a missing snapshot, so reading the ticket list never fails
                 // on one bad row.
-                return (new TarifaEstacionamiento(Array.Empty<TramoTarifa>(), 0, 0, 0, ModoRedondeo.Exacto, 0m, 0m, ModoBoletoExtraviado.Unico, 0), null);
+                return (new TarifaEstacionamiento(Array.Empty<TramoTarifa>(), 0, 0, 0, ModoRedondeo.Exacto, 0m, 0m, ModoBoletoExtraviado.TarifaFija, 0), null);
             }
         }
     }

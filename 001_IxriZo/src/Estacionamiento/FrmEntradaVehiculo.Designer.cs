@@ -1,3 +1,5 @@
+using DevExpress.Utils;
+
 namespace IxriZo.Estacionamiento
 {
     partial class FrmEntradaVehiculo

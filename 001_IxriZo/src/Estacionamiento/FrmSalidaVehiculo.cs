@@ -14,6 +14,7 @@ using IxriZo.Impresion;
 using IxriZo.Security;
 using IxriZo.Ventas;
 using Microsoft.Data.SqlClient;
+using ContextoCaja = IxriZo.Configuracion.ContextoCaja;
 
 namespace IxriZo.Estacionamiento
 {

@@ -5,6 +5,7 @@ using IxriZo.Core.Configuracion;
 using IxriZo.Core.Lavanderia;
 using IxriZo.Security;
 using IxriZo.Ventas;
+using ContextoCaja = IxriZo.Configuracion.ContextoCaja;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraEditors;

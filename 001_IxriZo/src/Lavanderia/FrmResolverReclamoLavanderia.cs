@@ -13,6 +13,7 @@ using IxriZo.Diagnostico;
 using IxriZo.Helpers;
 using IxriZo.Security;
 using IxriZo.Ventas;
+using ContextoCaja = IxriZo.Configuracion.ContextoCaja;
 
 namespace IxriZo.Lavanderia
 {
