@@ -31,7 +31,7 @@ namespace IxriZo.Sincronizacion
             if (_porCadena.TryGetValue(cs, out var cached)) return cached;
             try
             {
-                bool resultado = SyncModoTienda.Actual(cs) == ModoSync.SiempreLocal;
+                bool resultado = SyncModoTienda.Actual(cs) == ModoSync.LocalSiempre;
                 _porCadena[cs] = resultado;
                 return resultado;
             }

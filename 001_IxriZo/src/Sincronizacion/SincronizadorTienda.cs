@@ -91,7 +91,7 @@ namespace IxriZo.Sincronizacion
 
             // SYNC_MODO=LOCAL_SIEMPRE: a esta tienda la barre el consolidador central;
             // la ronda no corre aquí (se avisa una sola vez).
-            if (SyncModoTienda.Actual(local) == IxriZo.Core.Sincronizacion.ModoSync.LOCAL_SIEMPRE)
+            if (SyncModoTienda.Actual(local) == IxriZo.Core.Sincronizacion.ModoSync.LocalSiempre)
             {
                 // Exchange returns the old value, so the warning is logged once per process while
                 // every round in this mode still returns here.

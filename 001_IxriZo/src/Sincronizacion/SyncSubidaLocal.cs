@@ -113,7 +113,7 @@ namespace IxriZo.Sincronizacion
             // daba como subido sin haberse mandado nunca.
             var barridas = SyncDescubrimiento.Descubrir(csTienda).Select(t => t.Nombre);
             var sinLlavePrimaria = new HashSet<string>(
-                plan.Excluidas.Where(e => e.Motivo == MotivoExclusion.PkVacia).Select(e => e.Nombre),
+                plan.Excluidas.Where(e => e.Motivo == MotivoExclusion.SinLlavePrimaria).Select(e => e.Nombre),
                 StringComparer.OrdinalIgnoreCase);
             foreach (var tabla in SyncTablas.SubenSinSalirEnElPlan(plan, barridas))
             {

@@ -167,7 +167,7 @@ WHERE o.schema_id = SCHEMA_ID('dbo')", cnn))
     internal static void ExigirSiempreLocal(string csTienda, string que)
     {
         var modo = SyncModoTienda.DeLaBase(csTienda);
-        if (modo != ModoSync.SiempreLocal)
+        if (modo != ModoSync.LocalSiempre)
             throw new InvalidOperationException($"No se puede {que}: esta base no es una tienda en «siempre local». " +
                 "En el híbrido la réplica sube las altas de sus catálogos y nada de esto aplica.");
     }

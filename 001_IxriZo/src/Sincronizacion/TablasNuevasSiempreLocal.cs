@@ -51,7 +51,7 @@ public static class TablasNuevasSiempreLocal
             return 0;
         }
         // Solo aplica a las tiendas en «siempre local».
-        if (SyncModoTienda.DeLaBase(cs) != ModoSync.SiempreLocal) return 0;
+        if (SyncModoTienda.DeLaBase(cs) != ModoSync.LocalSiempre) return 0;
 
         var subida = SyncTablas.DeLaSubidaSiempreLocal(
             SyncEsquema.ResolverConClases(SyncTablas.SinAristasDiferidas(SyncDescubrimiento.Descubrir(cs))));
