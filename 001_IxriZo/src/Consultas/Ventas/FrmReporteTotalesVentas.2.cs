@@ -33,6 +33,8 @@ namespace IxriZo.Consultas.Ventas
 
         private void PintarColumnas()
         {
+            void Columna(string campo, string titulo, string? fmt = null, bool suma = false, string? tip = null, DevExpress.Utils.FormatType tipo = DevExpress.Utils.FormatType.Numeric)
+                => ConfigurarColumna(campo, titulo, fmt, suma, tip, tipo);
             Columna("Fecha", "Día", "dd/MM/yyyy", false,
                 "Día de la venta. Con «Usar día de operación», el día de OPERACIÓN: lo cobrado de madrugada pertenece al día anterior.",
                 DevExpress.Utils.FormatType.DateTime);
@@ -379,6 +381,10 @@ namespace IxriZo.Consultas.Ventas
                 return;
             }
 
+            CapturaTabla capt = new() { dt = dt };
+            decimal Sumar(string c) => SumarDecimal(c, ref capt);
+            long Contar(string c) => SumarEntero(c, ref capt);
+            string Comparar(decimal hoy, decimal ant) => TextoVariacion(hoy, ant);
             decimal totVentas = Sumar("Subtotal");
             decimal totalCosto = Sumar("Costo");
             decimal totalVta   = Sumar("Total");

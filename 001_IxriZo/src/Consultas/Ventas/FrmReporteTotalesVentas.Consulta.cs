@@ -202,6 +202,7 @@ sealed partial class FrmReporteTotalesVentas
             chk.Checked = false;
         _rgAgrupador.EditValue = "";
 
+        void Marcar(CheckEdit chk) => MarcarSiHabilitado(chk);
         foreach (var c in _preset.Eje)
             switch (c)
             {
@@ -530,6 +531,9 @@ sealed partial class FrmReporteTotalesVentas
                 // earlier ones. Key matching ignores case.
                 if (i > 0) mapa[par[..i]] = par[(i + 1)..];
             }
+            CapturaMapa capM = new() { mapa = mapa };
+            string Q(string k) => LeerValor(k, ref capM);
+            void Rt(CheckedComboBoxEdit combo, string k) => AplicarCombo(combo, k, ref capM);
             foreach (var (clave, c) in CasillasGuardables())
                 if (c.Enabled && mapa.TryGetValue(clave, out var v)) c.Checked = v == "1";
             var metGuard = Q("costeo");
