@@ -25,10 +25,10 @@ namespace IxriZo.Sincronizacion
 
         // Regreso automático a Azure: reglas del conmutador (3 intentos, ventanas por defecto).
         private static readonly ConmutadorReglas _reglasRegreso = new ConmutadorReglas(
-            intentos: 3,
-            ventana: null,
-            retornoProbe: null,
-            reintentoTrasRetorno: null);
+            3,
+            null,
+            null,
+            null);
         private static IxriZo.Core.Sincronizacion.PlanSync? _planEspejo;
         private static DateTime? _azureEstableDesdeUtc;
         private static bool _lecturaSinBloqueoLista;
@@ -145,9 +145,9 @@ namespace IxriZo.Sincronizacion
                     try { _planEspejo = SyncDescubrimiento.PlanificarYRegistrar(csRemoto); }
                     catch (Exception exPlan) { _planEspejo = null; AppLogger.Warn("[SincronizadorTienda] descubrimiento del esquema falló; se sincroniza con la lista canónica: " + exPlan.Message); }
                     SyncProvision.AsegurarChangeTrackingOrigen(csRemoto,
-                        _planEspejo?.Incluidas, omitirPoblacionDeCT: false);
+                        _planEspejo?.Incluidas);
                     SyncProvision.AsegurarChangeTrackingOrigen(csLocal,
-                        _planEspejo?.Incluidas, omitirPoblacionDeCT: false);
+                        _planEspejo?.Incluidas);
                     // Provisioning is retried on every round until all steps succeed; the flag is
                     // set only after the last one, so a failure partway through runs every step
                     // again next time.
@@ -310,7 +310,7 @@ namespace IxriZo.Sincronizacion
                     SqlConnection.ClearPool(d);
                 using var c = new SqlConnection(csLocal);
                 c.Open();
-                var (res, det) = LecturaSinBloqueo.Asegurar(c);
+                var (res, det) = LecturaSinBloqueo.Asegurar(c, recienCreada: false);
                 switch (res)
                 {
                     case LecturaSinBloqueo.Resultado.Encendida:

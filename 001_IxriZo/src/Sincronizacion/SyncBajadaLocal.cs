@@ -132,7 +132,7 @@ public static class SyncBajadaLocal
             {
                 using var cnnTienda = new SqlConnection(csTienda);
                 cnnTienda.Open();
-                saldos = SyncRecalculoSaldos.RecalcularClientes(cnnTienda, clientesTocados, lite: false);
+                saldos = SyncRecalculoSaldos.RecalcularClientes(cnnTienda, clientesTocados, asentarSaldoInicial: false);
             }
             catch (Exception ex)
             {

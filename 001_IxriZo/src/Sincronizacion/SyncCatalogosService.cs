@@ -141,7 +141,7 @@ public static class SyncCatalogosService
                 dt.Columns[pkOrigen].ColumnName = pkDestino;   // SqlBulkCopy mapea por nombre
 
             SyncDb.AplicarLote(cnnDestino, cat.Tabla, pkDestino, aSetear, pkIdentidadEnDestino, dt, "bajada",
-                nuevaMarca, ct: null);
+                nuevaMarca, noActualizar: null);
 
             esBajadaInicial = false;
             total += dt.Rows.Count;
@@ -155,7 +155,7 @@ public static class SyncCatalogosService
         // catálogo ENTERO en cada bajada. Se le da una fila con 0 filas; a
         // partir de ahí todo es incremental.
         if (esBajadaInicial)
-            SyncDb.GuardarMarca(cnnDestino, transaccion: null, cat.Tabla, "bajada", SyncMarcaAgua.Cero, 0);
+            SyncDb.GuardarMarca(cnnDestino, tx: null, cat.Tabla, "bajada", SyncMarcaAgua.Cero, 0);
 
         return total;
     }

@@ -82,7 +82,7 @@ internal static class SyncModoTienda
     public static void ActivarEnLaBase(string cadenaTienda)
     {
         var svc = new ConfigService(cadenaTienda);
-        svc.SetScoped("SYNC_MODO", "LOCAL_SIEMPRE", null, null, valorPorDefecto: false);
+        svc.SetScoped("SYNC_MODO", "LOCAL_SIEMPRE", null, null, useContext: false);
         // The cache is cleared before reading back so the check sees the value just written, not a
         // cached older one.
         ConfigService.InvalidarCache();

@@ -183,7 +183,7 @@ WHERE o.schema_id = SCHEMA_ID('dbo')", cnn))
         cnn.Open();
         var catalogos = CatalogosEn(cnn);
         foreach (var tabla in catalogos)
-            SyncDb.GuardarMarca(cnn, null, tabla, "espejo", SyncMarcaAgua.Cero);
+            SyncDb.GuardarMarca(cnn, null, tabla, "espejo", SyncMarcaAgua.Cero, 0);
         return catalogos.Count;
     }
 
