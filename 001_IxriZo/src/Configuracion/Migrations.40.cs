@@ -288,7 +288,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
         // Construir returning does not prove the index is usable. The state is planned again from
         // freshly read facts, and anything other than YaExiste throws. The step is then not
         // recorded, so it runs again.
-        if (despues.Estado != EstadoIndice.YaExiste)
+        if (despues.Estado != EstadoIndice.Completo)
             throw new InvalidOperationException(
                 $"{definicion.Nombre} se construyó pero no quedó completo " +
                 $"({despues.Estado}: {despues.Motivo}); se reintentará.");
@@ -330,7 +330,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
         IndicesRendimiento.Construir(c2, definicion, plan, hechos, lockTimeoutSesion);
 
         var despues = IndicesRendimiento.Planear(definicion, IndicesRendimiento.LeerHechos(c2, null, definicion));
-        if (despues.Estado != EstadoIndice.YaExiste)
+        if (despues.Estado != EstadoIndice.Completo)
             throw new InvalidOperationException(
                 $"{definicion.Nombre} se construyó pero no quedó completo " +
                 $"({despues.Estado}: {despues.Motivo}); se reintentará.");
@@ -372,7 +372,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
         IndicesRendimiento.Construir(c2, definicion, plan, hechos, lockTimeoutSesion);
 
         var despues = IndicesRendimiento.Planear(definicion, IndicesRendimiento.LeerHechos(c2, null, definicion));
-        if (despues.Estado != EstadoIndice.YaExiste)
+        if (despues.Estado != EstadoIndice.Completo)
             throw new InvalidOperationException(
                 $"{definicion.Nombre} se construyó pero no quedó completo " +
                 $"({despues.Estado}: {despues.Motivo}); se reintentará.");
