@@ -323,9 +323,9 @@ namespace IxriZo.Lavanderia
             var resultado = new List<PagoLavanderia>();
             foreach (var n in netos)
             {
-                string refN = refsPorFormaTemp.TryGetValue(n.IdFormaPago, out var rq) && rq.Count > 0
+                string refN = refsPorFormaTemp.TryGetValue(n.idFormaPago, out var rq) && rq.Count > 0
                     ? rq.Dequeue() : "";
-                resultado.Add(new PagoLavanderia { IdFormaPago = n.IdFormaPago, Monto = n.Monto, Referencia = refN });
+                resultado.Add(new PagoLavanderia { IdFormaPago = n.idFormaPago, Monto = n.monto, Referencia = refN });
             }
             return resultado;
         }

@@ -3,7 +3,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Core.Lavanderia;
 using static IxriZo.Core.Lavanderia.ServicioDesdeArticulo;
-using IxriZo.Forms;
 
 namespace IxriZo.Lavanderia;
 

@@ -295,7 +295,7 @@ public class FrmEntregaLavanderia : XtraForm
         try
         {
             // Printing is marked as a reprint. Errors are shown and do not close the screen.
-            new ReciboLavanderiaPrintService().Imprimir(idOrden, reimpresion: true);
+            new ReciboLavanderiaPrintService().Imprimir(idOrden, esReimpresion: true);
         }
         catch (Exception ex)
         {

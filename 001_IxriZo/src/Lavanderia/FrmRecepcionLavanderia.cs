@@ -228,7 +228,7 @@ namespace IxriZo.Lavanderia
 
         private void CargarUbicaciones()
         {
-            var dt = LavanderiaService.ObtenerUbicaciones(soloActivas: true);
+            var dt = LavanderiaService.ObtenerUbicaciones(soloActivos: true);
             _lkpUbicacion.Properties.DataSource = dt;
             _lkpUbicacion.Properties.DisplayMember = "Nombre";
             _lkpUbicacion.Properties.ValueMember = "IdUbicacion";
@@ -351,7 +351,7 @@ namespace IxriZo.Lavanderia
                 // price. A tariff of its own can explain a zero charge through MotivoSinCobro
                 // further down.
                 if (!cobro.HayCobro && cant > 0 &&
-                    tar.Origen == IxriZo.Core.Lavanderia.CobroLavanderiaPlan.OrigenTarifa.Articulo)
+                    tar.Origen == IxriZo.Core.Lavanderia.CobroLavanderiaPlan.OrigenTarifa.PrecioArticulo)
                 {
                     // Sin escalones Y sin precio en la lista del artículo: no hay tarifa que aplicar
                     dr["SeCobra"] = 0m;
@@ -393,7 +393,7 @@ namespace IxriZo.Lavanderia
                 // Called only when there is something to charge. Any failure is logged and the
                 // total falls back to t, so a tax error never blocks taking in clothes.
                 if (lineasFiscales.Count > 0)
-                    totalMostrar = LavanderiaService.CalcularTotales(lineasFiscales).TotalGeneral;
+                    totalMostrar = LavanderiaService.CalcularTotales(lineasFiscales).Total;
             }
             catch (System.Exception ex)
             {
@@ -666,7 +666,7 @@ namespace IxriZo.Lavanderia
         {
             try
             {
-                new IxriZo.Impresion.ReciboLavanderiaPrintService().Imprimir(idOrden, mostrarVistaPrevia: false);
+                new IxriZo.Impresion.ReciboLavanderiaPrintService().Imprimir(idOrden);
             }
             catch (System.Exception ex)
             {
@@ -687,7 +687,7 @@ namespace IxriZo.Lavanderia
         {
             // The total comes from the saved order, not from the label on screen. An order of zero
             // or less skips the payment offer.
-            decimal total = LavanderiaService.CalcularTotalesDeOrden(idOrden).TotalGeneral;
+            decimal total = LavanderiaService.CalcularTotalesDeOrden(idOrden).Total;
             if (total <= 0) return;
             using var frm = new FrmCobroInicialLavanderia(folio, total);
             if (frm.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
@@ -817,16 +817,16 @@ namespace IxriZo.Lavanderia
             // beep and the message from Resolver.
             switch (b.Resultado)
             {
-                case IxriZo.Core.Lavanderia.ServicioDesdeArticulo.Resultado.UnServicio:
+                case IxriZo.Core.Lavanderia.ServicioDesdeArticulo.Resultado.Servicio:
                     AgregarServicioComoPartida(b.IdTipoServicio);
                     return;
 
-                case IxriZo.Core.Lavanderia.ServicioDesdeArticulo.Resultado.VariosServicios:
+                case IxriZo.Core.Lavanderia.ServicioDesdeArticulo.Resultado.Varios:
                     int elegido = ElegirServicio(b);
                     if (elegido > 0) AgregarServicioComoPartida(elegido);
                     return;
 
-                case IxriZo.Core.Lavanderia.ServicioDesdeArticulo.Resultado.UnArticulo:
+                case IxriZo.Core.Lavanderia.ServicioDesdeArticulo.Resultado.ArticuloSinServicio:
                     if (b.Articulo != null)
                     {
                         AgregarArticuloComoServicio(b.Articulo);
@@ -869,7 +869,7 @@ namespace IxriZo.Lavanderia
         // inventario movería la existencia con cada orden.
         private void AgregarArticuloComoServicio(IxriZo.Core.Lavanderia.ServicioDesdeArticulo.Articulo a)
         {
-            string cobro = IxriZo.Core.Lavanderia.ServicioDesdeArticulo.ModoPropuesto(a.EsPesable) == ModoCobro.Peso
+            string cobro = IxriZo.Core.Lavanderia.ServicioDesdeArticulo.ModoPropuesto(a.EsPesable) == ModoCobro.PorPeso
                 ? "por kilo" : "por pieza";
             string aviso = a.ManejaInventario
                 ? "\n\nAviso: este artículo maneja inventario; cada orden le movería la existencia. Se puede apagar en «Servicios y tarifas»."
@@ -937,7 +937,7 @@ namespace IxriZo.Lavanderia
             var modo = ModoDe(idTipoServicio);
             // For per-piece services, scanning the same service again adds 1 to an existing row
             // that has no notes. A row with notes stays on its own.
-            if (modo == ModoCobro.Pieza)
+            if (modo == ModoCobro.PorPieza)
             {
                 foreach (DataRow r in _partidas.Rows)
                 {
@@ -995,7 +995,7 @@ namespace IxriZo.Lavanderia
             _txtBuscarServicio.Text = string.Empty;
             // For per-piece services the focus goes back to the search box for the next scan. For
             // other modes the quantity editor opens so the weight can be typed.
-            if (modo == ModoCobro.Pieza)
+            if (modo == ModoCobro.PorPieza)
             {
                 _txtBuscarServicio.Focus();
             }
@@ -1012,7 +1012,7 @@ namespace IxriZo.Lavanderia
                 if (System.Convert.ToInt32(r["IdTipoServicio"]) == idTipoServicio && r["ModoCobro"] != System.DBNull.Value)
                     return (ModoCobro)System.Convert.ToInt32(r["ModoCobro"]);
             // An unknown service, or one with no charging mode, is treated as charged per piece.
-            return ModoCobro.Pieza;
+            return ModoCobro.PorPieza;
         }
 
         private int ArticuloDe(int idTipoServicio)

@@ -409,11 +409,11 @@ public sealed class FrmReclamosLavanderia : XtraForm
             idReclamo: Ent(fila["IdReclamo"]),
             folio: Txt(fila["Folio"]),
             folioOrden: Txt(fila["FolioOrden"]),
-            nombreCliente: Txt(fila["NombreCliente"]),
+            cliente: Txt(fila["NombreCliente"]),
             descripcion: Txt(fila["Descripcion"]),
             valorReclamado: Dec(fila["ValorReclamado"]),
             saldoOrden: Dec(fila["SaldoOrden"]),
-            exigeAutorizacion: Bit(fila["TipoExigeAutorizacion"]));
+            tipoExigeAutorizacion: Bit(fila["TipoExigeAutorizacion"]));
         if (f.ShowDialog(this) == DialogResult.OK)
             Refrescar();
     }

@@ -75,13 +75,13 @@ namespace IxriZo.Lavanderia
 
             _rgResolucion.Properties.Items.AddRange(new RadioGroupItem[]
             {
-                new RadioGroupItem((int) ReclamoLavanderiaPlan.Resolucion.ReprocesarSinCosto,
+                new RadioGroupItem((int) ReclamoLavanderiaPlan.Resolucion.Reproceso,
                     "Se vuelve a procesar sin costo"),
                 new RadioGroupItem((int) ReclamoLavanderiaPlan.Resolucion.Bonificacion,
                     "Bonificación (rebajar lo que debe)"),
                 new RadioGroupItem((int) ReclamoLavanderiaPlan.Resolucion.Indemnizacion,
                     "Indemnización (pagarle la prenda)"),
-                new RadioGroupItem((int) ReclamoLavanderiaPlan.Resolucion.NoProcede, "No procede")
+                new RadioGroupItem((int) ReclamoLavanderiaPlan.Resolucion.Rechazado, "No procede")
             });
             _rgResolucion.SelectedIndex = 0;
 

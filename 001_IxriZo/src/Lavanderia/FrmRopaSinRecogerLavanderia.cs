@@ -226,7 +226,7 @@ namespace IxriZo.Lavanderia
                 r["Dias"] = e.Dias;
                 // NoAplica leaves the visible cell empty, but «Dias» still gets the number and
                 // keeps sorting the row.
-                r["DiasEsperando"] = e.Cajon == MR.CajonEspera.NoAplica ? "" : e.Dias.ToString();
+                r["DiasEsperando"] = e.Cajon == MR.CajonEspera.EnProceso ? "" : e.Dias.ToString();
                 // The candidate flag comes before the drawer name; View_RowStyle recognizes this
                 // text by its «ABANDONADA» prefix, so if the literal changes, the color goes away.
                 r["Situacion"] = e.CandidataAbandono
@@ -234,7 +234,7 @@ namespace IxriZo.Lavanderia
                     : NombreCajon(e.Cajon);
                 r["MedidoDesde"] = e.Origen switch
                 {
-                    MR.OrigenEspera.Lista => "Quedó lista",
+                    MR.OrigenEspera.QuedoLista => "Quedó lista",
                     MR.OrigenEspera.Prometida => "Fecha prometida",
                     _ => "Recepción"
                 };

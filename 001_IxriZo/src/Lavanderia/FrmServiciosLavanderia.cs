@@ -247,8 +247,8 @@ SELECT a.IdArticulo, {sqlClave} AS Clave,
                 }
                 AuditLogService.Log("Articulos", "ManejaInventarioApagado",
                     $"«{nombre}» deja de manejar inventario para usarse como servicio de lavandería",
-                    entidad: "Articulo", entidadId: idArt.ToString(CultureInfo.InvariantCulture),
-                    categoria: "Info", origen: "Lavandería → Servicios y tarifas");
+                    entidadTipo: "Articulo", entidadId: idArt.ToString(CultureInfo.InvariantCulture),
+                    severidad: "Info", origen: "Lavandería → Servicios y tarifas");
                 // Both the shared article cache and the local lookup row are updated so choosing
                 // the same article again does not ask a second time.
                 IxriZo.Articulos.ArticuloCache.Invalidar(idArt);
@@ -622,7 +622,7 @@ UPDATE dbo.LavTiposServicio
                     // The price is probed for a quantity of 1; only the source of the price
                     // matters, not the amount.
                     var (_, origen) = LavanderiaService.ObtenerTarifaConOrigen(id, null, 1m);
-                    if (origen == CobroLavanderiaPlan.OrigenTarifa.PrecioPendiente)
+                    if (origen == CobroLavanderiaPlan.OrigenTarifa.SinPrecio)
                         sinPrecio.Add(Txt(r["Nombre"]));
                 }
             }

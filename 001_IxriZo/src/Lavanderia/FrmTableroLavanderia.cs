@@ -291,8 +291,8 @@ namespace IxriZo.Lavanderia
             decimal saldo = Dec(r["Saldo"]);
 
             Color colBorde = vencida ? ColorSemantico.Suave(ColorSemantico.Malo).Fondo : TemaTouch.Panel;
-            Color colTextoCard = vencida ? ColorSemantico.Suave(ColorSemantico.Malo).Texto : TemaTouch.Texto;
-            Color colTenue = vencida ? ColorSemantico.Suave(ColorSemantico.Malo).Texto : TemaTouch.TextoTenue;
+            Color colTextoCard = vencida ? ColorSemantico.Suave(ColorSemantico.Malo).Letra : TemaTouch.Texto;
+            Color colTenue = vencida ? ColorSemantico.Suave(ColorSemantico.Malo).Letra : TemaTouch.TextoTenue;
 
             var card = new Panel
             {

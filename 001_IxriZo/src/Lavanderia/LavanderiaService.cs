@@ -196,7 +196,7 @@ SELECT Nombre, ModoCobro, CantidadMinima, EscalonCantidad, ModoRedondeo,
   FROM dbo.LavTiposServicio WHERE IdTipoServicio = @id", ("@id", idTipoServicio));
                 // Consultar returns an empty table on a read error too, so an error here looks
                 // like a missing service.
-                if (tipo.Rows.Count == 0) return (null, IxriZo.Core.Lavanderia.CobroLavanderiaPlan.OrigenTarifa.Ninguno);
+                if (tipo.Rows.Count == 0) return (null, IxriZo.Core.Lavanderia.CobroLavanderiaPlan.OrigenTarifa.SinPrecio);
                 DataRow r = tipo.Rows[0];
 
                 List<RangoPrecio> rangos = new List<RangoPrecio>();
@@ -238,7 +238,7 @@ SELECT Nombre, ModoCobro, CantidadMinima, EscalonCantidad, ModoRedondeo,
                 // origin Ninguno.
                 AppLogger.Debug("[LavanderiaService] tarifa: " + ex.Message);
             }
-            return (null, IxriZo.Core.Lavanderia.CobroLavanderiaPlan.OrigenTarifa.Ninguno);
+            return (null, IxriZo.Core.Lavanderia.CobroLavanderiaPlan.OrigenTarifa.SinPrecio);
         }
 
         /// <summary>
@@ -427,7 +427,7 @@ SELECT IdArticulo, Cantidad, PrecioUnitario
                 {
                     // The message depends on where the prices came from. With no tiers and no list
                     // price it points the cashier to both places where a price can be entered.
-                    motivo = origen == IxriZo.Core.Lavanderia.CobroLavanderiaPlan.OrigenTarifa.Ninguno
+                    motivo = origen == IxriZo.Core.Lavanderia.CobroLavanderiaPlan.OrigenTarifa.SinPrecio
                         ? "«" + tarifa.Concepto + "» " +
                           "no tiene escalones de precio y su artículo no tiene precio en la lista. " +
                           "Captúrelo en Lavandería → Servicios y tarifas, o en la ficha del artículo."
@@ -1582,7 +1582,7 @@ UPDATE dbo.LavOrdenes
         /// Registra el paso en la bitácora.
         /// </summary>
         public static TransicionPlan CambiarEstatus(int idOrden, int idEstatusDestino, int idUsuario,
-            string nota, bool permiteEntregaConSaldo, bool autorizado = false)
+            string nota = null, bool permiteEntregaConSaldo = false, bool autorizado = false)
         {
             EstadoOrden? destinoR = ObtenerEstado(idEstatusDestino);
             // A missing destination status is answered before any connection is opened.

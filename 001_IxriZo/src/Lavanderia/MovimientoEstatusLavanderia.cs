@@ -116,7 +116,7 @@ namespace IxriZo.Lavanderia
                 // permitirSalto lets the service take the step it flagged; it is only passed after
                 // the user confirmed and the permission check succeeded.
                 plan = LavanderiaService.CambiarEstatus(idOrden, idEstatusDestino, idUsuario,
-                    plan.Motivo, permitirSalto: true);
+                    plan.Motivo, autorizado: true);
                 if (!plan.Permitida && !plan.SinCambio)
                 {
                     XtraMessageBox.Show(plan.Motivo, "No se pudo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -127,7 +127,7 @@ namespace IxriZo.Lavanderia
             // The ready notice runs only once the change went through, and quietly, so it adds no
             // dialog of its own.
             if (destino.Value.EsListo)
-                LavanderiaAvisoService.AvisarListo(owner, idOrden, silencioso: true);
+                LavanderiaAvisoService.AvisarListo(owner, idOrden, preguntar: false);
             return true;
         }
 

@@ -95,13 +95,13 @@ SELECT TOP 1 o.IdOrden, o.Folio, o.FechaRecepcion, o.FechaPrometida, o.FechaEntr
             var r = dt.Rows[0];
             idPadre = Convert.ToInt32(r["IdOrden"]);
             return new PapelLavanderia.DatosOrden(
-                folio:    Txt(r["Folio"]),
-                recibida: Fec(r["FechaRecepcion"]),
-                prometida:Fec(r["FechaPrometida"]),
-                entrega:  Fec(r["FechaEntrega"]),
-                ubicacion:Txt(r["Ubicacion"]),
-                recibio:  Txt(r["Recibio"]),
-                estado:   EstadoAlRecibir(idPadre, Txt(r["Observaciones"]))
+                Folio:    Txt(r["Folio"]),
+                FechaRecepcion: Fec(r["FechaRecepcion"]),
+                FechaPrometida: Fec(r["FechaPrometida"]),
+                FechaEntrega: Fec(r["FechaEntrega"]),
+                Ubicacion: Txt(r["Ubicacion"]),
+                Recibio: Txt(r["Recibio"]),
+                EstadoPrendas: EstadoAlRecibir(idPadre, Txt(r["Observaciones"]))
             );
         }
 

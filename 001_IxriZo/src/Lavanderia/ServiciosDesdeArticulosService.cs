@@ -92,7 +92,7 @@ SELECT s.IdTipoServicio, s.Nombre, s.IdArticulo, {colClave} AS Clave
         /// The caller's transaction must be passed in, so the read sees the same locked state the
         /// inserts use.
         /// </summary>
-        public static HashSet<int> ArticulosLigados(SqlConnection cnn, SqlTransaction trx)
+        public static HashSet<int> ArticulosLigados(SqlConnection cnn, SqlTransaction trx = null)
         {
             var ligados = new HashSet<int>();
             using var cmd = new SqlCommand("SELECT DISTINCT IdArticulo FROM dbo.LavTiposServicio WHERE IdArticulo IS NOT NULL", cnn, trx);
@@ -148,7 +148,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);", cnn, trx);
                 if (cargados.Count > 0)
                     AuditLogService.Log("Lavanderia", "ServiciosDesdeArticulos",
                         plan.Resumen + " Servicios: " + string.Join(", ", cargados),
-                        tabla: "LavTiposServicio", registro: string.Join(",", cargados),
+                        entidadTipo: "LavTiposServicio", entidadId: string.Join(",", cargados),
                         severidad: "Info", origen: "Lavandería → Servicios y tarifas");
                 return (plan, cargados);
             }
