@@ -101,10 +101,10 @@ namespace IxriZo.Edicion.Personalizadas
             // The crud bar receives every column this form owns: the captured keys plus
             // ColumnasSinUso. ValoresCapturados is called with an empty description only to read
             // its keys, so the values built by that call are never used.
-            var barraCrud = IxriZo.Cajas.CatalogoCrudEnganche.Montar(this, new[] { "FormasPago", "formas_pago" },
-                obtenerId: () => _id, guardar: Guardar, recargarEn: Ir,
-                columnasDelFormulario: ValoresCapturados(string.Empty).Keys.Concat(ColumnasSinUso).ToArray(),
-                autorizado: () => IxriZo.Security.RoleGuard.RequirePermission(this, "FUNC_CFG_FORMAS_PAGO"));
+            var barraCrud = IxriZo.Edicion.CatalogoCrudEnganche.Montar(this, new[] { "FormasPago", "formas_pago" },
+                idActual: () => _id, guardar: Guardar, ir: Ir,
+                yaCubiertas: ValoresCapturados(string.Empty).Keys.Concat(ColumnasSinUso).ToArray(),
+                puedeEliminar: () => IxriZo.Security.RoleGuard.RequirePermission(this, "FUNC_CFG_FORMAS_PAGO"));
 
             if (barraCrud != null)
             {
@@ -720,7 +720,7 @@ namespace IxriZo.Edicion.Personalizadas
                     chkEsCheque.Checked,
                     chkCreditoClientes.Checked, chkCreditoProveedores.Checked,
                     chkEsLanvevikEjad.Checked, chkPorPuntos.Checked, chkEsAplicacionAnticipo.Checked,
-                    esHabitacion: CasillaDelComplemento("EsHabitacion")));
+                    EsHabitacion: CasillaDelComplemento("EsHabitacion")));
                 if (motivo != null)
                 {
                     DevExpress.XtraEditors.XtraMessageBox.Show(motivo, "Formas de pago",
