@@ -434,15 +434,15 @@ namespace IxriZo.Asistente
             // These verdicts carry their own explanation in Motivo, and no sections are sent.
             switch (r.Veredicto)
             {
-                case AyudaBusqueda.Veredicto.SinTemas:
-                case AyudaBusqueda.Veredicto.DeCorteria:
-                case AyudaBusqueda.Veredicto.FueraDeAlcance:
+                case AyudaBusqueda.Veredicto.SinResultados:
+                case AyudaBusqueda.Veredicto.PreguntaVacia:
+                case AyudaBusqueda.Veredicto.SinIndice:
                     return new ResultadoConsulta { Resumen = r.Motivo };
             }
 
             var sb = new System.Text.StringBuilder();
             // A weak match is flagged to the model so it phrases the answer as a suggestion.
-            if (r.Veredicto == AyudaBusqueda.Veredicto.Aproximado)
+            if (r.Veredicto == AyudaBusqueda.Veredicto.Dudoso)
                 sb.AppendLine("(Coincidencia floja: ofrézcalo como sugerencia, no como respuesta segura.)").AppendLine();
 
             int permitidas = 0;
@@ -451,7 +451,7 @@ namespace IxriZo.Asistente
                 // Only Permitido and SinRestriccion release the section text. Every other verdict
                 // sends the title and the reason only.
                 bool permitido = it.Permiso.Veredicto == AyudaPermiso.Veredicto.Permitido
-                              || it.Permiso.Veredicto == AyudaPermiso.Veredicto.SinRestriccion;
+                              || it.Permiso.Veredicto == AyudaPermiso.Veredicto.Libre;
                 if (!permitido)
                 {
                     // El texto del tema no se entrega: sólo el título y el motivo.
@@ -460,7 +460,7 @@ namespace IxriZo.Asistente
                     // The Romance verdict gets the wording for a permission that only the
                     // administrator grants. Every other denial points to supervisor authorization
                     // through F1.
-                    sb.AppendLine(it.Permiso.Veredicto == AyudaPermiso.Veredicto.Romance
+                    sb.AppendLine(it.Permiso.Veredicto == AyudaPermiso.Veredicto.NoDelegable
                         ? "Indíquele que ese permiso solo lo concede el administrador del sistema."
                         : "Indíquele qué permiso le falta y que puede pedir la autorización de un supervisor desde la ayuda con F1. No describa el procedimiento.");
                     sb.AppendLine();
@@ -2202,7 +2202,7 @@ ORDER BY Importe ASC, Unidades ASC";
             {
                 using (var cnn = SqlConnectionFactory.OpenNew("ExplicarFactura"))
                 {
-                    var esq = FacturaDiagnosticoService.Detectar(cnn);
+                    var esq = FacturaDiagnosticoService.Detectar(cnn, null);
                     if (!esq.Base.Facturas) { r.Resumen = "Esta base todavía no tiene facturas (dbo.Facturas)."; return r; }
 
                     Core.Fiscal.DiagnosticoFacturaComplemento.Datos dat;
@@ -2308,7 +2308,7 @@ ORDER BY Importe ASC, Unidades ASC";
             switch (h.Estado)
             {
                 case Core.Reportes.EstadoFiscalFactura.Timbrada: fiscal = "timbrada"; break;
-                case Core.Reportes.EstadoFiscalFactura.CancelacionEnProceso: fiscal = "cancelación en proceso"; break;
+                case Core.Reportes.EstadoFiscalFactura.EnCancelacion: fiscal = "cancelación en proceso"; break;
                 case Core.Reportes.EstadoFiscalFactura.Cancelada: fiscal = "cancelada"; break;
                 default: fiscal = "sin timbrar"; break;
             }

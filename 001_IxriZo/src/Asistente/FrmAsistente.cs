@@ -61,7 +61,7 @@ public sealed partial class FrmAsistente : XtraForm
         _chat.Document.DefaultCharacterProperties.FontSize = DevExpress.XtraEditors.WindowsFormsSettings.DefaultFont.SizeInPoints;
         _conversacion = new TranscripcionAsistente(_chat.Document, TemaTouch.Acento);
         TemaTouch.Estilo(_btnSend, TemaTouch.Acento, Color.White,
-            DevExpress.XtraEditors.WindowsFormsSettings.DefaultFont.SizeInPoints, primario: true);
+            DevExpress.XtraEditors.WindowsFormsSettings.DefaultFont.SizeInPoints, bold: true);
 
         _conversacion.Zaltanex("Hola, soy Zaltanex. Pregúnteme sobre su negocio y le respondo con la cifra " +
             "real de su sistema. Puedo consultar:\r\n" +
