@@ -451,7 +451,7 @@ END;");
         /// que tenían el origen reciben también el destino. Sólo concede; si el origen no tiene
         /// nada, no se copia nada. Idempotente.
         /// </summary>
-        private static void AcarrearPermisosDeGrupoMenu(SqlConnection c, SqlTransaction tx, (string origen, string destino)[] acarreos)
+        private static void AcarrearPermisosDeGrupoMenu(SqlConnection c, SqlTransaction tx, params (string origen, string destino)[] acarreos)
         {
             // Each permission table is optional. Any step whose table is missing is skipped, not
             // failed.

@@ -238,13 +238,13 @@ IF COL_LENGTH('dbo.Usuarios','EsRepartidor') IS NOT NULL
 
         // Vista y ficha sembradas con permiso explícito.
         SembrarPermisoAnclado(c, tx,
-            codigo:    "FUNC_PEDIDO_ADMINISTRAR",
-            heredaDe:  "FUNC_VENTA_PEDIDO",
-            titulo:    "Ventas");
+            clave:     "FUNC_PEDIDO_ADMINISTRAR",
+            origen:    "FUNC_VENTA_PEDIDO",
+            modulo:    "Ventas");
         SembrarPermisoAnclado(c, tx,
-            codigo:    "FUNC_RPT_REPARTOS",
-            heredaDe:  "FUNC_RPT_VENTAS",
-            titulo:    "Reportes");
+            clave:     "FUNC_RPT_REPARTOS",
+            origen:    "FUNC_RPT_VENTAS",
+            modulo:    "Reportes");
 
         // Existence is checked by modulo plus nombre_item. If the item is renamed, a rerun inserts
         // a second entry. orden_item 140 places it among the Ventas entries. Only the columns
