@@ -321,7 +321,7 @@ UPDATE dbo.VistasPersonalizadas SET subgrupo = N''Pólizas''
         // the module, in that order.
         Exec(c, tx, DdlAjusteRepartoPropina);
         Exec(c, tx, DdlAjusteRepartoPropinaIndice);
-        AcarrearPermisoAccion(c, tx, "FUNC_REST_AJUSTE_PROPINAS", "FUNC_REST_REPARTO_PROPINAS", "Restaurante");
+        SembrarPermisoAnclado(c, tx, "FUNC_REST_AJUSTE_PROPINAS", "FUNC_REST_REPARTO_PROPINAS", "Restaurante");
     }
 
     /// <summary>
