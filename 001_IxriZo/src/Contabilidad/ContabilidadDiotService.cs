@@ -359,7 +359,7 @@ SELECT c.IdCompra FROM dbo.Compras c
                 TipoOperacionDiot.EnajenacionBienes, "Compra", false, c.Nif, c.Pais, 0,
                 pagadoTc.TryGetValue(id, out var t) && t != old ? t : null,
                 Fecha: c.Fecha, Uuid: c.Uuid, ImportacionExenta: c.ImportacionExenta,
-                Lugar: c.Lugar, ProporcionPropia: c.ProporcionPropia));
+                LugarJurisdiccion: c.Lugar, ProporcionPropia: c.ProporcionPropia));
         }
 
         // Las importaciones salen en su propio renglón, por el IVA del pedimento.
@@ -378,7 +378,7 @@ SELECT c.IdCompra FROM dbo.Compras c
                 basePed + c.IvaImportacion, basePed + c.IvaImportacion, 0m, 0m,
                 TipoOperacionDiot.EnajenacionBienes, "Importación", false,
                 c.Nif, c.Pais, c.IvaImportacion, Fecha: c.Fecha,
-                Uuid: c.Uuid, Lugar: c.Lugar, ProporcionPropia: c.ProporcionPropia));
+                Uuid: c.Uuid, LugarJurisdiccion: c.Lugar, ProporcionPropia: c.ProporcionPropia));
         }
 
         // Los pagos de compras importadas no se declaran: se avisa cuántos hubo.

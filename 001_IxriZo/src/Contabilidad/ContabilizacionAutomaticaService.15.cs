@@ -204,7 +204,7 @@ namespace IxriZo.Contabilidad
                 {
                     // In a dry run the service simulates, so a non-null id here means it could be
                     // posted and the row is marked skipped with no id stored.
-                    id = GastosService.ContabilizarPendiente(g.IdGasto, out motivo, simular: !escribir);
+                    id = GastosService.ContabilizarPendiente(g.IdGasto, out motivo, soloProbar: !escribir);
                 }
                 catch (Exception ex)
                 {
@@ -240,7 +240,7 @@ namespace IxriZo.Contabilidad
                 {
                     // An exception leaves id null, so the row is recorded as failed with the
                     // exception text.
-                    id = TesoreriaService.ContabilizarPendiente(t.Documento, t.Id, out motivo, simular: !escribir);
+                    id = TesoreriaService.ContabilizarPendiente(t.Documento, t.Id, out motivo, soloProbar: !escribir);
                 }
                 catch (Exception ex)
                 {

@@ -101,9 +101,9 @@ public static partial class ContabilizacionAutomaticaService
                 "CancelacionNotaCreditoCliente",
                 nc.Id, "CAN-" + nc.Folio, concepto,
                 inv.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(),
-                out var motivo, tienda: nc.Tienda, fecha: fechaContable,
+                out var motivo, idTienda: nc.Tienda, fecha: fechaContable,
                 tipo: TipoPoliza.Diario,
-                razonSocial: rc.DeLiga(cn, "NotaCreditoCliente", nc.Id));
+                idRazonSocial: rc.DeLiga(cn, "NotaCreditoCliente", nc.Id));
 
             // A null policy goes to manual review with the reason from PolizaLibro. A policy that
             // already existed is reported as already posted, not as new, so repeated runs do not

@@ -94,7 +94,7 @@ public static partial class ContabilizacionAutomaticaService
                 r.Renglones.Add(new RenglonLote(tipoPlan, null, folio,
                     c.Fecha.Date, c.Monto, ResultadoRenglon.Fallido,
                     "El número del renglón no cabe en el libro de pólizas; capture su póliza a mano.",
-                    Documentos: 1, Tienda: f.Tienda));
+                    Documentos: 1, IdTienda: f.Tienda));
                 continue;
             }
             // Safe narrowing only because the check above already rejected ids that do not fit in
@@ -117,7 +117,7 @@ public static partial class ContabilizacionAutomaticaService
             if (plan.Count == 0)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.Fallido, error, Documentos: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.Fallido, error, Documentos: 1, IdTienda: f.Tienda));
                 continue;
             }
 
@@ -127,7 +127,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!rs.Resuelta)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.Fallido, rs.Error, Documentos: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.Fallido, rs.Error, Documentos: 1, IdTienda: f.Tienda));
                 continue;
             }
 
@@ -144,7 +144,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!escribir)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.PorContabilizar, concepto, Documentos: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.PorContabilizar, concepto, Documentos: 1, IdTienda: f.Tienda));
                 continue;
             }
 
@@ -158,7 +158,7 @@ public static partial class ContabilizacionAutomaticaService
             r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
                 id == null ? ResultadoRenglon.Fallido
                     : PolizaLibro.YaEstaba(y) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
-                id == null ? y : concepto, id, Documentos: 1, Tienda: f.Tienda));
+                id == null ? y : concepto, id, Documentos: 1, IdTienda: f.Tienda));
         }
 
         // Summary line for the charges skipped as already posted, dated at the end of the range
@@ -220,7 +220,7 @@ public static partial class ContabilizacionAutomaticaService
                 r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, x.Fecha, x.Importe,
                     ResultadoRenglon.Fallido,
                     "El cargo se desactivó y no se pudo leer el asiento que se guardó al contabilizarlo: no se revierte a ciegas. Capture el contra-asiento a mano.",
-                    Documentos: 1, Tienda: x.Tienda));
+                    Documentos: 1, IdTienda: x.Tienda));
                 continue;
             }
 
@@ -232,18 +232,18 @@ public static partial class ContabilizacionAutomaticaService
             if (!escribir)
             {
                 r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, f, x.Importe,
-                    ResultadoRenglon.PorContabilizar, con + ": se invierte lo que se asentó.", Documentos: 1, Tienda: x.Tienda));
+                    ResultadoRenglon.PorContabilizar, con + ": se invierte lo que se asentó.", Documentos: 1, IdTienda: x.Tienda));
                 continue;
             }
 
             // The CAN- prefix keeps the reversal's folio apart from the original charge's folio.
             var idp = PolizaLibro.Registrar(menu, otro, x.IdMov, "CAN-" + x.Folio, con,
                 al.Select(z => new PolizaLibro.Partida(z.Cuenta, z.Concepto, z.Cargo, z.Abono)).ToList(),
-                out var yp, x.Tienda, f, TipoPoliza.Diario, IdRazonSocial: x.IdRazonSocial);
+                out var yp, x.Tienda, f, TipoPoliza.Diario, idRazonSocial: x.IdRazonSocial);
             r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, f, x.Importe,
                 idp == null ? ResultadoRenglon.Fallido
                     : PolizaLibro.YaEstaba(yp) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
-                idp == null ? yp : con, idp, Documentos: 1, Tienda: x.Tienda));
+                idp == null ? yp : con, idp, Documentos: 1, IdTienda: x.Tienda));
         }
     }
 }

@@ -105,7 +105,7 @@ SELECT mp.IdCompra AS IdCompra, ISNULL(MAX({c}.Folio), N'') AS Folio, {eTienda} 
                     }
 
                     // La razón social vigente al cierre para la tienda. Sin ella se para.
-                    ResolucionRazonSocial rsVig = rc.Rs.DeDocumento(compra: null, devolucion: null, idTienda, cierre);
+                    ResolucionRazonSocial rsVig = rc.Rs.DeDocumento(idCaja: null, idAlmacen: null, idTienda, cierre);
                     RazonSocialDeDocumentos.Avisar(r.Avisos, rsVig);
                     // Without a resolved legal entity at the close there is no policy, but the row
                     // still records the amount and the reason.

@@ -79,8 +79,8 @@ SELECT t.IdTraspasoCaja AS Id, t.Folio AS Folio, t.FechaResolucion AS Fecha,
             // forms both resolutions stay empty.
             if (t.FormaEsEfectivo)
             {
-                rsOrigen = rc.Rs.DeDocumento(t.IdCajaOrigen, nuevaTerminal: null, t.IdTiendaOrigen, t.Fecha);
-                rsDestino = rc.Rs.DeDocumento(t.IdCajaDestino, nuevaTerminal: null, t.IdTiendaDestino, t.Fecha);
+                rsOrigen = rc.Rs.DeDocumento(t.IdCajaOrigen, idAlmacen: null, t.IdTiendaOrigen, t.Fecha);
+                rsDestino = rc.Rs.DeDocumento(t.IdCajaDestino, idAlmacen: null, t.IdTiendaDestino, t.Fecha);
                 RazonSocialDeDocumentos.Avisar(r.Avisos, rsOrigen);
                 RazonSocialDeDocumentos.Avisar(r.Avisos, rsDestino);
                 // The destination error is reported first when both sides fail, and the transfer

@@ -90,7 +90,7 @@ public sealed class FrmCierreEjercicio : XtraForm
         _motivoSinCatalogo = "";
         try
         {
-            _arbol = ContabilidadService.LeerArbol(soloAfectables: true);
+            _arbol = ContabilidadService.LeerArbol(soloActivas: true);
 
             // Solo se ofrecen cuentas afectables cuyo código agrupador es de Capital.
             var ut = new DataTable();
@@ -172,7 +172,7 @@ public sealed class FrmCierreEjercicio : XtraForm
             Cursor = System.Windows.Forms.Cursors.WaitCursor;
             // The tree is read again on every calculation instead of reusing the one from Load.
             // Catalog edits made after the form opened then reach the plan.
-            _arbol = ContabilidadService.LeerArbol(soloAfectables: true);
+            _arbol = ContabilidadService.LeerArbol(soloActivas: true);
             // Los asientos de cierre ya registrados se incluyen en la balanza.
             _balanza = ContabilidadService.ArmarBalanza(
                 ej, new DateTime(ej, 1, 1), new DateTime(ej, 12, 31),

@@ -36,7 +36,7 @@ public sealed class FrmEstadoResultados : FrmReporteContableBase
     private void ConfigurarUi()
     {
         // Contra qué periodo se le compara.
-        foreach (var (_, titulo) in ComparativoFinanciero.Opciones(conAcumulado: false))
+        foreach (var (_, titulo) in ComparativoFinanciero.Opciones(esBalance: false))
             _comparar.Properties.Items.Add(titulo);
         // Index 0 is the first option. ComparacionElegida also maps an index of -1 to 0.
         _comparar.SelectedIndex = 0;
@@ -47,7 +47,7 @@ public sealed class FrmEstadoResultados : FrmReporteContableBase
     /// line up with them.
     /// </summary>
     private Comparacion ComparacionElegida =>
-        ComparativoFinanciero.Opciones(conAcumulado: false)
+        ComparativoFinanciero.Opciones(esBalance: false)
             .ElementAtOrDefault(Math.Max(0, _comparar.SelectedIndex)).Clave;
 
     protected override DataTable Consultar(int ejercicio, DateTime desde, DateTime hasta)

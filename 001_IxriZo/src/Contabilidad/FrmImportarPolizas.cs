@@ -52,7 +52,7 @@ namespace IxriZo.Contabilidad
             GridViewHelper.AplicarTodasMejoras(viewCuentas);
             GridViewHelper.AplicarTodasMejoras(viewHistorial);
 
-            SelectorRazonSocial.Cargar(lkpRazon, flpRazon, conTodas: false);
+            SelectorRazonSocial.Cargar(lkpRazon, flpRazon, soloActivas: false);
 
             // Cleared before the schema probe, so after a failed probe a change of razón social
             // still refreshes the history.

@@ -165,7 +165,7 @@ public class FrmPagosProvisionalesIsr : XtraForm
         // user has already been warned, so callers just return.
         if (!SelectorRazonSocial.Permite(lkpRazon, this, Titulo)) return null;
         var r = PagosProvisionalesService.ResolverRazonSocial(
-            SelectorRazonSocial.Elegida(lkpRazon, sinSeleccion: null));
+            SelectorRazonSocial.Elegida(lkpRazon, pieza: null));
         if (r.id == null)
         {
             XtraMessageBox.Show(this, "No hay ninguna razón social dada de alta. Dé de alta la de la empresa en "
@@ -183,7 +183,7 @@ public class FrmPagosProvisionalesIsr : XtraForm
         try
         {
             int? elegida = SelectorRazonSocial.Leida(lkpRazon)
-                ? SelectorRazonSocial.Elegida(lkpRazon, sinSeleccion: null)
+                ? SelectorRazonSocial.Elegida(lkpRazon, pieza: null)
                 : null;
             var ra = PagosProvisionalesService.ResolverRazonSocial(elegida).id;
             // With no resolvable razón the grid is emptied instead of keeping another company's

@@ -549,7 +549,7 @@ public sealed class FrmPolizasPeriodo : XtraForm
             var id = PolizaLibro.Registrar(
                 "Ingresos", "PeriodoVentas", periodoAAAAMM, $"ING-{desde:yyyyMMdd}", "Ingresos del periodo " + periodo,
                 i.Partidas.Select(p => new PolizaLibro.Partida(p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
-                out var errIng, hastaFecha: hasta);
+                out var errIng, fecha: hasta);
             if (id is not null && PolizaLibro.YaEstaba(errIng)) yaEstaban++;
             else if (id is not null) registradas++;
             else errores.Add("Ingresos: " + errIng);
@@ -560,7 +560,7 @@ public sealed class FrmPolizasPeriodo : XtraForm
             var id = PolizaLibro.Registrar(
                 "Costo", "PeriodoCosto", periodoAAAAMM, $"CTO-{desde:yyyyMMdd}", "Costo de ventas del periodo " + periodo,
                 c.Partidas.Select(p => new PolizaLibro.Partida(p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
-                out var errCto, hastaFecha: hasta);
+                out var errCto, fecha: hasta);
             if (id is not null && PolizaLibro.YaEstaba(errCto)) yaEstaban++;
             else if (id is not null) registradas++;
             else errores.Add("Costo: " + errCto);

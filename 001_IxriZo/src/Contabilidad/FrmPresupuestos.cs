@@ -144,7 +144,7 @@ public class FrmPresupuestos : XtraForm
 
             // SOLO cuentas de resultados: un presupuesto de activo o pasivo lo administra la tesorería,
             // no se planea por centro. Se ofrecen también las de detalle —son donde se carga el gasto.
-            var arbol = ContabilidadService.LeerArbol(incluirInactivas: true);
+            var arbol = ContabilidadService.LeerArbol(soloActivas: false);
             var cuentas = new DataTable();
             cuentas.Columns.Add("Codigo", typeof(string));
             cuentas.Columns.Add("Etiqueta", typeof(string));

@@ -120,7 +120,7 @@ namespace IxriZo.Contabilidad
         {
             // When the window closes here, base.OnLoad is skipped, so Load subscribers never run.
             if (ContabilidadAcceso.CerrarSiFranquicia(this)) return;
-            SelectorRazonSocial.Cargar(RazonSocial, _piezaRazon, conTodas: false);
+            SelectorRazonSocial.Cargar(RazonSocial, _piezaRazon, soloActivas: false);
 
             // The company lookup is filled before Load subscribers run, so they can already read
             // RazonSocialElegida.

@@ -59,7 +59,7 @@ public sealed class FrmSaldosIniciales : XtraForm
             return;
 
         FormHost.Attach(this);
-        SelectorRazonSocial.Cargar(_razon, _pnlRazon, global: false);
+        SelectorRazonSocial.Cargar(_razon, _pnlRazon, soloActivas: false);
         Cargar();
     }
 

@@ -222,18 +222,17 @@ SELECT CASE WHEN COL_LENGTH('dbo.Compras','Ieps')        IS NULL THEN 0 ELSE 1 E
             // returns the existing entry. With reintentarSiEstabaCancelada false, an entry that
             // was cancelled is not re-created.
             return IxriZo.Contabilidad.PolizaLibro.Registrar(
-                tipoLibro: "Compras",
-                tipoOrigen: "Compra",
-                idOrigen: plan.IdCompra,
-                folioOrigen: string.IsNullOrWhiteSpace(plan.Folio) ? $"CMP-{plan.IdCompra}" : plan.Folio,
+                modulo: "Compras",
+                origen: "Compra",
+                idDocumento: plan.IdCompra,
+                folio: string.IsNullOrWhiteSpace(plan.Folio) ? $"CMP-{plan.IdCompra}" : plan.Folio,
                 concepto: $"Compra {plan.Folio} — {proveedor}",
                 partidas: lineas,
                 motivo: out motivo,
-                tienda: TiendaDeCompra(plan.IdCompra),
+                idTienda: TiendaDeCompra(plan.IdCompra),
                 // La póliza se fecha con la compra.
                 fecha: plan.Fecha.Date,
-                tipoForzado: ACtx.TipoPoliza.Egresos,
-                reintentarSiEstabaCancelada: false,
+                tipo: ACtx.TipoPoliza.Egresos,
                 // El emisor de la póliza es el de la compra, siempre como parámetro.
                 idRazonSocial: resR.IdRazonSocial);
         }

@@ -290,13 +290,13 @@ public static class RazonesSocialesService
         }
 
         AuditLogService.LogEnTrx(cnn, trx,
-            modulo: "Contabilidad",
+            categoria: "Contabilidad",
             accion: estabaAntes == null ? "AltaRazonSocial" : "EditarRazonSocial",
-            detalles: cambios,
-            tablaAfectada: "RazonesSociales",
-            registroAfectadoID: idFinal.ToString(CultureInfo.InvariantCulture),
-            nivel: "Info",
-            formOrigen: "FrmRazonesSociales");
+            detalle: cambios,
+            entidadTipo: "RazonesSociales",
+            entidadId: idFinal.ToString(CultureInfo.InvariantCulture),
+            severidad: "Info",
+            origen: "FrmRazonesSociales");
 
         trx.Commit();
         return idFinal;
@@ -372,13 +372,13 @@ public static class RazonesSocialesService
         cmd.ExecuteNonQuery();
 
         AuditLogService.LogEnTrx(cnn, trx,
-            modulo: "Contabilidad",
+            categoria: "Contabilidad",
             accion: "BorrarRazonSocial",
-            detalles: $"Se borró la razón social #{id} «{nombre}», que nunca se usó.",
-            tablaAfectada: "RazonesSociales",
-            registroAfectadoID: id.ToString(CultureInfo.InvariantCulture),
-            nivel: "Advertencia",
-            formOrigen: "FrmRazonesSociales");
+            detalle: $"Se borró la razón social #{id} «{nombre}», que nunca se usó.",
+            entidadTipo: "RazonesSociales",
+            entidadId: id.ToString(CultureInfo.InvariantCulture),
+            severidad: "Advertencia",
+            origen: "FrmRazonesSociales");
 
         trx.Commit();
     }
