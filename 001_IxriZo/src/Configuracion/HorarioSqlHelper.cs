@@ -294,7 +294,7 @@ SELECT CASE WHEN OBJECT_ID(N'dbo.fn_HoraLocal', N'FN') IS NULL THEN 0 ELSE 1 END
 
             if (d.Accion == HoraLocalFuncion.Accion.Nada)
                 return new ResultadoFuncion { Estado = EstadoFuncion.AlDia, Decision = d, DesfaseFinal = d.DesfaseBase };
-            if (d.Accion == HoraLocalFuncion.Accion.NoSeaVe)
+            if (d.Accion == HoraLocalFuncion.Accion.NoTocar)
                 return new ResultadoFuncion { Estado = EstadoFuncion.NoSeToco, Decision = d, DesfaseFinal = d.DesfaseBase };
 
             string estadoEjecutado;
