@@ -64,7 +64,7 @@ namespace IxriZo.Consultas
         /// el filtro — poner el candado sobre el resultado final, no sobre la columna.
         /// </summary>
         public static string CandadoFranquicia(
-            string colTienda, CheckedComboBoxEdit cboTiendas = null,
+            string colTienda = null, CheckedComboBoxEdit cboTiendas = null,
             string colAlmacen = null, CheckedComboBoxEdit cboAlmacenes = null,
             bool sinDimensionDeTienda = false)
         {

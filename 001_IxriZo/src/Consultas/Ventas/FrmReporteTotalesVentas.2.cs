@@ -453,7 +453,7 @@ if (_hayMeta && dt.Columns.Contains("Meta") && dt.Rows.Count > 0)
     // unpacked by the next three lines.
     var porRenglon = MetaVentasVigencia.Acumular(
         dt.AsEnumerable().Select(r => (r.IsNull("Total") ? 0m : Convert.ToDecimal(r["Total"]),
-                                       r.IsNull("Meta")  ? sinMeta : new MetaResuelta(EstadoMeta.Vigente, Convert.ToDecimal(r["Meta"]), ""))));
+                                       r.IsNull("Meta")  ? sinMeta : new MetaResuelta(EstadoMeta.Hay, Convert.ToDecimal(r["Meta"]), ""))));
 
     decimal metaTotal = porRenglon.Item1;
     decimal ventaConMeta = porRenglon.Item2;

@@ -712,7 +712,7 @@ namespace IxriZo.Consultas.Ventas
 
             _cboMetodo.Text = CosteoService.MetodoActual() switch
             {
-                MetodoCosteo.UltimoCosto => "Último",
+                MetodoCosteo.Ultimo => "Último",
                 MetodoCosteo.Peps => "PEPS",
                 _ => "Promedio"
             };
