@@ -7,6 +7,8 @@ namespace IxriZo.Configuracion;
 
 internal static partial class Migrations
 {
+    // Copia repetida: SqlImportacionPolizas ya está en Migrations.cs (mismo valor).
+#if COPIA_REPETIDA
     // SQL de la migración V695.
     internal const string SqlImportacionPolizas = @"
 IF OBJECT_ID(N'dbo.ImportacionesPolizas', N'U') IS NULL
@@ -65,6 +67,7 @@ BEGIN
     );
 END
 ";
+#endif
 
     /// <summary>
     /// V464 — íconos de menú que el catálogo SVG no tenía: en <c>dbo.VistasPersonalizadas</c>
