@@ -58,7 +58,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.PuntosClientes','U') IS NOT NULL
             // method. The loop stops at the first such year.
             bool conPlan = false;
             for (int año = desde.Year; año <= hasta.Year && !conPlan; año++)
-                conPlan = metodo(año) == MetodoPuntos.AlSolicitar;
+                conPlan = metodo(año) == MetodoPuntos.Pasivo;
             // With no start date this returns before any movement is read, so even posted or
             // invalid movements produce no rows.
             if (inicio == null)
@@ -129,7 +129,7 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
                 // Under the liability-at-grant method, manual adjustments change what is owed to
                 // customers but cannot go into the monthly entry. They are only added up here for
                 // a warning.
-                if (d.Ajuste != 0m && metodo(mov.Fecha.Year) == MetodoPuntos.AlSolicitar) pasivoDeMes += d.Ajuste;
+                if (d.Ajuste != 0m && metodo(mov.Fecha.Year) == MetodoPuntos.Pasivo) pasivoDeMes += d.Ajuste;
                 var (partidas, caducado, aviso) = PolizaPuntosLealtadPlan.Construir(d, f => f.Date >= inicio.Value.Date,
                     valor, CuentasDeTienda(d.IdTienda), lectorValor);
                 caducados += caducado;

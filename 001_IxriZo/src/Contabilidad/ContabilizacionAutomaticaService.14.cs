@@ -452,7 +452,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                 {
                     int? idPoliza = RegistrarDocumento("Clientes", "CobroCliente", idMov, folioSql,
                         concepto + rc.EnConcepto(rs.IdRazonSocial, c.Fecha),
-                        cruce?.LibroDocumento ?? plan.Partidas, c.Fecha.Date, leido.IdTienda, TipoPoliza.Ingresos,
+                        cruce?.LibroDocumento ?? plan.Partidas, c.Fecha.Date, leido.IdTienda, TipoPoliza.Ingreso,
                         "CobroCliente", r.IdLote, out var folio, rs.IdRazonSocial,
                         cruce is not null ? (cruce.LibroDinero, entroPor!.Value, concepto + rc.EnConcepto(entroPor, c.Fecha) + " — recibido por cuenta de otra razón social") : null,
                         aplicaciones.Count == 0 ? null : (cx, t, i) => RegistrarAplicaciones(cx, t, i, c, aplicaciones));

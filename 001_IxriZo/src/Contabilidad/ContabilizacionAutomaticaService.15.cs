@@ -34,7 +34,7 @@ namespace IxriZo.Contabilidad
 
         /// <summary>Motivo de que el canje no se haya partido, o null cuando no hay nada que avisar.</summary>
         internal static string? MotivoCanjeParcial(DestinoCobro? destino, decimal factor)
-            => destino == DestinoCobro.Canje && factor < 1m
+            => destino == DestinoCobro.PuntosDescuento && factor < 1m
                 ? "Se pagó con puntos y el porcentaje de canje esperado del ejercicio es " +
                   (factor * 100m).ToString("0.##", CultureInfo.InvariantCulture) + " %: esta póliza no sabe partir el " +
                   "canje entre el pasivo y el descuento por canje. Captúrela a mano."
@@ -53,7 +53,7 @@ namespace IxriZo.Contabilidad
             if (!idForma.HasValue || idForma.Value <= 0)
                 return (null, false, "sin forma de pago", null, null);
             if (!flags.TryGetValue(idForma.Value, out var f))
-                return (DestinoCobro.Otro, false, $"forma {idForma.Value} (no está en el catálogo)", null, null);
+                return (DestinoCobro.SinNaturaleza, false, $"forma {idForma.Value} (no está en el catálogo)", null, null);
             var destino = NaturalezaFormaPago.Destino(FormasPagoFlags.Casillas(f), metodoPuntos);
             // A card whose bank account is missing from the bank map falls through with no account
             // or reference.

@@ -257,7 +257,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                     vt.Contabilizada || ingresoListo.Contains(id), inicioVentas, ejecucionVentas);
                 // Each sale's own state is passed as both arguments. Any ticket still waiting for
                 // its sale holds back the whole invoice.
-                if (PolizaDevolucionVentaPlan.Decidir(vt.Cancelada, estado, estado).Item1 == AccionDevolucion.EsperarVenta)
+                if (PolizaDevolucionVentaPlan.Decidir(vt.Cancelada, estado, estado).Item1 == AccionDevolucion.EsperaSuVenta)
                 {
                     pendiente = true;
                 }

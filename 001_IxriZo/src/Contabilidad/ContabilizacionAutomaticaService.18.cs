@@ -150,7 +150,7 @@ public static partial class ContabilizacionAutomaticaService
 					var monto = destino.Sum(y => y.Monto);
 					cobrosT.AddRange(nat.HasValue
 						? NaturalezaFormaPago.PartirCanje(new Cobro(nat.Value, monto, cuenta, sub, det), canjes(f.Fecha.Year))
-						: [new Cobro(DestinoCobro.CxC, monto, cuenta, null, null)]);
+						: [new Cobro(DestinoCobro.Clientes, monto, cuenta, null, null)]);
 				}
 				// De contado y sin cobros en caja: el destino de la forma de pago del SAT.
 				Cobro? canjePorTarjeta = null;
@@ -213,7 +213,7 @@ public static partial class ContabilizacionAutomaticaService
 
 				var id = RegistrarConLigas("FacturaDirecta", f.Id, folioPoliza, concepto,
 					plan.Partidas, "FacturaDirecta", plan.Ingreso, "FacturaDirectaCosto", plan.Costo,
-					f.Fecha.Date, tienda, credito ? TipoPoliza.Cobranza : TipoPoliza.Diario, r.IdLote, out var soporte, resuelta.IdRazonSocial);
+					f.Fecha.Date, tienda, credito ? TipoPoliza.Ingreso : TipoPoliza.Diario, r.IdLote, out var soporte, resuelta.IdRazonSocial);
 				// A null id means nothing was posted, and soporte then carries the reason shown in
 				// the row. If the entry already existed in the ledger, the row is marked Existente
 				// rather than Contabilizada.

@@ -87,7 +87,7 @@ namespace IxriZo.Contabilidad
             var (destino, _, concepto, cuenta, referencia) = DestinoDe(Int(dr["IdFormaPago"]), flags, bancos,
                 metodoPuntos(dv.Inicio.Year));
             // Los abonos a la cuenta del cliente se leen aparte.
-            if (destino == DestinoCobro.CuentaCliente) return;
+            if (destino == DestinoCobro.Clientes) return;
             // A payment method that resolves to no destination is recorded as a problem on the
             // refund instead of being posted.
             if (destino is not { } d)
@@ -104,13 +104,13 @@ namespace IxriZo.Contabilidad
         private static void AgregarAbonoACuenta(DevolucionLeida dv, decimal monto)
         {
             if (dv != null && monto != 0)
-                dv.Reintegros.Add(new Cobro(DestinoCobro.CuentaCliente, monto, "Abono a su cuenta", null, null));
+                dv.Reintegros.Add(new Cobro(DestinoCobro.Clientes, monto, "Abono a su cuenta", null, null));
         }
 
         private static void AgregarVale(DevolucionLeida dv, decimal monto)
         {
             if (dv != null && monto != 0)
-                dv.Reintegros.Add(new Cobro(DestinoCobro.Vale, monto, "Vale de devolución", null, null));
+                dv.Reintegros.Add(new Cobro(DestinoCobro.MonederoClientes, monto, "Vale de devolución", null, null));
         }
 
         private static void LeerMovimientoLibro(SqlDataReader dr,

@@ -388,7 +388,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
                 periodo, periodoCosto);
             // Returns on a cancelled sale are not posted, because the cancellation already
             // reverses what was left of the sale.
-            if (acciones == AccionDevolucion.Nada)
+            if (acciones == AccionDevolucion.VentaCancelada)
             {
                 Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.YaEstaba,
                     $"El ticket {vi.Folio} se canceló: su cancelación revierte lo que quedó de "

@@ -245,7 +245,7 @@ public static partial class ContabilizacionAutomaticaService
                     ResultadoRenglon.Omitido, motivoCuentaNota));
                 continue;
             }
-            var nres = PolizaCreditoProveedorPlan.Construir(new CreditoProveedorContable(ClaseCreditoProveedor.Nota,
+            var nres = PolizaCreditoProveedorPlan.Construir(new CreditoProveedorContable(ClaseCreditoProveedor.Bonificacion,
                 dn.Id, dn.Folio, dn.Fecha, dn.Proveedor, nota, desgloseNota,
                 null, null), ModoIva(sucursalNota));
             if (!nres.Emite)

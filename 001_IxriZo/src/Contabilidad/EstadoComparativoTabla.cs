@@ -46,7 +46,7 @@ internal static class EstadoComparativoTabla
             // The totals row is built as a RenglonComparativo only to reuse its Variacion and
             // Porcentaje rules. The empty account and the ActivoCirculante rubro are fillers and
             // never reach the table.
-            var linea = new RenglonComparativo("", etiqueta, RubroFinanciero.ActivoCirculante, actual, comparado);
+            var linea = new RenglonComparativo("", etiqueta, RubroFinanciero.Activo, actual, comparado);
             // Totals go after all account rows and carry a fixed marker in Rubro so they can be
             // told apart from real accounts.
             tabla.Rows.Add(

@@ -256,7 +256,7 @@ public partial class FrmAjusteInflacion : XtraForm
         {
             1 => ClaseAjusteInflacion.Credito,
             2 => ClaseAjusteInflacion.Deuda,
-            3 => ClaseAjusteInflacion.Excluida,
+            3 => ClaseAjusteInflacion.Fuera,
             _ => null,   // volver a lo que diga el código agrupador
         };
 

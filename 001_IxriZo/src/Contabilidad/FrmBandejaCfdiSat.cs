@@ -106,13 +106,13 @@ public sealed class FrmBandejaCfdiSat : FrmReporteContableBase
         // The order decides the colour: cancelled in the SAT is bad, the three situations that
         // need action are the yellow alert, registered is good, and any other text, including an
         // empty one, is neutral.
-        var colores = ColorSemantico.Suave(valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.CanceladoEnSat)
+        var colores = ColorSemantico.Suave(valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.CanceladoEnSatVivoAqui)
             ? ColorSemantico.Malo
             : valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.CancelacionEnProceso)
               || valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.RecibidoSinRegistrar)
               || valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.SinXmlCapturado)
                 ? ColorSemantico.Alerta
-                : valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.Registrado)
+                : valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.Conciliado)
                     ? ColorSemantico.Bueno
                     : ColorSemantico.Neutro);
 

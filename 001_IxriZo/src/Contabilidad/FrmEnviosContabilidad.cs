@@ -122,7 +122,7 @@ public class FrmEnviosContabilidad : DevExpress.XtraEditors.XtraForm
             if (col != null) col.Visible = false;
 
             // Presentado counts as waiting for an acknowledgement; it feeds the "sin acuse" hint.
-            int porAcusar = _envios.Count(x => x.Estado == EstadoAcuse.Presentado);
+            int porAcusar = _envios.Count(x => x.Estado == EstadoAcuse.Pendiente);
             int rechazados = _envios.Count(x => x.Estado == EstadoAcuse.Rechazado);
 
             _lblEstado.Text =

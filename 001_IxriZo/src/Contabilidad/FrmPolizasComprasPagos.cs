@@ -338,7 +338,7 @@ public class FrmPolizasComprasPagos : DevExpress.XtraEditors.XtraForm
                 {
                     DestinoPagoProveedor.Caja => "Caja",
                     DestinoPagoProveedor.Bancos => "Bancos",
-                    DestinoPagoProveedor.SinEfectivo => "No salió dinero",
+                    DestinoPagoProveedor.NoEsDinero => "No salió dinero",
                     _ => "Sin forma de pago"
                 },
                 c.Pago.ImporteMxn, c.Plan.IvaReclasificado, c.Estado);

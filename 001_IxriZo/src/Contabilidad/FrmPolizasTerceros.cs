@@ -183,8 +183,8 @@ public sealed partial class FrmPolizasTerceros : XtraForm
         // Index 1 is the only option that adds customer collections; any other value, including
         // none selected, falls back to counter-only.
         var alcance = _cboAlcance.SelectedIndex == 1
-            ? AlcanceTerceros.ClientesLiquidados
-            : AlcanceTerceros.SoloEnMostrador;
+            ? AlcanceTerceros.IncluyeCobroDeClientes
+            : AlcanceTerceros.SoloLoNoContabilizado;
 
         // Permite shows its own message when it refuses, so this method only returns; the grids
         // were already cleared above.

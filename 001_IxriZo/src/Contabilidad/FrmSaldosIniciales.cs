@@ -92,7 +92,7 @@ public sealed class FrmSaldosIniciales : XtraForm
             foreach (var c in arbol.Afectables.Where(c =>
             {
                 var rubro = EstadosFinancieros.RubroDe(c.CodigoAgrupador);
-                return !EstadosFinancieros.EsDeResultados(rubro) && rubro != RubroFinanciero.Adjunto;
+                return !EstadosFinancieros.EsDeResultados(rubro) && rubro != RubroFinanciero.Orden;
             }))
             {
                 _dt.Rows.Add(

@@ -403,7 +403,7 @@ SELECT CASE WHEN COL_LENGTH('dbo.PagosProveedores','Cancelado')   IS NULL THEN 0
                 var ido = ComprasPagosContables.DestinoDe(p0.idFormaPago);
                 // El remanente no aplicado de un pago se reparte a cuenta de otros documentos.
                 if (reparto is not null && !p0.cancelado && !yaTieneBase
-                    && (ido == DestinoPagoProveedor.Caja || ido == DestinoPagoProveedor.Banco))
+                    && (ido == DestinoPagoProveedor.Caja || ido == DestinoPagoProveedor.Bancos))
                 {
                     // What enters is the amount actually paid on the compras (pagado, not the
                     // applied pesos), plus the pesos applied to gastos. The remainder is worked

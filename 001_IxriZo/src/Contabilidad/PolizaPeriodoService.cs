@@ -395,7 +395,7 @@ public static class PolizaPeriodoService
 
             // Cobros con puntos o monedero: se aplica el método de puntos del año de la venta
             // y se parte el canje.
-            if (cobrosVenta.Any(c => c.Destino is DestinoCobro.Puntos or DestinoCobro.Monedero))
+            if (cobrosVenta.Any(c => c.Destino is DestinoCobro.PuntosDescuento or DestinoCobro.MonederoClientes))
             {
                 // The points method is taken from the sale's year, not from the run date. A period
                 // spanning two years can therefore mix methods.
@@ -413,7 +413,7 @@ public static class PolizaPeriodoService
             // Venta con cargos a crédito del cliente y sin cobro a crédito: se agrega el crédito
             // que queda por cubrir frente a lo cobrado.
             if (credito.TryGetValue(id, out var cargos) &&
-                !cobrosVenta.Any(c => c.Destino == DestinoCobro.ClienteCredito))
+                !cobrosVenta.Any(c => c.Destino == DestinoCobro.Clientes))
             {
                 decimal debe = ContabilizacionAutomatica.CreditoDeVenta(
                     ContabilizacionAutomatica.ImporteCredito(cargos),
@@ -422,7 +422,7 @@ public static class PolizaPeriodoService
                 // nothing is added.
                 if (debe > 0m)
                     cobrosVenta = cobrosVenta
-                        .Append(new Cobro(DestinoCobro.ClienteCredito, debe, "Crédito"))
+                        .Append(new Cobro(DestinoCobro.Clientes, debe, "Crédito"))
                         .ToList();
             }
 
@@ -464,7 +464,7 @@ public static class PolizaPeriodoService
     private static void AdjuntarIvaDelAnticipo(SqlConnection cnn, List<DocumentoIngreso> docs)
     {
         // A document can come without Cobros, so null is treated as "no payments".
-        List<int> ventas = docs.Where(d => (d.Cobros ?? Array.Empty<Cobro>()).Any(c => c.Destino == DestinoCobro.Anticipo))
+        List<int> ventas = docs.Where(d => (d.Cobros ?? Array.Empty<Cobro>()).Any(c => c.Destino == DestinoCobro.AnticiposClientes))
                                .Select(d => d.IdDocumento).Distinct().ToList();
         if (ventas.Count == 0) return;
         // Qué tablas y columnas opcionales existen para leer los recibos de anticipo.
@@ -527,7 +527,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
             if (asientos.TryGetValue(docs[d].IdDocumento, out var cargos))
                 if (PolizaAnticipoPlan.ProporcionIva(cargos) is (decimal pt, decimal pi)
                     && PolizaAnticipoPlan.IvaYaCausado(
-                        docs[d].Cobros.Where(c => c.Destino == DestinoCobro.Anticipo)
+                        docs[d].Cobros.Where(c => c.Destino == DestinoCobro.AnticiposClientes)
                                       .Sum(c => c.Importe), (pt, pi)) is var ya and > 0m)
                     docs[d] = docs[d] with
                     {
@@ -606,7 +606,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                 if (monto == 0m) continue;
                 DestinoCobro destino = Destino(idForma, flags);
                 // La propina a crédito no entra a la póliza: solo se avisa.
-                if (destino == DestinoCobro.ClienteCredito) { aCredito += monto; continue; }
+                if (destino == DestinoCobro.Clientes) { aCredito += monto; continue; }
                 string nombre = nombrePorForma.TryGetValue(idForma, out string? n) ? n : "";
                 cobrosPorDocumento.TryGetValue(id, out var cobrosVenta);
 

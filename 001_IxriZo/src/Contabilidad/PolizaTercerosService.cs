@@ -340,7 +340,7 @@ public static class PolizaTercerosService
 
     /// <summary>Lo que falta del catálogo se nombra para completarlo, como en las otras pólizas.</summary>
     public static ResultadoTerceros Preparar(DateTime desde, DateTime hasta,
-                                             AlcanceTerceros alcance = AlcanceTerceros.Todo,
+                                             AlcanceTerceros alcance = AlcanceTerceros.IncluyeCobroDeClientes,
                                              int? idRazonSocial = null)
     {
         // Any failure returns a result carrying only Aviso, with both plans null.

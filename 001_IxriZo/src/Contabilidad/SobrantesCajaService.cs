@@ -204,7 +204,7 @@ public static class SobrantesCajaService
         // above match it back.
         var idPoliza = PolizaLibro.RegistrarEnTrx(cnn, trx, "Caja", "AclaracionSobrante",
             IdDocumento: idCorte, Folio: "ACL-" + pendiente.Folio,
-            Concepto: destino == DestinoSobrante.Obligacion
+            Concepto: destino == DestinoSobrante.DeLaTienda
                 ? $"Sobrante del corte {pendiente.Folio} aclarado: es de la tienda"
                 : $"Sobrante del corte {pendiente.Folio} aclarado: se devolvió a su dueño",
             partidas: plan.Partidas.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(),
@@ -224,7 +224,7 @@ public static class SobrantesCajaService
         // commits.
         IxriZo.Helpers.AuditLogService.LogEnTrx(cnn, trx, "Contabilidad", "AclararSobrante",
             $"Se aclaró el sobrante de {pendiente.PorAclarar.ToString("N2", System.Globalization.CultureInfo.InvariantCulture)} del corte {pendiente.Folio} "
-            + (destino == DestinoSobrante.Obligacion ? "como de la tienda (otros productos)" : "como devuelto a su dueño")
+            + (destino == DestinoSobrante.DeLaTienda ? "como de la tienda (otros productos)" : "como devuelto a su dueño")
             + $": {motivoUsuario.Trim()}. Póliza #{idPoliza}.",
             "Polizas", idPoliza.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
             "Info", "FrmSobrantesPorAclarar");
