@@ -282,7 +282,7 @@ namespace IxriZo
 
             // Only a drop in base quantity is recorded, using the authoriser's id obtained above.
             if (foto != null && linea.CantidadBase < foto.Cantidad)
-                AnotarRastro(AccionPartidaQuitada.CantidadReducida, foto, linea.CantidadBase, autorizoId);
+                AnotarRastro(AccionPartidaQuitada.Reducida, foto, linea.CantidadBase, autorizoId);
         }
 
         /// <summary>

@@ -191,8 +191,8 @@ namespace IxriZo
                 // While the price box is being filled in by code, its change does not count as
                 // typing. Otherwise the flag is recomputed against the manual base price each time
                 // the box changes.
-                if (!suprimirPrecio && lineaVista.PrecioInteracion != decimal.Zero)
-                    precioTecleado = Math.Abs(lineaVista.PrecioInteracion
+                if (!suprimirPrecio && lineaVista.PrecioBase != decimal.Zero)
+                    precioTecleado = Math.Abs(lineaVista.PrecioBase
                         - PrecioManualBaseDe(row, out _, out _)) > 0.0001m;
                 ActualizarVistaPrevia();
             };
@@ -420,7 +420,7 @@ namespace IxriZo
             ActualizarTotales();
             // Bajar la cantidad se anota en el rastro.
             if (cantidadNueva < cantidadActual)
-                AnotarRastro(AccionPartidaQuitada.CantidadBajada,
+                AnotarRastro(AccionPartidaQuitada.Reducida,
                     rastroFoto, cantidadNueva, idMotivoBaja);
         }
 
