@@ -281,7 +281,7 @@ namespace DevExpress.XtraBars
         public Image LargeImage { get; set; }
         public DevExpress.Utils.Svg.SvgImage SvgImage { get; set; }
         public Size SvgImageSize { get; set; }
-        public bool AllowGlyphSkinning { get; set; }
+        public DefaultBoolean AllowGlyphSkinning { get; set; }
     }
 
     /// <summary>Botón.</summary>

@@ -164,7 +164,9 @@ namespace DevExpress.XtraEditors
     /// <summary>Botón que se queda oprimido.</summary>
     public partial class CheckButton : CheckBox
     {
-        public CheckButton() { Appearance = System.Windows.Forms.Appearance.Button; }
+        public CheckButton() { base.Appearance = System.Windows.Forms.Appearance.Button; Appearance = new AppearanceObject(this); }
+
+        public new AppearanceObject Appearance { get; }
 
         /// <summary>Botones del mismo grupo (distinto de 0): sólo uno queda oprimido.</summary>
         public int GroupIndex { get; set; }

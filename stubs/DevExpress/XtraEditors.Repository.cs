@@ -348,7 +348,7 @@ namespace DevExpress.XtraEditors.Repository
         public PictureSizeMode SizeMode { get => _modo; set { _modo = value; Cambio(); } }
         public bool ShowMenu { get; set; } = true;
         public CameraMenuItemVisibility ShowCameraMenuItem { get; set; }
-        public int ZoomPercent { get; set; } = 100;
+        public double ZoomPercent { get; set; } = 100;
     }
 
 

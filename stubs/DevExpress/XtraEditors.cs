@@ -307,7 +307,7 @@ namespace DevExpress.XtraEditors
         public AppearanceObject Appearance { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public bool AllowFocus { get; set; } = true;
-        public bool AllowHtmlDraw { get; set; }
+        public DefaultBoolean AllowHtmlDraw { get; set; }
         public IStyleController StyleController { get; set; }
         private string _ayuda;
         /// <summary>Texto de ayuda al pasar el ratón.</summary>
@@ -318,6 +318,18 @@ namespace DevExpress.XtraEditors
     public enum FindMode { Default = 0, Always = 1 }
 
     public enum FormatConditionValueType { Automatic = 0, Number = 1, Percent = 2 }
+
+    /// <summary>Escala de dos colores de una regla de formato (se guarda, no se dibuja).</summary>
+    public partial class FormatConditionRule2ColorScale
+    {
+        public FormatConditionValueType MinimumType { get; set; }
+        public decimal Minimum { get; set; }
+        public FormatConditionValueType MaximumType { get; set; }
+        public decimal Maximum { get; set; }
+        public Color MinimumColor { get; set; }
+        public Color MaximumColor { get; set; }
+    }
+
     public enum RadioItemHorzAlignment { Near = 0, Center = 1, Far = 2 }
     public enum ImageLocation { Default = 0, TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
 

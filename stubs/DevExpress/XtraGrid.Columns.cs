@@ -26,6 +26,9 @@ namespace DevExpress.XtraGrid.Columns
         public int SortIndex { get; set; } = -1;
         public ColumnSortOrder SortOrder { get; set; }
         public ColumnSortMode SortMode { get; set; }
+        public ColumnGroupInterval GroupInterval { get; set; }
+        /// <summary>Campo por el que se ordena y agrupa la columna en vez del suyo.</summary>
+        public string FieldNameSortGroup { get; set; } = string.Empty;
         public FixedStyle Fixed { get; set; }
         public ShowButtonModeEnum ShowButtonMode { get; set; }
         public object? Tag { get; set; }
@@ -113,6 +116,9 @@ namespace DevExpress.XtraGrid.Columns
         public GridColumnCollection() { }
         public GridColumnCollection(ColumnView view) { _view = view; }
 
+        /// <summary>La columna que crean AddField y AddVisible (cada vista la suya).</summary>
+        protected virtual GridColumn CrearColumna() => new GridColumn();
+
         public GridColumn? this[string fieldName] => ColumnByFieldName(fieldName);
 
         public GridColumn? ColumnByFieldName(string fieldName)
@@ -122,7 +128,8 @@ namespace DevExpress.XtraGrid.Columns
 
         public GridColumn AddField(string fieldName)
         {
-            var c = new GridColumn { FieldName = fieldName, Name = "col" + fieldName };
+            var c = CrearColumna();
+            c.FieldName = fieldName; c.Name = "col" + fieldName;
             Add(c);
             return c;
         }
@@ -174,8 +181,8 @@ namespace DevExpress.XtraGrid.Columns
         public bool AllowEdit { get; set; } = true;
         public bool AllowFocus { get; set; } = true;
         public bool ReadOnly { get; set; }
-        public bool AllowGroup { get; set; } = true;
-        public bool AllowSort { get; set; } = true;
+        public DefaultBoolean AllowGroup { get; set; }
+        public DefaultBoolean AllowSort { get; set; }
         public bool AllowSize { get; set; } = true;
         public bool AllowMove { get; set; } = true;
         public bool AllowShowHide { get; set; } = true;

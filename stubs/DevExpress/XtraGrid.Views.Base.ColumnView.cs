@@ -27,8 +27,10 @@ namespace DevExpress.XtraGrid.Views.Base
 
         public ColumnView()
         {
-            Columns = new GridColumnCollection(this);
+            Columns = CrearColumnas();
         }
+
+        protected virtual GridColumnCollection CrearColumnas() => new GridColumnCollection(this);
 
         public GridColumnCollection Columns { get; }
         public GridColumnSortInfoCollection SortInfo { get; } = new GridColumnSortInfoCollection();
@@ -685,8 +687,8 @@ namespace DevExpress.XtraGrid.Views.Base
         public bool Editable { get; set; } = true;
         public bool ReadOnly { get; set; }
         public bool AutoPopulateColumns { get; set; } = true;
-        public bool AllowAddRows { get; set; }
-        public bool AllowDeleteRows { get; set; }
+        public DefaultBoolean AllowAddRows { get; set; }
+        public DefaultBoolean AllowDeleteRows { get; set; }
         public bool AutoExpandAllGroups { get; set; }
         public bool AllowIncrementalSearch { get; set; }
         public bool CacheValuesOnRowUpdating { get; set; }

@@ -215,6 +215,8 @@ namespace DevExpress.XtraGrid.Views.Base
         public int ListSourceRowIndex { get; }
         public int GroupRowHandle { get; }
         public bool IsForGroupRow => GroupRowHandle < 0;
+        /// <summary>El sustituto no tiene lista de filtro: el texto nunca es para ella.</summary>
+        public bool IsForFilter => false;
     }
 
     /// <summary>Pide o entrega el valor de una columna sin enlace.</summary>

@@ -11,15 +11,15 @@ namespace DevExpress.XtraGrid.Views.Grid
         public bool ShowIndicator { get; set; } = true;
         public bool ShowAutoFilterRow { get; set; }
         public bool ShowColumnHeaders { get; set; } = true;
-        public bool ShowHorizontalLines { get; set; } = true;
-        public bool ShowVerticalLines { get; set; } = true;
+        public DefaultBoolean ShowHorizontalLines { get; set; }
+        public DefaultBoolean ShowVerticalLines { get; set; }
         public bool ShowViewCaption { get; set; }
         public bool ShowGroupedColumns { get; set; }
         public bool ShowPreview { get; set; }
         public bool ShowDetailButtons { get; set; } = true;
         public bool ShowChildrenInGroupPanel { get; set; }
         public bool ColumnAutoWidth { get; set; } = true;
-        public bool ColumnHeaderAutoHeight { get; set; }
+        public DefaultBoolean ColumnHeaderAutoHeight { get; set; }
         public bool RowAutoHeight { get; set; }
         public bool EnableAppearanceEvenRow { get; set; }
         public bool EnableAppearanceOddRow { get; set; }
@@ -71,10 +71,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public bool AllowRowSizing { get; set; }
         public bool AllowDrag { get; set; }
         public bool AllowChangeColumnParent { get; set; }
-        public CustomizationFormStyle CustomizationFormStyle { get; set; }
     }
-
-    public enum CustomizationFormStyle { Default, Simple, Excel2007 }
 
     public partial class GridOptionsMenu
     {

@@ -16,7 +16,9 @@ namespace DevExpress.XtraGrid.Views.Grid
         public GridView() { }
         public GridView(GridControl ownerGrid) { GridControl = ownerGrid; }
 
-        public GridOptionsView OptionsView { get; } = new GridOptionsView();
+        private GridOptionsView? _optionsView;
+        public GridOptionsView OptionsView => _optionsView ??= CrearOptionsView();
+        protected virtual GridOptionsView CrearOptionsView() => new GridOptionsView();
         public new GridOptionsBehavior OptionsBehavior => (GridOptionsBehavior)base.OptionsBehavior;
         public new GridOptionsSelection OptionsSelection => (GridOptionsSelection)base.OptionsSelection;
         protected override ColumnViewOptionsBehavior CrearOptionsBehavior() => new GridOptionsBehavior();
@@ -36,6 +38,8 @@ namespace DevExpress.XtraGrid.Views.Grid
         public DrawFocusRectStyle FocusRectStyle { get; set; }
         public ScrollVisibility HorzScrollVisibility { get; set; }
         public ScrollVisibility VertScrollVisibility { get; set; }
+        public ScrollStyleFlags ScrollStyle { get; set; }
+        public bool ForceDoubleClick { get; set; }
         public GroupFooterShowMode GroupFooterShowMode { get; set; }
         public string GroupFormat { get; set; } = "{0}: [#image]{1} {2}";
         public string NewItemRowText { get; set; } = string.Empty;
@@ -321,4 +325,7 @@ namespace DevExpress.XtraGrid.Views.Grid
     public enum GridMenuType { User, Summary, Column, Group, Row }
     public enum GridBestFitMode { Default, Fast, Full }
     public enum GridGroupPanelMode { Default, Visible, Hidden }
+
+    [Flags]
+    public enum ScrollStyleFlags { None = 0, LiveVertScroll = 1, LiveHorzScroll = 2 }
 }

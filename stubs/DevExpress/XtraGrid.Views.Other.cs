@@ -13,6 +13,13 @@ namespace DevExpress.XtraGrid.Views.BandedGrid
         public BandedGridView() { }
         public BandedGridView(GridControl ownerGrid) : base(ownerGrid) { }
         public GridBandCollection Bands { get; } = new GridBandCollection();
+        public new BandedGridOptionsView OptionsView => (BandedGridOptionsView)base.OptionsView;
+        protected override GridOptionsView CrearOptionsView() => new BandedGridOptionsView();
+    }
+
+    public partial class BandedGridOptionsView : GridOptionsView
+    {
+        public bool ShowBands { get; set; } = true;
     }
 
     public partial class AdvBandedGridView : BandedGridView
@@ -59,6 +66,16 @@ namespace DevExpress.XtraGrid.Views.Layout
         public LayoutViewOptionsView OptionsView { get; } = new LayoutViewOptionsView();
         public Size CardMinSize { get; set; }
         public string CardCaptionFormat { get; set; } = string.Empty;
+        public new LayoutViewColumnCollection Columns => (LayoutViewColumnCollection)base.Columns;
+        protected override GridColumnCollection CrearColumnas() => new LayoutViewColumnCollection(this);
+    }
+
+    /// <summary>Columnas de una vista de tarjetas.</summary>
+    public partial class LayoutViewColumnCollection : GridColumnCollection
+    {
+        public LayoutViewColumnCollection(ColumnView view) : base(view) { }
+        public new LayoutViewColumn? this[string fieldName] => ColumnByFieldName(fieldName) as LayoutViewColumn;
+        protected override GridColumn CrearColumna() => new LayoutViewColumn();
     }
 
     public partial class LayoutViewOptionsView

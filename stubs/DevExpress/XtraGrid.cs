@@ -93,6 +93,7 @@ namespace DevExpress.XtraGrid
         public GridControlNavigator EmbeddedNavigator { get; } = new GridControlNavigator();
         public GridLevelTree LevelTree { get; } = new GridLevelTree();
         public bool ShowOnlyPredefinedDetails { get; set; }
+        public DevExpress.Utils.ToolTipController? ToolTipController { get; set; }
 
         public event EventHandler? DataSourceChanged;
         public event ViewOperationEventHandler? ViewRegistered;
@@ -144,6 +145,8 @@ namespace DevExpress.XtraGrid
     }
 
     /// <summary>Navegador incrustado de la rejilla (no dibuja nada).</summary>
+    public enum ColumnGroupInterval { Default = 0, Date = 2 }
+
     public partial class GridControlNavigator
     {
         public bool Visible { get; set; }

@@ -65,8 +65,15 @@ namespace DevExpress.XtraPivotGrid
         public FormatInfo TotalValueFormat { get; } = new FormatInfo();
         public FormatInfo GrandTotalCellFormat { get; } = new FormatInfo();
         public PivotGridFieldOptions Options { get; } = new PivotGridFieldOptions();
+        public PivotGridFieldToolTips ToolTips { get; } = new PivotGridFieldToolTips();
         public object? Tag { get; set; }
         public override string ToString() => string.IsNullOrEmpty(Caption) ? FieldName : Caption;
+    }
+
+    /// <summary>Textos de ayuda de un campo (se guardan, no se muestran).</summary>
+    public partial class PivotGridFieldToolTips
+    {
+        public string HeaderText { get; set; } = string.Empty;
     }
 
     public partial class PivotGridFieldCollection : Collection<PivotGridField>

@@ -26,7 +26,7 @@ namespace DevExpress.XtraTab
         public int SelectedTabPageIndex { get => SelectedIndex; set => SelectedIndex = value; }
 
         public DefaultBoolean ShowTabHeader { get; set; }
-        public bool MultiLine { get => Multiline; set => Multiline = value; }
+        public DefaultBoolean MultiLine { get => Multiline ? DefaultBoolean.True : DefaultBoolean.Default; set => Multiline = value == DefaultBoolean.True; }
 
         public event TabPageChangedEventHandler SelectedPageChanged;
         public event TabPageChangingEventHandler SelectedPageChanging;
