@@ -19,7 +19,7 @@ namespace IxriZo.Contabilidad
             IReadOnlyList<(int RazonId, string Nombre)> razones, int ejercicio,
             DateTime desde, DateTime hasta, CierreEnBalanza cierre = CierreEnBalanza.Excluir)
         {
-            using var cnn = SqlConnectionFactory.OpenNew(callerFile: @"C:\ixrizo-inst\IxriZo\Contabilidad\PresupuestosService.cs");
+            using var cnn = SqlConnectionFactory.OpenNew(archivo: @"C:\ixrizo-inst\IxriZo\Contabilidad\PresupuestosService.cs");
             // Runs without a transaction on the connection opened just above.
             return Consolidar(cnn, null, razones, ejercicio, desde, hasta, cierre);
         }

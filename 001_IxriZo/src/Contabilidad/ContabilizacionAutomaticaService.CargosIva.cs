@@ -152,7 +152,7 @@ public static partial class ContabilizacionAutomaticaService
                 cliente ? "CargoClienteIva" : "CargoProveedorIva", idc,
                 folio, concepto + rc.EnConcepto(rs.IdRazonSocial, c.Fecha),
                 plan, c.Fecha.Date, f.Tienda, TipoPoliza.Diario, tipoPlan, r.IdLote,
-                out var y, IdRazonSocial: rs.IdRazonSocial);
+                out var y, idRazonSocial: rs.IdRazonSocial);
             // A null id means registering failed and y then holds the reason; otherwise y tells
             // whether the entry already existed.
             r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,

@@ -21,7 +21,7 @@ public static partial class ContabilizacionAutomaticaService
         bool escribir, Resultado r, RazonSocialDeDocumentos rc)
     {
         using var cnn = SqlConnectionFactory.OpenNew();
-        var opciones = CreditosProveedorContables.Sondear(cnn);
+        var opciones = CreditosProveedorContables.Sondear(cnn, null);
         // When the options allow neither the book of returns nor credit notes, nothing is read and
         // r stays untouched.
         if (!opciones.Libro && !opciones.Notas) return;

@@ -489,7 +489,7 @@ SELECT p.IdPoliza, p.Fecha, ISNULL(p.Folio,'') AS Folio, ISNULL(p.Modulo,'') AS 
         string estatus = (_vista.GetFocusedRowCellValue("Estatus")?.ToString() ?? "").Trim();
         string origen = (_vista.GetFocusedRowCellValue("Origen")?.ToString() ?? "").Trim();
         string modulo = (_vista.GetFocusedRowCellValue("Modulo")?.ToString() ?? "").Trim();
-        bool yaAnulada = PolizaAnulacionPlan.EstaAnulada(estatus);
+        bool yaAnulada = PolizaAnulacionPlan.EstaAnulada(estatus, false);
         bool esContraAsiento = origen.Equals("Anulacion",
             StringComparison.OrdinalIgnoreCase);
         bool esCierre = modulo.Equals("Cierre",

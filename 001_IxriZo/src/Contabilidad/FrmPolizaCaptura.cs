@@ -237,7 +237,7 @@ public sealed partial class FrmPolizaCaptura : DevExpress.XtraEditors.XtraForm
     void LeerPeriodosDeLaRazon()
     {
         _errorPeriodos = "";
-        try { _periodos = ContabilidadService.LeerPeriodos(razonSocial: SelectorRazonSocial.Elegida(_razon)); }
+        try { _periodos = ContabilidadService.LeerPeriodos(idRazonSocial: SelectorRazonSocial.Elegida(_razon)); }
         catch (Exception ex)
         {
             AppLogger.Error("[FrmPolizaCaptura] periodos: " + ex.Message, ex);

@@ -40,7 +40,7 @@ internal static class PolizaImpresionService
 
         // A single connection serves every pass, so each reader must be disposed before the next
         // command runs.
-        using var cnn = SqlConnectionFactory.OpenNew(contexto: "Leer");
+        using var cnn = SqlConnectionFactory.OpenNew(quien: "Leer");
 
         // Algunas columnas pueden faltar en una base sin migrar, así que la consulta se adapta a lo que
         // la base ya tiene y no se rompe.

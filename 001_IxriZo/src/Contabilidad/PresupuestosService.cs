@@ -206,7 +206,7 @@ SELECT r.Cuenta, r.IdCentroCosto, r.Mes, r.Importe
 
         // Integridad REAL (no el módulo 12: 3C valora toda cuenta de resultados) y
         // nombres desde la fuente única: el motivo del dueño se conecta con quién y qué.
-        var cuentas = ContabilidadService.LeerCuentas(cnn, trx)
+        var cuentas = ContabilidadService.LeerCuentas(cnn, trx, false)
             .ToDictionary(c => c.Codigo.Trim(), c => c, StringComparer.OrdinalIgnoreCase);
         // Every line is checked before anything is written, so one unknown or balance-sheet
         // account aborts the whole save with nothing changed.
@@ -346,7 +346,7 @@ INSERT INTO dbo.PresupuestoRenglones (IdPresupuesto, Cuenta, IdCentroCosto, Mes,
     /// <remarks>Conexión compartida: para no congelar la UI durante una reapertura.</remarks>
     internal static List<RealPresupuesto> Real(SqlConnection cnn, SqlTransaction? trx, int? idRazonSocial, int ejercicio, int desdeMes, int hastaMes)
     {
-        var cuentas = ContabilidadService.LeerCuentas(cnn, trx)
+        var cuentas = ContabilidadService.LeerCuentas(cnn, trx, false)
             .ToDictionary(c => c.Codigo.Trim(), c => c, StringComparer.OrdinalIgnoreCase);
         // Months are clamped to 1–12, so an out-of-range month never throws. The end date is the
         // last day of the final month, for example hastaMes 2 gives the 28th or 29th of February.
@@ -416,7 +416,7 @@ INSERT INTO dbo.PresupuestoRenglones (IdPresupuesto, Cuenta, IdCentroCosto, Mes,
     {
         // GroupBy + First por código, no ToDictionary: un catálogo sucio con duplicados
         // case-insensitive no debe tumbar la reapertura (la deduplicación real es 3C.1b).
-        var mapa = ContabilidadService.LeerCuentas(cnn, trx)
+        var mapa = ContabilidadService.LeerCuentas(cnn, trx, false)
             .GroupBy(c => c.Codigo.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 

@@ -172,13 +172,13 @@ public static class RazonesSocialesService
             RazonSocialContable.EscribirSeparacion(desde));
 
         AuditLogService.Log(
-            modulo: "Contabilidad",
+            categoria: "Contabilidad",
             accion: "SeparacionRazonesSociales",
-            detalles: $"Fecha de separación por razón social: {Texto(antes)} → {Texto(desde)}.",
-            tablaAfectada: "ConfiguracionSistema",
-            registroAfectadoID: "CONT_SEPARACION_RAZONES_DESDE",
-            nivel: "Advertencia",
-            formOrigen: "FrmRazonesSociales");
+            detalle: $"Fecha de separación por razón social: {Texto(antes)} → {Texto(desde)}.",
+            entidadTipo: "ConfiguracionSistema",
+            entidadId: "CONT_SEPARACION_RAZONES_DESDE",
+            severidad: "Advertencia",
+            origen: "FrmRazonesSociales");
     }
 
     /// <summary>
