@@ -42,21 +42,21 @@ public static class PolizaPeriodoService
             DetalleTieneIeps: Col("DetalleVentas", "IEPS"),
             DetalleTieneCosto: Col("DetalleVentas", "CostoUnitario"),
             DetalleTieneAlmacen: Col("DetalleVentas", "IdAlmacen"),
-            VentasTieneTienda: Col("Ventas", "IdTienda"),
+            VentasTieneIdTienda: Col("Ventas", "IdTienda"),
             Tab("Facturas"),
             Col("Facturas", "IdVenta"),
-            FacturasVentasExiste: Tab("FacturasVentas"),
+            ExisteFacturasVentas: Tab("FacturasVentas"),
             ColumnaTasaIvaArticulo: Col("Articulos", "TasaIVA") ? "TasaIVA" : Col("Articulos", "TasaIva") ? "TasaIva" : null,
-            VentaFacturada: VentaFacturadaService.Detectar(cnn, null),
+            Facturacion: VentaFacturadaService.Detectar(cnn, null),
             PagosTieneEsCobranza: Col("Pagos", "EsCobranza"),
             // Movimientos de clientes ligados a la venta: la tabla y sus columnas de venta,
             // concepto, tipo e id.
-            MovimientosPosteadosPorVenta: Tab("MovimientosClientes") &&
+            CreditoEnLibroClientes: Tab("MovimientosClientes") &&
                 Col("MovimientosClientes", "IdVenta") && Col("MovimientosClientes", "Concepto") &&
                 Col("MovimientosClientes", "TipoMovimiento") && Col("MovimientosClientes", "IdMovimientoCliente"),
-            MovimientosTieneActivo: Col("MovimientosClientes", "Activo"),
-            VentasTieneSucursal: Col("Ventas", "IdCaja"), // la sucursal = su caja (sin IdSucursal aparte)
-            ArticulosTieneExento: Col("Articulos", "Exento"));
+            LibroClientesTieneActivo: Col("MovimientosClientes", "Activo"),
+            VentasTieneIdCaja: Col("Ventas", "IdCaja"), // la sucursal = su caja (sin IdSucursal aparte)
+            ArticuloTieneExento: Col("Articulos", "Exento"));
     }
 
     /// <summary>Ingresos y costo del periodo más los avisos del periodo.</summary>
@@ -262,24 +262,24 @@ public static class PolizaPeriodoService
             if (Cuenta(cuentas, rol).Length == 0) faltantes.Add(rol);
 
         return new CuentasIngresos(
-            CuentaVentas: Cuenta(cuentas, "VENTAS"),
-            IvaTrasladado: ivaTrasladado,
+            Ventas: Cuenta(cuentas, "VENTAS"),
+            IvaTrasladadoPorTasa: ivaTrasladado,
             Caja: Cuenta(cuentas, "CAJA"),
             Bancos: Cuenta(cuentas, "BANCOS"),
             TpvPorCobrar: Cuenta(cuentas, "TPV_POR_COBRAR"),
-            ClientePorCobrar: Cuenta(cuentas, "CLIENTES"),
+            Clientes: Cuenta(cuentas, "CLIENTES"),
             PlataformaExterna: Cuenta(cuentas, "PLATAFORMA_EXTERNA"),
-            IepsTrasladado: ieps.Count > 0 ? ieps : null,
-            DescuentosVenta: NuloSiVacio(Cuenta(cuentas, "DESCUENTOS_VENTAS")),
-            AjusteRedondeo: NuloSiVacio(Cuenta(cuentas, "AJUSTE_REDONDEO")),
-            IvaPorCobrar: ivaNoCobrado.Count > 0 ? ivaNoCobrado : null,
-            AnticiposCliente: NuloSiVacio(Cuenta(cuentas, "ANTICIPOS_CLIENTES")),
-            MonederoCliente: NuloSiVacio(Cuenta(cuentas, "MONEDERO_CLIENTES")),
+            IepsTrasladadoPorTasa: ieps.Count > 0 ? ieps : null,
+            DescuentosSobreVentas: NuloSiVacio(Cuenta(cuentas, "DESCUENTOS_VENTAS")),
+            AjustePorRedondeo: NuloSiVacio(Cuenta(cuentas, "AJUSTE_REDONDEO")),
+            IvaNoCobradoPorTasa: ivaNoCobrado.Count > 0 ? ivaNoCobrado : null,
+            AnticiposClientes: NuloSiVacio(Cuenta(cuentas, "ANTICIPOS_CLIENTES")),
+            MonederoClientes: NuloSiVacio(Cuenta(cuentas, "MONEDERO_CLIENTES")),
             PuntosCanjeados: NuloSiVacio(Cuenta(cuentas, "PUNTOS_CANJEADOS")),
             PuntosPorRedimir: NuloSiVacio(Cuenta(cuentas, "PUNTOS_POR_REDIMIR")),
             SaldoRecargas: NuloSiVacio(Cuenta(cuentas, "SALDO_RECARGAS")),
             PropinasPorPagar: NuloSiVacio(Cuenta(cuentas, "PROPINAS_POR_PAGAR")),
-            VentasTasaCero: NuloSiVacio(Cuenta(cuentas, "VENTAS_TASA_0")),
+            VentasTasa0: NuloSiVacio(Cuenta(cuentas, "VENTAS_TASA_0")),
             VentasExentas: NuloSiVacio(Cuenta(cuentas, "VENTAS_EXENTAS")));
     }
 
