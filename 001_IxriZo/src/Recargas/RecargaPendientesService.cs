@@ -65,7 +65,7 @@ public static class RecargaPendientesService
             if (!options.Habilitado || !options.CredencialesCompletas) return;
 
             IRecargaLogger logger = new RecargaLoggerAdapter(new Logger());
-            var client = new EmidaSoapClient(options, requestLogger: null, logger: logger);
+            var client = new EmidaSoapClient(options, logger: logger);
             var service = new RecargaService(client, options, logger);
             var queue = new RecargaQueueProcessor(new RecargaRepository(logger: logger), service, options, logger);
 

@@ -30,9 +30,9 @@ public sealed class EmidaOptions
     public int TimeoutServicioSeconds { get; set; } = 60;
 
     /// <summary>Tiempos del SOAP y del Lookup normalizados con <c>TiemposEmida</c>.</summary>
-    public IxriZo.Core.Recargas.TiemposConsulta Tiempos(bool esPagoServicio) =>
+    public IxriZo.Core.Recargas.TiemposConsulta Tiempos(bool esPromesa) =>
         IxriZo.Core.Recargas.TiemposEmida.Normalizar(new(
-            esPagoServicio ? TimeoutServicioSeconds : TimeoutSeconds, LookupIntervalSeconds, LookupMaxAttempts));
+            esPromesa ? TimeoutServicioSeconds : TimeoutSeconds, LookupIntervalSeconds, LookupMaxAttempts));
     public string TipoFacturaDepositos { get; set; } = string.Empty;
     /// <summary>Si es <c>true</c>, no se usa el mensaje que manda el proveedor.</summary>
     public bool OmiteMensajeProveedor { get; set; } = false;
