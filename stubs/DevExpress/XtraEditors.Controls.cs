@@ -86,7 +86,7 @@ namespace DevExpress.XtraEditors.Controls
 
         public event EventHandler CollectionChanged;
 
-        public void AddRange(T[] items) { BeginUpdate(); foreach (var i in items) Add(i); EndUpdate(); }
+        public void AddRange(params T[] items) { BeginUpdate(); foreach (var i in items) Add(i); EndUpdate(); }
         public void AddRange(IEnumerable<T> items) => AddRange(items.ToArray());
         public void BeginUpdate() => _lote++;
         public void EndUpdate() { if (--_lote <= 0) { _lote = 0; Avisar(); } }
@@ -99,7 +99,11 @@ namespace DevExpress.XtraEditors.Controls
     }
 
     /// <summary>Elementos de un ComboBoxEdit.</summary>
-    public partial class ComboBoxItemCollection : ItemCollectionBase<object> { }
+    public partial class ComboBoxItemCollection : ItemCollectionBase<object>
+    {
+        /// <summary>Agrega un elemento y devuelve su índice.</summary>
+        public new int Add(object item) { base.Add(item); return Count - 1; }
+    }
 
     /// <summary>Columna que muestra la lista de un LookUpEdit.</summary>
     public partial class LookUpColumnInfo

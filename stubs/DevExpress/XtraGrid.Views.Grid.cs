@@ -139,6 +139,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public string GetGroupSummaryText(int rowHandle) => string.Empty;
         public string GetGroupRowDisplayText(int rowHandle) => string.Empty;
         public object? GetGroupRowValue(int rowHandle) => null;
+        public object? GetGroupRowValue(int rowHandle, GridColumn column) => null;
 
         internal override void ClicEnCelda(DataGridViewCellMouseEventArgs e)
         {

@@ -116,6 +116,8 @@ namespace DevExpress.XtraGrid
         public void ExportToXls(string filePath) => (MainView as ColumnView)?.ExportToXlsx(filePath);
         public void ExportToPdf(string filePath) => (MainView as ColumnView)?.ExportToPdf(filePath);
         public void ExportToCsv(string filePath) => (MainView as ColumnView)?.ExportToCsv(filePath);
+        public void ExportToXlsx(string filePath, DevExpress.XtraPrinting.XlsxExportOptions options) => ExportToXlsx(filePath);
+        public void ExportToCsv(string filePath, DevExpress.XtraPrinting.CsvExportOptions options) => ExportToCsv(filePath);
         public void ShowPrintPreview() { }
         public void ShowRibbonPrintPreview() { }
         public void Print() { }
@@ -157,14 +159,25 @@ namespace DevExpress.XtraGrid
     /// <summary>Árbol de niveles de detalle de la rejilla.</summary>
     public partial class GridLevelTree
     {
-        public List<GridLevelNode> Nodes { get; } = new List<GridLevelNode>();
+        public GridLevelNodeCollection Nodes { get; } = new GridLevelNodeCollection();
+    }
+
+    public partial class GridLevelNodeCollection : List<GridLevelNode>
+    {
+        /// <summary>Agrega el nivel de detalle de una relación con la vista que lo muestra.</summary>
+        public GridLevelNode Add(string relationName, BaseView template)
+        {
+            var n = new GridLevelNode { RelationName = relationName, LevelTemplate = template };
+            Add(n);
+            return n;
+        }
     }
 
     public partial class GridLevelNode
     {
         public string RelationName { get; set; } = string.Empty;
         public BaseView? LevelTemplate { get; set; }
-        public List<GridLevelNode> Nodes { get; } = new List<GridLevelNode>();
+        public GridLevelNodeCollection Nodes { get; } = new GridLevelNodeCollection();
     }
 
     /// <summary>Orden de una columna: por valor o por texto mostrado.</summary>
