@@ -48,6 +48,6 @@ public sealed class EmidaException : Exception
     public static FalloIntento Clasificar(Exception ex) => ex is EmidaException emida
         ? emida.EsFalloDeTransporte
             ? FalloIntento.NoSalio
-            : emida.PudoEntregarse ? FalloIntento.EntregoPeroNoSupoLeer : FalloIntento.FalloConfirmado
-        : FalloIntento.EntregoPeroNoSupoLeer;
+            : emida.PudoEntregarse ? FalloIntento.PosibleEnvio : FalloIntento.RechazoProveedor
+        : FalloIntento.PosibleEnvio;
 }

@@ -1093,10 +1093,10 @@ namespace IxriZo.Recargas
                 var rechazo = veredicto.Motivo;
                 // With SinConfirmar the provider may have delivered the balance even though there
                 // was no approval. The cashier is warned not to repeat the sale before checking.
-                if (veredicto.Estado == Core.Recargas.EstadoRecarga.SinConfirmar)
+                if (veredicto.Estado == Core.Recargas.EstadoRecarga.Indeterminada)
                     rechazo += Environment.NewLine + Environment.NewLine +
                                "NO se cobró al cliente. Consulte el reporte de recargas antes de repetirla: el saldo pudo haberse entregado.";
-                XtraMessageBox.Show(this, rechazo.TrimEnd(), veredicto.Estado == Core.Recargas.EstadoRecarga.SinConfirmar ? "Sin confirmar" : "No Aprobado",
+                XtraMessageBox.Show(this, rechazo.TrimEnd(), veredicto.Estado == Core.Recargas.EstadoRecarga.Indeterminada ? "Sin confirmar" : "No Aprobado",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (EmidaException emidaEx)

@@ -146,8 +146,8 @@ public partial class FrmRecargasPorCobrar : XtraForm
         lblExplicacion.Text = string.IsNullOrWhiteSpace(TerminalId)
             ? "Esta caja no tiene terminal de recargas configurada: no hay recargas que listar."
             : PendientesRecarga.Explicacion(
-                Cuenta(GrupoPendienteRecarga.PendienteDeCobro),
-                Cuenta(GrupoPendienteRecarga.FalloNoRealizada),
+                Cuenta(GrupoPendienteRecarga.EntregadaSinCobrar),
+                Cuenta(GrupoPendienteRecarga.PorAclarar),
                 Cuenta(GrupoPendienteRecarga.SinConfirmar),
                 30);
 
@@ -164,7 +164,7 @@ public partial class FrmRecargasPorCobrar : XtraForm
     private static GrupoPendienteRecarga GrupoDe(DataRow r)
         => r.Table.Columns.Contains("Grupo") && r["Grupo"] != DBNull.Value
             ? (GrupoPendienteRecarga)Convert.ToInt32(r["Grupo"], CultureInfo.InvariantCulture)
-            : GrupoPendienteRecarga.PorConfirmar;
+            : GrupoPendienteRecarga.SinConfirmar;
 
     private static bool AclaradaDe(DataRow r)
         => r.Table.Columns.Contains("Aclarada") && r["Aclarada"] != DBNull.Value

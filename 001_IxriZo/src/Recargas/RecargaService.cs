@@ -219,7 +219,7 @@ public sealed class RecargaService
         decimal monto,
         string productId,
         bool esPagoServicio = false,
-        CategoriaRecarga categoria = CategoriaRecarga.Telefonia,
+        CategoriaRecarga categoria = CategoriaRecarga.Recarga,
         ContextoRecarga? contexto = null,
         CancellationToken ct = default)
     {
@@ -342,7 +342,7 @@ public sealed class RecargaService
         }
 
         // The 294 check only applies when the answer came to the first request, not to a resend.
-        if (response.Origen == OrigenRespuestaRecarga.Reintento)
+        if (response.Origen == OrigenRespuestaRecarga.FolioYaEnviado)
         {
             if (string.Equals((response.H2H_RESULT_CODE ?? string.Empty).Trim(), "294", StringComparison.Ordinal))
             {
@@ -366,7 +366,7 @@ public sealed class RecargaService
             pin:           salePayload.Pin,
             carrierControlNo: salePayload.CarrierControlNo,
             transactionDateTime: salePayload.TransactionDateTime,
-            rawXmlRespuesta: RedaccionSensible.Redactar(salePayload.RawXmlRespuesta));
+            rawResponseXml: RedaccionSensible.Redactar(salePayload.RawXmlRespuesta));
 
         // The returned object carries the unredacted raw response; only the stored copy is
         // redacted.
@@ -441,7 +441,7 @@ public sealed class RecargaService
             // The failure class and the send count decide between resending, rethrowing, or
             // checking by lookup.
             AccionTrasFallo accion = IdempotenciaRecarga.Decidir(clase, envios, maxEnvios);
-            if (accion == AccionTrasFallo.Reintentar)
+            if (accion == AccionTrasFallo.Reenviar)
             {
                 if (_options.RetryDelayMs > 0)
                 {
@@ -451,7 +451,7 @@ public sealed class RecargaService
                 }
                 continue;
             }
-            if (accion == AccionTrasFallo.Relanzar)
+            if (accion == AccionTrasFallo.Rendirse)
             {
                 // Rethrows the provider's own exception for failures classed as definitive.
                 throw ultimo!;
@@ -726,7 +726,7 @@ public sealed class RecargaService
         var salePayload = await ProcesarRecargaCompleta(
             request.Msisdn, request.Amount, request.ProductId,
             esPagoServicio: request.EsPagoServicio,
-            categoria: request.EsPagoServicio ? CategoriaRecarga.PagoServicio : CategoriaRecarga.Telefonia,
+            categoria: request.EsPagoServicio ? CategoriaRecarga.Servicio : CategoriaRecarga.Recarga,
             ct: ct)
             .ConfigureAwait(false);
 
