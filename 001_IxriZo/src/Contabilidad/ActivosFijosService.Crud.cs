@@ -615,7 +615,7 @@ SELECT Ejercicio * 12 + Mes AS P, ISNULL(Importe, 0) AS Importe FROM dbo.Depreci
                     // The entry is built and validated before the transaction opens. A plan error
                     // leaves the asset in use with nothing written.
                     var (partidas, error) = PolizaBajaActivoPlan.Construir(new BajaActivoContable(
-                        IdActivo: idActivo, Descripcion: activo.Descripcion, FechaBaja: fechaBaja.Date,
+                        IdActivo: idActivo, Descripcion: activo.Descripcion, Fecha: fechaBaja.Date,
                         Estado: estado, Moi: activo.Moi, Acumulada: acum, Precio: precio, TasaIva: tasaIva,
                         Cobro: cobro, IdTienda: idTienda), cuentasBaja);
                     if (error.Length > 0)

@@ -415,7 +415,6 @@ SELECT d.Cuenta,
                 $"IVA no acreditable por la proporción de {leida.Mes:00}/{leida.Ejercicio}",
                 plan.Partidas.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(),
                 out string err,
-                idDocumento: null,
                 fecha: fin,
                 tipo: IxriZo.Core.Contabilidad.TipoPoliza.Ingreso,
                 idRazonSocial: leida.IdRazonSocial);

@@ -203,14 +203,14 @@ public static class SobrantesCajaService
         // The clarification is tied to the closing through IdDocumento, which is how the queries
         // above match it back.
         var idPoliza = PolizaLibro.RegistrarEnTrx(cnn, trx, "Caja", "AclaracionSobrante",
-            IdDocumento: idCorte, Folio: "ACL-" + pendiente.Folio,
-            Concepto: destino == DestinoSobrante.DeLaTienda
+            idDocumento: idCorte, folio: "ACL-" + pendiente.Folio,
+            concepto: destino == DestinoSobrante.DeLaTienda
                 ? $"Sobrante del corte {pendiente.Folio} aclarado: es de la tienda"
                 : $"Sobrante del corte {pendiente.Folio} aclarado: se devolvió a su dueño",
             partidas: plan.Partidas.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(),
-            out motivo, IdTienda: pendiente.IdTienda,
-            TipoPoliza: TipoPoliza.Diario,
-            RazonSocial: PolizaLibro.RazonSocialDe(cnn, trx, pendiente.IdPolizaCorte));
+            out motivo, idTienda: pendiente.IdTienda,
+            tipo: TipoPoliza.Diario,
+            idRazonSocial: PolizaLibro.RazonSocialDe(cnn, trx, pendiente.IdPolizaCorte));
         if (idPoliza is null) { return null; }
         // RegistrarEnTrx can return an id together with a message saying the entry already
         // existed; that case is treated as a refusal and no audit entry is written.
