@@ -93,7 +93,12 @@ namespace DevExpress.XtraEditors
     }
 
     /// <summary>Lista con imágenes.</summary>
-    public partial class ImageListBoxControl : ListBoxControl { }
+    public partial class ImageListBoxControl : ListBoxControl
+    {
+        public ImageListBoxControl() { Items = new ImageListBoxItemCollection(base.Items); }
+
+        public new ImageListBoxItemCollection Items { get; }
+    }
 
     /// <summary>Lista de casillas: Items son CheckedListBoxItem que guardan su estado.</summary>
     public partial class CheckedListBoxControl : CheckedListBox
@@ -263,6 +268,17 @@ namespace DevExpress.XtraEditors.Repository
 namespace DevExpress.XtraEditors.Controls
 {
     public enum ProgressViewStyle { Solid = 0, Broken = 1 }
+
+    /// <summary>Elementos de una lista con imágenes, guardados en la lista de Windows Forms.</summary>
+    public partial class ImageListBoxItemCollection
+    {
+        private readonly ListBox.ObjectCollection _lista;
+        public ImageListBoxItemCollection(ListBox.ObjectCollection lista) { _lista = lista; }
+
+        public ImageListBoxItem this[int index] => (ImageListBoxItem)_lista[index];
+        public int Count => _lista.Count;
+        public int Add(ImageListBoxItem item) => _lista.Add(item);
+    }
 }
 
 namespace DevExpress.XtraLayout

@@ -199,6 +199,7 @@ namespace DevExpress.XtraLayout
         public BaseLayoutItem AddItem(BaseLayoutItem item) { Items.Add(item); return item; }
         public void Add(BaseLayoutItem item) => Items.Add(item);
 
+        public LayoutControlGroup AddGroup() => AddGroup(string.Empty);
         public LayoutControlGroup AddGroup(string text)
         {
             var g = new LayoutControlGroup { Text = text };

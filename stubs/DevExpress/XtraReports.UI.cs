@@ -222,11 +222,13 @@ namespace DevExpress.XtraReports.UI
         { var b = new XRBinding(propertyName, dataSource, dataMember, formatString); Add(b); return b; }
     }
 
+    public enum PageBreak { None = 0, AfterBand = 2 }
+
     /// <summary>Banda del informe.</summary>
     public partial class Band : XRControl
     {
         public SubBandCollection SubBands { get; }
-        public bool PageBreak { get; set; }
+        public PageBreak PageBreak { get; set; }
         public Band() { SubBands = new SubBandCollection(this); }
     }
 

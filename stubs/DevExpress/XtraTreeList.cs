@@ -493,6 +493,8 @@ namespace DevExpress.XtraTreeList.Columns
         public TreeListColumn? ColumnByName(string name) => this.FirstOrDefault(c => c.Name == name);
         public void AddRange(TreeListColumn[] columns) { foreach (var c in columns) Add(c); }
 
+        public TreeListColumn Add() { var c = new TreeListColumn(); Add(c); return c; }
+
         public TreeListColumn AddField(string fieldName)
         {
             var c = new TreeListColumn { FieldName = fieldName, Caption = fieldName };
