@@ -402,7 +402,7 @@ namespace IxriZo
                 int? idCaja = Program.IdCaja;
                 
                 // Obtener fragmento dinámico de columna turno e índice de caja compatible en BD
-                var fragment = IxriZo.Cajas.CajaService.FragmentoTurnoPago(trx.Connection, trx, Program.IdTienda, idCaja);
+                (string Columnas, string Valores, string Parametro, int? IdTurno) fragment = IxriZo.Cajas.CajaService.FragmentoTurnoPago(trx.Connection, trx, Program.IdTienda, idCaja);
                 
                 try
                 {

@@ -1303,7 +1303,7 @@ namespace IxriZo.Clientes
             bool tieneTipo = idTipoCobranza.HasValue;
 
             // El cobro tambien sella el turno con el que el corte lo cuenta.
-            var turnoPago = CajaService.FragmentoTurnoPago(trx.Connection, trx, Program.IdTienda, Program.IdCaja);
+            (string Columnas, string Valores, string ParametroTurno, int? ValorTurno) turnoPago = CajaService.FragmentoTurnoPago(trx.Connection, trx, Program.IdTienda, Program.IdCaja);
 
             void Llenar(SqlCommand cmd)
             {

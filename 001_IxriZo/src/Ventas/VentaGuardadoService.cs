@@ -287,7 +287,7 @@ namespace IxriZo.Ventas
             }
 
             // Turno operativo (IdCorteCaja) de la venta.
-            var fragmentoTurno = IxriZo.Cajas.CajaService.FragmentoTurnoVenta(
+            (string, string, string, int? IdCorteCaja) fragmentoTurno = IxriZo.Cajas.CajaService.FragmentoTurnoVenta(
                 trx.Connection, trx, ctx.IdTienda, cajaVenta);
             // IdCorteCaja is added only when an open shift was resolved. Otherwise the column is
             // left out rather than stored as null.
@@ -1207,7 +1207,7 @@ VALUES
             int? idCajaDoc = ctx.IdCaja;
 
             // Turno operativo (IdCorteCaja) del pago.
-            var fragmentoTurnoPago = IxriZo.Cajas.CajaService
+            (string Columna, string Valor, string Nombre, int? IdCorteCaja) fragmentoTurnoPago = IxriZo.Cajas.CajaService
                 .FragmentoTurnoPago(trx.Connection, trx, ctx.IdTienda, idCajaDoc);
 
             try
