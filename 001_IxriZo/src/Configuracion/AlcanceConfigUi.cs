@@ -28,9 +28,9 @@ namespace IxriZo.Configuracion
         {
             RadioGroup rg = new RadioGroup();
 
-            rg.Properties.Items.Add(new RadioGroupItem((int)AlcanceConfiguracion.Alcance.Caja, "Esta caja"));
-            rg.Properties.Items.Add(new RadioGroupItem((int)AlcanceConfiguracion.Alcance.Tienda, "Esta tienda"));
-            rg.Properties.Items.Add(new RadioGroupItem((int)AlcanceConfiguracion.Alcance.Global, "Todas las cajas"));
+            rg.Properties.Items.Add(new RadioGroupItem((int)AlcanceConfiguracion.Alcance.EstaCaja, "Esta caja"));
+            rg.Properties.Items.Add(new RadioGroupItem((int)AlcanceConfiguracion.Alcance.EstaTienda, "Esta tienda"));
+            rg.Properties.Items.Add(new RadioGroupItem((int)AlcanceConfiguracion.Alcance.TodasLasCajas, "Todas las cajas"));
             rg.Properties.Columns = 3;
             // The value is stored as int because Leer only accepts an int that maps to a defined
             // Alcance.
@@ -60,11 +60,11 @@ namespace IxriZo.Configuracion
             // and the text beside the selector agree.
             if (caja.HasValue && caja.Value > 0)
             {
-                return AlcanceConfiguracion.Alcance.Caja;
+                return AlcanceConfiguracion.Alcance.EstaCaja;
             }
             return tienda.HasValue && tienda.Value > 0
-                ? AlcanceConfiguracion.Alcance.Tienda
-                : AlcanceConfiguracion.Alcance.Global;
+                ? AlcanceConfiguracion.Alcance.EstaTienda
+                : AlcanceConfiguracion.Alcance.TodasLasCajas;
         }
 
         /// <summary>El alcance escogido. Con un control sin valor válido, el de <see cref="PorOmision"/>.</summary>
@@ -92,7 +92,7 @@ namespace IxriZo.Configuracion
                 return "Esta computadora no tiene caja ni tienda en su conexion.ini: lo que guarde aquí solo puede aplicarse a todas las cajas.";
             }
 
-            string origen = ConfigAlcanceService.DescribirAlcance(AlcanceConfiguracion.Alcance.Caja, tienda, caja, true);
+            string origen = ConfigAlcanceService.DescribirAlcance(AlcanceConfiguracion.Alcance.EstaCaja, tienda, caja, true);
             string tiend = conTienda ? " de la tienda " + tienda.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
             // A store with no register skips origen, which describes the register scope.
             if (!conCaja)

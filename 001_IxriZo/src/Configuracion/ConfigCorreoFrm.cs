@@ -106,7 +106,7 @@ namespace IxriZo.Configuracion
                 // Unknown providers fall back to index 0, which is SMTP.
                 cmbProveedor.SelectedIndex = cfg.Proveedor switch
                 {
-                    CorreoProveedor.Graph            => 1,
+                    CorreoProveedor.GraphAplicacion            => 1,
                     CorreoProveedor.GraphDelegado    => 2,
                     _                                => 0
                 };
@@ -146,9 +146,9 @@ namespace IxriZo.Configuracion
         /// </summary>
         private CorreoProveedor ProveedorSeleccionado => cmbProveedor.SelectedIndex switch
         {
-            1 => CorreoProveedor.Graph,
+            1 => CorreoProveedor.GraphAplicacion,
             2 => CorreoProveedor.GraphDelegado,
-            _ => CorreoProveedor.Smtp
+            _ => CorreoProveedor.SmtpBasico
         };
 
         private void cmbProveedor_SelectedIndexChanged(object sender, EventArgs e)
@@ -171,7 +171,7 @@ namespace IxriZo.Configuracion
 
             // Both Graph modes share one panel. Only the app-only mode (Graph) takes a client
             // secret, and only the linked mode shows the link button.
-            bool secreto = p == CorreoProveedor.Graph;
+            bool secreto = p == CorreoProveedor.GraphAplicacion;
             lblClientSecret.Visible = txtClientSecret.Visible = secreto;
             btnVincular.Visible     = !secreto;
 
@@ -298,7 +298,7 @@ namespace IxriZo.Configuracion
         {
             switch (ProveedorSeleccionado)
             {
-                case CorreoProveedor.Graph:
+                case CorreoProveedor.GraphAplicacion:
                     if (!Exigir(txtTenantId,     "Ingrese el Id. de organización (Tenant ID) de Entra ID.")) return false;
                     if (!Exigir(txtClientId,     "Ingrese el Id. de aplicación (Client ID).")) return false;
                     if (!Exigir(txtClientSecret, "Ingrese el secreto de cliente de la aplicación.")) return false;
@@ -464,7 +464,7 @@ namespace IxriZo.Configuracion
             string texto;
             switch (ProveedorSeleccionado)
             {
-                case CorreoProveedor.Graph:
+                case CorreoProveedor.GraphAplicacion:
                     texto =
 @"MICROSOFT 365 CORPORATIVO (Entra ID)
 El correo sale por HTTPS 443 y sin contraseña de buzón.
@@ -561,7 +561,7 @@ Use ""Cuenta Microsoft vinculada"".";
             var cfg = LeerConfigDePantalla();
 
             memoLog.Text = ModoTexto(cfg.Proveedor) + "\r\n";
-            memoLog.Text += cfg.Proveedor != CorreoProveedor.Smtp
+            memoLog.Text += cfg.Proveedor != CorreoProveedor.SmtpBasico
                 ? $"Cuenta de envío: {cfg.CuentaOrigen}\r\n"
                 : $"Servidor: {cfg.Smtp}:{cfg.Puerto} (SSL: {(cfg.Ssl ? "sí" : "no")})\r\n";
             memoLog.Text += $"Destinatario: {destinatario}\r\nEnviando...\r\n";
@@ -607,7 +607,7 @@ Use ""Cuenta Microsoft vinculada"".";
 
         private static string ModoTexto(CorreoProveedor p) => p switch
         {
-            CorreoProveedor.Graph         => "Microsoft 365 corporativo (Entra ID)",
+            CorreoProveedor.GraphAplicacion         => "Microsoft 365 corporativo (Entra ID)",
             CorreoProveedor.GraphDelegado => "Cuenta Microsoft vinculada",
             _                             => "Servidor SMTP"
         };

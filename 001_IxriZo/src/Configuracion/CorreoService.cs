@@ -96,7 +96,7 @@ public sealed class CorreoConfig
     public bool EsValido
         => Proveedor switch
         {
-            CorreoProveedor.Graph => !string.IsNullOrWhiteSpace(TenantId)
+            CorreoProveedor.GraphAplicacion => !string.IsNullOrWhiteSpace(TenantId)
                 && !string.IsNullOrWhiteSpace(ClientId)
                 && !string.IsNullOrWhiteSpace(ClientSecret)
                 && !string.IsNullOrWhiteSpace(CuentaEnvio),
@@ -114,7 +114,7 @@ public sealed class CorreoConfig
     public string QueFalta
         => Proveedor switch
         {
-            CorreoProveedor.Graph =>
+            CorreoProveedor.GraphAplicacion =>
                 "Faltan datos del registro de Entra ID (organización, aplicación, secreto o buzón de envío).",
             CorreoProveedor.GraphDelegado =>
                 "La cuenta no está vinculada. Vaya a Configuración → Correo electrónico y presione \"Vincular cuenta\".",
@@ -372,7 +372,7 @@ ELSE
 
         // Application mode uses the client secret; delegated mode redeems the stored refresh
         // token.
-        TokenGraph token = cfg.Proveedor == CorreoProveedor.Graph
+        TokenGraph token = cfg.Proveedor == CorreoProveedor.GraphAplicacion
             ? await GraphCorreoClient.ObtenerTokenAplicacionAsync(cfg.TenantId, cfg.ClientId, cfg.ClientSecret, ct).ConfigureAwait(false)
             : await GraphCorreoClient.RefrescarTokenAsync(cfg.TenantId, cfg.ClientId, cfg.RefreshToken, ct).ConfigureAwait(false);
 

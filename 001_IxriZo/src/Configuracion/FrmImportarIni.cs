@@ -175,7 +175,7 @@ public partial class FrmImportarIni : DevExpress.XtraEditors.XtraForm
     }
 
     private void btnAplicar_Click(object? sender, EventArgs e)
-        => AplicarCon(DecisionNetPay.SinDecision);
+        => AplicarCon(DecisionNetPay.Automatica);
 
     private void btnUsarIniNetPay_Click(object? sender, EventArgs e)
     {
@@ -207,7 +207,7 @@ public partial class FrmImportarIni : DevExpress.XtraEditors.XtraForm
             return;
         }
 
-        AplicarCon(DecisionNetPay.ConservarBase);
+        AplicarCon(DecisionNetPay.ConservarLaDeLaBase);
     }
 
     private void AplicarCon(DecisionNetPay decisionNetPay)
@@ -264,11 +264,11 @@ public partial class FrmImportarIni : DevExpress.XtraEditors.XtraForm
                 (MigracionIni.QuedaPendiente(resultado.Plan)
                     ? $"{Environment.NewLine}{Environment.NewLine}{resultado.Motivo}"
                     : string.Empty) +
-                (resultado.NetPay == EstadoNetPay.BaseYaTeniaOtra
+                (resultado.NetPay == EstadoNetPay.Conflicto
                     ? $"{Environment.NewLine}{Environment.NewLine}NetPay no se copió: la base ya tiene otra " +
                       "configuración para esta caja. Elija «Usar la del conexion.ini» o «Conservar la de la base»; " +
                       "mientras tanto la caja sigue cobrando con su conexion.ini."
-                    : resultado.NetPay == EstadoNetPay.Conservada
+                    : resultado.NetPay == EstadoNetPay.ConservarBase
                         ? $"{Environment.NewLine}{Environment.NewLine}NetPay: se conservó la configuración de la base."
                         : string.Empty),
                 "Importar del conexion.ini", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -86,7 +86,7 @@ namespace IxriZo.Configuracion
             {
                 ["client_id"]     = clientId?.Trim() ?? "",
                 ["client_secret"] = clientSecret ?? "",
-                ["scope"]         = CorreoOAuth.Scopes(CorreoProveedor.Microsoft365Aplicacion),
+                ["scope"]         = CorreoOAuth.Scopes(CorreoProveedor.GraphAplicacion),
                 ["grant_type"]    = "client_credentials",
             };
 
@@ -103,7 +103,7 @@ namespace IxriZo.Configuracion
             var campos = new Dictionary<string, string>
             {
                 ["client_id"] = clientId?.Trim() ?? "",
-                ["scope"]     = CorreoOAuth.Scopes(CorreoProveedor.Microsoft365Delegado),
+                ["scope"]     = CorreoOAuth.Scopes(CorreoProveedor.GraphDelegado),
             };
 
             var json = await PostFormAsync(CorreoOAuth.UrlDeviceCode(tenantId), campos, ct).ConfigureAwait(false);
@@ -201,7 +201,7 @@ namespace IxriZo.Configuracion
                 ["client_id"]     = clientId?.Trim() ?? "",
                 ["grant_type"]    = "refresh_token",
                 ["refresh_token"] = refreshToken,
-                ["scope"]         = CorreoOAuth.Scopes(CorreoProveedor.Microsoft365Delegado),
+                ["scope"]         = CorreoOAuth.Scopes(CorreoProveedor.GraphDelegado),
             };
 
             var json = await PostFormAsync(CorreoOAuth.UrlToken(tenantId), campos, ct).ConfigureAwait(false);
@@ -409,7 +409,7 @@ namespace IxriZo.Configuracion
                 HttpStatusCode.RequestEntityTooLarge =>
                     "El correo pesa más de lo que Graph acepta en un solo envío. Reduzca o comprima los adjuntos. " +
                     $"Detalle: {detalle}",
-                HttpStatusCode.TooManyRequests =>
+                (HttpStatusCode)429 =>
                     "Microsoft está limitando el envío (demasiados correos seguidos). Exchange Online permite ~30 " +
                     $"mensajes por minuto por buzón. Espere y reintente. Detalle: {detalle}",
                 _ =>

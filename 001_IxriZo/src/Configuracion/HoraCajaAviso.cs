@@ -117,7 +117,7 @@ namespace IxriZo.Configuracion
                         // Re-evaluation happens on another thread because Evaluar queries the
                         // database; confirmation is shown only when the case is no longer
                         // Desconfigurada.
-                        if (Evaluar().Caso != HoraCajaBase.Caso.Desconfigurada) return;
+                        if (Evaluar().Caso != HoraCajaBase.Caso.Coinciden) return;
                         // The form may have closed while the query was running; BeginInvoke on a
                         // disposed form would throw.
                         if (dueno.IsDisposed) return;

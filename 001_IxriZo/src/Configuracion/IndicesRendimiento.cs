@@ -80,7 +80,7 @@ namespace IxriZo.Configuracion
             using var cn = SqlConnectionFactory.OpenNewParaEsquema();
             HechosIndice h = LeerHechos(cn, null, d);
             PlanIndice plan = Planear(d, h);
-            if (plan.Estado != EstadoIndice.Pendiente) return;       // el plan no pide construirlo
+            if (!plan.HayQueConstruir) return;      // el plan no pide construirlo
             // Passing -1 asks for an unlimited lock wait. Construir keeps -1 as is, even when the
             // server builds with low priority.
             Construir(cn, d, plan, h, -1);

@@ -133,7 +133,7 @@ namespace IxriZo.Configuracion
         /// </summary>
         public static Resultado Aplicar(
             IReadOnlyList<EscrituraIni> plan,
-            DecisionNetPay decisionNetPay = DecisionNetPay.SinElegir)
+            DecisionNetPay decisionNetPay = DecisionNetPay.Automatica)
         {
             var (tienda, idCaja) = ConfigService.ContextoScope();
             //Por clave; lo de NetPay se vuelve a leer del conexion.ini.
@@ -257,7 +257,7 @@ namespace IxriZo.Configuracion
                         "NETPAY_INI_MIGRADO", false))
                 {
                     //No escribe; la decisión se muestra para que el gerente la vea antes de elegir.
-                    var netPay = PlanearNetPayEn(cnn, null, idTienda, idCaja.Value, ini, DecisionNetPay.SinElegir,
+                    var netPay = PlanearNetPayEn(cnn, null, idTienda, idCaja.Value, ini, DecisionNetPay.Automatica,
                         bloquear: false);
                     plan = plan.Concat(netPay.Plan.Renglones).ToList();
                 }
@@ -277,7 +277,7 @@ namespace IxriZo.Configuracion
             IReadOnlyDictionary<string, string> ini,
             bool soloSiFalta,
             string origen,
-            DecisionNetPay decisionNetPay = DecisionNetPay.SinElegir)
+            DecisionNetPay decisionNetPay = DecisionNetPay.Automatica)
         {
             EscrituraIni[] vacio = Array.Empty<EscrituraIni>();
             if (idCaja is null or <= 0)
@@ -342,7 +342,7 @@ namespace IxriZo.Configuracion
                             : kv));
                 }
                 var netPay = netPayListo
-                    ? new NetPayEnBase(new PlanNetPay(vacio, IxriZo.Core.Configuracion.EstadoNetPay.Ninguno, false),
+                    ? new NetPayEnBase(new PlanNetPay(vacio, IxriZo.Core.Configuracion.EstadoNetPay.SinConfiguracion, false),
                         new List<KeyValuePair<string, string>>())
                     : PlanearNetPayEn(cnn, trx, tienda, caja, ini, decisionNetPay, bloquear: true);
                 captura.AddRange(netPay.Captura);
@@ -357,7 +357,7 @@ namespace IxriZo.Configuracion
                 if (captura.Count > 0)
                 {
                     var r1 = ConfigAlcanceService.Aplicar(cnn, trx, captura,
-                        AlcanceConfiguracion.Alcance.Ambos, tienda, caja, origen, secretos);
+                        AlcanceConfiguracion.Alcance.EstaCaja, tienda, caja, origen, secretos);
                     // A rejection rolls back the whole transaction. No general key, NetPay key or
                     // mark survives.
                     if (r1.Rechazado)
@@ -383,7 +383,7 @@ namespace IxriZo.Configuracion
                 // This is true when the general mark could be completed, or when the NetPay plan
                 // asks for its mark.
                 bool aplicado = (!generalesListas && !pendiente) || netPay.Plan.EscribirMarca;
-                string aviso = netPay.Plan.Estado == IxriZo.Core.Configuracion.EstadoNetPay.ConflictoPlaza
+                string aviso = netPay.Plan.Estado == IxriZo.Core.Configuracion.EstadoNetPay.Conflicto
                     ? "La base ya tiene otra configuración de NetPay para esta caja; debe elegirse en «Importar del conexion.ini»."
                     : string.Empty;
                 if (pendiente)
@@ -451,7 +451,7 @@ namespace IxriZo.Configuracion
                 var r = AlcanceConfiguracion.Resolver(consulta, estado.Filas, estado.ValoresBase, tienda, caja);
                 // Keys resolved only to their default value do not count as present in the
                 // database.
-                if (r.Origen == AlcanceConfiguracion.Origen.Por_defecto) continue;
+                if (r.Origen == AlcanceConfiguracion.Origen.SinCapturar) continue;
                 var bruto = r.Valor ?? string.Empty;
                 var limpio = bruto;
                 if (cifradas.Contains(consulta) && bruto.Length > 0)
@@ -464,7 +464,7 @@ namespace IxriZo.Configuracion
             var captura = new List<KeyValuePair<string, string>>();
             // Only the Delegada state produces rows to write. Any other state returns the plan
             // with an empty capture, so nothing of NetPay is written.
-            if (plan.Estado != IxriZo.Core.Configuracion.EstadoNetPay.Delegada)
+            if (plan.Estado != IxriZo.Core.Configuracion.EstadoNetPay.Migrar)
                 return new NetPayEnBase(plan, captura);
 
             var efectivos = NetPayConfiguracion.Efectivos(k => delIni.TryGetValue(k, out var v) ? v.EnClaro : null);
@@ -490,7 +490,7 @@ namespace IxriZo.Configuracion
                         $"[MigracionIni] caja {caja.ToString(CultureInfo.InvariantCulture)}: no se pudo cifrar {e.Clave} en " +
                         "esta computadora; el NetPay del conexion.ini no se copia a la base y la caja sigue cobrando con él.");
                     return new NetPayEnBase(new PlanNetPay(plan.Renglones.Select(x => x with { Escribir = false })
-                        .ToList(), IxriZo.Core.Configuracion.EstadoNetPay.Ninguno, false), new List<KeyValuePair<string, string>>());
+                        .ToList(), IxriZo.Core.Configuracion.EstadoNetPay.SinConfiguracion, false), new List<KeyValuePair<string, string>>());
                 }
                 captura.Add(new KeyValuePair<string, string>(e.Clave, protegida));
             }
@@ -508,7 +508,7 @@ namespace IxriZo.Configuracion
             foreach (var clave in ClavesMovidas.Todas)
             {
                 var r = AlcanceConfiguracion.Resolver(clave.Clave, estado.Filas, estado.ValoresBase, idTienda, idCaja);
-                if (r.Origen != AlcanceConfiguracion.Origen.Por_defecto) bduo[clave.Clave] = r.Valor;
+                if (r.Origen != AlcanceConfiguracion.Origen.SinCapturar) bduo[clave.Clave] = r.Valor;
             }
             return bduo;
         }
@@ -664,7 +664,7 @@ ELSE
                 $"{escritas.ToString(CultureInfo.InvariantCulture)} valor(es) copiado(s).";
             // The ModoEjecucionServicio state means the database NetPay configuration was kept and
             // the ini one was discarded.
-            bool conservada = plan.Estado == IxriZo.Core.Configuracion.EstadoNetPay.ModoEjecucionServicio;
+            bool conservada = plan.Estado == IxriZo.Core.Configuracion.EstadoNetPay.ConservarBase;
             if (conservada)
                 det = $"Caja {c}: se conservó la configuración de NetPay de la base; la del conexion.ini se descartó " +
                     "por decisión en «Importar del conexion.ini».";
@@ -703,11 +703,11 @@ ELSE
                 if (MigracionIni.QuedaPendiente(r.Plan))
                     AppLogger.Warn($"[MigracionIni] caja {ct}: {r.Motivo}");
             }
-            else if (!r.YaMigrada && r.NetPay != IxriZo.Core.Configuracion.EstadoNetPay.ConflictoPlaza)
+            else if (!r.YaMigrada && r.NetPay != IxriZo.Core.Configuracion.EstadoNetPay.Conflicto)
             {
                 AppLogger.Warn($"[MigracionIni] caja {ct}: no se copió el conexion.ini a la base. {r.Motivo}");
             }
-            if (r.NetPay == IxriZo.Core.Configuracion.EstadoNetPay.ConflictoPlaza)
+            if (r.NetPay == IxriZo.Core.Configuracion.EstadoNetPay.Conflicto)
             {
                 lock (_avisoConflictoNetPay)
                 {
@@ -723,7 +723,7 @@ ELSE
 
         internal sealed record Resultado(
             bool Aplicado, bool YaMigrada, int Escritas, IReadOnlyList<EscrituraIni> Plan, string Motivo,
-            IxriZo.Core.Configuracion.EstadoNetPay NetPay = IxriZo.Core.Configuracion.EstadoNetPay.Ninguno);
+            IxriZo.Core.Configuracion.EstadoNetPay NetPay = IxriZo.Core.Configuracion.EstadoNetPay.SinConfiguracion);
 
         private sealed record NetPayEnBase(
             PlanNetPay Plan, List<KeyValuePair<string, string>> Captura);

@@ -91,7 +91,7 @@ WHERE ISNULL(mc.origen_documento,'') IN (@det, @hdr)", c, tx))
         int sinDecidir = 0;
         foreach (var o in plan.Omitidos)
         {
-            if (o.MotivoOmision == IxriZo.Core.Cobranza.ReselladoComplementoPlan.Motivo.Ninguno) continue;
+            if (o.MotivoOmision == IxriZo.Core.Cobranza.ReselladoComplementoPlan.Motivo.YaCorrecto) continue;
             sinDecidir++;
             AppLogger.Warn($"[V441] Movimiento {o.Movimiento.IdMovimiento} (${o.Movimiento.Importe:N2}) se deja como " +
                            $"está: {IxriZo.Core.Cobranza.ReselladoComplementoPlan.DescribirMotivo(o.MotivoOmision)}.", null);

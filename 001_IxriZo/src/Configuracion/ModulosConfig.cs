@@ -94,7 +94,7 @@ namespace IxriZo.Configuracion
         {
             ConfigAlcanceService.GuardarSinPreguntar(
                 new[] { new System.Collections.Generic.KeyValuePair<string, string>(clave, valor ? "TRUE" : "FALSE") },
-                AlcanceConfiguracion.Alcance.Global, "ModulosConfig");
+                AlcanceConfiguracion.Alcance.TodasLasCajas, "ModulosConfig");
             ModulosMenu.InvalidarCache();
         }
 
