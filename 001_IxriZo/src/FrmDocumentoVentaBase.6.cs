@@ -110,7 +110,7 @@ public partial class FrmDocumentoVentaBase : DevExpress.XtraEditors.XtraForm,
     private string _huellaExistenciaRevisada = string.Empty;
     private DateTime _huellaExistenciaAl = DateTime.MinValue;
 
-    private readonly List<(int Art, string Etiqueta, decimal Iepsu)> _cargosLanvevikAplicados = [];
+    private readonly List<(int IdLocal, string ChargeId, decimal Monto)> _cargosLanvevikAplicados = [];
     private string _folioReservadoLanvevik = string.Empty;
 
     // === HELPERS DE MAQUETA ===
