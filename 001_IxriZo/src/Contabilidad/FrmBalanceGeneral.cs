@@ -41,7 +41,7 @@ public sealed class FrmBalanceGeneral : FrmReporteContableBase
 
     /// <summary>La comparación que dice el combo.</summary>
     private Comparacion ComparacionElegida =>
-        ComparativoFinanciero.Opciones(true).ElementAtOrDefault(Math.Max(0, _comparar.SelectedIndex)).Comparacion;
+        ComparativoFinanciero.Opciones(true).ElementAtOrDefault(Math.Max(0, _comparar.SelectedIndex)).Modo;
 
     protected override DataTable Consultar(int ejercicio, DateTime desde, DateTime hasta)
     {

@@ -303,9 +303,9 @@ public class FrmCategoriasTienda : XtraForm
         // role. For example, fixed "Ventas", general {"ventas", "Flete"} and own {"FLETE"} give
         // two rows, Flete and Ventas, with Ventas keeping its fixed description.
         foreach (var r in RolesCuenta.Fijos
-                          .Select(f => (Rol: f.Rol, Desc: f.Descripcion))
+                          .Select(f => (Rol: f.Clave, Desc: f.Descripcion))
                           .Concat(general.Keys.Where(k => !RolesCuenta.Fijos.Any(f =>
-                                        string.Equals(f.Rol, k, StringComparison.OrdinalIgnoreCase)))
+                                        string.Equals(f.Clave, k, StringComparison.OrdinalIgnoreCase)))
                                             .Select(k => (Rol: k, Desc: string.Empty)))
                           .Concat(propias.Keys.Select(k => (Rol: k, Desc: string.Empty)))
                           .GroupBy(x => x.Rol, StringComparer.OrdinalIgnoreCase)

@@ -2,7 +2,6 @@ using System.Data;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;
 using DevExpress.XtraPrinting;
-using IxriZo.Controles;
 using IxriZo.Core.Contabilidad;
 using IxriZo.Diagnostico;
 

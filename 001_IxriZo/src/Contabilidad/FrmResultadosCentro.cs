@@ -39,7 +39,7 @@ public sealed class FrmResultadosCentro : FrmReporteContableBase
         dt.Columns.Add("Nombre", typeof(string));
         // Una columna por centro y la del total de la empresa. Los nombres se desambiguan por las
         // tiendas homónimas.
-        var cols = r.Centros.Select(c => UnicoColumna(dt, c.Centro)).ToList();
+        var cols = r.Centros.Select(c => UnicoColumna(dt, c.Nombre)).ToList();
         dt.Columns.Add("Total de la empresa", typeof(decimal));
         // With no cost centers the grid gets only the columns and no rows, so the empty-report
         // message from MotivoDelVacio shows instead.
@@ -110,7 +110,7 @@ public sealed class FrmResultadosCentro : FrmReporteContableBase
         if (_ultimo is not { Centros.Count: > 0 } r) return base.ResumenDe(dt);
         var lector = Mx;
         var porCentro = string.Join(" · ", r.Centros.Select(c
-            => c.Centro + ": " + c.Resultado.UtilidadNeta.ToString("C2", lector)));
+            => c.Nombre + ": " + c.Resultado.UtilidadNeta.ToString("C2", lector)));
         // Only an exact difference of zero counts as balanced; a single cent of difference shows
         // the warning with that amount.
         var cuadre = r.Diferencia == 0m

@@ -10,7 +10,6 @@ using IxriZo.Configuracion;
 using IxriZo.Core.Contabilidad;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
-using PolizaLibro = IxriZo.Core.Contabilidad.PolizaLibro;
 
 namespace IxriZo.Contabilidad
 {

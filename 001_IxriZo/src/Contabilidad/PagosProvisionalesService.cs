@@ -68,7 +68,7 @@ SELECT CASE WHEN OBJECT_ID(N'dbo.IsrEjercicioDatos', N'U') IS NOT NULL AND OBJEC
         /// Resuelve la razón social de la que va el pago y sus datos de identidad (RFC y nombre). «null» elige la
         /// principal.
         /// </summary>
-        public static (int? IdRazonSocial, string Rfc, string Nombre) ResolverRazonSocial(int? elegida)
+        public static (int? id, string rfc, string nombre) ResolverRazonSocial(int? elegida)
         {
             using var cnn = SqlConnectionFactory.OpenNew();
             var lista = RazonesSocialesService.Leer(cnn, null);
