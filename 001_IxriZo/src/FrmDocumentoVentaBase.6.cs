@@ -177,7 +177,7 @@ public partial class FrmDocumentoVentaBase : DevExpress.XtraEditors.XtraForm,
         var politica = Ventas.DescuentoPoliticaConfig.Vigente;
         var veredicto = Core.Ventas.DescuentoPolitica.Evaluar(
             pct, politica, RoleGuard.HasPermission("FUNC_VENTA_DESCUENTO_GLOBAL"),
-            Core.Ventas.AmbitoDescuento.Global);
+            Core.Ventas.AmbitoDescuento.General);
 
         // When capped, the field is first rewritten to the allowed maximum and the rest of the
         // method works with that value. A cap of 0 ends here without asking for authorization.
@@ -385,8 +385,8 @@ public partial class FrmDocumentoVentaBase : DevExpress.XtraEditors.XtraForm,
     /// </summary>
     private bool HabilitaUnidadEntrada() =>
         Articulos.UnidadEntradaConfig.Habilitada(
-            EsCompra ? Core.Articulos.AmbitoUnidadEntrada.Compra
-                     : Core.Articulos.AmbitoUnidadEntrada.Venta);
+            EsCompra ? Core.Articulos.AmbitoUnidadEntrada.MovimientosAlmacen
+                     : Core.Articulos.AmbitoUnidadEntrada.PuntoVenta);
 
     /// <summary>Autoriza el descuento por línea una vez por instancia. Sin el permiso
     /// pide supervisor; si no se autoriza, devuelve false.</summary>

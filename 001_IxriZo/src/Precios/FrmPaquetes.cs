@@ -45,7 +45,7 @@ public class FrmPaquetes : XtraForm
     private int _idPaquete;
     private int _vecesUsada;
     private bool _verCostos;
-    private BaseMargen _metodo = BaseMargen.Margen;
+    private BaseMargen _metodo = BaseMargen.SobreVenta;
     private ImpuestosCaja _caja = ImpuestosCaja.PorOmision;
     /// <summary>Piso de la utilidad mínima de la empresa, en porcentaje. Cero = sin piso y no se pinta nada.</summary>
     private decimal _minimo;
@@ -665,9 +665,9 @@ public class FrmPaquetes : XtraForm
 
                 calculos.Add((cantidad, renglon));
                 var nombre = NombreArticulo(id);
-                if (renglon.Juicio == JuicioMargen.Perdida)
+                if (renglon.Juicio == JuicioMargen.BajoCosto)
                     bajoCosto.Add(nombre);
-                else if (renglon.Juicio == JuicioMargen.RedBajoMinimo)
+                else if (renglon.Juicio == JuicioMargen.BajoMinimo)
                     bajoMinimo.Add(nombre);
                 // Only rows with a current price and a package price above zero are compared. The
                 // checkout charges the normal price when it is lower.
@@ -747,7 +747,7 @@ public class FrmPaquetes : XtraForm
         if (paquete < costo)
             return ColorSemantico.Malo;
         var conjunto = MargenMinimoRegla.Evaluar(paquete, costo, _minimo, string.Empty, true, _metodo);
-        return conjunto.Veredicto == VeredictoMargen.RedBajoMinimo ? ColorSemantico.Alerta : null;
+        return conjunto.Veredicto == VeredictoMargen.BajoMinimo ? ColorSemantico.Alerta : null;
     }
 
     private void PintarAviso(IReadOnlyList<string> bajoCosto, IReadOnlyList<string> bajoMinimo, IReadOnlyList<string> masCaros)
@@ -780,9 +780,9 @@ public class FrmPaquetes : XtraForm
         if (_view.GetDataRow(e.RowHandle) is not { } fila || fila["Juicio"] == DBNull.Value)
             return;
         var juicio = (JuicioMargen)Convert.ToInt32(fila["Juicio"]);
-        if (juicio != JuicioMargen.Perdida && juicio != JuicioMargen.RedBajoMinimo)
+        if (juicio != JuicioMargen.BajoCosto && juicio != JuicioMargen.BajoMinimo)
             return;
-        var (fondo, tinta) = ColorSemantico.Suave(juicio == JuicioMargen.Perdida ? ColorSemantico.Malo : ColorSemantico.Alerta);
+        var (fondo, tinta) = ColorSemantico.Suave(juicio == JuicioMargen.BajoCosto ? ColorSemantico.Malo : ColorSemantico.Alerta);
         e.Appearance.BackColor = fondo;
         e.Appearance.ForeColor = tinta;
     }
@@ -900,7 +900,7 @@ public class FrmPaquetes : XtraForm
         {
             // Sin costos no se puede medir el margen: salvo en el modo que no cambia precios, se avisa
             // y no se guarda.
-            if (_modo == ModoOfertaBajoCosto.NoCambiarPrecio)
+            if (_modo == ModoOfertaBajoCosto.Avisar)
                 return true;
             Aviso("La utilidad mínima de la empresa ("
                 + _minimo.ToString("0.##", Inv) + " %) está en «" + _modo + "», y revisarla necesita ver "
@@ -911,7 +911,7 @@ public class FrmPaquetes : XtraForm
         // not under the floor.
         var bajoPiso = _dt.Rows.Cast<DataRow>()
             .Where(r => r["Juicio"] is int juicio
-                        && (JuicioMargen)juicio is JuicioMargen.Perdida or JuicioMargen.RedBajoMinimo)
+                        && (JuicioMargen)juicio is JuicioMargen.BajoCosto or JuicioMargen.BajoMinimo)
             .ToList();
         if (bajoPiso.Count == 0)
             return true;
