@@ -30,7 +30,7 @@ namespace IxriZo.Articulos
 
             try
             {
-                using var cnn = SqlConnectionFactory.OpenNew(nombre: "Nombres");
+                using var cnn = SqlConnectionFactory.OpenNew(quien: "Nombres");
                 // If the article table has none of the candidate columns there is nothing to join
                 // on, so the call reports a failure instead of throwing.
                 var colArticulo = PrimeraColumna(cnn, "Articulos", ColumnasEnArticulos(agrupador));

@@ -9,9 +9,6 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraLayout;
 using DevExpress.XtraTab;
-using IxriZo.Caja;
-using IxriZo.Clases;
-using IxriZo.Controls;
 using IxriZo.Servicios;
 using System;
 using System.Collections.Generic;
@@ -19,7 +16,6 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using modDatos = IxriZo.Clases.modDatos;
 
 namespace IxriZo.Articulos
 {

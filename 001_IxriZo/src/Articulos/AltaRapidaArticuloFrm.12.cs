@@ -19,8 +19,6 @@ using System.Collections.Generic;               // List<>
 using Font = System.Drawing.Font;
 using Timer = System.Timers.Timer;
 using IxriZo.Core.Articulos;
-using IxriZo.AI;
-using IxriZo.Services;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraCharts;
 using Controls = DevExpress.XtraEditors;

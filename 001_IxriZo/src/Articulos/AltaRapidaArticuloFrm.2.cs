@@ -12,10 +12,7 @@ using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraTab;
 using IxriZo.Configuracion;
 using IxriZo.Consultas;
-using IxriZo.DataAccess;
 using IxriZo.Edicion;
-using IxriZo.Formasutilidad;
-using IxriZo.Formularios;
 using IxriZo.Helpers;
 using IxriZo.Ventas;
 

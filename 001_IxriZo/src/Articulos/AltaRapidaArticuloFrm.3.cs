@@ -7,9 +7,6 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraReports.UI;
 using IxriZo.Compras;
-using IxriZo.Controls;
-using IxriZo.Controls.Pagination;
-using IxriZo.Core.Ciclos;
 using IxriZo.Core.Inventario;
 using IxriZo.Helpers;
 using IxriZo.Inventario;
@@ -18,9 +15,7 @@ using Microsoft.Data.SqlClient;
 using IxriZo.Security;
 using IxriZo.Core.Articulos;
 using IxriZo.Consultas;
-using IxriZo.Dashboard;
 using DevExpress.XtraTab;
-using IxriZo.Core.UnidadesSat;
 using IxriZo.Farmacia;
 
 namespace IxriZo.Articulos

@@ -4,10 +4,8 @@ using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 using DevExpress.XtraEditors;
 using IxriZo.Consultas;
-using IxriZo.Caja;
 using IxriZo.Inventario;
 using IxriZo.Proveedores;
-using IxriZo.Util;
 
 namespace IxriZo.Articulos
 {

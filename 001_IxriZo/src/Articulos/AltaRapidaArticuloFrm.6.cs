@@ -1,7 +1,6 @@
 using DevExpress.Drawing;
 using DevExpress.XtraEditors;
 using IxriZo.Configuracion;
-using IxriZo.FiscalDatos;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
 using System;
@@ -9,8 +8,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using static IxriZo.Components.EventBusy;
-using static IxriZo.MPOS;
 
 namespace IxriZo.Articulos
 {

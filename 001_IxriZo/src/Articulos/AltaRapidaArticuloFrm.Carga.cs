@@ -6,7 +6,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraLayout;
 using DevExpress.XtraLayout.Utils;
 using Microsoft.Data.SqlClient;
-using IxriZo.Controls;
 using IxriZo.Helpers;
 
 namespace IxriZo.Articulos

@@ -3,13 +3,7 @@ using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
-using IxriZo.Cfdi;
-using IxriZo.Cfdi.Resilencia;
-using IxriZo.Core.Tema;
 using IxriZo.Helpers;
-using IxriZo.Inteligencia;
-using IxriZo.Tenant.Sucursales.Middleware;
-using IxriZo.Ventana;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
@@ -21,7 +15,6 @@ using IxriZo.Core.Inventario;
 using IxriZo.Core.Articulos;
 using IxriZo.Edicion;
 using IxriZo.Consultas;
-using IxriZo.Core.Servicios;
 
 namespace IxriZo.Articulos
 {

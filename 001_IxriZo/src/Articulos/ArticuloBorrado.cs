@@ -60,7 +60,7 @@ namespace IxriZo.Articulos
 
             try
             {
-                using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew(source: "Borrar", file: @"C:\ixrizo-inst\IxriZo\Articulos\ArticuloBorrado.cs");
+                using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew(quien: "Borrar", archivo: @"C:\ixrizo-inst\IxriZo\Articulos\ArticuloBorrado.cs");
                 // Every delete below shares this one transaction, so a failure in any table rolls
                 // back all of them and the item is left whole.
                 using var trx = cnn.BeginTransaction();
@@ -132,7 +132,7 @@ namespace IxriZo.Articulos
             clave = null;
             try
             {
-                using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew(source: "LeerNombre", file: @"C:\ixrizo-inst\IxriZo\Articulos\ArticuloBorrado.cs");
+                using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew(quien: "LeerNombre", archivo: @"C:\ixrizo-inst\IxriZo\Articulos\ArticuloBorrado.cs");
                 using var cmd = new SqlCommand("SELECT TOP 1 ISNULL(Clave,''), ISNULL(Nombre,'') FROM dbo.Articulos WHERE IdArticulo = @id", cnn);
                 cmd.Parameters.AddWithValue("@id", idArticulo);
                 using var dr = cmd.ExecuteReader();
@@ -182,7 +182,7 @@ namespace IxriZo.Articulos
         {
             try
             {
-                using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew(source: "MotivosQueImpiden", file: @"C:\ixrizo-inst\IxriZo\Articulos\ArticuloBorrado.cs");
+                using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew(quien: "MotivosQueImpiden", archivo: @"C:\ixrizo-inst\IxriZo\Articulos\ArticuloBorrado.cs");
                 // Referencias en tablas que no se pueden eliminar sin perder historia (ventas, compras, movimientos...).
                 var comprobaciones = new[]
                 {

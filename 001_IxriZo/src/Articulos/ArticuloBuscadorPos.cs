@@ -43,7 +43,7 @@ namespace IxriZo.Articulos
             if (string.IsNullOrWhiteSpace(codigo)) return r;
             try
             {
-                using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew(source: "Resolver", file: @"C:\ixrizo-inst\IxriZo\Articulos\ArticuloBuscadorPos.cs");
+                using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew(quien: "Resolver", archivo: @"C:\ixrizo-inst\IxriZo\Articulos\ArticuloBuscadorPos.cs");
                 Resolver(cnn, codigo, r);
             }
             catch (Exception ex) { IxriZo.Helpers.AppLogger.Debug("[ArticuloBuscadorPos] " + ex.Message); }

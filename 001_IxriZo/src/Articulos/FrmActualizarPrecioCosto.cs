@@ -11,7 +11,6 @@ using DevExpress.XtraEditors.Repository;
 using IxriZo.Compras;
 using IxriZo.Consultas;
 using IxriZo.Core.Compras;
-using IxriZo.Data;
 using IxriZo.Helpers;
 using IxriZo.Ventas;
 using DevExpress.Utils;

@@ -20,7 +20,6 @@ using IxriZo.Configuracion;
 
 using PP=IxriZo.Consultas.PrecioNetoSqlHelper;
 using IxriZo.Core.Compras;
-using IxriZo.Data;
 using IxriZo.Diagnostico;
 using IxriZo.Helpers;
 using IxriZo.Consultas;

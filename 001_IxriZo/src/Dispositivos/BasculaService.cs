@@ -1,7 +1,6 @@
 using System;
 using System.IO.Ports;
 using IxriZo.Configuracion;
-using IxriZo.DAL;
 using IxriZo.Helpers;
 
 namespace IxriZo.Dispositivos

@@ -9,7 +9,6 @@ using DevExpress.XtraGrid.Columns;
 using Microsoft.Data.SqlClient;
 using IxriZo.Helpers;
 using IxriZo.Articulos;
-using IxriZo.UI;
 
 namespace IxriZo.Inventario
 {

@@ -13,7 +13,6 @@ using IxriZo.Configuracion;
 using IxriZo.Servicios;
 using IxriZo.Helpers;
 using IxriZo.Articulos;
-using IxriZo.Seguridad;
 using WinControls = System.Windows.Forms.Control;
 using WinDialogResult = System.Windows.Forms.DialogResult;
 using WinMessageBoxButtons = System.Windows.Forms.MessageBoxButtons;

@@ -10,9 +10,7 @@ using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Layout;
-using CategoriaService = IxriZo.Compras.CategoriaService;
 using InventarioService = IxriZo.Inventario.InventarioService;
-using ProveedorService = IxriZo.Compras.ProveedorService;
 
 namespace IxriZo.Inventario
 {

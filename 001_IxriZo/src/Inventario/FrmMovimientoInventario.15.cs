@@ -14,18 +14,13 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
-using IxriZo.Finanzas;
 using IxriZo.Helpers;
 using IxriZo.Clientes;
-using IxriZo.Productos;
 using IxriZo.Reportes;
-using IxriZo.Seguridad;
 using IxriZo.Security;
 using IxriZo.Cajas;
 using IxriZo.Compras;
 using IxriZo.Core.Compras;
-using IxriZo.Forms;
-using IxriZo.Utilidades;
 
 
 

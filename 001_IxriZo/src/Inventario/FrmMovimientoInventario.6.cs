@@ -5,7 +5,6 @@ using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Articulos;
 using IxriZo.Compras;
 using IxriZo.Config;
-using IxriZo.Data;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
 using System;

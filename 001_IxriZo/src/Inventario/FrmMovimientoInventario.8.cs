@@ -14,15 +14,11 @@ using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraReports.UI;
 using Microsoft.Data.SqlClient;
 using IxriZo.Cajas;
-using IxriZo.Cajas.CobrarVenta;
 using IxriZo.Compras;
 using IxriZo.Compras.CfdiXml;
 using IxriZo.Configuracion;
 using IxriZo.Core;
 using IxriZo.Core.Compras;
-using IxriZo.Catalogos;
-using IxriZo.Exportacion;
-using IxriZo.FacturaGlobal;
 using IxriZo.Helpers;
 using IxriZo.Ventas;
 

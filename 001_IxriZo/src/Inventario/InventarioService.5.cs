@@ -1,6 +1,5 @@
 using IxriZo.Helpers;
 using IxriZo.Core.Inventario;
-using IxriZo.Core.Finanzas;
 using IxriZo.Configuracion;
 using Microsoft.Data.SqlClient;
 

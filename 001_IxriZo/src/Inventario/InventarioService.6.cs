@@ -6,11 +6,9 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using Microsoft.Data.SqlClient;
-using IxriZo.Authorization;
 using IxriZo.Configuracion;
 using IxriZo.Core.Compras;
 using IxriZo.Helpers;
-using IxriZo.Services;
 
 namespace IxriZo.Inventario
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Inventario;
-using IxriZo.Data;
 using IxriZo.Franquicias;
 using IxriZo.Helpers;
 

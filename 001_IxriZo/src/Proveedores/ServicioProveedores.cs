@@ -1,7 +1,6 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Compras;
-using IxriZo.Core.Proveedores;
 
 namespace IxriZo.Proveedores;
 
