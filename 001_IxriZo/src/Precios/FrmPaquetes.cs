@@ -339,7 +339,7 @@ public class FrmPaquetes : XtraForm
             _spnMaximo.Value = 0;
             // A new package starts with the scope that matches the user's restrictions, not with
             // every store.
-            _tiendas = AlcancePromocion.AlcanceInicial(_usuario).Lista.ToList();
+            _tiendas = AlcancePromocion.AlcanceInicial(_usuario).Tiendas.ToList();
             _niveles = new List<int>();
             _dt.Rows.Clear();
             _articulos.Clear();
@@ -920,7 +920,7 @@ public class FrmPaquetes : XtraForm
             $"  • {NombreArticulo(Convert.ToInt32(r["IdArticulo"]))}: {Dinero(ReadAmount(r["PrecioPaquete"]))}, margen {r["MargenPaquete"]}"));
         switch (_modo)
         {
-            case ModoOfertaBajoCosto.AjustarPrecio:
+            case ModoOfertaBajoCosto.Reducir:
                 var ajustados = new List<string>();
                 // Prices are raised under the flag. Recalcular then runs once and repaints the
                 // judgments.
@@ -951,7 +951,7 @@ public class FrmPaquetes : XtraForm
                         "Paquetes", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // This mode always saves, even if some row could not be raised.
                 return true;
-            case ModoOfertaBajoCosto.NoAceptarSalir:
+            case ModoOfertaBajoCosto.Bloquear:
                 Aviso("No se guardó: la utilidad mínima de la empresa es " + minimoTexto
                     + " y estos artículos quedan debajo:\n" + lineas + "\n\nSuba su precio en el paquete.");
                 return false;
