@@ -707,6 +707,17 @@ namespace IxriZo.Restaurante
             FormatFlags = StringFormatFlags.NoWrap,
         };
 
+        // Copia repetida del primer commit (CajonBarra ya está en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
+        /// <summary>Un grupo de la barra: su caja, su título y los botones que contiene.</summary>
+        private sealed class CajonBarra
+        {
+            public System.Windows.Forms.Panel Caja;
+            public LabelControl Titulo;
+            public readonly List<System.Windows.Forms.Control> Botones = new List<System.Windows.Forms.Control>();
+        }
+
+#endif
         /// <summary>Avisa de actividad del usuario (teclado o ratón) sin consumir el mensaje.</summary>
         private sealed class FiltroActividad : System.Windows.Forms.IMessageFilter
         {

@@ -26,9 +26,24 @@ namespace IxriZo.Restaurante
     {
         #region Las dos barras de botones
 
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
+        private SimpleButton _btnDescuento;
+        private SimpleButton _btnJuntar;
+        private SimpleButton _btnPreCuenta;
+        private SimpleButton _btnTerminar;
+        private SimpleButton _btnDividir;
+        private SimpleButton _btnMesero;
 
+        private Panel _bandaBarra;
+        private Panel _hostBarra;
+#endif
 
         // Cerrojo para que el acomodo de la barra no se vuelva a disparar a sí mismo.
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
+        private bool _acomodandoBarra;
+#endif
         private bool _barraSucia;
 
         // Dimensiones de la barra de abajo.
@@ -44,6 +59,10 @@ namespace IxriZo.Restaurante
 
         #region Cobro directo
 
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
+        private bool _cobroDirectoLanzado;
+#endif
 
         #endregion
 
@@ -114,6 +133,24 @@ namespace IxriZo.Restaurante
         private LabelControl _lblClienteLealtad;
 
         private System.ComponentModel.IContainer components;
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
+        private PanelControl pnlIzq;
+        private PanelControl pnlCategoriasWrap;
+        private LabelControl lblCategoriaTitulo;
+        private Panel pnlGrupos;
+        private Panel pnlFlechasGrupos;
+        private SimpleButton btnGruposArriba;
+        private SimpleButton btnGruposAbajo;
+        private FlowLayoutPanel flowCategorias;
+        private SeparatorControl separadorH;
+        private LabelControl lblArticulosTitulo;
+        private FlowLayoutPanel flowArticulos;
+        private PanelControl pnlDer;
+        private LabelControl lblMesa;
+        private LabelControl lblAtiende;
+        private LabelControl lblObsCliente;
+#endif
         private GridControl gridComanda;
         private GridView gridViewComanda;
         private PanelControl pnlTotales;
@@ -128,6 +165,10 @@ namespace IxriZo.Restaurante
         private SimpleButton btnReimprimir;
         private SimpleButton btnCancelarCom;
         private SimpleButton btnCobrar;
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
+        private Splitter splitter1;
+#endif
 
         private int? _idFamiliaAbierta;
         private const int TagRegresarFamilias = int.MinValue;
