@@ -212,7 +212,7 @@ IF COL_LENGTH('dbo.PagosCFDI','Cancelada') IS NOT NULL
         Exec(c, tx, SqlCancelacionNotaCreditoProveedor);
 
         // Privilegio propio: herencia desde el permiso del módulo.
-        AcarrearPermisoAccion(c, tx, "FUNC_CXP_CANCELAR_NOTA_CREDITO", "FUNC_CXP_DESCUENTO", "CxP");
+        SembrarPermisoAnclado(c, tx, "FUNC_CXP_CANCELAR_NOTA_CREDITO", "FUNC_CXP_DESCUENTO", "CxP");
     }
 
     // ========================================================================
