@@ -606,7 +606,7 @@ VALUES (NULL, @IdFormaPago, @IdUsuario, @Monto, N'MXN', @Referencia, @Tipo,
             };
             // Example: fund 500 + sales 800 + collections 100 + advance payments 50 + wallet 0 +
             // increments 20 - withdrawals 300 - returns 70 = 1100.
-            saldoForma.Saldo = saldoForma.FondoInicial + saldoForma.Ventas + saldoForma.Cobranza
+            saldoForma.Esperado = saldoForma.FondoInicial + saldoForma.Ventas + saldoForma.Cobranza
                              + saldoForma.Anticipos + saldoForma.Monedero + saldoForma.Incrementos
                              - saldoForma.Retiros - saldoForma.Devuelto;
             return saldoForma;

@@ -499,7 +499,7 @@ namespace IxriZo.Cajas
                     if (tieneCortesInicio) cmd.Parameters.AddWithValue("@IdVentaAlAbrir", MaxIdVentaActual(conn, trx));
                     if (tieneCortesAlm)
                     {
-                        var mov = EsquemaMovimientoAlmacen(conn, trx);
+                        (string Tabla, string Campo, string, string) mov = EsquemaMovimientoAlmacen(conn, trx);
                         cmd.Parameters.AddWithValue("@IdFacturaAlAbrir", MaxIdActual(conn, trx, "Facturas", "IdFactura"));
                         cmd.Parameters.AddWithValue("@IdMovInvAlAbrir",
                             mov.Tabla.Length == 0 ? 0L : MaxIdActual(conn, trx, mov.Tabla, mov.Campo));

@@ -366,7 +366,7 @@ namespace IxriZo.Cajas
                     {
                         // Todas las máximas se leen en esta misma trx. Si el esquema no
                         // tiene tabla de movimientos de almacén, su columna queda en 0.
-                        var movInv = EsquemaMovimientoAlmacen(cnn, trx);
+                        (string Tabla, string Columna, string, string) movInv = EsquemaMovimientoAlmacen(cnn, trx);
                         cmdCierre.Parameters.AddWithValue("@IdFacturaAlCerrar", MaxIdActual(cnn, trx, "Facturas", "IdFactura"));
                         // An empty table name means the schema has no warehouse-movement table, so
                         // 0 is stored instead of querying a table that does not exist.

@@ -26,7 +26,7 @@ namespace IxriZo.Cajas
             // The available balance is the gross balance minus what pending transfers have already
             // reserved, so two transfers in the same shift cannot spend the same money. Example:
             // gross 1,000.00 with 300.00 pending leaves 700.00.
-            saldo.Saldo   -= apartado;
+            saldo.Esperado -= apartado;
             return saldo;
         }
 

@@ -70,7 +70,7 @@ namespace IxriZo.Cajas
             /// <summary>Apartado por traspasos pendientes.</summary>
             public decimal Apartado { get; set; }
             /// <summary>Saldo disponible.</summary>
-            public decimal Saldo { get; set; }
+            public decimal Esperado { get; set; }
         }
     }
 }

@@ -313,7 +313,7 @@ public sealed class FrmFormasPagoDeTienda : XtraForm
         using (var cn = FormasPagoTiendaRepo.AbrirConexion())
         {
             todas = FormasPagoTiendaRepo.LeerFormasActivas(cn, null);
-            tiendasPorForma = FormasPagoTiendaRepo.Leer(cn, (SqlTransaction?)null).ToLookup(p => p.Idfp, p => p.IdTienda);
+            tiendasPorForma = FormasPagoTiendaRepo.Leer(cn, (SqlTransaction?)null).ToLookup(p => p.idFormaPago, p => p.idTienda);
             hayNivelDeCaja = FormasPagoTiendaRepo.HayNivelDeCaja(cn, null);
             // Solo las cajas activas van en los encabezados.
             cajas = FormasPagoTiendaRepo.CajasDeTienda(cn, null, IdTienda).Where(c => c.Activa).ToList();
@@ -594,7 +594,7 @@ public sealed class FrmFormasPagoDeTienda : XtraForm
             {
                 // The current assignments and stores are read again here, because another user may
                 // have changed them while this window was open.
-                tiendasPorForma = FormasPagoTiendaRepo.Leer(cn, (SqlTransaction?)null).ToLookup(p => p.Idfp, p => p.IdTienda);
+                tiendasPorForma = FormasPagoTiendaRepo.Leer(cn, (SqlTransaction?)null).ToLookup(p => p.idFormaPago, p => p.idTienda);
                 // Las tiendas de hoy, no las de cuando se abrió la ventana.
                 todas = FormasPagoTiendaRepo.LeerTiendas(cn, null).Select(t => t.IdTienda).ToList();
             }
