@@ -54,8 +54,8 @@ public partial class FrmReporteCompras : DevExpress.XtraEditors.XtraForm
         // Barra de filtros: tiendas y almacenes (en cascada) + periodo + Consultar + Limpiar.
         _filtros = FiltroMovimientosBar.Montar(this);
         _filtros.CascadaAlmacenPorTienda = true;
-        _filtros.MostrarFiltros(tiendas: true, almacenes: true, usuarios: false,
-                                clientes: false, proveedores: false);
+        _filtros.MostrarFiltros(tienda: true, almacen: true, cajero: false,
+                                caja: false, vendedor: false);
 
         // --- Fila 2: Proveedor · Mostrar (agrupación) ---------------------------
         _cboProveedores = new CheckedComboBoxEdit { Size = new Size(220, 22) };

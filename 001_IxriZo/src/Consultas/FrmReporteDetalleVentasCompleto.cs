@@ -93,7 +93,7 @@ public sealed partial class FrmReporteDetalleVentasCompleto : XtraForm
         _barra!.MostrarFiltros(tienda: _tieneTienda,
             almacen: _tieneMovInv,
             caja: _tieneCaja,
-            usuario: true,
+            cajero: true,
             vendedor: _tieneVendedor);
     }
 

@@ -56,9 +56,9 @@ namespace IxriZo.Consultas
             Helpers.UiReflujo.EnContenedor(barraFiltros, Helpers.UiReflujo.Banda(
                 Helpers.UiReflujo.Campo("Desde:", _dtDesde, 115),
                 Helpers.UiReflujo.Campo("Hasta:", _dtHasta, 115),
-                Helpers.UiReflujo.Campo("Agrupar:", _cboAgrupar, 140, etiqueta: 58),
-                Helpers.UiReflujo.Campo("Tiendas:", _cboTiendas, 290, etiqueta: 56),
-                Helpers.UiReflujo.Campo("Cajas:", _cboCajas, 260, etiqueta: 44),
+                Helpers.UiReflujo.Campo("Agrupar:", _cboAgrupar, 140, anchoRotulo: 58),
+                Helpers.UiReflujo.Campo("Tiendas:", _cboTiendas, 290, anchoRotulo: 56),
+                Helpers.UiReflujo.Campo("Cajas:", _cboCajas, 260, anchoRotulo: 44),
                 Helpers.UiReflujo.CampoSuelto(btn, 110)));
             // Below the width of 180, the form shows scroll bars instead of squeezing the filters.
             Helpers.UiReflujo.ScrollCuandoNoCabe(this, 180);

@@ -49,7 +49,7 @@ namespace IxriZo.Consultas
             // Este informe tiene filtro por tienda, por caja y por almacén.
             _filtros = FiltroMovimientosBar.Montar(this);
             _filtros.CascadaAlmacenPorTienda = true;
-            _filtros.MostrarFiltros(tienda: true, caja: true, almacen: true, usuario: false, ordenPorTienda: false);
+            _filtros.MostrarFiltros(tienda: true, caja: true, almacen: true, cajero: false, vendedor: false);
             _filtros.Consultar += Consultar;
             _filtros.Limpiado += Limpiar;
             // El árbol va con DockStyle.Fill: sin esto, el panel de los botones se le mete por detrás y no se ven.

@@ -188,8 +188,8 @@ public class FrmReporteVentasCliente : XtraForm
         // the schema again.
         if (_esquema is null) return;
         _barra.MostrarFiltros(
-            ventaTienda: _esquema.VentaTienda, movInv: _esquema.MovInv,
-            ventaCaja: _esquema.VentaCaja, almacen: true, vendedor: _esquema.VentaVendedor);
+            tienda: _esquema.VentaTienda, almacen: _esquema.MovInv,
+            caja: _esquema.VentaCaja, cajero: true, vendedor: _esquema.VentaVendedor);
     }
 
     // =====================================================================
@@ -609,21 +609,21 @@ public class FrmReporteVentasCliente : XtraForm
             {
                 // Payment on credit is recorded as a VALE row with an empty type, so it is
                 // labelled neither cargo nor abono.
-                extra.Agregar(new MovimientoVenta(RenglonVenta.VALE, fecha, secuencia, monto, llevaAlCliente: false),
+                extra.Agregar(new MovimientoVenta(RenglonVenta.CreditoOtorgado, fecha, secuencia, monto, EsCargo: false),
                               new Rotulo(forma, "Crédito otorgado", ""));
                 return;
             }
             // El cambio es dinero que salió.
             if (tipoPago == "CAMBIO")
             {
-                extra.Agregar(new MovimientoVenta(RenglonVenta.CAMBIO, fecha, secuencia, monto, llevaAlCliente: false),
+                extra.Agregar(new MovimientoVenta(RenglonVenta.CambioEntregado, fecha, secuencia, monto, EsCargo: false),
                               new Rotulo(forma_referencia, "Cambio entregado", ColAbono));
                 return;
             }
             // An empty type counts as a plain payment. Any other type is shown by its own name in
             // capitals, for example "ANTICIPO" becomes "Anticipo".
             var esPago = tipoPago is "PAGO" or "";
-            extra.Agregar(new MovimientoVenta(RenglonVenta.PAGO, fecha, secuencia, monto, llevaAlCliente: false),
+            extra.Agregar(new MovimientoVenta(RenglonVenta.Cobro, fecha, secuencia, monto, EsCargo: false),
                           new Rotulo(forma_referencia, esPago ? "Pago" : Capitalizar(tipoPago), ColAbono));
         });
     }
@@ -658,7 +658,7 @@ public class FrmReporteVentasCliente : XtraForm
                 var etiqueta = string.IsNullOrWhiteSpace(grupo.Key) ? "Devolución"
                     : grupo.Key;
 
-                extra.Agregar(new MovimientoVenta(RenglonVenta.DEVOLUCION, fecha, movimiento.Id, importe, llevaAlCliente: false),
+                extra.Agregar(new MovimientoVenta(RenglonVenta.Devolucion, fecha, movimiento.Id, importe, EsCargo: false),
                               new Rotulo(etiqueta, "Devolución", ColAbono));
             }
         }
@@ -693,7 +693,7 @@ public class FrmReporteVentasCliente : XtraForm
             var monto = dr["Monto"] is DBNull ? 0m : Convert.ToDecimal(dr["Monto"]);
             var fecha = dr[ColFecha] is DBNull ? null : (DateTime?)Convert.ToDateTime(dr[ColFecha]);
 
-            extra.Agregar(new MovimientoVenta(RenglonVenta.REEMBOLSO, fecha, Convert.ToInt64(dr["Secuencia"]), monto, llevaAlCliente: false),
+            extra.Agregar(new MovimientoVenta(RenglonVenta.Reembolso, fecha, Convert.ToInt64(dr["Secuencia"]), monto, EsCargo: false),
                           new Rotulo(forma, "Reembolso", ColAbono));
         });
     }
@@ -710,7 +710,7 @@ public class FrmReporteVentasCliente : XtraForm
 
             // Returned vouchers are always labelled abono, with "Vale" standing in when no code is
             // present.
-            extra.Agregar(new MovimientoVenta(RenglonVenta.VALE_DEVOLUCION, fecha, Convert.ToInt64(dr["Secuencia"]), importe, llevaAlCliente: false),
+            extra.Agregar(new MovimientoVenta(RenglonVenta.ValeDevolucion, fecha, Convert.ToInt64(dr["Secuencia"]), importe, EsCargo: false),
                           // El vale no trae forma de cobro: se rotula con su código.
                           new Rotulo(codigo.Length > 0 ? codigo : "Vale", "Vale de devolución", ColAbono));
         });
@@ -723,8 +723,8 @@ public class FrmReporteVentasCliente : XtraForm
     {
         LeerRenglones(cnn, trx, VentasClienteSql.PagosMovimientoCliente(esq, filtro), parametros, ventas, (dr, extra) =>
         {
-            extra.Agregar(new MovimientoVenta(RenglonVenta.COBRANZA, dr[ColFecha] is DBNull ? null : (DateTime?)Convert.ToDateTime(dr[ColFecha]),
-                                              Convert.ToInt64(dr["Secuencia"]), dr["Monto"] is DBNull ? 0m : Convert.ToDecimal(dr["Monto"]), llevaAlCliente: false),
+            extra.Agregar(new MovimientoVenta(RenglonVenta.PagoMovimientoCliente, dr[ColFecha] is DBNull ? null : (DateTime?)Convert.ToDateTime(dr[ColFecha]),
+                                              Convert.ToInt64(dr["Secuencia"]), dr["Monto"] is DBNull ? 0m : Convert.ToDecimal(dr["Monto"]), EsCargo: false),
                           new Rotulo(Convert.ToString(dr["Forma"]) ?? "", "Pago (Movimientos de clientes)", ColAbono));
         });
     }
@@ -753,16 +753,16 @@ public class FrmReporteVentasCliente : XtraForm
             // handled as other income.
             var renglon = concepto switch
             {
-                "ComplementoPago" => RenglonVenta.COMPLEMENTO_PAGO,
-                "NotaCredito" => RenglonVenta.NOTA_CREDITO,
-                _ => RenglonVenta.OTROS_INGRESOS,
+                "ComplementoPago" => RenglonVenta.ComplementoPago,
+                "NotaCredito" => RenglonVenta.NotaCredito,
+                _ => RenglonVenta.AjusteLibro,
             };
             var nombre = NombreDelConcepto(concepto);
             var esCargo = naturaleza == CobranzaSaldoCalculo.Naturaleza.Cargo;
 
             // Among these readers only the ledger passes llevaAlCliente as true, and only for
             // entries classified as cargo. The label's type follows the same classification.
-            extra.Agregar(new MovimientoVenta(renglon, fecha, secuencia, monto, llevaAlCliente: esCargo),
+            extra.Agregar(new MovimientoVenta(renglon, fecha, secuencia, monto, EsCargo: esCargo),
                           new Rotulo(referencia.Length > 0 ? referencia : nombre, nombre, esCargo ? ColCargo : ColAbono));
         });
     }
@@ -780,10 +780,10 @@ public class FrmReporteVentasCliente : XtraForm
 
             // Invoices carry an empty type: they record that the sale was invoiced, and their
             // label is neither cargo nor abono.
-            extra.Agregar(new MovimientoVenta(esNc ? RenglonVenta.FACTURA_CREDITO : RenglonVenta.FACTURA,
+            extra.Agregar(new MovimientoVenta(esNc ? RenglonVenta.NotaCreditoCfdi : RenglonVenta.Factura,
                                               dr[ColFecha] is DBNull ? null : (DateTime?)Convert.ToDateTime(dr[ColFecha]),
                                               Convert.ToInt64(dr["Secuencia"]), dr["Total"] is DBNull ? 0m : Convert.ToDecimal(dr["Total"]),
-                                              llevaAlCliente: false),
+                                              EsCargo: false),
                           new Rotulo(Convert.ToString(dr[ColDocumento]) ?? "",
                                      esNc ? "Nota de crédito (CFDI)" : esGlobal ? "Factura global" : "Factura", ""));
         });

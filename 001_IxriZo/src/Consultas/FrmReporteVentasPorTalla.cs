@@ -38,11 +38,11 @@ namespace IxriZo.Consultas
             // docking from covering the bar.
             tabs.BringToFront();
             _filtros.MostrarFiltros(
-                mostrarTiendas: true,
-                mostrarCategorias: false,
-                mostrarCajas: true,
-                mostrarCajeros: true,
-                mostrarVendedores: true);
+                tienda: true,
+                almacen: false,
+                caja: true,
+                cajero: true,
+                vendedor: true);
             _filtros.Consultar += CargarDatos;
             _filtros.Limpiado += Filtros_Limpiado;
         }

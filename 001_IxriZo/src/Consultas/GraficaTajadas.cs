@@ -1,7 +1,7 @@
 using System.Globalization;
 using DevExpress.XtraCharts;
 using IxriZo.Core.Reportes;
-using IxriZo.Helpers.Diseno;
+using static IxriZo.Helpers.Diseno;
 
 namespace IxriZo.Consultas;
 

@@ -8,7 +8,7 @@ using DevExpress.XtraGrid;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraPrintingLinks;
 using IxriZo.Consultas.Estadisticas;
-using IxriZo.Helpers.Diseno;
+using static IxriZo.Helpers.Diseno;
 
 namespace IxriZo.Consultas
 {

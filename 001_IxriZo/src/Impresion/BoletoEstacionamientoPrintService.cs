@@ -20,10 +20,9 @@ public sealed class BoletoEstacionamientoPrintService
     {
         if (boleto is null) throw new ArgumentNullException(nameof(boleto));
 
-        var salida = SalidaImpresionUi.Resolver(idTerminal: null, "BOLETO_ESTACIONAMIENTO",
-            FormatoImpresion.Para("FORMATO_IMPRESION_BOLETO_ESTAC"), ticket: null,
-            previaPorDefecto: SalidaImpresionUi.PreviaDeCaja("BOLETO_ESTACIONAMIENTO"),
-            avisarSiCorrecta: false);
+        var salida = SalidaImpresionUi.Resolver(owner: null, "BOLETO_ESTACIONAMIENTO",
+            FormatoImpresion.Para("FORMATO_IMPRESION_BOLETO_ESTAC"), formatoForzado: null,
+            seraPrevia: SalidaImpresionUi.PreviaDeCaja("BOLETO_ESTACIONAMIENTO"));
         // A null output means the user cancelled or no printer was chosen; nothing is printed or
         // logged.
         if (salida is null) return;

@@ -21,10 +21,9 @@ public static class CartaResponsivaPrintService
         // Shares the parking ticket document type, so the letter uses the same output, format
         // setting and print log entries.
         const string tipo = "BOLETO_ESTACIONAMIENTO";
-        var salida = SalidaImpresionUi.Resolver(idTerminal: null, tipo,
-            FormatoImpresion.Para("FORMATO_IMPRESION_BOLETO_ESTAC"), ticket: null,
-            previaPorDefecto: SalidaImpresionUi.PreviaDeCaja(tipo),
-            avisarSiCorrecta: false);
+        var salida = SalidaImpresionUi.Resolver(owner: null, tipo,
+            FormatoImpresion.Para("FORMATO_IMPRESION_BOLETO_ESTAC"), formatoForzado: null,
+            seraPrevia: SalidaImpresionUi.PreviaDeCaja(tipo));
         if (salida is null) return false;
 
         var reporte = new CartaResponsivaReport(salida.Formato, texto, reimpresion);

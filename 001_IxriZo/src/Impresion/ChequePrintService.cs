@@ -38,7 +38,7 @@ public static class ChequePrintService
         // marking the cheque, leaving it printable later.
         var salidaFija = SalidaImpresionUi.Resolver(
             null, familia, formatoFabrica, null,
-            vistaPrevia || SalidaImpresionUi.PreviaDeCaja(familia), porCopia: false);
+            vistaPrevia || SalidaImpresionUi.PreviaDeCaja(familia));
         if (salidaFija == null) return;
 
         // The registro reference combines account and cheque number, e.g. account "BANAMEX 01" and
@@ -50,12 +50,12 @@ public static class ChequePrintService
         // the cheque as not printed.
         if (vistaPrevia || TicketVenta.DebeMostrarVistaPrevia())
         {
-            PrintCopiesHelper.Previa(reporte, familia: familia, registro: reg, espejo: false);
+            PrintCopiesHelper.Previa(reporte, idDocumento: familia, registro: reg);
             return;
         }
         // Se marca como impreso sólo después de imprimir.
         PrintCopiesHelper.Imprimir(
-            reporte, salidaFija, familia: familia, registro: reg, espejo: false);
+            reporte, salidaFija, idDocumento: familia, registro: reg);
         // Runs only after PrintCopiesHelper.Imprimir returns; if printing throws, the cheque stays
         // unmarked and can be printed again.
         ChequeService.MarcarImpreso(idCheque);

@@ -78,13 +78,12 @@ namespace IxriZo.Impresion
             FormatoImpresion? formato = null)
         {
             SalidaImpresion? seleccion = SalidaImpresionUi.Resolver(
-                executorPreferencia: null,
-                idDocumentoOpciones: _origen.IdDocumentoOpciones,
-                formato: this.FormatoDelDocumento(),
-                formatoPreferido: formato,
-                preview: mostrarPreview || PrintCopiesHelper.SeraPrevia(_origen.IdDocumentoOpciones),
-                conFondoYMargenes: false,
-                tipoImpresoraPreferida: tipoImpresoraPreferida);
+                owner: null,
+                idDocumento: _origen.IdDocumentoOpciones,
+                formatoConfigurado: this.FormatoDelDocumento(),
+                formatoForzado: formato,
+                seraPrevia: mostrarPreview || PrintCopiesHelper.SeraPrevia(_origen.IdDocumentoOpciones),
+                tipoPreferido: tipoImpresoraPreferida);
             // A null selection returns false before the report is built or any database query
             // runs.
             if (seleccion is null) return false;

@@ -302,7 +302,7 @@ public abstract class DocumentoEditableReport : XtraReport
     /// <summary>Etiqueta enlazada a una expresión ([Parameters.X] o [campo]).</summary>
     protected XRLabel Texto(string expresion, float x, float y, float ancho,
                             float pt = 9, bool negrita = false, bool derecha = false, bool multilinea = false,
-                            float alto = AltoRenglon)
+                            float alto = AltoRenglon, bool centrado = false)
     {
         // On a narrow roll the font is 1.5 points smaller, but never less than 6. For example, 9
         // becomes 7.5, and 7 becomes 6.
@@ -311,7 +311,8 @@ public abstract class DocumentoEditableReport : XtraReport
         {
             BoundsF = new Drawing.RectangleF(x, y, Math.Min(ancho, Util - x), alto),
             Font = new DXFont(EsAngosto ? "Consolas" : "Segoe UI", real, negrita ? DXFontStyle.Bold : DXFontStyle.Regular),
-            TextAlignment = derecha ? (multilinea ? TextAlignment.TopRight : TextAlignment.MiddleRight)
+            TextAlignment = centrado ? (multilinea ? TextAlignment.TopCenter : TextAlignment.MiddleCenter)
+                          : derecha ? (multilinea ? TextAlignment.TopRight : TextAlignment.MiddleRight)
                                     : (multilinea ? TextAlignment.TopLeft : TextAlignment.MiddleLeft),
             Multiline = multilinea, WordWrap = multilinea, CanGrow = multilinea
         };

@@ -167,7 +167,7 @@ public static class EtiquetaSurtidoPrintService
 
     private static ImpresoraResuelta Resolver(string idDocumento) =>
         DestinoImpresora.Resolver(idDocumento, null, null,
-            DestinoImpresora.ComoAntes(idDocumento), ImpresoraPorDocumento.LeerTabla());
+            DestinoImpresora.ComoAntes(idDocumento, true), ImpresoraPorDocumento.LeerTabla());
 
     /// <summary>
     /// Agrega las leyendas de encabezado y pie del documento al ticket de

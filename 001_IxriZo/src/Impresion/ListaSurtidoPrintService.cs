@@ -76,8 +76,8 @@ namespace IxriZo.Impresion
         private static SalidaImpresion? ResolverSalida()
         {
             FormatoImpresion formato = FormatoImpresion.Para("FORMATO_IMPRESION_LISTA_SURTIDO");
-            return SalidaImpresionUi.Resolver(null, "LISTA_SURTIDO", formato, null, marcaTicketVenta: false,
-                papelPerisferico: formato.EsTermico && SalidaImpresionUi.ImpresoraEsOpos(), copiasFijas: null);
+            return SalidaImpresionUi.Resolver(null, "LISTA_SURTIDO", formato, null,
+                saleSinImpresoraDeWindows: formato.EsTermico && SalidaImpresionUi.ImpresoraEsOpos(), copiasFijas: null);
         }
 
         /// <summary>
@@ -122,11 +122,11 @@ namespace IxriZo.Impresion
 
             // The text path may override the mode read from configuration and the destination, and
             // may force Windows.
-            var seleccion = SalidaGrafica.CaminoTexto(destino); modo = seleccion.Modo; string destinoDirecto = seleccion.Destino;
+            var seleccion = SalidaGrafica.CaminoTexto(destino); modo = seleccion.Modo; string destinoDirecto = seleccion.Impresora;
             ResultadoTexto res = SalidaTexto.Imprimir(null, modo, lineas, opciones,
-                salida.Formato.Columnas, destinoDirecto, salida.Copias, previewFirst: previa,
-                tituloDocumento: "Lista de surtido", motivo: out motivo, impresoraRecibo: null,
-                portRunner: null, avisarImpreso: null, forzarWindows: seleccion.Forzado);
+                salida.Formato.Columnas, destinoDirecto, salida.Copias, previa: previa,
+                titulo: "Lista de surtido", motivo: out motivo,
+                respaldoPorDriver: seleccion.SeConvirtio);
 
             // The fallback applies only when OPOS fails. A failure in Windows mode goes straight
             // to returning false.
@@ -142,9 +142,9 @@ namespace IxriZo.Impresion
                 // The retry skips the preview, since the user already confirmed or skipped it on
                 // the first attempt.
                 res = SalidaTexto.Imprimir(null, modo, lineas, opciones,
-                    salida.Formato.Columnas, destinoDirecto, salida.Copias, previewFirst: false,
-                    tituloDocumento: "Lista de surtido", motivo: out motivo, impresoraRecibo: null,
-                    portRunner: null, avisarImpreso: null, forzarWindows: true);
+                    salida.Formato.Columnas, destinoDirecto, salida.Copias, previa: false,
+                    titulo: "Lista de surtido", motivo: out motivo,
+                    respaldoPorDriver: true);
             }
             // Imprimió (sea en OPOS o en Windows): se registra como salió, no como se pidió.
             if (res == ResultadoTexto.Impreso)

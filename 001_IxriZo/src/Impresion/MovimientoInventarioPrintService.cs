@@ -204,7 +204,7 @@ namespace IxriZo.Impresion
             modo = m0;
             impresora = imp0;
             ResultadoTexto resultado = SalidaTexto.Imprimir(null, modo, lineas, op, columnas, impresora,
-                salida.Copias, previa, titulo, out string error, forzarTexto: aviso0);
+                salida.Copias, previa, titulo, out string error, respaldoPorDriver: aviso0);
             // Only an OPOS failure is retried; a Windows text failure goes straight to the warning
             // message.
             if (resultado == ResultadoTexto.Fallo && modo == ModoImpresora.Opos)
@@ -221,7 +221,7 @@ namespace IxriZo.Impresion
                 modo = ModoImpresora.Windows;
                 impresora = SalidaGrafica.ImpresoraDeWindows(impresora);
                 resultado = SalidaTexto.Imprimir(null, modo, lineas, op, columnas, impresora,
-                    salida.Copias, false, titulo, out error, forzarTexto: true);
+                    salida.Copias, false, titulo, out error, respaldoPorDriver: true);
             }
             // Only a successful print is logged; OPOS output is logged with no printer name.
             if (resultado == ResultadoTexto.Impreso)

@@ -104,8 +104,7 @@ namespace IxriZo.Impresion
                     owner,
                     reportKey,
                     ImpresoraPorDocumento.PapelDe(reportKey),
-                    onClickReimprimir: null,
-                    previa: previa);
+                    seraPrevia: previa);
                 // A null output means the user cancelled the output choice; nothing is printed or
                 // logged.
                 if (salida is null) return;

@@ -67,11 +67,11 @@ namespace IxriZo.Impresion
             float y = 0;
 
             // PARTE 1 — Encabezado de empresa.
-            detail.Controls.Add(Texto("[Parameters.EmpresaRazonSocial]", 0, y, Util, 11f, true, center: true, heightF: 20));
+            detail.Controls.Add(Texto("[Parameters.EmpresaRazonSocial]", 0, y, Util, 11f, true, centrado: true, alto: 20));
             y += 22;
-            detail.Controls.Add(Texto("'RFC: ' + [Parameters.EmpresaRFC]", 0, y, Util, 8.5f, heightF: 20));
+            detail.Controls.Add(Texto("'RFC: ' + [Parameters.EmpresaRFC]", 0, y, Util, 8.5f, alto: 20));
             y += 18;
-            detail.Controls.Add(Texto("[Parameters.EmpresaDireccion]", 0, y, Util, 8.5f, center: true, heightF: EsAngosto ? 44 : 30));
+            detail.Controls.Add(Texto("[Parameters.EmpresaDireccion]", 0, y, Util, 8.5f, centrado: true, alto: EsAngosto ? 44 : 30));
             y += EsAngosto ? 50 : 36;
 
             detail.Controls.Add(Titulo("[Parameters.TituloDocumento]", y));
@@ -89,33 +89,33 @@ namespace IxriZo.Impresion
             // Label column width. On narrow paper it is 35% of Util, so 200 gives 70. The value
             // part then takes the full width on its own row.
             float colIzq = EsAngosto ? Util * 0.35f : 130;
-            detail.Controls.Add(Texto("[Parameters.ContraparteEtiqueta]", 0, y, colIzq, 9f, bold: true, heightF: 20));
+            detail.Controls.Add(Texto("[Parameters.ContraparteEtiqueta]", 0, y, colIzq, 9f, negrita: true, alto: 20));
             if (EsAngosto) { y += 20; }
             detail.Controls.Add(Texto("[Parameters.ContraparteNombre]",
-                EsAngosto ? 0 : colIzq, y, EsAngosto ? Util : Util - colIzq, 10f, bold: true, center: true, heightF: 20));
+                EsAngosto ? 0 : colIzq, y, EsAngosto ? Util : Util - colIzq, 10f, negrita: true, centrado: true, alto: 20));
             y += 22;
             detail.Controls.Add(Texto("'RFC: ' + [Parameters.ContraparteRFC]",
-                EsAngosto ? 0 : colIzq, y, EsAngosto ? Util : Util - colIzq, 8.5f, heightF: 20));
+                EsAngosto ? 0 : colIzq, y, EsAngosto ? Util : Util - colIzq, 8.5f, alto: 20));
             y += 20;
             detail.Controls.Add(Texto("[Parameters.ContraparteDomicilio]",
-                EsAngosto ? 0 : colIzq, y, EsAngosto ? Util : Util - colIzq, 8.5f, center: true, heightF: EsAngosto ? 44 : 30));
+                EsAngosto ? 0 : colIzq, y, EsAngosto ? Util : Util - colIzq, 8.5f, centrado: true, alto: EsAngosto ? 44 : 30));
             y += EsAngosto ? 50 : 38;
             detail.Controls.Add(Linea(y));
 
             // PARTE 3 — Concepto e importe.
             y += 12;
-            detail.Controls.Add(Fijo("Concepto:", 0, y, colIzq, 9f, bold: true));
+            detail.Controls.Add(Fijo("Concepto:", 0, y, colIzq, 9f, negrita: true));
             if (EsAngosto) { y += 20; }
             detail.Controls.Add(Texto("[Parameters.Concepto]",
-                EsAngosto ? 0 : colIzq, y, EsAngosto ? Util : Util - colIzq, 9f, center: true, heightF: EsAngosto ? 46 : 34));
+                EsAngosto ? 0 : colIzq, y, EsAngosto ? Util : Util - colIzq, 9f, centrado: true, alto: EsAngosto ? 46 : 34));
             y += EsAngosto ? 52 : 42;
-            detail.Controls.Add(Fijo("Importe:", 0, y, colIzq, 12f, bold: true));
+            detail.Controls.Add(Fijo("Importe:", 0, y, colIzq, 12f, negrita: true));
             // Importe plus currency, e.g. 1234.5 and MXN print as "1,234.50 MXN". On narrow paper
             // the font is smaller and wrapping is off so the figure stays on one line.
             detail.Controls.Add(Texto("FormatString('{0:N2}', [Parameters.Importe]) + ' ' + [Parameters.Moneda]",
-                colIzq, y, Util - colIzq, EsAngosto ? 12f : 16f, bold: true, nowrap: EsAngosto, heightF: 20));
+                colIzq, y, Util - colIzq, EsAngosto ? 12f : 16f, negrita: true, multilinea: !EsAngosto, alto: 20));
             y += EsAngosto ? 26 : 32;
-            detail.Controls.Add(Texto("[Parameters.ImporteLetra]", 0, y, Util, 9f, center: true, heightF: EsAngosto ? 46 : 34));
+            detail.Controls.Add(Texto("[Parameters.ImporteLetra]", 0, y, Util, 9f, centrado: true, alto: EsAngosto ? 46 : 34));
             y += EsAngosto ? 52 : 40;
 
             // PARTE 4 — Forma de pago y referencia.
@@ -136,11 +136,11 @@ namespace IxriZo.Impresion
             // mismatched values prints them as given.
             detail.Controls.AddRange(Par("Este pago:", "FormatString('-{0:N2}', [Parameters.Importe])", 0, y, wSaldo, false, true));
             y += renglon;
-            detail.Controls.AddRange(Par("Saldo actual:", "FormatString('{0:N2}', [Parameters.SaldoNuevo])", 0, y, wSaldo, bold: true, right: true));
+            detail.Controls.AddRange(Par("Saldo actual:", "FormatString('{0:N2}', [Parameters.SaldoNuevo])", 0, y, wSaldo, negrita: true, derecha: true));
             y += 30;
 
             // PARTE 6 — Aplicación a documento(s).
-            var xrLblAplicados = Texto("'Aplicado a: ' + [Parameters.DocumentosAplicados]", 0, y, Util, 8.5f, center: true, heightF: EsAngosto ? 44 : 34);
+            var xrLblAplicados = Texto("'Aplicado a: ' + [Parameters.DocumentosAplicados]", 0, y, Util, 8.5f, centrado: true, alto: EsAngosto ? 44 : 34);
             // Hidden when no documents are applied. Its vertical space is still reserved, because
             // y advances unconditionally below.
             xrLblAplicados.ExpressionBindings.Add(new DevExpress.XtraReports.UI.ExpressionBinding("BeforePrint", "Visible",
@@ -148,20 +148,20 @@ namespace IxriZo.Impresion
             detail.Controls.Add(xrLblAplicados);
             y += EsAngosto ? 50 : 38;
 
-            var xrLblUuid = Texto("'CFDI relacionado: ' + [Parameters.UuidRelacionado]", 0, y, Util, 8.5f, center: true, heightF: EsAngosto ? 34 : 20);
+            var xrLblUuid = Texto("'CFDI relacionado: ' + [Parameters.UuidRelacionado]", 0, y, Util, 8.5f, centrado: true, alto: EsAngosto ? 34 : 20);
             xrLblUuid.ExpressionBindings.Add(new DevExpress.XtraReports.UI.ExpressionBinding("BeforePrint", "Visible",
                 "[Parameters.UuidRelacionado] <> ''"));
             detail.Controls.Add(xrLblUuid);
             y += EsAngosto ? 40 : 22;
 
-            var xrLblObs = Texto("[Parameters.Observaciones]", 0, y, Util, 8.5f, center: true, heightF: EsAngosto ? 44 : 30);
+            var xrLblObs = Texto("[Parameters.Observaciones]", 0, y, Util, 8.5f, centrado: true, alto: EsAngosto ? 44 : 30);
             xrLblObs.ExpressionBindings.Add(new DevExpress.XtraReports.UI.ExpressionBinding("BeforePrint", "Visible",
                 "[Parameters.Observaciones] <> ''"));
             detail.Controls.Add(xrLblObs);
             y += EsAngosto ? 50 : 34;
 
             // PARTE 7 — Leyenda Salvo buen cobro.
-            var xrLblSalvo = Texto("[Parameters.SalvoBuenCobro]", 0, y, Util, 9f, bold: true, heightF: 20);
+            var xrLblSalvo = Texto("[Parameters.SalvoBuenCobro]", 0, y, Util, 9f, negrita: true, alto: 20);
             xrLblSalvo.ExpressionBindings.Add(new DevExpress.XtraReports.UI.ExpressionBinding("BeforePrint", "Visible",
                 "[Parameters.SalvoBuenCobro] <> ''"));
             detail.Controls.Add(xrLblSalvo);
@@ -174,10 +174,10 @@ namespace IxriZo.Impresion
             float xFirma = (Util - wFirma) / 2f;
             detail.Controls.AddRange(Firma("", xFirma, y, wFirma));
             y += 26;
-            detail.Controls.Add(Texto("[Parameters.RecibioNombre]", xFirma, y, wFirma, 8.5f, heightF: 20));
+            detail.Controls.Add(Texto("[Parameters.RecibioNombre]", xFirma, y, wFirma, 8.5f, alto: 20));
             y += 18;
             // Etiqueta bajo la línea de firma.
-            detail.Controls.Add(Texto("[Parameters.FirmaEtiqueta]", xFirma, y, wFirma, 8f, heightF: 20));
+            detail.Controls.Add(Texto("[Parameters.FirmaEtiqueta]", xFirma, y, wFirma, 8f, alto: 20));
             y += 26;
 
             // PARTE 9 — Pie del sistema.

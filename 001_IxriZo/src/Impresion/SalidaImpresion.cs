@@ -50,8 +50,8 @@ public static class SalidaImpresionUi
         TablaImpresoras tabla = ImpresoraPorDocumento.LeerTabla();
 
         ImpresoraResuelta FormatoResuelto(FormatoImpresion f) => ImpresoraPorDocumento.Resolver(
-            idDocumento, formatoActual: f, formatoConfigurado: formatoConfigurado,
-            respaldoLocal: ImpresoraPorDocumento.ComoAntes(idDocumento, f, tipoPreferido), tabla, copiasFijas);
+            idDocumento, papelImpreso: f, papelDelDocumento: formatoConfigurado,
+            comoAntes: ImpresoraPorDocumento.ComoAntes(idDocumento, f, tipoPreferido), tabla, copiasFijas);
 
         // El papel de un tipo elegido: el de siempre si coincide, y con el ajuste de quien llama.
         FormatoImpresion FormatoDe(TipoFormatoImpresion tipo)

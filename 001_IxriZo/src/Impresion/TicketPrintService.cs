@@ -87,7 +87,7 @@ namespace IxriZo.Impresion
             }
 
             PrintCopiesHelper.Imprimir(
-                tool, salida, "TICKET_VENTA", registro, esperar: true);
+                tool, salida, "TICKET_VENTA", registro);
             return true;
         }
 

@@ -142,7 +142,7 @@ public sealed class TicketRegaloPrintService
         ModoImpresora modo = OposDispositivos.ImpresoraModo(new Configuracion.ConfigService());
         bool previa = SalidaImpresionUi.PreviaDeCaja("TICKET_VENTA");
         SalidaImpresion? salida = SalidaImpresionUi.Resolver(null, "TICKET_VENTA",
-            formato, formato, previa, permitirGrafico: modo == ModoImpresora.Opos);
+            formato, formato, previa, saleSinImpresoraDeWindows: modo == ModoImpresora.Opos);
         // A null output means the user cancelled the preview; that counts as success with no
         // reason.
         if (salida == null) { motivo = string.Empty; return true; }
@@ -161,7 +161,7 @@ public sealed class TicketRegaloPrintService
         modo = modoFinal;
         ResultadoTexto r = SalidaTexto.Imprimir(null, modo, lineas, opciones,
             formato.Columnas, puerto, salida.Copias, previa, "Ticket de regalo",
-            out motivo, forzarModo: forzar);
+            out motivo, respaldoPorDriver: forzar);
 
         // An OPOS text failure first retries through the graphic path unless the driver is
         // text-only, then as plain Windows text with the preview turned off.
@@ -172,7 +172,7 @@ public sealed class TicketRegaloPrintService
                 return ImprimirGrafico(datos, salida, impresora, false, out motivo);
             r = SalidaTexto.Imprimir(null, ModoImpresora.Windows, lineas, opciones,
                 formato.Columnas, SalidaGrafica.ImpresoraDeWindows(impresora), salida.Copias, false,
-                "Ticket de regalo", out motivo, forzarModo: true);
+                "Ticket de regalo", out motivo, respaldoPorDriver: true);
         }
         // Cancelling is not an error, so the reason is cleared and true is returned.
         if (r == ResultadoTexto.Cancelado) motivo = string.Empty;   // no es un error

@@ -50,7 +50,7 @@ internal sealed class TraspasoCajaPrintService
         // An explicit request or the register's preview setting both force the preview.
         bool previa   = mostrarPrevia || SalidaImpresionUi.PreviaDeCaja(tipo);
         SalidaImpresion? salida = SalidaImpresionUi.Resolver(
-            null, tipo, FormatoImpresion.Para("FORMATO_IMPRESION_TRASPASO_CAJA"), null, previa, permitirGrafico: false);
+            null, tipo, FormatoImpresion.Para("FORMATO_IMPRESION_TRASPASO_CAJA"), null, previa, saleSinImpresoraDeWindows: false);
         // Null means the preview was cancelled, so nothing is printed or logged.
         if (salida == null) return;              // canceló la previa
 

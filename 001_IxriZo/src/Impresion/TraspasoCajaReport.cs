@@ -118,12 +118,12 @@ public sealed class TraspasoCajaReport : DocumentoEditableReport
         y += 52f;
 
         // Razón social y domicilio de la tienda con el ancho de la hoja, no con el de una columna.
-        XRLabel razonSocial = Texto("[Parameters.EmpresaRazonSocial]", 0f, y, Util, 11f, true, anchoAuto: true);
+        XRLabel razonSocial = Texto("[Parameters.EmpresaRazonSocial]", 0f, y, Util, 11f, true, multilinea: true);
         razonSocial.Name = NombreRazonSocial;
         razonSocial.TextAlignment = TextAlignment.TopCenter;
         cuerpo.Controls.Add(razonSocial);
         y += 22f;
-        XRLabel domicilio = Texto("[Parameters.EmpresaDireccion]", 0f, y, Util, 8.5f, anchoAuto: true, anchoMinimo: EsAngosto ? 34f : 20f);
+        XRLabel domicilio = Texto("[Parameters.EmpresaDireccion]", 0f, y, Util, 8.5f, multilinea: true, alto: EsAngosto ? 34f : 20f);
         domicilio.Name = NombreDomicilio;
         domicilio.TextAlignment = TextAlignment.TopCenter;
         cuerpo.Controls.Add(domicilio);
@@ -175,7 +175,7 @@ public sealed class TraspasoCajaReport : DocumentoEditableReport
         y += AireAntesDeRaya;
         y = Importe(cuerpo, y);
 
-        XRLabel importeLetra = Texto("[Parameters.MontoLetra]", 0f, y, Util, 9f, anchoAuto: true, anchoMinimo: EsAngosto ? 26f : 20f);
+        XRLabel importeLetra = Texto("[Parameters.MontoLetra]", 0f, y, Util, 9f, multilinea: true, alto: EsAngosto ? 26f : 20f);
         importeLetra.Name = NombreImporteLetra;
         cuerpo.Controls.Add(importeLetra);
         y += EsAngosto ? 30f : Compacta ? 20f : 24f;
@@ -281,7 +281,7 @@ public sealed class TraspasoCajaReport : DocumentoEditableReport
             lbRotulo.HeightF = 12f;
             // In the narrow roll the value starts 12 below the label, just under the 12-high
             // label. The 29 step leaves about 17 for a single value line before the next row.
-            lbValor = Texto(valorExpr, x, y + 12f, ancho, 9f, negrita, anchoAuto: true, anchoMinimo: 14f);
+            lbValor = Texto(valorExpr, x, y + 12f, ancho, 9f, negrita, multilinea: true, alto: 14f);
             paso = 29f;
         }
         else
@@ -296,7 +296,7 @@ public sealed class TraspasoCajaReport : DocumentoEditableReport
             lbRotulo.HeightF = AltoFila;
             // The value starts where the label ends and fills the rest of the column. Its minimum
             // height equals the row height.
-            lbValor = Texto(valorExpr, x + anchuraRotulo, y, ancho - anchuraRotulo, 9f, negrita, anchoAuto: true, anchoMinimo: AltoFila);
+            lbValor = Texto(valorExpr, x + anchuraRotulo, y, ancho - anchuraRotulo, 9f, negrita, multilinea: true, alto: AltoFila);
             paso = PasoFila;
         }
         lbRotulo.Name = $"cap{clave}";
@@ -350,7 +350,7 @@ public sealed class TraspasoCajaReport : DocumentoEditableReport
         cuerpo.Controls.Add(Fijo("Importe:", 0f, y, anchoRotulo, 11f, true));
         // Named "valImporte" like the narrow-roll label, so the amount can be found by the same
         // name in either layout.
-        XRLabel lbVal = Texto("[Parameters.MontoTexto]", anchoRotulo, y, Util - anchoRotulo, 16f, true, anchoMinimo: 28f);
+        XRLabel lbVal = Texto("[Parameters.MontoTexto]", anchoRotulo, y, Util - anchoRotulo, 16f, true, alto: 28f);
         lbVal.Name = "valImporte";
         cuerpo.Controls.Add(lbVal);
         return y + (Compacta ? 28f : 32f);
@@ -404,7 +404,7 @@ public sealed class TraspasoCajaReport : DocumentoEditableReport
 
     private XRLabel NombreFirma(string nombre, string expresion, float x, float y, float ancho)
     {
-        XRLabel lb = Texto(expresion, x, y, ancho, 8.5f, anchoAuto: true);
+        XRLabel lb = Texto(expresion, x, y, ancho, 8.5f, multilinea: true);
         lb.Name = nombre;
         lb.TextAlignment = TextAlignment.TopCenter;
         return lb;

@@ -77,7 +77,7 @@ public static class GridAccionesHelper
     public static void MenuPropio(GridView gv) { if (gv != null) _conMenuExterno.Add(gv); }
 
     /// <summary>Ver <see cref="GridDobleClic.Propio"/>.</summary>
-    public static void DobleClicPropio(GridView gv) => GridDobleClic.Propio(gv);
+    public static void DobleClicPropio(this GridView gv) => GridDobleClic.Propio(gv);
 
     private static void MostrarMenu(GridView gv, Point punto)
     {

@@ -631,7 +631,7 @@ internal static class GridViewHelper
     /// Aplica todas las mejoras anteriores en una sola llamada.
     /// Es lo que conviene usar en cada formulario al final de cargar datos.
     /// </summary>
-    public static void AplicarTodasMejoras(GridView gv)
+    public static void AplicarTodasMejoras(this GridView gv)
     {
         AplicarBusqueda(gv);
         AplicarFormatoCondicional(gv);

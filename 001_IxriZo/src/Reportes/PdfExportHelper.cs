@@ -40,7 +40,7 @@ internal static class PdfExportHelper
             PrintableComponentLink link = Armar(ps, grid, titulo, cfg, logo);
             // The document must be built before exporting; Armar only wires the link and its
             // callbacks.
-            link.CreateDocument(buildPageForPage: false);
+            link.CreateDocument(buildPagesInBackground: false);
             ps.ExportToPdf(ruta);
         }
         catch (Exception ex)
@@ -67,7 +67,7 @@ internal static class PdfExportHelper
         {
             using PrintingSystem ps = new();
             PrintableComponentLink link = Armar(ps, grid, titulo, cfg, logo);
-            link.CreateDocument(buildPageForPage: false);
+            link.CreateDocument(buildPagesInBackground: false);
             link.ShowPreviewDialog();
             return;
         }
@@ -92,7 +92,7 @@ internal static class PdfExportHelper
             if (string.Equals(cfg.Orientacion, "Horizontal", StringComparison.OrdinalIgnoreCase))
                 ps.PageSettings.Landscape = true;
             PrintableComponentLink link = new(ps) { Component = grid };
-            link.CreateDocument(buildPageForPage: false);
+            link.CreateDocument(buildPagesInBackground: false);
             link.ShowPreviewDialog();
         }
         catch (Exception ex)

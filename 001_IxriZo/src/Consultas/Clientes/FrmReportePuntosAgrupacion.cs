@@ -43,7 +43,7 @@ public sealed class FrmReportePuntosAgrupacion : DevExpress.XtraEditors.XtraForm
         _lkpCliente.Properties.NullText = "(Todos los clientes)";
 
         _barra = FiltroMovimientosBar.Montar(this);
-        _barra.MostrarFiltros(muestraTienda: true, muestraCaja: false, muestraCajero: true, muestraCliente: true, muestraVendedor: true);
+        _barra.MostrarFiltros(tienda: true, caja: false, cajero: true, almacen: false, vendedor: true);
         _barra.AgregarCampos(
             UiReflujo.Campo("Agrupar por:", _cboEje, 160, 86, 26),
             UiReflujo.Campo("Cliente:", _lkpCliente, 240, 52, 26));

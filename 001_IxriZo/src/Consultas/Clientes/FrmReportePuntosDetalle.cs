@@ -55,7 +55,7 @@ namespace IxriZo.Consultas.Clientes
 
             _barra = FiltroMovimientosBar.Montar(this);
             // The unnamed final argument is passed through as it stands.
-            _barra.MostrarFiltros(mostrarTienda: true, mostrarCaja: false, mostrarCajero: true, mostrarVendedor: true, true);
+            _barra.MostrarFiltros(tienda: true, caja: false, cajero: true, vendedor: true, almacen: false);
             _barra.AgregarCampos(UiReflujo.Campo("Cliente:", _lkpCliente, 240, 52, 26));
 
             // Keeps the tree in front of the docked bar so the Fill docking leaves room for it.

@@ -68,8 +68,8 @@ namespace IxriZo.Consultas.Compras
 
             // Con sucursal y no con tienda: una orden se le hace a un CEDIS y a un
             // PROVEEDOR, y ambos son sucursal, no tienda.
-            _filtros.MostrarFiltros(fechas: true, sucursales: true, almacenes: false,
-                cajas: false, doctos: false);
+            _filtros.MostrarFiltros(tienda: true, almacen: false,
+                caja: false, cajero: false, vendedor: false);
 
             _cboProveedores = new CheckedComboBoxEdit { Size = new Size(220, 22) };
             _cboProveedores.ToolTip = "Vacío: todos los proveedores. Para el papel de un solo proveedor no hace "
@@ -93,8 +93,8 @@ namespace IxriZo.Consultas.Compras
             EstatusPorOmision();
 
             _filtros.AgregarCampos(
-                UiReflujo.Campo("Proveedor:", _cboProveedores, anchoControl: 220, anchoEtiqueta: 70),
-                UiReflujo.Campo("Estatus:", _cboEstatus, anchoControl: 190, anchoEtiqueta: 56));
+                UiReflujo.Campo("Proveedor:", _cboProveedores, anchoEditor: 220, anchoRotulo: 70),
+                UiReflujo.Campo("Estatus:", _cboEstatus, anchoEditor: 190, anchoRotulo: 56));
 
             _filtros.Consultar += CargarDatos;
             _filtros.Limpiado += Limpiar;

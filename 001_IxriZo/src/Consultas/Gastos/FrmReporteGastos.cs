@@ -41,7 +41,7 @@ namespace IxriZo.Consultas.Gastos
             // The filter bar is mounted on the form, and bringing the grid to the front lets its
             // Fill dock take the space the bar leaves.
             grid.BringToFront();
-            _filtros.MostrarFiltros(consultaporUsuario: true, estado: false, usuario: true, categoriaGasto: true, cliente: false);
+            _filtros.MostrarFiltros(tienda: true, almacen: false, caja: true, cajero: true, vendedor: false);
             _filtros.Consultar += Consultar;
             _filtros.Limpiado += Limpiar;
         }
