@@ -37,7 +37,7 @@ namespace IxriZo.Restaurante
             Text = "Corte del mesero · " + _nombre;
             flpBarra.BackColor = Paleta.Fondo;
             Diseno.Rotulo(_lblResumen, Tipo.Realce);
-            Diseno.Boton(btnImprimir, EstiloBoton.Relleno, background: Paleta.Azul);
+            Diseno.Boton(btnImprimir, EstiloBoton.Relleno, color: Paleta.Azul);
             Diseno.Boton(btnCerrar,   EstiloBoton.Neutro);
         }
 

@@ -7,7 +7,7 @@ using IxriZo.Core.Catalogos;
 using IxriZo.Core.Restaurante;
 using IxriZo.Edicion;
 using IxriZo.Helpers;
-using IxriZo.Helpers.Diseno;
+using static IxriZo.Helpers.Diseno;
 using IxriZo.Reportes;
 using Microsoft.Data.SqlClient;
 using System;

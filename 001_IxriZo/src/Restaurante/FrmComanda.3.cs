@@ -9,7 +9,7 @@ using IxriZo.Helpers;
 using IxriZo.Sincronizacion;
 using IxriZo.Articulos;
 using IxriZo.Core.Restaurante;
-using IxriZo.Helpers.Diseno;
+using static IxriZo.Helpers.Diseno;
 using Microsoft.Data.SqlClient;
 
 namespace IxriZo.Restaurante

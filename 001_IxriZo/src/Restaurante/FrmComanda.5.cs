@@ -20,6 +20,7 @@ using IxriZo.Printing;
 using IxriZo.Security;
 using IxriZo.Sincronizacion;
 using IxriZo.Ventas;
+using ContextoCaja = IxriZo.Configuracion.ContextoCaja;
 
 namespace IxriZo.Restaurante
 {

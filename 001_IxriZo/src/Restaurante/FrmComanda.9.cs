@@ -20,7 +20,7 @@ using IxriZo.Core.Models;
 using IxriZo.Core.Services;
 using IxriZo.Printing;
 using IxriZo.Core.Mercury;
-using IxriZo.Diseno;
+using static IxriZo.Helpers.Diseno;
 
 namespace IxriZo.Restaurante
 {

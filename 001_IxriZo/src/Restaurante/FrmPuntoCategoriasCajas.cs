@@ -92,7 +92,7 @@ public sealed class FrmPuntoCategoriasCajas : XtraForm
         List<CategoriaRuteo> categorias;
         try
         {
-            using var cn = SqlConnectionFactory.OpenNew(accion: nameof(Cargar));
+            using var cn = SqlConnectionFactory.OpenNew(quien: nameof(Cargar));
             _config = RuteoImpresionRepo.Cargar(cn);
             // Without the per-register column no registers are listed, so only the all-registers
             // column is built.
@@ -539,7 +539,7 @@ public sealed class FrmPuntoCategoriasCajas : XtraForm
 
         try
         {
-            using var cn = SqlConnectionFactory.OpenNew(accion: nameof(btnGuardar_Click));
+            using var cn = SqlConnectionFactory.OpenNew(quien: nameof(btnGuardar_Click));
             // Every point's changes go in one transaction. An exception before Commit leaves the
             // transaction uncommitted, and disposing it rolls back everything, which is why the
             // message says nothing was saved.

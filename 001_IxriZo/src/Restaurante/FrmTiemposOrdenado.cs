@@ -12,7 +12,7 @@ using DevExpress.XtraGrid.Views.Base;
 using IxriZo.Core.Catalogos;
 using IxriZo.Edicion;
 using IxriZo.Helpers;
-using IxriZo.Helpers.Diseno;
+using static IxriZo.Helpers.Diseno;
 using IxriZo.Reportes;
 
 namespace IxriZo.Restaurante;

@@ -171,7 +171,7 @@ internal static class ReporteMeseroPrintService
             res = SalidaTexto.Imprimir(owner, modo, linesP, optsP, salida.Formato.Columnas, elDriver, salida.Copias, false, titulo, out motivo, null, null, null, true);
         }
 
-        if (res == ResultadoTexto.Ok)
+        if (res == ResultadoTexto.Impreso)
         {
             // Only a successful text print is logged. An OPOS print is logged with no driver name.
             BitacoraImpresionService.Registrar(registro, modo == ModoImpresora.Opos ? null : elDriver, salida.Copias, false);
