@@ -372,7 +372,7 @@ namespace IxriZo.Articulos
         {
             if (_idArticuloEdicionActivo is not int idArticulo || idArticulo <= 0)
             {
-                return new CostoInsumo(0m, OrigenCostoInsumo.Ninguno);
+                return new CostoInsumo(0m, OrigenCostoInsumo.SinCosto);
             }
 
             // Production cost is taken per unit, so for FIFO the quantity is 1.
@@ -400,7 +400,7 @@ namespace IxriZo.Articulos
             if (!CostoCompuesto.SeDerivaDeLaReceta(EsProductoTerminadoEnFicha))
             {
                 CostoInsumo produccion = CostoProduccion();
-                if (produccion.Origen == OrigenCostoInsumo.Ninguno)
+                if (produccion.Origen == OrigenCostoInsumo.SinCosto)
                 {
                     return
                         $"Producto terminado: todavía no tiene costo de producción en el almacén {nombreAlmacen}; lo deja su " +

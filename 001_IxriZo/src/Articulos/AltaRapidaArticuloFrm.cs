@@ -332,7 +332,7 @@ namespace IxriZo.Articulos
           return cb;
         case TipoCampoArticulo.Fecha:
           return new DevExpress.XtraEditors.DateEdit();
-        case TipoCampoArticulo.Booleano:
+        case TipoCampoArticulo.SiNo:
           var bo = new DevExpress.XtraEditors.ComboBoxEdit();
           bo.Properties.TextEditStyle = DevExpress.XtraEditors.Controls.TextEditStyles.DisableTextEditor;
           // A boolean is shown as a three-way choice. Empty means no value, so an optional field

@@ -207,10 +207,10 @@ public sealed partial class FrmClaveUnidadSat : XtraForm
         // These counts cover every loaded row, not just the filtered table, so the summary does
         // not change with "Ver solo los que cambiarían".
         int pendientes = _filas.Count(f => ClaveUnidadSat.EsAdoptable(f.Caso, incluirH87));
-        int sinPropia = _filas.Count(f => f.Caso == ClaveUnidadCaso.SinClaveSat);
-        int conH87 = _filas.Count(f => f.Caso == ClaveUnidadCaso.TienePropiaEsH87);
-        int conPropia = _filas.Count(f => f.Caso == ClaveUnidadCaso.TienePropiaNoCambiar);
-        int enConflicto = _filas.Count(f => f.Caso == ClaveUnidadCaso.ConflictoUnidad);
+        int sinPropia = _filas.Count(f => f.Caso == ClaveUnidadCaso.Adoptable);
+        int conH87 = _filas.Count(f => f.Caso == ClaveUnidadCaso.DefaultH87);
+        int conPropia = _filas.Count(f => f.Caso == ClaveUnidadCaso.Divergente);
+        int enConflicto = _filas.Count(f => f.Caso == ClaveUnidadCaso.SinDato);
 
         lblResumen.Text =
             $"{_filas.Count} artículo(s).  "
@@ -227,10 +227,10 @@ public sealed partial class FrmClaveUnidadSat : XtraForm
 
     private static string Describir(ClaveUnidadCaso caso) => caso switch
     {
-        ClaveUnidadCaso.SinClaveSat => "Sin clave: adopta la de su unidad",
-        ClaveUnidadCaso.TienePropiaEsH87 => "Dice H87 (default) y su unidad dice otra",
-        ClaveUnidadCaso.TienePropiaNoCambiar => "Clave propia distinta: no se toca",
-        ClaveUnidadCaso.TienePropiaCoincide => "Ya coincide con su unidad",
+        ClaveUnidadCaso.Adoptable => "Sin clave: adopta la de su unidad",
+        ClaveUnidadCaso.DefaultH87 => "Dice H87 (default) y su unidad dice otra",
+        ClaveUnidadCaso.Divergente => "Clave propia distinta: no se toca",
+        ClaveUnidadCaso.Igual => "Ya coincide con su unidad",
         _ => "Sin unidad o unidad sin clave",
     };
 
@@ -286,7 +286,7 @@ public sealed partial class FrmClaveUnidadSat : XtraForm
         }
 
         // The extra warning appears only when the batch includes rows that today carry H87.
-        int deH87 = aplicables.Count(f => f.Caso == ClaveUnidadCaso.TienePropiaEsH87);
+        int deH87 = aplicables.Count(f => f.Caso == ClaveUnidadCaso.DefaultH87);
 
         string avisoH87 = deH87 == 0
             ? string.Empty

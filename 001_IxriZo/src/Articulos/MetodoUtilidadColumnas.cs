@@ -18,8 +18,8 @@ public static class MetodoUtilidadColumnas
         if (vista == null) return;
         var columnaMarkUp   = vista.Columns.ColumnByFieldName(campoMarkUp);
         var columnaMarkDown = vista.Columns.ColumnByFieldName(campoMarkDown);
-        Rotular(columnaMarkUp,   BaseMargen.Precio, comoSeCalculaMarkUp,   sufijo);
-        Rotular(columnaMarkDown, BaseMargen.Costo,  comoSeCalculaMarkDown, sufijo);
+        Rotular(columnaMarkUp,   BaseMargen.SobreVenta, comoSeCalculaMarkUp,   sufijo);
+        Rotular(columnaMarkDown, BaseMargen.SobreCosto,  comoSeCalculaMarkDown, sufijo);
 
         // Both columns are captioned even if one is hidden, but they are reordered only when both
         // exist and are visible.
@@ -27,7 +27,7 @@ public static class MetodoUtilidadColumnas
             || columnaMarkUp.VisibleIndex < 0 || columnaMarkDown.VisibleIndex < 0) return;
 
         // With no company decision, historico decides which column goes on the left.
-        var izquierda = MetodoUtilidadConfig.ParaReporte(historico) == BaseMargen.Precio ? columnaMarkUp : columnaMarkDown;
+        var izquierda = MetodoUtilidadConfig.ParaReporte(historico) == BaseMargen.SobreVenta ? columnaMarkUp : columnaMarkDown;
         var derecha   = ReferenceEquals(izquierda, columnaMarkUp) ? columnaMarkDown : columnaMarkUp;
         // The pair takes the leftmost of their two current positions, e.g. indexes 5 and 2 become
         // 2 and 3.

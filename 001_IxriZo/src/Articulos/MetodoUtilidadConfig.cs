@@ -22,7 +22,7 @@ public static class MetodoUtilidadConfig
     /// <summary>
     /// With no decision or a failed read, this falls back to Precio.
     /// </summary>
-    public static BaseMargen Metodo => Elegido ?? BaseMargen.Precio;
+    public static BaseMargen Metodo => Elegido ?? BaseMargen.SobreVenta;
 
     /// <summary>La decisión que tomó la <b>empresa</b>, o <c>null</c> si ninguna se ha tomado todavía.
     /// A diferencia de <see cref="Metodo"/> (que siempre devuelve un método), este sí dice si hay una

@@ -1334,7 +1334,7 @@ WHERE m.IdProveedor = @p AND m.Referencia = @folio AND m.Concepto IN (@oc, @oa)"
                                     dev.Folio, trx);
                                 cajaReversa = caja;
                                 bool sinIngreso = caja.Descartes.Any(d =>
-                                    d.Motivo == MotivoSinAsientoCompra.SinIngresoQueRevertir);
+                                    d.Motivo == MotivoSinAsientoCompra.NadaQueRevertir);
                                 // A missing income entry to reverse is tolerated here; the screen
                                 // warns about it later. Any other failure to take the money out of
                                 // the till stops the cancellation.

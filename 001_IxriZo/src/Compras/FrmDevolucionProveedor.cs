@@ -59,7 +59,7 @@ public sealed class FrmDevolucionProveedor : DevExpress.XtraEditors.XtraForm
                 _lueAlmacen.EditValue = deLaCompra;
             else
                 IxriZo.Inventario.AlmacenPredeterminado.Aplicar(
-                    _lueAlmacen, dt, "IdAlmacen", IxriZo.Core.Inventario.RolAlmacen.NoPVenta);
+                    _lueAlmacen, dt, "IdAlmacen", IxriZo.Core.Inventario.RolAlmacen.Origen);
         }
         catch (Exception ex)
         {

@@ -775,8 +775,8 @@ namespace IxriZo.Compras
                 // current equivalent, then the house code.
                 AgregarCandidato(hallado.IdArticulo,
                     hallado.IdArticuloTalla > 0 ? CodigoOrdenCompra.Via.Talla
-                        : hallado.PorEquivalente ? CodigoOrdenCompra.Via.EquivalenteVigente
-                        : CodigoOrdenCompra.Via.CodigoCasa);
+                        : hallado.PorEquivalente ? CodigoOrdenCompra.Via.CodigoEquivalente
+                        : CodigoOrdenCompra.Via.ClaveOCodigoBarras);
             }
             // An item can appear both by house code and by supplier code. AgregarCandidato adds
             // one candidate per route, so duplicates reach Decidir.
@@ -790,16 +790,16 @@ namespace IxriZo.Compras
                     : null);
             switch (v.Accion)
             {
-                case CodigoOrdenCompra.Accion.Ninguna: return false; // no es un código
+                case CodigoOrdenCompra.Accion.BuscarPorTexto: return false; // no es un código
 
-                case CodigoOrdenCompra.Accion.EquivalenteBde:
+                case CodigoOrdenCompra.Accion.CodigoDesactivado:
                     // El código se conoce, pero está desactivado: no se graba el renglón contra él.
                     Preguntar(this, v.Mensaje, "Código desactivado", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     LimpiarArticuloBusq();
                     txtBuscar.SelectAll(); // corregir el número sin borrar el resto escrito
                     return true;
 
-                case CodigoOrdenCompra.Accion.EquivalenteDesactivado:
+                case CodigoOrdenCompra.Accion.NoSeCompra:
                     // Un artículo dado de baja no se compra.
                     Preguntar(this, v.Mensaje, "Artículo que no se compra", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     LimpiarArticuloBusq();
@@ -830,7 +830,7 @@ namespace IxriZo.Compras
             }
 
             // El artículo sin liga con el proveedor: se pregunta antes de comprarlo.
-            if (v.Accion == CodigoOrdenCompra.Accion.LigarNuevo &&
+            if (v.Accion == CodigoOrdenCompra.Accion.PreguntarLiga &&
                 Preguntar(this, v.Mensaje, "Artículo no ligado al proveedor",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             { LimpiarArticuloBusq(); txtBuscar.SelectAll(); return true; }

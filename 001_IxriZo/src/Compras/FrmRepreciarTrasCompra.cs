@@ -301,7 +301,7 @@ namespace IxriZo.Compras
                 var r = _renglones[Convert.ToInt32(row["Idx"])];
                 // The order sets the priority: a below-cost row is amber even when its cost also
                 // went down.
-                if (r.Propuesta.Veredicto == VeredictoRepreciar.BajoCosto)
+                if (r.Propuesta.Veredicto == VeredictoRepreciar.MargenNoPositivo)
                 {
                     (Color fondo, Color texto) = ColorSemantico.Suave(ColorSemantico.Alerta);
                     e.Appearance.BackColor = fondo;

@@ -278,7 +278,7 @@ ORDER BY oc.IdOrdenCompra DESC", cnn, tx))
                     ?? throw new System.InvalidOperationException($"La orden de compra #{idOrden} ya no existe.");
                 salida.Add((orden, Core.Compras.RecepcionOrdenCompra.Planear(
                     orden.Estatus, orden.Lineas, orden.Recibido, recibidoPorOrden[idOrden],
-                    Core.Compras.RecepcionOrdenCompra.Decision.PorDefecto)));
+                    Core.Compras.RecepcionOrdenCompra.Decision.SinDecidir)));
             }
             return salida;
         }
@@ -329,7 +329,7 @@ ORDER BY oc.IdOrdenCompra DESC", cnn, tx))
                         $"La orden de compra #{idOrden} ya no existe: se borró mientras se capturaba la compra.");
                 // An order with no decision from the dialog uses Decision.PorDefecto.
                 var decision = decisiones != null && decisiones.TryGetValue(idOrden, out var d)
-                    ? d : Core.Compras.RecepcionOrdenCompra.Decision.PorDefecto;
+                    ? d : Core.Compras.RecepcionOrdenCompra.Decision.SinDecidir;
                 var plan = Core.Compras.RecepcionOrdenCompra.Planear(
                     orden.Estatus, orden.Lineas, orden.Recibido, recibido, decision);
                 // This check runs before the Involucrada one. An order that the purchase touches

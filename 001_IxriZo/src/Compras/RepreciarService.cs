@@ -204,8 +204,8 @@ WHERE p.[{cArt}] IN ({ids}) {soloAct} {aLista}", cnn))
                         // Sin incluirSinCambio solo salen los renglones que hay que cambiar
                         // o a los que les falta precio.
                         if (!incluirSinCambio
-                            && p.Veredicto != VeredictoRepreciar.AcaboDeMover
-                            && p.Veredicto != VeredictoRepreciar.FaltaPrecio) continue;
+                            && p.Veredicto != VeredictoRepreciar.Proponer
+                            && p.Veredicto != VeredictoRepreciar.SinMargenPrevio) continue;
 
                         // One row per item and price list/level; an item on three lists yields
                         // three rows.

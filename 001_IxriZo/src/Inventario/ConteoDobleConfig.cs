@@ -58,7 +58,7 @@ namespace IxriZo.Inventario
                     (cfg.Get(ClaveAlcance) ?? string.Empty).Trim()
                         .StartsWith("TODO", StringComparison.OrdinalIgnoreCase)
                         ? AlcanceDobleConteo.Todo
-                        : AlcanceDobleConteo.ArticulosConCostoAlto,
+                        : AlcanceDobleConteo.Diferencias,
                     LeerDecimal(cfg.Get(ClaveTolerancia)),
                     // La colaboración arranca APAGADA: hay que activarla a propósito.
                     EsSi(cfg.Get(ClaveOtroContador)),
@@ -69,7 +69,7 @@ namespace IxriZo.Inventario
                 AppLogger.Debug("[ConteoDobleConfig] " + ex.Message);
                 // This fallback matches the default of the four keys, so a configuration error
                 // never enables double counting.
-                return new PoliticaDobleConteo(false, AlcanceDobleConteo.ArticulosConCostoAlto, 0m, false, false);
+                return new PoliticaDobleConteo(false, AlcanceDobleConteo.Diferencias, 0m, false, false);
             }
         }
 

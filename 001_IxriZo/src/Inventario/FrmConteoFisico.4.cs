@@ -351,7 +351,7 @@ namespace IxriZo.Inventario
             // hint to offer the purchase unit.
             bool tieneRango = res.FactorEquivalente > 1m;
             bool cantidadFija = res.CantidadEmbebida > 0m;
-            if (Articulos.UnidadEntradaConfig.Ofrecer(Core.Articulos.AmbitoUnidadEntrada.ConteoFisico, un, tieneRango || cantidadFija))
+            if (Articulos.UnidadEntradaConfig.Ofrecer(Core.Articulos.AmbitoUnidadEntrada.ConteoInventario, un, tieneRango || cantidadFija))
             {
                 cboUnidadEsc.Properties.Items.Add(un.EtiquetaEntrada);
                 // The factor is only set when the purchase unit is offered; otherwise it stays 1
@@ -424,7 +424,7 @@ namespace IxriZo.Inventario
             _hayUnidadEntradaEnConteo = false;
             if (_dtConteo == null || _dtConteo.Rows.Count == 0) return;
             // Sin la config de empresa NO se anotan factores.
-            if (!UnidadEntradaConfig.Habilitada(Core.Articulos.AmbitoUnidadEntrada.ConteoFisico)) return;
+            if (!UnidadEntradaConfig.Habilitada(Core.Articulos.AmbitoUnidadEntrada.ConteoInventario)) return;
 
             try
             {
@@ -447,7 +447,7 @@ namespace IxriZo.Inventario
                 {
                     int idArt = dr["IdArticulo"] == DBNull.Value ? 0 : Convert.ToInt32(dr["IdArticulo"]);
                     UnidadesDeArticulo u = UnidadesArticulo.Obtener(idArt);
-                    if (!UnidadEntradaConfig.Ofrecer(Core.Articulos.AmbitoUnidadEntrada.ConteoFisico, u, false))
+                    if (!UnidadEntradaConfig.Ofrecer(Core.Articulos.AmbitoUnidadEntrada.ConteoInventario, u, false))
                     {
                         // Rows without a purchase unit get factor 1 and no mirrored count;
                         // FactorEntradaDe then treats them as not applicable.
@@ -489,7 +489,7 @@ namespace IxriZo.Inventario
                 {
                     UnidadesDeArticulo u = UnidadesArticulo.Obtener(idArticulo);
                     bool ofrecer = UnidadEntradaConfig.Ofrecer(
-                        Core.Articulos.AmbitoUnidadEntrada.ConteoFisico, u, false);
+                        Core.Articulos.AmbitoUnidadEntrada.ConteoInventario, u, false);
                     fila[ColFactorEntrada] = ofrecer ? u.Factor : 1m;
                     fila[ColUnidadEntrada] = ofrecer ? u.EtiquetaEntrada : string.Empty;
                 }

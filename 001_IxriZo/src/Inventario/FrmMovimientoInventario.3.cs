@@ -551,8 +551,8 @@ namespace IxriZo.Inventario
             var (bg, fg) = IxriZo.Helpers.ColorSemantico.Suave(
                 DireccionMovimiento.De(tipo) switch
                 {
-                    DireccionMovimiento.Sentido.Entrada => IxriZo.Helpers.ColorSemantico.Bueno,
-                    DireccionMovimiento.Sentido.Salida  => IxriZo.Helpers.ColorSemantico.Malo,
+                    DireccionMovimiento.Sentido.Entra => IxriZo.Helpers.ColorSemantico.Bueno,
+                    DireccionMovimiento.Sentido.Sale  => IxriZo.Helpers.ColorSemantico.Malo,
                     _                                    => IxriZo.Helpers.ColorSemantico.Neutro
                 });
             lblTitulo.Appearance.BackColor = bg;

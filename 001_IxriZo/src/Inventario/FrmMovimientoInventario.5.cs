@@ -406,7 +406,7 @@ namespace IxriZo.Inventario
          // The entry unit is offered only when the shared rule allows it and its name differs from
          // the exit unit. An identical name would give two equal options.
          if (Articulos.UnidadEntradaConfig.Ofrecer(
-                Core.Articulos.AmbitoUnidadEntrada.Compras, _factorUnidadLinea, _uniEntradaLinea,
+                Core.Articulos.AmbitoUnidadEntrada.MovimientosAlmacen, _factorUnidadLinea, _uniEntradaLinea,
                 codigoConvirtio)
              && !string.Equals(_uniEntradaLinea, _uniSalidaLinea, StringComparison.OrdinalIgnoreCase))
          {

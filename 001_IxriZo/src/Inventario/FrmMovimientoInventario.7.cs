@@ -325,7 +325,7 @@ namespace IxriZo.Inventario
 
             // Los movimientos de salida se confirman con advertencia.
             bool bajaConfirmacion = IxriZo.Core.Inventario.DireccionMovimiento.De(tipo)
-                                    == IxriZo.Core.Inventario.DireccionMovimiento.Sentido.Salida;
+                                    == IxriZo.Core.Inventario.DireccionMovimiento.Sentido.Sale;
             var confirmacion = XtraMessageBox.Show(
                 pregunta,
                 "Confirmar movimiento",

@@ -141,7 +141,7 @@ namespace IxriZo.Inventario
             // the movement is judged as direct.
             return ExistenciaSalidaConfig.Decidir(idArticulo,
                 momento: consumo != null
-                    ? IxriZo.Core.Inventario.MomentoSalida.ConDescuentoPOS
+                    ? IxriZo.Core.Inventario.MomentoSalida.ConsumoOcurrido
                     : IxriZo.Core.Inventario.MomentoSalida.Compromiso);
         }
 

@@ -273,7 +273,7 @@ namespace IxriZo.Inventario
                 if (IxriZo.Core.Inventario.ExistenciaSalida.PreviaDetiene(existencia, l.Cantidad, detenerSiNoLeida: true))
                 {
                     var desdePolitica = ExistenciaSalidaConfig.Decidir(l.IdArticulo,
-                        MomentoSalida.PreViaVenta);
+                        MomentoSalida.Compromiso);
                     // Articles whose policy does not require stock are let through, even when
                     // short or unreadable.
                     if (!desdePolitica.Exige) continue;

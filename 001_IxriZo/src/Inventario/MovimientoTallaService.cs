@@ -110,7 +110,7 @@ namespace IxriZo.Inventario
                     // An explicit validarExistencia overrides configuration. Otherwise the rule
                     // configured for the sale moment decides, whatever the movement type.
                     var exigir = validarExistencia ?? ExistenciaSalidaConfig
-                        .Decidir(idArticulo, MomentoSalida.VENTA).Exige;
+                        .Decidir(idArticulo, MomentoSalida.Compromiso).Exige;
                     if (exigir)
                         throw ExistenciaInsuficienteException.DeUna(
                             tran, idArticulo, idArticuloTalla, existAnterior, cantidad);

@@ -144,8 +144,8 @@ namespace IxriZo.Produccion
         {
             var estado =
                 sender == lblSinReceta ? ImportacionRecetasPT.Estado.SinReceta
-                : sender == lblDistintas ? ImportacionRecetasPT.Estado.Distintas
-                : sender == lblCoinciden ? ImportacionRecetasPT.Estado.Coinciden
+                : sender == lblDistintas ? ImportacionRecetasPT.Estado.Distinta
+                : sender == lblCoinciden ? ImportacionRecetasPT.Estado.Coincide
                 : sender == lblSinComponentes ? ImportacionRecetasPT.Estado.SinComponentes
                 : (ImportacionRecetasPT.Estado?)null;
 
@@ -277,8 +277,8 @@ namespace IxriZo.Produccion
         {
             JuicioEstadoUi.Pintar(lblTodas, $"Todos  {total:N0}", JuicioEstado.Neutro);
             Chip(lblSinReceta, ImportacionRecetasPT.Estado.SinReceta, totales);
-            Chip(lblDistintas, ImportacionRecetasPT.Estado.Distintas, totales);
-            Chip(lblCoinciden, ImportacionRecetasPT.Estado.Coinciden, totales);
+            Chip(lblDistintas, ImportacionRecetasPT.Estado.Distinta, totales);
+            Chip(lblCoinciden, ImportacionRecetasPT.Estado.Coincide, totales);
             Chip(lblSinComponentes, ImportacionRecetasPT.Estado.SinComponentes, totales);
             Negritas(lblTodas, _filtro == null);
         }
@@ -393,7 +393,7 @@ namespace IxriZo.Produccion
             }
 
             var cuantasNuevas = elegidas.Count(p => p.Estado == ImportacionRecetasPT.Estado.SinReceta);
-            var cuantasVersion = elegidas.Count(p => p.Estado == ImportacionRecetasPT.Estado.Distintas);
+            var cuantasVersion = elegidas.Count(p => p.Estado == ImportacionRecetasPT.Estado.Distinta);
 
             var pregunta = $"Se van a guardar {elegidas.Count:N0} receta(s):\n\n"
                 + (cuantasNuevas > 0 ? $"• {cuantasNuevas:N0} nueva(s), con los componentes de la ficha.\n" : "")
@@ -458,7 +458,7 @@ namespace IxriZo.Produccion
                     boton.Enabled = true;
             }
 
-            var creadas = resultados.Count(r => r.Accion == RecetaVersion.Accion.Creada);
+            var creadas = resultados.Count(r => r.Accion == RecetaVersion.Accion.Alta);
             var nuevasVersiones = resultados.Count(r => r.Accion == RecetaVersion.Accion.NuevaVersion);
             var sinCambios = resultados.Count(r => r.Accion == RecetaVersion.Accion.SinCambios);
             // Each result is counted once by action and once by failure. A failed result goes
@@ -483,7 +483,7 @@ namespace IxriZo.Produccion
         private static string Resultado(ImportacionRecetasPTService.Resultado resultado) => resultado.Accion switch
         {
             _ when resultado.Fallo => resultado.Mensaje,
-            RecetaVersion.Accion.Creada => $"Creada: versión {resultado.Version}",
+            RecetaVersion.Accion.Alta => $"Creada: versión {resultado.Version}",
             RecetaVersion.Accion.NuevaVersion => $"Guardada como versión {resultado.Version}; la anterior se conserva",
             RecetaVersion.Accion.SinCambios => "Sin cambios: ya coincidía",
             _ => resultado.Mensaje

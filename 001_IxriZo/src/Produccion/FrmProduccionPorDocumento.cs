@@ -556,7 +556,7 @@ public class FrmProduccionPorDocumento : XtraForm, Security.IAperturaAutorizada
         if (e.RowHandle < 0) return;
         DataRow? r = gvDocumentos.GetDataRow(e.RowHandle);
         if (r is null || EsVigente(r)) return;
-        (Color fondo, Color texto) = JuicioEstadoUi.Colores(JuicioEstado.Cancelado);
+        (Color fondo, Color texto) = JuicioEstadoUi.Colores(JuicioEstado.Malo);
         e.Appearance.BackColor = fondo;
         e.Appearance.ForeColor = texto;
         e.Appearance.Options.UseBackColor = true;

@@ -294,7 +294,7 @@ public static class ImportacionRecetasPTService
     {
         // An empty batch writes no audit entry.
         if (resultados.Count == 0) return;
-        var creadas = resultados.Count(r => r.Accion == IxriZo.Core.Produccion.RecetaVersion.Accion.Creada);
+        var creadas = resultados.Count(r => r.Accion == IxriZo.Core.Produccion.RecetaVersion.Accion.Alta);
         var cambiadas = resultados.Count(r => r.Accion == IxriZo.Core.Produccion.RecetaVersion.Accion.NuevaVersion);
         var sinCambios = resultados.Count(r => r.Accion == IxriZo.Core.Produccion.RecetaVersion.Accion.SinCambios);
         // Failures are counted by Fallo and not by Accion, because failed results carry a null

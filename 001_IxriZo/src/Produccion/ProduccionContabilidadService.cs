@@ -545,9 +545,7 @@ public static class ProduccionContabilidadService
                 // These three reasons mean there is nothing to reverse (no original, already
                 // reversed, or the original is no longer in force), so the method returns null and
                 // the caller does not treat it as a pending cancellation entry.
-                if (d.Motivo is MotivoRegeneracionPoliza.SinPolizaOriginal
-                             or MotivoRegeneracionPoliza.YaReversada
-                             or MotivoRegeneracionPoliza.OriginalNoVigente)
+                if (d.Motivo is MotivoRegeneracionPoliza.SinPolizaQueReversar)
                 {
                     trx.Rollback();
                     return null;

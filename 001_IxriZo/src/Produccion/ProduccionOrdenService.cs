@@ -1106,7 +1106,7 @@ ORDER BY o.FechaFin DESC", cnn);
                     cnn, trx, idArt, cant,
                     "ProduccionOrden", idOrden, usuario,
                     nombreAlmacenIns,
-                    TipoSalidaLote.VigentesListaParaBloquear,
+                    TipoSalidaLote.Produccion,
                     autorizado.Cantidad, autorizado.IdLote > 0 ? autorizado.IdLote : (int?)null);
 
                 decimal tomadoCaducado = resultadoConsumo.DeCaducados;
@@ -1124,7 +1124,7 @@ ORDER BY o.FechaFin DESC", cnn);
                 if (resultadoConsumo.CaducadoSinTomar > 0.00005m)
                     avisoCaducado = IxriZo.Core.Inventario.LoteCaducado.AvisoCaducadoSinTomar(
                         idArt, IxriZo.Inventario.ExistenciaSalidaService.Nombre(cnn, trx, idArt, null),
-                        cant, cubierto, resultadoConsumo.CaducadoSinTomar, TipoSalidaLote.VigentesListaParaBloquear);
+                        cant, cubierto, resultadoConsumo.CaducadoSinTomar, TipoSalidaLote.Produccion);
                 else if (IxriZo.Core.Inventario.ExistenciaSalida.LoteNoCubre(cant, cubierto))
                     avisoInsuf = IxriZo.Core.Inventario.ExistenciaSalida.AvisoLoteNoCubre(
                         idArt, IxriZo.Inventario.ExistenciaSalidaService.Nombre(cnn, trx, idArt, null),
@@ -2005,7 +2005,7 @@ ORDER BY o.FechaFin DESC", cnn);
                 // Inputs without lots have nothing to authorise.
                 if (lotes.Count == 0) continue;   // sin lote: no hay nada que autorizar
 
-                var plan = LoteCaducado.Planear(lotes, cant, hoy, TipoSalidaLote.VigentesListaParaBloquear);
+                var plan = LoteCaducado.Planear(lotes, cant, hoy, TipoSalidaLote.Produccion);
                 // Only inputs whose valid stock falls short and that have expired lots available
                 // appear in the review.
                 if (!plan.RequiereAutorizacion) continue;

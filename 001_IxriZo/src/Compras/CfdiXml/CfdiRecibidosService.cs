@@ -48,7 +48,7 @@ internal static class CfdiRecibidosService
                 lee.Parameters.AddWithValue("@u", n);
                 origenExistente = lee.ExecuteScalar() as string;
             }
-            var conXml = UuidCfdi.Texto(UuidCfdi.Origen.LoGuardadoElSistema);
+            var conXml = UuidCfdi.Texto(UuidCfdi.Origen.Xml);
 
             // No row means insert; a row whose origin is not the system-saved XML gets completed
             // only when XML data came in; a row already holding XML is left untouched, so a second
@@ -439,7 +439,7 @@ VALUES
         cmd.Parameters.AddWithValue("@Uuid", uuid);
         // A row inserted without XML is marked as received from a third party; that origin is what
         // later allows Completar to fill it in.
-        cmd.Parameters.AddWithValue("@Origen", UuidCfdi.Texto(d is null ? UuidCfdi.Origen.RecibidoDeTercero : UuidCfdi.Origen.LoGuardadoElSistema));
+        cmd.Parameters.AddWithValue("@Origen", UuidCfdi.Texto(d is null ? UuidCfdi.Origen.Manual : UuidCfdi.Origen.Xml));
         Parametros(cmd, d);
         // A user id of 0 or less is stored as NULL.
         cmd.Parameters.AddWithValue("@IdUsuario", idUsuario > 0 ? idUsuario : (object)DBNull.Value);
@@ -460,7 +460,7 @@ UPDATE dbo.CfdiRecibidos
         cmd.Parameters.AddWithValue("@Uuid", uuid);
         // Once completed the row takes the system-saved origin, so the check in RegistrarEnTx will
         // not complete it again.
-        cmd.Parameters.AddWithValue("@Origen", UuidCfdi.Texto(UuidCfdi.Origen.LoGuardadoElSistema));
+        cmd.Parameters.AddWithValue("@Origen", UuidCfdi.Texto(UuidCfdi.Origen.Xml));
         Parametros(cmd, d);
         cmd.ExecuteNonQuery();
     }

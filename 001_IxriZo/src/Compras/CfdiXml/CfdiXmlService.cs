@@ -525,7 +525,7 @@ WHERE  UPPER(LTRIM(RTRIM([{colRFC}]))) = UPPER(LTRIM(RTRIM(@RFC)))
             }, 3, EstadoMapeo.Automatico);
             // A supplier-table link is marked so GuardarMapeosInterno does not learn the same code
             // again.
-            m.PorCodigoProveedor = a.Via == CodigoOrdenCompra.Via.Tabla;
+            m.PorCodigoProveedor = a.Via == CodigoOrdenCompra.Via.CodigoProveedor;
             m.IdArticuloTalla    = d.Elegido.IdArticuloTalla;
             m.Talla              = (d.Elegido.Talla ?? "").Trim();
         }
@@ -581,7 +581,7 @@ WHERE  UPPER(LTRIM(RTRIM([{colRFC}]))) = UPPER(LTRIM(RTRIM(@RFC)))
             // Una sentencia por vía: cada SELECT lleva sus propios JOIN y las
             // tablas opcionales sólo se tocan cuando el esquema las tiene.
 
-            const int PorTabla = (int)CodigoOrdenCompra.Via.Tabla;
+            const int PorTabla = (int)CodigoOrdenCompra.Via.CodigoProveedor;
 
             // The supplier-table query runs only with the table and a positive supplier id, since
             // it is the only one that uses @Prov.
@@ -592,7 +592,7 @@ JOIN dbo.ArticulosProveedor ap ON ap.IdProveedor = @Prov
      AND UPPER(LTRIM(RTRIM(ISNULL(ap.CodigoProveedor, N'')))) = UPPER(k.c)
 JOIN dbo.Articulos a ON a.IdArticulo = ap.IdArticulo";
 
-            const int PorClave = (int)CodigoOrdenCompra.Via.Clave;
+            const int PorClave = (int)CodigoOrdenCompra.Via.ClaveOCodigoBarras;
             // Key and barcode are reported under the same path (Clave), so Decidir cannot tell
             // them apart.
             yield return
@@ -623,7 +623,7 @@ JOIN dbo.Articulos a ON a.IdArticulo = at.IdArticulo";
                 var nf = eq.Factor == null
                     ? "CAST(1 AS DECIMAL(18,4))" : $"CAST(ISNULL(e.[{eq.Factor}], 1) AS DECIMAL(18,4))";
                 yield return
-$@"SELECT k.c AS Codigo, {(int)CodigoOrdenCompra.Via.Equivalente} AS Via, {cols},
+$@"SELECT k.c AS Codigo, {(int)CodigoOrdenCompra.Via.CodigoEquivalente} AS Via, {cols},
        CAST(NULL AS INT) AS IdArticuloTalla, CAST(N'' AS NVARCHAR(100)) AS Talla, {nf} AS Factor,
        {CodigoEquivalente.ExpresionActivo(eq)} AS EsActivo
 FROM {valores}
@@ -906,7 +906,7 @@ VALUES
             // Una tienda de tablas locales (oficina) no corrige el catálogo central:
             // el NO de parte del proveedor se aprende en oficina.
             if (Sincronizacion.SiempreLocalTienda.EdicionDe("ArticulosProveedor")
-                != Core.Sincronizacion.EdicionEnTienda.SiEnEsteEquipo)
+                != Core.Sincronizacion.EdicionEnTienda.Libre)
                 return new AprendizajeMapeos(0, 0, 0,
                     "Los códigos del proveedor no se guardaron: en esta tienda los administra la oficina central.");
 

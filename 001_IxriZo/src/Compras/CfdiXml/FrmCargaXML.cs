@@ -752,7 +752,7 @@ namespace IxriZo.Compras.CfdiXml
             string origen = res.Fuente switch
             {
                 MonedaProveedor.FuenteTipoCambio.Xml              => "el que trae el XML del proveedor",
-                MonedaProveedor.FuenteTipoCambio.CatalogoCierre   => $"el del catálogo de Tipos de cambio al {valorCatalogo?.Fecha:dd/MM/yyyy}" +
+                MonedaProveedor.FuenteTipoCambio.Catalogo   => $"el del catálogo de Tipos de cambio al {valorCatalogo?.Fecha:dd/MM/yyyy}" +
                                                                       $"{(string.IsNullOrWhiteSpace(valorCatalogo?.Fuente) ? "" : " (" + valorCatalogo!.Fuente + ")")}",
                 _                                                  => "el capturado"
             };
