@@ -431,14 +431,14 @@ private static IxriZo.Core.Datos.ClaseFalloLote ClasificarFalloLote(Exception ex
     if (ex is SqlException sqlEx)
     {
         if (sqlEx.Number == -2) // timeout propiamente en la ejecución
-            return IxriZo.Core.Datos.ClaseFalloLote.Timeout;
+            return IxriZo.Core.Datos.ClaseFalloLote.TiempoAgotado;
 
         // Pre-existentes en la base
         if (EsErrorIgnorableDeEsquema(sqlEx))
-            return IxriZo.Core.Datos.ClaseFalloLote.YaPresente;
+            return IxriZo.Core.Datos.ClaseFalloLote.Ignorable;
     }
 
-    return IxriZo.Core.Datos.ClaseFalloLote.Fallo;
+    return IxriZo.Core.Datos.ClaseFalloLote.Inesperado;
 }
 
         /// <summary>
