@@ -278,7 +278,7 @@ public partial class FrmConfigurarSistema : XtraForm
         // Any index outside 1 and 2, including -1 when nothing is selected, reads as Original.
         var valor = tratamiento.SelectedIndex switch
         {
-            1 => TratamientoImagen.BlancoYNegro,
+            1 => TratamientoImagen.BlancoNegro,
             2 => TratamientoImagen.Oscurecer,
             _ => TratamientoImagen.Original,
         };

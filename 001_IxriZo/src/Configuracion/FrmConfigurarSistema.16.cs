@@ -212,7 +212,7 @@ namespace IxriZo.Configuracion
                 // 0 = pasivo, 1 = gasto.
                 // Un global nunca guardado ES el método default: pasivo.
                 var metodo = _puntosMetodoCargado ?? MetodoPuntos.Pasivo;
-                _rgPuntosMetodo.SelectedIndex = metodo == MetodoPuntos.Gasto ? 1 : 0;
+                _rgPuntosMetodo.SelectedIndex = metodo == MetodoPuntos.Descuento ? 1 : 0;
 
                 // La lista de los ejercicios ya fijados le dice al usuario, antes de
                 // guardar, que cambiar el método o el porcentaje ya NO los va a afectar.
@@ -232,7 +232,7 @@ namespace IxriZo.Configuracion
                       "primeros movimientos de puntos de cada año."
                     : "Ejercicios ya fijados (no cambian aunque se elija otro método o porcentaje): " +
                       string.Join(", ", fijados.Select(f =>
-                          $"{f.Item1}={(f.Item2 == MetodoPuntos.Gasto ? "contra gasto" : "pasivo")}")) +
+                          $"{f.Item1}={(f.Item2 == MetodoPuntos.Descuento ? "contra gasto" : "pasivo")}")) +
                       ". Lo elegido aplica a los ejercicios siguientes.";
                 // Set only after every read above succeeded. Both *Elegido methods depend on this
                 // flag, so a partial load never publishes anything.
@@ -278,7 +278,7 @@ namespace IxriZo.Configuracion
             if (!_puntosMetodoLeido || _rgPuntosMetodo == null || _rgPuntosMetodo.SelectedIndex < 0)
                 return null;
 
-            var nuevo = _rgPuntosMetodo.SelectedIndex == 1 ? MetodoPuntos.Gasto : MetodoPuntos.Pasivo;
+            var nuevo = _rgPuntosMetodo.SelectedIndex == 1 ? MetodoPuntos.Descuento : MetodoPuntos.Pasivo;
             // A setting that was never saved compares as Pasivo. Choosing Pasivo on a never-saved
             // setting therefore counts as no change and is not written.
             return nuevo == (_puntosMetodoCargado ?? MetodoPuntos.Pasivo) ? (MetodoPuntos?)null : nuevo;

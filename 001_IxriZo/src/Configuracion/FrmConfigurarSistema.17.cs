@@ -39,7 +39,7 @@ namespace IxriZo.Configuracion
             PintarNotaMetodoUtilidad();
 
             var nuevo = _rgMetodoUtilidad.SelectedIndex == 1
-                ? BaseMargen.SobrePrecio
+                ? BaseMargen.SobreVenta
                 : BaseMargen.SobreCosto;
             // Reselecting the method already shown must not convert again, or the value would be
             // converted twice.

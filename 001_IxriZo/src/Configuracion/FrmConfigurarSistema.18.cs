@@ -404,8 +404,8 @@ namespace IxriZo.Configuracion
                 = HorarioSqlHelper.DecisionesParaEstaCaja();
             // Asks only when the views must be rebuilt but the compile step would not already
             // rebuild them, and only if the offset changed or the target offset is not zero.
-            if (decs != null && decs.Value.Vistas.Accion == Core.Configuracion.HoraLocalFuncion.Accion.Rehacer
-                && decs.Value.Compile.Accion != Core.Configuracion.HoraLocalFuncion.Accion.Rehacer)
+            if (decs != null && decs.Value.Vistas.Accion == Core.Configuracion.HoraLocalFuncion.Accion.Cambiar
+                && decs.Value.Compile.Accion != Core.Configuracion.HoraLocalFuncion.Accion.Cambiar)
             {
                 if (cambioLaHora || decs.Value.Vistas.DesfaseDestino != 0)
                 {
@@ -431,8 +431,8 @@ namespace IxriZo.Configuracion
             // A failure is reported only if a correction was meant to happen: the user said Yes,
             // or the compile decision was to rebuild or compile.
             bool quedoCorregir = conFuncion ||
-                                 decs?.Compile.Accion is (Core.Configuracion.HoraLocalFuncion.Accion.Rehacer
-                                     or Core.Configuracion.HoraLocalFuncion.Accion.Compilar);
+                                 decs?.Compile.Accion is (Core.Configuracion.HoraLocalFuncion.Accion.Cambiar
+                                     or Core.Configuracion.HoraLocalFuncion.Accion.Crear);
             if (!quedoCorregir || !aplicado.Funcion.NoSePudo)
             {
                 return;

@@ -62,7 +62,7 @@ namespace IxriZo.Configuracion
                     .Where(p => !EsClaveNoExportable(p.Clave))
                     .Select(p => new KeyValuePair<string, string>(p.Clave, p.Valor))
                     .ToList();
-                var alcanceHoy = IxriZo.Core.Configuracion.AlcanceConfiguracion.Alcance.CajaActual;
+                var alcanceHoy = IxriZo.Core.Configuracion.AlcanceConfiguracion.Alcance.EstaCaja;
                 string origen = ConfigAlcanceService.DescribirAlcance(alcanceHoy, tienda, cajaActiva, conNombreCaja: true);
 
                 IReadOnlyList<int> cajasElegidas;
@@ -78,7 +78,7 @@ namespace IxriZo.Configuracion
                 // TryGetValue below relies on this to tell "already identical" apart from "n
                 // options differ".
                 var porCaja = IxriZo.Core.Configuracion.AlcanceConfiguracion.OpcionesPorCaja(previa)
-                    .ToDictionary(x => x.CajaInt, x => x.Opciones);
+                    .ToDictionary(x => x.IdCaja, x => x.Opciones);
                 // Built for every chosen register, including ones with no differences, so the user
                 // sees every destination. A register missing from the catalog falls back to its
                 // numeric id.

@@ -121,7 +121,7 @@ namespace IxriZo.Configuracion
 
             // Only the Provision method gets the redemption suffix. A code with no entry in canjes
             // adds nothing, so "3: name" and "3: name al X %" differ only by that entry.
-            return f => $"{f.Item1}: {ContabilidadPuntosConfig.Nombre(f.Item2)}" + (f.Item2 == MetodoPuntos.Provision ? Canje(f.Item1) : "");
+            return f => $"{f.Item1}: {ContabilidadPuntosConfig.Nombre(f.Item2)}" + (f.Item2 == MetodoPuntos.Pasivo ? Canje(f.Item1) : "");
         }
     }
 }

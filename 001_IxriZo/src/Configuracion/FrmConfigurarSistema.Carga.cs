@@ -161,7 +161,7 @@ namespace IxriZo.Configuracion
             if (Toca(Pestana.DocumentosPrecios)) _chkPedidoSinExistencia.Checked = Ventas.ExistenciaDocumentoConfig.PedidoSinExistencia;
             // Exigencia del cliente en la cotización.
             if (Toca(Pestana.DocumentosPrecios)) _cmbCotizacionCliente.SelectedIndex = Core.Ventas.ClienteCotizacion.Leer(_configService.Get("COTIZACION_EXIGE_CLIENTE")) switch
-            { Core.Ventas.ExigenciaClienteCotizacion.Sugerir => 1, Core.Ventas.ExigenciaClienteCotizacion.Exigir => 2, _ => 0 };
+            { Core.Ventas.ExigenciaClienteCotizacion.Preguntar => 1, Core.Ventas.ExigenciaClienteCotizacion.Exigir => 2, _ => 0 };
             if (Toca(Pestana.DocumentosPrecios)) _chkCotizacionPreguntaCorreo.Checked = EsVerdadero(_configService.Get(KEY_COTIZACION_PREGUNTA_CORREO));
             if (Toca(Pestana.DocumentosPrecios)) _chkCotizacionPreguntaWhatsApp.Checked = EsVerdadero(_configService.Get(KEY_COTIZACION_PREGUNTA_WHATSAPP));
             if (Toca(Pestana.DocumentosPrecios)) _chkCotizacionOfreceAnticipo.Checked = EsVerdadero(_configService.Get(KEY_COTIZACION_OFRECE_ANTICIPO));
@@ -364,8 +364,8 @@ namespace IxriZo.Configuracion
             _chkMovSalidaCaducidadPeps.Checked = EsVerdadero(_configService.Get("MOV_SALIDA_CADUCIDAD_PEPS"));
             // The key name comes from UnidadEntradaPolitica.Clave for each scope, so inventory and
             // counting read different keys.
-            _chkInvHabilitaUnidadEntrada.Checked = Core.Articulos.UnidadEntradaPolitica.Habilitada(_configService.Get(Core.Articulos.UnidadEntradaPolitica.Clave(Core.Articulos.AmbitoUnidadEntrada.Inventario)));
-            _chkConteoHabilitaUnidadEntrada.Checked = Core.Articulos.UnidadEntradaPolitica.Habilitada(_configService.Get(Core.Articulos.UnidadEntradaPolitica.Clave(Core.Articulos.AmbitoUnidadEntrada.Conteo)));
+            _chkInvHabilitaUnidadEntrada.Checked = Core.Articulos.UnidadEntradaPolitica.Habilitada(_configService.Get(Core.Articulos.UnidadEntradaPolitica.Clave(Core.Articulos.AmbitoUnidadEntrada.MovimientosAlmacen)));
+            _chkConteoHabilitaUnidadEntrada.Checked = Core.Articulos.UnidadEntradaPolitica.Habilitada(_configService.Get(Core.Articulos.UnidadEntradaPolitica.Clave(Core.Articulos.AmbitoUnidadEntrada.ConteoInventario)));
             // The reconciliation flag is read by ConteoConciliacion.ParseConciliar.
             _chkMovConciliarConteo.Checked = ConteoConciliacion.ParseConciliar(_configService.Get("INV_CONCILIAR_MOVS_CONTEO"));
             // Writing the legacy inventory data defaults to on when the key is blank.
@@ -387,7 +387,7 @@ namespace IxriZo.Configuracion
             if (Toca(Pestana.Movimientos))
             {
             _chkConteoDoble.Checked = dobleConteo.Exigir;
-            _chkConteoDobleTodo.Checked = dobleConteo.Alcance == AlcanceDobleConteo.Todos;
+            _chkConteoDobleTodo.Checked = dobleConteo.Alcance == AlcanceDobleConteo.Todo;
             _chkConteoDobleOtro.Checked = dobleConteo.ExigeOtroContador;
             // Invariant culture keeps a decimal point in the text whatever the machine's regional
             // settings are.
