@@ -502,10 +502,10 @@ VALUES (NULL, @IdFormaPago, @IdUsuario, @Monto, N'MXN', @Referencia, @Tipo,
             }
 
             // ─ 2) Compras a contado ─ (egresos por compra de contado en efectivo)
-            saldo.EgresosComprasEfectivo = ObtenerEgresosCompras(tienda, inicioOperacion, tieneHoraCompras).totalEgresosCompras;
+            saldo.EgresosComprasEfectivo = ObtenerEgresosCompras(tienda, inicioOperacion, tieneHoraCompras).Item1;
 
             // ─ 3) Retiros, incrementos y saldo final ─
-            var nuevosRC = ObtenerTotalesMovimientosDia(tienda, caja);
+            (decimal retiros, decimal incrementos) nuevosRC = ObtenerTotalesMovimientosDia(tienda, caja);
             saldo.TotalRetiros = nuevosRC.retiros;
             saldo.TotalIncrementos = nuevosRC.incrementos;
 

@@ -54,6 +54,49 @@ namespace IxriZo.Cajas
                 Caja + (Cajero.Length > 0 ? " — " + Cajero : "") + (Apertura.HasValue ? $" ({Apertura:dd/MM/yyyy HH:mm})" : "");
         }
 
+        /// <summary>Totales del turno abierto de la caja (ObtenerTotalesCaja): ventas por forma, compras de
+        /// contado, movimientos y el efectivo que debe haber.</summary>
+        public sealed class TotalesCaja
+        {
+            public int IdTienda { get; set; }
+            public decimal FondoInicial { get; set; }
+            /// <summary>El fondo con la forma en que se dejó (null = sin forma registrada).</summary>
+            public (decimal Fondo, int? FormaId, string NombreFp, bool EsEfectivo) FondoConForma { get; set; }
+            public int NumVentas { get; set; }
+            public decimal MontoTotalVentas { get; set; }
+            public decimal TotalDescuentos { get; set; }
+            public DataTable DesglosePorFormaPago { get; set; } = new();
+            public decimal VentasEfectivo { get; set; }
+            public decimal VentasTarjeta { get; set; }
+            public decimal VentasTransferencia { get; set; }
+            public decimal VentasOtros { get; set; }
+            public decimal TotalVentas { get; set; }
+            public decimal CreditoOtorgado { get; set; }
+            public decimal EgresosComprasEfectivo { get; set; }
+            public decimal EgresosComprasTarjeta { get; set; }
+            public decimal EgresosComprasTransferencia { get; set; }
+            public decimal EgresosComprasOtros { get; set; }
+            public decimal TotalEgresosCompras { get; set; }
+            public decimal Retiros { get; set; }
+            public decimal Incrementos { get; set; }
+            public decimal CobranzaRescatada { get; set; }
+            /// <summary>Fondo en efectivo + ventas en efectivo + incrementos + cobranza rescatada - retiros.</summary>
+            public decimal EfectivoEnCaja { get; set; }
+        }
+
+        /// <summary>Saldo esperado en efectivo del turno abierto (ObtenerSaldoEsperado).</summary>
+        public sealed class SaldoCaja
+        {
+            public decimal FondoInicial { get; set; }
+            public decimal VentasEfectivo { get; set; }
+            /// <summary>Compras de contado pagadas en efectivo: se informan, no entran al saldo.</summary>
+            public decimal EgresosComprasEfectivo { get; set; }
+            public decimal TotalRetiros { get; set; }
+            public decimal TotalIncrementos { get; set; }
+            /// <summary>Fondo + ventas en efectivo + incrementos - retiros.</summary>
+            public decimal SaldoEsperado { get; set; }
+        }
+
         /// <summary>Saldo de una forma de pago en el turno: fondo, entradas, salidas y lo apartado.</summary>
         public sealed class SaldoCajaForma
         {
