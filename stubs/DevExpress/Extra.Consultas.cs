@@ -19,3 +19,12 @@ namespace DevExpress.XtraGrid.Views.Base
         public DevExpress.Data.BaseListSourceDataController DataController => new(() => Lista()?.Count ?? 0);
     }
 }
+
+namespace DevExpress.XtraCharts
+{
+    public partial class ValueDataMemberCollection
+    {
+        /// <summary>Agrega los miembros de valor de la serie.</summary>
+        public void AddRange(params string[] members) => base.AddRange(members);
+    }
+}

@@ -110,7 +110,7 @@ public sealed class FrmReporteFlujoEfectivo : XtraForm
         try
         {
             ReporteFiltros.CargarTiendas(_cboTiendas);
-            ReporteFiltros.CargarCajas(_cboCajas);
+            ReporteFiltros.CargarCajas(_cboCajas, Array.Empty<int>());
         }
         catch (Exception ex)
         {

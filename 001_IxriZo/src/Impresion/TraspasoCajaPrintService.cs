@@ -173,7 +173,7 @@ internal sealed class TraspasoCajaPrintService
         XtraReport report, TraspasoCajaService.Traspaso t, bool conLetra)
     {
         // Sin imagen de logo, su espacio se quita.
-        LogoEmpresa.AplicarA(report);
+        LogoEmpresa.AplicarA(report, TraspasoCajaReport.NombreLogo);
         // The logo is looked up after LogoEmpresa.AplicarA so a missing image is detected on the
         // final control.
         var logo = ((XtraReport)report).AllControls<XRPictureBox>()

@@ -621,7 +621,7 @@ ORDER BY a.[{schema.ArticulosNombreCol}]
                 };
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    EstadisticasEmailHelper.ExportarPdfConGrafica(dlg.FileName, gridControl1, gridView1, chartControl1);
+                    EstadisticasEmailHelper.ExportarPdfConGrafica(dlg.FileName, gridControl1, gridView1, new[] { chartControl1 });
                     XtraMessageBox.Show("PDF exportado exitosamente.", "Éxito",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
@@ -644,7 +644,7 @@ ORDER BY a.[{schema.ArticulosNombreCol}]
             {
                 await EstadisticasEmailHelper.EnviarReporteAsync(
                     "Precio de Venta vs Último Costo (Margen)",
-                    "MargenPrecioCosto", "Margen", gridView1, gridControl1, chartControl1,
+                    "MargenPrecioCosto", "Margen", gridView1, gridControl1, new[] { chartControl1 },
                     $"Artículos incluidos: {_dtActual.Rows.Count}",
                     s => labelInfo.Caption = s);
             }

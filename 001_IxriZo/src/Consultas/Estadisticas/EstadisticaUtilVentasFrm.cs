@@ -1052,7 +1052,7 @@ namespace IxriZo.Consultas.Estadisticas
                 CargarSubfamilias(schema);
                 CargarCategorias(schema);
                 CargarArticulos(schema);
-                ReporteFiltros.CargarCajas(cboCajas);
+                ReporteFiltros.CargarCajas(cboCajas, Array.Empty<int>());
                 ReporteFiltros.CargarCajeros(cboCajeros);
                 ReporteFiltros.CargarVendedores(cboVendedores);
             }

@@ -27,7 +27,7 @@ SELECT Indicador, Cantidad FROM (
     /// <summary>
     /// No dates or store are passed, so the counts cover the whole database as it stands.
     /// </summary>
-    public FrmBiAlertas() : base("Alertas y Acciones", SQL, conFechas: false)
+    public FrmBiAlertas() : base("Alertas y Acciones", SQL)
     {
         InitializeComponent();
     }

@@ -21,7 +21,7 @@ GROUP BY a1.Nombre, a2.Nombre
 HAVING COUNT(*) >= 2
 ORDER BY Veces_Juntos DESC;";
 
-    public FrmBiCanasta() : base("Análisis de Canasta (productos juntos)", SQL, conFechas: true, idTienda: Program.IdTienda)
+    public FrmBiCanasta() : base("Análisis de Canasta (productos juntos)", SQL, filtrarPorTienda: true, idTiendaDefault: Program.IdTienda)
     {
         InitializeComponent();
     }

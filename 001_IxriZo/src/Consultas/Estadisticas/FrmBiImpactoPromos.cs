@@ -21,7 +21,7 @@ WHERE ISNULL(v.Cancelada,0)=0 AND v.Fecha>=@FechaInicio AND v.Fecha<@FechaFin
 GROUP BY CAST(v.Fecha AS date)
 ORDER BY Fecha;";
 
-    public FrmBiImpactoPromos() : base("Descuentos y Promociones (impacto)", SQL, conFechas: true, idTienda: Program.IdTienda)
+    public FrmBiImpactoPromos() : base("Descuentos y Promociones (impacto)", SQL, filtrarPorTienda: true, idTiendaDefault: Program.IdTienda)
     {
         InitializeComponent();
     }

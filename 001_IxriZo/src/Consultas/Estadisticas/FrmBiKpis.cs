@@ -54,7 +54,7 @@ SELECT Indicador, Valor FROM (
     /// <summary>
     /// BiSql.Con fills the {COSTOLINEA} placeholder before the query reaches the base form.
     /// </summary>
-    public FrmBiKpis() : base("Tablero de Indicadores (KPIs)", BiSql.Con(SQL), conFechas: true, idTienda: Program.IdTienda)
+    public FrmBiKpis() : base("Tablero de Indicadores (KPIs)", BiSql.Con(SQL), filtrarPorTienda: true, idTiendaDefault: Program.IdTienda)
     {
         InitializeComponent();
     }

@@ -53,12 +53,12 @@ namespace IxriZo.Consultas.Ventas
             ReporteFiltros.CargarClientes(lkpCliente);
 
             ReporteFiltros.CargarTiendas(cboTiendas);
-            ReporteFiltros.CargarCajas(cboCajas);
+            ReporteFiltros.CargarCajas(cboCajas, Array.Empty<int>());
             ReporteFiltros.CargarCajeros(cboCajeros);
             ReporteFiltros.CargarVendedores(cboVendedores);
             ReporteFiltros.CargarCategorias(cboCategorias);
             ReporteFiltros.CargarFamilias(cboFamilias);
-            ReporteFiltros.CargarSubfamilias(cboSubfamilias);
+            ReporteFiltros.CargarSubfamilias(cboSubfamilias, Array.Empty<int>());
 
             // Changing the stores reloads the registers limited to the checked stores. Changing
             // the families reloads the subfamilies the same way. These handlers are attached on
