@@ -218,7 +218,7 @@ namespace IxriZo.Restaurante
             string colTiempo = ColumnaExisteRuteo("DetalleComandas", "TiempoOrden") ? "dc.TiempoOrden" : "CAST(NULL AS INT)";
             // Seat numbers are read only when the seat mode is on and the NumLugar column exists.
             bool porComensal = ComensalesComanda.Modo(OpcionesRestauranteConfig.Casilla("REST_COMANDA_POR_COMENSAL"),
-                                                      OpcionesRestauranteConfig.Casilla("REST_PREGUNTA_COMENSAL")) != ModoComensal.Ninguno
+                                                      OpcionesRestauranteConfig.Casilla("REST_PREGUNTA_COMENSAL")) != ModoComensal.Apagado
                                && ColumnaExisteRuteo("DetalleComandas", "NumLugar");
             string colLugar = porComensal ? "dc.NumLugar" : "CAST(NULL AS INT)";
 

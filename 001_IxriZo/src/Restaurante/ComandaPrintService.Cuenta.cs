@@ -471,7 +471,7 @@ namespace IxriZo.Restaurante
                             bloques.Add(new IxriZo.Core.Impresion.NotaPapel
                             {
                                 Texto = "(voluntaria, no incluida en el total)",
-                                Estilo = IxriZo.Core.Impresion.EstiloNota.Secundaria
+                                Estilo = IxriZo.Core.Impresion.EstiloNota.Tenue
                             });
                         }
                     }
@@ -503,7 +503,7 @@ namespace IxriZo.Restaurante
                 // paper.
                 sb.Append((char)GS).Append('V').Append('\u0001');
 
-                bloques.Add(new IxriZo.Core.Impresion.NotaPapel { Texto = pie, Estilo = IxriZo.Core.Impresion.EstiloNota.Pie });
+                bloques.Add(new IxriZo.Core.Impresion.NotaPapel { Texto = pie, Estilo = IxriZo.Core.Impresion.EstiloNota.Normal });
                 papel = new IxriZo.Core.Impresion.PapelEstructurado
                 {
                     Titulo = "CUENTA",
@@ -726,7 +726,7 @@ namespace IxriZo.Restaurante
                 // The totals block is added after the items and the shared portion, to match the
                 // printed order.
                 bloques.Add(new IxriZo.Core.Impresion.ParesPapel { Pares = pares });
-                bloques.Add(new IxriZo.Core.Impresion.NotaPapel { Texto = "Gracias por su visita", Estilo = IxriZo.Core.Impresion.EstiloNota.Pie });
+                bloques.Add(new IxriZo.Core.Impresion.NotaPapel { Texto = "Gracias por su visita", Estilo = IxriZo.Core.Impresion.EstiloNota.Normal });
                 papel = new IxriZo.Core.Impresion.PapelEstructurado
                 {
                     Titulo = titulo,

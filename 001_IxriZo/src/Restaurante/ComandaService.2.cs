@@ -197,8 +197,8 @@ public sealed partial class ComandaService
     {
         // Only takeaway and delivery copy a list; any other channel returns without touching the
         // tab.
-        if (tipoServicio != IxriZo.Core.Restaurante.CanalesPedido.ParaLlevar
-            && tipoServicio != IxriZo.Core.Restaurante.CanalesPedido.Domicilio) return;
+        if (tipoServicio != IxriZo.Core.Restaurante.CanalesPedido.TipoParaLlevar
+            && tipoServicio != IxriZo.Core.Restaurante.CanalesPedido.TipoDomicilio) return;
         // Each missing column or table ends the copy quietly, so older databases still create
         // tabs, priced from the default list.
         if (!ColumnaExiste(cnn, tx, "MaestroComandas", "IdListaPrecio")) return;
@@ -226,8 +226,8 @@ WHERE mc.IdComanda = @c;", cnn, tx);
         // ListasPrecioServicio queda sin lista.
         var mapa = new Dictionary<int, ListaCanal>
         {
-            [IxriZo.Core.Restaurante.CanalesPedido.ParaLlevar] = new ListaCanal(null, null, true),
-            [IxriZo.Core.Restaurante.CanalesPedido.Domicilio]  = new ListaCanal(null, null, true)
+            [IxriZo.Core.Restaurante.CanalesPedido.TipoParaLlevar] = new ListaCanal(null, null, true),
+            [IxriZo.Core.Restaurante.CanalesPedido.TipoDomicilio]  = new ListaCanal(null, null, true)
         };
         using var cnn = Abrir();
         // Without the table, both channels come back as "no list" and active, the same as channels
@@ -289,8 +289,8 @@ LEFT JOIN dbo.ListasPrecios lp ON lp.IdListaPrecio = p.IdListaPrecio"
     /// </summary>
     public bool GuardarListaServicio(int tipoServicio, int? idListaPrecio, int? idAutoriza)
     {
-        if (tipoServicio != IxriZo.Core.Restaurante.CanalesPedido.ParaLlevar
-            && tipoServicio != IxriZo.Core.Restaurante.CanalesPedido.Domicilio)
+        if (tipoServicio != IxriZo.Core.Restaurante.CanalesPedido.TipoParaLlevar
+            && tipoServicio != IxriZo.Core.Restaurante.CanalesPedido.TipoDomicilio)
             throw new ArgumentOutOfRangeException(nameof(tipoServicio), "Solo para llevar (2) y domicilio (3) tienen lista de servicio.");
 
         // Zero or negative ids are stored as NULL, meaning "no list", so 0 and null compare equal
@@ -401,7 +401,7 @@ LEFT JOIN dbo.ListasPrecios lp ON lp.IdListaPrecio = p.IdListaPrecio"
             idPlataforma = Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
             // Solo si CAMBIÓ (alta = null con lista ⇒ queda; reeditar sin tocar ⇒ nada)
             if (antes != idListaPrecio)
-                EscribirBitacoraCanalEnTx(cnn, tx, IxriZo.Core.Restaurante.CanalesPedido.Plataforma, idPlataforma, nombre, antes, idListaPrecio, idAutoriza);
+                EscribirBitacoraCanalEnTx(cnn, tx, IxriZo.Core.Restaurante.CanalesPedido.TipoPlataforma, idPlataforma, nombre, antes, idListaPrecio, idAutoriza);
             tx.Commit();
             return idPlataforma;
         }

@@ -209,7 +209,7 @@ namespace IxriZo.Restaurante
 
                 List<(int cat, decimal total)>? importePorCategoria = null;
                 Dictionary<int, decimal>? pctPorCategoria = null;
-                if (modo == ModoPropina.PorCategoria)
+                if (modo == ModoPropina.PorGrupo)
                 {
                     importePorCategoria = new List<(int, decimal)>();
                     pctPorCategoria = new Dictionary<int, decimal>();

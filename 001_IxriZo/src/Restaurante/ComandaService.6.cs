@@ -54,7 +54,7 @@ namespace IxriZo.Restaurante
                 // selects that mode; any other value rounds to the nearest step.
                 var m = modo.StartsWith("ABAJO") ? IxriZo.Core.Ventas.ModoRedondeo.Abajo
                     : modo.StartsWith("ARRIBA") ? IxriZo.Core.Ventas.ModoRedondeo.Arriba
-                    : IxriZo.Core.Ventas.ModoRedondeo.MasCercano;
+                    : IxriZo.Core.Ventas.ModoRedondeo.Cercano;
                 _redondeoCache = new IxriZo.Core.Ventas.RedondeoOpciones(paso, m);
             }
             catch { _redondeoCache = null; }
@@ -117,7 +117,7 @@ namespace IxriZo.Restaurante
                 // Only percentage offers become a line discount; fixed-price offers and offers
                 // with a zero or negative percentage are ignored here.
                 if (oferta == null
-                    || oferta.Tipo == IxriZo.Core.Ventas.TipoDescuentoOferta.PrecioFijo
+                    || oferta.Tipo == IxriZo.Core.Ventas.TipoDescuentoOferta.Nivel
                     || oferta.DescuentoPct <= 0)
                     return (0m, precioBase);
 

@@ -409,7 +409,7 @@ namespace IxriZo.Restaurante
             int idCaja = ContextoCaja.IdCajaRequerida;   // sesión de trabajo → IdCaja del movimiento
             // La justificación se EXIGE según la operación.
             motivo = ExigirMotivoPartida(
-                comoDevolucion ? OperacionPartida.Devolucion : OperacionPartida.Cancelacion, motivo);
+                comoDevolucion ? OperacionPartida.Devolver : OperacionPartida.Cancelar, motivo);
             using var cnn = Abrir();
             // ReadCommitted is enough here because the reads that matter take explicit UPDLOCK
             // hints.
@@ -486,7 +486,7 @@ namespace IxriZo.Restaurante
             // The decision comes only from the status read under the lock. A line still at status
             // 1 must be deleted, not cancelled.
             var dec = CancelacionPartida.Decidir(status);
-            if (dec.Destino == CancelacionPartida.Destino.BajaSinRastro)
+            if (dec.Destino == CancelacionPartida.Destino.Eliminar)
                 throw new InvalidOperationException(
                     "Esa partida todavía no se envía a cocina: se ELIMINA de la cuenta, no se cancela.");
             if (!dec.SePuedeCancelar)

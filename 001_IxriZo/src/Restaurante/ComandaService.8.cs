@@ -23,7 +23,7 @@ public sealed partial class ComandaService
     {
         // The reason is checked before a connection is opened, so a rejected request never starts
         // a transaction.
-        motivo = ExigirMotivoPartida(OperacionPartida.EliminarLinea, motivo);
+        motivo = ExigirMotivoPartida(OperacionPartida.Eliminar, motivo);
         using var cnn = Abrir();
         using var tx = cnn.BeginTransaction();
         try

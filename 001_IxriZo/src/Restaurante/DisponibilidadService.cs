@@ -195,7 +195,7 @@ LEFT JOIN dbo.Categorias c ON c.IdCategoria = {selCat}", cnn))
         /// </summary>
         private static string TextoEstado(EstadoDisponibilidad e) => e switch
         {
-            EstadoDisponibilidad.Ok => "Disponible",
+            EstadoDisponibilidad.Disponible => "Disponible",
             EstadoDisponibilidad.PorAgotarse => "Por agotarse",
             EstadoDisponibilidad.Agotado => "AGOTADO",
             EstadoDisponibilidad.SinReceta => "Sin receta",

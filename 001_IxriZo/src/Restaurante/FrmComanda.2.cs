@@ -496,7 +496,7 @@ namespace IxriZo.Restaurante
             DecisionTerminar decision =
                 EnvioCocinaAutomatico.Decidir(pendientes, esteTiempo);
 
-            if (decision == DecisionTerminar.OfrecerTodosLosTiempos)
+            if (decision == DecisionTerminar.PreguntarEnviarTodosLosTiempos)
             {
                 int? siguiente = TiemposOrdenado.Siguiente(CatTiempos, tiemposPendientes,
                                      idDestino);
@@ -511,7 +511,7 @@ namespace IxriZo.Restaurante
                 // Modo de envío "todos los tiempos": todo a cocina antes de terminar
                 if (!EnviarTodosLosTiemposAlTerminar()) return;
             }
-            else if (decision == DecisionTerminar.PreguntarSuelto)
+            else if (decision == DecisionTerminar.PreguntarEnviarPendientes)
             {
                 // Líneas sueltas sin enviar: el cajero decide en el acto.
                 var respuesta = XtraMessageBox.Show(

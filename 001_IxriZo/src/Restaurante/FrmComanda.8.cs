@@ -712,7 +712,7 @@ public partial class FrmComanda : XtraForm
         // is pending.
         if (accion == AccionAlCapturar.Nada || ContarPendientesDeEnviar() == 0) return;
 
-        EnviarSinPreguntar(surtir: accion == AccionAlCapturar.Surtir, cuando: "al capturar");
+        EnviarSinPreguntar(surtir: accion == AccionAlCapturar.OrdenarYSurtir, cuando: "al capturar");
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ namespace IxriZo.Restaurante
 
         #region Comensales
 
-        private ModoComensal _modoComensal = ModoComensal.Ninguno;
+        private ModoComensal _modoComensal = ModoComensal.Apagado;
 
         private bool _agregaComensales;
 
@@ -119,11 +119,11 @@ namespace IxriZo.Restaurante
         private Timer _timerLogoComanda;
         private int _idCategoriaActual;
         private static bool _tablaImgAsegurada = false;
-        private ModoAgrupacion _modoAgrupacion = ModoAgrupacion.Normal;
+        private ModoAgrupacion _modoAgrupacion = ModoAgrupacion.Categoria;
         private TextEdit _txtCodigo;
         private Timer _timerInactividad;
         private FiltroActividad _filtroActividad;
-        private TamanoTarjetasComanda _tamanoTarjetas = TamanoTarjetasComanda.Medio;
+        private TamanoTarjetasComanda _tamanoTarjetas = TamanoTarjetasComanda.Normal;
         private bool _anchoManual;
         private bool _ajustandoAncho = false;
         private bool _reservarFotoCarga;

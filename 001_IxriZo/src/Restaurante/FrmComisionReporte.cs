@@ -92,7 +92,7 @@ namespace IxriZo.Restaurante
             catch (Exception ex) { AppLogger.Debug("[Comisiones] tiendas: " + ex.Message); }
 
             // Defensa: si no se pudo cargar ninguna tienda, al menos dejar la del contexto.
-            if (_alcanceTienda.Modo == Core.Restaurante.TiendaRestaurante.Modo.UnaTienda
+            if (_alcanceTienda.Modo == Core.Restaurante.TiendaRestaurante.Modo.Fija
                 && _tiendas.Count == 0)
                 _tiendas.Add(new MesasTiendaService.OpcionTienda(
                     _alcanceTienda.IdTienda,

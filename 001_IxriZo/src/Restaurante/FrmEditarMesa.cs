@@ -80,7 +80,7 @@ internal sealed class FrmEditarMesa : XtraForm
         Diseno.Rotulo(lblAyuda, Diseno.Tipo.Nota, Diseno.Paleta.TextoSecundario);
         chkActiva.Checked = true;
         // Geometría compartida con el módulo de restaurante.
-        foreach (FormaMesa f in new[] { FormaMesa.Rectangulo, FormaMesa.Circulo, FormaMesa.Ovalo, FormaMesa.Cuadrada })
+        foreach (FormaMesa f in new[] { FormaMesa.Rectangular, FormaMesa.Redonda, FormaMesa.Barra, FormaMesa.Cuadrada })
             cmbForma.Properties.Items.Add(new FormaItem(f));
         cmbForma.SelectedIndex = 0;
     }
@@ -352,7 +352,7 @@ internal sealed class FrmEditarMesa : XtraForm
             IdZona = idZona,
             Zona = zona,
             Capacidad = Math.Clamp(Convert.ToInt32(spnCapacidad.Value), 1, 99),
-            Forma = (cmbForma.SelectedItem as FormaItem)?.Forma is FormaMesa f ? (int)f : (int)FormaMesa.Rectangulo,
+            Forma = (cmbForma.SelectedItem as FormaItem)?.Forma is FormaMesa f ? (int)f : (int)FormaMesa.Rectangular,
             IdTipoMesa = TipoCapturado(),
             Activa = chkActiva.Checked,
             // Una mesa nueva arranca en el centro que entrega la pantalla.

@@ -63,8 +63,8 @@ namespace IxriZo.Restaurante
             _cmbModo.Properties.Items.AddRange(new object[]
             {
                 TiposMesaFrm.TextoModo(Core.Restaurante.ModoRedondeoTiempo.Exacto),
-                TiposMesaFrm.TextoModo(Core.Restaurante.ModoRedondeoTiempo.FraccionCumplida),
-                TiposMesaFrm.TextoModo(Core.Restaurante.ModoRedondeoTiempo.FraccionEntera),
+                TiposMesaFrm.TextoModo(Core.Restaurante.ModoRedondeoTiempo.Cercano),
+                TiposMesaFrm.TextoModo(Core.Restaurante.ModoRedondeoTiempo.FraccionIniciada),
             });
             // Forces a valid selection so the preview and the save never see index -1 on a new
             // type.
@@ -119,8 +119,8 @@ namespace IxriZo.Restaurante
         /// </summary>
         private Core.Restaurante.ModoRedondeoTiempo ModoElegido() => _cmbModo.SelectedIndex switch
         {
-            1 => Core.Restaurante.ModoRedondeoTiempo.FraccionCumplida,
-            2 => Core.Restaurante.ModoRedondeoTiempo.FraccionEntera,
+            1 => Core.Restaurante.ModoRedondeoTiempo.Cercano,
+            2 => Core.Restaurante.ModoRedondeoTiempo.FraccionIniciada,
             _ => Core.Restaurante.ModoRedondeoTiempo.Exacto,
         };
 
@@ -243,8 +243,8 @@ namespace IxriZo.Restaurante
                 // items; any unknown value falls back to index 0 (Exacto) instead of throwing.
                 _cmbModo.SelectedIndex = (Core.Restaurante.ModoRedondeoTiempo)rd.GetByte(7) switch
                 {
-                    Core.Restaurante.ModoRedondeoTiempo.FraccionCumplida => 1,
-                    Core.Restaurante.ModoRedondeoTiempo.FraccionEntera => 2,
+                    Core.Restaurante.ModoRedondeoTiempo.Cercano => 1,
+                    Core.Restaurante.ModoRedondeoTiempo.FraccionIniciada => 2,
                     _ => 0,
                 };
 

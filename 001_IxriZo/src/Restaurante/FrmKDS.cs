@@ -393,9 +393,9 @@ namespace IxriZo.Restaurante
                     var ahoraArt = HorarioSistema.Ahora();
                     var estArt = Core.Restaurante.SlaPreparacion.Calcular(
                         ahoraArt.AddMinutes(-minutos), null, HorarioSistema.Ahora(), metaArt, 720);
-                    demoraAmbar = estArt.Semaforo == Core.Restaurante.SemaforoPreparacion.Amarillo
-                               || estArt.Semaforo == Core.Restaurante.SemaforoPreparacion.Rojo;
-                    demoraRojo  = estArt.Semaforo == Core.Restaurante.SemaforoPreparacion.Rojo;
+                    demoraAmbar = estArt.Semaforo == Core.Restaurante.SemaforoPreparacion.Atencion
+                               || estArt.Semaforo == Core.Restaurante.SemaforoPreparacion.Mala;
+                    demoraRojo  = estArt.Semaforo == Core.Restaurante.SemaforoPreparacion.Mala;
                 }
                 else
                 {

@@ -442,8 +442,8 @@ namespace IxriZo.Restaurante
         {
             switch (_agrupador)
             {
-                case AgrupadorComanda.Familia: return ("Familias", "IdFamilia", "IdFamilia");
-                case AgrupadorComanda.Subfamilia: return ("Subfamilias", "IdSubfamilia", "IdSubfamilia");
+                case AgrupadorComanda.Familias: return ("Familias", "IdFamilia", "IdFamilia");
+                case AgrupadorComanda.Subfamilias: return ("Subfamilias", "IdSubfamilia", "IdSubfamilia");
                 default: return ("Categorias", "IdCategoria", "IdCategoria");
             }
         }
@@ -562,7 +562,7 @@ namespace IxriZo.Restaurante
         {
             ReiniciarInactividad();
             if (id == IdRegresarFamilias) { RegresarAFamilias(); return; }
-            if (id > 0 && _agrupador == AgrupadorComanda.Familia && _idFamiliaAbierta == null
+            if (id > 0 && _agrupador == AgrupadorComanda.Familias && _idFamiliaAbierta == null
                 && AbrirSubfamilias(id, nombre))
                 return;
 
@@ -1823,9 +1823,9 @@ ORDER BY IdFormaPago", cnn))
                     if (IsDisposed) return;
                     foreach (var tardio in tardios)
                     {
-                        if (tardio.Desenlace == CoreBan.DesenlaceCobroTardio.CanceladoTarde)
+                        if (tardio.Desenlace == CoreBan.DesenlaceCobroTardio.Cancelado)
                             AvisarAlCliente(CoreBan.CobroKiosko.CanceladoTarde(tardio.Cobro.Monto));
-                        else if (tardio.Desenlace == CoreBan.DesenlaceCobroTardio.TardioSinCancelar)
+                        else if (tardio.Desenlace == CoreBan.DesenlaceCobroTardio.Pendiente)
                             AvisarAlCliente(CoreBan.CobroKiosko.TardioSinCancelar(tardio.Cobro.Monto));
                         if (IsDisposed) return;
                     }

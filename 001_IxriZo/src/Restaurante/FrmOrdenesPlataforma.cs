@@ -404,12 +404,12 @@ public sealed class FrmOrdenesPlataforma : XtraForm
         var d = _detalle;
         // Accept, reject and link are offered only for an unresolved order that the platform has
         // not cancelled.
-        var abierta = d is { Estado: EstadoBandeja.PorResolver, CanceladaPorPlataforma: false };
+        var abierta = d is { Estado: EstadoBandeja.Recibida, CanceladaPorPlataforma: false };
         btnAceptar.Enabled = abierta && d!.Aceptable;
         btnRechazar.Enabled = abierta;
         // Attending a cancellation is offered only for an order that was already resolved and then
         // cancelled by the platform.
-        btnAtenderCancelacion.Enabled = d is { Estado: EstadoBandeja.Resuelta, CanceladaPorPlataforma: true };
+        btnAtenderCancelacion.Enabled = d is { Estado: EstadoBandeja.Aceptada, CanceladaPorPlataforma: true };
         // Linking is offered only when the order names a channel that is not yet tied to any
         // platform.
         btnLigarCanal.Enabled = abierta && d!.Canal != null && d.Plataforma == null;
@@ -587,7 +587,7 @@ public sealed class FrmOrdenesPlataforma : XtraForm
             await RecargarForzandoAsync();
             return;
         }
-        if (d.Estado != EstadoBandeja.Resuelta || !d.CanceladaPorPlataforma)
+        if (d.Estado != EstadoBandeja.Aceptada || !d.CanceladaPorPlataforma)
         {
             Advertir("Esta orden no tiene una cancelación de la plataforma por atender.");
             await RecargarForzandoAsync();
@@ -794,7 +794,7 @@ public sealed class FrmOrdenesPlataforma : XtraForm
             sb.AppendLine("LA PLATAFORMA CANCELÓ ESTA ORDEN");
             // The text follows the same branches as the Attend cancellation button, so the panel
             // tells the user which path that button will take.
-            sb.AppendLine(d.Estado != EstadoBandeja.Resuelta
+            sb.AppendLine(d.Estado != EstadoBandeja.Aceptada
                 ? "No tiene comanda: no hay nada que cancelar en la caja."
                 : d.ComandaCancelada
                     ? "Su comanda o su venta ya están canceladas: solo falta marcar la orden como cancelada (Atender cancelación)."
@@ -809,7 +809,7 @@ public sealed class FrmOrdenesPlataforma : XtraForm
             sb.AppendLine();
             // The heading depends on the state, because once an order is resolved its plan only
             // describes what was ordered.
-            sb.AppendLine(d.Estado == EstadoBandeja.PorResolver
+            sb.AppendLine(d.Estado == EstadoBandeja.Recibida
                 ? "LO QUE VA A LA COMANDA (al precio de la orden, con impuestos)"
                 : "LO QUE PIDIÓ LA ORDEN (al precio de la orden, con impuestos)");
             foreach (var r in plan.Renglones)
@@ -861,7 +861,7 @@ public sealed class FrmOrdenesPlataforma : XtraForm
 
         // Lo que está mal, y todo junto: sin esto el mesero descubre un motivo por clic,
         // al darle a Aceptar, en vez de verlo de una sola vez mientras lee la orden.
-        if (d.Estado == EstadoBandeja.PorResolver && !d.CanceladaPorPlataforma)
+        if (d.Estado == EstadoBandeja.Recibida && !d.CanceladaPorPlataforma)
         {
             // Order and plan problems are merged and duplicates removed. This list matches what
             // Accept would report.

@@ -329,13 +329,13 @@ namespace IxriZo.Restaurante
         }
 
         private static string Que(QueSeCopia q) => q == QueSeCopia.Categoria ? "Categoría"
-            : q == QueSeCopia.Forzado ? "Artículo forzado" : "Cuenta del cliente";
+            : q == QueSeCopia.Articulo ? "Artículo forzado" : "Cuenta del cliente";
 
         private string NombreElemento(CambioCopiaRuteo r) => r.Que switch
         {
             QueSeCopia.Categoria => _categorias.TryGetValue(r.IdElemento, out var n) ? n
                                     : "Categoría " + r.IdElemento.ToString(CultureInfo.InvariantCulture),
-            QueSeCopia.Forzado => _articulos.TryGetValue(r.IdElemento, out var a)
+            QueSeCopia.Articulo => _articulos.TryGetValue(r.IdElemento, out var a)
                                     ? (a.Clave.Length > 0 ? a.Clave + " · " : string.Empty) + a.Nombre
                                     : "Artículo " + r.IdElemento.ToString(CultureInfo.InvariantCulture),
             _ => "(la cuenta)"
@@ -365,7 +365,7 @@ namespace IxriZo.Restaurante
                         hoy);
                 }
 
-                case QueSeCopia.Forzado:
+                case QueSeCopia.Articulo:
                 {
                     ArticuloRuteo art;
                     // An article missing from the catalog returns an empty list, not null, so its

@@ -101,8 +101,8 @@ public class FrmRepartoCentro : XtraForm
     /// falls back to equal parts.
     /// </summary>
     private RepartoCentro Modo => rgModo.SelectedIndex == 1
-        ? RepartoCentro.PARTIDO_SEGUN_LO_PROPIO
-        : RepartoCentro.IGUALITARIO;
+        ? RepartoCentro.ProporcionalAlConsumo
+        : RepartoCentro.PartesIguales;
 
     private List<int> Marcados()
     {

@@ -11,7 +11,7 @@ public sealed record MesaPlano(MesaCalor Mesa, decimal Venta, decimal Comensales
 	public decimal De(MedidaCalor medida) => medida switch
 	{
 		MedidaCalor.Comensales => Comensales,
-		MedidaCalor.Rotacion => Cuentas,
+		MedidaCalor.Cuentas => Cuentas,
 		_ => Venta,
 	};
 }

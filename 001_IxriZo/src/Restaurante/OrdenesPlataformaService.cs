@@ -783,7 +783,7 @@ public sealed class OrdenesPlataformaService
 
                 // Insumo PLUs are also collected as slots. Catalogo collects the article for the
                 // same PLUs.
-                if (p.Tipo is TipoPlu.RanuraDeKit or TipoPlu.Insumo)
+                if (p.Tipo is TipoPlu.RanuraKit or TipoPlu.OpcionKit)
                 {
                     ranuras.Add(p.Id);
                 }
@@ -931,12 +931,12 @@ public sealed class OrdenesPlataformaService
             {
                 string plu = (a.Plu ?? string.Empty).Trim();
                 PluInterpretado p = PluDeliverect.Interpretar(plu);
-                if (p.Tipo == TipoPlu.Platillo)
+                if (p.Tipo == TipoPlu.Articulo)
                 {
                     ids.Add(p.Id);
                 }
 
-                if (p.Tipo == TipoPlu.Insumo)
+                if (p.Tipo == TipoPlu.OpcionKit)
                 {
                     ids.Add(p.IdArticulo);
                 }

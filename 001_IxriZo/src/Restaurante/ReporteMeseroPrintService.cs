@@ -165,7 +165,7 @@ internal static class ReporteMeseroPrintService
                 return ImprimirGrafico(owner, datos, salida, impresora, registro, ctx, false, titulo, out motivo);
             }
 
-            modo = ModoImpresora.Driver;
+            modo = ModoImpresora.Windows;
             elDriver = SalidaGrafica.ImpresoraDeWindows(impresora);
             // This retry always goes inline through the Windows driver of the same printer.
             res = SalidaTexto.Imprimir(owner, modo, linesP, optsP, salida.Formato.Columnas, elDriver, salida.Copias, false, titulo, out motivo, null, null, null, true);

@@ -133,8 +133,8 @@ public sealed class TiposMesaFrm : XtraForm
     /// </summary>
     internal static string TextoModo(ModoRedondeoTiempo m) => m switch
     {
-        ModoRedondeoTiempo.ClienteSeMarcha => "Exacto (por minuto)",
-        ModoRedondeoTiempo.Proporcional => "A la fracción más cercana",
+        ModoRedondeoTiempo.Exacto => "Exacto (por minuto)",
+        ModoRedondeoTiempo.Cercano => "A la fracción más cercana",
         _ => "Fracción iniciada se cobra completa"
     };
 

@@ -163,14 +163,14 @@ internal sealed class VentasKitsService
         return
         [
             new Indicador("Combos vendidos", Dec(actual, "CombosVendidos"), Ant("CombosVendidos"),
-                Naturaleza: NaturalezaDato.Volumen, PeriodoComparado: true),
+                Naturaleza: NaturalezaDato.Cantidad, MasEsMejor: true),
             new Indicador("Venta en combos", Dec(actual, "VentaEnCombos"), Ant("VentaEnCombos"),
-                Naturaleza: NaturalezaDato.Monto, PeriodoComparado: true),
+                Naturaleza: NaturalezaDato.Dinero, MasEsMejor: true),
             new Indicador("% de la venta total", pctActual ?? 0,
                 hayAnterior && pctActual is not null ? Porcentaje(anterior) : null,
-                Naturaleza: NaturalezaDato.Proporcion, PeriodoComparado: true),
+                Naturaleza: NaturalezaDato.Porcentaje, MasEsMejor: true),
             new Indicador("Cuentas con combo", Dec(actual, "CuentasConCombo"), Ant("CuentasConCombo"),
-                Naturaleza: NaturalezaDato.Recuento, PeriodoComparado: true),
+                Naturaleza: NaturalezaDato.Entero, MasEsMejor: true),
         ];
     }
 
