@@ -84,6 +84,66 @@ namespace IxriZo.Cajas
             public decimal EfectivoEnCaja { get; set; }
         }
 
+        /// <summary>Corte X: foto de sólo lectura del turno abierto.</summary>
+        public sealed class CorteXResultado
+        {
+            public DateTime FechaHora { get; set; }
+            public int NumVentas { get; set; }
+            public decimal MontoTotalVentas { get; set; }
+            public decimal TotalDescuentos { get; set; }
+            public decimal FondoInicial { get; set; }
+            public decimal VentasEfectivo { get; set; }
+            public decimal VentasTarjeta { get; set; }
+            public decimal VentasTransferencia { get; set; }
+            public decimal VentasOtros { get; set; }
+            public decimal TotalVentas { get; set; }
+            public decimal EgresosComprasEfectivo { get; set; }
+            public decimal EgresosComprasTarjeta { get; set; }
+            public decimal EgresosComprasTransferencia { get; set; }
+            public decimal EgresosComprasOtros { get; set; }
+            public decimal TotalEgresosCompras { get; set; }
+            public decimal CreditoOtorgado { get; set; }
+            public decimal Retiros { get; set; }
+            public decimal Incrementos { get; set; }
+            public decimal EfectivoEnCaja { get; set; }
+            public DataTable DesglosePorFormaPago { get; set; } = new();
+            /// <summary>Recargas del periodo: informativas, no entran al efectivo.</summary>
+            public int NumRecargas { get; set; }
+            public decimal MontoRecargas { get; set; }
+            public decimal ComisionRecargas { get; set; }
+            public IxriZo.Core.Recargas.ResumenRecargasCorte Recargas { get; set; } = IxriZo.Core.Recargas.ResumenRecargasCorte.Vacio;
+        }
+
+        /// <summary>Corte Z: el cierre del turno con lo esperado, lo contado y los folios que abarcó.</summary>
+        public sealed class CorteZResultado
+        {
+            public int IdCorteCaja { get; set; }
+            public string Folio { get; set; } = "";
+            public decimal FondoInicial { get; set; }
+            public decimal VentasEfectivo { get; set; }
+            public decimal VentasTarjeta { get; set; }
+            public decimal VentasTransferencia { get; set; }
+            public decimal VentasOtros { get; set; }
+            public decimal TotalVentas { get; set; }
+            public decimal CreditoOtorgado { get; set; }
+            public decimal EgresosComprasEfectivo { get; set; }
+            public decimal Retiros { get; set; }
+            public decimal Incrementos { get; set; }
+            public decimal EfectivoEsperado { get; set; }
+            public decimal EfectivoReal { get; set; }
+            /// <summary>Contado - esperado.</summary>
+            public decimal Diferencia { get; set; }
+            public decimal RetiroAutomatico { get; set; }
+            public string? FolioVentaInicial { get; set; }
+            public string? FolioVentaFinal { get; set; }
+            public string? FolioFacturaInicial { get; set; }
+            public string? FolioFacturaFinal { get; set; }
+            public string? FolioMovInicial { get; set; }
+            public string? FolioMovFinal { get; set; }
+            /// <summary>Traspasos pendientes del turno que el cajero debe ver al cerrar; null si no hay.</summary>
+            public string? AvisoTraspasos { get; set; }
+        }
+
         /// <summary>Saldo esperado en efectivo del turno abierto (ObtenerSaldoEsperado).</summary>
         public sealed class SaldoCaja
         {
