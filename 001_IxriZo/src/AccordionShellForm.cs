@@ -147,6 +147,24 @@ namespace IxriZo
             MostrarHijo(frm, permisoAutorizado);
         }
 
+        /// <summary>
+        /// Abre dentro de esta ventana el formulario con ese nombre, con el permiso con que lo abre
+        /// el menú; <paramref name="configurar"/> lo prepara antes de mostrarlo.
+        /// </summary>
+        public void AbrirFormularioPorTipo(string nombre, Action<Form> configurar)
+        {
+            string permiso = PermisoDeFormulario(nombre);
+            if (permiso != null && !RoleGuard.RequirePermission(this, permiso, "abrir «" + nombre + "»")) return;
+            var frm = CrearFormulario(nombre);
+            if (frm == null)
+            {
+                XtraMessageBox.Show(this, "La pantalla «" + nombre + "» no está disponible en esta versión.", Text);
+                return;
+            }
+            configurar?.Invoke(frm);
+            MostrarHijo(frm, permiso);
+        }
+
         private void MostrarHijo(Form frm, string permisoAutorizado)
         {
             MarcarAperturaAutorizada(frm, string.IsNullOrEmpty(permisoAutorizado) ? null : permisoAutorizado);

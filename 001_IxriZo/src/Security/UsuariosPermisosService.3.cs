@@ -132,7 +132,7 @@ public static partial class UsuariosPermisosService
             planFinal = PermisosPorArea.PlanUsuarioDe(
                 presentadas
                     .Where(k => !string.IsNullOrWhiteSpace(k))
-                    .Select(k => CatalogoRbac.Buscar(k)),
+                    .Select(k => new PermisosPorArea.FuncionUsuario(k, permisosDePuestos.Contains(k), actual.Explicitos.TryGetValue(k, out bool v) ? v : null)),
                 cambios.Elegidos, presentadas);
         }
 
@@ -156,7 +156,7 @@ public static partial class UsuariosPermisosService
         // Only functions known to the catalog count as changed. They are sorted ordinally so the
         // audit trail and the write order are repeatable.
         List<string> cambiadasOrdenadas = cambiadas
-            .Where(k => CatalogoRbac.Buscar(k) != null)
+            .Where(k => PermisosPresentacion.Buscar(k) != null)
             .OrderBy(k => k, StringComparer.Ordinal)
             .ToList();
 

@@ -12,6 +12,8 @@ namespace IxriZo.Security;
 /// </summary>
 public static partial class UsuariosPermisosService
 {
+    // Segunda declaración de FichaUsuario: la completa está en UsuariosPermisosService.6.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
     /// <summary>
     /// Una ficha completa de un usuario: datos generales, roles, puesto,
     /// permisos, cajas, franquicia, foto y demás datos.
@@ -21,6 +23,7 @@ public static partial class UsuariosPermisosService
         IReadOnlyList<RolAsignado> Roles, RolAsignado Puesto, IReadOnlyList<string> OtrosPuestos,
         bool AtiendeMesas, IReadOnlySet<string> PorPuesto, IReadOnlyDictionary<string, bool> Explicitos,
         IReadOnlyList<CajaUsuario> Cajas, int? IdFranquiciatario, FotoUsuario Foto, DatosFicha Datos);
+#endif
 
     /// <summary>Datos, foto e indicadores de campos junto a los demás datos de la ficha.</summary>
     public sealed record DatosFicha(DatosUsuario Datos, DatosFoto Foto, int LargoUsuario,

@@ -157,7 +157,7 @@ namespace IxriZo.Security.Huella
             }
         }
 
-        public HuellaIdentificacion Identificar(byte[] candidato, IReadOnlyList<(int Usuario, byte[] Template)> universo)
+        public HuellaIdentificacion Identificar(byte[] candidato, IReadOnlyList<(int Id, byte[] Tpl)> universo)
         {
             try
             {
@@ -169,7 +169,7 @@ namespace IxriZo.Security.Huella
                 // both.
                 var lista = new List<Fmd>(universo.Count);
                 var mapa = new List<int>(universo.Count);
-                foreach (var u in universo)
+                foreach ((int Usuario, byte[] Template) u in universo)
                 {
                     var f = ImportarFmd(u.Template);
                     if (f != null) { lista.Add(f); mapa.Add(u.Usuario); }
