@@ -16,7 +16,7 @@ namespace IxriZo.CFDI
 {
     public partial class FacturacionMultipleFrm : DevExpress.XtraEditors.XtraForm
     {
-        private readonly record struct RenglonFacturaFiscal(
+        internal readonly record struct RenglonFacturaFiscal(
                 int IdArticulo, string ClaveProdServ, string ClaveUnidad, string Descripcion,
                 decimal Cantidad, decimal PrecioUnitario, decimal Descuento,
                 decimal Base, decimal Iva, string ObjetoImp, decimal TasaIva, int Linea = 0);

@@ -960,5 +960,8 @@ UPDATE dbo.PagosProvisionalesIsr SET FechaPresentacion = @f, NumeroOperacion = @
     /// What a save hands back: the new id, the amount due, and the draft policy with its message.
     /// Both are null when no policy was left.
     /// </summary>
+#if COPIA_REPETIDA
+    // Copia repetida de PagoProvisionalGuardado (PagoProvisionalModelos.cs, la que se lee como .Aviso).
     public sealed record PagoProvisionalGuardado(int IdPagoProvisional, decimal IsrACargo, int? IdPoliza, string? MensajePoliza);
+#endif
 }

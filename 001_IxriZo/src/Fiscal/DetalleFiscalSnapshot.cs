@@ -144,6 +144,30 @@ namespace IxriZo.Fiscal
                 ? "NULLIF(LTRIM(RTRIM(ei.[" + col + "])),'')" : "CAST(NULL AS NVARCHAR(10))";
         private static string FbStr(string col, SqlConnection cnn, SqlTransaction trx) =>
             Tiene("Articulos", col, cnn, trx) ? "NULLIF(LTRIM(RTRIM(a.[" + col + "])),'')" : "CAST(NULL AS NVARCHAR(10))";
+        /// <summary>
+        /// El renglón de un ticket cobrado sin impuestos, con el impuesto adentro: si su línea está en
+        /// <paramref name="lineas"/>, lo cobrado se parte en base e IVA con las tasas del artículo.
+        /// </summary>
+        internal static IxriZo.CFDI.FacturacionMultipleFrm.RenglonFacturaFiscal ConImpuestoAdentro(
+            IxriZo.CFDI.FacturacionMultipleFrm.RenglonFacturaFiscal r, HashSet<int> lineas, Dictionary<int, Snapshot> fiscal)
+        {
+            if (!lineas.Contains(r.Linea) || !fiscal.TryGetValue(r.IdArticulo, out var s) || s.Exento) return r;
+            decimal Tasa(decimal? t) => t is > 1m ? t.Value / 100m : t ?? 0m;
+            decimal tasaIva = Tasa(s.TasaIva);
+            decimal baseNueva = IxriZo.Core.Fiscal.TicketSinImpuestos.BaseIncluida(
+                r.Base, r.Cantidad, tasaIva, Tasa(s.TasaIeps), s.IepsCuota);
+            decimal factor = r.Base > 0m ? baseNueva / r.Base : 0m;
+            return r with
+            {
+                PrecioUnitario = Math.Round(r.PrecioUnitario * factor, 6),
+                Descuento = Math.Round(r.Descuento * factor, 6),
+                Base = baseNueva,
+                Iva = Math.Round(baseNueva * tasaIva, 6),
+                ObjetoImp = "02",
+                TasaIva = tasaIva,
+            };
+        }
+
         // Con esquema asignado manda el del esquema; sin él, el del artículo.
         private static string Coalesce(string esq, string art, bool hayEsq) =>
             hayEsq ? "CASE WHEN a.IdEsquemaImpuesto IS NOT NULL THEN COALESCE(" + esq + ", " + art + ") " +
