@@ -163,7 +163,7 @@ namespace IxriZo.Cajas
                 decimal totalVentas = ventasEfectivo + ventasTarjeta + ventasTransferencia + ventasOtros;
 
                 // Calcular egresos por compras en efectivo de la tienda
-                decimal egresosComprasEfectivo = ObtenerEgresosCompras(idTienda, fechaHoraInicio, tieneComprasHora).SoloEfectivo;
+                decimal egresosComprasEfectivo = ObtenerEgresosCompras(idTienda, fechaHoraInicio, tieneComprasHora).Item1;
 
                 // Una sola LECTURA calcula retiros e incrementos (no lee por separado).
                 var (retiros, incrementos) = ObtenerTotalesMovimientosDia(idTienda, cajaEf);

@@ -84,6 +84,24 @@ namespace IxriZo.Cajas
             public decimal EfectivoEnCaja { get; set; }
         }
 
+        /// <summary>Primer y último folio de cada documento que amparó el turno (null = ninguno).</summary>
+        public sealed class FoliosDelTurno
+        {
+            public string? VentaIni { get; set; }
+            public string? VentaFin { get; set; }
+            public string? FactIni { get; set; }
+            public string? FactFin { get; set; }
+            public string? AlmIni { get; set; }
+            public string? AlmFin { get; set; }
+            public string? PedIni { get; set; }
+            public string? PedFin { get; set; }
+            public string? CotIni { get; set; }
+            public string? CotFin { get; set; }
+            /// <summary>Retiros, incrementos y devoluciones de caja del turno.</summary>
+            public string? MovIni { get; set; }
+            public string? MovFin { get; set; }
+        }
+
         /// <summary>Corte X: foto de sólo lectura del turno abierto.</summary>
         public sealed class CorteXResultado
         {
