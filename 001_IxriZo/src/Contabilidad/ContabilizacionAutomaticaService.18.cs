@@ -126,6 +126,25 @@ public static partial class ContabilizacionAutomaticaService
 					?? cobros.Select(c => c.Tienda).FirstOrDefault(t => t.HasValue)
 					?? salidas.Select(s => s.Item2).FirstOrDefault(t => t.HasValue);
 
+				// El renglón de la factura en el lote: con el folio de su póliza cuando ya lo tiene.
+				void Fin(ResultadoRenglon res, string motivo, int? idPoliza, string? folioPoliza) =>
+					r.Renglones.Add(new RenglonLote("FacturaDirecta", f.Id, folioPoliza ?? folio, f.Fecha.Date,
+						f.Total, res, motivo, idPoliza, 1, tienda));
+
+				// Las cuentas de ingresos y costo de la tienda, leídas una vez por tienda.
+				(CuentasIngresos, CuentasCosto) Cuentas(int? idTienda)
+				{
+					var clave = idTienda ?? 0;
+					if (cache.TryGetValue(clave, out var leidas)) return leidas;
+					var mapa = PolizaPeriodoService.LeerCuentasDeTienda(cnn, null, idTienda, out var avisos);
+					foreach (var a in avisos) if (!r.Avisos.Contains(a)) r.Avisos.Add(a);
+					var roles = new List<string>();
+					leidas = (PolizaPeriodoService.CuentasIngresosDesde(mapa, tasasIva, tasasIeps, roles),
+						PolizaPeriodoService.CuentasCostoDesde(mapa, roles));
+					foreach (var rol in roles) r.RolesFaltantes.Add(rol);
+					return cache[clave] = leidas;
+				}
+
 				// Sin CFDI no hay de dónde saber el IVA: la factura queda anotada.
 				if (im.AvisoXml.Length > 0 || im.Xml == null)
 				{
