@@ -284,7 +284,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                 if (c.IdMovimiento > int.MaxValue)
                 {
                     r.Renglones.Add(new RenglonLote("CobroCliente", null, PolizaCobroClientePlan.Folio(c.IdMovimiento), c.Fecha, c.Monto,
-                        ResultadoRenglon.PorContabilizar, "El número del movimiento no cabe en el libro de pólizas; captúrelo a mano.", null, 1, null));
+                        ResultadoRenglon.Fallido, "El número del movimiento no cabe en el libro de pólizas; captúrelo a mano.", null, 1, null));
                     continue;
                 }
                 int idMov = (int)c.IdMovimiento;
@@ -299,14 +299,14 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                     RazonSocialDeDocumentos.Avisar(r.Avisos, rsResidual);
                     if (!rsResidual.Resuelta)
                     {
-                        r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioResidual, c.Fecha, c.Monto, ResultadoRenglon.PorContabilizar, rsResidual.Error!, null, 1, leido.IdTienda));
+                        r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioResidual, c.Fecha, c.Monto, ResultadoRenglon.Fallido, rsResidual.Error!, null, 1, leido.IdTienda));
                         continue;
                     }
                     var (partidasResidual, motivoResidual) = SaldoResidualPlan.Poliza(c.Monto, Cuenta(roles, "AJUSTE_REDONDEO"), Cuenta(roles, "CLIENTES"));
                     string conceptoResidual = "Saldo residual de " + (!string.IsNullOrWhiteSpace(c.Cliente) ? c.Cliente.Trim() : $"cliente {c.IdCliente}")
                         + " dado por pagado" + (string.IsNullOrWhiteSpace(c.Referencia) ? "" : " (" + c.Referencia.Trim() + ")");
                     if (partidasResidual.Count == 0)
-                        r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioResidual, c.Fecha, c.Monto, ResultadoRenglon.PorContabilizar, motivoResidual, null, 1, leido.IdTienda));
+                        r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioResidual, c.Fecha, c.Monto, ResultadoRenglon.Fallido, motivoResidual, null, 1, leido.IdTienda));
                     else if (!escribir)
                         r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioResidual, c.Fecha, c.Monto, ResultadoRenglon.PorContabilizar, conceptoResidual, null, 1, leido.IdTienda));
                     else
@@ -317,7 +317,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                             c.Fecha.Date, leido.IdTienda, TipoPoliza.Diario, "CobroCliente", r.IdLote, out var folioRegistrado,
                             rsResidual.IdRazonSocial, null, null);
                         r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioResidual, c.Fecha, c.Monto,
-                            idPolizaResidual is null ? ResultadoRenglon.PorContabilizar : PolizaLibro.YaEstaba(folioRegistrado) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
+                            idPolizaResidual is null ? ResultadoRenglon.Fallido : PolizaLibro.YaEstaba(folioRegistrado) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                             idPolizaResidual is null ? folioRegistrado : conceptoResidual, idPolizaResidual, 1, leido.IdTienda));
                     }
                     continue;
@@ -340,7 +340,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                     facturaDelCobro is int vl && rc.DeLiga(cnn, "FacturaDirecta", vl, null) is int ld ? new ResolucionRazonSocial(ld, null, null) :
                     rc.Rs.DeDocumento(leido.IdCaja, null, leido.IdTienda, c.Fecha);
                 RazonSocialDeDocumentos.Avisar(r.Avisos, rs);
-                if (!rs.Resuelta) { r.Renglones.Add(new RenglonLote("CobroCliente", idMov, PolizaCobroClientePlan.Folio(c.IdMovimiento), c.Fecha, c.Monto, ResultadoRenglon.PorContabilizar, rs.Error!, null, 1, leido.IdTienda)); continue; }
+                if (!rs.Resuelta) { r.Renglones.Add(new RenglonLote("CobroCliente", idMov, PolizaCobroClientePlan.Folio(c.IdMovimiento), c.Fecha, c.Monto, ResultadoRenglon.Fallido, rs.Error!, null, 1, leido.IdTienda)); continue; }
 
                 // La razón social por cuya caja entró el dinero, cuando no es la del documento.
                 int? entroPor = null;
@@ -426,7 +426,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                         CuentasDeRazonSocial(cnn, rs.IdRazonSocial), CuentasDeRazonSocial(cnn, otra));
                     if (!cruce.Emite)
                     {
-                        r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioSql, c.Fecha, c.Monto, ResultadoRenglon.PorContabilizar, cruce.Motivo, null, 1, leido.IdTienda));
+                        r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioSql, c.Fecha, c.Monto, ResultadoRenglon.Fallido, cruce.Motivo, null, 1, leido.IdTienda));
                         continue;
                     }
                 }
@@ -438,7 +438,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                     // with the plan's reason.
                     bool esNadaQueContar = c.Monto <= 0 || c.NoEsDinero || c.Destino == DestinoCobro.Clientes;
                     r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioSql,
-                        c.Fecha, c.Monto, esNadaQueContar ? ResultadoRenglon.Omitido : ResultadoRenglon.PorContabilizar, plan.Motivo, null, 1, leido.IdTienda));
+                        c.Fecha, c.Monto, esNadaQueContar ? ResultadoRenglon.Omitido : ResultadoRenglon.Fallido, plan.Motivo, null, 1, leido.IdTienda));
                     continue;
                 }
                 string nombre = c.Concepto == "ComplementoPago" ? "Complemento de pago" : "Cobro";
@@ -457,7 +457,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                         cruce is not null ? (cruce.LibroDinero, entroPor!.Value, concepto + rc.EnConcepto(entroPor, c.Fecha) + " — recibido por cuenta de otra razón social") : null,
                         aplicaciones.Count == 0 ? null : (cx, t, i) => RegistrarAplicaciones(cx, t, i, c, aplicaciones));
                     r.Renglones.Add(new RenglonLote("CobroCliente", idMov, folioSql, c.Fecha, c.Monto,
-                        idPoliza is null ? ResultadoRenglon.PorContabilizar : PolizaLibro.YaEstaba(folio) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
+                        idPoliza is null ? ResultadoRenglon.Fallido : PolizaLibro.YaEstaba(folio) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                         idPoliza is null ? folio : concepto, idPoliza, 1, leido.IdTienda));
                     // A payment whose journal entry could not be registered must not add to the
                     // running totals, otherwise later payments would assume VAT already moved that

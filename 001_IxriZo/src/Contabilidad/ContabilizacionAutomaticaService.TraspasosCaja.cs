@@ -105,7 +105,7 @@ SELECT t.IdTraspasoCaja AS Id, t.Folio AS Folio, t.FechaResolucion AS Fecha,
             }
             var concepto = PolizaTraspasoCajaPlan.Concepto(t) + rc.EnConcepto(rsDestino.IdRazonSocial, dia);
             // In preview mode the row shows the concept it would carry, and no id is returned.
-            if (!escribir) { r.Renglones.Add(Renglon(ResultadoRenglon.Contabilizado, concepto, null, t, folio, dia)); continue; }
+            if (!escribir) { r.Renglones.Add(Renglon(ResultadoRenglon.PorContabilizar, concepto, null, t, folio, dia)); continue; }
             // The posting belongs to the destination store and the destination company, as an
             // income journal entry.
             var id = RegistrarDocumento("Caja", "TraspasoCaja", t.Id, folio, concepto, plan.Partidas, dia, t.IdTiendaDestino, TipoPoliza.Ingreso, "TraspasoCaja", r.IdLote, out var avisoFolio, rsDestino.IdRazonSocial);
