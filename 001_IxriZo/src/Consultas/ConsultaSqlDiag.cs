@@ -14,7 +14,7 @@ namespace IxriZo.Consultas
     internal static class ConsultaSqlDiag
     {
         /// <summary>Rellena un DataTable; si falla, registra qué se ejecutó y con qué parámetros.</summary>
-        public static DataTable Llenar(SqlCommand cmd, string origen)
+        public static DataTable Llenar(this SqlCommand cmd, string origen)
         {
             var dt = new DataTable();
             try

@@ -355,7 +355,7 @@ ORDER BY COUNT(*) DESC, MAX(b.Fecha) DESC";
 
             using var cmd = new SqlCommand(sql, cnn);
             Parametros(cmd, desde, hasta);
-            return ConsultaSqlDiag.Llenar(cmd, nombreLegible: "FrmReporteBitacoraImpresion.Reimpresos");
+            return ConsultaSqlDiag.Llenar(cmd, origen: "FrmReporteBitacoraImpresion.Reimpresos");
         }
 
         /// <summary>Todas las impresiones o vistas previas, una fila cada una, sin
@@ -387,7 +387,7 @@ ORDER BY b.Fecha DESC, b.IdBitacoraImpresion DESC";
 
             using var cmd = new SqlCommand(sql, cnn);
             Parametros(cmd, desde, hasta);
-            DataTable dt = ConsultaSqlDiag.Llenar(cmd, nombreLegible: "FrmReporteBitacoraImpresion.Detalle");
+            DataTable dt = ConsultaSqlDiag.Llenar(cmd, origen: "FrmReporteBitacoraImpresion.Detalle");
             PonerNombreCaja(cnn, dt);
             return dt;
         }

@@ -114,11 +114,11 @@ namespace IxriZo.Consultas
             string tipo = TipoClienteReporte.Seleccionado(_cboTipo);
 
             // Alcance por franquicia: una variante con Ventas.IdTienda y otra sin ella.
-            string candadoVentas = ReporteFiltros.CandadoFranquicia("v.IdTienda", tienda: null);
-            string candadoSinTienda = ReporteFiltros.CandadoFranquicia(null, tienda: null);
+            string candadoVentas = ReporteFiltros.CandadoFranquicia("v.IdTienda", cboTiendas: null);
+            string candadoSinTienda = ReporteFiltros.CandadoFranquicia(null, cboTiendas: null);
 
-            var motivoConTienda = ReporteFiltros.MotivoSinVentas(conTienda: true);
-            var motivoSinTienda = ReporteFiltros.MotivoSinVentas(conTienda: false);
+            var motivoConTienda = ReporteFiltros.MotivoSinVentas(hayColumnaTienda: true);
+            var motivoSinTienda = ReporteFiltros.MotivoSinVentas(hayColumnaTienda: false);
 
             _consultando = true;
             btnConsultar.Enabled = false;

@@ -179,9 +179,9 @@ namespace IxriZo.Consultas
                 DescontarPedido: chkNetoPedido.Checked,
                 Proveedores: ReporteFiltros.Seleccionados(cboProveedores),
                 CandadoExistencias: ReporteFiltros.CandadoFranquicia(
-                    null, null, "e.IdAlmacen", cboAlmacenes, incluirSinFranquicia: false),
+                    null, null, "e.IdAlmacen", cboAlmacenes, sinDimensionDeTienda: false),
                 CandadoMovimiento: ReporteFiltros.CandadoFranquicia(
-                    null, null, "mi.id_almacen", cboAlmacenes, incluirSinFranquicia: false),
+                    null, null, "mi.id_almacen", cboAlmacenes, sinDimensionDeTienda: false),
                 CandadoTiendaVenta: ReporteFiltros.FiltroTiendaCandado("v.IdTienda"),
                 SinVentasConTienda: ReporteFiltros.MotivoSinVentas(true),
                 SinVentasSinTienda: ReporteFiltros.MotivoSinVentas(false));

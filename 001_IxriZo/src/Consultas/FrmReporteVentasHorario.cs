@@ -136,8 +136,8 @@ public sealed class FrmReporteVentasHorario : XtraForm
             Cajas: ReporteFiltros.Seleccionados(cboCajas),
             Cajeros: ReporteFiltros.Seleccionados(cboCajeros),
             Vendedores: ReporteFiltros.Seleccionados(cboVendedores),
-            MotivoConTienda: ReporteFiltros.MotivoSinVentas(conTienda: true, cboTiendas),
-            MotivoSinTienda: ReporteFiltros.MotivoSinVentas(conTienda: false, cboTiendas));
+            MotivoConTienda: ReporteFiltros.MotivoSinVentas(hayColumnaTienda: true, cboTiendas),
+            MotivoSinTienda: ReporteFiltros.MotivoSinVentas(hayColumnaTienda: false, cboTiendas));
 
         // The busy state is set only after validation, so the early returns above never leave the
         // button disabled.

@@ -480,13 +480,13 @@ ORDER BY SUM(dv.[{schema.DetalleTotalCol}]) DESC";
             try
             {
                 await EstadisticasEmailHelper.EnviarReporteAsync(
-                    asunto: $"Estadísticas Mensuales — {cmbMes.Text} {cmbAnio.EditValue}",
-                    reporteBase: $"EstadisticaMensual_{cmbMes.Text}_{cmbAnio.EditValue}",
-                    tagHtml: "EstadisticaMensual",
-                    gvPrincipal: gridView1,
-                    gridPrincipal: gridControl1,
+                    titulo: $"Estadísticas Mensuales — {cmbMes.Text} {cmbAnio.EditValue}",
+                    nombreBase: $"EstadisticaMensual_{cmbMes.Text}_{cmbAnio.EditValue}",
+                    tipoDocumento: "EstadisticaMensual",
+                    gridView: gridView1,
+                    gridControl: gridControl1,
                     charts: new[] { chartControl1 },
-                    progreso: s => labelInfo.Caption = s);
+                    actualizarStatus: s => labelInfo.Caption = s);
             }
             finally
             {

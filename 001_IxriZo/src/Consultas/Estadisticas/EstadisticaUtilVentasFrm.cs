@@ -1016,14 +1016,14 @@ namespace IxriZo.Consultas.Estadisticas
             try
             {
                 await EstadisticasEmailHelper.EnviarReporteAsync(
-                    reportTitle:   "Utilidad por Ventas",
-                    pdfBaseName:   "UtilidadVentas",
-                    excelBaseName: "UtilidadVentas",
+                    titulo:        "Utilidad por Ventas",
+                    nombreBase:    "UtilidadVentas",
+                    tipoDocumento: "UtilidadVentas",
                     gridView:      gridView1,
-                    grid:          gridControl1,
+                    gridControl:   gridControl1,
                     charts:        new[] { chartControl1 },
-                    filterSummary: $"Período: {desdeTxt} al {hastaTxt} — {_dtActual.Rows.Count} artículo(s)",
-                    setStatus:     s => labelInfo.Caption = s);
+                    infoAdicional: $"Período: {desdeTxt} al {hastaTxt} — {_dtActual.Rows.Count} artículo(s)",
+                    actualizarStatus: s => labelInfo.Caption = s);
             }
             finally
             {

@@ -79,12 +79,12 @@ namespace IxriZo.Consultas.Estadisticas
                 bool enviado = await ConfigCorreoFrm.EnviarCorreoAsync(
                     destinatario: destinatario,
                     asunto: $"{titulo} — {HorarioSistema.Ahora():dd/MM/yyyy}",
-                    mensajeBodyHtml: htmlBody,
-                    tipo: tipoDocumento,
-                    gmcv_id: 0,
-                    fechaRef: HorarioSistema.Ahora().ToString("yyyyMMdd"),
-                    pdfTemporal: rutaPdf,
-                    xlsxTemporal: rutaXlsx);
+                    cuerpoHtml: htmlBody,
+                    tipoDocumento: tipoDocumento,
+                    idDocumento: 0,
+                    folio: HorarioSistema.Ahora().ToString("yyyyMMdd"),
+                    rutaAdjunto: rutaPdf,
+                    rutaAdjunto2: rutaXlsx);
 
                 if (enviado)
                 {

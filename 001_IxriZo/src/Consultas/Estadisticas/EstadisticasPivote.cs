@@ -188,7 +188,7 @@ internal static class EstadisticasPivote
         gv.BestFitColumns();
     }
 
-    public static (DataTable, Dictionary<string, string>)? VentasDiarias(
+    public static (DataTable dt, Dictionary<string, string> formatos)? VentasDiarias(
         SqlConnection cnn, EstadisticasSchemaHelper.SchemaMap s, string? sep,
         string ejeExpr, string ejeGroup, string ejeCaption,
         string dateWhere, Action<SqlCommand> addDateParams,
@@ -247,7 +247,7 @@ ORDER BY {ejeGroup}";
         return Pivotar(src, new[] { ("Eje", ejeCaption) }, metricas, agregarTotales: true);
     }
 
-    public static (DataTable, Dictionary<string, string>)? TopArticulos(
+    public static (DataTable dt, Dictionary<string, string> formatos)? TopArticulos(
         SqlConnection cnn, EstadisticasSchemaHelper.SchemaMap s, string? sep,
         string dateWhere, Action<SqlCommand> addDateParams,
         int? idFam, int? idSub, int? idCat, int? idArt)
@@ -293,7 +293,7 @@ ORDER BY {ejeGroup}";
             new[] { ("Clave", "Clave"), ("Nombre", "Artículo") }, metricas.ToArray(), agregarTotales: true);
     }
 
-    public static (DataTable, Dictionary<string, string>)? Agrupador(
+    public static (DataTable dt, Dictionary<string, string> formatos)? Agrupador(
         SqlConnection cnn, EstadisticasSchemaHelper.SchemaMap s, string? sep,
         string agrupador, string dateWhere, Action<SqlCommand> addDateParams,
         int? idFam, int? idSub, int? idCat, int? idArt, EstadisticasAgrupador.OpcionCatalogo? catalogoExt = null)

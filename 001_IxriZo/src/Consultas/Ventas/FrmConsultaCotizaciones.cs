@@ -121,7 +121,7 @@ namespace IxriZo.Consultas.Ventas
 
                 var dt = new DataTable();
                 // The DataTable created just above is replaced by the one returned from Llenar.
-                dt = IxriZo.Helpers.ConsultaSqlDiag.Llenar(cmd, nameof(FrmConsultaCotizaciones));
+                dt = IxriZo.Consultas.ConsultaSqlDiag.Llenar(cmd, nameof(FrmConsultaCotizaciones));
                 gridControl1.DataSource = dt;
                 // Column presentation runs before BestFitColumns so widths are measured on the
                 // final captions and formats.
