@@ -74,4 +74,9 @@ IF OBJECT_ID(N'dbo.Polizas', N'U') IS NOT NULL
             sobrantes.Length > 0 ? sobrantes : PolizaPeriodoService.Cuenta(mapa, RolesCuenta.SobrantesDeCaja),
             PolizaPeriodoService.Cuenta(mapa, RolesCuenta.FaltantesDeCaja));
     }
+
+    /// <summary>El renglón de un traspaso entre cajas en el lote: va con la tienda destino, la que lleva la póliza.</summary>
+    private static RenglonLote Renglon(ResultadoRenglon res, string motivo, int? idPoliza, TraspasoContable t,
+        string folio, DateTime dia)
+        => new("TraspasoCaja", t.Id, folio, dia, t.Monto, res, motivo, idPoliza, 1, t.IdTiendaDestino);
 }
