@@ -12,15 +12,9 @@ using IxriZo.Articulos;
 
 using IxriZo.Core.Articulos;
 
-using IxriZo.Core.Comandas;
-
-using IxriZo.Core.Infraestructura;
-
 using IxriZo.Core.Restaurante;
 
 using Microsoft.Extensions.DependencyInjection;
-
-using Microsoft.Extensions.Hosting;
 
 namespace IxriZo.Restaurante;
 
@@ -32,7 +26,7 @@ public partial class FrmComanda : XtraForm
     private enum ModoAgrupacion { Categoria, Familia, Subfamilia }
     private enum GrupoBarra { Orden, Cuenta, Mesa, Papel, Terminar }
 
-    private readonly partial struct CantidadDelCodigo
+    private readonly partial record struct CantidadDelCodigo
     {
         public void Deconstruct(out decimal Cantidad, out decimal Monto, out decimal Factor)
         { Cantidad = this.Cantidad; Monto = this.Monto; Factor = this.Factor; }
