@@ -69,7 +69,7 @@ namespace IxriZo.Articulos
             // Reset on every save so a factor left over from an earlier save never reaches a price
             // typed without taxes.
             _factorExtraccionPrecio = 1m;
-            if (convencion.AlGuardar == Core.Articulos.ConversionPrecioVenta.ConvencionAClasica)
+            if (convencion.AlGuardar == Core.Articulos.ConversionPrecioVenta.QuitarImpuestos)
             {
                 // An exempt item counts as 0 % VAT here too, matching the value stored as iva.
                 var tasaIva = chkExento.Checked ? 0m : Convert.ToDecimal(txtIVA.Value);

@@ -53,7 +53,7 @@ namespace IxriZo.Articulos
             // Bruto divides and rounds to 2 decimals, while the other convention multiplies and
             // keeps 4. With a factor of 0.8, a price of 10 becomes 12.50 when divided and 8.0000
             // when multiplied.
-            string cuerpo = convencion == IxriZo.Core.Articulos.ConversionPrecioVenta.Bruto
+            string cuerpo = convencion == IxriZo.Core.Articulos.ConversionPrecioVenta.PonerImpuestos
                 ? $"ROUND([{colPrecio}] / @factor, 2)"
                 : $"ROUND([{colPrecio}] * @factor, 4)";
 

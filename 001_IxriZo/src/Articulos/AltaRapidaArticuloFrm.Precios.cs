@@ -135,7 +135,7 @@ ORDER BY NivelPrecio ASC, [{colCantidad}] ASC", cn))
                     newRow["Precio"] = conversion switch
                     {
                         ConversionPrecioVenta.PonerImpuestos => CalculosPrecio.AplicarImpuestos(precioGuardado, ivaPct, iepsPct),
-                        ConversionPrecioVenta.Desglosar => precioBase,
+                        ConversionPrecioVenta.QuitarImpuestos => precioBase,
                         _ => precioGuardado
                     };
                     // A missing minimum quantity becomes 0.001, the same value the default row

@@ -21,7 +21,7 @@ public static class PrecioGuardado
         var conv = DeActualizarPrecios(precioIncluyeImpuesto);
         // Whether to add taxes depends on the convention's read-side conversion, not directly on
         // the flag.
-        return conv.AlCargar(conv.GuardaConImpuestos) == ConversionPrecioVenta.ConImpuestos
+        return conv.AlCargar(conv.GuardaConImpuestos) == ConversionPrecioVenta.PonerImpuestos
             ? NetoDesdeBase(guardado, iva, iepsTasa, iepsCuota)   // guardado fiscal → se le suman los impuestos
             : guardado;                                                    // ya se guardaba mostrado = neto
     }
@@ -40,7 +40,7 @@ public static class PrecioGuardado
     /// </summary>
     public static decimal GuardadoDesdeNeto(decimal neto, bool precioIncluyeImpuesto,
         decimal iva, decimal iepsTasa, decimal iepsCuota)
-        => DeActualizarPrecios(precioIncluyeImpuesto).AlGuardar == ConversionPrecioVenta.ConImpuestos
+        => DeActualizarPrecios(precioIncluyeImpuesto).AlGuardar == ConversionPrecioVenta.QuitarImpuestos
             ? BaseDesdeNeto(neto, iva, iepsTasa, iepsCuota) : neto;
 
     /// <summary>

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Anthropic.SDK;
 using Anthropic.SDK.Messaging;
+using Message = Anthropic.SDK.Messaging.Message; // System.Windows.Forms.Message también entra por los usings globales
 using IxriZo.Config;
 
 namespace IxriZo.Inventario

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Anthropic.SDK;
 using Anthropic.SDK.Messaging;
+using Message = Anthropic.SDK.Messaging.Message; // System.Windows.Forms.Message también entra por los usings globales
 using IxriZo.Config;
 
 namespace IxriZo.Compras.CfdiXml;
