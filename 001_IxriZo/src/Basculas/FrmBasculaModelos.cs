@@ -13,7 +13,7 @@ namespace IxriZo.Basculas;
 /// Las marcas y los modelos son datos en la base: agregar una marca no requiere recompilar,
 /// y el módulo de control ofrece este catálogo en sus combos.
 /// </summary>
-public class FrmBasculaModelos : DevExpress.XtraEditors.XtraForm
+public partial class FrmBasculaModelos : DevExpress.XtraEditors.XtraForm
 {
     // ---------- Estado ----------
 

@@ -252,7 +252,7 @@ namespace IxriZo.Etiquetas
             Campo(EtiquetaCampo.Proveedor, out bool mProveedor, out float ptsProveedor, 7f); MostrarProveedor = mProveedor; FuenteProveedor = ptsProveedor;
 
             // Mayoreo: solo cuenta si el elemento dibujable es de nivel 2 o mayor.
-            EtiquetaElemento may = p.Dibujables().FirstOrDefault(e => e.Campo == EtiquetaCampo.PrecioMayoreo && e.Nivel >= 2);
+            EtiquetaElemento may = p.Dibujables().FirstOrDefault(e => e.Campo == EtiquetaCampo.PrecioNivel && e.Nivel >= 2);
             // A PrecioMayoreo element below level 2 leaves the flag false even if it is drawn.
             MostrarPrecioMayoreo = may != null;
             FuentePrecioMayoreo = may?.FuentePts ?? 7f;

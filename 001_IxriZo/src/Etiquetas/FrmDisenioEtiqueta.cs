@@ -56,26 +56,26 @@ namespace IxriZo.Etiquetas
             (EtiquetaCampo.Texto, "Texto libre", false),
             (EtiquetaCampo.Nombre, "Nombre", false),
             (EtiquetaCampo.Clave, "Clave", false),
-            (EtiquetaCampo.PrecioVenta, "Precio (lo que cobra la caja)", false),
-            (EtiquetaCampo.PrecioVenta, "Precio sin impuestos", true),
-            (EtiquetaCampo.PrecioPorNivel, "Precio por nivel", false),
-            (EtiquetaCampo.PrecioPorNivel, "Precio por nivel, sin impuestos", true),
+            (EtiquetaCampo.Precio, "Precio (lo que cobra la caja)", false),
+            (EtiquetaCampo.Precio, "Precio sin impuestos", true),
+            (EtiquetaCampo.PrecioNivel, "Precio por nivel", false),
+            (EtiquetaCampo.PrecioNivel, "Precio por nivel, sin impuestos", true),
             (EtiquetaCampo.EscalaPrecios, "Escala de precios", false),
-            (EtiquetaCampo.PrecioMaxPublico, "Precio máximo al público", false),
+            (EtiquetaCampo.PrecioMaximo, "Precio máximo al público", false),
             (EtiquetaCampo.CodigoBarras, "Código de barras", false),
-            (EtiquetaCampo.CodigoQr, "Código QR", false),
+            (EtiquetaCampo.CodigoQR, "Código QR", false),
             (EtiquetaCampo.Existencia, "Existencia", false),
-            (EtiquetaCampo.AlmacenClave, "Almacén", false),
-            (EtiquetaCampo.TiendaClave, "Tienda", false),
+            (EtiquetaCampo.Almacen, "Almacén", false),
+            (EtiquetaCampo.Tienda, "Tienda", false),
             (EtiquetaCampo.Familia, "Familia", false),
             (EtiquetaCampo.Subfamilia, "Subfamilia", false),
             (EtiquetaCampo.Categoria, "Categoría", false),
-            (EtiquetaCampo.ClaveTipo, "Tipo", false),
-            (EtiquetaCampo.ClaveProveedor, "Proveedor", false),
-            (EtiquetaCampo.ClaveUnidad, "Unidad", false),
+            (EtiquetaCampo.Tipo, "Tipo", false),
+            (EtiquetaCampo.Proveedor, "Proveedor", false),
+            (EtiquetaCampo.Unidad, "Unidad", false),
             (EtiquetaCampo.Empresa, "Empresa", false),
-            (EtiquetaCampo.FechaImpresion, "Fecha", false),
-            (EtiquetaCampo.FotoEmpleado, "Foto (del empleado, usuario o artículo)", false),
+            (EtiquetaCampo.Fecha, "Fecha", false),
+            (EtiquetaCampo.Foto, "Foto (del empleado, usuario o artículo)", false),
             (EtiquetaCampo.ImagenFija, "Imagen fija (logo, sello)", false),
             (EtiquetaCampo.Folio, "Folio consecutivo", false),
             (EtiquetaCampo.Puesto, "Puesto", false),
@@ -84,7 +84,7 @@ namespace IxriZo.Etiquetas
             (EtiquetaCampo.Nss, "NSS", false),
             (EtiquetaCampo.FechaIngreso, "Fecha de ingreso", false),
             (EtiquetaCampo.Vigencia, "Vigencia (se captura al imprimir)", false),
-            (EtiquetaCampo.UsuarioSistema, "Usuario del sistema", false),
+            (EtiquetaCampo.Usuario, "Usuario del sistema", false),
             (EtiquetaCampo.Linea, "Línea", false),
             (EtiquetaCampo.Recuadro, "Recuadro", false),
         };
@@ -612,12 +612,12 @@ namespace IxriZo.Etiquetas
         private void ActualizarHabilitados(EtiquetaElemento el)
         {
             bool texto = el.EsTexto();
-            bool codigo = el.Campo == EtiquetaCampo.CodigoBarras || el.Campo == EtiquetaCampo.CodigoQr;
+            bool codigo = el.Campo == EtiquetaCampo.CodigoBarras || el.Campo == EtiquetaCampo.CodigoQR;
             bool grafica = el.Campo == EtiquetaCampo.Linea || el.Campo == EtiquetaCampo.Recuadro;
-            bool precio = el.Campo == EtiquetaCampo.PrecioVenta || el.Campo == EtiquetaCampo.PrecioPorNivel
+            bool precio = el.Campo == EtiquetaCampo.Precio || el.Campo == EtiquetaCampo.PrecioNivel
                 || el.Campo == EtiquetaCampo.EscalaPrecios;
-            bool nivel = el.Campo == EtiquetaCampo.PrecioPorNivel || el.Campo == EtiquetaCampo.EscalaPrecios;
-            _txtTexto.Enabled = el.Campo == EtiquetaCampo.Texto || el.Campo == EtiquetaCampo.FechaImpresion
+            bool nivel = el.Campo == EtiquetaCampo.PrecioNivel || el.Campo == EtiquetaCampo.EscalaPrecios;
+            _txtTexto.Enabled = el.Campo == EtiquetaCampo.Texto || el.Campo == EtiquetaCampo.Fecha
                 || el.Campo == EtiquetaCampo.FechaIngreso || el.Campo == EtiquetaCampo.Vigencia
                 || (codigo && el.OrigenCodigo == EtiquetaOrigenCodigo.Texto);
             _txtPrefijo.Enabled = texto;
@@ -629,11 +629,11 @@ namespace IxriZo.Etiquetas
             _cmbAlineacion.Enabled = !grafica;
             // Decimales: precios y existencia.
             _spDecimales.Enabled = precio || el.Campo == EtiquetaCampo.Existencia
-                || el.Campo == EtiquetaCampo.PrecioMaxPublico;
+                || el.Campo == EtiquetaCampo.PrecioMaximo;
             _chkSinImpuestos.Enabled = precio;
-            _spNivel.Enabled = el.Campo == EtiquetaCampo.PrecioPorNivel;
+            _spNivel.Enabled = el.Campo == EtiquetaCampo.PrecioNivel;
             _chkCantidad.Enabled = nivel;
-            _chkExacto.Enabled = el.Campo == EtiquetaCampo.PrecioPorNivel;
+            _chkExacto.Enabled = el.Campo == EtiquetaCampo.PrecioNivel;
             _cmbSimbologia.Enabled = _cmbOrigen.Enabled = _chkTextoCodigo.Enabled = codigo;
             _spGrosor.Enabled = grafica;
             _btnImagen.Enabled = el.Campo == EtiquetaCampo.ImagenFija;

@@ -896,7 +896,7 @@ ORDER BY pr.ArticuloId, Nivel, Cant";
     private bool ConfirmarEtiquetasSinPrecio()
     {
         bool plantillaConPrecio = _plantilla.Elementos.Any(el =>
-            el.Campo is EtiquetaCampo.Precio or EtiquetaCampo.PrecioSinImpuestos or EtiquetaCampo.PrecioMaximo);
+            el.Campo is EtiquetaCampo.Precio or EtiquetaCampo.PrecioNivel or EtiquetaCampo.PrecioMaximo);
         if (!plantillaConPrecio) return true;
 
         var sinPrecio = new List<string>();
@@ -906,7 +906,7 @@ ORDER BY pr.ArticuloId, Nivel, Cant";
         {
             var d = DatosDe(_filasSeleccionadas[i]);
             bool usaPrecio = _plantilla.Elementos.Where(
-                el => el.Campo is EtiquetaCampo.Precio or EtiquetaCampo.PrecioSinImpuestos or EtiquetaCampo.PrecioMaximo).Any(
+                el => el.Campo is EtiquetaCampo.Precio or EtiquetaCampo.PrecioNivel or EtiquetaCampo.PrecioMaximo).Any(
                 el => EtiquetaTexto.Lineas(el, d).Count > 0);
             // A row counts as "no price" when none of its price elements produces text.
             if (!usaPrecio) sinPrecio.Add(d.Clave + " — " + d.Nombre);
