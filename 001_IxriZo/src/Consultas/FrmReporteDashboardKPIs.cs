@@ -222,7 +222,7 @@ namespace IxriZo.Consultas
                 // La ganancia del mes: lo vendido con IVA menos el costo de eso mismo, con la base
                 // de margen configurada para reportes. El mes anterior se saca igual, para poder
                 // compararlo; la otra base se muestra en la ayuda emergente.
-                IxriZo.Core.Compras.BaseMargen usado = IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte();
+                IxriZo.Core.Compras.BaseMargen usado = IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte(IxriZo.Core.Compras.BaseMargen.SobreVenta);
                 IxriZo.Core.Compras.BaseMargen otro = IxriZo.Core.Compras.MargenBase.Otra(usado);
                 _vMargen.Titulo.Text = usado == IxriZo.Core.Compras.BaseMargen.SobreVenta
                     ? "Margen del mes (con IVA)" : "Utilidad del mes (con IVA)";

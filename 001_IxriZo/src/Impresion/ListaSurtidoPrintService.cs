@@ -148,7 +148,7 @@ namespace IxriZo.Impresion
             }
             // Imprimió (sea en OPOS o en Windows): se registra como salió, no como se pidió.
             if (res == ResultadoTexto.Impreso)
-                BitacoraImpresionService.Registrar(registro, modo == ModoImpresora.Opos ? null : destinoDirecto, salida.Copias, previa: false);
+                BitacoraImpresionService.Registrar(registro, modo == ModoImpresora.Opos ? null : destinoDirecto, salida.Copias, esPrevia: false);
             // A cancel from the preview is not an error. The message is cleared and the method
             // returns true.
             if (res == ResultadoTexto.Cancelado) motivo = string.Empty;

@@ -100,13 +100,13 @@ namespace IxriZo.Impresion
             // The extra column is only read when the extras step created it; otherwise every line
             // gets a null extra.
             var renglones = detalle.AsEnumerable().Select(r => new RenglonAcuseAlmacen(
-                Clave: r["Clave"]?.ToString(),
-                Nombre: r["Nombre"]?.ToString(),
-                Cantidad: ToDecimal(r, "Cantidad"),
-                Unidad: r["Unidad"]?.ToString(),
-                Costo: ToDecimal(r, "CostoUnitario"),
-                Importe: ToDecimal(r, "Total"),
-                Extra: detalle.Columns.Contains(colExtra) ? r[colExtra]?.ToString() : null))
+                clave: r["Clave"]?.ToString(),
+                nombre: r["Nombre"]?.ToString(),
+                cantidad: ToDecimal(r, "Cantidad"),
+                unidad: r["Unidad"]?.ToString(),
+                costoUnitario: ToDecimal(r, "CostoUnitario"),
+                importe: ToDecimal(r, "Total"),
+                extra: detalle.Columns.Contains(colExtra) ? r[colExtra]?.ToString() : null))
                 .ToList();
 
             // 2. Los totales, con la misma conciliación que la hoja.
@@ -182,7 +182,7 @@ namespace IxriZo.Impresion
             {
                 // Firma del producto con la fecha en que se armó el acuse, igual al pie del ticket.
                 Firma = Core.Impresion.FirmaProducto.Lineas(
-                    VersionImpresa.Actual, columnas, incluirFecha: true),
+                    VersionImpresa.Actual, columnas, ascii: true),
             };
 
             // With no printer chosen in the dialog, the roll falls back to the printer configured
@@ -226,7 +226,7 @@ namespace IxriZo.Impresion
             // Only a successful print is logged; OPOS output is logged with no printer name.
             if (resultado == ResultadoTexto.Impreso)
                 BitacoraImpresionService.Registrar(registro,
-                    modo == ModoImpresora.Opos ? null : impresora, salida.Copias, previa: false);
+                    modo == ModoImpresora.Opos ? null : impresora, salida.Copias, esPrevia: false);
             else if (resultado == ResultadoTexto.Fallo)
                 XtraMessageBox.Show($"No se pudo imprimir el acuse {d.Folio}: {error}",
                     titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -238,7 +238,7 @@ namespace IxriZo.Impresion
         private static void Anotar(RegistroImpresion registro, string idDocumento, string impresora,
                                    int copias, bool esPrevia)
             => BitacoraImpresionService.Registrar(
-                registro ?? (string.IsNullOrWhiteSpace(idDocumento) ? null : new RegistroImpresion(idDocumento)),
+                registro ?? (string.IsNullOrWhiteSpace(idDocumento) ? null : new RegistroImpresion(idDocumento, null)),
                 impresora, copias, esPrevia);
 
         private static string[] EtiquetasDeCopia(string idDocumento)

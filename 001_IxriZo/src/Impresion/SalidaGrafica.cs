@@ -30,7 +30,7 @@ internal static class SalidaGrafica
         // Non-thermal paper is always graphic; the rule is asked only for thermal paper and never
         // lets the screen allow it.
         return !formato.EsTermico || CaminoPapelRegla.Decidir(
-            permitidoPorLaPantalla: false, ModoConfigurado(), DriverSoloTexto(impresora)) == CaminoPapel.Grafico;
+            esHoja: false, ModoConfigurado(), DriverSoloTexto(impresora)) == CaminoPapel.Grafico;
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ internal static class SalidaGrafica
                 {
                     // With a log, the preview goes through the copies helper so the preview is
                     // recorded.
-                    PrintCopiesHelper.Previa(printTool, idDocumento, registro, yaDecidido: false);
+                    PrintCopiesHelper.Previa(printTool, idDocumento, registro);
                     return;
                 }
 

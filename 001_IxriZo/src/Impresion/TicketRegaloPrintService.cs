@@ -134,7 +134,7 @@ public sealed class TicketRegaloPrintService
         // to it.
         var imprimir = new List<string>(lineas);
         foreach (string l in FirmaProducto.Lineas(
-            VersionImpresa.Actual, FormatoImpresion.Para("FORMATO_IMPRESION_TICKET_VENTA").Columnas, respetarLeyenda: true))
+            VersionImpresa.Actual, FormatoImpresion.Para("FORMATO_IMPRESION_TICKET_VENTA").Columnas, ascii: true))
             imprimir.Add(l);
         lineas = imprimir;
 

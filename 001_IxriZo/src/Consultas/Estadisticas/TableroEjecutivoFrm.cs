@@ -321,7 +321,7 @@ namespace IxriZo.Consultas.Estadisticas
 
             // Gross margin is the fallback basis passed when the report configuration gives no
             // other.
-            var metodo = Articulos.MetodoUtilidadConfig.ParaReporte(Core.Compras.BaseMargen.MargenBruto);
+            var metodo = IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte(Core.Compras.BaseMargen.SobreVenta);
             return new LecturaTablero(kpis, porDia, top, meta, errorMeta, metodo);
         }
 
@@ -356,7 +356,7 @@ namespace IxriZo.Consultas.Estadisticas
             {
                 // The card title follows the configured basis; the tooltip shows the figure for
                 // the other basis when it has a value.
-                var bruto = l.Metodo == Core.Compras.BaseMargen.MargenBruto;
+                var bruto = l.Metodo == Core.Compras.BaseMargen.SobreVenta;
                 lblTitMargen.Text = bruto ? "MARGEN BRUTO" : "UTILIDAD S/COSTO";
                 if (maletasSinVenta)
                 {
@@ -461,10 +461,10 @@ namespace IxriZo.Consultas.Estadisticas
             var meta = l.Meta;
             // A goal missing or in any state other than Vigente shows "Sin meta";
             // GlobalReconstruida gets its own explanation.
-            if (meta == null || meta.Estado != Core.Estadisticas.EstadoMeta.Vigente)
+            if (meta == null || meta.Estado != Core.Estadisticas.EstadoMeta.Hay)
             {
                 PintarMeta(Helpers.ColorSemantico.Neutro);
-                var global = meta?.Estado == Core.Estadisticas.EstadoMeta.GlobalReconstruida;
+                var global = meta?.Estado == Core.Estadisticas.EstadoMeta.NoSeSabe;
                 lblMeta.Text = "Sin meta";
                 lblMeta.ToolTip = global
                     ? "La meta de este periodo no se puede reconstruir: " + meta.Motivo + "."
@@ -480,8 +480,8 @@ namespace IxriZo.Consultas.Estadisticas
             var semaforo = Core.Estadisticas.MetaVentasCalculo.Evaluar(Core.Estadisticas.MetaVentasCalculo.IndiceRitmo(porc, diasElapsed));
             var juicio = semaforo switch
             {
-                Core.Estadisticas.MetaVentasCalculo.Semaforo.Bueno => Helpers.ColorSemantico.Bueno,
-                Core.Estadisticas.MetaVentasCalculo.Semaforo.Alerta => Helpers.ColorSemantico.Alerta,
+                Core.Estadisticas.MetaVentasCalculo.Semaforo.Verde => Helpers.ColorSemantico.Bueno,
+                Core.Estadisticas.MetaVentasCalculo.Semaforo.Amarillo => Helpers.ColorSemantico.Alerta,
                 _ => Helpers.ColorSemantico.Malo,
             };
 
