@@ -198,7 +198,7 @@ namespace IxriZo.Restaurante
             AgregarPropio(dt, ClaveDomicilio, "Domicilio (envío propio)", listas[-ClaveDomicilio]);
 
             // 2) Las plataformas.
-            foreach (DataRow r in _svc.ObtenerPlataformasConLista(incluirInactivos: false).Rows)
+            foreach (DataRow r in _svc.ObtenerPlataformasConLista(soloActivas: true).Rows)
             {
                 int id = Convert.ToInt32(r["IdPlataforma"], CultureInfo.InvariantCulture);
                 int? idLista = r["IdListaPrecio"] == DBNull.Value

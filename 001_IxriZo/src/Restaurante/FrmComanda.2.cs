@@ -5,9 +5,7 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Layout;
 using IxriZo.Configuracion;
-using IxriZo.Core.Reglas;
 using IxriZo.Core.Restaurante;
-using IxriZo.LectorCalificador;
 using IxriZo.Security;
 using System.Data;
 using Microsoft.Data.SqlClient; // System.Data.SqlClient no existe en .NET Core/.NET 5+; este proyecto usa Microsoft.Data.SqlClient.

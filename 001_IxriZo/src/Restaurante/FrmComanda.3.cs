@@ -192,7 +192,7 @@ namespace IxriZo.Restaurante
             }
             // reservarFoto: true sizes for the tallest tile, so the groups never squeeze the grid
             // even when the current load has no photos.
-            return arriba + RepartoPantallaComanda.AltoTarjeta(_escala, reservarFoto: true) + 8
+            return arriba + RepartoPantallaComanda.AltoTarjeta(_escala, conFoto: true) + 8
                    + flowArticulos.Padding.Vertical;
         }
 

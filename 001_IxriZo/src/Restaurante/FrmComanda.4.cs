@@ -159,7 +159,7 @@ namespace IxriZo.Restaurante
             bool notaObligatoria = ObservacionesRapidasCache.EsObligatoria(idArticulo);
             if (_pedirNotas || notaObligatoria)
             {
-                using var dlgNotas = new FrmNotasPartida(idArticulo, nombre, null, forzarElegir: notaObligatoria);
+                using var dlgNotas = new FrmNotasPartida(idArticulo, nombre, null, obligatoria: notaObligatoria);
                 if (dlgNotas.ShowDialog(this) == DialogResult.OK) notasPartida = dlgNotas.Notas;
                 else if (notaObligatoria) { EnfocarCodigo(); return; }
             }

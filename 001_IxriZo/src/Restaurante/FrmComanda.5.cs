@@ -16,7 +16,6 @@ using IxriZo.Core.Configuracion;
 using IxriZo.Core.Inventario;
 using IxriZo.Core.Restaurante;
 using IxriZo.Helpers;
-using IxriZo.Printing;
 using IxriZo.Security;
 using IxriZo.Sincronizacion;
 using IxriZo.Ventas;

@@ -180,7 +180,7 @@ public partial class FrmComanda : XtraForm
             var config = new IxriZo.Configuracion.ConfigService();
             string leyenda = config.Get("REST_LEYENDA_CUENTA");
             var imp = new ComandaPrintService();
-            var lineas = imp.ImprimirCuenta(_idComanda, leyendaCuenta: leyenda);
+            var lineas = imp.ImprimirCuenta(_idComanda, leyenda: leyenda);
             MarcarMesaCuentaPedida();
             XtraMessageBox.Show("Cuenta cerrada e impresa.\nEl cobro se realiza en el módulo de Pagos (caja).\n\n" +
                 string.Join("\n", lineas), "Cerrar", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -247,7 +247,7 @@ public partial class FrmComanda : XtraForm
             var config = new IxriZo.Configuracion.ConfigService();
             string leyenda = config.Get("REST_LEYENDA_CUENTA");
             var imp = new ComandaPrintService();
-            var lineas = imp.ImprimirCuenta(_idComanda, leyendaCuenta: leyenda);
+            var lineas = imp.ImprimirCuenta(_idComanda, leyenda: leyenda);
             MarcarMesaCuentaPedida();    // cuenta impresa → mesa "por cobrar" (indicador en el plano)
             XtraMessageBox.Show(string.Join("\n", lineas), "Cuenta",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);

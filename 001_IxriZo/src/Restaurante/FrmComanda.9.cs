@@ -12,14 +12,9 @@ using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Card;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
-using IxriZo.Core.Helpers;
 using IxriZo.Core.Restaurante;
 using IxriZo.Helpers;
 using IxriZo.Security;
-using IxriZo.Core.Models;
-using IxriZo.Core.Services;
-using IxriZo.Printing;
-using IxriZo.Core.Mercury;
 using static IxriZo.Helpers.Diseno;
 
 namespace IxriZo.Restaurante

@@ -61,7 +61,7 @@ public sealed class TiposMesaFrm : XtraForm
     {
         try
         {
-            var dt = _svc.ObtenerTiposMesa(incluirInactivos: false);
+            var dt = _svc.ObtenerTiposMesa(soloActivos: true);
             // Display-only text columns are added only when the query did not already return them,
             // so a second load over a reused table does not fail on a duplicate column.
             if (!dt.Columns.Contains("Cobro")) dt.Columns.Add("Cobro", typeof(string));
