@@ -157,7 +157,7 @@ internal sealed partial class FrmAlertasStock : RibbonForm
             // type are filtered here on the client. The store filter is needed only when no
             // warehouse is chosen; a chosen warehouse already narrows the results more.
             HashSet<int>? almacenesTienda = _idTiendaSel.HasValue && !_idAlmacenSel.HasValue
-                ? new HashSet<int>(StockService.ObtenerAlmacenesPorTienda(_idTiendaSel).ConvertAll(x => x.Id))
+                ? new HashSet<int>(StockService.ObtenerAlmacenesPorTienda(_idTiendaSel).ConvertAll(x => x.IdAlmacen))
                 : null;
             // The warehouse set above is read before this await, so it reflects the store selected
             // at click time.
