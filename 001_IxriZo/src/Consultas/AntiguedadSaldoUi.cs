@@ -109,7 +109,7 @@ internal static class AntiguedadSaldoUi
                 // vencimiento inventado.
                 var invento = libro == Libro.Proveedores && conAntigueda && fechaAntiguedad == null;
                 asientos.Add(new AntiguedadSaldoCalculo.Asiento(fecha, monto, carga.Value,
-                    ClaveOrden: orden, FechaReferencia: fechaAntiguedad, VencimientoInventado: invento));
+                    orden: orden, fechaAntiguedad: fechaAntiguedad, sinVencimiento: invento));
             }
 
             var res = AntiguedadSaldoCalculo.Calcular(asientos, corte, incluirPorVencer: incluirPorVencer);

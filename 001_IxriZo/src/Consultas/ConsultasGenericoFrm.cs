@@ -965,7 +965,7 @@ namespace IxriZo.Consultas
             var alcanceTienda = _alcanceTienda;
             // Once this check passes, the query is known to have @IdTienda, so the till's store
             // can always be forced into it.
-            if (alcanceTienda.HasValue && alcanceTienda.Value.Modo != IxriZo.Core.Restaurante.TiendaRestaurante.Modo.NoCaja)
+            if (alcanceTienda.HasValue && alcanceTienda.Value.Modo != IxriZo.Core.Restaurante.TiendaRestaurante.Modo.Elige)
             {
                 var alc = alcanceTienda.Value;
                 // A till that cannot query shows its own reason. A query without @IdTienda cannot

@@ -28,7 +28,7 @@ namespace IxriZo.Consultas
 
             // The cost expression is built even when costs are hidden; it is only spliced into the
             // SELECT when incluirCosto is true, together with its join.
-            var expr = IxriZo.Inventario.CosteoService.ExprCostoUnitario(cnn, costoAlias: "e", artAlias: "a");
+            var expr = IxriZo.Inventario.CosteoService.ExprCostoUnitario(cnn, aliasE: "e", aliasA: "a");
             var joinCosto = incluirCosto ? IxriZo.Inventario.CosteoService.JoinCosteo(cnn, "e") : "";
             var select = new StringBuilder();
             select.Append("SELECT ");

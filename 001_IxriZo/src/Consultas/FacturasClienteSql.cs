@@ -679,22 +679,22 @@ SELECT DISTINCT r.IdFacturaOrigen AS IdFactura,
             while (rd.Read())
             {
                 r.Facturas.Add(new FacturaCliente(
-                    idFactura: Convert.ToInt32(rd["IdFactura"]),
-                    idCliente: rd["IdCliente"] is DBNull ? 0 : Convert.ToInt32(rd["IdCliente"]),
-                    cliente: Texto(rd["Cliente"]),
-                    tipoCliente: TipoClienteReporte.Canonico(Texto(rd["TipoCliente"])),
-                    documento: Texto(rd["Documento"]),
-                    fecha: rd["Fecha"] is DateTime fv ? fv : DateTime.MinValue,
-                    total: rd["Total"] is DBNull ? 0m : Convert.ToDecimal(rd["Total"]),
-                    metodoPago: Texto(rd["MetodoPago"]),
-                    formaPago: Forma(Texto(rd["FormaPago"]), formas),
-                    estado: (EstadoFiscalFactura)Convert.ToInt32(rd["Estado"]),
-                    fechaCancelacion: rd["FechaCancelacion"] is DateTime fc ? fc : null,
-                    esGlobal: rd["EsGlobal"] is true,
-                    tienda: Texto(rd["Tienda"]),
-                    tickets: Texto(rd["Tickets"]),
-                    uuid: Texto(rd["Uuid"]),
-                    rfc: Texto(rd["Rfc"])));
+                    IdFactura: Convert.ToInt32(rd["IdFactura"]),
+                    IdCliente: rd["IdCliente"] is DBNull ? 0 : Convert.ToInt32(rd["IdCliente"]),
+                    Cliente: Texto(rd["Cliente"]),
+                    TipoCliente: TipoClienteReporte.Canonico(Texto(rd["TipoCliente"])),
+                    Documento: Texto(rd["Documento"]),
+                    Fecha: rd["Fecha"] is DateTime fv ? fv : DateTime.MinValue,
+                    Total: rd["Total"] is DBNull ? 0m : Convert.ToDecimal(rd["Total"]),
+                    MetodoPago: Texto(rd["MetodoPago"]),
+                    FormaPago: Forma(Texto(rd["FormaPago"]), formas),
+                    Estado: (EstadoFiscalFactura)Convert.ToInt32(rd["Estado"]),
+                    FechaCancelacion: rd["FechaCancelacion"] is DateTime fc ? fc : null,
+                    EsGlobal: rd["EsGlobal"] is true,
+                    Tienda: Texto(rd["Tienda"]),
+                    Tickets: Texto(rd["Tickets"]),
+                    Uuid: Texto(rd["Uuid"]),
+                    Rfc: Texto(rd["Rfc"])));
             }
         }
 
@@ -711,19 +711,19 @@ SELECT DISTINCT r.IdFacturaOrigen AS IdFactura,
                 while (rd.Read())
                 {
                     r.Abonos.Add(new AbonoFactura(
-                        idFactura: Convert.ToInt32(rd["IdFactura"]),
-                        tipo: TipoAbonoFactura.Pago,
-                        id: Convert.ToInt32(rd["IdPagoCFDI"]),
-                        documento: Texto(rd["Documento"]),
-                        fecha: rd["FechaPago"] as DateTime?,
-                        importe: rd["Importe"] is DBNull ? 0m : Convert.ToDecimal(rd["Importe"]),
-                        uuid: Texto(rd["Uuid"]),
-                        cancelada: rd["Cancelada"] is true,
-                        fechaCancelacion: rd["FechaCancelacion"] as DateTime?,
-                        enProceso: rd["EnProceso"] is true,
-                        formaPago: Forma(Texto(rd["FormaPago"]), formas),
-                        referencia: Texto(rd["Referencia"]),
-                        parcialidad: rd["Parcialidad"] is DBNull ? null : Convert.ToInt32(rd["Parcialidad"])));
+                        IdFactura: Convert.ToInt32(rd["IdFactura"]),
+                        Tipo: TipoAbonoFactura.Pago,
+                        IdDocumento: Convert.ToInt32(rd["IdPagoCFDI"]),
+                        Documento: Texto(rd["Documento"]),
+                        Fecha: rd["FechaPago"] as DateTime?,
+                        Importe: rd["Importe"] is DBNull ? 0m : Convert.ToDecimal(rd["Importe"]),
+                        Uuid: Texto(rd["Uuid"]),
+                        Cancelado: rd["Cancelada"] is true,
+                        FechaCancelacion: rd["FechaCancelacion"] as DateTime?,
+                        CancelacionEnProceso: rd["EnProceso"] is true,
+                        FormaPago: Forma(Texto(rd["FormaPago"]), formas),
+                        Referencia: Texto(rd["Referencia"]),
+                        Parcialidad: rd["Parcialidad"] is DBNull ? null : Convert.ToInt32(rd["Parcialidad"])));
                 }
             }
 
@@ -735,19 +735,19 @@ SELECT DISTINCT r.IdFacturaOrigen AS IdFactura,
                 while (rd.Read())
                 {
                     r.Abonos.Add(new AbonoFactura(
-                        idFactura: Convert.ToInt32(rd["IdFactura"]),
-                        tipo: TipoAbonoFactura.NotaCredito,
-                        id: Convert.ToInt32(rd["IdNota"]),
-                        documento: Texto(rd["Documento"]),
-                        fecha: rd["Fecha"] as DateTime?,
-                        importe: rd["Importe"] is DBNull ? 0m : Convert.ToDecimal(rd["Importe"]),
-                        uuid: Texto(rd["Uuid"]),
-                        cancelada: rd["Cancelada"] is true,
-                        fechaCancelacion: rd["FechaCancelacion"] as DateTime?,
-                        enProceso: rd["EnProceso"] is true,
-                        formaPago: Forma(Texto(rd["FormaPago"]), formas),
-                        referencia: "",
-                        parcialidad: null));
+                        IdFactura: Convert.ToInt32(rd["IdFactura"]),
+                        Tipo: TipoAbonoFactura.NotaCredito,
+                        IdDocumento: Convert.ToInt32(rd["IdNota"]),
+                        Documento: Texto(rd["Documento"]),
+                        Fecha: rd["Fecha"] as DateTime?,
+                        Importe: rd["Importe"] is DBNull ? 0m : Convert.ToDecimal(rd["Importe"]),
+                        Uuid: Texto(rd["Uuid"]),
+                        Cancelado: rd["Cancelada"] is true,
+                        FechaCancelacion: rd["FechaCancelacion"] as DateTime?,
+                        CancelacionEnProceso: rd["EnProceso"] is true,
+                        FormaPago: Forma(Texto(rd["FormaPago"]), formas),
+                        Referencia: "",
+                        Parcialidad: null));
                 }
             }
         }
@@ -774,13 +774,13 @@ SELECT DISTINCT r.IdFacturaOrigen AS IdFactura,
                 while (rd.Read())
                 {
                     r.Articulos.Add(new ArticuloFactura(
-                        idFactura: Convert.ToInt32(rd["IdFactura"]),
-                        clave: Texto(rd["Clave"]),
-                        nombre: Texto(rd["Articulo"]),
-                        cantidad: rd["Cantidad"] is DBNull ? 0m : Convert.ToDecimal(rd["Cantidad"]),
-                        precio: rd["Precio"] is DBNull ? 0m : Convert.ToDecimal(rd["Precio"]),
-                        descuento: rd["Descuento"] is DBNull ? 0m : Convert.ToDecimal(rd["Descuento"]),
-                        importe: rd["Importe"] is DBNull ? 0m : Convert.ToDecimal(rd["Importe"])));
+                        IdFactura: Convert.ToInt32(rd["IdFactura"]),
+                        Clave: Texto(rd["Clave"]),
+                        Nombre: Texto(rd["Articulo"]),
+                        Cantidad: rd["Cantidad"] is DBNull ? 0m : Convert.ToDecimal(rd["Cantidad"]),
+                        Precio: rd["Precio"] is DBNull ? 0m : Convert.ToDecimal(rd["Precio"]),
+                        Descuento: rd["Descuento"] is DBNull ? 0m : Convert.ToDecimal(rd["Descuento"]),
+                        Importe: rd["Importe"] is DBNull ? 0m : Convert.ToDecimal(rd["Importe"])));
                 }
             }
         }

@@ -364,7 +364,7 @@ namespace IxriZo.Consultas
             // Cuando la caja tiene un alcance de tienda restringido, ese alcance
             // manda sobre el combo. Si la consulta trae columna de tienda se
             // filtra además por el candado; si no, el candado final decide.
-            if (_alcanceTienda is { } fijo && fijo.Modo != Core.Restaurante.TiendaRestaurante.Modo.Todas)
+            if (_alcanceTienda is { } fijo && fijo.Modo != Core.Restaurante.TiendaRestaurante.Modo.Elige)
             {
                 // When the query has no store column, the column is passed as null and ClausulaSql
                 // decides on its own. tiendaAplicada stays false, so the fail-closed check below

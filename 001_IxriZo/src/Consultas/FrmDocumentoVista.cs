@@ -264,7 +264,7 @@ namespace IxriZo.Consultas
             {
                 DetalleEnriquecidoSql.Armado armado = DetalleEnriquecidoSql.Armar(cnn,
                     new[] { new DetalleEnriquecidoSql.Bloque { Tabla = def.TablaEncabezado, Alias = "d", Prefijo = PrefijoDoc } },
-                    toleranteAFaltantes: true);
+                    respaldoPorNombre: true);
                 // Zero columns from the rich build, or an empty result, leaves valores empty, and
                 // the raw row is used further down.
                 if (armado.Columnas.Count > 0)

@@ -267,7 +267,7 @@ public sealed class FrmReporteDetalleComprasCompleto : XtraForm
             new() { Tabla = "Articulos", Alias = "ar", Prefijo = "Artículo" },
             new() { Tabla = "Proveedores", Alias = "pr", Prefijo = "Proveedor" },
         };
-        var armado = DetalleEnriquecidoSql.Armar(c, bloques, usarAliasOriginal: false);
+        var armado = DetalleEnriquecidoSql.Armar(c, bloques, respaldoPorNombre: false);
         if (armado.Columnas.Count == 0)
             return new Resultado(null, false, p.Tope, 0,
                 "No se encontró ninguna columna legible que mostrar.");

@@ -85,7 +85,7 @@ namespace IxriZo.Consultas
                 // throws.
                 using var cnn = SqlConnectionFactory.OpenNew();
                 // Detectar el esquema sobre la misma conexión que consulta.
-                var esquema = TablaExiste(cnn, "Facturas") ? VentaFacturadaService.Detectar(cnn) : default(EsquemaFacturacion);
+                var esquema = TablaExiste(cnn, "Facturas") ? VentaFacturadaService.Detectar(cnn, null) : default(EsquemaFacturacion);
                 // Without a link between sales and invoices, every sale would look unbilled. So
                 // the report stops here instead of showing a misleading 0%.
                 if (!esquema.AlgunaLiga && !esquema.BanderaVenta)

@@ -166,7 +166,7 @@ namespace IxriZo.Consultas
                 FacturasClienteSql.Lectura lectura;
                 using (var conn = SqlConnectionFactory.OpenNew(nameof(Consultar)))
                 {
-                    esquema = FacturasClienteSql.Detectar(conn);
+                    esquema = FacturasClienteSql.Detectar(conn, null);
                     // Returning here still disposes the connection and resets the cursor in
                     // finally. _yaConsulto keeps its previous value.
                     if (!esquema.Facturas)

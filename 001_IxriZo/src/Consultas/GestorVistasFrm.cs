@@ -427,7 +427,7 @@ FROM dbo.VistasPersonalizadas ORDER BY Modulo, NombreVista;";
             if (quiero.Count == 0) return nombres;
             try
             {
-                foreach (var p in svc.Personas())
+                foreach (var p in svc.Personas(null))
                     nombres[p.IdUsuario] = p.Nombre;
                 // Only users missing from the general list are looked up one by one, and only a
                 // result with the same id is kept.

@@ -441,10 +441,10 @@ internal static class GraficaConsultaUi
                 var categoria = Sel(_cmbCategoria);
                 _cmbTipo.Properties.Items.Clear();
                 _cmbTipo.Properties.Items.AddRange(new object[] { "Barras", "Línea", "Pastel" });
-                var sugerido = GraficaResultados.TipoSugerido(categoria?.Naturaleza ?? NaturalezaDato.Otro);
+                var sugerido = GraficaResultados.TipoSugerido(categoria?.Naturaleza ?? NaturalezaDato.Texto);
                 // Only line or bars are ever suggested, never pie. Index 1 must match "Línea" in
                 // the AddRange order above.
-                _cmbTipo.SelectedIndex = sugerido == TipoGrafica.Linea ? 1 : 0;
+                _cmbTipo.SelectedIndex = sugerido == TipoGrafica.Lineas ? 1 : 0;
             }
             finally { _armando = false; }
         }
@@ -455,7 +455,7 @@ internal static class GraficaConsultaUi
         /// </summary>
         private TipoGrafica TipoElegido() => _cmbTipo.SelectedIndex switch
         {
-            1 => TipoGrafica.Linea,
+            1 => TipoGrafica.Lineas,
             2 => TipoGrafica.Pastel,
             _ => TipoGrafica.Barras
         };
@@ -585,7 +585,7 @@ internal static class GraficaConsultaUi
 
             var vista = tipo switch
             {
-                TipoGrafica.Linea => ViewType.Line,
+                TipoGrafica.Lineas => ViewType.Line,
                 TipoGrafica.Pastel => ViewType.Pie,
                 _ => ViewType.Bar
             };

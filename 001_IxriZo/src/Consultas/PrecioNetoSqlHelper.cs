@@ -100,12 +100,12 @@ namespace IxriZo.Consultas
                     // resolved above is only passed as @PnLista and is not given to this call.
                     var par = IxriZo.Precios.PrecioVigenteSql.Fragmentos(
                         cnn, aliasArt, idCaja: idCaja, idTienda: idTienda,
-                        incluirIdPrecio: false, aliasPr: "prNeto");
-                    f.OuterApply  = par.outerApply;
-                    f.PrecioLista = par.precioExpr;
+                        alias: "prNeto");
+                    f.OuterApply  = par.Join;
+                    f.PrecioLista = par.Expr;
                     // The list price takes precedence. The article column is used only when the
                     // OUTER APPLY finds no row.
-                    precioBase    = $"ISNULL({par.precioExpr}, ISNULL({aliasArt}.[{colFb}], 0))";
+                    precioBase    = $"ISNULL({par.Expr}, ISNULL({aliasArt}.[{colFb}], 0))";
                 }
 
                 AplicarCascadaImpuestos(cnn, aliasArt, precioBase, f);

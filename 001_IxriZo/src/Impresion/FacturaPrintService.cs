@@ -237,14 +237,14 @@ namespace IxriZo.Impresion
             string xmlTimbrado = LeerXmlTimbrado(idFactura);
 
             var detalle = ReportDataSetFactory.CrearFactura(
-                emisorRFC: data.EmisorRFC,
+                emisorRfc: data.EmisorRFC,
                 emisorNombre: data.EmisorNombre,
                 emisorRegimen: data.EmisorRegimen,
                 emisorDomicilio: data.EmisorDomicilio,
-                receptorRFC: data.ReceptorRFC,
+                receptorRfc: data.ReceptorRFC,
                 receptorNombre: data.ReceptorNombre,
                 receptorRegimen: data.ReceptorRegimen,
-                usoCFDI: data.UsoCFDI,
+                usoCfdi: data.UsoCFDI,
                 receptorDomicilio: data.ReceptorDomicilio,
                 serie: data.Serie,
                 folio: data.Folio,
@@ -258,23 +258,23 @@ namespace IxriZo.Impresion
                 subtotal: data.Subtotal,
                 impuestosTrasladados: data.ImpuestosTrasladados,
                 iva: data.IVA,
-                descuento: data.Descuentos,
+                descuentos: data.Descuentos,
                 total: data.Total,
                 fechaTimbrado: data.FechaTimbrado,
                 rfcPac: data.RfcPac,
-                selloSAT: data.SelloSAT,
-                selloCFDI: data.SelloCFDI,
+                selloSat: data.SelloSAT,
+                selloCfdi: data.SelloCFDI,
                 cadenaOriginal: data.CadenaOriginal,
                 qrSat: data.QrSat,
                 xmlTimbrado: xmlTimbrado,
                 observaciones: data.Observaciones,
                 conceptos: data.Conceptos,
                 clienteClave: data.ClienteClave,
-                receptorCodigoPostal: data.ClienteCodigoPostal,
-                receptorColonia: data.ClienteColonia,
-                receptorCiudad: data.ClienteCiudad,
-                receptorEstado: data.ClienteEstado,
-                receptorPais: data.ClientePais);
+                clienteCodigoPostal: data.ClienteCodigoPostal,
+                clienteColonia: data.ClienteColonia,
+                clienteCiudad: data.ClienteCiudad,
+                clienteEstado: data.ClienteEstado,
+                clientePais: data.ClientePais);
 
             report.DataSource = detalle;
             report.DataMember = "Detalle";

@@ -197,7 +197,7 @@ namespace IxriZo.Impresion
             // Signature lines are sized to the small-font column count so each fits on one
             // centered row.
             var firma = IxriZo.Core.Impresion.FirmaProducto.Lineas(VersionImpresa.Actual, _colsChico);
-            for (var i = 0; i < firma.Length; i++)
+            for (var i = 0; i < firma.Count; i++)
             {
                 Centrado(firma[i], PtChico);
             }
@@ -264,7 +264,7 @@ namespace IxriZo.Impresion
         private void PintarTotales(FacturaTicketDatos d)
         {
             var renglones = TotalesFacturaImpresa.Renglones(d.Subtotal, d.Descuentos, d.IVA, d.IEPS, d.RetencionIVA, d.RetencionISR);
-            for (var i = 0; i < renglones.Length; i++)
+            for (var i = 0; i < renglones.Count; i++)
             {
                 var r = renglones[i];
                 // Subtracting rows print a leading minus and the absolute amount, so the sign
@@ -352,7 +352,7 @@ namespace IxriZo.Impresion
             float alto = TicketTexto.AltoRenglon(pt);
 
             var partes = TicketTexto.Envolver(texto, cols);
-            for (var i = 0; i < partes.Length; i++)
+            for (var i = 0; i < partes.Count; i++)
             {
                 _cuerpo.Controls.Add(new XRLabel
                 {
@@ -385,7 +385,7 @@ namespace IxriZo.Impresion
             float alto = TicketTexto.AltoRenglon(pt);
 
             var partes = TicketTexto.Envolver(texto, cols);
-            for (var i = 0; i < partes.Length; i++)
+            for (var i = 0; i < partes.Count; i++)
             {
                 _cuerpo.Controls.Add(new XRLabel
                 {
@@ -413,7 +413,7 @@ namespace IxriZo.Impresion
             float alto = TicketTexto.AltoRenglon(pt);
 
             var partes = TicketTexto.Envolver(texto, cols);
-            for (var i = 0; i < partes.Length; i++)
+            for (var i = 0; i < partes.Count; i++)
             {
                 _cuerpo.Controls.Add(new XRLabel
                 {

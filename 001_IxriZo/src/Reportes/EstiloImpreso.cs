@@ -24,7 +24,7 @@ internal static class EstiloImpreso
     public static Color ColorMarcaAgua => Color.Silver;
 
     public static Color Tenue => Color.DimGray;
-    public static Color FondoSuave => Helpers.ColorSemantico.Suave(Helpers.ColorSemantico.Neutro).FondoXr;
+    public static Color FondoSuave => Helpers.ColorSemantico.Suave(Helpers.ColorSemantico.Neutro).Fondo;
     public static Color Raya => Color.Gainsboro;
     public static IReadOnlyList<string> FamiliasInstaladas()
     {

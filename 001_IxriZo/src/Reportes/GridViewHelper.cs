@@ -258,7 +258,7 @@ internal static class GridViewHelper
         // If detection throws, the column is treated as Decimal, so it is still summed and
         // formatted with a decimal pattern.
         try { return FormatoColumna.Detectar(col.FieldName, col.Caption, col.ColumnType); }
-        catch { return NaturalezaDato.Decimal; }
+        catch { return NaturalezaDato.Numero; }
     }
 
     /// <summary>

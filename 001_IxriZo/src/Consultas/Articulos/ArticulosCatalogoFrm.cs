@@ -442,8 +442,8 @@ namespace IxriZo.Consultas.Articulos
                 // The price fragments are built on their own short-lived connection, which is
                 // closed before the main query opens another.
                 precio = PrecioNetoSqlHelper.Construir(
-                    cnn, idTienda, aliasArticulos: "a",
-                    colIdArt: "IdArticulo", colPrecioVenta: "PrecioVenta");
+                    cnn, idTienda, aliasArt: "a",
+                    colIdArticulo: "IdArticulo", precioFallbackCol: "PrecioVenta");
             }
 
             // Sin imagen en el resultado principal: la carga ligera

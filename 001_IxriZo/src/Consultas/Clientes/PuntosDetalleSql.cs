@@ -114,8 +114,8 @@ ORDER BY 4 DESC, 2";
         var cat = PuntosPorAgrupacion.Catalogo(eje);
         // Without a catalog table the group name is a typed NULL, and the GROUP BY uses the same
         // expression so SELECT and GROUP BY stay consistent.
-        var joinCat = cat.HasValue ? $"LEFT JOIN {cat.Value.tabla} g ON g.[{cat.Value.colId}] = {expr}" : string.Empty;
-        var grupo = joinCat.Length > 0 ? $"g.[{cat!.Value.colNom}]" : "CAST(NULL AS NVARCHAR(200))";
+        var joinCat = cat.HasValue ? $"LEFT JOIN {cat.Value.Tabla} g ON g.[{cat.Value.ColId}] = {expr}" : string.Empty;
+        var grupo = joinCat.Length > 0 ? $"g.[{cat!.Value.ColNombre}]" : "CAST(NULL AS NVARCHAR(200))";
         return $@"
 SELECT {expr} AS IdGrupo,
        {grupo} AS Grupo,

@@ -462,7 +462,7 @@ ORDER BY g.Fecha DESC, g.IdGasto DESC";
                 using SqlConnection cn = SqlConnectionFactory.OpenNew();
                 // The UUID is read again from the database so the menu works with the current
                 // state and not with a grid that may be stale.
-                CfdiRecibidosService.EstadoUuidGasto gasto = CfdiRecibidosService.LeerGasto(cn, null, idGasto);
+                CfdiRecibidosService.EstadoUuidGasto gasto = CfdiRecibidosService.LeerGasto(cn, null, idGasto, bloquear: false);
                 // A null result means this database lacks the UUID column; the caller treats null
                 // as "abort".
                 if (gasto == null)

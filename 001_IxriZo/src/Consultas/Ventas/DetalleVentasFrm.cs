@@ -110,7 +110,7 @@ namespace IxriZo.Consultas.Ventas
 
             gridControl1.DataSource = dt;
             foreach (string campoCant in new[] { "PiezasEnCombos", "TotalPiezas" })
-                GridViewHelper.ColumnaDePiezas(gridView1.Columns[campoCant], regularizado, mostrarFaltantes: true);
+                GridViewHelper.ColumnaDePiezas(gridView1.Columns[campoCant], regularizado, titular: true);
             gridView1.BestFitColumns();
             GridViewHelper.AplicarTodasMejoras(gridView1);
             // The id column is hidden from the grid when the result set includes it.

@@ -234,7 +234,7 @@ public sealed class FrmConsultaFacturas : XtraForm
             // Column existence is probed on each load, so the SQL adapts to databases with and
             // without Fecha, Estatus or Cancelada.
             var sql = ConstruirSql(
-                FacturasClienteSql.Detectar(cn),
+                FacturasClienteSql.Detectar(cn, null),
                 ReporteFiltros.ColExiste(cn, "Facturas", "Fecha"),
                 ReporteFiltros.ColExiste(cn, "Facturas", "Estatus"),
                 ReporteFiltros.ColExiste(cn, "Facturas", "Cancelada"),
@@ -337,7 +337,7 @@ public sealed class FrmConsultaFacturas : XtraForm
         // The ticket-location and sales-lock clauses are appended as text after the status filter,
         // so each must return its own leading AND or nothing.
         sb.Append(FacturasClienteSql.UbicacionPorTicket(esquema, tiendas, cajas, almacenes,
-            aliasFactura: "vf", tiendaFacturaSql: esquema.FacturaTiendaVista ? "vf.IdTienda" : null));
+            aliasFactura: "vf", colSello: esquema.FacturaTiendaVista ? "vf.IdTienda" : null));
         sb.Append(CfdiPendientesSql.CandadoPorVentas("vf", esquema.Vias, esquema.PuedeTienda, candado,
             esquema.FacturaTiendaVista ? "vf.IdTienda" : null));
 

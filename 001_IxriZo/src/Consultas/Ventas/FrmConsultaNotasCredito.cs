@@ -108,7 +108,7 @@ namespace IxriZo.Consultas.Ventas
             bar1.AddItem(_barBtnLimpiarFiltros);
 
             // Panel de filtros global: fecha y tienda.
-            _filtros = PanelFiltrosConsulta.Montar(panelControl1, ventas: true);
+            _filtros = PanelFiltrosConsulta.Montar(panelControl1, conCajaAlmacen: true);
             // The global panel reloads the grid through CargarDatos; catalogs are filled on Load,
             // once the form has a handle.
             _filtros.Consultar += CargarDatos;

@@ -85,7 +85,7 @@ namespace IxriZo.Consultas.Ventas
             bar1.AddItem(_chkMostrarFacturados);
 
             // Panel común: Inicio / Fin / Tienda / Caja / Almacén / Consultar.
-            _filtros = PanelFiltrosConsulta.Montar(panelControl1, incluirCaja: true);
+            _filtros = PanelFiltrosConsulta.Montar(panelControl1, conCajaAlmacen: true);
             _filtros.Consultar += CargarDatos;
             // Keeps the grid in front of the filter panel mounted in panelControl1.
             layoutControl1.BringToFront();
@@ -356,7 +356,7 @@ WHERE IdVenta IN (" + string.Join(",", ids) + ")";
             {
                 using (SqlConnection conn = SqlConnectionFactory.OpenNew("ObtenerVentasFacturadas"))
                 using (SqlCommand cmd = new SqlCommand(
-                    VentaFacturada.ConsultaFacturados(VentaFacturadaService.Detectar(conn), incluirCanceladas: true), conn))
+                    VentaFacturada.ConsultaFacturados(VentaFacturadaService.Detectar(conn, null), incluirCanceladas: true), conn))
                 {
                     // 120 seconds, since this query may go through every invoiced sale.
                     cmd.CommandTimeout = 120;

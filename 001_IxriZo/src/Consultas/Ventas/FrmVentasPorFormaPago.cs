@@ -322,7 +322,7 @@ namespace IxriZo.Consultas.Ventas
 
             var hora = e.Hora
                 ? "CONVERT(varchar(5), ISNULL(v.Hora, CAST('00:00:00' AS time)), 108)"
-                : "CONVERT(varchar(5), " + VentaInstanteSql.Expresion("v", conHora: false) + ", 108)";
+                : "CONVERT(varchar(5), " + VentaInstanteSql.Expresion("v", tieneHora: false) + ", 108)";
 
             // Counts detail lines, not the sum of quantities. Without DetalleVentas it is 0.
             var colArt = e.Detalle
