@@ -43,7 +43,7 @@ public static partial class ConsultaVistasLayoutHelper
     /// Engancha a la pantalla de consulta los botones de vista (barra propia o banda), el menú de la
     /// rejilla, F5 y la vista guardada que le toca al usuario.
     /// </summary>
-    public static void Attach(Form? form, string? formularioOverride = null)
+    public static void Attach(this Form? form, string? formularioOverride = null)
     {
         if (form is null || !AttachedForms.Add(form)) return;
         GridView? gv = ResolveGridView(form);

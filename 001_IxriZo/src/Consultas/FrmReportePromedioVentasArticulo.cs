@@ -405,8 +405,8 @@ namespace IxriZo.Consultas
                 // Duplicate and empty labels are left out. FraccionTrunca is dropped when the row
                 // also has SinVenta, so a single reason is shown.
                 foreach (PromedioVentasArticulo.Motivo m in res.Motivos)
-                    if (m != PromedioVentasArticulo.Motivo.FraccionTrunca
-                        || !res.Motivos.Contains(PromedioVentasArticulo.Motivo.SinVenta))
+                    if (m != PromedioVentasArticulo.Motivo.DiasConVentaRecortados
+                        || !res.Motivos.Contains(PromedioVentasArticulo.Motivo.SinDiasConVenta))
                     {
                         string eti = PromedioVentasArticulo.Etiqueta(m);
                         if (eti.Length > 0 && !motivos.Contains(eti)) motivos.Add(eti);

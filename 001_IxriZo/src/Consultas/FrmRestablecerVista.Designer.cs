@@ -23,9 +23,9 @@ namespace IxriZo.Consultas
         {
             return opcion switch
             {
-                Core.Vistas.PrecedenciaVista.OpcionRestablecer.QuitarPropia =>
+                Core.Vistas.PrecedenciaVista.OpcionRestablecer.QuitarPersonal =>
                     "Quitar mi vista personal",
-                Core.Vistas.PrecedenciaVista.OpcionRestablecer.AnteriorParaTodos =>
+                Core.Vistas.PrecedenciaVista.OpcionRestablecer.RegresarAnteriorParaTodos =>
                     "Regresar la versión anterior para todos",
                 _ => "Regresar a la original para todos",
             };

@@ -1909,7 +1909,7 @@ WHERE a.IdArticulo IN (" + string.Join(",", paramNames) + ")";
         {
             string titulo = PropuestaConfig.Texto(BloquePropuesta.Titulo);
             string presentacion = PropuestaConfig.Texto(BloquePropuesta.Presentacion);
-            string notaTabla = PropuestaConfig.Texto(BloquePropuesta.NotaPrecios);
+            string notaTabla = PropuestaConfig.Texto(BloquePropuesta.NotaTabla);
             string condicionesFijas = PropuestaConfig.Texto(BloquePropuesta.Condiciones);
             string terminos = PropuestaConfig.Texto(BloquePropuesta.Terminos);
             string despedida = PropuestaConfig.Texto(BloquePropuesta.Despedida);
@@ -1925,7 +1925,7 @@ WHERE a.IdArticulo IN (" + string.Join(",", paramNames) + ")";
             string bloqueCondiciones = UnirSecciones(condicionesFijas, condiciones);
 
             SetParametro(report, "PropuestaFechaLinea",
-                PropuestaEconomica.LineaFecha(PropuestaConfig.Texto(BloquePropuesta.LugarFecha), header.FechaDocumento));
+                PropuestaEconomica.LineaFecha(PropuestaConfig.Texto(BloquePropuesta.Ciudad), header.FechaDocumento));
 
             SetParametro(report, "PropuestaTitulo", titulo);
             SetParametro(report, "PropuestaPresentacion", presentacion);

@@ -255,7 +255,7 @@ public sealed class FrmReportePorDocumento : XtraForm, IAperturaAutorizada
     /// </summary>
     static string? BuscarTicketEnVentana(IWin32Window owner)
     {
-        using var frm = new Ventas.BuscarTicketFrm();
+        using var frm = new IxriZo.Ventas.BuscarTicketFrm();
         frm.ShowDialog(owner);
         return frm.FolioEnfocado;
     }

@@ -188,7 +188,7 @@ namespace IxriZo.Consultas.Movimientos
                 {
                     try
                     {
-                        Compras.FormaPagoCompraService.CompletarColumna(cnn, dt, "IdDocumento", "FormaPago",
+                        IxriZo.Compras.FormaPagoCompraService.CompletarColumna(cnn, dt, "IdDocumento", "FormaPago",
                             r => string.Equals((Convert.ToString(r["Origen"]) ?? string.Empty).Trim(), "Compra", StringComparison.OrdinalIgnoreCase));
                     }
                     catch (Exception fpEx)

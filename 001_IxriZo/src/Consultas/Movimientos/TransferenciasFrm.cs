@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Data;
 using Microsoft.Data.SqlClient;
 using System.Windows.Forms;
-using IxriZo.Core.Config;
 using IxriZo.Consultas;
 using IxriZo.Helpers;
 using IxriZo.Reportes;

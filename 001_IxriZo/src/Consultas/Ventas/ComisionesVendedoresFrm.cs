@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid.Columns;
 using Microsoft.Data.SqlClient;
-using IxriZo.Comun;
 using IxriZo.Configuracion;
 using IxriZo.Core.Ventas;
 using IxriZo.Diagnostico;

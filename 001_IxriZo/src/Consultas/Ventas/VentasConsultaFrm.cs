@@ -95,7 +95,7 @@ namespace IxriZo.Consultas.Ventas
 
             // Recargar sólo si se aplicó; si se cancela, el listado sigue igual.
             if (IxriZo.Ventas.FrmReasignarCliente.Abrir(this,
-                    IxriZo.Core.Ventas.ReasignacionClientePlan.TipoDocumento.FacturaContado,
+                    IxriZo.Core.Ventas.ReasignacionClientePlan.TipoDocumento.Venta,
                     idVenta))
             {
                 CargarDatos();
