@@ -91,23 +91,23 @@ public partial class FrmConfigurarSistema : XtraForm
     /// </summary>
     private static string ToolTipDelBloque(BloquePropuesta bloque) => bloque switch
     {
-        BloquePropuesta.CiudadFecha =>
+        BloquePropuesta.Ciudad =>
             "Va antes de la fecha: «CDMX a 21 de agosto del 2026». Vacia, sale solo la fecha.",
         BloquePropuesta.Titulo =>
             "El encabezado del papel, centrado. Por omision «PROPUESTA ECONOMICA».",
-        BloquePropuesta.Intro =>
+        BloquePropuesta.Presentacion =>
             "Los parrafos que van despues de «PRESENTE:» y antes de la tabla.",
-        BloquePropuesta.MonedaAclaracion =>
+        BloquePropuesta.NotaTabla =>
             "El renglon en cursiva bajo la tabla: moneda, aclaraciones. Cuidado con escribir que los precios no incluyen IVA — este formato SI imprime los impuestos y el total, asi que el papel se contradiria.",
-        BloquePropuesta.Cumplimiento =>
+        BloquePropuesta.Condiciones =>
             "Cumplimiento y tiempos de entrega. El pago va en el campo de abajo.",
-        BloquePropuesta.FormaPago =>
+        BloquePropuesta.CondicionesPago =>
             "Se imprime SOLO cuando la cotizacion no trae su propia condicion pactada: esa manda, o el papel diria dos cosas distintas del mismo cobro. Escriba el contenido, no el rotulo: el sistema pone «Condiciones de pago:» encima.",
         BloquePropuesta.Terminos =>
             "El recuadro con los terminos y condiciones adicionales.",
-        BloquePropuesta.Cierre =>
+        BloquePropuesta.Despedida =>
             "El parrafo de cierre, antes de «ATENTAMENTE» y la linea de firma.",
-        BloquePropuesta.NombreFirma =>
+        BloquePropuesta.FirmaNombre =>
             "Quien firma. Vacio: bajo la linea sale solo la razon social del negocio, que sale de la configuracion. El sistema NO inventa un nombre.",
         _ =>
             "El cargo de quien firma (por ejemplo «Representante legal»). Vacio no imprime ese renglon."

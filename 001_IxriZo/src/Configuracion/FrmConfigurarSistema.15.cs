@@ -279,7 +279,7 @@ public partial class FrmConfigurarSistema : XtraForm
         var valor = tratamiento.SelectedIndex switch
         {
             1 => TratamientoImagen.BlancoNegro,
-            2 => TratamientoImagen.Oscurecer,
+            2 => TratamientoImagen.Grises,
             _ => TratamientoImagen.Original,
         };
         return new AjusteImagen(

@@ -25,7 +25,7 @@ namespace IxriZo.Configuracion
         private readonly Dictionary<string, SerialDeviceControls> _serialDevices = new(StringComparer.OrdinalIgnoreCase);
 
         // ── Compras: método y utilidades ─────────────────────────
-        private BaseMargen _metodoUtilidadVisto = BaseMargen.Color;
+        private BaseMargen _metodoUtilidadVisto = BaseMargen.SobreVenta;
         private string _pisoUtilidadTextoCargado = string.Empty;
         private readonly Dictionary<BloquePropuesta, BaseEdit> _edPropuesta = new();
 

@@ -365,7 +365,7 @@ public partial class FrmConfigurarSistema : DevExpress.XtraEditors.XtraForm
                         edit = spn;
                         break;
 
-                    case IxriZo.Core.Restaurante.TipoOpcionRestaurante.EstacionKds:
+                    case IxriZo.Core.Restaurante.TipoOpcionRestaurante.PuntoImpresion:
                         var lkp = new DevExpress.XtraEditors.LookUpEdit();
                         lkp.Properties.ValueMember = "Id";
                         lkp.Properties.DisplayMember = "Nombre";
@@ -422,7 +422,7 @@ public partial class FrmConfigurarSistema : DevExpress.XtraEditors.XtraForm
 
                 // The case matches on both the editor type and the option type, so a LookUpEdit
                 // belonging to another kind of option falls through to the default case.
-                case DevExpress.XtraEditors.LookUpEdit lkp when op.Tipo == IxriZo.Core.Restaurante.TipoOpcionRestaurante.EstacionKds:
+                case DevExpress.XtraEditors.LookUpEdit lkp when op.Tipo == IxriZo.Core.Restaurante.TipoOpcionRestaurante.PuntoImpresion:
                     // Si la estación guardada ya no existe (dada de baja) NO debe desaparecer del campo:
                     // se la deja elegible para no perder la opción en silencio al volver a guardar.
                     var guardada = (int)IxriZo.Core.Restaurante.OpcionesRestaurante.LeerNumero(v, op);

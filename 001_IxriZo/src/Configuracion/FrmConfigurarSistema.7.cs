@@ -451,7 +451,7 @@ namespace IxriZo.Configuracion
 
                 var logger = new IxriZo.Recargas.Logger();
                 var adapter = new IxriZo.Recargas.RecargaLoggerAdapter(logger);
-                var recargaClient = new IxriZo.Recargas.EmidaSoapClient(opts, backupLogger: null, logger: adapter);
+                var recargaClient = new IxriZo.Recargas.EmidaSoapClient(opts, logger: adapter);
 
                 // One token limits both calls together: the connection test and the balance query.
                 // The limit is the configured timeout plus 5 seconds, so a 30 s timeout gives 35 s
