@@ -88,19 +88,19 @@ namespace IxriZo.Inventario
                     idUsuario,
                     obsComponente,
                     trx,
-                    auxiliar: derivadoComp.Aux,
-                    factorAuxiliar: derivadoComp.FactorAux,
-                    factor: derivadoComp.Factor,
+                    cantidadAuxiliar: derivadoComp.CantAux,
+                    existenciaAuxAnterior: derivadoComp.ExistAuxAnt,
+                    existenciaAuxNueva: derivadoComp.ExistAuxNueva,
                     folio: folio,
                     referencia: referencia,
-                    idArticuloOrigen: idArticulo);
+                    idArticuloCompuesto: idArticulo);
 
                 ActualizarExistencias(
                     idArticuloComponente,
                     idAlmacen,
                     aplicarEnInventario,
                     trx,
-                    cantidadTallaDeriv: derivadoComp.CantTalla);
+                    deltaAuxiliar: derivadoComp.DeltaAux);
             }
 
             return true;
@@ -361,9 +361,9 @@ ORDER BY ae.IdArticulo", trx.Connection, trx);
                     idUsuario,
                     obs,
                     trx,
-                    auxiliar: derivadoEq.Aux,
-                    factorAuxiliar: derivadoEq.FactorAux,
-                    factor: derivadoEq.Factor,
+                    cantidadAuxiliar: derivadoEq.CantAux,
+                    existenciaAuxAnterior: derivadoEq.ExistAuxAnt,
+                    existenciaAuxNueva: derivadoEq.ExistAuxNueva,
                     folio: folio,
                     referencia: referencia);
 
@@ -372,7 +372,7 @@ ORDER BY ae.IdArticulo", trx.Connection, trx);
                     idAlmacen,
                     aplicarEnInventario,
                     trx,
-                    cantidadTallaDeriv: derivadoEq.CantTalla);
+                    deltaAuxiliar: derivadoEq.DeltaAux);
             }
         }
 

@@ -41,8 +41,7 @@ namespace IxriZo.Inventario
                     origenDocumento: origenDocumento,
                     idUsuario: idUsuario,
                     observaciones: observaciones,
-                    trx: trx,
-                    limpiarSiEnCero: false);
+                    trx: trx);
                 // The size-aware path handles the movement and stock on its own, so the plain
                 // stock update and the cost snapshot re-entry below are skipped for these lines.
                 return;
@@ -78,12 +77,12 @@ namespace IxriZo.Inventario
                 observaciones: observaciones,
                 trx: trx,
                 cantidadAuxiliar: cantidadAuxMov,
-                existenciaAuxiliarAnterior: auxAnterior,
-                existenciaAuxiliarNueva: auxNueva);
+                existenciaAuxAnterior: auxAnterior,
+                existenciaAuxNueva: auxNueva);
 
             // The logical pairing is turned on here and off in the purchase-cancellation
             // withdrawal.
-            ActualizarExistencias(linea.IdArticulo, linea.IdAlmacen, delta, trx, deltaAux, emparejarLogico: true);
+            ActualizarExistencias(linea.IdArticulo, linea.IdAlmacen, delta, trx, deltaAux, permitirArticuloConTallas: true);
 
             // ── Re-ingreso al snapshot ────────────────────────────────────────────
             // Solo cuando la pieza VUELVE al almacén. El costo se pasa en 0 para que
@@ -235,10 +234,10 @@ namespace IxriZo.Inventario
                         observaciones: observaciones ?? "Salida por cancelación de compra",
                         trx: tx,
                         cantidadAuxiliar: pendiente.cantidadAux,
-                        existenciaAuxiliarAnterior: auxAnterior,
-                        existenciaAuxiliarNueva: auxNueva);
+                        existenciaAuxAnterior: auxAnterior,
+                        existenciaAuxNueva: auxNueva);
 
-                    ActualizarExistencias(pendiente.idArticulo, pendiente.idAlmacen, -pendiente.cantidad, tx, deltaAux, emparejarLogico: false);
+                    ActualizarExistencias(pendiente.idArticulo, pendiente.idAlmacen, -pendiente.cantidad, tx, deltaAux, permitirArticuloConTallas: false);
                     cuenta++;
                 }
 

@@ -114,9 +114,9 @@ public static partial class InventarioService
                 {
                     MovimientoTallaService.RegistrarMovimientoTalla('T',
                         item.IdArticulo, idAlmacenOrigen, item.IdArticuloTalla.Value, item.Cantidad,
-                        Documento: sellado, IdUsuario: idUsuario, Observaciones: motivoCosto,
-                        Transaccion: trx,
-                        Folio: folio, Referencia: referencia);
+                        origenDocumento: sellado, idUsuario: idUsuario, observaciones: motivoCosto,
+                        trx: trx,
+                        folio: folio, referencia: referencia);
                     if (!aTransito)
                     {
                         // SoloEfectoAcumulado is false so the entry fully affects destination
@@ -124,10 +124,10 @@ public static partial class InventarioService
                         MovimientoTallaService.RegistrarMovimientoTalla('E',
                             item.IdArticulo, idAlmacenDestino, item.IdArticuloTalla.Value,
                             item.Cantidad,
-                            Documento: sellado, IdUsuario: idUsuario, Observaciones: motivoCosto,
-                            Transaccion: trx, SoloEfectoAcumulado: false,
-                            Folio: folio, Referencia: referencia,
-                            ObservacionesAdicionales: folioDestinoM7);
+                            origenDocumento: sellado, idUsuario: idUsuario, observaciones: motivoCosto,
+                            trx: trx,
+                            folio: folio, referencia: referencia,
+                            folioDestino: folioDestinoM7);
                     }
 
                     CostosService.AplicarCostoAlDestino(cnn, trx, planCusto);
@@ -155,16 +155,16 @@ public static partial class InventarioService
                     // logged.
                     InsertarMovimientoInventario('T', item.IdArticulo, idAlmacenOrigen, item.Cantidad,
                         existOrigen, existOrigen - item.Cantidad,
-                        Documento: sellado, IdUsuario: idUsuario, Observaciones: motivoCosto, Transaccion: trx,
-                        CosUniImp: stampOrigen.Item1, CosUniImpConIVA: stampOrigen.Item2, CosUniRep: stampOrigen.Item3,
-                        Folio: folio, Referencia: referencia);
+                        null, sellado, idUsuario, motivoCosto, trx,
+                        stampOrigen.Item1, stampOrigen.Item2, stampOrigen.Item3,
+                        folio: folio, referencia: referencia);
                     if (!aTransito)
                     {
                         InsertarMovimientoInventario('E', item.IdArticulo, idAlmacenDestino, item.Cantidad,
                             existDest, existDest + item.Cantidad,
-                            Documento: sellado, IdUsuario: idUsuario, Observaciones: motivoCosto, Transaccion: trx,
-                            CosUniImp: stampDestino.Item1, CosUniImpConIVA: stampDestino.Item2, CosUniRep: stampDestino.Item3,
-                            Folio: folio, Referencia: referencia, ObservacionesAdicionales: folioDestinoM7);
+                            null, sellado, idUsuario, motivoCosto, trx,
+                            stampDestino.Item1, stampDestino.Item2, stampDestino.Item3,
+                            folio: folio, referencia: referencia, folioDestino: folioDestinoM7);
                     }
                 }
 
@@ -326,15 +326,15 @@ public static partial class InventarioService
                     // origin used in the path with tables.
                     MovimientoTallaService.RegistrarMovimientoTalla('T',
                         item.IdArticulo, idAlmacenOrigen, item.IdArticuloTalla.Value, item.Cantidad,
-                        Documento: "Transferencia", IdUsuario: idUsuario, Observaciones: motivoCosto,
-                        Transaccion: trx,
+                        origenDocumento: "Transferencia", idUsuario: idUsuario, observaciones: motivoCosto,
+                        trx: trx,
                         // Mismo folio y misma referencia en todo el par.
-                        Folio: folio, Referencia: referencia);
+                        folio: folio, referencia: referencia);
                     MovimientoTallaService.RegistrarMovimientoTalla('E',
                         item.IdArticulo, idAlmacenDestino, item.IdArticuloTalla.Value, item.Cantidad,
-                        Documento: "Transferencia", IdUsuario: idUsuario, Observaciones: motivoCosto,
-                        Transaccion: trx, SoloEfectoAcumulado: false,
-                        Folio: folio, Referencia: referencia, ObservacionesAdicionales: folioDestino);
+                        origenDocumento: "Transferencia", idUsuario: idUsuario, observaciones: motivoCosto,
+                        trx: trx,
+                        folio: folio, referencia: referencia, folioDestino: folioDestino);
                     CostosService.AplicarCostoAlDestino(cnn, trx, planCusto);
                 }
                 else
@@ -347,15 +347,15 @@ public static partial class InventarioService
                     CostosService.AplicarCostoAlDestino(cnn, trx, planCusto);
                     InsertarMovimientoInventario('T', item.IdArticulo, idAlmacenOrigen, item.Cantidad,
                         existOrigen, existOrigen - item.Cantidad,
-                        Documento: "Transferencia", IdUsuario: idUsuario, Observaciones: motivoCosto, Transaccion: trx,
-                        CosUniImp: stampOrigen.Item1, CosUniImpConIVA: stampOrigen.Item2, CosUniRep: stampOrigen.Item3,
-                        Folio: folio, Referencia: referencia);
+                        null, "Transferencia", idUsuario, motivoCosto, trx,
+                        stampOrigen.Item1, stampOrigen.Item2, stampOrigen.Item3,
+                        folio: folio, referencia: referencia);
                     InsertarMovimientoInventario('E', item.IdArticulo, idAlmacenDestino, item.Cantidad,
                         existDest, existDest + item.Cantidad,
-                        Documento: "Transferencia", IdUsuario: idUsuario, Observaciones: motivoCosto, Transaccion: trx,
-                        CosUniImp: stampDestino.Item1, CosUniImpConIVA: stampDestino.Item2, CosUniRep: stampDestino.Item3,
-                        Folio: folio, Referencia: referencia,
-                        ObservacionesAdicionales: folioDestino);
+                        null, "Transferencia", idUsuario, motivoCosto, trx,
+                        stampDestino.Item1, stampDestino.Item2, stampDestino.Item3,
+                        folio: folio, referencia: referencia,
+                        folioDestino: folioDestino);
                 }
                 // Quedan la salida del origen y la entrada del destino.
                 RegistrarMovimientoAlmacen("Transferencia Salida", item.IdArticulo, idAlmacenOrigen, idAlmacenDestino,

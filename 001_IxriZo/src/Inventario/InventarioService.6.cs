@@ -175,10 +175,10 @@ namespace IxriZo.Inventario
             // permitirArticuloConTallas is false here, so a size-less transfer of an article sold
             // by size raises error 51203. The whole transaction then fails, and nothing is logged
             // in the ledger.
-            ActualizarExistencias(idArticulo, idAlmacen, cantidad, trx, aux.deltaDeriv, permitirArticuloConTallas: false);
+            ActualizarExistencias(idArticulo, idAlmacen, cantidad, trx, aux.DeltaAux, permitirArticuloConTallas: false);
             InsertarMovimientoInventario('E', idArticulo, idAlmacen, cantidad,
                 existenciaAnterior, existenciaAnterior + cantidad, null, origen, idUsuario,
-                observaciones, trx, aux.cantAnt, aux.existAuxAnt, aux.existAuxNueva, folio,
+                observaciones, trx, aux.CantAux, aux.ExistAuxAnt, aux.ExistAuxNueva, folio,
                 referencia: referencia,
                 folioDestino: folioDestino);
         }
