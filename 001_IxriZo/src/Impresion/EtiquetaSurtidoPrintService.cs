@@ -9,7 +9,6 @@ using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
 using DevExpress.XtraReports.UI;
 using IxriZo.Configuracion;
-using IxriZo.Core.Dispositivos.Escala;
 using IxriZo.Core.Impresion;
 using IxriZo.Core.Restaurante;
 using IxriZo.Helpers;

@@ -1176,6 +1176,36 @@ ORDER BY p.IdPago", cnn, tx);
         }
 
         /// <summary>
+        /// Parte al ancho de su etiqueta los nombres de pago que no caben (la etiqueta no envuelve) y
+        /// deja un renglón vacío en los montos por cada renglón agregado, para que sigan alineados.
+        /// </summary>
+        private static void AjustarPagosAlAncho(XtraReport report)
+        {
+            var etiqueta = report.AllControls<XRLabel>().FirstOrDefault(l =>
+                l.ExpressionBindings.Any(b => b.PropertyName == "Text" && b.Expression == "?PagosNombres"));
+            string nombres = report.Parameters["PagosNombres"]?.Value as string ?? string.Empty;
+            if (etiqueta == null || nombres.Length == 0) return;
+            int columnas = TicketTexto.Columnas((int)etiqueta.WidthF, etiqueta.Font?.Size ?? 7f);
+            if (columnas <= 0) return;
+
+            string[] montos = (report.Parameters["PagosMontos"]?.Value as string ?? string.Empty).Replace("\r\n", "\n").Split('\n');
+            string[] renglones = nombres.Replace("\r\n", "\n").Split('\n');
+            var nuevosNombres = new List<string>();
+            var nuevosMontos = new List<string>();
+            for (int i = 0; i < renglones.Length; i++)
+            {
+                List<string> partes = renglones[i].Length > columnas ? TicketTexto.Envolver(renglones[i], columnas) : new List<string> { renglones[i] };
+                if (partes.Count == 0) partes.Add(string.Empty);
+                nuevosNombres.AddRange(partes);
+                // El monto va en el primer renglón del nombre partido.
+                nuevosMontos.Add(i < montos.Length ? montos[i] : string.Empty);
+                for (int k = 1; k < partes.Count; k++) nuevosMontos.Add(string.Empty);
+            }
+            SetParametro(report, "PagosNombres", string.Join("\r\n", nuevosNombres));
+            SetParametro(report, "PagosMontos", string.Join("\r\n", nuevosMontos));
+        }
+
+        /// <summary>
         /// Parte un renglón por palabras según lo que cabe; las palabras que no caben solas se
         /// cortan. Las continuaciones llevan dos espacios más de sangría.
         /// </summary>

@@ -560,9 +560,9 @@ FROM dbo.Existencias", cnn))
         {
             try
             {
-                lueFamilia.Properties.DataSource = ConTodas(IxriZo.Articulos.AgrupacionCatalogoRepo.Listar(IxriZo.Core.Articulos.AgrupacionBusqueda.Familias));
-                lueSubfamilia.Properties.DataSource = ConTodas(IxriZo.Articulos.AgrupacionCatalogoRepo.Listar(IxriZo.Core.Articulos.AgrupacionBusqueda.Subfamilias));
-                lueCategoria.Properties.DataSource = ConTodas(IxriZo.Articulos.AgrupacionCatalogoRepo.Listar(IxriZo.Core.Articulos.AgrupacionBusqueda.Categorias));
+                lueFamilia.Properties.DataSource = ConTodas(IxriZo.Articulos.AgrupacionCatalogoRepo.Listar(IxriZo.Core.Articulos.AgrupacionBusqueda.Familia));
+                lueSubfamilia.Properties.DataSource = ConTodas(IxriZo.Articulos.AgrupacionCatalogoRepo.Listar(IxriZo.Core.Articulos.AgrupacionBusqueda.Subfamilia));
+                lueCategoria.Properties.DataSource = ConTodas(IxriZo.Articulos.AgrupacionCatalogoRepo.Listar(IxriZo.Core.Articulos.AgrupacionBusqueda.Categoria));
                 lueProveedor.Properties.DataSource = ConTodas(ListarProveedores());
                 lueTiendaPiezas.Properties.DataSource = ConTodas(ListarTiendas());
                 lueAlmacenPiezas.Properties.DataSource = ConTodas(ListarAlmacenes());
