@@ -154,11 +154,11 @@ namespace IxriZo.Inventario
                 // index.
                 var r = _renglones[Convert.ToInt32(row["Idx"])];
                 var plan = TransitoTraspaso.Recibir(new RenglonRecepcion(
-                    Enviado: r.Enviado,
-                    YaProcesado: r.Recibido + r.Merma + r.Devuelto,
-                    RecibeAhora: row["Recibe"] == DBNull.Value ? (decimal?)null : Convert.ToDecimal(row["Recibe"]),
-                    MermaAhora: row["Perdido"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Perdido"]),
-                    DevueltoAhora: row["Regresado"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Regresado"])));
+                    enviado: r.Enviado,
+                    recibidoAntes: r.Recibido + r.Merma + r.Devuelto,
+                    recibeAhora: row["Recibe"] == DBNull.Value ? (decimal?)null : Convert.ToDecimal(row["Recibe"]),
+                    mermaDeclarada: row["Perdido"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Perdido"]),
+                    devueltoAlOrigen: row["Regresado"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Regresado"])));
 
                 alDestino += plan.AlDestino;
                 perdido   += plan.Merma;

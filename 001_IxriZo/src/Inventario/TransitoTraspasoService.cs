@@ -176,7 +176,7 @@ ORDER BY d.IdDetalleTransferencia", cnn);
         /// La distribución la da TransitoTraspaso.Recibir; aquí se ejecuta y se escriben las tres
         /// columnas.
         /// </summary>
-        public static (int renglones, decimal alDestino, decimal devuelto, string estatus) Recibir(
+        public static (int renglones, decimal AlDestino, decimal Perdido, string Estatus) Recibir(
             int idTransferencia, IEnumerable<RenglonTransito> renglones, int idUsuario)
         {
             using var cnn = SqlConnectionFactory.OpenNew();
