@@ -1153,5 +1153,39 @@ END", connection, tx);
             cmd.ExecuteNonQuery();
         }
         #endregion
+
+        /// <summary>
+        /// Aplica UNIQUE(Serie, Folio) en Facturas (la de la migración 1.7.9). Con folios repetidos no
+        /// la aplica y lo dice en el mensaje; si ya estaba, no hace nada.
+        /// </summary>
+        public static (bool Ok, string Mensaje) AplicarRestriccionUnica(string connectionString)
+        {
+            using var cnn = new SqlConnection(connectionString);
+            cnn.Open();
+            using (var cmd = new SqlCommand(@"
+SELECT COUNT(*) FROM sys.indexes
+WHERE object_id = OBJECT_ID('dbo.Facturas','U') AND name = 'UQ_Facturas_SerieFolio'", cnn))
+            {
+                if (Convert.ToInt32(cmd.ExecuteScalar()) > 0)
+                    return (true, "La restricción UNIQUE(Serie, Folio) ya estaba aplicada en Facturas.");
+            }
+            using (var cmd = new SqlCommand(@"
+SELECT COUNT(*) FROM (
+    SELECT 1 AS Uno FROM dbo.Facturas
+    WHERE Folio IS NOT NULL
+    GROUP BY Serie, Folio
+    HAVING COUNT(*) > 1) d", cnn))
+            {
+                int repetidos = Convert.ToInt32(cmd.ExecuteScalar());
+                if (repetidos > 0)
+                    return (false, $"Hay {repetidos} folio(s) repetido(s) en Facturas: depúrelos antes de aplicar la restricción.");
+            }
+            using (var cmd = new SqlCommand(
+                "ALTER TABLE dbo.Facturas ADD CONSTRAINT UQ_Facturas_SerieFolio UNIQUE (Serie, Folio);", cnn))
+            {
+                cmd.ExecuteNonQuery();
+            }
+            return (true, "Restricción UNIQUE(Serie, Folio) aplicada en Facturas.");
+        }
     }
 }
