@@ -61,7 +61,7 @@ public sealed partial class FrmElegirDocumento : XtraForm
                 // Con la hora: varios documentos del mismo folio y el mismo día se distinguen por ella.
                 d.Fecha is { } fecha ? FormatoFechaDocumento.FechaHoraSiLaTrae(fecha) : string.Empty,
                 d.Tienda ?? string.Empty,
-                d.Total is { } total ? PresentacionDocumento.Formatear(total, FormatoValor.Moneda, "Total") : string.Empty);
+                d.Total is { } total ? PresentacionDocumento.Formatear(total, FormatoValor.Dinero, "Total") : string.Empty);
 
         gcDocumentos.DataSource = dt;
         // Columns only exist after PopulateColumns, so the Total lookup has to follow it.

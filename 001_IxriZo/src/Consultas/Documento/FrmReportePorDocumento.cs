@@ -168,7 +168,7 @@ public sealed class FrmReportePorDocumento : XtraForm, IAperturaAutorizada
         {
             if (e.Column?.FieldName == columna && e.Value is decimal d)
                 e.DisplayText = IxriZo.Core.Reportes.PresentacionDocumento.Formatear(
-                    d, IxriZo.Core.Reportes.FormatoValor.DineroMonto, columna);
+                    d, IxriZo.Core.Reportes.FormatoValor.Dinero, columna);
         };
 
     void FrmReportePorDocumento_Load(object? sender, System.EventArgs e)
@@ -469,7 +469,7 @@ public sealed class FrmReportePorDocumento : XtraForm, IAperturaAutorizada
 
         lblTotal.Text = rep.Hechos.Total is { } total
             ? IxriZo.Core.Reportes.PresentacionDocumento.Formatear(
-                total, IxriZo.Core.Reportes.FormatoValor.DineroMonto, "Total")
+                total, IxriZo.Core.Reportes.FormatoValor.Dinero, "Total")
             : string.Empty;
         // The total is hidden when the document has none, so no empty space is left at the right
         // of the band.
@@ -648,11 +648,11 @@ public sealed class FrmReportePorDocumento : XtraForm, IAperturaAutorizada
             {
                 "Vendedor: <b>" + Html(cm.Vendedor) + "</b>",
                 "Comisión: <b>" + Html(IxriZo.Core.Reportes.PresentacionDocumento.Formatear(
-                    cm.Importe, IxriZo.Core.Reportes.FormatoValor.DineroMonto, "Comision")) + "</b>",
+                    cm.Importe, IxriZo.Core.Reportes.FormatoValor.Dinero, "Comision")) + "</b>",
             };
             if (cm.Liquidado is { } pagado)
                 lineas.Add("Ya pagada: <b>" + Html(IxriZo.Core.Reportes.PresentacionDocumento.Formatear(
-                    pagado, IxriZo.Core.Reportes.FormatoValor.DineroMonto, "Liquidado")) + "</b>");
+                    pagado, IxriZo.Core.Reportes.FormatoValor.Dinero, "Liquidado")) + "</b>");
             if (cm.Leyenda is not null)
                 lineas.Add("<i>" + Html(cm.Leyenda) + "</i>");
             lblComision.Text = string.Join("<br>", lineas);

@@ -1863,7 +1863,7 @@ internal static class ReportePorDocumentoService
             if (v.HasValue)
             {
                 decimal dato = v.Value;
-                r.Add(new RenglonEncabezado(campo, PresentacionDocumento.Formatear(dato, FormatoValor.Total, campo), true));
+                r.Add(new RenglonEncabezado(campo, PresentacionDocumento.Formatear(dato, FormatoValor.Dinero, campo), true));
             }
         }
 
