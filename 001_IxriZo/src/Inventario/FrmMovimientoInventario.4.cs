@@ -330,6 +330,17 @@ namespace IxriZo.Inventario
                     lblBuscar, txtBuscar, btnBuscar, gridResultados, btnSel, btnCancelar
                 });
 
+                // Llena la cuadrícula con los artículos que coinciden con el texto.
+                void RealizarBusqueda(string criterio) => gridResultados.DataSource = BuscarArticulosConFallback(criterio ?? string.Empty);
+
+                // Fija el artículo del renglón enfocado y cierra la búsqueda con OK.
+                void Seleccionar()
+                {
+                    if (gridView.GetFocusedDataRow() is not DataRow r) return;
+                    AsignarArticuloSeleccionado(Convert.ToInt32(r["IdArticulo"]), r["Clave"]?.ToString(), r["Nombre"]?.ToString());
+                    frmBusqueda.DialogResult = DialogResult.OK;
+                }
+
                 btnBuscar.Click += (s, e) => RealizarBusqueda(txtBuscar.Text);
 
                 // Typing restarts a 250 ms timer, so the search runs once after the user pauses
