@@ -124,10 +124,8 @@ namespace IxriZo.Tests.Core
             }, dia);
 
             Assert.Equal(1177.79m, plan.TotalACaja);      // 1000 + 10.25*17.3456 = 177.7924 -> 177.79
-            Assert.Equal(
-                new[] { ComplementoCajaPlan.Motivo.FormaPorDefinir, ComplementoCajaPlan.Motivo.OtroDia,
-                        ComplementoCajaPlan.Motivo.TipoCambioInvalido, ComplementoCajaPlan.Motivo.YaRegistrado },
-                plan.Omitidos.Select(o => o.Motivo));
+            Assert.Equal(new[] { "FormaPorDefinir", "OtroDia", "TipoCambioInvalido", "YaRegistrado" },
+                plan.Omitidos.Select(o => o.Motivo.ToString()));
         }
     }
 }
