@@ -3,9 +3,8 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using IxriZo.Core.Contabilidad;
 using IxriZo.Fiscal;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Security;
 
 namespace LormeVan
 {
@@ -13,11 +12,6 @@ namespace LormeVan
     /// Certificado (.cer) y llave privada (.key) del CSD: lectura del certificado, sello de la
     /// cadena original y prueba de que el par sirve.
     /// </summary>
-    /// <remarks>
-    /// El certificado se abre con <see cref="X509Certificate2"/>: el X509CertificateLoader de
-    /// Microsoft.Bcl.Cryptography llama a crypt32.dll, que Mono no tiene. La .key (PKCS#8 cifrada)
-    /// se abre con BouncyCastle, porque net48 no la lee solo.
-    /// </remarks>
     public class SelloDigital
     {
         /// <summary>
@@ -65,35 +59,16 @@ namespace LormeVan
         /// </summary>
         public static bool validarCERKEY(string rutaCer, string rutaKey, string password)
         {
-            using (var cert = new X509Certificate2(File.ReadAllBytes(rutaCer)))
-            using (RSA publica = cert.GetRSAPublicKey())
-            {
-                RSA llave;
-                try
-                {
-                    llave = AbrirLlave(rutaKey, password);
-                }
-                catch (Exception)
-                {
-                    // Con una contraseña equivocada el descifrado falla (relleno o ASN.1 inválidos).
-                    return false;
-                }
-                using (llave)
-                {
-                    byte[] prueba = Encoding.UTF8.GetBytes("||prueba CSD||");
-                    byte[] firma = llave.SignData(prueba, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                    return publica.VerifyData(prueba, firma, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                }
-            }
+            // LlaveFirma abre el par y firma un texto de prueba que verifica con el certificado.
+            using (LlaveFirma llave = LlaveFirma.Abrir(File.ReadAllBytes(rutaCer), File.ReadAllBytes(rutaKey), password, out _))
+                return llave != null;
         }
 
         /// <summary>Abre la .key del SAT (PKCS#8 cifrada con la contraseña).</summary>
         private static RSA AbrirLlave(string rutaKey, string password)
         {
-            var privada = (RsaPrivateCrtKeyParameters)PrivateKeyFactory.DecryptKey(
-                (password ?? "").ToCharArray(), File.ReadAllBytes(rutaKey));
             RSA rsa = RSA.Create();
-            rsa.ImportParameters(DotNetUtilities.ToRSAParameters(privada));
+            rsa.ImportEncryptedPkcs8PrivateKey(password ?? "", File.ReadAllBytes(rutaKey), out _);
             return rsa;
         }
     }
