@@ -76,6 +76,22 @@ namespace IxriZo.Tests.Core
             Assert.Equal(0m, iva);
         }
 
+        [Fact]
+        public void Pagos_CubrenElTotalYDanCambio()
+        {
+            var r = DistribucionPagos.Repartir(250m, new[]
+            {
+                new DistribucionPagos.Pago(9, 50m, true),    // fiado: no es ingreso
+                new DistribucionPagos.Pago(2, 100m, false),
+                new DistribucionPagos.Pago(1, 200m, false),
+            });
+
+            Assert.Equal(new[] { 100m, 150m }, r.Aplicados.Select(a => a.Aplicado));  // el efectivo cubre los 150 restantes
+            Assert.Equal(50m, r.Cambio);             // cobrado 300 - aplicado 250
+            Assert.Equal(0m, r.SaldoPendiente);
+            Assert.Equal(40m, DistribucionPagos.Repartir(100m, new[] { new DistribucionPagos.Pago(2, 60m, false) }).SaldoPendiente);
+        }
+
         // Job #33: Price capture, customer price level/discount/surcharge and price/margin guard rules
         [Fact]
         public void MargenMinimo_PrecioBajoElMinimo()
