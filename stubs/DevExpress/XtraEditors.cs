@@ -16,8 +16,9 @@ namespace DevExpress.XtraEditors
 
         public AppearanceObject Appearance { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-        public SuperToolTip SuperTip { get; set; }
-        public string ToolTip { get; set; }
+        private string _ayuda;
+        /// <summary>Texto de ayuda al pasar el ratón.</summary>
+        public string ToolTip { get => _ayuda; set { _ayuda = value; ToolTipController.DefaultController.SetToolTip(this, value); } }
         public ToolTipController ToolTipController { get; set; }
         public BorderStyles BorderStyle { get; set; }
         public IStyleController StyleController { get; set; }
@@ -42,7 +43,15 @@ namespace DevExpress.XtraEditors
             if (Interno != null)
             {
                 Interno.Dock = DockStyle.Fill;
-                Interno.KeyDown += (s, e) => OnKeyDown(e);
+                Interno.KeyDown += (s, e) =>
+                {
+                    OnKeyDown(e);
+                    if (!e.Handled && EnterMoveNextControl && e.KeyCode == Keys.Enter && Parent != null)
+                    {
+                        Parent.SelectNextControl(this, true, true, false, true);
+                        e.Handled = e.SuppressKeyPress = true;
+                    }
+                };
                 Interno.KeyUp += (s, e) => OnKeyUp(e);
                 Interno.KeyPress += (s, e) => OnKeyPress(e);
                 Interno.Click += (s, e) => OnClick(e);
@@ -63,12 +72,8 @@ namespace DevExpress.XtraEditors
         protected virtual Control CrearInterno() => null;
 
         public RepositoryItem Properties { get; }
-        public string EditorTypeName => GetType().Name;
-        public object OldEditValue { get; private set; }
         public bool IsModified { get; set; }
         public string ErrorText { get; set; }
-        public ErrorIconAlignment ErrorIconAlignment { get; set; }
-        public Image ErrorImage { get; set; }
         public bool ReadOnly { get => Properties.ReadOnly; set => Properties.ReadOnly = value; }
         public new bool Focused => ContainsFocus;
         public override string Text { get => Interno != null ? Interno.Text : base.Text; set => EditValue = value; }
@@ -76,8 +81,6 @@ namespace DevExpress.XtraEditors
         public event ChangingEventHandler EditValueChanging;
         public event EventHandler EditValueChanged;
         public event EventHandler Modified;
-        public event ConvertEditValueEventHandler ParseEditValue;
-        public event CustomDisplayTextEventHandler CustomDisplayText;
 
         /// <summary>Valor del editor; al cambiar avisa antes (cancelable) y después.</summary>
         public virtual object EditValue
@@ -89,7 +92,6 @@ namespace DevExpress.XtraEditors
                 var a = new ChangingEventArgs(_valor, value);
                 EditValueChanging?.Invoke(this, a);
                 if (a.Cancel) { MostrarValor(); return; }
-                OldEditValue = _valor;
                 _valor = a.NewValue;
                 MostrarValor();
                 OnEditValueChanged();
@@ -106,23 +108,14 @@ namespace DevExpress.XtraEditors
         protected void ValorCapturado(object valor)
         {
             if (_pintando) return;
-            var e = new ConvertEditValueEventArgs(valor);
-            ParseEditValue?.Invoke(this, e);
             IsModified = true;
             Modified?.Invoke(this, EventArgs.Empty);
             _capturando = true;
-            try { EditValue = e.Value; } finally { _capturando = false; }
+            try { EditValue = valor; } finally { _capturando = false; }
         }
 
-        /// <summary>Texto para mostrar el valor, con el formato y el evento CustomDisplayText.</summary>
-        public virtual string TextoDe(object valor)
-        {
-            var texto = (valor == null || valor is DBNull) ? "" : Properties.DisplayFormat.GetDisplayText(valor);
-            if (CustomDisplayText == null) return texto;
-            var e = new CustomDisplayTextEventArgs(valor, texto);
-            CustomDisplayText(this, e);
-            return e.DisplayText;
-        }
+        /// <summary>Texto para mostrar el valor, con el formato.</summary>
+        public virtual string TextoDe(object valor) => (valor == null || valor is DBNull) ? "" : Properties.DisplayFormat.GetDisplayText(valor);
 
         private void MostrarValor()
         {
@@ -147,6 +140,9 @@ namespace DevExpress.XtraEditors
         public virtual void AplicarPropiedades() { if (Interno != null) Interno.Enabled = Enabled; }
 
         public new bool Focus() => Interno != null ? Interno.Focus() : base.Focus();
+
+        /// <summary>El foco pasa al control nativo, donde se escribe.</summary>
+        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Interno?.Focus(); }
         public virtual void SelectAll() { }
         public void Reset() => EditValue = null;
         public bool DoValidate() { var e = new CancelEventArgs(); OnValidating(e); if (!e.Cancel) OnValidated(EventArgs.Empty); return !e.Cancel; }
@@ -196,7 +192,6 @@ namespace DevExpress.XtraEditors
             else if (Interno is ComboBox c) c.Select(inicio, largo);
             else if (Interno is UpDownBase u) u.Select(inicio, largo);
         }
-        public void DeselectAll() => SelectionLength = 0;
         public void ScrollToCaret() => MaskBox?.ScrollToCaret();
 
         public override void AplicarPropiedades()
@@ -261,7 +256,13 @@ namespace DevExpress.XtraEditors
         public AppearanceObject AppearanceCaption { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public BorderStyles BorderStyle { get; set; }
-        public bool ShowCaption { get; set; } = true;
+
+        private string _titulo = "";
+        private bool _conTitulo = true;
+
+        /// <summary>Título del marco; no se dibuja si ShowCaption es false.</summary>
+        public override string Text { get => _titulo; set { _titulo = value ?? ""; base.Text = _conTitulo ? _titulo : ""; } }
+        public bool ShowCaption { get => _conTitulo; set { _conTitulo = value; Text = _titulo; } }
         public void BeginInit() { }
         public void EndInit() { }
     }
@@ -290,8 +291,9 @@ namespace DevExpress.XtraEditors
         public int IndentBetweenImageAndText { get; set; }
         public IStyleController StyleController { get; set; }
         public ToolTipController ToolTipController { get; set; }
-        public SuperToolTip SuperTip { get; set; }
-        public string ToolTip { get; set; }
+        private string _ayuda;
+        /// <summary>Texto de ayuda al pasar el ratón.</summary>
+        public string ToolTip { get => _ayuda; set { _ayuda = value; ToolTipController.DefaultController.SetToolTip(this, value); } }
     }
 
     /// <summary>Botón.</summary>
@@ -307,12 +309,13 @@ namespace DevExpress.XtraEditors
         public bool AllowFocus { get; set; } = true;
         public bool AllowHtmlDraw { get; set; }
         public IStyleController StyleController { get; set; }
-        public SuperToolTip SuperTip { get; set; }
-        public string ToolTip { get; set; }
+        private string _ayuda;
+        /// <summary>Texto de ayuda al pasar el ratón.</summary>
+        public string ToolTip { get => _ayuda; set { _ayuda = value; ToolTipController.DefaultController.SetToolTip(this, value); } }
         public ToolTipController ToolTipController { get; set; }
     }
 
-    public enum FindMode { Default = 0, Always = 1, FindClick = 2 }
+    public enum FindMode { Default = 0, Always = 1 }
 
     public enum FormatConditionValueType { Automatic = 0, Number = 1, Percent = 2 }
     public enum RadioItemHorzAlignment { Near = 0, Center = 1, Far = 2 }
