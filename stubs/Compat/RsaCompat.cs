@@ -4,6 +4,7 @@ using System.IO;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.OpenSsl;
+
 using Org.BouncyCastle.Security;
 
 namespace System.Security.Cryptography;
@@ -43,6 +44,10 @@ public static class RsaCompat
     /// <summary>La llave privada en PEM PKCS#1 ("RSA PRIVATE KEY").</summary>
     public static string ExportRSAPrivateKeyPem(this RSA rsa)
         => Pem(DotNetUtilities.GetRsaKeyPair(rsa.ExportParameters(true)).Private);
+
+    /// <summary>La llave privada en PEM PKCS#8 ("PRIVATE KEY").</summary>
+    public static string ExportPkcs8PrivateKeyPem(this RSA rsa)
+        => Pem(new Org.BouncyCastle.OpenSsl.Pkcs8Generator(DotNetUtilities.GetRsaKeyPair(rsa.ExportParameters(true)).Private).Generate());
 
     /// <summary>La llave pública en PEM SubjectPublicKeyInfo ("PUBLIC KEY").</summary>
     public static string ExportSubjectPublicKeyInfoPem(this RSA rsa)
