@@ -5,4 +5,6 @@ public enum CategoriaRecarga
 {
     Recarga,
     Servicio,
+    /// <summary>Ni recarga ni servicio (tarjetas de regalo, PINs digitales): cobra la comisión de "otro".</summary>
+    Otro,
 }
