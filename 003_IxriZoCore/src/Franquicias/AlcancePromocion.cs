@@ -221,4 +221,36 @@ public static class AlcancePromocion
         // collapse, e.g. {3, 3, 0, -1} becomes {3}.
         return new HashSet<int>((ids ?? Enumerable.Empty<int>()).Where(i => i > 0));
     }
+
+    /// <summary>
+    /// De quién es una promoción para este usuario según su alcance: sin limitación, todas son
+    /// propias; para el limitado, propia si sólo aplica en sus tiendas o almacenes, le aplica si
+    /// alcanza alguno de ellos (un alcance vacío es toda la cadena) y ajena si ninguno.
+    /// </summary>
+    public static PropiedadPromocion Clasificar(UsuarioPromociones? usuario,
+        IEnumerable<int>? tiendas, IEnumerable<int>? almacenes)
+    {
+        if (usuario == null || !usuario.Restringido)
+        {
+            return PropiedadPromocion.Propia;
+        }
+
+        // Without the user's stores there is nothing to compare against.
+        if (usuario.SinLectura)
+        {
+            return PropiedadPromocion.Ajena;
+        }
+
+        HashSet<int> t = Limpios(tiendas ?? Enumerable.Empty<int>());
+        HashSet<int> a = Limpios(almacenes ?? Enumerable.Empty<int>());
+        if (t.Count == 0 && a.Count == 0)
+        {
+            return PropiedadPromocion.LeAplica;
+        }
+
+        int propios = t.Count(usuario.Tiendas.Contains) + a.Count(usuario.Almacenes.Contains);
+        return propios == t.Count + a.Count ? PropiedadPromocion.Propia
+            : propios > 0 ? PropiedadPromocion.LeAplica
+            : PropiedadPromocion.Ajena;
+    }
 }
