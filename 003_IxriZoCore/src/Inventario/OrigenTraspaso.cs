@@ -17,4 +17,16 @@ public static class OrigenTraspaso
     public static string Etiqueta(string origen, bool entra)
         => ((origen ?? string.Empty).Trim().Equals("Resurtido", StringComparison.OrdinalIgnoreCase) ? "Resurtido" : "Traspaso")
            + (entra ? " (entrada)" : " (salida)");
+
+    /// <summary>
+    /// El origen con que se sella un movimiento de traspaso: «Resurtido» si lo es; cualquier otro,
+    /// transferencia.
+    /// </summary>
+    public static string Sello(string? origen)
+        => (origen ?? string.Empty).Trim().Equals("Resurtido", StringComparison.OrdinalIgnoreCase)
+            ? "Resurtido" : TipoMovimientoInventario.OrigenTransferencia;
+
+    /// <summary><see cref="EsTraspaso"/> en SQL sobre la columna del origen.</summary>
+    public static string CondicionSql(string columnaOrigen)
+        => $"(UPPER(LTRIM(RTRIM(ISNULL({columnaOrigen}, N'')))) IN (N'{TipoMovimientoInventario.OrigenTransferencia.ToUpperInvariant()}', N'RESURTIDO'))";
 }

@@ -95,6 +95,13 @@ public static class TransitoTraspaso
     /// <summary>La nota de la entrada al origen de lo devuelto.</summary>
     public static string NotaRegresoAlOrigen(string folio) => $"Regreso al origen del traspaso {folio}";
 
+    /// <summary>La nota de la entrada al destino: el folio del traspaso y, si la traía, la nota de la salida.</summary>
+    public static string NotaRecepcion(string folio, string? notaSalida)
+    {
+        var n = (notaSalida ?? string.Empty).Trim();
+        return $"Recepción del traspaso {folio}" + (n.Length > 0 ? " — " + n : string.Empty);
+    }
+
     /// <summary>La nota de la entrada al origen al cancelar.</summary>
     public static string NotaCancelacion(string folio) => $"Cancelación del traspaso {folio}";
 }
