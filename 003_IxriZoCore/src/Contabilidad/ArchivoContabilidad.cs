@@ -5,4 +5,7 @@ public sealed record ArchivoContabilidad(string Xml, string NombreArchivo, strin
 {
     /// <summary>Hay XML.</summary>
     public bool Generado => Xml.Length > 0;
+
+    /// <summary>Lo que hay que saber de un archivo que sí se generó (vacío si nada).</summary>
+    public string Aviso { get; init; } = "";
 }
