@@ -81,6 +81,26 @@ public static class CodigoRecarga
         ? "¿Reimprimir el código de la tarjeta? Quien lo vea puede usarlo."
         : $"¿Reimprimir los {cuantos} códigos de las tarjetas? Quien los vea puede usarlos.";
 
+    /// <summary>
+    /// Los códigos para el ticket: por cada uno el producto, el código, sus instrucciones y el folio
+    /// del proveedor, separados por una línea en blanco; vacío si no hay ninguno.
+    /// </summary>
+    public static string TextoTicket(IEnumerable<CodigoParaTicket> codigos)
+    {
+        var bloques = new List<string>();
+        foreach (var c in codigos)
+        {
+            var renglones = new List<string>();
+            if (!string.IsNullOrWhiteSpace(c.Producto)) renglones.Add(c.Producto.Trim());
+            renglones.Add("Código: " + (c.Codigo ?? string.Empty).Trim());
+            renglones.AddRange((c.Instrucciones ?? string.Empty).Replace("\r\n", "\n").Split('\n')
+                .Select(x => x.Trim()).Where(x => x.Length > 0));
+            if (!string.IsNullOrWhiteSpace(c.Folio)) renglones.Add("Folio: " + c.Folio.Trim());
+            bloques.Add(string.Join(Environment.NewLine, renglones));
+        }
+        return string.Join(Environment.NewLine + Environment.NewLine, bloques);
+    }
+
     private static string Normalizar(string? s) =>
         new((s ?? string.Empty).Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
 
