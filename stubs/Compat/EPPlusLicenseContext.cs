@@ -1,15 +1,19 @@
 // Compat: EPPlus 5+ asks for ExcelPackage.LicenseContext before use; EPPlus 4.5.3.3 (the version the project
 // uses) has no such setting. This keeps the value the code sets and does nothing else.
-namespace OfficeOpenXml;
+using OfficeOpenXml;
 
-/// <summary>La licencia que declara el programa al usar EPPlus.</summary>
-public enum LicenseContext
+namespace OfficeOpenXml
 {
-    NonCommercial,
-    Commercial,
+    /// <summary>La licencia que declara el programa al usar EPPlus.</summary>
+    public enum LicenseContext
+    {
+        NonCommercial,
+        Commercial,
+    }
 }
 
-/// <summary>El <c>ExcelPackage.LicenseContext</c> de EPPlus 5+.</summary>
+/// <summary>El <c>ExcelPackage.LicenseContext</c> de EPPlus 5+ (en el espacio global, para que se vea aunque el
+/// llamador escriba <c>OfficeOpenXml.ExcelPackage</c> completo).</summary>
 public static class ExcelPackageLicencia
 {
     private static LicenseContext? _licencia;
