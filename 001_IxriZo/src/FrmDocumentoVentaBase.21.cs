@@ -17,40 +17,20 @@ using Microsoft.Data.SqlClient;
 using IxriZo.Actualizacion;
 using IxriZo.Configuracion;
 using IxriZo.Helpers;
-using IxriZo.Impuestos;
-using IxriZo.Marketplace;
 using IxriZo.Recargas;
 using DevExpress.XtraEditors.Repository;
-using IxriZo.Capturas;
 using IxriZo.Cajas;
-using IxriZo.Controllers;
 using IxriZo.Configuracion;
 using IxriZo.Clientes;
-using IxriZo.CatalogosGlobales;
-using IxriZo.Citas;
-using IxriZo.Productos;
-using IxriZo.UI;
-using IxriZo.Taller;
 using IxriZo.Ventas;
-using IxriZo.Utils;
 using DevExpress.XtraBars;
 using DevExpress.XtraBars.Ribbon;
-using IxriZo.Descuentos;
-using IxriZo.Promociones;
 using IxriZo.Impresion;
-using IxriZo.Workflows;
 using IxriZo.Reportes;
 using IxriZo.Servicios;
-using IxriZo.Seguridad;
-using IxriZo.Layouts;
-using IxriZo.Documentos;
 using IxriZo.Inventario;
 using IxriZo.Core;
 using IxriZo.Core.Ventas;
-using IxriZo.Datos;
-using IxriZo.CatalogosGlobales.UI;
-using IxriZo.Utilidades;
-using IxriZo.Ventas.UI;
 
 using AppAcciones = IxriZo.Seguridad.Acciones;
 using Svc = IxriZo.Impuestos.ImpuestosService;
@@ -422,7 +402,7 @@ namespace IxriZo
                 int? idCaja = Program.IdCaja;
                 
                 // Obtener fragmento dinámico de columna turno e índice de caja compatible en BD
-                var fragment = IxriZo.Cajas.CajaService.FragmentoTurnoPago(trx.Connection, trx, Program.IdTienda, idCaja);
+                (string Columnas, string Valores, string Parametro, int? IdTurno) fragment = IxriZo.Cajas.CajaService.FragmentoTurnoPago(trx.Connection, trx, Program.IdTienda, idCaja);
                 
                 try
                 {

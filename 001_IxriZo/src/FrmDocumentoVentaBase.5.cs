@@ -8,21 +8,16 @@ using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
 using Microsoft.Data.SqlClient;
 using IxriZo.Actualizacion;
-using IxriZo.AuditIntegracion;
 using IxriZo.Compras;
 using IxriZo.Configuracion;
 using IxriZo.Core.Clientes;
 using IxriZo.Core.Formatting;
 using IxriZo.Core.Ventas;
-using IxriZo.Documentos;
 using IxriZo.Helpers;
 using IxriZo.Impresion;
 using IxriZo.Inventario;
 using IxriZo.Precios;
-using IxriZo.Precios.Solicitudes;
-using IxriZo.Devoluciones;
 using IxriZo.Recargas;
-using IxriZo.Seguridad;
 using IxriZo.Security;
 using IxriZo.Sincronizacion;
 using IxriZo.Ventas;
@@ -485,7 +480,7 @@ namespace IxriZo
                 clienteAcumula,
                 origen != null);
 
-            if (accion == Core.Crm.CotizacionCrm.Accion.Preguntar)
+            if (accion == Core.Crm.CotizacionCrm.Accion.PreguntarDestino)
             {
                 // Without the role or permission the question is skipped and the quote saves with
                 // no prospect.
@@ -500,7 +495,7 @@ namespace IxriZo
                 _crmDestino = dlg.Destino;
                 return true;
             }
-            if (accion == Core.Crm.CotizacionCrm.Accion.LigarExistente)
+            if (accion == Core.Crm.CotizacionCrm.Accion.ConservarOportunidad)
             {
                 _crmDestino = origen;
                 // When reusing the origin, _crmRecotiza decides whether a new quote is made

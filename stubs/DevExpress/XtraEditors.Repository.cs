@@ -246,7 +246,7 @@ namespace DevExpress.XtraEditors.Repository
     {
         public bool ShowAddNewButton { get; set; }
         public bool ShowFindButton { get; set; } = true;
-        public bool SelectFirstRowOnEnterKey { get; set; }
+        public DevExpress.Utils.DefaultBoolean SelectFirstRowOnEnterKey { get; set; }
 
         /// <summary>Una columna de la vista por cada campo del origen de datos.</summary>
         public void PopulateViewColumns() => View.PopulateColumns(DataSource);
@@ -348,7 +348,7 @@ namespace DevExpress.XtraEditors.Repository
         public PictureSizeMode SizeMode { get => _modo; set { _modo = value; Cambio(); } }
         public bool ShowMenu { get; set; } = true;
         public CameraMenuItemVisibility ShowCameraMenuItem { get; set; }
-        public int ZoomPercent { get; set; } = 100;
+        public double ZoomPercent { get; set; } = 100;
     }
 
 

@@ -451,7 +451,7 @@ namespace DevExpress.XtraTreeList.Columns
         public RepositoryItem? ColumnEdit { get; set; }
         public SummaryItemType SummaryFooter { get; set; } = SummaryItemType.None;
         public string SummaryFooterStrFormat { get; set; } = string.Empty;
-        public Data.ColumnSortOrder SortOrder { get; set; }
+        public System.Windows.Forms.SortOrder SortOrder { get; set; }
         public int SortIndex { get; set; } = -1;
         public int GetHeaderBestWidth() => Width;
         public TreeList? TreeList { get; internal set; }
@@ -492,6 +492,8 @@ namespace DevExpress.XtraTreeList.Columns
         public TreeListColumn? ColumnByFieldName(string fieldName) => this[fieldName];
         public TreeListColumn? ColumnByName(string name) => this.FirstOrDefault(c => c.Name == name);
         public void AddRange(TreeListColumn[] columns) { foreach (var c in columns) Add(c); }
+
+        public TreeListColumn Add() { var c = new TreeListColumn(); Add(c); return c; }
 
         public TreeListColumn AddField(string fieldName)
         {

@@ -1,7 +1,6 @@
 using DevExpress.Drawing;
 using DevExpress.XtraEditors;
 using IxriZo.Configuracion;
-using IxriZo.FiscalDatos;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
 using System;
@@ -9,13 +8,13 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using static IxriZo.Components.EventBusy;
-using static IxriZo.MPOS;
 
 namespace IxriZo.Articulos
 {
     public partial class AltaRapidaArticuloFrm : DevExpress.XtraEditors.XtraForm
     {
+        // Segunda declaración de estos campos: ya están en AltaRapidaArticuloFrm.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
         private DevExpress.XtraEditors.SpinEdit _txtIeps;
         private DevExpress.XtraEditors.CheckEdit _chkPrecioSiempreLibre;
         private DevExpress.XtraEditors.CheckEdit _chkManejaPrecioMinimo;
@@ -58,6 +57,7 @@ namespace IxriZo.Articulos
         private DevExpress.XtraEditors.CheckEdit chkManejaTara;
         private DevExpress.XtraEditors.TextEdit txtTaraDefault;
         private DevExpress.XtraEditors.CheckEdit chkEsProductoTerminado;
+#endif
         private readonly Dictionary<string, string> _colsArticulos;
 
         #region Duplicidad

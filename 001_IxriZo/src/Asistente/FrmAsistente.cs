@@ -61,7 +61,7 @@ public sealed partial class FrmAsistente : XtraForm
         _chat.Document.DefaultCharacterProperties.FontSize = DevExpress.XtraEditors.WindowsFormsSettings.DefaultFont.SizeInPoints;
         _conversacion = new TranscripcionAsistente(_chat.Document, TemaTouch.Acento);
         TemaTouch.Estilo(_btnSend, TemaTouch.Acento, Color.White,
-            DevExpress.XtraEditors.WindowsFormsSettings.DefaultFont.SizeInPoints, primario: true);
+            DevExpress.XtraEditors.WindowsFormsSettings.DefaultFont.SizeInPoints, bold: true);
 
         _conversacion.Zaltanex("Hola, soy Zaltanex. Pregúnteme sobre su negocio y le respondo con la cifra " +
             "real de su sistema. Puedo consultar:\r\n" +
@@ -304,8 +304,8 @@ public sealed partial class FrmAsistente : XtraForm
         // en el chat, como un turno más de la conversación.
         var consulta = enlace.Destino switch
         {
-            DestinoEnlace.CuentaCobrarCliente => ("SaldoCliente",   "idCliente"),
-            DestinoEnlace.VentasCliente       => ("ExplicarFactura", "idFactura"),
+            DestinoEnlace.ConsultarSaldoCliente => ("SaldoCliente",   "idCliente"),
+            DestinoEnlace.ConsultarFactura => ("ExplicarFactura", "idFactura"),
             _ => ((string, string)?)null
         };
         // Balance and invoice links become a direct query in the chat and need a free turn; other

@@ -96,14 +96,14 @@ public partial class FrmImportarEstadoCuenta : DevExpress.XtraEditors.XtraForm
         var sep = Convert.ToString(this._rgDecimal.EditValue,
             System.Globalization.CultureInfo.InvariantCulture) ?? ".";
         return new IxriZo.Core.Bancos.FormatoEstadoCuenta(
-            FilaEncabezado: ValorEntero(this._spinEncabezado),
+            FilasEncabezado: ValorEntero(this._spinEncabezado),
             ColFecha: ValorEntero(this._spinColFecha),
             ColDescripcion: ValorEntero(this._spinColDescripcion),
             ColReferencia: refCol == 0 ? (int?)null : refCol,
             ColCargo: this.ConSigno ? (int?)null : ValorEntero(this._spinColCargo),
             ColAbono: this.ConSigno ? (int?)null : ValorEntero(this._spinColAbono),
             ColImporte: this.ConSigno ? ValorEntero(this._spinColImporte) : (int?)null,
-            NegativoEsCargo: this._chkNegativoCargo.Checked,
+            ImporteNegativoEsCargo: this._chkNegativoCargo.Checked,
             FormatoFecha: (this._cboFormatoFecha.Text ?? "").Trim(),
             SeparadorDecimal: sep.Length > 0 ? sep[0] : '.');
     }

@@ -4,7 +4,6 @@ using System.Data;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -240,7 +239,7 @@ ELSE
             motivo,
             retencionResico,
             regresarArticulosInventario,
-            detallesSeleccionados: null,
-            montoOverride: null,
-            tipoRelacionSat: null);
+            detalleSeleccionado: null,
+            montoManual: null,
+            extras: null);
 }

@@ -9,7 +9,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
 using Microsoft.Data.SqlClient;
-using IxriZo.Repositories;
 using Logger = IxriZo.Helpers.AppLogger;
 using SqlConnectionFactory = IxriZo.Helpers.SqlConnectionFactory;
 
@@ -18,7 +17,7 @@ namespace IxriZo.CFDI
     public partial class FacturacionMultipleFrm : DevExpress.XtraEditors.XtraForm
     {
         /// <summary>Inserta un renglón en FacturasDetalle. <paramref name="snap"/> es el fiscal del artículo resuelto en lote; si <see langword="null"/> queda el comportamiento de antes.</summary>
-        private static void InsertarRenglonFacturaDetalle(
+        internal static void InsertarRenglonFacturaDetalle(
             SqlTransaction trx,
             int idFactura,
             int? idArticulo,
@@ -94,7 +93,7 @@ namespace IxriZo.CFDI
 
             var agrupacion = IxriZo.Core.Fiscal.PartidasFacturaConsolidada.Agrupar(
                 renglones.Select(r => new IxriZo.Core.Fiscal.ConceptoCfdi(r.IdArticulo, r.ClaveProdServ, r.ClaveUnidad, r.Descripcion,
-                    r.Cantidad, r.PrecioUnitario, r.Descuento, r.Base, r.Iva, r.ObjetoImp, r.TasaIva)), incluirCeros: true);
+                    r.Cantidad, r.PrecioUnitario, r.Descuento, r.Base, r.Iva, r.ObjetoImp, r.TasaIva)), agrupar: true);
 
             // Lines with no article map to id 0. TryGetValue then leaves snap null, and the row is
             // inserted without snapshot data.
@@ -110,7 +109,7 @@ namespace IxriZo.CFDI
             }
         }
 
-        private static void InsertarDetalleFacturaDesdeVenta(SqlTransaction trx, int idFactura, int idVenta)
+        internal static void InsertarDetalleFacturaDesdeVenta(SqlTransaction trx, int idFactura, int idVenta)
         {
             var renglones = CalcularRenglonesFiscalesDesdeVenta(trx, idVenta);
             var snaps = IxriZo.Fiscal.DetalleFiscalSnapshot.Resolver(trx.Connection, trx, renglones.Select(x => x.IdArticulo));
@@ -134,7 +133,7 @@ namespace IxriZo.CFDI
             var renglones = CalcularRenglonesFiscalesDesdeVenta(trx, idVenta);
 
             // Con el impuesto adentro, los renglones se recalculan a partir del importe del ticket.
-            if (TicketSinImpuestosConfig.EnLaGlobal == IxriZo.Core.Fiscal.TicketSinImpuestos.EnLaGlobal.ConImpuestoAdentro)
+            if (TicketSinImpuestosConfig.EnLaGlobal == IxriZo.Core.Fiscal.TicketSinImpuestos.EnLaGlobal.Incluir)
                 renglones = ConImpuestoAdentro(trx, idVenta, renglones);
 
             // Se agrupa por impuesto; el descuento se resta de la base y el concepto va sin descuento.
@@ -168,7 +167,7 @@ namespace IxriZo.CFDI
             return cmd.ExecuteScalar()?.ToString() ?? string.Empty;
         }
 
-        private static void RecalcularTotalesFacturaDesdeDetalle(SqlTransaction trx, int idFactura)
+        internal static void RecalcularTotalesFacturaDesdeDetalle(SqlTransaction trx, int idFactura)
         {
             // Totals are always rebuilt from the saved lines. An invoice with no lines ends with 0
             // in all three fields.

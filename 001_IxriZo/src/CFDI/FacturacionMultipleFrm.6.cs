@@ -16,7 +16,7 @@ namespace IxriZo.CFDI
 {
     public partial class FacturacionMultipleFrm : DevExpress.XtraEditors.XtraForm
     {
-        private readonly record struct RenglonFacturaFiscal(
+        internal readonly record struct RenglonFacturaFiscal(
                 int IdArticulo, string ClaveProdServ, string ClaveUnidad, string Descripcion,
                 decimal Cantidad, decimal PrecioUnitario, decimal Descuento,
                 decimal Base, decimal Iva, string ObjetoImp, decimal TasaIva, int Linea = 0);
@@ -58,9 +58,9 @@ namespace IxriZo.CFDI
                     IdCliente: fila != null && _dtVentas.Columns.Contains("IdCliente")
                                && fila["IdCliente"] != DBNull.Value
                         ? Convert.ToInt32(fila["IdCliente"]) : 0,
-                    Cliente: fila?["Cliente"]?.ToString() ?? string.Empty,
+                    NombreCliente: fila?["Cliente"]?.ToString() ?? string.Empty,
                     Total: fila != null && fila["Total"] != DBNull.Value ? ToDecimal(fila["Total"]) : 0m,
-                    Saldo: saldos.TryGetValue(id, out var sl) ? sl : 0m,
+                    SaldoPendiente: saldos.TryGetValue(id, out var sl) ? sl : 0m,
                     Cobros: cobros.TryGetValue(id, out var cb) ? cb : null));
             }
             return lote;
@@ -77,7 +77,7 @@ namespace IxriZo.CFDI
             // With the other-customer warning turned off, only findings that carry a real warning
             // are kept.
             if (!ConsolidadaConfig.AvisaTicketDeOtroCliente)
-                hallazgos = hallazgos.Where(h => h.Aviso != AvisoConsolidada.Ninguno).ToList();
+                hallazgos = hallazgos.Where(h => h.Aviso != AvisoConsolidacion.TicketDeOtroCliente).ToList();
             if (hallazgos.Count == 0) return true;
 
             // At most ten findings are listed so the dialog stays readable; with 13 findings the

@@ -502,10 +502,10 @@ VALUES (NULL, @IdFormaPago, @IdUsuario, @Monto, N'MXN', @Referencia, @Tipo,
             }
 
             // ─ 2) Compras a contado ─ (egresos por compra de contado en efectivo)
-            saldo.EgresosComprasEfectivo = ObtenerEgresosCompras(tienda, inicioOperacion, tieneHoraCompras).totalEgresosCompras;
+            saldo.EgresosComprasEfectivo = ObtenerEgresosCompras(tienda, inicioOperacion, tieneHoraCompras).Item1;
 
             // ─ 3) Retiros, incrementos y saldo final ─
-            var nuevosRC = ObtenerTotalesMovimientosDia(tienda, caja);
+            (decimal retiros, decimal incrementos) nuevosRC = ObtenerTotalesMovimientosDia(tienda, caja);
             saldo.TotalRetiros = nuevosRC.retiros;
             saldo.TotalIncrementos = nuevosRC.incrementos;
 
@@ -606,7 +606,7 @@ VALUES (NULL, @IdFormaPago, @IdUsuario, @Monto, N'MXN', @Referencia, @Tipo,
             };
             // Example: fund 500 + sales 800 + collections 100 + advance payments 50 + wallet 0 +
             // increments 20 - withdrawals 300 - returns 70 = 1100.
-            saldoForma.Saldo = saldoForma.FondoInicial + saldoForma.Ventas + saldoForma.Cobranza
+            saldoForma.Esperado = saldoForma.FondoInicial + saldoForma.Ventas + saldoForma.Cobranza
                              + saldoForma.Anticipos + saldoForma.Monedero + saldoForma.Incrementos
                              - saldoForma.Retiros - saldoForma.Devuelto;
             return saldoForma;

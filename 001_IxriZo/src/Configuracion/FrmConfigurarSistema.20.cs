@@ -11,9 +11,6 @@ using System.Windows.Forms;
 using Anthropic.SDK;
 using Anthropic.SDK.Messaging;
 using ExcelDataReader;
-using IxriZo.Caja;
-using IxriZo.Core.Pagos;
-using IxriZo.Electronico.Monederos;
 using DevExpress.Images;
 using DevExpress.Utils;
 using DevExpress.XtraCharts;
@@ -37,44 +34,14 @@ using DevExpress.XtraReports.UI;
 using SystemThread = System.Threading.Thread;
 using DevExpress.XtraTreeList;
 using DevExpress.XtraPivotGrid;
-using IxriZo.Services;
-using IxriZo.RemisionesZaltanex;
-using IxriZo.Hardware;
-using IxriZo.Nominas;
-using IxriZo.Cuentas;
 using IxriZo.Compras;
 using IxriZo.Helpers;
-using IxriZo.CompraContado;
-using IxriZo.Catalogos;
-using IxriZo.Caja.TurnosCaja;
-using IxriZo.CuentasPorCobrarPagar.CuentasPorPagar;
 using IxriZo.Clientes;
 using IxriZo.Cobranza;
-using IxriZo.Dashboard.Admin;
-using IxriZo.FacturaGlobal;
-using IxriZo.Facturacion;
-using IxriZo.Models;
-using IxriZo.Proveedor;
 using IxriZo.Reportes;
 using IxriZo.Security;
-using IxriZo.Sync;
 using IxriZo.Ventas;
-using IxriZo.LSPOS.CAJA;
-using IxriZo.LSPOS.GESTION;
-using IxriZo.LSPOS.VENTAS;
-using IxriZo.LSPOS.PARAMETROS;
-using IxriZo.LSPOS.PARAMETROS.CARGUE_DATOS;
 using ZkTecoFingerPrint;
-using IxriZo.LSPOS.PARAMETROS.POS_CONT;
-using IxriZo.LSPOS.PARAMETROS.CONTABILIDAD;
-using IxriZo.LSPOS.TOMA_PEDIDOS;
-using IxriZo.LSPOS.POS_COMPRAS;
-using IxriZo.LSPOS.PROCESOS;
-using IxriZo.LSPOS.GESTion_CREDITOS;
-using IxriZo.LSPOS.CTAS_PAGAR;
-using IxriZo.LSPOS.Apertura_caja;
-using IxriZo.LSPOS.ACTUALIZACION;
-using IxriZo.LSPOS.Captura_diaria;
 
 namespace IxriZo.Configuracion
 {
@@ -95,7 +62,7 @@ namespace IxriZo.Configuracion
                     .Where(p => !EsClaveNoExportable(p.Clave))
                     .Select(p => new KeyValuePair<string, string>(p.Clave, p.Valor))
                     .ToList();
-                var alcanceHoy = IxriZo.Core.Configuracion.AlcanceConfiguracion.Alcance.CajaActual;
+                var alcanceHoy = IxriZo.Core.Configuracion.AlcanceConfiguracion.Alcance.EstaCaja;
                 string origen = ConfigAlcanceService.DescribirAlcance(alcanceHoy, tienda, cajaActiva, conNombreCaja: true);
 
                 IReadOnlyList<int> cajasElegidas;
@@ -111,7 +78,7 @@ namespace IxriZo.Configuracion
                 // TryGetValue below relies on this to tell "already identical" apart from "n
                 // options differ".
                 var porCaja = IxriZo.Core.Configuracion.AlcanceConfiguracion.OpcionesPorCaja(previa)
-                    .ToDictionary(x => x.CajaInt, x => x.Opciones);
+                    .ToDictionary(x => x.IdCaja, x => x.Opciones);
                 // Built for every chosen register, including ones with no differences, so the user
                 // sees every destination. A register missing from the catalog falls back to its
                 // numeric id.

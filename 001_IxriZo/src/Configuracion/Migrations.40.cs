@@ -2,12 +2,13 @@ using System;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Datos;
 using IxriZo.Helpers;
-using IxriZo.Resilience;
 
 namespace IxriZo.Configuracion;
 
 internal static partial class Migrations
 {
+    // Copia repetida: SqlImportacionPolizas ya está en Migrations.cs (mismo valor).
+#if COPIA_REPETIDA
     // SQL de la migración V695.
     internal const string SqlImportacionPolizas = @"
 IF OBJECT_ID(N'dbo.ImportacionesPolizas', N'U') IS NULL
@@ -66,6 +67,7 @@ BEGIN
     );
 END
 ";
+#endif
 
     /// <summary>
     /// V464 — íconos de menú que el catálogo SVG no tenía: en <c>dbo.VistasPersonalizadas</c>
@@ -289,7 +291,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
         // Construir returning does not prove the index is usable. The state is planned again from
         // freshly read facts, and anything other than YaExiste throws. The step is then not
         // recorded, so it runs again.
-        if (despues.Estado != EstadoIndice.YaExiste)
+        if (despues.Estado != EstadoIndice.Completo)
             throw new InvalidOperationException(
                 $"{definicion.Nombre} se construyó pero no quedó completo " +
                 $"({despues.Estado}: {despues.Motivo}); se reintentará.");
@@ -331,7 +333,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
         IndicesRendimiento.Construir(c2, definicion, plan, hechos, lockTimeoutSesion);
 
         var despues = IndicesRendimiento.Planear(definicion, IndicesRendimiento.LeerHechos(c2, null, definicion));
-        if (despues.Estado != EstadoIndice.YaExiste)
+        if (despues.Estado != EstadoIndice.Completo)
             throw new InvalidOperationException(
                 $"{definicion.Nombre} se construyó pero no quedó completo " +
                 $"({despues.Estado}: {despues.Motivo}); se reintentará.");
@@ -373,7 +375,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
         IndicesRendimiento.Construir(c2, definicion, plan, hechos, lockTimeoutSesion);
 
         var despues = IndicesRendimiento.Planear(definicion, IndicesRendimiento.LeerHechos(c2, null, definicion));
-        if (despues.Estado != EstadoIndice.YaExiste)
+        if (despues.Estado != EstadoIndice.Completo)
             throw new InvalidOperationException(
                 $"{definicion.Nombre} se construyó pero no quedó completo " +
                 $"({despues.Estado}: {despues.Motivo}); se reintentará.");

@@ -18,7 +18,7 @@ namespace IxriZo.Consultas;
 /// Cuando el proveedor sale de un puente articulo-proveedor, el artículo con varios
 /// proveedores muestra uno.
 /// </summary>
-public sealed class FrmReporteDetalleVentasCompleto : XtraForm
+public sealed partial class FrmReporteDetalleVentasCompleto : XtraForm
 {
     private FiltroMovimientosBar? _barra;
     private bool _consultando;
@@ -93,7 +93,7 @@ public sealed class FrmReporteDetalleVentasCompleto : XtraForm
         _barra!.MostrarFiltros(tienda: _tieneTienda,
             almacen: _tieneMovInv,
             caja: _tieneCaja,
-            usuario: true,
+            cajero: true,
             vendedor: _tieneVendedor);
     }
 

@@ -58,7 +58,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.PuntosClientes','U') IS NOT NULL
             // method. The loop stops at the first such year.
             bool conPlan = false;
             for (int año = desde.Year; año <= hasta.Year && !conPlan; año++)
-                conPlan = metodo(año) == MetodoPuntos.AlSolicitar;
+                conPlan = metodo(año) == MetodoPuntos.Pasivo;
             // With no start date this returns before any movement is read, so even posted or
             // invalid movements produce no rows.
             if (inicio == null)
@@ -129,7 +129,7 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
                 // Under the liability-at-grant method, manual adjustments change what is owed to
                 // customers but cannot go into the monthly entry. They are only added up here for
                 // a warning.
-                if (d.Ajuste != 0m && metodo(mov.Fecha.Year) == MetodoPuntos.AlSolicitar) pasivoDeMes += d.Ajuste;
+                if (d.Ajuste != 0m && metodo(mov.Fecha.Year) == MetodoPuntos.Pasivo) pasivoDeMes += d.Ajuste;
                 var (partidas, caducado, aviso) = PolizaPuntosLealtadPlan.Construir(d, f => f.Date >= inicio.Value.Date,
                     valor, CuentasDeTienda(d.IdTienda), lectorValor);
                 caducados += caducado;
@@ -148,7 +148,7 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
                     yaContabilizados.Add((mov.Id, mov.Fecha, d.IdTienda));
                 else if (aviso.Length > 0)
                     r.Renglones.Add(new RenglonLote("PuntosLealtad", mov.Id, folio, mov.Fecha.Date, importe,
-                        ResultadoRenglon.Invalido, aviso, null, 1, d.IdTienda));
+                        ResultadoRenglon.Fallido, aviso, null, 1, d.IdTienda));
                 else
                 {
                     // Razón social de la caja de la venta de los puntos; si no se resuelve, el
@@ -159,7 +159,7 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
                     RazonSocialDeDocumentos.Avisar(r.Avisos, rs);
                     if (!rs.Resuelta)
                         r.Renglones.Add(new RenglonLote("PuntosLealtad", mov.Id, folio, mov.Fecha.Date, importe,
-                            ResultadoRenglon.Invalido, rs.Error, null, 1, d.IdTienda));
+                            ResultadoRenglon.Fallido, rs.Error, null, 1, d.IdTienda));
                     else
                         dependientes.Add((mov.Id, mov.Fecha, d.IdTienda, rs.IdRazonSocial, partidas));
                 }
@@ -173,7 +173,7 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
             // Movimientos ya contabilizados: un renglón informativo por día y tienda.
             foreach (var g in ContabilizacionAutomatica.AgruparPorDia(yaContabilizados, x => x.Fecha, x => x.Tienda))
             r.Renglones.Add(new RenglonLote("PuntosLealtad", null, ContabilizacionAutomatica.FolioDia("PTS", g.Dia, g.TiendaId), g.Dia, 0m,
-                ResultadoRenglon.SinDatos, $"{g.Items.Count} movimiento(s) de puntos ya contabilizado(s).", null, g.Items.Count, g.TiendaId));
+                ResultadoRenglon.Omitido, $"{g.Items.Count} movimiento(s) de puntos ya contabilizado(s).", null, g.Items.Count, g.TiendaId));
             // Grouping by legal entity first keeps one daily entry per entity. Two entities on the
             // same day and store never share an entry, and the suffix keeps their folios apart.
             foreach (var g in dependientes.GroupBy(x => x.Nit))

@@ -34,7 +34,7 @@ namespace IxriZo.Contabilidad
 
         /// <summary>Motivo de que el canje no se haya partido, o null cuando no hay nada que avisar.</summary>
         internal static string? MotivoCanjeParcial(DestinoCobro? destino, decimal factor)
-            => destino == DestinoCobro.Canje && factor < 1m
+            => destino == DestinoCobro.PuntosDescuento && factor < 1m
                 ? "Se pagó con puntos y el porcentaje de canje esperado del ejercicio es " +
                   (factor * 100m).ToString("0.##", CultureInfo.InvariantCulture) + " %: esta póliza no sabe partir el " +
                   "canje entre el pasivo y el descuento por canje. Captúrela a mano."
@@ -53,7 +53,7 @@ namespace IxriZo.Contabilidad
             if (!idForma.HasValue || idForma.Value <= 0)
                 return (null, false, "sin forma de pago", null, null);
             if (!flags.TryGetValue(idForma.Value, out var f))
-                return (DestinoCobro.Otro, false, $"forma {idForma.Value} (no está en el catálogo)", null, null);
+                return (DestinoCobro.SinNaturaleza, false, $"forma {idForma.Value} (no está en el catálogo)", null, null);
             var destino = NaturalezaFormaPago.Destino(FormasPagoFlags.Casillas(f), metodoPuntos);
             // A card whose bank account is missing from the bank map falls through with no account
             // or reference.
@@ -103,7 +103,7 @@ namespace IxriZo.Contabilidad
                 r.Renglones.Add(new RenglonLote("CancelacionCobro", idRenglon, c.Folio, c.Fecha, c.Monto,
                     ok == null ? ResultadoRenglon.Fallido : ResultadoRenglon.Contabilizado,
                     ok == null ? razon : $"Se anuló la póliza #{c.IdPoliza}. El cobro se canceló: su renglón del libro de clientes se desactivó.",
-                    Id: ok));
+                    IdPoliza: ok));
             }
         }
 
@@ -133,7 +133,7 @@ namespace IxriZo.Contabilidad
                 {
                     var id = PolizaLibro.RegistrarEnTrx(cnn, trx, modulo, origen, idDoc, folio, concepto,
                         partidas.Select(p => new PolizaLibro.Partida(p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
-                        out motivo, tienda: tienda, fechaPoliza: fecha, tipo: tipo, idRazonSocial: idRazonSocial);
+                        out motivo, idTienda: tienda, fecha: fecha, tipo: tipo, idRazonSocial: idRazonSocial);
                     // A null id means the ledger refused the entry; the reason is already in
                     // motivo and nothing else in the transaction is kept.
                     if (id == null)
@@ -157,7 +157,7 @@ namespace IxriZo.Contabilidad
                     {
                         var m = PolizaLibro.RegistrarEnTrx(cnn, trx, modulo, origen, idDoc, folio, libroDinero.Value.Concepto,
                             libroDinero.Value.Partidas.Select(p => new PolizaLibro.Partida(p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
-                            out string mDin, tienda: tienda, fechaPoliza: fecha, tipo: tipo, idRazonSocial: libroDinero.Value.CtaLib);
+                            out string mDin, idTienda: tienda, fecha: fecha, tipo: tipo, idRazonSocial: libroDinero.Value.CtaLib);
                         if (m == null)
                         {
                             motivo = mDin;
@@ -204,7 +204,7 @@ namespace IxriZo.Contabilidad
                 {
                     // In a dry run the service simulates, so a non-null id here means it could be
                     // posted and the row is marked skipped with no id stored.
-                    id = GastosService.ContabilizarPendiente(g.IdGasto, out motivo, simular: !escribir);
+                    id = GastosService.ContabilizarPendiente(g.IdGasto, out motivo, soloProbar: !escribir);
                 }
                 catch (Exception ex)
                 {
@@ -218,7 +218,7 @@ namespace IxriZo.Contabilidad
                         : !escribir ? ResultadoRenglon.Omitido
                         : PolizaLibro.YaEstaba(motivo) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                     id == null ? motivo : "Se asienta el gasto que se quedó sin póliza al capturarlo.",
-                    Id: escribir ? id : null));
+                    IdPoliza: escribir ? id : null));
             }
         }
 
@@ -240,7 +240,7 @@ namespace IxriZo.Contabilidad
                 {
                     // An exception leaves id null, so the row is recorded as failed with the
                     // exception text.
-                    id = TesoreriaService.ContabilizarPendiente(t.Documento, t.Id, out motivo, simular: !escribir);
+                    id = TesoreriaService.ContabilizarPendiente(t.Documento, t.Id, out motivo, soloProbar: !escribir);
                 }
                 catch (Exception ex)
                 {
@@ -254,7 +254,7 @@ namespace IxriZo.Contabilidad
                     id == null ? motivo
                         : esDeposito ? "Se asienta el depósito que se quedó sin póliza al guardarlo."
                         : "Se asienta la compra de saldo que se quedó sin póliza al guardarla.",
-                    Id: escribir ? id : null));
+                    IdPoliza: escribir ? id : null));
             }
         }
 

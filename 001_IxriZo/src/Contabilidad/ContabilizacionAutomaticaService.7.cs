@@ -65,7 +65,7 @@ public static partial class ContabilizacionAutomaticaService
             // contra-asiento manual.
             if (!ContabilizacionAutomatica.Cuadra(inv)) {
                 r.Renglones.Add(new RenglonLote("NotaCreditoCliente", nc.Id, nc.Folio,
-                    nc.FechaNota, nc.Imp, ResultadoRenglon.RevisarManual,
+                    nc.FechaNota, nc.Imp, ResultadoRenglon.Fallido,
                     "La nota se canceló y no se pudo leer el asiento que se guardó al "
                     + "contabilizarla: no se revierte a ciegas. Capture el contra-asiento a mano.", null,
                     EtapaDocumento.Timbrado, nc.Tienda));
@@ -88,7 +88,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!escribir)
             {
                 r.Renglones.Add(new RenglonLote("NotaCreditoCliente", nc.Id, nc.Folio,
-                    fechaContable, nc.Imp, ResultadoRenglon.Pendiente,
+                    fechaContable, nc.Imp, ResultadoRenglon.PorContabilizar,
                     concepto + ": se invierte lo que se asentó.", null,
                     EtapaDocumento.Timbrado, nc.Tienda));
                 continue;
@@ -101,16 +101,16 @@ public static partial class ContabilizacionAutomaticaService
                 "CancelacionNotaCreditoCliente",
                 nc.Id, "CAN-" + nc.Folio, concepto,
                 inv.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(),
-                out var motivo, tienda: nc.Tienda, fecha: fechaContable,
+                out var motivo, idTienda: nc.Tienda, fecha: fechaContable,
                 tipo: TipoPoliza.Diario,
-                razonSocial: rc.DeLiga(cn, "NotaCreditoCliente", nc.Id));
+                idRazonSocial: rc.DeLiga(cn, "NotaCreditoCliente", nc.Id));
 
             // A null policy goes to manual review with the reason from PolizaLibro. A policy that
             // already existed is reported as already posted, not as new, so repeated runs do not
             // look like new postings.
             r.Renglones.Add(new RenglonLote("NotaCreditoCliente", nc.Id, nc.Folio, fechaContable, nc.Imp,
-                idPol is null ? ResultadoRenglon.RevisarManual
-                : PolizaLibro.YaEstaba(motivo) ? ResultadoRenglon.YaContabilizado : ResultadoRenglon.Contabilizado,
+                idPol is null ? ResultadoRenglon.Fallido
+                : PolizaLibro.YaEstaba(motivo) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                 idPol is null ? motivo : concepto, idPol,
                 EtapaDocumento.Timbrado, nc.Tienda));
         }
@@ -144,7 +144,7 @@ public static partial class ContabilizacionAutomaticaService
                     cn, trx, "Ingresos", origen, idDoc, folio,
                     concepto, partidas.Select(p => new PolizaLibro.Partida(
                         p.Cuenta, p.Concepto, p.Cargo, p.Abono)).ToList(),
-                    out motivo, tienda: tienda, fecha: fecha, tipo: tipo, razonSocial: idRazonSocial);
+                    out motivo, idTienda: tienda, fecha: fecha, tipo: tipo, idRazonSocial: idRazonSocial);
                 // A null policy means it was not registered. Rolling back here leaves no links
                 // written without their policy, and the reason is already in motivo.
                 if (pol is null) { trx.Rollback(); return null; }

@@ -92,9 +92,9 @@ public static partial class ContabilizacionAutomaticaService
             if (c.IdMovimiento > int.MaxValue)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, null, folio,
-                    c.Fecha.Date, c.Monto, ResultadoRenglon.Error,
+                    c.Fecha.Date, c.Monto, ResultadoRenglon.Fallido,
                     "El número del renglón no cabe en el libro de pólizas; capture su póliza a mano.",
-                    Prioridad: 1, Tienda: f.Tienda));
+                    Documentos: 1, IdTienda: f.Tienda));
                 continue;
             }
             // Safe narrowing only because the check above already rejected ids that do not fit in
@@ -103,13 +103,13 @@ public static partial class ContabilizacionAutomaticaService
 
             var roles = RolesDe(f.Tienda);
             var cuentas = cliente
-                ? new CuentasCargoIva(Gi(roles, "CLIENTES"),
-                    Gi(roles, "OTROS_CARGOS_CLIENTES") ?? Gi(roles, "OTROS_CARGOS"),
-                    Gi(roles, RolesCuenta.IvaNoCobrado(c.Tasa)))
+                ? new CuentasCargoIva(Cuenta(roles, "CLIENTES"),
+                    Cuenta(roles, "OTROS_CARGOS_CLIENTES") ?? Cuenta(roles, "OTROS_CARGOS"),
+                    Cuenta(roles, RolesCuenta.IvaNoCobrado(c.Tasa)))
                 // Rol propio: no cae en la "Otro cargo" de cliente.
-                : new CuentasCargoIva(Gi(roles, "PROVEEDORES"),
-                    Gi(roles, "OTROS_CARGOS_PROVEEDORES") ?? Gi(roles, "OTROS_CARGOS"),
-                    Gi(roles, "IVA_PENDIENTE_ACREDITAR"));
+                : new CuentasCargoIva(Cuenta(roles, "PROVEEDORES"),
+                    Cuenta(roles, "OTROS_CARGOS_PROVEEDORES") ?? Cuenta(roles, "OTROS_CARGOS"),
+                    Cuenta(roles, "IVA_PENDIENTE_ACREDITAR"));
 
             var (plan, error) = PolizaCargoTerceroIvaPlan.Construir(c, cuentas);
             // An empty plan means the accounts could not build a balanced entry; the error text
@@ -117,7 +117,7 @@ public static partial class ContabilizacionAutomaticaService
             if (plan.Count == 0)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.Error, error, Prioridad: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.Fallido, error, Documentos: 1, IdTienda: f.Tienda));
                 continue;
             }
 
@@ -127,7 +127,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!rs.Resuelta)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.Error, rs.Error, Prioridad: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.Fallido, rs.Error, Documentos: 1, IdTienda: f.Tienda));
                 continue;
             }
 
@@ -144,7 +144,7 @@ public static partial class ContabilizacionAutomaticaService
             if (!escribir)
             {
                 r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                    ResultadoRenglon.Listo, concepto, Prioridad: 1, Tienda: f.Tienda));
+                    ResultadoRenglon.PorContabilizar, concepto, Documentos: 1, IdTienda: f.Tienda));
                 continue;
             }
 
@@ -152,21 +152,21 @@ public static partial class ContabilizacionAutomaticaService
                 cliente ? "CargoClienteIva" : "CargoProveedorIva", idc,
                 folio, concepto + rc.EnConcepto(rs.IdRazonSocial, c.Fecha),
                 plan, c.Fecha.Date, f.Tienda, TipoPoliza.Diario, tipoPlan, r.IdLote,
-                out var y, IdRazonSocial: rs.IdRazonSocial);
+                out var y, idRazonSocial: rs.IdRazonSocial);
             // A null id means registering failed and y then holds the reason; otherwise y tells
             // whether the entry already existed.
             r.Renglones.Add(new RenglonLote(tipoPlan, idc, folio, c.Fecha.Date, c.Monto,
-                id == null ? ResultadoRenglon.Error
-                    : PolizaLibro.YaEstaba(y) ? ResultadoRenglon.YaRegistrada : ResultadoRenglon.Generada,
-                id == null ? y : concepto, id, Prioridad: 1, Tienda: f.Tienda));
+                id == null ? ResultadoRenglon.Fallido
+                    : PolizaLibro.YaEstaba(y) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
+                id == null ? y : concepto, id, Documentos: 1, IdTienda: f.Tienda));
         }
 
         // Summary line for the charges skipped as already posted, dated at the end of the range
         // and prioritised by their count.
         if (ya > 0)
             r.Renglones.Add(new RenglonLote(tipoPlan, null,
-                cliente ? "CGC" : "CGP", hasta, 0m, ResultadoRenglon.YaRegistrada,
-                ya + " cargo(s) con IVA ya contabilizado(s).", Prioridad: ya));
+                cliente ? "CGC" : "CGP", hasta, 0m, ResultadoRenglon.YaEstaba,
+                ya + " cargo(s) con IVA ya contabilizado(s).", Documentos: ya));
     }
 
     // ---------------------------------------------------------------------
@@ -218,9 +218,9 @@ public static partial class ContabilizacionAutomaticaService
             if (al.Count == 0 || !ContabilizacionAutomatica.Cuadra(al))
             {
                 r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, x.Fecha, x.Importe,
-                    ResultadoRenglon.Error,
+                    ResultadoRenglon.Fallido,
                     "El cargo se desactivó y no se pudo leer el asiento que se guardó al contabilizarlo: no se revierte a ciegas. Capture el contra-asiento a mano.",
-                    Prioridad: 1, Tienda: x.Tienda));
+                    Documentos: 1, IdTienda: x.Tienda));
                 continue;
             }
 
@@ -232,18 +232,18 @@ public static partial class ContabilizacionAutomaticaService
             if (!escribir)
             {
                 r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, f, x.Importe,
-                    ResultadoRenglon.Listo, con + ": se invierte lo que se asentó.", Prioridad: 1, Tienda: x.Tienda));
+                    ResultadoRenglon.PorContabilizar, con + ": se invierte lo que se asentó.", Documentos: 1, IdTienda: x.Tienda));
                 continue;
             }
 
             // The CAN- prefix keeps the reversal's folio apart from the original charge's folio.
             var idp = PolizaLibro.Registrar(menu, otro, x.IdMov, "CAN-" + x.Folio, con,
                 al.Select(z => new PolizaLibro.Partida(z.Cuenta, z.Concepto, z.Cargo, z.Abono)).ToList(),
-                out var yp, x.Tienda, f, TipoPoliza.Diario, IdRazonSocial: x.IdRazonSocial);
+                out var yp, x.Tienda, f, TipoPoliza.Diario, idRazonSocial: x.IdRazonSocial);
             r.Renglones.Add(new RenglonLote(tipo, x.IdMov, x.Folio, f, x.Importe,
-                idp == null ? ResultadoRenglon.Error
-                    : PolizaLibro.YaEstaba(yp) ? ResultadoRenglon.YaRegistrada : ResultadoRenglon.Generada,
-                idp == null ? yp : con, idp, Prioridad: 1, Tienda: x.Tienda));
+                idp == null ? ResultadoRenglon.Fallido
+                    : PolizaLibro.YaEstaba(yp) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
+                idp == null ? yp : con, idp, Documentos: 1, IdTienda: x.Tienda));
         }
     }
 }

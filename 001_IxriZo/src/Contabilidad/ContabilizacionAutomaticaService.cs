@@ -21,7 +21,7 @@ public static partial class ContabilizacionAutomaticaService
         bool escribir, Resultado r, RazonSocialDeDocumentos rc)
     {
         using var cnn = SqlConnectionFactory.OpenNew();
-        var opciones = CreditosProveedorContables.Sondear(cnn);
+        var opciones = CreditosProveedorContables.Sondear(cnn, null);
         // When the options allow neither the book of returns nor credit notes, nothing is read and
         // r stays untouched.
         if (!opciones.Libro && !opciones.Notas) return;
@@ -152,9 +152,9 @@ public static partial class ContabilizacionAutomaticaService
             if (cuentasCompra is not null)
             {
                 r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto,
-                    compra?.Cancelada == true ? ResultadoRenglon.Cancelado
-                        : compra is null ? ResultadoRenglon.Fallado : ResultadoRenglon.Cancelado,
-                    cuentasCompra, idTienda: compra?.IdTienda));
+                    compra?.Cancelada == true ? ResultadoRenglon.Omitido
+                        : compra is null ? ResultadoRenglon.Fallido : ResultadoRenglon.Omitido,
+                    cuentasCompra, IdTienda: compra?.IdTienda));
                 continue;
             }
 
@@ -175,7 +175,7 @@ public static partial class ContabilizacionAutomaticaService
             {
                 // Accounts missing from the plan are flagged before the row is marked failed.
                 IndicarFaltanCuentas(res.Motivo);
-                r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto, ResultadoRenglon.Fallado, res.Motivo, idTienda: compra.IdTienda));
+                r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto, ResultadoRenglon.Fallido, res.Motivo, IdTienda: compra.IdTienda));
                 continue;
             }
 
@@ -217,7 +217,7 @@ public static partial class ContabilizacionAutomaticaService
             if (motivoRepartoNota.Length > 0)
             {
                 r.Renglones.Add(new RenglonLote("NotaCreditoProveedor", idRef, dn.Folio, dn.Fecha.Date, dn.Importe,
-                    ResultadoRenglon.Fallado, motivoRepartoNota));
+                    ResultadoRenglon.Fallido, motivoRepartoNota));
                 continue;
             }
 
@@ -242,17 +242,17 @@ public static partial class ContabilizacionAutomaticaService
             if (motivoCuentaNota is not null)
             {
                 r.Renglones.Add(new RenglonLote("NotaCreditoProveedor", idRef, dn.Folio, dn.Fecha.Date, dn.Importe,
-                    ResultadoRenglon.Cancelado, motivoCuentaNota));
+                    ResultadoRenglon.Omitido, motivoCuentaNota));
                 continue;
             }
-            var nres = PolizaCreditoProveedorPlan.Construir(new CreditoProveedorContable(ClaseCreditoProveedor.Nota,
+            var nres = PolizaCreditoProveedorPlan.Construir(new CreditoProveedorContable(ClaseCreditoProveedor.Bonificacion,
                 dn.Id, dn.Folio, dn.Fecha, dn.Proveedor, nota, desgloseNota,
                 null, null), ModoIva(sucursalNota));
             if (!nres.Emite)
             {
                 IndicarFaltanCuentas(nres.Motivo);
                 r.Renglones.Add(new RenglonLote("NotaCreditoProveedor", idRef, dn.Folio, dn.Fecha.Date, dn.Importe,
-                    ResultadoRenglon.Fallado, nres.Motivo, idTienda: sucursalNota));
+                    ResultadoRenglon.Fallido, nres.Motivo, IdTienda: sucursalNota));
                 continue;
             }
 

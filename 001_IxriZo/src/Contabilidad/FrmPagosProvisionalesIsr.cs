@@ -88,7 +88,7 @@ public class FrmPagosProvisionalesIsr : XtraForm
         spnEjercicio.EditValue = (decimal)anterior.Year;
         cmbMes.SelectedIndex = anterior.Month - 1;
 
-        SelectorRazonSocial.Cargar(lkpRazon, flpRazon, leerTodas: false);
+        SelectorRazonSocial.Cargar(lkpRazon, flpRazon, soloActivas: true);
         // This only flips after the filters and the razón selector are filled. The assignments
         // above fire EditValueChanged, and until now they skip Limpiar and a history load per
         // control.
@@ -165,7 +165,7 @@ public class FrmPagosProvisionalesIsr : XtraForm
         // user has already been warned, so callers just return.
         if (!SelectorRazonSocial.Permite(lkpRazon, this, Titulo)) return null;
         var r = PagosProvisionalesService.ResolverRazonSocial(
-            SelectorRazonSocial.Elegida(lkpRazon, sinSeleccion: null));
+            SelectorRazonSocial.Elegida(lkpRazon, pieza: null));
         if (r.id == null)
         {
             XtraMessageBox.Show(this, "No hay ninguna razón social dada de alta. Dé de alta la de la empresa en "
@@ -183,7 +183,7 @@ public class FrmPagosProvisionalesIsr : XtraForm
         try
         {
             int? elegida = SelectorRazonSocial.Leida(lkpRazon)
-                ? SelectorRazonSocial.Elegida(lkpRazon, sinSeleccion: null)
+                ? SelectorRazonSocial.Elegida(lkpRazon, pieza: null)
                 : null;
             var ra = PagosProvisionalesService.ResolverRazonSocial(elegida).id;
             // With no resolvable razón the grid is emptied instead of keeping another company's

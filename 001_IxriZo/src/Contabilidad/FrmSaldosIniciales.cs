@@ -59,7 +59,7 @@ public sealed class FrmSaldosIniciales : XtraForm
             return;
 
         FormHost.Attach(this);
-        SelectorRazonSocial.Cargar(_razon, _pnlRazon, global: false);
+        SelectorRazonSocial.Cargar(_razon, _pnlRazon, soloActivas: false);
         Cargar();
     }
 
@@ -92,7 +92,7 @@ public sealed class FrmSaldosIniciales : XtraForm
             foreach (var c in arbol.Afectables.Where(c =>
             {
                 var rubro = EstadosFinancieros.RubroDe(c.CodigoAgrupador);
-                return !EstadosFinancieros.EsDeResultados(rubro) && rubro != RubroFinanciero.Adjunto;
+                return !EstadosFinancieros.EsDeResultados(rubro) && rubro != RubroFinanciero.Orden;
             }))
             {
                 _dt.Rows.Add(

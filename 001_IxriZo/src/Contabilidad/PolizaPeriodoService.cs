@@ -42,21 +42,21 @@ public static class PolizaPeriodoService
             DetalleTieneIeps: Col("DetalleVentas", "IEPS"),
             DetalleTieneCosto: Col("DetalleVentas", "CostoUnitario"),
             DetalleTieneAlmacen: Col("DetalleVentas", "IdAlmacen"),
-            VentasTieneTienda: Col("Ventas", "IdTienda"),
+            VentasTieneIdTienda: Col("Ventas", "IdTienda"),
             Tab("Facturas"),
             Col("Facturas", "IdVenta"),
-            FacturasVentasExiste: Tab("FacturasVentas"),
+            ExisteFacturasVentas: Tab("FacturasVentas"),
             ColumnaTasaIvaArticulo: Col("Articulos", "TasaIVA") ? "TasaIVA" : Col("Articulos", "TasaIva") ? "TasaIva" : null,
-            VentaFacturada: VentaFacturadaService.Detectar(cnn, null),
+            Facturacion: VentaFacturadaService.Detectar(cnn, null),
             PagosTieneEsCobranza: Col("Pagos", "EsCobranza"),
             // Movimientos de clientes ligados a la venta: la tabla y sus columnas de venta,
             // concepto, tipo e id.
-            MovimientosPosteadosPorVenta: Tab("MovimientosClientes") &&
+            CreditoEnLibroClientes: Tab("MovimientosClientes") &&
                 Col("MovimientosClientes", "IdVenta") && Col("MovimientosClientes", "Concepto") &&
                 Col("MovimientosClientes", "TipoMovimiento") && Col("MovimientosClientes", "IdMovimientoCliente"),
-            MovimientosTieneActivo: Col("MovimientosClientes", "Activo"),
-            VentasTieneSucursal: Col("Ventas", "IdCaja"), // la sucursal = su caja (sin IdSucursal aparte)
-            ArticulosTieneExento: Col("Articulos", "Exento"));
+            LibroClientesTieneActivo: Col("MovimientosClientes", "Activo"),
+            VentasTieneIdCaja: Col("Ventas", "IdCaja"), // la sucursal = su caja (sin IdSucursal aparte)
+            ArticuloTieneExento: Col("Articulos", "Exento"));
     }
 
     /// <summary>Ingresos y costo del periodo más los avisos del periodo.</summary>
@@ -262,24 +262,24 @@ public static class PolizaPeriodoService
             if (Cuenta(cuentas, rol).Length == 0) faltantes.Add(rol);
 
         return new CuentasIngresos(
-            CuentaVentas: Cuenta(cuentas, "VENTAS"),
-            IvaTrasladado: ivaTrasladado,
+            Ventas: Cuenta(cuentas, "VENTAS"),
+            IvaTrasladadoPorTasa: ivaTrasladado,
             Caja: Cuenta(cuentas, "CAJA"),
             Bancos: Cuenta(cuentas, "BANCOS"),
             TpvPorCobrar: Cuenta(cuentas, "TPV_POR_COBRAR"),
-            ClientePorCobrar: Cuenta(cuentas, "CLIENTES"),
+            Clientes: Cuenta(cuentas, "CLIENTES"),
             PlataformaExterna: Cuenta(cuentas, "PLATAFORMA_EXTERNA"),
-            IepsTrasladado: ieps.Count > 0 ? ieps : null,
-            DescuentosVenta: NuloSiVacio(Cuenta(cuentas, "DESCUENTOS_VENTAS")),
-            AjusteRedondeo: NuloSiVacio(Cuenta(cuentas, "AJUSTE_REDONDEO")),
-            IvaPorCobrar: ivaNoCobrado.Count > 0 ? ivaNoCobrado : null,
-            AnticiposCliente: NuloSiVacio(Cuenta(cuentas, "ANTICIPOS_CLIENTES")),
-            MonederoCliente: NuloSiVacio(Cuenta(cuentas, "MONEDERO_CLIENTES")),
+            IepsTrasladadoPorTasa: ieps.Count > 0 ? ieps : null,
+            DescuentosSobreVentas: NuloSiVacio(Cuenta(cuentas, "DESCUENTOS_VENTAS")),
+            AjustePorRedondeo: NuloSiVacio(Cuenta(cuentas, "AJUSTE_REDONDEO")),
+            IvaNoCobradoPorTasa: ivaNoCobrado.Count > 0 ? ivaNoCobrado : null,
+            AnticiposClientes: NuloSiVacio(Cuenta(cuentas, "ANTICIPOS_CLIENTES")),
+            MonederoClientes: NuloSiVacio(Cuenta(cuentas, "MONEDERO_CLIENTES")),
             PuntosCanjeados: NuloSiVacio(Cuenta(cuentas, "PUNTOS_CANJEADOS")),
             PuntosPorRedimir: NuloSiVacio(Cuenta(cuentas, "PUNTOS_POR_REDIMIR")),
             SaldoRecargas: NuloSiVacio(Cuenta(cuentas, "SALDO_RECARGAS")),
             PropinasPorPagar: NuloSiVacio(Cuenta(cuentas, "PROPINAS_POR_PAGAR")),
-            VentasTasaCero: NuloSiVacio(Cuenta(cuentas, "VENTAS_TASA_0")),
+            VentasTasa0: NuloSiVacio(Cuenta(cuentas, "VENTAS_TASA_0")),
             VentasExentas: NuloSiVacio(Cuenta(cuentas, "VENTAS_EXENTAS")));
     }
 
@@ -395,7 +395,7 @@ public static class PolizaPeriodoService
 
             // Cobros con puntos o monedero: se aplica el método de puntos del año de la venta
             // y se parte el canje.
-            if (cobrosVenta.Any(c => c.Destino is DestinoCobro.Puntos or DestinoCobro.Monedero))
+            if (cobrosVenta.Any(c => c.Destino is DestinoCobro.PuntosDescuento or DestinoCobro.MonederoClientes))
             {
                 // The points method is taken from the sale's year, not from the run date. A period
                 // spanning two years can therefore mix methods.
@@ -413,7 +413,7 @@ public static class PolizaPeriodoService
             // Venta con cargos a crédito del cliente y sin cobro a crédito: se agrega el crédito
             // que queda por cubrir frente a lo cobrado.
             if (credito.TryGetValue(id, out var cargos) &&
-                !cobrosVenta.Any(c => c.Destino == DestinoCobro.ClienteCredito))
+                !cobrosVenta.Any(c => c.Destino == DestinoCobro.Clientes))
             {
                 decimal debe = ContabilizacionAutomatica.CreditoDeVenta(
                     ContabilizacionAutomatica.ImporteCredito(cargos),
@@ -422,7 +422,7 @@ public static class PolizaPeriodoService
                 // nothing is added.
                 if (debe > 0m)
                     cobrosVenta = cobrosVenta
-                        .Append(new Cobro(DestinoCobro.ClienteCredito, debe, "Crédito"))
+                        .Append(new Cobro(DestinoCobro.Clientes, debe, "Crédito"))
                         .ToList();
             }
 
@@ -464,7 +464,7 @@ public static class PolizaPeriodoService
     private static void AdjuntarIvaDelAnticipo(SqlConnection cnn, List<DocumentoIngreso> docs)
     {
         // A document can come without Cobros, so null is treated as "no payments".
-        List<int> ventas = docs.Where(d => (d.Cobros ?? Array.Empty<Cobro>()).Any(c => c.Destino == DestinoCobro.Anticipo))
+        List<int> ventas = docs.Where(d => (d.Cobros ?? Array.Empty<Cobro>()).Any(c => c.Destino == DestinoCobro.AnticiposClientes))
                                .Select(d => d.IdDocumento).Distinct().ToList();
         if (ventas.Count == 0) return;
         // Qué tablas y columnas opcionales existen para leer los recibos de anticipo.
@@ -527,7 +527,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
             if (asientos.TryGetValue(docs[d].IdDocumento, out var cargos))
                 if (PolizaAnticipoPlan.ProporcionIva(cargos) is (decimal pt, decimal pi)
                     && PolizaAnticipoPlan.IvaYaCausado(
-                        docs[d].Cobros.Where(c => c.Destino == DestinoCobro.Anticipo)
+                        docs[d].Cobros.Where(c => c.Destino == DestinoCobro.AnticiposClientes)
                                       .Sum(c => c.Importe), (pt, pi)) is var ya and > 0m)
                     docs[d] = docs[d] with
                     {
@@ -606,7 +606,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                 if (monto == 0m) continue;
                 DestinoCobro destino = Destino(idForma, flags);
                 // La propina a crédito no entra a la póliza: solo se avisa.
-                if (destino == DestinoCobro.ClienteCredito) { aCredito += monto; continue; }
+                if (destino == DestinoCobro.Clientes) { aCredito += monto; continue; }
                 string nombre = nombrePorForma.TryGetValue(idForma, out string? n) ? n : "";
                 cobrosPorDocumento.TryGetValue(id, out var cobrosVenta);
 

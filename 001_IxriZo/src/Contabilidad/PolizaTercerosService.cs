@@ -107,8 +107,8 @@ public static class PolizaTercerosService
                 Direccion:           abono ? DireccionLibro.Abono : DireccionLibro.Cargo,
                 Monto:               Convert.ToDecimal(rd["Monto"]),
                 Referencia:          rd["Referencia"]?.ToString() ?? "",
-                Forma:               destino,
-                FechaPago:           rd["FechaPago"] == DBNull.Value ? null : Convert.ToDateTime(rd["FechaPago"]),
+                Destino:             destino,
+                FechaDocumento:         rd["FechaPago"] == DBNull.Value ? null : Convert.ToDateTime(rd["FechaPago"]),
                 AsentadoPor:         rd["AsentadoPor"] == DBNull.Value ? null : rd["AsentadoPor"]?.ToString(),
                 YaLigado:            Convert.ToBoolean(rd["YaLigado"]),
                 IdCaja:              IntoNull(rd["IdCaja"]),
@@ -340,7 +340,7 @@ public static class PolizaTercerosService
 
     /// <summary>Lo que falta del catálogo se nombra para completarlo, como en las otras pólizas.</summary>
     public static ResultadoTerceros Preparar(DateTime desde, DateTime hasta,
-                                             AlcanceTerceros alcance = AlcanceTerceros.Todo,
+                                             AlcanceTerceros alcance = AlcanceTerceros.IncluyeCobroDeClientes,
                                              int? idRazonSocial = null)
     {
         // Any failure returns a result carrying only Aviso, with both plans null.

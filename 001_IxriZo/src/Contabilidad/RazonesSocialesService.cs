@@ -49,7 +49,7 @@ public static class RazonesSocialesService
         return Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 1;
     }
 
-    public static List<RazonSocial> Leer(SqlConnection cnn, SqlTransaction? trx)
+    public static List<RazonSocial> Leer(SqlConnection cnn, SqlTransaction? trx = null)
     {
         var lista = new List<RazonSocial>();
         // A database without this module returns an empty list instead of failing, so callers can
@@ -172,13 +172,13 @@ public static class RazonesSocialesService
             RazonSocialContable.EscribirSeparacion(desde));
 
         AuditLogService.Log(
-            modulo: "Contabilidad",
+            categoria: "Contabilidad",
             accion: "SeparacionRazonesSociales",
-            detalles: $"Fecha de separación por razón social: {Texto(antes)} → {Texto(desde)}.",
-            tablaAfectada: "ConfiguracionSistema",
-            registroAfectadoID: "CONT_SEPARACION_RAZONES_DESDE",
-            nivel: "Advertencia",
-            formOrigen: "FrmRazonesSociales");
+            detalle: $"Fecha de separación por razón social: {Texto(antes)} → {Texto(desde)}.",
+            entidadTipo: "ConfiguracionSistema",
+            entidadId: "CONT_SEPARACION_RAZONES_DESDE",
+            severidad: "Advertencia",
+            origen: "FrmRazonesSociales");
     }
 
     /// <summary>
@@ -290,13 +290,13 @@ public static class RazonesSocialesService
         }
 
         AuditLogService.LogEnTrx(cnn, trx,
-            modulo: "Contabilidad",
+            categoria: "Contabilidad",
             accion: estabaAntes == null ? "AltaRazonSocial" : "EditarRazonSocial",
-            detalles: cambios,
-            tablaAfectada: "RazonesSociales",
-            registroAfectadoID: idFinal.ToString(CultureInfo.InvariantCulture),
-            nivel: "Info",
-            formOrigen: "FrmRazonesSociales");
+            detalle: cambios,
+            entidadTipo: "RazonesSociales",
+            entidadId: idFinal.ToString(CultureInfo.InvariantCulture),
+            severidad: "Info",
+            origen: "FrmRazonesSociales");
 
         trx.Commit();
         return idFinal;
@@ -372,13 +372,13 @@ public static class RazonesSocialesService
         cmd.ExecuteNonQuery();
 
         AuditLogService.LogEnTrx(cnn, trx,
-            modulo: "Contabilidad",
+            categoria: "Contabilidad",
             accion: "BorrarRazonSocial",
-            detalles: $"Se borró la razón social #{id} «{nombre}», que nunca se usó.",
-            tablaAfectada: "RazonesSociales",
-            registroAfectadoID: id.ToString(CultureInfo.InvariantCulture),
-            nivel: "Advertencia",
-            formOrigen: "FrmRazonesSociales");
+            detalle: $"Se borró la razón social #{id} «{nombre}», que nunca se usó.",
+            entidadTipo: "RazonesSociales",
+            entidadId: id.ToString(CultureInfo.InvariantCulture),
+            severidad: "Advertencia",
+            origen: "FrmRazonesSociales");
 
         trx.Commit();
     }

@@ -82,7 +82,7 @@ namespace IxriZo.Impresion
         /// El valor de la opción para un documento: lo que haya guardado, y si
         /// no, el de fábrica del documento.
         /// </summary>
-        public static bool Bandera(string idDocumento, string sufijo, bool defecto)
+        public static bool Bandera(string idDocumento, string sufijo, bool defecto = false)
         {
             string v = Leer(Clave(idDocumento, sufijo));
             // Any non-empty stored value wins, even when it is not a yes. Something like "no" or
@@ -149,7 +149,7 @@ namespace IxriZo.Impresion
             // A document that is not wired for sending is always Nunca, before any stored setting
             // is read.
             if (!EnvioDocumento.EstaCableado(idDocumento))
-                return ModoEnvioDocumento.Nunca;
+                return ModoEnvioDocumento.Imprimir;
 
             ModoEnvioDocumento modo = EnvioDocumento.ModoDeFabrica(idDocumento);
 
@@ -159,7 +159,7 @@ namespace IxriZo.Impresion
             {
                 modo = CotizacionOpciones.PreguntaCorreo()
                     ? ModoEnvioDocumento.Preguntar
-                    : ModoEnvioDocumento.Nunca;
+                    : ModoEnvioDocumento.Imprimir;
             }
 
             // Igual que la cotización: el ticket tiene su propia casilla
@@ -170,7 +170,7 @@ namespace IxriZo.Impresion
                 // absent, the empty string is not a yes, so the mode is Nunca.
                 modo = EsSi(Leer(ClaveTicketPreguntarEmail) ?? string.Empty)
                     ? ModoEnvioDocumento.Preguntar
-                    : ModoEnvioDocumento.Nunca;
+                    : ModoEnvioDocumento.Imprimir;
             }
 
             // The stored ENVIO text is handed over together with the mode worked out above, which
@@ -180,7 +180,7 @@ namespace IxriZo.Impresion
 
 
         /// <summary>Entero asociado a una opción (líneas finales).</summary>
-        public static int Numero(string idDocumento, string sufijo, int defecto)
+        public static int Numero(string idDocumento, string sufijo, int defecto = 0)
         {
             string v = Leer(Clave(idDocumento, sufijo));
             int n;

@@ -20,7 +20,7 @@ internal sealed class TraspasoCajaPrintService
     {
         // Only a resolved register context gives an id; any other state counts as no register.
         ResultadoContextoCaja contexto = Program.ContextoEfectivo();
-        return contexto.Estado == EstadoCaja.Resuelta ? (int?)contexto.IdCaja : null;
+        return contexto.Estado == EstadoCaja.Usable ? (int?)contexto.IdCaja : null;
     };
 
     /// <summary>Marca que acompaña al folio en el lado que recibe.</summary>
@@ -50,7 +50,7 @@ internal sealed class TraspasoCajaPrintService
         // An explicit request or the register's preview setting both force the preview.
         bool previa   = mostrarPrevia || SalidaImpresionUi.PreviaDeCaja(tipo);
         SalidaImpresion? salida = SalidaImpresionUi.Resolver(
-            null, tipo, FormatoImpresion.Para("FORMATO_IMPRESION_TRASPASO_CAJA"), null, previa, permitirGrafico: false);
+            null, tipo, FormatoImpresion.Para("FORMATO_IMPRESION_TRASPASO_CAJA"), null, previa, saleSinImpresoraDeWindows: false);
         // Null means the preview was cancelled, so nothing is printed or logged.
         if (salida == null) return;              // canceló la previa
 
@@ -173,7 +173,7 @@ internal sealed class TraspasoCajaPrintService
         XtraReport report, TraspasoCajaService.Traspaso t, bool conLetra)
     {
         // Sin imagen de logo, su espacio se quita.
-        LogoEmpresa.AplicarA(report);
+        LogoEmpresa.AplicarA(report, TraspasoCajaReport.NombreLogo);
         // The logo is looked up after LogoEmpresa.AplicarA so a missing image is detected on the
         // final control.
         var logo = ((XtraReport)report).AllControls<XRPictureBox>()

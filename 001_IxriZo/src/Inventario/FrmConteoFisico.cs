@@ -9,7 +9,6 @@ using DevExpress.XtraGrid.Columns;
 using Microsoft.Data.SqlClient;
 using IxriZo.Helpers;
 using IxriZo.Articulos;
-using IxriZo.UI;
 
 namespace IxriZo.Inventario
 {
@@ -459,7 +458,7 @@ namespace IxriZo.Inventario
             lueAlmacen.Properties.AutoSearchColumnIndex = 1;
             if (dt.Rows.Count > 0)
             {
-                AlmacenPredeterminado.Aplicar(lueAlmacen, dt, "IdAlmacen", IxriZo.Core.Inventario.RolAlmacen.General);
+                AlmacenPredeterminado.Aplicar(lueAlmacen, dt, "IdAlmacen", IxriZo.Core.Inventario.RolAlmacen.CualquieraOperable);
                 return;
             }
             // With no warehouses left, the form is reset so no count stays loaded.

@@ -1,6 +1,5 @@
 using IxriZo.Helpers;
 using IxriZo.Core.Inventario;
-using IxriZo.Core.Finanzas;
 using IxriZo.Configuracion;
 using Microsoft.Data.SqlClient;
 
@@ -81,7 +80,7 @@ public static partial class InventarioService
                 // origin may go negative.
                 if (existOrigen < item.Cantidad
                     && ExistenciaSalidaConfig.Decidir(item.IdArticulo,
-                        MomentoSalida.TransferenciaInmediata).Exige)
+                        MomentoSalida.Compromiso).Exige)
                     throw ExistenciaInsuficienteException.DeUna(trx, item.IdArticulo,
                         item.IdArticuloTalla, existOrigen, item.Cantidad);
 
@@ -214,7 +213,10 @@ public static partial class InventarioService
     /// Cached for the life of the process after the first check; a column added later is not seen
     /// until restart.
     /// </summary>
+    // Segunda declaración: el campo ya está en InventarioService.cs; esta queda fuera de la compilación.
+#if COPIA_REPETIDA
     private static bool? _detTransfTieneTalla;
+#endif
 
     private static bool DetalleTransferenciasTieneTalla(SqlConnection cnn, SqlTransaction trx)
     {
@@ -311,7 +313,7 @@ public static partial class InventarioService
                 decimal existDest = ExistenciaDeLaFila(item, idAlmacenDestino, trx);
                 if (existOrigen < item.Cantidad
                     && ExistenciaSalidaConfig.Decidir(item.IdArticulo,
-                        MomentoSalida.TransferenciaInmediata).Exige)
+                        MomentoSalida.Compromiso).Exige)
                     throw ExistenciaInsuficienteException.DeUna(trx, item.IdArticulo,
                         item.IdArticuloTalla, existOrigen, item.Cantidad);
                 string motivoCosto = string.IsNullOrWhiteSpace(observaciones)

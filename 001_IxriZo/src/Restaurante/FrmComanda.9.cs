@@ -19,10 +19,8 @@ using IxriZo.Security;
 using IxriZo.Core.Models;
 using IxriZo.Core.Services;
 using IxriZo.Printing;
-using IxriZo.Restaurante.Services;
-using RestaurantePosService = IxriZo.Restaurante.Services.PosService;
 using IxriZo.Core.Mercury;
-using IxriZo.Diseno;
+using static IxriZo.Helpers.Diseno;
 
 namespace IxriZo.Restaurante
 {
@@ -709,6 +707,8 @@ namespace IxriZo.Restaurante
             FormatFlags = StringFormatFlags.NoWrap,
         };
 
+        // Copia repetida del primer commit (CajonBarra ya está en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
         /// <summary>Un grupo de la barra: su caja, su título y los botones que contiene.</summary>
         private sealed class CajonBarra
         {
@@ -717,6 +717,7 @@ namespace IxriZo.Restaurante
             public readonly List<System.Windows.Forms.Control> Botones = new List<System.Windows.Forms.Control>();
         }
 
+#endif
         /// <summary>Avisa de actividad del usuario (teclado o ratón) sin consumir el mensaje.</summary>
         private sealed class FiltroActividad : System.Windows.Forms.IMessageFilter
         {

@@ -18,6 +18,7 @@ using IxriZo.Configuracion;
 using IxriZo.Helpers;
 using IxriZo.Security;
 using IxriZo.Sincronizacion;
+using Timer = System.Windows.Forms.Timer;
 
 namespace IxriZo.Restaurante
 {
@@ -25,6 +26,8 @@ namespace IxriZo.Restaurante
     {
         #region Las dos barras de botones
 
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
         private SimpleButton _btnDescuento;
         private SimpleButton _btnJuntar;
         private SimpleButton _btnPreCuenta;
@@ -34,9 +37,13 @@ namespace IxriZo.Restaurante
 
         private Panel _bandaBarra;
         private Panel _hostBarra;
+#endif
 
         // Cerrojo para que el acomodo de la barra no se vuelva a disparar a sí mismo.
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
         private bool _acomodandoBarra;
+#endif
         private bool _barraSucia;
 
         // Dimensiones de la barra de abajo.
@@ -52,13 +59,16 @@ namespace IxriZo.Restaurante
 
         #region Cobro directo
 
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
         private bool _cobroDirectoLanzado;
+#endif
 
         #endregion
 
         #region Comensales
 
-        private ModoComensal _modoComensal = ModoComensal.Ninguno;
+        private ModoComensal _modoComensal = ModoComensal.Apagado;
 
         private bool _agregaComensales;
 
@@ -109,11 +119,11 @@ namespace IxriZo.Restaurante
         private Timer _timerLogoComanda;
         private int _idCategoriaActual;
         private static bool _tablaImgAsegurada = false;
-        private ModoAgrupacion _modoAgrupacion = ModoAgrupacion.Normal;
+        private ModoAgrupacion _modoAgrupacion = ModoAgrupacion.Categoria;
         private TextEdit _txtCodigo;
         private Timer _timerInactividad;
         private FiltroActividad _filtroActividad;
-        private TamanoTarjetasComanda _tamanoTarjetas = TamanoTarjetasComanda.Medio;
+        private TamanoTarjetasComanda _tamanoTarjetas = TamanoTarjetasComanda.Normal;
         private bool _anchoManual;
         private bool _ajustandoAncho = false;
         private bool _reservarFotoCarga;
@@ -123,6 +133,8 @@ namespace IxriZo.Restaurante
         private LabelControl _lblClienteLealtad;
 
         private System.ComponentModel.IContainer components;
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
         private PanelControl pnlIzq;
         private PanelControl pnlCategoriasWrap;
         private LabelControl lblCategoriaTitulo;
@@ -138,6 +150,7 @@ namespace IxriZo.Restaurante
         private LabelControl lblMesa;
         private LabelControl lblAtiende;
         private LabelControl lblObsCliente;
+#endif
         private GridControl gridComanda;
         private GridView gridViewComanda;
         private PanelControl pnlTotales;
@@ -152,7 +165,10 @@ namespace IxriZo.Restaurante
         private SimpleButton btnReimprimir;
         private SimpleButton btnCancelarCom;
         private SimpleButton btnCobrar;
+        // Copia repetida del primer commit (ya declarada en otra pieza de FrmComanda), fuera de la compilación.
+#if COPIA_REPETIDA
         private Splitter splitter1;
+#endif
 
         private int? _idFamiliaAbierta;
         private const int TagRegresarFamilias = int.MinValue;

@@ -165,13 +165,13 @@ internal static class ReporteMeseroPrintService
                 return ImprimirGrafico(owner, datos, salida, impresora, registro, ctx, false, titulo, out motivo);
             }
 
-            modo = ModoImpresora.Driver;
+            modo = ModoImpresora.Windows;
             elDriver = SalidaGrafica.ImpresoraDeWindows(impresora);
             // This retry always goes inline through the Windows driver of the same printer.
             res = SalidaTexto.Imprimir(owner, modo, linesP, optsP, salida.Formato.Columnas, elDriver, salida.Copias, false, titulo, out motivo, null, null, null, true);
         }
 
-        if (res == ResultadoTexto.Ok)
+        if (res == ResultadoTexto.Impreso)
         {
             // Only a successful text print is logged. An OPOS print is logged with no driver name.
             BitacoraImpresionService.Registrar(registro, modo == ModoImpresora.Opos ? null : elDriver, salida.Copias, false);

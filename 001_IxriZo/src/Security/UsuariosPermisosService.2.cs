@@ -1,7 +1,6 @@
 using Microsoft.Data.SqlClient;
 using System.Data;
 using IxriZo.Core.Security;
-using IxriZo.Core.Licensing;
 using IxriZo.Cajas;
 using IxriZo.Helpers;
 using IxriZo.Restaurante;
@@ -24,7 +23,7 @@ namespace IxriZo.Security
         {
             using var cnn = SqlConnectionFactory.OpenNew();
 
-            Sondeo s = Sondear(cnn, tx: null);
+            Esquema s = Sondear(cnn, tx: null);
             var defaultsUsuario = new DatosUsuario(
                 "", "", true, null, null, null, false);
             var defaultsFoto = new DatosFoto(

@@ -30,11 +30,11 @@ public static partial class UsuariosPermisosService
         ArgumentNullException.ThrowIfNull(alCargar);
 
         SqlConnection cnn = tx.Connection;
-        Sondeo e = Sondear(cnn, tx);
+        Esquema e = Sondear(cnn, tx);
 
         // 1. La foto de lo guardado va AHORA, en la transacción: quien guarda gana y el otro se
         //    entera aquí.
-        FotoUsuario actual = LeerConAviso(cnn, tx, idUsuario, cambios.IdPuestoMostrado, sesionAdmin: true);
+        FichaUsuario actual = LeerConAviso(cnn, tx, idUsuario, cambios.IdPuestoMostrado, bloquear: true);
         // The snapshot taken when the screen loaded is compared with one read inside this
         // transaction, so whoever commits first wins and the later save is rejected before
         // anything is written.
@@ -74,7 +74,7 @@ public static partial class UsuariosPermisosService
         if (datos != null)
         {
             string? problema = ReglasUsuarios.ValidarDatos(
-                datos, cambios.ContrasenaNueva, esCreacion: false, exigirValores: true,
+                datos, cambios.ContrasenaNueva, esAlta: false, tienePuesto: true,
                 actual.Datos.LargoUsuario, actual.Datos.LargoNombre);
             if (problema != null) { throw new UsuarioPermisosException(problema); }
 
@@ -132,12 +132,12 @@ public static partial class UsuariosPermisosService
             planFinal = PermisosPorArea.PlanUsuarioDe(
                 presentadas
                     .Where(k => !string.IsNullOrWhiteSpace(k))
-                    .Select(k => CatalogoRbac.Buscar(k)),
+                    .Select(k => new PermisosPorArea.FuncionUsuario(k, permisosDePuestos.Contains(k), actual.Explicitos.TryGetValue(k, out bool v) ? v : null)),
                 cambios.Elegidos, presentadas);
         }
 
         Dictionary<string, bool> explicitosDespues =
-            new(actual.Explicitos, StringComparer.OrdinalIgnoreCase);
+            actual.Explicitos.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         // Deletions are applied before insertions, so a function that appears in both ends up with
         // the inserted value.
         foreach (string b in planFinal.Borrar) { explicitosDespues.Remove(b.Trim()); }
@@ -156,7 +156,7 @@ public static partial class UsuariosPermisosService
         // Only functions known to the catalog count as changed. They are sorted ordinally so the
         // audit trail and the write order are repeatable.
         List<string> cambiadasOrdenadas = cambiadas
-            .Where(k => CatalogoRbac.Buscar(k) != null)
+            .Where(k => PermisosPresentacion.Buscar(k) != null)
             .OrderBy(k => k, StringComparer.Ordinal)
             .ToList();
 
@@ -171,8 +171,8 @@ public static partial class UsuariosPermisosService
         int? otrosAdmins = null;
         // Both lookups are lazy and cached through ??=, so each query runs at most once, and only
         // when a rule really needs its answer.
-        bool SesionEsAdmin() => sesionAdmin ??= EsSesionAdmin(cnn, tx, e, idSesion);
-        int OtrosAdmins() => otrosAdmins ??= ContarOtrosAdmins(cnn, tx, e, idUsuario);
+        bool SesionEsAdmin() => sesionAdmin ??= SesionEsAdministrador(cnn, tx, e, idSesion);
+        int OtrosAdmins() => otrosAdmins ??= ContarOtrosAdministradoresActivos(cnn, tx, e, idUsuario);
 
         // Whether the user stays active after the save: the requested value when data came in,
         // otherwise the current one. The last-administrator check depends on it.
@@ -222,7 +222,7 @@ public static partial class UsuariosPermisosService
         // Insertions for functions outside the catalog are dropped here, so they are never written
         // and never trip the table checks below.
         List<(string funcion, bool conceder)> insertadas = planFinal.Insertar
-            .Where(f => cambiadasOrdenadas.Contains(f.funcion.Trim(), StringComparer.OrdinalIgnoreCase)).ToList();
+            .Where(f => cambiadasOrdenadas.Contains(f.Clave.Trim(), StringComparer.OrdinalIgnoreCase)).ToList();
         if (insertadas.Count > 0 && !e.Autorizaciones)
         {
             throw new UsuarioPermisosException(SinTablaDeExcepciones);
@@ -242,7 +242,7 @@ public static partial class UsuariosPermisosService
         // Tills are counted only if the screen offered them and they still exist for this user in
         // the database. A till removed in the meantime is ignored rather than inserted or deleted.
         HashSet<int> ofrecidas = cambios.CajasOfrecidas.Where(cajasVigentesYa.Contains).ToHashSet();
-        HashSet<int> cajasYa = actual.Cajas.Where(c => c.Marcada && ofrecidas.Contains(c.IdCaja)).Select(c => c.IdCaja).ToHashSet();
+        HashSet<int> cajasYa = actual.Cajas.Where(c => c.Asignada && ofrecidas.Contains(c.IdCaja)).Select(c => c.IdCaja).ToHashSet();
         HashSet<int> cajasElegidas = cambios.CajasElegidas.Where(ofrecidas.Contains).ToHashSet();
         // Both lists are sorted so writes happen in a stable order. Example: already marked {2,5},
         // chosen {5,7} gives insert [7] and delete [2].
@@ -353,7 +353,7 @@ public static partial class UsuariosPermisosService
         if (cambiadasConExcepcion.Count > 0 || insertadas.Count > 0)
         {
             EscribirExcepciones(cnn, tx, idUsuario, cambiadasConExcepcion, insertadas,
-                hayEstado: e.AutorizacionesActivo);
+                conActivo: e.AutorizacionesActivo);
         }
 
         if (cajasCambia)
@@ -389,7 +389,7 @@ public static partial class UsuariosPermisosService
         IReadOnlyList<string> piezasDatos = datos != null
             ? ReglasUsuarios.PiezasCambioDatos(
                 actualDatos, datos, contrasena, cambios.ExigirCambioContrasena,
-                id => NombreTienda(cnn, tx, id),
+                id => NombreTienda(cnn, tx, e, id),
                 id => NombreCaja(cnn, tx, id),
                 id => NombreVendedor(cnn, tx, id))
             : Array.Empty<string>();

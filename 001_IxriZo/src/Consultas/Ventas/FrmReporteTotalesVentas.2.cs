@@ -33,6 +33,8 @@ namespace IxriZo.Consultas.Ventas
 
         private void PintarColumnas()
         {
+            void Columna(string campo, string titulo, string? fmt = null, bool suma = false, string? tip = null, DevExpress.Utils.FormatType tipo = DevExpress.Utils.FormatType.Numeric)
+                => ConfigurarColumna(campo, titulo, fmt, suma, tip, tipo);
             Columna("Fecha", "Día", "dd/MM/yyyy", false,
                 "Día de la venta. Con «Usar día de operación», el día de OPERACIÓN: lo cobrado de madrugada pertenece al día anterior.",
                 DevExpress.Utils.FormatType.DateTime);
@@ -277,7 +279,7 @@ namespace IxriZo.Consultas.Ventas
             // Resumir picks its main base with MetodoUtilidadConfig.ParaReporte and a
             // BaseMargen.DelVenta default, while this call passes BaseMargen.DelCosto.
             IxriZo.Articulos.MetodoUtilidadColumnas.Acomodar(_view, "UtCostoPct", "UtVentaPct",
-                BaseMargen.DelCosto, "Utilidad ÷ Costo.", "Utilidad ÷ Subtotal.", "");
+                BaseMargen.SobreCosto, "Utilidad ÷ Costo.", "Utilidad ÷ Subtotal.", "");
 
             // Cada columna del comparativo se pone junto a su hermana.
             foreach ((string ancla, string[] hermanas) in new (string, string[])[]
@@ -379,6 +381,10 @@ namespace IxriZo.Consultas.Ventas
                 return;
             }
 
+            CapturaTabla capt = new() { dt = dt };
+            decimal Sumar(string c) => SumarDecimal(c, ref capt);
+            long Contar(string c) => SumarEntero(c, ref capt);
+            string Comparar(decimal hoy, decimal ant) => TextoVariacion(hoy, ant);
             decimal totVentas = Sumar("Subtotal");
             decimal totalCosto = Sumar("Costo");
             decimal totalVta   = Sumar("Total");
@@ -389,7 +395,7 @@ namespace IxriZo.Consultas.Ventas
             long totalTks = Contar("Tickets");
             long sinPlan = Contar("RenglonesCostoHoy");
             long devSinTicket    = Contar("DevSinTicket");
-            IxriZo.Core.Compras.BaseMargen medida = IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte(IxriZo.Core.Compras.BaseMargen.DelVenta);
+            IxriZo.Core.Compras.BaseMargen medida = IxriZo.Articulos.MetodoUtilidadConfig.ParaReporte(IxriZo.Core.Compras.BaseMargen.SobreVenta);
             IxriZo.Core.Compras.BaseMargen otra   = IxriZo.Core.Compras.MargenBase.Otra(medida);
             // Both percentages go through DeVenta with opposite bases; a null result, such as a
             // zero base, is shown as 0.00.
@@ -447,7 +453,7 @@ if (_hayMeta && dt.Columns.Contains("Meta") && dt.Rows.Count > 0)
     // unpacked by the next three lines.
     var porRenglon = MetaVentasVigencia.Acumular(
         dt.AsEnumerable().Select(r => (r.IsNull("Total") ? 0m : Convert.ToDecimal(r["Total"]),
-                                       r.IsNull("Meta")  ? sinMeta : new MetaResuelta(EstadoMeta.Vigente, Convert.ToDecimal(r["Meta"]), ""))));
+                                       r.IsNull("Meta")  ? sinMeta : new MetaResuelta(EstadoMeta.Hay, Convert.ToDecimal(r["Meta"]), ""))));
 
     decimal metaTotal = porRenglon.Item1;
     decimal ventaConMeta = porRenglon.Item2;
@@ -503,7 +509,7 @@ if (_hayMeta && dt.Columns.Contains("Meta") && dt.Rows.Count > 0)
                     decimal? anteriorMargen = IxriZo.Core.Compras.MargenBase.DeVenta(subAnt, subAnt - totalAntUtad, medida);
                     decimal anteriorPct = Math.Round(anteriorMargen ?? 0m, 2);
 
-                    string nomMargen = medida == IxriZo.Core.Compras.BaseMargen.DelVenta ? "Margen s/venta" : "Utilidad s/costo";
+                    string nomMargen = medida == IxriZo.Core.Compras.BaseMargen.SobreVenta ? "Margen s/venta" : "Utilidad s/costo";
                     // The points difference is today's minus the earlier percentage, shown with an
                     // explicit sign, for example 31.20 vs 29.70 gives +1.50 pts.
                     resultadoComparativo += anteriorMargen.HasValue

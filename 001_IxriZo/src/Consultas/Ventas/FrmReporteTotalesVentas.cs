@@ -20,7 +20,6 @@ using IxriZo.Core.Franquicias;
 using IxriZo.Core.Inventario;
 using IxriZo.Core.Security;
 using IxriZo.Diagnostico;
-using IxriZo.Formularios.MdiPadre;
 using IxriZo.Franquicias;
 using IxriZo.Helpers;
 using IxriZo.Inventario;
@@ -713,7 +712,7 @@ namespace IxriZo.Consultas.Ventas
 
             _cboMetodo.Text = CosteoService.MetodoActual() switch
             {
-                MetodoCosteo.UltimoCosto => "Último",
+                MetodoCosteo.Ultimo => "Último",
                 MetodoCosteo.Peps => "PEPS",
                 _ => "Promedio"
             };
