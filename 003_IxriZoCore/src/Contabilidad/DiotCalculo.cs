@@ -90,5 +90,17 @@ namespace IxriZo.Core.Contabilidad
 
         /// <summary>Si el valor tiene forma de RFC de persona física (13) o moral (12).</summary>
         public static bool RfcTieneForma(string? rfc) => IxriZo.Core.Fiscal.ReceptorFactura.RfcConFormatoValido(rfc);
+
+        /// <summary>
+        /// Un proveedor es extranjero si trae el RFC genérico del extranjero (XEXX010101000) o un
+        /// país de residencia que no es México.
+        /// </summary>
+        public static bool EsExtranjero(string? rfc, string? pais)
+        {
+            if (string.Equals((rfc ?? string.Empty).Trim(), "XEXX010101000", StringComparison.OrdinalIgnoreCase))
+                return true;
+            var p = (pais ?? string.Empty).Trim().ToUpperInvariant();
+            return p.Length > 0 && p is not ("MEX" or "MX" or "MEXICO" or "MÉXICO");
+        }
     }
 }
