@@ -47,4 +47,20 @@ public static class SyncClases
     /// <summary>Las tablas con banda de identidad (transaccionales, siempre locales y catálogos) más las dadas.</summary>
     public static IEnumerable<string> TablasConBanda(IEnumerable<string>? conBanda = null) =>
         SyncTablas.ConBandaDeIdentidad(true).Concat(conBanda ?? Array.Empty<string>()).Distinct(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Las columnas de saldo de un maestro (las que llevan sus libros: puntos, monedero, saldo del
+    /// proveedor): no bajan de la central, se ajustan por diferencia en la tienda.
+    /// </summary>
+    public static IReadOnlyCollection<string> ColumnasQueNoBajan(string tabla) =>
+        SyncSaldosDiferencia.DelMaestro(tabla).Select(l => l.ColSaldo).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
+    /// <summary>Las mismas columnas de saldo: la bajada no las sobrescribe en la tienda.</summary>
+    public static IReadOnlyCollection<string> ColumnasQueNoSeActualizan(string tabla) => ColumnasQueNoBajan(tabla);
+
+    /// <summary>
+    /// Las columnas de un catálogo de la central que la tienda sí escribe (los saldos que mueven
+    /// sus libros): el candado y el vigía no cuentan sus cambios.
+    /// </summary>
+    public static IReadOnlyCollection<string> ColumnasQueEscribeLaTienda(string tabla) => ColumnasQueNoBajan(tabla);
 }
