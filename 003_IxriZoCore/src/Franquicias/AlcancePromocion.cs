@@ -238,7 +238,7 @@ public static class AlcancePromocion
         // Without the user's stores there is nothing to compare against.
         if (usuario.SinLectura)
         {
-            return PropiedadPromocion.Ajena;
+            return PropiedadPromocion.Incompleta;
         }
 
         HashSet<int> t = Limpios(tiendas ?? Enumerable.Empty<int>());

@@ -8,5 +8,7 @@ public enum PropiedadPromocion
     /// <summary>Alcanza a sus tiendas, pero no es suya.</summary>
     LeAplica,
     /// <summary>No le toca.</summary>
-    Ajena
+    Ajena,
+    /// <summary>No se pudo saber de quién es (no se leyó su alcance o el del usuario): se enseña sin dejarla editar.</summary>
+    Incompleta
 }
