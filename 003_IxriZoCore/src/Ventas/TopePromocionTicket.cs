@@ -1,8 +1,8 @@
 namespace IxriZo.Core.Ventas;
 
 /// <summary>
-/// El tope de usos de una oferta dentro del ticket: lo que cabe en lo disponible se queda con la
-/// oferta y el resto pasa a precio normal; cada pieza vendida con oferta es un uso.
+/// El tope de una oferta dentro del ticket: lo que cabe en las unidades que le quedan se queda con
+/// la oferta y el resto pasa a precio normal; cada unidad vendida con oferta cuenta contra el tope.
 /// </summary>
 public static class TopePromocionTicket
 {
@@ -19,18 +19,18 @@ public static class TopePromocionTicket
     /// <summary>Una promoción AxB cuyos juegos recortó el tope.</summary>
     public readonly record struct DecisionAxB(int IdPromocion, int JuegosPedidos, int JuegosConcedidos);
 
-    /// <summary>Los usos que consume una cantidad: cada pieza, y una fracción cuenta como pieza.</summary>
-    public static int Consumo(decimal cantidad) => cantidad <= 0m ? 0 : (int)Math.Ceiling(cantidad);
+    /// <summary>Lo que una cantidad consume del tope: sus unidades; nada si no es positiva.</summary>
+    public static decimal Consumo(decimal cantidad) => cantidad <= 0m ? 0m : Math.Round(cantidad, 4, MidpointRounding.AwayFromZero);
 
     /// <summary>
-    /// Reparte lo disponible de cada oferta (usos por IdOferta) entre sus partidas, en orden. Una
+    /// Reparte lo disponible de cada oferta (unidades por IdOferta) entre sus partidas, en orden. Una
     /// oferta sin entrada no tiene tope. Una partida que no se puede partir (combo) va completa con
     /// oferta o completa sin ella.
     /// </summary>
     public static IEnumerable<DecisionOferta> PlanearOfertas(IEnumerable<RenglonOferta> renglones,
-        IReadOnlyDictionary<int, int> disponible)
+        IReadOnlyDictionary<int, decimal> disponible)
     {
-        var resta = new Dictionary<int, int>();
+        var resta = new Dictionary<int, decimal>();
         foreach (var r in renglones.OrderBy(x => x.Indice))
         {
             if (!disponible.TryGetValue(r.IdOferta, out var d))
@@ -38,7 +38,7 @@ public static class TopePromocionTicket
                 yield return new DecisionOferta(r.Indice, r.IdOferta, r.Cantidad, 0m);
                 continue;
             }
-            var queda = resta.TryGetValue(r.IdOferta, out var q) ? q : Math.Max(0, d);
+            var queda = resta.TryGetValue(r.IdOferta, out var q) ? q : Math.Max(0m, d);
             var usos = Consumo(r.Cantidad);
             if (usos <= queda)
             {
@@ -47,7 +47,7 @@ public static class TopePromocionTicket
                 continue;
             }
             var conOferta = r.SePuedePartir ? Math.Min(r.Cantidad, queda) : 0m;
-            resta[r.IdOferta] = conOferta > 0m ? 0 : queda;
+            resta[r.IdOferta] = queda - conOferta;
             yield return new DecisionOferta(r.Indice, r.IdOferta, conOferta, r.Cantidad - conOferta);
         }
     }
