@@ -91,6 +91,23 @@ namespace IxriZo.Core.Contabilidad
         /// <summary>Si el valor tiene forma de RFC de persona física (13) o moral (12).</summary>
         public static bool RfcTieneForma(string? rfc) => IxriZo.Core.Fiscal.ReceptorFactura.RfcConFormatoValido(rfc);
 
+        /// <summary>Los tipos de operación que puede llevar una categoría de gasto: clave y cómo se muestra.</summary>
+        public static IReadOnlyList<(string Valor, string Etiqueta)> OperacionesDeGasto { get; } = new[]
+        {
+            ("02", "02 Enajenación de bienes"),
+            ("03", "03 Servicios profesionales (honorarios)"),
+            ("06", "06 Uso o goce temporal de bienes (arrendamiento)"),
+            ("85", "85 Otros"),
+        };
+
+        /// <summary>El tipo de operación de la categoría del gasto; sin tipo, o uno que no se reconoce, va como 85 Otros.</summary>
+        public static TipoOperacionDiot OperacionDeGasto(string? tipo)
+            => int.TryParse((tipo ?? string.Empty).Trim(), System.Globalization.NumberStyles.None,
+                   System.Globalization.CultureInfo.InvariantCulture, out var clave)
+               && Enum.IsDefined(typeof(TipoOperacionDiot), clave)
+                ? (TipoOperacionDiot)clave
+                : TipoOperacionDiot.Otros;
+
         /// <summary>
         /// Un proveedor es extranjero si trae el RFC genérico del extranjero (XEXX010101000) o un
         /// país de residencia que no es México.

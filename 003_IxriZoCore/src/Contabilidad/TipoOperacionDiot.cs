@@ -4,5 +4,11 @@ namespace IxriZo.Core.Contabilidad;
 public enum TipoOperacionDiot
 {
     /// <summary>02: enajenación de bienes.</summary>
-    EnajenacionBienes = 2
+    EnajenacionBienes = 2,
+    /// <summary>03: prestación de servicios profesionales (honorarios).</summary>
+    ServiciosProfesionales = 3,
+    /// <summary>06: uso o goce temporal de bienes (arrendamiento).</summary>
+    Arrendamiento = 6,
+    /// <summary>85: otros.</summary>
+    Otros = 85
 }
