@@ -109,6 +109,35 @@ namespace IxriZo.Core.Contabilidad
                 : TipoOperacionDiot.Otros;
 
         /// <summary>
+        /// La naturaleza del IVA que puede marcar una categoría de gasto (CategoriasGastos.NaturalezaIvaDiot):
+        /// vacía es normal; NO no objeto; IS servicio del extranjero; UE y UN IVA no acreditable por
+        /// uso exclusivo en actividades exentas o no objeto.
+        /// </summary>
+        public static IReadOnlyList<(string Valor, string Etiqueta)> NaturalezasDeGasto { get; } = new[]
+        {
+            ("", "Normal"),
+            ("NO", "No objeto de IVA"),
+            ("IS", "Servicio del extranjero (importación de servicios)"),
+            ("UE", "IVA no acreditable: uso exclusivo en actividades exentas"),
+            ("UN", "IVA no acreditable: uso exclusivo en actividades no objeto"),
+        };
+
+        /// <summary>La naturaleza normalizada (NO, IS, UE, UN); vacía si es normal o no se reconoce.</summary>
+        public static string NaturalezaDeGasto(string? naturaleza)
+        {
+            var n = (naturaleza ?? string.Empty).Trim().ToUpperInvariant();
+            return n is "NO" or "IS" or "UE" or "UN" ? n : string.Empty;
+        }
+
+        /// <summary>El uso exclusivo que hace no acreditable el IVA (UE exentas, UN no objeto); null si no hay.</summary>
+        public static string? UsoExclusivoDe(string? naturaleza) => NaturalezaDeGasto(naturaleza) switch
+        {
+            "UE" => "UE",
+            "UN" => "UN",
+            _ => null,
+        };
+
+        /// <summary>
         /// Un proveedor es extranjero si trae el RFC genérico del extranjero (XEXX010101000) o un
         /// país de residencia que no es México.
         /// </summary>
