@@ -138,6 +138,29 @@ namespace IxriZo.Core.Contabilidad
         };
 
         /// <summary>
+        /// Reparte el subtotal de un gasto por tasa a partir de su IVA: sin IVA todo es tasa 0; un
+        /// IVA del 8 % del subtotal es tasa 8; si no, el IVA se lleva a base del 16 % y lo que
+        /// sobra del subtotal va a tasa 0. Sin subtotal se toma el total menos el IVA.
+        /// </summary>
+        public static DesgloseDiot DesglosarGasto(decimal subtotal, decimal iva, decimal total)
+        {
+            var i = Math.Max(0m, iva);
+            var s = subtotal > 0m ? subtotal : Math.Max(0m, total - i);
+            if (i == 0m) return new DesgloseDiot(0m, 0m, 0m, 0m, R(s), 0m, null);
+            if (Math.Abs(i - s * 0.08m) <= Math.Max(0.05m, s * 0.0005m))
+                return new DesgloseDiot(0m, 0m, R(s), R(i), 0m, 0m, null);
+            var base16 = R(i / 0.16m);
+            if (base16 > s + 0.05m)
+                return new DesgloseDiot(R(s), R(i), 0m, 0m, 0m, 0m,
+                    $"el IVA ({i:N2}) pasa del 16 % del subtotal ({s:N2}); se declara todo a la tasa del 16 %");
+            var valor16 = Math.Min(base16, R(s));
+            var resto = R(s - valor16);
+            return new DesgloseDiot(valor16, R(i), 0m, 0m, resto > 0.01m ? resto : 0m, 0m, null);
+        }
+
+        private static decimal R(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
+
+        /// <summary>
         /// Un proveedor es extranjero si trae el RFC genérico del extranjero (XEXX010101000) o un
         /// país de residencia que no es México.
         /// </summary>
