@@ -90,5 +90,86 @@ namespace IxriZo.Core.Contabilidad
 
         /// <summary>Si el valor tiene forma de RFC de persona física (13) o moral (12).</summary>
         public static bool RfcTieneForma(string? rfc) => IxriZo.Core.Fiscal.ReceptorFactura.RfcConFormatoValido(rfc);
+
+        /// <summary>Los tipos de operación que puede llevar una categoría de gasto: clave y cómo se muestra.</summary>
+        public static IReadOnlyList<(string Valor, string Etiqueta)> OperacionesDeGasto { get; } = new[]
+        {
+            ("02", "02 Enajenación de bienes"),
+            ("03", "03 Servicios profesionales (honorarios)"),
+            ("06", "06 Uso o goce temporal de bienes (arrendamiento)"),
+            ("85", "85 Otros"),
+        };
+
+        /// <summary>El tipo de operación de la categoría del gasto; sin tipo, o uno que no se reconoce, va como 85 Otros.</summary>
+        public static TipoOperacionDiot OperacionDeGasto(string? tipo)
+            => int.TryParse((tipo ?? string.Empty).Trim(), System.Globalization.NumberStyles.None,
+                   System.Globalization.CultureInfo.InvariantCulture, out var clave)
+               && Enum.IsDefined(typeof(TipoOperacionDiot), clave)
+                ? (TipoOperacionDiot)clave
+                : TipoOperacionDiot.Otros;
+
+        /// <summary>
+        /// La naturaleza del IVA que puede marcar una categoría de gasto (CategoriasGastos.NaturalezaIvaDiot):
+        /// vacía es normal; NO no objeto; IS servicio del extranjero; UE y UN IVA no acreditable por
+        /// uso exclusivo en actividades exentas o no objeto.
+        /// </summary>
+        public static IReadOnlyList<(string Valor, string Etiqueta)> NaturalezasDeGasto { get; } = new[]
+        {
+            ("", "Normal"),
+            ("NO", "No objeto de IVA"),
+            ("IS", "Servicio del extranjero (importación de servicios)"),
+            ("UE", "IVA no acreditable: uso exclusivo en actividades exentas"),
+            ("UN", "IVA no acreditable: uso exclusivo en actividades no objeto"),
+        };
+
+        /// <summary>La naturaleza normalizada (NO, IS, UE, UN); vacía si es normal o no se reconoce.</summary>
+        public static string NaturalezaDeGasto(string? naturaleza)
+        {
+            var n = (naturaleza ?? string.Empty).Trim().ToUpperInvariant();
+            return n is "NO" or "IS" or "UE" or "UN" ? n : string.Empty;
+        }
+
+        /// <summary>El uso exclusivo que hace no acreditable el IVA (UE exentas, UN no objeto); null si no hay.</summary>
+        public static string? UsoExclusivoDe(string? naturaleza) => NaturalezaDeGasto(naturaleza) switch
+        {
+            "UE" => "UE",
+            "UN" => "UN",
+            _ => null,
+        };
+
+        /// <summary>
+        /// Reparte el subtotal de un gasto por tasa a partir de su IVA: sin IVA todo es tasa 0; un
+        /// IVA del 8 % del subtotal es tasa 8; si no, el IVA se lleva a base del 16 % y lo que
+        /// sobra del subtotal va a tasa 0. Sin subtotal se toma el total menos el IVA.
+        /// </summary>
+        public static DesgloseDiot DesglosarGasto(decimal subtotal, decimal iva, decimal total)
+        {
+            var i = Math.Max(0m, iva);
+            var s = subtotal > 0m ? subtotal : Math.Max(0m, total - i);
+            if (i == 0m) return new DesgloseDiot(0m, 0m, 0m, 0m, R(s), 0m, null);
+            if (Math.Abs(i - s * 0.08m) <= Math.Max(0.05m, s * 0.0005m))
+                return new DesgloseDiot(0m, 0m, R(s), R(i), 0m, 0m, null);
+            var base16 = R(i / 0.16m);
+            if (base16 > s + 0.05m)
+                return new DesgloseDiot(R(s), R(i), 0m, 0m, 0m, 0m,
+                    $"el IVA ({i:N2}) pasa del 16 % del subtotal ({s:N2}); se declara todo a la tasa del 16 %");
+            var valor16 = Math.Min(base16, R(s));
+            var resto = R(s - valor16);
+            return new DesgloseDiot(valor16, R(i), 0m, 0m, resto > 0.01m ? resto : 0m, 0m, null);
+        }
+
+        private static decimal R(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
+
+        /// <summary>
+        /// Un proveedor es extranjero si trae el RFC genérico del extranjero (XEXX010101000) o un
+        /// país de residencia que no es México.
+        /// </summary>
+        public static bool EsExtranjero(string? rfc, string? pais)
+        {
+            if (string.Equals((rfc ?? string.Empty).Trim(), "XEXX010101000", StringComparison.OrdinalIgnoreCase))
+                return true;
+            var p = (pais ?? string.Empty).Trim().ToUpperInvariant();
+            return p.Length > 0 && p is not ("MEX" or "MX" or "MEXICO" or "MÉXICO");
+        }
     }
 }
