@@ -306,7 +306,7 @@ VALUES (@a, @e, @m, @imp, @acum, @pol)", cnn, trx);
                 {
                     var f = DepreciacionCalculo.Fiscal(activo, tipo, ejercicio, inpc);
                     renglones.Add(new RenglonFiscal(activo.IdActivo, activo.Descripcion, tipo.Nombre,
-                        activo.Moi, activo.FechaAdquisicion, f.Historica, f.Actualizada, f.Factor, f.Motivo));
+                        activo.Moi, activo.FechaAdquisicion, f.Ejercicio, f.Actualizada, f.Factor, f.Motivo));
                 }
                 // Factor 0 with a positive historical amount means the adjustment was missing. A
                 // zero historical amount with factor 0 does not count.
@@ -383,7 +383,7 @@ SELECT d.IdActivo, SUM(d.Importe) FROM dbo.DepreciacionActivo d
                 if (!Es(activo.IdActivo)) continue;
                 var f = DepreciacionCalculo.Fiscal(activo, tipo, ejercicio, inpc);
                 fiscal += f.Actualizada;
-                if (f.Factor == 0m && f.Historica > 0m) sin++;
+                if (f.Factor == 0m && f.Ejercicio > 0m) sin++;
             }
             // Both sums are rounded to 2 decimals only at the end, not asset by asset.
             return (Math.Round(dep, 2), Math.Round(fiscal, 2), sin);

@@ -2,7 +2,6 @@ using System.Globalization;
 
 using IxriZo.Cajas;
 using IxriZo.Core.Contabilidad;
-using IxriZo.DBase;
 
 namespace IxriZo.Contabilidad;
 

@@ -1331,7 +1331,7 @@ SELECT SUM(ISNULL(d.Cargo, 0)) AS Debe, SUM(ISNULL(d.Abono, 0)) AS Haber
             // example, 100.00004 against a stored 100.0000 counts as no change.
             bool propondrsiembra = saldos.Any(s =>
                 (yaSembrados.TryGetValue(s.Cuenta, out var actual) ? actual : 0m)
-                != decimal.Round(s.Saldo, 4, MidpointRounding.AwayFromZero));
+                != decimal.Round(s.Importe, 4, MidpointRounding.AwayFromZero));
             if (propondrsiembra)
             {
                 var candado = CandadoSaldosIniciales.Motivo(ejercicio + 1,

@@ -5,14 +5,10 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using IxriZo.Cajas;
-using Kardex = IxriZo.PuntoVenta.KardexService;
 using IxriZo.Config;
 using IxriZo.Core;
 using IxriZo.Core.Contabilidad;
 using IxriZo.Helpers;
-using IxriZo.PuntoVenta;
-using IxriZo.Suajes;
-using VentaService = IxriZo.PuntoVenta.VentaService;
 
 namespace IxriZo.Contabilidad;
 

@@ -3,9 +3,6 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Compras;
 using IxriZo.Core.Contabilidad;
-using IxriZo.Core.Domain.Entities;
-using Pos.Desktop;
-using Pos.Desktop.Data;
 
 namespace IxriZo.Contabilidad;
 

@@ -2,12 +2,9 @@ using System.Data;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Dapper;
-using IxriZo.Common.Logging;
 using IxriZo.Core.Contabilidad;
 using static IxriZo.Core.Contabilidad.ContabilizacionAutomaticaSql;
 using IxriZo.Helpers;
-using IxriZo.Models.DTO;
-using IxriZo.Services;
 
 namespace IxriZo.Contabilidad
 {

@@ -6,9 +6,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
-using IxriZo.Core.Foliado;
 using IxriZo.Helpers;
-using IxriZo.Views.Administracion.Models;
 
 namespace IxriZo.Contabilidad
 {

@@ -333,7 +333,7 @@ SELECT CASE WHEN COL_LENGTH('dbo.PagosProveedores','Cancelado')   IS NULL THEN 0
                 foreach (var (idc, d) in reparto) desgloses[(1, c.Id, idc)] = d;
                 // Si el reparto no cubre la compra del crédito: proporcional a
                 // sus líneas o, sin líneas, todo a la base.
-                if (!reparto.Any(p => p.IdCompra == c.IdCompra))
+                if (!reparto.Any(p => p.IdMovimiento == c.IdCompra))
                     desgloses[(1, c.Id, c.IdCompra)] =
                         DesgloseCreditoProveedor.Proporcional(c.Monto, Lin(c.IdCompra))
                         ?? new DesgloseCredito(c.Monto, 0m, 0m);

@@ -16,7 +16,7 @@ internal static class EstadoComparativoTabla
 {
     public static DataTable Armar(
         IEnumerable<RenglonComparativo> renglones,
-        IEnumerable<(string etiqueta, decimal actual, decimal comparado)> totales)
+        params (string etiqueta, decimal actual, decimal comparado)[] totales)
     {
         // The column order must match the order of values in both Rows.Add calls, because rows are
         // added by position.

@@ -130,7 +130,7 @@ public partial class FrmAjusteInflacion : XtraForm
         if (!SelectorRazonSocial.Permite(lkpRazon, this, Titulo)) return;
 
         int? razon = PagosProvisionalesService.ResolverRazonSocial(
-            SelectorRazonSocial.Elegida(lkpRazon)).RazonSocialId;
+            SelectorRazonSocial.Elegida(lkpRazon)).id;
         // Null when no company has been set up, so there is nothing to calculate for.
         if (razon == null)
         {

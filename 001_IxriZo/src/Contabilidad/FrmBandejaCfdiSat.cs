@@ -5,7 +5,6 @@ using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Core.Contabilidad;
-using IxriZo.Data;
 using IxriZo.Diagnostico;
 using IxriZo.Gastos;
 using IxriZo.Helpers;

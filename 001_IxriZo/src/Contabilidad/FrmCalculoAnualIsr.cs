@@ -237,7 +237,8 @@ namespace IxriZo.Contabilidad
                 _tramos.Clear();
                 // deA reports which year the returned table belongs to, which may differ from the
                 // year asked for; the group title shows that year.
-                foreach (var t in CalculoAnualIsrService.TablaResicoAnual(Ejercicio, out int? deA))
+                var tabla = CalculoAnualIsrService.TablaResicoAnual(Ejercicio, out int? deA);
+                foreach (var t in tabla)
                     _tramos.Add(new TramoEditable
                     {
                         LimiteSuperior = t.LimiteSuperior,

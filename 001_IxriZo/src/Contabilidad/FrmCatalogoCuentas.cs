@@ -86,7 +86,7 @@ public sealed class FrmCatalogoCuentas : DevExpress.XtraEditors.XtraForm
             List<ContabilidadService.CuentaEditable> cuentas;
             using (var conn = SqlConnectionFactory.OpenNew())
             {
-                cuentas = ContabilidadService.LeerCuentas(conn);
+                cuentas = ContabilidadService.LeerCuentas(conn, null, false);
             }
 
             // The hierarchy is built from the same list read just above, so grid rows and tree
@@ -197,7 +197,7 @@ public sealed class FrmCatalogoCuentas : DevExpress.XtraEditors.XtraForm
             // Reads the whole catalogue again and filters by id, so the dialog always gets the
             // current database values, not the grid row. A row deleted from another computer shows
             // up here as null.
-            cuenta = ContabilidadService.LeerCuentas(conn)
+            cuenta = ContabilidadService.LeerCuentas(conn, null, false)
                                         .FirstOrDefault(c => c.IdCuenta == id);
         }
         catch (Exception ex)

@@ -119,7 +119,8 @@ public partial class FrmDatosEjercicioIsr : XtraForm
 
             // La tabla del RESICO PF: la del ejercicio que se está leyendo, y si
             // el ejercicio no tiene tabla propia se enseña la de otro como base.
-            foreach (var tramo in PagosProvisionalesService.TablaResico(Ejercicio, out var ejercicioOrigen))
+            var tabla = PagosProvisionalesService.TablaResico(Ejercicio, out var ejercicioOrigen);
+            foreach (var tramo in tabla)
                 _tramos.Add(new TramoEditable
                 {
                     LimiteSuperior = tramo.LimiteSuperior,

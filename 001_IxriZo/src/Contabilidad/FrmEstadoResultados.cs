@@ -48,7 +48,7 @@ public sealed class FrmEstadoResultados : FrmReporteContableBase
     /// </summary>
     private Comparacion ComparacionElegida =>
         ComparativoFinanciero.Opciones(esBalance: false)
-            .ElementAtOrDefault(Math.Max(0, _comparar.SelectedIndex)).Clave;
+            .ElementAtOrDefault(Math.Max(0, _comparar.SelectedIndex)).Modo;
 
     protected override DataTable Consultar(int ejercicio, DateTime desde, DateTime hasta)
     {
@@ -91,7 +91,7 @@ public sealed class FrmEstadoResultados : FrmReporteContableBase
         {
             // A null period comes with the reason in error.
             var periodo = ComparativoFinanciero.Periodo(comparacion, ejercicio, desde, hasta,
-                estadoDeSituacion: false, out string error);
+                esBalance: false, out string error);
 
             if (periodo is { } elegido)
             {

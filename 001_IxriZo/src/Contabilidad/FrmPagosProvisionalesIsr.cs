@@ -283,7 +283,7 @@ public class FrmPagosProvisionalesIsr : XtraForm
         var nombreMes = Mayus(Mx.DateTimeFormat.GetMonthName(calc.Mes));
         // When there is no régimen or no data, only the rejection text is shown.
         lblRegimen.Text = calc.Regimen is { } rg && calc.Datos is { } dt
-            ? $"{rg.Texto()} · ingresos de: {PagosProvisionalesService.TextoFuente(dt.Fuente)} · {nombreMes} {calc.Ejercicio}"
+            ? $"{PagoProvisionalIsr.Texto(rg)} · ingresos de: {PagosProvisionalesService.TextoFuente(dt.Fuente)} · {nombreMes} {calc.Ejercicio}"
               + (calc.Rechazo == null ? "" : "\n" + calc.Rechazo)
             : calc.Rechazo ?? "";
 

@@ -239,7 +239,7 @@ public class FrmPolizasComprasPagos : DevExpress.XtraEditors.XtraForm
                 PartidaIngreso? iva = c.Plan.Partidas.FirstOrDefault(x => x.Concepto == "IVA pendiente de acreditar");
                 // A purchase with no pending-tax line, or with a zero charge, adds nothing. A
                 // later payment for it finds no entry in this dictionary.
-                if (iva?.Cargo > 0) { pendientes[c.Compra.IdCompra] = new PolizaPagoProveedorService.PendienteDeCompra(iva.Value.Cuenta, iva.Value.Cargo); }
+                if (iva?.Cargo > 0) { pendientes[c.Compra.IdCompra] = new PolizaPagoProveedorService.PendienteDeCompra(iva.Cuenta, iva.Cargo); }
             }
             // Payments get the raw Desde plus the start date, not the clamped one. The payment
             // service applies the start date itself, which may show earlier payments with their

@@ -185,7 +185,7 @@ public sealed class FrmPolizasPeriodo : XtraForm
     /// </summary>
     private static Lectura Leer(DateTime desde, DateTime hasta, AlcanceIngresos alcance)
     {
-        var resultado = PolizaPeriodoService.Preparar(desde, hasta, incluir: alcance);
+        var resultado = PolizaPeriodoService.Preparar(desde, hasta, null, alcance);
         // The explanation for an empty result is looked up only when neither entry is produced and
         // no account roles are missing. Missing roles already explain the empty result, so the
         // extra query is skipped.

@@ -63,7 +63,7 @@ namespace IxriZo.Contabilidad
             _ultimo = PresupuestoContable.Comparar(
                 renglones, real, desde.Month, hasta.Month,
                 PresupuestosService.LectorCuentas(),
-                agruparPorCentro: _porCentro.Checked);
+                porCentro: _porCentro.Checked);
 
             // The same porCentro value drives both the grouping in Comparar and the extra column
             // here, so the rows and the columns always agree.

@@ -133,7 +133,7 @@ public class FrmPresupuestos : XtraForm
             {
                 new(0, "", "(Toda la empresa)", null, true)
             };
-            centros.AddRange(CentrosCostoService.Opciones());
+            centros.AddRange(CentrosCostoService.Opciones(true));
             lkpCentro.Properties.DataSource = centros;
             lkpCentro.Properties.DisplayMember = nameof(CentroCostoOpcion.Etiqueta);
             lkpCentro.Properties.ValueMember = nameof(CentroCostoOpcion.IdCentroCosto);

@@ -1,5 +1,4 @@
 using Dapper;
-using IxriZo.Caja;
 using Microsoft.Data.SqlClient;
 
 namespace IxriZo.Contabilidad;

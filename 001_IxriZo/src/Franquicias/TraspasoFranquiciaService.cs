@@ -169,9 +169,9 @@ namespace IxriZo.Franquicias
                 // Stock leaves the origin at real cost and enters the destination at transfer
                 // price. Only the exit posts its accounting now; the entry defers it.
                 IxriZo.Inventario.InventarioService.RegistrarMovimiento("Ajuste Salida", idAlmacenOrigen, movSalida, $"Traspaso {folio} (salida fábrica)",
-                    trx, condicionPagoOverride: "TraspasoFranquicia", deferContabilidad: false);
+                    trx, origenDocumento: "TraspasoFranquicia");
                 IxriZo.Inventario.InventarioService.RegistrarMovimiento("Ajuste Entrada", idAlmacenDestino, movEntrada, $"Traspaso {folio} (entrada destino)",
-                    trx, condicionPagoOverride: "TraspasoFranquicia", deferContabilidad: true);
+                    trx, origenDocumento: "TraspasoFranquicia");
 
                 // The header is inserted after the stock moves but before the details and entry,
                 // since both need idTraspaso.
@@ -390,7 +390,7 @@ namespace IxriZo.Franquicias
                     // cost, not at transfer price.
                     IxriZo.Inventario.InventarioService.RegistrarMovimiento(
                         "Ajuste Entrada", origen, movDevuelto, $"Devolución consigna {folioTr}", trx,
-                        condicionPagoOverride: "DevolucionConsigna", deferContabilidad: true);
+                        origenDocumento: "DevolucionConsigna");
                 }
 
                 // An earlier shipment uses its own set of entries, which release reserved profit
