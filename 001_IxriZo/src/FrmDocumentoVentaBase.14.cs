@@ -8,8 +8,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using IxriZo.Trazabilidad;
-using IxriZo.Core.Models;
-using IxriZo.Core.Services;
 using IxriZo.Configuracion;
 using IxriZo.Recargas;
 using IxriZo.Helpers;

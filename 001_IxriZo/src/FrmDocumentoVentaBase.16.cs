@@ -13,6 +13,7 @@ using IxriZo.Actualizacion;
 using IxriZo.Articulos;
 using IxriZo.Ventas;
 
+using ModoRedondeo = IxriZo.Core.Ventas.ModoRedondeo;
 namespace IxriZo
 {
     /// <summary>
@@ -546,7 +547,7 @@ WHERE IdCliente = @id
             {
                 // Lupa 96×96 en el footer.
                 var btnLupa = new SimpleButton { Text = "🔍", Location = new Point(315, 18), Size = new Size(96, 96) };
-                TemaTouch.Estilo(btnLupa, TemaTouch.Acento, Color.White, 30F, negrita: true);
+                TemaTouch.Estilo(btnLupa, TemaTouch.Acento, Color.White, 30F, bold: true);
                 btnLupa.ToolTip = "Buscar artículo (Ctrl+B)";
                 btnLupa.Click += (_, _) => AbrirBusquedaArticulos();
                 panelFooter.Controls.Add(btnLupa);
@@ -567,7 +568,7 @@ WHERE IdCliente = @id
                 // The minimum x of 430 keeps the button to the right of the search button, which
                 // ends at 411, on narrow footers.
                 btnCobrar.Location = new Point(Math.Max(430, panelFooter.Width - 256), GananciaMinimaBotonera);
-                TemaTouch.Estilo(btnCobrar, TemaTouch.Exito, Color.White, 22F, negrita: true);
+                TemaTouch.Estilo(btnCobrar, TemaTouch.Exito, Color.White, 22F, bold: true);
                 btnCobrar.ToolTip = "Cobrar (Insert / Alt+C)";
                 btnCobrar.Click += (_, _) => bbInsertCobrar?.PerformClick();
                 panelFooter.Controls.Add(btnCobrar);

@@ -2,7 +2,6 @@ using DevExpress.LookAndFeel;
 using DevExpress.Utils;
 using IxriZo.Actualizacion;
 using IxriZo.Core;
-using IxriZo.Helpers.Preflight;
 using System;
 using System.Collections.Generic;
 using System.Data;

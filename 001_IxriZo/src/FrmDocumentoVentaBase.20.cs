@@ -15,7 +15,6 @@ using IxriZo.Helpers;
 using IxriZo.Restaurante;
 using ExcelDataReader;
 using IxriZo.Restaurante.Models;
-using IxriZo.Core.Extensions;
 using FontFamily = System.Drawing.FontFamily;  // para WYSIWYG exacto
 using IxriZo.Recargas;
 using IxriZo.Configuracion;  // ConfigService, ConfigKeys

@@ -32,9 +32,6 @@ using IxriZo.Inventario;
 using IxriZo.Core;
 using IxriZo.Core.Ventas;
 
-using AppAcciones = IxriZo.Seguridad.Acciones;
-using Svc = IxriZo.Impuestos.ImpuestosService;
-using CfgSvc = IxriZo.Configuracion.ConfiguracionService;
 
 namespace IxriZo
 {

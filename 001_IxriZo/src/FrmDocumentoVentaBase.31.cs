@@ -21,8 +21,6 @@ using IxriZo.Clientes;
 using IxriZo.Recargas;
 using IxriZo.Dispositivos;
 using Dapper;
-using IxriZo.Core.Data.Dapper;
-using IxriZo.Core.Infrastructure;
 
 namespace IxriZo
 {

@@ -24,13 +24,9 @@ using SourceAFIS;
 using IxriZo.Precios;
 using IxriZo.Core.Ventas;
 using IxriZo.Ventas;
-using IxriZo.Core.General;
 using DevExpress.XtraPrinting;
 using IxriZo.Core.Fiscal;
-using IxriZo.Core.Fidelizacion;
-using IxriZo.Core.Fidelizacion.Servicios;
 using IxriZo.Sincronizacion;
-using DevExpress.XtraTreeList.Internal;
 using DevExpress.Utils.DirectXPaint.Svg;
 
 namespace IxriZo

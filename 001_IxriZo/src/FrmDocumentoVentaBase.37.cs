@@ -77,6 +77,14 @@ namespace IxriZo
             // Kept in a field so other layout code can reach the denominations row.
             _pagDenoms = botones;
 
+            // Cada botón del renglón toma la misma altura táctil y el ancho pedido.
+            void AplicarMedidaBoton(SimpleButton boton, int ancho)
+            {
+                boton.Size = new Size(Esc(ancho), Esc(48));
+                boton.Margin = new Padding(0, 0, Esc(6), Esc(6));
+                botones.Controls.Add(boton);
+            }
+
             foreach (var denominacion in _denominacionesPagos ?? LeerDenominaciones())
             {
                 var boton = new SimpleButton { Text = "$" + denominacion.ToString("0.##", CultureInfo.InvariantCulture) };
@@ -113,6 +121,23 @@ namespace IxriZo
 
             var desplazable = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.Transparent };
             desplazable.Controls.Add(raiz);
+
+            // La raíz toma el ancho del área desplazable y, de alto, lo que haya o su mínimo:
+            // así la rejilla crece con el espacio y, si no cabe, el área se desplaza.
+            void AjustarCobroLateral()
+            {
+                var ancho = desplazable.ClientSize.Width;
+                raiz.Dock = DockStyle.None;
+                raiz.Width = ancho;
+                raiz.Height = Math.Max(desplazable.ClientSize.Height, MinimoAltoCobro(raiz, ancho));
+            }
+
+            // Ya montado en la página: fija el ancho del panel y acomoda la raíz dentro.
+            void LigarCobroAlPedazo()
+            {
+                AjustarAnchoCobroLateral();
+                AjustarCobroLateral();
+            }
 
             // The cobro is readjusted whenever the scroll area resizes, so the percent grid row
             // gets the new space.
@@ -315,6 +340,15 @@ namespace IxriZo
             };
             raiz.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
+            // Cada control táctil ocupa su propio renglón de la raíz: alto fijo o, con 0, a su medida.
+            void AgregarControlTouchAlCobro(Control control, int alto)
+            {
+                raiz.RowStyles.Add(alto > 0 ? new RowStyle(SizeType.Absolute, alto) : new RowStyle(SizeType.AutoSize));
+                raiz.RowCount = raiz.RowStyles.Count;
+                control.Dock = DockStyle.Fill;
+                raiz.Controls.Add(control, 0, raiz.RowStyles.Count - 1);
+            }
+
             // A height of 0 here means the row sizes itself to its content. Nonzero values reserve
             // a fixed height.
             AgregarControlTouchAlCobro(CrearConteosCobro(), 0);
@@ -356,7 +390,7 @@ namespace IxriZo
             botonera.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             // The three buttons split the row 40/30/30, with the wider share going to adding
             // another method.
-            botonera.Controls.Add(AplicarFormasBotonesGrandes(BotonTouch("+ Otra forma", Esc(150), Esc(48), TemaTouch.Acento, Color.White, (_, _) => AgregarFilaTouch())), 0, 0);
+            botonera.Controls.Add(AplicarFormasBotonesGrandes(BotonTouch("+ Otra forma", Esc(150), Esc(48), TemaTouch.Acento, Color.White, (_, _) => AgregarFormaTouch())), 0, 0);
             botonera.Controls.Add(AplicarFormasBotonesGrandes(BotonTouch("Quitar", Esc(110), Esc(48), TemaTouch.Neutro, TemaTouch.Texto, (_, _) => QuitarFilaTouch())), 1, 0);
             // The exact-payment button reuses the classic hidden button through its click, so both
             // layouts share the same logic.

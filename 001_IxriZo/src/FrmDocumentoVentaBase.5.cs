@@ -11,7 +11,6 @@ using IxriZo.Actualizacion;
 using IxriZo.Compras;
 using IxriZo.Configuracion;
 using IxriZo.Core.Clientes;
-using IxriZo.Core.Formatting;
 using IxriZo.Core.Ventas;
 using IxriZo.Helpers;
 using IxriZo.Impresion;

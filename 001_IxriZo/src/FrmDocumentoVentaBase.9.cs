@@ -23,7 +23,6 @@ using IxriZo.Inventario;
 using IxriZo.Servicios;
 using IxriZo.Ventas;
 using IxriZo.Helpers;
-using IxriZo.Helpers.Venta;
 using DevExpress.Utils.Menu;
 
 namespace IxriZo

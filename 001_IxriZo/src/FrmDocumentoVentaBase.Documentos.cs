@@ -11,7 +11,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraEditors.ButtonPanel;
 using DevExpress.XtraGrid;
-using DevExpress.XtraGrid.Views.Layout.Events;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views;
 using DevExpress.XtraGrid.Views.BandedGrid;

@@ -15,7 +15,6 @@ using DevExpress.XtraGrid.Views.Base;
 using Microsoft.Data.SqlClient;
 using IxriZo.Clientes;
 using IxriZo.Helpers;
-using static IxriZo.Helpers.Formatters;
 
 namespace IxriZo
 {

@@ -15,7 +15,6 @@ using DevExpress.XtraGrid.Views.Grid;
 using Microsoft.Data.SqlClient;
 using IxriZo.Configuracion;
 using IxriZo.Helpers;
-using static IxriZo.Helpers.Formatters;
 
 namespace IxriZo
 {

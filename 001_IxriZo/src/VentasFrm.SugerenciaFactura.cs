@@ -19,12 +19,6 @@ using Dapper;
 using Microsoft.AspNetCore.SignalR.Client;
 using IxriZo.Ventas;
 using System.Text;
-using OfflineClientSequence = IxriZo.Offline.ClientSequence;
-using CloudOfflineFolioAllocator = IxriZo.Cloud.OfflineFolioAllocator;
-using OfflineMessage = IxriZo.Offline.Message;
-using OfflineMessageType = IxriZo.Offline.MessageType;
-using OfflinePressureRecovery = IxriZo.Offline.PressureRecovery;
-using OfflineSaleSubmission = IxriZo.Offline.SaleSubmission;
 
 namespace IxriZo
 {

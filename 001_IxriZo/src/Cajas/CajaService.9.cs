@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using IxriZo.Core.Models.DTOs.Caja;
 using IxriZo.Helpers;
 
 

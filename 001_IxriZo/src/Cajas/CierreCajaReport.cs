@@ -1,7 +1,6 @@
 using System.Data;
 using DevExpress.XtraReports.UI;
 using IxriZo.Core.Cajas;
-using IxriZo.Core.Reports;
 
 namespace IxriZo.Cajas
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using IxriZo.Core.Conexion;
 using IxriZo.Helpers;
 
 namespace IxriZo.Cajas;
