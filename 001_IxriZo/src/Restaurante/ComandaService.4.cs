@@ -488,7 +488,7 @@ namespace IxriZo.Restaurante
                 if (idArt <= 0 || numPersonas <= 0) return;
 
                 decimal cuota = new IxriZo.Servicios.PrecioService().ObtenerPrecio(
-                    idArticulo: idArt, idListaPrecio: null, idCaja: Program.IdCaja,
+                    idArticulo: idArt, idCliente: null, idCaja: Program.IdCaja,
                     idTienda: Program.IdTienda, cantidad: numPersonas);
                 // A zero or negative price skips the cover with a warning rather than adding a
                 // free line.
@@ -501,7 +501,7 @@ namespace IxriZo.Restaurante
                 // Quantity is the people count and the unit price is the quoted fee. For example,
                 // 4 people at 50 gives one line of quantity 4.
                 int linea = AgregarArticuloEnTx(cnn, tx, idComanda, idArt, numPersonas, cuota, 0m, 0m,
-                    "Cover", origenInsercion: null, comboEnCad: null);
+                    "Cover");
 
                 // Nace Entregado (4) para que no se mande a cocina.
                 using var st = new SqlCommand("UPDATE dbo.DetalleComandas SET Status = 4 WHERE IdDetalleComanda = @d", cnn, tx);

@@ -104,13 +104,13 @@ namespace IxriZo.Restaurante
 
                 var fiscal = new IxriZo.Core.Ventas.FiscalOferta(
                     TasaIva: tasaIva,
-                    TasaIeps: indCuota ? 0m : ieps,
-                    CuotaIeps: indCuota ? ieps : 0m,
+                    IepsTasa: indCuota ? 0m : ieps,
+                    IepsCuota: indCuota ? ieps : 0m,
                     PrecioIncluyeImpuesto: snap.PrecioIncluyeImpuesto);
 
                 var oferta = OfertasService.ObtenerOfertaAplicada(
-                    idProducto: idArticulo,
-                    precioBase: precioBase,
+                    idArticulo: idArticulo,
+                    precioBaseUnitario: precioBase,
                     fiscal: fiscal,
                     idTienda: Program.IdTienda,
                     idAlmacen: Program.IdAlmacen ?? 0);

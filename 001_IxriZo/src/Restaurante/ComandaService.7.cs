@@ -568,8 +568,8 @@ namespace IxriZo.Restaurante
                     ledger, 'M', motivo, observacion, folio, folioRef, idUsuario, idArticulo);
             else
                 InventarioService.RegistrarMovimiento('M', idArticulo, idAlmacen, cantidad,
-                    idComanda, motivo, idUsuario, observacion, tx, folioReferencia: folioRef, ledger: ledger,
-                    folioGenerado: folio);
+                    idComanda, motivo, idUsuario, observacion, tx, referencia: folioRef, consumoOcurrido: ledger,
+                    folio: folio);
             // Modifiers are always removed, after either the kit path or the simple path.
             AplicarModificadoresInventario(idDetalle, cantidad, idAlmacen, idComanda, cnn, tx,
                 ledger, 'M', 'E', motivo, observacion, folio, folioRef, idUsuario, idArticulo);

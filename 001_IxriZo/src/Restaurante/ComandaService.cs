@@ -81,11 +81,11 @@ namespace IxriZo.Restaurante
             var ivaCal = TasaIvaDeArticulo(snapCal);
             var (iepsTipo, iepsTasa) = ResolverIepsComanda(idArticulo);
             var lineaCal = new VentaCalculo.LineaInput(
-                Cantidad: cantidad, Precio: precio, Descuento: descuento,
-                TasaIva: ivaCal, IepsTipo: iepsTipo ?? string.Empty, IepsTasa: iepsTasa,
+                Cantidad: cantidad, PrecioUnitario: precio, DescuentoLinea: descuento,
+                TasaIva: ivaCal, IepsTipoFactor: iepsTipo ?? string.Empty, IepsValor: iepsTasa,
                 PrecioIncluyeImpuesto: precioIncluyeImpuesto ?? snapCal.PrecioIncluyeImpuesto);
             var totalesCal = VentaCalculo.Calcular(new[] { lineaCal },
-                redondeoTotales: aplicarRedondeo ? LeerRedondeoComanda() : null);
+                redondeo: aplicarRedondeo ? LeerRedondeoComanda() : null);
             // Amounts are rounded to cents away from zero, matching ReescribirLineaEnTx. Both must
             // stay in step for PartidaSinDescuento to match stored totals.
             decimal total = Math.Round(totalesCal.Total, 2, MidpointRounding.AwayFromZero);
@@ -241,11 +241,11 @@ namespace IxriZo.Restaurante
             var ivaCal = TasaIvaDeArticulo(snapCal);
             var (iepsTipo, iepsTasa) = ResolverIepsComanda(idArticulo);
             var lineaCal = new VentaCalculo.LineaInput(
-                Cantidad: cantidad, Precio: precioUnitario, Descuento: descuento,
-                TasaIva: ivaCal, IepsTipo: iepsTipo ?? string.Empty, IepsTasa: iepsTasa,
+                Cantidad: cantidad, PrecioUnitario: precioUnitario, DescuentoLinea: descuento,
+                TasaIva: ivaCal, IepsTipoFactor: iepsTipo ?? string.Empty, IepsValor: iepsTasa,
                 PrecioIncluyeImpuesto: snapCal.PrecioIncluyeImpuesto);
             var totalesCal = VentaCalculo.Calcular(new[] { lineaCal },
-                redondeoTotales: LeerRedondeoComanda());
+                redondeo: LeerRedondeoComanda());
             // IEPS is rounded on its own for its column, and again inside the combined tax figure.
             // Because of this, the stored IVA column includes IEPS.
             decimal total = Math.Round(totalesCal.Total, 2, MidpointRounding.AwayFromZero);

@@ -283,7 +283,7 @@ namespace IxriZo.Restaurante
         /// </summary>
         internal static VentanaReporteMesero VentanaImpresion(DateTime desde, DateTime? hasta,
                                                               Func<DateTime> ahoraServidor)
-            => new(desde, hasta ?? ahoraServidor().AddMinutes(1), simularSinPendiente: true);
+            => new(desde, hasta ?? ahoraServidor().AddMinutes(1), ConHora: true);
 
         private void Imprimir()
         {

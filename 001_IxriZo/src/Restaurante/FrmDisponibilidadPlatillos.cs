@@ -146,7 +146,7 @@ namespace IxriZo.Restaurante
 				// A cleared spin editor falls back to the same default of 5 set in ConfigurarUi.
 				int umbral = Convert.ToInt32(_spnUmbral.EditValue ?? 5);
 
-				var tbl = _service.Consultar(idAlmacen, soloConReceta: true, umbralBajo: umbral);
+				var tbl = _service.Consultar(idAlmacen, soloConReceta: true, umbralPorAgotarse: umbral);
 
 				// Counts come from the full result before the "only at risk" filter, so the
 				// summary totals do not change when the checkbox is ticked.

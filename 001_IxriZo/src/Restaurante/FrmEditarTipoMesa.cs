@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using IxriZo.Articulos;
 
 namespace IxriZo.Restaurante
 {

@@ -4,7 +4,7 @@ namespace IxriZo.Restaurante
     {
         public FrmReporteAccionesComanda()
             : base("Restaurante — Platillos eliminados / cancelados / devueltos",
-                   Sql(), iniciaAutomatico: true, idTienda: Program.IdTienda, "rest_acciones_comanda")
+                   Sql(), filtrarPorTienda: true, idTiendaDefault: Program.IdTienda, "rest_acciones_comanda")
         {
             InitializeComponent();
             // Runs after InitializeComponent so the store scope is applied to the built form.

@@ -5,6 +5,7 @@ using System.Text;
 using System.Globalization;
 using System.Threading.Tasks;
 using System.Linq;
+using IxriZo.Consultas;
 
 namespace IxriZo.Restaurante
 {

@@ -116,7 +116,7 @@ namespace IxriZo.Restaurante
             if (sel.TienePin)
             {
                 using var frmPin = new FrmPinMesero(sel.Nombre,
-                    MeserosService.ObtenerIdUsuario(sel.Id), permitirCambio: false);
+                    MeserosService.ObtenerIdUsuario(sel.Id), conSupervisor: false);
                 // Cancelling the PIN dialog leaves this dialog open with no waiter chosen.
                 if (frmPin.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
                 // A fingerprint authorization skips the PIN check; otherwise the typed PIN is

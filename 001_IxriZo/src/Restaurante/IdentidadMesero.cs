@@ -191,7 +191,7 @@ public static class IdentidadMesero
             return auth ? new Acceso(true, true, idSup ?? 0) : new Acceso(false, false, 0);
         }
 
-        using var pin = new FrmPinMesero(nombreMesero, MeserosService.ObtenerIdUsuario(idMesero), validarContraPin: true);
+        using var pin = new FrmPinMesero(nombreMesero, MeserosService.ObtenerIdUsuario(idMesero), conSupervisor: true);
         if (pin.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK) return new Acceso(false, false, 0);
         // Supervisor approval is checked before the PIN, so no PIN is needed then.
         if (pin.AutorizadoPorSupervisor) return new Acceso(true, true, pin.IdSupervisorAutorizo);

@@ -8,6 +8,7 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
+using IxriZo.Articulos;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
 

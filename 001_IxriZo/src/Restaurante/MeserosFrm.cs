@@ -218,7 +218,7 @@ namespace IxriZo.Restaurante
                 ? listado
                 : _selectorLeido && tienda != null
                     ? MeserosPorTienda.DelCatalogo(listado, TiendaDe, EsVirtual, EnTodas,
-                        tienda.IdTienda, tienda.EsTodas, desdeCatalogo: true)
+                        tienda.IdTienda, tienda.EsTodas, baseTieneColumna: true)
                     // Si el selector no se pudo leer la lista se queda sin enseñar nada.
                     : new List<DataRow>();
 

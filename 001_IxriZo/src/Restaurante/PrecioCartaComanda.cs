@@ -18,7 +18,7 @@ namespace IxriZo.Restaurante
         public static string ExpresionBotones(SqlConnection cnn, string aliasArticulo,
             int? idListaForzada, int? idCaja, int? idTienda)
             => PrecioVigenteSql.ConListaForzada(cnn, aliasArticulo, idListaForzada, idCaja,
-                idTienda, null, permitirMenos: true);
+                idTienda, null, conRespaldo: true);
 
         /// <summary>
         /// Precio al capturar un artículo de Carta (un pedido de plataforma).

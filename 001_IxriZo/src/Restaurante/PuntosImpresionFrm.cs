@@ -168,7 +168,7 @@ public sealed partial class PuntosImpresionFrm : XtraForm
             // Por cada punto, las cajas cuya cuenta imprime. El nombre sale del
             // catálogo de cajas; si la caja no está, queda «Caja N».
             var ruteo = RuteoImpresionRepo.Cargar(cn);
-            var cajas = CatalogoCajas.Listar(cn, null, traerDendrite: false, out _);
+            var cajas = CatalogoCajas.Listar(cn, null, soloActivas: false, out _);
             foreach (DataRow fila in _dt.Rows)
             {
                 int id = Convert.ToInt32(fila["IdPuntoImpresion"]);

@@ -1279,7 +1279,7 @@ ORDER BY q.Tienda, PromMin DESC",
         {
             try
             {
-                var esquema = EsquemaReporteMesero.Sondear(cnn);
+                var esquema = EsquemaReporteMesero.Sondear(cnn, null);
                 // No propina is not an error: the report comes out without those columns and
                 // without a warning.
                 if (!esquema.HayPropina) return;          // sin pagos no hay de donde sacarla
