@@ -71,7 +71,7 @@ namespace IxriZo.Core.Contabilidad
     #endregion
 
     /// <summary>Reglas de cifras y claves que comparten la DIOT y las declaraciones.</summary>
-    public static class DiotCalculo
+    public static partial class DiotCalculo
     {
         /// <summary>
         /// Ajuste al peso del art. 20 CFF: de 1 a 50 centavos baja a la unidad anterior; de 51 a 99
