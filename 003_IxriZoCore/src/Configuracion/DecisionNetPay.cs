@@ -5,4 +5,6 @@ public enum DecisionNetPay
 {
     Automatica,
     ConservarLaDeLaBase,
+    /// <summary>Migrar el bloque del ini aunque choque: lo del conexion.ini se escribe encima del de la base.</summary>
+    UsarIni,
 }

@@ -6,4 +6,6 @@ public enum EstiloNota
     Normal,
     Alerta,
     Tenue,
+    /// <summary>Un punto más grande, en negritas y centrada; en el rollo, entre dos líneas.</summary>
+    Grande,
 }

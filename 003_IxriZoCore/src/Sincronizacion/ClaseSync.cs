@@ -6,4 +6,6 @@ public enum ClaseSync
     CatalogoCentral,
     DocumentoCentral,
     MaestroConAltaEnTienda,
+    /// <summary>Catálogo que la tienda hospeda y escribe (modelo siempre local): sus cambios los vigila la tienda.</summary>
+    CatalogoLocal,
 }
