@@ -274,6 +274,22 @@ public static class DescuentoFacturaConsolidada
         R(Math.Max(0m, saldoPendiente - Math.Max(0m, abonoDelTicket)));
 
     /// <summary>
+    /// El ticket con el descuento pactado ya aplicado: su total baja por lo que le tocó (impuesto incluido) y, si el
+    /// ticket es del receptor, su saldo pendiente baja por el abono (nunca bajo cero; lo de un ticket ya pagado queda a
+    /// favor del cliente). Sin descuento para el ticket, queda igual.
+    /// </summary>
+    public static TicketConsolidado AplicarAlTicket(TicketConsolidado ticket, int receptor, IReadOnlyDictionary<int, decimal> porTicket)
+    {
+        if (porTicket is null || !porTicket.TryGetValue(ticket.IdVenta, out var abono) || abono <= 0m)
+            return ticket;
+        return ticket with
+        {
+            Total = R(Math.Max(0m, ticket.Total - abono)),
+            SaldoPendiente = ticket.IdCliente == receptor ? SaldoTrasDescuento(ticket.SaldoPendiente, abono) : ticket.SaldoPendiente,
+        };
+    }
+
+    /// <summary>
     /// Midpoint values round away from zero, so 0.005 becomes 0.01 instead of going to the even
     /// digit as bankers' rounding would.
     /// </summary>
