@@ -75,7 +75,7 @@ public static class AlcancePromocion
     public static string? MotivoParaGuardar(UsuarioPromociones? usuario,
         TextoPromocion texto,
         IEnumerable<int> tiendasNuevas,
-        IEnumerable<int> almacenesNuevos)
+        IEnumerable<int>? almacenesNuevos = null)
     {
         if (usuario == null || !usuario.Restringido)
         {
