@@ -361,7 +361,7 @@ namespace IxriZo
                             // A complete plan from a single piece, with no request for the
                             // selector, settles the line on that piece alone.
                             if (!dlgEscaneado.PidioSelector
-                                && dlgEscaneado.Plan.Resultado == ResultadoCorte.Completo
+                                && dlgEscaneado.Plan.Resultado == ResultadoCorte.Ok
                                 && dlgEscaneado.Plan.NumeroDeCortes == 1)
                             {
                                 idLote = elegidoEscaneado.IdLote;

@@ -247,7 +247,7 @@ namespace IxriZo
                             AppLogger.Debug($"[VentasFrm.Paquetes] artículo {idArt}, paquete {a.IdPaquete}: {a.Motivo}");
                             switch (a.Tipo)
                             {
-                                case TipoAccionPaquete.SoltarCombo:
+                                case TipoAccionPaquete.Soltar:
                                     SoltarComboDeFila(fila, idArt);
                                     break;
                                 case TipoAccionPaquete.Asignar:

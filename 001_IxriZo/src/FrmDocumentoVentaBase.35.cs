@@ -80,7 +80,7 @@ public partial class FrmDocumentoVentaBase : XtraForm, IAvisoRecargas, IDocument
     private bool DocumentoSurteReceta()
         => !EsCompra
         && ExistenciaDocumento.Clasificar(SerieFolio, EsCompra)
-               == TipoDocumentoVenta.Normal;
+               == TipoDocumentoVenta.Venta;
 
     private bool RecetaExentaPorCliente(int idArticulo, out string motivo)
     {

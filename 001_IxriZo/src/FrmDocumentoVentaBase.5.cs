@@ -277,7 +277,7 @@ namespace IxriZo
         {
             // The condition is reset on every call, so an earlier answer never carries over to a
             // suspension or a skipped question.
-            _condicionCotizacion = CondicionCotizacion.SinEspecificar;
+            _condicionCotizacion = CondicionCotizacion.SinCapturar;
             if (esSuspension) return true;
 
             bool pregunta;
@@ -351,7 +351,7 @@ namespace IxriZo
                 ? CondicionCotizacion.Contado
                 : resp == DialogResult.No
                     ? CondicionCotizacion.Credito
-                    : CondicionCotizacion.SinEspecificar;
+                    : CondicionCotizacion.SinCapturar;
 
             var dictamen = CondicionPagoCotizacion.Resolver(_condicionCotizacion,
                 DiasCreditoDelClienteActual(), ClienteIdentificadoParaCondicion());

@@ -799,7 +799,7 @@ namespace IxriZo
                 Ventas.VendedorPosConfig.ConservaOrigen, idVendedorDocumento,
                 _vendedorAntesDeOrigen, existeEnLaLista, documentoDescripcion);
 
-            if (d.Origen == Core.Ventas.VendedorDocumentoOrigen.Origen.DelDocumento)
+            if (d.Origen == Core.Ventas.VendedorDocumentoOrigen.Origen.Documento)
             {
                 if (d.FueraDeLista)
                 {

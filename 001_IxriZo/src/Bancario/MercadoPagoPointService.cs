@@ -349,7 +349,7 @@ namespace IxriZo.Bancario
 
                 // A payment waiting for confirmation on the device will not resolve by polling.
                 // The loop stops early and reports that the terminal needs attention.
-                if (estado2 == EstadoOrdenMp.ConPago)
+                if (estado2 == EstadoOrdenMp.Pagada)
                     break; // la terminal pide confirmar el pago en el equipo
 
                 try { await Task.Delay(RESOLVER_POLL_MS, cts.Token); }
@@ -358,7 +358,7 @@ namespace IxriZo.Bancario
 
             AppLogger.Warn($"[MPPoint] cobro SIN CONFIRMAR: orden MP {mpOrderId} " +
                            $"(orden POS {orderId}) quedó en {estado}");
-            return NoAprobado("SIN_CONFIRMAR", estado == EstadoOrdenMp.ConPago
+            return NoAprobado("SIN_CONFIRMAR", estado == EstadoOrdenMp.Pagada
                     ? "La terminal pide confirmar el pago en el equipo. " +
                       "Revise la terminal: si el cobro pasó, no lo repita."
                     : "No se confirmó si el cliente pagó: el cobro sigue en la terminal. " +
@@ -484,7 +484,7 @@ namespace IxriZo.Bancario
                         0m, orderId, mpOrderId, raw);
 
                 default: // aún no se puede ni cancelar ni devolver
-                    return NoAprobado("SIN_CONFIRMAR", estado == EstadoOrdenMp.ConPago
+                    return NoAprobado("SIN_CONFIRMAR", estado == EstadoOrdenMp.Pagada
                             ? "La terminal pide confirmar el pago en el equipo. " +
                               "Resuélvalo en la terminal y vuelva a intentar la cancelación."
                             : "No se pudo consultar el cobro en Mercado Pago. " +

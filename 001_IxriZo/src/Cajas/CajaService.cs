@@ -37,7 +37,7 @@ namespace IxriZo.Cajas
                 // On schemas without the column, the result is null rather than an error. Any
                 // other failure is also swallowed and reported as null by the catch below.
                 if (!ColumnaExiste("Cajas", "IdAlmacen")) return null;
-                using var cnn = SqlConnectionFactory.OpenNew(pantalla: "ObtenerIdAlmacenPorCaja");
+                using var cnn = SqlConnectionFactory.OpenNew(quien: "ObtenerIdAlmacenPorCaja");
                 using var cmd = new SqlCommand("SELECT TOP 1 IdAlmacen FROM dbo.Cajas WHERE IdCaja = @IdCaja", cnn);
                 cmd.Parameters.AddWithValue("@IdCaja", idCaja);
                 object valor = cmd.ExecuteScalar();
@@ -237,7 +237,7 @@ namespace IxriZo.Cajas
                         IdFormaPago = mv.IdFormaPago,
                         NombreForma = mv.NombreForma,
                         Monto = mv.Monto,
-                        Motivo = MotivoSinAsientoCompra.SinApertura,
+                        Motivo = MotivoSinAsientoCompra.SinCajaAbierta,
                         Explicacion = sinCajaExplicacion
                     });
                 return sinCaja;
@@ -257,7 +257,7 @@ namespace IxriZo.Cajas
             var dt = TablaDesglosePorForma();
             try
             {
-                using var cnn = SqlConnectionFactory.OpenNew(pantalla: "ObtenerCancelacionesPagoPorForma");
+                using var cnn = SqlConnectionFactory.OpenNew(quien: "ObtenerCancelacionesPagoPorForma");
                 int tienda = idTienda ?? TiendaActual;
                 int? caja = idCaja ?? CajaActual;
                 // With no open session the table is returned empty. Any error is logged and also
@@ -279,7 +279,7 @@ namespace IxriZo.Cajas
             var dt = TablaDesglosePorForma();
             try
             {
-                using var cnn = SqlConnectionFactory.OpenNew(pantalla: "ObtenerCancelacionesPagoPorForma");
+                using var cnn = SqlConnectionFactory.OpenNew(quien: "ObtenerCancelacionesPagoPorForma");
                 // A known session id takes precedence: the date window and the register and store
                 // filters are ignored.
                 if (aperturaId != null)
@@ -318,7 +318,7 @@ namespace IxriZo.Cajas
             var dt = TablaRetirosCompras();
             try
             {
-                using var cnn = SqlConnectionFactory.OpenNew(pantalla: "ObtenerRetirosComprasPorForma");
+                using var cnn = SqlConnectionFactory.OpenNew(quien: "ObtenerRetirosComprasPorForma");
                 int tienda = idTienda ?? TiendaActual;
                 int? caja = idCaja ?? CajaActual;
                 int? apertura = ObtenerAperturaEnTrx(cnn, null, tienda, caja);
@@ -337,7 +337,7 @@ namespace IxriZo.Cajas
             var dt = TablaRetirosCompras();
             try
             {
-                using var cnn = SqlConnectionFactory.OpenNew(pantalla: "ObtenerRetirosComprasPorForma");
+                using var cnn = SqlConnectionFactory.OpenNew(quien: "ObtenerRetirosComprasPorForma");
                 if (aperturaId != null)
                 {
                     LlenarRetirosCompras(dt, cnn, null, "mc.apertura_id = @ap", cmd =>

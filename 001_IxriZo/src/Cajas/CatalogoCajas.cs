@@ -24,7 +24,7 @@ namespace IxriZo.Cajas
         {
             try
             {
-                using var cnn = SqlConnectionFactory.OpenNew(caller: "Listar");
+                using var cnn = SqlConnectionFactory.OpenNew(quien: "Listar");
                 // There is no transaction because the connection was opened just for this read.
                 return Listar(cnn, null, soloActivas, out fallo);
             }
@@ -105,7 +105,7 @@ namespace IxriZo.Cajas
             if (idCaja <= 0) return null;
             try
             {
-                using var cnn = SqlConnectionFactory.OpenNew(caller: "NombreDe");
+                using var cnn = SqlConnectionFactory.OpenNew(quien: "NombreDe");
                 // The failure flag is discarded, so null means either "not found" or "could not
                 // read".
                 return Buscar(cnn, null, idCaja, out _)?.Nombre;

@@ -225,7 +225,7 @@ namespace IxriZo.Clientes
         {
             AmbitoDescuento.Categoria => "Categoria",
             AmbitoDescuento.Familia   => "Familia",
-            AmbitoDescuento.SubFamilia=> "Subfamilia",
+            AmbitoDescuento.Subfamilia=> "Subfamilia",
             AmbitoDescuento.Articulo  => "Articulo",
             _ => string.Empty,
         };
@@ -237,7 +237,7 @@ namespace IxriZo.Clientes
             // through the first alternative.
             var v = (s ?? string.Empty).Trim();
             if (v.Equals("Articulo", StringComparison.OrdinalIgnoreCase) || v.Equals("Artículo", StringComparison.OrdinalIgnoreCase)) return AmbitoDescuento.Articulo;
-            if (v.Equals("Subfamilia", StringComparison.OrdinalIgnoreCase) || v.Equals("SubFamilia", StringComparison.OrdinalIgnoreCase)) return AmbitoDescuento.SubFamilia;
+            if (v.Equals("Subfamilia", StringComparison.OrdinalIgnoreCase) || v.Equals("SubFamilia", StringComparison.OrdinalIgnoreCase)) return AmbitoDescuento.Subfamilia;
             if (v.Equals("Familia", StringComparison.OrdinalIgnoreCase)) return AmbitoDescuento.Familia;
             if (v.Equals("Categoria", StringComparison.OrdinalIgnoreCase) || v.Equals("Categoría", StringComparison.OrdinalIgnoreCase)) return AmbitoDescuento.Categoria;
             return AmbitoDescuento.Ninguno;

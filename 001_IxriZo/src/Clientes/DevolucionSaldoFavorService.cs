@@ -111,7 +111,7 @@ namespace IxriZo.Clientes
             // La forma de pago se valida antes de leer ningún saldo.
             if (saleDeCaja)
             {
-                string? motivo = FormasPagoFlags.MotivoSinPuntos(OperacionCaja.DevolucionSaldoCliente, idFormaPago);
+                string? motivo = FormasPagoFlags.MotivoSinPuntos(OperacionCaja.DevolucionSaldoFavor, idFormaPago);
                 if (motivo != null) throw new DevolucionSaldoRechazadaException(motivo);
             }
 

@@ -651,7 +651,7 @@ ORDER BY
             // proposal.
             foreach (var t in todos) t.Propuesta = destino.Value;
 
-            string dondeQueda = destino == CesionDeudaPlan.Deudor.Comprador
+            string dondeQueda = destino == CesionDeudaPlan.Deudor.ClienteDeLaVenta
                 ? "al cliente que compró"
                 : "al cliente que recibió la factura";
             if (XtraMessageBox.Show(this,
@@ -805,9 +805,9 @@ ORDER BY
                 return x.Count > 0 ? x : casos;
             }
 
-            btnComprador.Click += (_, _) => { elegidos = sel(); destino = CesionDeudaPlan.Deudor.Comprador;
+            btnComprador.Click += (_, _) => { elegidos = sel(); destino = CesionDeudaPlan.Deudor.ClienteDeLaVenta;
                 dlg.DialogResult = DialogResult.OK; };
-            btnReceptor.Click  += (_, _) => { elegidos = sel(); destino = CesionDeudaPlan.Deudor.Receptor;
+            btnReceptor.Click  += (_, _) => { elegidos = sel(); destino = CesionDeudaPlan.Deudor.ReceptorDeLaFactura;
                 dlg.DialogResult = DialogResult.OK; };
             btnCancel.Click    += (_, _) =>
                 { dlg.DialogResult = DialogResult.Cancel; };

@@ -37,7 +37,7 @@ internal static class CesionFacturaReparador
         public decimal NetoDocumento => NetoComprador + NetoReceptor;
 
         /// <summary>Deudor propuesto (por defecto el comprador). Puede cambiarse antes de aplicar.</summary>
-        public CesionDeudaPlan.Deudor Propuesta { get; set; } = CesionDeudaPlan.Deudor.Comprador;
+        public CesionDeudaPlan.Deudor Propuesta { get; set; } = CesionDeudaPlan.Deudor.ClienteDeLaVenta;
 
         /// <summary>A quién se le quita el saldo del documento y a quién se le pasa.</summary>
         public string Efecto
@@ -47,7 +47,7 @@ internal static class CesionFacturaReparador
                 // When the buyer is proposed, the receiver is the one whose share moves away, so
                 // every pick below is mirrored; with the receiver proposed, the buyer's share
                 // moves instead.
-                bool aQuien = Propuesta == CesionDeudaPlan.Deudor.Comprador;
+                bool aQuien = Propuesta == CesionDeudaPlan.Deudor.ClienteDeLaVenta;
                 int deudor = aQuien ? IdReceptor : IdComprador;
                 string quienDeudor = aQuien ? Receptor : Comprador;
                 string quienSale = aQuien ? Comprador : Receptor;
@@ -181,8 +181,8 @@ ORDER BY f.IdFactura DESC";
                     NetoComprador = enComprador, NetoReceptor = enReceptor,
                     // Por defecto el comprador; el receptor solo si fue el deudor capturado.
                     Propuesta = c.DeudorCapturado > 0 && c.DeudorCapturado == c.IdReceptor
-                        ? CesionDeudaPlan.Deudor.Receptor
-                        : CesionDeudaPlan.Deudor.Comprador,
+                        ? CesionDeudaPlan.Deudor.ReceptorDeLaFactura
+                        : CesionDeudaPlan.Deudor.ClienteDeLaVenta,
                 });
             }
             return casos;

@@ -216,8 +216,8 @@ WHERE IdVenta = @IdVenta
                 decimal signo;
                 switch (CobranzaSaldoCalculo.Clasificar(concepto))
                 {
-                    case CobranzaSaldoCalculo.Naturaleza.Suma:   signo = 1m;  break;
-                    case CobranzaSaldoCalculo.Naturaleza.Resta:  signo = -1m; break;
+                    case CobranzaSaldoCalculo.Naturaleza.Cargo:   signo = 1m;  break;
+                    case CobranzaSaldoCalculo.Naturaleza.Abono:  signo = -1m; break;
                     // Concepts that neither add nor subtract are skipped entirely. They affect
                     // neither the total nor any client's share.
                     default: continue;
@@ -314,7 +314,7 @@ WHERE IdCliente = @IdCliente
 
         var planRev = CesionDeudaPlan.Planear(
             idFactura, p.DeudorAnterior, p.IdReceptor, p.SaldoVivo, p.YaCedido,
-            CesionDeudaPlan.Deudor.Receptor, CesionDeudaPlan.Operacion.Revertir);
+            CesionDeudaPlan.Deudor.ReceptorDeLaFactura, CesionDeudaPlan.Operacion.Revertir);
 
         var res = Escribir(
             planRev,
@@ -367,8 +367,8 @@ WHERE IdVenta = @IdVenta
 
                 switch (CobranzaSaldoCalculo.Clasificar(concepto))
                 {
-                    case CobranzaSaldoCalculo.Naturaleza.Suma:   neto += monto; break;
-                    case CobranzaSaldoCalculo.Naturaleza.Resta:  neto -= monto; break;
+                    case CobranzaSaldoCalculo.Naturaleza.Cargo:   neto += monto; break;
+                    case CobranzaSaldoCalculo.Naturaleza.Abono:  neto -= monto; break;
                     default: break;
                 }
             }

@@ -44,7 +44,7 @@ namespace IxriZo.Cobranza
             btnComprador.Height = 46;
             btnComprador.Click += (s, e) =>
             {
-                Elegido = CesionDeudaPlan.Deudor.Comprador;
+                Elegido = CesionDeudaPlan.Deudor.ClienteDeLaVenta;
                 // Setting DialogResult on a modal form closes it; no explicit Close is needed.
                 DialogResult = DialogResult.OK;
             };
@@ -54,7 +54,7 @@ namespace IxriZo.Cobranza
             btnReceptor.Height = 46;
             btnReceptor.Click += (s, e) =>
             {
-                Elegido = CesionDeudaPlan.Deudor.Receptor;
+                Elegido = CesionDeudaPlan.Deudor.ReceptorDeLaFactura;
                 DialogResult = DialogResult.OK;
             };
             // Built here rather than in InitializeComponent because it quotes the amount and both

@@ -351,7 +351,7 @@ namespace IxriZo.Cobranza
         private bool CorrespondeAlRenglon(MovimientoCliente mov)
         {
             var recibo = ReciboPagoService.ObtenerPorMovimiento(
-                ParteRecibo.Cobranza, mov.IdMovimiento);
+                ParteRecibo.Cliente, mov.IdMovimiento);
             // With no receipt there is nothing to compare against, so printing is allowed and
             // ReciboPagoClienteUi.Reimprimir handles the missing receipt.
             if (recibo == null)

@@ -151,7 +151,7 @@ public static class ReciboPagoService
 
     /// <summary>Resuelve la cartera según la parte del recibo (pura, sin BD).</summary>
     private static Cartera Mapa(ParteRecibo parte) =>
-        parte == ParteRecibo.CuentasPorPagar ? _proveedor : _cliente;
+        parte == ParteRecibo.Proveedor ? _proveedor : _cliente;
 
     /// <summary>
     /// Arma el documento del movimiento aplicado <paramref name="idMovimiento"/> de la parte indicada.
@@ -192,7 +192,7 @@ public static class ReciboPagoService
 
                 // Los dos movimientos que APLICAN un saldo a favor NO son un pago: son el abono
                 // sobre el documento («SaldoFavorEnviado») y su gemelo («SaldoFavorRecibido»).
-                if (parte == ParteRecibo.CuentasPorPagar && EsDelParDeSaldoAFavor(r.Concepto))
+                if (parte == ParteRecibo.Proveedor && EsDelParDeSaldoAFavor(r.Concepto))
                 {
                     AppLogger.Debug(
                         $"[ReciboPagoService] el movimiento {idMovimiento} es el par de una " +
@@ -202,7 +202,7 @@ public static class ReciboPagoService
 
                 // Only abonos that carry a payment id are grouped. Cargos, and abonos without a
                 // payment, are printed as their single movement.
-                if (parte == ParteRecibo.CuentasPorPagar
+                if (parte == ParteRecibo.Proveedor
                     && r.IdPago.HasValue
                     && string.Equals(r.TipoMovimiento, "Abono", StringComparison.OrdinalIgnoreCase))
                 {
@@ -324,7 +324,7 @@ public static class ReciboPagoService
 
                 // Se excluyen los movimientos del par de saldo a favor: tienen el mismo IdPago. Sin la
                 // columna Concepto no se puede distinguir.
-                var exclSaldoFavor = parte == ParteRecibo.CuentasPorPagar && ColumnaExiste(c.Tabla, "Concepto", tx)
+                var exclSaldoFavor = parte == ParteRecibo.Proveedor && ColumnaExiste(c.Tabla, "Concepto", tx)
                     ? "AND ISNULL(m.Concepto, N'') NOT IN (N'" + SaldoFavorEnviado + "', N'" + SaldoFavorRecibido + "')"
                     : "";
 

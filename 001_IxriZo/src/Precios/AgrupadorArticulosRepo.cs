@@ -36,7 +36,7 @@ namespace IxriZo.Precios
             // columns and the last write wins, with equal results.
             lock (_lock) { if (_cols is { } cc) return cc; }
             var fam = AgrupacionCatalogoRepo.ColumnaEnArticulos(cnn, tx, AgrupacionBusqueda.Familia);
-            var sub = AgrupacionCatalogoRepo.ColumnaEnArticulos(cnn, tx, AgrupacionBusqueda.SubFamilia);
+            var sub = AgrupacionCatalogoRepo.ColumnaEnArticulos(cnn, tx, AgrupacionBusqueda.Subfamilia);
             var cat = AgrupacionCatalogoRepo.ColumnaEnArticulos(cnn, tx, AgrupacionBusqueda.Categoria);
             // No hay mapeo de UI para el Tipo → columna canónica "Tipo" si existe.
             string tipo = string.Empty;
@@ -195,7 +195,7 @@ namespace IxriZo.Precios
             var map = new (string Ambito, AgrupacionBusqueda Busq)[]
             {
                 ("Familia", AgrupacionBusqueda.Familia),
-                ("Subfamilia", AgrupacionBusqueda.SubFamilia),
+                ("Subfamilia", AgrupacionBusqueda.Subfamilia),
                 ("Categoria", AgrupacionBusqueda.Categoria),
             };
             // Each group is loaded on its own, so a failing catalogue leaves only that group's

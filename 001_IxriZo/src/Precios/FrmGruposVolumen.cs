@@ -310,7 +310,7 @@ namespace IxriZo.Precios
             var lista = MiembrosEnPantalla();
             // The overlap rule is read only to describe it to the user; this form does not apply
             // it.
-            string traslape = GruposVolumenRepo.Traslape == TraslapeVolumen.MandaMenorOrden
+            string traslape = GruposVolumenRepo.Traslape == TraslapeVolumen.MenorOrden
                 ? "manda el grupo de menor orden"
                 : GruposVolumenRepo.Traslape == TraslapeVolumen.SinSuma
                     ? "no se permite"

@@ -181,7 +181,7 @@ namespace IxriZo.Precios
             // sí existen y el grupo activo. Solo el grupo que se arma (o se reactiva) revisa
             // contra los demás; si hay traslape, el criterio manda. Se consulta la base ANTES
             // de guardar: un grupo ya traslapado nunca se guarda en la política Error.
-            if (g.Activo && Traslape == TraslapeVolumen.Error)
+            if (g.Activo && Traslape == TraslapeVolumen.Prohibido)
             {
                 // Only an active group is checked, and only under the Error policy. This check
                 // runs on its own connections before the save transaction opens.

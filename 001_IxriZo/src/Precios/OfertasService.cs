@@ -97,7 +97,7 @@ namespace IxriZo.Precios
             for (int i = candidatas.Count - 1; i >= 0; i--)
             {
                 var c = candidatas[i];
-                if (c.Tipo != TipoDescuentoOferta.NivelPrecio) continue;
+                if (c.Tipo != TipoDescuentoOferta.Nivel) continue;
                 // A level offer cannot be priced without a resolver or without a target level
                 // above zero. It is removed rather than kept, so that a base price of 0 never
                 // reaches the choice step.
@@ -233,7 +233,7 @@ ORDER BY o.IdOferta";
                         Convert.ToInt32(rdr["IdOferta"]),
                         rdr["Nombre"]?.ToString() ?? string.Empty,
                         tipoTxt == "M" ? TipoDescuentoOferta.Monto
-                        : (tipoTxt == "N" ? TipoDescuentoOferta.NivelPrecio : TipoDescuentoOferta.Porcentaje),
+                        : (tipoTxt == "N" ? TipoDescuentoOferta.Nivel : TipoDescuentoOferta.Porcentaje),
                         rdr["PorcentajeDescuento"] == DBNull.Value ? 0m : Convert.ToDecimal(rdr["PorcentajeDescuento"]),
                         rdr["MontoDescuento"] == DBNull.Value ? 0m : Convert.ToDecimal(rdr["MontoDescuento"]),
                         rdr["NivelPrecioDestino"] == DBNull.Value ? 0 : Convert.ToInt32(rdr["NivelPrecioDestino"]),

@@ -17,7 +17,7 @@ namespace IxriZo.Recargas;
 /// descarta la conexión y el candado se suelta solo al caer la sesión, sin
 /// dejar la terminal colgada.
 /// </summary>
-internal sealed class CandadoTerminalEmida : IDisposable
+internal sealed class CandadoTerminalEmida : IDisposable, IAsyncDisposable
 {
     internal enum Estado
     {
@@ -127,6 +127,13 @@ internal sealed class CandadoTerminalEmida : IDisposable
         Soltar(_cnn, _tx);
         _cnn = null;
         _tx = null;
+    }
+
+    /// <summary>Soltar el candado no espera nada: es el mismo <see cref="Dispose"/>.</summary>
+    public ValueTask DisposeAsync()
+    {
+        Dispose();
+        return default;
     }
 }
 

@@ -147,7 +147,7 @@ public sealed class ImagenApoyoService
                 return null;
             }
 
-            await using var entrada = await respuesta.Content.ReadAsStreamAsync(tope.Token).ConfigureAwait(false);
+            using var entrada = await respuesta.Content.ReadAsStreamAsync(tope.Token).ConfigureAwait(false);
             using var salida = new MemoryStream();
             var buffer = new byte[81920];
             int leidos;

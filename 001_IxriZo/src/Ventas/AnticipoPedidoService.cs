@@ -113,7 +113,7 @@ namespace IxriZo.Ventas
             // Misma puerta que el cobro de un pedido: un anticipo en puntos son
             // puntos gastados contra dinero que todavía no entró.
             var sinPuntos = FormasPagoFlags.MotivoSinPuntos(
-                Core.Cajas.OperacionSinPuntos.AnticipoPedido, idFormaPago);
+                Core.Cajas.OperacionSinPuntos.Anticipo, idFormaPago);
             if (sinPuntos != null) { motivo = sinPuntos; return 0; }
             if (idCliente <= 0)
             {

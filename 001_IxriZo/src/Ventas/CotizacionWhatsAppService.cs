@@ -58,10 +58,10 @@ namespace IxriZo.Ventas
             // user at the renamed, visible file.
             ruta = Renombrar(ruta, plan.NombreArchivo);
 
-            if (plan.Via == ViaWhatsApp.Ninguna)
+            if (plan.Via == ViaWhatsApp.NoSePuede)
                 return new ResultadoWhatsAppCotizacion(false, false, plan.Motivo, ruta);
 
-            if (plan.Via == ViaWhatsApp.CloudApi)
+            if (plan.Via == ViaWhatsApp.Automatico)
             {
                 try
                 {

@@ -98,7 +98,7 @@ namespace IxriZo.Ventas
                 // A quote has no accounts receivable, so its scope is fixed to the whole document
                 // and the option is disabled to keep the user from changing it.
                 _rgAlcance.Enabled = false;
-                _rgAlcance.EditValue = ReasignacionClientePlan.Alcance.DocumentoEntero;
+                _rgAlcance.EditValue = ReasignacionClientePlan.Alcance.DocumentoCompleto;
             }
 
             CargarClientes();
@@ -189,7 +189,7 @@ namespace IxriZo.Ventas
             // the same default the designer sets.
             return _rgAlcance.EditValue is ReasignacionClientePlan.Alcance a
                 ? a
-                : ReasignacionClientePlan.Alcance.DocumentoEntero;
+                : ReasignacionClientePlan.Alcance.DocumentoCompleto;
         }
 
         /// <summary>Recalcula, con la regla pura, qué pasaría y lo cuenta en palabras sencillas: cuánto saldo
@@ -425,13 +425,13 @@ namespace IxriZo.Ventas
             _rgAlcance.Properties.Items.AddRange(new DevExpress.XtraEditors.Controls.RadioGroupItem[]
             {
                 new DevExpress.XtraEditors.Controls.RadioGroupItem(
-                    ReasignacionClientePlan.Alcance.DocumentoEntero,
+                    ReasignacionClientePlan.Alcance.DocumentoCompleto,
                     "Se capturó al cliente equivocado (el documento entero cambia de dueño)"),
                 new DevExpress.XtraEditors.Controls.RadioGroupItem(
                     ReasignacionClientePlan.Alcance.Parcial,
                     "Otro va a pagar esta cuenta (el documento y su factura no se tocan)"),
             });
-            _rgAlcance.EditValue = ReasignacionClientePlan.Alcance.DocumentoEntero;
+            _rgAlcance.EditValue = ReasignacionClientePlan.Alcance.DocumentoCompleto;
             _rgAlcance.SelectedIndexChanged += RgAlcance_SelectedIndexChanged;
 
             _txtMotivo.Dock = DockStyle.Top;

@@ -429,7 +429,7 @@ WHERE {clausula}", cnn, trx);
                                               int? idUsuario, SqlConnection cnn, SqlTransaction trx)
         {
             // Any scope other than CesionCobranza is described as "Cambio de cliente".
-            string queMovio = alcance == ReasignacionClientePlan.Alcance.CesionCobranza ? "Cesion de cobranza" : "Cambio de cliente";
+            string queMovio = alcance == ReasignacionClientePlan.Alcance.SoloCobranza ? "Cesion de cobranza" : "Cambio de cliente";
             string documento = tipo == ReasignacionClientePlan.TipoDocumento.Cotizacion ? "Cotizacion" : "Venta";
 
             string texto = $"{queMovio}. Saldo movido ${plan.SaldoAMover:N2}, puntos {plan.PuntosAMover:N2}."

@@ -265,7 +265,7 @@ namespace IxriZo.Ventas
             ModoPrecioMaximo modo = PrecioMaximoConfig.Modo;
             // With the mode off or no maximum configured (price 0 or below), the price is accepted
             // unchanged.
-            if (modo == ModoPrecioMaximo.Off || articulo.PrecioMaximo <= 0m)
+            if (modo == ModoPrecioMaximo.Apagado || articulo.PrecioMaximo <= 0m)
             {
                 return true;
             }
