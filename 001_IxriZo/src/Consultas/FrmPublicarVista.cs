@@ -862,7 +862,7 @@ namespace IxriZo.Consultas
                 ?? (nombre.Length == 0 ? "Escriba el nombre con que aparecerá en el menú." : null)
                 ?? (grupo == null ? "Elija el grupo del menú." : null)
                 ?? (!res.Valido ? res.Motivo : null)
-                ?? (_choque.Clase is ClaseChoque.No or ClaseChoque.Cerca
+                ?? (_choque.Clase is ClaseChoque.Vivo or ClaseChoque.Marca
                     ? PublicacionVistaService.MotivoChoque(_choque, grupoLista) : null)
                 ?? (chkPersona.Checked && PersonaElegida is null
                     ? "Elija la persona que verá el renglón." : null)
@@ -882,7 +882,7 @@ namespace IxriZo.Consultas
                   "en Configuración → Módulos.";
             // An inactive row with the same name is only announced here for new rows.
             // btnGuardar_Click is what offers to reopen it.
-            string? avisoChoque = _choque.Clase == ClaseChoque.OtroRenglonMio && _id is null
+            string? avisoChoque = _choque.Clase == ClaseChoque.Rechazado && _id is null
                 ? "Ya hay un renglón apagado con ese nombre en el grupo " + grupoLista + ". " +
                   "Al guardar se ofrecerá abrirlo para volver a ponerlo en el menú."
                 : null;
@@ -1005,7 +1005,7 @@ namespace IxriZo.Consultas
 
             // An inactive row with the same name does not block the button. It is resolved here:
             // Yes reopens that row instead of saving, and No leaves the clash message.
-            if (_choque.Clase == ClaseChoque.OtroRenglonMio && _choque.Renglon is { } mio)
+            if (_choque.Clase == ClaseChoque.Rechazado && _choque.Renglon is { } mio)
             {
                 var pregunta = "Ya hay un renglón apagado con ese nombre en el grupo " + mio.Modulo + ". " +
                     "¿Abrirlo para volver a ponerlo en el menú?";

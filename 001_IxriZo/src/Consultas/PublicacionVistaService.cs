@@ -552,9 +552,9 @@ WHERE NOT EXISTS (SELECT 1 FROM {Tabla} WITH (UPDLOCK, HOLDLOCK) WHERE modulo = 
 
         internal static string MotivoChoque(Choque choque, string grupo) => choque.Clase switch
         {
-            ClaseChoque.Existente => $"Ya hay un renglón con ese nombre en el grupo {grupo}.",
-            ClaseChoque.LEspera => "Ese nombre lo guarda el sistema para un renglón que se movió de lugar; use otro nombre.",
-            ClaseChoque.CongeladoApagado => $"Ya hay un renglón apagado con ese nombre en el grupo {grupo}: vuélvalo a poner en el menú desde Gestión de vistas en vez de publicar otro.",
+            ClaseChoque.Vivo => $"Ya hay un renglón con ese nombre en el grupo {grupo}.",
+            ClaseChoque.Marca => "Ese nombre lo guarda el sistema para un renglón que se movió de lugar; use otro nombre.",
+            ClaseChoque.Rechazado => $"Ya hay un renglón apagado con ese nombre en el grupo {grupo}: vuélvalo a poner en el menú desde Gestión de vistas en vez de publicar otro.",
             _ => string.Empty
         };
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DevExpress.XtraGrid;
-using IxriZo.AperturaCierre;
 using IxriZo.Core.Vistas;
 using IxriZo.Helpers;
 using System.Windows.Forms;
@@ -23,7 +22,7 @@ namespace IxriZo.Consultas
         {
             // Only these two form types skip the layout helper; every other form, including new
             // kinds, gets the saved grid layout attached.
-            if (form is not ImportacionesFrm && form is not IxriZo.Asistente.FrmAsistente)
+            if (form is not IxriZo.Migracion.FrmMigracionCatalogo && form is not IxriZo.Asistente.FrmAsistente)
             {
                 ConsultaVistasLayoutHelper.Attach(form);
             }

@@ -363,8 +363,8 @@ internal static class GridDobleClic
                 "EsquemaImpuesto" => new IxriZo.Edicion.Personalizadas.FrmEsquemasdeImpuesto(id),
                 "ListaPrecios" => new IxriZo.Edicion.Personalizadas.FrmListasdePrecios(id),
                 "TipoCredito" => new IxriZo.Edicion.Personalizadas.FrmTiposdeCredito(id),
-                "Oferta" => new IxriZo.Edicion.Personalizadas.FrmOfertas(id),
-                "PromocionAxB" => new IxriZo.Edicion.Personalizadas.FrmPromocionesAxB(id),
+                "Oferta" => new IxriZo.Precios.FrmOfertas(id),
+                "PromocionAxB" => new IxriZo.Precios.FrmPromocionesAxB(id),
                 _ => null
             };
         // A destination without a form here ends after the permission check, with nothing shown.

@@ -4,6 +4,7 @@ using Microsoft.Data.SqlClient;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Core.Documentos;
+using IxriZo.Core.Produccion;
 using IxriZo.Diagnostico;
 using IxriZo.Helpers;
 using IxriZo.Security;
@@ -454,7 +455,7 @@ public sealed class FrmReportePorDocumento : XtraForm, IAperturaAutorizada
         // El par color/texto de adelante y atrás se entrega junto, para no mandar medio tinte.
         var (fondoEstado, letraEstado) = e.Juicio switch
         {
-            JuicioEstado.OK    => IxriZo.Helpers.ColorSemantico.Suave(IxriZo.Helpers.ColorSemantico.Bueno),
+            JuicioEstado.Bueno   => IxriZo.Helpers.ColorSemantico.Suave(IxriZo.Helpers.ColorSemantico.Bueno),
             JuicioEstado.Malo  => IxriZo.Helpers.ColorSemantico.Suave(IxriZo.Helpers.ColorSemantico.Malo),
             JuicioEstado.Alerta => IxriZo.Helpers.ColorSemantico.Suave(IxriZo.Helpers.ColorSemantico.Alerta),
             _ => IxriZo.Helpers.ColorSemantico.Suave(IxriZo.Helpers.ColorSemantico.Neutro),

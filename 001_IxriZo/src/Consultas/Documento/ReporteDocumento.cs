@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using IxriZo.Core.Documentos;
+using IxriZo.Core.Produccion;
 using IxriZo.Core.Reportes;
 
 namespace IxriZo.Consultas.Documento

@@ -650,7 +650,7 @@ internal static class ReportePorDocumentoService
         EstadoCuentaLeido estado = Seccion(avisos, "el estado de cuenta", () => LeerEstadoCuenta(cnn, tx, esq, doc, enc), EstadoCuentaLeido.Ninguno);
         CobroLeido cobro = Seccion(avisos, "el cobro", () => LeerCobro(cnn, tx, esq, doc, enc, estado), CobroLeido.Ninguno);
         // A commission is read only for types with that tab, and never from a kardex row.
-        ComisionDocumento? comision = (t.Pestanas & Pestana.Comision) != 0 && !doc.PorKardex
+        ComisionDocumento? comision = (t.Pestanas & PestanasDocumento.Comision) != 0 && !doc.PorKardex
             ? Seccion(avisos, "la comisión", () => LeerComision(cnn, tx, esq, doc, enc), null)
             : null;
 
@@ -661,7 +661,7 @@ internal static class ReportePorDocumentoService
             Estado = MovimientoDocumento.EstadoDe(enc.Estatus, enc.Cancelada, t, enc.EstatusCancelacion),
             EstatusTexto = enc.Estatus,
             AlmacenConocido = doc.PorKardex || t.KardexLigable || t.Almacen == AlmacenDocumento.No_afecta,
-            PagosConocidos = t.Dinero != DineroDocumento.Crea_cobro || cobro.Conocido,
+            PagosConocidos = t.Dinero != DineroDocumento.CobroCliente || cobro.Conocido,
             Total = enc.Total,
             Entradas = kardexEntradas,
             Salidas = kardexSalidas,
@@ -889,7 +889,7 @@ internal static class ReportePorDocumentoService
         Texto("FormaPagoSat", fiscal ? Col(["FormaPago"]) : null, 10);
         Texto("EstatusCancelacion", fiscal ? Col(["EstatusCancelacion"]) : null, 60);
         // The credit flag is read only for credit types.
-        Int("EsCredito", !doc.PorKardex && t.Dinero == DineroDocumento.A_Credito ? Col(["EsCredito"]) : null);
+        Int("EsCredito", !doc.PorKardex && t.Dinero == DineroDocumento.SalidaCaja ? Col(["EsCredito"]) : null);
 
         string sql = $"SELECT {top}{string.Join(",\n       ", sel)}\nFROM dbo.[{tabla}] d{joins}\nWHERE {where}{orden}";
 
@@ -1311,8 +1311,8 @@ internal static class ReportePorDocumentoService
                     // A cancellation in progress takes priority over a global invoice, and a
                     // global invoice over a plain one.
                     EstadoFiscal estado = viva.CancelacionEnProceso ? EstadoFiscal.CancelacionEnProceso
-                        : viva.EsGlobal ? EstadoFiscal.FacturadaGlobal
-                        : EstadoFiscal.FacturaCfdi;
+                        : viva.EsGlobal ? EstadoFiscal.EnGlobal
+                        : EstadoFiscal.Facturada;
                     return new Fiscal(estado, viva.Documento, b, null, viva.IdFactura);
                 }
 
@@ -1321,10 +1321,10 @@ internal static class ReportePorDocumentoService
                 if (evaluado.Facturado)
                 {
                     R("Factura", evaluado.Motivo);
-                    return new Fiscal(EstadoFiscal.FacturaCfdi, null, b, null);
+                    return new Fiscal(EstadoFiscal.Facturada, null, b, null);
                 }
 
-                return new Fiscal(EstadoFiscal.TicketSinFacturar, null, b, "Ticket no facturado");
+                return new Fiscal(EstadoFiscal.SinFactura, null, b, "Ticket no facturado");
             }
 
             // A UUID is shown only if it parses as a Guid, and always in upper case. Anything else
@@ -1332,11 +1332,11 @@ internal static class ReportePorDocumentoService
             case "Compra" when Guid.TryParse(e.Uuid, out Guid uuid):
             {
                 R("Folio fiscal (UUID)", uuid.ToString().ToUpperInvariant());
-                return new Fiscal(EstadoFiscal.ComprobanteProveedor, uuid.ToString().ToUpperInvariant(), b, null);
+                return new Fiscal(EstadoFiscal.ConCfdiProveedor, uuid.ToString().ToUpperInvariant(), b, null);
             }
 
             case "Compra":
-                return new Fiscal(EstadoFiscal.CompraSinUuid, null, b, "Compra sin folio fiscal (UUID) del proveedor");
+                return new Fiscal(EstadoFiscal.SinCfdiProveedor, null, b, "Compra sin folio fiscal (UUID) del proveedor");
 
             case "Factura":
             case "NotaCreditoCfdi":
@@ -1446,7 +1446,7 @@ internal static class ReportePorDocumentoService
         {
             "Venta" => CobroVenta(cnn, tx, doc, e, estado),
             "Compra" => CobroCompra(cnn, tx, doc),
-            _ when (doc.Tipo.Pestanas & Pestana.Cobro) != 0 => CobroEncabezado(cnn, tx, e),
+            _ when (doc.Tipo.Pestanas & PestanasDocumento.Cobro) != 0 => CobroEncabezado(cnn, tx, e),
             _ => CobroLeido.Ninguno,
         };
     }
@@ -1462,7 +1462,7 @@ internal static class ReportePorDocumentoService
             DataTable t = TablaCobro();
             // A credit purchase shows one row for the whole total and counts it as payable.
             t.Rows.Add("A crédito con el proveedor", (object?)e.Total ?? DBNull.Value, string.Empty);
-            return new CobroLeido(t, [new PagoHecho(NaturalezaPago.PorPagar, total)], null);
+            return new CobroLeido(t, [new PagoHecho(NaturalezaPago.CreditoProveedor, total)], null);
         }
 
         // Without both the form name and its id, the payment cannot be classified, so it is
@@ -1538,7 +1538,7 @@ internal static class ReportePorDocumentoService
         if (credito > 0 || (pagado <= 0 && saldo > 0))
         {
             // The pending balance is preferred over the credit amount.
-            salidas.Add(new PagoHecho(NaturalezaPago.CobradoACredito, saldo > 0 ? saldo : credito));
+            salidas.Add(new PagoHecho(NaturalezaPago.CreditoCliente, saldo > 0 ? saldo : credito));
         }
         else
         {
