@@ -2,7 +2,6 @@ using Dapper;
 using IxriZo.Configuracion;
 using IxriZo.Core.Restaurante;
 using IxriZo.Helpers;
-using IxriZo.Modelos;
 using IxriZo.Restaurante.Models;
 using Microsoft.Data.SqlClient;
 using System;

@@ -237,7 +237,7 @@ IF COL_LENGTH('dbo.DetalleVentas','EsRegalo') IS NOT NULL AND COL_LENGTH('dbo.De
         using var cnn = Abrir();
         using var cmd = new SqlCommand($@"
                 UPDATE mc
-                SET    Status = {(int)ComandaEstatus.Cancelada}, FechaCierre = {HorarioSistema.SqlAhora()},
+                SET    Status = {(int)StatusComanda.Cancelada}, FechaCierre = {HorarioSistema.SqlAhora()},
                        Observaciones = LEFT(ISNULL(mc.Observaciones, '') + ' | CANCELADA: ' + @m, 500)
                 FROM   dbo.MaestroComandas mc
                 WHERE  mc.IdComanda = @id AND {ComandaVacia.CondicionSql("mc")};", cnn);

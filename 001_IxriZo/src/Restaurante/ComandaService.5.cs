@@ -1,8 +1,6 @@
 using Microsoft.Data.SqlClient;
 using IxriZo.Configuracion;
 using IxriZo.Core.Restaurante;
-using IxriZo.Data;
-using IxriZo.Models.Restaurante;
 using System;
 using System.Collections.Generic;
 using System.Data;

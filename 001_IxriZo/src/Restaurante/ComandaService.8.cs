@@ -1,6 +1,5 @@
 using Microsoft.Data.SqlClient;
 using System;
-using IxriZo.Core.Services;
 using IxriZo.Core.Restaurante;
 
 namespace IxriZo.Restaurante;

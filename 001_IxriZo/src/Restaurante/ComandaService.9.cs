@@ -360,7 +360,7 @@ public sealed partial class ComandaService
             }
             // The shift columns and the shift parameter always travel together. The parameter is
             // only added when the fragment resolved a shift id.
-            var turno = IxriZo.Cajas.CajaService.FragmentoTurnoPago(
+            (string cols, string vals, string parametroTurno, int? idTurno) turno = IxriZo.Cajas.CajaService.FragmentoTurnoPago(
                 cnn, tx, Program.IdTienda, idCaja > 0 ? (int?)idCaja : null);
             cols.Append(turno.cols);
             vals.Append(turno.vals);

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Restaurante;
+using IxriZo.Restaurante.Models;
 
 namespace IxriZo.Restaurante
 {

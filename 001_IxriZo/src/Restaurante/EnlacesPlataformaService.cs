@@ -53,7 +53,7 @@ SELECT CASE WHEN OBJECT_ID(N'dbo.PlataformaEnlaces', N'U') IS NOT NULL
     public IReadOnlyList<Enlace> Enlaces()
     {
         // Las sucursales se leen antes de abrir la conexión del lector.
-        var tiendas = NivelesService.ObtenerTiendas().ToDictionary(t => t.IdTienda, t => t.Nombre);
+        var tiendas = NivelesService.ObtenerTiendas().ToDictionary(t => t.Id, t => t.Nombre);
 
         var lista = new List<Enlace>();
 

@@ -11,7 +11,6 @@ using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Core.Restaurante;
 using IxriZo.Diagnostico;
 using IxriZo.Helpers;
-using IxriZo.Services;
 
 namespace IxriZo.Restaurante
 {

@@ -6,7 +6,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using Microsoft.Data.SqlClient;
 using IxriZo.Helpers;
-using IxriZo.Restaurante.Data;
 using IxriZo.Restaurante.Models;
 using IxriZo.Sincronizacion;
 

@@ -167,7 +167,7 @@ namespace IxriZo.Restaurante
             if (estancia.Value.Saldo > 0m)
             {
                 DialogResult r = XtraMessageBox.Show(
-                    $"{estancia.Value.Nombre} (Habitación {hab}) tiene un saldo pendiente de {estancia.Value.Saldo:C2}.\n\n" +
+                    $"{estancia.Value.Huesped} (Habitación {hab}) tiene un saldo pendiente de {estancia.Value.Saldo:C2}.\n\n" +
                     "¿Cobrarlo ahora antes de cerrar la estancia?",
                     "Check-out", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 // Cancel leaves the stay open. No skips collection and closes the stay with the

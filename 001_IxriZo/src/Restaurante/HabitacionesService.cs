@@ -1,6 +1,5 @@
 using System;
 using Dapper;
-using IxriZo.Core.Data;
 
 namespace IxriZo.Restaurante;
 
