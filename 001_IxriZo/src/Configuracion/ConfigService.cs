@@ -392,7 +392,7 @@ WHERE s.rn = 1", cnn);
         SetScoped(clave, valor, null, null, true);
     }
 
-    public IEnumerable<(string, string)> ListarEfectivas(int? idTienda, int? idCaja)
+    public IEnumerable<(string Clave, string Valor)> ListarEfectivas(int? idTienda, int? idCaja)
     {
         var lista = new List<(string, string)>();
 

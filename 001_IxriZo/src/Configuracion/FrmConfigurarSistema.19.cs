@@ -47,7 +47,7 @@ namespace IxriZo.Configuracion
         /// </summary>
         private void CargarPagare() {
             try {
-                var c = IxriZo.Pagares.PagareConfig.CargarScoped();
+                var c = IxriZo.Pagares.PagareConfig.Cargar();
                 _txtPagareLugarSuscripcion.Text = c.LugarSuscripcion;
                 // When the place of payment equals the place of signing, it is shown empty.
                 // GuardarPagare fills it back in from the place of signing, so the stored pair

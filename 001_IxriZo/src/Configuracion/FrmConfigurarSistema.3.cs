@@ -12,8 +12,6 @@ using IOPath = System.IO.Path;
 using IxriZo.Helpers;
 using IxriZo.Bancario;
 using IxriZo.Core.Bancario;
-using ZaltanexAdmin = IxriZo.Administracion;
-using RC = IxriZo.RestaurantModule.CloudSync.RestauranteConfig;
 
 
 

@@ -194,10 +194,10 @@ public partial class FrmConfigurarSistema : global::DevExpress.XtraEditors.XtraF
             var lblU = new LabelControl { Text = "URL del manifiesto:", Location = new System.Drawing.Point(16, y + 3), AutoSizeMode = LabelAutoSizeMode.Horizontal, Size = new System.Drawing.Size(120, 18) };
             var txt = new TextEdit { Location = new System.Drawing.Point(140, y), Size = new System.Drawing.Size(500, 24) };
             txt.Properties.NullValuePrompt = "https://updates.example/latest.manifest.json";
-            _cargadoresDiferidos.Add(() => { try { txt.EditValue = _config.Get(Claves.ACManifiestoUrl); } catch { } });
+            _cargadoresDiferidos.Add(() => { try { txt.EditValue = _configService.Get(Claves.ACManifiestoUrl); } catch { } });
             txt.Leave += (_, __) =>
             {
-                try { _config.Set(Claves.ACManifiestoUrl, string.IsNullOrWhiteSpace(txt.Text) ? null : txt.Text.Trim()); }
+                try { _configService.Set(Claves.ACManifiestoUrl, string.IsNullOrWhiteSpace(txt.Text) ? null : txt.Text.Trim()); }
                 catch (Exception ex) { AppLogger.Debug($"[Config] AC_MANIFIESTO_URL: {ex.Message}"); }
             };
             _fueraDeLaHuella.Add(txt);
@@ -207,7 +207,7 @@ public partial class FrmConfigurarSistema : global::DevExpress.XtraEditors.XtraF
             btn.Click += async (_, __) =>
             {
                 // Persiste la URL antes de comprobar: el chequeo lee la BD, no el campo del formulario.
-                try { _config.Set(Claves.ACManifiestoUrl, string.IsNullOrWhiteSpace(txt.Text) ? null : txt.Text.Trim()); } catch { }
+                try { _configService.Set(Claves.ACManifiestoUrl, string.IsNullOrWhiteSpace(txt.Text) ? null : txt.Text.Trim()); } catch { }
                 await SharedFormActions.ComprobarYOfrecerActualizacionAsync(Cursor, manual: true);
             };
             y += 34;

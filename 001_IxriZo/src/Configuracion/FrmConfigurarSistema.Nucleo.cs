@@ -217,6 +217,32 @@ namespace IxriZo.Configuracion
             public override string ToString() => MercadoPagoTerminales.Describir(Terminal);
         }
 
+        /// <summary>Claves de configuración que la pantalla escribe directo.</summary>
+        private static class Claves
+        {
+            /// <summary>URL del manifiesto de actualizaciones (la que lee ActualizacionService).</summary>
+            internal const string ACManifiestoUrl = "ACTUALIZACION_URL";
+        }
+
+        /// <summary>
+        /// Pinta en la sección «Secretos» cuántos secretos están portables y cuántos siguen
+        /// amarrados a esta computadora. El renglón de estado es el que sigue al título de la sección.
+        /// </summary>
+        private void ActualizarEstadoCifrado()
+        {
+            foreach (XtraTabPage pagina in _paginasLegacy.Concat(_tabControl.TabPages.Cast<XtraTabPage>()))
+            {
+                Control[] controles = pagina.Controls.Cast<Control>().ToArray();
+                int i = Array.FindIndex(controles, c => (c.Text ?? string.Empty).StartsWith("── Secretos", StringComparison.Ordinal));
+                if (i < 0 || i + 1 >= controles.Length)
+                    continue;
+                SecretosDespliegue.Estado estado = SecretosDespliegue.Revisar();
+                controles[i + 1].Text = (SecretosDespliegue.HayLlave() ? "Con llave compartida. " : "Sin llave compartida. ")
+                    + $"Secretos portables: {estado.Portables}; amarrados a esta computadora: {estado.PorMaquina}.";
+                return;
+            }
+        }
+
         internal sealed partial class EnvolturaLayout
         {
             private readonly LayoutControl _lc;
