@@ -143,7 +143,7 @@ public static partial class ContabilizacionAutomaticaService
             return venta[t].Item1;
         }
 
-        public IxriZo.Core.Contabilidad.TicketDeNota Ticket(IGrouping<int, (int IdVenta, IxriZo.Core.Contabilidad.PiezaDevuelta Pieza, int? IdAlmacen)> g)
+        public IxriZo.Core.Inventario.TicketDeNota Ticket(IGrouping<int, (int IdVenta, IxriZo.Core.Contabilidad.PiezaDevuelta Pieza, int? IdAlmacen)> g)
         {
             var idVenta = g.Key;
             // A ticket whose sale was not read still gets a folio, the sale id written in
@@ -157,7 +157,7 @@ public static partial class ContabilizacionAutomaticaService
             int? idAlmacen = g.Select(x => x.IdAlmacen).Distinct().Count() == 1
                 ? g.First().IdAlmacen : null;
 
-            return new IxriZo.Core.Contabilidad.TicketDeNota(idVenta, folio, piezas, lineas, comps, idAlmacen);
+            return new IxriZo.Core.Inventario.TicketDeNota(idVenta, folio, piezas, lineas, comps, idAlmacen);
         }
     }
 
@@ -261,7 +261,7 @@ public static partial class ContabilizacionAutomaticaService
             foreach (var a in avisos) if (!r.Avisos.Contains(a)) r.Avisos.Add(a);
             // Each empty account code becomes null, so a missing role can be told apart from a
             // real account.
-            string Cta(string rol) => NuloSiVacio(PolizaPeriodoService.Cuenta(cuentas, rol));
+            string Cta(string rol) => PolizaPeriodoService.NuloSiVacio(PolizaPeriodoService.Cuenta(cuentas, rol));
             cta = new IxriZo.Core.Contabilidad.CuentasCreditoProveedor(Cta("PROVEEDORES"), Cta("INVENTARIOS"),
                 Cta("DESCUENTOS_COMPRAS"), Cta("IVA_ACREDITABLE"),
                 Cta("IVA_PENDIENTE_ACREDITAR"), Cta("IEPS_ACREDITABLE"), Cta("CAJA"), Cta("BANCOS"));

@@ -396,7 +396,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
                     + "asienta aparte.", "Devolución " + dev.FolioVisible);
                 continue;
             }
-            if (acciones == AccionDevolucion.Reclasificar)
+            if (acciones == AccionDevolucion.EsperaSuVenta)
             {
                 Avisar(r, escribir, dev.IdPrimero, idTienda, null, null, ResultadoRenglon.Fallido,
                     $"Su venta (ticket {vi.Folio}, del {vi.Inicio:dd/MM/yyyy}) todavía no está "

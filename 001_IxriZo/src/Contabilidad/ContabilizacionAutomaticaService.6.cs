@@ -1,5 +1,6 @@
 using Microsoft.Data.SqlClient;
 using IxriZo.Core.Contabilidad;
+using IxriZo.Core.Inventario;
 using IxriZo.CFDI;
 using IxriZo.Fiscal;
 using IxriZo.Helpers;
@@ -215,7 +216,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 { r.Anotar(ResultadoRenglon.Fallido, "Un ticket de la factura de origen ya no está en la base: capture su póliza a mano.", detalle: folioNota); continue; }
                 // Una nota de crédito puede abarcar varios tickets: basta que uno deba esperar para que la nota
                 // espere; si no, basta que uno se haya cancelado para que no haya nada que asentar.
-                var accion = AccionDevolucion.Contabilizar;
+                var accion = AccionDevolucion.Asentar;
                 // The precedence across tickets is Rebotar over SinMovimiento over Contabilizar.
                 // Cost is reversed only if every ticket allows it.
                 foreach (var x in ids)
@@ -227,20 +228,20 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                     var ec = ContabilizacionAutomatica.Clasificar(v2.Fecha, false, v2.aCredito || ingresoListo.Contains(x), inicioVentas, rangosIngreso);
                     var ed = ContabilizacionAutomatica.Clasificar(v2.Fecha, false, v2.noCobrado || costoListo.Contains(x), inicioVentas, rangosCosto);
                     var (acc, conCosto) = PolizaDevolucionVentaPlan.Decidir(v2.Cancelada, ec, ed);
-                    if (acc == AccionDevolucion.Rebotar)
+                    if (acc == AccionDevolucion.EsperaSuVenta)
                         accion = acc;
-                    else if (acc == AccionDevolucion.SinMovimiento && accion == AccionDevolucion.Contabilizar)
+                    else if (acc == AccionDevolucion.VentaCancelada && accion == AccionDevolucion.Asentar)
                         accion = acc;
                     ConCosto &= conCosto;
                 }
                 folio = string.Join(", ", ids.Select(x => venta[x].Folio));
                 serie = $"del ticket {folio}";
-                if (accion == AccionDevolucion.Rebotar)
+                if (accion == AccionDevolucion.EsperaSuVenta)
                 {
                     r.Anotar(ResultadoRenglon.Fallido, $"Su venta (ticket {folio}) todavía no está contabilizada: la nota revertiría un ingreso que el libro no tiene. Contabilice ese día y vuelva a correr éste.", detalle: folioNota);
                     continue;
                 }
-                if (accion == AccionDevolucion.SinMovimiento)
+                if (accion == AccionDevolucion.VentaCancelada)
                 {
                     r.Anotar(ResultadoRenglon.Omitido, $"El ticket {folio} se canceló: su cancelación revierte lo que quedó de la venta.", detalle: folioNota);
                     continue;

@@ -127,6 +127,14 @@ public static partial class ContabilizacionAutomaticaService
         var inicioCompras = FechasInicioContables.Leer("COMPRAS_PAGOS");
         // La cuenta de cada compra es invariante entre sus créditos
         var cache = new Dictionary<int, CuentasCreditoProveedor>();
+        // Las cuentas, el motivo de cada compra y la razón social de la póliza salen del contexto
+        // de los créditos de proveedor.
+        var ctx = new ContextoCreditosProveedor { cache = cache, cnn = cnn, r = r, inicioCompras = inicioCompras, rc = rc };
+        CuentasCreditoProveedor ModoIva(int? tienda) => ctx.Cuentas(tienda);
+        void IndicarFaltanCuentas(string motivo) => ctx.RolesDelMotivo(motivo);
+        string CuentasDeLineaDeCompra(CreditosProveedorContables.CompraCredito c, int idCompra) => ctx.MotivoCompra(c, idCompra);
+        int? SucursalDePoliza(int idCompra, int? tienda, DateTime fecha, string tipo, int? idDoc, string folio, decimal importe) =>
+            ctx.RazonSocial(idCompra, tienda, fecha, tipo, idDoc, folio, importe);
 
         foreach (var dr in rebajas)
         {
@@ -148,7 +156,7 @@ public static partial class ContabilizacionAutomaticaService
             // A missing purchase leaves compra null; CuentasDeLineaDeCompra is expected to return
             // a reason then, so the compra.X dereferences below are reached only with a purchase.
             porId.TryGetValue(dr.IdCompra, out var compra);
-            string cuentasCompra = ContabilizacionAutomaticaService.CuentasDeLineaDeCompra(compra, dr.IdCompra);
+            string cuentasCompra = CuentasDeLineaDeCompra(compra, dr.IdCompra);
             if (cuentasCompra is not null)
             {
                 r.Renglones.Add(new RenglonLote(origen, idRef, folio, dr.Fecha.Date, dr.Monto,
@@ -164,7 +172,7 @@ public static partial class ContabilizacionAutomaticaService
             efectos.TryGetValue((dr.IdCompra, CreditosProveedorContables.IdEvento(0, dr.Id)), out var efecto);
             // A refund destination is built only for the customer-account channel with a payment
             // method set; other channels get null.
-            var reintegro = dr.Canal == CanalCreditoProveedor.CuentaCliente && dr.IdFormaPagoReintegro is int idForma
+            var reintegro = dr.Canal == CanalCreditoProveedor.FormaPago && dr.IdFormaPagoReintegro is int idForma
                 ? new ReintegroCreditoProveedor(ComprasPagosContables.DestinoDe(idForma), FormasPagoFlags.NombreDe(idForma, string.Empty))
                 : null;
             var res = PolizaCreditoProveedorPlan.Construir(new CreditoProveedorContable(dr.Rebaja ?
@@ -211,7 +219,7 @@ public static partial class ContabilizacionAutomaticaService
             var aps = apsNotas.TryGetValue(dn.Id, out var l) ? l : new List<(int, decimal)>();
             var res = PolizaCreditoProveedorPlan.RepartirNota(dn.Importe, dn.Desglose, aps, idc => lineas.TryGetValue(idc, out var ls)
                 ? ls : (IEnumerable<LineaFiscalCompra>)Array.Empty<LineaFiscalCompra>(),
-                ref desgloseNota, ref motivoRepartoNota);
+                out desgloseNota, out motivoRepartoNota);
             // RepartirNota leaves a non-empty reason when a note cannot be spread over its
             // purchases; a null reason would throw here.
             if (motivoRepartoNota.Length > 0)
@@ -229,7 +237,7 @@ public static partial class ContabilizacionAutomaticaService
             foreach (var (idc, parte) in res)
             {
                 porId.TryGetValue(idc, out var c);
-                string motivo = ContabilizacionAutomaticaService.CuentasDeLineaDeCompra(c, idc);
+                string motivo = CuentasDeLineaDeCompra(c, idc);
                 if (motivo is not null) { motivoCuentaNota = motivo; break; }
                 // The store of the first affected purchase is kept and used for the VAT mode and
                 // the store of the entry.
@@ -261,7 +269,7 @@ public static partial class ContabilizacionAutomaticaService
             int? idTiendaNota;
             // A note with no affected purchases goes to the main store only when that date is
             // split by store; otherwise it has no store.
-            if (nota.Count > 0) idTiendaNota = ContabilizacionAutomaticaService.SucursalDePoliza(nota[0].IdCompra, sucursalNota, dn.Fecha,
+            if (nota.Count > 0) idTiendaNota = SucursalDePoliza(nota[0].IdCompra, sucursalNota, dn.Fecha,
                 "NotaCreditoProveedor", idRef, dn.Folio, total);
             else if (rc.Rs.Separa(dn.Fecha)) idTiendaNota = rc.Rs.Principal;
             else idTiendaNota = null;
