@@ -210,8 +210,8 @@ namespace IxriZo.Restaurante
             // delivery surcharge is applied to whatever the engine returns.
             var resuelto = PrecioCartaComanda.AlCapturarDetallado(
                 idArticulo, cantidad, precioFallback, _idListaPrecioComanda, Program.IdCaja, Program.IdTienda);
-            resuelto.Precio = IxriZo.Core.Restaurante.RecargoDomicilio.Aplicar(
-                resuelto.Precio, _recargoDomicilioPct, _tipoServicioComanda);
+            resuelto = resuelto with { Precio = IxriZo.Core.Restaurante.RecargoDomicilio.Aplicar(
+                resuelto.Precio, _recargoDomicilioPct, _tipoServicioComanda) };
             return resuelto;
         }
 
@@ -554,7 +554,7 @@ namespace IxriZo.Restaurante
             gridViewComanda.CustomDrawEmptyForeground += GridComanda_DibujarLogo;
             gridViewComanda.DoubleClick += GridComanda_DoubleClick;
             // Grilla cómoda para captura a mano: filas más altas y letra más grande (POS:FUENTE_GRID).
-            FuenteGridPos.Aplicar(gridViewComanda, editable: true);
+            FuenteGridPos.Aplicar(gridViewComanda, negrita: true);
 
             // Click izquierdo posa el foco en la fila bajo el puntero; botón derecho abre
             // el menú de acciones de la partida.

@@ -621,7 +621,7 @@ namespace IxriZo.Restaurante
 
                 // Prints only the items just sent. When none were sent, an empty list is used.
                 var resultados = enviados.Count > 0
-                    ? new ComandaPrintService().ImprimirComanda(_idComanda, noImprimir: true, copiarTodaImpresora: false, partidasSoloCodigos: enviados)
+                    ? new ComandaPrintService().ImprimirComanda(_idComanda, soloRecienEnviadas: true, todasLasLineas: false, idsDetalle: enviados)
                     : new System.Collections.Generic.List<string>();
 
                 CargarDetalleComanda();

@@ -195,7 +195,7 @@ internal sealed class FrmEditarMesa : XtraForm
         // Una mesa sin tienda no pertenece a ninguna zona válida: no se ofrece ninguna.
         if (!_conTienda || idTienda.HasValue)
         {
-            foreach (MesasTiendaService.ZonaDeTienda z in MesasTiendaService.ZonasDeTienda(idTienda))
+            foreach (MesasTiendaService.ZonaDeTienda z in MesasTiendaService.ZonasDeTienda(idTienda, soloActivas: true))
             {
                 bool esActual = idZonaActual == z.IdZona, esMismoNombre = hayNombre && MesasPorTienda.MismoNombre(z.Nombre, nombreActual!);
                 // Inactive zones are skipped unless the loaded table points to them by id or by

@@ -1018,7 +1018,7 @@ namespace IxriZo.Restaurante
         internal static List<ExistenciaSalidaService.RenglonSalida> RenglonesDe(int idArticulo, decimal cantidad, List<FrmSeleccionarComponentesKit.ComponenteElegido> componentes)
         {
             // La cantidad va a la línea entera, padre y componentes, para que lo que se revisa sea lo que se descarga.
-            return ComandaService.RenglonesDePartida(idArticulo, cantidad, ComandaService.ComponentesElegidos(componentes));
+            return ComandaService.RenglonesDePartida(idArticulo, cantidad, ComandaService.ComponentesElegidos(componentes), null);
         }
 
         /// <summary>

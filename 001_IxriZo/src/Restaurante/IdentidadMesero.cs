@@ -76,7 +76,7 @@ public static class IdentidadMesero
         // A null result or a result without Usuario (cancel) skips the loop and attributes to no
         // one.
         IxriZoLogin.ResultadoIdentificacion? res = IxriZoLogin.Identificar(owner,
-            new IxriZoLogin.OpcionesIdentificacion(Titulo: titulo));
+            new IxriZoLogin.OpcionesIdentificacion(Titulo: titulo, UsuarioEsperado: null, PermisoSupervisor: null, DescripcionSupervisor: null));
 
         // Cancelar NO vuelve a un «mini catálogo»: no se atribuye a nadie.
         while (res?.Usuario is { } usuario)
@@ -109,7 +109,7 @@ public static class IdentidadMesero
                 System.Windows.Forms.MessageBoxIcon.Information);
             // The loop ends only when a waiter identifies or the dialog is cancelled.
             res = IxriZoLogin.Identificar(owner,
-                new IxriZoLogin.OpcionesIdentificacion(Titulo: titulo));
+                new IxriZoLogin.OpcionesIdentificacion(Titulo: titulo, UsuarioEsperado: null, PermisoSupervisor: null, DescripcionSupervisor: null));
         }
 
         return null;
@@ -146,9 +146,9 @@ public static class IdentidadMesero
         IxriZoLogin.ResultadoIdentificacion? res = IxriZoLogin.Identificar(owner,
             new IxriZoLogin.OpcionesIdentificacion(
                 Titulo: $"Cuenta de {nombreMesero}",
-                LoginPrecargado: login,
-                PermisoAutorizante: "FUNC_REST_SUPERVISOR_MESA",
-                MotivoAutorizacion: "Entrar a la cuenta sin la contraseña del mesero"));
+                UsuarioEsperado: login,
+                PermisoSupervisor: "FUNC_REST_SUPERVISOR_MESA",
+                DescripcionSupervisor: "Entrar a la cuenta sin la contraseña del mesero"));
 
         // A cancelled dialog denies access.
         if (res is null) return new Acceso(false, false, 0);

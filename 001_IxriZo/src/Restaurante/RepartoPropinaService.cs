@@ -265,7 +265,7 @@ SELECT d.IdUsuario, SUM(ISNULL(d.Importe, 0)) AS Recibido, MAX(ISNULL(u.Nombre, 
 
         // The names are copied into a local dictionary for the validation lambda. An id with no
         // name maps to "".
-        var nombres = new Dictionary<int, string>(reparto.Nombres);
+        var nombres = reparto.Nombres.ToDictionary(kv => kv.Key, kv => kv.Value);
         var veredicto = AjusteRepartoPropina.Validar(
             lineas, motivo, reparto.PropinaDelCorte, reparto.RecibidoPorEmpleado,
             id => nombres.TryGetValue(id, out var n) ? n : "");
