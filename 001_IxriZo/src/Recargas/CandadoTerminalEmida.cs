@@ -48,7 +48,7 @@ internal sealed class CandadoTerminalEmida : IDisposable, IAsyncDisposable
     /// doble invocación) atiende la MISMA terminal: hay que rehusar la recarga.
     /// </summary>
     internal static async Task<CandadoTerminalEmida> TomarAsync(string terminalId,
-        int esperaMilisegundos, Func<SqlConnection?>? abrirConexion = null,
+        int esperaMilisegundos = 0, Func<SqlConnection?>? abrirConexion = null,
         CancellationToken ct = default)
     {
         string nombre = IdempotenciaRecarga.NombreCandado(terminalId);

@@ -36,7 +36,7 @@ public sealed class DepositoEmidaService
     public static DepositoEmidaService ConBitacora(EmidaOptions opciones, System.Net.Http.HttpClient? http = null, string? connectionString = null)
     {
         // The same logger goes to both the SOAP client and the service, so both write to one log.
-        var log = (IRecargaLogger)new RecargaLoggerAdapter(new IxriZo.DataAccess.Logger());
+        var log = (IRecargaLogger)new RecargaLoggerAdapter(new Logger());
         return new DepositoEmidaService(new EmidaSoapClient(opciones, http, log), opciones, connectionString, log);
     }
 

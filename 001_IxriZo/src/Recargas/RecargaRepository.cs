@@ -1283,11 +1283,11 @@ SELECT TOP 1 IdRecargaEmida, IdVenta FROM dbo.RecargasEmida WITH (UPDLOCK, HOLDL
                     }
                     // Throwing here rolls back the caller's whole sale, including any links
                     // already made earlier in this loop.
-                    case IxriZo.Core.Recargas.AccionVinculoRecarga.RechazarYaLigada:
+                    case IxriZo.Core.Recargas.AccionVinculoRecarga.YaLigada:
                         // FALLA la venta entera: si no, el cliente pagaria unos codigos sin recibirlos.
                         throw new RecargaYaCobradaException(decision.Motivo);
 
-                    case IxriZo.Core.Recargas.AccionVinculoRecarga.RechazarInexistente:
+                    case IxriZo.Core.Recargas.AccionVinculoRecarga.SinFila:
                         IxriZo.Helpers.AppLogger.Warn(
                             $"[Recargas] {decision.Motivo} Terminal «{IxriZo.Core.Recargas.RedaccionSensible.Enmascarar(r.TerminalId, false)}», venta {idVenta}.");
                         break;
@@ -1584,7 +1584,7 @@ SELECT r.IdRecargaEmida, r.FechaRegistro AS Fecha, r.InvoiceNo AS Folio, r.Telef
                     Txt(fila, "Estatus"), false, Txt(fila, "ResponseCode"), Txt(fila, "H2HResultCode"), aclarada);
                 // Rows that the grouping puts in no group are dropped here, even though the query
                 // returned them.
-                if (grupo == IxriZo.Core.Recargas.GrupoPendienteRecarga.Ninguna) continue;
+                if (grupo == IxriZo.Core.Recargas.GrupoPendienteRecarga.Ninguno) continue;
                 if (grupo == IxriZo.Core.Recargas.GrupoPendienteRecarga.Aclarada && !conAclaradas) continue;
 
                 // La consulta ya las trae más recientes primero; este orden lo pone a mano.
