@@ -393,7 +393,7 @@ private void ActualizarValidacionGlobalEnVivo(int ticketsSeleccionados, bool hay
         int receptor = _clienteIdSeleccionado.GetValueOrDefault();
         var porTicket = reparto
             .GroupBy(d => d.IdVenta)
-            .ToDictionary(g => g.Key, g => g.Sum(d => d.Monto));
+            .ToDictionary(g => g.Key, g => g.Sum(d => d.Total));
         lote = lote
             .Select(t => IxriZo.Core.Fiscal.DescuentoFacturaConsolidada.AplicarAlTicket(t, receptor, porTicket))
             .ToList();

@@ -151,6 +151,10 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
         }
 
         var cache = new Dictionary<int, (CuentasIngresos Ingresos, CuentasCosto Costo)>();
+        // Las cuentas de cada tienda (con las de devoluciones en lugar de las de ventas) las lee
+        // el contexto de las notas de crédito.
+        var ctxNotas = new ContextoNotasCredito { cnn = cnn, r = r, cache = cache, tasasIva = tasasIva, tasasIeps = tasasIeps };
+        (CuentasIngresos Ingresos, CuentasCosto Costo) ObtenerCuentas(SqlConnection c, Dictionary<int, (CuentasIngresos, CuentasCosto)> cc, int? t) => ctxNotas.Cuentas(t);
         int yaHechas = 0;
         foreach (var n in notas)
         {
