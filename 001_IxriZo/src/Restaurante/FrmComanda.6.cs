@@ -157,7 +157,7 @@ public partial class FrmComanda : XtraForm
 
             // Cada cobro aprobado se vincula a la venta por su referencia.
             foreach (var refer in ordenesCobradas)
-                _ = TransaccionTerminalRepo.VincularVentaPorReferencia(idVenta, refer);
+                TransaccionTerminalRepo.VincularVentaPorReferencia(idVenta, refer);
             // Linking happens after the sale exists because it needs idVenta. A failed link does
             // not undo the sale.
             foreach (var refer in txnNetPay)
