@@ -8,4 +8,7 @@ public sealed record ResultadoMargen(VeredictoMargen Veredicto, decimal MarkUp, 
 {
     /// <summary>Hay que avisar: la venta queda bajo el mínimo o bajo el costo.</summary>
     public bool Alerta => Veredicto is VeredictoMargen.BajoMinimo or VeredictoMargen.BajoCosto;
+
+    /// <summary>El markup logrado, para redactarlo en la base que se muestra.</summary>
+    public PorcentajeMargen MargenPct => new(MarkUp);
 }
