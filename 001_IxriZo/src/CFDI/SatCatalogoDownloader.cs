@@ -161,11 +161,11 @@ public static class SatCatalogoDownloader
             // ResponseHeadersRead streams the body instead of buffering tens of MB in memory.
             using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             if (!resp.IsSuccessStatusCode) return false;
-            await using var neto = await resp.Content.ReadAsStreamAsync();
-            await using var fs = File.Create(destino);
+            using var neto = await resp.Content.ReadAsStreamAsync();
+            using var fs = File.Create(destino);
             if (gz)
             {
-                await using var dz = new GZipStream(neto, CompressionMode.Decompress);
+                using var dz = new GZipStream(neto, CompressionMode.Decompress);
                 await dz.CopyToAsync(fs);
             }
             else

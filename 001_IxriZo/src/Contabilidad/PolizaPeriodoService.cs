@@ -406,7 +406,7 @@ public static class PolizaPeriodoService
                     });
                 // The split ratio only applies under MitadMitad. With any other method, the full
                 // redemption (r = 1) goes to a single destination.
-                decimal r = metodo == MetodoPuntos.MitadMitad ? canjeDe(row.Fecha.Year) : 1m;
+                decimal r = metodo == MetodoPuntos.PasivoAlOtorgar ? canjeDe(row.Fecha.Year) : 1m;
                 cobrosVenta = NaturalezaFormaPago.PartirCanje(aplicados, r);
             }
 
@@ -881,7 +881,7 @@ IF OBJECT_ID(N'dbo.CuentasBancarias', N'U') IS NOT NULL AND OBJECT_ID(N'dbo.Cuen
             flags.TryGetValue(idForma, out var f)
                 ? FormasPagoFlags.Casillas(f)
                 : (CasillasFormaPago?)null,
-            MetodoPuntos.NoEmitido);
+            MetodoPuntos.DescuentoAlCanjear);
 
     /// <summary>Las líneas de costo de las ventas del periodo.</summary>
     internal static List<LineaCosto> LeerCosto(SqlConnection cnn, EsquemaContable esq,

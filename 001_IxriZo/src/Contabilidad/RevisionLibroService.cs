@@ -207,8 +207,8 @@ SELECT COUNT(*) AS N, ISNULL(SUM(ABS(s.SaldoInicial)), 0) AS Importe
             // ── 7. Compras sin su pago que no se reparan desde aquí. Se informa, no se repara: la póliza de su
             //       pago se captura a mano. ──
             var contado = plan.Renglones.Where(r => !r.Repara
-                && r.Decision is not (Core.Compras.PagoFaltanteCfdi.Decision.PUEAnterior
-                              or Core.Compras.PagoFaltanteCfdi.Decision.ContadoSinDatos))
+                && r.Decision is not (Core.Compras.PagoFaltanteCfdi.Decision.AnteriorAlInicio
+                              or Core.Compras.PagoFaltanteCfdi.Decision.SinFechaInicio))
                 .ToList();
             if (contado.Count > 0)
                 r.Add(new Hallazgo(TemaContadoSinPago, "Pagos a proveedores", contado.Count, contado.Sum(x => x.Total),
