@@ -240,7 +240,7 @@ namespace IxriZo.Restaurante
                     if (lector != null) return (lector(consulta), (System.Collections.Generic.Dictionary<string, string>)null);
                     using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew();
                     var resultado = new VentasKitsService().Consultar(cnn, consulta.Where, Parametros(consulta),
-                        consulta.Desde, consulta.Hasta, consulta.Origen);
+                        consulta.Desde, consulta.Hasta, consulta.Origen, idComboGrafica: null);
                     return (resultado, leerVistas ? LeerVistasGuardadas(usuarioId) : null);
                 });
                 // The await can come back after the user closed the window. From here on
