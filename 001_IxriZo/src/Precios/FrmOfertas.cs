@@ -16,7 +16,7 @@ using System.Windows.Forms;
 
 namespace IxriZo.Precios
 {
-    public class FrmOfertas : XtraForm
+    public partial class FrmOfertas : XtraForm
     {
         // =================== Grupos de la regla activa (familia/subfamilia/categoría) =====
         // Las reglas de agrupación van como renglones del mismo detalle, marcados con

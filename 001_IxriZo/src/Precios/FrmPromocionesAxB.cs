@@ -29,7 +29,7 @@ namespace IxriZo.Precios
     /// recordatorio al cambiar de promoción, empezar una nueva o cerrar):
     /// no se guarda en silencio.
     /// </summary>
-    public class FrmPromocionesAxB : XtraForm
+    public partial class FrmPromocionesAxB : XtraForm
     {
         // ── Controles ──
         private System.ComponentModel.IContainer components = null;
