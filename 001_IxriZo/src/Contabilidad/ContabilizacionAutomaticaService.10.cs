@@ -170,6 +170,13 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                 // This is why advances are processed before withdrawals.
                 if (!devolucion && alicVal >= 0m) RecibosDe(cnn, recibosCache, cap.Sello, idDoc).Add((cap.Monto, cuotaVal, alicVal));
             }
+
+            // Cuentas de ingresos de la tienda y la de anticipos de clientes (una lectura por tienda).
+            (CuentasIngresos, string) Sucursal(SqlConnection c, Dictionary<int, (CuentasIngresos C, string Suc)> k, int? tienda)
+            {
+                var e = new EstadoAnticipos { cnn = c, cache = k, r = r };
+                return CuentasDeAnticipos(tienda, ref e);
+            }
         }
     }
 }

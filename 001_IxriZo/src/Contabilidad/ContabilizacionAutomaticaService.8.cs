@@ -143,6 +143,13 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NOT NULL
                         Core.Contabilidad.ContabilizacionAutomatica.Sumar(piezas.Select(static x => x.Plan.Partidas)), dia, tienda,
                         piezas.Select(static x => (x.IdMov, Core.Contabilidad.PolizaPasivoClientePlan.FolioRecarga(x.IdMov), Core.Contabilidad.ContabilizacionAutomatica.Importe(x.Plan.Partidas), Core.Contabilidad.ContabilizacionAutomatica.Serializar(x.Plan.Partidas))).ToList(),
                         () => { }, grupo.Key);
+
+            // Cuentas de ingresos de la tienda y la del monedero de clientes (una lectura por tienda).
+            (CuentasIngresos, string) CuentasIngresosDeTienda(int? tienda, SqlConnection c, Dictionary<int, (CuentasIngresos, string)> k)
+            {
+                var e = new EstadoMonedero { cnn = c, cache = k, r = r };
+                return CuentasDeIngresos(tienda, ref e);
+            }
         }
     }
 }

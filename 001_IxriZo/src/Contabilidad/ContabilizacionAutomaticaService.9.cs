@@ -212,6 +212,18 @@ SELECT MIN(id) FROM dbo.movimientos_inventario WHERE CostoPromedioSnap IS NOT NU
             // present.
             static decimal? D(object valor) =>
                 valor != null && valor != DBNull.Value ? Convert.ToDecimal(valor) : null;
+
+            // Cuentas de inventario de la tienda (una lectura por tienda) y folio del grupo de día y almacén.
+            CuentasInventario CuentasPara(int? tienda)
+            {
+                var e = new EstadoInventario { apertura = apertura, cache = cache, cnn = cnn, r = r, sellosNormales = sellosNormales };
+                return CuentasDeInventario(tienda, ref e);
+            }
+            string FolioGrupo(DateTime dia, int alm)
+            {
+                var e = new EstadoInventario { apertura = apertura };
+                return FolioInventario(dia, alm, ref e);
+            }
         }
     }
 }

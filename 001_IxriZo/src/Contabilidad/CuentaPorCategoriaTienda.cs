@@ -6,7 +6,7 @@ namespace IxriZo.Contabilidad;
 /// </summary>
 public static class CuentaPorCategoriaTienda
 {
-    public sealed record Resultado(IReadOnlyDictionary<string, string> Cuentas, IReadOnlyList<string> Avisos);
+    public sealed record Resultado(Dictionary<string, string> Cuentas, IReadOnlyList<string> Avisos);
 
     public static Resultado Resolver(IReadOnlyDictionary<string, string> comun, IEnumerable<CuentaDeCategoria> deCategoria)
     {

@@ -432,14 +432,14 @@ public static class PolizaPeriodoService
                 Fecha: row.Fecha,
                 Cancelada: row.Cancelada,
                 Facturada: row.Facturada,
-                Base: Math.Round(row.Base, 2),
-                DescuentoBase: Math.Round(row.Descuento, 2),
-                Impuestos: row.Ivas.Select(x => new ImpuestoTrasladado(x.Key, Math.Round(x.Value, 2))).ToList(),
+                BaseGravable: Math.Round(row.Base, 2),
+                Descuento: Math.Round(row.Descuento, 2),
+                Iva: row.Ivas.Select(x => new ImpuestoTrasladado(x.Key, Math.Round(x.Value, 2))).ToList(),
                 row.Ieps.Select(x => new ImpuestoTrasladado(x.Key, Math.Round(x.Value, 2))).ToList(),
                 Cobros: cobrosVenta,
                 IdTienda: tiendaVenta.TryGetValue(id, out var ti) ? ti : null,
                 IdCaja: cajaVenta.TryGetValue(id, out var ca) ? ca : null,
-                IvasClase: clasesPorVenta.TryGetValue(id, out var bc) ? ClasificacionIvaVenta.Sumar(bc) : null));
+                Clases: clasesPorVenta.TryGetValue(id, out var bc) ? ClasificacionIvaVenta.Sumar(bc) : null));
         }
 
         // Order matters here. The advance VAT needs the final Anticipo payments, and tips and
@@ -491,11 +491,11 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
             // are skipped.
             if (!rd.Read()) return;
             opciones = new ContabilizacionAutomaticaSql.OpcionesAnticipos(
-                MovimientosCaja: rd.GetInt32(0) == 1, PorTienda: rd.GetInt32(1) == 1,
-                PorCaja: rd.GetInt32(2) == 1, Pedidos: rd.GetInt32(3) == 1,
-                IepsPedidos: rd.GetInt32(4) == 1, TablaDetallePedido: rd.GetString(5),
+                Caja: rd.GetInt32(0) == 1, Tienda: rd.GetInt32(1) == 1,
+                CajaCol: rd.GetInt32(2) == 1, Pedidos: rd.GetInt32(3) == 1,
+                IepsPedido: rd.GetInt32(4) == 1, DetallePedido: rd.GetString(5),
                 Lavanderia: rd.GetInt32(6) == 1, TasaArticulo: rd.GetInt32(7) == 1,
-                Exento: rd.GetInt32(8) == 1, VentasConOrigen: rd.GetInt32(9) == 1);
+                Exento: rd.GetInt32(8) == 1, OrigenVenta: rd.GetInt32(9) == 1);
         }
         // The builder is probed with a dummy list ("0"). An empty SQL means these options cannot
         // read advance receipts, so nothing is attached.
@@ -895,7 +895,7 @@ IF OBJECT_ID(N'dbo.CuentasBancarias', N'U') IS NOT NULL AND OBJECT_ID(N'dbo.Cuen
         using var rd = cmd.ExecuteReader();
         while (rd.Read())
             lineas.Add(new LineaCosto(
-                IdVenta: Convert.ToInt32(rd["IdVenta"]),
+                IdDocumento: Convert.ToInt32(rd["IdVenta"]),
                 Folio: rd["Folio"]?.ToString() ?? "",
                 IdAlmacen: rd["IdAlmacen"] == DBNull.Value ? null : Convert.ToInt32(rd["IdAlmacen"]),
                 Costo: Dec(rd["Costo"]),
