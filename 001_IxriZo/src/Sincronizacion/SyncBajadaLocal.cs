@@ -58,7 +58,7 @@ public static class SyncBajadaLocal
         var filtro = SyncClases.FiltroBajada(ModoSync.BajadaTienda, conBanda);
         return (
             plan.Incluidas.Where(filtro).ToList(),
-            plan.Excluidas.Where(e => e.Motivo == MotivoExclusion.Infraestructura).Select(e => e.Nombre).ToList());
+            plan.Excluidas.Where(e => e.Motivo == MotivoExclusion.SinClase).Select(e => e.Nombre).ToList());
     }
 
     /// <summary>

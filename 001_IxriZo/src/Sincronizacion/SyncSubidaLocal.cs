@@ -103,11 +103,11 @@ namespace IxriZo.Sincronizacion
             // office's class filters, so the store keeps no upload plan of its own.
             var resultados = SyncSubidaService.Subir(
                 csTienda, csCentral, progreso,
-                filtro: SyncClases.FiltroSubida(ModoSync.SoloCentral),
-                filtroExistentes: SyncClases.FiltroSoloAltas(ModoSync.SoloCentral),
-                ordenTablas: tablas,
-                proyectarColumnasOrden: SyncTablas.ColumnasDiferidas,
-                incluirMd: true);
+                soloTablas: SyncClases.FiltroSubida(ModoSync.SoloCentral),
+                soloAltas: SyncClases.FiltroSoloAltas(ModoSync.SoloCentral),
+                tablasEnOrden: tablas,
+                columnasDiferidas: SyncTablas.ColumnasDiferidas,
+                exigirColumnas: true);
 
             // Lo que corre de este lado y no salió del plan, con el motivo a la mano: sin esto se
             // daba como subido sin haberse mandado nunca.
