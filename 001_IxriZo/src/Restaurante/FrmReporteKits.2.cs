@@ -72,7 +72,7 @@ namespace IxriZo.Restaurante
             foreach (var o in Origenes) _cboOrigen.Properties.Items.Add(o.Nombre);
             _cboOrigen.SelectedIndex = 0;
             _cboOrigen.ToolTip = "Restaurante: los tickets que cobró una comanda. Mostrador: los que no vienen de ninguna comanda.";
-            _filtros.AgregarCampos(IxriZo.Helpers.UiReflujo.Campo("Origen:", _cboOrigen));
+            _filtros.AgregarCampos(IxriZo.Helpers.UiReflujo.Campo("Origen:", _cboOrigen, _cboOrigen.Width));
 
             _filtros.Consultar += Consultar;
             _filtros.Limpiado += Vaciar;
