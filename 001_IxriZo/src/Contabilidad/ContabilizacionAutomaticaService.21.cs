@@ -25,7 +25,7 @@ public static partial class ContabilizacionAutomaticaService
 
     // Helpers chicos y puros.
     internal static string Cuenta(Dictionary<string, string> roles, string rol) { var v = PolizaPeriodoService.Cuenta(roles, rol); return v is { Length: > 0 } ? v : null; }
-    internal static string CuentaOVacia(string v) { return v.Length != 0 ? v : null; }
+    internal static string NormalizarCuenta(string v) { return v.Length != 0 ? v : null; }
 
     internal static string DeConcepto(string v) { return v.Length > 0 ? v : null; }
 

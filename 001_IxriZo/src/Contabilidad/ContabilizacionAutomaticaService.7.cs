@@ -68,7 +68,7 @@ public static partial class ContabilizacionAutomaticaService
                     nc.FechaNota, nc.Imp, ResultadoRenglon.Fallido,
                     "La nota se canceló y no se pudo leer el asiento que se guardó al "
                     + "contabilizarla: no se revierte a ciegas. Capture el contra-asiento a mano.", null,
-                    EtapaDocumento.Timbrado, nc.Tienda));
+                    1, nc.Tienda));
                 continue;
             }
 
@@ -90,7 +90,7 @@ public static partial class ContabilizacionAutomaticaService
                 r.Renglones.Add(new RenglonLote("NotaCreditoCliente", nc.Id, nc.Folio,
                     fechaContable, nc.Imp, ResultadoRenglon.PorContabilizar,
                     concepto + ": se invierte lo que se asentó.", null,
-                    EtapaDocumento.Timbrado, nc.Tienda));
+                    1, nc.Tienda));
                 continue;
             }
 
@@ -112,7 +112,7 @@ public static partial class ContabilizacionAutomaticaService
                 idPol is null ? ResultadoRenglon.Fallido
                 : PolizaLibro.YaEstaba(motivo) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado,
                 idPol is null ? motivo : concepto, idPol,
-                EtapaDocumento.Timbrado, nc.Tienda));
+                1, nc.Tienda));
         }
     }
 

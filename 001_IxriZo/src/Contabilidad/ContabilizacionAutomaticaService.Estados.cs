@@ -58,4 +58,25 @@ public static partial class ContabilizacionAutomaticaService
         public DateTime hasta;
         public List<(TraspasoAlmacenContable, long?, bool, bool)> leidos;
     }
+
+    /// Lectura de las cuentas de traspaso por tienda: lo ya leído por tienda.
+    private struct LecturaCuentas
+    {
+        public Dictionary<int, (string?, string?, string?, string?)> cache;
+        public SqlConnection cnn;
+        public Resultado r;
+    }
+
+    /// El traspaso de caja entre tiendas que se está asentando.
+    private struct TraspasoActual
+    {
+        public TraspasoContable t;
+    }
+
+    /// Día y folio de la póliza del traspaso de caja.
+    private struct DiaTraspaso
+    {
+        public DateTime dia;
+        public string folio;
+    }
 }
