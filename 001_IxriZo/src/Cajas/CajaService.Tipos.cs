@@ -193,5 +193,21 @@ namespace IxriZo.Cajas
             /// <summary>Saldo disponible.</summary>
             public decimal Esperado { get; set; }
         }
+
+        /// <summary>Movimiento de caja ya guardado (RegistrarMovimientoCaja) y el saldo del turno tras él.</summary>
+        public sealed class MovimientoCajaResultado
+        {
+            public int IdMovimiento { get; set; }
+            /// <summary>Folio por forma de pago; null si la tabla no lo lleva.</summary>
+            public int? FolioForma { get; set; }
+            public string TipoMovimiento { get; set; } = "";
+            public decimal Monto { get; set; }
+            public DateTime Fecha { get; set; }
+            public decimal TotalRetirosDia { get; set; }
+            public decimal TotalIncrementosDia { get; set; }
+            public decimal SaldoEsperado { get; set; }
+            /// <summary>False si el saldo no se pudo leer después de guardar (el movimiento sí quedó).</summary>
+            public bool SaldoDisponible { get; set; }
+        }
     }
 }
