@@ -30,7 +30,7 @@ public static partial class ContabilizacionAutomaticaService
             // When the source schema lacks payment data, the method reports nothing.
             if (!opciones.Disponible) return;
 
-            var f = IxriZo.Cajas.FormasPagoFlags.Catalogo().ToDictionary(x => x.IdFormaPago, x => x);
+            var f = IxriZo.Cajas.FormasPagoFlags.Catalogo().ToDictionary(x => x.Id, x => x);
             var bancosDe = PolizaPeriodoService.CuentasBancariasContables(cnn);
             var puntos = ContabilidadPuntosConfig.Lector();
             var puntosCanje = ContabilidadPuntosConfig.LectorCanje();
@@ -79,7 +79,7 @@ public static partial class ContabilizacionAutomaticaService
             var saldosResiduales = new HashSet<long>();
             foreach (var c in leidos)
             {
-                if (SaldoResidualPlan.EsAsiento(c.Referencia, c.IdCaja, c.IdFormaPago)) saldosResiduales.Add(c.IdMov);
+                if (SaldoResidualPlan.EsAsiento(c.Referencia, c.Observaciones, c.IdFormaPago)) saldosResiduales.Add(c.IdMov);
                 // Un complemento de pago sin forma de pago la toma del comprobante.
                 int? forma = c.IdFormaPago;
                 // Only payment complements with a positive payment id and no form of their own
@@ -287,7 +287,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                 }
                 int idMov = (int)c.IdMovimiento;
                 // Account roles are cached per store, so each store's roles are read once per run.
-                var roles = RolesDeTienda(cnn, rolesCache, leido.IdTienda);
+                var roles = RolesDeTienda(cnn, leido.IdTienda, rolesCache);
 
                 // Saldo residual dado por pagado: póliza de diario contra el ajuste por redondeo.
                 if (saldosResiduales.Contains(c.IdMovimiento))

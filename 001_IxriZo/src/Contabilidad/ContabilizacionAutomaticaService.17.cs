@@ -71,7 +71,7 @@ namespace IxriZo.Contabilidad
 				}
 				// The reversal entry carries the "CAN-" folio and is linked to the invoice's
 				// company record, so it posts under the same company as the original.
-				int? idPoliza = PolizaLibro.Registrar("Ingresos", "CancelacionDescuentoPactado", c.IdFactura, "CAN-" + c.Folio, concepto, inv.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(), out string detalle, c.IdTienda, fecha, TipoPoliza.Ingreso, idLiga: rc.DeLiga(cnn, "DescuentoPactadoCliente", c.IdFactura));
+				int? idPoliza = PolizaLibro.Registrar("Ingresos", "CancelacionDescuentoPactado", c.IdFactura, "CAN-" + c.Folio, concepto, inv.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(), out string detalle, c.IdTienda, fecha, TipoPoliza.Ingreso, idRazonSocial: rc.DeLiga(cnn, "DescuentoPactadoCliente", c.IdFactura));
 				// A null id means the entry could not be posted, and the detail text explains why.
 				// A detail recognised by YaEstaba means the entry was already in the book.
 				r.Renglones.Add(new RenglonLote("DescuentoPactadoCliente", c.IdFactura, c.Folio, fecha, c.Importe, idPoliza == null ? ResultadoRenglon.Fallido : PolizaLibro.YaEstaba(detalle) ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado, idPoliza == null ? detalle : concepto, idPoliza, IdTienda: c.IdTienda));
