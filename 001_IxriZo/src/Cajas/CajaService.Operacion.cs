@@ -577,7 +577,7 @@ WHERE IdCorteCaja = @Id";
 
             // El libro de caja sin ventas ni borrados lógicos.
             string origen = FuenteLibroCaja.Subconsulta("mc", FuenteLibroCaja.Disponible(cnn), tieneOrigen,
-                tieneBandera, tieneCaja, tieneTienda, incluirVentas: false, incluirBorradosLogicos: false);
+                tieneBandera, tieneCaja, tieneTienda);
 
             string sql = @"
 SELECT mc.IdFormaPago, mc.Motivo, mc.Origen, mc.EsCobranza, mc.Tipo, mc.Monto

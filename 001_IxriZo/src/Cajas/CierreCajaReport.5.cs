@@ -110,9 +110,9 @@ namespace IxriZo.Cajas
                 string filtroVentaTemporal = acotaPorFolio
                     ? " AND v.Folio BETWEEN @FolioIni AND @FolioFin"
                     : " AND " + CajaService.CondicionVentaEnTurno(tieneHora, ventaTieneFecha, "v",
-                          "@Desde", conHora: false, conCeroReciente: false, "@AperturaTurno", conCeroAnticipadaLotes: false, "@IdVentaFrontera")
+                          "@Desde", esTope: false, ventasTieneCorte: false, "@AperturaTurno", hayFrontera: false, "@IdVentaFrontera")
                       + " AND " + CajaService.CondicionVentaEnTurno(tieneHora, ventaTieneFecha, "v",
-                          "@Hasta", conHora: true, conCeroReciente: false, "@AperturaTurno", conCeroAnticipadaLotes: false, "@IdVentaFrontera");
+                          "@Hasta", esTope: true, ventasTieneCorte: false, "@AperturaTurno", hayFrontera: false, "@IdVentaFrontera");
 
                 // Cobros: con folios, tope por la fecha del abono; sin folios, por la fecha
                 // del cobro (o la de la venta si el cobro no la tiene).
