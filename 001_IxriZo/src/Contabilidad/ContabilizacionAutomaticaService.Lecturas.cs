@@ -74,4 +74,16 @@ public static partial class ContabilizacionAutomaticaService
         if (leidos.TryGetValue(moneda, out var ya)) return ya;
         return leidos[moneda] = IxriZo.Cobranza.TipoCambioCatalogo.A(cnn, trx, moneda, fecha)?.Valor;
     }
+
+    /// Tipos de documento de las consultas por lotes de los cobros: lo repartido a las ventas
+    /// (@tv) y los asientos de las facturas directas (@t).
+    private static void PrepararLote(SqlCommand cmd)
+    {
+        cmd.Parameters.AddWithValue("@tv", "Venta");
+        cmd.Parameters.AddWithValue("@t", "FacturaDirecta");
+    }
+
+    /// Nombre de la razón social entre comillas para el concepto de la póliza cruzada.
+    private static string CuentasDeRazonSocial(SqlConnection cnn, int? idRazonSocial)
+        => NombreRazonSocial(RazonSocialDeDocumentos.Leer(cnn, null), idRazonSocial);
 }
