@@ -198,30 +198,30 @@ public static class ContabilidadElectronicaService
         }
 
         var opc = new ComprobantesPolizaSql.Opcionales(
-            Control: T("PolizaDocumentos"),
-            VigenteControl: Col(cnn, "PolizaDocumentos", "Vigente"),
+            Liga: T("PolizaDocumentos"),
+            LigaVigente: Col(cnn, "PolizaDocumentos", "Vigente"),
             RazonSocial: !todasLasRazones && Col(cnn, "Polizas", "IdRazonSocial"),
-            Ventas: cVentas,
-            LigaPoliza: Col(cnn, "Facturas", "IdVenta"),
-            PuenteTimbrado: Col(cnn, "FacturasVentas", "IdVenta") && Col(cnn, "FacturasVentas", "IdFactura"),
-            Cancelada: Col(cnn, "Facturas", "Cancelada"),
-            Estatus: Col(cnn, "Facturas", "Estatus"),
-            TipoComprobante: Col(cnn, "Facturas", "TipoComprobante"),
+            Facturas: cVentas,
+            FacturaIdVenta: Col(cnn, "Facturas", "IdVenta"),
+            FacturasVentas: Col(cnn, "FacturasVentas", "IdVenta") && Col(cnn, "FacturasVentas", "IdFactura"),
+            FacturaCancelada: Col(cnn, "Facturas", "Cancelada"),
+            FacturaEstatus: Col(cnn, "Facturas", "Estatus"),
+            FacturaTipo: Col(cnn, "Facturas", "TipoComprobante"),
             Compras: cCompras,
             Gastos: cRfcProv && Col(cnn, "Gastos", "Uuid") && Col(cnn, "Gastos", "IdProveedor") &&
                     Col(cnn, "Gastos", "Total"),
-            PagosProv: cPagosProv,
-            MonedaPago: Col(cnn, "PagosProveedores", "Moneda"),
-            TcPago: Col(cnn, "PagosProveedores", "TipoCambio"),
-            ComplementosProv: opcCp,
-            NotasCrProv: cRfcProv && Col(cnn, "NotasCreditoProveedor", "UUID") &&
+            Pagos: cPagosProv,
+            PagoMoneda: Col(cnn, "PagosProveedores", "Moneda"),
+            PagoTipoCambio: Col(cnn, "PagosProveedores", "TipoCambio"),
+            PagosCompras: opcCp,
+            NotasProveedor: cRfcProv && Col(cnn, "NotasCreditoProveedor", "UUID") &&
                          Col(cnn, "NotasCreditoProveedor", "IdProveedor") && Col(cnn, "NotasCreditoProveedor", "Importe"),
-            CpgNombre: Col(cnn, "MovimientosClientes", "IdPago") && Col(cnn, "MovimientosClientes", "IdMovimientoCliente") &&
+            CobrosRep: Col(cnn, "MovimientosClientes", "IdPago") && Col(cnn, "MovimientosClientes", "IdMovimientoCliente") &&
                        Col(cnn, "PagosCFDI", "UUID") && Col(cnn, "PagosCFDI", "Monto") && Col(cnn, "Clientes", "RFC"),
-            CpgMoneda: Col(cnn, "PagosCFDI", "Moneda"),
-            CpgTcPago: Col(cnn, "PagosCFDIPago", "TipoCambio") && Col(cnn, "PagosCFDIPago", "IdPagoCFDI") && Col(cnn, "PagosCFDIPago", "Orden"),
-            ComprasMoneda: Col(cnn, "Compras", "Moneda") && Col(cnn, "Compras", "TipoCambio") && Col(cnn, "Compras", "TotalMoneda"),
-            NotasCrMoneda: Col(cnn, "NotasCreditoProveedor", "Moneda") && Col(cnn, "NotasCreditoProveedor", "TipoCambio") && Col(cnn, "NotasCreditoProveedor", "ImporteMoneda"),
+            CobroRepMoneda: Col(cnn, "PagosCFDI", "Moneda"),
+            CobroRepTipoCambio: Col(cnn, "PagosCFDIPago", "TipoCambio") && Col(cnn, "PagosCFDIPago", "IdPagoCFDI") && Col(cnn, "PagosCFDIPago", "Orden"),
+            CompraMoneda: Col(cnn, "Compras", "Moneda") && Col(cnn, "Compras", "TipoCambio") && Col(cnn, "Compras", "TotalMoneda"),
+            NotaMoneda: Col(cnn, "NotasCreditoProveedor", "Moneda") && Col(cnn, "NotasCreditoProveedor", "TipoCambio") && Col(cnn, "NotasCreditoProveedor", "ImporteMoneda"),
             Importados: T("PolizaComprobantesImportados"));
 
         Dictionary<int, List<ComprobanteNacional>> por = new();
