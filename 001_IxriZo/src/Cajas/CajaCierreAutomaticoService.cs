@@ -7,6 +7,7 @@ using Microsoft.Data.SqlClient;
 using System;
 using System.Data;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace IxriZo.Cajas
 {
@@ -152,13 +153,13 @@ namespace IxriZo.Cajas
                             AppLogger.Info("Solicitud de corte con aviso de traspasos entre cajas: " + avisoTraspasos);
 
                         AuditLogService.Log(
-                            modulo: "Caja",
+                            categoria: "Caja",
                             accion: "SolicitudCorteZ",
-                            mensaje: $"Se solicitó el corte Z (hora configurada {horaObjetivo:hh\\:mm})" +
+                            detalle: $"Se solicitó el corte Z (hora configurada {horaObjetivo:hh\\:mm})" +
                                 (avisoTraspasos == null ? "" : ". " + TraspasoCajaCierre.ConPunto(avisoTraspasos)),
-                            entidad: "CorteCaja",
-                            referencia: "",
-                            nivel: "Info",
+                            entidadTipo: "CorteCaja",
+                            entidadId: "",
+                            severidad: "Info",
                             origen: "CajaCierreAutomaticoService");
 
                         var resp = XtraMessageBox.Show(_ownerForm,

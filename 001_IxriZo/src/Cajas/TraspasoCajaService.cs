@@ -354,7 +354,7 @@ internal static class TraspasoCajaService
         if (candadosCorte.TiendaSinCandado is int tiendaOcupada)
         {
             string? cajaEnCierre = CajaEnCierre(tiendaOcupada, idTienda, nombreOrigen, idTiendaDestino, nombreDestino);
-            return new Resultado(null, TraspasoCajaReglas.RechazoDe("cierre_en_curso", detalle: cajaEnCierre), false);
+            return new Resultado(null, TraspasoCajaReglas.RechazoDe("cierre_en_curso", caja: cajaEnCierre), false);
         }
 
         using var cnn = SqlConnectionFactory.OpenNew(nameof(Enviar));
@@ -523,7 +523,7 @@ internal static class TraspasoCajaService
         if (candadosCorte.TiendaSinCandado is int tiendaOcupada)
         {
             string? cajaEnCierre = CajaEnCierre(tiendaOcupada, aConocer.IdTiendaOrigen, nombreCaja, idTienda, nombreDestino);
-            return new Resultado(null, TraspasoCajaReglas.RechazoDe("cierre_en_curso", detalle: cajaEnCierre), false);
+            return new Resultado(null, TraspasoCajaReglas.RechazoDe("cierre_en_curso", caja: cajaEnCierre), false);
         }
 
         using var cnn = SqlConnectionFactory.OpenNew(nameof(Aceptar));
@@ -1024,7 +1024,7 @@ SELECT @resultado;", cnn, trx);
     /// A missing or unreadable setting falls back to true, so transfers need acceptance.
     /// </summary>
     private static bool RequiereAceptacion() =>
-        TraspasoCajaReglas.LeerBool(new ConfigService().GetGlobal(ClaveRequiereAceptacion), defaultValue: true);
+        TraspasoCajaReglas.LeerBool(new ConfigService().GetGlobal(ClaveRequiereAceptacion), porOmision: true);
 
     private static void AsegurarEsquema(SqlConnection cnn, SqlTransaction? trx)
     {

@@ -524,7 +524,7 @@ SELECT SCOPE_IDENTITY();", cnn, tx);
             IxriZo.Helpers.AuditLogService.LogEnTrx(cnn, tx, "Precios",
                 esAlta ? "Alta de promoción A×B" : "Cambio de promoción A×B",
                 $"«{nombre}»: lleva {cantidadA}, paga {cantidadB}; {cantArt} artículo(s); {AlcancePromocionesRepo.Describir(tiendas, almacenes)}; {(activo ? "activa" : "inactiva")}.",
-                "PromocionesAxB", IdPromo.ToString(System.Globalization.CultureInfo.InvariantCulture), tipoEvento: "Info", formulario: "FrmPromocionesAxB");
+                "PromocionesAxB", IdPromo.ToString(System.Globalization.CultureInfo.InvariantCulture), severidad: "Info", origen: "FrmPromocionesAxB");
             tx.Commit();
             return IdPromo;
         }
@@ -568,7 +568,7 @@ SELECT SCOPE_IDENTITY();", cnn, tx);
             }
             IxriZo.Helpers.AuditLogService.LogEnTrx(cnn, tx, "Precios", "Baja de promoción A×B",
                 $"«{nombre}»; {AlcancePromocionesRepo.Describir(tiendasBaja, almacenesBaja)}.",
-                "PromocionesAxB", idPromocion.ToString(System.Globalization.CultureInfo.InvariantCulture), tipoEvento: "Info", formulario: "FrmPromocionesAxB");
+                "PromocionesAxB", idPromocion.ToString(System.Globalization.CultureInfo.InvariantCulture), severidad: "Info", origen: "FrmPromocionesAxB");
             tx.Commit();
         }
         catch { try { tx.Rollback(); } catch { } throw; }

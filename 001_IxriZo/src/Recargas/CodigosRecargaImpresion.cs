@@ -116,11 +116,11 @@ public static class CodigosRecargaImpresion
         // The audit is written only after both the confirmation and the permission succeed, and
         // before the block is returned for printing.
         AuditLogService.Log(
-            modulo: "Seguridad",
+            categoria: "Seguridad",
             accion: "ReimpresionCodigoRecarga",
             detalle: $"Se reimprimió el código de {codigos.Count} recarga(s) del ticket {idVenta} (folios del proveedor: {folios})"
                      + (autorizanteId.HasValue ? $"; autorizó el usuario {autorizanteId.Value.ToString(CultureInfo.InvariantCulture)}" : string.Empty),
-            entidad: "Venta",
+            entidadTipo: "Venta",
             entidadId: idVenta.ToString(CultureInfo.InvariantCulture),
             severidad: "Warning",
             origen: nameof(CodigosRecargaImpresion));

@@ -87,7 +87,7 @@ public partial class FrmReportRecargas : DevExpress.XtraEditors.XtraForm
             // IdTienda column exists. That is only known after ObtenerRecargas has opened the
             // connection.
             var candadoConTienda = ReporteFiltros.CandadoFranquicia("r.IdTienda");
-            var candadoSinTienda = ReporteFiltros.CandadoFranquicia(null, soloCasaMatriz: true);
+            var candadoSinTienda = ReporteFiltros.CandadoFranquicia(null);
 
             var dt = await Task.Run(() => ObtenerRecargas(desde, hasta, candadoConTienda, candadoSinTienda));
             // The form can be closed while the query runs on another thread. Its controls must not
