@@ -63,7 +63,7 @@ public sealed class FrmCrmProspecto : XtraForm
 
     private void ConfigurarUi()
     {
-        pnlEncabezado.Superficie(null, DevExpress.XtraEditors.Controls.BorderStyles.NoBorder);
+        Diseno.Superficie(pnlEncabezado, null, DevExpress.XtraEditors.Controls.BorderStyles.NoBorder);
         CrmUi.Titulo(lblNombre);
         CrmUi.Subtitulo(lblContactoLinea);
         foreach (var etiqueta in new[] { lblSecNegocio, lblSecContacto, lblSecDomicilio, lblSecComercial })
