@@ -1027,7 +1027,7 @@ UPDATE dbo.CalculosAnualesIsr SET FechaPresentacion = @f, NumeroOperacion = @n W
         // is created with the current regime and source, and with losses and PTU at zero.
         var nuevo = siguiente is { }
             ? siguiente with { CoeficienteUtilidad = coef }
-            : new DatosEjercicioIsr(idRazonSocial, ejercicio + 1, datos.RegimenFiscal, datos.Fuente, coef, 0m, 0m);
+            : new DatosEjercicioIsr(idRazonSocial, ejercicio + 1, datos.RegimenFiscal, datos.Fuente, coef, 0m, 0m, null);
         PagosProvisionalesService.GuardarDatosEnTrx(cnn, trx, nuevo,
             $"Coeficiente de utilidad del cálculo anual {ejercicio} ({vigente.id}). {motivo}".Trim(), idUsuario);
         return $"El coeficiente {coef.ToString("0.0000", CultureInfo.InvariantCulture)} quedó en los datos del " +
