@@ -34,7 +34,7 @@ public static class CodigoEnlacePlataforma
         => codigo?.Length == Digitos && codigo.All(EsDigito);
 
     /// <summary>Para mostrarlo a quien lo va a confirmar: 12 dígitos en grupos de cuatro ("1234 5678 9012").</summary>
-    public static string Presentar(string? codigo)
+    public static string Presentar(this string? codigo)
     {
         string n = Normalizar(codigo);
         // Anything that does not normalize to exactly twelve digits is returned as bare digits,

@@ -256,5 +256,26 @@ namespace IxriZo.Tests.Core
             Assert.Equal(0m, r.Cantidad);
             Assert.NotEqual("", r.Motivo);
         }
+
+        [Fact]
+        public void KitFijos_CompletaConFijosYApartaLosNoUsables()
+        {
+            var huecos = new[]
+            {
+                new HuecoKit(1, 1, 0, "Bebida", 1, true, null, "", false, true, false),
+                new HuecoKit(2, 2, 0, "Papas", 2, true, 50, "Papas", true, true, false),
+                new HuecoKit(3, 3, 0, "Postre", 1, true, 60, "Pay", true, false, false),
+            };
+            var elegido = new ComponenteKit(1, 10, "Refresco", 1m, "Bebida");
+
+            var kit = KitFijos.Completar(huecos, new[] { elegido });
+
+            Assert.Equal(new[] { 10, 50 }, kit.Componentes.Select(c => c.IdArticulo));
+            Assert.Same(elegido, kit.Componentes[0]);
+            Assert.Equal(2m, kit.Componentes[1].Cantidad);
+            var nu = Assert.Single(kit.NoUsables);
+            Assert.Equal(MotivoFijoNoUsable.Inactivo, nu.Motivo);
+            Assert.Contains("Pay", KitFijos.Mensaje("Combo", nu));
+        }
     }
 }
