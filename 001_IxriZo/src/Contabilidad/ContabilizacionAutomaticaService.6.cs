@@ -203,14 +203,14 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 tienda = n.IdTienda;
                 decimal creditoFacturado = PolizaFacturaDirectaPlan.CreditoDe(ContabilizacionAutomatica.Deserializar(origen.Asiento));
                 notaTotal = PolizaFacturaDirectaPlan.CreditoVivo(creditoFacturado, abonosFD.TryGetValue(origen.IdFactura, out var ab1) ? ab1 : null, momento);
-                var merc = mercFacturaDirecta.TryGetValue(n.IdFactura, out var m) ? m : new List<(int IdMovimiento, decimal Cantidad, int? Tienda)>();
+                var merc = mercFacturaDirecta.TryGetValue(n.IdFactura, out var m) ? m : new List<(int IdArticulo, decimal Cantidad, int? IdAlmacen)>();
                 // A direct invoice gives at most one TicketDeNota. Its store is kept only when
                 // every returned piece shares one store; otherwise it is null.
                 tickt = merc.Count == 0 ? new List<TicketDeNota>() : new()
                 {
-                    new(origen.IdFactura, origen.Folio, merc.Select(x => new PiezaDevuelta(x.IdMovimiento, null, x.Cantidad)).ToList(),
+                    new(origen.IdFactura, origen.Folio, merc.Select(x => new PiezaDevuelta(x.IdArticulo, null, x.Cantidad)).ToList(),
                         PolizaFacturaDirectaPlan.RenglonesDeCosto(origen.Salidas), Array.Empty<ComponenteVendido>(),
-                        merc.Select(x => x.Tienda).Distinct().Count() == 1 ? merc[0].Tienda : null)
+                        merc.Select(x => x.IdAlmacen).Distinct().Count() == 1 ? merc[0].IdAlmacen : null)
                 };
             }
             else
