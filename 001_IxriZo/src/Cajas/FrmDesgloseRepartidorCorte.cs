@@ -232,7 +232,7 @@ namespace IxriZo.Cajas
                         var r = CajaService.RegistrarMovimientoCaja(
                             tipoMovimiento: "Incremento",
                             monto: f.DebeEntregar,
-                            concepto: "Entrega de " + _seleccionado.Nombre,
+                            motivo: "Entrega de " + _seleccionado.Nombre,
                             idFormaPago: flag.Id,
                             idRepartidor: _seleccionado.IdRepartidor);
                         hechos++;

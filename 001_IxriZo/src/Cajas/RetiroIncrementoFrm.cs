@@ -358,7 +358,7 @@ ORDER BY Nombre";
             try
             {
                 resultado = IxriZo.Cajas.CajaService.RegistrarMovimientoCaja(
-                    tipo: tipo,
+                    tipoMovimiento: tipo,
                     monto: monto,
                     motivo: motivo,
                     idTienda: idTienda,

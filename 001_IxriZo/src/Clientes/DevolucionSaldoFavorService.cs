@@ -168,7 +168,7 @@ namespace IxriZo.Clientes
                 referencia: plan.Referencia,
                 observaciones: string.IsNullOrWhiteSpace(observaciones) ? "Devolución de saldo a favor" : observaciones.Trim(),
                 idUsuario: idUsuario,
-                trxExterna: trx);
+                trx: trx);
 
             int idCaja = 0;
             if (plan.SaleDeCaja)
@@ -310,7 +310,7 @@ SELECT m.IdCliente, m.Concepto, m.Referencia, CONVERT(INT, ISNULL(m.Activo, 1)) 
                 referencia: DevolucionPlan.ReferenciaCancelacion(idMovimientoDevolucion),
                 observaciones: string.IsNullOrWhiteSpace(observaciones) ? $"Cancela la devolución de saldo a favor (movimiento {idMovimientoDevolucion.ToString(cultura)})" : observaciones.Trim(),
                 idUsuario: idUsuario,
-                trxExterna: trx);
+                trx: trx);
 
             int idCaja = 0;
             if (plan.RegresaACaja)

@@ -487,7 +487,7 @@ namespace IxriZo.Clientes
                                     _idCliente, dlg.Concepto, dlg.Monto, out idMovimientoCliente,
                                     dlg.IdVenta, idFormaPago: dlg.IdFormaPago,
                                     referencia: dlg.Referencia, observaciones: dlg.Observaciones,
-                                    idUsuario: Program.UsuarioActual?.IdUsuario, tx: tran,
+                                    idUsuario: Program.UsuarioActual?.IdUsuario, trx: tran,
                                     fecha: dlg.Fecha);
                             }
 

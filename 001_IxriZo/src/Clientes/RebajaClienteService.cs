@@ -195,8 +195,8 @@ SELECT ISNULL(SUM(f.Base + f.Iva), 0) FROM dbo.FacturaDescuentoPactado f
             idVenta,
             referencia: string.IsNullOrWhiteSpace(referencia) ? "Ticket " + t.Folio : referencia,
             observaciones: observaciones,
-            idUsuario: idUsuario, trx: trx, fechaManual: fecha,
-            afectaSaldoVenta: d.Reducido > 0m);
+            idUsuario: idUsuario, trx: trx, fecha: fecha,
+            reducirSaldoPendiente: d.Reducido > 0m);
         // A non-positive id means the movement was not read back; throwing here rolls back the
         // whole transaction, so the link row is never written without its movement.
         if (id <= 0)

@@ -233,8 +233,6 @@ public class FrmMovimientoManual : DevExpress.XtraEditors.XtraForm
                     idProveedor: _idEntidad,
                     concepto: op.Concepto,
                     monto: monto,
-                    idCaja: null,
-                    idTurnoCaja: null,
                     referencia: string.IsNullOrEmpty(referencia) ? null : referencia,
                     observaciones: string.IsNullOrEmpty(observaciones) ? null : observaciones,
                     idUsuario: idUsuario);
@@ -305,7 +303,7 @@ public class FrmMovimientoManual : DevExpress.XtraEditors.XtraForm
                         referencia: refFormulario,
                         observaciones: obsFormulario,
                         idUsuario: idUsuario,
-                        fechaMovimiento: dlg.Fecha);
+                        fecha: dlg.Fecha);
                 }
 
                 SaldoNuevo = saldo;
@@ -355,7 +353,7 @@ public class FrmMovimientoManual : DevExpress.XtraEditors.XtraForm
                     referencia: string.IsNullOrEmpty(dlg.Referencia) ? null : dlg.Referencia,
                     observaciones: string.IsNullOrEmpty(dlg.Observaciones) ? null : dlg.Observaciones,
                     idUsuario: idUsuario,
-                    fechaMovimiento: dlg.Fecha,
+                    fecha: dlg.Fecha,
                     tasaIva: dlg.TasaIva);
 
                 SaldoNuevo = saldo;
