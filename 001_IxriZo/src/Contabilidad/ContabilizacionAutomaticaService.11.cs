@@ -128,7 +128,7 @@ SELECT pd.IdDocumento AS IdMov
 
                 var (cuentasVenta, razonVenta) = CuentasIngresosDe(d.IdTienda, r, cnn, cache);
                 var plan = PolizaDevolucionSaldoPlan.Construir(
-                    new DevolucionSaldoContable(d.IdMov, d.Fecha, d.Monto, esCancelacion, salida, d.IdTienda, d.IdMovCancelado),
+                    new DevolucionSaldoContable(d.IdMov, d.Fecha, d.Monto, esCancelacion, salida, d.IdTienda, d.R.IdCaja),
                     cuentasVenta, razonVenta);
 
                 // Sin plan, o un número de movimiento fuera de int: se avisa y no se asienta.

@@ -57,9 +57,9 @@ public static partial class ContabilizacionAutomaticaService
         {
             // Income and cost entries are added together first and then inverted as one. The
             // reversal is a single balanced entry that undoes both.
-            var inv = ContabilizacionAutomatica.Invertir(ContabilizacionAutomatica.Sumar(
+            var inv = ContabilizacionAutomatica.Invertir(ContabilizacionAutomatica.Sumar(new[] {
                 ContabilizacionAutomatica.Deserializar(nc.Asiento),
-                ContabilizacionAutomatica.Deserializar(nc.AsientoCosto)));
+                ContabilizacionAutomatica.Deserializar(nc.AsientoCosto) }));
 
             // No hay nada que revertir a ciegas: si no se pudo leer lo que se asentó, requiere
             // contra-asiento manual.
