@@ -14,7 +14,6 @@ using Microsoft.Data.SqlClient;
 using IxriZo.Cajas;
 using System.Linq;
 using IxriZo.Clientes;
-using DevExpress.XtraEditors.ViewInfo;
 
 namespace IxriZo
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using DevExpress.Data.Filtering;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;
-using DevExpress.XtraEditors.DXErrorProvider;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
@@ -27,7 +26,6 @@ using IxriZo.Ventas;
 using DevExpress.XtraPrinting;
 using IxriZo.Core.Fiscal;
 using IxriZo.Sincronizacion;
-using DevExpress.Utils.DirectXPaint.Svg;
 
 namespace IxriZo
 {

@@ -9,7 +9,6 @@ using System.Drawing.Printing;
 using System.Runtime.Versioning;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
-using DevExpress.XtraEditors.ButtonPanel;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views;

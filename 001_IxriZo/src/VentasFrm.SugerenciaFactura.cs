@@ -13,8 +13,6 @@ using IxriZo.Diagnostico;
 using DevExpress.XtraReports.UI;
 using System.Data;
 using System.Windows.Forms;
-using DevExpress.Data.Services;
-using DevExpress.Data.Summary;
 using Dapper;
 using Microsoft.AspNetCore.SignalR.Client;
 using IxriZo.Ventas;

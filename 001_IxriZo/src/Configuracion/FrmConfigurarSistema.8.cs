@@ -3,7 +3,6 @@ using DevExpress.Utils;
 using DevExpress.XtraEditors;
 using DevExpress.XtraLayout;
 using DevExpress.XtraTab;
-using DevExpress.XtraEditors.DXErrorProvider;
 
 namespace IxriZo.Configuracion {
     public partial class FrmConfigurarSistema : DevExpress.XtraEditors.XtraForm {

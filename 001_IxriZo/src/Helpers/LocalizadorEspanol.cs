@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DevExpress.Utils.Localization;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraGrid.Localization;
 using DevExpress.XtraPivotGrid.Localization;

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
-using DevExpress.XtraEditors.Filtering;
 using DevExpress.XtraGrid.Columns;
 using Microsoft.Data.SqlClient;
 using IxriZo.Helpers;

@@ -1,6 +1,5 @@
 using Microsoft.Data.SqlClient;
 using DevExpress.XtraEditors;
-using DevExpress.XtraEditors.DXErrorProvider;
 using IxriZo.Helpers;
 
 namespace IxriZo.Security;

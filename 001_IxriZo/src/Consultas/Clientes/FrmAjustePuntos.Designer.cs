@@ -1,5 +1,4 @@
 using DevExpress.Utils;
-using DevExpress.Utils.Layout;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 
