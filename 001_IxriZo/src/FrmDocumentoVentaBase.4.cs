@@ -4,6 +4,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using DevExpress.XtraEditors;
 using IxriZo.Core.Ventas;
 using IxriZo.Ventas;

@@ -170,7 +170,7 @@ public class FrmMovimientoManual : DevExpress.XtraEditors.XtraForm
 
         // Autorización antes de mover plata: el permiso depende del libro y del concepto.
         var exigencia = PermisoMovimientoManual.Requerido(
-            _esProveedor ? LibroManual.Proveedor : LibroManual.Cliente, op.Concepto);
+            _esProveedor ? LibroManual.CuentasPorPagar : LibroManual.Cobranza, op.Concepto);
         if (!RoleGuard.RequirePermission(this, exigencia.Permiso, exigencia.Accion))
             return;
 
