@@ -200,6 +200,9 @@ SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
                     cache[clave] = cuentas = LeerCuentasPuntos(cnn, idTienda);
                 return cuentas;
             }
+            // Las cuentas de puntos de la tienda; los roles sin cuenta se anotan en el resultado (.25).
+            CuentasPuntos LeerCuentasPuntos(SqlConnection c, int? idTienda)
+                => CuentasPuntosDeTienda(c, idTienda, new Dictionary<int, CuentasPuntos>(), r);
         }
 
         /// <summary>Importe cobrado del documento, redondeado a centavos.</summary>
