@@ -77,13 +77,13 @@ namespace IxriZo
 
                 // El plan con lo ya documentado más esta partida, y el de lo ya documentado solo.
                 var planVigentes = LoteCaducado.Planear(
-                    lotes, yaEnDocumento + cantidad, hoy, TipoSalidaLote.VentaInventario, yaCaducadoAutorizado);
+                    lotes, yaEnDocumento + cantidad, hoy, TipoSalidaLote.Venta, yaCaducadoAutorizado);
                 // Planning with and without this line lets the difference isolate the expired
                 // stock this line adds. For example, if 10 of the total 15 comes up as expired and
                 // 4 came up expired before, then this line contributes 6, capped at its own
                 // quantity.
                 var planPrevio = LoteCaducado.Planear(
-                    lotes, yaEnDocumento, hoy, TipoSalidaLote.VentaInventario, yaCaducadoAutorizado);
+                    lotes, yaEnDocumento, hoy, TipoSalidaLote.Venta, yaCaducadoAutorizado);
 
                 decimal caducado = Math.Min(cantidad, Math.Max(0m, planVigentes.CaducadoSinTomar - planPrevio.CaducadoSinTomar));
                 // The tolerance of 0.00005 absorbs decimal rounding left over from the plan
@@ -114,7 +114,7 @@ namespace IxriZo
                 if (vender)
                 {
                     string detalle = LoteCaducado.DescripcionAutorizacion(
-                        descripcion, caducado, vencidos, TipoSalidaLote.VentaInventario, hoy);
+                        descripcion, caducado, vencidos, TipoSalidaLote.Venta, hoy);
 
                     var (permitido, idAutoriza) =
                         RoleGuard.RequirePermissionConAutorizante(this, "FUNC_TRZ_LOTE_CADUCADO", detalle);
@@ -224,7 +224,7 @@ namespace IxriZo
                 return true;
 
             string detalle = LoteCaducado.DescripcionAutorizacion(
-                descripcion, cantidad, numeroLote, fechaCaducidad, null, TipoSalidaLote.VentaInventario, hoy);
+                descripcion, cantidad, numeroLote, fechaCaducidad, null, TipoSalidaLote.Venta, hoy);
 
             var ventana = XtraMessageBox.Show(this,
                 "La caducidad capturada ya pasó: " + detalle + ".\r\n\r\n" +
@@ -286,7 +286,7 @@ namespace IxriZo
             List<string> avisos)
         {
             var r = svc.RegistrarSalidaPeps(cnn, trx, idArticulo, cantidad, "VENTA", idVenta, usuario,
-                null, TipoSalidaLote.VentaInventario, cantidadAutorizada,
+                null, TipoSalidaLote.Venta, cantidadAutorizada,
                 idAutoriza > 0 ? idAutoriza : null);
 
             // The expired-stock warning takes precedence. The not-covered warning is added only
@@ -294,7 +294,7 @@ namespace IxriZo
             if (r.CaducadoSinTomar > 0.00005m)
                 avisos.Add(LoteCaducado.AvisoCaducadoSinTomar(idArticulo,
                     ExistenciaSalidaService.Nombre(cnn, trx, idArticulo), cantidad, r.Cubierto, r.CaducadoSinTomar,
-                    TipoSalidaLote.VentaInventario));
+                    TipoSalidaLote.Venta));
             else if (ExistenciaSalida.LoteNoCubre(cantidad, r.Cubierto))
                 avisos.Add(ExistenciaSalida.AvisoLoteNoCubre(idArticulo,
                     ExistenciaSalidaService.Nombre(cnn, trx, idArticulo), cantidad, r.Cubierto));

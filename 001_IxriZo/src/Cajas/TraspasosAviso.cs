@@ -276,7 +276,7 @@ internal sealed class TraspasosAviso : IDisposable
             var contexto = Program.ContextoEfectivo();
             // Without a valid register context, or without a register id, nothing is checked and
             // the previous state stays as it was.
-            if (contexto.Estado != IxriZo.Core.Configuracion.EstadoCaja.Valido || contexto.IdCaja is not { } idCaja) return null;
+            if (contexto.Estado != IxriZo.Core.Configuracion.EstadoCaja.Valida || contexto.IdCaja is not { } idCaja) return null;
             // En modo local no se consulta.
             if (ConexionRouter.EnModoLocal) return null;
 

@@ -400,7 +400,7 @@ namespace IxriZo.Clientes
 
             // Permiso que exige cada concepto del libro de clientes.
             var exig = IxriZo.Core.Security.PermisoMovimientoManual.Requerido(
-                IxriZo.Core.Security.LibroManual.Cliente, concepto);
+                IxriZo.Core.Security.LibroManual.Cobranza, concepto);
             if (!IxriZo.Security.RoleGuard.RequirePermission(this, exig.Permiso, exig.Accion))
                 return;
 
@@ -665,7 +665,7 @@ namespace IxriZo.Clientes
             // Returning a credit balance is recorded as a charge, so it requires the same
             // permission as "OtrosCargos".
             var exig = IxriZo.Core.Security.PermisoMovimientoManual.Requerido(
-                IxriZo.Core.Security.LibroManual.Cliente, "OtrosCargos");
+                IxriZo.Core.Security.LibroManual.Cobranza, "OtrosCargos");
             if (!RoleGuard.RequirePermission(this, exig.Permiso,
                 "Devolver el saldo a favor de " + lueCliente.Text))
                 return;
@@ -841,7 +841,7 @@ namespace IxriZo.Clientes
 
             // Cancelling re-credits the account, so it requires the permission for "OtrosAbonos".
             var exig = IxriZo.Core.Security.PermisoMovimientoManual.Requerido(
-                IxriZo.Core.Security.LibroManual.Cliente, "OtrosAbonos");
+                IxriZo.Core.Security.LibroManual.Cobranza, "OtrosAbonos");
             if (!RoleGuard.RequirePermission(this, exig.Permiso,
                 "Cancelar la devolución de saldo a favor de " + lueCliente.Text))
                 return;

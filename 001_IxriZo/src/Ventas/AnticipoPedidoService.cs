@@ -123,7 +123,7 @@ namespace IxriZo.Ventas
             }
 
             var ctx = Program.ContextoEfectivo();
-            if (ctx.Estado != Core.Configuracion.EstadoCaja.Operando)
+            if (ctx.Estado != Core.Configuracion.EstadoCaja.Usable)
             {
                 motivo = ctx.Motivo;
                 return 0;
@@ -292,7 +292,7 @@ WHERE  IdAnticipo = @id AND ISNULL(Cancelado,0) = 0
             mensaje = string.Empty;
 
             var ctx = Program.ContextoEfectivo();
-            if (ctx.Estado != Core.Configuracion.EstadoCaja.Operando)
+            if (ctx.Estado != Core.Configuracion.EstadoCaja.Usable)
             {
                 mensaje = ctx.Motivo;
                 return false;

@@ -201,7 +201,7 @@ public sealed partial class FrmBusquedaArticulos : XtraForm
         1 => AgrupacionBusqueda.Familia,
         2 => AgrupacionBusqueda.Subfamilia,
         3 => AgrupacionBusqueda.Categoria,
-        _ => AgrupacionBusqueda.Todas,
+        _ => AgrupacionBusqueda.Ninguna,
     };
 
     /// <summary>Si el ámbito es Familia/Subfamilia/Categoría o un catálogo extendido, llena el combo de la
@@ -221,8 +221,8 @@ public sealed partial class FrmBusquedaArticulos : XtraForm
             lueGrupoBusq.Properties.DataSource = ValoresDelCatalogo(cat.IdCatalogo);
             return;
         }
-        lueGrupoBusq.Enabled = ambito != AgrupacionBusqueda.Todas;
-        lueGrupoBusq.Properties.DataSource = ambito == AgrupacionBusqueda.Todas
+        lueGrupoBusq.Enabled = ambito != AgrupacionBusqueda.Ninguna;
+        lueGrupoBusq.Properties.DataSource = ambito == AgrupacionBusqueda.Ninguna
             ? null
             : AgrupacionCatalogoRepo.Listar(ambito);
     }
@@ -328,7 +328,7 @@ public sealed partial class FrmBusquedaArticulos : XtraForm
         // catalogue, is active and a group is also chosen. Otherwise the generic hint is shown.
         string mensaje = texto.Length == 0
             ? "Escriba la clave o parte del nombre, o escanee el código de barras."
-            : (Ambito() != AgrupacionBusqueda.Todas || CatalogoElegido() != null) && lueGrupoBusq.EditValue != null
+            : (Ambito() != AgrupacionBusqueda.Ninguna || CatalogoElegido() != null) && lueGrupoBusq.EditValue != null
                 ? $"No se encontró «{texto}» en {lueGrupoBusq.Text}. Pruebe con «Todas» en el filtro de la derecha."
                 : $"No se encontró «{texto}». Pruebe con parte del nombre o con otra palabra.";
 

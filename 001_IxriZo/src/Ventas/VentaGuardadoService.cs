@@ -1786,7 +1786,7 @@ VALUES (@VentaId, @IdFormaPago, @Importe, @CajaId, @Fecha)", trx.Connection, trx
         {
             var res = svc.RegistrarSalidaPeps(cnn, trx, idArticulo, cantidad, "VENTA",
                 idVenta, usuario,
-                tipoSalida: Core.Inventario.TipoSalidaLote.VentaContado,
+                tipoSalida: Core.Inventario.TipoSalidaLote.Venta,
                 cantidadCaducadaAut: cantidadAutorizada,
                 idUsuarioAutoriza: idAutoriza > 0 ? idAutoriza : (int?)null);
             // The 0.00005 threshold treats anything below half a ten-thousandth as rounding noise.
@@ -1799,7 +1799,7 @@ VALUES (@VentaId, @IdFormaPago, @Importe, @CajaId, @Fecha)", trx.Connection, trx
                     cantidad,
                     res.Cubierto,
                     res.CaducadoSinTomar,
-                    Core.Inventario.TipoSalidaLote.VentaContado));
+                    Core.Inventario.TipoSalidaLote.Venta));
             else if (Core.Inventario.ExistenciaSalida.LoteNoCubre(cantidad, res.Cubierto))
                 avisos.Add(Core.Inventario.ExistenciaSalida.AvisoLoteNoCubre(
                     idArticulo,
