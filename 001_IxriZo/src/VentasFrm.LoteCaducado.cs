@@ -273,8 +273,8 @@ namespace IxriZo
             var hoy = HorarioSistema.Ahora();
             // The lot is read before the exit, because its data after the exit might not reflect
             // its state at the moment of the sale.
-            if (anterior is { } a && LoteCaducado.EstaCaducado(a.Caduca, a.Estado, hoy))
-                avisos.Add(LoteCaducado.AvisoCaducadoSinAutorizacion(a.Descripcion, a.NumeroLote, cantidad, a.Caduca, a.Estado, hoy));
+            if (anterior is { } a && LoteCaducado.EstaCaducado(a.FechaCaducidad, a.Estado, hoy))
+                avisos.Add(LoteCaducado.AvisoCaducadoSinAutorizacion(a.NombreArticulo, a.NumeroLote, cantidad, a.FechaCaducidad, a.Estado, hoy));
         }
 
         /// <summary>
@@ -293,11 +293,11 @@ namespace IxriZo
             // when there is no expired stock left untaken.
             if (r.CaducadoSinTomar > 0.00005m)
                 avisos.Add(LoteCaducado.AvisoCaducadoSinTomar(idArticulo,
-                    ExistenciaSalidaService.Nombre(cnn, trx, idArticulo), cantidad, r.Cubierto, r.CaducadoSinTomar,
+                    ExistenciaSalidaService.Nombre(cnn, trx, idArticulo, null), cantidad, r.Cubierto, r.CaducadoSinTomar,
                     TipoSalidaLote.Venta));
             else if (ExistenciaSalida.LoteNoCubre(cantidad, r.Cubierto))
                 avisos.Add(ExistenciaSalida.AvisoLoteNoCubre(idArticulo,
-                    ExistenciaSalidaService.Nombre(cnn, trx, idArticulo), cantidad, r.Cubierto));
+                    ExistenciaSalidaService.Nombre(cnn, trx, idArticulo, null), cantidad, r.Cubierto));
         }
     }
 }
