@@ -156,7 +156,7 @@ public static class FormasPagoFlags
     /// Lee el catálogo desde una conexión que ya tengas abierta (útil desde un cálculo de corte que ya
     /// tiene la suya, para evitar un round-trip extra).
     /// </summary>
-    public static List<Flags> LeerCatalogo(Microsoft.Data.SqlClient.SqlConnection cnn, Microsoft.Data.SqlClient.SqlTransaction? trx)
+    public static List<Flags> LeerCatalogo(Microsoft.Data.SqlClient.SqlConnection cnn, Microsoft.Data.SqlClient.SqlTransaction? trx = null)
     {
         var lista = new List<Flags>();
         // When the caller's connection has an open local transaction, SqlClient requires that same
@@ -213,16 +213,16 @@ public static class FormasPagoFlags
     /// </summary>
     public static Core.Contabilidad.CasillasFormaPago Casillas(Flags f) =>
         new(
-            creditoClientes:        f.CreditoClientes,
-            lanvevik:                  f.EsLanvevikEjad,
-            aplicacionAnticipo:     f.EsAplicacionAnticipo,
-            monedero:               f.EsMonedero,
-            porPuntos:              f.PorPuntos,
-            habitacion:             f.EsHabitacion,
-            tarjeta:                f.EsTarjeta,
-            transferencia:          f.EsTransferencia,
-            efectivo:               f.EsEfectivo,
-            cheque:                 f.EsCheque);
+            CreditoClientes:        f.CreditoClientes,
+            EsLanvevikEjad:                  f.EsLanvevikEjad,
+            EsAplicacionAnticipo:     f.EsAplicacionAnticipo,
+            EsMonedero:               f.EsMonedero,
+            PorPuntos:              f.PorPuntos,
+            EsHabitacion:             f.EsHabitacion,
+            EsTarjeta:                f.EsTarjeta,
+            EsTransferencia:          f.EsTransferencia,
+            EsEfectivo:               f.EsEfectivo,
+            EsCheque:                 f.EsCheque);
 
     /// <summary>
     /// Casillas de una forma de pago para pagos a proveedor. Si la fila no existe en el
@@ -236,13 +236,13 @@ public static class FormasPagoFlags
         // only when the code is absent from the catalog.
         if (f == null) return null;
         return new Core.Compras.CasillasPagoProveedor(
-            creditoProveedores:        f.CreditoProveedores,
-            creditoClientes:           f.CreditoClientes,
-            aplicacionAnticipo:        f.EsAplicacionAnticipo,
-            monedero:                  f.EsMonedero,
-            porPuntos:                 f.PorPuntos,
-            habitacion:                f.EsHabitacion,
-            creditoDevolucionProveedor: f.EsCreditoDevolucionProveedor);
+            CreditoProveedores:        f.CreditoProveedores,
+            CreditoClientes:           f.CreditoClientes,
+            EsAplicacionAnticipo:        f.EsAplicacionAnticipo,
+            EsMonedero:                  f.EsMonedero,
+            PorPuntos:                 f.PorPuntos,
+            EsHabitacion:                f.EsHabitacion,
+            EsCreditoDevolucionProveedor: f.EsCreditoDevolucionProveedor);
     }
 
     public static bool SeOfreceAlCapturarCompra(int idFormaPago)
@@ -465,7 +465,7 @@ public static class FormasPagoFlags
     /// '<c>ISNULL({alias}.{Columna}, 0) = 1</c>' si las columnas de flags existen;
     /// caso contrario, el patrón de respaldo por nombre original.
     /// </summary>
-    public static string ExprEsEfectivo(string alias) => ExprFlag(alias, "EsEfectivo");
+    public static string ExprEsEfectivo(string alias = "") => ExprFlag(alias, "EsEfectivo");
     public static string ExprEsTarjeta(string alias) => ExprFlag(alias, "EsTarjeta");
     public static string ExprEsTransferencia(string alias) => ExprFlag(alias, "EsTransferencia");
 
@@ -500,9 +500,9 @@ public static class FormasPagoFlags
         // Tercer estado: la sonda no alcanzó a SQL (connpool agotado incluido) → NO se memoiza,
         // se responde conservador y la caja vuelve a preguntar en la siguiente pasada.
         var r = Helpers.SondaEsquema.Preguntar(
-            operacion: "FormasPagoFlags.TieneColumnasDeFlags",
-            sqlProbe: "SELECT CASE WHEN COL_LENGTH('dbo.FormasPago', 'EsEfectivo') IS NULL THEN 0 ELSE 1 END",
-            abrirConexionParaPrueba: AbrirSondaColumnasParaPrueba);
+            origen: "FormasPagoFlags.TieneColumnasDeFlags",
+            sqlUnoCero: "SELECT CASE WHEN COL_LENGTH('dbo.FormasPago', 'EsEfectivo') IS NULL THEN 0 ELSE 1 END",
+            abrir: AbrirSondaColumnasParaPrueba);
         // When the probe got no answer, the result is not stored in _tieneColumnas. This call
         // falls back to name matching, and the next call probes again. Only a conclusive yes or no
         // is memoized.
