@@ -47,7 +47,7 @@ public partial class FrmDocumentoVentaBase : XtraForm, IAvisoRecargas, Actualiza
             .Select(r => (idLote: Convert.ToInt32(r["IdLote"]),
                           cant: r["Cantidad"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Cantidad"])))
             .Where(p => p.cant > 0).ToList()
-        : new List<(int, decimal)>();
+        : new List<(int idLote, decimal cant)>();
 
     // Venta normal (no rollo): siempre IdLote.
     var lotes = dtDetalle.Rows.Cast<DataRow>()
@@ -55,7 +55,7 @@ public partial class FrmDocumentoVentaBase : XtraForm, IAvisoRecargas, Actualiza
                     && (!tieneRollo || r["EsRollo"] == DBNull.Value || !Convert.ToBoolean(r["EsRollo"])))
         .Select(r => (idLote: Convert.ToInt32(r["IdLote"]),
                       cant: r["Cantidad"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Cantidad"]),
-                      caducado: AutorizacionCaducadoDeFila(r).aut))
+                      caducado: AutorizacionCaducadoDeFila(r).IdAutoriza))
         .Where(p => p.cant > 0)
         .ToList();
 
@@ -90,8 +90,8 @@ public partial class FrmDocumentoVentaBase : XtraForm, IAvisoRecargas, Actualiza
             .Where(r => r["LotePeps"] != DBNull.Value && Convert.ToBoolean(r["LotePeps"]))
             .Select(r => (art: Convert.ToInt32(r["ArticuloId"]),
                           cant: r["Cantidad"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Cantidad"]),
-                          caducado: AutorizacionCaducadoDeFila(r).aut,
-                          comp: AutorizacionCaducadoDeFila(r).comp))
+                          caducado: AutorizacionCaducadoDeFila(r).IdAutoriza,
+                          comp: AutorizacionCaducadoDeFila(r).Cantidad))
             .Where(p => p.cant > 0)
             .ToList()
         : new List<(int art, decimal cant, int caducado, decimal comp)>();

@@ -13,6 +13,7 @@ using IxriZo.Configuracion;
 using IxriZo.Helpers;
 using IxriZo.Servicios;
 using IxriZo.Ventas;
+using ContextoCaja = IxriZo.Configuracion.ContextoCaja;
 using DevExpress.LookAndFeel;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;

@@ -674,7 +674,7 @@ namespace IxriZo
                     {
                         // Ya impreso: la opción se ofrece pasado el asistente de cobro.
                         OfrecerDespuesDelCobro(
-                            IxriZo.Core.Ventas.DespuesDelCobro.Accion.EnviarWhatsApp,
+                            IxriZo.Core.Ventas.DespuesDelCobro.Accion.WhatsApp,
                             "Enviar el ticket por WhatsApp",
                             () => IxriZo.Ventas.WhatsAppTicketService.OfrecerEnvio(this, idVenta));
                     }

@@ -119,7 +119,7 @@ namespace IxriZo
                 decimal totalProvisional = 0m;
                 // The total is only used to evaluate the verdict. If it cannot be computed, 0 is
                 // passed on rather than cancelling the action.
-                try { totalProvisional = CalcularTotalesDocumento().Total; } catch { }
+                try { totalProvisional = CalcularTotalesDocumento().total; } catch { }
 
                 var veredicto = IxriZo.Core.Ventas.AnticipoSobreCotizacion.Evaluar(
                     puede,

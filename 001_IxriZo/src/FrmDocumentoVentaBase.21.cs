@@ -302,8 +302,8 @@ namespace IxriZo
 
             foreach (var cobro in repartoCobros)
             {
-                int idFormaPago = cobro.IdFormaPago;
-                decimal monto = cobro.Monto;
+                int idFormaPago = cobro.idFormaPago;
+                decimal monto = cobro.monto;
                 string autorizacion = autorizacionesPorForma.TryGetValue(idFormaPago, out var qa) && qa.Count > 0
                     ? qa.Dequeue() : "";
                 RegistrarPagoVenta(trx, existeSpPago, idVenta, idFormaPago, idUsuario, monto, autorizacion);
@@ -523,7 +523,7 @@ UPDATE dbo.Pagos
         /// <summary>
         /// Guarda el documento actual (venta o recarga) como cotización sin afectar stock ni caja.
         /// </summary>
-        private void GuardarCotizacion(bool esSuspension)
+        private void GuardarCotizacion(bool esSuspension = false)
         {
             // An empty document is dropped silently, without any message.
             if (!AsegurarSinCapturaEnFranja()) return;

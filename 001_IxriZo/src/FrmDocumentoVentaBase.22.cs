@@ -48,7 +48,7 @@ namespace IxriZo
                 if (alaVentana)
                 {
                     // El ofrecimiento se deja para después del cobro.
-                    OfrecerDespuesDelCobro(IxriZo.Core.Ventas.DespuesDelCobro.Accion.Otro,
+                    OfrecerDespuesDelCobro(IxriZo.Core.Ventas.DespuesDelCobro.Accion.Correo,
                         "Enviar el ticket por correo electrónico",
                         () => Ventas.TicketEmailService.EnviarTicket(this, idVenta));
                     // Returns false because nothing was sent yet; the send happens later as a

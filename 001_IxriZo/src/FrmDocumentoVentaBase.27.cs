@@ -254,7 +254,7 @@ namespace IxriZo
 
             foreach (FotoPartidaRastro foto2 in fotosQuitadas)
             {
-                AnotarRastro(Core.Ventas.AccionPartidaQuitada.Eliminada, foto2, 0m, _autorizoQuitarPartida);
+                AnotarRastro(Core.Ventas.AccionPartidaQuitada.Quitada, foto2, 0m, _autorizoQuitarPartida);
             }
 
             for (int i = 0; i < cambiaron.Count; i++)
@@ -264,7 +264,7 @@ namespace IxriZo
                 decimal antesDeCambiar = cambiaron[i].Fila.Table.Columns.Contains("Cantidad") && cambiaron[i].Fila["Cantidad"] != DBNull.Value
                     ? Convert.ToDecimal(cambiaron[i].Fila["Cantidad"])
                     : 0m;
-                AnotarRastro(Core.Ventas.AccionPartidaQuitada.CantidadCambiada, fotosCambiadas[i], antesDeCambiar, _autorizoQuitarPartida);
+                AnotarRastro(Core.Ventas.AccionPartidaQuitada.Reducida, fotosCambiadas[i], antesDeCambiar, _autorizoQuitarPartida);
             }
 
             // Restoring values can leave a combo half-formed; only when reconciling changes

@@ -10,6 +10,7 @@ using IxriZo.Helpers;
 using IxriZo.Precios;
 using IxriZo.Ventas;
 using IxriZo.Core.Ventas;
+using ContextoCaja = IxriZo.Ventas.ContextoCaja;
 
 namespace IxriZo
 {

@@ -284,7 +284,7 @@ namespace IxriZo
             }
             // ErrorEnvio means the charge may or may not have been taken; the local mark stays
             // uncertain for manual checking.
-            if (cargo.Resultado.Tipo == LanvevikResultadoTipo.ErrorEnvio)
+            if (cargo.Resultado.Tipo == LanvevikResultadoTipo.Ambiguo)
             {
                 // Timeout/error de red: NO se sabe si se descontó. Se deja la marca "sin confirmar".
                 TransaccionLanvevikRepo.MarcarIncierto(idLocal, cargo.Resultado.Mensaje, cargo.Raw);

@@ -101,7 +101,7 @@ namespace IxriZo
                     // Si la impresión se ofrece después del cobro, ahí se avisa si no imprime;
                     // si no, se pregunta ahora.
                     if (OfrecerDespuesDelCobro(
-                            IxriZo.Core.Ventas.DespuesDelCobro.Accion.OrdenDeSurtimiento,
+                            IxriZo.Core.Ventas.DespuesDelCobro.Accion.OrdenSurtido,
                             $"Imprimir la orden de surtimiento ({lineas.Count} renglón(es) para juntar de la bodega)",
                             () => ImprimirOrdenDeSurtimiento(folio, lineas, porRecorrido,
                                 avisarSiFalla: true)))

@@ -592,7 +592,7 @@ WHERE p.IdPedido = @IdPedido", cn))
 		bool lineaCombo = !string.IsNullOrWhiteSpace(LeerTextoDeFila(fila, "KitComponentes"));
 		bool esLibre = skuLinea.Length > 0 && EsClaveArticuloLibre(skuLinea);
 		if (CorreccionPartida.DobleClicEnDocumento(EsCompra, idArticulo, skuLinea, esLibre, lineaCombo)
-			== CorreccionPartida.DobleClicDocumento.EditarEnSuSitio)
+			== CorreccionPartida.DobleClicDocumento.EditarEnVentana)
 		{
 			EditarPartidaSeleccionada();
 			return;

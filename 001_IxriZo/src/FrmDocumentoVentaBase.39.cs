@@ -119,7 +119,7 @@ namespace IxriZo
             /// Each row is kept with its own array of values, so the detail can be compared or
             /// restored row by row.
             /// </summary>
-            internal readonly List<(DataRow, object[])> Filas = new List<(DataRow, object[])>();
+            internal readonly List<(DataRow Fila, object[] Valores)> Filas = new List<(DataRow Fila, object[] Valores)>();
         }
 
         private sealed class MiembroCelda

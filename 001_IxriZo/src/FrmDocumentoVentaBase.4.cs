@@ -274,7 +274,7 @@ namespace IxriZo
 
         /// <summary>Cancela la partida en curso sin agregarla: regresa la barra tal como estaba y
         /// el foco vuelve al código. Sin partida en curso no hace nada y devuelve false.</summary>
-        private bool CancelarCapturaFranja(bool silenciosa)
+        private bool CancelarCapturaFranja(bool silenciosa = false)
         {
             if (_capturaFranja is not { } cap)
                 return false;

@@ -387,7 +387,7 @@ WHERE p.IdPago = (
                 // Cargar una cotización de medicamento no la vuelve venta libre:
                 // exige la receta igual que la venta en caja (VEN003).
                 EscribirRecetaEnFila(newRow,
-                    RequiereRecetaAlCargar(Convert.ToInt32(row["ArticuloId"])));
+                    RequiereRecetaAlCargar(Convert.ToInt32(row["ArticuloId"])), false, string.Empty, null);
 
                 // La nota de renglón viaja con la partida.
                 if (dtDetalle.Columns.Contains("ObservacionLinea") && row.Table.Columns.Contains("ObservacionLinea"))

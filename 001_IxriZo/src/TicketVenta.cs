@@ -774,7 +774,7 @@ namespace IxriZo
         /// </summary>
         internal void AplicarIdentificadorDetalle(IxriZo.Core.Impresion.IdentificadorRenglon identificador)
         {
-            if (identificador == IxriZo.Core.Impresion.IdentificadorRenglon.ConservarDiseno)
+            if (identificador == IxriZo.Core.Impresion.IdentificadorRenglon.Automatico)
             {
                 return;
             }
@@ -830,13 +830,13 @@ namespace IxriZo
 
                     default:
                         {
-                            return IxriZo.Core.Impresion.IdentificadorRenglon.ConservarDiseno;
+                            return IxriZo.Core.Impresion.IdentificadorRenglon.Automatico;
                         }
                 }
             }
             catch
             {
-                return IxriZo.Core.Impresion.IdentificadorRenglon.ConservarDiseno;
+                return IxriZo.Core.Impresion.IdentificadorRenglon.Automatico;
             }
         }
 

@@ -73,10 +73,10 @@ namespace IxriZo
                 // Si es un saldo de tiempo aire, quien manda es la decisión de
                 // recarga, no el monto total del ticket.
                 var decisionRecarga = CFDI.FacturaRecargaService.Decidir(
-                    idVenta, CFDI.FacturaRecargaService.LeerUno(idVenta));
+                    idVenta, CFDI.FacturaRecargaService.LeerUno(idVenta), null);
                 // Only an explicit NoPermitido blocks the offer; any other verdict lets it
                 // continue.
-                if (decisionRecarga.Veredicto == Core.Recargas.FacturaRecarga.Veredicto.NoPermitido)
+                if (decisionRecarga.Veredicto == Core.Recargas.FacturaRecarga.Veredicto.SoloRecarga)
                 {
                     return;
                 }
@@ -84,7 +84,7 @@ namespace IxriZo
                 // When the after-payment offer takes care of the invoice itself, the Yes/No
                 // question below is skipped, so the cashier is never asked twice.
                 if (OfrecerDespuesDelCobro(
-                        Core.Ventas.DespuesDelCobro.Accion.FacturarTicket,
+                        Core.Ventas.DespuesDelCobro.Accion.Factura,
                         "Facturar este ticket a " + (!string.IsNullOrWhiteSpace(nombreCliente) ? nombreCliente : "el cliente"),
                         () => AbrirFacturarEsteTicket(idVenta)))
                 {
@@ -700,8 +700,8 @@ namespace IxriZo
                 var u = IxriZo.Articulos.UnidadesArticulo.Obtener(idArticulo);
                 if (!IxriZo.Articulos.UnidadEntradaConfig.Ofrecer(
                         EsCompra
-                            ? Core.Articulos.AmbitoUnidadEntrada.CapturaCompra
-                            : Core.Articulos.AmbitoUnidadEntrada.CapturaVenta,
+                            ? Core.Articulos.AmbitoUnidadEntrada.MovimientosAlmacen
+                            : Core.Articulos.AmbitoUnidadEntrada.PuntoVenta,
                         u,
                         codigoYaConvierte))
                 {
