@@ -126,7 +126,7 @@ public static class FlujoEfectivoCalculo
             var c = CorteCajaCalculo.Clasificar(mov, formas);
             // The unread type is checked before the payment method. A movement that is both goes
             // only into TipoNoLeido and is never counted twice.
-            if (c.Rubro == CorteCajaCalculo.RubroMovimiento.NoLeido)
+            if (c.Rubro == CorteCajaCalculo.RubroMovimiento.NoLoLeeElCorte)
             {
                 tipoNoLeido++;
                 montoTipoNoLeido += mov.Monto;

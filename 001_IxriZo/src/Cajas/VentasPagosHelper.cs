@@ -127,9 +127,9 @@ HAVING ISNULL(SUM(ISNULL({expMonto}, 0)), 0) > 0";
                             Convert.ToInt32(dr[0]),
                             dr[1]?.ToString() ?? string.Empty,
                             Convert.ToDecimal(dr[2]),
-                            esCre ? DestinoReintegro.Credito
-                                  : esLanvevik ? DestinoReintegro.Lanvevik
-                                            : DestinoReintegro.Efectivo));
+                            esCre ? DestinoReintegro.CuentaCliente
+                                  : esLanvevik ? DestinoReintegro.Externo
+                                            : DestinoReintegro.Caja));
                     }
                 }
             }

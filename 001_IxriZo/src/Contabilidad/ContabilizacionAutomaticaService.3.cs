@@ -106,7 +106,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_inventario','U') IS NOT NULL
             var r = TasaEfectivaLinea.ResolverConPista(bas, impuesto, catalogo, pista, out var tasa, out var eleccion, 2);
             // Only the PistaAplica result yields a tax entry. Every other result sets sinTasa and
             // drops the tax, even if a rate came back in tasa.
-            if (r != TasaEfectivaLinea.Resultado.PistaAplica)
+            if (r != TasaEfectivaLinea.Resultado.Resuelta)
             {
                 sinTasa = true;
                 return Array.Empty<ImpuestoTrasladado>();

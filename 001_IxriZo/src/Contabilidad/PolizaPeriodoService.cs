@@ -722,7 +722,7 @@ SELECT COUNT(*) AS Recargas, ISNULL(SUM(ISNULL(r.Monto, 0)), 0) AS Monto
         if (impuesto == 0m && bas == 0m) return;
         switch (TasaEfectivaLinea.ResolverConPista(bas, impuesto, catalogo, pista, out decimal clave, out _))
         {
-            case TasaEfectivaLinea.Resultado.Ok: break;
+            case TasaEfectivaLinea.Resultado.Resuelta: break;
             default:
                 // Sin tasa que lo explique: cuenta como sin clasificar si lleva impuesto.
                 if (impuesto != 0m) { sinClasificar++; montoSinClasificar += Math.Abs(impuesto); }

@@ -63,7 +63,7 @@ namespace IxriZo.Precios
                 // The setting is read outside the lock. Two threads may both read it at the same
                 // moment, and whichever finishes last stores the result.
                 lock (_lock) { if (_traslape.HasValue) return _traslape.Value; }
-                TraslapeVolumen t = TraslapeVolumen.Programa;
+                TraslapeVolumen t = TraslapeVolumen.MayorSuma;
                 // If the setting can't be read, the result falls back to Programa. That fallback
                 // stays cached until Invalidar, just like a value that was read successfully.
                 try { t = VolumenAgrupado.LeerTraslape(new ConfigService().Get(ClaveTraslape)); }
@@ -242,7 +242,7 @@ namespace IxriZo.Precios
                     cmd.ExecuteNonQuery();
                 }
                 string det = $"Grupo de volumen «{g.Nombre.Trim()}» ({(g.Activo ? "activo" : "inactivo")}, orden {g.Orden}): "
-                           + string.Join("; ", miembros.Select(m => VolumenAgrupado.Describir(m)));
+                           + string.Join("; ", miembros.Select(m => VolumenAgrupado.Describir(m, null)));
                 // The original g.Id, not the new id, decides between "Alta" and "Cambio". The
                 // audit entry shares the transaction, so it is rolled back along with the data.
                 AuditLogService.LogEnTrx(cnn, tx, "Precios",

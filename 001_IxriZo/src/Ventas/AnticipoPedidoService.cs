@@ -306,10 +306,10 @@ WHERE  IdAnticipo = @id AND ISNULL(Cancelado,0) = 0
             bool dineroEnNegocio = fp != null && fp.Activo
                 && Core.Contabilidad.NaturalezaFormaPago.Destino(
                     FormasPagoFlags.Casillas(fp),
-                    Core.Contabilidad.MetodoPuntos.NoAplica)
-                   is Core.Contabilidad.DestinoCobro.EfectivoCaja
+                    Core.Contabilidad.MetodoPuntos.Descuento)
+                   is Core.Contabilidad.DestinoCobro.Caja
                    or Core.Contabilidad.DestinoCobro.Banco
-                   or Core.Contabilidad.DestinoCobro.AdelantoCliente;
+                   or Core.Contabilidad.DestinoCobro.AnticiposClientes;
 
             string motivo = (motivoDevolucion ?? "").Trim();
             // The reason is capped at 200 characters; a null reason becomes empty, and it is left

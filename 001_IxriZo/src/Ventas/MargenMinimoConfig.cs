@@ -58,7 +58,7 @@ public static class MargenMinimoConfig
             {
                 if (_modo.HasValue) return _modo.Value;
                 // Apagado is the value kept if reading the mode throws.
-                Core.Ventas.ModoOfertaBajoCosto v = Core.Ventas.ModoOfertaBajoCosto.Apagado;
+                Core.Ventas.ModoOfertaBajoCosto v = Core.Ventas.ModoOfertaBajoCosto.Avisar;
                 try { v = Core.Ventas.MargenMinimoRegla.ModoDesdeConfig(new ConfigService().Get(ClaveModoOferta)); }
                 catch (Exception ex) { AppLogger.Debug("[MargenMinimoConfig] " + ex.Message); }
                 _modo = v;
