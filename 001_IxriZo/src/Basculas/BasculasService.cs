@@ -121,7 +121,7 @@ namespace IxriZo.Basculas
         }
 
         /// <summary>Sugiere el primer PLU libre >= 1 para la báscula indicada.</summary>
-        public static int SiguientePluLibre(int? idBascula)
+        public static int SiguientePluLibre(int? idBascula = null)
         {
             try
             {

@@ -58,7 +58,7 @@ internal static class VentaFacturadaService
 
     /// <summary>Qué columnas y tablas de facturación tiene la base. Preguntado columna por columna
     /// y tabla por tabla, jamás por nombre del servidor u otro atajo.</summary>
-    internal static EsquemaFacturacion Detectar(SqlConnection cnn, SqlTransaction? trx)
+    internal static EsquemaFacturacion Detectar(SqlConnection cnn, SqlTransaction? trx = null)
     {
         using var cmd = new SqlCommand(
             "SELECT CASE WHEN COL_LENGTH('dbo.Facturas','IdVenta') IS NULL THEN 0 ELSE 1 END," +

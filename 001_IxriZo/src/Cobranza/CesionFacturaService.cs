@@ -333,7 +333,7 @@ WHERE IdCliente = @IdCliente
     /// El neto que un cliente acumula sobre un documento: suman los conceptos de cargo
     /// y restan los de abono; los demás no cuentan.
     /// </summary>
-    internal static decimal NetoDeClienteEnDocumento(int idVenta, int idCliente, SqlConnection cnn, SqlTransaction? trx)
+    internal static decimal NetoDeClienteEnDocumento(int idVenta, int idCliente, SqlConnection cnn, SqlTransaction? trx = null)
     {
         string? tabla = ResolverTablaMovimientos(cnn, trx);
         if (tabla is null || idVenta <= 0 || idCliente <= 0) return 0m;
@@ -454,7 +454,7 @@ WHERE IdVenta = @IdVenta
     // ─────────────────────────────────────────────────────────────
     //  Soporte: detección de tablas/columnas y totales del documento
     // ─────────────────────────────────────────────────────────────
-    internal static string? ResolverTablaMovimientos(SqlConnection cnn, SqlTransaction? trx)
+    internal static string? ResolverTablaMovimientos(SqlConnection cnn, SqlTransaction? trx = null)
     {
         // Both table names are accepted, and the first that exists wins.
         foreach (string candidata in new[] { "MovimientosClientes", "MovimientosCliente" })

@@ -326,7 +326,7 @@ ORDER BY ae.IdArticuloEquivalente, ae.IdArticulo", cnn, trx);
     }
 
     /// <summary>Clave + descripción del artículo, y la talla si el faltante es de una.</summary>
-    internal static string Nombre(SqlConnection? cnn, SqlTransaction? trx, int idArticulo, int? idArticuloTalla)
+    internal static string Nombre(SqlConnection? cnn, SqlTransaction? trx, int idArticulo, int? idArticuloTalla = null)
     {
         string nombre = $"Artículo {idArticulo}";
         try

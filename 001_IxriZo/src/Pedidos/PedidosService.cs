@@ -661,7 +661,7 @@ UPDATE dbo.Pedidos
     /// </summary>
     /// <remarks>Sin estatus de cierre el pedido se registra como pagado por adelantado y conserva su
     /// estatus actual.</remarks>
-    public static void MarcarVendidoEnTrx(SqlTransaction trx, int idPedido, int idVenta, int? idEstatusCierre)
+    public static void MarcarVendidoEnTrx(SqlTransaction trx, int idPedido, int idVenta, int? idEstatusCierre = null)
     {
         // The transaction belongs to the caller. This method neither commits nor rolls back, and
         // it relies on trx.Connection being open.
@@ -941,7 +941,7 @@ IF OBJECT_ID('dbo.PedidoEstatusHist','U') IS NOT NULL
 
     // ---------- esquema tolerante ----------
 
-    internal static string ResolverTablaDetalle(SqlConnection cnn, SqlTransaction? trx)
+    internal static string ResolverTablaDetalle(SqlConnection cnn, SqlTransaction? trx = null)
     {
         const string cols =
             @"SELECT CASE WHEN OBJECT_ID(@tb,'U') IS NULL THEN 0 ELSE 1 END";

@@ -102,7 +102,7 @@ public static class AlcancePromocionesRepo
     /// El caller ya debe haber verificado <see cref="ExigirPuedeGuardar"/> dentro de la transaccion.
     /// </summary>
     public static void Escribir(SqlConnection cnn, SqlTransaction? tx, TablaAlcance t, int id,
-        IEnumerable<int>? tiendas, IEnumerable<int>? almacenes)
+        IEnumerable<int>? tiendas, IEnumerable<int>? almacenes = null)
     {
         // Ids of zero or less are dropped and duplicates removed, so [3, 0, 3, -1] writes only
         // store 3.
@@ -203,7 +203,7 @@ public static class AlcancePromocionesRepo
     /// </summary>
     public static void ExigirPuedeGuardar(SqlConnection cnn, SqlTransaction? tx, TablaAlcance t, int? id,
         UsuarioPromociones usuario, TextoPromocion texto,
-        IEnumerable<int>? tiendasNuevas, IEnumerable<int>? almacenesNuevos)
+        IEnumerable<int>? tiendasNuevas, IEnumerable<int>? almacenesNuevos = null)
     {
         // An existing id is checked against its stored scope; a null, zero or negative id is taken
         // as a new record.
@@ -393,7 +393,7 @@ public static class AlcancePromocionesRepo
 
     /// <summary>Versión de solo vista: qué tiendas o almacenes trae un documento.
     /// Vacío = toda la cadena, y se dice.</summary>
-    public static string Describir(IEnumerable<int>? tiendas, IEnumerable<int>? almacenes)
+    public static string Describir(IEnumerable<int>? tiendas, IEnumerable<int>? almacenes = null)
     {
         // Cleaned like Escribir and sorted, so the same scope always reads the same, e.g. stores
         // [5, 2, 5] give "tiendas 2, 5".
