@@ -33,7 +33,7 @@ namespace IxriZo
         /// vuelta el operador elige entre las piezas aún no cortadas y cada corte se anota en
         /// <paramref name="cortes"/>. Si no quedan piezas o no elige, la partida se queda con lo ya cortado.</summary>
         private void CompletarConOtrasPiezas(List<Lote> rollos, List<CorteRollo> cortes, decimal faltante,
-            OpcionesCorte? opciones, string descripcion)
+            OpcionesCorte opciones, string descripcion)
         {
             // Rounding first keeps a tiny leftover from a fractional remainder from counting as
             // metres still to cover and opening one more selector round.

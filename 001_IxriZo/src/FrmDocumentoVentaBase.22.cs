@@ -28,7 +28,7 @@ namespace IxriZo
                 var plan = IxriZo.Core.Correo.EnvioDocumento.Resolver(
                     Impresion.OpcionesDocumento.ModoEnvio("TICKET_VENTA"),
                     Ventas.TicketEmailService.TieneDestinatario(idVenta),
-                    Configuracion.CorreoService.HayConfiguracionValida(out _));
+                    Configuracion.CorreoService.HayConfiguracionValida(out _), false);
 
                 // Neither send nor ask means e-mail is off for this document or unusable; the
                 // reason is logged only when the plan reports a degraded setup.

@@ -199,7 +199,7 @@ namespace IxriZo
                     ? Math.Min(100m, Math.Max(0m, _convenioGeneral.Value))
                     : 0m;
                 // No ceiling means the agreement is limited only by the 0–100 clamp.
-                decimal? techo = IxriZo.Ventas.DescuentoPoliticaConfig.Vigente.TechoEfectivo();
+                decimal? techo = IxriZo.Ventas.DescuentoPoliticaConfig.Vigente.TechoEfectivo(null);
                 if (techo.HasValue && convenio > techo.Value) convenio = techo.Value;
 
                 // A customer with their own agreement gets no global discount here, even after the

@@ -263,7 +263,7 @@ namespace IxriZo
                 AppLogger.Error("[Lanvevik] falló el cargo directo", ex);
                 // An exception gives no answer from the service, so the attempt is marked
                 // uncertain rather than denied.
-                TransaccionLanvevikRepo.MarcarIncierto(idLocal, ex.Message);
+                TransaccionLanvevikRepo.MarcarIncierto(idLocal, ex.Message, null);
                 DevolverCargosLanvevikTrasFallo();
                 XtraMessageBox.Show(
                     "Ocurrió un error al cobrar con saldo y NO se pudo confirmar si se descontó.\n" +

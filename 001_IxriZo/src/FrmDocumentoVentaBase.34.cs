@@ -342,7 +342,7 @@ WHERE p.IdPedido = @IdPedido", cn))
 	/// </summary>
 	private void MarcarPedidoVendidoEnTrx(SqlTransaction trx, int idPedido, int idVenta)
 	{
-		IxriZo.Pedidos.PedidosService.MarcarVendidoEnTrx(trx, idPedido, idVenta);
+		IxriZo.Pedidos.PedidosService.MarcarVendidoEnTrx(trx, idPedido, idVenta, null);
 	}
 
 	#endregion

@@ -25,7 +25,7 @@ namespace IxriZo
         {
             public Ventas.Articulo Articulo;
             public Action<decimal> Continuar;
-            public List<CampoFranja> Campos;
+            public IReadOnlyList<CampoFranja> Campos;
             public CampoFranja Actual;
             public decimal Cantidad;
             public decimal PrecioPropuesto;

@@ -374,7 +374,7 @@ namespace IxriZo
                 int id = _clienteIdSeleccionado;
                 // An id of zero or less means no customer, so there is no credit term to show.
                 return id <= 0 ? null
-                    : (int?)Cobranza.DiasCreditoRepo.Resolver(id).Dias;
+                    : (int?)Cobranza.DiasCreditoRepo.Resolver(id, Cobranza.DiasCreditoRepo.GlobalDeLaCaja()).Dias;
             }
             catch (Exception ex)
             {

@@ -145,7 +145,7 @@ namespace IxriZo
                     IxriZo.Clientes.TarjetaClienteConfig.Activa,
                     codigo,
                     IxriZo.Clientes.TarjetaClienteConfig.Prefijo,
-                    IxriZo.Clientes.TarjetaClienteConfig.Longitud);
+                    IxriZo.Clientes.TarjetaClienteConfig.Longitud, false);
             }
             catch (Exception exConfig)
             {
