@@ -658,7 +658,7 @@ namespace IxriZo
 
                             // Surtido con la pieza escaneada en un solo corte.
                             if (!dlg.PidioSelector
-                                && dlg.Plan.Resultado == IxriZo.Core.Inventario.ResultadoCorte.SeSurtio
+                                && dlg.Plan.Resultado == IxriZo.Core.Inventario.ResultadoCorte.Ok
                                 && dlg.Plan.NumeroDeCortes == 1)
                             {
                                 cortes = dlg.Plan.Cortes.ToList();

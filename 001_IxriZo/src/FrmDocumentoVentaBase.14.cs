@@ -400,11 +400,11 @@ namespace IxriZo
                 {
                     // El artículo maneja lote pero no tiene existencia registrada: aquí nace el lote.
                     var articulo = ArticuloCache.Obtener(idArticulo);
-                    using var dlgLote = new FrmCapturarLote(articulo.ManejeLote, articulo.ManejeCaducidad);
+                    using var dlgLote = new FrmCapturarLote(articulo.ManejeLote, articulo.ManejeCaducidad, null);
                     // /Rx: el número se arma solo, para que dos rollos al mismo tiempo no choquen. Lo
                     // que tecleó el operador, si tecleó algo, gana.
                     if (articulo.ManejeLote && RolloService.ModuloActivo())
-                        dlgLote.SugerirNumeroLote(RolloService.SugerirNumero(idArticulo).Texto);
+                        dlgLote.SugerirNumeroLote(RolloService.SugerirNumero(idArticulo, null).Texto);
                     // Se le dice al operador de qué artículo es el lote, para no teclear el lote de otro.
                     dlgLote.Text += " — " + descripcion;
                     if (dlgLote.ShowDialog(this) != DialogResult.OK)

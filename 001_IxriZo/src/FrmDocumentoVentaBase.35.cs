@@ -315,7 +315,7 @@ public partial class FrmDocumentoVentaBase : XtraForm, IAvisoRecargas, IDocument
             string actual = fila["Autorizacion"] != DBNull.Value
                 ? fila["Autorizacion"]?.ToString() ?? string.Empty
                 : string.Empty;
-            if (ReferenciaPago.Revisar(true, actual, forma.Nombre).Accion == AccionReferenciaPago.Conservar)
+            if (ReferenciaPago.Revisar(true, actual, forma.Nombre).Accion == AccionReferenciaPago.Capturada)
                 return;
 
             string capturada = (XtraInputBox.Show(

@@ -432,7 +432,7 @@ namespace IxriZo
         }
 #endif
 
-        private readonly partial struct SaleTotals : IEquatable<SaleTotals>
+        private readonly partial record struct SaleTotals : IEquatable<SaleTotals>
         {
             private readonly decimal _subtotal;
             private readonly decimal _descuento;

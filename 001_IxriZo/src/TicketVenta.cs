@@ -961,7 +961,7 @@ namespace IxriZo
             if (!_formato.EsTermico)
             {
                 var f = ajuste;
-                f.Tratamiento = IxriZo.Core.Impresion.TratamientoImagen.Original;
+                f = f with { Tratamiento = IxriZo.Core.Impresion.TratamientoImagen.Original };
                 return f;
             }
 
