@@ -854,7 +854,7 @@ ORDER BY FechaRegistro DESC", cn))
             string rawResponseXml = null,
             IxriZo.Recargas.Models.PinDistSaleResponse response = null,
             ContextoRecarga? contexto = null,
-            IxriZo.Core.Recargas.CategoriaRecarga categoria = IxriZo.Core.Recargas.CategoriaRecarga.Ninguna,
+            IxriZo.Core.Recargas.CategoriaRecarga categoria = IxriZo.Core.Recargas.CategoriaRecarga.Otro,
             bool esPagoServicio = false,
             decimal? comision = null)
         {
@@ -1265,7 +1265,7 @@ SELECT TOP 1 IdRecargaEmida, IdVenta FROM dbo.RecargasEmida WITH (UPDLOCK, HOLDL
                 switch (decision.Accion)
                 {
                     case IxriZo.Core.Recargas.AccionVinculoRecarga.Ligar:
-                    case IxriZo.Core.Recargas.AccionVinculoRecarga.LigarYRegistrarDiferencia:
+                    case IxriZo.Core.Recargas.AccionVinculoRecarga.Religar:
                     {
                         string sqlComision = tieneComision ? ", Comision = @c" : string.Empty;
                         using (var upd = new SqlCommand(
@@ -1277,7 +1277,7 @@ SELECT TOP 1 IdRecargaEmida, IdVenta FROM dbo.RecargasEmida WITH (UPDLOCK, HOLDL
                             upd.Parameters.AddWithValue("@id", idRecarga!.Value);
                             upd.ExecuteNonQuery();
                         }
-                        if (decision.Accion == IxriZo.Core.Recargas.AccionVinculoRecarga.LigarYRegistrarDiferencia)
+                        if (decision.Accion == IxriZo.Core.Recargas.AccionVinculoRecarga.Religar)
                             IxriZo.Helpers.AppLogger.Warn($"[Recargas] {decision.Motivo} Venta {idVenta}.");
                         break;
                     }
@@ -1585,7 +1585,7 @@ SELECT r.IdRecargaEmida, r.FechaRegistro AS Fecha, r.InvoiceNo AS Folio, r.Telef
                 // Rows that the grouping puts in no group are dropped here, even though the query
                 // returned them.
                 if (grupo == IxriZo.Core.Recargas.GrupoPendienteRecarga.Ninguno) continue;
-                if (grupo == IxriZo.Core.Recargas.GrupoPendienteRecarga.Aclarada && !conAclaradas) continue;
+                if (grupo == IxriZo.Core.Recargas.GrupoPendienteRecarga.NoRealizadaPorAclaracion && !conAclaradas) continue;
 
                 // La consulta ya las trae más recientes primero; este orden lo pone a mano.
                 DateTime fecha = fila["Fecha"] == DBNull.Value
@@ -1757,7 +1757,7 @@ VALUES (@Id, @Decision, @Antes, @Nuevo, @Motivo, @IdUsuario, @IdAutorizo, @IdCaj
                 aud.Parameters.AddWithValue("@Id", idRecargaEmida);
                 // The decision is stored as one letter: E when marked delivered, N for anything
                 // else.
-                aud.Parameters.AddWithValue("@Decision", decision == IxriZo.Core.Recargas.DecisionAclaracion.MarcarEntregada ? "E" : "N");
+                aud.Parameters.AddWithValue("@Decision", decision == IxriZo.Core.Recargas.DecisionAclaracion.Cobrada ? "E" : "N");
                 aud.Parameters.AddWithValue("@Antes", estatus);
                 aud.Parameters.AddWithValue("@Nuevo", revision.EstatusNuevo);
                 aud.Parameters.AddWithValue("@Motivo", revision.Motivo);
@@ -1785,7 +1785,7 @@ VALUES (@Id, @Decision, @Antes, @Nuevo, @Motivo, @IdUsuario, @IdAutorizo, @IdCaj
                 "Warning", "FrmRecargasPorCobrar");
 
             // Lo que ve la cajera: cobrarla y dejarla sin cobrar no son la misma cosa y hay que decirlo.
-            string mensaje = decision == IxriZo.Core.Recargas.DecisionAclaracion.MarcarEntregada
+            string mensaje = decision == IxriZo.Core.Recargas.DecisionAclaracion.Cobrada
                 ? "La recarga quedó como entregada sin cobrar. Se cobra con «Cobrar en este ticket»."
                 : "La recarga quedó como no realizada y sale de las pendientes.";
             return new ResultadoAclaracion(true, mensaje);

@@ -78,7 +78,7 @@ namespace IxriZo.Ventas
             else if (e.KeyCode == Keys.Back) { Pulsar("⌫"); }
             else if (e.KeyCode >= Keys.D0 && e.KeyCode <= Keys.D9 && !e.Shift) { var d = (int)(e.KeyCode - Keys.D0); Pulsar(d.ToString(CultureInfo.InvariantCulture)); }
             else if (e.KeyCode >= Keys.NumPad0 && e.KeyCode <= Keys.NumPad9) { var d = (int)(e.KeyCode - Keys.NumPad0); Pulsar(d.ToString(CultureInfo.InvariantCulture)); }
-            else if (e.KeyCode == Keys.OemPeriod || e.KeyCode == Keys.Decimal || e.KeyCode == Keys.OemComma) { Pulsar("."); }
+            else if (e.KeyCode == Keys.OemPeriod || e.KeyCode == Keys.Decimal || e.KeyCode == Keys.Oemcomma) { Pulsar("."); }
             else handled = false;
 
             // SuppressKeyPress keeps the key from also reaching the focused control. This relies
