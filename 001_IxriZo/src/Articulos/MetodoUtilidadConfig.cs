@@ -106,7 +106,7 @@ IF OBJECT_ID(N'dbo.ConfiguracionSistemaScope', N'U') IS NOT NULL
                         $"{"PRECIOS_METODO_UTILIDAD"}: «{(antes.HasValue ? NombreLargo(antes.Value) : "sin elegir")}» → " +
                         $"«{NombreLargo(nuevo)}», para toda la empresa. No cambia ningún precio: solo cómo " +
                         "se captura y se enseña el porcentaje de utilidad.",
-                        tabla: "Configuracion", registroId: "PRECIOS_METODO_UTILIDAD",
+                        entidadTipo: "Configuracion", entidadId: "PRECIOS_METODO_UTILIDAD", severidad: "Info",
                         origen: origen.Length > 120 ? origen[..120] : origen);
             }
             trx.Commit();

@@ -39,7 +39,7 @@ namespace IxriZo.Cajas
             if (string.IsNullOrEmpty(ruta))
                 return string.Empty;
 
-            using (var reporte = CortesEnVivoService.ConstruirReporte(t, formato: null))
+            using (var reporte = CortesEnVivoService.ConstruirReporte(t, papel: null))
             {
                 if (pdf) reporte.ExportToPdf(ruta);
                 else reporte.ExportToXlsx(ruta);

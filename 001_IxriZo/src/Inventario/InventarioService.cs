@@ -270,7 +270,7 @@ namespace IxriZo.Inventario
                 l.ExistenciaOrigen = existencia ?? 0m;
 
                 // detenerSiNoLeida makes an unreadable stock count as insufficient.
-                if (IxriZo.Core.Inventario.ExistenciaSalida.PreviaDetiene(existencia, l.Cantidad, detenerSiNoLeida: true))
+                if (IxriZo.Core.Inventario.ExistenciaSalida.PreviaDetiene(existencia, l.Cantidad, hayRevisionConCandado: false))
                 {
                     var desdePolitica = ExistenciaSalidaConfig.Decidir(l.IdArticulo,
                         MomentoSalida.Compromiso);

@@ -838,7 +838,7 @@ namespace IxriZo.Trazabilidad
                     bloquear ? "LoteBloqueado" : "LoteDesbloqueado",
                     BloqueoLote.Detalle(estadoActual, estadoNuevo, numeroLote, clave, nombre, almacen, saldo, quien, motivo),
                     entidadTipo: "Lote", entidadId: idLote.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    severidad: "Warning", viewName: "FrmLotes");
+                    severidad: "Warning", origen: "FrmLotes");
 
                 tx.Commit();
                 return null;
