@@ -136,7 +136,7 @@ namespace IxriZo.Inventario
         {
             // SignoO below zero marks an outgoing movement; entries and zero-sign types return
             // null, so callers treat "no decision" as "no stock rule applies".
-            if (IxriZo.Core.Inventario.TipoMovimientoInventario.SignoO(tipoMovimiento) >= 0) return null;
+            if (IxriZo.Core.Inventario.TipoMovimientoInventario.SignoO(tipoMovimiento, 0) >= 0) return null;
             // A present consumo means the outgoing movement comes from a POS discount; without it
             // the movement is judged as direct.
             return ExistenciaSalidaConfig.Decidir(idArticulo,

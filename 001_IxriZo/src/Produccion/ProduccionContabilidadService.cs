@@ -304,7 +304,7 @@ public static class ProduccionContabilidadService
             var res = RazonDeOrden(cnn, trx, idOrden, cab.FechaFin ?? Configuracion.HorarioSistema.Ahora());
             if (res.Resuelta) razon = res.IdRazonSocial;
         }
-        return ContabilidadService.LeerPeriodos(cnn, trx, razon: razon);
+        return ContabilidadService.LeerPeriodos(cnn, trx, idRazonSocial: razon);
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ namespace IxriZo.Ventas
                 // An explicit candado overrides the default franchise filter; colTienda is null
                 // when the table has no IdTienda.
                 var clausulaFranquicia = candado != null
-                    ? candado.Clausula(colTienda)
+                    ? candado.Clausula(colTienda, null)
                     : Consultas.ReporteFiltros.CandadoFranquicia(colTienda);
                 // Days left are vigencia minus days since the quote, by calendar date: a quote
                 // from 10 days ago with 15-day vigencia has 5 left and counts as near expiry when
