@@ -83,7 +83,7 @@ internal static class TraspasoCajaService
 
         // Destinos posibles: activos, de otra caja, con tienda y de la misma razón social.
         // De ellos se ofrecen sólo los que están en una versión que acepta traspasos.
-        var rs = RazonesSocialesService.Resolutor(cnn);
+        var rs = RazonesSocialesService.Resolutor(cnn, null);
         DateTime hoy = HorarioSistema.AhoraServidor(cnn);
         var destinosDePaso = catalogo
             .Where(c => c.Activa && c.IdCaja != idCaja && c.IdTienda is > 0
@@ -117,7 +117,7 @@ internal static class TraspasoCajaService
             brutos is null
                 ? 0m
                 : TraspasoCajaReglas.Disponible(
-                    brutos[f.Id].Saldo, apartadosPorForma.GetValueOrDefault(f.Id)))).ToList();
+                    brutos[f.Id].Esperado, apartadosPorForma.GetValueOrDefault(f.Id)))).ToList();
 
         return new Contexto(idCaja, idTurno, nombreCaja, requiereAceptacion, destinos, formas,
                             DestinosSinVersion: sinVersion);
@@ -423,7 +423,7 @@ internal static class TraspasoCajaService
             {
                 // El disponible es el saldo bruto de la forma menos lo apartado por pendientes.
                 decimal saldo = CajaService.ObtenerSaldoBrutoPorForma(
-                    cnn, trx, idFormaPago, idTienda, idCaja).Saldo;
+                    cnn, trx, idFormaPago, idTienda, idCaja).Esperado;
                 decimal disponible = TraspasoCajaReglas.Disponible(
                     saldo, Apartados(cnn, trx, turnoActual!.Value, idFormaPago, excluir: null));
                 // This is the same validation repeated with the measured availability. Whatever it
@@ -563,7 +563,7 @@ internal static class TraspasoCajaService
             if (rechazo is null)
             {
                 decimal saldo = CajaService.ObtenerSaldoBrutoPorForma(
-                    cnn, trx, f.IdFormaPago, f.IdTiendaOrigen, f.IdCajaOrigen).Saldo;
+                    cnn, trx, f.IdFormaPago, f.IdTiendaOrigen, f.IdCajaOrigen).Esperado;
                 decimal disponible = TraspasoCajaReglas.Disponible(
                     saldo, Apartados(cnn, trx, f.IdTurnoOrigen, f.IdFormaPago, excluir: f.Id));
                 rechazo = TraspasoCajaReglas.ValidarAceptacion(situacion with { DisponibleSinEsteApartado = disponible });
@@ -601,10 +601,10 @@ internal static class TraspasoCajaService
     }
 
     public static Resultado Rechazar(bool tienePermiso, int idTraspasoCaja, string? motivo) =>
-        Resolver(TraspasoCajaReglas.Accion.RechazoDelDestino, tienePermiso, idTraspasoCaja, motivo);
+        Resolver(TraspasoCajaReglas.Accion.Rechazar, tienePermiso, idTraspasoCaja, motivo);
 
     public static Resultado Cancelar(bool tienePermiso, int idTraspasoCaja, string? motivo) =>
-        Resolver(TraspasoCajaReglas.Accion.CancelacionDelOrigen, tienePermiso, idTraspasoCaja, motivo);
+        Resolver(TraspasoCajaReglas.Accion.Cancelar, tienePermiso, idTraspasoCaja, motivo);
 
     private static Resultado Resolver(TraspasoCajaReglas.Accion accion, bool tienePermiso,
                                       int idTraspasoCaja, string? motivo)
@@ -614,7 +614,7 @@ internal static class TraspasoCajaService
         if (ctx.Estado != EstadoCaja.Usable) return CajaNoUsable(ctx);
         int idCaja = ctx.IdCaja!.Value;
 
-        bool CajaCorrecta(Fila f) => accion == TraspasoCajaReglas.Accion.RechazoDelDestino
+        bool CajaCorrecta(Fila f) => accion == TraspasoCajaReglas.Accion.Rechazar
             ? idCaja == f.IdCajaDestino : idCaja == f.IdCajaOrigen;
 
         int usuario = UsuarioDeLaSesion();
@@ -643,7 +643,7 @@ internal static class TraspasoCajaService
             if (rechazoLocked is not null) { Revertir(trx); return new Resultado(null, rechazoLocked, false); }
 
             DateTime ah = HorarioSistema.AhoraServidor(cnn, trx);
-            string nuevo = accion == TraspasoCajaReglas.Accion.RechazoDelDestino ? "Rechazado" : "Cancelado";
+            string nuevo = accion == TraspasoCajaReglas.Accion.Rechazar ? "Rechazado" : "Cancelado";
             // Reject and cancel write no cash movements and no receiving turn. Only the status,
             // user, reason and time change.
             if (ResolverEnTx(cnn, trx, fLocked.Id, nuevo, usuario, motivo!.Trim(), null, ah) != 1)
