@@ -288,12 +288,12 @@ WHERE IdCliente = @IdCliente
 
         // For Zaltanex the invoice's client becomes the debtor. Otherwise the previous debtor is
         // kept, falling back to the invoice's client when it is unknown.
-        int receptorNuevo = deudor == CesionDeudaPlan.Deudor.Zaltanex ? p.IdReceptor : (p.DeudorAnterior > 0 ? p.DeudorAnterior : p.IdReceptor);
+        int receptorNuevo = deudor == CesionDeudaPlan.Deudor.ReceptorDeLaFactura ? p.IdReceptor : (p.DeudorAnterior > 0 ? p.DeudorAnterior : p.IdReceptor);
         // The mark is written before the plan and is kept even if the plan produces no entries.
         GuardarDeudor(idFactura, receptorNuevo, cnn, trx);
         var planAplicar = CesionDeudaPlan.Planear(
             idFactura, p.DeudorAnterior, p.IdReceptor, p.SaldoVivo, p.YaCedido,
-            deudor, CesionDeudaPlan.Operacion.Aplicar);
+            deudor, CesionDeudaPlan.Operacion.Ceder);
 
         return Escribir(
             planAplicar,
@@ -388,8 +388,8 @@ WHERE IdVenta = @IdVenta
         Partes p = Resolver(idFactura, cnn, trx);
         // Client and counterparty swap roles depending on the debtor: Zaltanex pulls from the
         // sale's client toward the invoice's client, and the other option does the reverse.
-        int cliente    = deudor == CesionDeudaPlan.Deudor.Zaltanex ? p.IdReceptor : p.IdClienteVenta;
-        int contraparte = deudor == CesionDeudaPlan.Deudor.Zaltanex ? p.IdClienteVenta : p.IdReceptor;
+        int cliente    = deudor == CesionDeudaPlan.Deudor.ReceptorDeLaFactura ? p.IdReceptor : p.IdClienteVenta;
+        int contraparte = deudor == CesionDeudaPlan.Deudor.ReceptorDeLaFactura ? p.IdClienteVenta : p.IdReceptor;
 
         decimal neto = NetoDeClienteEnDocumento(p.IdVenta, contraparte, cnn, trx);
         var plan = CesionDeudaPlan.PlanearRegularizacion(idFactura, cliente, contraparte, neto);
