@@ -265,7 +265,7 @@ namespace IxriZo.Clientes
             if (idCliente == 1 || idCliente == ClientePredeterminado()) return true;
             // siempre: true makes PuntosCalculo apply its name rule without checking the flag
             // again, since the flag was already checked above.
-            return !PuntosCalculo.ClienteAcumula(idCliente, ClientePredeterminado(), NombreCliente(idCliente, trx), siempre: true);
+            return !PuntosCalculo.ClienteAcumula(idCliente, ClientePredeterminado(), NombreCliente(idCliente, trx), excluirEspeciales: true);
         }
 
         /// <summary>
@@ -450,14 +450,14 @@ WHERE d.IdVenta = @v", cnn, tx);
                 int renglon = Convert.ToInt32(r["Renglon"]);
                 decimal? factor = r["FactorPuntos"] == DBNull.Value ? null : Convert.ToDecimal(r["FactorPuntos"]);
                 lista.Add(new PuntosLineaCalculo.LineaVenta(
-                    Renglon: renglon > 0 ? renglon : correlativo,
-                    IdArticulo: Convert.ToInt32(r["IdArticulo"]),
-                    Cantidad: Convert.ToDecimal(r["Cantidad"]),
-                    Importe: Convert.ToDecimal(r["Importe"]),
-                    Factor: factor,
-                    NoDaPuntos: Convert.ToBoolean(r["NoDaPuntos"]),
-                    ConDescuento: ConDescuento(renglon, Convert.ToDecimal(r["Descuento"]), tieneRenglon ? descuentoPropioPorRenglon : null),
-                    PuntosPorUnidad: r["PuntosPorUnidad"] == DBNull.Value ? null : Convert.ToDecimal(r["PuntosPorUnidad"])));
+                    renglon: renglon > 0 ? renglon : correlativo,
+                    idArticulo: Convert.ToInt32(r["IdArticulo"]),
+                    cantidad: Convert.ToDecimal(r["Cantidad"]),
+                    importe: Convert.ToDecimal(r["Importe"]),
+                    factorPuntos: factor,
+                    noDaPuntos: Convert.ToBoolean(r["NoDaPuntos"]),
+                    conDescuento: ConDescuento(renglon, Convert.ToDecimal(r["Descuento"]), tieneRenglon ? descuentoPropioPorRenglon : null),
+                    puntosPorUnidad: r["PuntosPorUnidad"] == DBNull.Value ? null : Convert.ToDecimal(r["PuntosPorUnidad"])));
             }
             return lista;
         }
