@@ -276,7 +276,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
             // A payment method that cannot be used for top-ups is rejected before any connection
             // is opened or any balance changes.
             var motivoNoAbono = IxriZo.Cajas.FormasPagoFlags.MotivoSinPuntos(
-                IxriZo.Core.Cajas.OperacionSinPuntos.Abono, idFormaPago);
+                IxriZo.Core.Cajas.OperacionSinPuntos.RecargaMonedero, idFormaPago);
             if (motivoNoAbono != null)
                 throw new InvalidOperationException(motivoNoAbono);
 
