@@ -4,6 +4,7 @@ using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Articulos;
 using IxriZo.Compras;
+using IxriZo.Core.Compras;
 using IxriZo.Config;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
@@ -118,7 +119,7 @@ namespace IxriZo.Inventario
             // Si el artículo todavía no se resolvió, se busca ahora en vez de rechazar al vuelo.
             if (_idArticuloSeleccionado <= 0)
             {
-                BuscarArticuloPorTexto(mostrarAviso: true);
+                BuscarArticuloPorTexto(desdeAgregar: true);
                 // The text search may fail, and it shows its own notice, so here the method only
                 // stops.
                 if (_idArticuloSeleccionado <= 0) return;
