@@ -194,6 +194,28 @@ namespace IxriZo.Cajas
             public decimal Esperado { get; set; }
         }
 
+        /// <summary>Una caja de la tienda para elegir al habilitar, con la marca de turno abierto.</summary>
+        public sealed class CajaInfo
+        {
+            public int IdCaja { get; set; }
+            public int IdTienda { get; set; }
+            public string Nombre { get; set; } = "";
+            public int Numero { get; set; }
+            /// <summary>Tiene un turno abierto.</summary>
+            public bool Abierta { get; set; }
+        }
+
+        /// <summary>Un pago de una compra tal como lo entrega la pantalla, para decidir qué sale de la caja.</summary>
+        public sealed class PagoCompraCaja
+        {
+            public int IdFormaPago { get; set; }
+            /// <summary>Vacío: se toma el nombre del catálogo.</summary>
+            public string NombreForma { get; set; } = "";
+            public decimal Monto { get; set; }
+            public bool EsCredito { get; set; }
+            public bool EsCreditoDevolucion { get; set; }
+        }
+
         /// <summary>Movimiento de caja ya guardado (RegistrarMovimientoCaja) y el saldo del turno tras él.</summary>
         public sealed class MovimientoCajaResultado
         {
