@@ -446,7 +446,7 @@ VALUES (NULL, @IdFormaPago, @IdUsuario, @Monto, N'MXN', @Referencia, @Tipo,
 
             // El fondo inicial de la caja, solo si hay fondo registrado.
             var fondo = ObtenerFondoInicialConForma(tienda, idCaja);
-            saldo.FondoInicial = fondo.HayFondo ? fondo.Monto : 0m;
+            saldo.FondoInicial = fondo.EsEfectivo ? fondo.Monto : 0m;
 
             // ─ 1) Ventas a contado en efectivo ─
             // La caja se filtra en p.IdCaja (donde se cobró), no en la venta; las cobranzas
