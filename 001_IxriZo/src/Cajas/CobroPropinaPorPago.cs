@@ -61,7 +61,7 @@ public static class CobroPropinaPorPago
             propina += Math.Max(0, l.Propina);
         }
         // Change is computed only on each line's contribution, so tips never produce change.
-        var cambio  = CalculadoraCambio.PlanearPorLinea(LineasDeCambio(lineas), total).Cambio;
+        var cambio  = CalculadoraCambio.PlanearPorLinea(LineasDeCambio(lineas), total).cambioEfectivo;
         // This value is stored in Falta: the part of the total not yet covered, floored at zero.
         var cubierto = Math.Max(0, total - aplicado);
         return new(recibido, aplicado, propina, cubierto, cambio);

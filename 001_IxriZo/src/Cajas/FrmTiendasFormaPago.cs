@@ -94,8 +94,8 @@ public sealed class FrmTiendasFormaPago : XtraForm
                 // The null is passed as the transaction: these are plain reads on the open
                 // connection.
                 marcadas = FormasPagoTiendaRepo.Leer(con, null)
-                    .Where(p => p.IdFormaPago == _idFormaPago)
-                    .Select(p => p.IdTienda)
+                    .Where(p => p.idFormaPago == _idFormaPago)
+                    .Select(p => p.idTienda)
                     .ToHashSet();
                 tiendas = FormasPagoTiendaRepo.LeerTiendas(con, null);
                 cajasPorTienda = FormasPagoTiendaRepo.CajasDeForma(con, null, _idFormaPago);

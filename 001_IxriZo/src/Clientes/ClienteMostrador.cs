@@ -201,7 +201,7 @@ namespace IxriZo.Clientes
                 {
                     // Ninguno and Global rules are never stored, and neither is a rule without a
                     // positive IdAmbito. They are skipped quietly and the save still commits.
-                    if (r.Ambito == AmbitoDescuento.Ninguno || r.Ambito == AmbitoDescuento.Global || r.IdAmbito <= 0) continue;
+                    if (r.Ambito == AmbitoDescuento.Ninguno || r.Ambito == AmbitoDescuento.General || r.IdAmbito <= 0) continue;
                     var pct = DescuentoClienteArticulo.Normalizar(r.Porcentaje);
                     using var cmd = new Microsoft.Data.SqlClient.SqlCommand(
                         "INSERT INTO dbo.ClienteDescuento (IdCliente, Ambito, IdAmbito, Porcentaje, Activo) " +

@@ -836,7 +836,7 @@ public sealed class FrmCobranza : XtraForm
                 // Reading the token is inside the try, so a configuration read failure shows its
                 // own message and does not break the screen.
                 var (estado, token) = BanxicoTipoCambioService.LeerToken();
-                if (estado != BanxicoTipoCambioService.EstadoToken.Ok)
+                if (estado != BanxicoTipoCambioService.EstadoToken.Capturado)
                 {
                     // Un token capturado en otra caja sigue siendo un token capturado: no es el
                     // mismo aviso que el de «falta».

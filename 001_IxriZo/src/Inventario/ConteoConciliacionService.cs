@@ -32,7 +32,7 @@ namespace IxriZo.Inventario
         public static void GuardarConciliacion(bool habilitada)
             => ConfigAlcanceService.GuardarSinPreguntar(
                 new[] { new System.Collections.Generic.KeyValuePair<string, string>(ConfigClave, habilitada ? "TRUE" : "FALSE") },
-                Core.Configuracion.AlcanceConfiguracion.Alcance.Local, "ConteoConciliacionService");
+                Core.Configuracion.AlcanceConfiguracion.Alcance.EstaCaja, "ConteoConciliacionService");
 
         /// <summary>
         /// El ajuste a asentar. La existencia de referencia se lee AQUÍ, al

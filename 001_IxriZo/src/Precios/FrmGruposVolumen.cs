@@ -312,7 +312,7 @@ namespace IxriZo.Precios
             // it.
             string traslape = GruposVolumenRepo.Traslape == TraslapeVolumen.MenorOrden
                 ? "manda el grupo de menor orden"
-                : GruposVolumenRepo.Traslape == TraslapeVolumen.SinSuma
+                : GruposVolumenRepo.Traslape == TraslapeVolumen.Prohibido
                     ? "no se permite"
                     : "toma la suma más alta";
             string texto;
