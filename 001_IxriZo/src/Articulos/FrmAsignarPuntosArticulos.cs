@@ -104,7 +104,7 @@ public sealed class FrmAsignarPuntosArticulos : XtraForm
 
             ReporteFiltros.CargarCategorias(_cboCategoria);
             ReporteFiltros.CargarFamilias(_cboFamilia);
-            ReporteFiltros.CargarSubfamilias(_cboSubfamilia);
+            ReporteFiltros.CargarSubfamilias(_cboSubfamilia, Array.Empty<int>());
             ReporteFiltros.CargarProveedores(_cboProveedor);
             // Subfamilies reload on every family change, limited to the checked families.
             _cboFamilia.EditValueChanged += (_, _) =>

@@ -63,7 +63,7 @@ namespace IxriZo.Cajas
                 int? idCorte = CajaService.ObtenerIdCorteCajaActual(idTienda, idCaja);
                 DateTime? inicio = CajaService.ObtenerFechaHoraInicioOperacion(idTienda, idCaja);
 
-                var r = DesgloseRepartidorService.Obtener(idTienda, idCaja, idCorte, inicio);
+                var r = DesgloseRepartidorService.Obtener(idTienda, idCaja, idCorte, inicio, null);
                 _ultimo = r;
 
                 _grid.DataSource = ATabla(r);
