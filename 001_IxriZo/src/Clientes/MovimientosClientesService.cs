@@ -182,7 +182,7 @@ namespace IxriZo.Clientes
                 // Una valuación parte del saldo almacenado; el resto bloquea al cliente y parte
                 // de la suma del libro.
                 bool valuacion = IxriZo.Core.Cobranza.CobranzaSaldoCalculo.Clasificar(concepto)
-                    == IxriZo.Core.Cobranza.CobranzaSaldoCalculo.Naturaleza.Valuacion;
+                    == IxriZo.Core.Cobranza.CobranzaSaldoCalculo.Naturaleza.Neutro;
 
                 decimal saldoAnterior;
                 if (valuacion)
