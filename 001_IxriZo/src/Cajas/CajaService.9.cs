@@ -96,6 +96,35 @@ ELSE
             }
         }
 
+        // Topes de un tipo de documento guardados en la apertura: el último id al abrir y al
+        // cerrar. Sin las columnas, o si no se pueden leer, los dos quedan en null (sin rango).
+        private static (long? ini, long? fin) TopesPorFrontera(SqlConnection cnn, SqlTransaction trx,
+            int aperturaId, string colAlAbrir, string colAlCerrar)
+        {
+            try
+            {
+                using (SqlCommand cmd = new SqlCommand($@"
+IF COL_LENGTH('dbo.CorteCaja','{colAlAbrir}') IS NOT NULL AND COL_LENGTH('dbo.CorteCaja','{colAlCerrar}') IS NOT NULL
+    SELECT {colAlAbrir}, {colAlCerrar} FROM dbo.CorteCaja WHERE IdCorteCaja = @id
+ELSE
+    SELECT CAST(NULL AS BIGINT), CAST(NULL AS BIGINT)", cnn, trx))
+                {
+                    cmd.Parameters.AddWithValue("@id", aperturaId);
+                    using (SqlDataReader dr = cmd.ExecuteReader())
+                    {
+                        if (!dr.Read()) return (null, null);
+                        return (dr.IsDBNull(0) ? (long?)null : Convert.ToInt64(dr.GetValue(0)),
+                                dr.IsDBNull(1) ? (long?)null : Convert.ToInt64(dr.GetValue(1)));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Debug("[CajaService.TopesPorFrontera] " + ex.Message);
+                return (null, null);
+            }
+        }
+
         public static FoliosDelTurno FoliosDelTurnoPorFrontera(
             SqlConnection cnn, SqlTransaction trx, int idTienda, int? idCaja, int? aperturaId)
         {
