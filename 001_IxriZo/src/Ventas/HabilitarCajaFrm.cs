@@ -447,8 +447,8 @@ namespace IxriZo.Ventas
             // cash rules.
             var veredicto = IxriZo.Core.Cajas.FondoAperturaCaja.Evaluar(
                 habilitarEnCero, monto,
-                esEfectivo: hayCatalogo == false || _formaSeleccionadaEsEfectivo,
-                hayFormasDeEfectivo: hayCatalogo == false || HayFormaDeEfectivoEnSelector());
+                formaEsEfectivo: hayCatalogo == false || _formaSeleccionadaEsEfectivo,
+                hayFormaEfectivo: hayCatalogo == false || HayFormaDeEfectivoEnSelector());
 
             if (!veredicto.Permite)
             {
@@ -484,7 +484,7 @@ namespace IxriZo.Ventas
                     return; // Usuario canceló selección
 
                 // La forma de pago del fondo viaja al movimiento de apertura.
-                string folio = CajaService.HabilitarCaja(idTienda, idUsuario, monto, idCaja, formaPago: idForma);
+                string folio = CajaService.HabilitarCaja(idTienda, idUsuario, monto, idCaja, idFormaPagoFondo: idForma);
 
                 XtraMessageBox.Show($"Caja habilitada correctamente\nFolio: {folio}",
                     "éxito", MessageBoxButtons.OK, MessageBoxIcon.Information);
