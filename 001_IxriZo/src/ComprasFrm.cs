@@ -367,7 +367,7 @@ namespace IxriZo
             // The tax-included mode is only requested when there is a discount to spread, so a
             // zero discount never changes how lines are handled.
             return IxriZo.Core.Compras.DescuentoProveedor.Repartir(lineas, decimal.Zero, MontoDescuentoProveedor,
-                incluyeImpuesto: MontoDescuentoProveedor > decimal.Zero
+                montoIncluyeImpuesto: MontoDescuentoProveedor > decimal.Zero
                                  && IxriZo.Compras.DescuentoCompraConfig.IncluyeImpuesto);
         }
 
