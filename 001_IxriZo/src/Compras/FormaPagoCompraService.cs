@@ -309,7 +309,7 @@ WHERE p.IdCompra IN ({idsSql}){seguroContraDoble}");
                 Fecha: rdr.IsDBNull(2) ? DateTime.MinValue : rdr.GetDateTime(2),
                 Importe: rdr.IsDBNull(3) ? 0m : rdr.GetDecimal(3),
                 Cancelado: !rdr.IsDBNull(4) && rdr.GetBoolean(4),
-                ConLaCompraActiva: !rdr.IsDBNull(5) && rdr.GetBoolean(5)));
+                ConLaCompra: !rdr.IsDBNull(5) && rdr.GetBoolean(5)));
         }
         return salida;
     }
