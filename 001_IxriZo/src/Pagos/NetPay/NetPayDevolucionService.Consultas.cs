@@ -176,7 +176,7 @@ WHERE p.Estatus = 'APROBADA' AND (p.VentaId = @v {lateralBitacora})"
                     LeerSolicitudes(cnn, null, "TransactionIdNetPay = @t", new { t = Ansi(txn!, 80) }))
                 : cobro.Monto;
             return (new CobroNetPayDevolvible(cobro.ZaltanexTxnId, cobro.Folio, cobro.OrderId, txn,
-                cobro.Monto, disponible), null);
+                cobro.Monto, disponible, null), null);
         }
         catch (Exception ex)
         {

@@ -518,7 +518,7 @@ UPDATE dbo.NetPayDevoluciones
     public static string? ResolverEnEfectivo(int idSolicitud, string? motivo,
         int? idUsuario, int? idAutoriza, int? idRepartidor = null)
     {
-        string? error = PuedeResolver(idSolicitud, AccionDevolucion.ResolverEnEfectivo, motivo, out var fila);
+        string? error = PuedeResolver(idSolicitud, AccionDevolucion.Efectivo, motivo, out var fila);
         if (error is not null) return error;
         // Cash needs a payment form flagged as cash. Without one, nothing is recorded.
         var idEfectivo = FormasPagoFlags.IdEfectivoPreferido();
@@ -554,7 +554,7 @@ UPDATE dbo.NetPayDevoluciones
     public static (string? Folio, string? Error) ResolverEnVale(int idSolicitud, string? motivo,
         int? idUsuario, int? idAutoriza)
     {
-        var error = PuedeResolver(idSolicitud, AccionDevolucion.ResolverEnVale, motivo, out var fila);
+        var error = PuedeResolver(idSolicitud, AccionDevolucion.Vale, motivo, out var fila);
         if (error is not null) return (null, error);
         var motivoLimpio = NormalizarMotivo(motivo);
         try
