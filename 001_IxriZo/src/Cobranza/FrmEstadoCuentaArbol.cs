@@ -371,7 +371,7 @@ ORDER BY cli.Nombre, cli.IdCliente,
                 // Informativo movements are left out of both the tree and the totals. The client
                 // node has already been created above, so it is still counted and may end up
                 // showing zero.
-                if (nat == CobranzaSaldoCalculo.Naturaleza.Informativo) continue;
+                if (nat == CobranzaSaldoCalculo.Naturaleza.Neutro) continue;
 
                 // A NULL IdVenta is keyed as 0. All unlinked movements of a client then share one
                 // document node.
