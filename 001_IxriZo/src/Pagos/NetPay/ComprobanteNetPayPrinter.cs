@@ -51,9 +51,9 @@ public static class ComprobanteNetPayPrinter
 
         // The customer copy always goes first; the business copy is added only when the caller
         // asks for it and the reply allows one, so at most two copies print.
-        List<CopiaComprobanteNetPay> copias = new() { CopiaComprobanteNetPay.DelCliente };
+        List<CopiaComprobanteNetPay> copias = new() { CopiaComprobanteNetPay.Cliente };
         if (copiaNegocio && NetPayComprobante.LlevaCopiaNegocio(respuesta))
-            copias.Add(CopiaComprobanteNetPay.DelNegocio);
+            copias.Add(CopiaComprobanteNetPay.Negocio);
 
         try
         {
@@ -156,7 +156,7 @@ public static class ComprobanteNetPayPrinter
         try
         {
             // In ESC/POS mode there is output even when no Windows printer is named.
-            if (SalidaGrafica.ModoConfigurado() == IxriZo.Core.Impresion.ModoImpresora.EscPos) return true;
+            if (SalidaGrafica.ModoConfigurado() == IxriZo.Core.Impresion.ModoImpresora.Texto) return true;
             if (!string.IsNullOrWhiteSpace(ImpresoraPorDocumento.DelTicketEnRollo())) return true;
             // The last fallback is any Windows printer at all. Any error means "no printer", so
             // the feature turns off instead of printing nowhere.
