@@ -61,7 +61,7 @@ internal static class ReciboPagoClienteUi
             // Reads inside the still-open transaction so the row just written is visible before
             // commit; any exception here is caught below and turns into null instead of rolling
             // back the payment.
-            return ReciboPagoService.ObtenerPorMovimiento(ParteRecibo.Original, idMovimiento, trx);
+            return ReciboPagoService.ObtenerPorMovimiento(ParteRecibo.Cliente, idMovimiento, trx);
         }
         catch (Exception ex)
         {
@@ -113,7 +113,7 @@ internal static class ReciboPagoClienteUi
         {
             // Passing null as the transaction reads outside any transaction, since the movement
             // was committed earlier.
-            documento = ReciboPagoService.ObtenerPorMovimiento(ParteRecibo.Original, idMovimiento, null);
+            documento = ReciboPagoService.ObtenerPorMovimiento(ParteRecibo.Cliente, idMovimiento, null);
         }
         catch (Exception ex)
         {
