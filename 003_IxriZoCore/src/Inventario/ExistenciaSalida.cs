@@ -68,6 +68,14 @@ public readonly struct NegativoAsentado
     public int? IdArticuloTalla { get; }
     public string Descripcion { get; }
     public decimal ExistenciaFinal { get; }
+
+    public NegativoAsentado(int idArticulo, int? idArticuloTalla, string descripcion, decimal existenciaFinal)
+    {
+        IdArticulo = idArticulo;
+        IdArticuloTalla = idArticuloTalla;
+        Descripcion = descripcion;
+        ExistenciaFinal = existenciaFinal;
+    }
 }
 
 /// <summary>
