@@ -21,7 +21,7 @@ public readonly record struct LineaDobleConteo(
 // ── La politica, y lo que de ella sale ──────────────────────────────────────────────────────────────────────────────
 
 /// Que pide esta sucursal. Exigir = false apaga el doble conteo.
-public readonly record struct PoliticaDobleConteo(
+public record struct PoliticaDobleConteo(
     bool Exigir,
     AlcanceDobleConteo Alcance = AlcanceDobleConteo.Diferencias,
     decimal Tolerancia = 0m,
