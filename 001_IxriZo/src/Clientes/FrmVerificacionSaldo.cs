@@ -531,15 +531,15 @@ ORDER BY
 
             decimal total = 0;
             foreach (var c in elegidos) total += c.Importe;
-            var aplicar = elegidos.FindAll(c => c.Clase == ReparacionCxcPlan.Tipo.SoloAplicar);
-            var marcas  = elegidos.FindAll(c => c.Clase == ReparacionCxcPlan.Tipo.SoloMarca);
-            // Any case that is neither SoloAplicar nor SoloMarca counts as a charge that adds a
+            var aplicar = elegidos.FindAll(c => c.Clase == ReparacionCxcPlan.Tipo.ComplementoSinVenta);
+            var marcas  = elegidos.FindAll(c => c.Clase == ReparacionCxcPlan.Tipo.PendienteSinDeuda);
+            // Any case that is neither ComplementoSinVenta nor PendienteSinDeuda counts as a charge that adds a
             // ledger row. Only charges change a client's balance.
             int cargos  = elegidos.Count - aplicar.Count - marcas.Count;
             decimal totCargos = 0, totAplicar = 0, totMarcas = 0;
             foreach (var c in elegidos) {
-                if (c.Clase == ReparacionCxcPlan.Tipo.SoloAplicar) totAplicar += c.Importe;
-                else if (c.Clase == ReparacionCxcPlan.Tipo.SoloMarca) totMarcas += c.Importe;
+                if (c.Clase == ReparacionCxcPlan.Tipo.ComplementoSinVenta) totAplicar += c.Importe;
+                else if (c.Clase == ReparacionCxcPlan.Tipo.PendienteSinDeuda) totMarcas += c.Importe;
                 else totCargos += c.Importe;
             }
 
