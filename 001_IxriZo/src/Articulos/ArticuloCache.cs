@@ -178,7 +178,7 @@ namespace IxriZo.Articulos
                         var clasificacion = new List<IxriZo.Core.Articulos.EntradaCacheArticulo>();
                         foreach (var kv in _cache)
                             clasificacion.Add(new IxriZo.Core.Articulos.EntradaCacheArticulo(kv.Key, Validado(kv.Value), Usado(kv.Value)));
-                        lote = IxriZo.Core.Articulos.FrescuraCatalogo.ElegirLote(clasificacion, ahora, segundos, umbralDatalogoDias: 300);
+                        lote = IxriZo.Core.Articulos.FrescuraCatalogo.ElegirLote(clasificacion, ahora, segundos, tope: 300);
                     }
                     foreach (var id in lote.Desalojar)
                     {
