@@ -35,7 +35,7 @@ namespace IxriZo.Bancario
 
                 // Fecha is taken from the SQL expression that HorarioSistema supplies, not from a
                 // parameter. All period filters below compare against this column.
-                const string sql = @"
+                string sql = @"
                     INSERT INTO dbo.TransaccionesTerminal
                         (IdVenta, IdPago, IdTienda, IdCaja, IdUsuario, Tipo, Monto, Aprobado,
                          CodigoRespuesta, MensajeRespuesta, Autorizacion, Ultimos4, Marca, TipoTarjeta,

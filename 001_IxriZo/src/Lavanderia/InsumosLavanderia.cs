@@ -65,7 +65,7 @@ internal static class InsumosLavanderia
         // Always writes at terminal scope, without going through the scope dialog.
         ConfigAlcanceService.GuardarSinPreguntar(
             new[] { new KeyValuePair<string, string>(ClaveActivo, activo ? "TRUE" : "FALSE") },
-            AlcanceConfiguracion.Alcance.Terminal, "InsumosLavanderia");
+            AlcanceConfiguracion.Alcance.EstaCaja, "InsumosLavanderia");
     }
 
     /// <summary>Versión con confirmación, para un llamado que no viene de un diálogo propio.</summary>
@@ -141,12 +141,12 @@ internal static class InsumosLavanderia
             // Every movement shares the payment's transaction, so a rollback of the charge also
             // undoes the supply deductions already written in this loop.
             InventarioService.RegistrarMovimiento(
-                tipo: 'V',
+                tipoMovimiento: 'V',
                 idArticulo: rg.IdArticulo,
                 idAlmacen: idAlmacen,
                 cantidad: cant,
-                idReferencia: idVenta,
-                tipoReferencia: "NotaVenta",
+                idDocumento: idVenta,
+                origenDocumento: "NotaVenta",
                 idUsuario: idUsuario > 0 ? idUsuario : null,
                 observaciones: "Insumos por servicio de lavandería",
                 trx: trx,

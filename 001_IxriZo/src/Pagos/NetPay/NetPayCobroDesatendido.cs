@@ -325,7 +325,7 @@ WHERE p.Estatus = 'PENDIENTE'
                 var desde = $"Cargo de {Dinero(t.Monto)} aprobado fuera de tiempo en el kiosko (orden {OrdenDe(t)}, folio {t.Folio}, caja {_idCaja?.ToString(CultureInfo.InvariantCulture) ?? "sin caja"})";
                 switch (desenlace)
                 {
-                    case DesenlaceCobroTardio.CanceladoConFirmacion:
+                    case DesenlaceCobroTardio.Cancelado:
                         // Adding the id to _dejados stops any further retries and repeated
                         // warnings in this instance. _vistos, _intentos and _dejados live only in
                         // memory, so a new instance treats every charge as new again.
@@ -334,7 +334,7 @@ WHERE p.Estatus = 'PENDIENTE'
                             $"{desde}: la terminal confirmó la cancelación; al cliente no se le cobró.", t, critico: false);
                         break;
 
-                    case DesenlaceCobroTardio.CanceladoSinConfirmacion:
+                    case DesenlaceCobroTardio.Pendiente:
                         // Va a la cola de reversos para que el personal lo cancele a mano.
                         _dejados.Add(t.ZaltanexTxnId);
                         // The charge is queued before the critical audit entry is written, so
