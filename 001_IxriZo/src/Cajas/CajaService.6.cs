@@ -520,15 +520,14 @@ namespace IxriZo.Cajas
                         trx.Connection,                        trx,
                         tipoMovimiento: "Retiro",
                         monto: monto,
-                        observaciones: MotivoRetiroCorteZ,
-                        idTienda: idTienda,
-                        idCaja: idCaja,
-                        idAperturaCaja: idCorteCaja,
+                        motivo: MotivoRetiroCorteZ,
+                        tienda: idTienda,
+                        caja: idCaja,
                         idUsuario: idUsuario,
-                        fecha: ahora,
+                        fechaMovimiento: ahora,
                         idFormaPago: idEfectivoPreferido,
                         aperturaId: idCorteCaja,
-                        origen: OrigenRetiroCorteZ);
+                        origenDocumento: OrigenRetiroCorteZ);
                     return;
                 }
 

@@ -120,7 +120,7 @@ internal static class RetiroPolitica
             IdFormaPago = idFormaPago,
             NombreForma = saldo?.Nombre ?? string.Empty,
             HayFormasQueOfrecer = hayFormasQueOfrecer,
-            Disponible = saldo?.Saldo,
+            Disponible = saldo?.Esperado,
             BloquearSiExcede = politicas.BloquearSiExcede,
             UmbralAviso = politicas.UmbralAviso
         }, politicas.OcultaImportes);
@@ -129,7 +129,7 @@ internal static class RetiroPolitica
         var apartado = saldo?.Apartado ?? 0m;
         // The traspaso note is added only when the amount exceeds the available balance by more
         // than half a cent; with 100.00 available and 100.004 requested no note appears.
-        if (!v.EsPermitido && sacaDinero && saldo != null && apartado > 0 && monto - saldo.Saldo > 0.005m)
+        if (!v.EsPermitido && sacaDinero && saldo != null && apartado > 0 && monto - saldo.Esperado > 0.005m)
         {
             var nota = politicas.OcultaImportes
                 ? "Lo disponible ya descuenta lo apartado en traspasos a otras cajas que todavía no se aceptan; se libera si el traspaso se cancela o se rechaza."

@@ -80,7 +80,7 @@ namespace IxriZo.Cajas
                 // dejarlos estar.
                 string? resolucion = TraspasoCajaReglas.AvisoResolucionAlCerrar(
                     juicio.Pendientes.Select(p => p.Turno).ToList(),
-                    juicio.Decision, resuelto: false);
+                    juicio.Decision, yaResueltos: false);
 
                 // The "no table, offline" notice takes priority over the resolution notice; both
                 // are never shown together.
@@ -194,7 +194,7 @@ namespace IxriZo.Cajas
             string? avisoCorte = TraspasoCajaReglas.AvisoResolucionAlCerrar(
                 juicio.Pendientes.Select(p => p.Turno).ToList(),
                 juicio.Decision with { Cancelar = canceladosOrigen, Rechazar = rechazadosDestino },
-                resuelto: true);
+                yaResueltos: true);
             return new AlCerrar(avisoCorte is null ? null : ConPunto(avisoCorte), null);
         }
 
@@ -260,9 +260,9 @@ namespace IxriZo.Cajas
             bool sinConexion = (Pendientes.Count > 0 || !Leida) && SinConexion(cnn);
             var decision = TraspasoCajaReglas.DecidirCierre(
                 Pendientes.Select(p => p.Turno).ToList(),
-                accion, efectivoEnCaja: 0m,
+                accion, enColaSinSincronizar: 0,
                 exigeSaldoCero, exigeSaldoCero ? efectivoEsperado() : 0m,
-                sinConexionEnOrigen: sinConexion && Pendientes.Count > 0);
+                sinConexion: sinConexion && Pendientes.Count > 0);
 
             // El aviso solo sale cuando la copia local no tiene la tabla y no hay conexión: la
             // lectura no se pudo hacer.

@@ -79,10 +79,8 @@ namespace IxriZo.Clientes
                 concepto: "SaldoInicial",
                 monto: inicial,
                 idVenta: null,
-                idCuentaPorCobrar: null,
-                idLiquidacionRegalia: null,
                 referencia: "SALDO INICIAL",
-                nota: "Saldo inicial de la ficha del cliente, registrado en el libro",
+                observaciones: "Saldo inicial de la ficha del cliente, registrado en el libro",
                 idUsuario: idUsuario,
                 trx: trx);
             // The posted amount is the full opening balance; if the balance changes later, an
@@ -232,10 +230,8 @@ WHERE c.[{colIdCliente}] = @IdCliente", cnn, trx);
                 concepto: plan.Concepto,
                 monto: plan.Monto,
                 idVenta: null,
-                idCuentaPorCobrar: null,
-                idLiquidacionRegalia: null,
                 referencia: "AJUSTE SALDO INICIAL",
-                nota: $"Ajuste del saldo inicial de la ficha: {anterior:N2} → {nuevo:N2}",
+                observaciones: $"Ajuste del saldo inicial de la ficha: {anterior:N2} → {nuevo:N2}",
                 idUsuario: idUsuario,
                 trx: trx);
 
@@ -286,11 +282,10 @@ WHERE m.IdCliente = @id
                         : "SaldoInicial";
                 }
                 asientos.Add(new ReversaSaldoPlan.Asiento(
-                    Concepto: concepto,
-                    Monto: rd["Monto"] == DBNull.Value ? 0m : Convert.ToDecimal(rd["Monto"]),
-                    NumeroAbono: 0,
-                    Referencia: rd["Referencia"]?.ToString(),
-                    Activo: true));
+                    concepto: concepto,
+                    monto: rd["Monto"] == DBNull.Value ? 0m : Convert.ToDecimal(rd["Monto"]),
+                    referencia: rd["Referencia"]?.ToString(),
+                    activo: true));
             }
             return asientos;
         }
