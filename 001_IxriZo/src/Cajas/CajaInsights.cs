@@ -259,11 +259,11 @@ SELECT
                 CajaService.ColumnaEsInstante(cnn, null, "Ventas", "Fecha"),
                 alias,
                 "@FechaHoraInicioOperacion",
-                usarAperturaTurno: false,
-                conAperturaTurno: porTurno,
+                esTope: false,
+                ventasTieneCorte: porTurno,
                 !porTurno ? null : "@AperturaTurno",
-                conFrontera: frontera.HasValue,
-                parametroFrontera: "@IdVentaFrontera");
+                hayFrontera: frontera.HasValue,
+                parFrontera: "@IdVentaFrontera");
             return new VentanaTurno
             {
                 Filtro = " AND " + cond,

@@ -175,18 +175,18 @@ namespace IxriZo.Clientes
             {
                 idCaja = CajaService.InsertarMovimientoCajaEnTrx(
                     cnn, trx,
-                    tipoMov: "Devuelto",
+                    tipoMovimiento: "Devuelto",
                     monto: plan.Monto,
-                    descripcion: $"Devolución de saldo a favor al cliente {idCliente} (movimiento {idMov})",
+                    motivo: $"Devolución de saldo a favor al cliente {idCliente} (movimiento {idMov})",
                     tienda: tienda,
                     caja: caja,
-                    idCajaCorte: idApertura,
+                    aperturaId: idApertura,
                     idUsuario: idUsuario ?? 1,
-                    fecha: HorarioSistema.AhoraServidor(cnn, trx),
+                    fechaMovimiento: HorarioSistema.AhoraServidor(cnn, trx),
                     idFormaPago: plan.IdFormaPago,
                     // El cliente que recibe el dinero.
-                    idClienteOrigen: idCliente,
-                    messageWhere: "DevolucionSaldoCliente").Item1;
+                    idDocumento: idCliente,
+                    origenDocumento: "DevolucionSaldoCliente").Item1;
                 // A non-positive id means the till row was not written. Throwing here lets the
                 // caller roll back the charge already written above.
                 if (idCaja <= 0)
@@ -317,18 +317,18 @@ SELECT m.IdCliente, m.Concepto, m.Referencia, CONVERT(INT, ISNULL(m.Activo, 1)) 
             {
                 idCaja = CajaService.InsertarMovimientoCajaEnTrx(
                     cnn, trx,
-                    tipoMov: "Incremento",
+                    tipoMovimiento: "Incremento",
                     monto: plan.Monto,
-                    descripcion: $"Cancelación de la devolución de saldo a favor del cliente {idCliente} " +
+                    motivo: $"Cancelación de la devolución de saldo a favor del cliente {idCliente} " +
                                   $"(movimiento {idMovimientoDevolucion.ToString(cultura)}, abono {idMov.ToString(cultura)})",
                     tienda: tienda,
                     caja: caja,
-                    idCajaCorte: idApertura,
+                    aperturaId: idApertura,
                     idUsuario: idUsuario ?? 1,
-                    fecha: HorarioSistema.AhoraServidor(cnn, trx),
+                    fechaMovimiento: HorarioSistema.AhoraServidor(cnn, trx),
                     idFormaPago: plan.IdFormaPago,
-                    idClienteOrigen: idCliente,
-                    messageWhere: "CancelaDevolucionSaldoCliente").Item1;
+                    idDocumento: idCliente,
+                    origenDocumento: "CancelaDevolucionSaldoCliente").Item1;
                 // Same rule as for the refund: with no till row, the exception rolls back the
                 // credit written above.
                 if (idCaja <= 0)
