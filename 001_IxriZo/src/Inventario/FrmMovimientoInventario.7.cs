@@ -227,7 +227,7 @@ namespace IxriZo.Inventario
                     // If lot processing fails, the transfer is not kept.
                     var resTransf = InventarioService.CrearTransferencia(
                         idAlmacen, idAlmDest, lineasTransf, observ,
-                        lotesPorFolio: (cnnTr, trxTr, _) => ProcesarLotesMovimientoEnTrx(cnnTr, trxTr, "Transferencia", null),
+                        dentroDeTransaccion: (cnnTr, trxTr, _) => ProcesarLotesMovimientoEnTrx(cnnTr, trxTr, "Transferencia", null),
                         referencia: refDoc);
 
                     // La impresión es post-commit (no decide el guardado); a una transferencia NO se le
@@ -300,7 +300,7 @@ namespace IxriZo.Inventario
             }
 
             // Recalcula los precios de referencia de la devolución antes de armar las líneas.
-            RevaluarPreciosDevolucion(forzar: true);
+            RevaluarPreciosDevolucion(releer: true);
 
             // The lines are built only after RevaluarPreciosDevolucion, so PrecioVenta freezes the
             // revised prices.
@@ -363,8 +363,8 @@ namespace IxriZo.Inventario
                 _avisosLotePeps.Clear();
                 // Lotes, reembolso y receta se aplican dentro de la transacción del movimiento.
                 var res = InventarioService.RegistrarMovimiento(
-                    tipo, idAlmacen, lineas, observ, idDocMovimiento: idDocMov,
-                    lotesPorFolio: (cnnTrx, trxMov, folioMov) =>
+                    tipo, idAlmacen, lineas, observ, idDocumento: idDocMov,
+                    dentroDeTransaccion: (cnnTrx, trxMov, folioMov) =>
                     {
                         // The remaining returnable quantity is rechecked inside the transaction,
                         // so returns saved at the same time cannot together exceed the sale. The
