@@ -672,7 +672,7 @@ namespace IxriZo.Cajas
             try
             {
                 var ruta = IxriZo.Cajas.CajaExportService.ExportarCorte(
-                    CajaService.TiendaActual, _idCajaCorte, exportarPdf: false);
+                    CajaService.TiendaActual, _idCajaCorte, pdf: false);
                 if (!string.IsNullOrEmpty(ruta) &&
                     XtraMessageBox.Show($"Corte exportado a:\n{ruta}\n\n¿Abrir ahora?",
                         "Exportar Excel", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
@@ -725,7 +725,7 @@ namespace IxriZo.Cajas
             try
             {
                 var ruta = IxriZo.Cajas.CajaExportService.ExportarCorte(
-                    CajaService.TiendaActual, _idCajaCorte, exportarPdf: true);
+                    CajaService.TiendaActual, _idCajaCorte, pdf: true);
                 if (!string.IsNullOrEmpty(ruta) &&
                     XtraMessageBox.Show($"Corte exportado a:\n{ruta}\n\n¿Abrir ahora?",
                         "Exportar PDF", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
