@@ -119,16 +119,16 @@ ORDER BY p.Fecha DESC, p.IdPartidaQuitada DESC;";
             importe += imp;
             switch (destino)
             {
-                case DestinoTicketQuitado.Pendiente:  pendiente += imp; break;
+                case DestinoTicketQuitado.Suspendida: pendiente += imp; break;
                 case DestinoTicketQuitado.Cobrada:    cobrada += imp;   break;
-                case DestinoTicketQuitado.ALiquidar:  aliquidar += imp; break;
+                case DestinoTicketQuitado.Descartada: aliquidar += imp; break;
                 // Any destination other than the three named ones goes to the no-closing bucket.
                 default:                              sinCierre += imp; break;
             }
         }
 
         return PartidaQuitada.Resumen(
-            dt.Rows.Count, importe, capturas.Count, pendiente, cobrada, aliquidar, sinCierre);
+            dt.Rows.Count, importe, capturas.Count, cobrada, pendiente, aliquidar, sinCierre);
     }
 
     /// <summary>
