@@ -85,18 +85,15 @@ VALUES (@l, @m, @t, @b, @i, @u);";
             // new movement id comes back through the out parameter for the VAT row.
             var saldo = Clientes.MovimientosClientesService.RegistrarMovimiento(
                 idCliente: idCliente,
-                categoria: "OtrosCargos",
+                concepto: "OtrosCargos",
                 monto: monto,
-                idMovOut: out var id,
-                idPedido: null,
+                idMovimiento: out var id,
                 idVenta: null,
-                idCxc: null,
                 referencia: referencia,
                 observaciones: observaciones,
                 idUsuario: idUsuario,
-                cnnExterna: trx,
-                fecha: fecha,
-                trataMontoComoTotalConIva: true);
+                trx: trx,
+                fecha: fecha);
 
             // This must run before the commit and on the same transaction; if it throws, the catch
             // rolls back the movement as well.

@@ -71,45 +71,9 @@ SELECT CASE WHEN OBJECT_ID('dbo.PuntosClientes','U') IS NOT NULL
             // Movements are read from the start date, not from desde, so classification sees the
             // earlier history a movement may depend on. Rows outside the requested range are
             // dropped later, in the loop.
-            PorLotes(cnn, clientes, n => $@"
-SELECT pc.IdPuntoCliente,pc.IdCliente,pc.Fecha,pc.Puntos,pc.Saldo,pc.Referencia,
-       cla.IdVenta AS VentaCla,cmp.IdVenta AS VentaCmp,
-       cla.IdSerieFolioFiscal AS SerieCla,cmp.IdSerieFolioFiscal AS SerieCmp{(conCaja ? ",cla.IdCaja AS CajaCla,cmp.IdCaja AS CajaCmp" : "")}{(conTienda ? ",cla.IdTienda AS TiendaCla,cmp.IdTienda AS TiendaCmp" : "")},
-       cmp.Fecha AS FechaVenta,cmp.Total AS TotalVenta,cmp.TotalImpuestos AS ImpVenta,
-       cmp.IdEstatusVenta,vd.Porcentaje AS IvaPct,vd.Ieps AS IepsVenta,
-       vd.IdProducto,p.BajaFechaHora,p.CuentaContable AS CtaProducto,
-       CAST(CASE WHEN doccan.Implicaciones & 8 <> 0 THEN 1 ELSE 0 END AS BIT) AS EsCredito
-{PuntosPorLoteJoins(conCaja, conTienda)}WHERE pc.IdCliente IN ({n}) AND pc.Fecha>=@d AND pc.Fecha<=@h AND pc.Puntos<>0 ORDER BY pc.IdPuntoCliente",
-                r =>
-                {
-                    // Las columnas de caja y tienda sólo vienen si Ventas las tiene.
-                    int iTienda = conCaja ? 12 : 10, iVenta = iTienda + (conTienda ? 2 : 0);
-                    // Column positions depend on the optional columns. With both caja and tienda
-                    // present, caja is at 10–11, tienda at 12–13 and the sale fields start at 14.
-                    // Without either, the sale fields start at 10. Each id takes the loyalty-link
-                    // sale first (cla) and falls back to the purchase sale (cmp).
-                    libro.Add((new MovimientoPuntos
-                    {
-                        Id = r.GetInt32(0), IdCliente = r.GetInt32(1), Fecha = r.GetDateTime(2),
-                        Puntos = (decimal)r.GetDouble(3), Saldo = (decimal)r.GetDouble(4),
-                        Referencia = r.IsDBNull(5) ? null : r.GetString(5),
-                        CompraVenta = r.IsDBNull(6) ? (r.IsDBNull(7) ? (int?)null : r.GetInt32(7)) : r.GetInt32(6),
-                        CompraSerieFolio = r.IsDBNull(8) ? (r.IsDBNull(9) ? (int?)null : r.GetInt32(9)) : r.GetInt32(8),
-                        CompraFecha = r.IsDBNull(iVenta) ? (DateTime?)null : r.GetDateTime(iVenta),
-                        CompraTotal = r.IsDBNull(iVenta + 1) ? 0m : (decimal)r.GetDouble(iVenta + 1),
-                        CompraImpuestos = r.IsDBNull(iVenta + 2) ? 0m : (decimal)r.GetDouble(iVenta + 2),
-                        CompraEstatus = r.IsDBNull(iVenta + 3) ? (int?)null : r.GetInt32(iVenta + 3),
-                        ProdIvaPct = r.IsDBNull(iVenta + 4) ? (double?)null : (double)r.GetDecimal(iVenta + 4),
-                        ProdIepsPct = r.IsDBNull(iVenta + 5) ? (double?)null : (double?)r.GetDecimal(iVenta + 5),
-                        ProdIdProducto = r.IsDBNull(iVenta + 6) ? (int?)null : r.GetInt32(iVenta + 6),
-                        ProdActivo = r.IsDBNull(iVenta + 7),
-                        ProdCtaProducto = r.IsDBNull(iVenta + 8) ? null : r.GetString(iVenta + 8),
-                        EsCredito = !r.IsDBNull(iVenta + 9) && r.GetBoolean(iVenta + 9),
-                        CompraCaja = !conCaja ? (int?)null : r.IsDBNull(10) ? (r.IsDBNull(11) ? (int?)null : r.GetInt32(11)) : r.GetInt32(10),
-                        CompraTienda = !conTienda ? (int?)null : r.IsDBNull(iTienda) ? (r.IsDBNull(iTienda + 1) ? (int?)null : r.GetInt32(iTienda + 1)) : r.GetInt32(iTienda),
-                    }, PuntosContabilizado(r)));
-                },
-                c => Rango(c, inicio.Value, hasta));
+            // El libro de puntos de los clientes, leído con el contexto de .24 (LibroPuntos de 003).
+            var ctx = new ContextoPuntos { activo = activo, conTienda = conTienda, conCaja = conCaja, libro = libro, hasta = hasta, inicio = inicio, metodo = metodo, cnn = cnn, r = r };
+            PorLotes(cnn, clientes, ctx.SqlLibro, ctx.LeerMovimiento, ctx.Parametros);
             // Maps each movement id to whether it was already posted, so a reclassified movement
             // is still reported by its own id. ToDictionary throws on a duplicate id.
             var juegos = libro.ToDictionary(x => x.Item1.Id, x => x.Item2);

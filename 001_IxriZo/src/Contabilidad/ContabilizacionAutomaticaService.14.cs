@@ -147,7 +147,6 @@ SELECT CASE WHEN OBJECT_ID(N'dbo.CobrosACuentaAplicados', N'U') IS NULL OR COL_L
             if (hayAnticipos && porVenta.Count > 0)
                 PorLotes(cnn, porVenta.Keys.ToList(), CobroACuentaSql.RepartidoAVentas, o =>
                 {
-                    while (o.Read())
                     {
                         int venta = Convert.ToInt32(o["IdVenta"]);
                         cobradoAntes[venta] = (cobradoAntes.TryGetValue(venta, out var cobrado) ? cobrado : 0m) + Convert.ToDecimal(o["Monto"]);
@@ -177,7 +176,7 @@ SELECT CASE WHEN OBJECT_ID(N'dbo.CobrosACuentaAplicados', N'U') IS NULL OR COL_L
             {
                 PorLotes(cnn, cobrosVenta.Values.Distinct().ToList(), ContabilizacionAutomaticaSql.InstantaneasDeFacturas, o =>
                 {
-                    while (o.Read()) instantaneaF[Convert.ToInt32(o["IdMovimiento"])] =
+                    instantaneaF[Convert.ToInt32(o["IdFactura"])] =
                         ContabilizacionAutomatica.Deserializar(o["Asiento"] == DBNull.Value ? "" : o["Asiento"]!.ToString()!);
                 }, cmd => PrepararLote(cmd));
                 string aplicadosFSql = ContabilizacionAutomaticaSql.CobrosAsentadosDeFacturas(opciones);
@@ -401,7 +400,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Franquiciatarios','U') IS NULL OR OBJECT_ID('dbo
                     && CobroACuentaPlan.PasaIvaACobrado(c.Destino))
                 {
                     foreach (var aplicacion in CobroACuentaPlan.Repartir(c.Monto,
-                                 VentasPendientesDeIva(cnn, c, rs.IdRazonSocial, cobradoAntes, reclasAntes, repartidoEnVista, reclasEnVista, conceptoCliVenta, hayCargosIva)))
+                                 VentasPendientesIva(cnn, c, rs.IdRazonSocial, conceptoCliVenta, repartidoEnVista, reclasEnVista, rc, hayCargosIva)))
                     {
                         var reclasAnticipo = aplicacion.Iva.Select(iva => new IxriZo.Core.Contabilidad.ReclasificacionIva(
                             iva.Item1, iva.Item2, Cuenta(roles, RolesCuenta.IvaTrasladado(iva.Item1)), iva.Item3)).ToList();

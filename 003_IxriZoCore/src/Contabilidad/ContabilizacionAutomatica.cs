@@ -497,8 +497,8 @@ public static class ContabilizacionAutomatica
     /// </summary>
     public static IReadOnlyList<(
         DateTime Dia,
-        int? Tienda,
-        IReadOnlyList<T> Documentos)> AgruparPorDia<T>(
+        int? TiendaId,
+        IReadOnlyList<T> Items)> AgruparPorDia<T>(
         IEnumerable<T>? documentos,
         Func<T, DateTime> fecha,
         Func<T, int?> tienda) =>

@@ -125,7 +125,7 @@ namespace IxriZo.Compras.CfdiXml
         {
             try
             {
-                var almacenes = InventarioService.ObtenerAlmacenes(incluirInactivos: false);
+                var almacenes = InventarioService.ObtenerAlmacenes();
 
                 var dtRepo = new DataTable();
                 dtRepo.Columns.Add("IdAlmacen", typeof(int));
@@ -635,7 +635,7 @@ namespace IxriZo.Compras.CfdiXml
                 string textoMapeos;
                 try
                 {
-                    ResumenGuardado resumenGuardado = await _servicio.GuardarMapeosAsync(_proveedor.IdProveedor, _mapeos);
+                    var resumenGuardado = await _servicio.GuardarMapeosAsync(_proveedor.IdProveedor, _mapeos);
                     textoMapeos = resumenGuardado.Texto();
                 }
                 catch (Exception exMap)
