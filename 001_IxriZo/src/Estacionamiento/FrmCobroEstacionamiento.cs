@@ -52,8 +52,8 @@ public class FrmCobroEstacionamiento : XtraForm
             gridControl1.DataSource = null;
             _yaConsulto = false;
         };
-        _filtros.MostrarFiltros(checkbox: true, filtro: false, familia: false, estacionamiento: true,
-            movimiento: false);
+        _filtros.MostrarFiltros(tienda: true, almacen: false, caja: false, cajero: true,
+            vendedor: false);
 
         gridView1.CustomDrawEmptyForeground += GridVacio_Dibujar;
     }

@@ -64,7 +64,7 @@ namespace IxriZo.Restaurante
         private void ConfigurarUi()
         {
             _filtros = IxriZo.Consultas.FiltroMovimientosBar.Montar(this);
-            _filtros.MostrarFiltros(fecha: true, tienda: false, tipo: false, texto: false, consignas: false);
+            _filtros.MostrarFiltros(tienda: true, almacen: false, caja: false, cajero: false, vendedor: false);
 
             _cboOrigen = new DevExpress.XtraEditors.ComboBoxEdit { Size = new System.Drawing.Size(140, 22) };
             ((DevExpress.XtraEditors.Repository.RepositoryItemButtonEdit)_cboOrigen.Properties).TextEditStyle =

@@ -582,8 +582,8 @@ WHERE  ({cond}) OR ms.IdMesa IN ({listaMesas})";
             _filtros = FiltroMovimientosBar.Montar(this);
             _grid.BringToFront();
 
-            _filtros.MostrarFiltros(fechas: true, tienda: false, analista: false,
-                                    almacen: false, forma: false);
+            _filtros.MostrarFiltros(tienda: true, almacen: false, caja: false,
+                                    cajero: false, vendedor: false);
             _filtros.Consultar += () => Consultar();
             _filtros.Limpiado += FiltrosLimpiados;
 
@@ -720,8 +720,8 @@ WHERE  ({cond}) OR ms.IdMesa IN ({listaMesas})";
                 // A schema read failure is only logged and the window keeps its defaults.
                 if (!ReporteFiltros.ColExiste(cnn, "MaestroComandas", "IdTienda"))
                 {
-                    _filtros.MostrarFiltros(fechas: false, tienda: false, analista: false,
-                                            almacen: false, forma: false);
+                    _filtros.MostrarFiltros(tienda: false, almacen: false, caja: false,
+                                            cajero: false, vendedor: false);
                 }
             }
             catch (Exception ex)

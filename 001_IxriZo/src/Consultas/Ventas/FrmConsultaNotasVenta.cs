@@ -356,7 +356,7 @@ WHERE IdVenta IN (" + string.Join(",", ids) + ")";
             {
                 using (SqlConnection conn = SqlConnectionFactory.OpenNew("ObtenerVentasFacturadas"))
                 using (SqlCommand cmd = new SqlCommand(
-                    VentaFacturada.ConsultaFacturados(VentaFacturadaService.Detectar(conn, null), incluirCanceladas: true), conn))
+                    VentaFacturada.ConsultaFacturados(VentaFacturadaService.Detectar(conn, null), incluirOrigen: true), conn))
                 {
                     // 120 seconds, since this query may go through every invoiced sale.
                     cmd.CommandTimeout = 120;
