@@ -509,7 +509,7 @@ WHERE a.IdArticulo IN ({string.Join(",", ids)})";
             string columnaAgrupacion = agrupacion == AgrupacionBusqueda.Ninguna
                 ? string.Empty
                 : IxriZo.Articulos.AgrupacionCatalogoRepo.ColumnaEnArticulos(agrupacion);
-            string filtro = FiltroAgrupacionArticulo.Para(agrupacion, idAgrupacion, idCatalogoExt, "a.IdArticulo", columnaAgrupacion);
+            string filtro = FiltroAgrupacionArticulo.Para(agrupacion, idAgrupacion, idCatalogoExt, "a.IdArticulo", columnaAgrupacion).Sql;
 
             // El filtro del catálogo se agrega al WHERE de cada consulta, antes del ORDER BY.
             string ConFiltro(string consultaSql)

@@ -660,9 +660,9 @@ namespace IxriZo
                     precioBase, precioSiempreLibre, EsCompra, precioBase);
                 // With no price and no way to type one, the article is rejected before any
                 // quantity window opens.
-                if (propuesta.SinPrecio)
+                if (propuesta.DaPermisoDeTeclear)
                 {
-                    XtraMessageBox.Show(propuesta.Explicacion, "Artículo sin precio",
+                    XtraMessageBox.Show(propuesta.AvisoEnBarra, "Artículo sin precio",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     txtArticuloCodigo.Text = string.Empty;
                     txtArticuloCodigo.Focus();
@@ -725,6 +725,13 @@ namespace IxriZo
                 // nothing is added.
                 if (cantidadFinal <= 0) return;
                 EntrarVentanaCantidad(cantidadFinal);
+
+                // Agrega la partida con la cantidad ya capturada; la franja la llama al terminar.
+                void EntrarVentanaCantidad(decimal cantidad) => AgregarPartidaDeArticulo(
+                    idArticulo, cantidad, r["Clave"]?.ToString() ?? skuProvider, descripcion, unidad,
+                    objetoImpArticulo, esPesable, precioBase, tasaIvaArticulo, requiereReceta, snapArticulo,
+                    idArticuloTalla, montoPreviUsado, montoObjetivo, precioManualForzado,
+                    descripcionManualForzada, esPartidaDeRecarga);
             }
             catch (Exception ex)
             {

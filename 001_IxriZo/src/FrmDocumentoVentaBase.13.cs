@@ -519,11 +519,11 @@ namespace IxriZo
                 decimal? montoObjetivo = (monto > 0m && desc == 0m && cant > 0m) ? (decimal?)monto : null;
                 lineas.Add(new IxriZo.Core.Ventas.VentaCalculo.LineaInput(
                     cant, precio, desc, tasaIva, tipoIeps, tasaIeps,
-                    precioIncluyeImpuesto: PrecioCapturadoIncluyeImpuestoRow(r),
-                    topeDescuento: TopeDescuentoLinea(artLin),
-                    montoObjetivo: montoObjetivo,
-                    descuentoLineaPorcentaje: 0m,
-                    precioCompleto: r.Table.Columns.Contains("EsRegalo")
+                    PrecioIncluyeImpuesto: PrecioCapturadoIncluyeImpuestoRow(r),
+                    MaxDescuentoGeneralPct: TopeDescuentoLinea(artLin),
+                    ImporteObjetivo: montoObjetivo,
+                    DescuentoExentoDelTope: 0m,
+                    EsRegalo: r.Table.Columns.Contains("EsRegalo")
                         && r["EsRegalo"] != DBNull.Value && Convert.ToBoolean(r["EsRegalo"])));
             }
             return lineas;

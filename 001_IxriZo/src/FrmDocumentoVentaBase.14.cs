@@ -122,7 +122,7 @@ namespace IxriZo
                 // changed. For example, 10 in stock minus 6 taken leaves 4. A result of zero or
                 // less marks the lot as used up in the last argument.
                 var existencia = RolloCorteCalculo.Redondear(elegido.CantidadActual - tomado);
-                lineasExtra.Add(new CorteRollo(elegido.IdLote, elegido.NumeroLote, tomado, existencia, false, existencia <= 0));
+                lineasExtra.Add(new CorteRollo(elegido.IdLote, elegido.NumeroLote, tomado, existencia, false, existencia <= 0, elegido.Tono));
                 usados.Add(elegido.IdLote);
                 // Taking more than the shortfall makes it zero or negative, which ends the loop.
                 faltante = RolloCorteCalculo.Redondear(faltante - tomado);

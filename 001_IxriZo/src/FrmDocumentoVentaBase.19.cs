@@ -147,7 +147,7 @@ namespace IxriZo
                 bool creditoAutorizadoSobreLimite = false;
                 bool ventaAcreditada = dtPagos.Rows
                     .Cast<DataRow>()
-                    .Any(r => EsPagoACredito(r));
+                    .Any(r => EsFilaPagoCreditoClientes(r));
 
                 // A balance is allowed only when some payment row is on credit. Otherwise the sale
                 // stops before any terminal charge or database work.
@@ -381,7 +381,7 @@ namespace IxriZo
                             esRegalo: esRegaloLinea,
                             observacionLinea: r.Table.Columns.Contains("ObservacionLinea") && r["ObservacionLinea"] != DBNull.Value
                                 ? Convert.ToString(r["ObservacionLinea"]) : null,
-                            regaloAxB: RegaloAxBDeFila(r));
+                            idPromocionRegalo: RegaloAxBDeFila(r));
 
                         // IEPS por línea (ImpuestosxRenglon).
                         decimal iepsLinea = r.Table.Columns.Contains("IEPS") && r["IEPS"] != DBNull.Value
@@ -409,15 +409,15 @@ namespace IxriZo
                         // a plain movement. A line with a size never goes down the kit path.
                         if (idTalla.HasValue)
                             IxriZo.Inventario.MovimientoTallaService.RegistrarMovimiento(
-                                tipo: 'T',
+                                tipoMovimiento: 'T',
                                 idArticulo: iart,
                                 idAlmacen: ObtenerIdAlmacenSeleccionado(),
                                 idArticuloTalla: idTalla,
                                 cantidad: cantidadEquivalente,
                                 idDocumento: idVenta,
-                                tipoDocumento: "NotaVenta",
+                                origenDocumento: "NotaVenta",
                                 idUsuario: Program.UsuarioActual?.IdUsuario ?? 1,
-                                concepto: "Salida por nota de venta",
+                                observaciones: "Salida por nota de venta",
                                 trx: trx!);
                         else if (componentesKit != null)
                             // Kit: la salida de existencia es la de los componentes, no la del
@@ -467,13 +467,12 @@ namespace IxriZo
 
                         IxriZo.Clientes.MovimientosClientesService.RegistrarMovimiento(
                             idCliente: idClienteMov,
-                            articulo: artConcepto,
+                            concepto: artConcepto,
                             monto: montoMov,
-                            idVentaAux: idVentaAux,
-                            idNotaCreditoAux: null,
-                            idAbonosAux: null,
-                            docto: folio,
-                            obs: "Cargo por venta",
+                            idVenta: idVentaAux,
+                            idPago: null,
+                            referencia: folio,
+                            observaciones: "Cargo por venta",
                             idUsuario: idUsu1,
                             trx: trx);
                     }
@@ -572,26 +571,24 @@ namespace IxriZo
                 try
                 {
                     IxriZo.Notificaciones.AlertasService.Encolar(
-                        tipo: "VENTA_ALTA",
+                        evento: "VENTA_ALTA",
                         titulo: $"Venta {folio} por {total:C2}",
-                        descripcion: $"Cajero: {Program.UsuarioActual?.Usuario}\n" +
+                        mensaje: $"Cajero: {Program.UsuarioActual?.Usuario}\n" +
                                      $"Caja {Program.IdCaja} · {IxriZo.Configuracion.HorarioSistema.AhoraDelServidorOLocal():dd/MM HH:mm}\n" +
                                      $"Descuento aplicado: {descuento:C2}",
                         monto: total,
-                        idTiendaOrigen: Program.IdTienda,
-                        prioridad: 0);
+                        idTienda: Program.IdTienda);
 
                     if (descuento > 0)
                     {
                         IxriZo.Notificaciones.AlertasService.Encolar(
-                            tipo: "DESCUENTO_ALTO",
+                            evento: "DESCUENTO_ALTO",
                             titulo: $"Descuento de {descuento:C2} en la venta {folio}",
-                            descripcion: $"Total cobrado: {total:C2}\n" +
+                            mensaje: $"Total cobrado: {total:C2}\n" +
                                          $"Cajero: {Program.UsuarioActual?.Usuario}\n" +
                                          $"Caja {Program.IdCaja}",
                             monto: descuento,
-                            idTiendaOrigen: Program.IdTienda,
-                            prioridad: 0);
+                            idTienda: Program.IdTienda);
                     }
                 }
                 catch { /* no bloquear cobro por alerta */ }
@@ -839,14 +836,14 @@ namespace IxriZo
         {
             int idAlmacen = ObtenerIdAlmacenSeleccionado();
             IxriZo.Inventario.InventarioService.RegistrarMovimiento(
-                tipo: 'T',
+                tipoMovimiento: 'T',
                 idArticulo: idArticulo,
                 idAlmacen: idAlmacen,
                 cantidad: cantidad,
                 idDocumento: idDocumento,
-                tipoDocumento: "NotaVenta",
+                origenDocumento: "NotaVenta",
                 idUsuario: Program.UsuarioActual?.IdUsuario ?? 1,
-                concepto: "Salida por nota de venta",
+                observaciones: "Salida por nota de venta",
                 trx: trx,
                 cantidadAuxiliar: cantidadAuxiliar);
         }

@@ -157,8 +157,8 @@ namespace IxriZo
 
                 IxriZo.Clientes.MovimientosClientesService.RegistrarMovimiento(
                     idCliente: idCliente,
-                    tipoMovimiento: saldoPendiente <= 0 ? "PagoContado" : "Pago",
-                    importe: monto,
+                    concepto: saldoPendiente <= 0 ? "PagoContado" : "Pago",
+                    monto: monto,
                     idFormaPago: idFormaPago > 0 ? idFormaPago : null,
                     referencia: referencia,
                     observaciones: "Pago de venta",
@@ -222,8 +222,8 @@ namespace IxriZo
                 lineas.Add(new IxriZo.Cajas.CalculadoraCambio.LineaPago(
                     idFormaPago,
                     monto,
-                    esCreditoClientes: EsFormaPagoCreditoClientes(idFormaPago),
-                    esEfectivo: EsFormaPagoEfectivo(idFormaPago)));
+                    EsCredito: EsFormaPagoCreditoClientes(idFormaPago),
+                    EsEfectivo: EsFormaPagoEfectivo(idFormaPago)));
             }
             return lineas;
         }

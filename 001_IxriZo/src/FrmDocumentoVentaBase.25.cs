@@ -39,7 +39,7 @@ namespace IxriZo
                 // The drawer is opened by sending these bytes raw to the ticket printer.
                 byte[] secuencia = { 0x1B, 0x70, 0x00, 0x19, 0xFA };
                 // A false result is reported as a warning; exceptions are logged and then shown.
-                bool ok = RawPrinterHelper.SendBytesToPrinter(impresora, secuencia);
+                bool ok = IxriZo.Restaurante.RawPrinterHelper.SendBytesToPrinter(impresora, secuencia, "Apertura de cajón", out _);
                 if (!ok)
                 {
                     XtraMessageBox.Show("No fue posible enviar el comando de apertura a la impresora.",

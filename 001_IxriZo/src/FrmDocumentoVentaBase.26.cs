@@ -451,7 +451,7 @@ ORDER BY alc.IdAsignacionListaCliente DESC", cn))
                         ofertaIdNueva = oferta.IdOferta;
                         // A fixed-price offer changes the unit price and gives no percentage. Any
                         // other offer gives a percentage on the amount.
-                        if (oferta.Tipo == IxriZo.Core.Ventas.TipoDescuentoOferta.PrecioFijo && oferta.PrecioBaseFinal > 0)
+                        if (oferta.Tipo == IxriZo.Core.Ventas.TipoDescuentoOferta.Nivel && oferta.PrecioBaseFinal > 0)
                             precioOfertaNuevo = oferta.PrecioBaseFinal;
                         else
                             pctNuevo = oferta.DescuentoPct;

@@ -180,7 +180,7 @@ namespace IxriZo
 
                     // diferirAplicacion keeps the dialog from linking the charge to a sale; the
                     // link happens only in VincularCargosLanvevikAVenta after the header is saved.
-                    using var dlg = new IxriZo.Lanvevik.FrmLanvevikCobro(importe, folio, servicio, diferirAplicacion: true);
+                    using var dlg = new IxriZo.Lanvevik.FrmLanvevikCobro(importe, folio, servicio, cobrarAlAceptar: true);
                     dlg.ShowDialog(this);
                     if (dlg.Cobrado)
                     {

@@ -145,7 +145,7 @@ public partial class FrmDocumentoVentaBase : XtraForm, IxriZo.Recargas.IAvisoRec
                         recarga.TerminalId, recarga.InvoiceNo, recarga.Monto, recarga.Comision,
                         recarga.Categoria, recarga.Referencia, recarga.Producto,
                         recarga.Autorizacion, recarga.TransactionId,
-                        IxriZo.Core.Recargas.OrigenCobroRecarga.Tae));
+                        IxriZo.Core.Recargas.OrigenCobroRecarga.EntregadaSinCobrar));
                     txtArticuloCodigo.Focus();
                 }
                 catch (Exception ex)
@@ -169,7 +169,7 @@ public partial class FrmDocumentoVentaBase : XtraForm, IxriZo.Recargas.IAvisoRec
         // An unrecognised category falls back to Equipo, which also decides the reference label
         // used below.
         _recargaCategoria = IxriZo.Core.Recargas.CobroRecarga.Interpretar(d.Categoria)
-            ?? IxriZo.Core.Recargas.CategoriaRecarga.Equipo;
+            ?? IxriZo.Core.Recargas.CategoriaRecarga.Otro;
         _recargaProductName = d.Producto;
         _recargaAutorizacion = d.Autorizacion;
         _recargaMonto = d.Monto;

@@ -538,7 +538,7 @@ namespace IxriZo
             }
             FilaTecla("Observaciones de la venta  (Ctrl+O)", () =>
             {
-                if (MostrarObservacionesVenta())
+                if (AbrirModalObservacionesDocumento())
                     MarcarVentaSinGuardar("Actualización de observaciones de la venta.");
             });
             FilaTecla("Observación de la partida  (Ctrl+Shift+O)", CapturarObservacionPartida);

@@ -273,7 +273,7 @@ namespace IxriZo
                 if (oferta != null)
                 {
                     idOferta = oferta.IdOferta;
-                    if (oferta.Tipo == TipoDescuentoOferta.PrecioFinal && oferta.PrecioBaseFinal > 0m)
+                    if (oferta.Tipo == TipoDescuentoOferta.Nivel && oferta.PrecioBaseFinal > 0m)
                         precioUnitario = oferta.PrecioBaseFinal;
                     else
                         descuentoPct = oferta.DescuentoPct;

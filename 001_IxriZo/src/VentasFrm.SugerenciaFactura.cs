@@ -527,7 +527,7 @@ namespace IxriZo
                     // Fixed-price offers and offers with no percentage are never matched from a
                     // saved amount, only percentage discounts are.
                     if (sinOferta || oferta == null
-                        || oferta.Tipo == Core.Ventas.TipoDescuentoOferta.PrecioFijo
+                        || oferta.Tipo == Core.Ventas.TipoDescuentoOferta.Nivel
                         || oferta.DescuentoPct <= 0m)
                     {
                         continue;
@@ -804,7 +804,7 @@ namespace IxriZo
                     // El vendedor del documento no está en la lista: sin esto el
                     // cajero vería el combo vacío y no sabría de quién es la venta.
                     string item = Core.Ventas.VendedorDocumentoOrigen.Etiqueta(
-                        d.IdVendedor, NombreVendedor(d.IdVendedor), existeEnLaLista: true);
+                        d.IdVendedor, NombreVendedor(d.IdVendedor), fueraDeLista: true);
                     txtVendedor.Properties.Items.Add(item);
                     _vendedorItemAgregado = item;
                 }
