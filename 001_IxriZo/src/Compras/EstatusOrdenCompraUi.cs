@@ -17,13 +17,13 @@ internal static class EstatusOrdenCompraUi
     /// than good, warning or bad, including a null status, falls to neutral.
     /// </summary>
     public static (Color Fondo, Color Texto) Colores(string? estatus) =>
-        (Juicio(estatus) switch
+        ColorSemantico.Suave(Juicio(estatus) switch
         {
             JuicioEstatus.Bueno => ColorSemantico.Bueno,
             JuicioEstatus.Alerta => ColorSemantico.Alerta,
             JuicioEstatus.Malo => ColorSemantico.Malo,
             _ => ColorSemantico.Neutro,
-        }).Suave();
+        });
 
     public static void Pintar(LabelControl etiqueta, string? estatus)
     {

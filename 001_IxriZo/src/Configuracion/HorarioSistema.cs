@@ -8,6 +8,9 @@ namespace IxriZo.Configuracion
 {
     internal static class HorarioSistema
     {
+        /// <summary>Patrón de fecha corta con que las rejillas muestran una fecha (dd/MM/yyyy).</summary>
+        public const string FormatoFechaCorta = IxriZo.Core.Impresion.FormatoFechaDocumento.PatronSoloFecha;
+
         public static DateTime Ahora()
         {
             return AhoraOffset().DateTime;

@@ -79,15 +79,15 @@ namespace IxriZo.Inventario
                 }
 
                 var veredicto = SugerenciaConteoCiclicoPos.Evaluar(
-                    habilitado: true,
-                    cicloHabilitado: cicloHabilitado,
+                    habilitadoEnEstaCaja: true,
+                    cicloConfigurado: cicloHabilitado,
                     dias: ConteoCiclicoPosConfig.Dias,
-                    desde: ConteoCiclicoPosConfig.HoraDesde,
-                    hasta: ConteoCiclicoPosConfig.HoraHasta,
+                    horaDesde: ConteoCiclicoPosConfig.HoraDesde,
+                    horaHasta: ConteoCiclicoPosConfig.HoraHasta,
                     ahora: ahora,
                     yaResueltoHoy: false,    // la bandera de dia la lleva este servicio
-                    hayVentaEnCurso: false,  // lo verifica este servicio antes
-                    articulosPropuestos: articulos);
+                    ventaEnCurso: false,  // lo verifica este servicio antes
+                    articulosPorContar: articulos);
 
                 if (!veredicto.Sugiere) return;
 

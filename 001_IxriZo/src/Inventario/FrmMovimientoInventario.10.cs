@@ -103,7 +103,7 @@ namespace IxriZo.Inventario
                 this.txtReferencia.Text = doc.Referencia ?? string.Empty;
                 // conservarManual is true here, while SalirModoConsulta passes false to clear the
                 // field.
-                this.FijarUuidCfdi(doc.UuidCfdi, conservarManual: true);
+                this.FijarUuidCfdi(doc.UuidCfdi, bloqueado: true);
 
                 // The rows from the stored detail are copied into the form's own table, which the
                 // grid is bound to. The stored table is not bound directly.
@@ -216,7 +216,7 @@ namespace IxriZo.Inventario
             this.txtObservaciones.Text = string.Empty;
             this.txtReferencia.Text = string.Empty;
             // conservarManual is false, so any manually entered UUID is cleared as well.
-            this.FijarUuidCfdi(null, conservarManual: false);
+            this.FijarUuidCfdi(null, bloqueado: false);
             this._entidadMovimientoId = 0;
             this.LimpiarDevolucionProveedor();   // liga pendiente de 'Abrir por devolución'
             this.ActualizarConfiguracionEntidadMovimiento();
@@ -534,8 +534,8 @@ namespace IxriZo.Inventario
                         ? null : Convert.ToInt32(lueAlm.EditValue);
                     // A register of 0 or less is sent as null, meaning no register filter.
                     int caja = Convert.ToInt32(speCaja.Value);
-                    grid.DataSource = InventarioService.BuscarMovimientos(
-                        deDesde.DateTime.Date, deHasta.DateTime.Date, tipo, idTienda, idAlmacen,
+                    grid.DataSource = InventarioService.BuscarFolios(
+                        deDesde.DateTime.Date, deHasta.DateTime.Date, tipo, idAlmacen, idTienda,
                         caja > 0 ? caja : (int?)null);
                 }
                 catch (Exception ex)

@@ -213,7 +213,7 @@ namespace IxriZo.Inventario
         /// </summary>
         private void ImportarDesdeXmlCfdi()
         {
-            using var frm = new IxriZo.Compras.CfdiXml.FrmCargaXML(soloCapturarDesglose: true);
+            using var frm = new IxriZo.Compras.CfdiXml.FrmCargaXML(modoRetorno: true);
             // A cancelled dialog, or one without a CFDI result, leaves the form unchanged.
             if (frm.ShowDialog(this) != WinDialogResult.OK || frm.CfdiResultado == null) return;
 
@@ -325,7 +325,7 @@ namespace IxriZo.Inventario
             _mapeosImportados = mapeos;
 
             // Marcar el UUID del CFDI en el panel de Timbrado, como proveniente del XML.
-            FijarUuidCfdi(cfdi.UUID, esDesdeXml: true);
+            FijarUuidCfdi(cfdi.UUID, bloqueado: true);
 
             // Moneda de la operación (la del XML) + referencia documental si el form
             // no la capturó.
@@ -430,9 +430,9 @@ namespace IxriZo.Inventario
                 lineas.Add(new IxriZo.Core.Ventas.VentaCalculo.LineaInput(
                     Cantidad: cantidad,
                     PrecioUnitario: precio,
-                    DescuentoManual: 0m,
-                    Tasa: ivaTasa,
-                    IepsTipo: iepsTipo,
+                    DescuentoLinea: 0m,
+                    TasaIva: ivaTasa,
+                    IepsTipoFactor: iepsTipo,
                     IepsValor: iepsValor,
                     PrecioIncluyeImpuesto: costoIncluyeImpuesto));
             }

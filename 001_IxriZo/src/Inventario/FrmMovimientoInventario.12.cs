@@ -45,7 +45,7 @@ namespace IxriZo.Inventario
                 using var frm = new FrmAltaRollos(
                     idArticulo, nombre, lueAlmacenOrigen.Text ?? string.Empty,
                     almIdR, _entidadMovimientoId > 0 ? _entidadMovimientoId : (int?)null,
-                    cantidadCapturada: cantidadTotal, ajustaLinea: true);
+                    metrosEsperados: cantidadTotal, soloCaptura: true);
 
                 // Confirming the dialog with no rolls counts as a cancel.
                 if (frm.ShowDialog(this) != DialogResult.OK || frm.Rollos.Count == 0)

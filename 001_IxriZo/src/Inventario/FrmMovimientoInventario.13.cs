@@ -129,7 +129,7 @@ namespace IxriZo.Inventario
                     string estatus = cmbEst.EditValue as string;
                     if (estatus == "Todos") estatus = null;
 
-                    var dt = OrdenCompraService.ObtenerOrdenesCompletas(idProv, estatus);
+                    var dt = OrdenCompraService.ObtenerLista(null, null, idProv, estatus);
                     gc.DataSource = dt;
                     gv.PopulateColumns();
 

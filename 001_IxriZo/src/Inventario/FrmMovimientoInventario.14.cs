@@ -73,7 +73,7 @@ namespace IxriZo.Inventario
                     valorDev,                                  // lo devuelto, a precio de venta
                     0m,
                     HayCliente: idClienteDev > 0),
-                noVolver: false,
+                regresarALanvevik: false,
                 canal: IxriZo.Core.Devoluciones.ReembolsoDevolucion
                     .CanalSugerido(idClienteDev > 0, false));
 
@@ -92,8 +92,8 @@ namespace IxriZo.Inventario
                             plan.PorCanal,
                             idClienteDev > 0 ? idClienteDev : (int?)null,
                             refDev, obsDev, Program.UsuarioActual?.IdUsuario, trxMov,
-                            folioMov: string.IsNullOrWhiteSpace(folioMov) ? null : folioMov,
-                            idVenta: _idVentaDevolucion > 0 ? _idVentaDevolucion : (int?)null,
+                            codigo: string.IsNullOrWhiteSpace(folioMov) ? null : folioMov,
+                            idVentaDevolucion: _idVentaDevolucion > 0 ? _idVentaDevolucion : (int?)null,
                             idDevolucion: origenDev);
 
                         _valeGenerado = vale.Item2;
@@ -307,15 +307,13 @@ namespace IxriZo.Inventario
             {
                 IxriZo.Clientes.MovimientosClientesService.RegistrarMovimiento(
                     idCliente:      idClienteDev,
-                    origen:         "Devolucion",
-                    importe:        monto,
+                    concepto:       "Devolucion",
+                    monto:          monto,
                     idVenta:        _idVentaDevolucion > 0 ? _idVentaDevolucion : (int?)null,
-                    idCorte:        null,
-                    idTpv:          null,
                     referencia:     refDev,
                     observaciones:  obsDev,
                     idUsuario:      Program.UsuarioActual?.IdUsuario,
-                    trxExterna:     trxMov,
+                    trx:            trxMov,
                     idDevolucion:   idDevolucion);
             }
             catch (Exception ex)
@@ -380,8 +378,8 @@ namespace IxriZo.Inventario
                     // service can then weigh that total against what the sale paid in points.
                     decimal creditoPuntos = IxriZo.Clientes.PuntosClientesService.RestituirCanjePorDevolucion(
                         _idVentaDevolucion, idClienteDev,
-                        reintegradoEnVenta: devueltoEnPuntos + devueltoAlCliente,
-                        pagadoEnPuntosEnVenta: pagadoEnPuntos,
+                        pesosPorPuntosAcumulado: devueltoEnPuntos + devueltoAlCliente,
+                        pesosCobradosConPuntos: pagadoEnPuntos,
                         refDev, Program.UsuarioActual?.IdUsuario, trxMov);
 
                     if (creditoPuntos > 0m)
@@ -399,11 +397,11 @@ namespace IxriZo.Inventario
             {
                 var plan = IxriZo.Clientes.PuntosClientesService.ReversarPorDevolucion(
                     idVenta:        _idVentaDevolucion,
-                    idClienteDev:   idClienteDev,
-                    importeTotal:   valorDev,
+                    idCliente:      idClienteDev,
+                    importeDevueltoAhora: valorDev,
                     referencia:     refDev,
                     idUsuario:      Program.UsuarioActual?.IdUsuario,
-                    trxExterna:     trxMov);
+                    trx:            trxMov);
 
                 // This message is appended after any restitution message, and only when part of
                 // the earned points could not be deducted. The total shown is the points deducted

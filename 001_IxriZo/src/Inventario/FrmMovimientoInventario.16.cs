@@ -145,10 +145,10 @@ namespace IxriZo.Inventario
                     try
                     {
                         res = await servicio.SolicitarAsync(new IxriZo.Pagos.NetPay.PeticionDevolucionNetPay(
-                            p.IdTransaccion, p.Monto, motivo, CodigoMotivo: "DEVOLUCION",
+                            p.IdTransaccion, p.Monto, motivo, Origen: "DEVOLUCION",
                             IdVenta: idVenta, FolioVenta: folioVenta, FolioDevolucion: folioDevolucion,
                             IdFormaPago: p.IdFormaPago, IdTienda: idTienda, IdCaja: idCaja, IdUsuario: idUsuario,
-                            IdUsuarioAutoriza: idAutoriza, IdRepartidor: idRepartidor), sinEnviar: sinEnviar).ConfigureAwait(false);
+                            IdUsuarioAutoriza: idAutoriza, IdRepartidor: idRepartidor), sinEnviarPorque: sinEnviar).ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {
@@ -180,6 +180,24 @@ namespace IxriZo.Inventario
         /// </summary>
         private static string NombreForma(IxriZo.Core.Devoluciones.ReintegroForma r) => string.IsNullOrWhiteSpace(r.Nombre) ? "la tarjeta" : r.Nombre;
 
+        /// <summary>
+        /// Le dice a la cajera cómo quedó lo de tarjeta: lo que NetPay registró (y quién lo autorizó)
+        /// y lo que quedó como 'Devuelto' de la caja. Sin nada que decir no muestra nada.
+        /// </summary>
+        private void MostrarAvisosTarjeta(System.Collections.Generic.List<string> avisos,
+            System.Collections.Generic.List<IxriZo.Pagos.NetPay.ResultadoDevolucionNetPay>? enviados, int? idAutoriza)
+        {
+            var lineas = (enviados ?? new System.Collections.Generic.List<IxriZo.Pagos.NetPay.ResultadoDevolucionNetPay>())
+                .Select(IxriZo.Pagos.NetPay.NetPayDevolucionUi.Describir).ToList();
+            if (lineas.Count > 0 && idAutoriza.HasValue)
+                lineas.Add($"Autorizó la devolución a la tarjeta el usuario {idAutoriza.Value}.");
+            lineas.AddRange(avisos);
+            if (lineas.Count == 0) return;
+            DevExpress.XtraEditors.XtraMessageBox.Show(this, string.Join("\n\n", lineas), "Devolución con tarjeta",
+                System.Windows.Forms.MessageBoxButtons.OK,
+                avisos.Count > 0 ? System.Windows.Forms.MessageBoxIcon.Warning : System.Windows.Forms.MessageBoxIcon.Information);
+        }
+
         private static System.Collections.Generic.List<IxriZo.Core.Devoluciones.PiezasDevueltas> PiezasDeLasLineas(
             System.Collections.Generic.IEnumerable<InventarioService.LineaMovimiento> lineas)
             => lineas.Select(l => new IxriZo.Core.Devoluciones.PiezasDevueltas(l.IdArticulo, l.IdArticuloTalla, l.Cantidad)).ToList();
@@ -205,7 +223,7 @@ namespace IxriZo.Inventario
                 if (releer || _ticketValuacion == null || _ticketValuacion.IdVenta != _idVentaDevolucion)
                 {
                     using var conV = IxriZo.Helpers.SqlConnectionFactory.OpenNew();
-                    _ticketValuacion = DevolucionValuacionService.LeerTicket(conV, idVenta: _idVentaDevolucion);
+                    _ticketValuacion = DevolucionValuacionService.LeerTicket(conV, trx: null, idVenta: _idVentaDevolucion);
                 }
 
                 var conTalla = _dtDetalle.Columns.Contains("IdArticuloTalla");
@@ -221,7 +239,7 @@ namespace IxriZo.Inventario
                     ToDecimal(r["Cantidad"]))).ToList();
 
                 // The result is read by position, so entry i must belong to filasValidas[i].
-                var valor = DevolucionValuacionService.Valuar(_ticketValuacion!, piezas);
+                var valor = DevolucionValuacionService.Valuar(_ticketValuacion!, piezas, yaAsentada: false);
 
                 // Pieza-a-pieza (como el orden de las filas): el mismo código puede estar 2 veces a distinto precio
                 // y se respeta cada una. SuppressCellChange: el evento del grid no debe disparar otra revaluación.

@@ -394,7 +394,7 @@ namespace IxriZo.Inventario
                 // out the stored one.
                 if (almacenCambio && !EsTipoCompra())
                 {
-                    decimal costoAhora = ObtenerCostoArticulo(idArticulo, idAlmacen);
+                    decimal costoAhora = ObtenerCostoArticulo(idArticulo, idAlmacen, null);
                     if (costoAhora > 0)
                         r["Costo"] = costoAhora;
                 }

@@ -625,7 +625,7 @@ namespace IxriZo.Inventario
                 // twice even if the dialog throws.
                 _costoPrecioOfrecido[idArticulo] = costoNuevo;
                 using var frmActualizar = new FrmActualizarPrecioCosto(
-                    idArticulo, clave, nombre, ultimoCosto, costoNuevo, permitirOmitirResto: true, progreso: progreso);
+                    idArticulo, clave, nombre, ultimoCosto, costoNuevo, conOmitirTodos: true, progreso: progreso);
                 frmActualizar.ShowDialog(this);
                 switch (frmActualizar.Resultado)
                 {

@@ -188,7 +188,7 @@ namespace IxriZo.Inventario
                     observaciones: "Cargo por compra",
                     idUsuario: idUsuario,
                     trx: trx,
-                    moneda: _cfdiImportado is { ConvertidoAPesos: true }
+                    enMoneda: _cfdiImportado is { ConvertidoAPesos: true }
                         ? MonedaProveedor.EnMoneda.De(_cfdiImportado.Moneda, _cfdiImportado.TipoCambioAplicado, _cfdiImportado.TotalMoneda)
                         : (_capturaEnMoneda is { } captura ? MonedaProveedor.EnMoneda.De(captura.Tc.Moneda, captura.Tc.TipoCambio, captura.TotalMoneda) : null));
 

@@ -590,7 +590,7 @@ ORDER BY Nombre", cnn);
                     idFormaPago: r.IdFormaPago,
                     idDocumento: DocumentoDeCaja(),
                     origenDocumento: OrigenDeCaja(),
-                    idUsuarioRepartidor: repartidorVenta);
+                    idRepartidor: repartidorVenta);
             }
             catch (Exception exRen)
             {

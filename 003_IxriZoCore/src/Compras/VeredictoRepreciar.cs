@@ -10,4 +10,8 @@ public enum VeredictoRepreciar
     SinMargenPrevio,
     MargenNoPositivo,
     CostoNoSeMovio,
+    /// <summary>El precio propuesto se subió hasta la superficie.</summary>
+    SubeASuperficie,
+    /// <summary>Sin precio nuevo, pero el piso del margen mínimo se reporta.</summary>
+    PisoReportado,
 }
