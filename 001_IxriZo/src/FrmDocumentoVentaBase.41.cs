@@ -105,6 +105,9 @@ namespace IxriZo
                 // Filtering can leave no current row. Selecting the first visible row keeps Enter
                 // and Down working.
                 if (grid.CurrentRow == null && grid.Rows.Count > 0) grid.CurrentCell = grid.Rows[0].Cells[0];
+
+                // Cláusula «contiene» del texto tecleado sobre una columna del RowFilter.
+                string ExprBusqueda(string columna) => TextoBusqueda.ClausulaRowFilter(columna, q);
             }
             void Regresar()
             {
@@ -240,9 +243,9 @@ namespace IxriZo
                 {
                     if (LabelCobro != null) LabelCobro.Text = "Destino: " + _clienteNombre;
                 }
-                else if (_clienteId > 0)
+                else if (_clienteIdSeleccionado > 0)
                 {
-                    AsignarClienteSeleccionado(_clienteId);
+                    AsignarClienteSeleccionado(_clienteIdSeleccionado);
                 }
                 else
                 {
@@ -252,7 +255,7 @@ namespace IxriZo
                     if (_tipoDocumento != VentaTipoDocumento.NotaCompra && LabelCobro != null)
                         LabelCobro.Text = "";
                     isChangingClient = false;
-                    ResetTotales();
+                    ActualizarTotales();
                 }
             }
         }
