@@ -155,8 +155,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
         // PorLotes splits the ids into batches and fills the IN list from them. An invoice with no
         // rows simply gets no entry here.
         PorLotes(cnn, facturas.Select(f => f.IdFactura).ToList(), ids =>
-            "SELECT IdFactura, IdVenta, MontoDescuento, AbonoActivo FROM dbo.FacturaDescuentoPactado" +
-                " WHERE IdFactura IN (" + ids + ")",
+            ContabilizacionAutomaticaSql.RenglonesDescuentoPactado(sondeo, ids),
             rd =>
             {
                 int idFactura = Convert.ToInt32(rd["IdFactura"]);
@@ -165,8 +164,9 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                     lista = new List<RenglonDescuentoPactado>();
                     renglones[idFactura] = lista;
                 }
-                lista.Add(new RenglonDescuentoPactado(Convert.ToInt32(rd["IdVenta"]),
-                    Convert.ToDecimal(rd["MontoDescuento"]), Convert.ToBoolean(rd["AbonoActivo"])));
+                lista.Add(new RenglonDescuentoPactado(Convert.ToInt32(rd["IdVenta"]), Convert.ToDecimal(rd["TasaIva"]),
+                    Convert.ToDecimal(rd["Base"]), Convert.ToDecimal(rd["Iva"]), Convert.ToDecimal(rd["Reducido"]),
+                    Convert.ToBoolean(rd["Activo"])));
             }, null);
 
         // Las ventas de los tickets, con la marca de si su ingreso ya tiene póliza vigente.

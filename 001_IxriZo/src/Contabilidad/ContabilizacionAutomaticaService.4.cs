@@ -39,7 +39,7 @@ public static partial class ContabilizacionAutomaticaService
             Rango(cmd, desde, hasta);
             using (SqlDataReader rd = cmd.ExecuteReader())
                 while (rd.Read())
-                    piezas.Add(gws(rd));
+                    piezas.Add(LeerPiezaKardex(rd));
         }
         if (piezas.Count == 0)
             return;
@@ -52,8 +52,8 @@ public static partial class ContabilizacionAutomaticaService
         var todas = new List<PiezaKardex>();
         // Reads every inventory piece of the touched sales, not just those in the date range. This
         // lets a return be rebuilt whole even when its pieces straddle the range.
-        PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.NumerosDeVenta,
-            rd => todas.Add(gws(rd)));
+        PorLotes(cnn, idVentas, l => ContabilizacionAutomaticaSql.DevolucionesPiezasDeVentas(o, l),
+            rd => todas.Add(LeerPiezaKardex(rd)));
         // Within one sale, pieces are grouped into a return by folio. Pieces with no folio are
         // grouped by day instead, under an "@yyyyMMdd" key, so every folio-less piece of a sale
         // returned on 2024-03-05 becomes one return. Returns are ordered by start day, then by
@@ -74,17 +74,7 @@ public static partial class ContabilizacionAutomaticaService
         // main loop and is never posted.
         var venta = new Dictionary<int, (string Folio, DateTime Inicio, bool Cancelada,
             int? IdTienda, int? IdCaja, bool IngresoListo, bool CostoListo)>();
-        PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.EncabezadosDeVenta, rd =>
-        {
-            int id = Convert.ToInt32(rd["Id"]);
-            venta[id] = (Convert.ToString(rd["Folio"]) ?? "",
-                Convert.ToDateTime(rd["Fecha"]).Date,
-                Convert.ToInt32(rd["Cancelada"]) == 1,
-                rd.IsDBNull("IdTienda") ? null : Convert.ToInt32(rd["IdTienda"]),
-                rd.IsDBNull("IdCaja") ? null : Convert.ToInt32(rd["IdCaja"]),
-                Convert.ToInt32(rd["IngresoListo"]) == 1,
-                Convert.ToInt32(rd["CostoListo"]) == 1);
-        }, cmd =>
+        PorLotes(cnn, idVentas, l => ContabilizacionAutomaticaSql.VentasDevueltas(o, l), rd => LeerVentaDevuelta(rd, venta), cmd =>
         {
             // These document types tell the header query which postings mark the sale's income and
             // cost as already posted.
@@ -98,30 +88,8 @@ public static partial class ContabilizacionAutomaticaService
         var tasasIeps = new SortedSet<decimal>();
         var renglones = new Dictionary<int, List<RenglonVendido>>();
         var sinTasa = new HashSet<int>();
-        PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.RenglonesDeVenta, rd =>
-        {
-            int id = Convert.ToInt32(rd["IdVenta"]);
-            string? objImp = rd.IsDBNull("ObjetoImp") ? null : Convert.ToString(rd["ObjetoImp"]);
-            decimal tasaArt = rd.IsDBNull("TasaIvaEsquema") ? 0m : Convert.ToDecimal(rd["TasaIvaEsquema"]);
-            bool cuotaArt = Convert.ToInt32(rd["IepsEsCuota"]) == 1;
-            decimal iepsArt = rd.IsDBNull("IepsTasaOCuota")
-                ? 0m : Convert.ToDecimal(rd["IepsTasaOCuota"]);
-            // Tax rates are rebuilt from the item's current tax settings. Every rate found is
-            // added to the IVA and IEPS sets.
-            var tasas = TasasDelArticulo(true, true, objImp, tasaArt, cuotaArt, iepsArt);
-            string? qInvalido = null;
-            RenglonVendido reng = PolizaDevolucionVentaPlan.RenglonSinTicket(
-                new PiezaSinTicket(Convert.ToInt32(rd["IdArticulo"]), Convert.ToDecimal(rd["Cantidad"]),
-                    D(rd["PrecioVenta"]), D(rd["CostoPromedio"]), D(rd["CostoUltimo"])),
-                tasas, Convert.ToInt32(rd["Exento"]) == 1, catalogo, out qInvalido);
-            renglones.TryAdd(id, []);
-            renglones[id].Add(reng);
-            foreach (ImpuestoTrasladado f in reng.Iva) tasasIva.Add(f.Tasa);
-            foreach (ImpuestoTrasladado f in reng.Ieps) tasasIeps.Add(f.Tasa);
-            // One sold line whose tax matches no catalog rate flags the whole sale, and later
-            // every return of that sale is skipped with a warning.
-            if (qInvalido != null) sinTasa.Add(id);
-        });
+        PorLotes(cnn, idVentas, l => ConsultaRenglonesVenta(o, esq, l),
+            rd => LeerRenglonVendido(rd, catalogo, sinTasa, tasasIva, tasasIeps, renglones));
 
         var devolucionesSinTicket = new List<DevolucionLeida>();
         var rendiblesDevolucion = new Dictionary<long, List<RenglonVendido>>();
@@ -137,7 +105,7 @@ public static partial class ContabilizacionAutomaticaService
                 using (SqlDataReader rd = cmd.ExecuteReader())
                     while (rd.Read())
                     {
-                        PiezaKardex p = gws(rd);
+                        PiezaKardex p = LeerPiezaKardex(rd);
                         lecturas.Add((p, new PiezaSinTicket(p.IdArticulo, p.Cantidad,
                             D(rd["PrecioVenta"]), D(rd["CostoPromedio"]), D(rd["CostoUltimo"]))));
                     }
@@ -195,74 +163,27 @@ public static partial class ContabilizacionAutomaticaService
 
         var componentes = new Dictionary<int, List<ComponenteVendido>>();
         if (o.Compuesto)
-            PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.ComponentesVendidos, rd =>
-            {
-                int id = Convert.ToInt32(rd["IdVenta"]);
-                componentes.TryAdd(id, []);
-                componentes[id].Add(
-                    new ComponenteVendido(Convert.ToInt32(rd["IdCompuesto"]),
-                        Convert.ToInt32(rd["IdArticulo"]), Convert.ToDecimal(rd["CantidadComp"]),
-                        Convert.ToDecimal(rd["CostoComp"]), Convert.ToDecimal(rd["PrecioPadre"])));
-            });
+            PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.ComponentesVendidos, rd => LeerComponenteVendido(rd, componentes));
 
         var flags = FormasPagoFlags.Catalogo().ToDictionary(f => f.Id, f => f);
         var bancos = PolizaPeriodoService.CuentasBancariasContables(cnn);
         var metodoPuntos = ContabilidadPuntosConfig.Lector();
         var factorCanje = ContabilidadPuntosConfig.LectorCanje();
+        // El dinero de cada devolución (caja, abono a cuenta o vale) y el libro de la cuenta de
+        // sus ventas, con los lectores de .23.
+        DevolucionLeida? DeVenta(SqlDataReader rd) => DevolucionDeVenta(porVenta, Convert.ToInt32(rd["IdVenta"]), Convert.ToDateTime(rd["Fecha"]));
         if (o.CajaMovs)
-            PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.ReintegrosCaja, rd =>
-            {
-                int idVenta = Convert.ToInt32(rd["IdVenta"]);
-                int tipo = Convert.ToInt32(rd["Tipo"]);
-                int forma = Convert.ToInt32(rd["Forma"]);
-                DateTime fecha = Convert.ToDateTime(rd["Fecha"]).Date;
-                DevolucionLeida? salida = DevolucionDelDia(idVenta, fecha);
-                if (salida == null)
-                    return;
-                // Movement type 3 is recorded as change given back. Every other type is a payment.
-                // The amount is Debe + Haber, so only one side is expected to be non-zero.
-                salida.Reintegros.Add(new Cobro(idVenta, forma,
-                    Convert.ToDecimal(rd["Debe"]) + Convert.ToDecimal(rd["Haber"]),
-                    tipo == 3 ? TipoMovimientoPago.Cambio : TipoMovimientoPago.Cobro,
-                    fecha, flags.GetValueOrDefault(forma)));
-            });
+            PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.ReintegrosCaja,
+                rd => AgregarReintegro(DeVenta(rd), rd, flags, bancos, metodoPuntos, factorCanje));
         if (o.Cuenta)
-            PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.ReintegrosCuenta, rd =>
-            {
-                // Only positive account credits, rounded to cents, are linked as compensation.
-                decimal importe = Math.Round(Convert.ToDecimal(rd["Debe"]), 2);
-                if (importe <= 0)
-                    return;
-                int idVenta = Convert.ToInt32(rd["IdVenta"]);
-                DateTime fecha = Convert.ToDateTime(rd["Fecha"]).Date;
-                DevolucionDelDia(idVenta, fecha)?.Reintegros.Add(new Cobro(idVenta, 0, importe,
-                    TipoMovimientoPago.Descuento, fecha, null, Compensacion: true));
-            });
+            PorLotes(cnn, idVentas, l => ContabilizacionAutomaticaSql.ReintegrosCuenta(o, l),
+                rd => AgregarAbonoACuenta(DeVenta(rd), Math.Round(Convert.ToDecimal(rd["Monto"]), 2)));
         if (o.Monedero)
-            PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.ReintegrosVale, rd =>
-            {
-                decimal importe = Math.Round(Convert.ToDecimal(rd["Debe"]), 2);
-                int idVenta = Convert.ToInt32(rd["IdVenta"]);
-                DateTime fecha = Convert.ToDateTime(rd["Fecha"]).Date;
-                // Voucher money is linked at its own amount. For sale-linked returns, ValeEquiv
-                // equals the amount.
-                DevolucionDelDia(idVenta, fecha)?.Reintegros.Add(new Cobro(idVenta, 0, importe,
-                    TipoMovimientoPago.Descuento, fecha, null, ValeEquiv: importe));
-            });
+            PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.ReintegrosVale,
+                rd => AgregarVale(DeVenta(rd), Math.Round(Convert.ToDecimal(rd["Monto"]), 2)));
         var libro = new Dictionary<int, List<MovimientoCuentaVenta>>();
         if (o.Cuenta)
-            PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.MovimientosCuentaDeVenta, rd =>
-            {
-                int id = Convert.ToInt32(rd["IdVenta"]);
-                libro.TryAdd(id, []);
-                libro[id].Add(
-                    new MovimientoCuentaVenta(
-                        Convert.ToInt32(rd["B"]),
-                        Convert.ToDecimal(rd["Debe"]),
-                        Convert.ToDecimal(rd["Haber"]),
-                        Convert.ToDateTime(rd["Fecha"]).Date,
-                        Convert.ToInt32(rd["Cancelado"]) == 1));
-            });
+            PorLotes(cnn, idVentas, l => ContabilizacionAutomaticaSql.LibroDeVentas(o, l), rd => LeerMovimientoLibro(rd, libro));
 
         // The key is the first piece's id narrowed to int. Returns whose id is zero or doesn't fit
         // are left out, so they never receive linked money.
@@ -273,46 +194,14 @@ public static partial class ContabilizacionAutomaticaService
         {
             var cs2 = porClave.Keys.ToList();
             if (o.CajaMovs)
-                PorLotes(cnn, cs2, ContabilizacionAutomaticaSql.ReintegrosCajaSinTicket, rd =>
-                {
-                    int clave = Convert.ToInt32(rd["ConceptoID"]);
-                    // Money on a folio-less return is ignored, to match the reason already stored
-                    // for it.
-                    if (!porClave.TryGetValue(clave, out DevolucionLeida? salida) || salida.Folio.Length == 0)
-                        return;
-                    int tipo = Convert.ToInt32(rd["Tipo"]);
-                    int forma = Convert.ToInt32(rd["Forma"]);
-                    salida.Reintegros.Add(new Cobro(salida.IdVenta, forma,
-                        Convert.ToDecimal(rd["Debe"]) + Convert.ToDecimal(rd["Haber"]),
-                        tipo == 3 ? TipoMovimientoPago.Cambio : TipoMovimientoPago.Cobro,
-                        Convert.ToDateTime(rd["Hora"]).Date,
-                        flags.GetValueOrDefault(forma)));
-                });
+                PorLotes(cnn, cs2, ContabilizacionAutomaticaSql.ReintegrosCajaSinTicket,
+                    rd => AgregarReintegro(DevolucionPorClave(porClave, rd), rd, flags, bancos, metodoPuntos, factorCanje));
             if (o.Cuenta && o.CuentaDevolucion)
-                PorLotes(cnn, cs2, ContabilizacionAutomaticaSql.ReintegrosCuentaSinTicket, rd =>
-                {
-                    int clave = Convert.ToInt32(rd["B"]);
-                    decimal importe = Math.Round(Convert.ToDecimal(rd["Haber"]), 2);
-                    if (!porClave.TryGetValue(clave, out DevolucionLeida? salida) || salida.Folio.Length == 0)
-                        return;
-                    salida.Reintegros.Add(new Cobro(salida.IdVenta, 0, importe,
-                        TipoMovimientoPago.Descuento, Convert.ToDateTime(rd["Fecha"]).Date, null,
-                        Compensacion: true));
-                });
+                PorLotes(cnn, cs2, l => ContabilizacionAutomaticaSql.ReintegrosCuentaSinTicket(o, l),
+                    rd => AgregarAbonoACuenta(DevolucionPorClave(porClave, rd), Math.Round(Convert.ToDecimal(rd["Monto"]), 2)));
             if (o.MonederoDevolucion)
-                PorLotes(cnn, cs2, ContabilizacionAutomaticaSql.ReintegrosValeSinTicket, rd =>
-                {
-                    int clave = Convert.ToInt32(rd["B"]);
-                    decimal importe = Math.Round(Convert.ToDecimal(rd["Haber"]), 2);
-                    // The voucher equivalent comes from Debe as an absolute value, because its
-                    // sign can differ from Haber's.
-                    decimal equivale = Math.Round(Math.Abs(Convert.ToDecimal(rd["Debe"])), 2);
-                    if (!porClave.TryGetValue(clave, out DevolucionLeida? salida) || salida.Folio.Length == 0)
-                        return;
-                    salida.Reintegros.Add(new Cobro(salida.IdVenta, 0, importe,
-                        TipoMovimientoPago.Descuento, Convert.ToDateTime(rd["Fecha"]).Date, null,
-                        ValeEquiv: equivale));
-                });
+                PorLotes(cnn, cs2, ContabilizacionAutomaticaSql.ReintegrosValeSinTicket,
+                    rd => AgregarVale(DevolucionPorClave(porClave, rd), Math.Round(Convert.ToDecimal(rd["Monto"]), 2)));
         }
 
         var asentadasRepo = new HashSet<int>();
@@ -340,7 +229,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
         {
             int clave = idTienda ?? 0;
             if (!cache.TryGetValue(clave, out (CuentasIngresos Ing, CuentasCosto Cos) cuentas))
-                cache[clave] = cuentas = (CuentasIngresos.Leer(cnn, idTienda), CuentasCosto.Leer(cnn, idTienda));
+                cuentas = CuentasDeDevolucion(idTienda, cache, cnn, r, tasasIva, tasasIeps);
             return cuentas;
         }
 
@@ -453,7 +342,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
                 almacenes.Count == 1 ? almacenes[0] : null,
                 libro.TryGetValue(dev.IdVenta, out List<MovimientoCuentaVenta>? lb)
                     ? PolizaDevolucionVentaPlan.CreditoVivo(lb, dev.Inicio) : 0m);
-            Contabilizar(r, escribir, dev, movimiento, idTienda, d, cuentas, costoInverso,
+            AsentarDevolucion(r, rc, escribir, dev, movimiento, idTienda, d, cuentas, costoInverso,
                 $"Devolución {dev.FolioVisible}: el costo de su venta (ticket {vi.Folio}) no está en el libro, así que el costo de lo "
                 + "devuelto tampoco regresa al inventario en su póliza.",
                 rs, "Devolución " + dev.FolioVisible + " del ticket " + vi.Folio);
@@ -531,7 +420,7 @@ SELECT pd.IdDocumento AS IdDocumento, pd.IdPoliza AS IdPoliza
                 [.. rendibles.Select(x => new PiezaDevuelta(x.IdArticulo, null, x.Cantidad))],
                 rendibles, new List<ComponenteVendido>(), dev.Reintegros,
                 almacenes.Count == 1 ? almacenes[0] : null, 0m);
-            Contabilizar(r, escribir, dev, movimiento, tienda, d, s, true, null, r2,
+            AsentarDevolucion(r, rc, escribir, dev, movimiento, tienda, d, s, true, null, r2,
                 "Devolución " + dev.FolioVisible + " sin ticket");
         }
 

@@ -80,48 +80,36 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
         var libro = new Dictionary<int, List<MovimientoCuentaVenta>>();
         var mercancia = new Dictionary<int, List<(int IdMovimiento, PiezaDevuelta Pieza, int? Tienda)>>();
         var esq = PolizaPeriodoService.LeerEsquema(cnn);
+        // Las ventas, renglones, componentes, mercancía, libro y abonos de las notas los lee el
+        // contexto de las notas de crédito (.24), con el SQL de 003.
+        var abono = new Dictionary<int, (decimal Abonado, DateTime Ultimo)>();
+        var leer = new ContextoNotasCredito { cnn = cnn, r = r, od = od, o = o, esq = esq, venta = venta, renglones = renglones,
+            componentes = componentes, mercancia = mercancia, libro = libro, abono = abono };
         if (tickets.Count > 0)
         {
-            PorLotes(cnn, tickets, _ => ContabilizacionAutomaticaSql.VentasOriginales(o),
-                rd => venta[Convert.ToInt32(rd["IdVenta"])] = (rd["FolioVenta"]?.ToString()?.Trim() ?? "",
-                    Convert.ToDateTime(rd["FechaHora"]), Convert.ToBoolean(rd["Cancelada"]),
-                    Int(rd["IdTienda"]), Int(rd["IdCFDI"]), Convert.ToBoolean(rd["AFormaLibreCredito"]),
-                    Convert.ToBoolean(rd["NoCobrado"])),
+            // La caja de la venta va en el lugar que DeVenta lee como caja.
+            PorLotes(cnn, tickets, l => ContabilizacionAutomaticaSql.VentasDevueltas(od, l),
+                rd => venta[Convert.ToInt32(rd["IdVenta"])] = (rd["Folio"]?.ToString()?.Trim() ?? "",
+                    Convert.ToDateTime(rd["Fecha"]), Convert.ToBoolean(rd["Cancelada"]),
+                    Int(rd["IdTienda"]), Int(rd["IdCaja"]), Convert.ToBoolean(rd["IngresoEnLibro"]),
+                    Convert.ToBoolean(rd["CostoEnLibro"])),
                 cmd => { cmd.Parameters.AddWithValue("@ti", "Venta"); cmd.Parameters.AddWithValue("@tc", "VentaCosto"); });
             // Sold lines, components and kardex pieces load only when the returns source is
             // available. Without them, tickt stays empty for ticket notes.
             if (od.Disponible)
             {
-                PorLotes(cnn, tickets, ContabilizacionAutomaticaSql.RenglonesVendidos,
-                    rd => renglones.GetOrAdd(Convert.ToInt32(rd["IdVenta"])).Add(new RenglonVendido(
-                        Convert.ToInt32(rd["IdArticulo"]), Convert.ToInt32(rd["Renglon"]),
-                        Convert.ToDecimal(rd["Cantidad"]), Convert.ToDecimal(rd["PrecioUnitario"]),
-                        Convert.ToDecimal(rd["Costo"]), Convert.ToDateTime(rd["FechaVenta"]), Int(rd["IdTienda"]),
-                        Convert.ToDecimal(rd["Importe"]), Convert.ToDecimal(rd["Descuento"]), Int(rd["IdCentroCosto"]))), null);
+                PorLotes(cnn, tickets, leer.SqlRenglones, leer.LeerRenglon);
                 if (od.Compuesto)
-                    PorLotes(cnn, tickets, ContabilizacionAutomaticaSql.ComponentesVendidos,
-                        rd => componentes.GetOrAdd(Convert.ToInt32(rd["IdVenta"])).Add(new ComponenteVendido(
-                            Convert.ToInt32(rd["IdArticulo"]), Convert.ToInt32(rd["IdArticuloComponente"]),
-                            Convert.ToInt32(rd["Renglon"]), Convert.ToInt32(rd["RenglonComponente"]),
-                            Convert.ToDecimal(rd["Cantidad"]), Convert.ToDecimal(rd["Costo"]),
-                            Convert.ToDateTime(rd["FechaVenta"]), Int(rd["IdTienda"]))), null);
+                    PorLotes(cnn, tickets, ContabilizacionAutomaticaSql.ComponentesVendidos, leer.LeerComponente);
                 if (o.ObservacionesKardex)
-                    PorLotes(cnn, tickets, ContabilizacionAutomaticaSql.ObservacionesKardexVenta,
-                        rd => mercancia.GetOrAdd(Convert.ToInt32(rd["IdVenta"])).Add((Convert.ToInt32(rd["IdMovimiento"]),
-                            new PiezaDevuelta(Convert.ToInt32(rd["IdArticulo"]), Int(rd["NumeroSerie"]),
-                                              Convert.ToDecimal(rd["Cantidad"])), Int(rd["IdTienda"]))), null);
+                    PorLotes(cnn, tickets, leer.SqlMercancia, leer.LeerMercancia);
             }
             if (od.Cuenta)
-                PorLotes(cnn, tickets, ContabilizacionAutomaticaSql.CuentaDelTicket,
-                    rd => libro.GetOrAdd(Convert.ToInt32(rd["IdVenta"])).Add(new MovimientoCuentaVenta(
-                        Convert.ToInt32(rd["IdMovimiento"]), Convert.ToDateTime(rd["Fecha"]),
-                        Convert.ToDecimal(rd["Importe"]), Convert.ToBoolean(rd["Eliminado"]))), null);
+                PorLotes(cnn, tickets, leer.SqlLibro, leer.LeerLibro);
         }
 
-        var abono = new Dictionary<int, (decimal Abonado, DateTime Ultimo)>();
         if (o.ObservacionesCuenta)
-            PorLotes(cnn, notas.Select(x => x.IdCliente).ToList(), ContabilizacionAutomaticaSql.AbonosDeLaNota,
-                rd => abono[Convert.ToInt32(rd["IdVenta"])] = (Convert.ToDecimal(rd["Abonado"]), Convert.ToDateTime(rd["Ultimo"])), null);
+            PorLotes(cnn, notas.Select(x => x.IdCliente).ToList(), leer.SqlAbonos, leer.LeerAbono);
 
         var rangosIngreso = LeerRangosDePeriodo(cnn, "Ingresos", "PeriodoVentas");
         var rangosCosto = LeerRangosDePeriodo(cnn, "Costo", "PeriodoCosto");

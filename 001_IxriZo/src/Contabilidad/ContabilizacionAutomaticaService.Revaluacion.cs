@@ -86,7 +86,7 @@ SELECT mp.IdCompra AS IdCompra, ISNULL(MAX({c}.Folio), N'') AS Folio, {eTienda} 
                     string folio = PolizaRevaluacionPlan.Folio(cierre, idTienda, false);
                     // This is the amount reported on every row for the store, including rows that
                     // end up not posted.
-                    decimal reval = grupo.Sum(x => x.S.Diferencial);
+                    decimal reval = grupo.Sum(x => TipoCambioEnFecha(cnn, null, IxriZo.Core.Compras.MonedaProveedor.Normalizar(x.S.Moneda), cierre, tcs) is decimal tc && tc > 0 ? IxriZo.Core.Compras.MonedaProveedor.Revaluacion(x.S.SaldoMoneda, x.S.SaldoPesos, tc) : 0m);
                     int? doc = PolizaRevaluacionPlan.Documento(cierre, idTienda);
                     if (doc == null)
                     {
@@ -139,7 +139,7 @@ SELECT mp.IdCompra AS IdCompra, ISNULL(MAX({c}.Folio), N'') AS Folio, {eTienda} 
                     // is the value tied to the posted policy.
                     var grupoRev = new List<(int IdTienda, string Folio, decimal Importe, string Js)>
                         { (liga, folio, ContabilizacionAutomatica.Importe(plan.Partidas), ContabilizacionAutomatica.Serializar(plan.Partidas)) };
-                    RegistrarGrupo(r, escribir, "RevaluacionCambiaria", "Proveedores", "RevaluacionCambiaria", TipoPoliza.Diario, folio + rc.Sufijo(rsVig.IdRazonSocial, cierre), concepto, plan.Partidas, cierre, idTienda, grupoRev, () => Tiendas(cnn, null, idTienda), rsVig.IdRazonSocial);
+                    RegistrarGrupo(r, escribir, "RevaluacionCambiaria", "Proveedores", "RevaluacionCambiaria", TipoPoliza.Diario, folio + rc.Sufijo(rsVig.IdRazonSocial, cierre), concepto, plan.Partidas, cierre, idTienda, grupoRev, () => { }, rsVig.IdRazonSocial);
                 }
             }
 
@@ -199,7 +199,7 @@ SELECT pd.IdDocumento, pd.IdPoliza, p.IdTienda, " + (ReporteFiltros.ColExiste(cn
                     string conceptoRev = "Reversa de la revaluación al " + cierre.ToString("dd/MM/yyyy") + rc.EnConcepto(p.IdRazonSocial, cierre.AddDays(1));
                     var grupoRev = new List<(int IdTienda, string Folio, decimal Importe, string Js)>
                         { (p.LigaDoc, folioRev, ContabilizacionAutomatica.Importe(reversa), ContabilizacionAutomatica.Serializar(reversa)) };
-                    RegistrarGrupo(r, escribir, "ReversionRevaluacionCambiaria", "Proveedores", "ReversionRevaluacionCambiaria", TipoPoliza.Diario, folioRev + rc.Sufijo(p.IdRazonSocial, cierre.AddDays(1)), conceptoRev, reversa, cierre.AddDays(1), p.IdTienda, grupoRev, () => Tiendas(cnn, null, p.IdTienda), p.IdRazonSocial);
+                    RegistrarGrupo(r, escribir, "ReversionRevaluacionCambiaria", "Proveedores", "ReversionRevaluacionCambiaria", TipoPoliza.Diario, folioRev + rc.Sufijo(p.IdRazonSocial, cierre.AddDays(1)), conceptoRev, reversa, cierre.AddDays(1), p.IdTienda, grupoRev, () => { }, p.IdRazonSocial);
                 }
             }
         }
