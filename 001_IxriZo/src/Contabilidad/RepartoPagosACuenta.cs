@@ -7,7 +7,7 @@ namespace IxriZo.Contabilidad;
 
 /// <summary>Plan de aplicación de los pagos a cuenta: a qué documentos debe aplicarse cada partida
 /// del pago, recordando lo que ya se aplicó.</summary>
-internal sealed class RepartoPagosACuenta
+internal sealed partial class RepartoPagosACuenta
 {
     private readonly SqlConnection _cnn;
     private readonly SqlTransaction _trx;
