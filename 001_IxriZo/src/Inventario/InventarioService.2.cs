@@ -229,7 +229,7 @@ namespace IxriZo.Inventario
             // Sin observaciones propias, se arman a partir de la compra.
             if (string.IsNullOrWhiteSpace(consulta.Observaciones))
                 consulta.Observaciones = IxriZo.Core.Inventario.ObservacionMovimiento.DeLaCompra(
-                    null, NombreMovimientoCompuestoHijo(cnn, idCompra));
+                    null, ObtenerObservacionesCompra(cnn, idCompra));
             // Cómo se pagó la compra. Se lee aparte y de forma tolerante.
             try
             {

@@ -560,7 +560,7 @@ namespace IxriZo.Inventario
                 // The PDF reuses the stored query, not the current filter controls.
                 int? idArt = _ultPorArticulo ? (int?)_ultIdArticulo : null;           // un solo artículo
                 TipoAgrupador? tipo = _ultPorArticulo ? null : (TipoAgrupador?)_ultTipoAgr;
-                DataTable dtPdf = KardexService.ObtenerDocumentoValorizado(
+                KardexService.DocumentoKardex dtPdf = KardexService.ObtenerDocumentoValorizado(
                     idArt, tipo, _ultIdAgrupador, _ultIdAlmacen, _ultIni, _ultFin,
                     _veCostos, cboCosto.SelectedIndex != 1);
                 Reportes.KardexPdfHelper.MostrarKardex(dtPdf,

@@ -51,11 +51,12 @@ public static class DocumentoProduccionService
             // That matters if a movement type maps to "PR" or "P", or if both adjustment types
             // share one series.
             return
-            [
+            new[]
+            {
                 "PR", "P",
                 InventarioService.SerieFolioDeTipo("Ajuste Salida"),
                 InventarioService.SerieFolioDeTipo("Ajuste Entrada")
-            ]
+            }
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         }

@@ -23,7 +23,7 @@ public sealed partial class FrmCantidadRollo : DevExpress.XtraEditors.XtraForm
     private readonly decimal _propuesta;
 
     /// <summary>Plan actual. Se recalcula en cada cambio.</summary>
-    private PlanCorte? _plan;
+    private PlanCorte _plan;
 
     /// <summary>El operador eligió llevar lo que el rollo alcanza y completar el faltante con otra pieza.</summary>
     public bool CompletarConOtra { get; private set; }

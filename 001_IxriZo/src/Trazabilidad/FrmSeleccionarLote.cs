@@ -70,8 +70,8 @@ public sealed class FrmSeleccionarLote : XtraForm
 
         // Enter runs the same checks as the Seleccionar button, and Escape acts like Cancelar.
         _keyboardHelper = new Helpers.BuscadorKeyboardHelper(txtBuscar, gridView,
-            onEnter: () => BtnAceptar_Click(null, EventArgs.Empty),
-            onEscape: () => { DialogResult = DialogResult.Cancel; Close(); });
+            onSeleccionar: () => BtnAceptar_Click(null, EventArgs.Empty),
+            onCerrar: () => { DialogResult = DialogResult.Cancel; Close(); });
     }
 
     private List<Lote> _lotesFiltrados = new();
