@@ -161,7 +161,7 @@ namespace IxriZo.Bancario
                 return (false, "Capture primero el Access Token.");
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Patch,
+                using var req = new HttpRequestMessage(new HttpMethod("PATCH"),
                     _cfg.BaseUrl + EP_TERMINALS_SETUP);
                 req.Content = new StringContent(
                     MercadoPagoTerminales.CuerpoModoPdv(terminalId),
@@ -295,7 +295,7 @@ namespace IxriZo.Bancario
         {
             // This starts as ATerminal. If no poll ever gets a reply (for example, an immediate
             // cancel or a network outage), the abandonment path still tries to cancel the charge.
-            EstadoOrdenMp ultimo = EstadoOrdenMp.ATerminal;
+            EstadoOrdenMp ultimo = EstadoOrdenMp.EnCurso;
             DateTime fin = DateTime.UtcNow.AddSeconds(_cfg.TimeoutSeg);
 
             while (DateTime.UtcNow < fin && !ct.IsCancellationRequested)
@@ -332,7 +332,7 @@ namespace IxriZo.Bancario
             // Cancellation is only requested while the order was last seen at the terminal, or
             // never seen at all. Any other known state is left alone, and the loop below just
             // reads it.
-            if (estado == EstadoOrdenMp.Desconocido || estado == EstadoOrdenMp.ATerminal)
+            if (estado == EstadoOrdenMp.Desconocido || estado == EstadoOrdenMp.EnCurso)
                 await PedirCancelacionAsync(mpOrderId, cts.Token);
 
             // At most 5 queries with 2 s between them, about 8 s of waiting plus request time. The
@@ -372,13 +372,13 @@ namespace IxriZo.Bancario
         {
             switch (MercadoPagoOrden.TrasAbandono(estado))
             {
-                case DesenlaceAbandono.Aprobado:
+                case DesenlaceAbandono.Cobrado:
                     return Mapear(raw, monto, orderId, mpOrderId, aprobado: true);
 
                 case DesenlaceAbandono.Rechazado:
                     return Mapear(raw, monto, orderId, mpOrderId, aprobado: false);
 
-                case DesenlaceAbandono.NoCobrar:
+                case DesenlaceAbandono.NoCobrado:
                     return estado == EstadoOrdenMp.Expirada
                         ? NoAprobado("EXPIRED", "El cobro caducó en la terminal sin pagarse. No se cobró.",
                             monto, orderId, mpOrderId, raw)
@@ -461,7 +461,7 @@ namespace IxriZo.Bancario
             // reports it as unconfirmed.
             switch (MercadoPagoOrden.ParaReversar(estado))
             {
-                case AccionReverso.NoCancelar:
+                case AccionReverso.NadaQueReversar:
                     return Reversado("SIN_CARGO",
                         "Mercado Pago confirma que este cobro no se hizo: no hay cargo que devolver.",
                         orderId, mpOrderId, raw);
@@ -469,7 +469,7 @@ namespace IxriZo.Bancario
                 case AccionReverso.Reembolsar:
                     return await ReembolsarAsync(mpOrderId, orderId, lim.Token);
 
-                case AccionReverso.YaDevuelto:
+                case AccionReverso.YaReembolsada:
                     // Distinguir «devuelto de verdad» de «devolución pedida y MP la está
                     // procesando»: ya pedida, solo se averigua su estado (el refund ya está
                     // solicitado, nunca se repite).

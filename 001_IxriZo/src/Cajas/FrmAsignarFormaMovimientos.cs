@@ -295,7 +295,7 @@ namespace IxriZo.Cajas
             {
                 // _cierreId is null for the open shift, so only a correction of a closed cut
                 // passes the closing along with the assignment.
-                MovimientosSinFormaService.Asignar(mov, idForma, cierreId: _cierreId);
+                MovimientosSinFormaService.Asignar(mov, idForma, cierreIdParaResellar: _cierreId);
                 // Set before the reload so the caller learns of the change even if the refreshed
                 // list shows nothing left.
                 HuboCambios = true;

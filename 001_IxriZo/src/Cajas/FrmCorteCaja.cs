@@ -168,7 +168,7 @@ namespace IxriZo.Cajas
                 }
 
                 using (var f = new IxriZo.Restaurante.FrmMeserosCorte(corte,
-                           inicio: corte.Desde, fin: null, origen: "corte abierto"))
+                           desde: corte.Desde, hasta: null, titulo: "corte abierto", idCierreCaja: null))
                 {
                     f.ShowDialog(this);
                 }
@@ -1350,7 +1350,7 @@ namespace IxriZo.Cajas
                 int cierreId = Cajas.CierreCajaService.RegistrarCierre(resultado, _denominacionesCierre);
                 try
                 {
-                    Cajas.CierreCajaService.ImprimirCierre(cierreId, reimpresion: false);
+                    Cajas.CierreCajaService.ImprimirCierre(cierreId, mostrarPreview: false);
                 }
                 catch (Exception ex)
                 {

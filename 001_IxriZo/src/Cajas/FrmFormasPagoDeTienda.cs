@@ -317,7 +317,7 @@ public sealed class FrmFormasPagoDeTienda : XtraForm
             hayNivelDeCaja = FormasPagoTiendaRepo.HayNivelDeCaja(cn, null);
             // Solo las cajas activas van en los encabezados.
             cajas = FormasPagoTiendaRepo.CajasDeTienda(cn, null, IdTienda).Where(c => c.Activa).ToList();
-            cajasPorForma = FormasPagoTiendaRepo.LeerCajasDeTienda(cn, null, IdTienda).ToLookup(p => p.Idfp, p => p.IdCaja);
+            cajasPorForma = FormasPagoTiendaRepo.LeerCajasDeTienda(cn, null, IdTienda).ToLookup(p => p.idFormaPago, p => p.idCaja);
         }
 
         // Keeps Tabla_ColumnChanged from rewriting the register cells while rows are being filled
@@ -596,7 +596,7 @@ public sealed class FrmFormasPagoDeTienda : XtraForm
                 // have changed them while this window was open.
                 tiendasPorForma = FormasPagoTiendaRepo.Leer(cn, (SqlTransaction?)null).ToLookup(p => p.idFormaPago, p => p.idTienda);
                 // Las tiendas de hoy, no las de cuando se abrió la ventana.
-                todas = FormasPagoTiendaRepo.LeerTiendas(cn, null).Select(t => t.IdTienda).ToList();
+                todas = FormasPagoTiendaRepo.LeerTiendas(cn, null).Select(t => t.id).ToList();
             }
 
             // A method being removed from this store is refused when TiendasAlCambiar says no

@@ -73,8 +73,8 @@ namespace IxriZo.Cajas
             _filtros = FiltroMovimientosBar.Montar(this);
             // Keeps the grid above the mounted filter bar so it fills the space left over.
             gridControl1.BringToFront();
-            _filtros.MostrarFiltros(cajas: true, caja: false, usuario: true, tipo: true,
-                texto: false);
+            _filtros.MostrarFiltros(tienda: true, almacen: false, caja: true, cajero: true,
+                vendedor: false);
 
             _cboTipo = new ComboBoxEdit { Size = new System.Drawing.Size(120, 22) };
             _cboTipo.Properties.TextEditStyle = TextEditStyles.HideTextEditor;
@@ -87,8 +87,8 @@ namespace IxriZo.Cajas
 
             _filtros.AgregarCampos(new[]
             {
-                UiReflujo.Campo("Tipo:", _cboTipo, ancho: 120, tamaño: 40,
-                    y: 26)
+                UiReflujo.Campo("Tipo:", _cboTipo, anchoEditor: 120, anchoRotulo: 40,
+                    alto: 26)
             });
 
             _filtros.Consultar += Buscar;
@@ -303,7 +303,7 @@ namespace IxriZo.Cajas
         private string SqlLegacy(SqlCommand cmd, string tipoLegacy, string filtroTipo)
         {
             string where = _filtros!.ConstruirWhere(cmd, "mc.Fecha", "mc.IdTienda",
-                soloActivosAlCatalogar: false, caja: "mc.IdCaja", usuario: "mc.IdUsuario");
+                colCaja: "mc.IdCaja", colCajero: "mc.IdUsuario");
             return $@"
 SELECT
     mc.IdMovimientoCaja                                              AS Id,
@@ -344,7 +344,7 @@ ORDER BY mc.Fecha DESC, mc.IdMovimientoCaja DESC";
             // Store and register are filtered on k, the same values that are shown, so the filter
             // and the Tienda column agree whatever source k uses.
             string where = _filtros!.ConstruirWhere(cmd, "mc.fecha", "k.IdTienda",
-                soloActivosAlCatalogar: false, caja: "k.IdCaja", usuario: "mc.usuario_id");
+                colCaja: "k.IdCaja", colCajero: "mc.usuario_id");
             return $@"
 SELECT
     mc.id                                                           AS Id,

@@ -74,8 +74,8 @@ namespace IxriZo.Cajas
             _tlpCabecera.SendToBack();
             _grid.BringToFront();
 
-            _filtros.MostrarFiltros(conFechas: true, conTienda: false, conCaja: true, conCajero: true,
-                conConcepto: false);
+            _filtros.MostrarFiltros(tienda: false, almacen: false, caja: true, cajero: true,
+                vendedor: false);
             _filtros.Consultar += Consultar;
             _filtros.Limpiado += VaciarResultado;
 

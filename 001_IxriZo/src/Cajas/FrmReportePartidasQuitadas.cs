@@ -87,7 +87,7 @@ public class FrmReportePartidasQuitadas : XtraForm, IAperturaAutorizada
         // The fill-docked grid is brought to the front so it takes only the space left over by the
         // filter bar's docking.
         gridPartidas.BringToFront();
-        _filtros.MostrarFiltros(tienda: true, cajero: false, cuenta: true, tiposOperacion: true);
+        _filtros.MostrarFiltros(tienda: true, almacen: false, caja: true, cajero: false, vendedor: false);
         _filtros.Consultar += Consultar;
         _filtros.Limpiado += Limpiar;
 
@@ -215,8 +215,8 @@ public class FrmReportePartidasQuitadas : XtraForm, IAperturaAutorizada
         // open. It does not read the field from another thread.
         var esquema = _esquema!;
         ConsultaEnCurso = _segundoPlano!.Correr(
-            bg: () => Leer(consulta, esquema),
-            ui: resultado =>
+            trabajo: () => Leer(consulta, esquema),
+            listo: resultado =>
             {
                 try
                 {
@@ -232,7 +232,7 @@ public class FrmReportePartidasQuitadas : XtraForm, IAperturaAutorizada
                 }
                 finally { FinDeConsulta(); }
             },
-            error: ex =>
+            fallo: ex =>
             {
                 try { FalloDeConsulta(ex, consulta); }
                 finally { FinDeConsulta(); }

@@ -616,7 +616,7 @@ public class FrmTraspasosCaja : XtraForm,
             {
                 // This throws when the session has no register. That lands in the catch below,
                 // which shows the text on the empty grid.
-                var c = ContextoCaja.EfectivoRequerido().IdCaja!.Value;
+                var c = Configuracion.ContextoCaja.EfectivoRequerido().IdCaja!.Value;
                 var p = PorRecibirConCostura(c);
                 var h = HorarioSistema.AhoraDelServidorOLocal();
                 return (c, p, h);

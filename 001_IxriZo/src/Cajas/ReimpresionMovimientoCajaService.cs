@@ -20,23 +20,21 @@ namespace IxriZo.Cajas
             SaldoMomentoCaja.Resultado r = CajaService.ReconstruirSaldoAlMomento(mov);
             new MovimientoCajaPrintService().Imprimir(
                 idMovimiento: mov.IdMovimiento,
-                tipo: TipoImpreso(mov),
+                tipoMovimiento: TipoImpreso(mov),
                 monto: mov.Monto,
                 motivo: MotivoImpreso(mov),
-                retirosTienda: r.Retiros,
-                incrementosTienda: r.Incrementos,
-                saldoTiendaDespues: r.SaldoFinal,
+                totalRetirosDia: r.Retiros,
+                totalIncrementosDia: r.Incrementos,
+                saldoEsperado: r.SaldoFinal,
                 usuario: mov.Usuario,
                 tienda: NombreTienda(mov),
                 caja: NombreCaja(mov),
-                fechaMov: mov.Fecha,
+                fecha: mov.Fecha,
                 saldoAnterior: r.SaldoAnterior,
-                saldoDespues: r.SaldoFinal,
-                montoFormaPago: "",
-                pagadoCon: "",
+                saldoFinal: r.SaldoFinal,
                 esReimpresion: true,
-                saldosReconstruidos: r.Reconstruido,
-                mensajeSaldos: r.Reconstruido ? "" : "SALDOS NO DISPONIBLES");
+                saldosDisponibles: r.Reconstruido,
+                avisoPie: r.Reconstruido ? "" : "SALDOS NO DISPONIBLES");
             return r;
         }
 

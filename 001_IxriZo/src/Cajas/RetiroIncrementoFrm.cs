@@ -363,11 +363,8 @@ ORDER BY Nombre";
                     motivo: motivo,
                     idTienda: idTienda,
                     idCaja: idCaja,
-                    idFormaPago: idFormaSeleccionada,
+                    idFormaPago: idFormaSeleccionada);
                     // Retiro/incremento manual no requiere aprobación.
-                    estatusAprobacion: null,
-                    requiereAprobacion: false,
-                    aprobadoPor: null);
             }
             catch (System.Exception ex) when (ex is System.InvalidOperationException or System.ArgumentException
                                               && !(ex.Source?.Contains("SqlClient", System.StringComparison.OrdinalIgnoreCase) ?? false))
@@ -490,8 +487,7 @@ ORDER BY Nombre";
                     tipo == "Retiro" ? (saldoEsperado + monto) : (saldoEsperado - monto),
                     saldoEsperado,
                     string.Empty,
-                    string.Empty,
-                    advertirImpresora: false);
+                    string.Empty);
             }
             catch (System.Exception ex)
             {

@@ -159,7 +159,7 @@ namespace IxriZo.Clientes
                     // Movements with no IdVenta always pass this filter, so manual charges stay
                     // collectable even when the invoiced-sale condition drops ticketed ones.
                     condFacturado = " AND (m.IdVenta IS NULL OR " + IxriZo.Core.Fiscal.VentaFacturada.CondicionNoFacturado(
-                        IxriZo.CFDI.VentaFacturadaService.Detectar(cnDet), "v") + ")";
+                        IxriZo.CFDI.VentaFacturadaService.Detectar(cnDet), "v", incluirOrigen: true) + ")";
                 }
 
                 // Rows are grouped by ticket and reference. Saldo counts Cargo rows as positive

@@ -283,7 +283,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
             // S038 — Solo lo que el plan asienta entra a la caja. El contexto de caja se exige
             // antes de abrir la transacción y solo si hay algo que asentar, para no exigir
             // un turno que ningún movimiento de caja necesita.
-            var planCaja = IxriZo.Core.Cajas.MonederoCaja.Planear(importe, idFormaPago, esRecarga: true);
+            var planCaja = IxriZo.Core.Cajas.MonederoCaja.Planear(importe, idFormaPago, hayCatalogoFormas: true);
             // The cash context is required only when the plan records something in the till, and
             // it is fetched before the transaction opens, so a recharge that moves no cash does
             // not need an open shift.
@@ -298,7 +298,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
                                                    idMovimientoCliente: null, idDevolucion: idDevolucion);
 
                 // El plan se repite dentro de la transacción para decidir el asiento en caja.
-                var plan = IxriZo.Core.Cajas.MonederoCaja.Planear(importe, idFormaPago, esRecarga: true);
+                var plan = IxriZo.Core.Cajas.MonederoCaja.Planear(importe, idFormaPago, hayCatalogoFormas: true);
                 if (plan.Asienta)
                 {
                     // If the plans disagree and no context was fetched, it is requested here,
@@ -316,7 +316,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
                         idTienda, idCaja, idApertura, idUsuario ?? 0,
                         IxriZo.Configuracion.HorarioSistema.AhoraServidor(cnn, tx),
                         plan.IdFormaPago,
-                        idMonedero: idMonedero, origen: "MonederoRecarga");
+                        idDocumento: idMonedero, origenDocumento: "MonederoRecarga");
                 }
 
                 // When the caller supplies the transaction, commit and rollback belong to the

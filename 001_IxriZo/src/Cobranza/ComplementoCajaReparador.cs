@@ -164,7 +164,7 @@ namespace IxriZo.Cobranza
 
                     // Esos solo matan el candidato; los demás NO van silenciosos.
                     var noEntra = plan.Omitidos.Where(o =>
-                        o.Motivo != ComplementoCajaPlan.Motivo.PropiedadOAnticipoDeOtro).ToList();
+                        o.Motivo != ComplementoCajaPlan.Motivo.YaRegistrado).ToList();
                     var texto = string.Join("; ", noEntra.Select(o =>
                                     $"${o.Pago.Monto:N2}: {ComplementoCajaPlan.DescribirMotivo(o)}")
                                 .Concat(avisos));
@@ -204,7 +204,7 @@ namespace IxriZo.Cobranza
                     }
 
                     var noEntra = plan.Omitidos.Where(o =>
-                        o.Motivo != ComplementoCajaPlan.Motivo.PropiedadOAnticipoDeOtro).ToList();
+                        o.Motivo != ComplementoCajaPlan.Motivo.YaRegistrado).ToList();
                     // This uses the same rule as the open shift, so an old receipt is listed only
                     // if it has movements or a visible reason.
                     if (plan.Movimientos.Count == 0 && noEntra.Count == 0) continue;
@@ -311,8 +311,8 @@ namespace IxriZo.Cobranza
             // blocked by an unmapped or unsealed form; one omission for any other reason means
             // choosing a form will not let the receipt in.
             return pendientes.Count > 0
-                && pendientes.All(o => o.Motivo == ComplementoCajaPlan.Motivo.FormaNoMapeada
-                                    || o.Motivo == ComplementoCajaPlan.Motivo.NoSePudoSellarFormaRegistro);
+                && pendientes.All(o => o.Motivo == ComplementoCajaPlan.Motivo.SinFormaEnCatalogo
+                                    || o.Motivo == ComplementoCajaPlan.Motivo.FormaPorDefinir);
         }
 
         private static decimal ImporteDeLosPendientes(List<ComplementoCajaPlan.Omitido> pendientes)

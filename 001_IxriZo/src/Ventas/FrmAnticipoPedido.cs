@@ -186,7 +186,7 @@ ORDER BY a.IdAnticipo", cn))
         decimal monto = _spnMonto.EditValue == null || _spnMonto.EditValue == DBNull.Value
             ? 0m : Convert.ToDecimal(_spnMonto.EditValue);
         // El dinero entra al cajón: hay que saber de qué caja hablamos.
-        if (ContextoCaja.EfectivoOAvisar(this) is null) return;
+        if (Configuracion.ContextoCaja.EfectivoOAvisar(this) is null) return;
         // El tope se RELEE ahora, no se toma del cálculo de la ventana: el pedido pudo haberse
         // cobrado mientras estaba abierta aquí, o llegó un anticipo por otra cuenta.
         var lista = AnticipoPedidoService.Anticipos(_idPedido);
@@ -249,7 +249,7 @@ ORDER BY a.IdAnticipo", cn))
             return;
         }
         // El dinero sale del cajón: hay que saber de qué caja hablamos.
-        if (ContextoCaja.EfectivoOAvisar(this) is null) return;
+        if (Configuracion.ContextoCaja.EfectivoOAvisar(this) is null) return;
 
         if (!RoleGuard.RequirePermission(this, "FUNC_PEDIDO_DEVOLVER_ANTICIPO", "Devolver el anticipo de un pedido"))
             return;
