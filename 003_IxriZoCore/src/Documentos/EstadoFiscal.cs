@@ -9,4 +9,6 @@ public enum EstadoFiscal
     CancelacionEnProceso,
     ConCfdiProveedor,
     SinCfdiProveedor,
+    /// <summary>El documento no lleva comprobante fiscal.</summary>
+    No_aplica,
 }
