@@ -43,7 +43,7 @@ VALUES (@p, @t, @d, @f, @i, @a, @l)", cnn, trx);
     /// simulación solo se anota; al escribir, la póliza y la liga de cada documento van en una
     /// transacción. El renglón del lote dice cuántos documentos cubre y cómo terminó.
     /// </summary>
-    private static void RegistrarGrupo(Resultado r, bool escribir, string origen, string modulo, string tipoLiga,
+    private static void RegistrarGrupo(Resultado r, bool escribir, string tipoDocumento, string modulo, string origen,
         TipoPoliza tipo, string folio, string concepto, IReadOnlyList<PartidaIngreso> partidas, DateTime fecha,
         int? tienda, IEnumerable<(int, string, decimal, string)> documentos, Action alEscribir, int? idRazonSocial)
     {
@@ -52,7 +52,7 @@ VALUES (@p, @t, @d, @f, @i, @a, @l)", cnn, trx);
         decimal importe = ContabilizacionAutomatica.Importe(partidas);
         if (!escribir)
         {
-            r.Renglones.Add(new RenglonLote(origen, idDoc, folio, fecha, importe, ResultadoRenglon.PorContabilizar,
+            r.Renglones.Add(new RenglonLote(tipoDocumento, idDoc, folio, fecha, importe, ResultadoRenglon.PorContabilizar,
                 concepto, null, docs.Count, tienda));
             return;
         }
@@ -66,23 +66,23 @@ VALUES (@p, @t, @d, @f, @i, @a, @l)", cnn, trx);
             if (id is null)
             {
                 trx.Rollback();
-                r.Renglones.Add(new RenglonLote(origen, idDoc, folio, fecha, importe, ResultadoRenglon.Fallido, motivo,
+                r.Renglones.Add(new RenglonLote(tipoDocumento, idDoc, folio, fecha, importe, ResultadoRenglon.Fallido, motivo,
                     null, docs.Count, tienda));
                 return;
             }
             bool yaEstaba = PolizaLibro.YaEstaba(motivo);
             if (!yaEstaba)
                 foreach (var (d, f, i, a) in docs)
-                    InsertarLiga(cnn, trx, id.Value, tipoLiga, d, f, i, a, r.IdLote);
+                    InsertarLiga(cnn, trx, id.Value, tipoDocumento, d, f, i, a, r.IdLote);
             trx.Commit();
             if (!yaEstaba) alEscribir();
-            r.Renglones.Add(new RenglonLote(origen, idDoc, folio, fecha, importe,
+            r.Renglones.Add(new RenglonLote(tipoDocumento, idDoc, folio, fecha, importe,
                 yaEstaba ? ResultadoRenglon.YaEstaba : ResultadoRenglon.Contabilizado, concepto, id, docs.Count, tienda));
         }
         catch (Exception ex)
         {
-            AppLogger.Warn($"[ContabilizacionAutomatica] {origen} {folio}: {ex.Message}");
-            r.Renglones.Add(new RenglonLote(origen, idDoc, folio, fecha, importe, ResultadoRenglon.Fallido, ex.Message,
+            AppLogger.Warn($"[ContabilizacionAutomatica] {tipoDocumento} {folio}: {ex.Message}");
+            r.Renglones.Add(new RenglonLote(tipoDocumento, idDoc, folio, fecha, importe, ResultadoRenglon.Fallido, ex.Message,
                 null, docs.Count, tienda));
         }
     }
