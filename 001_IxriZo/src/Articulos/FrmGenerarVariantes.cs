@@ -61,7 +61,7 @@ public partial class FrmGenerarVariantes : XtraForm
         // Sin campos adicionales los ejes se quedarían SOLO en el nombre, y un eje que no se
         // puede filtrar en el listado es el mismo problema que las variantes sueltas: muchos
         // artículos iguales y nadie puede reportarlos.
-        var defs = CamposArticuloRepo.Definiciones(incluirInactivos: true, out var fallo);
+        var defs = CamposArticuloRepo.Definiciones(soloActivos: false, out var fallo);
         // A read failure is reported separately from an empty catalog, because the cure differs:
         // one case is an error, the other means the fields must be created.
         if (fallo)
@@ -217,7 +217,7 @@ public partial class FrmGenerarVariantes : XtraForm
         var idPorNombre = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // Names match without regard to case, and the first definition wins. If "Color" and
         // "COLOR" both exist, the ID of whichever comes first is used.
-        foreach (var def in CamposArticuloRepo.Definiciones(incluirInactivos: true, out _))
+        foreach (var def in CamposArticuloRepo.Definiciones(soloActivos: false, out _))
         {
             if (!idPorNombre.ContainsKey(def.Nombre))
                 idPorNombre[def.Nombre] = def.Id;

@@ -157,12 +157,11 @@ namespace IxriZo.Compras
                     idProveedor,
                     "CancelacionCompra",
                     totalACancelarCxp,
-                    idReferencia: idCompra,
-                    idCaja: null,
-                    documentoReferencia: $"Cancelación compra #{idCompra}",
-                    notas: motivo,
-                    usuarioCreadorId: idUsuario,
-                    idTienda: null,
+                    idCompra: idCompra,
+                    referencia: $"Cancelación compra #{idCompra}",
+                    observaciones: motivo,
+                    idUsuario: idUsuario,
+                    idTiendaAsiento: null,
                     trx: trx);
             }
 

@@ -253,7 +253,7 @@ public sealed class FrmDevolucionProveedor : DevExpress.XtraEditors.XtraForm
         if (!plan.Aplica) { _lblResumen.Text = plan.Motivo; return; }
 
         _lblResumen.Text = DevolucionProveedorPlan.TextoAplicar(plan, NombreAlmacenElegido(),
-            proveedorAviso: null, avisoSinImpuesto: _avisoSinImpuesto);
+            folioCompra: null, avisoSinImpuesto: _avisoSinImpuesto);
     }
 
     private void Aplicar()
@@ -300,8 +300,8 @@ public sealed class FrmDevolucionProveedor : DevExpress.XtraEditors.XtraForm
 
         if (DevExpress.XtraEditors.XtraMessageBox.Show(
                 DevolucionProveedorPlan.TextoAplicar(_plan, NombreAlmacenElegido(),
-                    proveedorAviso: null, avisoSinImpuesto: _avisoSinImpuesto, canal: canal,
-                    formaDinero: FormasPagoFlags.NombreDe(idFormaPago ?? 0))
+                    folioCompra: null, avisoSinImpuesto: _avisoSinImpuesto, canal: canal,
+                    nombreFormaPago: FormasPagoFlags.NombreDe(idFormaPago ?? 0))
                 + Environment.NewLine + Environment.NewLine
                 + "¿Registrar la devolución?",
                 "Devolución al proveedor",
@@ -328,8 +328,8 @@ public sealed class FrmDevolucionProveedor : DevExpress.XtraEditors.XtraForm
         }
 
         DevExpress.XtraEditors.XtraMessageBox.Show(
-            DevolucionProveedorPlan.TextoRegistrada(importe, proveedorAviso: null, folio: _folio,
-                canal: canal, formaDinero: FormasPagoFlags.NombreDe(idFormaPago ?? 0)),
+            DevolucionProveedorPlan.TextoRegistrada(importe, folio: folio, folioCompra: _folio,
+                canal: canal, nombreFormaPago: FormasPagoFlags.NombreDe(idFormaPago ?? 0)),
             "Devolución al proveedor",
             System.Windows.Forms.MessageBoxButtons.OK,
             System.Windows.Forms.MessageBoxIcon.Information);

@@ -116,8 +116,8 @@ SELECT CASE WHEN COL_LENGTH('dbo.MovimientosProveedores','Concepto') IS NULL THE
                 MovimientosProveedoresService.RegistrarPago(r.IdProveedor, r.MontoPago, r.IdFormaPago, r.IdCompra,
                     ("Pago faltante " + r.Folio).Trim(),
                     "Pago de contado (PUE) que la importación del XML no registró. Motivo: " + motivo,
-                    idUsuario, usuario, 1m, "MXN", r.Concepto, trx, r.FechaPago, conFecha: true,
-                    idTienda: r.IdTienda);
+                    idUsuario, usuario, 1m, "MXN", r.Concepto, trx, r.FechaPago, alCapturarLaCompra: true,
+                    idTiendaAsiento: r.IdTienda);
             trx.Commit();
         }
         catch

@@ -160,7 +160,7 @@ public sealed class FrmConsumoRealOrden : XtraForm
         _btnCerrar = new SimpleButton();
         _btnGuardar = new SimpleButton();
 
-        _grid.BeginInit();
+        ((System.ComponentModel.ISupportInitialize)_grid).BeginInit();
         _flpBotones.SuspendLayout();
         SuspendLayout();
 
@@ -219,7 +219,7 @@ public sealed class FrmConsumoRealOrden : XtraForm
         Text = Titulo;
         Load += FrmConsumoRealOrden_Load;
 
-        _grid.EndInit();
+        ((System.ComponentModel.ISupportInitialize)_grid).EndInit();
         _flpBotones.ResumeLayout(false);
         _flpBotones.PerformLayout();
         ResumeLayout(false);

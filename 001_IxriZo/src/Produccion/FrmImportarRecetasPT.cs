@@ -44,7 +44,7 @@ namespace IxriZo.Produccion
 
         private void ConfigurarUi()
         {
-            lblTitulo.Appearance.Font = TemaTouch.Fuente(12f, negrita: true);
+            lblTitulo.Appearance.Font = TemaTouch.Fuente(12f, bold: true);
             lblTitulo.Appearance.Options.UseFont = true;
             TemaTouch.AccionPrincipal(btnImportar);
 
@@ -127,7 +127,7 @@ namespace IxriZo.Produccion
                         ?? (_tabla == null
                             ? "Leyendo los productos terminados…"
                             : (_filtro.HasValue
-                                ? $"No hay productos «{ImportacionRecetasPT.Rotulo(_filtro.Value, mayuscula: true)}». Presione «Todos» para ver los demás."
+                                ? $"No hay productos «{ImportacionRecetasPT.Rotulo(_filtro.Value, plural: true)}». Presione «Todos» para ver los demás."
                                 : "No hay artículos activos marcados «Es producto terminado». La casilla está en la ficha del artículo, pestaña Componentes, junto a sus componentes."));
             using var centro = new System.Drawing.StringFormat
             {
@@ -287,14 +287,14 @@ namespace IxriZo.Produccion
             IReadOnlyDictionary<ImportacionRecetasPT.Estado, int> totales)
         {
             JuicioEstadoUi.Pintar(lbl,
-                $"{ImportacionRecetasPT.Rotulo(estado, mayuscula: true)}  {totales[estado]:N0}",
+                $"{ImportacionRecetasPT.Rotulo(estado, plural: true)}  {totales[estado]:N0}",
                 ImportacionRecetasPT.Juicio(estado));
             Negritas(lbl, _filtro == estado);
         }
 
         private static void Negritas(LabelControl lbl, bool si)
         {
-            lbl.Appearance.Font = TemaTouch.Fuente(9f, negrita: si);
+            lbl.Appearance.Font = TemaTouch.Fuente(9f, bold: si);
             lbl.Appearance.Options.UseFont = true;
         }
 

@@ -68,7 +68,7 @@ public class FrmOrdenesProduccion : XtraForm
             ActualizarVisibles();
             MostrarOrden();
         };
-        _filtros.MostrarFiltros(mostrarEstatusBase: true, mostrarEstatusDoc: true, mostrarVendedor: true, mostrarTipoVenta: true, mostrarMetodoPago: false);
+        _filtros.MostrarFiltros(vendedor: true);
         gridView1.CustomDrawEmptyForeground += GridVacio_Dibujar;
     }
 

@@ -58,7 +58,7 @@ public partial class FrmRegistrarProduccion : XtraForm, ConsultaVistasLayoutHelp
     internal static Func<IReadOnlyList<LineaCaptura>, int, int, IReadOnlyDictionary<int, (int IdAlmacen, decimal Cantidad)>?,
         DocumentoProduccionService.Resultado> GuardarDocumento =
         (lineas, almIns, almPT, autorizados)
-            => DocumentoProduccionService.Guardar(lineas, almIns, almPT, autorizados: autorizados);
+            => DocumentoProduccionService.Guardar(lineas, almIns, almPT, observaciones: null, caducadosAutorizados: autorizados);
 
     internal static Action<IWin32Window, int, bool?> ImprimirDocumento =
         (owner, idDocumento, separarPorProducto) => ProduccionDocumentoPrintService.Imprimir(owner, idDocumento, separarPorProducto);

@@ -99,7 +99,7 @@ namespace IxriZo.Produccion
                 tabla.Columns.Add("Cantidad", typeof(decimal));
                 tabla.Columns.Add("Valor unitario", typeof(decimal));
                 tabla.Columns.Add("Valor total", typeof(decimal));
-                foreach (var l in ProduccionResultadosService.Listar(_idOrden, incluirEliminados: true))
+                foreach (var l in ProduccionResultadosService.Listar(_idOrden, soloExtra: true))
                     tabla.Rows.Add(l.IdResultado, l.Tipo, l.Clave, l.Nombre, l.Cantidad,
                         l.CostoUnitario, decimal.Round(l.Cantidad * l.CostoUnitario, 4, MidpointRounding.AwayFromZero));
                 grid.DataSource = tabla;

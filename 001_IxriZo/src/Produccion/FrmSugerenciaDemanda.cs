@@ -53,7 +53,7 @@ namespace IxriZo.Produccion
             {
                 // Inactive warehouses are listed too, so one that was deactivated can still be
                 // chosen.
-                var almacenes = InventarioService.ObtenerAlmacenes(soloActivos: false);
+                var almacenes = InventarioService.ObtenerAlmacenes(soloTiendaActual: false);
                 var tabla = new DataTable();
                 tabla.Columns.Add("IdAlmacen", typeof(int));
                 tabla.Columns.Add("Nombre", typeof(string));

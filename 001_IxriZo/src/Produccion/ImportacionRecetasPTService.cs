@@ -278,8 +278,8 @@ public static class ImportacionRecetasPTService
         // El guardado se hace dentro de la transacción dada, tomando como origen
         // la receta vigente (0 si no hay).
         var guardado = RecetasProduccionService.GuardarRecetaEnTx(cnn, trx, cab,
-            idRecetaOrigen: (int?)p.Origen.Vigente?.IdReceta ?? 0,
-            motivo: "Importada de la ficha del artículo («Importar recetas de productos terminados»).");
+            idVigenteEsperada: (int?)p.Origen.Vigente?.IdReceta ?? 0,
+            notaBitacora: "Importada de la ficha del artículo («Importar recetas de productos terminados»).");
         // Only SinCambios counts as not written. Any other action, including a null one, is
         // reported as a write.
         var escribio = guardado.Accion != IxriZo.Core.Produccion.RecetaVersion.Accion.SinCambios;
@@ -303,6 +303,6 @@ public static class ImportacionRecetasPTService
         AuditLogService.Log("Inventario", "RecetaProduccionImportacion",
             IxriZo.Core.Produccion.ImportacionRecetasPT.DetalleBitacora(creadas, cambiadas, sinCambios, fallidas),
             "RecetaProduccion",
-            severidad: fallidas > 0 ? "Warning" : "Info", modulo: nameof(ImportacionRecetasPTService));
+            severidad: fallidas > 0 ? "Warning" : "Info", origen: nameof(ImportacionRecetasPTService));
     }
 }

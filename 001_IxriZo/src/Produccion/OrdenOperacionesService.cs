@@ -111,7 +111,7 @@ public static class OrdenOperacionesService
                 "                   SET Estado=N'En proceso', FechaInicio=ISNULL(FechaInicio, " + HorarioSistema.SqlAhora() + ")\r\n" +
                 "                   WHERE IdOrdenOperacion=@id", idOrdenOperacion);
 
-    public static void Terminar(int idOrdenOperacion, decimal tiempoRealMin)
+    public static void Terminar(int idOrdenOperacion, decimal tiempoRealMin = 0m)
     {
         using var cn = SqlConnectionFactory.OpenNew();
         using var cmd = new SqlCommand($@"

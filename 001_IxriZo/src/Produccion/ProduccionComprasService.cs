@@ -106,10 +106,10 @@ namespace IxriZo.Produccion
                 idOrdenCompra: 0,
                 idProveedor: idProveedor,
                 idAlmacen: idAlmDestino,
-                fechaOrden: HorarioSistema.Ahora(),
-                notas: notas,
+                fecha: HorarioSistema.Ahora(),
+                observaciones: notas,
                 estatus: "Borrador",
-                lineas: lineas);
+                detalle: lineas);
 
             // The folio is read back after saving on a separate connection; if the row is not
             // found, folioOc stays empty while the new id is still returned.
