@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
+using IxriZo.Core.Contabilidad;
 using C = IxriZo.Core.Contabilidad.ConsolidacionContable;
 
 namespace IxriZo.Contabilidad
@@ -15,7 +16,7 @@ namespace IxriZo.Contabilidad
     /// </summary>
     public static class ConsolidacionService
     {
-        public static C.Consolidacion Consolidar(
+        public static Consolidacion Consolidar(
             IReadOnlyList<(int RazonId, string Nombre)> razones, int ejercicio,
             DateTime desde, DateTime hasta, CierreEnBalanza cierre = CierreEnBalanza.Excluir)
         {
@@ -26,13 +27,13 @@ namespace IxriZo.Contabilidad
 
         // --- interna (con transacción) ---------------- //
 
-        internal static C.Consolidacion Consolidar(SqlConnection cnn, SqlTransaction? trx,
+        internal static Consolidacion Consolidar(SqlConnection cnn, SqlTransaction? trx,
             IReadOnlyList<(int RazonId, string Nombre)> razones, int ejercicio,
             DateTime desde, DateTime hasta, CierreEnBalanza cierre)
         {
             // Builds one balance per entity, in input order and all on the same connection and
             // transaction. An empty list yields no balances.
-            var bz = razones.Select(r => new C.BalanzaDeRazon(r.RazonId, r.Nombre,
+            var bz = razones.Select(r => new BalanzaDeRazon(r.RazonId, r.Nombre,
                 ContabilidadService.ArmarBalanza(cnn, trx, ejercicio, desde, hasta, cierre, r.RazonId))).ToList();
             var (dpr, apr) = CuentasPartesRelacionadas(cnn, trx);
             return C.Consolidar(bz, dpr, apr);

@@ -107,9 +107,9 @@ public sealed class FrmBandejaCfdiSat : FrmReporteContableBase
         // empty one, is neutral.
         var colores = ColorSemantico.Suave(valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.CanceladoEnSatVivoAqui)
             ? ColorSemantico.Malo
-            : valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.CancelacionEnProceso)
+            : valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.NotaCreditoRecibidaSinRegistrar)
               || valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.RecibidoSinRegistrar)
-              || valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.SinXmlCapturado)
+              || valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.PagoRecibidoSinLigar)
                 ? ColorSemantico.Alerta
                 : valor == ConciliacionCfdiSat.Texto(SituacionCfdiSat.Conciliado)
                     ? ColorSemantico.Bueno

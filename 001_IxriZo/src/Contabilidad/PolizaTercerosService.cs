@@ -47,24 +47,14 @@ public static class PolizaTercerosService
         // The later columns may be missing from the probe, so FieldCount guards each of them and a
         // missing column counts as false. Flags that belong to one book are forced to false for
         // the other.
+        // Las columnas en el orden de PolizaTercerosSql.Sonda (la 4 es la del libro).
+        bool B(int i) => rd.FieldCount > i && rd.GetInt32(i) == 1;
         return new PolizaTercerosSql.Opcionales(
-            FormaPago:            rd.GetInt32(0) == 1,
-            FormaPagoCaja:        rd.GetInt32(1) == 1,
-            MontosSat:            rd.GetInt32(2) == 1,
-            Referencia:           rd.GetInt32(3) == 1,
-            Caja:                 libro == LibroTercero.Proveedores && rd.GetInt32(5) == 1,
-            Tienda:               libro == LibroTercero.Proveedores && rd.GetInt32(6) == 1,
-            PropinaSinSeparar:    rd.GetInt32(7)  == 1,
-            PropinaPedidos:       rd.GetInt32(8)  == 1,
-            PropinasVenta:        rd.GetInt32(9)  == 1,
-            PropinasCompra:       rd.GetInt32(10) == 1,
-            IvaPropinaCompra:     rd.GetInt32(11) == 1,
-            PropinaPagadaJuntos:  libro == LibroTercero.Clientes    && rd.GetInt32(12) == 1,
-            Deposito:             libro == LibroTercero.Clientes    && rd.FieldCount > 13 && rd.GetInt32(13) == 1,
-            CargoPropina:         libro == LibroTercero.Clientes    && rd.FieldCount > 14 && rd.GetInt32(14) == 1,
-            Concepto:             libro == LibroTercero.Proveedores && rd.FieldCount > 15 && rd.GetInt32(15) == 1,
-            DestinoPago:          rd.FieldCount > 16 && rd.GetInt32(16) == 1,
-            Renta:                libro == LibroTercero.Proveedores && rd.FieldCount > 17 && rd.GetInt32(17) == 1);
+            Concepto: B(0), Referencia: B(1), Activo: B(2), TablaTercero: B(3),
+            FormaPago: B(5), PagoLigado: B(6), DocumentoLigado: B(7), Ligas: B(8),
+            Caja: B(9), Tienda: B(10), DocumentoOrigen: B(11), PropinaHabitacion: B(12),
+            DescuentoPactado: B(13), RebajaCliente: B(14), NotaGasto: B(15), CargoIva: B(16),
+            DevolucionProveedorCredito: B(17));
     }
 
     public static List<MovimientoTercero> Leer(SqlConnection cnn, LibroTercero libro,

@@ -183,9 +183,11 @@ SELECT r.Cuenta, r.IdCentroCosto, r.Mes, r.Importe
             {
                 // This writes back into the caller's objects, so the caller sees the trimmed code
                 // and the rounded amount after the call.
-                r.Cuenta = (r.Cuenta ?? "").Trim();
-                r.Importe = Math.Round(r.Importe, 2, MidpointRounding.AwayFromZero);
-                return r;
+                return r with
+                {
+                    Cuenta = (r.Cuenta ?? "").Trim(),
+                    Importe = Math.Round(r.Importe, 2, MidpointRounding.AwayFromZero),
+                };
             })
             .ToList();
         string errores = PresupuestoContable.Validar(depurados);

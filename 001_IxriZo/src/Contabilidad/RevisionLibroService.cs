@@ -290,8 +290,8 @@ SELECT COUNT(*) AS N, ISNULL(SUM(ABS(s.SaldoInicial)), 0) AS Importe
                         "catálogo (" + motivoUsuario.Trim() + ")",
                         p.Partidas.Select(x => new PolizaLibro.Partida(x.Cuenta, x.Concepto, x.Cargo, x.Abono)).ToList(),
                         out var msg, idTienda: p.IdTienda, fecha: fecha,
-                        tipo: Core.Contabilidad.TipoPoliza.Diario, borrador: false,
-                        esCorreccion: true, idRazonSocial: p.IdRazonSocial)
+                        tipo: Core.Contabilidad.TipoPoliza.Diario,
+                        idRazonSocial: p.IdRazonSocial)
                         ?? throw new System.InvalidOperationException(
                         "La póliza de la tienda " + (p.IdTienda?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "sin tienda") + " no se registró: " + msg);
                     polizas++; importe += p.Total;
