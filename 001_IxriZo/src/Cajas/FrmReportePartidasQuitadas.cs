@@ -213,7 +213,7 @@ public class FrmReportePartidasQuitadas : XtraForm, IAperturaAutorizada
 
         // The schema is captured into a local so the background lambda uses the value read at
         // open. It does not read the field from another thread.
-        var esquema = _esquema!;
+        var esquema = _esquema!.Value;
         ConsultaEnCurso = _segundoPlano!.Correr(
             trabajo: () => Leer(consulta, esquema),
             listo: resultado =>

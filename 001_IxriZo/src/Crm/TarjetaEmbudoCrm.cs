@@ -50,7 +50,7 @@ internal static class TarjetaEmbudoCrm
         int radio = S(6);
 
         Color borde = enfocada ? TemaTouch.Acento : encima ? TextoTerciario : Separador;
-        Tarjeta(g, r, radio, Superficie, Elevacion.Ninguna, borde, false);
+        Tarjeta(g, r, radio, Paleta.Superficie, Elevacion.Ninguna, borde, false);
 
         if (enfocada)
         {

@@ -75,7 +75,7 @@ namespace IxriZo.Pedidos
                 return;
             }
 
-            _cboEstatus.Properties.DataSource    = PedidosService.ObtenerEstatus(incluirCancelado: true);
+            _cboEstatus.Properties.DataSource    = PedidosService.ObtenerEstatus(soloActivos: false);
             _cboRepartidor.Properties.DataSource = PedidosService.ObtenerRepartidores();
         }
 
@@ -312,7 +312,7 @@ namespace IxriZo.Pedidos
             {
                 var svc = new IxriZo.Impresion.CotizacionPrintService(
                     IxriZo.Impresion.OrigenImpresionDocumento.Pedido);
-                svc.ImprimirCotizacion(pedido.IdPedido, mostrarConfirmacion: true);
+                svc.ImprimirCotizacion(pedido.IdPedido, mostrarPreview: true);
             }
             catch (Exception ex)
             {

@@ -410,7 +410,7 @@ VALUES (@t, @id, @est, @u, @nota)", cnn, trx))
                         decimal precio = 0;
                         // The price expression is built for every article, inside the transaction,
                         // with VAT included.
-                        var colArticulo = IxriZo.Precios.PrecioVigenteSql.DeEstaCaja(cnn, "a", trx, incluirIva: true);
+                        var colArticulo = IxriZo.Precios.PrecioVigenteSql.DeEstaCaja(cnn, "a", trx);
                         using (var cmd = new SqlCommand(
                             (idArt is null
                                 ? $"SELECT TOP 1 a.IdArticulo, {colArticulo} FROM dbo.Articulos a WHERE a.Clave=@k"

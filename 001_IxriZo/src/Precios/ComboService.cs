@@ -152,7 +152,7 @@ WHERE IdCombo=@id;", cnn, tx);
                 // The store scope is read before the deletes so the audit text can still describe
                 // it. tolerante: false passes strictness to the scope lookup.
                 tiendas = AlcancePromocionesRepo.Leer(
-                    cnn, tx, TablaAlcance.Combos, idCombo, tolerante: false).Tiendas;
+                    cnn, tx, TablaAlcance.Combos, idCombo).Tiendas;
                 AuditLogService.LogEnTrx(cnn, tx, "Precios", "Baja de combo",
                     $"«{nombre}»; {AlcancePromocionesRepo.Describir(tiendas, null)}.",
                     "Combos", idCombo.ToString(System.Globalization.CultureInfo.InvariantCulture), "Info", "FrmCombos");

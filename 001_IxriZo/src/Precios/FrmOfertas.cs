@@ -596,8 +596,8 @@ FROM   Ofertas WHERE IdOferta = @Id", conn);
             _dtDetalle.Columns.Add("IdAmbito", typeof(int)).DefaultValue = 0;
 
             var alcance = AlcancePromocion.AlcanceInicial(_usuario);
-            _alcanceTiendas = alcance.tiendas;
-            _alcanceAlmacenes = alcance.almacenes;
+            _alcanceTiendas = alcance.Tiendas;
+            _alcanceAlmacenes = alcance.Almacenes;
             // An empty level list means the offer applies at every price level.
             _alcanceNiveles = new List<int>();       // en blanco = en todos los niveles
 
@@ -1416,9 +1416,9 @@ ORDER  BY a.{_colSku}";
                 // Time window rules live in VigenciaHoraOferta. The form only converts the editor
                 // values to TimeSpan, and a null means "no limit on that side".
                 var horario = Core.Ventas.VigenciaHoraOferta.PuedeCapturar(horaIni, horaFin);
-                if (!horario.puede)
+                if (!horario.ok)
                 {
-                    XtraMessageBox.Show(horario.motivo, "Franja horaria",
+                    XtraMessageBox.Show(horario.mensaje, "Franja horaria",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return false;
                 }
@@ -1606,7 +1606,7 @@ ORDER  BY a.{_colSku}";
             // the trimming logic below.
             switch (Ventas.MargenMinimoConfig.ModoOferta)
             {
-                case ModoOfertaBajoCosto.Advertir:
+                case ModoOfertaBajoCosto.Avisar:
                     return XtraMessageBox.Show(resumen + "\n¿Guardar la oferta de todas formas?",
                         "La oferta deja artículos bajo el mínimo", MessageBoxButtons.YesNo, MessageBoxIcon.Warning,
                         MessageBoxDefaultButton.Button2) == DialogResult.Yes;
@@ -1762,7 +1762,7 @@ ORDER  BY a.{_colSku}";
             if (conflictos.Count == 0) return true;
 
             // 1) El monto no cabe: la venta quedaría en NEGATIVO → no se guarda.
-            var negativos = conflictos.Where(c => c.Veredicto == ValidacionMonto.Negativo).ToList();
+            var negativos = conflictos.Where(c => c.Veredicto == ValidacionMonto.ExcedePrecio).ToList();
             if (negativos.Count > 0)
             {
                 XtraMessageBox.Show(
@@ -1778,7 +1778,7 @@ ORDER  BY a.{_colSku}";
             }
 
             // 2) Quedan en CERO (regalados): avisar y preguntar, no bloquear.
-            var ceros = conflictos.Where(c => c.Veredicto == ValidacionMonto.QuedaraCero).ToList();
+            var ceros = conflictos.Where(c => c.Veredicto == ValidacionMonto.IgualAlPrecio).ToList();
             if (ceros.Count > 0)
             {
                 var r = XtraMessageBox.Show(

@@ -341,8 +341,8 @@ WHERE a.IdArticulo IN (SELECT Id FROM @Ids)";
                 // El precio que resuelve la tabla para este nivel y la cantidad del renglón.
                 var v = ps.ObtenerPrecioDetallado(idArt, null, null, null, cant > 0 ? cant : 1m, nv);
                 var f = fiscal.TryGetValue(idArt, out var fisc)
-                    ? new Fiscal(fisc.Base, fisc.Venta, fisc.Iva, v.PrecioIncluyeImpuesto ?? fisc.Incl)
-                    : new Fiscal();
+                    ? new ListaPreciosCosto.Fiscal(fisc.Base, fisc.Venta, fisc.Iva, v.PrecioIncluyeImpuesto ?? fisc.Incl)
+                    : new ListaPreciosCosto.Fiscal();
                 // Items the query did not return are skipped. A price that is not found is stored
                 // as null rather than 0.
                 resultado.Add(new ArticuloParaPaquete(idArt, d.Cla, d.Nom, v.Encontrado ? v.Precio : null, f, d.Cos));
@@ -487,6 +487,9 @@ WHERE a.IdArticulo IN (SELECT Id FROM @Ids)";
     }
 }
 
+// Segunda copia de ArticuloParaPaquete: la que se compila está en ArticuloParaPaquete.cs (con los nombres que leen sus llamantes).
+#if COPIA_REPETIDA
 /// <summary>Artículo de un renglón del paquete.</summary>
 /// <param name="Costo">El costo del artículo; <c>null</c> cuando no se piden costos o no hay un costo positivo.</param>
 public sealed record ArticuloParaPaquete(int IdArticulo, string Clave, string Nombre, decimal? PrecioVenta, Fiscal Fiscal, decimal? Costo);
+#endif

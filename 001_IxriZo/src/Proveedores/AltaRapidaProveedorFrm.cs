@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using Microsoft.Data.SqlClient;
+using IxriZo.Diagnostico;
 using IxriZo.Helpers;
 
 namespace IxriZo.Proveedores

@@ -463,9 +463,9 @@ namespace IxriZo.Proveedores
             var planPago = IxriZo.Core.Compras.PagoProveedorCajaPlan.Planear(
                 concepto: frm.Concepto, monto: frm.Monto, idFormaPago: frm.IdFormaPago,
                 descuentaCaja: IxriZo.Compras.CompraCajaConfig.DescuentaCaja(),
-                gastoCajaChica: frm.IdFormaPago.HasValue &&
+                formaAplicaRetiros: frm.IdFormaPago.HasValue &&
                     IxriZo.Cajas.FormasPagoFlags.AplicaRetirosIncrementos(frm.IdFormaPago.Value),
-                cargoTieneFormaPago: _dtFormasPago != null && _dtFormasPago.Rows.Count > 0);
+                hayCatalogoFormas: _dtFormasPago != null && _dtFormasPago.Rows.Count > 0);
             if (planPago.ExigeCajaAbierta)
             {
                 // Both checks below run only when the plan requires an open register. Movements
@@ -475,8 +475,8 @@ namespace IxriZo.Proveedores
                 // Misma política que el retiro de caja y el resto de pagos salientes.
                 var veredictoPago = Cajas.RetiroPolitica.Evaluar(
                     planPago.Monto, planPago.IdFormaPago,
-                    cargoTieneFormaPago: _dtFormasPago != null && _dtFormasPago.Rows.Count > 0,
-                    cajaAbierta: true, Program.IdTienda, Program.IdCaja);
+                    hayFormasQueOfrecer: _dtFormasPago != null && _dtFormasPago.Rows.Count > 0,
+                    sacaDinero: true, Program.IdTienda, Program.IdCaja);
                 if (veredictoPago.EsBloqueado)
                 {
                     XtraMessageBox.Show(veredictoPago.Motivo, "Pago no permitido",
@@ -510,8 +510,8 @@ namespace IxriZo.Proveedores
                         frm.Observaciones,
                         Program.UsuarioActual?.IdUsuario,
                         Program.UsuarioActual?.NombreCompleto ?? Program.UsuarioActual?.Usuario,
-                        planPago: planPago,
-                        fechaMovimiento: frm.Fecha);
+                        planCaja: planPago,
+                        fecha: frm.Fecha);
                     saldoNuevoMostrado = resultPago.SaldoNuevo;
                 }
                 else if (frm.EsRebaja)
@@ -534,7 +534,7 @@ namespace IxriZo.Proveedores
                         frm.Referencia,
                         frm.Observaciones,
                         idUsuario: Program.UsuarioActual?.IdUsuario,
-                        fechaMovimiento: frm.Fecha,
+                        fecha: frm.Fecha,
                         tasaIva: frm.TasaIva);
                     saldoNuevoMostrado = nuevoSaldo;
                 }

@@ -352,11 +352,11 @@ namespace IxriZo.Proveedores
                     _proveedorId,
                     monto,
                     formaPagoId,
-                    refCompra: idCompra,
+                    idCompra: idCompra,
                     concepto: "Pago desde compras",
-                    notas: "Pago desde compras",
-                    usuarioId: Program.UsuarioActual?.IdUsuario,
-                    usuario: Program.UsuarioActual?.NombreCompleto ?? Program.UsuarioActual?.Usuario,
+                    observaciones: "Pago desde compras",
+                    idUsuario: Program.UsuarioActual?.IdUsuario,
+                    usuarioNombre: Program.UsuarioActual?.NombreCompleto ?? Program.UsuarioActual?.Usuario,
                     planCaja: planPago);
 
                 // Después del commit: el monto propuesto ya se consumió y la lista trae el saldo real.
@@ -422,8 +422,8 @@ namespace IxriZo.Proveedores
                 MovimientosProveedoresService.RegistrarMovimiento(
                     _proveedorId, "Descuento", plan.ImporteACancelar, idCompra > 0 ? (int?)idCompra : null,
                     referencia: Core.Cobranza.SaldoResidualPlan.Referencia(idCompra > 0 ? idCompra.ToString() : string.Empty),
-                    concepto: "CANCELACION SALDO RESIDUAL",
-                    usuarioId: Program.UsuarioActual?.IdUsuario);
+                    observaciones: "CANCELACION SALDO RESIDUAL",
+                    idUsuario: Program.UsuarioActual?.IdUsuario);
                 CargarComprasPendientes();
             }
             catch (Exception exR)

@@ -298,10 +298,10 @@ namespace IxriZo.Pagos.NetPay
             var acciones = sel?.Acciones ?? AccionDevolucion.Ninguna;
 
             btnReintentar.Enabled = acciones.HasFlag(AccionDevolucion.Reintentar);
-            btnConfirmar.Enabled = acciones.HasFlag(AccionDevolucion.Confirmar);
+            btnConfirmar.Enabled = acciones.HasFlag(AccionDevolucion.ConfirmarAplicada);
             btnEfectivo.Enabled = acciones.HasFlag(AccionDevolucion.Efectivo);
             btnVale.Enabled = acciones.HasFlag(AccionDevolucion.Vale);
-            btnAsentar.Enabled = acciones.HasFlag(AccionDevolucion.Asentar);
+            btnAsentar.Enabled = acciones.HasFlag(AccionDevolucion.AsentarCorte);
             btnDescartar.Enabled = acciones.HasFlag(AccionDevolucion.Descartar);
             // La excepción no ligada a una venta: no necesita fila de la grilla.
             btnDevolverCobro.Enabled = _esquema;
@@ -554,7 +554,7 @@ namespace IxriZo.Pagos.NetPay
 
             // Recording in the cut is checked for an exact match. When it is the only thing
             // missing, it gets its own wording instead of the list.
-            if (a == AccionDevolucion.Asentar)
+            if (a == AccionDevolucion.AsentarCorte)
                 return "Asentarla en el corte";
 
             // For «Sin confirmar», checking the portal comes first, whatever flags are set, so the
@@ -565,7 +565,7 @@ namespace IxriZo.Pagos.NetPay
             // Varias opciones a la vez: se listan todas.
             var opciones = new List<string>();
             if (a.HasFlag(AccionDevolucion.Reintentar)) opciones.Add("pedirla otra vez");
-            if (a.HasFlag(AccionDevolucion.Confirmar)) opciones.Add("confirmar que NetPay la aplicó");
+            if (a.HasFlag(AccionDevolucion.ConfirmarAplicada)) opciones.Add("confirmar que NetPay la aplicó");
             // Cash and voucher are shown as a single option when either flag is set, to avoid
             // listing two alternatives for the same step.
             if ((a & (AccionDevolucion.Efectivo | AccionDevolucion.Vale)) != 0) opciones.Add("regresarla en efectivo o en vale");
