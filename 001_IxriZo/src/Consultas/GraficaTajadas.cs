@@ -95,6 +95,61 @@ internal static class GraficaTajadas
         return ok;
     }
 
+    /// <summary>
+    /// Pinta un panel por bloque, con las barras horizontales de sus tajadas (el porcentaje sobre el
+    /// total del combo); cada panel pesa tanto como sus barras, como lo mide <see cref="AltoNecesario"/>.
+    /// </summary>
+    internal static void Pintar(ChartControl chart, IReadOnlyList<BloqueGrafica> bloques)
+    {
+        chart.Series.Clear();
+        chart.Legend.Visibility = DevExpress.Utils.DefaultBoolean.False;
+        if (bloques is null || bloques.Count == 0) return;
+
+        var series = bloques.Select(b =>
+        {
+            var s = new Series(b.Titulo, ViewType.Bar) { LabelsVisibility = DevExpress.Utils.DefaultBoolean.True, ShowInLegend = false };
+            foreach (var t in b.Tajadas)
+                s.Points.Add(new SeriesPoint(t.Etiqueta, (double)t.Porcentaje) { Tag = t });
+            s.Label.TextPattern = "{V:0.#} %";
+            s.Label.Font = Tipo.Cuerpo;
+            s.Label.TextColor = Paleta.Texto;
+            return s;
+        }).ToArray();
+        chart.Series.AddRange(series);
+
+        if (chart.Diagram is not XYDiagram d) return;
+        d.Rotated = true;
+        d.PaneDistance = DistanciaPaneles;
+        d.Panes.Clear();
+        d.SecondaryAxesX.Clear();
+        PrepararEje(d.AxisX);
+        d.AxisY.Visibility = DevExpress.Utils.DefaultBoolean.False;
+        d.AxisY.GridLines.Visible = false;
+        for (int i = 0; i < series.Length; i++)
+        {
+            var vista = (BarSeriesView)series[i].View;
+            vista.BarWidth = AnchoBarra;
+            vista.Color = Paleta.Categorias[i % Paleta.Categorias.Length];
+            // El primer bloque va en el panel de siempre; los demás, cada uno en el suyo con su eje.
+            XYDiagramPaneBase panel = d.DefaultPane;
+            if (i > 0)
+            {
+                var nuevo = new XYDiagramPane("Bloque" + i.ToString(CultureInfo.InvariantCulture));
+                d.Panes.Add(nuevo);
+                var eje = new SecondaryAxisX("Eje" + i.ToString(CultureInfo.InvariantCulture));
+                PrepararEje(eje);
+                d.SecondaryAxesX.Add(eje);
+                vista.Pane = nuevo;
+                vista.AxisX = eje;
+                panel = nuevo;
+            }
+            panel.Weight = Math.Max(1, bloques[i].Tajadas.Count);
+            panel.Title.Text = bloques[i].Titulo;
+            panel.Title.Font = Tipo.CuerpoFuerte;
+            panel.Title.Visibility = DevExpress.Utils.DefaultBoolean.True;
+        }
+    }
+
     // Un decimal, con formato invariable.
     internal static string Porcentaje(decimal valor)
         => valor.ToString("0.#", CultureInfo.InvariantCulture) + " %";

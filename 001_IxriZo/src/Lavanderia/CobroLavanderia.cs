@@ -38,7 +38,7 @@ namespace IxriZo.Lavanderia
                 // Zero balance only means "paid by advances" when nothing was sold yet and
                 // something was paid. Otherwise an already delivered order would get a second
                 // sale.
-                if (ventaPrevia == null && LavanderiaService.CalcularTotalesDeOrden(idOrden).Pagado > 0)
+                if (ventaPrevia == null && AnticipoLavanderiaPlan.Anticipado(LavanderiaService.ObtenerAnticipos(idOrden)) > 0)
                 {
                     return LiquidarConAnticipos(owner, idOrden, detalle);
                 }
@@ -338,7 +338,7 @@ namespace IxriZo.Lavanderia
             // never makes a recorded charge look failed.
             try
             {
-                var (_, psub, _, _) = LavanderiaService.CalcularTotalesDeOrden(idOrden);
+                var (_, psub, _) = LavanderiaService.CalcularTotalesDeOrden(idOrden);
                 // A single payment prints no label; zero payments (settled by advances) or several
                 // payments print "Pago mixto".
                 string desc = pagos.Count == 1 ? "" : "Pago mixto";

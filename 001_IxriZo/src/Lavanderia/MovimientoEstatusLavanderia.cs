@@ -51,7 +51,7 @@ namespace IxriZo.Lavanderia
                     // Sin venta y sin saldo, pero con totales pendientes: se liquida con los anticipos
                     // antes de entregar.
                     if (saldoDeOrden != null && saldoDeOrden.Value == 0
-                        && LavanderiaService.CalcularTotalesDeOrden(idOrden).saldo > 0
+                        && LavanderiaService.CalcularTotalesDeOrden(idOrden).Total > 0
                         && CobroLavanderia.LiquidarConAnticipos(owner, idOrden,
                                LavanderiaService.ObtenerDetalle(idOrden)) <= 0)
                         // Se cancelaron los pagos: no se entrega sin liquidar.
@@ -145,7 +145,7 @@ namespace IxriZo.Lavanderia
             if (saldo <= 0)
             {
                 // Sin saldo, pero sin venta y con totales pendientes: se liquida con los anticipos.
-                if (!LavanderiaService.VentaDeOrden(idOrden).HasValue && LavanderiaService.CalcularTotalesDeOrden(idOrden).saldo > 0)
+                if (!LavanderiaService.VentaDeOrden(idOrden).HasValue && LavanderiaService.CalcularTotalesDeOrden(idOrden).Total > 0)
                     return CobroLavanderia.LiquidarConAnticipos(owner, idOrden,
                                LavanderiaService.ObtenerDetalle(idOrden)) > 0;
                 XtraMessageBox.Show("Esta orden no tiene saldo por cobrar.", "Lavandería",
