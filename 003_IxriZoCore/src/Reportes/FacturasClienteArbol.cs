@@ -6,7 +6,7 @@ namespace IxriZo.Core.Reportes;
 /// El catálogo compartido del estado fiscal de una factura: la misma regla para la consulta, el
 /// diagnóstico y el papel.
 /// </summary>
-public static class FacturasClienteArbol
+public static partial class FacturasClienteArbol
 {
     /// <summary>
     /// El estado fiscal por sus campos: cancelada (por la marca o por el estatus) antes que todo, aunque
