@@ -88,7 +88,6 @@ namespace IxriZo.Inventario
             _grid.Size = new System.Drawing.Size(534, 230);
             _grid.MainView = _view;
             _view.GridControl = _grid;
-            _grid.ViewCollection.Add(_view);
             _view.OptionsBehavior.Editable = false;
             _view.OptionsView.ShowGroupPanel = false;
             _grid.DataSource = _dtPagos;

@@ -56,7 +56,6 @@ namespace IxriZo.Inventario
             _grid.Size = new System.Drawing.Size(736, 366);
             _grid.MainView = _view;
             _view.GridControl = _grid;
-            _grid.ViewCollection.Add(_view);
             _view.OptionsView.ShowGroupPanel = false;
             _grid.DataSource = _dt;
             _view.PopulateColumns();

@@ -54,7 +54,6 @@ internal sealed class FrmSugerirNiveles : XtraForm
         _grid.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
         _grid.MainView = _view;
         _view.GridControl = _grid;
-        _grid.ViewCollection.Add(_view);
         _view.OptionsView.ShowGroupPanel = false;
         _grid.DataSource = _dt;
         _view.PopulateColumns();
