@@ -829,7 +829,7 @@ namespace IxriZo.Ventas
                         // bloque de un ticket de restaurante.
                         string encabezadoRestaurante =
                             IxriZo.Restaurante.TicketRestauranteDatos.Completar(cnn, idVenta, dtDetalle,
-                                                                                datos.Observaciones, posDeAsesor: true);
+                                                                                datos.Observaciones, soloSiEsDeComanda: true);
                         // Códigos de recarga de la venta.
                         encabezadoRestaurante = IxriZo.Recargas.CodigosRecargaImpresion.Unir(
                             encabezadoRestaurante,

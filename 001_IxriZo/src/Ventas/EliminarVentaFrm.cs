@@ -553,9 +553,8 @@ ORDER BY v.Fecha DESC, v.IdVenta DESC";
 
             // Se precarga el UUID solo cuando hay exactamente una vigente; con varias se elige en el módulo.
             string busqueda = vigentes.Count == 1 ? vigentes[0].Uuid?.Trim() : null;
-            using (var frm = new IxriZo.CFDI.CancelacionFacturasFrm())
+            using (var frm = new IxriZo.CFDI.CancelacionFacturasFrm { BusquedaInicial = busqueda })
             {
-                frm.BusquedaInicial = busqueda;
                 frm.ShowDialog(this);
             }
             // La factura pudo cambiar de estado: se refresca el listado.

@@ -198,7 +198,7 @@ namespace IxriZo.Ventas
         {
             ReasignacionClientePlan.Alcance alcance = AlcanceElegido();
             ReasignacionClientePlan.Plan plan = ReasignacionClientePlan.Planear(
-                _ctx.Documento, _idClienteDestino, alcance, mismoRfc: true);
+                _ctx.Documento, _idClienteDestino, alcance);
             // When the move is blocked, the reason is shown in red and the apply button is
             // disabled until a later selection makes it possible again.
             if (!plan.SePuede)
@@ -248,7 +248,7 @@ namespace IxriZo.Ventas
             // the enabled state of the button, so the action applied always matches what the rules
             // allow at the moment of the click.
             ReasignacionClientePlan.Plan plan = ReasignacionClientePlan.Planear(
-                _ctx.Documento, _idClienteDestino, alcance, mismoRfc: true);
+                _ctx.Documento, _idClienteDestino, alcance);
             if (!plan.SePuede)
             {
                 return;
@@ -428,7 +428,7 @@ namespace IxriZo.Ventas
                     ReasignacionClientePlan.Alcance.DocumentoCompleto,
                     "Se capturó al cliente equivocado (el documento entero cambia de dueño)"),
                 new DevExpress.XtraEditors.Controls.RadioGroupItem(
-                    ReasignacionClientePlan.Alcance.Parcial,
+                    ReasignacionClientePlan.Alcance.SoloCobranza,
                     "Otro va a pagar esta cuenta (el documento y su factura no se tocan)"),
             });
             _rgAlcance.EditValue = ReasignacionClientePlan.Alcance.DocumentoCompleto;

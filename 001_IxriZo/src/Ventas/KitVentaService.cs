@@ -184,7 +184,7 @@ VALUES (@v, @l, @slot, @art, @cant, @eti, @nom, @ref);", trx.Connection, trx);
             InventarioService.RegistrarMovimiento(
                 'T', s.IdArticulo, idAlmacen, s.Cantidad,
                 idVenta, "NotaVenta", idUsuario, "Componente de kit", trx,
-                idArticuloKit: idArticuloKit);
+                idArticuloCompuesto: idArticuloKit);
         }
         return salidas;
     }

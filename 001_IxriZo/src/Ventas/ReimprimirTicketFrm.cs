@@ -445,8 +445,8 @@ ORDER BY dv.Linea", cnn))
                         tp.ImprimirNotaVenta(
                             folio, fechaHora, datosVenta.Caja, datosVenta.Cajero,
                             subtotal, descuento, Math.Max(0m, iva - ieps), total, datosVenta.Pagado, datosVenta.Cambio,
-                            dt, folioTicket: "", observaciones: observaciones, idVenta: ventaId,
-                            vendedor: datosVenta.Vendedor, iepsOculto: ieps,
+                            dt, formaPago: "", observaciones: observaciones, idVenta: ventaId,
+                            vendedor: datosVenta.Vendedor, ieps: ieps,
                             esReimpresion: true);
                     }
                 }

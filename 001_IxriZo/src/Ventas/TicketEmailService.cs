@@ -121,19 +121,18 @@ public static class TicketEmailService
             svc.ExportarNotaVentaPdf(
                 rutaPdf,
                 folio: cab.Folio,
-                fechaHora: IxriZo.Core.Impresion.FormatoFechaDocumento.FechaHora(cab.Fecha),
+                fecha: IxriZo.Core.Impresion.FormatoFechaDocumento.FechaHora(cab.Fecha),
                 caja: "00",
                 cajero: cab.Cajero,
                 subtotal: cab.Subtotal,
                 descuento: cab.Descuento,
-                iva: cab.Iva,
+                impuesto: cab.Iva,
                 total: cab.Total,
                 pagado: pagado,
                 cambio: cambio,
                 detalle: detalle,
-                descMotivo: "",
-                descObservacion: "",
-                idVentaOriginal: idVenta
+                observaciones: "",
+                idVenta: idVenta
             );
 
             // The exporter's return value is not checked; the file's existence is the only signal
@@ -144,9 +143,9 @@ public static class TicketEmailService
             string cuerpo = ConstruirCuerpoHtml(cab);
             bool ok = await ConfigCorreoFrm.EnviarCorreoAsync(
                 destinatario, asunto, cuerpo,
-                tipoDestino: "TicketVenta",
-                idOrigen: idVenta,
-                folioOrigen: cab.Folio,
+                tipoDocumento: "TicketVenta",
+                idDocumento: idVenta,
+                folio: cab.Folio,
                 rutaAdjunto: rutaPdf);
             return ok
                 ? (true, "Ticket enviado a " + destinatario + ".")

@@ -155,15 +155,15 @@ namespace IxriZo.Ventas
             using var dlg = new FrmCantidadPrevia(
                 cantidad,
                 cantidadEditable: !articulo.EsPesable,
-                preAuxiliar: campos.Auxiliar, unidadAuxiliar: articulo.UnidadAuxiliar,
-                preTara: campos.Tara, preTaraDefault: articulo.TaraDefault,
-                preUnitario: articulo.PrecioSugerido,
+                mostrarAuxiliar: campos.Auxiliar, unidadAuxiliar: articulo.UnidadAuxiliar,
+                mostrarTara: campos.Tara, taraDefault: articulo.TaraDefault,
+                precioActual: articulo.PrecioSugerido,
                 mostrarPrecio: campos.MostrarPrecio, precioEditable: campos.PrecioEditable,
-                mostrarIva: campos.Iva, ivaPct: articulo.IvaSugerido,
-                mostrarIeps: campos.Ieps, iepsPct: articulo.IepsSugerido,
-                mostrarDescuento: campos.Descuento, precioYaRebajado: false,
-                codigo: etiqueta, precioPorCantidad: articulo.PrecioPorCantidad,
-                factorUnidadEntrada: articulo.FactorUnidadEntrada,
+                mostrarIva: campos.Iva, ivaActual: articulo.IvaSugerido,
+                mostrarIeps: campos.Ieps, iepsActual: articulo.IepsSugerido,
+                mostrarDescuento: campos.Descuento,
+                articulo: etiqueta, precioPorCantidad: articulo.PrecioPorCantidad,
+                factorEntrada: articulo.FactorUnidadEntrada,
                 unidadSalida: articulo.UnidadSalidaNombre,
                 unidadEntrada: articulo.UnidadEntradaEtiqueta,
                 unitarioEsCosto: articulo.UnitarioEsCosto);
@@ -326,7 +326,7 @@ namespace IxriZo.Ventas
             }
             // A failed verdict requires the below-minimum-price permission; any other alert is
             // only a question whose default is Yes.
-            if (r.Veredicto == VeredictoMargen.Reprobado)
+            if (r.Veredicto == VeredictoMargen.BajoCosto)
             {
                 return RoleGuard.RequirePermission(Owner as Form,
                     "FUNC_VENTA_PRECIO_BAJO_MINIMO", r.Motivo);

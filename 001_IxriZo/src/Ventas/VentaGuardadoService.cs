@@ -122,8 +122,8 @@ namespace IxriZo.Ventas
             DocumentoVentaSql.GuardarIepsEncabezado(
                 trx,
                 tabla: "Ventas",
-                campoId: "IdVenta",
-                idDocumento: idVenta,
+                columnaId: "IdVenta",
+                id: idVenta,
                 ieps: venta.Ieps);
 
             // El vendedor viene en la venta ya armada.
@@ -563,8 +563,8 @@ WHERE {campoId} = @Id";
                 DocumentoVentaSql.GuardarIepsDetalle(
                     trx,
                     tabla: "DetalleVentas",
-                    campoId: "IdVenta",
-                    idDocumento: idVenta,
+                    colDocId: "IdVenta",
+                    idDoc: idVenta,
                     linea: linea,
                     ieps: row.Table.Columns.Contains("IEPS") && row["IEPS"] != DBNull.Value
                         ? Convert.ToDecimal(row["IEPS"])
@@ -603,17 +603,16 @@ WHERE {campoId} = @Id";
                 {
 
                     Inventario.MovimientoTallaService.RegistrarMovimiento(
-                        origenTipo: 'T',
+                        tipoMovimiento: 'T',
                         idArticulo: idArticulo,
                         idAlmacen: ctx.IdAlmacen,
-                        idTalla: idTalla,
+                        idArticuloTalla: idTalla,
                         cantidad: cantidad,
-                        idOrigenRef: idVenta,
-                        tipoRef: "NotaVenta",
+                        idDocumento: idVenta,
+                        origenDocumento: "NotaVenta",
                         idUsuario: ctx.IdUsuario,
                         observaciones: "Salida por nota de venta",
-                        externalTrx: trx,
-                        externalCnn: null);
+                        trx: trx);
                 }
                 else if (componentesKit != null)
                 {
@@ -781,15 +780,15 @@ VALUES
             int idAlmacenParaVenta = ctx.IdAlmacen;
 
             InventarioService.RegistrarMovimiento(
-                tipoMov: 'T',
+                tipoMovimiento: 'T',
                 idArticulo: idArticulo,
                 idAlmacen: idAlmacenParaVenta,
                 cantidad: cantidad,
                 idDocumento: idDocumento,
-                tipoDocumento: "NotaVenta",
+                origenDocumento: "NotaVenta",
                 idUsuario: ctx.IdUsuario,
                 observaciones: "Salida por nota de venta",
-                mUnTrx: trx,
+                trx: trx,
                 cantidadAuxiliar: cantidadAuxiliar);
         }
 
@@ -991,10 +990,10 @@ VALUES
                 var resAcum = Clientes.PuntosClientesService.AcumularPorVenta(
                     trx.Connection, trx,
                     idVenta, idCliente,
-                    montoElegibleAdicional: venta.PuntosCanjeadosPesos,
-                    montoExcluido: montoCredito,
+                    pesosPagadosConPuntos: venta.PuntosCanjeadosPesos,
+                    pesosACredito: montoCredito,
                     referencia: "ACUM-" + folio,
-                    concepto: "Puntos por compra " + folio,
+                    observaciones: "Puntos por compra " + folio,
                     idUsuario: idUsuario,
                     descuentoPropioPorRenglon: DescuentoPropioPorRenglon(venta.Detalle));
                 puntosCalculados = resAcum.Total;
@@ -1025,13 +1024,13 @@ VALUES
 
                 MovimientosClientesService.RegistrarMovimiento(
                     idCliente: venta.IdCliente,
-                    tipoMov: tipoCargo,
+                    concepto: tipoCargo,
                     monto: venta.Total,
                     idVenta: idVenta,
                     referencia: referenciaVenta,
                     observaciones: "Cargo por venta",
                     idUsuario: ctx.IdUsuario,
-                    externalTrx: trx);
+                    trx: trx);
             }
         }
 
@@ -1073,8 +1072,8 @@ VALUES
             // inflate the amounts recorded.
             foreach (var linea in IxriZo.Cajas.CalculadoraCambio.RepartirConCambio(lineas, totalVenta))
             {
-                int idForma = linea.IdFormaPago;
-                decimal importe = linea.Monto;
+                int idForma = linea.idFormaPago;
+                decimal importe = linea.monto;
                 string referencia =
                     referenciaPorForma.TryGetValue(idForma, out var colaRef) && colaRef.Count > 0
                         ? colaRef.Dequeue()
@@ -1785,9 +1784,9 @@ VALUES (@VentaId, @IdFormaPago, @Importe, @CajaId, @Fecha)", trx.Connection, trx
             string usuario, List<string> avisos)
         {
             var res = svc.RegistrarSalidaPeps(cnn, trx, idArticulo, cantidad, "VENTA",
-                idVenta, usuario,
+                idVenta, usuario, almacen: null,
                 tipoSalida: Core.Inventario.TipoSalidaLote.Venta,
-                cantidadCaducadaAut: cantidadAutorizada,
+                caducadoAutorizado: cantidadAutorizada,
                 idUsuarioAutoriza: idAutoriza > 0 ? idAutoriza : (int?)null);
             // The 0.00005 threshold treats anything below half a ten-thousandth as rounding noise.
             // An expired-but-untaken quantity wins over the generic "lot doesn't cover" notice, so
