@@ -497,7 +497,7 @@ namespace IxriZo.Clientes
                             // nothing.
                             if (ivaPuntosCanon.HasValue && ivaPuntosCanon.Value > 0)
                                 IxriZo.Contabilidad.CargosIvaService.RegistrarEnTx(
-                                    cnMov, tran, IxriZo.Core.Contabilidad.LibroTercero.ClienteMovimiento,
+                                    cnMov, tran, IxriZo.Core.Contabilidad.LibroTercero.Clientes,
                                     idMovimientoCliente, dlg.Monto, ivaPuntosCanon.Value, Program.UsuarioActual?.IdUsuario);
 
                             // Abonar canjea los puntos de lealtad del cliente que paga con

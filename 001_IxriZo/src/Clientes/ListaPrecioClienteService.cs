@@ -248,7 +248,7 @@ SELECT Fecha, NombreUsuario, IdTienda, IdCaja, Detalle, Origen
         string detalle = ListaNivelCliente.Detalle(
             NombreLista(cnn, trx, esquema, cobraAntes.IdLista), cobraAntes.Nivel,
             NombreLista(cnn, trx, esquema, cobraDespues.IdLista), cobraDespues.Nivel,
-            primeraVez: !conocido);
+            esAlta: !conocido);
 
         // The entry id is the client id as invariant text, matching the @id parameter that
         // Historial searches by.
