@@ -167,7 +167,13 @@ public static class Fingerprint
         => ConsultarWmi("SELECT SerialNumber FROM Win32_BaseBoard", "SerialNumber");
 
     private static string UuidEquipo()
-        => ConsultarWmi("SELECT UUID FROM Win32_ComputerSystemProduct", "UUID");
+    {
+        string uuid = ConsultarWmi("SELECT UUID FROM Win32_ComputerSystemProduct", "UUID");
+        // Sin WMI (Mono en Linux) el identificador estable de la máquina es /etc/machine-id.
+        if (!EsValido(uuid) && Environment.OSVersion.Platform == PlatformID.Unix)
+            try { uuid = System.IO.File.ReadAllText("/etc/machine-id").Trim(); } catch { }
+        return uuid;
+    }
 
     /// <summary>Ejecuta una consulta WMI, opcionalmente ordenada por la propiedad indicada, y devuelve el primer valor válido.</summary>
     private static string ConsultarWmi(string consulta, string propiedad, string? ordenarPor = null)
