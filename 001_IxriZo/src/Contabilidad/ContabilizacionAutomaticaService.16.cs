@@ -273,7 +273,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
 
             // The first active ticket alone decides the business name for the entry.
             var primero = venta[tickets[0]];
-            ResolucionRazonSocial dr = rc.DeVenta(cnn, tickets[0], primero.IdRazonSocial, primero.IdTienda, primero.Fecha, null);
+            ResolucionRazonSocial dr = rc.DeVenta(cnn, tickets[0], null, primero.IdTienda, primero.Fecha, null);
             // The invoice's store wins. The first ticket's store is used only when the invoice has
             // none.
             int? idTd = f.IdTienda ?? primero.IdTienda;
