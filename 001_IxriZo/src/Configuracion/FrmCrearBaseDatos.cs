@@ -15,6 +15,7 @@ public sealed class FrmCrearBaseDatos : XtraForm
     private readonly TextEdit txtPassword = new TextEdit();
     private readonly SimpleButton btnProbar = new SimpleButton { Text = "Probar conexión" };
     private readonly SimpleButton btnCrear = new SimpleButton { Text = "Crear Base de Datos" };
+    private readonly SimpleButton btnGuardar = new SimpleButton { Text = "Guardar conexión" };
     private readonly SimpleButton btnCerrar = new SimpleButton { Text = "Cerrar" };
     private readonly ProgressBarControl barra = new ProgressBarControl();
     private readonly MemoEdit memoLog = new MemoEdit();
@@ -45,7 +46,7 @@ public sealed class FrmCrearBaseDatos : XtraForm
         txtPassword.Properties.UseSystemPasswordChar = true;
 
         var botones = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 4, 8, 4) };
-        foreach (var b in new[] { btnCerrar, btnCrear, btnProbar }) { b.Width = 140; botones.Controls.Add(b); }
+        foreach (var b in new[] { btnCerrar, btnCrear, btnGuardar, btnProbar }) { b.Width = 120; botones.Controls.Add(b); }
 
         barra.Dock = DockStyle.Top;
         memoLog.Dock = DockStyle.Fill;
@@ -67,6 +68,7 @@ public sealed class FrmCrearBaseDatos : XtraForm
         chkWinAuth.CheckedChanged += (_, _) => AplicarAuth();
         btnProbar.Click += (_, _) => Probar();
         btnCrear.Click += async (_, _) => await CrearAsync();
+        btnGuardar.Click += (_, _) => Guardar();
         btnCerrar.Click += (_, _) => Close();
     }
 
@@ -101,13 +103,25 @@ public sealed class FrmCrearBaseDatos : XtraForm
             XtraMessageBox.Show(this, "No se pudo conectar al servidor:\n\n" + error, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
+    private bool FaltanDatos()
+    {
+        if (!string.IsNullOrWhiteSpace(txtServidor.Text) && !string.IsNullOrWhiteSpace(txtBaseDatos.Text)) return false;
+        XtraMessageBox.Show(this, "Escriba el servidor y el nombre de la base de datos.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        return true;
+    }
+
+    /// <summary>Guarda en el conexion.ini la conexión a una base que ya existe, tal como se escribió.</summary>
+    private void Guardar()
+    {
+        if (FaltanDatos()) return;
+        var i = Instalador();
+        AppConfig.SetBaseDatos(i.Servidor, i.NombreBaseDatos, i.AutenticacionWindows, i.Usuario, i.Password);
+        Terminar("La conexión quedó guardada en " + AppConfig.GetIniPath() + ".");
+    }
+
     private async Task CrearAsync()
     {
-        if (string.IsNullOrWhiteSpace(txtServidor.Text) || string.IsNullOrWhiteSpace(txtBaseDatos.Text))
-        {
-            XtraMessageBox.Show(this, "Escriba el servidor y el nombre de la base de datos.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
+        if (FaltanDatos()) return;
 
         var instalador = Instalador();
         // El instalador avisa desde un hilo de fondo: se pasa al hilo de la pantalla.
@@ -132,8 +146,12 @@ public sealed class FrmCrearBaseDatos : XtraForm
 
         // InstalarAsync ya guardó la conexión en el conexion.ini.
         BaseCreada = true;
+        Terminar("La base de datos quedó lista y su conexión guardada.");
+    }
+
+    private void Terminar(string resumen)
+    {
         ConexionCentral.RecargarCadenaConexion();
-        string resumen = "La base de datos quedó lista y su conexión guardada.";
         if (ElegirCajaAlGuardar)
             resumen += " " + CajaTrasConexion.Ofrecer(this, AppConfig.GetConnectionString(),
                 CajaTrasConexion.BaseConCajas, FrmElegirCaja.Elegir);
