@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IxriZo.Tests.App
+{
+    /// <summary>
+    /// Para las pruebas de ventanas (bajo Xvfb): muestra una ventana sin esperar por ella, lee sus
+    /// controles privados y cierra los cuadros de mensaje que abra, guardando su título y su texto.
+    /// </summary>
+    internal static class Ventanas
+    {
+        /// <summary>Corre la acción; cada cuadro de mensaje que abra se cierra y se devuelve como «título: texto».</summary>
+        public static List<string> Avisos(Action accion)
+        {
+            var vistos = new List<string>();
+            var reloj = new System.Windows.Forms.Timer { Interval = 50 };
+            reloj.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(EsCuadroDeMensaje).ToList())
+                {
+                    vistos.Add(f.Text + ": " + TextoDe(f));
+                    f.Close();
+                }
+            };
+            reloj.Start();
+            try { accion(); Application.DoEvents(); }
+            finally { reloj.Stop(); reloj.Dispose(); }
+            return vistos;
+        }
+
+        /// <summary>Muestra la ventana (sin modalidad) y procesa sus mensajes pendientes.</summary>
+        public static T Mostrar<T>(T ventana) where T : Form
+        {
+            ventana.Show();
+            Application.DoEvents();
+            return ventana;
+        }
+
+        /// <summary>Un campo (control) privado de la ventana, por su nombre.</summary>
+        public static T Campo<T>(object ventana, string nombre)
+        {
+            for (var t = ventana.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(nombre, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (f != null) return (T)f.GetValue(ventana);
+            }
+            throw new MissingFieldException(ventana.GetType().Name, nombre);
+        }
+
+        /// <summary>Llama un método privado de la ventana, por su nombre.</summary>
+        public static object Llamar(object ventana, string metodo, params object[] argumentos)
+        {
+            for (var t = ventana.GetType(); t != null; t = t.BaseType)
+            {
+                var m = t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .FirstOrDefault(x => x.Name == metodo && x.GetParameters().Length == argumentos.Length);
+                if (m != null) return m.Invoke(m.IsStatic ? null : ventana, argumentos);
+            }
+            throw new MissingMethodException(ventana.GetType().Name, metodo);
+        }
+
+        // El cuadro de MessageBox de Mono (MessageBoxForm) y el que arma XtraMessageBox con sus argumentos.
+        private static bool EsCuadroDeMensaje(Form f) =>
+            f.Modal && (f.GetType().Name.Contains("MessageBox") || f.GetType() == typeof(Form));
+
+        private static string TextoDe(Form f)
+        {
+            var campo = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (campo != null) return campo.GetValue(f) as string;
+            return string.Join(" ", Todos(f).OfType<Label>().Select(l => l.Text));
+        }
+
+        private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
+    }
+}
