@@ -6,8 +6,9 @@ public enum PasoSinBase
     Reintentar,
     SigueSinBase,
     ConfigurarConexion,
+    Salir,
     /// <summary>Abrir la configuración de la conexión (igual que <see cref="ConfigurarConexion"/>).</summary>
     AbrirConexion = ConfigurarConexion,
-    Reiniciar,
-    Salir,
+    /// <summary>La base sigue sin contestar: se vuelve a abrir el programa para probarla (igual que <see cref="SigueSinBase"/>).</summary>
+    Reiniciar = SigueSinBase,
 }
