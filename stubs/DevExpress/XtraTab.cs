@@ -64,7 +64,12 @@ namespace DevExpress.XtraTab
         public XtraTabPage Add(string text) { var p = new XtraTabPage { Text = text }; Add(p); return p; }
         public void AddRange(XtraTabPage[] pages) { foreach (var p in pages) Add(p); }
         public void Insert(int index, XtraTabPage page) => _owner.Base.Insert(index, page);
-        public void Remove(XtraTabPage page) => _owner.Base.Remove(page);
+        public void Remove(XtraTabPage page)
+        {
+            _owner.Base.Remove(page);
+            // El TabControl de Mono deja oculta la pestaña que queda seleccionada al quitar la que lo estaba.
+            _owner.SelectedTab?.Show();
+        }
         public void Clear() => _owner.Base.Clear();
         public bool Contains(XtraTabPage page) => _owner.Base.Contains(page);
         public int IndexOf(XtraTabPage page) => _owner.Base.IndexOf(page);
