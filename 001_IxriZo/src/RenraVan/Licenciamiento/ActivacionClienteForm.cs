@@ -179,7 +179,8 @@ namespace RenraVan.Licenciamiento
             this.tlpRaiz.Controls.Add(this.lblEquipo, 0, 4);
             this.tlpRaiz.Controls.Add(this.lblEstado, 0, 5);
             this.tlpRaiz.Controls.Add(this.flpBotones, 0, 6);
-            this.tlpRaiz.Dock = System.Windows.Forms.DockStyle.Top;
+            // Sin acoplar: el formulario se ajusta al panel también en Mono, que con un panel acoplado lo encoge a 1 px de ancho.
+            this.tlpRaiz.Dock = System.Windows.Forms.DockStyle.None;
             this.tlpRaiz.Name = "tlpRaiz";
             this.tlpRaiz.Padding = new System.Windows.Forms.Padding(18, 14, 18, 12);
             this.tlpRaiz.RowCount = 7;
