@@ -190,9 +190,6 @@ namespace IxriZo.Configuracion
                 {
                     if (p != tabBaseDatos) tabControl.TabPages.Remove(p);
                 }
-                // Mono deja oculta la pestaña que queda al quitar la seleccionada: se vuelve a elegir.
-                tabControl.SelectedTabPage = null;
-                tabControl.SelectedTabPage = tabBaseDatos;
                 // Table verification is hidden here, and simpleButton2_Click also returns early in
                 // this mode, so both paths stay closed.
                 simpleButton2.Visible = false; // no se verifica ninguna BD aquí
