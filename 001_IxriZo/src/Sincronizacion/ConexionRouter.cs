@@ -279,9 +279,7 @@ ELSE SELECT CAST(NULL AS NVARCHAR(10)), CAST(NULL AS DATETIME), CAST(1 AS BIT);"
             // classified as a network error.
             return m.Contains("network") || m.Contains("red") || m.Contains("timeout") || m.Contains("tiempo de espera")
                 || m.Contains("server was not found") || m.Contains("no se encontr") || m.Contains("transport")
-                || m.Contains("pipe") || m.Contains("socket") || m.Contains("host")
-                // Sin la capa de red nativa del cliente SQL (Mono en Linux) tampoco hay conexión.
-                || ex.GetBaseException() is DllNotFoundException;
+                || m.Contains("pipe") || m.Contains("socket") || m.Contains("host");
         }
 
         /// <summary>
