@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Windows.Forms;
+using DevExpress.XtraEditors;
+using IxriZo.Consultas;
+using IxriZo.Consultas.Estadisticas;
+using IxriZo.Consultas.Gastos;
+using IxriZo.Consultas.Ventas;
+using Xunit;
+using static IxriZo.Tests.App.Ventanas;
+
+namespace IxriZo.Tests.App
+{
+    /// <summary>Consultas, reportes y Análisis y Estadísticas: lo que calculan sin base y el periodo que piden.</summary>
+    public class ConsultasFormTests
+    {
+        private const string SinFechas = "Elija las fechas «Desde» y «Hasta» y vuelva a presionar Consultar.";
+        private const string AlReves = "La fecha «Hasta» es anterior a la fecha «Desde». Corrija el periodo y vuelva a presionar Consultar.";
+        private static readonly DateTime Hoy = new DateTime(2026, 3, 15);
+
+        // Abre la ventana; lo que su Load avise sin base se cierra y no cuenta.
+        private static T Abrir<T>() where T : Form, new()
+        {
+            T frm = null;
+            Avisos(() => frm = Mostrar(new T()));
+            return frm;
+        }
+
+        // Pone el periodo en los dos editores (null = vacío) y presiona Consultar.
+        private static List<string> Consultar(Form frm, object dueno, string desde, string hasta, DateTime? d, DateTime? h)
+        {
+            Editor(dueno, desde).EditValue = d;
+            Editor(dueno, hasta).EditValue = h;
+            return Avisos(() => Llamar(frm, "Consultar"));
+        }
+
+        private static DateEdit Editor(object dueno, string nombre) =>
+            dueno is FiltroMovimientosBar barra ? (nombre == "Desde" ? barra.Desde : barra.Hasta) : Campo<DateEdit>(dueno, nombre);
+
+        // Job: ADM-24 Executive dashboards, KPIs (FrmReporteDashboardKPIs): tarjetas y comparaciones del mes
+        [Fact]
+        public void IndicadoresDelMesComparanContraElMesAnterior()
+        {
+            using var frm = Abrir<FrmReporteDashboardKPIs>();
+            var tipo = typeof(FrmReporteDashboardKPIs).GetNestedType("Lectura", System.Reflection.BindingFlags.NonPublic);
+            var lectura = Activator.CreateInstance(tipo, Hoy, new DateTime(2026, 3, 1), 10, false,
+                500m, 10000m, 40, 0m, 8000m, 40, 0m, new DataTable());
+            Llamar(frm, "Pintar", lectura);
+
+            string Texto(string label) => Campo<LabelControl>(frm, label).Text;
+            Assert.Equal("$10,000", Texto("lblMesValor"));
+            Assert.Equal("▲ 25.0 % vs mes anterior", Texto("lblMesDelta"));
+            Assert.Equal("$250.00", Texto("lblPromedioValor"));
+            Assert.Equal("▲ 25.0 % vs mes anterior", Texto("lblPromedioDelta"));
+            Assert.Equal("▼ 50.0 % vs promedio diario", Texto("lblHoyDelta"));
+            Assert.Equal("—", Texto("lblMargenValor"));
+            Assert.Equal("sin costo capturado", Texto("lblMargenDelta"));
+        }
+
+        // Job: ADM-25 Sales over time (EstadisticaMensualFrm, top de artículos por serie): una columna por serie y el total
+        [Fact]
+        public void EstadisticaPivoteaPorSerieYTotaliza()
+        {
+            var crudo = new DataTable();
+            foreach (var c in new[] { "Serie", "Clave", "Nombre" }) crudo.Columns.Add(c, typeof(string));
+            foreach (var c in new[] { "CantidadVendida", "MontoTotal", "NumeroVentas" }) crudo.Columns.Add(c, typeof(decimal));
+            crudo.Rows.Add("Centro", "A1", "Azúcar", 10m, 200m, 4m);
+            crudo.Rows.Add("Norte", "A1", "Azúcar", 5m, 100m, 2m);
+            crudo.Rows.Add("Centro", "B2", "Café", 3m, 450m, 3m);
+
+            var (tabla, formatos) = EstadisticasPivote.TablaTop(crudo);
+
+            Assert.Equal(3, tabla.Rows.Count);
+            var azucar = tabla.Rows[0];
+            Assert.Equal("Azúcar", azucar["Nombre"]);
+            Assert.Equal(200m, azucar["Total en dinero (Centro)"]);
+            Assert.Equal(100m, azucar["Total en dinero (Norte)"]);
+            Assert.Equal(0m, tabla.Rows[1]["Total en dinero (Norte)"]);
+            var total = tabla.Rows[2];
+            Assert.Equal("TOTAL", total["Clave"]);
+            Assert.Equal(650m, total["Total en dinero (Centro)"]);
+            Assert.Equal(7m, total["Número de ventas (Centro)"]);
+            Assert.Equal("c2", formatos["Total en dinero (Norte)"]);
+        }
+
+        // Job: ADM-26 Profitability and customer analytics (FrmReporteABC): el periodo al revés no se consulta
+        [Fact]
+        public void AbcRechazaPeriodoAlReves()
+        {
+            using var frm = Abrir<FrmReporteABC>();
+            var avisos = Consultar(frm, frm, "dtpDesde", "dtpHasta", Hoy, Hoy.AddDays(-1));
+            Assert.Equal(new[] { "Productos que más dejan (ABC): " + AlReves }, avisos);
+        }
+
+        // Job: ADM-01 Sales and invoicing analysis reports (FrmReportePromedioVentasArticulo): promedios por artículo
+        [Fact]
+        public void PromedioDeVentasPorArticulo()
+        {
+            var crudo = new DataTable();
+            crudo.Columns.Add("Clave", typeof(string));
+            crudo.Columns.Add("Articulo", typeof(string));
+            foreach (var c in new[] { "UnidadesVendidas", "UnidadesDevueltas", "ImporteVendido", "ImporteDevuelto", "PiezasEnCombos", "TotalPiezas" })
+                crudo.Columns.Add(c, typeof(decimal));
+            crudo.Columns.Add("Tickets", typeof(int));
+            crudo.Columns.Add("DiasConVenta", typeof(int));
+            crudo.Rows.Add("A1", "Azúcar", 32m, 2m, 3200m, 200m, 0m, 30m, 10, 5);
+            crudo.Rows.Add("C9", "Vaso", 0m, 0m, 0m, 0m, 6m, 6m, 0, 0);
+
+            var dt = FrmReportePromedioVentasArticulo.Promediar(crudo, 30, restarDevoluciones: true);
+
+            var azucar = dt.Rows[0];
+            Assert.Equal(30m, azucar["Unidades"]);
+            Assert.Equal(3000m, azucar["Importe"]);
+            Assert.Equal(1m, azucar["UnidadesPorDia"]);
+            Assert.Equal(6m, azucar["UnidadesPorDiaConVenta"]);
+            Assert.Equal(3m, azucar["UnidadesPorTicket"]);
+            Assert.Equal(100m, azucar["PrecioPromedio"]);
+            Assert.Equal(700m, azucar["ImportePorSemana"]);
+            Assert.Equal("", azucar["Aviso"]);
+            var vaso = dt.Rows[1];
+            Assert.Equal(6m, vaso["TotalPiezas"]);
+            Assert.Equal(DBNull.Value, vaso["PrecioPromedio"]);
+            Assert.Equal(FrmReportePromedioVentasArticulo.AvisoSoloEnCombos, vaso["Aviso"]);
+        }
+
+        // Job: ADM-05 Run customer receivables, aging (FrmReporteAgingCxC → AntiguedadSaldoUi): tramos por cliente
+        [Fact]
+        public void AntiguedadDeSaldosPorCliente()
+        {
+            var crudo = new DataTable();
+            crudo.Columns.Add("IdCliente", typeof(int));
+            crudo.Columns.Add("Cliente", typeof(string));
+            crudo.Columns.Add("IdMovimiento", typeof(long));
+            crudo.Columns.Add("Fecha", typeof(DateTime));
+            crudo.Columns.Add("Monto", typeof(decimal));
+            crudo.Columns.Add("Concepto", typeof(string));
+            crudo.Columns.Add("TipoMovimiento", typeof(string));
+            crudo.Rows.Add(1, "Ana", 1L, Hoy.AddDays(-45), 1000m, "Venta", "Cargo");
+            crudo.Rows.Add(1, "Ana", 2L, Hoy.AddDays(-10), 400m, "Pago", "Abono");
+            crudo.Rows.Add(1, "Ana", 3L, Hoy.AddDays(-5), 200m, "Venta", "Cargo");
+            crudo.Rows.Add(2, "Beto", 4L, Hoy.AddDays(-20), 100m, "Venta", "Cargo");
+            crudo.Rows.Add(2, "Beto", 5L, Hoy.AddDays(-2), 100m, "Pago", "Abono");
+            crudo.Rows.Add(3, "Ciro", 6L, Hoy.AddDays(-3), 50m, "Pago", "Abono");
+
+            var dt = AntiguedadSaldoUi.Envejecer(crudo, Hoy, "IdCliente", "Cliente", "Cliente", "IdMovimiento",
+                AntiguedadSaldoUi.Libro.Clientes);
+
+            Assert.Equal(new[] { "Ana", "Ciro" }, dt.Rows.Cast<DataRow>().Select(r => (string)r["Cliente"]));
+            var ana = dt.Rows[0];
+            Assert.Equal(800m, ana["Saldo"]);
+            Assert.Equal(200m, ana["0-30"]);
+            Assert.Equal(600m, ana["31-60"]);
+            Assert.Equal(0m, ana["Mas de 90"]);
+            Assert.Equal(50m, dt.Rows[1]["A favor"]);
+        }
+
+        // Job: ADM-11 See stock on hand, stock at a date (FrmInventarioAFecha): sin fecha no se consulta
+        [Fact]
+        public void InventarioAFechaPideLaFecha()
+        {
+            using var frm = Abrir<FrmInventarioAFecha>();
+            var avisos = Avisos(() => { Campo<DateEdit>(frm, "dtFecha").EditValue = null; Llamar(frm, "Consultar"); });
+            Assert.Equal(new[] { frm.Text + ": Elija la fecha de la existencia y vuelva a presionar Consultar." }, avisos);
+        }
+
+        // Job: ADM-13 Stock analytics (FrmReporteRotacion): el periodo al revés no se consulta
+        [Fact]
+        public void RotacionRechazaPeriodoAlReves()
+        {
+            using var frm = Abrir<FrmReporteRotacion>();
+            var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", Hoy, Hoy.AddDays(-30));
+            Assert.Equal(new[] { "Rotación de Inventario: " + AlReves }, avisos);
+        }
+
+        // Job: ADM-19 Maintain price lists, price-change log (FrmReporteCambiosPrecio): sin periodo no se consulta
+        [Fact]
+        public void CambiosDePrecioPidenElPeriodo()
+        {
+            using var frm = Abrir<FrmReporteCambiosPrecio>();
+            var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", null, Hoy);
+            Assert.Equal(new[] { "Cambios de precio: " + SinFechas }, avisos);
+        }
+
+        // Job: ADM-21 Monitor tills, cut reports (FrmReporteCortesCaja): el periodo al revés no se consulta
+        [Fact]
+        public void CortesDeCajaRechazanPeriodoAlReves()
+        {
+            using var frm = Abrir<FrmReporteCortesCaja>();
+            var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", Hoy, Hoy.AddDays(-1));
+            Assert.Equal(new[] { "Corte de Caja: La fecha «Hasta» es anterior a la fecha «Desde». Corrija el periodo y vuelva a consultar." }, avisos);
+        }
+
+        // Job: POS-28 Till reports, over/short (FrmReporteDiferenciasCaja): sin periodo no se consulta
+        [Fact]
+        public void SobrantesYFaltantesPidenElPeriodo()
+        {
+            using var frm = Abrir<FrmReporteDiferenciasCaja>();
+            var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", Hoy, null);
+            Assert.Equal(new[] { "Sobrantes y faltantes de caja: " + SinFechas }, avisos);
+        }
+
+        // Job: POS-27 POS sales reports, top items (FrmReporteTopVentas): el periodo al revés no se consulta
+        [Fact]
+        public void TopDeVentasRechazaPeriodoAlReves()
+        {
+            using var frm = Abrir<FrmReporteTopVentas>();
+            var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", Hoy, Hoy.AddDays(-7));
+            Assert.Equal(new[] { "Top de Ventas: " + AlReves }, avisos);
+        }
+
+        // Job: POS-25 Register and consult purchases (FrmReporteCompras): sin periodo no se consulta
+        [Fact]
+        public void ComprasPidenElPeriodo()
+        {
+            using var frm = Abrir<FrmReporteCompras>();
+            var avisos = Consultar(frm, Campo<FiltroMovimientosBar>(frm, "_filtros"), "Desde", "Hasta", null, null);
+            Assert.Equal(new[] { frm.Text + ": " + SinFechas }, avisos);
+        }
+
+        // Job: ADM-23 Manage expenses, report (FrmReporteGastos): sin periodo no se consulta
+        [Fact]
+        public void GastosPidenElPeriodo()
+        {
+            using var frm = Abrir<FrmReporteGastos>();
+            var avisos = Consultar(frm, Campo<FiltroMovimientosBar>(frm, "_filtros"), "Desde", "Hasta", Hoy, null);
+            Assert.Equal(new[] { frm.Text + ": " + SinFechas }, avisos);
+        }
+
+        // Job: ADM-02 Sales commissions, per salesperson (ComisionesVendedoresFrm): sin periodo no se consulta
+        [Fact]
+        public void ComisionesPidenElPeriodo()
+        {
+            using var frm = Abrir<ComisionesVendedoresFrm>();
+            var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", null, Hoy);
+            Assert.Equal(new[] { "Comisiones por Vendedor: " + SinFechas }, avisos);
+        }
+
+        // Job: ADM-31 Audit authorisations and reprints (FrmReporteBitacoraImpresion): sin periodo no se consulta
+        [Fact]
+        public void BitacoraDeImpresionPideElPeriodo()
+        {
+            using var frm = Abrir<FrmReporteBitacoraImpresion>();
+            var avisos = Consultar(frm, Campo<FiltroMovimientosBar>(frm, "_filtros"), "Desde", "Hasta", null, Hoy);
+            Assert.Single(avisos);
+            Assert.EndsWith(": " + SinFechas, avisos[0]);
+        }
+
+        // Job: ADM-37 Design custom views (ConsultaVistasLayoutHelper): los filtros fijos de una vista, en palabras
+        [Fact]
+        public void FiltrosFijosDeUnaVistaSeDescriben()
+        {
+            var textos = ConsultaVistasLayoutHelper.DescribirFiltrosFijos(
+                "[{\"Campo\":\"Total\",\"Operador\":\"entre\",\"Valor\":\"10\",\"Valor2\":\"20\"},{\"Campo\":\"\",\"Operador\":\"igual\",\"Valor\":\"x\"}]");
+            Assert.Equal(new[] { "Total  ·  entre  10  y  20" }, textos);
+            Assert.Empty(ConsultaVistasLayoutHelper.DescribirFiltrosFijos(""));
+            Assert.Null(ConsultaVistasLayoutHelper.DescribirFiltrosFijos("{no es json"));
+        }
+    }
+}
