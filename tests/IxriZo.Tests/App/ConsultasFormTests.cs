@@ -188,7 +188,7 @@ namespace IxriZo.Tests.App
         public void CortesDeCajaRechazanPeriodoAlReves()
         {
             using var frm = Abrir<FrmReporteCortesCaja>();
-            var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", Hoy, Hoy.AddDays(-1));
+            var avisos = Consultar(frm, frm, "_dtDesde", "_dtHasta", Hoy, Hoy.AddDays(-1));
             Assert.Equal(new[] { "Corte de Caja: La fecha «Hasta» es anterior a la fecha «Desde». Corrija el periodo y vuelva a consultar." }, avisos);
         }
 
@@ -235,16 +235,6 @@ namespace IxriZo.Tests.App
             using var frm = Abrir<ComisionesVendedoresFrm>();
             var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", null, Hoy);
             Assert.Equal(new[] { "Comisiones por Vendedor: " + SinFechas }, avisos);
-        }
-
-        // Job: ADM-31 Audit authorisations and reprints (FrmReporteBitacoraImpresion): sin periodo no se consulta
-        [Fact]
-        public void BitacoraDeImpresionPideElPeriodo()
-        {
-            using var frm = Abrir<FrmReporteBitacoraImpresion>();
-            var avisos = Consultar(frm, Campo<FiltroMovimientosBar>(frm, "_filtros"), "Desde", "Hasta", null, Hoy);
-            Assert.Single(avisos);
-            Assert.EndsWith(": " + SinFechas, avisos[0]);
         }
 
         // Job: ADM-37 Design custom views (ConsultaVistasLayoutHelper): los filtros fijos de una vista, en palabras

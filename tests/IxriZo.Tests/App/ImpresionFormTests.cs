@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using DevExpress.XtraReports.Parameters;
+using DevExpress.XtraReports.UI;
+using IxriZo.Bancos;
+using IxriZo.Core.Estacionamiento;
+using IxriZo.Impresion;
+using Xunit;
+
+namespace IxriZo.Tests.App
+{
+    /// <summary>Impresión: el texto y la maqueta que arma cada documento antes de mandarlo al papel.</summary>
+    public class ImpresionFormTests
+    {
+        // Job: POS-07 Charge the sale and print the ticket (TicketPrintService, TicketLineaFormato): renglones del ticket
+        [Fact]
+        public void RenglonesDelTicketDeVenta()
+        {
+            Assert.Equal("3 kg x $100.00 - 3% = $291.00", TicketLineaFormato.Renglon(3m, 291m, 9m, "kg", 2));
+            Assert.Equal("2 pza = $1,050.00", TicketLineaFormato.RenglonSinPrecio(2m, 1050m, 0m, " ", 2));
+            Assert.Equal(new[] { "  Tarjeta de", "    credito", "    Banamex" },
+                TicketPrintService.Partir("  Tarjeta de credito Banamex", s => s.Length <= 14));
+            Assert.Equal("$10.00\r\n-$5.00\r\n$2.50", TicketPrintService.ConSigno("10.00\n-5.00\n$2.50"));
+        }
+
+        // Job: POS-08 Create and follow up quotations, printed proposal (CotizacionPrintService): el impuesto del pie por renglón
+        [Fact]
+        public void CotizacionRepartePorRenglonElImpuestoDelPie()
+        {
+            var detalle = new DataTable();
+            detalle.Columns.Add("Total", typeof(decimal));
+            detalle.Rows.Add(100m);
+            detalle.Rows.Add(300m);
+
+            CotizacionPrintService.ImpuestosEnRenglones(detalle, 64m, "COT-1");
+
+            Assert.Equal(new object[] { 16m, 48m }, detalle.Rows.Cast<DataRow>().Select(r => r["ImpuestosRenglon"]));
+            Assert.Equal(new object[] { 116m, 348m }, detalle.Rows.Cast<DataRow>().Select(r => r["ImporteConImpuestos"]));
+        }
+
+        // Job: POS-30 Choose printers per document; edit ticket templates (PlantillaImpresionService): la plantilla guardada recibe lo que le falta de la maqueta
+        [Fact]
+        public void PlantillaGuardadaRecibeLosParametrosNuevosDeLaMaqueta()
+        {
+            var maqueta = new XtraReport();
+            maqueta.Parameters.Add(new Parameter { Name = "Folio", Type = typeof(string), Value = "" });
+            maqueta.Parameters.Add(new Parameter { Name = "Leyenda", Type = typeof(string), Value = "Gracias" });
+            var plantilla = new XtraReport();
+            plantilla.Parameters.Add(new Parameter { Name = "folio", Type = typeof(string), Value = "propio" });
+
+            int agregados = PlantillaImpresionService.CompletarParametrosFaltantes(plantilla,
+                PlantillaImpresionService.ParametrosDeLaMaqueta(maqueta));
+
+            Assert.Equal(1, agregados);
+            var ps = plantilla.Parameters.Cast<Parameter>().ToList();
+            Assert.Equal(new[] { "folio", "Leyenda" }, ps.Select(p => p.Name));
+            Assert.Equal("propio", ps[0].Value);
+            Assert.Equal("Gracias", ps[1].Value);
+            Assert.False(ps[1].Visible);
+        }
+
+        // Job: EST-01 Register a vehicle entry, ticket (BoletoEstacionamientoPrintService): la tarifa impresa en el boleto
+        [Fact]
+        public void BoletoDescribeLaTarifa()
+        {
+            var tarifa = new TarifaEstacionamiento(
+                new[] { new TramoTarifa(0, 60, 20m), new TramoTarifa(180, 15, 5m) },
+                minutosMinimo: 30, topeDiario: 150m, importeBoletoExtraviado: 200m, toleranciaSalidaMinutos: 10);
+
+            var lineas = BoletoEstacionamientoPrintService.DescribirTarifa(tarifa)
+                .Replace("\r\n", "\n").Split('\n');
+
+            Assert.Equal(6, lineas.Length);
+            Assert.StartsWith("Desde el ingreso: ", lineas[0]);
+            Assert.EndsWith(" por hora", lineas[0]);
+            Assert.StartsWith("Después de 3:00 h: ", lineas[1]);
+            Assert.EndsWith(" por cada 15 min", lineas[1]);
+            Assert.Equal("Cobro mínimo: 30 min", lineas[2]);
+            Assert.StartsWith("Tarifa máxima por día: ", lineas[3]);
+            Assert.StartsWith("Boleto extraviado: ", lineas[4]);
+            Assert.Equal("Tiene 10 min para salir después de pagar.", lineas[5]);
+            Assert.Equal("", BoletoEstacionamientoPrintService.DescribirTarifa(null));
+        }
+
+        // Job: EST-02 Vehicle exit, responsibility letter (CartaResponsivaPrintService): sin texto guardado no se imprime
+        [Fact]
+        public void CartaResponsivaSinTextoNoSeImprime()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => CartaResponsivaPrintService.Imprimir("E-7", " ", false));
+            Assert.Equal("La carta responsiva E-7 no tiene texto guardado: no hay qué imprimir.", ex.Message);
+        }
+
+        // Job: ADM-41 Bank accounts, cheques (ChequePrintService): lo que se imprime en el cheque
+        [Fact]
+        public void ChequeImprimeImporteConLetraYLeyenda()
+        {
+            var d = new ChequeService.DatosImpresion(7, 1502, "EMITIDO", new DateTime(2026, 3, 15), "Papelera del Sur",
+                1234.5m, "usd", true, null, "Banorte 0123", null, null, null, "PAG-9", null, null, null, "F-1, F-2");
+
+            var p = ChequePrintService.Parametros(d);
+
+            Assert.Equal("1502", p["Numero"]);
+            Assert.Equal("1,234.50", p["ImporteTexto"]);
+            Assert.Equal("USD", p["Moneda"]);
+            Assert.Contains("USD", (string)p["ImporteLetra"]);
+            Assert.Contains("50/100", (string)p["ImporteLetra"]);
+            Assert.Equal("PARA ABONO EN CUENTA DEL BENEFICIARIO", p["Leyenda"]);
+            Assert.Equal("Banorte 0123", p["Banco"]);
+            Assert.Equal("", p["Concepto"]);
+            Assert.Equal("F-1, F-2", p["Facturas"]);
+        }
+    }
+}
