@@ -60,8 +60,11 @@ namespace DevExpress.XtraLayout
     }
 
     /// <summary>Elemento del layout: posición, tamaño, texto y visibilidad.</summary>
-    public partial class BaseLayoutItem : Component
+    public partial class BaseLayoutItem : Component, ISupportInitialize
     {
+        // El diseñador encierra cada elemento en BeginInit/EndInit; el sustituto no difiere nada.
+        void ISupportInitialize.BeginInit() { }
+        void ISupportInitialize.EndInit() { }
         LayoutVisibility _visibility;
         string _text;
 

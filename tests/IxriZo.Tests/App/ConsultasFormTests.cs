@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using IxriZo.Consultas;
+using IxriZo.Consultas.Clientes;
 using IxriZo.Consultas.Estadisticas;
 using IxriZo.Consultas.Gastos;
 using IxriZo.Consultas.Ventas;
@@ -21,10 +22,12 @@ namespace IxriZo.Tests.App
         private static readonly DateTime Hoy = new DateTime(2026, 3, 15);
 
         // Abre la ventana; lo que su Load avise sin base se cierra y no cuenta.
-        private static T Abrir<T>() where T : Form, new()
+        private static T Abrir<T>() where T : Form, new() => Abrir(() => new T());
+
+        private static T Abrir<T>(Func<T> crear) where T : Form
         {
             T frm = null;
-            Avisos(() => frm = Mostrar(new T()));
+            Avisos(() => frm = Mostrar(crear()));
             return frm;
         }
 
@@ -235,6 +238,54 @@ namespace IxriZo.Tests.App
             using var frm = Abrir<ComisionesVendedoresFrm>();
             var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", null, Hoy);
             Assert.Equal(new[] { "Comisiones por Vendedor: " + SinFechas }, avisos);
+        }
+
+        // Job: ADM-07 Maintain suppliers, purchases per supplier (FrmReporteComprasProveedor): el periodo al revés no se consulta
+        [Fact]
+        public void ComprasPorProveedorRechazanPeriodoAlReves()
+        {
+            using var frm = Abrir<FrmReporteComprasProveedor>();
+            var avisos = Consultar(frm, frm, "dtDesde", "dtHasta", Hoy, Hoy.AddDays(-1));
+            Assert.Equal(new[] { "Compras por Proveedor: " + AlReves }, avisos);
+        }
+
+        // Job: ADM-06 Loyalty points, adjustments (FrmAjustePuntos): una fracción de punto no es un ajuste
+        [Fact]
+        public void AjusteDePuntosSinPuntosEnterosSeRechaza()
+        {
+            using var frm = Abrir(() => new FrmAjustePuntos(0));
+            var avisos = Avisos(() =>
+            {
+                Campo<LookUpEdit>(frm, "lueCliente").EditValue = 5;
+                Campo<SpinEdit>(frm, "spnPuntos").EditValue = 0.7m;
+                Llamar(frm, "Aceptar");
+            });
+            Assert.Equal("Puntos: Capture cuántos puntos se ajustan.", avisos.Last());
+        }
+
+        // Job: POS-23 Look up invoices (FrmConsultaFacturas): una factura ya timbrada no se vuelve a timbrar
+        [Fact]
+        public void FacturaTimbradaNoSeVuelveATimbrar()
+        {
+            using var frm = Abrir<FrmConsultaFacturas>();
+            var dt = new DataTable();
+            dt.Columns.Add("IdFactura", typeof(int));
+            dt.Columns.Add("Estatus", typeof(string));
+            dt.Rows.Add(41, "TIMBRADA");
+            Campo<DevExpress.XtraGrid.GridControl>(frm, "gridControl1").DataSource = dt;
+            Campo<DevExpress.XtraGrid.Views.Grid.GridView>(frm, "gridView1").PopulateColumns();
+
+            var avisos = Avisos(() => Llamar(frm, "TimbrarFacturaSeleccionada"));
+            Assert.Equal(new[] { "Consulta: La factura seleccionada ya está timbrada." }, avisos);
+        }
+
+        // Job: POS-12 Find, reprint a sales note (FrmConsultaNotasVenta): consultar sin nota elegida
+        [Fact]
+        public void NotasDeVentaPidenElegirUnRegistro()
+        {
+            using var frm = Abrir<FrmConsultaNotasVenta>();
+            var avisos = Avisos(() => Llamar(frm, "AbrirCaptura", ModoCapturaConsulta.Consultar));
+            Assert.Equal(new[] { "Consulta: Seleccione un registro." }, avisos);
         }
 
         // Job: ADM-37 Design custom views (ConsultaVistasLayoutHelper): los filtros fijos de una vista, en palabras
