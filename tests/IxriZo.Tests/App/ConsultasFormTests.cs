@@ -8,6 +8,7 @@ using IxriZo.Consultas;
 using IxriZo.Consultas.Clientes;
 using IxriZo.Consultas.Estadisticas;
 using IxriZo.Consultas.Gastos;
+using IxriZo.Consultas.Proveedores;
 using IxriZo.Consultas.Ventas;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
@@ -286,6 +287,39 @@ namespace IxriZo.Tests.App
             using var frm = Abrir<FrmConsultaNotasVenta>();
             var avisos = Avisos(() => Llamar(frm, "AbrirCaptura", ModoCapturaConsulta.Consultar));
             Assert.Equal(new[] { "Consulta: Seleccione un registro." }, avisos);
+        }
+
+        // Job: ADM-10 Manage accounts payable, supplier payments (PagosDetalladaProveedoresFrm): cancelar un pago con la lista vacía
+        [Fact]
+        public void CancelarPagoConListaVaciaPideConsultar()
+        {
+            using var frm = Abrir<PagosDetalladaProveedoresFrm>();
+            var avisos = Avisos(() => Campo<SimpleButton>(frm, "_btnCancelarPago").PerformClick());
+            Assert.Equal(new[] { "Cancelar pago: La lista está vacía. Elija el periodo y los filtros, presione Consultar y seleccione un renglón." }, avisos);
+        }
+
+        // Job: ADM-27 Find a reference (FrmBuscarReferencia): sin referencia no se busca y se dice por qué
+        [Fact]
+        public void BuscarReferenciaVaciaExplicaQueFalta()
+        {
+            using var frm = Abrir<IxriZo.Cobranza.FrmBuscarReferencia>();
+            Campo<TextEdit>(frm, "txtReferencia").Text = "   ";
+            var avisos = Avisos(() => Llamar(frm, "Buscar"));
+            Assert.Empty(avisos);
+            Assert.Equal("Teclee la referencia que trae el depósito, el cheque o la factura.", Campo<LabelControl>(frm, "lblEstado").Text);
+            Assert.Null(Campo<DevExpress.XtraGrid.GridControl>(frm, "gridResultados").DataSource);
+        }
+
+        // Job: POS-24 Record and consult warehouse movements (DetalleMovimientosAlmacenFrm): el rango al revés no se consulta
+        [Fact]
+        public void MovimientosDeAlmacenRechazanRangoAlReves()
+        {
+            using var frm = Abrir<IxriZo.Consultas.Movimientos.DetalleMovimientosAlmacenFrm>();
+            var barra = Campo<FiltroMovimientosBar>(frm, "_filtros");
+            barra.Desde.EditValue = Hoy;
+            barra.Hasta.EditValue = Hoy.AddDays(-1);
+            var avisos = Avisos(() => barra.LanzarConsulta());
+            Assert.Equal(new[] { "Rango de fechas: La fecha inicial no puede ser posterior a la final." }, avisos);
         }
 
         // Job: ADM-37 Design custom views (ConsultaVistasLayoutHelper): los filtros fijos de una vista, en palabras
