@@ -322,6 +322,15 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Rango de fechas: La fecha inicial no puede ser posterior a la final." }, avisos);
         }
 
+        // Job: POS-20 Issue CFDI credit notes, consult (FrmConsultaNotasCredito): imprimir sin nota elegida
+        [Fact]
+        public void NotasDeCreditoPidenElegirUnaParaImprimir()
+        {
+            using var frm = Abrir<FrmConsultaNotasCredito>();
+            var avisos = Avisos(() => Llamar(frm, "ImprimirNotaSeleccionada"));
+            Assert.Equal(new[] { "Consulta: Seleccione una nota de crédito." }, avisos);
+        }
+
         // Job: ADM-37 Design custom views (ConsultaVistasLayoutHelper): los filtros fijos de una vista, en palabras
         [Fact]
         public void FiltrosFijosDeUnaVistaSeDescriben()
