@@ -25,6 +25,45 @@ namespace IxriZo.Tests.App
             Assert.Equal("$10.00\r\n-$5.00\r\n$2.50", TicketPrintService.ConSigno("10.00\n-5.00\n$2.50"));
         }
 
+        // Job: POS-06 Ring up a sale, gifts (TicketRegalo): el ticket de regalo no lleva importes
+        [Fact]
+        public void TicketDeRegaloSinImportesConPlazoDeCambio()
+        {
+            var datos = new DatosTicketRegalo
+            {
+                Folio = "A-120", Fecha = new DateTime(2026, 12, 20), Tienda = "Sucursal Centro", VigenciaDias = 30,
+                Lineas = new[] { new LineaRegalo(2m, 199.90m, " Playera azul "), new LineaRegalo(1m, 350m, "Taza") },
+            };
+
+            var r = TicketRegalo.Armar(datos);
+
+            Assert.Equal("TICKET DE REGALO", r[0]);
+            Assert.Equal(new[] { "Sucursal Centro", "Folio: A-120", "Fecha: 20/12/2026", "" }, r.Skip(1).Take(4));
+            Assert.StartsWith("2", r[5]);
+            Assert.EndsWith("  Playera azul", r[5]);
+            Assert.EndsWith("  Taza", r[6]);
+            Assert.Equal("Cambios hasta el 19/01/2027", r.Last());
+            Assert.DoesNotContain(r, TicketRegalo.TraeImporte);
+            Assert.Empty(TicketRegalo.Armar(new DatosTicketRegalo { Folio = "A-121" }));
+        }
+
+        // Job: POS-07 Charge the sale on credit, promissory note (PagarePrintService): la promesa de pago del pagaré
+        [Fact]
+        public void PagareEscribeLaPromesaConImporteUnaSolaVez()
+        {
+            var d = new IxriZo.Core.Pagares.PagareDocumento
+            {
+                BeneficiarioNombre = "Abarrotes Lupita", Importe = 12500m, Moneda = " ",
+                ImporteLetra = "DOCE MIL QUINIENTOS PESOS 00/100 M.N.",
+                FechaVencimiento = new DateTime(2027, 2, 5), LugarPago = "Puebla, Puebla",
+            };
+
+            Assert.Equal("$12,500.00 MXN", PagarePrintService.CifraConMoneda(d));
+            Assert.Equal("Debo(emos) y pagaré(mos) incondicionalmente por este PAGARÉ a la orden de Abarrotes Lupita, " +
+                "la cantidad de $12,500.00 MXN (DOCE MIL QUINIENTOS PESOS 00/100 M.N.), el día 5 de febrero de 2027, pagadero en Puebla, Puebla.",
+                PagarePrintService.TextoPromesa(d));
+        }
+
         // Job: POS-08 Create and follow up quotations, printed proposal (CotizacionPrintService): el impuesto del pie por renglón
         [Fact]
         public void CotizacionRepartePorRenglonElImpuestoDelPie()
