@@ -6,6 +6,9 @@ using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.UI;
 using IxriZo.Bancos;
 using IxriZo.Core.Estacionamiento;
+using DatosTicketRegalo = IxriZo.Impresion.DatosTicketRegalo;
+using LineaRegalo = IxriZo.Impresion.LineaRegalo;
+using TicketRegalo = IxriZo.Impresion.TicketRegalo;
 using IxriZo.Impresion;
 using Xunit;
 
@@ -62,6 +65,26 @@ namespace IxriZo.Tests.App
             Assert.Equal("Debo(emos) y pagaré(mos) incondicionalmente por este PAGARÉ a la orden de Abarrotes Lupita, " +
                 "la cantidad de $12,500.00 MXN (DOCE MIL QUINIENTOS PESOS 00/100 M.N.), el día 5 de febrero de 2027, pagadero en Puebla, Puebla.",
                 PagarePrintService.TextoPromesa(d));
+        }
+
+        // Job: ADM-21 Monitor tills, cash movements (TraspasoCajaPrintService): la hoja del traspaso aceptado por otra persona
+        [Fact]
+        public void TraspasoEntreCajasAceptadoLlevaLaFirmaDeQuienRecibe()
+        {
+            var t = new IxriZo.Cajas.TraspasoCajaService.Traspaso(3, "T-10", "aceptado",
+                1, "Caja 1", "Centro", "", 2, "Caja 2", "Centro", 1, "Efectivo", 1500m,
+                null, null, "Ana", "Beto", new DateTime(2026, 3, 15, 10, 0, 0), new DateTime(2026, 3, 15, 10, 0, 0),
+                new DateTime(2026, 3, 15, 10, 5, 0), "LOCAL", false, IdUsuarioEnvia: 4, IdUsuarioResuelve: 9);
+
+            var reporte = TraspasoCajaPrintService.CrearReporte(t, FormatoImpresion.DeFabrica(TipoFormatoImpresion.Termico80), false);
+
+            string Param(string nombre) => reporte.Parameters.Cast<Parameter>().First(p => p.Name == nombre).Value?.ToString();
+            Assert.Equal("ACEPTADO", Param("Estatus"));
+            Assert.Equal("Aceptó:", Param("ResolvioEtiqueta"));
+            Assert.Equal("$1,500.00", Param("MontoTexto"));
+            Assert.Equal("Beto", Param("FirmaRecibe"));
+            Assert.Equal("T-10 · RECIBE", TraspasoCajaPrintService.FolioDeBitacora(t, 2));
+            Assert.Equal("T-10", TraspasoCajaPrintService.FolioDeBitacora(t, 1));
         }
 
         // Job: POS-08 Create and follow up quotations, printed proposal (CotizacionPrintService): el impuesto del pie por renglón
