@@ -6,9 +6,6 @@ using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.UI;
 using IxriZo.Bancos;
 using IxriZo.Core.Estacionamiento;
-using DatosTicketRegalo = IxriZo.Impresion.DatosTicketRegalo;
-using LineaRegalo = IxriZo.Impresion.LineaRegalo;
-using TicketRegalo = IxriZo.Impresion.TicketRegalo;
 using IxriZo.Impresion;
 using Xunit;
 
