@@ -8,6 +8,7 @@ public enum PasoSinBase
     ConfigurarConexion,
     /// <summary>Abrir la configuración de la conexión (igual que <see cref="ConfigurarConexion"/>).</summary>
     AbrirConexion = ConfigurarConexion,
-    Reiniciar,
     Salir,
+    /// <summary>Volver a abrir IxriZo para probar otra vez la conexión (igual que <see cref="SigueSinBase"/>).</summary>
+    Reiniciar = SigueSinBase,
 }
