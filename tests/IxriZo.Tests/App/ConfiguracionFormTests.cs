@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using IxriZo.Cajas;
 using IxriZo.Configuracion;
+using IxriZo.Core.Configuracion;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
 
@@ -15,6 +18,98 @@ namespace IxriZo.Tests.App
             Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtServidor").Text = "";
             var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
             Assert.Equal(new[] { "Crear base de datos: Escriba el servidor y el nombre de la base de datos." }, avisos);
+        }
+
+        // Job: ST-01 Pick the company (multi-company) and maintain the company list
+        [Fact]
+        public void EmpresaSinNombreNoSeGuarda()
+        {
+            using var frm = Mostrar(new FrmEmpresaEdit(null));
+            var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
+            Assert.Equal(new[] { "Requerido: Capture el nombre de la empresa." }, avisos);
+            Assert.Null(frm.Resultado);
+        }
+
+        // Job: ST-04 Assign this PC's till: caja inválida → selector → caja elegida entra
+        [Fact]
+        public void ArranqueConCajaInvalidaAbreElSelectorYEntraConLaElegida()
+        {
+            var estado = EstadoCaja.NoExiste;
+            int selectores = 0;
+            var f = new FuentesArranqueCaja
+            {
+                BaseAlcanzable = true,
+                Actual = () => new ResultadoContextoCaja(estado, null, null, null, "motivo"),
+                Invalidar = () => { },
+                OlvidarCaidas = () => { },
+            };
+            f.AbrirSelector = () => { selectores++; estado = EstadoCaja.Valida; };
+
+            Assert.Equal(SalidaArranqueCaja.Entrar, ArranqueCajaFlujo.Asegurar(f));
+            Assert.Equal(1, selectores);
+
+            // Sigue sin caja tras el selector y el cajero elige salir.
+            estado = EstadoCaja.Inactiva;
+            f.AbrirSelector = () => { };
+            f.PreguntarSinCaja = _ => false;
+            Assert.Equal(SalidaArranqueCaja.Salir, ArranqueCajaFlujo.Asegurar(f));
+        }
+
+        // Job: ST-04 Assign this PC's till: sin base, «Reintentar» vuelve a abrir IxriZo; «Configurar conexión» sin guardar sale
+        [Fact]
+        public void ArranqueSinBaseReintentaReiniciandoOConfiguraLaConexion()
+        {
+            var preguntas = new List<bool>();
+            var f = new FuentesArranqueCaja
+            {
+                BaseAlcanzable = false,
+                Actual = () => new ResultadoContextoCaja(EstadoCaja.SinBase, null, null, null, "motivo"),
+                Invalidar = () => { },
+                OlvidarCaidas = () => { },
+            };
+            f.PreguntarSinBase = (_, ofrecer) => { preguntas.Add(ofrecer); return RespuestaSinBase.Reintentar; };
+            Assert.Equal(SalidaArranqueCaja.Reiniciar, ArranqueCajaFlujo.Asegurar(f));
+
+            f.PreguntarSinBase = (_, _) => RespuestaSinBase.ConfigurarConexion;
+            f.ConfigurarConexion = () => false;
+            Assert.Equal(SalidaArranqueCaja.Salir, ArranqueCajaFlujo.Asegurar(f));
+            f.ConfigurarConexion = () => true;
+            Assert.Equal(SalidaArranqueCaja.Reiniciar, ArranqueCajaFlujo.Asegurar(f));
+            Assert.Equal(new[] { true }, preguntas);
+        }
+
+        // Job: ST-04 Assign this PC's till (FrmElegirCaja): sin usuario y contraseña no se asigna la caja
+        [Fact]
+        public void SelectorDeCajaPideQuienAutoriza()
+        {
+            int guardadas = 0;
+            var fuentes = new FuentesElegirCaja
+            {
+                Listar = () => new[]
+                {
+                    new CajaDelCatalogo(1, 1, "Caja 1", 1, "Centro", true, 1, 1),
+                    new CajaDelCatalogo(2, 2, "Caja 2", null, null, true),
+                },
+                Guardar = (_, _, _) => guardadas++,
+            };
+            using var frm = new FrmElegirCaja(ModoEleccionCaja.AntesDelLogin, fuentes);
+            frm.MostrarCajas(fuentes.Listar());
+            Assert.True(frm.Seleccionar(2));
+            Assert.False(frm.AsignarHabilitado);
+            Assert.True(frm.Seleccionar(1));
+            Assert.False(frm.IntentarAsignar());
+            Assert.Equal("Escriba el usuario y la contraseña de quien autoriza la asignación de la caja.", frm.TextoError);
+            Assert.Equal(0, guardadas);
+        }
+
+        // Job: CFG-01 Set company/fiscal data (ConfiguracionFrm): sin nombre de la empresa no se guarda
+        [Fact]
+        public void ConfiguracionPideElNombreDeLaEmpresa()
+        {
+            using var frm = Mostrar(new ConfiguracionFrm());
+            Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtEmpresa").Text = "";
+            var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
+            Assert.Equal(new[] { "Validación: Ingrese el nombre de la empresa." }, avisos);
         }
     }
 }
