@@ -111,5 +111,41 @@ namespace IxriZo.Tests.App
             var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
             Assert.Equal(new[] { "Validación: Ingrese el nombre de la empresa." }, avisos);
         }
+        // Job: CFG-05 Configure e-mail (ConfigCorreoFrm): SMTP sin servidor no se guarda
+        [Fact]
+        public void CorreoSmtpPideElServidor()
+        {
+            ConfigCorreoFrm frm = null;
+            Avisos(() => frm = Mostrar(new ConfigCorreoFrm()));
+            using (frm)
+            {
+                Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtSmtp").Text = " ";
+                var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
+                Assert.Equal(new[] { "Validación: Ingrese el servidor SMTP." }, avisos);
+            }
+        }
+
+        // Job: §0 menú de Administración: el grupo de un módulo apagado se esconde; si la sonda falla, se muestra
+        [Fact]
+        public void GrupoDelMenuSeEscondeConSuModuloApagado()
+        {
+            var sonda = ModulosMenu.EjecutarSondaDeUso;
+            try
+            {
+                ModulosMenu.EjecutarSondaDeUso = _ => 0;
+                ModulosMenu.InvalidarCache();
+                Assert.False(ModulosMenu.GrupoVisible(" nomina "));
+                Assert.True(ModulosMenu.GrupoVisible("Ventas"));
+
+                ModulosMenu.EjecutarSondaDeUso = _ => throw new System.InvalidOperationException("sin base");
+                ModulosMenu.InvalidarCache();
+                Assert.True(ModulosMenu.GrupoVisible("Nómina"));
+            }
+            finally
+            {
+                ModulosMenu.EjecutarSondaDeUso = sonda;
+                ModulosMenu.InvalidarCache();
+            }
+        }
     }
 }
