@@ -68,9 +68,12 @@ namespace DevExpress.XtraEditors
     }
 
     /// <summary>Lista de elementos.</summary>
-    public partial class ListBoxControl : ListBox
+    public partial class ListBoxControl : ListBox, System.ComponentModel.ISupportInitialize
     {
         public ListBoxControl() { Appearance = new AppearanceObject(this); }
+
+        public void BeginInit() { }
+        public void EndInit() { }
 
         public AppearanceObject Appearance { get; }
         public int ItemCount => Items.Count;
@@ -101,9 +104,12 @@ namespace DevExpress.XtraEditors
     }
 
     /// <summary>Lista de casillas: Items son CheckedListBoxItem que guardan su estado.</summary>
-    public partial class CheckedListBoxControl : CheckedListBox
+    public partial class CheckedListBoxControl : CheckedListBox, System.ComponentModel.ISupportInitialize
     {
         private bool _llenando;
+
+        public void BeginInit() { }
+        public void EndInit() { }
 
         public CheckedListBoxControl()
         {
