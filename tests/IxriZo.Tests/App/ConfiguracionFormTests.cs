@@ -147,5 +147,45 @@ namespace IxriZo.Tests.App
                 ModulosMenu.InvalidarCache();
             }
         }
+
+        // Job: ST-03 Prepare or upgrade the DB schema (ProgresoArranque): el arranque espera al trabajo y sigue aunque falle
+        [Fact]
+        public void PreparacionDelArranqueEsperaYNoTumbaSiFalla()
+        {
+            var etapas = new List<string>();
+            ProgresoArranque.Ejecutar("Preparando IxriZo", etapa =>
+            {
+                etapa("esquema");
+                System.Threading.Thread.Sleep(300);
+                etapas.Add("esquema");
+                throw new System.InvalidOperationException("sin base");
+            });
+            Assert.Equal(new[] { "esquema" }, etapas);
+        }
+
+        // Job: CFG-08 Hybrid mode and secrets migration: si la llave no se guarda en el ini, vuelve la anterior y se avisa
+        [Fact]
+        public void LlaveNoGuardadaVuelveALaAnterior()
+        {
+            bool volvio = false;
+            var ex = Assert.Throws<System.InvalidOperationException>(() => SecretosDespliegue.GuardarLlaveOVolver(
+                () => throw new System.IO.IOException("acceso denegado"), () => volvio = true));
+            Assert.True(volvio);
+            Assert.StartsWith("No fue posible guardar la llave en el conexion.ini de esta caja (acceso denegado).", ex.Message);
+        }
+
+        // Job: ADM-33 Link the business to IxriZo ToGo: «Solo estas tiendas» sin ninguna marcada no genera código
+        [Fact]
+        public void ToGoSinTiendaMarcadaNoGeneraCodigo()
+        {
+            FrmIxriZoToGo frm = null;
+            Avisos(() => frm = Mostrar(new FrmIxriZoToGo()));
+            using (frm)
+            {
+                Campo<DevExpress.XtraEditors.RadioGroup>(frm, "radioAlcance").EditValue = 1;
+                var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGenerar").PerformClick());
+                Assert.Equal(new[] { "IxriZo ToGo: Marque al menos una tienda (o elija «Todas las tiendas»)." }, avisos);
+            }
+        }
     }
 }
