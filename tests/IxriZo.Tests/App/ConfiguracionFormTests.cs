@@ -187,5 +187,34 @@ namespace IxriZo.Tests.App
                 Assert.Equal(new[] { "IxriZo ToGo: Marque al menos una tienda (o elija «Todas las tiendas»)." }, avisos);
             }
         }
+
+        // Job: CFG-03 Copy settings to other tills (FrmCopiarConfigCajas): sin catálogo no hay a qué caja copiar y se dice por qué
+        [Fact]
+        public void CopiarConfiguracionSinCatalogoNoCopia()
+        {
+            using var frm = new FrmCopiarConfigCajas();
+            frm.Preparar(1, "la Caja 1", 12);
+            Mostrar(frm);
+            Assert.Equal("No se pudo leer el catálogo de cajas: revise la conexión y vuelva a abrir esta ventana.",
+                Campo<DevExpress.XtraEditors.LabelControl>(frm, "lblEstado").Text);
+            var copiar = Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnCopiar");
+            Assert.False(copiar.Enabled);
+            Llamar(frm, "btnCopiar_Click", copiar, System.EventArgs.Empty);
+            Assert.Empty(frm.CajasElegidas);
+            Assert.Equal(System.Windows.Forms.DialogResult.None, frm.DialogResult);
+        }
+
+        // Job: ADM-32 Manage invoice folios/series: sin folios duplicados no se exporta nada
+        [Fact]
+        public void FoliosSinDuplicadosNoExporta()
+        {
+            FrmAdminFolios frm = null;
+            Avisos(() => frm = Mostrar(new FrmAdminFolios()));
+            using (frm)
+            {
+                var avisos = Avisos(() => Llamar(frm, "btnExcel_Click", null, System.EventArgs.Empty));
+                Assert.Equal(new[] { "Folios: No hay folios duplicados para exportar." }, avisos);
+            }
+        }
     }
 }
