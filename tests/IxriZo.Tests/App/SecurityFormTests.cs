@@ -59,5 +59,30 @@ namespace IxriZo.Tests.App
             Assert.Equal("Ya existe un puesto llamado «Cajero».", Campo<LabelControl>(frm, "lblError").Text);
             Assert.Equal(DialogResult.None, frm.DialogResult);
         }
+
+        // Job: ST-06 failed attempts lock the account: al quinto fallo la cuenta queda bloqueada 15 minutos y luego se libera
+        [Fact]
+        public void CincoFallosBloqueanQuinceMinutos()
+        {
+            var reloj = BloqueoIntentosLogin.RelojUtc;
+            var ahora = new System.DateTime(2024, 5, 1, 12, 0, 0, System.DateTimeKind.Utc);
+            try
+            {
+                BloqueoIntentosLogin.RelojUtc = () => ahora;
+                for (int i = 1; i < BloqueoIntentosLogin.MaxIntentos; i++)
+                    Assert.Equal((i, false, BloqueoIntentosLogin.MaxIntentos - i), BloqueoIntentosLogin.RegistrarFallo("Prueba.Bloqueo"));
+                Assert.False(BloqueoIntentosLogin.EstaBloqueado("prueba.bloqueo", out _));
+                Assert.True(BloqueoIntentosLogin.RegistrarFallo(" PRUEBA.BLOQUEO ").Bloqueado);
+                Assert.True(BloqueoIntentosLogin.EstaBloqueado("prueba.bloqueo", out int minutos));
+                Assert.Equal(15, minutos);
+                ahora = ahora.AddMinutes(15);
+                Assert.False(BloqueoIntentosLogin.EstaBloqueado("prueba.bloqueo", out _));
+            }
+            finally
+            {
+                BloqueoIntentosLogin.RelojUtc = reloj;
+                BloqueoIntentosLogin.Limpiar("prueba.bloqueo");
+            }
+        }
     }
 }

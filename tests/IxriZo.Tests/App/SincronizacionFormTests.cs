@@ -23,5 +23,21 @@ namespace IxriZo.Tests.App
             finally { ConexionRouter.RecargarConfiguracion(); }
             Assert.False(ConexionRouter.HibridoActivo);
         }
+
+        // Job: BG-01 Store ↔ cloud data sync: de un lote subido salen los pares artículo-almacén (origen y destino) cuyo saldo se recalcula
+        [Fact]
+        public void LoteSubidoDaLosParesDeInventarioARecalcular()
+        {
+            var lote = new System.Data.DataTable();
+            lote.Columns.Add("id_articulo", typeof(int));
+            lote.Columns.Add("id_almacen", typeof(int));
+            lote.Columns.Add("id_almacen_destino", typeof(int));
+            lote.Rows.Add(10, 1, 2);
+            lote.Rows.Add(11, 1, DBNull.Value);
+            lote.Rows.Add(DBNull.Value, 3, 4);
+            var pares = new System.Collections.Generic.List<(int, int)>();
+            SyncSubidaService.RecolectarParesInventario(lote, pares);
+            Assert.Equal(new[] { (10, 1), (10, 2), (11, 1) }, pares);
+        }
     }
 }
