@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
+using IxriZo.Core.Security;
 using IxriZo.Security;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
@@ -83,6 +84,19 @@ namespace IxriZo.Tests.App
                 BloqueoIntentosLogin.RelojUtc = reloj;
                 BloqueoIntentosLogin.Limpiar("prueba.bloqueo");
             }
+        }
+
+        // Job: ST-07 Choose a module to work in: el mesero que sólo atiende mesas entra directo al restaurante
+        [Fact]
+        public void MeseroSoloDeMesasEntraDirectoAlRestaurante()
+        {
+            var directo = EntradaModulos.Decidir(esMesero: true, esAdmin: false,
+                new[] { EntradaModulos.Modulo.Restaurante, EntradaModulos.Modulo.Kiosko });
+            Assert.Equal(EntradaModulos.Destino.RestauranteDirecto, directo.Destino);
+            Assert.True(EntradaModulos.VuelveAlLoginAlCerrar(directo));
+            Assert.Equal(EntradaModulos.Destino.Selector, EntradaModulos.Decidir(true, false,
+                new[] { EntradaModulos.Modulo.Restaurante, EntradaModulos.Modulo.PuntoVenta }).Destino);
+            Assert.Equal(EntradaModulos.Destino.SelectorVacio, EntradaModulos.Decidir(true, true, new EntradaModulos.Modulo[0]).Destino);
         }
     }
 }
