@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using IxriZo.Cajas;
 using IxriZo.Configuracion;
 using IxriZo.Core.Configuracion;
@@ -216,5 +217,23 @@ namespace IxriZo.Tests.App
                 Assert.Equal(new[] { "Folios: No hay folios duplicados para exportar." }, avisos);
             }
         }
+
+        // Job: CFG-04 Configure devices (báscula): «Probar lectura» sin puerto COM no abre ningún puerto
+        [Fact]
+        public void BasculaSinPuertoNoSePrueba()
+        {
+            FrmConfigurarSistema frm = null;
+            Avisos(() => frm = Mostrar(new FrmConfigurarSistema()));
+            using (frm)
+            {
+                var pagina = (DevExpress.XtraTab.XtraTabPage)Llamar(frm, "CrearTabDispositivos");
+                var probar = Todos(pagina).OfType<DevExpress.XtraEditors.SimpleButton>().First(b => b.Text == "Probar lectura");
+                var avisos = Avisos(() => probar.PerformClick());
+                Assert.Equal(new[] { "Probar bascula: Seleccione el puerto COM para probar." }, avisos);
+            }
+        }
+
+        private static IEnumerable<System.Windows.Forms.Control> Todos(System.Windows.Forms.Control c) =>
+            c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
     }
 }
