@@ -1,4 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
+using IxriZo.Cajas;
 using IxriZo.Configuracion;
+using IxriZo.Core.Configuracion;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
 
@@ -16,5 +20,220 @@ namespace IxriZo.Tests.App
             var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
             Assert.Equal(new[] { "Crear base de datos: Escriba el servidor y el nombre de la base de datos." }, avisos);
         }
+
+        // Job: ST-01 Pick the company (multi-company) and maintain the company list
+        [Fact]
+        public void EmpresaSinNombreNoSeGuarda()
+        {
+            using var frm = Mostrar(new FrmEmpresaEdit(null));
+            var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
+            Assert.Equal(new[] { "Requerido: Capture el nombre de la empresa." }, avisos);
+            Assert.Null(frm.Resultado);
+        }
+
+        // Job: ST-04 Assign this PC's till: caja inválida → selector → caja elegida entra
+        [Fact]
+        public void ArranqueConCajaInvalidaAbreElSelectorYEntraConLaElegida()
+        {
+            var estado = EstadoCaja.NoExiste;
+            int selectores = 0;
+            var f = new FuentesArranqueCaja
+            {
+                BaseAlcanzable = true,
+                Actual = () => new ResultadoContextoCaja(estado, null, null, null, "motivo"),
+                Invalidar = () => { },
+                OlvidarCaidas = () => { },
+            };
+            f.AbrirSelector = () => { selectores++; estado = EstadoCaja.Valida; };
+
+            Assert.Equal(SalidaArranqueCaja.Entrar, ArranqueCajaFlujo.Asegurar(f));
+            Assert.Equal(1, selectores);
+
+            // Sigue sin caja tras el selector y el cajero elige salir.
+            estado = EstadoCaja.Inactiva;
+            f.AbrirSelector = () => { };
+            f.PreguntarSinCaja = _ => false;
+            Assert.Equal(SalidaArranqueCaja.Salir, ArranqueCajaFlujo.Asegurar(f));
+        }
+
+        // Job: ST-04 Assign this PC's till: sin base, «Reintentar» vuelve a abrir IxriZo; «Configurar conexión» sin guardar sale
+        [Fact]
+        public void ArranqueSinBaseReintentaReiniciandoOConfiguraLaConexion()
+        {
+            var preguntas = new List<bool>();
+            var f = new FuentesArranqueCaja
+            {
+                BaseAlcanzable = false,
+                Actual = () => new ResultadoContextoCaja(EstadoCaja.SinBase, null, null, null, "motivo"),
+                Invalidar = () => { },
+                OlvidarCaidas = () => { },
+            };
+            f.PreguntarSinBase = (_, ofrecer) => { preguntas.Add(ofrecer); return RespuestaSinBase.Reintentar; };
+            Assert.Equal(SalidaArranqueCaja.Reiniciar, ArranqueCajaFlujo.Asegurar(f));
+
+            f.PreguntarSinBase = (_, _) => RespuestaSinBase.ConfigurarConexion;
+            f.ConfigurarConexion = () => false;
+            Assert.Equal(SalidaArranqueCaja.Salir, ArranqueCajaFlujo.Asegurar(f));
+            f.ConfigurarConexion = () => true;
+            Assert.Equal(SalidaArranqueCaja.Reiniciar, ArranqueCajaFlujo.Asegurar(f));
+            Assert.Equal(new[] { true }, preguntas);
+        }
+
+        // Job: ST-04 Assign this PC's till (FrmElegirCaja): sin usuario y contraseña no se asigna la caja
+        [Fact]
+        public void SelectorDeCajaPideQuienAutoriza()
+        {
+            int guardadas = 0;
+            var fuentes = new FuentesElegirCaja
+            {
+                Listar = () => new[]
+                {
+                    new CajaDelCatalogo(1, 1, "Caja 1", 1, "Centro", true, 1, 1),
+                    new CajaDelCatalogo(2, 2, "Caja 2", null, null, true),
+                },
+                Guardar = (_, _, _) => guardadas++,
+            };
+            using var frm = new FrmElegirCaja(ModoEleccionCaja.AntesDelLogin, fuentes);
+            frm.MostrarCajas(fuentes.Listar());
+            Assert.True(frm.Seleccionar(2));
+            Assert.False(frm.AsignarHabilitado);
+            Assert.True(frm.Seleccionar(1));
+            Assert.False(frm.IntentarAsignar());
+            Assert.Equal("Escriba el usuario y la contraseña de quien autoriza la asignación de la caja.", frm.TextoError);
+            Assert.Equal(0, guardadas);
+        }
+
+        // Job: CFG-01 Set company/fiscal data (ConfiguracionFrm): sin nombre de la empresa no se guarda
+        [Fact]
+        public void ConfiguracionPideElNombreDeLaEmpresa()
+        {
+            using var frm = Mostrar(new ConfiguracionFrm());
+            Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtEmpresa").Text = "";
+            var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
+            Assert.Equal(new[] { "Validación: Ingrese el nombre de la empresa." }, avisos);
+        }
+        // Job: CFG-05 Configure e-mail (ConfigCorreoFrm): SMTP sin servidor no se guarda
+        [Fact]
+        public void CorreoSmtpPideElServidor()
+        {
+            ConfigCorreoFrm frm = null;
+            Avisos(() => frm = Mostrar(new ConfigCorreoFrm()));
+            using (frm)
+            {
+                Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtSmtp").Text = " ";
+                var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
+                Assert.Equal(new[] { "Validación: Ingrese el servidor SMTP." }, avisos);
+            }
+        }
+
+        // Job: §0 menú de Administración: el grupo de un módulo apagado se esconde; si la sonda falla, se muestra
+        [Fact]
+        public void GrupoDelMenuSeEscondeConSuModuloApagado()
+        {
+            var sonda = ModulosMenu.EjecutarSondaDeUso;
+            try
+            {
+                ModulosMenu.EjecutarSondaDeUso = _ => 0;
+                ModulosMenu.InvalidarCache();
+                Assert.False(ModulosMenu.GrupoVisible(" nomina "));
+                Assert.True(ModulosMenu.GrupoVisible("Ventas"));
+
+                ModulosMenu.EjecutarSondaDeUso = _ => throw new System.InvalidOperationException("sin base");
+                ModulosMenu.InvalidarCache();
+                Assert.True(ModulosMenu.GrupoVisible("Nómina"));
+            }
+            finally
+            {
+                ModulosMenu.EjecutarSondaDeUso = sonda;
+                ModulosMenu.InvalidarCache();
+            }
+        }
+
+        // Job: ST-03 Prepare or upgrade the DB schema (ProgresoArranque): el arranque espera al trabajo y sigue aunque falle
+        [Fact]
+        public void PreparacionDelArranqueEsperaYNoTumbaSiFalla()
+        {
+            var etapas = new List<string>();
+            ProgresoArranque.Ejecutar("Preparando IxriZo", etapa =>
+            {
+                etapa("esquema");
+                System.Threading.Thread.Sleep(300);
+                etapas.Add("esquema");
+                throw new System.InvalidOperationException("sin base");
+            });
+            Assert.Equal(new[] { "esquema" }, etapas);
+        }
+
+        // Job: CFG-08 Hybrid mode and secrets migration: si la llave no se guarda en el ini, vuelve la anterior y se avisa
+        [Fact]
+        public void LlaveNoGuardadaVuelveALaAnterior()
+        {
+            bool volvio = false;
+            var ex = Assert.Throws<System.InvalidOperationException>(() => SecretosDespliegue.GuardarLlaveOVolver(
+                () => throw new System.IO.IOException("acceso denegado"), () => volvio = true));
+            Assert.True(volvio);
+            Assert.StartsWith("No fue posible guardar la llave en el conexion.ini de esta caja (acceso denegado).", ex.Message);
+        }
+
+        // Job: ADM-33 Link the business to IxriZo ToGo: «Solo estas tiendas» sin ninguna marcada no genera código
+        [Fact]
+        public void ToGoSinTiendaMarcadaNoGeneraCodigo()
+        {
+            FrmIxriZoToGo frm = null;
+            Avisos(() => frm = Mostrar(new FrmIxriZoToGo()));
+            using (frm)
+            {
+                Campo<DevExpress.XtraEditors.RadioGroup>(frm, "radioAlcance").EditValue = 1;
+                var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGenerar").PerformClick());
+                Assert.Equal(new[] { "IxriZo ToGo: Marque al menos una tienda (o elija «Todas las tiendas»)." }, avisos);
+            }
+        }
+
+        // Job: CFG-03 Copy settings to other tills (FrmCopiarConfigCajas): sin catálogo no hay a qué caja copiar y se dice por qué
+        [Fact]
+        public void CopiarConfiguracionSinCatalogoNoCopia()
+        {
+            using var frm = new FrmCopiarConfigCajas();
+            frm.Preparar(1, "la Caja 1", 12);
+            Mostrar(frm);
+            Assert.Equal("No se pudo leer el catálogo de cajas: revise la conexión y vuelva a abrir esta ventana.",
+                Campo<DevExpress.XtraEditors.LabelControl>(frm, "lblEstado").Text);
+            var copiar = Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnCopiar");
+            Assert.False(copiar.Enabled);
+            Llamar(frm, "btnCopiar_Click", copiar, System.EventArgs.Empty);
+            Assert.Empty(frm.CajasElegidas);
+            Assert.Equal(System.Windows.Forms.DialogResult.None, frm.DialogResult);
+        }
+
+        // Job: ADM-32 Manage invoice folios/series: sin folios duplicados no se exporta nada
+        [Fact]
+        public void FoliosSinDuplicadosNoExporta()
+        {
+            FrmAdminFolios frm = null;
+            Avisos(() => frm = Mostrar(new FrmAdminFolios()));
+            using (frm)
+            {
+                var avisos = Avisos(() => Llamar(frm, "btnExcel_Click", null, System.EventArgs.Empty));
+                Assert.Equal(new[] { "Folios: No hay folios duplicados para exportar." }, avisos);
+            }
+        }
+
+        // Job: CFG-04 Configure devices (báscula): «Probar lectura» sin puerto COM no abre ningún puerto
+        [Fact]
+        public void BasculaSinPuertoNoSePrueba()
+        {
+            FrmConfigurarSistema frm = null;
+            Avisos(() => frm = Mostrar(new FrmConfigurarSistema()));
+            using (frm)
+            {
+                var pagina = (DevExpress.XtraTab.XtraTabPage)Llamar(frm, "CrearTabDispositivos");
+                var probar = Todos(pagina).OfType<DevExpress.XtraEditors.SimpleButton>().First(b => b.Text == "Probar lectura");
+                var avisos = Avisos(() => probar.PerformClick());
+                Assert.Equal(new[] { "Probar bascula: Seleccione el puerto COM para probar." }, avisos);
+            }
+        }
+
+        private static IEnumerable<System.Windows.Forms.Control> Todos(System.Windows.Forms.Control c) =>
+            c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
     }
 }
