@@ -16,7 +16,7 @@ namespace DevExpress.XtraEditors
     public interface IStyleController { }
 
     /// <summary>Panel de un SplitContainerControl.</summary>
-    public partial class SplitGroupPanel : Panel
+    public partial class SplitGroupPanel : Panel, ISupportInitialize
     {
         private readonly SplitterPanel _panel;
         private readonly Action<int> _minimo;
@@ -27,6 +27,9 @@ namespace DevExpress.XtraEditors
         /// <summary>Ancho (o alto) mínimo del panel.</summary>
         public int MinSize { get; set; }
         internal void AplicarMinimo() { try { _minimo(MinSize); } catch (InvalidOperationException) { } catch (ArgumentOutOfRangeException) { } }
+        // El diseñador envuelve cada panel en BeginInit/EndInit.
+        public void BeginInit() { }
+        public void EndInit() { }
     }
 
     /// <summary>Dos paneles con divisor, sobre un SplitContainer.</summary>

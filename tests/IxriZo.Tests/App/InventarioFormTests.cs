@@ -1,4 +1,9 @@
 using System.Collections.Generic;
+using System.Data;
+using System.Reflection;
+using DevExpress.XtraEditors;
+using DevExpress.XtraGrid;
+using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Inventario;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
@@ -28,6 +33,38 @@ namespace IxriZo.Tests.App
             var avisos = Avisos(() => Llamar(frm, "btnGenerarOC_Click", null, System.EventArgs.Empty));
             var aviso = Assert.Single(avisos);
             Assert.StartsWith("Elija el almacén: Las alertas a la vista son de 2 almacenes (Centro, #5)", aviso);
+        }
+
+        // Job: ADM-15 Distribute stock by size (FrmRepartoTallas): el plan del reparto y el tope de lo que hay sin talla
+        [Fact]
+        public void RepartoPorTallaNoPasaDeLoQueHay()
+        {
+            using var frm = new FrmRepartoTallas();
+            Campo<List<RepartoPendiente>>(frm, "_pendientes").Add(new RepartoPendiente { IdArticulo = 4, Clave = "TEN-1", Nombre = "Tenis", IdAlmacen = 1, Existencia = 10m });
+            var pend = new DataTable();
+            pend.Columns.Add("Fila", typeof(int));
+            pend.Rows.Add(0);
+            Campo<GridControl>(frm, "gridPend").DataSource = pend;
+            Campo<GridView>(frm, "viewPend").FocusedRowHandle = 0;
+            var tallas = new DataTable();
+            tallas.Columns.Add("IdArticuloTalla", typeof(int));
+            tallas.Columns.Add("Talla", typeof(string));
+            tallas.Columns.Add("Reparte", typeof(decimal));
+            tallas.Rows.Add(1, "25", 4m);
+            tallas.Rows.Add(2, "26", 3m);
+            typeof(FrmRepartoTallas).GetField("_dtTallas", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, tallas);
+            var aplicar = Campo<SimpleButton>(frm, "btnAplicar");
+            var plan = Campo<LabelControl>(frm, "lblPlan");
+
+            Llamar(frm, "RecalcularPlan");
+            Assert.True(aplicar.Enabled);
+            Assert.StartsWith("Se moverán 7", plan.Text);
+            Assert.Contains("quedarían 3", plan.Text);
+
+            tallas.Rows[1]["Reparte"] = 7m;
+            Llamar(frm, "RecalcularPlan");
+            Assert.False(aplicar.Enabled);
+            Assert.StartsWith("Está repartiendo 11", plan.Text);
         }
     }
 }
