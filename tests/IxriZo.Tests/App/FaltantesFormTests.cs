@@ -21,5 +21,25 @@ namespace IxriZo.Tests.App
                 Assert.False(Campo<SimpleButton>(frm, "btnNuevo").Enabled);
             }
         }
+
+        // Job: POS-16 Record an item asked for but out of stock (FrmCapturaFaltante): qué se pidió y cuánto
+        [Fact]
+        public void FaltantePideQueYCuanto()
+        {
+            var antes = Program.UsuarioActual;
+            Program.UsuarioActual = new UsuarioActual { IdUsuario = 1, Usuario = "admin", Roles = { "ADMIN" } };
+            try
+            {
+                using var frm = new FrmCapturaFaltante();
+                Campo<TextEdit>(frm, "_txtDescripcion").Text = "";
+                Campo<SpinEdit>(frm, "_txtCantidad").EditValue = 2m;
+                Assert.Single(Avisos(() => Llamar(frm, "Guardar", true)), a => a.StartsWith("Falta un dato: Escriba qué le pidieron"));
+
+                Campo<TextEdit>(frm, "_txtDescripcion").Text = "Pilas AAA";
+                Campo<SpinEdit>(frm, "_txtCantidad").EditValue = 0m;
+                Assert.Equal(new[] { "Falta un dato: La cantidad pedida tiene que ser mayor que cero." }, Avisos(() => Llamar(frm, "Guardar", true)));
+            }
+            finally { Program.UsuarioActual = antes; }
+        }
     }
 }
