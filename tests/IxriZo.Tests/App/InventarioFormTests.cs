@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Reflection;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
@@ -65,6 +66,29 @@ namespace IxriZo.Tests.App
             Llamar(frm, "RecalcularPlan");
             Assert.False(aplicar.Enabled);
             Assert.StartsWith("Está repartiendo 11", plan.Text);
+        }
+
+        // Job: POS-26 Replenish stores, receiving a transfer in transit (FrmRecibirTraspaso): lo que entra, se pierde y sigue en camino
+        [Fact]
+        public void RecepcionDeTraspasoResumeLoCapturado()
+        {
+            using var frm = new FrmRecibirTraspaso(9, "T-9");
+            Campo<List<RenglonTransito>>(frm, "_renglones").AddRange(new[]
+            {
+                new RenglonTransito { IdDetalle = 1, Clave = "A", Enviado = 10m },
+                new RenglonTransito { IdDetalle = 2, Clave = "B", Enviado = 5m, Recibido = 5m },
+            });
+            Llamar(frm, "Cargar", "");
+            var dt = Campo<DataTable>(frm, "_dt");
+            var resumen = Campo<LabelControl>(frm, "_lblResumen");
+            var fila = Assert.Single(dt.Rows.Cast<DataRow>());
+            Assert.Equal("A", fila["Clave"]);
+            Assert.Equal($"Entran {0m:N4} al destino · {0m:N4} declaradas perdidas · {0m:N4} regresan al origen · {10m:N4} seguirían en camino.", resumen.Text);
+
+            fila["Recibe"] = 7m;
+            fila["Perdido"] = 1m;
+            Llamar(frm, "Resumir");
+            Assert.Equal($"Entran {7m:N4} al destino · {1m:N4} declaradas perdidas · {0m:N4} regresan al origen · {2m:N4} seguirían en camino.", resumen.Text);
         }
     }
 }
