@@ -26,10 +26,9 @@ namespace DevExpress.XtraEditors
         public bool ShowCaption { get; set; }
         /// <summary>Ancho (o alto) mínimo del panel.</summary>
         public int MinSize { get; set; }
-        internal void AplicarMinimo() { try { _minimo(MinSize); } catch (InvalidOperationException) { } catch (ArgumentOutOfRangeException) { } }
-        // El diseñador envuelve cada panel en BeginInit/EndInit.
         public void BeginInit() { }
         public void EndInit() { }
+        internal void AplicarMinimo() { try { _minimo(MinSize); } catch (InvalidOperationException) { } catch (ArgumentOutOfRangeException) { } }
     }
 
     /// <summary>Dos paneles con divisor, sobre un SplitContainer.</summary>
