@@ -68,5 +68,27 @@ namespace IxriZo.Tests.App
             ex = Assert.Throws<InvalidOperationException>(() => CfdiXmlService.ParsearXmlTexto(xml.Replace("UUID=", "X=")));
             Assert.Contains("UUID", ex.Message);
         }
+
+        // Job: POS-25 Register and consult purchases (ComprasFrm): el folio fiscal capturado se revisa antes de guardar
+        [Fact]
+        public void CompraRevisaLaFormaDelUuid()
+        {
+            using var frm = new ComprasFrm();
+            var uuid = Campo<TextEdit>(frm, "_txtUuidCfdi");
+            bool Revisar(out System.Collections.Generic.List<string> avisos)
+            {
+                bool r = false;
+                avisos = Avisos(() => r = (bool)Llamar(frm, "RevisarUuidCapturado"));
+                return r;
+            }
+
+            uuid.Text = "6F1C2A3B-1111-2222-3333";
+            Assert.False(Revisar(out var avisos));
+            Assert.Single(avisos, a => a.StartsWith("Folio fiscal (UUID): El folio fiscal (UUID) «6F1C2A3B-1111-2222-3333» no tiene la forma de un UUID"));
+
+            uuid.Text = "   ";
+            Assert.True(Revisar(out avisos));
+            Assert.Empty(avisos);
+        }
     }
 }
