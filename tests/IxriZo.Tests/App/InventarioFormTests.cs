@@ -90,5 +90,17 @@ namespace IxriZo.Tests.App
             Llamar(frm, "Resumir");
             Assert.Equal($"Entran {7m:N4} al destino · {1m:N4} declaradas perdidas · {0m:N4} regresan al origen · {2m:N4} seguirían en camino.", resumen.Text);
         }
+
+        // Job: POS-24 Record warehouse movements (FrmMovimientoInventario): tipo y almacén antes de guardar
+        [Fact]
+        public void MovimientoAlmacenPideTipoYAlmacen()
+        {
+            using var frm = new FrmMovimientoInventario();
+            var tipo = Campo<ComboBoxEdit>(frm, "cmbTipoMovimiento");
+            tipo.Text = "";
+            Assert.Equal(new[] { "Validación: Seleccione el tipo de movimiento." }, Avisos(() => Llamar(frm, "btnGuardar_Click", null, System.EventArgs.Empty)));
+            tipo.Text = tipo.Properties.Items[0].ToString();
+            Assert.Equal(new[] { "Validación: Seleccione el almacén origen." }, Avisos(() => Llamar(frm, "btnGuardar_Click", null, System.EventArgs.Empty)));
+        }
     }
 }
