@@ -53,6 +53,22 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Reportes de producción: La fecha «Hasta» es anterior a la fecha «Desde». Corrija el periodo y vuelva a presionar Consultar." }, avisos);
         }
 
+        // Job: RST-10 Record waste, its cause (FrmCausaMerma): sin catálogo la merma se guarda sin clasificar
+        [Fact]
+        public void MermaSinCatalogoSeGuardaSinCausa()
+        {
+            FrmCausaMerma frm = null;
+            var avisos = Avisos(() => frm = Mostrar(new FrmCausaMerma(2.5m, 12.5m)));
+            using (frm)
+            {
+                Assert.All(avisos, a => Assert.Contains("catálogo de causas de merma", a));
+                Assert.False(Campo<LookUpEdit>(frm, "_luCausa").Enabled);
+                Campo<MemoEdit>(frm, "_memo").Text = "  se quemó el lote  ";
+                Assert.Empty(Avisos(() => Campo<SimpleButton>(frm, "_btnGuardar").PerformClick()));
+                Assert.Equal((0, "se quemó el lote", System.Windows.Forms.DialogResult.OK), (frm.IdCausa, frm.Observaciones, frm.DialogResult));
+            }
+        }
+
         private static void Poner(object ventana, string nombre, object valor) =>
             ventana.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ventana, valor);
     }
