@@ -102,5 +102,24 @@ namespace IxriZo.Tests.App
             tipo.Text = tipo.Properties.Items[0].ToString();
             Assert.Equal(new[] { "Validación: Seleccione el almacén origen." }, Avisos(() => Llamar(frm, "btnGuardar_Click", null, System.EventArgs.Empty)));
         }
+
+        // Job: POS-11 Undo a sale, refund of a merchandise return (FrmDevolucionReembolso): sin cliente no hay abono y la forma de pago se pide
+        [Fact]
+        public void ReembolsoSinClienteNiFormaNoSeAcepta()
+        {
+            using var frm = new FrmDevolucionReembolso(new IxriZo.Core.Devoluciones.ReembolsoDatos(200m, 0m, false));
+            var canal = Campo<RadioGroup>(frm, "rgCanal");
+            var aceptar = Campo<SimpleButton>(frm, "btnAceptar");
+            Assert.False(canal.Properties.Items[1].Enabled);
+
+            canal.EditValue = IxriZo.Core.Devoluciones.CanalReembolso.ValeInterno;
+            Llamar(frm, "Recalcular");
+            Assert.True(aceptar.Enabled);
+
+            canal.EditValue = IxriZo.Core.Devoluciones.CanalReembolso.FormaOriginal;
+            Llamar(frm, "Recalcular");
+            Assert.False(aceptar.Enabled);
+            Assert.Equal("Elija la forma de pago por la que se le regresa el dinero.", Campo<LabelControl>(frm, "lblAviso").Text);
+        }
     }
 }
