@@ -1,0 +1,125 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Reflection;
+using DevExpress.XtraEditors;
+using DevExpress.XtraGrid;
+using DevExpress.XtraGrid.Views.Grid;
+using IxriZo.Inventario;
+using Xunit;
+using static IxriZo.Tests.App.Ventanas;
+
+namespace IxriZo.Tests.App
+{
+    /// <summary>Inventarios: conteo físico y alertas de existencia.</summary>
+    public class InventarioFormTests
+    {
+        // Job: ADM-12 Physical and cyclic inventory counts (FrmConteoFisico): sin almacén no se crea el conteo
+        [Fact]
+        public void ConteoFisicoPideAlmacen()
+        {
+            using var frm = new FrmConteoFisico();
+            var avisos = Avisos(() => Llamar(frm, "btnNuevoConteo_Click", null, System.EventArgs.Empty));
+            Assert.Equal(new[] { "Aviso: Seleccione un almacén primero." }, avisos);
+        }
+
+        // Job: ADM-13 Stock analytics and AI alerts (FrmAlertasStock): la orden de compra sale de un solo almacén
+        [Fact]
+        public void AlertasDeDosAlmacenesNoArmanUnaOrden()
+        {
+            using var frm = new FrmAlertasStock();
+            var alertas = Campo<List<AlertaStock>>(frm, "_alertas");
+            alertas.Add(new AlertaStock { IdArticulo = 1, IdAlmacen = 2, Almacen = "Centro" });
+            alertas.Add(new AlertaStock { IdArticulo = 2, IdAlmacen = 5, Almacen = "" });
+            var avisos = Avisos(() => Llamar(frm, "btnGenerarOC_Click", null, System.EventArgs.Empty));
+            var aviso = Assert.Single(avisos);
+            Assert.StartsWith("Elija el almacén: Las alertas a la vista son de 2 almacenes (Centro, #5)", aviso);
+        }
+
+        // Job: ADM-15 Distribute stock by size (FrmRepartoTallas): el plan del reparto y el tope de lo que hay sin talla
+        [Fact]
+        public void RepartoPorTallaNoPasaDeLoQueHay()
+        {
+            using var frm = new FrmRepartoTallas();
+            Campo<List<RepartoPendiente>>(frm, "_pendientes").Add(new RepartoPendiente { IdArticulo = 4, Clave = "TEN-1", Nombre = "Tenis", IdAlmacen = 1, Existencia = 10m });
+            var pend = new DataTable();
+            pend.Columns.Add("Fila", typeof(int));
+            pend.Rows.Add(0);
+            Campo<GridControl>(frm, "gridPend").DataSource = pend;
+            Campo<GridView>(frm, "viewPend").FocusedRowHandle = 0;
+            var tallas = new DataTable();
+            tallas.Columns.Add("IdArticuloTalla", typeof(int));
+            tallas.Columns.Add("Talla", typeof(string));
+            tallas.Columns.Add("Reparte", typeof(decimal));
+            tallas.Rows.Add(1, "25", 4m);
+            tallas.Rows.Add(2, "26", 3m);
+            typeof(FrmRepartoTallas).GetField("_dtTallas", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, tallas);
+            var aplicar = Campo<SimpleButton>(frm, "btnAplicar");
+            var plan = Campo<LabelControl>(frm, "lblPlan");
+
+            Llamar(frm, "RecalcularPlan");
+            Assert.True(aplicar.Enabled);
+            Assert.StartsWith("Se moverán 7", plan.Text);
+            Assert.Contains("quedarían 3", plan.Text);
+
+            tallas.Rows[1]["Reparte"] = 7m;
+            Llamar(frm, "RecalcularPlan");
+            Assert.False(aplicar.Enabled);
+            Assert.StartsWith("Está repartiendo 11", plan.Text);
+        }
+
+        // Job: POS-26 Replenish stores, receiving a transfer in transit (FrmRecibirTraspaso): lo que entra, se pierde y sigue en camino
+        [Fact]
+        public void RecepcionDeTraspasoResumeLoCapturado()
+        {
+            using var frm = new FrmRecibirTraspaso(9, "T-9");
+            Campo<List<RenglonTransito>>(frm, "_renglones").AddRange(new[]
+            {
+                new RenglonTransito { IdDetalle = 1, Clave = "A", Enviado = 10m },
+                new RenglonTransito { IdDetalle = 2, Clave = "B", Enviado = 5m, Recibido = 5m },
+            });
+            Llamar(frm, "Cargar", "");
+            var dt = Campo<DataTable>(frm, "_dt");
+            var resumen = Campo<LabelControl>(frm, "_lblResumen");
+            var fila = Assert.Single(dt.Rows.Cast<DataRow>());
+            Assert.Equal("A", fila["Clave"]);
+            Assert.Equal($"Entran {0m:N4} al destino · {0m:N4} declaradas perdidas · {0m:N4} regresan al origen · {10m:N4} seguirían en camino.", resumen.Text);
+
+            fila["Recibe"] = 7m;
+            fila["Perdido"] = 1m;
+            Llamar(frm, "Resumir");
+            Assert.Equal($"Entran {7m:N4} al destino · {1m:N4} declaradas perdidas · {0m:N4} regresan al origen · {2m:N4} seguirían en camino.", resumen.Text);
+        }
+
+        // Job: POS-24 Record warehouse movements (FrmMovimientoInventario): tipo y almacén antes de guardar
+        [Fact]
+        public void MovimientoAlmacenPideTipoYAlmacen()
+        {
+            using var frm = new FrmMovimientoInventario();
+            var tipo = Campo<ComboBoxEdit>(frm, "cmbTipoMovimiento");
+            tipo.Text = "";
+            Assert.Equal(new[] { "Validación: Seleccione el tipo de movimiento." }, Avisos(() => Llamar(frm, "btnGuardar_Click", null, System.EventArgs.Empty)));
+            tipo.Text = tipo.Properties.Items[0].ToString();
+            Assert.Equal(new[] { "Validación: Seleccione el almacén origen." }, Avisos(() => Llamar(frm, "btnGuardar_Click", null, System.EventArgs.Empty)));
+        }
+
+        // Job: POS-11 Undo a sale, refund of a merchandise return (FrmDevolucionReembolso): sin cliente no hay abono y la forma de pago se pide
+        [Fact]
+        public void ReembolsoSinClienteNiFormaNoSeAcepta()
+        {
+            using var frm = new FrmDevolucionReembolso(new IxriZo.Core.Devoluciones.ReembolsoDatos(200m, 0m, false));
+            var canal = Campo<RadioGroup>(frm, "rgCanal");
+            var aceptar = Campo<SimpleButton>(frm, "btnAceptar");
+            Assert.False(canal.Properties.Items[1].Enabled);
+
+            canal.EditValue = IxriZo.Core.Devoluciones.CanalReembolso.ValeInterno;
+            Llamar(frm, "Recalcular");
+            Assert.True(aceptar.Enabled);
+
+            canal.EditValue = IxriZo.Core.Devoluciones.CanalReembolso.FormaOriginal;
+            Llamar(frm, "Recalcular");
+            Assert.False(aceptar.Enabled);
+            Assert.Equal("Elija la forma de pago por la que se le regresa el dinero.", Campo<LabelControl>(frm, "lblAviso").Text);
+        }
+    }
+}
