@@ -2,7 +2,9 @@ using System.Linq;
 using System.Xml.Linq;
 using IxriZo.Contabilidad;
 using IxriZo.Core.Contabilidad;
+using DevExpress.XtraEditors;
 using Xunit;
+using static IxriZo.Tests.App.Ventanas;
 
 namespace IxriZo.Tests.App
 {
@@ -36,6 +38,21 @@ namespace IxriZo.Tests.App
             Assert.False(sinAgrupador.Generado);
             Assert.Contains("401", sinAgrupador.Motivo);
             Assert.False(AnexoVeinticuatroXml.Catalogo(envio with { Rfc = "ABC" }, cuentas).Generado);
+        }
+
+        // Job: CNT-05 Tax compliance (annual ISR): una partida de la conciliación fiscal pide concepto, importe positivo y motivo
+        [Fact]
+        public void PartidaDeConciliacionSinImporteNoSeAgrega()
+        {
+            using var frm = Mostrar(new FrmPartidaConciliacion { IdRazonSocial = 1, Ejercicio = 2024 });
+            Campo<TextEdit>(frm, "txtConcepto").Text = "Multas";
+            Campo<MemoEdit>(frm, "memoMotivo").Text = "No deducible";
+            Campo<SpinEdit>(frm, "spnImporte").EditValue = -50m;
+
+            var avisos = Avisos(() => Campo<SimpleButton>(frm, "btnAceptar").PerformClick());
+
+            Assert.Equal(new[] { "Partida de la conciliación fiscal: Capture el concepto, un importe mayor que cero y el motivo." }, avisos);
+            Assert.NotEqual(System.Windows.Forms.DialogResult.OK, frm.DialogResult);
         }
     }
 }
