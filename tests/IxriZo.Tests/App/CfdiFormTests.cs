@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DevExpress.XtraEditors;
+using IxriZo.CFDI;
+using IxriZo.Ventas;
+using Xunit;
+using static IxriZo.Tests.App.Ventanas;
+
+namespace IxriZo.Tests.App
+{
+    /// <summary>Facturación (CFDI): facturar tickets, complementos de pago, cancelación y la configuración de la factura.</summary>
+    public class CfdiFormTests
+    {
+        // Job: POS-17 Invoice tickets: sin ticket elegido no se factura
+        [Fact]
+        public void FacturarTicketSinTicketNoFactura()
+        {
+            using var frm = Mostrar(new FrmFacturarTicket());
+            Assert.False(Campo<SimpleButton>(frm, "btnFacturar").Enabled);
+
+            var avisos = Avisos(() => Llamar(frm, "btnFacturar_Click", null, EventArgs.Empty));
+
+            Assert.Equal(new[] { "Validación: Seleccione un ticket para facturar." }, avisos);
+        }
+
+        // Job: POS-19 Issue payment complements (REP): sin cliente no se timbra ni se captura un pago
+        [Fact]
+        public void ComplementoDePagoSinClienteNoSeTimbra()
+        {
+            using var frm = Mostrar(new FrmPagosCFDI());
+
+            var avisos = Avisos(() => Llamar(frm, "TimbrarComplementoAsync"));
+            avisos.AddRange(Avisos(() => Llamar(frm, "AgregarPago")));
+
+            Assert.Equal(new[] { "Validación: Seleccione un cliente.",
+                "Complemento de pago: Elija primero al cliente que pagó: escriba su nombre en «Cliente» y elíjalo de la lista." }, avisos);
+        }
+
+        // Job: POS-21 Cancel an invoice before the SAT: los avisos de las ventas ligadas se juntan por texto antes de confirmar
+        [Fact]
+        public void AvisosDeVentasACancelarSeAgrupanYNoSeConfirmanSolos()
+        {
+            using var admin = new ComoAdmin();
+            CancelacionFacturasFrm frm = null;
+            Avisos(() => frm = Mostrar(new CancelacionFacturasFrm()));
+            using var _ = frm;
+            var ventas = new List<CancelacionVentaConsulta>
+            {
+                new() { Folio = "A-1", Advertencias = { "El cliente pagó con tarjeta.", "Sale efectivo de la caja." } },
+                new() { Folio = "A-2", Advertencias = { "El cliente pagó con tarjeta." }, PerteneceACorteCerrado = true },
+            };
+            object confirmado = null;
+
+            var avisos = Avisos(() => confirmado = Llamar(frm, "ConfirmarAdvertenciasDeVenta", ventas));
+
+            var aviso = Assert.Single(avisos);
+            Assert.StartsWith("Hay ventas de un corte de caja YA CERRADO: • El cliente pagó con tarjeta. Aplica a las ventas A-1, A-2.\n\n• Venta A-1: Sale efectivo de la caja.\n\n¿Continuar y cancelar la factura Y sus 2 ventas?", aviso);
+            Assert.Equal(false, confirmado);
+        }
+
+        // Job: POS-31 Configure e-invoicing (CSD): revisar los sellos con un .cer que no existe dice que no sirven
+        [Fact]
+        public void ValidarSellosSinArchivosDiceQueNoSirven()
+        {
+            FrmFacturaElectronicaConfig frm = null;
+            Avisos(() => frm = Mostrar(new FrmFacturaElectronicaConfig()));
+            using var _ = frm;
+            var cer = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cer");
+            Campo<ButtonEdit>(frm, "txtCertificadoCER").Text = cer;
+            Campo<ButtonEdit>(frm, "txtCertificadoKEY").Text = "";
+
+            // El botón está en una pestaña que no se ve: PerformClick no dispara; se llama su manejador.
+            var avisos = Avisos(() => Llamar(frm, "btnValidarSellos_Click", null, EventArgs.Empty));
+
+            var aviso = Assert.Single(avisos);
+            Assert.StartsWith("Los sellos NO sirven para timbrar: ", aviso);
+            Assert.Contains("no existe en esta computadora: " + cer, aviso);
+            Assert.Contains("no está capturada", Campo<MemoEdit>(frm, "memoDiagnosticoSellos").Text);
+        }
+
+        /// <summary>Sesión de un administrador mientras dura la prueba (los permisos de las ventanas no preguntan).</summary>
+        private sealed class ComoAdmin : IDisposable
+        {
+            private static readonly PropertyInfo Usuario = typeof(FrmFacturarTicket).Assembly.GetType("IxriZo.Program").GetProperty("UsuarioActual");
+            private readonly object _previo = Usuario.GetValue(null);
+            public ComoAdmin() => Usuario.SetValue(null, new IxriZo.UsuarioActual { IdUsuario = 1, Usuario = "admin", Roles = { "ADMIN" } });
+            public void Dispose() => Usuario.SetValue(null, _previo);
+        }
+    }
+}
