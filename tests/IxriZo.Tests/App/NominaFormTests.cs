@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using IxriZo.Core.Bancario;
+using System;
+using DevExpress.XtraEditors;
 using IxriZo.Nomina;
 using Xunit;
+using static IxriZo.Tests.App.Ventanas;
 
 namespace IxriZo.Tests.App
 {
@@ -30,6 +33,72 @@ namespace IxriZo.Tests.App
                 renglones.Select(r => (IReadOnlyDictionary<string, string>)r));
 
             Assert.Equal("002010077777777771000012345020240315\n012180001234567897000000800020240315\n", archivo);
+        }
+
+        // Job: NOM-01 Maintain employees (employer registrations): registro sin capturar, demasiado largo o prima ilegible no se guarda
+        [Fact]
+        public void RegistroPatronalSeRevisaAntesDeGuardar()
+        {
+            FrmNominaRegistrosPatronales frm = null;
+            Avisos(() => frm = Mostrar(new FrmNominaRegistrosPatronales()));
+            using var _ = frm;
+            var registro = Campo<TextEdit>(frm, "txtRegistro");
+            var avisos = new System.Collections.Generic.List<string>();
+
+            registro.Text = " ";
+            avisos.AddRange(Avisos(() => Llamar(frm, "Guardar")));
+            registro.Text = "Y123456710-123456789X";
+            avisos.AddRange(Avisos(() => Llamar(frm, "Guardar")));
+            registro.Text = "Y1234567101";
+            Campo<TextEdit>(frm, "txtPrima").Text = "150";
+            avisos.AddRange(Avisos(() => Llamar(frm, "Guardar")));
+
+            Assert.Equal(new[]
+            {
+                "Registros patronales (IMSS): Capture el registro patronal.",
+                "Registros patronales (IMSS): El registro patronal admite 20 caracteres como máximo (límite del CFDI de nómina).",
+                "Registros patronales (IMSS): La prima de riesgo es un porcentaje con punto decimal, por ejemplo 0.54355 (vacía: vale la de la empresa).",
+            }, avisos);
+        }
+
+        // Job: NOM-02 Run a payroll period: sin período elegido no se cierra
+        [Fact]
+        public void CerrarPeriodoSinPeriodoElegidoNoHaceNada()
+        {
+            FrmNominaPeriodo frm = null;
+            Avisos(() => frm = Mostrar(new FrmNominaPeriodo()));
+            using var _ = frm;
+
+            var avisos = Avisos(() => Llamar(frm, "btnCerrarPeriodo_Click", null, EventArgs.Empty));
+
+            Assert.Equal(new[] { "Nóminas: Elija el período que quiere cerrar." }, avisos);
+        }
+
+        // Job: NOM-03 Payroll concepts, ISR/IMSS tables: la tarifa no se guarda sin vigencia y periodicidad
+        [Fact]
+        public void TablasFiscalesSinVigenciaNoSeGuardan()
+        {
+            FrmNominaTablasFiscales frm = null;
+            Avisos(() => frm = Mostrar(new FrmNominaTablasFiscales()));
+            using var _ = frm;
+            Campo<TextEdit>(frm, "txtVigencia").Text = "";
+
+            var avisos = Avisos(() => Llamar(frm, "GuardarTablas"));
+
+            Assert.Equal(new[] { "Tablas fiscales (ISR/IMSS): Capture la vigencia y la periodicidad." }, avisos);
+        }
+
+        // Job: NOM-04 ISR annual adjustment: sin empleado no se calcula
+        [Fact]
+        public void AjusteAnualSinEmpleadoNoSeCalcula()
+        {
+            FrmNominaAjusteAnual frm = null;
+            Avisos(() => frm = Mostrar(new FrmNominaAjusteAnual()));
+            using var _ = frm;
+
+            var avisos = Avisos(() => Llamar(frm, "Calcular"));
+
+            Assert.Equal(new[] { "Ajuste anual de ISR: Elija un empleado y vuelva a presionar Calcular." }, avisos);
         }
     }
 }
