@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Xml.Linq;
 using IxriZo.Contabilidad;
@@ -52,6 +53,64 @@ namespace IxriZo.Tests.App
             var avisos = Avisos(() => Campo<SimpleButton>(frm, "btnAceptar").PerformClick());
 
             Assert.Equal(new[] { "Partida de la conciliación fiscal: Capture el concepto, un importe mayor que cero y el motivo." }, avisos);
+            Assert.NotEqual(System.Windows.Forms.DialogResult.OK, frm.DialogResult);
+        }
+
+        // Job: CNT-01 Journal entries (import): sin archivo revisado no hay cuentas que asignar
+        [Fact]
+        public void ImportarPolizasSinArchivoNoAsignaCuentas()
+        {
+            FrmImportarPolizas frm = null;
+            Avisos(() => frm = Mostrar(new FrmImportarPolizas()));
+            using var _ = frm;
+
+            var avisos = Avisos(() => Llamar(frm, "btnAsignar_Click", null, EventArgs.Empty));
+
+            Assert.Equal(new[] { "Importar pólizas: Primero elija el archivo." }, avisos);
+        }
+
+        // Job: CNT-03 Chart of accounts: la cuenta pide código y nombre; el guion dice su nivel y su mayor
+        [Fact]
+        public void CuentaNuevaPideCodigoYNombreYDiceDeQuienCuelga()
+        {
+            // FrmCuentaEdicion es interna (los InternalsVisibleTo de 001 no se generan): se crea por su tipo.
+            var tipo = typeof(FrmBalanza).Assembly.GetType("IxriZo.Contabilidad.FrmCuentaEdicion");
+            using var frm = Mostrar((System.Windows.Forms.Form)Activator.CreateInstance(tipo, new object[] { null }));
+            Campo<TextEdit>(frm, "_codigo").Text = "102-01-003";
+            Campo<TextEdit>(frm, "_nombre").Text = " ";
+
+            var avisos = Avisos(() => Llamar(frm, "Aceptar"));
+
+            Assert.Equal(new[] { "Nueva cuenta: El código y el nombre son obligatorios." }, avisos);
+            Assert.StartsWith("Nivel 3  ·  cuelga de «102-01»  ·  será AFECTABLE", Campo<LabelControl>(frm, "_pista").Text);
+            Assert.NotEqual(System.Windows.Forms.DialogResult.OK, frm.DialogResult);
+        }
+
+        // Job: CNT-06 Fixed assets (retirement): la baja pide motivo, fecha desde la adquisición y, si se vendió, su precio
+        [Fact]
+        public void BajaDeActivoRevisaMotivoFechaYPrecio()
+        {
+            FrmBajaActivo frm = null;
+            Avisos(() => frm = Mostrar(new FrmBajaActivo("Camioneta", new DateTime(2022, 1, 10), 100000m)));
+            using var _ = frm;
+            var motivo = Campo<MemoEdit>(frm, "_txtMotivo");
+            var fecha = Campo<DateEdit>(frm, "_dtFecha");
+            var avisos = new System.Collections.Generic.List<string>();
+
+            motivo.Text = "baja";
+            avisos.AddRange(Avisos(() => Llamar(frm, "BtnAceptar_Click", null, EventArgs.Empty)));
+            motivo.Text = "Se vendió a un tercero";
+            fecha.DateTime = new DateTime(2021, 12, 31);
+            avisos.AddRange(Avisos(() => Llamar(frm, "BtnAceptar_Click", null, EventArgs.Empty)));
+            fecha.DateTime = new DateTime(2024, 6, 30);
+            Campo<ComboBoxEdit>(frm, "_cmbQue").SelectedIndex = 0;
+            Campo<SpinEdit>(frm, "_spnPrecio").EditValue = 0m;
+            avisos.AddRange(Avisos(() => Llamar(frm, "BtnAceptar_Click", null, EventArgs.Empty)));
+
+            Assert.Equal(3, avisos.Count);
+            Assert.StartsWith("Falta el motivo: Falta el motivo de la baja.", avisos[0]);
+            Assert.StartsWith("La fecha no cuadra: La fecha de la baja (31/12/2021) es anterior a la de adquisición (10/01/2022)", avisos[1]);
+            Assert.Contains("Capture el precio de la venta sin IVA.", avisos[2]);
             Assert.NotEqual(System.Windows.Forms.DialogResult.OK, frm.DialogResult);
         }
     }
