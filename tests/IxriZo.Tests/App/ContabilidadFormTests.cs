@@ -113,5 +113,37 @@ namespace IxriZo.Tests.App
             Assert.Contains("Capture el precio de la venta sin IVA.", avisos[2]);
             Assert.NotEqual(System.Windows.Forms.DialogResult.OK, frm.DialogResult);
         }
+
+        // Job: CNT-02 Automatic accounting: cada forma de pago del cobro va a su cuenta; la tarjeta lleva la de su banco
+        [Fact]
+        public void CobroSeClasificaPorSuFormaDePago()
+        {
+            var destinoDe = typeof(ContabilizacionAutomaticaService).GetMethod("DestinoDe", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            var flags = new System.Collections.Generic.Dictionary<int, IxriZo.Cajas.FormasPagoFlags.Flags>
+            {
+                [1] = new() { Id = 1, Nombre = "Efectivo", EsEfectivo = true },
+                [4] = new() { Id = 4, Nombre = "Tarjeta", EsTarjeta = true, IdCuentaBancaria = 2 },
+                [5] = new() { Id = 5, Nombre = "Puntos", PorPuntos = true },
+            };
+            var bancos = new System.Collections.Generic.Dictionary<int, (string, string)> { [2] = ("102-01", "BBVA 1234") };
+            (DestinoCobro? Destino, bool Puntos, string Nombre, string CtaLib, string Ref) De(int? forma, MetodoPuntos metodo) =>
+                ((DestinoCobro?, bool, string, string, string))destinoDe.Invoke(null, new object[] { forma, flags, bancos, metodo });
+
+            Assert.Equal((DestinoCobro.TpvPorCobrar, false, "Tarjeta", "102-01", "BBVA 1234"), De(4, MetodoPuntos.Descuento));
+            Assert.Equal((DestinoCobro.Caja, false, "Efectivo", (string)null, (string)null), De(1, MetodoPuntos.Descuento));
+            Assert.Equal(DestinoCobro.PuntosPorRedimir, De(5, MetodoPuntos.Pasivo).Destino);
+            Assert.Equal((DestinoCobro.SinNaturaleza, false, "forma 9 (no está en el catálogo)", (string)null, (string)null), De(9, MetodoPuntos.Descuento));
+            Assert.Equal(((DestinoCobro?)null, false, "sin forma de pago", (string)null, (string)null), De(0, MetodoPuntos.Descuento));
+        }
+
+        // Job: CNT-04 Financial statements: el periodo del reporte va dentro de un ejercicio y en orden
+        [Fact]
+        public void PeriodoDelReporteContableDentroDelEjercicio()
+        {
+            Assert.Equal("", ContabilidadService.RangoFueraDelEjercicio(2024, new DateTime(2024, 1, 1), new DateTime(2024, 12, 31)));
+            Assert.Equal("La fecha final es anterior a la inicial.", ContabilidadService.RangoFueraDelEjercicio(2024, new DateTime(2024, 5, 1), new DateTime(2024, 4, 30)));
+            Assert.StartsWith("El rango del 01/12/2024 al 15/01/2025 no está dentro del ejercicio 2024.",
+                ContabilidadService.RangoFueraDelEjercicio(2024, new DateTime(2024, 12, 1), new DateTime(2025, 1, 15)));
+        }
     }
 }
