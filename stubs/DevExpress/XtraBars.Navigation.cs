@@ -6,8 +6,10 @@ using System.Windows.Forms;
 namespace DevExpress.XtraBars.Navigation
 {
     /// <summary>Menú de acordeón mostrado como árbol.</summary>
-    public partial class AccordionControl : Control
+    public partial class AccordionControl : Control, System.ComponentModel.ISupportInitialize
     {
+        public void BeginInit() { }
+        public void EndInit() { }
         readonly TreeView _arbol = new TreeView { Dock = DockStyle.Fill, HideSelection = false, FullRowSelect = true, ShowLines = false };
         int _actualizando;
 

@@ -167,8 +167,10 @@ namespace DevExpress.XtraLayout
     }
 
     /// <summary>Grupo de elementos; con bordes se muestra como recuadro con título.</summary>
-    public partial class LayoutControlGroup : BaseLayoutItem
+    public partial class LayoutControlGroup : BaseLayoutItem, System.ComponentModel.ISupportInitialize
     {
+        public void BeginInit() { }
+        public void EndInit() { }
         LayoutControl _owner;
 
         public LayoutControlGroup() { Items = new LayoutGroupItemCollection(this); }
