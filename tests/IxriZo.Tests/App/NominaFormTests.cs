@@ -100,5 +100,17 @@ namespace IxriZo.Tests.App
 
             Assert.Equal(new[] { "Ajuste anual de ISR: Elija un empleado y vuelva a presionar Calcular." }, avisos);
         }
+
+        // Job: section 6 shell (FrmNominaShell): un renglón del menú abre la ventana de su nombre dentro de IxriZo.Nomina
+        [Fact]
+        public void ShellDeNominaAbreLasVentanasDelMenuPorSuNombre()
+        {
+            using var shell = new FrmNominaShell();
+
+            using var ptu = Assert.IsType<FrmNominaPtu>(Llamar(shell, "Instanciar", "FrmNominaPtu"));
+            Assert.Null(Llamar(shell, "Instanciar", "FrmNominaFiniquito"));   // pide el empleado: no se abre por sí sola
+            Assert.Null(Llamar(shell, "Instanciar", "FrmBalanza"));           // es de otro módulo
+            Assert.Null(Llamar(shell, "Instanciar", "frmnominaptu"));
+        }
     }
 }
