@@ -1,8 +1,11 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.IO;
+using DevExpress.XtraEditors;
 using IxriZo.Bancos;
 using Xunit;
+using static IxriZo.Tests.App.Ventanas;
 
 namespace IxriZo.Tests.App
 {
@@ -34,6 +37,38 @@ namespace IxriZo.Tests.App
                 Texto("YA AVISADO", "", ""),
                 Texto("pending", "9", ""),
             });
+        }
+
+        // Job: ADM-42 Bank reconciliation (import statement): el archivo del banco se lee con el formato de la pantalla, sin guardar nada
+        [Fact]
+        public void EstadoDeCuentaSeLeeConSuFormatoYDiceQueEntraYQueNo()
+        {
+            var archivo = Path.Combine(Path.GetTempPath(), "edocta_" + Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllText(archivo, "Fecha,Descripcion,Referencia,Cargo,Abono\n15/03/2024,Deposito cliente,REF1,,1500.50\n16/03/2024,Comision,REF2,12.00,\nayer,Sin fecha,,5,\n");
+            try
+            {
+                // Sin mostrarla: al abrir pregunta a la base por la cuenta; leer el archivo no la toca.
+                using var frm = new FrmImportarEstadoCuenta();
+                Campo<ButtonEdit>(frm, "_btnArchivo").Text = archivo;
+                Campo<SpinEdit>(frm, "_spinEncabezado").Value = 1;
+                Campo<SpinEdit>(frm, "_spinColFecha").Value = 1;
+                Campo<SpinEdit>(frm, "_spinColDescripcion").Value = 2;
+                Campo<SpinEdit>(frm, "_spinColReferencia").Value = 3;
+                Campo<RadioGroup>(frm, "_rgImportes").EditValue = 0;
+                Campo<SpinEdit>(frm, "_spinColCargo").Value = 4;
+                Campo<SpinEdit>(frm, "_spinColAbono").Value = 5;
+                Campo<ComboBoxEdit>(frm, "_cboFormatoFecha").Text = "dd/MM/yyyy";
+
+                Llamar(frm, "Leer");
+
+                Assert.Equal("2 movimiento(s) se pueden importar: entraron $ 1,500.50 y salieron $ 12.00. 1 renglón(es) no entran: su motivo va en «Resultado».",
+                    Campo<LabelControl>(frm, "_lblAvisos").Text);
+                Assert.True(Campo<SimpleButton>(frm, "_btnImportar").Enabled);
+                var vista = (System.Data.DataTable)Campo<DevExpress.XtraGrid.GridControl>(frm, "_gridVista").DataSource;
+                Assert.Equal(new[] { "Entra", "Entra" }, vista.Rows.Cast<System.Data.DataRow>().Take(2).Select(r => (string)r["Resultado"]));
+                Assert.StartsWith("No entra: ", (string)vista.Rows[2]["Resultado"]);
+            }
+            finally { File.Delete(archivo); }
         }
     }
 }
