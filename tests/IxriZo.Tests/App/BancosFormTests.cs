@@ -70,5 +70,32 @@ namespace IxriZo.Tests.App
             }
             finally { File.Delete(archivo); }
         }
+
+        // Job: ADM-41 Bank accounts, cheques and deposits: un depósito pide importe y cuenta; una compra pagada desde el banco, su cuenta
+        [Fact]
+        public void DepositoYCompraDesdeElBancoPidenImporteYCuenta()
+        {
+            var avisos = new System.Collections.Generic.List<string>();
+            // Sin mostrarlas: al abrir preguntan a la base; lo que se revisa al guardar no la toca.
+            using (var deposito = new FrmCapturaTesoreria(IxriZo.Core.Bancos.DocumentoTesoreria.Deposito))
+            {
+                Campo<DateEdit>(deposito, "_dtFecha").EditValue = DateTime.Today;
+                avisos.AddRange(Avisos(() => Llamar(deposito, "BtnGuardar_Click", null, EventArgs.Empty)));
+                Campo<CalcEdit>(deposito, "_calcImporte").EditValue = 1500m;
+                avisos.AddRange(Avisos(() => Llamar(deposito, "BtnGuardar_Click", null, EventArgs.Empty)));
+            }
+            using (var compra = new FrmCapturaTesoreria(IxriZo.Core.Bancos.DocumentoTesoreria.CompraSaldoRecargas))
+            {
+                Campo<CalcEdit>(compra, "_calcImporte").EditValue = 500m;
+                avisos.AddRange(Avisos(() => Llamar(compra, "BtnGuardar_Click", null, EventArgs.Empty)));
+            }
+
+            Assert.Equal(new[]
+            {
+                "Nuevo depósito al banco: Capture el importe: tiene que ser mayor que cero.",
+                "Nuevo depósito al banco: Elija la cuenta bancaria a la que entró el depósito.",
+                "Nueva compra de saldo de recargas: Elija la cuenta bancaria desde la que se pagó, o marque «Con el efectivo de la tienda».",
+            }, avisos);
+        }
     }
 }
