@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using IxriZo.CFDI;
 using IxriZo.Ventas;
@@ -79,6 +80,41 @@ namespace IxriZo.Tests.App
             Assert.StartsWith("Los sellos NO sirven para timbrar: ", aviso);
             Assert.Contains("no existe en esta computadora: " + cer, aviso);
             Assert.Contains("no está capturada", Campo<MemoEdit>(frm, "memoDiagnosticoSellos").Text);
+        }
+
+        // Job: POS-18 Direct invoice without a ticket: antes de guardar se revisan cliente, claves SAT y cada concepto
+        [Fact]
+        public void FacturaDirectaRevisaClienteYConceptosAntesDeGuardar()
+        {
+            Form frm = null;
+            Avisos(() => frm = Mostrar((Form)Activator.CreateInstance(typeof(FrmFacturarTicket).Assembly.GetType("IxriZo.CFDI.FacturaCFDIFrm"))));
+            using var _ = frm;
+            string Validar() => (string)Llamar(frm, "Validar");
+
+            var sinCliente = Validar();
+            var clientes = new System.Data.DataTable();
+            clientes.Columns.Add("IdCliente", typeof(int));
+            clientes.Columns.Add("Nombre", typeof(string));
+            clientes.Rows.Add(5, "Cliente de prueba");
+            var cliente = Campo<System.Windows.Forms.ComboBox>(frm, "_cliente");
+            cliente.DataSource = clientes;
+            cliente.SelectedIndex = 0;
+            Campo<ComboBoxEdit>(frm, "_uso").Text = "G03 Gastos en general";
+            Campo<ComboBoxEdit>(frm, "_forma").Text = "01 Efectivo";
+            Campo<ComboBoxEdit>(frm, "_metodo").Text = "PUE Pago en una sola exhibición";
+            var sinConceptos = Validar();
+            var tabla = Campo<System.Data.DataTable>(frm, "_tabla");
+            var renglon = tabla.NewRow();
+            renglon["Descripcion"] = "Asesoría";
+            renglon["ClaveProdServ"] = "8011160";
+            renglon["PrecioUnitario"] = 100m;
+            renglon["TasaIva"] = 0.16m;
+            tabla.Rows.Add(renglon);
+            var claveCorta = Validar();
+            renglon["ClaveProdServ"] = "80111600";
+
+            Assert.Equal(new[] { "Elija el cliente de la factura.", "Capture al menos un concepto.", "La clave de producto o servicio «8011160» debe tener 8 dígitos.", null },
+                new[] { sinCliente, sinConceptos, claveCorta, Validar() });
         }
 
         /// <summary>Sesión de un administrador mientras dura la prueba (los permisos de las ventanas no preguntan).</summary>
