@@ -71,9 +71,10 @@ namespace IxriZo.Tests.App
             finally { File.Delete(archivo); }
         }
 
-        // Job: ADM-41 Bank accounts, cheques and deposits: un depósito pide importe y cuenta; una compra pagada desde el banco, su cuenta
+        // Job: ADM-41 Bank accounts, cheques and deposits: un depósito pide importe y cuenta; una compra pagada desde el banco, su cuenta;
+        // cancelar un cheque, su motivo
         [Fact]
-        public void DepositoYCompraDesdeElBancoPidenImporteYCuenta()
+        public void DepositoCompraYCancelacionDeChequePidenLoQueFalta()
         {
             var avisos = new System.Collections.Generic.List<string>();
             // Sin mostrarlas: al abrir preguntan a la base; lo que se revisa al guardar no la toca.
@@ -89,12 +90,18 @@ namespace IxriZo.Tests.App
                 Campo<CalcEdit>(compra, "_calcImporte").EditValue = 500m;
                 avisos.AddRange(Avisos(() => Llamar(compra, "BtnGuardar_Click", null, EventArgs.Empty)));
             }
+            using (var cheque = new FrmCancelarCheque(7))
+            {
+                Campo<MemoEdit>(cheque, "_memoMotivo").Text = "   ";
+                avisos.AddRange(Avisos(() => Llamar(cheque, "BtnCancelar_Click", null, EventArgs.Empty)));
+            }
 
             Assert.Equal(new[]
             {
                 "Nuevo depósito al banco: Capture el importe: tiene que ser mayor que cero.",
                 "Nuevo depósito al banco: Elija la cuenta bancaria a la que entró el depósito.",
                 "Nueva compra de saldo de recargas: Elija la cuenta bancaria desde la que se pagó, o marque «Con el efectivo de la tienda».",
+                "Cancelar cheque: Escriba el motivo de la cancelación: queda en el cheque y en su bitácora.",
             }, avisos);
         }
     }
