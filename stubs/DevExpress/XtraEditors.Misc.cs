@@ -16,7 +16,7 @@ namespace DevExpress.XtraEditors
     public interface IStyleController { }
 
     /// <summary>Panel de un SplitContainerControl.</summary>
-    public partial class SplitGroupPanel : Panel
+    public partial class SplitGroupPanel : Panel, ISupportInitialize
     {
         private readonly SplitterPanel _panel;
         private readonly Action<int> _minimo;
@@ -26,6 +26,8 @@ namespace DevExpress.XtraEditors
         public bool ShowCaption { get; set; }
         /// <summary>Ancho (o alto) mínimo del panel.</summary>
         public int MinSize { get; set; }
+        public void BeginInit() { }
+        public void EndInit() { }
         internal void AplicarMinimo() { try { _minimo(MinSize); } catch (InvalidOperationException) { } catch (ArgumentOutOfRangeException) { } }
     }
 
