@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DevExpress.XtraEditors;
 using IxriZo.Bancario;
 using IxriZo.Cajas;
@@ -45,6 +46,51 @@ namespace IxriZo.Tests.App
             Avisos(() => Mostrar(frm));
             var avisos = Avisos(() => Llamar(frm, "btnReimprimir_Click", null, EventArgs.Empty));
             Assert.Equal(new[] { "Operaciones de terminal: Seleccione una transacción." }, avisos);
+        }
+
+        // Job: POS-04 Check the till mid-shift: cash count (arqueo) and X cut
+        [Fact]
+        public void ArqueoNoSeRegistraSinCalcular()
+        {
+            // Sin caja abierta la ventana se cierra al cargar: se prueba sin mostrarla.
+            using var frm = new ArqueoCajaFrm();
+            var avisos = Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Aviso: Primero debe calcular el arqueo." }, avisos);
+        }
+
+        // Job: POS-05 Z cut / close the till
+        [Fact]
+        public void CorteCalculaEfectivoEsperado()
+        {
+            var r = CorteCajaCalculo.Calcular(50m, new[]
+            {
+                new CorteCajaCalculo.FormaMovto { Nombre = "Efectivo", EsEfectivo = true, SaldoInicial = 500m, Cobrado = 1000m, Retiros = 200m, Cobranza = 100m },
+                new CorteCajaCalculo.FormaMovto { Nombre = "Tarjeta", Cobrado = 300m },
+            });
+            // 500 de fondo + 1000 cobrado + 100 de cobranza - 200 retirados - 50 de cambio.
+            Assert.Equal(1350m, r.EfectivoEsperado);
+            Assert.Equal(1300m, r.TotalCobrado);
+            Assert.Equal(new[] { ("Efectivo", 1350m), ("Tarjeta", 300m) }, r.Filas.Select(f => (f.Nombre, f.Total)));
+        }
+
+        // Job: POS-07 Charge the sale (cash, card terminal, vouchers, credit...)
+        [Fact]
+        public void CobroDaCambioSoloEnEfectivo()
+        {
+            // Tarjeta 100 + efectivo 200 sobre 250: el efectivo registra 150 y da 50 de cambio.
+            var mixto = CalculadoraCambio.Planear(new[]
+            {
+                new CalculadoraCambio.LineaPago(2, 100m, false, false),
+                new CalculadoraCambio.LineaPago(1, 200m, false, true),
+            }, 250m);
+            Assert.Equal(new[] { (2, 100m), (1, 150m) }, mixto.Lineas);
+            Assert.Equal(50m, mixto.CambioEnEfectivo);
+
+            // Tarjeta de más: no hay cambio; se registra el total y el excedente se avisa.
+            var tarjeta = CalculadoraCambio.Planear(new[] { new CalculadoraCambio.LineaPago(2, 300m, false, false) }, 250m);
+            Assert.Equal(new[] { (2, 250m) }, tarjeta.Lineas);
+            Assert.Equal(0m, tarjeta.CambioEnEfectivo);
+            Assert.Equal(50m, tarjeta.ExcedenteNoEfectivo);
         }
 
         /// <summary>Sesión de un administrador (los permisos pasan sin pedir supervisor).</summary>

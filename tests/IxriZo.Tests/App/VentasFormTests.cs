@@ -1,4 +1,7 @@
 using System;
+using System.Data;
+using System.Windows.Forms;
+using DevExpress.XtraGrid;
 using IxriZo.Ventas;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
@@ -16,6 +19,42 @@ namespace IxriZo.Tests.App
             Avisos(() => Mostrar(frm));
             var avisos = Avisos(() => Llamar(frm, "EliminarCotizacionSeleccionada"));
             Assert.Equal(new[] { "Aviso: Seleccione una cotización." }, avisos);
+        }
+
+        // Job: POS-06 Ring up a sale (weight capture)
+        [Fact]
+        public void PesoEnCeroNoSeAcepta()
+        {
+            using var frm = new CapturarPesoFrm(null);
+            Mostrar(frm);
+            var avisos = Avisos(() => Llamar(frm, "BtnAceptar_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Validación: Capture un peso válido." }, avisos);
+            Assert.Equal(DialogResult.None, frm.DialogResult);
+        }
+
+        // Job: POS-09 Create customer orders (pedidos) with advance payments
+        [Fact]
+        public void AnticipoPideFormaDePago()
+        {
+            using var frm = new FrmAnticipoPedido(1, 1, 1000m);
+            var avisos = Avisos(() => Llamar(frm, "BtnRecibir_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Anticipo: Elija la forma de pago con la que el cliente entrega el anticipo. " +
+                "Sin ella el corte no puede contarlo en su cuenta y el arqueo saldría corto." }, avisos);
+        }
+
+        // Job: POS-11 Undo a sale: delete/cancel a saved sale
+        [Fact]
+        public void VentaCanceladaNoSeEliminaOtraVez()
+        {
+            using var frm = Mostrar(new EliminarVentaFrm());
+            var dt = new DataTable();
+            dt.Columns.Add("IdVenta", typeof(int));
+            dt.Columns.Add("Estado", typeof(string));
+            dt.Rows.Add(7, "Cancelada");
+            Campo<GridControl>(frm, "gridControl1").DataSource = dt;
+            Application.DoEvents();
+            var avisos = Avisos(() => Llamar(frm, "btnEliminar_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Aviso: La venta ya está cancelada" }, avisos);
         }
 
         // Job: POS-12 Find, reprint or resend a ticket / sales note
