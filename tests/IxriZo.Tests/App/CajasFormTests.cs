@@ -1,5 +1,7 @@
 using System;
+using System.Data;
 using System.Linq;
+using System.Reflection;
 using DevExpress.XtraEditors;
 using IxriZo.Bancario;
 using IxriZo.Cajas;
@@ -91,6 +93,63 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { (2, 250m) }, tarjeta.Lineas);
             Assert.Equal(0m, tarjeta.CambioEnEfectivo);
             Assert.Equal(50m, tarjeta.ExcedenteNoEfectivo);
+        }
+
+        // Job: POS-28 Till reports (removed lines: partidas quitadas)
+        [Fact]
+        public void PartidasQuitadasSeRepartenPorDestinoDelTicket()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("Captura", typeof(string));
+            dt.Columns.Add("Accion", typeof(string));
+            dt.Columns.Add("IdVenta", typeof(int));
+            dt.Columns.Add("FolioDocumento", typeof(string));
+            dt.Columns.Add("Importe", typeof(decimal));
+            // El renglón quitado de la captura A cuenta como descartado aunque el descarte venga después.
+            dt.Rows.Add("A", "QUITADA", DBNull.Value, DBNull.Value, 30m);
+            dt.Rows.Add("A", "DESCARTADA", DBNull.Value, DBNull.Value, 20m);
+            dt.Rows.Add("B", "QUITADA", 9, "V-9", 15m);
+
+            var tipo = typeof(CorteCajaCalculo).Assembly.GetType("IxriZo.Cajas.PartidasQuitadasConsultaSql");
+            tipo.GetMethod("Armar", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { dt });
+
+            Assert.Equal(new[] { "Descartada", "Descartada", "Cobrada" }, dt.Rows.Cast<DataRow>().Select(r => (string)r["DestinoClave"]));
+            Assert.Equal("Se cobró: V-9", dt.Rows[2]["Destino"]);
+        }
+
+        // Job: ADM-21 Monitor tills (cash movements report)
+        [Fact]
+        public void MovimientosDeCajaSumanElNeto()
+        {
+            using var frm = new FrmMovimientosCajaReport();
+            var dt = new DataTable();
+            dt.Columns.Add("TipoMovimiento", typeof(string));
+            dt.Columns.Add("Monto", typeof(decimal));
+            dt.Rows.Add("Retiro", 300m);
+            dt.Rows.Add("Incremento", 500m);
+            dt.Rows.Add("Cobranza", 200m);
+            dt.Rows.Add("Retiro", DBNull.Value);
+            Llamar(frm, "ActualizarTotales", dt);
+            var texto = Campo<LabelControl>(frm, "lblTotales").Text;
+            Assert.Contains("Registros: 4", texto);
+            Assert.Contains("Total Retiros: $300.00", texto);
+            Assert.Contains("Neto: $400.00", texto);
+        }
+
+        // Job: ADM-22 Transfer money between tills (send / accept / reject)
+        [Fact]
+        public void TraspasoPideCajaDestino()
+        {
+            using var frm = new FrmTraspasosCaja();
+            // El contexto de la caja (lo que la ventana lee al cargar), sin destinos ni formas elegibles.
+            var asm = typeof(FrmTraspasosCaja).Assembly;
+            var tipo = asm.GetType("IxriZo.Cajas.TraspasoCajaService+Contexto");
+            var vacio = new Func<string, Array>(n => Array.CreateInstance(asm.GetType("IxriZo.Cajas.TraspasoCajaService+" + n), 0));
+            var ctx = Activator.CreateInstance(tipo, 1, 10, "Caja 1", false, vacio("Destino"), vacio("FormaTraspaso"), 0);
+            typeof(FrmTraspasosCaja).GetField("_contexto", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, ctx);
+
+            var avisos = Avisos(() => Llamar(frm, "BtnEnviar_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Traspaso entre cajas: Elija la caja que recibe el dinero." }, avisos);
         }
 
         /// <summary>Sesión de un administrador (los permisos pasan sin pedir supervisor).</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Windows.Forms;
+using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
 using IxriZo.Ventas;
 using Xunit;
@@ -65,6 +66,16 @@ namespace IxriZo.Tests.App
             Avisos(() => Mostrar(frm));
             var avisos = Avisos(() => Llamar(frm, "btnReimprimir_Click", null, EventArgs.Empty));
             Assert.Equal(new[] { "Aviso: Seleccione una venta para reimprimir" }, avisos);
+        }
+        // Job: POS-15 Check an item's price (price checker)
+        [Fact]
+        public void VerificadorAvisaCodigoNoEncontrado()
+        {
+            using var frm = Mostrar(new FrmVerificadorPrecios());
+            Llamar(frm, "Procesar", "ABC-999");
+            Assert.Equal("Producto no encontrado", Campo<LabelControl>(frm, "_lblNombre").Text);
+            Assert.Equal("Código: ABC-999", Campo<LabelControl>(frm, "_lblClave").Text);
+            Assert.Equal("—", Campo<LabelControl>(frm, "_lblPrecio").Text);
         }
     }
 }
