@@ -220,6 +220,9 @@ namespace DevExpress.XtraEditors
 
         public AppearanceObject Appearance { get; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
+
+        /// <summary>Puntos por pulgada de la pantalla (el Control.DeviceDpi de .NET 4.7, que Mono no trae).</summary>
+        public new int DeviceDpi { get { try { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(g.DpiX); } catch { return 96; } } }
     }
 
     /// <summary>Control de usuario base.</summary>
