@@ -18,7 +18,7 @@ namespace IxriZo.Tests.App
         [Fact]
         public void HabilitarCajaRechazaFondoNegativo()
         {
-            ComoAdministrador();
+            using var sesion = ComoAdministrador();
             using var frm = new HabilitarCajaFrm();
             Avisos(() => Mostrar(frm));
             Campo<TextEdit>(frm, "txtMontoInicial").Text = "-100";
@@ -152,8 +152,8 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Traspaso entre cajas: Elija la caja que recibe el dinero." }, avisos);
         }
 
-        /// <summary>Sesión de un administrador (los permisos pasan sin pedir supervisor).</summary>
-        internal static void ComoAdministrador()
+        /// <summary>Sesión de un administrador (los permisos pasan sin pedir supervisor) hasta el Dispose.</summary>
+        internal static IDisposable ComoAdministrador()
         {
             var asm = typeof(HabilitarCajaFrm).Assembly;
             var tipo = asm.GetType("IxriZo.UsuarioActual");
@@ -161,7 +161,17 @@ namespace IxriZo.Tests.App
             tipo.GetProperty("IdUsuario").SetValue(u, 1);
             tipo.GetProperty("Usuario").SetValue(u, "admin");
             tipo.GetProperty("Roles").SetValue(u, new System.Collections.Generic.List<string> { "ADMIN" });
-            asm.GetType("IxriZo.Program").GetProperty("UsuarioActual").SetValue(null, u);
+            var sesion = asm.GetType("IxriZo.Program").GetProperty("UsuarioActual");
+            var antes = sesion.GetValue(null);
+            sesion.SetValue(null, u);
+            return new Restaurar(() => sesion.SetValue(null, antes));
+        }
+
+        private sealed class Restaurar : IDisposable
+        {
+            private readonly Action _accion;
+            public Restaurar(Action accion) => _accion = accion;
+            public void Dispose() => _accion();
         }
     }
 }

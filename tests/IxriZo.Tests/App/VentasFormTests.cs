@@ -3,6 +3,7 @@ using System.Data;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
+using IxriZo;
 using IxriZo.Ventas;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
@@ -22,15 +23,24 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Aviso: Seleccione una cotización." }, avisos);
         }
 
-        // Job: POS-06 Ring up a sale (weight capture)
+        // Job: POS-06 Ring up a sale (scan/search items, weight, quantity, discounts...)
         [Fact]
-        public void PesoEnCeroNoSeAcepta()
+        public void VentaSumaPartidasConDescuento()
         {
-            using var frm = new CapturarPesoFrm(null);
-            Mostrar(frm);
-            var avisos = Avisos(() => Llamar(frm, "BtnAceptar_Click", null, EventArgs.Empty));
-            Assert.Equal(new[] { "Validación: Capture un peso válido." }, avisos);
-            Assert.Equal(DialogResult.None, frm.DialogResult);
+            // Sin caja abierta la ventana se cierra al mostrarse: se prueba sin mostrarla.
+            using var frm = new VentasFrm();
+            var detalle = Campo<DataTable>(frm, "dtDetalle");
+            foreach (var (cantidad, precio, descuento) in new[] { (2m, 50m, 0m), (1m, 30m, 10m) })
+            {
+                var r = detalle.NewRow();
+                r["Cantidad"] = cantidad;
+                r["PrecioUnitario"] = precio;
+                r["Descuento"] = descuento;
+                detalle.Rows.Add(r);
+            }
+            // Sin configuración de impuestos: (bruto, descuento, IVA, IEPS, total).
+            var totales = ((decimal, decimal, decimal, decimal, decimal))Llamar(frm, "CalcularTotalesDocumento");
+            Assert.Equal((130m, 10m, 0m, 0m, 120m), totales);
         }
 
         // Job: POS-09 Create customer orders (pedidos) with advance payments
