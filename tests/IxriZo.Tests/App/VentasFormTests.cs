@@ -1,0 +1,91 @@
+using System;
+using System.Data;
+using System.Windows.Forms;
+using DevExpress.XtraEditors;
+using DevExpress.XtraGrid;
+using IxriZo;
+using IxriZo.Ventas;
+using Xunit;
+using static IxriZo.Tests.App.Ventanas;
+
+namespace IxriZo.Tests.App
+{
+    /// <summary>Ventas: punto de venta, cotizaciones, pedidos y tickets (sin base de datos).</summary>
+    public class VentasFormTests
+    {
+        // Job: POS-08 Create and follow up quotations
+        [Fact]
+        public void CotizacionesPidenSeleccionParaEliminar()
+        {
+            using var frm = new BuscarCotizacionFrm();
+            Avisos(() => Mostrar(frm));
+            var avisos = Avisos(() => Llamar(frm, "EliminarCotizacionSeleccionada"));
+            Assert.Equal(new[] { "Aviso: Seleccione una cotización." }, avisos);
+        }
+
+        // Job: POS-06 Ring up a sale (scan/search items, weight, quantity, discounts...)
+        [Fact]
+        public void VentaSumaPartidasConDescuento()
+        {
+            // Sin caja abierta la ventana se cierra al mostrarse: se prueba sin mostrarla.
+            using var frm = new VentasFrm();
+            var detalle = Campo<DataTable>(frm, "dtDetalle");
+            foreach (var (cantidad, precio, descuento) in new[] { (2m, 50m, 0m), (1m, 30m, 10m) })
+            {
+                var r = detalle.NewRow();
+                r["Cantidad"] = cantidad;
+                r["PrecioUnitario"] = precio;
+                r["Descuento"] = descuento;
+                detalle.Rows.Add(r);
+            }
+            // Sin configuración de impuestos: (bruto, descuento, IVA, IEPS, total).
+            var totales = ((decimal, decimal, decimal, decimal, decimal))Llamar(frm, "CalcularTotalesDocumento");
+            Assert.Equal((130m, 10m, 0m, 0m, 120m), totales);
+        }
+
+        // Job: POS-09 Create customer orders (pedidos) with advance payments
+        [Fact]
+        public void AnticipoPideFormaDePago()
+        {
+            using var frm = new FrmAnticipoPedido(1, 1, 1000m);
+            var avisos = Avisos(() => Llamar(frm, "BtnRecibir_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Anticipo: Elija la forma de pago con la que el cliente entrega el anticipo. " +
+                "Sin ella el corte no puede contarlo en su cuenta y el arqueo saldría corto." }, avisos);
+        }
+
+        // Job: POS-11 Undo a sale: delete/cancel a saved sale
+        [Fact]
+        public void VentaCanceladaNoSeEliminaOtraVez()
+        {
+            using var frm = Mostrar(new EliminarVentaFrm());
+            var dt = new DataTable();
+            dt.Columns.Add("IdVenta", typeof(int));
+            dt.Columns.Add("Estado", typeof(string));
+            dt.Rows.Add(7, "Cancelada");
+            Campo<GridControl>(frm, "gridControl1").DataSource = dt;
+            Application.DoEvents();
+            var avisos = Avisos(() => Llamar(frm, "btnEliminar_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Aviso: La venta ya está cancelada" }, avisos);
+        }
+
+        // Job: POS-12 Find, reprint or resend a ticket / sales note
+        [Fact]
+        public void TicketPideVentaParaReimprimir()
+        {
+            using var frm = new BuscarTicketFrm();
+            Avisos(() => Mostrar(frm));
+            var avisos = Avisos(() => Llamar(frm, "btnReimprimir_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Aviso: Seleccione una venta para reimprimir" }, avisos);
+        }
+        // Job: POS-15 Check an item's price (price checker)
+        [Fact]
+        public void VerificadorAvisaCodigoNoEncontrado()
+        {
+            using var frm = Mostrar(new FrmVerificadorPrecios());
+            Llamar(frm, "Procesar", "ABC-999");
+            Assert.Equal("Producto no encontrado", Campo<LabelControl>(frm, "_lblNombre").Text);
+            Assert.Equal("Código: ABC-999", Campo<LabelControl>(frm, "_lblClave").Text);
+            Assert.Equal("—", Campo<LabelControl>(frm, "_lblPrecio").Text);
+        }
+    }
+}
