@@ -16,8 +16,10 @@ namespace DevExpress.XtraEditors
     public interface IStyleController { }
 
     /// <summary>Panel de un SplitContainerControl.</summary>
-    public partial class SplitGroupPanel : Panel
+    public partial class SplitGroupPanel : Panel, ISupportInitialize
     {
+        public void BeginInit() { }
+        public void EndInit() { }
         private readonly SplitterPanel _panel;
         private readonly Action<int> _minimo;
 
