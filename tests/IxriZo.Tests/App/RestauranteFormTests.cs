@@ -1,0 +1,124 @@
+using System;
+using System.Data;
+using System.Reflection;
+using System.Windows.Forms;
+using DevExpress.XtraEditors;
+using IxriZo.Restaurante;
+using Xunit;
+using static IxriZo.Tests.App.Ventanas;
+
+namespace IxriZo.Tests.App
+{
+    /// <summary>Restaurante: comanda, domicilio, cocina, plano, carta, reservaciones, mermas, comisiones.</summary>
+    public class RestauranteFormTests
+    {
+        // Job: RST-01 Serve a table (corregir una partida pide motivo)
+        [Fact]
+        public void CorregirPartidaPideMotivo()
+        {
+            using var frm = new FrmCorregirPartida(2m, 45.5m);
+            Assert.Equal(new[] { "Motivo: Escriba el motivo de la corrección." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            Assert.Equal(DialogResult.None, frm.DialogResult);
+
+            Campo<MemoEdit>(frm, "txtMotivo").Text = "Se capturó doble";
+            Assert.Empty(Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            Assert.Equal(DialogResult.OK, frm.DialogResult);
+        }
+
+        // Job: RST-03 Takeaway, delivery and delivery-platform orders (domicilio)
+        [Fact]
+        public void DomicilioSinDireccionNoSeAcepta()
+        {
+            using var frm = new FrmCapturaDomicilio();
+            Campo<TextEdit>(frm, "_txtCliente").Text = "Ana";
+            Assert.Equal(new[] { "Domicilio: Capture la dirección de entrega." },
+                Avisos(() => Llamar(frm, "btnOk_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: RST-04 Kitchen display (KDS): un kit se ve como un solo renglón con su desglose
+        [Fact]
+        public void CocinaJuntaLosComponentesDeUnKit()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("IdDetalleComanda", typeof(int));
+            dt.Columns.Add("KitRef", typeof(string));
+            dt.Columns.Add("KitCantidad", typeof(decimal));
+            dt.Columns.Add("Articulo", typeof(string));
+            dt.Columns.Add("Cantidad", typeof(decimal));
+            dt.Columns.Add("Notas", typeof(string));
+            dt.Rows.Add(9, "Combo Clásico", 2m, "Hamburguesa", 2m, "sin cebolla");
+            dt.Rows.Add(9, "Combo Clásico", 2m, "Papas", 4m, "");
+            dt.Rows.Add(10, "", DBNull.Value, "Café", 1m, "");
+
+            typeof(FrmKDS).GetMethod("ColapsarKits", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Invoke(null, new object[] { dt, null });
+
+            Assert.Equal(2, dt.Rows.Count);
+            Assert.Equal("Combo Clásico", dt.Rows[0]["Articulo"]);
+            Assert.Equal(2m, dt.Rows[0]["Cantidad"]);
+            Assert.Equal("Hamburguesa, 2 Papas · sin cebolla", dt.Rows[0]["Notas"]);
+            Assert.Equal("Café", dt.Rows[1]["Articulo"]);
+        }
+
+        // Job: RST-06 Set up the floor (zonas)
+        [Fact]
+        public void ZonaSinNombreNoSeGuarda()
+        {
+            using var frm = Nueva("FrmEditarZona", (int?)null);
+            Assert.Equal(new[] { "Nueva Zona: El nombre de la zona es obligatorio." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: RST-07 Set up the menu (modificadores)
+        [Fact]
+        public void ModificadorSinNombreNoSeGuarda()
+        {
+            using var frm = Nueva("FrmEditarModificador", (int?)null);
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            Assert.EndsWith("Nombre obligatorio.", aviso);
+        }
+
+        // Job: RST-08 Reservations and hotel rooms/stays
+        [Fact]
+        public void ReservacionSinMesaOSinClienteNoSeGuarda()
+        {
+            using var frm = Nueva("FrmEditarReservacion", (int?)null);
+            Assert.Equal(new[] { "Nueva Reservación: Seleccione una mesa." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            Campo<LookUpEdit>(frm, "lueMesa").EditValue = 4;
+            Assert.Equal(new[] { "Nueva Reservación: Nombre del cliente obligatorio." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: RST-10 Record kitchen waste
+        [Fact]
+        public void MermaPideArticuloYCantidadPositiva()
+        {
+            using var frm = new FrmRegistrarMerma();
+            Assert.Equal(new[] { "Registrar merma: Seleccione un artículo primero." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            typeof(FrmRegistrarMerma).GetField("_idArticulo", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, 5);
+            Campo<SpinEdit>(frm, "_spnCantidad").EditValue = -1m;
+            Assert.Equal(new[] { "Registrar merma: La cantidad debe ser mayor a cero." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: ADM-02 Sales commissions (reglas)
+        [Fact]
+        public void ReglaDeComisionConVigenciaAlRevesNoSeGuarda()
+        {
+            using var frm = Nueva("FrmComisionReglaEdicion", (int?)null);
+            Campo<TextEdit>(frm, "_txtNombre").Text = "Meseros de noche";
+            Campo<DateEdit>(frm, "_dtDesde").EditValue = new DateTime(2026, 3, 10);
+            Campo<DateEdit>(frm, "_dtHasta").EditValue = new DateTime(2026, 3, 1);
+            Assert.Equal(new[] { "Vigencia inválida: La fecha 'desde' es posterior a 'hasta': la tarifa nunca aplicaría." },
+                Avisos(() => Llamar(frm, "btnOk_Click", null, EventArgs.Empty)));
+        }
+
+        /// <summary>Una ventana interna de 001, por su nombre.</summary>
+        private static Form Nueva(string clase, params object[] args) =>
+            (Form)Activator.CreateInstance(typeof(FrmKDS).Assembly.GetType("IxriZo.Restaurante." + clase, true),
+                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
+    }
+}
