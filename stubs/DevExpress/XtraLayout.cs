@@ -60,8 +60,10 @@ namespace DevExpress.XtraLayout
     }
 
     /// <summary>Elemento del layout: posición, tamaño, texto y visibilidad.</summary>
-    public partial class BaseLayoutItem : Component
+    public partial class BaseLayoutItem : Component, ISupportInitialize
     {
+        public void BeginInit() { }
+        public void EndInit() { }
         LayoutVisibility _visibility;
         string _text;
 

@@ -1,5 +1,9 @@
+using System.Reflection;
+using DevExpress.XtraEditors;
 using IxriZo.Edicion;
+using IxriZo.Edicion.Personalizadas;
 using Xunit;
+using static IxriZo.Tests.App.Ventanas;
 
 namespace IxriZo.Tests.App
 {
@@ -22,6 +26,22 @@ namespace IxriZo.Tests.App
             var notas = CatalogoCampo.Crear(new CatalogoColumna { Nombre = "Observaciones", TipoSql = "nvarchar", Longitud = 200, AceptaNulo = true });
             Assert.True(notas.Revisar());
             Assert.Equal(System.DBNull.Value, notas.Valor());
+        }
+
+        // Job: ADM-07 Maintain suppliers (alta de proveedor: clave, y el número fiscal del extranjero para la DIOT)
+        [Fact]
+        public void ProveedorSinClaveOExtranjeroSinNumeroFiscalNoSeGuarda()
+        {
+            using var frm = new FrmProveedores();
+            Campo<TextEdit>(frm, "txtNombre").Text = "Distribuidora del Norte";
+            Assert.Equal(new[] { "Validación: Ingrese la clave del proveedor." }, Avisos(() => Llamar(frm, "Guardar")));
+
+            Campo<TextEdit>(frm, "txtClave").Text = "DN01";
+            // La columna de residencia fiscal la halla Load en la base; aquí se da por existente.
+            typeof(FrmProveedores).GetField("_colResidencia", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, "ResidenciaFiscal");
+            Campo<LookUpEdit>(frm, "lueResidenciaFiscal").EditValue = "usa";
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "Guardar")));
+            Assert.StartsWith("Validación: Un proveedor extranjero necesita su número de identificación fiscal", aviso);
         }
     }
 }
