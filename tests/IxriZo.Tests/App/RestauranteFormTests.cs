@@ -26,6 +26,24 @@ namespace IxriZo.Tests.App
             Assert.Equal(DialogResult.OK, frm.DialogResult);
         }
 
+        // Job: RST-02 Charge a comanda (cuentas por cobrar de la caja)
+        [Fact]
+        public void CuentaCerradaSinCobrarNoSeCobra()
+        {
+            using var frm = new FrmPagosCaja();
+            Assert.Equal(new[] { ": Seleccione una cuenta para cobrar." }, Avisos(() => Llamar(frm, "CobrarSeleccionada")));
+
+            var cuentas = new DataTable();
+            cuentas.Columns.Add("IdComanda", typeof(int));
+            cuentas.Columns.Add("Status", typeof(int));
+            cuentas.Columns.Add("Mesero", typeof(string));
+            cuentas.Rows.Add(31, 5, "Luis");
+            Campo<DevExpress.XtraGrid.GridControl>(frm, "_grid").DataSource = cuentas;
+            Campo<DevExpress.XtraGrid.Views.Grid.GridView>(frm, "_view").FocusedRowHandle = 0;
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "CobrarSeleccionada")));
+            Assert.StartsWith("Cuenta cerrada: Esta cuenta está CERRADA sin cobrar.", aviso);
+        }
+
         // Job: RST-03 Takeaway, delivery and delivery-platform orders (domicilio)
         [Fact]
         public void DomicilioSinDireccionNoSeAcepta()
