@@ -134,6 +134,21 @@ namespace IxriZo.Tests.App
                 Avisos(() => Llamar(frm, "btnOk_Click", null, EventArgs.Empty)));
         }
 
+        // Job: ADM-44 Dish availability and touch menu per till (imagen de un botón del menú táctil)
+        [Fact]
+        public void MenuTactilPoneImagenSoloAGruposYConRenglonElegido()
+        {
+            using var frm = new FrmMenuTouchCaja();
+            var tabs = Campo<DevExpress.XtraTab.XtraTabControl>(frm, "_tabs");
+            tabs.SelectedTabPage = Campo<DevExpress.XtraTab.XtraTabPage>(frm, "_pgArt");
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "PonerImagen", false)));
+            Assert.StartsWith("Menú táctil por caja: La imagen se pone a los botones de categoría, familia o subfamilia", aviso);
+
+            tabs.SelectedTabPage = Campo<DevExpress.XtraTab.XtraTabPage>(frm, "_pgCat");
+            Assert.Equal(new[] { "Menú táctil por caja: Elija primero el renglón al que se le pone la imagen." },
+                Avisos(() => Llamar(frm, "PonerImagen", false)));
+        }
+
         /// <summary>Una ventana interna de 001, por su nombre.</summary>
         private static Form Nueva(string clase, params object[] args) =>
             (Form)Activator.CreateInstance(typeof(FrmKDS).Assembly.GetType("IxriZo.Restaurante." + clase, true),
