@@ -149,6 +149,15 @@ namespace IxriZo.Tests.App
                 Avisos(() => Llamar(frm, "PonerImagen", false)));
         }
 
+        // Job: ADM-45 Restaurant reports (imprimir el reporte del mesero pide consultarlo antes)
+        [Fact]
+        public void ReporteDelMeseroSeImprimeSoloTrasConsultarlo()
+        {
+            using var frm = new ReportesRestauranteFrm();
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "BtnImprimirMesero_Click", null, EventArgs.Empty)));
+            Assert.Equal("Reporte del mesero: Primero consulte «Ventas por mesero» y elija el mesero (o varios) en la lista.", aviso);
+        }
+
         /// <summary>Una ventana interna de 001, por su nombre.</summary>
         private static Form Nueva(string clase, params object[] args) =>
             (Form)Activator.CreateInstance(typeof(FrmKDS).Assembly.GetType("IxriZo.Restaurante." + clase, true),
