@@ -79,6 +79,37 @@ namespace IxriZo.Tests.App
             Assert.Equal("Café", dt.Rows[1]["Articulo"]);
         }
 
+        // Job: RST-05 Waiter cut and tip sharing (reparto de la propina del corte)
+        [Fact]
+        public void RepartoDePropinaPorPuestoEntreLosPresentes()
+        {
+            using var frm = new FrmRepartoPropinas(7, 300m);
+            var emp = Campo<DataTable>(frm, "_dtEmp");
+            emp.Columns.Add("IdUsuario", typeof(int));
+            emp.Columns.Add("Nombre", typeof(string));
+            emp.Columns.Add("IdPuesto", typeof(int));
+            emp.Columns.Add("Presente", typeof(bool));
+            emp.Rows.Add(1, "Ana", 1, false);
+            emp.Rows.Add(2, "Luis", 1, false);
+            emp.Rows.Add(3, "Rosa", 2, false);
+            var reglas = Campo<DataTable>(frm, "_dtReglas");
+            reglas.Columns.Add("IdPuesto", typeof(int));
+            reglas.Columns.Add("Porcentaje", typeof(decimal));
+
+            Assert.Equal(new[] { "Reparto de propinas: Marque al menos un empleado presente en el corte." },
+                Avisos(() => Llamar(frm, "Confirmar")));
+
+            // Por puesto (lo que la pantalla propone): 60 % a meseros (puesto 1), 40 % a cocina (puesto 2).
+            reglas.Rows.Add(1, 60m);
+            reglas.Rows.Add(2, 40m);
+            foreach (DataRow r in emp.Rows) r["Presente"] = true;
+            Llamar(frm, "ActualizarPreview");
+            var vista = Campo<DataTable>(frm, "_dtPreview");
+            Assert.Equal(3, vista.Rows.Count);
+            foreach (DataRow r in vista.Rows)
+                Assert.Equal((string)r["Empleado"] == "Rosa" ? 120m : 90m, (decimal)r["Importe"]);
+        }
+
         // Job: RST-06 Set up the floor (zonas)
         [Fact]
         public void ZonaSinNombreNoSeGuarda()
