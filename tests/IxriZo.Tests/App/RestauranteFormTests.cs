@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
@@ -140,6 +142,16 @@ namespace IxriZo.Tests.App
                 Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
         }
 
+        // Job: RST-09 Customer wallets (monedero): una recarga pide un importe mayor que cero
+        [Fact]
+        public void RecargaDeMonederoRechazaImporteQueNoEsDinero()
+        {
+            using var frm = new FrmMonederoMovimiento(5);
+            // Primero teclea «abc»; al volver a preguntar, cancela.
+            var avisos = Contestando(new[] { "abc", null }, () => Llamar(frm, "btnRecargar_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Recargar monedero: «abc» no es un importe válido mayor que cero." }, avisos);
+        }
+
         // Job: RST-10 Record kitchen waste
         [Fact]
         public void MermaPideArticuloYCantidadPositiva()
@@ -187,6 +199,39 @@ namespace IxriZo.Tests.App
             using var frm = new ReportesRestauranteFrm();
             var aviso = Assert.Single(Avisos(() => Llamar(frm, "BtnImprimirMesero_Click", null, EventArgs.Empty)));
             Assert.Equal("Reporte del mesero: Primero consulte «Ventas por mesero» y elija el mesero (o varios) en la lista.", aviso);
+        }
+
+        /// <summary>
+        /// Como Ventanas.Avisos, pero a cada cuadro que pide un dato (XtraInputBox) le da la siguiente
+        /// respuesta (null = Cancelar). Devuelve los cuadros de mensaje como «título: texto».
+        /// </summary>
+        private static List<string> Contestando(IEnumerable<string> respuestas, Action accion)
+        {
+            var cola = new Queue<string>(respuestas);
+            var vistos = new List<string>();
+            using var reloj = new System.Windows.Forms.Timer { Interval = 50 };
+            reloj.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    var dato = f.Controls.OfType<TextEdit>().FirstOrDefault();
+                    if (dato != null && f.GetType() == typeof(Form))
+                    {
+                        var r = cola.Count > 0 ? cola.Dequeue() : null;
+                        if (r != null) dato.EditValue = r;
+                        f.DialogResult = r != null ? DialogResult.OK : DialogResult.Cancel;
+                    }
+                    else if (f.GetType().Name.Contains("MessageBox"))
+                    {
+                        var texto = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(f);
+                        vistos.Add(f.Text + ": " + texto);
+                        f.Close();
+                    }
+                }
+            };
+            reloj.Start();
+            accion();
+            return vistos;
         }
 
         /// <summary>Una ventana interna de 001, por su nombre.</summary>
