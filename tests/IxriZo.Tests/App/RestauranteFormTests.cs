@@ -165,6 +165,20 @@ namespace IxriZo.Tests.App
                 Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
         }
 
+        // Job: RST-11 Self-service ordering kiosk (el cliente no cierra el kiosko)
+        [Fact]
+        public void KioskoNoSeCierraPorElUsuarioSinAutorizacion()
+        {
+            using var frm = new FrmKiosko();
+            var delUsuario = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            Llamar(frm, "OnFormClosing", delUsuario);
+            Assert.True(delUsuario.Cancel);
+
+            var deLaAplicacion = new FormClosingEventArgs(CloseReason.ApplicationExitCall, false);
+            Llamar(frm, "OnFormClosing", deLaAplicacion);
+            Assert.False(deLaAplicacion.Cancel);
+        }
+
         // Job: ADM-02 Sales commissions (reglas)
         [Fact]
         public void ReglaDeComisionConVigenciaAlRevesNoSeGuarda()
