@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using IxriZo.Trazabilidad;
@@ -6,7 +7,7 @@ using static IxriZo.Tests.App.Ventanas;
 
 namespace IxriZo.Tests.App
 {
-    /// <summary>Trazabilidad: rollos de tela.</summary>
+    /// <summary>Trazabilidad: rollos de tela, lote y caducidad.</summary>
     public class TrazabilidadFormTests
     {
         // Job: ADM-14 Special stock units, fabric rolls (FrmCapturarMerma): la merma pide metros y motivo
@@ -28,6 +29,21 @@ namespace IxriZo.Tests.App
             Campo<MemoEdit>(frm, "memoDetalle").Text = "rota";
             Assert.Empty(Avisos(() => ok.PerformClick()));
             Assert.Equal((2.5m, "Punta dañada — rota", DialogResult.OK), (frm.Metros, frm.Motivo, frm.DialogResult));
+        }
+
+        // Job: ADM-38 Lot, expiry and serial-number tracking (captura de lote con caducidad)
+        [Fact]
+        public void LoteConCaducidadPideLoteYFecha()
+        {
+            using var frm = new FrmCapturarLote(manejaLote: true, manejaCaducidad: true, almacenDefault: "A1");
+            Assert.Equal(new[] { "Requerido: Ingrese el número de lote." },
+                Avisos(() => Llamar(frm, "BtnAceptar_Click", null, EventArgs.Empty)));
+
+            Campo<TextEdit>(frm, "txtLote").Text = "L-2207";
+            // La pantalla propone una caducidad a un año; el usuario la borra.
+            Campo<DateEdit>(frm, "dteCaducidad").EditValue = null;
+            Assert.Equal(new[] { "Requerido: Ingrese la fecha de caducidad." },
+                Avisos(() => Llamar(frm, "BtnAceptar_Click", null, EventArgs.Empty)));
         }
     }
 }

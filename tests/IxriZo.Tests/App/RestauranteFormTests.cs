@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DevExpress.XtraEditors;
+using IxriZo.Restaurante;
+using Xunit;
+using static IxriZo.Tests.App.Ventanas;
+
+namespace IxriZo.Tests.App
+{
+    /// <summary>Restaurante: comanda, domicilio, cocina, plano, carta, reservaciones, mermas, comisiones.</summary>
+    public class RestauranteFormTests
+    {
+        // Job: RST-01 Serve a table (corregir una partida pide motivo)
+        [Fact]
+        public void CorregirPartidaPideMotivo()
+        {
+            using var frm = new FrmCorregirPartida(2m, 45.5m);
+            Assert.Equal(new[] { "Motivo: Escriba el motivo de la corrección." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            Assert.Equal(DialogResult.None, frm.DialogResult);
+
+            Campo<MemoEdit>(frm, "txtMotivo").Text = "Se capturó doble";
+            Assert.Empty(Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            Assert.Equal(DialogResult.OK, frm.DialogResult);
+        }
+
+        // Job: RST-02 Charge a comanda (cuentas por cobrar de la caja)
+        [Fact]
+        public void CuentaCerradaSinCobrarNoSeCobra()
+        {
+            using var frm = new FrmPagosCaja();
+            Assert.Equal(new[] { ": Seleccione una cuenta para cobrar." }, Avisos(() => Llamar(frm, "CobrarSeleccionada")));
+
+            var cuentas = new DataTable();
+            cuentas.Columns.Add("IdComanda", typeof(int));
+            cuentas.Columns.Add("Status", typeof(int));
+            cuentas.Columns.Add("Mesero", typeof(string));
+            cuentas.Rows.Add(31, 5, "Luis");
+            Campo<DevExpress.XtraGrid.GridControl>(frm, "_grid").DataSource = cuentas;
+            Campo<DevExpress.XtraGrid.Views.Grid.GridView>(frm, "_view").FocusedRowHandle = 0;
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "CobrarSeleccionada")));
+            Assert.StartsWith("Cuenta cerrada: Esta cuenta está CERRADA sin cobrar.", aviso);
+        }
+
+        // Job: RST-03 Takeaway, delivery and delivery-platform orders (domicilio)
+        [Fact]
+        public void DomicilioSinDireccionNoSeAcepta()
+        {
+            using var frm = new FrmCapturaDomicilio();
+            Campo<TextEdit>(frm, "_txtCliente").Text = "Ana";
+            Assert.Equal(new[] { "Domicilio: Capture la dirección de entrega." },
+                Avisos(() => Llamar(frm, "btnOk_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: RST-04 Kitchen display (KDS): un kit se ve como un solo renglón con su desglose
+        [Fact]
+        public void CocinaJuntaLosComponentesDeUnKit()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("IdDetalleComanda", typeof(int));
+            dt.Columns.Add("KitRef", typeof(string));
+            dt.Columns.Add("KitCantidad", typeof(decimal));
+            dt.Columns.Add("Articulo", typeof(string));
+            dt.Columns.Add("Cantidad", typeof(decimal));
+            dt.Columns.Add("Notas", typeof(string));
+            dt.Rows.Add(9, "Combo Clásico", 2m, "Hamburguesa", 2m, "sin cebolla");
+            dt.Rows.Add(9, "Combo Clásico", 2m, "Papas", 4m, "");
+            dt.Rows.Add(10, "", DBNull.Value, "Café", 1m, "");
+
+            typeof(FrmKDS).GetMethod("ColapsarKits", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Invoke(null, new object[] { dt, null });
+
+            Assert.Equal(2, dt.Rows.Count);
+            Assert.Equal("Combo Clásico", dt.Rows[0]["Articulo"]);
+            Assert.Equal(2m, dt.Rows[0]["Cantidad"]);
+            Assert.Equal("Hamburguesa, 2 Papas · sin cebolla", dt.Rows[0]["Notas"]);
+            Assert.Equal("Café", dt.Rows[1]["Articulo"]);
+        }
+
+        // Job: RST-05 Waiter cut and tip sharing (reparto de la propina del corte)
+        [Fact]
+        public void RepartoDePropinaPorPuestoEntreLosPresentes()
+        {
+            using var frm = new FrmRepartoPropinas(7, 300m);
+            var emp = Campo<DataTable>(frm, "_dtEmp");
+            emp.Columns.Add("IdUsuario", typeof(int));
+            emp.Columns.Add("Nombre", typeof(string));
+            emp.Columns.Add("IdPuesto", typeof(int));
+            emp.Columns.Add("Presente", typeof(bool));
+            emp.Rows.Add(1, "Ana", 1, false);
+            emp.Rows.Add(2, "Luis", 1, false);
+            emp.Rows.Add(3, "Rosa", 2, false);
+            var reglas = Campo<DataTable>(frm, "_dtReglas");
+            reglas.Columns.Add("IdPuesto", typeof(int));
+            reglas.Columns.Add("Porcentaje", typeof(decimal));
+
+            Assert.Equal(new[] { "Reparto de propinas: Marque al menos un empleado presente en el corte." },
+                Avisos(() => Llamar(frm, "Confirmar")));
+
+            // Por puesto (lo que la pantalla propone): 60 % a meseros (puesto 1), 40 % a cocina (puesto 2).
+            reglas.Rows.Add(1, 60m);
+            reglas.Rows.Add(2, 40m);
+            foreach (DataRow r in emp.Rows) r["Presente"] = true;
+            Llamar(frm, "ActualizarPreview");
+            var vista = Campo<DataTable>(frm, "_dtPreview");
+            Assert.Equal(3, vista.Rows.Count);
+            foreach (DataRow r in vista.Rows)
+                Assert.Equal((string)r["Empleado"] == "Rosa" ? 120m : 90m, (decimal)r["Importe"]);
+        }
+
+        // Job: RST-06 Set up the floor (zonas)
+        [Fact]
+        public void ZonaSinNombreNoSeGuarda()
+        {
+            using var frm = Nueva("FrmEditarZona", (int?)null);
+            Assert.Equal(new[] { "Nueva Zona: El nombre de la zona es obligatorio." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: RST-07 Set up the menu (modificadores)
+        [Fact]
+        public void ModificadorSinNombreNoSeGuarda()
+        {
+            using var frm = Nueva("FrmEditarModificador", (int?)null);
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            Assert.EndsWith("Nombre obligatorio.", aviso);
+        }
+
+        // Job: RST-08 Reservations and hotel rooms/stays
+        [Fact]
+        public void ReservacionSinMesaOSinClienteNoSeGuarda()
+        {
+            using var frm = Nueva("FrmEditarReservacion", (int?)null);
+            Assert.Equal(new[] { "Nueva Reservación: Seleccione una mesa." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            Campo<LookUpEdit>(frm, "lueMesa").EditValue = 4;
+            Assert.Equal(new[] { "Nueva Reservación: Nombre del cliente obligatorio." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: RST-09 Customer wallets (monedero): una recarga pide un importe mayor que cero
+        [Fact]
+        public void RecargaDeMonederoRechazaImporteQueNoEsDinero()
+        {
+            using var frm = new FrmMonederoMovimiento(5);
+            // Primero teclea «abc»; al volver a preguntar, cancela.
+            var avisos = Contestando(new[] { "abc", null }, () => Llamar(frm, "btnRecargar_Click", null, EventArgs.Empty));
+            Assert.Equal(new[] { "Recargar monedero: «abc» no es un importe válido mayor que cero." }, avisos);
+        }
+
+        // Job: RST-10 Record kitchen waste
+        [Fact]
+        public void MermaPideArticuloYCantidadPositiva()
+        {
+            using var frm = new FrmRegistrarMerma();
+            Assert.Equal(new[] { "Registrar merma: Seleccione un artículo primero." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+            typeof(FrmRegistrarMerma).GetField("_idArticulo", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, 5);
+            Campo<SpinEdit>(frm, "_spnCantidad").EditValue = -1m;
+            Assert.Equal(new[] { "Registrar merma: La cantidad debe ser mayor a cero." },
+                Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: RST-11 Self-service ordering kiosk (el cliente no cierra el kiosko)
+        [Fact]
+        public void KioskoNoSeCierraPorElUsuarioSinAutorizacion()
+        {
+            using var frm = new FrmKiosko();
+            var delUsuario = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            Llamar(frm, "OnFormClosing", delUsuario);
+            Assert.True(delUsuario.Cancel);
+
+            var deLaAplicacion = new FormClosingEventArgs(CloseReason.ApplicationExitCall, false);
+            Llamar(frm, "OnFormClosing", deLaAplicacion);
+            Assert.False(deLaAplicacion.Cancel);
+        }
+
+        // Job: ADM-02 Sales commissions (reglas)
+        [Fact]
+        public void ReglaDeComisionConVigenciaAlRevesNoSeGuarda()
+        {
+            using var frm = Nueva("FrmComisionReglaEdicion", (int?)null);
+            Campo<TextEdit>(frm, "_txtNombre").Text = "Meseros de noche";
+            Campo<DateEdit>(frm, "_dtDesde").EditValue = new DateTime(2026, 3, 10);
+            Campo<DateEdit>(frm, "_dtHasta").EditValue = new DateTime(2026, 3, 1);
+            Assert.Equal(new[] { "Vigencia inválida: La fecha 'desde' es posterior a 'hasta': la tarifa nunca aplicaría." },
+                Avisos(() => Llamar(frm, "btnOk_Click", null, EventArgs.Empty)));
+        }
+
+        // Job: ADM-44 Dish availability and touch menu per till (imagen de un botón del menú táctil)
+        [Fact]
+        public void MenuTactilPoneImagenSoloAGruposYConRenglonElegido()
+        {
+            using var frm = new FrmMenuTouchCaja();
+            var tabs = Campo<DevExpress.XtraTab.XtraTabControl>(frm, "_tabs");
+            tabs.SelectedTabPage = Campo<DevExpress.XtraTab.XtraTabPage>(frm, "_pgArt");
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "PonerImagen", false)));
+            Assert.StartsWith("Menú táctil por caja: La imagen se pone a los botones de categoría, familia o subfamilia", aviso);
+
+            tabs.SelectedTabPage = Campo<DevExpress.XtraTab.XtraTabPage>(frm, "_pgCat");
+            Assert.Equal(new[] { "Menú táctil por caja: Elija primero el renglón al que se le pone la imagen." },
+                Avisos(() => Llamar(frm, "PonerImagen", false)));
+        }
+
+        // Job: ADM-45 Restaurant reports (imprimir el reporte del mesero pide consultarlo antes)
+        [Fact]
+        public void ReporteDelMeseroSeImprimeSoloTrasConsultarlo()
+        {
+            using var frm = new ReportesRestauranteFrm();
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "BtnImprimirMesero_Click", null, EventArgs.Empty)));
+            Assert.Equal("Reporte del mesero: Primero consulte «Ventas por mesero» y elija el mesero (o varios) en la lista.", aviso);
+        }
+
+        /// <summary>
+        /// Como Ventanas.Avisos, pero a cada cuadro que pide un dato (XtraInputBox) le da la siguiente
+        /// respuesta (null = Cancelar). Devuelve los cuadros de mensaje como «título: texto».
+        /// </summary>
+        private static List<string> Contestando(IEnumerable<string> respuestas, Action accion)
+        {
+            var cola = new Queue<string>(respuestas);
+            var vistos = new List<string>();
+            using var reloj = new System.Windows.Forms.Timer { Interval = 50 };
+            reloj.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    var dato = f.Controls.OfType<TextEdit>().FirstOrDefault();
+                    if (dato != null && f.GetType() == typeof(Form))
+                    {
+                        var r = cola.Count > 0 ? cola.Dequeue() : null;
+                        if (r != null) dato.EditValue = r;
+                        f.DialogResult = r != null ? DialogResult.OK : DialogResult.Cancel;
+                    }
+                    else if (f.GetType().Name.Contains("MessageBox"))
+                    {
+                        var texto = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(f);
+                        vistos.Add(f.Text + ": " + texto);
+                        f.Close();
+                    }
+                }
+            };
+            reloj.Start();
+            accion();
+            return vistos;
+        }
+
+        /// <summary>Una ventana interna de 001, por su nombre.</summary>
+        private static Form Nueva(string clase, params object[] args) =>
+            (Form)Activator.CreateInstance(typeof(FrmKDS).Assembly.GetType("IxriZo.Restaurante." + clase, true),
+                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
+    }
+}
