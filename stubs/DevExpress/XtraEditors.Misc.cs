@@ -18,8 +18,6 @@ namespace DevExpress.XtraEditors
     /// <summary>Panel de un SplitContainerControl.</summary>
     public partial class SplitGroupPanel : Panel, ISupportInitialize
     {
-        public void BeginInit() { }
-        public void EndInit() { }
         private readonly SplitterPanel _panel;
         private readonly Action<int> _minimo;
 
