@@ -6,21 +6,39 @@ namespace DevExpress.XtraEditors
     /// <summary>Cuadro de mensaje: muestra un MessageBox y devuelve su respuesta.</summary>
     public static partial class XtraMessageBox
     {
-        public static DialogResult Show(string text) => MessageBox.Show(text);
-        public static DialogResult Show(string text, string caption) => MessageBox.Show(text, caption);
-        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons) => MessageBox.Show(text, caption, buttons);
-        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => MessageBox.Show(text, caption, buttons, icon);
-        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton) => MessageBox.Show(text, caption, buttons, icon, defaultButton);
-        public static DialogResult Show(IWin32Window owner, string text) => MessageBox.Show(owner, text);
-        public static DialogResult Show(IWin32Window owner, string text, string caption) => MessageBox.Show(owner, text, caption);
-        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons) => MessageBox.Show(owner, text, caption, buttons);
-        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => MessageBox.Show(owner, text, caption, buttons, icon);
-        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton) => MessageBox.Show(owner, text, caption, buttons, icon, defaultButton);
+        public static DialogResult Show(string text) => Show(null, text, "", MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
+        public static DialogResult Show(string text, string caption) => Show(null, text, caption, MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons) => Show(null, text, caption, buttons, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => Show(null, text, caption, buttons, icon, MessageBoxDefaultButton.Button1);
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton) => Show(null, text, caption, buttons, icon, defaultButton);
+        public static DialogResult Show(IWin32Window owner, string text) => Show(owner, text, "", MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
+        public static DialogResult Show(IWin32Window owner, string text, string caption) => Show(owner, text, caption, MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
+        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons) => Show(owner, text, caption, buttons, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
+        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => Show(owner, text, caption, buttons, icon, MessageBoxDefaultButton.Button1);
+
+        /// <summary>Como el real: los botones llevan los textos del localizador activo (el del programa, en español).</summary>
+        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton) =>
+            Show(new XtraMessageBoxArgs(owner, text, caption, buttons switch
+            {
+                MessageBoxButtons.OKCancel => new[] { DialogResult.OK, DialogResult.Cancel },
+                MessageBoxButtons.AbortRetryIgnore => new[] { DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore },
+                MessageBoxButtons.YesNoCancel => new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel },
+                MessageBoxButtons.YesNo => new[] { DialogResult.Yes, DialogResult.No },
+                MessageBoxButtons.RetryCancel => new[] { DialogResult.Retry, DialogResult.Cancel },
+                _ => new[] { DialogResult.OK },
+            }, icon switch
+            {
+                MessageBoxIcon.Error => SystemIcons.Error,
+                MessageBoxIcon.Question => SystemIcons.Question,
+                MessageBoxIcon.Warning => SystemIcons.Warning,
+                MessageBoxIcon.Information => SystemIcons.Information,
+                _ => null,
+            }, (int)defaultButton / (int)MessageBoxDefaultButton.Button2));
 
         /// <summary>Cuadro armado a mano: un botón por respuesta, que Showing puede rotular.</summary>
         public static DialogResult Show(XtraMessageBoxArgs args)
         {
-            using var f = new Form { Text = args.Caption ?? "", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ShowInTaskbar = false };
+            using var f = new Form { Text = args.Caption ?? "", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = args.Owner != null ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen, MinimizeBox = false, MaximizeBox = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ShowInTaskbar = false };
             var tabla = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Dock = DockStyle.Fill, Padding = new Padding(12) };
             if (args.Icon != null) tabla.Controls.Add(new PictureBox { Image = args.Icon.ToBitmap(), Size = new Size(36, 36) }, 0, 0);
             tabla.Controls.Add(new Label { Text = args.Text ?? "", AutoSize = true, MaximumSize = new Size(480, 0), Margin = new Padding(6) }, 1, 0);
@@ -128,7 +146,7 @@ namespace DevExpress.XtraEditors
         {
             var editor = args.Editor ?? new TextEdit();
             editor.EditValue = args.DefaultResponse;
-            using var f = new Form { Text = args.Caption ?? "", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, ClientSize = new Size(380, 130), ShowInTaskbar = false };
+            using var f = new Form { Text = args.Caption ?? "", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = args.Owner != null ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen, MinimizeBox = false, MaximizeBox = false, ClientSize = new Size(380, 130), ShowInTaskbar = false };
             var etiqueta = new Label { Text = args.Prompt ?? "", Location = new Point(12, 10), Size = new Size(356, 36) };
             editor.Location = new Point(12, 50);
             editor.Width = 356;

@@ -235,10 +235,9 @@ namespace IxriZo.Tests.App
                         if (r != null) dato.EditValue = r;
                         f.DialogResult = r != null ? DialogResult.OK : DialogResult.Cancel;
                     }
-                    else if (f.GetType().Name.Contains("MessageBox"))
+                    else if (Ventanas.EsCuadroDeMensaje(f))
                     {
-                        var texto = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(f);
-                        vistos.Add(f.Text + ": " + texto);
+                        vistos.Add(f.Text + ": " + Ventanas.TextoDe(f));
                         f.Close();
                     }
                 }

@@ -65,10 +65,10 @@ namespace IxriZo.Tests.App
         }
 
         // El cuadro de MessageBox de Mono (MessageBoxForm) y el que arma XtraMessageBox con sus argumentos.
-        private static bool EsCuadroDeMensaje(Form f) =>
+        internal static bool EsCuadroDeMensaje(Form f) =>
             f.Modal && (f.GetType().Name.Contains("MessageBox") || f.GetType() == typeof(Form));
 
-        private static string TextoDe(Form f)
+        internal static string TextoDe(Form f)
         {
             var campo = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
             if (campo != null) return campo.GetValue(f) as string;
