@@ -71,8 +71,5 @@ namespace IxriZo.Tests.App
             valor.EditValue = 5m;
             Assert.Equal(105m, Nuevo(100m));
         }
-
-        private static void Poner(object ventana, string nombre, object valor) =>
-            ventana.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ventana, valor);
     }
 }

@@ -13,9 +13,7 @@ namespace IxriZo.Tests.App
         [Fact]
         public void PluFueraDeRangoNoSeGuarda()
         {
-            var antes = Program.UsuarioActual;
-            Program.UsuarioActual = new UsuarioActual { IdUsuario = 1, Usuario = "admin", Roles = { "ADMIN" } };
-            try
+            using (ComoAdministrador())
             {
                 using var frm = new FrmBasculaPlu();
                 var t = new DataTable();
@@ -29,10 +27,6 @@ namespace IxriZo.Tests.App
                 var avisos = Avisos(() => Llamar(frm, "Guardar"));
                 Assert.Equal(new[] { "Número fuera de rango: El número de PLU 100000 de «Jamón» está fuera del rango 1–99999. Corríjalo y vuelva a guardar; no se guardó nada." }, avisos);
             }
-            finally { Program.UsuarioActual = antes; }
         }
-
-        private static void Poner(object ventana, string nombre, object valor) =>
-            ventana.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ventana, valor);
     }
 }

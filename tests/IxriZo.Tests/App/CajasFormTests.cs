@@ -146,32 +146,10 @@ namespace IxriZo.Tests.App
             var tipo = asm.GetType("IxriZo.Cajas.TraspasoCajaService+Contexto");
             var vacio = new Func<string, Array>(n => Array.CreateInstance(asm.GetType("IxriZo.Cajas.TraspasoCajaService+" + n), 0));
             var ctx = Activator.CreateInstance(tipo, 1, 10, "Caja 1", false, vacio("Destino"), vacio("FormaTraspaso"), 0);
-            typeof(FrmTraspasosCaja).GetField("_contexto", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, ctx);
+            Poner(frm, "_contexto", ctx);
 
             var avisos = Avisos(() => Llamar(frm, "BtnEnviar_Click", null, EventArgs.Empty));
             Assert.Equal(new[] { "Traspaso entre cajas: Elija la caja que recibe el dinero." }, avisos);
-        }
-
-        /// <summary>Sesión de un administrador (los permisos pasan sin pedir supervisor) hasta el Dispose.</summary>
-        internal static IDisposable ComoAdministrador()
-        {
-            var asm = typeof(HabilitarCajaFrm).Assembly;
-            var tipo = asm.GetType("IxriZo.UsuarioActual");
-            var u = Activator.CreateInstance(tipo);
-            tipo.GetProperty("IdUsuario").SetValue(u, 1);
-            tipo.GetProperty("Usuario").SetValue(u, "admin");
-            tipo.GetProperty("Roles").SetValue(u, new System.Collections.Generic.List<string> { "ADMIN" });
-            var sesion = asm.GetType("IxriZo.Program").GetProperty("UsuarioActual");
-            var antes = sesion.GetValue(null);
-            sesion.SetValue(null, u);
-            return new Restaurar(() => sesion.SetValue(null, antes));
-        }
-
-        private sealed class Restaurar : IDisposable
-        {
-            private readonly Action _accion;
-            public Restaurar(Action accion) => _accion = accion;
-            public void Dispose() => _accion();
         }
     }
 }

@@ -44,7 +44,7 @@ namespace IxriZo.Tests.App
         [Fact]
         public void AvisosDeVentasACancelarSeAgrupanYNoSeConfirmanSolos()
         {
-            using var admin = new ComoAdmin();
+            using var admin = ComoAdministrador();
             CancelacionFacturasFrm frm = null;
             Avisos(() => frm = Mostrar(new CancelacionFacturasFrm()));
             using var _ = frm;
@@ -115,15 +115,6 @@ namespace IxriZo.Tests.App
 
             Assert.Equal(new[] { "Elija el cliente de la factura.", "Capture al menos un concepto.", "La clave de producto o servicio «8011160» debe tener 8 dígitos.", null },
                 new[] { sinCliente, sinConceptos, claveCorta, Validar() });
-        }
-
-        /// <summary>Sesión de un administrador mientras dura la prueba (los permisos de las ventanas no preguntan).</summary>
-        private sealed class ComoAdmin : IDisposable
-        {
-            private static readonly PropertyInfo Usuario = typeof(FrmFacturarTicket).Assembly.GetType("IxriZo.Program").GetProperty("UsuarioActual");
-            private readonly object _previo = Usuario.GetValue(null);
-            public ComoAdmin() => Usuario.SetValue(null, new IxriZo.UsuarioActual { IdUsuario = 1, Usuario = "admin", Roles = { "ADMIN" } });
-            public void Dispose() => Usuario.SetValue(null, _previo);
         }
     }
 }

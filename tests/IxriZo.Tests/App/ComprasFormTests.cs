@@ -35,8 +35,6 @@ namespace IxriZo.Tests.App
             Assert.Equal("1 artículo", Campo<LabelControl>(frm, "lblRenglones").Text);
         }
 
-        private static void Poner(object ventana, string nombre, object valor) =>
-            ventana.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ventana, valor);
 
         // Job: ADM-09 Import supplier CFDI XML into purchases: lectura del comprobante timbrado
         [Fact]

@@ -64,8 +64,5 @@ namespace IxriZo.Tests.App
             Llamar(frm, "Probar");
             Assert.Matches(@"TOTAL\s+40\.00", memo.Text);
         }
-
-        private static void Poner(object obj, string campo, object valor) =>
-            obj.GetType().GetField(campo, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(obj, valor);
     }
 }

@@ -26,9 +26,7 @@ namespace IxriZo.Tests.App
         [Fact]
         public void FaltantePideQueYCuanto()
         {
-            var antes = Program.UsuarioActual;
-            Program.UsuarioActual = new UsuarioActual { IdUsuario = 1, Usuario = "admin", Roles = { "ADMIN" } };
-            try
+            using (ComoAdministrador())
             {
                 using var frm = new FrmCapturaFaltante();
                 Campo<TextEdit>(frm, "_txtDescripcion").Text = "";
@@ -39,7 +37,6 @@ namespace IxriZo.Tests.App
                 Campo<SpinEdit>(frm, "_txtCantidad").EditValue = 0m;
                 Assert.Equal(new[] { "Falta un dato: La cantidad pedida tiene que ser mayor que cero." }, Avisos(() => Llamar(frm, "Guardar", true)));
             }
-            finally { Program.UsuarioActual = antes; }
         }
     }
 }

@@ -53,7 +53,7 @@ namespace IxriZo.Tests.App
             tallas.Columns.Add("Reparte", typeof(decimal));
             tallas.Rows.Add(1, "25", 4m);
             tallas.Rows.Add(2, "26", 3m);
-            typeof(FrmRepartoTallas).GetField("_dtTallas", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, tallas);
+            Poner(frm, "_dtTallas", tallas);
             var aplicar = Campo<SimpleButton>(frm, "btnAplicar");
             var plan = Campo<LabelControl>(frm, "lblPlan");
 

@@ -16,7 +16,7 @@ namespace IxriZo.Tests.App
         [Fact]
         public void RecepcionSinClienteNoSeGuarda()
         {
-            using var admin = new ComoAdministrador();
+            using var admin = ComoAdministrador();
             using var frm = new FrmRecepcionLavanderia();
             Campo<TextEdit>(frm, "_txtCliente").Text = "  ";
             var aviso = Assert.Single(Avisos(() => Llamar(frm, "Guardar")));
@@ -86,18 +86,5 @@ namespace IxriZo.Tests.App
             rangos.Rows.Add(0m);
             Assert.Null(Llamar(frm, "Validar"));
         }
-
-        /// <summary>Un usuario administrador en sesión (pasa RoleGuard sin base) mientras dure.</summary>
-        private sealed class ComoAdministrador : IDisposable
-        {
-            private static readonly PropertyInfo Usuario = Type.GetType("IxriZo.Program, IxriZo").GetProperty("UsuarioActual");
-            private readonly object _antes = Usuario.GetValue(null);
-            public ComoAdministrador() =>
-                Usuario.SetValue(null, new UsuarioActual { IdUsuario = 1, Usuario = "prueba", Roles = new List<string> { "ADMIN" } });
-            public void Dispose() => Usuario.SetValue(null, _antes);
-        }
-
-        private static void Poner(object obj, string campo, object valor) =>
-            obj.GetType().GetField(campo, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(obj, valor);
     }
 }

@@ -24,7 +24,7 @@ namespace IxriZo.Tests.App
         [Fact]
         public void OfertaPideNombre()
         {
-            using var sesion = CajasFormTests.ComoAdministrador();
+            using var sesion = ComoAdministrador();
             using var frm = new FrmOfertas();
             var avisos = Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty));
             Assert.Equal(new[] { "Validación: Ingrese el nombre de la oferta." }, avisos);

@@ -68,8 +68,5 @@ namespace IxriZo.Tests.App
                 Assert.Equal((0, "se quemó el lote", System.Windows.Forms.DialogResult.OK), (frm.IdCausa, frm.Observaciones, frm.DialogResult));
             }
         }
-
-        private static void Poner(object ventana, string nombre, object valor) =>
-            ventana.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ventana, valor);
     }
 }

@@ -159,7 +159,7 @@ namespace IxriZo.Tests.App
             using var frm = new FrmRegistrarMerma();
             Assert.Equal(new[] { "Registrar merma: Seleccione un artículo primero." },
                 Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));
-            typeof(FrmRegistrarMerma).GetField("_idArticulo", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, 5);
+            Poner(frm, "_idArticulo", 5);
             Campo<SpinEdit>(frm, "_spnCantidad").EditValue = -1m;
             Assert.Equal(new[] { "Registrar merma: La cantidad debe ser mayor a cero." },
                 Avisos(() => Llamar(frm, "btnGuardar_Click", null, EventArgs.Empty)));

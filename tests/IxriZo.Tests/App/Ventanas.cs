@@ -42,12 +42,32 @@ namespace IxriZo.Tests.App
         }
 
         /// <summary>Un campo (control) privado de la ventana, por su nombre.</summary>
-        public static T Campo<T>(object ventana, string nombre)
+        public static T Campo<T>(object ventana, string nombre) => (T)CampoDe(ventana, nombre).GetValue(ventana);
+
+        /// <summary>Pone un campo privado de la ventana (lo que leería de la base al cargar).</summary>
+        public static void Poner(object ventana, string nombre, object valor) => CampoDe(ventana, nombre).SetValue(ventana, valor);
+
+        /// <summary>Un administrador en sesión (los permisos pasan sin pedir supervisor) hasta el Dispose.</summary>
+        public static IDisposable ComoAdministrador()
+        {
+            var antes = Program.UsuarioActual;
+            Program.UsuarioActual = new UsuarioActual { IdUsuario = 1, Usuario = "admin", Roles = { "ADMIN" } };
+            return new AlTerminar(() => Program.UsuarioActual = antes);
+        }
+
+        private sealed class AlTerminar : IDisposable
+        {
+            private readonly Action _accion;
+            public AlTerminar(Action accion) => _accion = accion;
+            public void Dispose() => _accion();
+        }
+
+        private static FieldInfo CampoDe(object ventana, string nombre)
         {
             for (var t = ventana.GetType(); t != null; t = t.BaseType)
             {
                 var f = t.GetField(nombre, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (f != null) return (T)f.GetValue(ventana);
+                if (f != null) return f;
             }
             throw new MissingFieldException(ventana.GetType().Name, nombre);
         }
