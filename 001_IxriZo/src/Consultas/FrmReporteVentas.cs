@@ -34,7 +34,7 @@ namespace IxriZo.Consultas
         #region Constantes
 
         private const string ModoDocumento = "doc";
-        private const string ModoArticulo = "art";
+        protected const string ModoArticulo = "art";
 
         private const string TituloDocumento = "Ventas por Documento";
         private const string TituloArticulo = "Ventas por Artículo";
