@@ -331,6 +331,31 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Consulta: Seleccione una nota de crédito." }, avisos);
         }
 
+        // Job: ADM-01 Sales and invoicing analysis reports (FrmReporteCostoVentas): el periodo al revés no se consulta
+        [Fact]
+        public void CostosDeVentasPorDiaRechazanPeriodoAlReves()
+        {
+            using var frm = Abrir<FrmReporteCostoVentas>();
+            var avisos = Consultar(frm, frm, "_dtDesde", "_dtHasta", Hoy, Hoy.AddDays(-1));
+            Assert.Equal(new[] { "Costos de ventas por día: " + AlReves }, avisos);
+        }
+
+        // Job: ADM-14/19/20/25 renglones del menú sobre una vista o función (CompuestosFrm, ListaPreciosFrm, PreciosEnOfertaFrm,
+        // EstadisticaAnualFrm, EstadisticaPeriodoFrm): abren la consulta genérica sobre su fuente; las de ventas piden el periodo
+        [Theory]
+        [InlineData(typeof(IxriZo.Consultas.Articulos.CompuestosFrm), "Artículos Compuestos", "vw_compuestos", false)]
+        [InlineData(typeof(IxriZo.Consultas.Precios.ListaPreciosFrm), "Lista de Precios", "vw_listas_precios", false)]
+        [InlineData(typeof(IxriZo.Consultas.Precios.PreciosEnOfertaFrm), "Artículos en Oferta", "vw_articulos_en_oferta", false)]
+        [InlineData(typeof(EstadisticaAnualFrm), "Estadística Anual", "vw_ventas_anuales", true)]
+        [InlineData(typeof(EstadisticaPeriodoFrm), "Estadística por Período", "fn_ventas_periodo", true)]
+        public void ConsultaDelMenuAbreSuFuente(Type tipo, string titulo, string fuente, bool pidePeriodo)
+        {
+            using var frm = Abrir(() => (Form)Activator.CreateInstance(tipo));
+            Assert.Equal(titulo, frm.Text);
+            Assert.Contains(fuente, Campo<string>(frm, "querySQL"));
+            Assert.Equal(pidePeriodo, Campo<Control>(frm, "panelFechas").Visible);
+        }
+
         // Job: ADM-37 Design custom views (ConsultaVistasLayoutHelper): los filtros fijos de una vista, en palabras
         [Fact]
         public void FiltrosFijosDeUnaVistaSeDescriben()
