@@ -36,6 +36,29 @@ namespace IxriZo.Tests.App
         }
 
 
+        // Job: ADM-07 Maintain suppliers (FrmCalendarioProveedores): el que pasa hoy va primero, se ven sus días, y sin proveedor no se guarda
+        [Fact]
+        public void CalendarioDeProveedoresPoneAlDeHoyPrimero()
+        {
+            int hoy = IxriZo.Core.Compras.CalendarioProveedor.DiaDe(IxriZo.Configuracion.HorarioSistema.Ahora());
+            var otro = new ProveedorConCalendario { IdProveedor = 1, Nombre = "Abarrotes" };
+            otro.Dias.Add(new IxriZo.Core.Compras.DiaProveedor { Dia = hoy % 7 + 1, Entrega = true });
+            var deHoy = new ProveedorConCalendario { IdProveedor = 2, Nombre = "Lácteos" };
+            deHoy.Dias.Add(new IxriZo.Core.Compras.DiaProveedor { Dia = hoy, Visita = true });
+            using var frm = new FrmCalendarioProveedores();
+            Avisos(() => Mostrar(frm));
+
+            Llamar(frm, "Mostrar", new System.Collections.Generic.List<ProveedorConCalendario> { otro, deHoy });
+            var vista = Campo<DevExpress.XtraGrid.Views.Grid.GridView>(frm, "_view");
+            Assert.Equal("Lácteos", vista.GetRowCellValue(0, "Proveedor"));
+            Assert.Equal("Visita", vista.GetRowCellValue(0, "Hoy"));
+            Assert.True(Campo<CheckEdit[]>(frm, "_visita")[hoy - 1].Checked);
+            Assert.False(Campo<CheckEdit[]>(frm, "_entrega")[hoy % 7].Checked);
+
+            Llamar(frm, "Mostrar", new System.Collections.Generic.List<ProveedorConCalendario>());
+            Assert.Equal(new[] { "Calendario de proveedores (quién pasa hoy): Seleccione un proveedor." }, Avisos(() => Llamar(frm, "Guardar")));
+        }
+
         // Job: ADM-09 Import supplier CFDI XML into purchases: lectura del comprobante timbrado
         [Fact]
         public void CfdiXmlSeLeeYSoloVersion4()
