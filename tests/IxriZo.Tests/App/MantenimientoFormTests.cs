@@ -26,5 +26,15 @@ namespace IxriZo.Tests.App
             Assert.True(CierreArrastreCalculo.AperturaSobrevive(quedan[0], corte));
             Assert.False(CierreArrastreCalculo.AperturaSobrevive(quedan[0], corte.AddDays(1)));
         }
+
+        // Job: ADM-36 Maintenance tools (FrmDepuracionSistema): sin módulo marcado no se cuenta ni se borra, y los CFDI no se ofrecen
+        [Fact]
+        public void DepuracionPideUnModuloYNoOfreceLosCfdi()
+        {
+            using var frm = Ventanas.Mostrar(new FrmDepuracionSistema());
+            var lista = Ventanas.Campo<DevExpress.XtraEditors.CheckedListBoxControl>(frm, "_lstModulos");
+            Assert.Equal(DepuracionCatalogo.Modulos.Where(m => !m.Fiscal).Select(m => m.Clave), lista.Items.Select(i => i.Value));
+            Assert.Equal(new[] { "Cierre y depuración: Marque al menos un módulo." }, Ventanas.Avisos(() => Ventanas.Llamar(frm, "Ejecutar")));
+        }
     }
 }
