@@ -518,5 +518,16 @@ IF OBJECT_ID('dbo.VistasPersonalizadas','U') IS NOT NULL
      WHERE modulo = N'Análisis y Estadísticas'
        AND formulario_consulta = N'TableroEjecutivoFrm';");
         }
+
+        /// <summary>
+        /// Da de alta en el acordeón «Verificación de saldo» de clientes (Clientes › Cobranza, a
+        /// donde manda el estado de cuenta cuando el libro no cuadra con la ficha) y el menú de
+        /// franquicias (Administración, con su permiso FUNC_FRANQUICIAS).
+        /// </summary>
+        internal static void V747_MenuVerificacionSaldoYFranquicias(SqlConnection c, SqlTransaction tx)
+        {
+            SembrarItemMenu(c, tx, "Clientes", "Verificación de saldo", "", "MovimientosClientes", 3, 180, "FrmVerificacionSaldo", "FUNC_CXC_VER_ESTADOS", "Cobranza");
+            SembrarItemMenu(c, tx, "Administración", "Franquicias", "", null, 14, 150, "FrmFranquiciasHub", "FUNC_FRANQUICIAS", null);
+        }
     }
 }
