@@ -141,18 +141,21 @@ internal static class CrmService
         "WHERE o.IdProspecto = p.IdProspecto ORDER BY CASE WHEN e.EsGanada = 0 AND e.EsPerdida = 0 THEN 0 WHEN e.EsGanada = 1 THEN 1 ELSE 2 END, " +
         "CASE WHEN e.EsGanada = 0 AND e.EsPerdida = 0 THEN -e.Orden ELSE 0 END, o.IdOportunidad)";
 
-    /// <summary>La lista de prospectos visibles, con la etapa en la que aparecen.</summary>
-    public static DataTable ListarProspectos(CrmContexto ctx, string? buscar, bool inactivos)
-    {
-        var dt = Tabla(
+    /// <summary>El SELECT de la lista de prospectos que el contexto ve; lleva @inact, @q y @like.</summary>
+    internal static string SqlProspectos(CrmContexto ctx) =>
             "SELECT p.IdProspecto, p.IdEtapa, ISNULL(" + SqlEtapaVisible + ", p.IdEtapa) AS IdEtapaVisible, " +
             "p.NombreComercial AS Prospecto, p.ContactoPrincipal AS Contacto, p.Telefono AS Teléfono, p.Correo, " +
             "g.Nombre AS Giro, v.Nombre AS Vendedor, p.FechaAlta AS Alta, p.FechaUltimaActividad, p.Activo " +
             "FROM dbo.crm_Prospectos p LEFT JOIN dbo.crm_Giros g ON g.IdGiro = p.IdGiro " +
             "LEFT JOIN dbo.Vendedores v ON v.IdVendedor = p.IdVendedor " +
-            "WHERE " + ctx.Visibilidad("p.IdVendedor") + " AND (@inact = 1 OR p.Activo = 1) " +
+            "WHERE 1=1" + ctx.Visibilidad("p.IdVendedor") + " AND (@inact = 1 OR p.Activo = 1) " +
             "AND (@q = N'' OR p.NombreComercial LIKE @like OR p.RazonSocial LIKE @like OR p.ContactoPrincipal LIKE @like " +
-            "OR p.Telefono LIKE @like OR p.Correo LIKE @like OR p.RFC LIKE @like) ORDER BY p.NombreComercial",
+            "OR p.Telefono LIKE @like OR p.Correo LIKE @like OR p.RFC LIKE @like) ORDER BY p.NombreComercial";
+
+    /// <summary>La lista de prospectos visibles, con la etapa en la que aparecen.</summary>
+    public static DataTable ListarProspectos(CrmContexto ctx, string? buscar, bool inactivos)
+    {
+        var dt = Tabla(SqlProspectos(ctx),
             ("@inact", inactivos), ("@q", (buscar ?? "").Trim()), ("@like", "%" + (buscar ?? "").Trim() + "%"));
         var etapas = Etapas();
         var ahora = HorarioSistema.Ahora();
@@ -169,7 +172,7 @@ internal static class CrmService
     /// <summary>El prospecto, o null si no existe o el contexto no lo puede ver.</summary>
     public static ProspectoRegistro? LeerProspecto(int id, CrmContexto ctx)
     {
-        var dt = Tabla("SELECT * FROM dbo.crm_Prospectos p WHERE p.IdProspecto = @id AND " + ctx.Visibilidad("p.IdVendedor"), ("@id", id));
+        var dt = Tabla("SELECT * FROM dbo.crm_Prospectos p WHERE p.IdProspecto = @id" + ctx.Visibilidad("p.IdVendedor"), ("@id", id));
         if (dt.Rows.Count == 0) return null;
         var r = dt.Rows[0];
         return new ProspectoRegistro
@@ -261,7 +264,7 @@ internal static class CrmService
             return "Un prospecto sin oportunidades no se gana ni se pierde: registre la oportunidad y muévala a «" + e.Nombre + "».";
         var n = Convert.ToInt32(Escalar(
             "UPDATE p SET IdEtapa = @eta, FechaUltimaActividad = " + HorarioSistema.SqlAhora() + " FROM dbo.crm_Prospectos p " +
-            "WHERE p.IdProspecto = @id AND " + ctx.Visibilidad("p.IdVendedor") + "; SELECT @@ROWCOUNT;", ("@eta", idEtapa), ("@id", idProspecto)));
+            "WHERE p.IdProspecto = @id" + ctx.Visibilidad("p.IdVendedor") + "; SELECT @@ROWCOUNT;", ("@eta", idEtapa), ("@id", idProspecto)));
         return n == 0 ? "Ese prospecto ya no existe o no lo puede ver." : null;
     }
 
@@ -271,7 +274,7 @@ internal static class CrmService
         using var cnn = SqlConnectionFactory.OpenNew();
         using var tx = cnn.BeginTransaction();
         using (var cmd = Comando(cnn, tx, "UPDATE p SET IdCliente = @cli, FechaUltimaActividad = " + HorarioSistema.SqlAhora() +
-                   " FROM dbo.crm_Prospectos p WHERE p.IdProspecto = @id AND " + ctx.Visibilidad("p.IdVendedor"),
+                   " FROM dbo.crm_Prospectos p WHERE p.IdProspecto = @id" + ctx.Visibilidad("p.IdVendedor"),
                    ("@cli", idCliente), ("@id", idProspecto)))
             if (cmd.ExecuteNonQuery() == 0)
                 throw new InvalidOperationException("Ese prospecto ya no existe o no lo puede ver.");
@@ -303,7 +306,7 @@ internal static class CrmService
             "o.FechaCierreEsperada AS [Cierre esperado], o.FechaCierreReal AS [Cierre real], m.Nombre AS [Motivo de pérdida], v.Nombre AS Vendedor " +
             "FROM dbo.crm_Oportunidades o JOIN dbo.crm_Etapas e ON e.IdEtapa = o.IdEtapa " +
             "LEFT JOIN dbo.crm_MotivosPerdida m ON m.IdMotivoPerdida = o.IdMotivoPerdida LEFT JOIN dbo.Vendedores v ON v.IdVendedor = o.IdVendedor " +
-            "WHERE o.IdProspecto = @id AND " + ctx.Visibilidad("o.IdVendedor") + " ORDER BY o.FechaAlta DESC", ("@id", idProspecto));
+            "WHERE o.IdProspecto = @id" + ctx.Visibilidad("o.IdVendedor") + " ORDER BY o.FechaAlta DESC", ("@id", idProspecto));
         return dt;
     }
 
@@ -312,7 +315,7 @@ internal static class CrmService
     {
         var dt = Tabla("SELECT o.*, " + SqlTotalCotizacion + " AS TotalCotizacion, " +
                        "(SELECT TOP 1 c.Folio FROM dbo.Cotizaciones c WHERE c.IdOportunidad = o.IdOportunidad ORDER BY c.IdCotizacion DESC) AS FolioCotizacion " +
-                       "FROM dbo.crm_Oportunidades o WHERE o.IdOportunidad = @id AND " + ctx.Visibilidad("o.IdVendedor"), ("@id", id));
+                       "FROM dbo.crm_Oportunidades o WHERE o.IdOportunidad = @id" + ctx.Visibilidad("o.IdVendedor"), ("@id", id));
         if (dt.Rows.Count == 0) return null;
         var r = dt.Rows[0];
         return new OportunidadRegistro
@@ -398,7 +401,7 @@ internal static class CrmService
 
     private static List<CrmOpcion> OportunidadesOpciones(int idProspecto, CrmContexto ctx, bool soloAbiertas)
         => Lista(Tabla("SELECT o.IdOportunidad, o.Descripcion + N' (' + e.Nombre + N')' FROM dbo.crm_Oportunidades o " +
-                       "JOIN dbo.crm_Etapas e ON e.IdEtapa = o.IdEtapa WHERE o.IdProspecto = @id AND " + ctx.Visibilidad("o.IdVendedor") +
+                       "JOIN dbo.crm_Etapas e ON e.IdEtapa = o.IdEtapa WHERE o.IdProspecto = @id" + ctx.Visibilidad("o.IdVendedor") +
                        (soloAbiertas ? " AND e.EsGanada = 0 AND e.EsPerdida = 0" : "") + " ORDER BY o.FechaAlta DESC", ("@id", idProspecto)));
 
     /// <summary>Las oportunidades abiertas del prospecto, para cotizarle contra una.</summary>
@@ -419,14 +422,14 @@ internal static class CrmService
                  "FROM dbo.crm_Interacciones i JOIN dbo.crm_Prospectos p ON p.IdProspecto = i.IdProspecto " +
                  "JOIN dbo.crm_TiposInteraccion t ON t.IdTipoInteraccion = i.IdTipoInteraccion JOIN dbo.crm_CanalesInteraccion c ON c.IdCanal = i.IdCanal " +
                  "LEFT JOIN dbo.crm_Oportunidades o ON o.IdOportunidad = i.IdOportunidad LEFT JOIN dbo.Usuarios u ON u.IdUsuario = i.IdUsuario " +
-                 "WHERE i.IdProspecto = @id AND " + ctx.Visibilidad("p.IdVendedor") + " ORDER BY i.Fecha DESC", ("@id", idProspecto));
+                 "WHERE i.IdProspecto = @id" + ctx.Visibilidad("p.IdVendedor") + " ORDER BY i.Fecha DESC", ("@id", idProspecto));
 
     /// <summary>Los seguimientos pendientes del prospecto, para decir cuál atiende la interacción.</summary>
     public static List<CrmOpcion> SeguimientosPendientesDe(int idProspecto, CrmContexto ctx)
         => Lista(Tabla("SELECT i.IdInteraccion, CONVERT(NVARCHAR(16), i.FechaProximoSeguimiento, 120) + N' · ' + ISNULL(i.Resultado, t.Nombre) " +
                        "FROM dbo.crm_Interacciones i JOIN dbo.crm_Prospectos p ON p.IdProspecto = i.IdProspecto " +
                        "JOIN dbo.crm_TiposInteraccion t ON t.IdTipoInteraccion = i.IdTipoInteraccion " +
-                       "WHERE i.IdProspecto = @id AND i.SeguimientoCompletado = 0 AND i.FechaProximoSeguimiento IS NOT NULL AND " +
+                       "WHERE i.IdProspecto = @id AND i.SeguimientoCompletado = 0 AND i.FechaProximoSeguimiento IS NOT NULL" +
                        ctx.Visibilidad("p.IdVendedor") + " ORDER BY i.FechaProximoSeguimiento", ("@id", idProspecto)));
 
     /// <summary>Graba la interacción; si atiende un seguimiento pendiente, lo da por hecho.</summary>
@@ -469,7 +472,7 @@ internal static class CrmService
                        "p.ContactoPrincipal AS Contacto, p.Telefono AS Teléfono, t.Nombre AS Tipo, i.Resultado, i.Notas " +
                        "FROM dbo.crm_Interacciones i JOIN dbo.crm_Prospectos p ON p.IdProspecto = i.IdProspecto " +
                        "JOIN dbo.crm_TiposInteraccion t ON t.IdTipoInteraccion = i.IdTipoInteraccion " +
-                       "WHERE i.SeguimientoCompletado = 0 AND i.FechaProximoSeguimiento < @manana AND p.Activo = 1 AND " +
+                       "WHERE i.SeguimientoCompletado = 0 AND i.FechaProximoSeguimiento < @manana AND p.Activo = 1" +
                        ctx.Visibilidad("p.IdVendedor") + " ORDER BY i.FechaProximoSeguimiento", ("@manana", ahora.Date.AddDays(1)));
         dt.Columns.Add("Estado", typeof(string)).SetOrdinal(2);
         foreach (DataRow r in dt.Rows)
@@ -504,7 +507,7 @@ internal static class CrmService
     {
         var q = (buscar ?? "").Trim();
         (string, object?)[] ps = [("@ven", idVendedor), ("@giro", idGiro), ("@q", q), ("@like", "%" + q + "%")];
-        var filtro = "p.Activo = 1 AND " + ctx.Visibilidad("p.IdVendedor") + " AND (@ven IS NULL OR p.IdVendedor = @ven) " +
+        var filtro = "p.Activo = 1" + ctx.Visibilidad("p.IdVendedor") + " AND (@ven IS NULL OR p.IdVendedor = @ven) " +
                      "AND (@giro IS NULL OR p.IdGiro = @giro) AND (@q = N'' OR p.NombreComercial LIKE @like OR p.ContactoPrincipal LIKE @like)";
         var dp = Tabla("SELECT p.IdProspecto, p.NombreComercial, p.IdEtapa, p.FechaAlta, p.FechaUltimaActividad, " +
                        "ISNULL(g.Nombre + N' · ', N'') + ISNULL(p.ContactoPrincipal, N'') AS Detalle " +
@@ -539,7 +542,7 @@ internal static class CrmService
         var where = filtro(cmd);
         cmd.CommandText = $"SELECT {clave} AS Clave, {nombre} AS Nombre, {orden} AS Orden, o.IdOportunidad, o.IdEtapa, o.MontoEstimado, " +
                           SqlTotalCotizacion + " AS TotalCotizacion, o.Probabilidad FROM dbo.crm_Oportunidades o " +
-                          "JOIN dbo.crm_Prospectos p ON p.IdProspecto = o.IdProspecto " + join + " WHERE " + ctx.Visibilidad("o.IdVendedor") +
+                          "JOIN dbo.crm_Prospectos p ON p.IdProspecto = o.IdProspecto " + join + " WHERE 1=1" + ctx.Visibilidad("o.IdVendedor") +
                           (string.IsNullOrWhiteSpace(where) ? "" : " AND " + where);
         var dt = new DataTable();
         using (var da = new SqlDataAdapter(cmd)) da.Fill(dt);
@@ -553,7 +556,7 @@ internal static class CrmService
 
     /// <summary>Los prospectos activos visibles que todavía no son clientes, para cotizarles.</summary>
     public static List<CrmOpcion> ProspectosParaCotizar(CrmContexto ctx)
-        => Lista(Tabla("SELECT p.IdProspecto, p.NombreComercial FROM dbo.crm_Prospectos p WHERE p.Activo = 1 AND p.IdCliente IS NULL AND " +
+        => Lista(Tabla("SELECT p.IdProspecto, p.NombreComercial FROM dbo.crm_Prospectos p WHERE p.Activo = 1 AND p.IdCliente IS NULL" +
                        ctx.Visibilidad("p.IdVendedor") + " ORDER BY p.NombreComercial"));
 
     /// <summary>El destino CRM de una cotización ya ligada a una oportunidad, o null.</summary>

@@ -1,4 +1,5 @@
 using IxriZo.Core.Crm;
+using IxriZo.Crm;
 using Xunit;
 
 namespace IxriZo.Tests.Core
@@ -45,6 +46,19 @@ namespace IxriZo.Tests.Core
             Assert.Equal(365, SeguimientoCrm.LeerDiasAlerta("1000"));
             Assert.Equal(7, SeguimientoCrm.LeerDiasAlerta("abc"));
             Assert.Equal(0m, EmbudoCrm.PonderadoExacto(100m, -5m));
+        }
+
+        // Job: CRM-02 Manage prospects: la lista de prospectos para quien ve todos y para quien ve solo lo suyo
+        [Fact]
+        public void ListaDeProspectos_VisibilidadSinCondicionVacia()
+        {
+            var todos = CrmService.SqlProspectos(new CrmContexto(1, null, true, 1));
+            var suyos = CrmService.SqlProspectos(new CrmContexto(2, 7, false, 1));
+
+            foreach (var sql in new[] { todos, suyos })
+                Assert.DoesNotMatch(@"\b(WHERE|AND|OR)\s+(AND|OR|ORDER)\b", sql);
+            Assert.DoesNotContain("p.IdVendedor = ", todos);
+            Assert.Contains("WHERE 1=1 AND p.IdVendedor = 7 AND ", suyos);
         }
     }
 }
