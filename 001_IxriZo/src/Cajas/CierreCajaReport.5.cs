@@ -445,9 +445,9 @@ ORDER BY 1", conn))
                     try
                     {
                         Func<int, string> clave = ClaveDesde(LeerClavesFormaPagoDoc(conn, null, esquemaDoc));
-                        using var cmdR = new SqlCommand(
-                            SqlReintegrosFormaPagoDoc(esquemaDoc, devPendientes.Select(d => d.IdVenta).ToList(),
-                                idCaja.HasValue), conn) { CommandTimeout = 30 };
+                        using var cmdR = new SqlCommand { Connection = conn, CommandTimeout = 30 };
+                        cmdR.CommandText = SqlReintegrosFormaPagoDoc(esquemaDoc, cmdR, devPendientes.Select(d => d.IdVenta).ToList(),
+                                idCaja.HasValue);
                         cmdR.Parameters.AddWithValue("@OrigenDev", "Devolucion");
                         cmdR.Parameters.AddWithValue("@d", desde);
                         cmdR.Parameters.AddWithValue("@h", hasta);

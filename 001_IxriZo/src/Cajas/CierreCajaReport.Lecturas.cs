@@ -85,12 +85,12 @@ namespace IxriZo.Cajas
 
         /// <summary>
         /// Los reintegros de caja de las devoluciones, por documento y forma: los movimientos
-        /// de caja con origen @OrigenDev dentro del periodo @d–@h.
+        /// de caja con origen @OrigenDev dentro del periodo @d–@h; cada venta va como parámetro
+        /// (@v0, @v1…) de <paramref name="cmd"/>.
         /// </summary>
-        internal static string SqlReintegrosFormaPagoDoc(EsquemaFormaPagoDoc e, List<int> idVentas, bool porCaja)
+        internal static string SqlReintegrosFormaPagoDoc(EsquemaFormaPagoDoc e, SqlCommand cmd, List<int> idVentas, bool porCaja)
         {
-            // Los ids son enteros leídos de la base, no texto capturado.
-            string ids = string.Join(",", idVentas.Distinct());
+            string ids = string.Join(",", idVentas.Distinct().Select((id, i) => { cmd.Parameters.AddWithValue("@v" + i, id); return "@v" + i; }));
             string caja = porCaja && e.MovCajaCaja ? " AND mc.id_caja = @IdCajaF" : string.Empty;
             return $@"
 SELECT IdVenta = mc.id_documento, IdFormaPago = mc.id_forma_pago, Monto = ABS(ISNULL(mc.monto, 0))

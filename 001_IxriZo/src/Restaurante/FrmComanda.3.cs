@@ -254,6 +254,7 @@ namespace IxriZo.Restaurante
                 var cfgCat = MenuTouchCajaConfig.ParaAgrupador(tabla, "b", "b.ColorBoton");
 
                 using var cmd = new SqlCommand(MenuTouchSql.Categorias(tabla, colId, filtroV, cfgCat), cnn);
+                cfgCat.AgregarParametros(cmd);
 
                 using var da = new SqlDataAdapter(cmd);
                 var dt = new DataTable();
@@ -421,6 +422,7 @@ namespace IxriZo.Restaurante
                 // The @idCat parameter is added only for a scoped query. Frecuentes and unscoped
                 // queries don't reference it.
                 if (fp.Acotado) cmd.Parameters.Add("@idCat", SqlDbType.Int).Value = fp.Id;
+                cfgArt.AgregarParametros(cmd);
 
                 using var da = new SqlDataAdapter(cmd);
                 var dt = new DataTable();

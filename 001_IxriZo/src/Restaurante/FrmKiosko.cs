@@ -508,6 +508,7 @@ namespace IxriZo.Restaurante
 
                     using (SqlCommand cmd = new SqlCommand(MenuTouchSql.Categorias(nv.Titulo, nv.Columna, filtroGrupo, color), cnn))
                     {
+                        color.AgregarParametros(cmd);
                         dt = new DataTable();
                         new SqlDataAdapter(cmd).Fill(dt);
 
@@ -606,6 +607,7 @@ namespace IxriZo.Restaurante
                         using (SqlCommand cmd = new SqlCommand(MenuTouchSql.SubfamiliasDeFamilia(filtroGrupo, color), cnn))
                         {
                             cmd.Parameters.Add("@idFam", SqlDbType.Int).Value = idFamilia;
+                            color.AgregarParametros(cmd);
                             new SqlDataAdapter(cmd).Fill(dt);
                         }
                     }
@@ -756,6 +758,7 @@ namespace IxriZo.Restaurante
                                PrecioVigenteSql.DeEstaCaja(cnn, "a", null, true)), cnn))
                     {
                         cmd.Parameters.Add("@idCat", SqlDbType.Int).Value = idCategoria;
+                        color.AgregarParametros(cmd);
                         dt = new DataTable();
                         new SqlDataAdapter(cmd).Fill(dt);
 

@@ -24,6 +24,14 @@ internal static class MenuTouchCajaConfig
         public string Orden { get; init; } = "";
         /// <summary>Expresión del color del botón: el de la caja o el general.</summary>
         public string Color { get; init; } = "NULL";
+        /// <summary>La caja que el Join compara con @IdCajaMenu (null sin Join).</summary>
+        public int? IdCaja { get; init; }
+
+        /// <summary>Pone en el comando la caja que pide el Join.</summary>
+        public void AgregarParametros(SqlCommand cmd)
+        {
+            if (IdCaja is int caja) cmd.Parameters.AddWithValue("@IdCajaMenu", caja);
+        }
     }
 
     // Columnas vistas por tabla ("tabla.columna" → existe); se vacía con Invalidar.
@@ -51,11 +59,10 @@ internal static class MenuTouchCajaConfig
     {
         int? caja = CajaActual();
         if (caja is not > 0 || !Existe(tablaCaja, null)) return new Fragmentos { Color = colorGeneral };
-        // The till id is an int from the station context, never user text.
-        string k = caja.Value.ToString(CultureInfo.InvariantCulture);
         return new Fragmentos
         {
-            Join = $" LEFT JOIN dbo.{tablaCaja} mtc ON mtc.{llave} = {alias}.{llave} AND mtc.IdCaja = {k}",
+            Join = $" LEFT JOIN dbo.{tablaCaja} mtc ON mtc.{llave} = {alias}.{llave} AND mtc.IdCaja = @IdCajaMenu",
+            IdCaja = caja,
             Filtro = " AND ISNULL(mtc.Visible, 1) = 1",
             Orden = "ISNULL(mtc.Orden, 999999), ",
             Color = conColor && Existe(tablaCaja, "ColorBoton") ? $"COALESCE(mtc.ColorBoton, {colorGeneral})" : colorGeneral

@@ -30,9 +30,10 @@ ORDER BY {cfg.Orden}b.Nombre";
     {
         var dt = new DataTable();
         if (!SubfamiliaLigadaAFamilia(cnn)) return dt;
-        using var cmd = new SqlCommand(SubfamiliasDeFamilia(FiltroVisibleTouch(cnn, "Subfamilias", "b"),
-            MenuTouchCajaConfig.ParaAgrupador("Subfamilias", "b", "b.ColorBoton")), cnn);
+        var cfg = MenuTouchCajaConfig.ParaAgrupador("Subfamilias", "b", "b.ColorBoton");
+        using var cmd = new SqlCommand(SubfamiliasDeFamilia(FiltroVisibleTouch(cnn, "Subfamilias", "b"), cfg), cnn);
         cmd.Parameters.AddWithValue("@idFam", idFamilia);
+        cfg.AgregarParametros(cmd);
         using var da = new SqlDataAdapter(cmd);
         da.Fill(dt);
         return dt;

@@ -28,9 +28,10 @@ internal static partial class ReporteMeseroService
             ? "COALESCE(mc.IdVenta, (SELECT TOP 1 vl.IdVenta FROM dbo.Ventas vl WHERE vl.IdComanda = mc.IdComanda))"
             : "mc.IdVenta";
 
-        DataTable Tabla(string sql)
+        DataTable Tabla(string sql, SqlCommand? armado = null)
         {
-            using var cmd = new SqlCommand(sql, cnn) { CommandTimeout = 90 };
+            using var cmd = armado ?? new SqlCommand();
+            cmd.CommandText = sql; cmd.Connection = cnn; cmd.CommandTimeout = 90;
             cmd.Parameters.AddWithValue("@m", idMesero);
             cmd.Parameters.AddWithValue("@t", idTienda);
             cmd.Parameters.AddWithValue("@desde", v.Desde);
@@ -104,8 +105,10 @@ ORDER BY mc.FechaCierre");
         {
             configurada = !esq.HayReglasComision || Ent(Tabla("SELECT COUNT(*) FROM dbo.ComisionReglas WHERE Activo = 1").Rows[0][0]) > 0;
             if (ventas.Count > 0)
-                comision = Dec(Tabla("SELECT SUM(Importe) FROM dbo.ComisionesDevengadas WHERE Activo = 1 AND IdMesero = @m AND OrigenDocumento = N'Venta' AND IdDocumento IN ("
-                    + string.Join(",", ventas.Distinct()) + ")").Rows[0][0]);
+            {
+                var cmd = new SqlCommand();
+                comision = Dec(Tabla(ReporteMeseroSql.Comision(cmd, ventas), cmd).Rows[0][0]);
+            }
         });
 
         List<RenglonVentaAgrupada> Agrupar(string clave, string join, string etiqueta)

@@ -23,4 +23,9 @@ INNER JOIN dbo.MaestroComandas mc ON {liga}
 LEFT JOIN dbo.FormasPago fp ON fp.IdFormaPago = p.IdFormaPago
 WHERE 1 = 1{where}{ReportesRestauranteFrm.CondicionVentaViva(esquema.LigaPorComanda, esquema.HayCancelada)}{tipo}";
     }
+
+    /// <summary>La comisión devengada al mesero @m por sus ventas; cada venta va como parámetro (@v0, @v1…) de <paramref name="cmd"/>.</summary>
+    internal static string Comision(Microsoft.Data.SqlClient.SqlCommand cmd, IEnumerable<int> ventas)
+        => "SELECT SUM(Importe) FROM dbo.ComisionesDevengadas WHERE Activo = 1 AND IdMesero = @m AND OrigenDocumento = N'Venta' AND IdDocumento IN ("
+           + string.Join(",", ventas.Distinct().Select((id, i) => { cmd.Parameters.AddWithValue("@v" + i, id); return "@v" + i; })) + ")";
 }

@@ -81,10 +81,11 @@ public static class ListaPreciosCosto
 
     /// <summary>
     /// El SQL de la planilla: un renglón por lista, existencia (artículo y almacén) y escalón de precio.
-    /// Lleva el parámetro @SoloActivos; los ids de lista son enteros. Los costos solo con <paramref name="verCostos"/>.
+    /// Lleva el parámetro @SoloActivos y uno por lista (@lista0, @lista1…), que da <paramref name="parametro"/>
+    /// con su id. Los costos solo con <paramref name="verCostos"/>.
     /// </summary>
     public static string Consulta(Esquema e, IReadOnlyCollection<int>? idsListas, bool verCostos,
-        string? joinPeps, string? exprPeps, string? candado)
+        string? joinPeps, string? exprPeps, string? candado, Action<string, int> parametro)
     {
         if (!e.Disponible) throw new InvalidOperationException("La base no tiene " + e.Faltante + ".");
 
@@ -108,7 +109,7 @@ LEFT JOIN dbo.Precios p ON p.ArticuloId = a.IdArticulo AND p.ListaPrecioId = lp.
         sql.Append("WHERE (@SoloActivos = 0 OR ISNULL(a.Activo, 0) = 1)");
         // Sin listas marcadas, todas.
         if (idsListas is { Count: > 0 })
-            sql.Append("\r\n  AND lp.IdListaPrecio IN (" + string.Join(",", idsListas.Select(i => i.ToString(System.Globalization.CultureInfo.InvariantCulture))) + ")");
+            sql.Append("\r\n  AND lp.IdListaPrecio IN (" + string.Join(",", idsListas.Select((id, i) => { parametro("@lista" + i, id); return "@lista" + i; })) + ")");
         sql.Append(candado ?? string.Empty);
         sql.Append("\r\nORDER BY lp.Nombre, a.Clave, al.Nombre, p.CantidadMinima;");
         return sql.ToString();

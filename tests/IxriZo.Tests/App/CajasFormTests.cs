@@ -151,5 +151,18 @@ namespace IxriZo.Tests.App
             var avisos = Avisos(() => Llamar(frm, "BtnEnviar_Click", null, EventArgs.Empty));
             Assert.Equal(new[] { "Traspaso entre cajas: Elija la caja que recibe el dinero." }, avisos);
         }
+
+        // Job: POS-05 Z cut (la forma de pago de las devoluciones: sus ventas van como parámetros)
+        [Fact]
+        public void ReintegrosDelCorteLlevanLasVentasComoParametros()
+        {
+            using var cmd = new Microsoft.Data.SqlClient.SqlCommand();
+            var esquema = new CierreCajaReport.EsquemaFormaPagoDoc(false, false, false, false, false, false, false, false, true, true, false);
+            var sql = CierreCajaReport.SqlReintegrosFormaPagoDoc(esquema, cmd, new System.Collections.Generic.List<int> { 4711, 4712, 4711 }, false);
+
+            Assert.Contains("mc.id_documento IN (@v0,@v1)", sql);
+            Assert.DoesNotContain("471", sql);
+            Assert.Equal(new object[] { 4711, 4712 }, cmd.Parameters.Cast<Microsoft.Data.SqlClient.SqlParameter>().Select(p => p.Value));
+        }
     }
 }

@@ -341,5 +341,21 @@ namespace IxriZo.Tests.App
             Assert.Empty(ConsultaVistasLayoutHelper.DescribirFiltrosFijos(""));
             Assert.Null(ConsultaVistasLayoutHelper.DescribirFiltrosFijos("{no es json"));
         }
+
+        // Job: POS-27 POS sales reports (totales de ventas: los minutos del corte y los almacenes van como parámetros)
+        [Fact]
+        public void TotalesDeVentasLlevanCorteYAlmacenesComoParametros()
+        {
+            using var cmd = new Microsoft.Data.SqlClient.SqlCommand();
+            var sql = TotalesVentasSql.Construir(new TotalesVentasSql.Opciones
+            {
+                TieneMovInv = true, TieneMovAlmacen = true, MinutosCorte = 4713, Almacenes = { 4711, 4712 }, CompararAnioAnterior = true
+            }, cmd, out _);
+
+            Assert.DoesNotContain("471", sql);
+            Assert.Contains("DATEADD(MINUTE, -@MinutosCorte, v.Fecha)", sql);
+            Assert.Contains("alm.id_almacen IN (@Almacen0,@Almacen1)", sql);
+            Assert.Equal(new object[] { 4713, 4711, 4712 }, cmd.Parameters.Cast<Microsoft.Data.SqlClient.SqlParameter>().Select(p => p.Value));
+        }
     }
 }

@@ -215,6 +215,46 @@ namespace IxriZo.Tests.App
             Assert.Equal("Reporte del mesero: Primero consulte «Ventas por mesero» y elija el mesero (o varios) en la lista.", aviso);
         }
 
+        // Job: ADM-45 Restaurant reports (la comisión del reporte del mesero: sus ventas van como parámetros)
+        [Fact]
+        public void ComisionDelMeseroLlevaLasVentasComoParametros()
+        {
+            using var cmd = new Microsoft.Data.SqlClient.SqlCommand();
+            var sql = ReporteMeseroSql.Comision(cmd, new List<int> { 4711, 4712, 4711 });
+
+            Assert.Contains("IdDocumento IN (@v0,@v1)", sql);
+            Assert.DoesNotContain("471", sql);
+            Assert.Equal(new object[] { 4711, 4712 }, cmd.Parameters.Cast<Microsoft.Data.SqlClient.SqlParameter>().Select(p => p.Value));
+        }
+
+        // Job: ADM-44 Touch menu per till (la caja de la estación va como parámetro del menú táctil)
+        [Fact]
+        public void MenuTactilLlevaLaCajaComoParametro()
+        {
+            // La caja 4711 ya resuelta y su tabla ArticulosCaja vista, lo que se leería de la base.
+            var privado = BindingFlags.Static | BindingFlags.NonPublic;
+            typeof(IxriZo.Configuracion.ContextoCaja).GetField("_actual", privado).SetValue(null,
+                new IxriZo.Core.Configuracion.ResultadoContextoCaja(IxriZo.Core.Configuracion.EstadoCaja.Usable, 4711, 1, 1, ""));
+            typeof(IxriZo.Configuracion.ContextoCaja).GetField("_vence", privado).SetValue(null, long.MaxValue);
+            var esquema = (System.Collections.Concurrent.ConcurrentDictionary<string, bool>)typeof(MenuTouchCajaConfig).GetField("_esquema", privado).GetValue(null);
+            esquema["ArticulosCaja."] = true;
+            try
+            {
+                var cfg = MenuTouchCajaConfig.ParaArticulos("a", "a.ColorBoton");
+                using var cmd = new Microsoft.Data.SqlClient.SqlCommand(MenuTouchSql.Articulos(false, "", "", "", cfg, "a.PrecioVenta"));
+                cfg.AgregarParametros(cmd);
+
+                Assert.Contains("mtc.IdCaja = @IdCajaMenu", cmd.CommandText);
+                Assert.DoesNotContain("471", cmd.CommandText);
+                Assert.Equal(4711, cmd.Parameters["@IdCajaMenu"].Value);
+            }
+            finally
+            {
+                MenuTouchCajaConfig.Invalidar();
+                IxriZo.Configuracion.ContextoCaja.Invalidar();
+            }
+        }
+
         /// <summary>
         /// Como Ventanas.Avisos, pero a cada cuadro que pide un dato (XtraInputBox) le da la siguiente
         /// respuesta (null = Cancelar). Devuelve los cuadros de mensaje como «título: texto».

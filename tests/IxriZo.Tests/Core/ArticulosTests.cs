@@ -64,5 +64,18 @@ namespace IxriZo.Tests.Core
             Assert.Equal("ROJON", VariantesArticulo.NormalizarClave("Rojo Ñ"));
             Assert.True(VariantesArticulo.Planear(" ", "A", new[] { new EjeVariante("X", new[] { "1" }) }, null).Bloqueado);
         }
+
+        // Job: ADM-19 Lista con costo: las listas marcadas van como parámetros, no en el texto
+        [Fact]
+        public void ListaConCosto_ListasComoParametros()
+        {
+            var ps = new System.Collections.Generic.Dictionary<string, int>();
+            var sql = ListaPreciosCosto.Consulta(new ListaPreciosCosto.Esquema(null, false, false), new[] { 4711, 4712 },
+                false, null, null, null, (nombre, id) => ps.Add(nombre, id));
+
+            Assert.Contains("lp.IdListaPrecio IN (@lista0,@lista1)", sql);
+            Assert.DoesNotContain("471", sql);
+            Assert.Equal(new[] { ("@lista0", 4711), ("@lista1", 4712) }, ps.Select(p => (p.Key, p.Value)));
+        }
     }
 }

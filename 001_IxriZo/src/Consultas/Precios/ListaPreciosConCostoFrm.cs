@@ -196,7 +196,9 @@ namespace IxriZo.Consultas.Precios
                     // column, so the expression keeps a decimal type.
                     var exprPeps = verCostos ? CostoPepsSql.Expr(cnn, esquema.HayCostoPromedio ? "e.CostoPromedio" : "CAST(NULL AS DECIMAL(18,4))", "pe") : null;
 
-                    using var cmd = new SqlCommand(ListaPreciosCosto.Consulta(esquema, idsListas, verCostos, joinPeps, exprPeps, candado), cnn);
+                    using var cmd = new SqlCommand { Connection = cnn };
+                    cmd.CommandText = ListaPreciosCosto.Consulta(esquema, idsListas, verCostos, joinPeps, exprPeps, candado,
+                        (nombre, id) => cmd.Parameters.AddWithValue(nombre, id));
 
                     // The query text references @SoloActivos, so this parameter must be added
                     // before the fill.

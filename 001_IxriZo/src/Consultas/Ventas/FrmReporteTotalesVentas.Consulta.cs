@@ -104,7 +104,7 @@ sealed partial class FrmReporteTotalesVentas
         // El costeo se resuelve sobre la conexión que se usa.
         var plan = ResolverCosto(cnn, "dv", CostoDeHoy("a", true), p.Metodo);
 
-        string sql = TotalesVentasSql.Construir(ArmarOpciones(cnn, plan, p), out bool paraGrid);
+        string sql = TotalesVentasSql.Construir(ArmarOpciones(cnn, plan, p), p.Comando, out bool paraGrid);
 
         // The command built in PrepararPeticion is disposed here, so a Peticion can be read only
         // once. Re-running a query needs a new Peticion.

@@ -3,7 +3,8 @@ namespace IxriZo.Consultas.Ventas;
 /// <summary>
 /// Arma el SQL del reporte de totales de ventas: un renglón por combinación del eje elegido con
 /// la venta, el costo, los tickets, las devoluciones y, si se pide, el comparativo contra el
-/// periodo anterior. Las fechas van como parámetros (@Desde, @Hasta, @DesdeAnt, @HastaAnt).
+/// periodo anterior. Las fechas van como parámetros (@Desde, @Hasta, @DesdeAnt, @HastaAnt), y
+/// también los minutos del corte y los almacenes (@MinutosCorte, @Almacen0…), que pone Construir.
 /// </summary>
 public static class TotalesVentasSql
 {
@@ -76,10 +77,13 @@ public static class TotalesVentasSql
         { "Almacen", "TasaIeps", "Clave", "Articulo", "Categoria", "Familia", "Subfamilia", "Tipo", "Proveedor" };
 
     /// <summary>
-    /// El SELECT completo. <paramref name="conNotasCredito"/> dice si trae la columna NotasCredito.
+    /// El SELECT completo; los minutos del corte y los almacenes quedan como parámetros de
+    /// <paramref name="cmd"/>. <paramref name="conNotasCredito"/> dice si trae la columna NotasCredito.
     /// </summary>
-    public static string Construir(Opciones o, out bool conNotasCredito)
+    public static string Construir(Opciones o, Microsoft.Data.SqlClient.SqlCommand cmd, out bool conNotasCredito)
     {
+        cmd.Parameters.AddWithValue("@MinutosCorte", o.MinutosCorte);
+        for (int i = 0; i < o.Almacenes.Count; i++) cmd.Parameters.AddWithValue("@Almacen" + i, o.Almacenes[i]);
         conNotasCredito = o.TieneFacturas && o.TieneFactSerie && !o.ExcluirNotasCredito
             && o.FiltroArticulo.Length == 0 && !o.Eje.Any(EjesDeRenglon.Contains);
         bool comp = o.RamaComprometido.Length > 0;
@@ -237,7 +241,7 @@ SELECT {string.Join(",\n       ", col)}
     /// </summary>
     static string Ramas(Opciones o, int periodo, string desde, string hasta, bool conNotasCredito, string ramaComprometido)
     {
-        string Corte(string fecha) => o.MinutosCorte > 0 ? $"DATEADD(MINUTE, -{o.MinutosCorte}, {fecha})" : fecha;
+        string Corte(string fecha) => o.MinutosCorte > 0 ? $"DATEADD(MINUTE, -@MinutosCorte, {fecha})" : fecha;
         string Nulo(bool hay, string expr) => hay ? expr : "CAST(NULL AS int)";
 
         // --- la venta ---
@@ -256,7 +260,7 @@ SELECT {string.Join(",\n       ", col)}
                       AND (mv.id_articulo = dv.IdArticulo{compuesto})
                     ORDER BY ABS(mv.cantidad) DESC) alm" : "";
         string filtroAlmacen = almacen && o.Almacenes.Count > 0
-            ? " AND alm.id_almacen IN (" + string.Join(",", o.Almacenes) + ")" : "";
+            ? " AND alm.id_almacen IN (" + string.Join(",", o.Almacenes.Select((_, i) => "@Almacen" + i)) + ")" : "";
         string joinExistencias = !o.UsarExistencias ? ""
             : o.ExistenciasPorAlmacen
                 ? "\n      LEFT JOIN (SELECT IdArticulo, AVG(NULLIF(CostoPromedio,0)) AS CostoPromedio FROM dbo.Existencias GROUP BY IdArticulo) ec ON ec.IdArticulo = dv.IdArticulo"
