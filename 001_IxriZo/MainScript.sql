@@ -1,0 +1,327 @@
+-- MainScript.sql: esquema base de IxriZo. Lo aplican «Crear Base de Datos»
+-- (DatabaseInstallerService.ApplyMainScriptIfAvailable) y la fase 1 de
+-- DatabaseSetup.CrearTodasLasTablas, lote por lote (los separa cada línea GO).
+-- Cada lote crea su tabla o su vista sólo si falta; los creadores de cada módulo y las
+-- migraciones que corren después le agregan columnas, índices y datos.
+
+-- ===================================================================================
+-- Catálogos y movimientos base
+-- ===================================================================================
+
+IF OBJECT_ID(N'dbo.Almacenes', N'U') IS NULL
+CREATE TABLE dbo.Almacenes (
+    IdAlmacen INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Clave     NVARCHAR(50)  NOT NULL,
+    Nombre    NVARCHAR(200) NOT NULL,
+    IdTienda  INT           NULL,
+    Activo    BIT           NOT NULL DEFAULT 1
+);
+GO
+
+IF OBJECT_ID(N'dbo.Cajas', N'U') IS NULL
+CREATE TABLE dbo.Cajas (
+    IdCaja      INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    NumeroCaja  INT           NOT NULL,
+    Descripcion NVARCHAR(200) NULL,
+    IdTienda    INT           NULL,
+    IdAlmacen   INT           NULL,
+    Activo      BIT           NOT NULL DEFAULT 1
+);
+GO
+
+IF OBJECT_ID(N'dbo.Clientes', N'U') IS NULL
+CREATE TABLE dbo.Clientes (
+    IdCliente     INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nombre        NVARCHAR(200) NOT NULL,
+    RazonSocial   NVARCHAR(250) NULL,
+    Telefono      NVARCHAR(50)  NULL,
+    Email         NVARCHAR(100) NULL,
+    IdListaPrecio INT           NULL,
+    Activo        BIT           NOT NULL DEFAULT 1
+);
+GO
+
+IF OBJECT_ID(N'dbo.Proveedores', N'U') IS NULL
+CREATE TABLE dbo.Proveedores (
+    IdProveedor INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nombre      NVARCHAR(200) NOT NULL,
+    Telefono    NVARCHAR(50)  NULL,
+    Email       NVARCHAR(100) NULL,
+    Activo      BIT           NOT NULL DEFAULT 1
+);
+GO
+
+IF OBJECT_ID(N'dbo.FormasPago', N'U') IS NULL
+BEGIN
+    CREATE TABLE dbo.FormasPago (
+        IdFormaPago                 INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+        Nombre                      NVARCHAR(100) NOT NULL,
+        Descripcion                 NVARCHAR(200) NULL,
+        PideReferencia              BIT NOT NULL DEFAULT 0,
+        EsTarjetaCredito            BIT NOT NULL DEFAULT 0,
+        CreditoClientes             BIT NOT NULL DEFAULT 0,
+        PermiteDarCambio            BIT NOT NULL DEFAULT 0,
+        PermiteRepetirForma         BIT NOT NULL DEFAULT 0,
+        RecibeValesInternos         BIT NOT NULL DEFAULT 0,
+        MonedaExtranjera            BIT NOT NULL DEFAULT 0,
+        ComisionFormaPago           BIT NOT NULL DEFAULT 0,
+        PagaCambioTodasFormas       BIT NOT NULL DEFAULT 0,
+        PorPuntos                   BIT NOT NULL DEFAULT 0,
+        Porcentaje                  DECIMAL(18,2) NOT NULL DEFAULT 0,
+        EsCupon                     BIT NOT NULL DEFAULT 0,
+        DeshabilitarPuntoVenta      BIT NOT NULL DEFAULT 0,
+        EsBono                      BIT NOT NULL DEFAULT 0,
+        PorBonos                    BIT NOT NULL DEFAULT 0,
+        GeneraCargoExtraArticulo    BIT NOT NULL DEFAULT 0,
+        PideBanco                   BIT NOT NULL DEFAULT 0,
+        SeAplicaDescuentoWinMenu    BIT NOT NULL DEFAULT 0,
+        AplicaRetirosIncrementos    BIT NOT NULL DEFAULT 0,
+        AplicaMovimientoClientes    BIT NOT NULL DEFAULT 0,
+        AplicaMovimientoProveedores BIT NOT NULL DEFAULT 0,
+        c_FormaPago                 NVARCHAR(3)   NULL,
+        FormaPagoSATDescripcion     NVARCHAR(200) NULL,
+        Activo                      BIT NOT NULL DEFAULT 1
+    );
+    INSERT INTO dbo.FormasPago (Nombre) VALUES (N'Efectivo'), (N'Tarjeta de Crédito'), (N'Tarjeta de Débito'), (N'Transferencia'), (N'Cheque');
+END
+GO
+
+IF OBJECT_ID(N'dbo.Vendedores', N'U') IS NULL
+CREATE TABLE dbo.Vendedores (
+    IdVendedor         INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nombre             NVARCHAR(200) NOT NULL,
+    IdUsuario          INT           NULL,
+    PorcentajeComision DECIMAL(5,2)  NOT NULL DEFAULT 0,
+    Activo             BIT           NOT NULL DEFAULT 1
+);
+GO
+
+IF OBJECT_ID(N'dbo.MovimientosClientes', N'U') IS NULL
+CREATE TABLE dbo.MovimientosClientes (
+    IdMovimientoCliente BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdCliente           INT           NOT NULL,
+    Fecha               DATETIME      NOT NULL CONSTRAINT DF_MovimientosClientes_Fecha DEFAULT (GETDATE()),
+    TipoMovimiento      NVARCHAR(10)  NOT NULL,
+    Monto               DECIMAL(18,2) NOT NULL,
+    SaldoAnterior       DECIMAL(18,2) NULL,
+    SaldoNuevo          DECIMAL(18,2) NULL,
+    IdVenta             INT           NULL,
+    IdPago              INT           NULL,
+    IdFormaPago         INT           NULL,
+    Referencia          NVARCHAR(120) NULL,
+    Observaciones       NVARCHAR(500) NULL,
+    Estatus             NVARCHAR(20)  NOT NULL CONSTRAINT DF_MovimientosClientes_Estatus DEFAULT ('Aplicado'),
+    Activo              BIT           NOT NULL CONSTRAINT DF_MovimientosClientes_Activo DEFAULT (1)
+);
+GO
+
+IF OBJECT_ID(N'dbo.MovimientosProveedores', N'U') IS NULL
+CREATE TABLE dbo.MovimientosProveedores (
+    IdMovimientoProveedor BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdProveedor           INT           NOT NULL,
+    Fecha                 DATETIME      NOT NULL CONSTRAINT DF_MovimientosProveedores_Fecha DEFAULT (GETDATE()),
+    TipoMovimiento        NVARCHAR(10)  NOT NULL,
+    Monto                 DECIMAL(18,2) NOT NULL,
+    SaldoAnterior         DECIMAL(18,2) NULL,
+    SaldoNuevo            DECIMAL(18,2) NULL,
+    IdCompra              INT           NULL,
+    IdPagoProveedor       INT           NULL,
+    IdFormaPago           INT           NULL,
+    Referencia            NVARCHAR(120) NULL,
+    Observaciones         NVARCHAR(500) NULL,
+    Estatus               NVARCHAR(20)  NOT NULL CONSTRAINT DF_MovimientosProveedores_Estatus DEFAULT ('Aplicado'),
+    Activo                BIT           NOT NULL CONSTRAINT DF_MovimientosProveedores_Activo DEFAULT (1)
+);
+GO
+
+-- Cotizaciones y pedidos: con estas columnas, no con las mínimas del catálogo de
+-- SincronizarEsquemaBD, que corre antes que CrearTablasCotizacionesPedidos.
+IF OBJECT_ID(N'dbo.Cotizaciones', N'U') IS NULL
+CREATE TABLE dbo.Cotizaciones (
+    IdCotizacion    INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Folio           NVARCHAR(50)  NOT NULL UNIQUE,
+    Fecha           DATE          NOT NULL DEFAULT GETDATE(),
+    Hora            TIME          NOT NULL DEFAULT (CAST(GETDATE() AS TIME)),
+    IdTienda        INT           NULL,
+    IdCliente       INT           NULL,
+    IdUsuario       INT           NULL,
+    Subtotal        DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Descuento       DECIMAL(18,2) NOT NULL DEFAULT 0,
+    IVA             DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Total           DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Observaciones   NVARCHAR(500) NULL,
+    Estado          NVARCHAR(20)  NOT NULL DEFAULT 'Vigente',
+    FechaExpiracion DATETIME      NOT NULL DEFAULT (DATEADD(DAY, 30, GETDATE()))
+);
+GO
+
+IF OBJECT_ID(N'dbo.Pedidos', N'U') IS NULL
+CREATE TABLE dbo.Pedidos (
+    IdPedido      INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Folio         NVARCHAR(50)  NOT NULL UNIQUE,
+    Fecha         DATE          NOT NULL DEFAULT GETDATE(),
+    Hora          TIME          NOT NULL DEFAULT (CAST(GETDATE() AS TIME)),
+    IdTienda      INT           NULL,
+    IdCliente     INT           NULL,
+    IdUsuario     INT           NULL,
+    Subtotal      DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Descuento     DECIMAL(18,2) NOT NULL DEFAULT 0,
+    IVA           DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Total         DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Observaciones NVARCHAR(500) NULL,
+    Estado        NVARCHAR(20)  NOT NULL DEFAULT 'Pendiente'
+);
+GO
+
+-- ===================================================================================
+-- Tablas que el programa lee y escribe y que ningún creador ni migración arma
+-- ===================================================================================
+
+-- Ubicaciones dentro del almacén y su asignación por artículo (UbicacionesService).
+IF OBJECT_ID(N'dbo.UbicacionesAlmacen', N'U') IS NULL
+CREATE TABLE dbo.UbicacionesAlmacen (
+    IdUbicacion INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdAlmacen   INT           NOT NULL,
+    Codigo      NVARCHAR(20)  NOT NULL,
+    Nombre      NVARCHAR(100) NOT NULL,
+    Orden       INT           NOT NULL DEFAULT 0,
+    Activo      BIT           NOT NULL DEFAULT 1,
+    CONSTRAINT UX_UbicacionesAlmacen_Codigo UNIQUE (IdAlmacen, Codigo)
+);
+GO
+
+IF OBJECT_ID(N'dbo.ArticuloUbicacion', N'U') IS NULL
+CREATE TABLE dbo.ArticuloUbicacion (
+    IdArticuloUbicacion INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdArticulo          INT NOT NULL,
+    IdAlmacen           INT NOT NULL,
+    IdUbicacion         INT NOT NULL,
+    EsPrincipal         BIT NOT NULL DEFAULT 0
+);
+GO
+
+-- Categorías de tienda y sus cuentas contables por rol (CategoriaTiendaRepo).
+IF OBJECT_ID(N'dbo.CategoriaTienda', N'U') IS NULL
+CREATE TABLE dbo.CategoriaTienda (
+    IdCategoriaTienda INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nombre            NVARCHAR(80)  NOT NULL,
+    Descripcion       NVARCHAR(300) NULL,
+    Orden             INT           NOT NULL DEFAULT 0,
+    Activo            BIT           NOT NULL DEFAULT 1
+);
+GO
+
+IF OBJECT_ID(N'dbo.CategoriaTiendaCuenta', N'U') IS NULL
+CREATE TABLE dbo.CategoriaTiendaCuenta (
+    IdCategoriaTiendaCuenta INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdCategoriaTienda       INT          NOT NULL,
+    Rol                     NVARCHAR(40) NOT NULL,
+    Codigo                  NVARCHAR(30) NOT NULL
+);
+GO
+
+-- Tasas de comisión bancaria por forma de pago y plazo (ComisionBancariaService).
+IF OBJECT_ID(N'dbo.ComisionBancariaTasas', N'U') IS NULL
+CREATE TABLE dbo.ComisionBancariaTasas (
+    IdComisionBancariaTasa INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdFormaPago            INT           NOT NULL,
+    PlazoMeses             INT           NOT NULL DEFAULT 0,
+    TasaPct                DECIMAL(18,4) NOT NULL DEFAULT 0,
+    VigenteDesde           DATE          NULL,
+    VigenteHasta           DATE          NULL,
+    Nota                   NVARCHAR(200) NULL,
+    Orden                  INT           NOT NULL DEFAULT 0,
+    Activo                 BIT           NOT NULL DEFAULT 1
+);
+GO
+
+-- Órdenes de resurtido entre almacenes y sus renglones (OrdenResurtidoService).
+IF OBJECT_ID(N'dbo.OrdenesResurtido', N'U') IS NULL
+CREATE TABLE dbo.OrdenesResurtido (
+    IdOrdenResurtido  INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Folio             NVARCHAR(30)  NOT NULL,
+    Fecha             DATETIME      NOT NULL DEFAULT GETDATE(),
+    IdAlmacenSolicita INT           NOT NULL,
+    IdAlmacenSurte    INT           NULL,
+    IdUsuario         INT           NULL,
+    Observaciones     NVARCHAR(500) NULL,
+    Estatus           NVARCHAR(20)  NOT NULL DEFAULT 'Pendiente',
+    FechaCierre       DATETIME      NULL,
+    MotivoCierre      NVARCHAR(500) NULL
+);
+GO
+
+IF OBJECT_ID(N'dbo.DetalleOrdenResurtido', N'U') IS NULL
+CREATE TABLE dbo.DetalleOrdenResurtido (
+    IdDetalleOrdenResurtido INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdOrdenResurtido        INT           NOT NULL,
+    IdArticulo              INT           NOT NULL,
+    CantidadPedida          DECIMAL(18,4) NOT NULL DEFAULT 0,
+    CantidadSurtida         DECIMAL(18,4) NOT NULL DEFAULT 0
+);
+GO
+
+-- Formas de pago que ofrece cada tienda (FormasPagoTiendaRepo); un renglón por pareja.
+IF OBJECT_ID(N'dbo.FormaPagoTienda', N'U') IS NULL
+CREATE TABLE dbo.FormaPagoTienda (
+    IdFormaPago INT NOT NULL,
+    IdTienda    INT NOT NULL,
+    Activo      BIT NOT NULL DEFAULT 1,
+    PRIMARY KEY (IdFormaPago, IdTienda)
+);
+GO
+
+-- Grupos de control sanitario de medicamentos (GruposControlRepo).
+IF OBJECT_ID(N'dbo.GruposControlSanitario', N'U') IS NULL
+CREATE TABLE dbo.GruposControlSanitario (
+    IdGrupo     INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Clave       VARCHAR(20)   NOT NULL,
+    Nombre      NVARCHAR(100) NOT NULL,
+    Regimen     VARCHAR(20)   NOT NULL,
+    Fundamento  NVARCHAR(150) NULL,
+    Descripcion NVARCHAR(300) NULL,
+    Orden       INT           NOT NULL DEFAULT 0,
+    Activo      BIT           NOT NULL DEFAULT 1
+);
+GO
+
+-- Reglas de agrupación de una oferta: familia, subfamilia o categoría (OfertasService).
+IF OBJECT_ID(N'dbo.OfertasAgrupacion', N'U') IS NULL
+CREATE TABLE dbo.OfertasAgrupacion (
+    IdOfertaAgrupacion INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdOferta           INT          NOT NULL,
+    Ambito             NVARCHAR(20) NOT NULL,
+    IdAmbito           INT          NOT NULL
+);
+GO
+
+-- ===================================================================================
+-- Vistas que el programa consulta. Cada una se crea cuando ya existen sus tablas; en una
+-- base nueva, las de artículos y ventas quedan para la siguiente pasada
+-- (Administración → Verificar / Reparar tablas), porque esas tablas las arman pasos
+-- posteriores a este script.
+-- ===================================================================================
+
+IF OBJECT_ID(N'dbo.vwAlmacenes', N'V') IS NULL AND OBJECT_ID(N'dbo.Almacenes', N'U') IS NOT NULL
+    EXEC(N'CREATE VIEW dbo.vwAlmacenes AS SELECT * FROM dbo.Almacenes');
+GO
+
+IF OBJECT_ID(N'dbo.vwVentas', N'V') IS NULL AND OBJECT_ID(N'dbo.Ventas', N'U') IS NOT NULL
+    EXEC(N'CREATE VIEW dbo.vwVentas AS SELECT * FROM dbo.Ventas');
+GO
+
+-- Artículos con el nombre de su unidad y de su familia.
+IF OBJECT_ID(N'dbo.vwArticulos', N'V') IS NULL
+   AND OBJECT_ID(N'dbo.Articulos', N'U') IS NOT NULL
+   AND OBJECT_ID(N'dbo.Unidades', N'U') IS NOT NULL
+   AND OBJECT_ID(N'dbo.Familias', N'U') IS NOT NULL
+   AND COL_LENGTH('dbo.Articulos', 'IdUnidad') IS NOT NULL
+   AND COL_LENGTH('dbo.Articulos', 'IdFamilia') IS NOT NULL
+   AND COL_LENGTH('dbo.Articulos', 'UnidadNombre') IS NULL
+   AND COL_LENGTH('dbo.Articulos', 'FamiliaNombre') IS NULL
+    EXEC(N'CREATE VIEW dbo.vwArticulos AS
+SELECT a.*, u.Nombre AS UnidadNombre, f.Nombre AS FamiliaNombre
+FROM dbo.Articulos a
+LEFT JOIN dbo.Unidades u ON u.IdUnidad = a.IdUnidad
+LEFT JOIN dbo.Familias f ON f.IdFamilia = a.IdFamilia');
+GO
