@@ -176,7 +176,7 @@ CREATE TABLE dbo.DbVersion (
         /// nombra (V582_PreguntaAlImprimirSinHerencia → VersionPreguntaAlImprimir); sin constante,
         /// V100–V189 dan «1.d.u» (V175 → 1.7.5, <see cref="Migrations.VersionRbacCompleto"/>) y las
         /// demás se registran con su propio nombre. Las entradas de sólo SQL (<c>Version…</c> con sus
-        /// <c>Sql…</c>/<c>Ddl…</c>, o <c>SqlV###</c> sin método) entran en su lugar: en la serie 1.9.320.x la V
+        /// <c>Sql…</c>/<c>Ddl…</c>/<c>Lotes…</c>, o <c>SqlV###</c> sin método) entran en su lugar: en la serie 1.9.320.x la V
         /// lleva 504 más que la versión (V746_Consolidador es la 1.9.320.242).
         /// </summary>
         private static List<MigrationEntry> ArmarLista()
@@ -210,16 +210,25 @@ CREATE TABLE dbo.DbVersion (
                 lista.Add((n, mi.Name, new MigrationEntry(version, nombre, accion, NombresDiferibles.Contains(mi.Name))));
             }
 
-            // Entradas de sólo SQL.
+            // Entradas de sólo SQL: sus Sql…/Ddl… (Sql…Nombre también), sus Lotes… y sus parejas
+            // (acción, pantalla), constantes o static readonly; cada acción se ancla a su pantalla.
+            var anclar = (Action<SqlConnection, SqlTransaction, string, string, string>)Delegate.CreateDelegate(
+                typeof(Action<SqlConnection, SqlTransaction, string, string, string>), typeof(Migrations).GetMethod("SembrarPermisoAnclado", todos));
             foreach (var kv in versiones.Where(kv => !nombres.Contains(kv.Key)))
             {
-                var sqls = campos.Where(f => f.Name.StartsWith("Sql" + kv.Key, StringComparison.Ordinal)
-                        || f.Name.StartsWith("Ddl" + kv.Key, StringComparison.Ordinal))
-                    .Select(f => (string)f.GetRawConstantValue()).ToList();
+                var valores = typeof(Migrations).GetFields(todos).OrderBy(f => f.MetadataToken)
+                    .Where(f => Regex.IsMatch(f.Name, $@"^((Sql|Ddl)({kv.Key}\w*|\w*{kv.Key})|(Lotes)?{kv.Key})$"))
+                    .Select(f => f.GetValue(null)).ToList();
+                var sqls = valores.SelectMany(v => v as string[] ?? (v is string s ? new[] { s } : new string[0])).ToList();
+                var parejas = valores.OfType<(string Accion, string Pantalla)[]>().SelectMany(p => p).ToList();
                 var partes = kv.Value.Split('.');
-                if (sqls.Count == 0 || partes.Length != 4 || partes[2] != "320") continue;
-                lista.Add((int.Parse(partes[3]) + 504, kv.Key, new MigrationEntry(kv.Value, kv.Key,
-                    (c, t) => sqls.ForEach(s => Ejecutar(c, t, s)))));
+                if (sqls.Count + parejas.Count == 0 || partes.Length != 4 || partes[2] != "320") continue;
+                lista.Add((int.Parse(partes[3]) + 504, kv.Key, new MigrationEntry(kv.Value, kv.Key, (c, t) =>
+                {
+                    sqls.ForEach(s => Ejecutar(c, t, s));
+                    parejas.ForEach(p => anclar(c, t, p.Accion, p.Pantalla,
+                        IxriZo.Security.Permisos.Catalogo.First(d => d.Clave == p.Accion).Modulo));
+                })));
             }
             foreach (var f in campos)
             {
