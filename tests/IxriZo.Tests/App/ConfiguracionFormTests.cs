@@ -233,6 +233,29 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Issue 17: MainScript.sql va junto a IxriZo.exe y, partido por el separador del programa, crea las tablas base
+        [Fact]
+        public void MainScriptCreaLasTablasBase()
+        {
+            var ruta = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(DatabaseSetup).Assembly.Location), "MainScript.sql");
+            var lotes = DatabaseSetup.SplitSqlBatches(System.IO.File.ReadAllText(ruta));
+            var creadas = lotes.Select(l => System.Text.RegularExpressions.Regex.Match(l, @"CREATE (TABLE|VIEW) dbo\.(\w+)").Groups[2].Value).ToList();
+            Assert.DoesNotContain("", creadas);
+            Assert.Empty(new[] { "Almacenes", "Cajas", "Clientes", "Proveedores", "FormasPago", "Vendedores", "MovimientosClientes",
+                "MovimientosProveedores", "Cotizaciones", "Pedidos" }.Except(creadas));
+        }
+
+        // Issue 17: el motor de migraciones toma también las versiones con sus lotes en campos static readonly
+        [Fact]
+        public void MigracionesConLotesEnCamposEntranALaLista()
+        {
+            var lista = (List<MigrationEntry>)typeof(MigrationRunner).GetMethod("ArmarLista",
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+            Assert.Empty(new[] { Migrations.VersionPartidasQuitadas, Migrations.VersionCobrosACuenta, Migrations.VersionCodigoRecarga,
+                Migrations.VersionPaquetesVendidos, Migrations.VersionVistasPublicadas, Migrations.VersionUsuarioUnico,
+                Migrations.VersionPermisosAccionContabilidad }.Except(lista.Select(m => m.Version)));
+        }
+
         private static IEnumerable<System.Windows.Forms.Control> Todos(System.Windows.Forms.Control c) =>
             c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
     }
