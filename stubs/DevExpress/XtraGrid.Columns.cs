@@ -13,6 +13,8 @@ namespace DevExpress.XtraGrid.Columns
     {
         private int _visibleIndex = -1;
         private string _caption = string.Empty;
+        private int _sortIndex = -1;
+        private ColumnSortOrder _sortOrder;
 
         public string Name { get; set; } = string.Empty;
         public string FieldName { get; set; } = string.Empty;
@@ -23,8 +25,9 @@ namespace DevExpress.XtraGrid.Columns
         public int MinWidth { get; set; } = 20;
         public int MaxWidth { get; set; }
         public int GroupIndex { get; set; } = -1;
-        public int SortIndex { get; set; } = -1;
-        public ColumnSortOrder SortOrder { get; set; }
+        /// <summary>Lugar de la columna entre las que ordenan la vista; al cambiar, la vista se reordena.</summary>
+        public int SortIndex { get => _sortIndex; set { _sortIndex = value; View?.OrdenCambiado(); } }
+        public ColumnSortOrder SortOrder { get => _sortOrder; set { _sortOrder = value; View?.OrdenCambiado(); } }
         public ColumnSortMode SortMode { get; set; }
         public ColumnGroupInterval GroupInterval { get; set; }
         /// <summary>Campo por el que se ordena y agrupa la columna en vez del suyo.</summary>
@@ -221,7 +224,15 @@ namespace DevExpress.XtraGrid.Columns
     /// <summary>Órdenes de la vista; las primeras GroupCount agrupan.</summary>
     public partial class GridColumnSortInfoCollection : Collection<GridColumnSortInfo>
     {
+        /// <summary>Lo llama la vista dueña para reordenar sus filas cuando cambian los órdenes.</summary>
+        internal Action? Cambio;
+
         public int GroupCount { get; private set; }
+
+        protected override void InsertItem(int index, GridColumnSortInfo item) { base.InsertItem(index, item); Cambio?.Invoke(); }
+        protected override void SetItem(int index, GridColumnSortInfo item) { base.SetItem(index, item); Cambio?.Invoke(); }
+        protected override void RemoveItem(int index) { base.RemoveItem(index); Cambio?.Invoke(); }
+        protected override void ClearItems() { base.ClearItems(); Cambio?.Invoke(); }
 
         public void ClearAndAddRange(GridColumnSortInfo[] sortInfos) => ClearAndAddRange(sortInfos, 0);
 

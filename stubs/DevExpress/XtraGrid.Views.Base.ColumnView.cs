@@ -3,12 +3,14 @@ using System.Collections;
 using System.ComponentModel;
 using System.Data;
 using System.Globalization;
+using System.Text;
 using DevExpress.Data;
 using DevExpress.Data.Filtering;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraGrid.Columns;
+using OfficeOpenXml;
 
 namespace DevExpress.XtraGrid.Views.Base
 {
@@ -22,12 +24,15 @@ namespace DevExpress.XtraGrid.Views.Base
         private IList? _lista;
         private IBindingList? _listaAvisos;
         private List<object>? _filas;
+        private Dictionary<object, int>? _indices;
         private readonly SortedSet<int> _seleccion = new SortedSet<int>();
         private bool _sincronizando;
 
         public ColumnView()
         {
             Columns = CrearColumnas();
+            SortInfo.Cambio = FilasCambiadas;
+            OptionsFind.Cambio = RefrescarRejilla;
         }
 
         protected virtual GridColumnCollection CrearColumnas() => new GridColumnCollection(this);
@@ -162,7 +167,11 @@ namespace DevExpress.XtraGrid.Views.Base
         public object? GetRowCellValue(int rowHandle, GridColumn column)
         {
             var fila = GetRow(rowHandle);
-            if (fila == null) return null;
+            return fila == null ? null : ValorDeFila(fila, column);
+        }
+
+        private object? ValorDeFila(object fila, GridColumn column)
+        {
             if (TieneCampo(fila, column.FieldName)) return ValorDeCampo(fila, column.FieldName);
             var e = new CustomColumnDataEventArgs(column, IndiceEnOrigen(fila), null, true, fila);
             CustomUnboundColumnData?.Invoke(this, e);
@@ -203,10 +212,11 @@ namespace DevExpress.XtraGrid.Views.Base
         public void SetFocusedRowCellValue(GridColumn column, object? value) => SetRowCellValue(FocusedRowHandle, column, value);
 
         /// <summary>Texto de la celda con el formato de la columna (y CustomColumnDisplayText).</summary>
-        public string GetRowCellDisplayText(int rowHandle, GridColumn column)
+        public string GetRowCellDisplayText(int rowHandle, GridColumn column) => TextoDeFila(GetRow(rowHandle), column);
+
+        private string TextoDeFila(object? fila, GridColumn column)
         {
-            var valor = GetRowCellValue(rowHandle, column);
-            var fila = GetRow(rowHandle);
+            var valor = fila == null ? null : ValorDeFila(fila, column);
             var e = new CustomColumnDisplayTextEventArgs(column, valor, Formatear(valor, column), fila != null ? IndiceEnOrigen(fila) : -1);
             CustomColumnDisplayText?.Invoke(this, e);
             return e.DisplayText;
@@ -383,13 +393,27 @@ namespace DevExpress.XtraGrid.Views.Base
         }
 
         public void PopulateColumns(object dataSource) => PopulateColumns();
-        public void ClearSorting() => SortInfo.Clear();
+        public void ClearSorting()
+        {
+            SortInfo.Clear();
+            foreach (var c in Columns) c.SortOrder = ColumnSortOrder.None;
+        }
         public void ClearColumnErrors() { }
         public void SetColumnError(GridColumn? column, string errorText) { }
         public string GetColumnError(GridColumn? column) => string.Empty;
         public void BestFitColumns() { }
         public void BestFitColumns(bool useRowsLimit) { }
-        public void ApplyFindFilter(string filter) { FindFilterText = filter ?? string.Empty; }
+
+        /// <summary>Texto de la caja de búsqueda: quedan las filas que traen cada palabra en alguna columna visible.</summary>
+        public void ApplyFindFilter(string filter)
+        {
+            filter ??= string.Empty;
+            if (filter == FindFilterText) return;
+            FindFilterText = filter;
+            if (GridControl != null && GridControl.MainView == this) GridControl.Buscador.Text = filter;
+            FiltroCambiado();
+        }
+
         public void ShowFindPanel() => OptionsFind.AlwaysVisible = true;
         public void HideFindPanel() { }
         public void MakeRowVisible(int rowHandle) { }
@@ -397,7 +421,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public void ShowCustomization() { }
         public void HideCustomization() { }
         public void OpenColumnChanger() { }
-        public void CopyToClipboard() { }
         public void ShowFilterEditor(GridColumn? defaultColumn) { }
         public void ShowFilterPopup(GridColumn? column) { }
 
@@ -405,6 +428,88 @@ namespace DevExpress.XtraGrid.Views.Base
         {
             ColumnPositionChanged?.Invoke(this, EventArgs.Empty);
             RefrescarRejilla();
+        }
+
+        // --- exportación y layout ---
+
+        public void ExportToXlsx(string filePath) => ExportarXlsx(filePath, null, true);
+
+        /// <summary>El PDF lo arma el motor de impresión (un renderizador), que el sustituto no tiene: se rehúsa.</summary>
+        public void ExportToPdf(string filePath)
+            => throw new NotSupportedException("La exportación a PDF de la rejilla es del motor de impresión, que no está en esta instalación.");
+
+        /// <summary>Libro de Excel (EPPlus) con las columnas visibles y las filas que muestra la vista, en su orden:
+        /// números, fechas y casillas como valores (con el formato de la columna), lo demás con su texto mostrado.</summary>
+        internal void ExportarXlsx(string ruta, string? hoja, bool lineas)
+        {
+            var columnas = VisibleColumns;
+            using var libro = new ExcelPackage();
+            // Excel no admite : \ / ? * [ ] en el nombre de una hoja.
+            var ws = libro.Workbook.Worksheets.Add(string.IsNullOrWhiteSpace(hoja) ? "Hoja1" : string.Concat(hoja.Select(ch => ":\\/?*[]".IndexOf(ch) >= 0 ? '_' : ch)));
+            ws.View.ShowGridLines = lineas;
+            for (int c = 0; c < columnas.Count; c++)
+            {
+                ws.Cells[1, c + 1].Value = columnas[c].GetCaption();
+                ws.Cells[1, c + 1].Style.Font.Bold = true;
+                string? formato = FormatoExcel(columnas[c].DisplayFormat.FormatString ?? string.Empty);
+                if (formato != null && RowCount > 0) ws.Cells[2, c + 1, RowCount + 1, c + 1].Style.Numberformat.Format = formato;
+                for (int h = 0; h < RowCount; h++)
+                {
+                    object? valor = GetRowCellValue(h, columnas[c]);
+                    if (valor is DateTime fecha && formato == null)
+                        ws.Cells[h + 2, c + 1].Style.Numberformat.Format = fecha.TimeOfDay == TimeSpan.Zero ? "dd/mm/yyyy" : "dd/mm/yyyy hh:mm";
+                    else if (valor is not (DateTime or bool or sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal))
+                        valor = GetRowCellDisplayText(h, columnas[c]);
+                    ws.Cells[h + 2, c + 1].Value = valor;
+                }
+            }
+            File.WriteAllBytes(ruta, libro.GetAsByteArray());
+        }
+
+        /// <summary>Formato de Excel de un formato de .NET: los personalizados valen tal cual; «c» y «n» (con sus decimales) se traducen.</summary>
+        private static string? FormatoExcel(string f)
+        {
+            if (f.Length == 0 || f.Contains("{")) return null;
+            if (f.Length > 3 || !char.IsLetter(f[0])) return f;
+            int decimales = f.Length > 1 && int.TryParse(f.Substring(1), out int d) ? d : 2;
+            string cifras = "#,##0" + (decimales > 0 ? "." + new string('0', decimales) : string.Empty);
+            return char.ToLowerInvariant(f[0]) switch { 'c' => "$" + cifras, 'n' => cifras, _ => null };
+        }
+
+        /// <summary>Texto separado: títulos de las columnas visibles y una línea por fila; por valor o con el texto mostrado.</summary>
+        internal void ExportarCsv(string ruta, string separador, Encoding codificacion, bool porValor)
+        {
+            var columnas = VisibleColumns;
+            string Campo(string t) => t.Contains(separador) || t.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0 ? "\"" + t.Replace("\"", "\"\"") + "\"" : t;
+            var texto = new StringBuilder().AppendLine(string.Join(separador, columnas.Select(c => Campo(c.GetCaption()))));
+            for (int h = 0; h < RowCount; h++)
+                texto.AppendLine(string.Join(separador, columnas.Select(c => Campo(porValor ? TextoDeValor(GetRowCellValue(h, c)) : GetRowCellDisplayText(h, c)))));
+            File.WriteAllText(ruta, texto.ToString(), codificacion);
+        }
+
+        private static string TextoDeValor(object? valor) => valor switch
+        {
+            null or DBNull => string.Empty,
+            DateTime d => d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+            _ => valor.ToString() ?? string.Empty,
+        };
+
+        /// <summary>Guarda el orden, el ancho y la visibilidad de cada columna.</summary>
+        public void SaveLayoutToStream(Stream stream)
+            => DisposicionColumnas.Guardar(stream, Columns.Select(c => (c.Name, c.FieldName, c.VisibleIndex, c.Width)));
+
+        /// <summary>Devuelve a cada columna del layout (por su nombre o, sin él, por su campo) su orden, ancho y visibilidad;
+        /// las columnas que el layout no trae se quedan como están.</summary>
+        public void RestoreLayoutFromStream(Stream stream)
+        {
+            foreach (var (nombre, campo, indice, ancho) in DisposicionColumnas.Leer(stream))
+            {
+                var c = (nombre.Length > 0 ? Columns.ColumnByName(nombre) : null) ?? Columns.ColumnByFieldName(campo);
+                if (c == null) continue;
+                c.Width = ancho;
+                c.VisibleIndex = indice;
+            }
         }
 
         // --- datos ---
@@ -440,6 +545,7 @@ namespace DevExpress.XtraGrid.Views.Base
         {
             int antes = _filas?.Count ?? -1;
             _filas = null;
+            _indices = null;
             int n = RowCount;
             if (n != antes) RowCountChanged?.Invoke(this, EventArgs.Empty);
             if (_focusedRowHandle >= n || (_focusedRowHandle == GridControl.InvalidRowHandle && n > 0 && antes >= 0))
@@ -449,7 +555,7 @@ namespace DevExpress.XtraGrid.Views.Base
 
         private IList? Lista() => _lista ??= GridControl?.ListaDeDatos();
 
-        /// <summary>Filas del origen que pasan el filtro activo.</summary>
+        /// <summary>Filas del origen que pasan el filtro activo y la búsqueda, en el orden de SortInfo y de las columnas ordenadas.</summary>
         private List<object> Filas()
         {
             if (_filas != null) return _filas;
@@ -459,8 +565,53 @@ namespace DevExpress.XtraGrid.Views.Base
                 filas = filas.Where(f => _criterio.Cumple(c => ValorDeCampo(f, c))).ToList();
             else if (ActiveFilterEnabled && _filtroTexto.Length > 0 && lista is DataView dv)
                 filas = FiltrarConRowFilter(dv, filas);
-            return _filas = filas;
+            // Un manejador de texto o de columna sin enlace que pida filas mientras tanto ve estas, sin volver a calcular.
+            _filas = filas;
+            var palabras = FindFilterText.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (palabras.Length > 0)
+            {
+                var visibles = VisibleColumns;
+                var comparar = CultureInfo.CurrentCulture.CompareInfo;
+                filas = filas.Where(f => palabras.All(p => visibles.Any(c => comparar.IndexOf(TextoDeFila(f, c), p, CompareOptions.IgnoreCase) >= 0))).ToList();
+            }
+            IOrderedEnumerable<object>? orden = null;
+            var comparador = Comparer<object?>.Create(CompararValores);
+            foreach (var (col, sentido) in Orden())
+            {
+                Func<object, object?> clave = f => col.SortMode == ColumnSortMode.DisplayText ? TextoDeFila(f, col)
+                    : col.FieldNameSortGroup.Length > 0 ? ValorDeCampo(f, col.FieldNameSortGroup) : ValorDeFila(f, col);
+                orden = sentido == ColumnSortOrder.Descending
+                    ? (orden == null ? filas.OrderByDescending(clave, comparador) : orden.ThenByDescending(clave, comparador))
+                    : (orden == null ? filas.OrderBy(clave, comparador) : orden.ThenBy(clave, comparador));
+            }
+            return _filas = orden?.ToList() ?? filas;
         }
+
+        /// <summary>Por qué columnas se ordena: las de SortInfo y luego las que tienen SortOrder, por su SortIndex.</summary>
+        private List<(GridColumn Columna, ColumnSortOrder Sentido)> Orden()
+        {
+            var orden = SortInfo.Where(s => s.Column != null && s.SortOrder != ColumnSortOrder.None).Select(s => (s.Column, s.SortOrder)).ToList();
+            orden.AddRange(Columns.Where(c => c.SortOrder != ColumnSortOrder.None && orden.All(o => o.Item1 != c))
+                .OrderBy(c => c.SortIndex).Select(c => (c, c.SortOrder)));
+            return orden;
+        }
+
+        /// <summary>Compara dos valores para ordenar: vacíos primero, números entre sí, lo demás como texto.</summary>
+        internal static int CompararValores(object? a, object? b)
+        {
+            if (a is DBNull) a = null;
+            if (b is DBNull) b = null;
+            if (a == null || b == null) return a == null ? (b == null ? 0 : -1) : 1;
+            if (a.GetType() == b.GetType() && a is IComparable c) return c.CompareTo(b);
+            if (a is IConvertible && b is IConvertible && a is not string && b is not string)
+            {
+                try { return Convert.ToDecimal(a, CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(b, CultureInfo.InvariantCulture)); }
+                catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException) { }
+            }
+            return string.Compare(Convert.ToString(a, CultureInfo.CurrentCulture), Convert.ToString(b, CultureInfo.CurrentCulture), StringComparison.CurrentCulture);
+        }
+
+        internal void OrdenCambiado() => FilasCambiadas();
 
         private List<object> FiltrarConRowFilter(DataView dv, List<object> filas)
         {
@@ -476,7 +627,18 @@ namespace DevExpress.XtraGrid.Views.Base
             }
         }
 
-        private int IndiceEnOrigen(object fila) => Lista()?.IndexOf(fila) ?? -1;
+        /// <summary>Posición de la fila en el origen (de un índice que se arma una vez por lectura de las filas).</summary>
+        private int IndiceEnOrigen(object fila)
+        {
+            if (_indices == null)
+            {
+                _indices = new Dictionary<object, int>();
+                var lista = Lista();
+                for (int i = 0; i < (lista?.Count ?? 0); i++)
+                    if (lista![i] != null && !_indices.ContainsKey(lista[i]!)) _indices[lista[i]!] = i;
+            }
+            return _indices.TryGetValue(fila, out int indice) ? indice : Lista()?.IndexOf(fila) ?? -1;
+        }
 
         internal Type? TipoDeCampo(string fieldName)
         {
@@ -564,7 +726,12 @@ namespace DevExpress.XtraGrid.Views.Base
                     foreach (var c in visibles)
                         g.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = c.GetCaption(), Width = Math.Max(c.Width, 5), Tag = c, Name = c.Name });
                 }
-                foreach (DataGridViewColumn gc in g.Columns) gc.HeaderText = ((GridColumn)gc.Tag).GetCaption();
+                foreach (DataGridViewColumn gc in g.Columns)
+                {
+                    gc.HeaderText = ((GridColumn)gc.Tag).GetCaption();
+                    gc.Width = Math.Max(((GridColumn)gc.Tag).Width, 5);
+                }
+                GridControl.Buscador.Visible = OptionsFind.AlwaysVisible;
                 int n = g.Columns.Count > 0 ? RowCount : 0;
                 if (g.RowCount != n) { g.Rows.Clear(); g.RowCount = n; }
                 g.ReadOnly = !OptionsBehavior.Editable || OptionsBehavior.ReadOnly;
@@ -661,6 +828,12 @@ namespace DevExpress.XtraGrid.Views.Base
 
         internal virtual void ClicEnCelda(DataGridViewCellMouseEventArgs e) { }
 
+        /// <summary>El usuario cambió el ancho de una columna en la rejilla.</summary>
+        internal void AnchoCambiado(DataGridViewColumnEventArgs e)
+        {
+            if (!_sincronizando && e.Column.Tag is GridColumn c) c.Width = e.Column.Width;
+        }
+
         protected override bool IsReadOnlyView() => !OptionsBehavior.Editable || OptionsBehavior.ReadOnly;
     }
 
@@ -718,7 +891,11 @@ namespace DevExpress.XtraGrid.Views.Base
 
     public partial class ColumnViewOptionsFind
     {
-        public bool AlwaysVisible { get; set; }
+        private bool _alwaysVisible;
+        internal Action? Cambio;
+
+        /// <summary>Caja de búsqueda siempre a la vista sobre la rejilla.</summary>
+        public bool AlwaysVisible { get => _alwaysVisible; set { _alwaysVisible = value; Cambio?.Invoke(); } }
         public bool AllowFindPanel { get; set; } = true;
         public bool HighlightFindResults { get; set; } = true;
         public bool ShowCloseButton { get; set; } = true;

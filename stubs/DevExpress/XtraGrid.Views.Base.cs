@@ -68,18 +68,6 @@ namespace DevExpress.XtraGrid.Views.Base
         /// <summary>Vuelve a leer las filas del origen.</summary>
         public virtual void RefreshData() => OrigenCambiado();
 
-        public virtual void SaveLayoutToXml(string xmlFile) { }
-        public virtual void RestoreLayoutFromXml(string xmlFile) { }
-        public virtual void SaveLayoutToStream(Stream stream) { }
-        public virtual void RestoreLayoutFromStream(Stream stream) { }
-        public virtual void SaveLayoutToRegistry(string path) { }
-        public virtual void RestoreLayoutFromRegistry(string path) { }
-
-        public virtual void ExportToXlsx(string filePath) { }
-        public virtual void ExportToXls(string filePath) { }
-        public virtual void ExportToPdf(string filePath) { }
-        public virtual void ExportToCsv(string filePath) { }
-        public virtual void ExportToHtml(string filePath) { }
         public void ShowPrintPreview() { }
         public void ShowRibbonPrintPreview() { }
         public void Print() { }

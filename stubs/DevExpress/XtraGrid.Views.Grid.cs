@@ -134,8 +134,6 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         public GridCell[] GetSelectedCells(int rowHandle) => VisibleColumns.Select(c => new GridCell(rowHandle, c)).ToArray();
 
-        /// <summary>Valor de un resumen de grupo (la suplente no agrupa).</summary>
-        public object? GetGroupSummaryValue(int rowHandle, GridGroupSummaryItem item) => null;
         public string GetGroupSummaryText(int rowHandle) => string.Empty;
         public string GetGroupRowDisplayText(int rowHandle) => string.Empty;
         public object? GetGroupRowValue(int rowHandle) => null;

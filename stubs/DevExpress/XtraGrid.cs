@@ -17,6 +17,8 @@ namespace DevExpress.XtraGrid
         public const int AutoFilterRowHandle = int.MinValue + 2;
 
         internal readonly DataGridView Rejilla;
+        /// <summary>Caja de búsqueda sobre la rejilla; se ve con OptionsFind.AlwaysVisible de la vista principal.</summary>
+        internal readonly TextBox Buscador = new TextBox { Dock = DockStyle.Top, Visible = false };
         private object? _dataSource;
         private string _dataMember = string.Empty;
         private BaseView? _mainView;
@@ -35,6 +37,9 @@ namespace DevExpress.XtraGrid
                 EditMode = DataGridViewEditMode.EditOnKeystrokeOrF2,
             };
             Controls.Add(Rejilla);
+            Controls.Add(Buscador);
+            Buscador.TextChanged += (s, e) => (MainView as ColumnView)?.ApplyFindFilter(Buscador.Text);
+            Rejilla.ColumnWidthChanged += (s, e) => (MainView as ColumnView)?.AnchoCambiado(e);
             Rejilla.CellValueNeeded += (s, e) => (MainView as ColumnView)?.ValorParaCelda(e);
             Rejilla.CellValuePushed += (s, e) => (MainView as ColumnView)?.ValorDesdeCelda(e);
             Rejilla.CellBeginEdit += (s, e) => (MainView as ColumnView)?.AntesDeEditar(e);
@@ -113,11 +118,11 @@ namespace DevExpress.XtraGrid
         public BaseView? GetViewAt(Point pt) => MainView;
 
         public void ExportToXlsx(string filePath) => (MainView as ColumnView)?.ExportToXlsx(filePath);
-        public void ExportToXls(string filePath) => (MainView as ColumnView)?.ExportToXlsx(filePath);
         public void ExportToPdf(string filePath) => (MainView as ColumnView)?.ExportToPdf(filePath);
-        public void ExportToCsv(string filePath) => (MainView as ColumnView)?.ExportToCsv(filePath);
-        public void ExportToXlsx(string filePath, DevExpress.XtraPrinting.XlsxExportOptions options) => ExportToXlsx(filePath);
-        public void ExportToCsv(string filePath, DevExpress.XtraPrinting.CsvExportOptions options) => ExportToCsv(filePath);
+        public void ExportToXlsx(string filePath, DevExpress.XtraPrinting.XlsxExportOptions options)
+            => (MainView as ColumnView)?.ExportarXlsx(filePath, options.SheetName, options.ShowGridLines);
+        public void ExportToCsv(string filePath, DevExpress.XtraPrinting.CsvExportOptions options)
+            => (MainView as ColumnView)?.ExportarCsv(filePath, options.Separator, options.Encoding, options.TextExportMode == DevExpress.XtraPrinting.TextExportMode.Value);
         public void ShowPrintPreview() { }
         public void ShowRibbonPrintPreview() { }
         public void Print() { }

@@ -1,19 +1,43 @@
 // Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+using System.Collections;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Data;
 using DevExpress.Data.PivotGrid;
 using DevExpress.Utils;
 using DevExpress.XtraPivotGrid.Customization;
+using DevExpress.XtraPivotGrid.Localization;
 
 namespace DevExpress.XtraPivotGrid
 {
-    /// <summary>Tabla dinámica: guarda su origen y sus campos; no calcula ni dibuja nada.</summary>
+    /// <summary>Tabla dinámica: agrupa las filas de su DataSource por los campos de renglón y de columna, resume en cada
+    /// celda los campos de datos y muestra el resultado (con los totales de cada grupo y los generales) en una DataGridView.</summary>
     public partial class PivotGridControl : Control, ISupportInitialize
     {
-        public PivotGridControl() { Fields = new PivotGridFieldCollection(); }
+        private object? _dataSource;
+        private int _actualizando;
+        private readonly DataGridView _tabla = new DataGridView
+        {
+            Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
+            RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.CellSelect,
+        };
+        /// <summary>Por celda de la tabla: el campo de datos, su valor y las filas del origen que la forman.</summary>
+        private readonly Dictionary<(int Renglon, int Columna), (PivotGridField Campo, object? Valor, int[] Filas)> _celdas = new();
 
+        public PivotGridControl()
+        {
+            Fields = new PivotGridFieldCollection();
+            Controls.Add(_tabla);
+            _tabla.CellDoubleClick += (s, e) =>
+            {
+                if (_celdas.TryGetValue((e.RowIndex, e.ColumnIndex), out var c))
+                    CellDoubleClick?.Invoke(this, new PivotCellEventArgs(c.Campo, c.Valor, Convert.ToString(_tabla[e.ColumnIndex, e.RowIndex].Value), c.Filas));
+            };
+        }
+
+        /// <summary>Origen de las filas (una tabla se lee por su DefaultView); al asignarlo se vuelve a calcular.</summary>
         [DefaultValue(null)]
-        public object? DataSource { get; set; }
+        public object? DataSource { get => _dataSource; set { _dataSource = value; Calcular(); } }
         public string DataMember { get; set; } = string.Empty;
         public PivotGridFieldCollection Fields { get; }
         public PivotGridOptionsView OptionsView { get; } = new PivotGridOptionsView();
@@ -28,9 +52,9 @@ namespace DevExpress.XtraPivotGrid
 
         public void BeginInit() { }
         public void EndInit() { }
-        public void BeginUpdate() { }
-        public void EndUpdate() { }
-        public void RefreshData() { }
+        public void BeginUpdate() => _actualizando++;
+        public void EndUpdate() { if (_actualizando > 0) _actualizando--; Calcular(); }
+        public void RefreshData() => Calcular();
         public void BestFit() { }
         public void FieldsCustomization() { }
         public void FieldsCustomization(Control parentControl) { }
@@ -39,6 +63,190 @@ namespace DevExpress.XtraPivotGrid
         public void ExportToPdf(string filePath) { }
         public void ShowRibbonPrintPreview() { }
         public void ShowPrintPreview() { }
+
+        /// <summary>Arma la tabla: un renglón por combinación de los campos de renglón y una columna por combinación de los de
+        /// columna y cada campo de datos; al cerrar cada grupo exterior, su total, y al final los totales generales.</summary>
+        private void Calcular()
+        {
+            if (_actualizando > 0) return;
+            _tabla.Rows.Clear();
+            _tabla.Columns.Clear();
+            _celdas.Clear();
+            IList? lista = _dataSource switch { DataTable t => t.DefaultView, IListSource ls => ls.GetList(), IList l => l, _ => null };
+            if (lista == null) return;
+
+            List<PivotGridField> Area(PivotArea area) => Fields.Where(f => f.Visible && f.Area == area)
+                .OrderBy(f => f.AreaIndex < 0 ? int.MaxValue : f.AreaIndex).ToList();
+            var renglones = Area(PivotArea.RowArea);
+            var columnas = Area(PivotArea.ColumnArea);
+            var datos = Area(PivotArea.DataArea);
+            var filas = lista.Cast<object>().ToList();
+            var claveR = filas.Select(f => renglones.Select(c => ValorAgrupado(c, f)).ToArray()).ToList();
+            var claveC = filas.Select(f => columnas.Select(c => ValorAgrupado(c, f)).ToArray()).ToList();
+            var ejeR = Eje(renglones, claveR, OptionsView.ShowRowTotals, OptionsView.ShowRowGrandTotals);
+            var ejeC = Eje(columnas, claveC, OptionsView.ShowColumnTotals, OptionsView.ShowColumnGrandTotals);
+            var posR = Posiciones(ejeR);
+            var posC = Posiciones(ejeC);
+
+            // Cada fila del origen entra en su celda y en las de los totales que la abarcan.
+            var celdas = new Dictionary<(int, int), List<int>>();
+            for (int i = 0; i < filas.Count; i++)
+                foreach (int r in Prefijos(claveR[i], posR))
+                    foreach (int c in Prefijos(claveC[i], posC))
+                    {
+                        if (!celdas.TryGetValue((r, c), out var enCelda)) celdas[(r, c)] = enCelda = new List<int>();
+                        enCelda.Add(i);
+                    }
+
+            for (int k = 0; k < Math.Max(1, renglones.Count); k++)
+                _tabla.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = k < renglones.Count ? renglones[k].ToString() : string.Empty, SortMode = DataGridViewColumnSortMode.NotSortable, FillWeight = 1 });
+            foreach (var c in ejeC)
+            {
+                var partes = Textos(columnas, c, true).Where(t => t.Length > 0).ToList();
+                foreach (var d in datos)
+                {
+                    var titulo = datos.Count > 1 || partes.Count == 0 ? partes.Append(d.ToString()) : partes;
+                    _tabla.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = string.Join(" · ", titulo), SortMode = DataGridViewColumnSortMode.NotSortable, FillWeight = 1 });
+                }
+            }
+
+            foreach (var r in ejeR)
+            {
+                var textos = Textos(renglones, r, false);
+                var valores = new object?[_tabla.Columns.Count];
+                for (int k = 0; k < textos.Count; k++) valores[k] = textos[k];
+                int renglon = _tabla.Rows.Add(valores);
+                int columna = Math.Max(1, renglones.Count);
+                foreach (var c in ejeC)
+                    foreach (var d in datos)
+                    {
+                        if (celdas.TryGetValue((posR[r], posC[c]), out var indices))
+                        {
+                            var campoR = r.Length > 0 ? renglones[r.Length - 1] : null;
+                            var campoC = c.Length > 0 ? columnas[c.Length - 1] : null;
+                            object? valor = Resumir(d, filas, indices, campoR, campoC);
+                            _tabla[columna, renglon].Value = d.CellFormat.GetDisplayText(valor);
+                            _celdas[(renglon, columna)] = (d, valor, indices.ToArray());
+                        }
+                        columna++;
+                    }
+            }
+        }
+
+        /// <summary>Valor de un campo en una fila, agrupado por su intervalo (año, trimestre, mes, día o día de la semana).</summary>
+        private static object? ValorAgrupado(PivotGridField campo, object fila)
+        {
+            object? v = DevExpress.XtraGrid.Views.Base.ColumnView.ValorDeCampo(fila, campo.FieldName);
+            if (v is DBNull) return null;
+            if (v is not DateTime d) return v;
+            return campo.GroupInterval switch
+            {
+                PivotGroupInterval.DateYear => d.Year,
+                PivotGroupInterval.DateQuarter => (d.Month + 2) / 3,
+                PivotGroupInterval.DateMonth => d.Month,
+                PivotGroupInterval.Date => d.Date,
+                PivotGroupInterval.DateDayOfWeek => d.DayOfWeek,
+                _ => v,
+            };
+        }
+
+        /// <summary>Las claves del eje en orden; tras el último de cada grupo exterior va su total (la clave más corta) y al final
+        /// el total general (la clave vacía), si se muestran. Sin campos el eje es una sola clave vacía.</summary>
+        private List<object?[]> Eje(List<PivotGridField> campos, List<object?[]> claves, bool totales, bool granTotal)
+        {
+            var orden = claves.Distinct(new ComparadorClaves()).OrderBy(k => k, Comparer<object?[]>.Create((a, b) => CompararClaves(campos, a, b))).ToList();
+            if (campos.Count == 0) return new List<object?[]> { Array.Empty<object?>() };
+            var eje = new List<object?[]>();
+            for (int i = 0; i < orden.Count; i++)
+            {
+                eje.Add(orden[i]);
+                for (int k = campos.Count - 1; totales && k >= 1; k--)
+                    if (campos[k - 1].Options.ShowTotals && (i == orden.Count - 1 || CompararClaves(campos.Take(k).ToList(), orden[i], orden[i + 1]) != 0))
+                        eje.Add(orden[i].Take(k).ToArray());
+            }
+            if (granTotal) eje.Add(Array.Empty<object?>());
+            return eje;
+        }
+
+        private static Dictionary<object?[], int> Posiciones(List<object?[]> eje)
+        {
+            var pos = new Dictionary<object?[], int>(new ComparadorClaves());
+            for (int i = 0; i < eje.Count; i++) pos[eje[i]] = i;
+            return pos;
+        }
+
+        /// <summary>Las posiciones del eje que abarcan la clave: ella misma y los totales de sus grupos exteriores.</summary>
+        private static IEnumerable<int> Prefijos(object?[] clave, Dictionary<object?[], int> pos)
+        {
+            for (int k = clave.Length; k >= 0; k--)
+                if (pos.TryGetValue(k == clave.Length ? clave : clave.Take(k).ToArray(), out int i)) yield return i;
+        }
+
+        private int CompararClaves(List<PivotGridField> campos, object?[] a, object?[] b)
+        {
+            for (int k = 0; k < campos.Count && k < a.Length && k < b.Length; k++)
+            {
+                var f = campos[k];
+                var e = new PivotGridCustomFieldSortEventArgs(f, a[k], b[k], f.SortOrder);
+                if (f.SortMode == PivotSortMode.Custom) CustomFieldSort?.Invoke(this, e);
+                int c = e.Handled ? e.Result : DevExpress.XtraGrid.Views.Base.ColumnView.CompararValores(a[k], b[k]);
+                if (c != 0) return f.SortOrder == PivotSortOrder.Descending ? -c : c;
+            }
+            return a.Length.CompareTo(b.Length);
+        }
+
+        /// <summary>Textos de los encabezados de una clave: el valor de cada campo; en un total, «Total …» del último, y en el
+        /// general, «Total general».</summary>
+        private List<string> Textos(List<PivotGridField> campos, object?[] clave, bool columna)
+        {
+            var textos = new List<string>();
+            for (int k = 0; k < clave.Length; k++)
+            {
+                bool total = clave.Length < campos.Count && k == clave.Length - 1;
+                string texto = campos[k].ValueFormat.GetDisplayText(clave[k]);
+                if (total) texto = Localizado(PivotGridStringId.TotalFormat, texto);
+                var e = new PivotFieldDisplayTextEventArgs(campos[k], clave[k], texto, total ? PivotGridValueType.Total : PivotGridValueType.Value) { IsColumn = columna };
+                FieldValueDisplayText?.Invoke(this, e);
+                textos.Add(e.DisplayText);
+            }
+            if (clave.Length == 0 && campos.Count > 0) textos.Add(Localizado(PivotGridStringId.GrandTotal, string.Empty));
+            return textos;
+        }
+
+        private static string Localizado(PivotGridStringId id, string valor)
+        {
+            string texto = PivotGridLocalizer.Active.GetLocalizedString(id);
+            return texto.Contains("{0}") ? string.Format(texto, valor) : (valor + " " + texto).Trim();
+        }
+
+        /// <summary>Resumen de un campo de datos sobre las filas de una celda; Custom lo da el evento CustomSummary.</summary>
+        private object? Resumir(PivotGridField campo, List<object> filas, List<int> indices, PivotGridField? campoR, PivotGridField? campoC)
+        {
+            if (campo.SummaryType == PivotSummaryType.Custom)
+            {
+                var e = new PivotGridCustomSummaryEventArgs(campo, indices.ToArray()) { RowField = campoR, ColumnField = campoC };
+                CustomSummary?.Invoke(this, e);
+                return e.CustomValue;
+            }
+            var valores = indices.Select(i => DevExpress.XtraGrid.Views.Base.ColumnView.ValorDeCampo(filas[i], campo.FieldName)).Where(v => v != null && v is not DBNull).ToList();
+            if (campo.SummaryType == PivotSummaryType.Count) return valores.Count;
+            var numeros = valores.Select(v => Convert.ToDecimal(v)).ToList();
+            if (numeros.Count == 0) return null;
+            return campo.SummaryType switch
+            {
+                PivotSummaryType.Average => numeros.Average(),
+                PivotSummaryType.Min => numeros.Min(),
+                PivotSummaryType.Max => numeros.Max(),
+                _ => numeros.Sum(),
+            };
+        }
+
+        /// <summary>Igualdad de claves valor por valor.</summary>
+        private sealed class ComparadorClaves : IEqualityComparer<object?[]>
+        {
+            public bool Equals(object?[]? a, object?[]? b) => a!.Length == b!.Length && a.Zip(b, (x, y) => Equals(x, y)).All(v => v);
+            public int GetHashCode(object?[] clave) => clave.Aggregate(clave.Length, (h, v) => h * 31 + (v?.GetHashCode() ?? 0));
+        }
     }
 
     /// <summary>Campo de la tabla dinámica: en qué área va, cómo se resume y agrupa.</summary>

@@ -105,10 +105,23 @@ namespace DevExpress.XtraTreeList
         public void ExpandToLevel(int level) => Recorrer(Nodes, n => n.Expanded = n.Level < level);
         public void MakeNodeVisible(TreeListNode node) => node.Vista?.EnsureVisible();
         public void RefreshDataSource() => RecargarNodos();
-        public void SaveLayoutToStream(Stream stream) { }
-        public void RestoreLayoutFromStream(Stream stream) { }
-        public void SaveLayoutToXml(string xmlFile) { }
-        public void RestoreLayoutFromXml(string xmlFile) { }
+
+        /// <summary>Guarda el orden, el ancho y la visibilidad de cada columna.</summary>
+        public void SaveLayoutToStream(Stream stream)
+            => DisposicionColumnas.Guardar(stream, Columns.Select(c => (c.Name, c.FieldName, c.VisibleIndex, c.Width)));
+
+        /// <summary>Devuelve a cada columna del layout (por nombre o, sin él, por campo) su orden, ancho y visibilidad.</summary>
+        public void RestoreLayoutFromStream(Stream stream)
+        {
+            foreach (var (nombre, campo, indice, ancho) in DisposicionColumnas.Leer(stream))
+            {
+                var c = (nombre.Length > 0 ? Columns.ColumnByName(nombre) : null) ?? Columns.ColumnByFieldName(campo);
+                if (c == null) continue;
+                c.Width = ancho;
+                c.VisibleIndex = indice;
+            }
+        }
+
         public void ExportToXlsx(string filePath) { }
         public void ExportToPdf(string filePath) { }
         public void ShowRibbonPrintPreview() { }

@@ -4,6 +4,9 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
+using DevExpress.XtraGrid;
+using DevExpress.XtraGrid.Views.Grid;
+using DevExpress.XtraPivotGrid;
 using IxriZo.Consultas;
 using IxriZo.Consultas.Clientes;
 using IxriZo.Consultas.Estadisticas;
@@ -340,6 +343,68 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Total  ·  entre  10  y  20" }, textos);
             Assert.Empty(ConsultaVistasLayoutHelper.DescribirFiltrosFijos(""));
             Assert.Null(ConsultaVistasLayoutHelper.DescribirFiltrosFijos("{no es json"));
+        }
+
+        // Issue 22, punto 3: la vista guardada, al abrir la pantalla otra vez, trae la columna movida, su ancho y la oculta
+        [Fact]
+        public void VistaGuardadaConservaLaColumnaMovida()
+        {
+            var dt = new DataTable();
+            foreach (var c in new[] { "Articulo", "Familia", "Importe" }) dt.Columns.Add(c);
+            GridView Rejilla(TopArticulosVendidosFrm frm)
+            {
+                Campo<GridControl>(frm, "gridControl1").DataSource = dt;
+                return Campo<GridView>(frm, "gridView1");
+            }
+
+            string layout;
+            using (var frm = new TopArticulosVendidosFrm())
+            {
+                var gv = Rejilla(frm);
+                gv.Columns["Familia"].Visible = false;
+                gv.Columns["Importe"].VisibleIndex = 0;
+                gv.Columns["Articulo"].VisibleIndex = 1;
+                gv.Columns["Importe"].Width = 140;
+                layout = ConsultaVistasLayoutHelper.LayoutParaGuardar(gv);
+            }
+            using (var frm = new TopArticulosVendidosFrm())
+            {
+                var gv = Rejilla(frm);
+                Assert.Equal(new[] { "Articulo", "Familia", "Importe" }, gv.VisibleColumns.Select(c => c.FieldName));
+                ConsultaVistasLayoutHelper.AplicarSobreRejilla(gv, layout, null, true, false);
+                Assert.Equal(new[] { "Importe", "Articulo" }, gv.VisibleColumns.Select(c => c.FieldName));
+                Assert.Equal(140, gv.Columns["Importe"].Width);
+            }
+        }
+
+        // Issue 22, punto 4: ventas cruzadas suman importe y cantidad por familia y categoría (renglones) y por año y mes (columnas)
+        [Fact]
+        public void VentasCruzadasSumanPorRenglonYColumna()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("Fecha", typeof(DateTime));
+            dt.Columns.Add("Familia", typeof(string));
+            dt.Columns.Add("Categoria", typeof(string));
+            dt.Columns.Add("Importe", typeof(decimal));
+            dt.Columns.Add("Cantidad", typeof(decimal));
+            dt.Rows.Add(new DateTime(2026, 3, 2), "Abarrotes", "Granos", 100m, 2m);
+            dt.Rows.Add(new DateTime(2026, 4, 1), "Abarrotes", "Granos", 30m, 1m);
+            dt.Rows.Add(new DateTime(2026, 3, 5), "Bebidas", "Refrescos", 20m, 4m);
+            dt.Rows.Add(new DateTime(2026, 3, 10), "Abarrotes", "Granos", 50m, 1m);
+            using var frm = new FrmVentasCruzadas();
+            Llamar(frm, "Mostrar", dt, false);
+
+            var tabla = Campo<PivotGridControl>(frm, "pivot").Controls.OfType<DataGridView>().Single();
+            string Celda(int renglon, params string[] columna) => Convert.ToString(tabla[tabla.Columns.Cast<DataGridViewColumn>()
+                .Single(c => columna.All(c.HeaderText.Contains)).Index, renglon].Value);
+            int Renglon(string familia) => tabla.Rows.Cast<DataGridViewRow>().Single(r => Equals(r.Cells[0].Value, familia)).Index;
+            int ultimo = tabla.Rows.Count - 1;
+
+            Assert.Equal("$ 150.00", Celda(Renglon("Abarrotes"), "Marzo", "Importe"));
+            Assert.Equal("$ 30.00", Celda(Renglon("Abarrotes"), "Abril", "Importe"));
+            Assert.Equal("4", Celda(Renglon("Bebidas"), "Marzo", "Cantidad"));
+            Assert.Equal("$ 170.00", Celda(ultimo, "Marzo", "Importe"));
+            Assert.Equal("$ 200.00", Convert.ToString(tabla[tabla.Columns.Count - 2, ultimo].Value));
         }
     }
 }

@@ -1,9 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using DevExpress.XtraEditors;
+using DevExpress.XtraGrid;
+using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Lavanderia;
+using IxriZo.Reportes;
+using OfficeOpenXml;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
 
@@ -85,6 +92,67 @@ namespace IxriZo.Tests.App
 
             rangos.Rows.Add(0m);
             Assert.Null(Llamar(frm, "Validar"));
+        }
+
+        // Ropa sin recoger con tres órdenes listas hace 10, 40 y 3 días (en ese orden en la tabla).
+        private static FrmRopaSinRecogerLavanderia RopaSinRecoger()
+        {
+            var frm = new FrmRopaSinRecogerLavanderia();
+            var ahora = IxriZo.Configuracion.HorarioSistema.Ahora();
+            var dt = new DataTable();
+            dt.Columns.Add("IdOrden", typeof(int));
+            dt.Columns.Add("Folio", typeof(string));
+            dt.Columns.Add("NombreCliente", typeof(string));
+            foreach (var c in new[] { "FechaRecepcion", "FechaLista", "FechaPrometida", "FechaUltimoAviso" }) dt.Columns.Add(c, typeof(DateTime));
+            dt.Columns.Add("EsListo", typeof(bool));
+            dt.Columns.Add("Saldo", typeof(decimal));
+            dt.Columns.Add("AvisosEnviados", typeof(int));
+            foreach (var (id, folio, cliente, dias, saldo) in new[] { (1, "L-001", "Ana Pérez", 10, 50m), (2, "L-002", "Beto Ruiz", 40, 80m), (3, "L-003", "Carla Pérez", 3, 0m) })
+                dt.Rows.Add(id, folio, cliente, ahora.AddDays(-dias - 1), ahora.AddDays(-dias), DBNull.Value, DBNull.Value, true, saldo, 0);
+            Poner(frm, "_datos", dt);
+            Llamar(frm, "Reclasificar");
+            return frm;
+        }
+
+        // Issue 22, punto 1: «Exportar» a Excel y a CSV escribe las columnas visibles y las filas como se ven
+        [Fact]
+        public void RopaSinRecogerSeExportaConSusFilas()
+        {
+            using var frm = RopaSinRecoger();
+            var grid = Campo<GridControl>(frm, "_grid");
+            string xlsx = Path.Combine(Path.GetTempPath(), "ropa-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            string csv = Path.ChangeExtension(xlsx, ".csv");
+            try
+            {
+                PdfExportHelper.ExportarXlsx(grid, xlsx, frm.Text);
+                using (var libro = new ExcelPackage(new FileInfo(xlsx)))
+                {
+                    var hoja = libro.Workbook.Worksheets.Single();
+                    var titulos = Enumerable.Range(1, hoja.Dimension.End.Column).Select(c => hoja.Cells[1, c].Text).ToList();
+                    Assert.Contains("Cliente", titulos);
+                    Assert.DoesNotContain("Id", titulos);
+                    int folio = titulos.IndexOf("Folio") + 1, saldo = titulos.IndexOf("Por cobrar") + 1;
+                    Assert.Equal(new[] { "L-002", "L-001", "L-003" }, Enumerable.Range(2, hoja.Dimension.End.Row - 1).Select(r => hoja.Cells[r, folio].Text));
+                    Assert.Equal(80m, Convert.ToDecimal(hoja.Cells[2, saldo].Value));
+                }
+                PdfExportHelper.ExportarCsv(grid, csv);
+                var lineas = File.ReadAllLines(csv);
+                Assert.Equal(4, lineas.Length);
+                Assert.Contains("Beto Ruiz", lineas[1]);
+            }
+            finally { File.Delete(xlsx); File.Delete(csv); }
+        }
+
+        // Issue 22, punto 2: la orden más demorada va arriba (la rejilla ordena por «Dias») y la caja de búsqueda deja las que traen lo tecleado
+        [Fact]
+        public void RopaSinRecogerOrdenaYBusca()
+        {
+            using var frm = RopaSinRecoger();
+            var view = Campo<GridView>(frm, "_view");
+            string Folios() => string.Join(",", Enumerable.Range(0, view.RowCount).Select(h => view.GetRowCellValue(h, "Folio")));
+            Assert.Equal("L-002,L-001,L-003", Folios());
+            Campo<GridControl>(frm, "_grid").Controls.OfType<TextBox>().Single().Text = "pérez";
+            Assert.Equal("L-001,L-003", Folios());
         }
     }
 }
