@@ -16,7 +16,8 @@ namespace IxriZo
     /// Ventana del módulo Administración: un menú por grupo (modulo) y cajón (subgrupo) armado
     /// con los renglones activos de <c>dbo.VistasPersonalizadas</c>. Cada renglón abre su
     /// formulario por nombre, despacha su <c>ACCION:Token</c> o abre su vista con
-    /// <see cref="PuertaConsulta"/>; todo dentro de esta ventana (MDI).
+    /// <see cref="PuertaConsulta"/>; todo dentro de esta ventana (MDI). Un grupo con menú propio
+    /// (<see cref="PuertaConsulta.GruposConMenuPropio"/>) abre su <see cref="ModuloShellForm"/>.
     /// </summary>
     public sealed class AccordionShellForm : XtraForm
     {
@@ -36,8 +37,8 @@ namespace IxriZo
             IsMdiContainer = true;
             WindowState = FormWindowState.Maximized;
             Controls.Add(_menu);
-            _menu.NodeMouseDoubleClick += (_, e) => { if (e.Node.Tag is DataRow r) AbrirRenglon(r); };
-            _menu.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter && _menu.SelectedNode?.Tag is DataRow r) AbrirRenglon(r); };
+            _menu.NodeMouseDoubleClick += (_, e) => AbrirNodo(e.Node);
+            _menu.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) AbrirNodo(_menu.SelectedNode); };
 
             // Las acciones especiales que siembran el menú (DatabaseSetupSeedMenu y las migraciones).
             _accionesEspeciales = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase)
@@ -52,12 +53,17 @@ namespace IxriZo
                 ["AdminFolios"] = () => AbrirPorNombre("FrmAdminFolios"),
                 ["CrudUniversal"] = () => AbrirPorNombre("CrudUniversalFrm"),
                 ["IxriZoToGo"] = () => AbrirPorNombre("FrmIxriZoToGo"),
-                ["EstadoCuentaProveedor"] = () => AbrirPorNombre("FrmEstadoCuentaProveedor"),
+                ["EstadoCuentaProveedor"] = AbrirEstadoCuentaProveedor,
                 ["ModoKiosko"] = () => CrearFormulario("FrmKiosko")?.Show(),
                 ["Telemetria"] = () => System.Diagnostics.Process.Start(IxriZo.Diagnostico.Telemetria.Directorio),
             };
 
-            Load += (_, _) => RefrescarMenu();
+            // El sembrado del menú corre en cada apertura de Administración, fuera del hilo de la pantalla.
+            Load += async (_, _) =>
+            {
+                await System.Threading.Tasks.Task.Run(DatabaseSetup.InsertarVistasPersonalizadasIniciales);
+                if (!IsDisposed) RefrescarMenu();
+            };
         }
 
         // ─── Menú ───────────────────────────────────────────────────────────────
@@ -69,7 +75,7 @@ namespace IxriZo
             {
                 using var cn = SqlConnectionFactory.OpenNew();
                 using var da = new Microsoft.Data.SqlClient.SqlDataAdapter(
-                    "SELECT * FROM dbo.VistasPersonalizadas WHERE ISNULL(activo, 1) = 1 ORDER BY modulo, nombre_item", cn);
+                    "SELECT * FROM dbo.VistasPersonalizadas WHERE ISNULL(activo, 1) = 1 ORDER BY orden_modulo, orden_item, nombre_item", cn);
                 var dt = new DataTable();
                 da.Fill(dt);
                 _renglones = dt;
@@ -86,7 +92,11 @@ namespace IxriZo
                 string grupo = Texto(r, "modulo");
                 if (grupo.Length == 0 || !ModulosMenu.GrupoVisible(grupo)) continue;
                 if (ModuloShellForm.ClaseDeRenglon(r) == ModuloShellForm.ClaseRenglon.Ninguno) continue;
-                TreeNode padre = _menu.Nodes[grupo] ?? _menu.Nodes.Add(grupo, grupo);
+                if (!ModulosMenu.ItemVisible(Texto(r, "nombre_vista")) || !ModulosMenu.ItemVisible(Texto(r, "formulario_consulta").Replace(PrefijoAccion, string.Empty))) continue;
+                // El grupo con menú propio es un solo nodo: sus renglones son el menú de su ventana.
+                string propio = PuertaConsulta.GruposConMenuPropio.FirstOrDefault(g => string.Equals(g, grupo, StringComparison.OrdinalIgnoreCase));
+                TreeNode padre = _menu.Nodes[grupo] ?? _menu.Nodes[_menu.Nodes.Add(new TreeNode(grupo) { Name = grupo, Tag = propio })];
+                if (propio != null) continue;
                 string cajon = Texto(r, "subgrupo");
                 if (cajon.Length > 0) padre = padre.Nodes[cajon] ?? padre.Nodes.Add(cajon, cajon);
                 padre.Nodes.Add(new TreeNode(Texto(r, "nombre_item")) { Tag = r });
@@ -108,6 +118,40 @@ namespace IxriZo
             string.Equals(Texto(r, "nombre_item"), (nombreItem ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase)
             && ModulosMenu.GrupoVisible(Texto(r, "modulo")));
 
+        private void AbrirNodo(TreeNode n)
+        {
+            if (n?.Tag is DataRow r) AbrirRenglon(r);
+            else if (n?.Tag is string grupo) AbrirModuloPropio(grupo);
+        }
+
+        /// <summary>Abre dentro de esta ventana la ventana propia del grupo, con el permiso del grupo.</summary>
+        private void AbrirModuloPropio(string grupo)
+        {
+            if (!RoleGuard.RequirePermission(this, PermisoDeGrupoVistas(grupo), "abrir " + grupo)) return;
+            Form shell = grupo switch
+            {
+                "Contabilidad" => new IxriZo.Contabilidad.FrmContabilidadShell(),
+                "Prospectos" => new IxriZo.Crm.FrmCrmShell(),
+                "Estacionamiento" => new IxriZo.Estacionamiento.FrmEstacionamientoShell(),
+                "Lavandería" => new IxriZo.Lavanderia.FrmLavanderiaShell(),
+                "Nómina" => new IxriZo.Nomina.FrmNominaShell(),
+                "Producción" => new IxriZo.Produccion.FrmProduccionShell(),
+                _ => null,
+            };
+            if (shell == null) return;
+            shell.MdiParent = this;
+            shell.Show();
+        }
+
+        /// <summary>ACCION:EstadoCuentaProveedor: se elige el proveedor y se abre su estado de cuenta.</summary>
+        private void AbrirEstadoCuentaProveedor()
+        {
+            using var selector = new IxriZo.Proveedores.FrmEstadoCuentaProvSelector();
+            if (selector.ShowDialog(this) != DialogResult.OK) return;
+            using var frm = new IxriZo.Proveedores.FrmEstadoCuentaProveedor(selector.SelectedIdProveedor);
+            frm.ShowDialog(this);
+        }
+
         private void AbrirRenglon(DataRow r)
         {
             try
@@ -125,10 +169,10 @@ namespace IxriZo
                     else XtraMessageBox.Show(this, "La acción «" + token + "» no está disponible en esta versión.", Text);
                     return;
                 }
-                if (formulario.Length > 0) { AbrirPorNombre(formulario, permiso); return; }
-
-                var vista = PuertaConsulta.CrearConsultaDeVista(ModuloShellForm.RenglonVistaDe(r));
-                MostrarHijo(vista, permiso);
+                // Sin la clase del renglón, su vista (si la tiene) se abre en la consulta genérica.
+                Form frm = formulario.Length > 0 ? CrearFormulario(formulario) : null;
+                if (frm == null && formulario.Length > 0 && Texto(r, "nombre_vista").Length == 0) { AbrirPorNombre(formulario, permiso); return; }
+                MostrarHijo(frm ?? PuertaConsulta.CrearConsultaDeVista(ModuloShellForm.RenglonVistaDe(r)), permiso);
             }
             catch (Exception ex)
             {
@@ -178,7 +222,10 @@ namespace IxriZo
 
         // ─── Estáticos que usan las demás pantallas ─────────────────────────────
 
-        /// <summary>El tipo de formulario de este programa con ese nombre (simple o completo), o null.</summary>
+        /// <summary>
+        /// El tipo de formulario de este programa con ese nombre, o null: como VistasDiagnostico, primero
+        /// relativo a IxriZo.Consultas.Personalizadas, IxriZo.Consultas e IxriZo, luego completo o simple.
+        /// </summary>
         public static Type ResolverTipoFormulario(string nombre)
         {
             if (string.IsNullOrWhiteSpace(nombre)) return null;
@@ -196,7 +243,10 @@ namespace IxriZo
                         if (!_tipos.ContainsKey(t.Name)) _tipos[t.Name] = t;
                     }
                 }
-                return _tipos.TryGetValue(nombre.Trim(), out var tipo) ? tipo : null;
+                string n = nombre.Trim();
+                foreach (var clave in new[] { "IxriZo.Consultas.Personalizadas." + n, "IxriZo.Consultas." + n, "IxriZo." + n, n })
+                    if (_tipos.TryGetValue(clave, out var tipo)) return tipo;
+                return null;
             }
         }
 
