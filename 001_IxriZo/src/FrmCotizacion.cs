@@ -15,6 +15,8 @@ namespace IxriZo
 
         /// <summary>Serie de folio de las cotizaciones.</summary>
         protected override string SerieFolio => "TC";
+        protected override string PermisoParaAbrir => "FUNC_VENTA_COTIZACION";
+        protected override string NombreParaPermiso => "Generar cotización";
 
         public FrmCotizacion() : this(ModoCapturaConsulta.Nuevo, null) { }
 
@@ -25,7 +27,18 @@ namespace IxriZo
             Name = "FrmCotizacion";
             MostrarPagos = false;
             Text = "Cotización";
-            Shown += (_, _) => { if (_modo == ModoCapturaConsulta.Consultar) SoloLectura(this); };
+            Shown += (_, _) =>
+            {
+                if (_idDocumento.HasValue) CargarCotizacionParaEdicion(_idDocumento.Value);
+                if (_modo == ModoCapturaConsulta.Consultar) SoloLectura(this);
+            };
+        }
+
+        /// <summary>F3 en una cotización: la Consulta de Cotizaciones, para reimprimirlas.</summary>
+        protected override void AbrirReimpresiones()
+        {
+            using var frm = new Consultas.Ventas.FrmConsultaCotizaciones();
+            frm.ShowDialog(this);
         }
 
         private static void SoloLectura(Control parent)
