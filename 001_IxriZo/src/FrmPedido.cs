@@ -38,6 +38,7 @@ namespace IxriZo
 
         private void FrmPedido_Shown(object sender, EventArgs e)
         {
+            if (_idDocumento.HasValue) CargarPedidoEnVenta(_idDocumento.Value);
             if (_modo == ModoCapturaConsulta.Consultar) ConfigurarSoloLectura(this);
         }
         private static void ConfigurarSoloLectura(Control parent)
