@@ -32,6 +32,8 @@ namespace IxriZo.CFDI
         private readonly Button _cerrar = new() { Text = "Cerrar", Width = 120 };
         private readonly DataTable _tabla = new();
         private string? _folioVenta;
+        /// <summary>La factura guardada que enseña la ventana: «Facturar» timbra ésa.</summary>
+        private int? _idFactura;
         private bool _administrar;
 
         public FacturaCFDIFrm()
@@ -151,6 +153,7 @@ namespace IxriZo.CFDI
         /// <summary>Enseña una factura guardada: su cliente, su folio y sus conceptos.</summary>
         public void CargarFacturaExistente(int idFactura)
         {
+            _idFactura = idFactura;
             try
             {
                 using var cnn = SqlConnectionFactory.OpenNew();
@@ -220,7 +223,7 @@ namespace IxriZo.CFDI
         private async System.Threading.Tasks.Task FacturarAsync()
         {
             _conceptos.EndEdit();
-            var motivo = Validar();
+            var motivo = _idFactura.HasValue ? null : Validar();
             if (motivo != null)
             {
                 XtraMessageBox.Show(this, motivo, Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -229,7 +232,7 @@ namespace IxriZo.CFDI
             int idFactura;
             try
             {
-                idFactura = Guardar();
+                idFactura = _idFactura ??= Guardar();
             }
             catch (Exception ex)
             {
@@ -284,6 +287,12 @@ namespace IxriZo.CFDI
                     ((string)r["ClaveProdServ"]).Trim(), ((string)r["ClaveUnidad"]).Trim(), ((string)r["Descripcion"]).Trim(),
                     (decimal)r["Cantidad"], (decimal)r["PrecioUnitario"], 0m, importe, impuesto, importe + impuesto, "02", tasa);
             }
+            // De contado, el cobro entra al turno de la caja en su forma de pago (la cancelación lo retira).
+            string forma = SatComboHelper.ClaveDe(_forma.Text);
+            if (Cajas.FacturaDirectaCajaConfig.EntraACaja() && !Core.Fiscal.FacturaDirectaPlan.EsCredito(SatComboHelper.ClaveDe(_metodo.Text), forma)
+                && FormaPagoSat.Mapa(cnn, trx).TryGetValue(forma, out int idFormaPago))
+                Cajas.CajaServiceFacturaDirecta.Asentar(Cajas.CajaService.TiendaActual, Program.IdCaja, idFactura, sub + iva,
+                    idFormaPago, serie + folio, trx);
             trx.Commit();
             return idFactura;
         }
