@@ -14,8 +14,13 @@ namespace IxriZo
             return boton;
         }
 
-        /// <summary>Dispara el clic de un botón del cobro clásico (aunque esté oculto).</summary>
-        private static void ClickBoton(SimpleButton boton) => boton?.PerformClick();
+        /// <summary>Dispara el clic de un botón del cobro clásico aunque esté oculto (PerformClick no dispara en uno oculto).</summary>
+        private static void ClickBoton(SimpleButton boton)
+        {
+            if (boton != null)
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                    .Invoke(boton, new object[] { EventArgs.Empty });
+        }
 
         /// <summary>El panel de la búsqueda táctil toma la mitad del piso que deja libre el cobro.</summary>
         private void CentroDelPiso(Control centro)
