@@ -32,15 +32,25 @@ public sealed class FrmCobroNetPay : XtraForm
         Controls.Add(btn);
     }
 
-    /// <summary>Cobra en la terminal; null si el cajero cancela la espera.</summary>
+    /// <summary>
+    /// Cobra en la terminal; null si el cajero cancela la espera o los meses. Con una referencia, antes
+    /// se resuelven sus cobros anteriores: uno sin confirmar detiene el cobro y uno aprobado se devuelve.
+    /// </summary>
     public static NetPayCobroResult? Cobrar(IWin32Window owner, decimal monto, int? idVenta, string? referencia, decimal propina)
     {
+        if (!string.IsNullOrWhiteSpace(referencia))
+        {
+            if (!ResolverCobrosAnteriores(owner, monto, referencia!, out var aprobado))
+                return new NetPayCobroResult { Estatus = "CANCELADA", Mensaje = "No se cobró: esta venta tiene un cobro con tarjeta sin confirmar." };
+            if (aprobado != null) return aprobado;
+        }
+        if (!FrmNetPayMeses.Elegir(owner, monto, out var meses)) return null;
         using var frm = new FrmCobroNetPay();
         frm.Shown += async (_, _) =>
         {
             try
             {
-                frm._resultado = await new NetPayPagoService().CobrarAsync(monto, idVenta, null, propina,
+                frm._resultado = await new NetPayPagoService().CobrarAsync(monto, idVenta, meses, propina,
                     null, null, CobroTerminal.GenerarOrderId(null), referencia, frm._cts.Token);
             }
             catch (OperationCanceledException)
