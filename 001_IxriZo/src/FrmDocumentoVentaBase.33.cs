@@ -500,7 +500,7 @@ namespace IxriZo
         {
             if (!RastreaPartidasQuitadas) return;
             foreach (DataRow row in dtDetalle.Rows)
-                AnotarRastro(AccionPartidaQuitada.Quitada, FotografiarPartida(row), 0m, idAutorizo);
+                AnotarRastro(AccionPartidaQuitada.DescartarTodas, FotografiarPartida(row), 0m, idAutorizo);
         }
 
         /// <summary>
@@ -518,7 +518,7 @@ namespace IxriZo
                 if (foto == null) continue;
                 try
                 {
-                    PartidasQuitadasService.Registrar(uuid, PartidaQuitada.Planear(AccionPartidaQuitada.Quitada, foto.IdArticulo, foto.Clave, foto.Descripcion, foto.Cantidad, 0m, foto.Total), null);
+                    PartidasQuitadasService.Registrar(uuid, PartidaQuitada.Planear(AccionPartidaQuitada.DescartarTodas, foto.IdArticulo, foto.Clave, foto.Descripcion, foto.Cantidad, 0m, foto.Total), null);
                 }
                 catch (Exception ex) { AppLogger.Warn("[VentasFrm.Rastro] borrador: " + ex.Message); }
             }
