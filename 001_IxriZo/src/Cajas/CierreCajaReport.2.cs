@@ -314,7 +314,7 @@ namespace IxriZo.Cajas
             }
 
             var restCredito = ObtenerCreditoOtorgado(fechaApertura, fechaCierre, idEpocaCorte, idTiendaCorte,
-                ToStr(cierre, "folio_venta_ini"), ToStr(cierre, "folio_venta_fin"));
+                ToStr(cierre, "folio_venta_ini"), ToStr(cierre, "folio_venta_fin"), idAperturaCorte);
             corte.CreditoOtorgado = restCredito.Credito;
             // Las formas del catálogo que no aparecen arriba también salen en renglón propio.
             AgregarRubrosDelCatalogo(formas, restCredito);

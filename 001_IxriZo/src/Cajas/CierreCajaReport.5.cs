@@ -76,7 +76,7 @@ namespace IxriZo.Cajas
         private static CreditoOtorgadoCalculo.Resultado ObtenerCreditoOtorgado(
             DateTime desde, DateTime hasta,
             int? idCaja = null, int? idTienda = null,
-            string folioVtaIni = null, string folioVtaFin = null)
+            string folioVtaIni = null, string folioVtaFin = null, int? idApertura = null)
         {
             var resultado = new CreditoOtorgadoCalculo.Resultado();
             try
@@ -104,15 +104,13 @@ namespace IxriZo.Cajas
 
                 // Acotado de la venta: por rango de folios, o por el turno (desde y hasta).
                 bool ventaTieneFecha = CajaService.ColumnaEsInstante(conn, null, "Ventas", "Fecha");
-                // Without folios, the sale must lie on or after the shift start and on or before
-                // its end. Only the end check compares the hour. Apertura and frontier-sale
-                // parameters are named but are not added to this command here.
+                // Without folios, the sale belongs to the shift: stamped with its apertura, or unstamped
+                // and between the boundary sales saved when the shift opened and closed.
+                var (fronteraIni, fronteraFin) = CajaService.FronteraDelTurno(conn, null, idApertura);
+                bool ventasTieneCorte = idApertura.HasValue && ColExisteRep(conn, "Ventas", "IdCorteCaja");
                 string filtroVentaTemporal = acotaPorFolio
                     ? " AND v.Folio BETWEEN @FolioIni AND @FolioFin"
-                    : " AND " + CajaService.CondicionVentaEnTurno(tieneHora, ventaTieneFecha, "v",
-                          "@Desde", esTope: false, ventasTieneCorte: false, "@AperturaTurno", hayFrontera: false, "@IdVentaFrontera")
-                      + " AND " + CajaService.CondicionVentaEnTurno(tieneHora, ventaTieneFecha, "v",
-                          "@Hasta", esTope: true, ventasTieneCorte: false, "@AperturaTurno", hayFrontera: false, "@IdVentaFrontera");
+                    : FiltroVentaDelTurno(tieneHora, ventaTieneFecha, ventasTieneCorte, fronteraIni.HasValue, fronteraFin.HasValue);
 
                 // Cobros: con folios, tope por la fecha del abono; sin folios, por la fecha
                 // del cobro (o la de la venta si el cobro no la tiene).
@@ -145,6 +143,9 @@ WHERE x.Total - x.Cobrado > 0";
                 cmd.Parameters.AddWithValue("@Desde", desde);
                 cmd.Parameters.AddWithValue("@Hasta", hasta);
                 AddParamsCaja(cmd, idCaja, idTienda);
+                if (ventasTieneCorte) cmd.Parameters.AddWithValue("@AperturaTurno", idApertura!.Value);
+                if (fronteraIni.HasValue) cmd.Parameters.AddWithValue("@IdVentaFrontera", fronteraIni.Value);
+                if (fronteraFin.HasValue) cmd.Parameters.AddWithValue("@IdVentaFronteraFin", fronteraFin.Value);
                 if (acotaPorFolio)
                 {
                     cmd.Parameters.AddWithValue("@FolioIni", folioVtaIni);
@@ -189,6 +190,18 @@ WHERE x.Total - x.Cobrado > 0";
                 return resultado;
             }
         }
+
+        /// <summary>
+        /// Las ventas del turno (sin rango de folios), desde su inicio y hasta su fin: las selladas con la
+        /// apertura (@AperturaTurno) y, sin sello, las que caen entre sus ventas frontera
+        /// (@IdVentaFrontera, @IdVentaFronteraFin).
+        /// </summary>
+        internal static string FiltroVentaDelTurno(bool tieneHora, bool ventaTieneFecha, bool ventasTieneCorte,
+                                                   bool hayFrontera, bool hayFronteraFin)
+            => " AND " + CajaService.CondicionVentaEnTurno(tieneHora, ventaTieneFecha, "v",
+                   "@Desde", esTope: false, ventasTieneCorte, "@AperturaTurno", hayFrontera, "@IdVentaFrontera")
+             + " AND " + CajaService.CondicionVentaEnTurno(tieneHora, ventaTieneFecha, "v",
+                   "@Hasta", esTope: true, ventasTieneCorte, "@AperturaTurno", hayFronteraFin, "@IdVentaFronteraFin");
 
         /// <summary>
         /// Filtro de periodo para las ventas del corte: por rango de FOLIOS (cuando el
