@@ -5,6 +5,7 @@ using System.Reflection;
 using DevExpress.XtraEditors;
 using IxriZo.Bancario;
 using IxriZo.Cajas;
+using IxriZo.Pagos.NetPay;
 using IxriZo.Ventas;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
@@ -14,6 +15,7 @@ namespace IxriZo.Tests.App
     /// <summary>Cajas: apertura, movimientos, terminal, arqueo, corte y traspasos (sin base de datos).</summary>
     public class CajasFormTests
     {
+
         // Job: POS-01 Open the till (opening float)
         [Fact]
         public void HabilitarCajaRechazaFondoNegativo()
@@ -95,6 +97,40 @@ namespace IxriZo.Tests.App
             Assert.Equal(50m, tarjeta.ExcedenteNoEfectivo);
         }
 
+        // Job: POS-07 Charge the sale: «Exacto» del cobro táctil pone el total en el pago (el botón clásico está oculto)
+        [Fact]
+        public void ExactoDelCobroTactilPoneElTotal()
+        {
+            // Sin caja abierta la ventana se cierra al mostrarse: se arma su cobro táctil sin mostrarla.
+            using var frm = new VentasFrm();
+            var detalle = Campo<DataTable>(frm, "dtDetalle");
+            var r = detalle.NewRow();
+            r["Cantidad"] = 2m;
+            r["PrecioUnitario"] = 60m;
+            r["Descuento"] = 0m;
+            detalle.Rows.Add(r);
+            Llamar(frm, "ArmarCobroLateralTactil");
+            var exacto = Todos(frm).OfType<SimpleButton>().Single(b => b.Text == "Exacto");
+
+            // El toque (la ventana no se ve, así que PerformClick tampoco dispararía en éste).
+            typeof(System.Windows.Forms.Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(exacto, new object[] { EventArgs.Empty });
+
+            var pagos = Campo<DataTable>(frm, "dtPagos");
+            Assert.Equal(120m, pagos.Rows[0]["Monto"]);
+        }
+
+        // Job: POS-07 Charge the sale (NetPay): antes de cobrar se revisan los cobros anteriores de la venta
+        [Fact]
+        public void NetPayRevisaLosCobrosAnterioresAntesDeCobrar()
+        {
+            Exception error = null;
+            var ventanas = Avisos(() => error = Record.Exception(() => FrmCobroNetPay.Cobrar(null, 100m, null, "POS:prueba", 0m)));
+
+            // Sin base no se pueden leer los cobros anteriores de la referencia, y no se abre la terminal.
+            Assert.Empty(ventanas);
+            Assert.Contains("ResolverCobrosAnteriores", error?.StackTrace);
+        }
+
         // Job: POS-28 Till reports (removed lines: partidas quitadas)
         [Fact]
         public void PartidasQuitadasSeRepartenPorDestinoDelTicket()
@@ -115,6 +151,16 @@ namespace IxriZo.Tests.App
 
             Assert.Equal(new[] { "Descartada", "Descartada", "Cobrada" }, dt.Rows.Cast<DataRow>().Select(r => (string)r["DestinoClave"]));
             Assert.Equal("Se cobró: V-9", dt.Rows[2]["Destino"]);
+        }
+
+        // Job: POS-05 Z cut: el crédito otorgado se acota al turno por su apertura y sus ventas frontera
+        [Fact]
+        public void CreditoOtorgadoDelCorteSeAcotaAlTurno()
+        {
+            var filtro = CierreCajaReport.FiltroVentaDelTurno(true, true, ventasTieneCorte: true, hayFrontera: true, hayFronteraFin: true);
+
+            Assert.Equal(" AND (v.IdCorteCaja = @AperturaTurno OR (v.IdCorteCaja IS NULL AND v.IdVenta > @IdVentaFrontera))" +
+                         " AND (v.IdCorteCaja = @AperturaTurno OR (v.IdCorteCaja IS NULL AND v.IdVenta <= @IdVentaFronteraFin))", filtro);
         }
 
         // Job: ADM-21 Monitor tills (cash movements report)

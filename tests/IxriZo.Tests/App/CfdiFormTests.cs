@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using IxriZo.CFDI;
@@ -80,6 +81,28 @@ namespace IxriZo.Tests.App
             Assert.StartsWith("Los sellos NO sirven para timbrar: ", aviso);
             Assert.Contains("no existe en esta computadora: " + cer, aviso);
             Assert.Contains("no está capturada", Campo<MemoEdit>(frm, "memoDiagnosticoSellos").Text);
+        }
+
+        // Job: POS-23 Look up invoices: «Facturar» en una factura pendiente abierta desde la consulta la timbra, sin pedir captura ni guardarla otra vez
+        [Fact]
+        public void FacturaPendienteAbiertaSeTimbraTalCual()
+        {
+            FacturaCFDIFrm frm = null;
+            Avisos(() => frm = Mostrar(new FacturaCFDIFrm()));
+            using var _ = frm;
+            // Sin base la factura 5 no se puede leer, pero la ventana se abrió para ella (desde la consulta).
+            Avisos(() => frm.CargarFacturaExistente(5));
+
+            Task facturar = null;
+            var avisos = Avisos(() =>
+            {
+                facturar = (Task)Llamar(frm, "FacturarAsync");
+                while (!facturar.IsCompleted) Application.DoEvents();
+            });
+
+            // Ni se pide captura ni se guarda otra: se va directo al timbrado, que sin base no lee su configuración.
+            Assert.Empty(avisos);
+            Assert.Contains("CFDIService..ctor", facturar.Exception?.InnerException?.StackTrace);
         }
 
         // Job: POS-18 Direct invoice without a ticket: antes de guardar se revisan cliente, claves SAT y cada concepto

@@ -14,16 +14,19 @@ namespace IxriZo.Tests.App
     /// </summary>
     internal static class Ventanas
     {
-        /// <summary>Corre la acción; cada cuadro de mensaje que abra se cierra y se devuelve como «título: texto».</summary>
+        /// <summary>
+        /// Corre la acción; cada cuadro de mensaje que abra se cierra y se devuelve como «título: texto»,
+        /// y cada otra ventana modal, como el nombre de su clase.
+        /// </summary>
         public static List<string> Avisos(Action accion)
         {
             var vistos = new List<string>();
             var reloj = new System.Windows.Forms.Timer { Interval = 50 };
             reloj.Tick += (_, _) =>
             {
-                foreach (var f in Application.OpenForms.Cast<Form>().Where(EsCuadroDeMensaje).ToList())
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
                 {
-                    vistos.Add(f.Text + ": " + TextoDe(f));
+                    vistos.Add(EsCuadroDeMensaje(f) ? f.Text + ": " + TextoDe(f) : f.GetType().Name);
                     f.Close();
                 }
             };
@@ -95,6 +98,7 @@ namespace IxriZo.Tests.App
             return string.Join(" ", Todos(f).OfType<Label>().Select(l => l.Text));
         }
 
-        private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
+        /// <summary>Todos los controles de la ventana, a cualquier profundidad.</summary>
+        internal static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
     }
 }

@@ -1,9 +1,17 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Data;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
+using DevExpress.XtraBars;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
 using IxriZo;
+using IxriZo.Consultas;
+using IxriZo.Helpers;
+using IxriZo.Security;
 using IxriZo.Ventas;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
@@ -21,6 +29,70 @@ namespace IxriZo.Tests.App
             Avisos(() => Mostrar(frm));
             var avisos = Avisos(() => Llamar(frm, "EliminarCotizacionSeleccionada"));
             Assert.Equal(new[] { "Aviso: Seleccione una cotización." }, avisos);
+        }
+
+        // Job: POS-08 Create and follow up quotations: «Editar» abre la cotización elegida, con el permiso de cotizar, y F3 la consulta
+        [Fact]
+        public void CotizacionAbiertaDesdeLaConsultaCargaLaElegida()
+        {
+            // Un cajero que sólo puede cotizar (su caché de permisos, como la dejaría la base).
+            var antes = Program.UsuarioActual;
+            Program.UsuarioActual = new UsuarioActual { IdUsuario = 901, Usuario = "cotiza" };
+            var cache = (IDictionary)typeof(RoleGuard).GetField("_cachePorUsuario", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            cache[901] = new HashSet<string> { "FUNC_VENTA_COTIZACION" };
+            try
+            {
+                // Sin base la carga de la ventana falla después de revisar el permiso: se corren sus pasos sin mostrarla.
+                using var frm = new FrmCotizacion(ModoCapturaConsulta.Editar, 7);
+                var alCargar = Avisos(() => Record.Exception(() => Llamar(frm, "VentasFrm_Load", frm, EventArgs.Empty)));
+                Avisos(() => Llamar(frm, "OnShown", EventArgs.Empty));
+                var conF3 = Avisos(() => Campo<BarButtonItem>(frm, "bbF3Reimpresiones").PerformClick());
+
+                Assert.DoesNotContain("FrmSupervisorAuth", alCargar);
+                Assert.Equal((7, "COTIZACION"), (Campo<int?>(frm, "_documentoOrigenId"), Campo<string>(frm, "_tipoDocumentoOrigen")));
+                Assert.Contains("FrmConsultaCotizaciones", conF3);
+            }
+            finally
+            {
+                RoleGuard.InvalidarCache();
+                Program.UsuarioActual = antes;
+            }
+        }
+
+        // Job: POS-09 Create customer orders: «Editar» en la consulta abre el pedido elegido
+        [Fact]
+        public void PedidoAbiertoDesdeLaConsultaCargaElElegido()
+        {
+            using var admin = ComoAdministrador();
+            using var frm = new FrmPedido(ModoCapturaConsulta.Editar, 7);
+            // Sin base la ventana no carga: se corre lo que hace al mostrarse.
+            var avisos = Avisos(() => Llamar(frm, "OnShown", EventArgs.Empty));
+            // Sin base el pedido 7 no trae partidas, y así lo dice al cargarlo.
+            Assert.Contains("Pedido: Ese pedido no tiene partidas que cobrar.", avisos);
+        }
+
+        // Job: POS-28 Removed lines: descartar el ticket anota sus partidas como descartadas, no como quitadas
+        [Fact]
+        public void TicketDescartadoSeAnotaComoDescartado()
+        {
+            using var frm = new VentasFrm();
+            var detalle = Campo<DataTable>(frm, "dtDetalle");
+            var r = detalle.NewRow();
+            r["ArticuloId"] = 7;
+            r["SKU"] = "CAFE-7";
+            r["Descripcion"] = "Café";
+            r["Cantidad"] = 2m;
+            r["Total"] = 60m;
+            detalle.Rows.Add(r);
+            var log = Path.Combine(AppLogger.Carpeta, $"{DateTime.Today:yyyy-MM-dd}.log");
+            long largo = File.Exists(log) ? new FileInfo(log).Length : 0;
+
+            Llamar(frm, "AnotarTicketDescartado", (int?)null);
+
+            // Sin base el evento no se guarda: el aviso del rastro lo nombra con su acción.
+            using var lector = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            lector.BaseStream.Seek(largo, SeekOrigin.Begin);
+            Assert.Contains("[VentasFrm.Rastro] DescartarTodas de CAFE-7", lector.ReadToEnd());
         }
 
         // Job: POS-06 Ring up a sale (scan/search items, weight, quantity, discounts...)
