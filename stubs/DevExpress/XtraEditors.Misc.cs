@@ -227,8 +227,11 @@ namespace DevExpress.XtraEditors
     }
 
     /// <summary>Línea separadora.</summary>
-    public partial class SeparatorControl : Control
+    public partial class SeparatorControl : Control, ISupportInitialize
     {
+        public void BeginInit() { }
+        public void EndInit() { }
+
         /// <summary>Dibuja una línea horizontal a media altura.</summary>
         protected override void OnPaint(PaintEventArgs e)
         {
