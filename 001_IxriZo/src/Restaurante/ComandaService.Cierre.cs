@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using IxriZo.Articulos;
 using IxriZo.Configuracion;
 using IxriZo.Inventario;
 using IxriZo.Restaurante.Models;
@@ -48,66 +49,32 @@ public sealed partial class ComandaService
             if (lineas.Count == 0)
                 throw new InvalidOperationException("La comanda no tiene partidas por cobrar.");
 
-            var detalle = VentaDocumentoEsquema.CrearDetalle(false);
-            var porRenglon = new List<RenglonResuelto>();
-            foreach (var l in lineas)
-            {
-                DataRow r = detalle.NewRow();
-                r["ArticuloId"] = l.idArt;
-                r["Cantidad"] = l.cant;
-                r["PrecioUnitario"] = l.precio;
-                r["Descuento"] = l.desc;
-                r["Impuesto"] = l.iva;
-                r["Total"] = l.total;
-                r["TasaIvaLinea"] = tasaIva;
-                detalle.Rows.Add(r);
-                porRenglon.Add(new RenglonResuelto(tasaIva, null, null));
-            }
-
-            decimal total = lineas.Sum(l => l.total);
-            var tablaPagos = VentaDocumentoEsquema.CrearPagos();
-            bool hayCredito = IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(idFormaPago)
-                || (pagos != null && pagos.Any(p => IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(p.IdFormaPago)));
-            var venta = new VentaPorGuardar
-            {
-                IdCliente = idCliente,
-                NombreCliente = string.Empty,
-                TipoCliente = string.Empty,
-                IdFormaPagoPrincipal = idFormaPago,
-                IdVendedor = idUsuario,
-                Observaciones = observaciones ?? string.Empty,
-                IdDocumentoOrigen = idComanda,
-                TipoDocumentoOrigen = "Comanda",
-                InicioCaptura = null,
-                FolioReservado = null,
-                Subtotal = lineas.Sum(l => l.sub),
-                Descuento = lineas.Sum(l => l.desc),
-                Iva = lineas.Sum(l => l.iva),
-                Ieps = 0m,
-                Total = total,
-                SaldoPendiente = hayCredito ? total : 0m,
-                DescuentoFormaPago = 0m,
-                HayFormaCredito = hayCredito,
-                CreditoSobreLimiteAutorizado = creditoSobreLimiteAutorizado,
-                PuntosCanjeadosCantidad = 0m,
-                PuntosCanjeadosPesos = 0m,
-                EsEfectivoPorForma = new Dictionary<int, bool> { [idFormaPago] = false },
-                Detalle = detalle,
-                Pagos = tablaPagos,
-                PorRenglon = porRenglon,
-            };
+            var venta = VentaDelCierre(lineas, idComanda, idFormaPago, idCliente, idUsuario, pagos, observaciones,
+                creditoSobreLimiteAutorizado);
             var ctx = new IxriZo.Ventas.ContextoCaja(idTienda, idCaja > 0 ? idCaja : null, idCaja, idAlmacen,
                 idUsuario, string.Empty, HorarioSistema.Ahora());
             VentaGuardada guardada = new VentaGuardadoService().GuardarEnTx(cnn, tx, venta, ctx);
             int idVenta = guardada.IdVenta;
             string folio = guardada.Folio;
 
-            // Pagos de la cuenta (con su propina por forma, si la hay).
-            bool tieneIdCaja = ColumnaExiste(cnn, tx, "Pagos", "IdCaja");
-            bool tienePropina = ColumnaExiste(cnn, tx, "Pagos", "Propina");
-            foreach (PagoVenta p in pagos ?? new List<PagoVenta>())
-                EscribirPagoPOS(cnn, tx, idVenta, p.IdFormaPago, p.Monto, idUsuario, idCaja,
-                    p.Referencia, tieneIdCaja, tienePropina, p.Propina, 0, p.PropinaPorForma);
+            // Los pagos los escribió el guardado: aquí sólo se sella la propina en un pago de su forma
+            // (sin pago de esa forma, la propina va en su propio renglón).
+            if (ColumnaExiste(cnn, tx, "Pagos", "Propina"))
+            {
+                bool porForma = ColumnaExiste(cnn, tx, "Pagos", "PropinaPorForma");
+                foreach (PagoVenta p in (pagos ?? new List<PagoVenta>()).Where(p => p.Propina > 0m))
+                {
+                    using var c = new SqlCommand("UPDATE TOP (1) dbo.Pagos SET Propina = ISNULL(Propina, 0) + @prop"
+                        + (porForma && p.PropinaPorForma ? ", PropinaPorForma = 1" : "")
+                        + " WHERE IdVenta = @v AND IdFormaPago = @fp", cnn, tx);
+                    c.Parameters.AddWithValue("@prop", p.Propina);
+                    c.Parameters.AddWithValue("@v", idVenta);
+                    c.Parameters.AddWithValue("@fp", p.IdFormaPago);
+                    if (c.ExecuteNonQuery() == 0)
+                        EscribirPagoPOS(cnn, tx, idVenta, p.IdFormaPago, 0m, idUsuario, idCaja, p.Referencia,
+                            ColumnaExiste(cnn, tx, "Pagos", "IdCaja"), true, p.Propina, 0, p.PropinaPorForma);
+                }
+            }
 
             // El canje va en el mismo tx: si falla, se deshace la venta.
             CanjearPuntosCierre(tx, idVenta, idCliente, folio, idUsuario, pagos);
@@ -119,14 +86,14 @@ public sealed partial class ComandaService
                     folio: folio, referencia: folio, idUsuario: idUsuario, idArticuloPlatillo: l.idArt);
 
             DevengarComisionCierre(cnn, tx, idComanda, idVenta, idUsuario);
-            AcumularPuntosCierre(cnn, tx, idVenta, idCliente, total, folio, idUsuario, pagos);
+            AcumularPuntosCierre(cnn, tx, idVenta, idCliente, venta.Total, folio, idUsuario, pagos);
 
-            using (var c = new SqlCommand(
-                "UPDATE dbo.MaestroComandas SET Status = @s, IdVenta = @v WHERE IdComanda = @c", cnn, tx))
+            using (var c = new SqlCommand(SqlComandaCobrada, cnn, tx))
             {
                 c.Parameters.AddWithValue("@s", (int)StatusComanda.Cobrada);
                 c.Parameters.AddWithValue("@v", idVenta);
                 c.Parameters.AddWithValue("@c", idComanda);
+                c.Parameters.AddWithValue("@libre", (int)StatusMesa.Libre);
                 c.ExecuteNonQuery();
             }
 
@@ -140,4 +107,84 @@ public sealed partial class ComandaService
             throw;
         }
     }
+
+    /// <summary>
+    /// La venta que deja el cierre: las partidas vigentes con la tasa de IVA de su platillo y los
+    /// pagos de la cuenta en la tabla de pagos, que el guardado escribe.
+    /// </summary>
+    internal static VentaPorGuardar VentaDelCierre(
+        IReadOnlyList<(int idDet, int idArt, decimal cant, decimal precio, decimal desc, decimal sub, decimal iva, decimal total)> lineas,
+        int idComanda, int idFormaPago, int idCliente, int idUsuario, List<PagoVenta>? pagos,
+        string? observaciones, bool creditoSobreLimiteAutorizado)
+    {
+        var detalle = VentaDocumentoEsquema.CrearDetalle(false);
+        var porRenglon = new List<RenglonResuelto>();
+        foreach (var l in lineas)
+        {
+            // La tasa de IVA de cada platillo, como la calcula CalcularPartida.
+            decimal tasa = TasaIvaDeArticulo(ArticuloCache.Obtener(l.idArt));
+            DataRow r = detalle.NewRow();
+            r["ArticuloId"] = l.idArt;
+            r["Cantidad"] = l.cant;
+            r["PrecioUnitario"] = l.precio;
+            r["Descuento"] = l.desc;
+            r["Impuesto"] = l.iva;
+            r["Total"] = l.total;
+            r["TasaIvaLinea"] = tasa;
+            detalle.Rows.Add(r);
+            porRenglon.Add(new RenglonResuelto(tasa, null, null));
+        }
+
+        decimal total = lineas.Sum(l => l.total);
+        // Los pagos van en la tabla, como en el cobro del POS: el guardado los escribe una vez.
+        var tablaPagos = VentaDocumentoEsquema.CrearPagos();
+        foreach (PagoVenta p in pagos ?? new List<PagoVenta>())
+            tablaPagos.Rows.Add(p.IdFormaPago, null, p.Monto, null, p.Referencia);
+        bool hayCredito = IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(idFormaPago)
+            || (pagos != null && pagos.Any(p => IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(p.IdFormaPago)));
+        return new VentaPorGuardar
+        {
+            IdCliente = idCliente,
+            NombreCliente = string.Empty,
+            TipoCliente = string.Empty,
+            IdFormaPagoPrincipal = idFormaPago,
+            IdVendedor = idUsuario,
+            Observaciones = observaciones ?? string.Empty,
+            IdDocumentoOrigen = idComanda,
+            TipoDocumentoOrigen = "Comanda",
+            InicioCaptura = null,
+            FolioReservado = null,
+            Subtotal = lineas.Sum(l => l.sub),
+            Descuento = lineas.Sum(l => l.desc),
+            Iva = lineas.Sum(l => l.iva),
+            Ieps = 0m,
+            Total = total,
+            // A crédito queda lo que no se pagó con otra forma (sin pagos, todo).
+            SaldoPendiente = hayCredito ? Math.Max(0m, total - (pagos ?? new List<PagoVenta>())
+                .Where(p => !IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(p.IdFormaPago)).Sum(p => p.Monto)) : 0m,
+            DescuentoFormaPago = 0m,
+            HayFormaCredito = hayCredito,
+            CreditoSobreLimiteAutorizado = creditoSobreLimiteAutorizado,
+            PuntosCanjeadosCantidad = 0m,
+            PuntosCanjeadosPesos = 0m,
+            EsEfectivoPorForma = VentaGuardadoService.FormasQueDecidenElCambio(tablaPagos, idFormaPago).Append(idFormaPago)
+                .Distinct().ToDictionary(f => f, IxriZo.Cajas.CajaService.EsFormaPagoEfectivo),
+            Detalle = detalle,
+            Pagos = tablaPagos,
+            PorRenglon = porRenglon,
+        };
+    }
+
+    /// <summary>
+    /// SQL que deja la comanda cobrada con su venta y su hora de cierre, y libera su mesa (o las de
+    /// su grupo), como la cancelación.
+    /// </summary>
+    internal static string SqlComandaCobrada => @"
+                UPDATE dbo.MaestroComandas SET Status = @s, IdVenta = @v, FechaCierre = " + HorarioSistema.SqlAhora() + @"
+                WHERE  IdComanda = @c;
+                UPDATE m SET Status = @libre
+                FROM   dbo.Mesas m
+                INNER JOIN dbo.MaestroComandas mc ON mc.IdComanda = @c
+                INNER JOIN dbo.Mesas cm ON cm.IdMesa = mc.IdMesa
+                WHERE  m.IdMesa = cm.IdMesa OR m.IdGrupoMesa = cm.IdGrupoMesa;";
 }
