@@ -87,10 +87,14 @@ public partial class FrmComanda
         ConstruirBotonQuitados();
         ConstruirBotonesTiempo();
         ConstruirBarraComanda();
+        ConstruirBotonesComensal();
         ConfigurarLogoGridComanda();
+        _pedirNotas = PedirNotas();
 
         AdoptarActor(MeseroIdentificado?.Usuario);
         CargarMeseroComanda();
+        // Una cuenta con dueño que se abre sin mesero identificado: la retoma su mesero o quien se autorice.
+        if (MeseroIdentificado == null && _idMesero > 0 && !RetomarCuenta()) return;
         CargarDetalleComanda();
         CargarCategorias();
         CargarArticulos();
@@ -98,5 +102,35 @@ public partial class FrmComanda
         RefrescarEtiquetaLealtad();
         ConstruirCobroTiempo();
         AjustarAnchoArticulos();
+    }
+
+    /// <summary>
+    /// Entra a la cuenta de otro mesero con su contraseña o con un supervisor (<see cref="IdentidadMesero.Retomar"/>);
+    /// quien la retoma actúa en la comanda. Sin acceso, la ventana se cierra.
+    /// </summary>
+    private bool RetomarCuenta()
+    {
+        var acceso = IdentidadMesero.Retomar(this, _idMesero, _nombreMesero);
+        if (!acceso.Permitido)
+        {
+            _noEnviarAlSalir = true;
+            BeginInvoke(new Action(Close));
+            return false;
+        }
+        _entroSupervisor = acceso.PorSupervisor;
+        AdoptarActor(acceso.Actor);
+        return true;
+    }
+
+    /// <summary>REST_PEDIR_NOTAS: preguntar las notas de cada partida; vacía o sin leer, sí (como la configuración).</summary>
+    private static bool PedirNotas()
+    {
+        try
+        {
+            string valor = (new IxriZo.Configuracion.ConfigService().Get("REST_PEDIR_NOTAS") ?? "").Trim();
+            return valor.Length == 0 || valor.Equals("TRUE", StringComparison.OrdinalIgnoreCase)
+                || valor == "1" || valor.Equals("SI", StringComparison.OrdinalIgnoreCase);
+        }
+        catch { return true; }
     }
 }

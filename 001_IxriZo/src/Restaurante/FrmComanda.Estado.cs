@@ -33,5 +33,7 @@ public partial class FrmComanda
         _idMesa = mesa;
         _idComanda = idComanda;
         _textoMesaBase = encabezado ?? "";
+        // Al cerrar, el mesero adoptado deja de ser quien actúa.
+        FormClosed += (_, _) => SoltarActor();
     }
 }
