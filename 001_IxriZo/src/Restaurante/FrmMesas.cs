@@ -19,6 +19,10 @@ public sealed class FrmMesas : XtraForm
     private readonly FlowLayoutPanel pnlBarra = new() { Dock = DockStyle.Top, Height = 48, Padding = new Padding(6) };
     private readonly LabelControl lblAviso = new() { Dock = DockStyle.Top, AutoSizeMode = LabelAutoSizeMode.None, Height = 24, Visible = false };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 30000 };
+    // La bandeja de plataformas: el botón lleva la cuenta y el aviso anuncia lo nuevo.
+    private readonly SimpleButton _btnPlataformas;
+    private readonly FrmAvisoOrdenPlataforma _aviso = new();
+    private int _ultimaAvisada, _cancelacionesAvisadas;
 
     public FrmMesas()
     {
@@ -29,7 +33,8 @@ public sealed class FrmMesas : XtraForm
         Boton("Actualizar", (_, _) => Cargar());
         Boton("Pedidos sin mesa", (_, _) => Abrir(new FrmPedidosSinMesa()));
         Boton("Cocina (KDS)", (_, _) => new FrmKDS().Show());
-        Boton("Órdenes de plataforma", (_, _) => new FrmOrdenesPlataforma().Show());
+        _btnPlataformas = Boton("Órdenes de plataforma", (_, _) => new FrmOrdenesPlataforma().Show());
+        _aviso.VerOrdenes += (_, _) => new FrmOrdenesPlataforma { IdOrdenInicial = _ultimaAvisada }.Show();
         var btnConfig = Boton("Configuración ▾", null);
         var menu = new ContextMenuStrip();
         foreach (var (texto, crear) in Configuraciones)
@@ -39,9 +44,9 @@ public sealed class FrmMesas : XtraForm
         Controls.Add(flowMesas);
         Controls.Add(lblAviso);
         Controls.Add(pnlBarra);
-        _timer.Tick += (_, _) => Cargar();
-        Load += (_, _) => { Cargar(); _timer.Start(); };
-        FormClosed += (_, _) => _timer.Dispose();
+        _timer.Tick += (_, _) => { Cargar(); AvisarPlataformas(); };
+        Load += (_, _) => { Cargar(); AvisarPlataformas(); _timer.Start(); };
+        FormClosed += (_, _) => { _timer.Dispose(); _aviso.Dispose(); };
     }
 
     /// <summary>Las pantallas de configuración del restaurante que se abren desde el salón.</summary>
@@ -59,6 +64,9 @@ public sealed class FrmMesas : XtraForm
         ("Puntos de impresión", () => new PuntosImpresionFrm()),
         ("Paquetes y kits", () => new KitsFrm()),
         ("Nuevo modificador", () => new FrmEditarModificador(null)),
+        ("Editar modificador", () => ConModificador(id => new FrmEditarModificador(id))),
+        ("Modificador a artículos", () => ConModificador(id => new FrmAsignarModificadorArticulos(id))),
+        ("Modificador a categorías", () => ConModificador(id => new FrmAsignarModificadorCategorias(id))),
         ("Observaciones rápidas", () => new FrmObservacionesRapidas()),
         ("Tiempos de preparación", () => new FrmTiemposPreparacion()),
         ("Tiempos de ordenado", () => new FrmTiemposOrdenado()),
@@ -91,7 +99,50 @@ public sealed class FrmMesas : XtraForm
 
     private void Abrir(Form frm)
     {
+        if (frm == null) return;
         using (frm) frm.ShowDialog(this);
+    }
+
+    /// <summary>La pantalla del modificador que se elija de la lista; null si no se elige ninguno.</summary>
+    private static Form ConModificador(Func<int, Form> crear)
+    {
+        var lista = new DataTable();
+        try
+        {
+            using var cn = new Microsoft.Data.SqlClient.SqlConnection(Sincronizacion.ConexionRouter.CadenaActiva());
+            new Microsoft.Data.SqlClient.SqlDataAdapter("SELECT IdModificador, Nombre FROM dbo.Modificadores ORDER BY Nombre", cn).Fill(lista);
+        }
+        catch (Exception ex)
+        {
+            XtraMessageBox.Show("No se pudieron leer los modificadores: " + ex.Message, "Modificadores",
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return null;
+        }
+        var editor = new LookUpEdit();
+        editor.Properties.DataSource = lista;
+        editor.Properties.DisplayMember = "Nombre";
+        editor.Properties.ValueMember = "IdModificador";
+        var id = XtraInputBox.Show(new XtraInputBoxArgs { Caption = "Modificadores", Prompt = "Modificador:", Editor = editor });
+        return id == null || id == DBNull.Value ? null : crear(Convert.ToInt32(id));
+    }
+
+    /// <summary>
+    /// Las órdenes de plataforma por atender en el botón del salón; una orden nueva o una
+    /// cancelación de la plataforma se anuncia con el aviso flotante.
+    /// </summary>
+    private void AvisarPlataformas()
+    {
+        var r = new OrdenesPlataformaService().Resumen(Program.IdTienda);
+        if (r == null) return;
+        int pendientes = r.Recibidas + r.CancelacionesPorAtender;
+        _btnPlataformas.Text = "Órdenes de plataforma" + (pendientes > 0 ? $" ({pendientes})" : "");
+        bool nueva = r.UltimaRecibida > _ultimaAvisada, cancelacion = r.CancelacionesPorAtender > _cancelacionesAvisadas;
+        _ultimaAvisada = Math.Max(_ultimaAvisada, r.UltimaRecibida);
+        _cancelacionesAvisadas = r.CancelacionesPorAtender;
+        if (!nueva && !cancelacion) return;
+        _aviso.Mostrar(cancelacion ? "La plataforma canceló una orden" : "Orden nueva de plataforma",
+            $"Por aceptar: {r.Recibidas} · cancelaciones por atender: {r.CancelacionesPorAtender} · " +
+            $"la más antigua espera {r.SegundosMaxEspera / 60} min", cancelacion, Screen.FromControl(this).WorkingArea);
     }
 
     /// <summary>Vuelve a leer las mesas y las pinta según el modo de la caja.</summary>
