@@ -23,6 +23,22 @@ namespace IxriZo.Tests.App
             Assert.StartsWith("Falta el cliente: Capture a nombre de quién queda la orden.", aviso);
         }
 
+        // Job: LAV-02 Deliver garments and charge the balance (el pago con monedero lleva su código al cobro)
+        [Fact]
+        public void PagoConMonederoLlevaSuCodigoAlCobro()
+        {
+            using var formas = RestauranteFormTests.ConFormasDePago(RestauranteFormTests.Forma(1, "Efectivo", f => f.EsEfectivo = true),
+                RestauranteFormTests.Forma(9, "Monedero", f => f.EsMonedero = true));
+            using var frm = Mostrar(new IxriZo.Restaurante.FrmCobroComanda(80m));
+            Campo<ComboBoxEdit>(frm, "cboForma").SelectedIndex = 1;
+            Campo<TextEdit>(frm, "txtMonto").Text = "80";
+            Campo<TextEdit>(frm, "txtReferencia").Text = "MON-77";
+            Campo<SimpleButton>(frm, "btnAgregar").PerformClick();
+            // Así lo lee LavanderiaService al cobrar la orden: el código del monedero que se consume.
+            Assert.Equal("MONEDERO:MON-77", Assert.Single(frm.Pagos).referencia);
+            frm.Close();
+        }
+
         // Job: LAV-02 Deliver garments and charge the balance
         [Fact]
         public void EntregaYCobroPidenElegirLaOrden()

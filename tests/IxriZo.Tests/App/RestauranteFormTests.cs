@@ -215,6 +215,203 @@ namespace IxriZo.Tests.App
             Assert.Equal("Reporte del mesero: Primero consulte «Ventas por mesero» y elija el mesero (o varios) en la lista.", aviso);
         }
 
+        // Job: RST-02 Charge a comanda (el cierre entrega sus pagos al guardado de la venta, una vez)
+        [Fact]
+        public void CierreEntregaLosPagosDeLaCuentaAlGuardado()
+        {
+            using var formas = ConFormasDePago(Forma(1, "Efectivo", f => f.EsEfectivo = true), Forma(4, "Tarjeta", f => f.EsTarjeta = true),
+                Forma(7, "Crédito", f => f.CreditoClientes = true));
+            using var articulos = ConArticulos((10, 0.16m, false));
+            var lineas = new[] { (1, 10, 1m, 100m, 0m, 86.21m, 13.79m, 100m) };
+
+            // 100.00 pagados con 60 en efectivo y 40 con tarjeta, más 10 de propina en la tarjeta.
+            var venta = ComandaService.VentaDelCierre(lineas, 12, 1, 5, 3, new List<ComandaService.PagoVenta>
+            {
+                new() { IdFormaPago = 1, Monto = 60m },
+                new() { IdFormaPago = 4, Monto = 40m, Propina = 10m, PropinaPorForma = true, Referencia = "AUT-1" },
+            }, null, false);
+            Assert.Equal(new[] { "1:60:", "4:40:AUT-1" },
+                venta.Pagos.Rows.Cast<DataRow>().Select(r => $"{r["IdFormaPago"]}:{r["Monto"]:0.##}:{r["Autorizacion"]}"));
+            Assert.Equal(0m, venta.SaldoPendiente);
+            Assert.True(venta.EsEfectivoPorForma[1]);
+            Assert.False(venta.EsEfectivoPorForma[4]);
+
+            // 70 en efectivo y 30 a crédito del cliente: queda debiendo 30, no la cuenta entera.
+            venta = ComandaService.VentaDelCierre(lineas, 12, 1, 5, 3, new List<ComandaService.PagoVenta>
+            {
+                new() { IdFormaPago = 1, Monto = 70m },
+                new() { IdFormaPago = 7, Monto = 30m },
+            }, null, false);
+            Assert.Equal(30m, venta.SaldoPendiente);
+            Assert.Equal(2, venta.Pagos.Rows.Count);
+        }
+
+        // Job: RST-05 Waiter cut and tip sharing (la cuenta cobrada queda cerrada y su mesa libre)
+        [Fact]
+        public void CuentaCobradaQuedaConHoraDeCierreYLiberaSuMesa()
+        {
+            var sql = ComandaService.SqlComandaCobrada;
+            Assert.Contains("UPDATE dbo.MaestroComandas SET Status = @s, IdVenta = @v, FechaCierre = ", sql);
+            Assert.Contains("UPDATE m SET Status = @libre", sql);
+            Assert.Contains("WHERE  m.IdMesa = cm.IdMesa OR m.IdGrupoMesa = cm.IdGrupoMesa", sql);
+        }
+
+        // Job: RST-02 Charge a comanda (cada platillo con su tasa de IVA)
+        [Fact]
+        public void CierreLlevaLaTasaDeIvaDeCadaPlatillo()
+        {
+            using var formas = ConFormasDePago(Forma(1, "Efectivo", f => f.EsEfectivo = true));
+            using var articulos = ConArticulos((10, 0.16m, false), (11, 0.16m, true));
+            var venta = ComandaService.VentaDelCierre(new[]
+            {
+                (1, 10, 1m, 116m, 0m, 100m, 16m, 116m),
+                (2, 11, 2m, 25m, 0m, 50m, 0m, 50m),
+            }, 12, 1, 5, 3, null, null, false);
+            Assert.Equal(new[] { 0.16m, 0m }, venta.PorRenglon.Select(r => r.TasaIva));
+            Assert.Equal(new[] { 0.16m, 0m }, venta.Detalle.Rows.Cast<DataRow>().Select(r => (decimal)r["TasaIvaLinea"]));
+        }
+
+        // Job: RST-01 Serve a table (al cerrar la comanda, el mesero deja de ser quien actúa)
+        [Fact]
+        public void ComandaCerradaSueltaAlMeseroQueActuaba()
+        {
+            var mesero = new UsuarioActual { IdUsuario = 9, Usuario = "luis" };
+            try
+            {
+                var frm = new FrmComanda(0, 12, "Para llevar") { MeseroIdentificado = new IdentidadMesero.Mesero(4, "Luis", 9, mesero) };
+                Avisos(() => Mostrar(frm));
+                Assert.Same(mesero, IxriZo.Security.RoleGuard.Actor);
+                frm.Close();
+                frm.Dispose();
+                Assert.Null(IxriZo.Security.RoleGuard.Actor);
+            }
+            finally { IxriZo.Security.RoleGuard.LimpiarActor(); }
+        }
+
+        // Job: RST-01 Serve a table (una cuenta con dueño no se retoma sin su mesero o un supervisor)
+        [Fact]
+        public void CuentaDeOtroMeseroPideAutorizacionParaRetomarla()
+        {
+            var frm = new FrmComanda(0, 12, "Para llevar");
+            Poner(frm, "_idMesero", 4);
+            Poner(frm, "_nombreMesero", "Luis");
+            var pedidos = new List<string>();
+            using (var reloj = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                // Quien abre no se identifica: cada ventana que se le ponga enfrente se cierra.
+                reloj.Tick += (_, _) =>
+                {
+                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    {
+                        pedidos.Add(f.Text);
+                        f.Close();
+                    }
+                };
+                reloj.Start();
+                frm.Show();
+                for (int i = 0; i < 20 && !frm.IsDisposed; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            }
+            Assert.Equal(new[] { "Autorización del supervisor" }, pedidos);
+            Assert.True(frm.IsDisposed);
+        }
+
+        // Job: RST-01 Serve a table (la comanda lee sus casillas: notas por partida y comensales)
+        [Fact]
+        public void ComandaAplicaLasCasillasDeNotasYComensales()
+        {
+            using var frm = new FrmComanda(0, 12, "Para llevar") { MeseroIdentificado = new IdentidadMesero.Mesero(4, "Luis", null) };
+            Avisos(() => Mostrar(frm));
+            // Sin valor guardado valen lo que propone la configuración: preguntar notas y agregar comensales.
+            Assert.True(Campo<bool>(frm, "_pedirNotas"));
+            Assert.True(Campo<bool>(frm, "_agregaComensales"));
+            frm.Close();
+        }
+
+        // Job: RST-02 Charge a comanda (un cargo de la terminal que sale del cobro se reversa)
+        [Fact]
+        public void CargoDeTerminalQueSaleDelCobroSeReversa()
+        {
+            var archivo = System.IO.Path.GetTempFileName();
+            IxriZo.Bancario.ReversosPendientes.RutaDePrueba = archivo;
+            try
+            {
+                var frm = Mostrar(new FrmCobroComanda(100m));
+                // Dos pagos que la terminal ya aprobó (órdenes T-1 y T-2), como los deja AgregarPago.
+                var pagos = Campo<List<(int, string, decimal, string, decimal)>>(frm, "_pagos");
+                pagos.Add((4, "Tarjeta", 60m, "A1", 0m));
+                pagos.Add((4, "Tarjeta", 40m, "A2", 0m));
+                Campo<List<string>>(frm, "_ordenDePago").AddRange(new[] { "T-1", "T-2" });
+                Campo<List<string>>(frm, "_ordenesTerminal").AddRange(new[] { "T-1", "T-2" });
+                Llamar(frm, "Refrescar");
+
+                // Se quita el segundo: su cargo se reversa (aquí no hay terminal: queda pendiente y se avisa).
+                Campo<ListBoxControl>(frm, "lstPagos").SelectedIndex = 1;
+                var aviso = Assert.Single(Avisos(() => Campo<SimpleButton>(frm, "btnQuitar").PerformClick()));
+                Assert.Contains("T-2", aviso);
+                Assert.Equal(new[] { "T-1" }, frm.OrdenesTerminalAprobadas);
+
+                // Se cierra sin cobrar: el cargo que quedaba también se reversa.
+                Avisos(() => frm.Close());
+                Assert.Equal(new[] { "T-2", "T-1" }, IxriZo.Bancario.ReversosPendientes.Listar().Select(p => p.OrderId));
+                frm.Dispose();
+            }
+            finally
+            {
+                IxriZo.Bancario.ReversosPendientes.RutaDePrueba = null;
+                System.IO.File.Delete(archivo);
+            }
+        }
+
+        // Job: RST-07 Set up the menu (un modificador ya creado se edita y se asigna desde el salón)
+        [Fact]
+        public void SalonOfreceEditarYAsignarModificadores()
+        {
+            var pantallas = ((Array)typeof(FrmMesas).GetField("Configuraciones", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+                .Cast<object>().Select(t => (string)t.GetType().GetField("Item1").GetValue(t)).ToList();
+            Assert.Contains("Editar modificador", pantallas);
+            Assert.Contains("Modificador a artículos", pantallas);
+            Assert.Contains("Modificador a categorías", pantallas);
+        }
+
+        /// <summary>Una forma de pago del catálogo.</summary>
+        internal static IxriZo.Cajas.FormasPagoFlags.Flags Forma(int id, string nombre, Action<IxriZo.Cajas.FormasPagoFlags.Flags> casillas)
+        {
+            var f = new IxriZo.Cajas.FormasPagoFlags.Flags { Id = id, Nombre = nombre };
+            casillas(f);
+            return f;
+        }
+
+        /// <summary>El catálogo de formas de pago (lo que se leería de la base) hasta el Dispose.</summary>
+        internal static IDisposable ConFormasDePago(params IxriZo.Cajas.FormasPagoFlags.Flags[] formas)
+        {
+            typeof(IxriZo.Cajas.FormasPagoFlags).GetField("_cache", BindingFlags.Static | BindingFlags.NonPublic)
+                .SetValue(null, formas.ToList());
+            return new Deshacer(IxriZo.Cajas.FormasPagoFlags.Invalidar);
+        }
+
+        /// <summary>Artículos en la caché (id, tasa de IVA del esquema, exento) hasta el Dispose.</summary>
+        private static IDisposable ConArticulos(params (int Id, decimal Tasa, bool Exento)[] articulos)
+        {
+            var cache = (System.Collections.IDictionary)typeof(IxriZo.Articulos.ArticuloCache)
+                .GetField("_cache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var entrada = typeof(IxriZo.Articulos.ArticuloCache).GetNestedType("Entrada", BindingFlags.NonPublic);
+            foreach (var a in articulos)
+            {
+                var e = Activator.CreateInstance(entrada, true);
+                entrada.GetField("Snap").SetValue(e, new IxriZo.Articulos.ArticuloSnapshot { IdArticulo = a.Id, TasaIvaEsquema = a.Tasa, Exento = a.Exento });
+                entrada.GetField("ValidadoTicks").SetValue(e, DateTime.UtcNow.Ticks);
+                cache[a.Id] = e;
+            }
+            return new Deshacer(() => { foreach (var a in articulos) cache.Remove(a.Id); });
+        }
+
+        private sealed class Deshacer : IDisposable
+        {
+            private readonly Action _accion;
+            public Deshacer(Action accion) => _accion = accion;
+            public void Dispose() => _accion();
+        }
+
         /// <summary>
         /// Como Ventanas.Avisos, pero a cada cuadro que pide un dato (XtraInputBox) le da la siguiente
         /// respuesta (null = Cancelar). Devuelve los cuadros de mensaje como «título: texto».
