@@ -438,28 +438,36 @@ namespace DevExpress.XtraGrid.Views.Base
         public void ExportToPdf(string filePath)
             => throw new NotSupportedException("La exportación a PDF de la rejilla es del motor de impresión, que no está en esta instalación.");
 
-        /// <summary>Libro de Excel (EPPlus) con las columnas visibles y las filas que muestra la vista, en su orden:
-        /// números, fechas y casillas como valores (con el formato de la columna), lo demás con su texto mostrado.</summary>
+        /// <summary>Libro de Excel con las columnas visibles y las filas que muestra la vista, en su orden.</summary>
         internal void ExportarXlsx(string ruta, string? hoja, bool lineas)
         {
             var columnas = VisibleColumns;
+            EscribirXlsx(ruta, hoja, lineas, columnas.Select(c => (c.GetCaption(), c.DisplayFormat.FormatString ?? string.Empty)).ToList(), RowCount,
+                (h, c) => GetRowCellValue(h, columnas[c]), (h, c) => GetRowCellDisplayText(h, columnas[c]));
+        }
+
+        /// <summary>Libro de Excel (EPPlus) de la rejilla, el árbol o la tabla dinámica: los títulos en negritas y un renglón por fila;
+        /// números, fechas y casillas como valores (con el formato de su columna), lo demás con su texto mostrado.</summary>
+        internal static void EscribirXlsx(string ruta, string? hoja, bool lineas, IList<(string Titulo, string Formato)> columnas, int filas,
+            Func<int, int, object?> valorDe, Func<int, int, string> textoDe)
+        {
             using var libro = new ExcelPackage();
             // Excel no admite : \ / ? * [ ] en el nombre de una hoja.
             var ws = libro.Workbook.Worksheets.Add(string.IsNullOrWhiteSpace(hoja) ? "Hoja1" : string.Concat(hoja.Select(ch => ":\\/?*[]".IndexOf(ch) >= 0 ? '_' : ch)));
             ws.View.ShowGridLines = lineas;
             for (int c = 0; c < columnas.Count; c++)
             {
-                ws.Cells[1, c + 1].Value = columnas[c].GetCaption();
+                ws.Cells[1, c + 1].Value = columnas[c].Titulo;
                 ws.Cells[1, c + 1].Style.Font.Bold = true;
-                string? formato = FormatoExcel(columnas[c].DisplayFormat.FormatString ?? string.Empty);
-                if (formato != null && RowCount > 0) ws.Cells[2, c + 1, RowCount + 1, c + 1].Style.Numberformat.Format = formato;
-                for (int h = 0; h < RowCount; h++)
+                string? formato = FormatoExcel(columnas[c].Formato);
+                if (formato != null && filas > 0) ws.Cells[2, c + 1, filas + 1, c + 1].Style.Numberformat.Format = formato;
+                for (int h = 0; h < filas; h++)
                 {
-                    object? valor = GetRowCellValue(h, columnas[c]);
+                    object? valor = valorDe(h, c);
                     if (valor is DateTime fecha && formato == null)
                         ws.Cells[h + 2, c + 1].Style.Numberformat.Format = fecha.TimeOfDay == TimeSpan.Zero ? "dd/mm/yyyy" : "dd/mm/yyyy hh:mm";
                     else if (valor is not (DateTime or bool or sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal))
-                        valor = GetRowCellDisplayText(h, columnas[c]);
+                        valor = textoDe(h, c);
                     ws.Cells[h + 2, c + 1].Value = valor;
                 }
             }

@@ -23,6 +23,8 @@ namespace DevExpress.XtraPivotGrid
         };
         /// <summary>Por celda de la tabla: el campo de datos, su valor y las filas del origen que la forman.</summary>
         private readonly Dictionary<(int Renglon, int Columna), (PivotGridField Campo, object? Valor, int[] Filas)> _celdas = new();
+        /// <summary>Las filas del origen del último cálculo.</summary>
+        private List<object> _filas = new();
 
         public PivotGridControl()
         {
@@ -31,7 +33,7 @@ namespace DevExpress.XtraPivotGrid
             _tabla.CellDoubleClick += (s, e) =>
             {
                 if (_celdas.TryGetValue((e.RowIndex, e.ColumnIndex), out var c))
-                    CellDoubleClick?.Invoke(this, new PivotCellEventArgs(c.Campo, c.Valor, Convert.ToString(_tabla[e.ColumnIndex, e.RowIndex].Value), c.Filas));
+                    CellDoubleClick?.Invoke(this, new PivotCellEventArgs(c.Campo, c.Valor, Convert.ToString(_tabla[e.ColumnIndex, e.RowIndex].Value), c.Filas, _filas));
             };
         }
 
@@ -59,7 +61,12 @@ namespace DevExpress.XtraPivotGrid
         public void FieldsCustomization() { }
         public void FieldsCustomization(Control parentControl) { }
         public void DestroyCustomization() { }
-        public void ExportToXlsx(string filePath) { }
+        /// <summary>Libro de Excel con la tabla que muestra: encabezados, renglones y totales; las celdas con su valor resumido.</summary>
+        public void ExportToXlsx(string filePath)
+            => DevExpress.XtraGrid.Views.Base.ColumnView.EscribirXlsx(filePath, null, true,
+                _tabla.Columns.Cast<DataGridViewColumn>().Select(c => (c.HeaderText, (c.Tag as PivotGridField)?.CellFormat.FormatString ?? string.Empty)).ToList(),
+                _tabla.RowCount, (r, c) => _celdas.TryGetValue((r, c), out var celda) ? celda.Valor : null, (r, c) => Convert.ToString(_tabla[c, r].Value) ?? string.Empty);
+
         public void ExportToPdf(string filePath) { }
         public void ShowRibbonPrintPreview() { }
         public void ShowPrintPreview() { }
@@ -80,7 +87,7 @@ namespace DevExpress.XtraPivotGrid
             var renglones = Area(PivotArea.RowArea);
             var columnas = Area(PivotArea.ColumnArea);
             var datos = Area(PivotArea.DataArea);
-            var filas = lista.Cast<object>().ToList();
+            var filas = _filas = lista.Cast<object>().ToList();
             var claveR = filas.Select(f => renglones.Select(c => ValorAgrupado(c, f)).ToArray()).ToList();
             var claveC = filas.Select(f => columnas.Select(c => ValorAgrupado(c, f)).ToArray()).ToList();
             var ejeR = Eje(renglones, claveR, OptionsView.ShowRowTotals, OptionsView.ShowRowGrandTotals);
@@ -106,7 +113,7 @@ namespace DevExpress.XtraPivotGrid
                 foreach (var d in datos)
                 {
                     var titulo = datos.Count > 1 || partes.Count == 0 ? partes.Append(d.ToString()) : partes;
-                    _tabla.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = string.Join(" · ", titulo), SortMode = DataGridViewColumnSortMode.NotSortable, FillWeight = 1 });
+                    _tabla.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = string.Join(" · ", titulo), SortMode = DataGridViewColumnSortMode.NotSortable, FillWeight = 1, Tag = d });
                 }
             }
 
@@ -224,7 +231,7 @@ namespace DevExpress.XtraPivotGrid
         {
             if (campo.SummaryType == PivotSummaryType.Custom)
             {
-                var e = new PivotGridCustomSummaryEventArgs(campo, indices.ToArray()) { RowField = campoR, ColumnField = campoC };
+                var e = new PivotGridCustomSummaryEventArgs(campo, indices.ToArray(), filas) { RowField = campoR, ColumnField = campoC };
                 CustomSummary?.Invoke(this, e);
                 return e.CustomValue;
             }
@@ -327,13 +334,22 @@ namespace DevExpress.XtraPivotGrid
         public Customization.CustomizationFormStyle CustomizationFormStyle { get; set; }
     }
 
-    /// <summary>Filas del origen que forman una celda.</summary>
-    public partial class PivotDrillDownDataSource
+    /// <summary>Filas del origen que forman una celda; como origen de datos (de una rejilla) da esas mismas filas.</summary>
+    public partial class PivotDrillDownDataSource : IListSource
     {
         private readonly List<PivotDrillDownDataRow> _filas;
-        public PivotDrillDownDataSource(IEnumerable<int> listSourceRowIndexes) { _filas = listSourceRowIndexes.Select(i => new PivotDrillDownDataRow(i)).ToList(); }
+        private readonly List<object> _origen;
+
+        public PivotDrillDownDataSource(IList<object> listSource, IEnumerable<int> listSourceRowIndexes)
+        {
+            _filas = listSourceRowIndexes.Select(i => new PivotDrillDownDataRow(i)).ToList();
+            _origen = _filas.Select(f => listSource[f.ListSourceRowIndex]).ToList();
+        }
+
         public int RowCount => _filas.Count;
         public PivotDrillDownDataRow this[int index] => _filas[index];
+        bool IListSource.ContainsListCollection => false;
+        IList IListSource.GetList() => _origen;
     }
 
     public partial class PivotDrillDownDataRow
@@ -351,9 +367,11 @@ namespace DevExpress.XtraPivotGrid
     public partial class PivotCellEventArgs : EventArgs
     {
         private readonly int[] _filas;
+        private readonly IList<object> _origen;
 
-        public PivotCellEventArgs(PivotGridField? dataField, object? value, string displayText, int[] listSourceRowIndexes)
+        public PivotCellEventArgs(PivotGridField? dataField, object? value, string displayText, int[] listSourceRowIndexes, IList<object> listSource)
         {
+            _origen = listSource;
             DataField = dataField;
             Value = value;
             DisplayText = displayText;
@@ -367,16 +385,18 @@ namespace DevExpress.XtraPivotGrid
         public string DisplayText { get; }
         public int ColumnIndex { get; set; }
         public int RowIndex { get; set; }
-        public PivotDrillDownDataSource CreateDrillDownDataSource() => new PivotDrillDownDataSource(_filas);
+        public PivotDrillDownDataSource CreateDrillDownDataSource() => new PivotDrillDownDataSource(_origen, _filas);
     }
 
     /// <summary>Resumen propio de un campo de datos: CustomValue es el resultado.</summary>
     public partial class PivotGridCustomSummaryEventArgs : EventArgs
     {
         private readonly int[] _filas;
+        private readonly IList<object> _origen;
 
-        public PivotGridCustomSummaryEventArgs(PivotGridField dataField, int[] listSourceRowIndexes)
+        public PivotGridCustomSummaryEventArgs(PivotGridField dataField, int[] listSourceRowIndexes, IList<object> listSource)
         {
+            _origen = listSource;
             DataField = dataField;
             _filas = listSourceRowIndexes;
         }
@@ -386,7 +406,7 @@ namespace DevExpress.XtraPivotGrid
         public object? CustomValue { get; set; }
         public PivotGridField? ColumnField { get; set; }
         public PivotGridField? RowField { get; set; }
-        public PivotDrillDownDataSource CreateDrillDownDataSource() => new PivotDrillDownDataSource(_filas);
+        public PivotDrillDownDataSource CreateDrillDownDataSource() => new PivotDrillDownDataSource(_origen, _filas);
     }
 
     /// <summary>Texto de un valor de campo (encabezado de fila/columna).</summary>

@@ -122,7 +122,15 @@ namespace DevExpress.XtraTreeList
             }
         }
 
-        public void ExportToXlsx(string filePath) { }
+        /// <summary>Libro de Excel con las columnas visibles y un renglón por nodo visible, en el orden del árbol.</summary>
+        public void ExportToXlsx(string filePath)
+        {
+            var columnas = VisibleColumns;
+            var nodos = Todos(Nodes).Where(n => n.Visible).ToList();
+            XtraGrid.Views.Base.ColumnView.EscribirXlsx(filePath, null, true, columnas.Select(c => (c.GetCaption(), c.Format.FormatString)).ToList(), nodos.Count,
+                (h, c) => nodos[h].GetValue(columnas[c]), (h, c) => nodos[h].GetDisplayText(columnas[c]));
+        }
+
         public void ExportToPdf(string filePath) { }
         public void ShowRibbonPrintPreview() { }
         public void ShowPrintPreview() { }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid;
@@ -13,6 +15,7 @@ using IxriZo.Consultas.Estadisticas;
 using IxriZo.Consultas.Gastos;
 using IxriZo.Consultas.Proveedores;
 using IxriZo.Consultas.Ventas;
+using OfficeOpenXml;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
 
@@ -418,9 +421,8 @@ namespace IxriZo.Tests.App
             }
         }
 
-        // Issue 22, punto 4: ventas cruzadas suman importe y cantidad por familia y categoría (renglones) y por año y mes (columnas)
-        [Fact]
-        public void VentasCruzadasSumanPorRenglonYColumna()
+        // Ventas de marzo y abril de dos familias para la tabla dinámica de ventas cruzadas.
+        private static DataTable VentasCruzadas()
         {
             var dt = new DataTable();
             dt.Columns.Add("Fecha", typeof(DateTime));
@@ -432,8 +434,15 @@ namespace IxriZo.Tests.App
             dt.Rows.Add(new DateTime(2026, 4, 1), "Abarrotes", "Granos", 30m, 1m);
             dt.Rows.Add(new DateTime(2026, 3, 5), "Bebidas", "Refrescos", 20m, 4m);
             dt.Rows.Add(new DateTime(2026, 3, 10), "Abarrotes", "Granos", 50m, 1m);
+            return dt;
+        }
+
+        // Issue 22, punto 4: ventas cruzadas suman importe y cantidad por familia y categoría (renglones) y por año y mes (columnas)
+        [Fact]
+        public void VentasCruzadasSumanPorRenglonYColumna()
+        {
             using var frm = new FrmVentasCruzadas();
-            Llamar(frm, "Mostrar", dt, false);
+            Llamar(frm, "Mostrar", VentasCruzadas(), false);
 
             var tabla = Campo<PivotGridControl>(frm, "pivot").Controls.OfType<DataGridView>().Single();
             string Celda(int renglon, params string[] columna) => Convert.ToString(tabla[tabla.Columns.Cast<DataGridViewColumn>()
@@ -446,6 +455,54 @@ namespace IxriZo.Tests.App
             Assert.Equal("4", Celda(Renglon("Bebidas"), "Marzo", "Cantidad"));
             Assert.Equal("$ 170.00", Celda(ultimo, "Marzo", "Importe"));
             Assert.Equal("$ 200.00", Convert.ToString(tabla[tabla.Columns.Count - 2, ultimo].Value));
+        }
+
+        // Issue 22: «Exportar» de ventas cruzadas (tras su cuadro de guardar) escribe la tabla que muestra, con las sumas como números
+        [Fact]
+        public void VentasCruzadasExportaLaTablaQueMuestra()
+        {
+            using var frm = new FrmVentasCruzadas();
+            Llamar(frm, "Mostrar", VentasCruzadas(), false);
+            string xlsx = Path.Combine(Path.GetTempPath(), "cruzadas-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            try
+            {
+                Campo<PivotGridControl>(frm, "pivot").ExportToXlsx(xlsx);
+                using var libro = new ExcelPackage(new FileInfo(xlsx));
+                var hoja = libro.Workbook.Worksheets.First();
+                int marzo = Enumerable.Range(1, hoja.Dimension.Columns).Single(c => new[] { "Marzo", "Importe" }.All(Convert.ToString(hoja.Cells[1, c].Value).Contains));
+                int abarrotes = Enumerable.Range(2, hoja.Dimension.Rows - 1).Single(r => Equals(hoja.Cells[r, 1].Value, "Abarrotes"));
+                Assert.Equal(150d, hoja.Cells[abarrotes, marzo].Value);
+                Assert.Equal(170d, hoja.Cells[hoja.Dimension.Rows, marzo].Value);
+            }
+            finally { File.Delete(xlsx); }
+        }
+
+        // Issue 22: doble clic en una celda de ventas cruzadas abre el detalle con las partidas que la forman
+        [Fact]
+        public void VentasCruzadasDetalleDeCeldaMuestraSusPartidas()
+        {
+            using var frm = Mostrar(new FrmVentasCruzadas());
+            Llamar(frm, "Mostrar", VentasCruzadas(), false);
+            var tabla = Campo<PivotGridControl>(frm, "pivot").Controls.OfType<DataGridView>().Single();
+            int marzo = tabla.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText.Contains("Marzo") && c.HeaderText.Contains("Importe")).Index;
+            int abarrotes = tabla.Rows.Cast<DataGridViewRow>().Single(r => Equals(r.Cells[0].Value, "Abarrotes")).Index;
+            int partidas = -1;
+            var reloj = new System.Windows.Forms.Timer { Interval = 50 };
+            reloj.Tick += (_, _) =>
+            {
+                var detalle = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Controls.OfType<GridControl>().Any());
+                if (detalle == null) return;
+                partidas = ((GridView)detalle.Controls.OfType<GridControl>().Single().MainView).RowCount;
+                detalle.Close();
+            };
+            reloj.Start();
+            try
+            {
+                Assert.Empty(Avisos(() => typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(tabla, new object[] { new DataGridViewCellEventArgs(marzo, abarrotes) })));
+            }
+            finally { reloj.Stop(); reloj.Dispose(); }
+            Assert.Equal(2, partidas);
         }
     }
 }
