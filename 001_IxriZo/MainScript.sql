@@ -134,8 +134,12 @@ CREATE TABLE dbo.MovimientosProveedores (
 );
 GO
 
--- Cotizaciones y pedidos: con estas columnas, no con las mínimas del catálogo de
--- SincronizarEsquemaBD, que corre antes que CrearTablasCotizacionesPedidos.
+-- Las tablas que siguen van con las columnas de su creador en el código, no con las mínimas
+-- del catálogo de SincronizarEsquemaBD, que corre antes que esos creadores y los dejaría
+-- sin efecto: cotizaciones, pedidos y las partidas de pedido DetailPedidos
+-- (CrearTablasCotizacionesPedidos), artículos, existencias y movimientos de inventario
+-- (CrearTablasArticulos), ventas (CrearTablasVentas) y facturas con sus partidas
+-- (AsegurarCamposCFDI40).
 IF OBJECT_ID(N'dbo.Cotizaciones', N'U') IS NULL
 CREATE TABLE dbo.Cotizaciones (
     IdCotizacion    INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -170,6 +174,133 @@ CREATE TABLE dbo.Pedidos (
     Total         DECIMAL(18,2) NOT NULL DEFAULT 0,
     Observaciones NVARCHAR(500) NULL,
     Estado        NVARCHAR(20)  NOT NULL DEFAULT 'Pendiente'
+);
+GO
+
+IF OBJECT_ID(N'dbo.DetailPedidos', N'U') IS NULL
+   AND OBJECT_ID(N'dbo.DetallePedidos', N'U') IS NULL
+   AND OBJECT_ID(N'dbo.PedidosDetalle', N'U') IS NULL
+CREATE TABLE dbo.DetailPedidos (
+    IdDetailPedido INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdPedido       INT           NOT NULL,
+    Linea          INT           NOT NULL,
+    IdArticulo     INT           NOT NULL,
+    Cantidad       DECIMAL(18,4) NOT NULL,
+    PrecioUnitario DECIMAL(18,2) NOT NULL,
+    Descuento      DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Subtotal       DECIMAL(18,2) NOT NULL,
+    IVA            DECIMAL(18,2) NOT NULL,
+    Total          DECIMAL(18,2) NOT NULL
+);
+GO
+
+IF OBJECT_ID(N'dbo.Articulos', N'U') IS NULL
+CREATE TABLE dbo.Articulos (
+    IdArticulo       INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Clave            NVARCHAR(50)  NOT NULL UNIQUE,
+    Nombre           NVARCHAR(200) NOT NULL,
+    Descripcion      NVARCHAR(500) NULL,
+    IdUnidad         INT           NULL,
+    PrecioVenta      DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Costo            DECIMAL(18,2) NOT NULL DEFAULT 0,
+    ManejaInventario BIT           NOT NULL DEFAULT 1,
+    EsCompuesto      BIT           NOT NULL DEFAULT 0,
+    EsPesable        BIT           NOT NULL DEFAULT 0,
+    RequiereReceta   BIT           NOT NULL DEFAULT 0,
+    Activo           BIT           NOT NULL DEFAULT 1,
+    FechaCreacion    DATETIME      NOT NULL DEFAULT GETDATE()
+);
+GO
+
+IF OBJECT_ID(N'dbo.Existencias', N'U') IS NULL
+CREATE TABLE dbo.Existencias (
+    IdExistencia          INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdArticulo            INT           NOT NULL,
+    IdAlmacen             INT           NOT NULL,
+    Existencia            DECIMAL(18,4) NOT NULL DEFAULT 0,
+    ExistenciaMinima      DECIMAL(18,4) NOT NULL DEFAULT 0,
+    ExistenciaMaxima      DECIMAL(18,4) NOT NULL DEFAULT 0,
+    FechaUltimoMovimiento DATETIME      NULL,
+    CONSTRAINT UK_Existencias_Articulo_Almacen UNIQUE (IdArticulo, IdAlmacen)
+);
+GO
+
+-- El catálogo la nombra Movimientos_Inventario; el programa la usa con este nombre y columnas.
+IF OBJECT_ID(N'dbo.movimientos_inventario', N'U') IS NULL
+CREATE TABLE dbo.movimientos_inventario (
+    id                  BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    fecha               DATETIME      NOT NULL DEFAULT GETDATE(),
+    tipo_movimiento     CHAR(1)       NOT NULL,
+    id_articulo         INT           NOT NULL,
+    id_almacen          INT           NOT NULL,
+    id_almacen_destino  INT           NULL,
+    cantidad            DECIMAL(18,4) NOT NULL,
+    existencia_anterior DECIMAL(18,4) NOT NULL,
+    existencia_nueva    DECIMAL(18,4) NOT NULL,
+    id_documento        INT           NULL,
+    origen_documento    NVARCHAR(30)  NULL,
+    usuario_id          INT           NULL,
+    observaciones       NVARCHAR(500) NULL
+);
+GO
+
+IF OBJECT_ID(N'dbo.Ventas', N'U') IS NULL
+CREATE TABLE dbo.Ventas (
+    IdVenta        INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Folio          NVARCHAR(50)  NOT NULL UNIQUE,
+    Fecha          DATE          NOT NULL DEFAULT GETDATE(),
+    Hora           TIME          NOT NULL DEFAULT CAST(GETDATE() AS TIME),
+    IdTienda       INT           NULL,
+    IdCliente      INT           NULL,
+    IdFormaPago    INT           NULL,
+    IdUsuario      INT           NULL,
+    Subtotal       DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Descuento      DECIMAL(18,2) NOT NULL DEFAULT 0,
+    IVA            DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Total          DECIMAL(18,2) NOT NULL DEFAULT 0,
+    SaldoPendiente DECIMAL(18,2) NOT NULL DEFAULT 0,
+    Cancelada      BIT           NOT NULL DEFAULT 0
+);
+GO
+
+IF OBJECT_ID(N'dbo.Facturas', N'U') IS NULL
+CREATE TABLE dbo.Facturas (
+    IdFactura          INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Serie              NVARCHAR(10)  NOT NULL,
+    Folio              INT           NOT NULL,
+    UUID               NVARCHAR(100) NULL,
+    Fecha              DATETIME      NOT NULL DEFAULT GETDATE(),
+    IdCliente          INT           NOT NULL,
+    Subtotal           DECIMAL(18,2) NOT NULL,
+    IVA                DECIMAL(18,2) NOT NULL,
+    Total              DECIMAL(18,2) NOT NULL,
+    Estatus            NVARCHAR(30)  NOT NULL DEFAULT 'Pendiente Timbrado',
+    EstatusSAT         NVARCHAR(30)  NOT NULL DEFAULT 'Pendiente',
+    MetodoPago         NVARCHAR(3)   NULL,
+    FormaPago          NVARCHAR(3)   NULL,
+    UsoCFDI            NVARCHAR(10)  NULL,
+    RegimenFiscal      NVARCHAR(10)  NULL,
+    EsFacturaGlobal    BIT           NOT NULL DEFAULT 0,
+    GlobalPeriodicidad NVARCHAR(2)   NULL,
+    GlobalMeses        NVARCHAR(2)   NULL,
+    GlobalAnio         NVARCHAR(4)   NULL,
+    IdVenta            INT           NULL
+);
+GO
+
+IF OBJECT_ID(N'dbo.FacturasDetalle', N'U') IS NULL
+CREATE TABLE dbo.FacturasDetalle (
+    IdFacturaDetalle INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdFactura        INT            NOT NULL,
+    ClaveProdServ    NVARCHAR(10)   NOT NULL,
+    ClaveUnidad      NVARCHAR(10)   NOT NULL,
+    Descripcion      NVARCHAR(1000) NOT NULL,
+    Cantidad         DECIMAL(18,4)  NOT NULL,
+    ValorUnitario    DECIMAL(18,6)  NOT NULL,
+    Descuento        DECIMAL(18,2)  NOT NULL DEFAULT 0,
+    Importe          DECIMAL(18,2)  NOT NULL,
+    IVA              DECIMAL(18,2)  NOT NULL,
+    Total            DECIMAL(18,2)  NOT NULL
 );
 GO
 
@@ -297,9 +428,9 @@ GO
 
 -- ===================================================================================
 -- Vistas que el programa consulta. Cada una se crea cuando ya existen sus tablas; en una
--- base nueva, las de artículos y ventas quedan para la siguiente pasada
--- (Administración → Verificar / Reparar tablas), porque esas tablas las arman pasos
--- posteriores a este script.
+-- base nueva, la de artículos queda para una pasada posterior
+-- (Administración → Verificar / Reparar tablas), porque Unidades y Familias las arman
+-- pasos posteriores a este script.
 -- ===================================================================================
 
 IF OBJECT_ID(N'dbo.vwAlmacenes', N'V') IS NULL AND OBJECT_ID(N'dbo.Almacenes', N'U') IS NOT NULL

@@ -242,7 +242,8 @@ namespace IxriZo.Tests.App
             var creadas = lotes.Select(l => System.Text.RegularExpressions.Regex.Match(l, @"CREATE (TABLE|VIEW) dbo\.(\w+)").Groups[2].Value).ToList();
             Assert.DoesNotContain("", creadas);
             Assert.Empty(new[] { "Almacenes", "Cajas", "Clientes", "Proveedores", "FormasPago", "Vendedores", "MovimientosClientes",
-                "MovimientosProveedores", "Cotizaciones", "Pedidos" }.Except(creadas));
+                "MovimientosProveedores", "Cotizaciones", "Pedidos", "DetailPedidos", "Articulos", "Existencias", "movimientos_inventario",
+                "Ventas", "Facturas", "FacturasDetalle" }.Except(creadas));
         }
 
         // Issue 17: el motor de migraciones toma también las versiones con sus lotes en campos static readonly
