@@ -138,7 +138,8 @@ GO
 -- del catálogo de SincronizarEsquemaBD, que corre antes que esos creadores y los dejaría
 -- sin efecto: cotizaciones, pedidos y las partidas de pedido DetailPedidos
 -- (CrearTablasCotizacionesPedidos), artículos, existencias y movimientos de inventario
--- (CrearTablasArticulos), ventas (CrearTablasVentas) y facturas con sus partidas
+-- (CrearTablasArticulos; más IdFamilia, IdSubfamilia y CodigoBarras, que el código lee y nadie
+-- agrega), ventas (CrearTablasVentas) y facturas con sus partidas
 -- (AsegurarCamposCFDI40).
 IF OBJECT_ID(N'dbo.Cotizaciones', N'U') IS NULL
 CREATE TABLE dbo.Cotizaciones (
@@ -201,6 +202,9 @@ CREATE TABLE dbo.Articulos (
     Nombre           NVARCHAR(200) NOT NULL,
     Descripcion      NVARCHAR(500) NULL,
     IdUnidad         INT           NULL,
+    IdFamilia        INT           NULL,
+    IdSubfamilia     INT           NULL,
+    CodigoBarras     NVARCHAR(50)  NULL,
     PrecioVenta      DECIMAL(18,2) NOT NULL DEFAULT 0,
     Costo            DECIMAL(18,2) NOT NULL DEFAULT 0,
     ManejaInventario BIT           NOT NULL DEFAULT 1,
