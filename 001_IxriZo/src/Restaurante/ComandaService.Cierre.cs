@@ -50,12 +50,25 @@ public sealed partial class ComandaService
                 throw new InvalidOperationException("La comanda no tiene partidas por cobrar.");
 
             var venta = VentaDelCierre(lineas, idComanda, idFormaPago, idCliente, idUsuario, pagos, observaciones,
-                creditoSobreLimiteAutorizado);
+                creditoSobreLimiteAutorizado, tx);
             var ctx = new IxriZo.Ventas.ContextoCaja(idTienda, idCaja > 0 ? idCaja : null, idCaja, idAlmacen,
                 idUsuario, string.Empty, HorarioSistema.Ahora());
             VentaGuardada guardada = new VentaGuardadoService().GuardarEnTx(cnn, tx, venta, ctx);
             int idVenta = guardada.IdVenta;
             string folio = guardada.Folio;
+
+            // Cargo a habitación (HABITACION:estancia): va a la cuenta del titular de la estancia
+            // abierta, en este tx, como en lavandería.
+            foreach (PagoVenta p in (pagos ?? new List<PagoVenta>()).Where(p => p.Monto > 0m && IxriZo.Lavanderia.LavanderiaService.EsCargoHabitacion(p.Referencia)))
+            {
+                var estancia = int.TryParse(p.Referencia.Substring("HABITACION:".Length), out int idEstancia)
+                    ? HabitacionesService.ResolverParaCargo(idEstancia, tx) : null;
+                if (estancia == null)
+                    throw new InvalidOperationException("La estancia elegida para el cargo a habitación ya no está abierta. No se cobró nada.");
+                IxriZo.Clientes.MovimientosClientesService.RegistrarMovimiento(estancia.Value.IdCliente, "Venta", p.Monto,
+                    idVenta, null, null, folio, "Cargo a habitación " + estancia.Value.Habitacion + " — comanda " + idComanda,
+                    idUsuario > 0 ? idUsuario : (int?)null, tx, null, true, null);
+            }
 
             // Los pagos los escribió el guardado: aquí sólo se sella la propina en un pago de su forma
             // (sin pago de esa forma, la propina va en su propio renglón).
@@ -115,7 +128,7 @@ public sealed partial class ComandaService
     internal static VentaPorGuardar VentaDelCierre(
         IReadOnlyList<(int idDet, int idArt, decimal cant, decimal precio, decimal desc, decimal sub, decimal iva, decimal total)> lineas,
         int idComanda, int idFormaPago, int idCliente, int idUsuario, List<PagoVenta>? pagos,
-        string? observaciones, bool creditoSobreLimiteAutorizado)
+        string? observaciones, bool creditoSobreLimiteAutorizado, SqlTransaction? tx = null)
     {
         var detalle = VentaDocumentoEsquema.CrearDetalle(false);
         var porRenglon = new List<RenglonResuelto>();
@@ -136,10 +149,18 @@ public sealed partial class ComandaService
         }
 
         decimal total = lineas.Sum(l => l.total);
-        // Los pagos van en la tabla, como en el cobro del POS: el guardado los escribe una vez.
+        // Los pagos van en la tabla, como en el cobro del POS: el guardado los escribe una vez y
+        // consume el monedero activo del código de MONEDERO:código (MonederoId y MonederoCodigo).
         var tablaPagos = VentaDocumentoEsquema.CrearPagos();
+        tablaPagos.Columns.Add("MonederoId", typeof(int));
+        tablaPagos.Columns.Add("MonederoCodigo", typeof(string));
         foreach (PagoVenta p in pagos ?? new List<PagoVenta>())
-            tablaPagos.Rows.Add(p.IdFormaPago, null, p.Monto, null, p.Referencia);
+        {
+            string? codigo = (p.Referencia ?? "").StartsWith("MONEDERO:", StringComparison.Ordinal) ? p.Referencia!.Substring("MONEDERO:".Length).Trim() : null;
+            var monedero = codigo == null ? null : IxriZo.Clientes.MonederoService.BuscarPorCodigo(codigo, tx);
+            tablaPagos.Rows.Add(p.IdFormaPago, null, p.Monto, null, p.Referencia, null, null,
+                monedero is { Activo: true } ? monedero.IdMonedero : (int?)null, codigo);
+        }
         bool hayCredito = IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(idFormaPago)
             || (pagos != null && pagos.Any(p => IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(p.IdFormaPago)));
         return new VentaPorGuardar
@@ -176,8 +197,8 @@ public sealed partial class ComandaService
     }
 
     /// <summary>
-    /// SQL que deja la comanda cobrada con su venta y su hora de cierre, y libera su mesa (o las de
-    /// su grupo), como la cancelación.
+    /// SQL que deja la comanda cobrada con su venta y su hora de cierre, libera su mesa (o las de
+    /// su grupo) y cierra su tiempo abierto, como la cancelación.
     /// </summary>
     internal static string SqlComandaCobrada => @"
                 UPDATE dbo.MaestroComandas SET Status = @s, IdVenta = @v, FechaCierre = " + HorarioSistema.SqlAhora() + @"
@@ -186,5 +207,7 @@ public sealed partial class ComandaService
                 FROM   dbo.Mesas m
                 INNER JOIN dbo.MaestroComandas mc ON mc.IdComanda = @c
                 INNER JOIN dbo.Mesas cm ON cm.IdMesa = mc.IdMesa
-                WHERE  m.IdMesa = cm.IdMesa OR m.IdGrupoMesa = cm.IdGrupoMesa;";
+                WHERE  m.IdMesa = cm.IdMesa OR m.IdGrupoMesa = cm.IdGrupoMesa;
+                IF OBJECT_ID(N'dbo.ComandaTiempos', N'U') IS NOT NULL
+                UPDATE dbo.ComandaTiempos SET FechaFin = ISNULL(FechaFin, " + HorarioSistema.SqlAhora() + @"), Activo = 0 WHERE IdComanda = @c AND FechaFin IS NULL;";
 }

@@ -89,7 +89,8 @@ public partial class FrmComanda
         ConstruirBarraComanda();
         ConstruirBotonesComensal();
         ConfigurarLogoGridComanda();
-        _pedirNotas = PedirNotas();
+        _pedirNotas = Casilla("REST_PEDIR_NOTAS", "TRUE");
+        _pedirCantidad = Casilla("REST_PEDIR_CANTIDAD", "FALSE");
 
         AdoptarActor(MeseroIdentificado?.Usuario);
         CargarMeseroComanda();
@@ -122,15 +123,13 @@ public partial class FrmComanda
         return true;
     }
 
-    /// <summary>REST_PEDIR_NOTAS: preguntar las notas de cada partida; vacía o sin leer, sí (como la configuración).</summary>
-    private static bool PedirNotas()
+    /// <summary>
+    /// Casilla de la comanda (REST_PEDIR_NOTAS: preguntar las notas de cada partida; REST_PEDIR_CANTIDAD:
+    /// la cantidad); vacía o sin leer, lo que propone la configuración.
+    /// </summary>
+    private static bool Casilla(string clave, string porOmision)
     {
-        try
-        {
-            string valor = (new IxriZo.Configuracion.ConfigService().Get("REST_PEDIR_NOTAS") ?? "").Trim();
-            return valor.Length == 0 || valor.Equals("TRUE", StringComparison.OrdinalIgnoreCase)
-                || valor == "1" || valor.Equals("SI", StringComparison.OrdinalIgnoreCase);
-        }
-        catch { return true; }
+        try { return OpcionesRestaurante.LeerCasilla(new IxriZo.Configuracion.ConfigService().Get(clave), porOmision); }
+        catch { return OpcionesRestaurante.LeerCasilla(null, porOmision); }
     }
 }

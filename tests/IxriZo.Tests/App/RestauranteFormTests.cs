@@ -273,6 +273,8 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "1:60:", "4:40:AUT-1" },
                 venta.Pagos.Rows.Cast<DataRow>().Select(r => $"{r["IdFormaPago"]}:{r["Monto"]:0.##}:{r["Autorizacion"]}"));
             Assert.Equal(0m, venta.SaldoPendiente);
+            // Con MonederoId (y su código) en la tabla, el guardado consume los pagos con monedero.
+            Assert.True(venta.Pagos.Columns.Contains("MonederoId") && venta.Pagos.Columns.Contains("MonederoCodigo"));
             Assert.True(venta.EsEfectivoPorForma[1]);
             Assert.False(venta.EsEfectivoPorForma[4]);
 
@@ -359,12 +361,27 @@ namespace IxriZo.Tests.App
         [Fact]
         public void ComandaAplicaLasCasillasDeNotasYComensales()
         {
-            using var frm = new FrmComanda(0, 12, "Para llevar") { MeseroIdentificado = new IdentidadMesero.Mesero(4, "Luis", null) };
-            Avisos(() => Mostrar(frm));
-            // Sin valor guardado valen lo que propone la configuración: preguntar notas y agregar comensales.
-            Assert.True(Campo<bool>(frm, "_pedirNotas"));
-            Assert.True(Campo<bool>(frm, "_agregaComensales"));
-            frm.Close();
+            // REST_PEDIR_CANTIDAD guardada en TRUE (en la caché de la configuración, con su tabla ya revisada).
+            var (tienda, caja) = IxriZo.Configuracion.ConfigService.ContextoScope();
+            object Cache(string nombre) => typeof(IxriZo.Configuracion.ConfigService).GetField(nombre, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var esquema = (System.Collections.Concurrent.ConcurrentDictionary<string, bool>)Cache("_esquemaListo");
+            bool revisada = !esquema.TryAdd(IxriZo.Sincronizacion.ConexionRouter.CadenaActiva(), true);
+            ((System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)>)Cache("_cache"))[$"REST_PEDIR_CANTIDAD|{tienda}|{caja}"] = ("TRUE", long.MaxValue);
+            try
+            {
+                using var frm = new FrmComanda(0, 12, "Para llevar") { MeseroIdentificado = new IdentidadMesero.Mesero(4, "Luis", null) };
+                Avisos(() => Mostrar(frm));
+                // Sin valor guardado valen lo que propone la configuración: preguntar notas y agregar comensales.
+                Assert.True(Campo<bool>(frm, "_pedirNotas"));
+                Assert.True(Campo<bool>(frm, "_agregaComensales"));
+                Assert.True(Campo<bool>(frm, "_pedirCantidad"));
+                frm.Close();
+            }
+            finally
+            {
+                IxriZo.Configuracion.ConfigService.InvalidarCache();
+                if (!revisada) esquema.TryRemove(IxriZo.Sincronizacion.ConexionRouter.CadenaActiva(), out _);
+            }
         }
 
         // Job: RST-02 Charge a comanda (un cargo de la terminal que sale del cobro se reversa)
