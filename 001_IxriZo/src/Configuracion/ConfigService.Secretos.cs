@@ -3,12 +3,13 @@ namespace IxriZo.Configuracion
 public sealed partial class ConfigService
 {
     /// <summary>
-    /// Re-cifra con la llave de despliegue los secretos que esta caja puede leer; sin llave no hace
-    /// nada. Devuelve cuántos re-cifró.
+    /// Pone la llave nueva y re-cifra con ella los secretos que esta caja puede leer (AplicarLlave los
+    /// descifra con la anterior antes de escribirla); vacía solo quita la llave. Devuelve cuántos re-cifró.
     /// </summary>
-    public int MigrarSecretos()
+    public int MigrarSecretos(string llaveNueva)
     {
-        string llave = SecretosDespliegue.LlaveActual();
+        string llave = (llaveNueva ?? string.Empty).Trim();
+        if (llave.Length == 0) Cifrado.ConfigurarLlave(llave);
         return llave.Length == 0 ? 0 : SecretosDespliegue.AplicarLlave(llave).Migrados;
     }
 }
