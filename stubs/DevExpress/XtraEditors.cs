@@ -223,6 +223,9 @@ namespace DevExpress.XtraEditors
 
         /// <summary>Puntos por pulgada de la pantalla (el Control.DeviceDpi de .NET 4.7, que Mono no trae).</summary>
         public new int DeviceDpi { get { try { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(g.DpiX); } catch { return 96; } } }
+
+        /// <summary>Píxeles de diseño (96 ppp) a los ppp de la pantalla (el Control.LogicalToDeviceUnits de .NET 4.7, que Mono no trae).</summary>
+        public new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
     }
 
     /// <summary>Control de usuario base.</summary>
