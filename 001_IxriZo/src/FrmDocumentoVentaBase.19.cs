@@ -722,6 +722,8 @@ namespace IxriZo
 
                 // A la nueva venta que hay que poner
                 LimpiarFormularioVenta();
+                // Tras la venta se reintenta en segundo plano el timbrado de las facturas pendientes.
+                IxriZo.Fiscal.CfdiPendientesService.ReintentarEnSegundoPlano(Program.IdTienda);
 
                 if (facturarTrasVenta)
                 {

@@ -60,6 +60,15 @@ namespace IxriZo
             if (_entradaDecidida) return;
             _entradaDecidida = true;
 
+            // Avisos del inicio de sesión, en segundo plano; avisan sobre el Login (oculto), que dura toda la sesión.
+            Control dueno = Application.OpenForms.OfType<IxriZoLogin>().FirstOrDefault() ?? (Control)this;
+            IxriZo.Actualizacion.LicenciaAviso.AvisoVencimientoEnSegundoPlano(dueno);
+            HoraCajaAviso.VerificarEnSegundoPlano(dueno);
+            IxriZo.Actualizacion.AlmacenOtraTiendaAviso.VerificarEnSegundoPlano(dueno);
+            IxriZo.Actualizacion.CajasRepetidasAviso.VerificarEnSegundoPlano(dueno);
+            IxriZo.Actualizacion.CajaIniDiferenciaAviso.VerificarEnSegundoPlano(dueno);
+            IxriZo.Actualizacion.UsuariosRepetidosAviso.VerificarEnSegundoPlano(dueno);
+
             if (Program.ArranqueKiosko && _visibles.Contains(Modulo.Kiosko)) { Abrir(Modulo.Kiosko); return; }
 
             var usuario = Program.UsuarioActual;

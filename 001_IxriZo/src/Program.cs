@@ -176,6 +176,8 @@ namespace IxriZo
 
             // Bloqueo automático por inactividad.
             form.Shown += (_, _) => IxriZo.Security.BloqueoInactividad.Iniciar();
+            // Busca una versión nueva al arrancar, sin bloquear.
+            form.Shown += (_, _) => IxriZo.Actualizacion.ActualizacionService.VerificarEnSegundoPlano(form);
 
             // Vigila la invalidación de la licencia mientras IxriZo está abierto.
             var vigiaLicencia = new System.Windows.Forms.Timer { Interval = 5000 };
