@@ -233,6 +233,44 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: CFG-08 Hybrid mode and secrets migration: la llave nueva se escribe después de descifrar con la anterior (el respaldo del ini conserva la anterior)
+        [Fact]
+        public void CambiarLaLlaveDescifraConLaAnterior()
+        {
+            string ini = AppConfig.GetIniPath();
+            bool existia = System.IO.File.Exists(ini);
+            AppConfig.Ini.Write("General", SecretosDespliegue.CLAVE_INI, "vieja");
+            AppConfig.Ini.Save();
+            try
+            {
+                // El botón «Aplicar y migrar» le pasa la llave escrita; ConfigService pide la base al construirse, que aquí no hay.
+                var servicio = (ConfigService)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ConfigService));
+                servicio.MigrarSecretos("nueva");
+                Assert.Equal("nueva", SecretosDespliegue.LlaveActual());
+                var respaldo = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(ini), "conexion.ini.bak-secretos-*").Single();
+                Assert.Contains("SECRETOS_KEY=vieja", System.IO.File.ReadAllText(respaldo));
+            }
+            finally
+            {
+                AppConfig.Ini.Remove("General", SecretosDespliegue.CLAVE_INI);
+                if (existia) AppConfig.Ini.Save(); else System.IO.File.Delete(ini);
+                foreach (var f in System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(ini), "conexion.ini.bak-secretos-*")) System.IO.File.Delete(f);
+            }
+        }
+
+        // Job: POS-29 Configure system settings, under Mono: la pestaña Caja se arma (la sangría usa LogicalToDeviceUnits, que Mono no trae)
+        [Fact]
+        public void PestanaCajaSeArmaEnMono()
+        {
+            FrmConfigurarSistema frm = null;
+            Avisos(() => frm = Mostrar(new FrmConfigurarSistema()));
+            using (frm)
+            {
+                var pagina = (DevExpress.XtraTab.XtraTabPage)Llamar(frm, "CrearTabCaja");
+                Assert.Contains(Todos(pagina).OfType<DevExpress.XtraEditors.CheckEdit>(), c => c.Text == "Impedir el corte si hay facturas pendientes de timbrar");
+            }
+        }
+
         private static IEnumerable<System.Windows.Forms.Control> Todos(System.Windows.Forms.Control c) =>
             c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
     }

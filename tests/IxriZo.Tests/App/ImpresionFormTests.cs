@@ -14,6 +14,17 @@ namespace IxriZo.Tests.App
     /// <summary>Impresión: el texto y la maqueta que arma cada documento antes de mandarlo al papel.</summary>
     public class ImpresionFormTests
     {
+        // Job: POS-30 Choose printers per document, under Mono: la pregunta de papel e impresora se arma con un botón por papel
+        [Fact]
+        public void PreguntaDeImpresionOfreceCadaPapel()
+        {
+            using var frm = new FrmPreguntaImpresion();
+            frm.Preparar("Factura", new[] { TipoFormatoImpresion.Carta, TipoFormatoImpresion.Termico80 }, TipoFormatoImpresion.Carta, TipoFormatoImpresion.Carta,
+                _ => new IxriZo.Core.Impresion.ImpresoraResuelta("", 1, false, default, "", false, "Sin impresora asignada."));
+            Ventanas.Mostrar(frm);
+            Assert.Equal(2, Ventanas.Campo<System.Windows.Forms.FlowLayoutPanel>(frm, "flpPapeles").Controls.Count);
+        }
+
         // Job: POS-07 Charge the sale and print the ticket (TicketPrintService, TicketLineaFormato): renglones del ticket
         [Fact]
         public void RenglonesDelTicketDeVenta()

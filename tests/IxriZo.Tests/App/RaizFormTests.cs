@@ -6,6 +6,21 @@ namespace IxriZo.Tests.App
     /// <summary>Las ventanas sueltas en la raíz de 001 (catálogos de alta rápida).</summary>
     public class RaizFormTests
     {
+        // Job: ST-07 Choose a module: al iniciar la sesión arrancan en segundo plano los avisos (hora de la caja, licencia, cajas y usuarios repetidos…)
+        [Fact]
+        public void InicioDeSesionArrancaLosAvisos()
+        {
+            ModuleSelect.ReiniciarEntrada();
+            ModuleSelect frm = null;
+            using (ComoAdministrador())
+                Avisos(() => frm = Mostrar(new ModuleSelect()));
+            frm.Hide();
+            frm.Dispose();
+            var verificado = typeof(Program).Assembly.GetType("IxriZo.Configuracion.HoraCajaAviso")
+                .GetField("_yaVerificado", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.Equal(1, (int)verificado.GetValue(null));
+        }
+
         // Job: ADM-28 Maintain base catalogues (CategoriasMod): una categoría sin descripción no se agrega
         [Fact]
         public void CategoriaSinDescripcionNoSeAgrega()
