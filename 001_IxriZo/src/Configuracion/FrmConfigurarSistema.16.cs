@@ -183,11 +183,11 @@ namespace IxriZo.Configuracion
                 _metodoUtilidadVisto = metodoVigente;
                 _metodoUtilidadLeido = true;
                 // Index -1 leaves the radio group with nothing selected when no method was ever
-                // saved, instead of showing a default as if it had been chosen. Index 1 is
-                // SobreCosto; every other method shows as index 0.
+                // saved, instead of showing a default as if it had been chosen. Index 0 is
+                // SobreCosto; every other method shows as index 1.
                 _rgMetodoUtilidad.SelectedIndex = metodo is null
                     ? -1
-                    : (metodo == BaseMargen.SobreCosto ? 1 : 0);
+                    : (metodo == BaseMargen.SobreCosto ? 0 : 1);
                 _pisoUtilidadTextoCargado = pisoTexto ?? string.Empty;
                 // The original text is kept beside its parsed markup, so later steps can tell
                 // whether the floor itself changed or only how it is displayed.

@@ -129,7 +129,7 @@ namespace IxriZo.Configuracion
                 CargarMetodoYPisoUtilidad(Core.Compras.MargenBase.DesdeConfig(_configService.GetGlobal("PRECIOS_METODO_UTILIDAD")), _configService.Get("PRECIO_MARGEN_MINIMO_PCT"));
                 // Oferta que deja el precio bajo su costo de compra.
                 _cboOfertaBajoCosto.SelectedIndex = Core.Ventas.MargenMinimoRegla.ModoDesdeConfig(_configService.Get("OFERTA_BAJO_COSTO_MODO")) switch
-                { Core.Ventas.ModoOfertaBajoCosto.Avisar => 1, Core.Ventas.ModoOfertaBajoCosto.Bloquear => 2, _ => 0 };
+                { Core.Ventas.ModoOfertaBajoCosto.Reducir => 1, Core.Ventas.ModoOfertaBajoCosto.Bloquear => 2, _ => 0 };
             }
             // "Pedir el descuento por partida": separado de permitirlo. Si nunca se guardó,
             // hereda la casilla anterior.

@@ -131,14 +131,18 @@ namespace IxriZo.Configuracion
             bool cambioLaHora = CambioLaHora();
             _capturaGuardado = new List<KeyValuePair<string, string>>();
             _globalesGuardado = new List<ConfigAlcanceService.EscrituraGlobal>();
+            List<(string, Action)> trasGuardar = _trasGuardar = new List<(string, Action)>();
+            List<Action> alGuardar = _alGuardar = new List<Action>();
             try
             {
+                CapturarPestanas();
                 if (Toca(Pestana.Generales))
                 {
                     GuardarDomicilioEmpresa();
                     GuardarPagare();
+                    // Si cambió la hora, sus claves van juntas al alcance elegido aunque alguna no cambie.
                     foreach (KeyValuePair<string, string> par in ParesHora())
-                        Capturar(par.Key, par.Value);
+                        if (cambioLaHora) CapturarSinFiltro(par.Key, par.Value); else Capturar(par.Key, par.Value);
                 }
                 if (Toca(Pestana.Restaurante))
                     GuardarOpcionesRestaurante();
@@ -167,7 +171,18 @@ namespace IxriZo.Configuracion
             {
                 _capturaGuardado = null;
                 _globalesGuardado = null;
+                _trasGuardar = null;
+                _alGuardar = null;
             }
+
+            // Ya guardado: lo que espera al guardado y las cachés que releen lo nuevo.
+            foreach ((string que, Action hacer) in trasGuardar)
+            {
+                try { hacer(); }
+                catch (Exception ex) { IxriZo.Diagnostico.ErroresUi.Mostrar(this, nameof(FrmConfigurarSistema), "La configuración se guardó, pero no se pudo actualizar " + que + ".", ex); }
+            }
+            foreach (Action refrescar in alGuardar)
+                refrescar();
 
             if (cambioLaHora)
                 AplicarHoraDeLaBase();

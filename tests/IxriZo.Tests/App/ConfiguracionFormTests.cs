@@ -233,6 +233,35 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: POS-29 Configure system settings: «Guardar» captura lo que carga cada pestaña construida (aquí Punto de venta), no solo unas cuantas
+        [Fact]
+        public void GuardarCapturaLoQueCargaLaPestana()
+        {
+            using var frm = new FrmConfigurarSistema();
+            foreach (System.Collections.DictionaryEntry p in Campo<System.Collections.IDictionary>(frm, "_perezosas"))
+                if (p.Key.ToString() == "PuntoVenta") Llamar(frm, "Construir", p.Value);
+            Campo<DevExpress.XtraEditors.CheckEdit>(frm, "_chkPosSolicitarObservaciones").Checked = true;
+
+            // Sin base el guardado se detiene con un aviso; mientras el aviso está abierto, lo capturado sigue pendiente.
+            var capturado = new List<string>();
+            var reloj = new System.Windows.Forms.Timer { Interval = 50 };
+            reloj.Tick += (_, _) =>
+            {
+                foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(EsCuadroDeMensaje).ToList())
+                {
+                    var pendiente = Campo<List<KeyValuePair<string, string>>>(frm, "_capturaGuardado");
+                    if (pendiente != null) capturado.AddRange(pendiente.Select(par => par.Key + "=" + par.Value));
+                    f.Close();
+                }
+            };
+            reloj.Start();
+            try { Llamar(frm, "GuardarConfiguracion"); }
+            finally { reloj.Stop(); reloj.Dispose(); }
+
+            Assert.Contains("POS_SOLICITAR_OBSERVACIONES=TRUE", capturado);
+            Assert.Contains("POS_VENTANA_SIMPLIFICADA=FALSE", capturado);
+        }
+
         // Job: CFG-08 Hybrid mode and secrets migration: la llave nueva se escribe después de descifrar con la anterior (el respaldo del ini conserva la anterior)
         [Fact]
         public void CambiarLaLlaveDescifraConLaAnterior()
