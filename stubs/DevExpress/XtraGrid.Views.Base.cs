@@ -65,8 +65,10 @@ namespace DevExpress.XtraGrid.Views.Base
         public void Focus() => GridControl?.Focus();
         public bool IsFocusedView => true;
 
-        /// <summary>Vuelve a leer las filas del origen.</summary>
-        public virtual void RefreshData() => OrigenCambiado();
+        /// <summary>Vuelve a leer las filas del origen; como en la real, sin avisar DataSourceChanged.</summary>
+        public virtual void RefreshData() { _releyendo = true; try { OrigenCambiado(); } finally { _releyendo = false; } }
+
+        private bool _releyendo;
 
         public void ShowPrintPreview() { }
         public void ShowRibbonPrintPreview() { }
@@ -75,9 +77,9 @@ namespace DevExpress.XtraGrid.Views.Base
         protected virtual bool IsReadOnlyView() => false;
 
         /// <summary>El origen de la rejilla cambió o se volvió a leer.</summary>
-        internal virtual void OrigenCambiado() => DataSourceChanged?.Invoke(this, EventArgs.Empty);
+        internal virtual void OrigenCambiado() => AvisarOrigen();
 
-        internal void AvisarOrigen() => DataSourceChanged?.Invoke(this, EventArgs.Empty);
+        internal void AvisarOrigen() { if (!_releyendo) DataSourceChanged?.Invoke(this, EventArgs.Empty); }
 
         /// <summary>Reenvía un evento de ratón de la rejilla (0 abajo, 1 arriba, 2 clic, 3 doble clic).</summary>
         internal void AlRaton(EventArgs e, int tipo)

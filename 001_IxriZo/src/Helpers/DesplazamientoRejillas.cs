@@ -522,9 +522,9 @@ namespace IxriZo.Helpers
         private static int Escalar(int px96, Control c)
         {
             int ppp = 96;
-            // DeviceDpi is read only once a handle exists. Before that, and on any error, 96 is
-            // assumed.
-            try { if (c != null && c.IsHandleCreated) ppp = c.DeviceDpi; } catch { }
+            // The DPI is read only once a handle exists (through its Graphics: Mono has no
+            // DeviceDpi). Before that, and on any error, 96 is assumed.
+            try { if (c != null && c.IsHandleCreated) { using var g = c.CreateGraphics(); ppp = (int)g.DpiX; } } catch { }
             // Example: 400 design px at 120 ppp gives 400 × 120 / 96 = 500. At 144 ppp it gives
             // 600.
             return (int)Math.Round(px96 * ppp / 96.0);
