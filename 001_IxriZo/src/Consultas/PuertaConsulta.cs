@@ -35,10 +35,11 @@ namespace IxriZo.Consultas
         /// Crea la consulta de un renglón de la Tabla de Despliegue de Vistas. Si el renglón
         /// es SQL Libre con SQL guardado en el catálogo, usa exactamente ese mismo SELECT;
         /// en otro caso abre la vista como SELECT *. Un renglón SQL Libre sin SQL guardado
-        /// abre la vista con el nombre del renglón.
+        /// abre la vista con el nombre del renglón. Una vista vw_totvtas_* abre su reporte de totales.
         /// </summary>
-        internal static ConsultasGenericoFrm CrearConsultaDeVista(RenglonVistaMenu r)
+        internal static Form CrearConsultaDeVista(RenglonVistaMenu r)
         {
+            if (Ventas.PresetTotalesVentas.PorVista(r.NombreVista) is { } preset) return new Ventas.FrmReporteTotalesVentas(preset);
             // Saved SQL counts only when it has non-whitespace text; a free row with empty or
             // blank SQL falls through to the view path and opens its view name as SELECT *.
             if (r.EsLibre && !string.IsNullOrWhiteSpace(r.ConsultaSql))

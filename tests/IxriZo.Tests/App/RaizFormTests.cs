@@ -133,6 +133,23 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: ADM (menú de Administración) Ventas: un renglón sobre una vista vw_totvtas_* abre el reporte de totales con su variante
+        [Fact]
+        public void RenglonDeTotalesDeVentaAbreSuReporte()
+        {
+            using (ComoAdministrador())
+            using (var shell = Mostrar(new AccordionShellForm()))
+            {
+                var renglones = Renglones(("Ventas", "Descuentos otorgados por cliente", ""));
+                renglones.Rows[0]["nombre_vista"] = "vw_totvtas_descuentos_cliente";
+                Poner(shell, "_renglones", renglones);
+                Avisos(() => shell.AbrirModuloPorNombre("Descuentos otorgados por cliente"));
+                var reporte = Assert.IsType<IxriZo.Consultas.Ventas.FrmReporteTotalesVentas>(Assert.Single(shell.MdiChildren));
+                Assert.Equal(IxriZo.Consultas.Ventas.PresetTotalesVentas.DescuentosCliente.Clave, reporte.ClavePreset);
+                reporte.Close();
+            }
+        }
+
         /// <summary>Renglones del menú (modulo, nombre_item, formulario_consulta), como los lee RefrescarMenu.</summary>
         private static DataTable Renglones(params (string Modulo, string Item, string Formulario)[] renglones)
         {

@@ -161,13 +161,9 @@ namespace IxriZo.Consultas.Ventas
             Eje = new[] { "Cajero", "Vendedor" },
         };
 
-        /// <summary>
-        /// The only Clave with a hyphen: its view, vw_totvtas_descuentos-cliente, is not a regular
-        /// T-SQL identifier and has to be written in brackets.
-        /// </summary>
         public static readonly PresetTotalesVentas DescuentosCliente = new PresetTotalesVentas
         {
-            Clave = "descuentos-cliente", Titulo = "Descuentos otorgados por cliente",
+            Clave = "descuentos_cliente", Titulo = "Descuentos otorgados por cliente",
             Ayuda = "Cuánto se le rebajó a cada cliente en el periodo",
             Eje = new[] { "Cliente" },
         };
