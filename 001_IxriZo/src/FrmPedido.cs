@@ -19,6 +19,8 @@ namespace IxriZo
         /// Folio series used for orders.
         /// </summary>
         protected override string SerieFolio => "TP";
+        protected override string PermisoParaAbrir => "FUNC_VENTA_PEDIDO";
+        protected override string NombreParaPermiso => "Crear pedido";
 
         public FrmPedido() : this(ModoCapturaConsulta.Nuevo, null) { }
 

@@ -453,11 +453,12 @@ namespace IxriZo.Consultas
 
             if (!string.IsNullOrEmpty(def.TablaDetalle))
             {
-                if (!TablaExiste(cnn, def.TablaDetalle))
+                // Los pedidos se leen de la tabla de partidas en la que los guarda PedidosService.
+                tabla = _destino == "Pedido" ? Pedidos.PedidosService.ResolverTablaDetalle(cnn) : def.TablaDetalle;
+                if (!TablaExiste(cnn, tabla))
                 {
                     return null;
                 }
-                tabla = def.TablaDetalle;
                 donde = "p.[" + def.ColDetalleLlave + "] = @Id";
                 parametros.Add(new SqlParameter("@Id", SqlDbType.Int) { Value = _id });
                 // The order column is used only if it exists in this database. Otherwise lines

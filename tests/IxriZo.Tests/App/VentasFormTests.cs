@@ -71,6 +71,28 @@ namespace IxriZo.Tests.App
             Assert.Contains("Pedido: Ese pedido no tiene partidas que cobrar.", avisos);
         }
 
+        // Job: POS-09 Create customer orders: el pedido se abre con el permiso de pedidos, no con el de la venta
+        [Fact]
+        public void PedidoPideElPermisoDePedidos()
+        {
+            // Un usuario que sólo puede levantar pedidos (su caché de permisos, como la dejaría la base).
+            var antes = Program.UsuarioActual;
+            Program.UsuarioActual = new UsuarioActual { IdUsuario = 902, Usuario = "pedidos" };
+            var cache = (IDictionary)typeof(RoleGuard).GetField("_cachePorUsuario", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            cache[902] = new HashSet<string> { "FUNC_VENTA_PEDIDO" };
+            try
+            {
+                using var frm = new FrmPedido();
+                var alCargar = Avisos(() => Record.Exception(() => Llamar(frm, "VentasFrm_Load", frm, EventArgs.Empty)));
+                Assert.DoesNotContain("FrmSupervisorAuth", alCargar);
+            }
+            finally
+            {
+                RoleGuard.InvalidarCache();
+                Program.UsuarioActual = antes;
+            }
+        }
+
         // Job: POS-28 Removed lines: descartar el ticket anota sus partidas como descartadas, no como quitadas
         [Fact]
         public void TicketDescartadoSeAnotaComoDescartado()
