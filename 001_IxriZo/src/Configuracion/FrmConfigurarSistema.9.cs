@@ -200,15 +200,7 @@ namespace IxriZo.Configuracion
                     // Selector de Tipo de comando: al elegir un perfil precarga su comando de apertura.
                     // "Personalizado" deja el campo libre.
                     var txtCmd = txtParametro;
-                    _cmbCajonTipoComando.SelectedIndexChanged += (_, _) =>
-                    {
-                        string sel = (_cmbCajonTipoComando.EditValue ?? string.Empty).ToString();
-                        // Only the two known profiles overwrite the text. Picking "Personalizado"
-                        // or clearing the selection leaves whatever command the user already
-                        // typed.
-                        if (sel == ImpresionConfig.PerfilEscPos) txtCmd.Text = CatalogoTicket.CajonApertura;
-                        else if (sel == ImpresionConfig.PerfilSte) txtCmd.Text = CatalogoTicket.CajonAperturaSte;
-                    };
+                    _cmbCajonTipoComando.SelectedIndexChanged += CrearPrellenadoCajon(txtCmd);
 
                     layout.Controls.AddRange(new Control[] { _cmbCajonMetodo, _cmbCajonTipoComando });
                     grpTrad.AddItem("Método de apertura", _cmbCajonMetodo);
@@ -236,8 +228,8 @@ namespace IxriZo.Configuracion
                         // scanner path further clamps the data bits to the 5–8 range.
                         int baud = int.TryParse(cBaud.EditValue?.ToString(), out int b) ? b : 9600;
                         int dbits = int.TryParse(cDatos.EditValue?.ToString(), out int d) ? d : 8;
-                        // An empty spin value falls back to 2000 ms.
-                        int timeout = spnReadTimeout.EditValue is decimal td ? (int)td : 2000;
+                        // An empty spin value, or none (the scanner has no timeout), falls back to 2000 ms.
+                        int timeout = spnReadTimeout?.EditValue is decimal td ? (int)td : 2000;
 
                         // Báscula: se arma un SerialOPOSDevice efímero solo para leer y se corre un
                         // HarnessLectura de 1 lectura sobre él.
@@ -283,8 +275,8 @@ namespace IxriZo.Configuracion
                             Handshake = tieneValorHandshake(cHs.EditValue) ? tieneHandshakeParse(cHs.EditValue) : Handshake.None,
                             ReadTimeout = timeout <= 0 ? 2000 : timeout
                         };
-                        // An empty suffix text falls back to a carriage return as the terminator.
-                        var sufijo = !string.IsNullOrEmpty(cParam.Text) ? ParseSufijoEscaner(cParam.Text) : Bytes($"\r");
+                        // An empty or absent suffix text falls back to a carriage return as the terminator.
+                        var sufijo = !string.IsNullOrEmpty(cParam?.Text) ? ParseSufijoEscaner(cParam.Text) : Bytes($"\r");
 
                         // The wait cursor is restored in finally, so it is reset even when opening
                         // or reading the port throws.
@@ -327,10 +319,7 @@ namespace IxriZo.Configuracion
             var txtOposNombre = new TextEdit { Properties = { NullValuePrompt = nombreDef } };
             var txtOposProgId = new TextEdit { Properties = { NullValuePrompt = progDef + " (default)" } };
             var btnOposProbar = new SimpleButton { Text = "Probar " + titulo.ToLowerInvariant() + " OPOS" };
-            // A blank logical name falls back to the per-device default shown as the prompt. The
-            // ProgID is passed as typed, possibly empty, and the test methods decide what an empty
-            // ProgID means.
-            btnOposProbar.Click += async (_, _) => await ProbarDispositivoOpos(codigo, string.IsNullOrWhiteSpace(txtOposNombre.Text) ? nombreDef : txtOposNombre.Text.Trim(), txtOposProgId.Text.Trim());
+            btnOposProbar.Click += CrearPruebaOpos(codigo, nombreDef, txtOposNombre, txtOposProgId);
             layout.Controls.AddRange(new Control[] { txtOposNombre, txtOposProgId, btnOposProbar });
             grpOpos.AddItem("Nombre lógico (SetupPOS)", txtOposNombre);
             grpOpos.AddItem("ProgID (opcional)", txtOposProgId);

@@ -143,6 +143,8 @@ namespace IxriZo.Configuracion
                     // Si cambió la hora, sus claves van juntas al alcance elegido aunque alguna no cambie.
                     foreach (KeyValuePair<string, string> par in ParesHora())
                         if (cambioLaHora) CapturarSinFiltro(par.Key, par.Value); else Capturar(par.Key, par.Value);
+                    if (cambioLaHora)
+                        TrasGuardar("la hora de esta caja", RecargarHoraDeEstaCaja);
                 }
                 if (Toca(Pestana.Restaurante))
                     GuardarOpcionesRestaurante();
@@ -186,6 +188,8 @@ namespace IxriZo.Configuracion
 
             if (cambioLaHora)
                 AplicarHoraDeLaBase();
+            if (Toca(Pestana.Generales) && !_chkAzureServidor.Checked)
+                AvisarZonaAlGuardar(ZonaCapturada());
             RecordarCargado(ParesHora());
             TomarHuellas();
             XtraMessageBox.Show(this, "Configuración guardada.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);

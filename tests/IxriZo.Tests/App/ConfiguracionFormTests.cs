@@ -233,6 +233,34 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: CFG-04 Configure devices: «Probar lectura» del escáner (sin timeout ni sufijo en pantalla) llega al puerto;
+        // el tipo de comando del cajón precarga su comando salvo mientras se carga lo guardado
+        [Fact]
+        public void DispositivosPruebanYPrecarganComoSeCarga()
+        {
+            FrmConfigurarSistema frm = null;
+            Avisos(() => frm = Mostrar(new FrmConfigurarSistema()));
+            using (frm)
+            {
+                var pagina = (DevExpress.XtraTab.XtraTabPage)Llamar(frm, "CrearTabDispositivos");
+                var dispositivos = Campo<Dictionary<string, SerialDeviceControls>>(frm, "_serialDevices");
+                dispositivos["ESCANER"].Puerto.EditValue = "COM99";
+                var probar = Todos(pagina).OfType<DevExpress.XtraEditors.SimpleButton>().Where(b => b.Text == "Probar lectura").Last();
+                var avisos = Avisos(() => probar.PerformClick());
+                Assert.StartsWith("Probar escaner: No fue posible leer del puerto COM99", Assert.Single(avisos));
+
+                var comando = dispositivos["CAJON"].ParametroExtra;
+                var tipo = Campo<DevExpress.XtraEditors.ComboBoxEdit>(frm, "_cmbCajonTipoComando");
+                comando.Text = "27,112,1,25,250";
+                Poner(frm, "_suppressCajonPrefill", true);
+                tipo.Text = "ESC/POS";
+                Assert.Equal("27,112,1,25,250", comando.Text);
+                Poner(frm, "_suppressCajonPrefill", false);
+                tipo.Text = "Star";
+                Assert.Equal("27,7,10,10", comando.Text);
+            }
+        }
+
         // Issue 17: MainScript.sql va junto a IxriZo.exe y, partido por el separador del programa, crea las tablas base
         [Fact]
         public void MainScriptCreaLasTablasBase()
