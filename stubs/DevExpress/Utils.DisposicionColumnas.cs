@@ -16,9 +16,16 @@ namespace DevExpress.Utils
             xml.Save(escritor);
         }
 
-        public static List<(string Nombre, string Campo, int Indice, int Ancho)> Leer(Stream origen)
-            => XElement.Load(origen).Elements("Columna")
-                .Select(e => ((string)e.Attribute("Nombre") ?? string.Empty, (string)e.Attribute("Campo") ?? string.Empty, (int)e.Attribute("Indice"), (int)e.Attribute("Ancho")))
-                .ToList();
+        /// <summary>Devuelve a cada columna del layout (por su nombre o, sin él, por su campo) su posición y su ancho con
+        /// <paramref name="poner"/>; las columnas que el layout no trae se quedan como están.</summary>
+        public static void Restaurar<T>(Stream origen, Func<string, T?> porNombre, Func<string, T?> porCampo, Action<T, int, int> poner) where T : class
+        {
+            foreach (var e in XElement.Load(origen).Elements("Columna"))
+            {
+                string nombre = (string)e.Attribute("Nombre") ?? string.Empty;
+                var c = (nombre.Length > 0 ? porNombre(nombre) : null) ?? porCampo((string)e.Attribute("Campo") ?? string.Empty);
+                if (c != null) poner(c, (int)e.Attribute("Indice"), (int)e.Attribute("Ancho"));
+            }
+        }
     }
 }

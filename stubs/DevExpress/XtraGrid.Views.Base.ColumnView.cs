@@ -507,18 +507,9 @@ namespace DevExpress.XtraGrid.Views.Base
         public void SaveLayoutToStream(Stream stream)
             => DisposicionColumnas.Guardar(stream, Columns.Select(c => (c.Name, c.FieldName, c.VisibleIndex, c.Width)));
 
-        /// <summary>Devuelve a cada columna del layout (por su nombre o, sin él, por su campo) su orden, ancho y visibilidad;
-        /// las columnas que el layout no trae se quedan como están.</summary>
+        /// <summary>Devuelve a cada columna del layout su orden, ancho y visibilidad.</summary>
         public void RestoreLayoutFromStream(Stream stream)
-        {
-            foreach (var (nombre, campo, indice, ancho) in DisposicionColumnas.Leer(stream))
-            {
-                var c = (nombre.Length > 0 ? Columns.ColumnByName(nombre) : null) ?? Columns.ColumnByFieldName(campo);
-                if (c == null) continue;
-                c.Width = ancho;
-                c.VisibleIndex = indice;
-            }
-        }
+            => DisposicionColumnas.Restaurar(stream, Columns.ColumnByName, Columns.ColumnByFieldName, (c, indice, ancho) => { c.Width = ancho; c.VisibleIndex = indice; });
 
         // --- datos ---
 

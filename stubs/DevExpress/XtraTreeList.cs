@@ -110,17 +110,9 @@ namespace DevExpress.XtraTreeList
         public void SaveLayoutToStream(Stream stream)
             => DisposicionColumnas.Guardar(stream, Columns.Select(c => (c.Name, c.FieldName, c.VisibleIndex, c.Width)));
 
-        /// <summary>Devuelve a cada columna del layout (por nombre o, sin él, por campo) su orden, ancho y visibilidad.</summary>
+        /// <summary>Devuelve a cada columna del layout su orden, ancho y visibilidad.</summary>
         public void RestoreLayoutFromStream(Stream stream)
-        {
-            foreach (var (nombre, campo, indice, ancho) in DisposicionColumnas.Leer(stream))
-            {
-                var c = (nombre.Length > 0 ? Columns.ColumnByName(nombre) : null) ?? Columns.ColumnByFieldName(campo);
-                if (c == null) continue;
-                c.Width = ancho;
-                c.VisibleIndex = indice;
-            }
-        }
+            => DisposicionColumnas.Restaurar(stream, Columns.ColumnByName, Columns.ColumnByFieldName, (c, indice, ancho) => { c.Width = ancho; c.VisibleIndex = indice; });
 
         /// <summary>Libro de Excel con las columnas visibles y un renglón por nodo visible, en el orden del árbol.</summary>
         public void ExportToXlsx(string filePath)
