@@ -26,8 +26,8 @@ namespace DevExpress.XtraGrid.Columns
         public int MaxWidth { get; set; }
         public int GroupIndex { get; set; } = -1;
         /// <summary>Lugar de la columna entre las que ordenan la vista; al cambiar, la vista se reordena.</summary>
-        public int SortIndex { get => _sortIndex; set { _sortIndex = value; View?.OrdenCambiado(); } }
-        public ColumnSortOrder SortOrder { get => _sortOrder; set { _sortOrder = value; View?.OrdenCambiado(); } }
+        public int SortIndex { get => _sortIndex; set { _sortIndex = value; View?.FilasCambiadas(); } }
+        public ColumnSortOrder SortOrder { get => _sortOrder; set { _sortOrder = value; View?.FilasCambiadas(); } }
         public ColumnSortMode SortMode { get; set; }
         public ColumnGroupInterval GroupInterval { get; set; }
         /// <summary>Campo por el que se ordena y agrupa la columna en vez del suyo.</summary>

@@ -539,8 +539,8 @@ namespace DevExpress.XtraGrid.Views.Base
             ColumnFilterChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        /// <summary>Se vuelven a calcular las filas; el foco se queda en rango.</summary>
-        private void FilasCambiadas()
+        /// <summary>Se vuelven a calcular las filas (también al cambiar el orden de una columna); el foco se queda en rango.</summary>
+        internal void FilasCambiadas()
         {
             int antes = _filas?.Count ?? -1;
             _filas = null;
@@ -609,8 +609,6 @@ namespace DevExpress.XtraGrid.Views.Base
             }
             return string.Compare(Convert.ToString(a, CultureInfo.CurrentCulture), Convert.ToString(b, CultureInfo.CurrentCulture), StringComparison.CurrentCulture);
         }
-
-        internal void OrdenCambiado() => FilasCambiadas();
 
         private List<object> FiltrarConRowFilter(DataView dv, List<object> filas)
         {
