@@ -131,12 +131,14 @@ namespace DevExpress.XtraGrid
 
         private IEnumerable<BaseView> Vistas() => ViewCollection.Where(v => v.GridControl == this);
 
-        /// <summary>Lista de filas del origen (la vista por defecto de una tabla, la lista de un BindingSource...).</summary>
-        internal IList? ListaDeDatos()
+        internal IList? ListaDeDatos() => ListaDe(_dataSource, _dataMember);
+
+        /// <summary>Lista de filas de un origen (la vista por defecto de una tabla, la lista de un BindingSource...); también la
+        /// de la tabla dinámica.</summary>
+        internal static IList? ListaDe(object? ds, string dataMember)
         {
-            object? ds = _dataSource;
             if (ds is DataSet set)
-                ds = !string.IsNullOrEmpty(_dataMember) && set.Tables.Contains(_dataMember) ? set.Tables[_dataMember]
+                ds = !string.IsNullOrEmpty(dataMember) && set.Tables.Contains(dataMember) ? set.Tables[dataMember]
                     : set.Tables.Count > 0 ? set.Tables[0] : null;
             if (ds is DataTable t) return t.DefaultView;
             if (ds is IList l) return l;

@@ -2,7 +2,6 @@
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Data;
 using DevExpress.Data.PivotGrid;
 using DevExpress.Utils;
 using DevExpress.XtraPivotGrid.Customization;
@@ -79,7 +78,7 @@ namespace DevExpress.XtraPivotGrid
             _tabla.Rows.Clear();
             _tabla.Columns.Clear();
             _celdas.Clear();
-            IList? lista = _dataSource switch { DataTable t => t.DefaultView, IListSource ls => ls.GetList(), IList l => l, _ => null };
+            var lista = DevExpress.XtraGrid.GridControl.ListaDe(_dataSource, DataMember);
             if (lista == null) return;
 
             List<PivotGridField> Area(PivotArea area) => Fields.Where(f => f.Visible && f.Area == area)
