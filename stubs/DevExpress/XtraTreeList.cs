@@ -217,13 +217,7 @@ namespace DevExpress.XtraTreeList
             FocusedNode = Nodes.FirstOrDefault();
         }
 
-        internal IList? Lista() => _dataSource switch
-        {
-            DataTable t => t.DefaultView,
-            IList l => l,
-            IListSource ls => ls.GetList(),
-            _ => null,
-        };
+        internal IList? Lista() => XtraGrid.GridControl.ListaDe(_dataSource, string.Empty);
 
         private PropertyDescriptorCollection Campos()
         {
