@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using DevExpress.XtraEditors;
 using IxriZo.Core.Configuracion;
-using IxriZo.Helpers;
 
 namespace IxriZo.Configuracion
 {
@@ -492,15 +491,7 @@ namespace IxriZo.Configuracion
             if (Toca(Pestana.Hibrido))
             {
                 // La cadena local y la remota viven en el conexion.ini de esta caja (cifradas): se escriben tras guardar.
-                var local = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder();
-                try { local.ConnectionString = SecretProtector.Unprotect(AppConfig.GetGeneral("HIBRIDO_LOCAL_CS", string.Empty)).Trim(); }
-                catch { local.Clear(); }
-                local.DataSource = _txtHibServidor.Text.Trim();
-                local.InitialCatalog = _txtHibBd.Text.Trim();
-                local.IntegratedSecurity = _chkHibWinAuth.Checked;
-                local.UserID = _chkHibWinAuth.Checked ? string.Empty : _txtHibUsuario.Text.Trim();
-                local.Password = _chkHibWinAuth.Checked ? string.Empty : _txtHibPassword.Text;
-                string cadenaLocal = local.DataSource.Length == 0 ? string.Empty : local.ConnectionString;
+                string cadenaLocal = ConstruirCadenaLocalDesdeForm();
                 string activo = _chkHibActivo.Checked ? "1" : "0";
                 string remota = _txtSyncRemoto.Text;
                 TrasGuardar("el modo híbrido en el conexion.ini de esta caja", () =>
