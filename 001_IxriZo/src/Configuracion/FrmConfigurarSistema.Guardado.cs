@@ -140,12 +140,13 @@ namespace IxriZo.Configuracion
                 foreach (var par in _edPropuesta)
                     Capturar(Core.Impresion.PropuestaEconomica.ClaveDe(par.Key), ObtenerTexto(par.Value.EditValue));
                 Capturar(Core.Impresion.PropuestaEconomica.ClaveAgrupador, _cmbPropuestaAgrupador.SelectedIndex < 0 ? string.Empty
-                    : Core.Impresion.PropuestaEconomica.Agrupadores[_cmbPropuestaAgrupador.SelectedIndex].ToString().ToUpperInvariant());
+                    : Core.Impresion.PropuestaEconomica.ValorConfig(Core.Impresion.PropuestaEconomica.Agrupadores[_cmbPropuestaAgrupador.SelectedIndex]));
                 B(Core.Impresion.PropuestaEconomica.ClaveImporteConImpuestos, _chkPropuestaImporteConImpuestos);
                 B("COTIZACION_PREGUNTA_CONDICION", _chkCotizacionCondicion);
                 B(Ventas.ExistenciaDocumentoConfig.ClaveCotizacion, _chkCotizacionSinExistencia);
                 B(Ventas.ExistenciaDocumentoConfig.ClavePedido, _chkPedidoSinExistencia);
-                Capturar("COTIZACION_EXIGE_CLIENTE", _cmbCotizacionCliente.SelectedIndex switch { 1 => "PREGUNTAR", 2 => "EXIGIR", _ => "NO" });
+                Capturar("COTIZACION_EXIGE_CLIENTE", Core.Ventas.ClienteCotizacion.Texto(_cmbCotizacionCliente.SelectedIndex switch
+                    { 1 => Core.Ventas.ExigenciaClienteCotizacion.Preguntar, 2 => Core.Ventas.ExigenciaClienteCotizacion.Exigir, _ => Core.Ventas.ExigenciaClienteCotizacion.No }));
                 B(KEY_COTIZACION_PREGUNTA_CORREO, _chkCotizacionPreguntaCorreo);
                 B(KEY_COTIZACION_PREGUNTA_WHATSAPP, _chkCotizacionPreguntaWhatsApp);
                 B(KEY_COTIZACION_OFRECE_ANTICIPO, _chkCotizacionOfreceAnticipo);
