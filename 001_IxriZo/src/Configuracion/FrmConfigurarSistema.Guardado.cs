@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using DevExpress.XtraEditors;
 using IxriZo.Core.Configuracion;
-using IxriZo.Helpers;
 
 namespace IxriZo.Configuracion
 {
@@ -141,12 +140,13 @@ namespace IxriZo.Configuracion
                 foreach (var par in _edPropuesta)
                     Capturar(Core.Impresion.PropuestaEconomica.ClaveDe(par.Key), ObtenerTexto(par.Value.EditValue));
                 Capturar(Core.Impresion.PropuestaEconomica.ClaveAgrupador, _cmbPropuestaAgrupador.SelectedIndex < 0 ? string.Empty
-                    : Core.Impresion.PropuestaEconomica.Agrupadores[_cmbPropuestaAgrupador.SelectedIndex].ToString().ToUpperInvariant());
+                    : Core.Impresion.PropuestaEconomica.ValorConfig(Core.Impresion.PropuestaEconomica.Agrupadores[_cmbPropuestaAgrupador.SelectedIndex]));
                 B(Core.Impresion.PropuestaEconomica.ClaveImporteConImpuestos, _chkPropuestaImporteConImpuestos);
                 B("COTIZACION_PREGUNTA_CONDICION", _chkCotizacionCondicion);
                 B(Ventas.ExistenciaDocumentoConfig.ClaveCotizacion, _chkCotizacionSinExistencia);
                 B(Ventas.ExistenciaDocumentoConfig.ClavePedido, _chkPedidoSinExistencia);
-                Capturar("COTIZACION_EXIGE_CLIENTE", _cmbCotizacionCliente.SelectedIndex switch { 1 => "PREGUNTAR", 2 => "EXIGIR", _ => "NO" });
+                Capturar("COTIZACION_EXIGE_CLIENTE", Core.Ventas.ClienteCotizacion.Texto(_cmbCotizacionCliente.SelectedIndex switch
+                    { 1 => Core.Ventas.ExigenciaClienteCotizacion.Preguntar, 2 => Core.Ventas.ExigenciaClienteCotizacion.Exigir, _ => Core.Ventas.ExigenciaClienteCotizacion.No }));
                 B(KEY_COTIZACION_PREGUNTA_CORREO, _chkCotizacionPreguntaCorreo);
                 B(KEY_COTIZACION_PREGUNTA_WHATSAPP, _chkCotizacionPreguntaWhatsApp);
                 B(KEY_COTIZACION_OFRECE_ANTICIPO, _chkCotizacionOfreceAnticipo);
@@ -492,15 +492,7 @@ namespace IxriZo.Configuracion
             if (Toca(Pestana.Hibrido))
             {
                 // La cadena local y la remota viven en el conexion.ini de esta caja (cifradas): se escriben tras guardar.
-                var local = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder();
-                try { local.ConnectionString = SecretProtector.Unprotect(AppConfig.GetGeneral("HIBRIDO_LOCAL_CS", string.Empty)).Trim(); }
-                catch { local.Clear(); }
-                local.DataSource = _txtHibServidor.Text.Trim();
-                local.InitialCatalog = _txtHibBd.Text.Trim();
-                local.IntegratedSecurity = _chkHibWinAuth.Checked;
-                local.UserID = _chkHibWinAuth.Checked ? string.Empty : _txtHibUsuario.Text.Trim();
-                local.Password = _chkHibWinAuth.Checked ? string.Empty : _txtHibPassword.Text;
-                string cadenaLocal = local.DataSource.Length == 0 ? string.Empty : local.ConnectionString;
+                string cadenaLocal = ConstruirCadenaLocalDesdeForm();
                 string activo = _chkHibActivo.Checked ? "1" : "0";
                 string remota = _txtSyncRemoto.Text;
                 TrasGuardar("el modo híbrido en el conexion.ini de esta caja", () =>
