@@ -15,11 +15,9 @@ namespace IxriZo
         }
 
         /// <summary>Dispara el clic de un botón del cobro clásico aunque esté oculto (PerformClick no dispara en uno oculto).</summary>
-        private static void ClickBoton(SimpleButton boton)
+        private void ClickBoton(SimpleButton boton)
         {
-            if (boton != null)
-                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                    .Invoke(boton, new object[] { EventArgs.Empty });
+            if (boton != null) InvokeOnClick(boton, EventArgs.Empty);
         }
 
         /// <summary>El panel de la búsqueda táctil toma la mitad del piso que deja libre el cobro.</summary>
