@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Globalization;
 using IxriZo.Helpers;
 using Microsoft.Data.SqlClient;
 
