@@ -542,8 +542,7 @@ internal static class CrmService
         var where = filtro(cmd);
         cmd.CommandText = $"SELECT {clave} AS Clave, {nombre} AS Nombre, {orden} AS Orden, o.IdOportunidad, o.IdEtapa, o.MontoEstimado, " +
                           SqlTotalCotizacion + " AS TotalCotizacion, o.Probabilidad FROM dbo.crm_Oportunidades o " +
-                          "JOIN dbo.crm_Prospectos p ON p.IdProspecto = o.IdProspecto " + join + " WHERE 1=1" + ctx.Visibilidad("o.IdVendedor") +
-                          (string.IsNullOrWhiteSpace(where) ? "" : " AND " + where);
+                          "JOIN dbo.crm_Prospectos p ON p.IdProspecto = o.IdProspecto " + join + " WHERE 1=1" + ctx.Visibilidad("o.IdVendedor") + where;
         var dt = new DataTable();
         using (var da = new SqlDataAdapter(cmd)) da.Fill(dt);
         var entradas = dt.AsEnumerable().Select(r => new ReporteEmbudoCrm.Entrada(IntN(r["Clave"]), StrN(r["Nombre"]), IntN(r["Orden"]),
