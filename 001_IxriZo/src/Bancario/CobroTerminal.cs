@@ -109,7 +109,7 @@ namespace IxriZo.Bancario
 
             // Con una referencia, en NetPay, primero se resuelven los cobros
             // anteriores de esa venta: uno sin confirmar detiene el cobro y uno
-            // ya aprobado se devuelve como resultado.
+            // ya aprobado por ese monto se devuelve como resultado.
             if (!string.IsNullOrWhiteSpace(referencia) && esNetPay)
             {
                 if (!FrmCobroNetPay.ResolverCobrosAnteriores(owner, monto, referencia, out var aprobado))

@@ -34,7 +34,7 @@ public sealed class FrmCobroNetPay : XtraForm
 
     /// <summary>
     /// Cobra en la terminal; null si el cajero cancela la espera o los meses. Con una referencia, antes
-    /// se resuelven sus cobros anteriores: uno sin confirmar detiene el cobro y uno aprobado se devuelve.
+    /// se resuelven sus cobros anteriores: uno sin confirmar detiene el cobro y uno aprobado por ese monto se devuelve.
     /// </summary>
     public static NetPayCobroResult? Cobrar(IWin32Window owner, decimal monto, int? idVenta, string? referencia, decimal propina)
     {
@@ -65,7 +65,7 @@ public sealed class FrmCobroNetPay : XtraForm
 
     /// <summary>
     /// Revisa los cobros anteriores de la referencia: false si alguno sigue sin confirmar;
-    /// uno ya aprobado se devuelve en <paramref name="aprobado"/>.
+    /// uno ya aprobado por el monto pedido (con su propina) se devuelve en <paramref name="aprobado"/>.
     /// </summary>
     public static bool ResolverCobrosAnteriores(IWin32Window owner, decimal monto, string referencia, out NetPayCobroResult? aprobado)
     {
@@ -81,7 +81,7 @@ FROM dbo.PagosNetPay WHERE Referencia = @referencia ORDER BY FechaAlta DESC", ne
             .ToList();
         if (cobros.Any(c => !c.Aprobado && NetPayDespacho.EsSinConfirmar(c.Estatus)))
             return false;
-        aprobado = cobros.FirstOrDefault(c => c.Aprobado)?.ComoResultado();
+        aprobado = cobros.FirstOrDefault(c => c.Aprobado && c.MontoSolicitado + (c.PropinaSolicit ?? 0m) == monto)?.ComoResultado();
         return true;
     }
 }
