@@ -31,7 +31,7 @@ namespace IxriZo
                 if (usaNetPay)
                 {
                     IxriZo.Pagos.NetPay.NetPayCobroResult cobro =
-                        IxriZo.Pagos.NetPay.FrmCobroNetPay.Cobrar(this, monto, null, ReferenciaCobroTerminal(), 0m);
+                        IxriZo.Pagos.NetPay.FrmCobroNetPay.Cobrar(this, monto, null, ReferenciaCobroTerminal(), 0m, _txnNetPayAprobados);
                     if (cobro == null)
                     {
                         resultado.Cancelada = true;

@@ -34,13 +34,14 @@ public sealed class FrmCobroNetPay : XtraForm
 
     /// <summary>
     /// Cobra en la terminal; null si el cajero cancela la espera o los meses. Con una referencia, antes
-    /// se resuelven sus cobros anteriores: uno sin confirmar detiene el cobro y uno aprobado por ese monto se devuelve.
+    /// se resuelven sus cobros anteriores: uno sin confirmar detiene el cobro y uno aprobado por ese monto, que no esté
+    /// entre los <paramref name="tomados"/> por otras líneas, se devuelve.
     /// </summary>
-    public static NetPayCobroResult? Cobrar(IWin32Window owner, decimal monto, int? idVenta, string? referencia, decimal propina)
+    public static NetPayCobroResult? Cobrar(IWin32Window owner, decimal monto, int? idVenta, string? referencia, decimal propina, ICollection<string>? tomados = null)
     {
         if (!string.IsNullOrWhiteSpace(referencia))
         {
-            if (!ResolverCobrosAnteriores(owner, monto, referencia!, out var aprobado))
+            if (!ResolverCobrosAnteriores(owner, monto, referencia!, out var aprobado, tomados))
                 return new NetPayCobroResult { Estatus = "CANCELADA", Mensaje = "No se cobró: esta venta tiene un cobro con tarjeta sin confirmar." };
             if (aprobado != null) return aprobado;
         }
@@ -65,9 +66,9 @@ public sealed class FrmCobroNetPay : XtraForm
 
     /// <summary>
     /// Revisa los cobros anteriores de la referencia: false si alguno sigue sin confirmar;
-    /// uno ya aprobado por el monto pedido (con su propina) se devuelve en <paramref name="aprobado"/>.
+    /// uno ya aprobado por el monto pedido (con su propina) y no tomado por otra línea se devuelve en <paramref name="aprobado"/>.
     /// </summary>
-    public static bool ResolverCobrosAnteriores(IWin32Window owner, decimal monto, string referencia, out NetPayCobroResult? aprobado)
+    public static bool ResolverCobrosAnteriores(IWin32Window owner, decimal monto, string referencia, out NetPayCobroResult? aprobado, ICollection<string>? tomados = null)
     {
         aprobado = null;
         using var cnn = SqlConnectionFactory.OpenNew("NetPay.CobrosAnteriores");
@@ -81,7 +82,8 @@ FROM dbo.PagosNetPay WHERE Referencia = @referencia ORDER BY FechaAlta DESC", ne
             .ToList();
         if (cobros.Any(c => !c.Aprobado && NetPayDespacho.EsSinConfirmar(c.Estatus)))
             return false;
-        aprobado = cobros.FirstOrDefault(c => c.Aprobado && c.MontoSolicitado + (c.PropinaSolicit ?? 0m) == monto)?.ComoResultado();
+        aprobado = cobros.FirstOrDefault(c => c.Aprobado && c.MontoSolicitado + (c.PropinaSolicit ?? 0m) == monto
+            && tomados?.Contains(c.ZaltanexTxnId.ToString("N")) != true)?.ComoResultado();
         return true;
     }
 }
