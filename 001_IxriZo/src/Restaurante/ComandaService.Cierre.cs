@@ -197,12 +197,13 @@ public sealed partial class ComandaService
     }
 
     /// <summary>
-    /// SQL que deja la comanda cobrada con su venta y su hora de cierre, libera su mesa (o las de
-    /// su grupo) y cierra su tiempo abierto, como la cancelación.
+    /// SQL que deja la comanda cobrada con su venta y su hora de cierre, la venta con su comanda,
+    /// libera su mesa (o las de su grupo) y cierra su tiempo abierto, como la cancelación.
     /// </summary>
     internal static string SqlComandaCobrada => @"
                 UPDATE dbo.MaestroComandas SET Status = @s, IdVenta = @v, FechaCierre = " + HorarioSistema.SqlAhora() + @"
                 WHERE  IdComanda = @c;
+                UPDATE dbo.Ventas SET IdComanda = @c WHERE IdVenta = @v;
                 UPDATE m SET Status = @libre
                 FROM   dbo.Mesas m
                 INNER JOIN dbo.MaestroComandas mc ON mc.IdComanda = @c

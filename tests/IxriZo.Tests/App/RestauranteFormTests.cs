@@ -298,6 +298,11 @@ namespace IxriZo.Tests.App
             Assert.Contains("WHERE  m.IdMesa = cm.IdMesa OR m.IdGrupoMesa = cm.IdGrupoMesa", sql);
         }
 
+        // Job: RST-05 Waiter cut and tip sharing (la venta de la cuenta lleva su comanda, que leen los cortes)
+        [Fact]
+        public void CuentaCobradaDejaSuComandaEnLaVenta()
+            => Assert.Contains("UPDATE dbo.Ventas SET IdComanda = @c WHERE IdVenta = @v;", ComandaService.SqlComandaCobrada);
+
         // Job: RST-02 Charge a comanda (cada platillo con su tasa de IVA)
         [Fact]
         public void CierreLlevaLaTasaDeIvaDeCadaPlatillo()
