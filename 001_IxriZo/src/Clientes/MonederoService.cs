@@ -480,7 +480,7 @@ WHERE  m.IdMonedero = @id", trx.Connection!, trx))
         /// Aplica el movimiento al saldo del monedero de forma atómica y registra la fila en MovimientosMonedero.
         /// Lee + escribe bajo UPDLOCK/HOLDLOCK para evitar race conditions entre llamadas concurrentes.
         /// </summary>
-        private static decimal AplicarMovimiento(
+        internal static decimal AplicarMovimiento(
             int idMonedero,
             string concepto,
             decimal importe,

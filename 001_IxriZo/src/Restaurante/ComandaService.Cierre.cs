@@ -58,25 +58,34 @@ public sealed partial class ComandaService
             string folio = guardada.Folio;
 
             // Cargo a habitación (HABITACION:estancia): va a la cuenta del titular de la estancia
-            // abierta, en este tx, como en lavandería.
+            // abierta, en este tx, como en lavandería, con la propina de su línea.
             foreach (PagoVenta p in (pagos ?? new List<PagoVenta>()).Where(p => p.Monto > 0m && IxriZo.Lavanderia.LavanderiaService.EsCargoHabitacion(p.Referencia)))
             {
                 var estancia = int.TryParse(p.Referencia.Substring("HABITACION:".Length), out int idEstancia)
                     ? HabitacionesService.ResolverParaCargo(idEstancia, tx) : null;
                 if (estancia == null)
                     throw new InvalidOperationException("La estancia elegida para el cargo a habitación ya no está abierta. No se cobró nada.");
-                IxriZo.Clientes.MovimientosClientesService.RegistrarMovimiento(estancia.Value.IdCliente, "Venta", p.Monto,
+                IxriZo.Clientes.MovimientosClientesService.RegistrarMovimiento(estancia.Value.IdCliente, "Venta", p.Monto + p.Propina,
                     idVenta, null, null, folio, "Cargo a habitación " + estancia.Value.Habitacion + " — comanda " + idComanda,
                     idUsuario > 0 ? idUsuario : (int?)null, tx, null, true, null);
             }
 
             // Los pagos los escribió el guardado: aquí sólo se sella la propina en un pago de su forma
-            // (sin pago de esa forma, la propina va en su propio renglón).
+            // (sin pago de esa forma, la propina va en su propio renglón). El monedero o el crédito
+            // del cliente que la lleva la paga también: el guardado sólo les cobró la cuenta.
             if (ColumnaExiste(cnn, tx, "Pagos", "Propina"))
             {
                 bool porForma = ColumnaExiste(cnn, tx, "Pagos", "PropinaPorForma");
                 foreach (PagoVenta p in (pagos ?? new List<PagoVenta>()).Where(p => p.Propina > 0m))
                 {
+                    var vale = (p.Referencia ?? "").StartsWith("MONEDERO:", StringComparison.Ordinal)
+                        ? IxriZo.Clientes.MonederoService.BuscarPorCodigo(p.Referencia!.Substring("MONEDERO:".Length), tx) : null;
+                    if (vale != null)
+                        IxriZo.Clientes.MonederoService.AplicarMovimiento(vale.IdMonedero, "Consumo", -p.Propina, idVenta, folio,
+                            "Propina de la comanda " + idComanda, idUsuario, tx, validarNoNegativo: true);
+                    else if (IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(p.IdFormaPago))
+                        IxriZo.Clientes.MovimientosClientesService.RegistrarMovimiento(idCliente, "Venta", p.Propina, idVenta, null, null,
+                            folio, "Propina de la comanda " + idComanda, idUsuario > 0 ? idUsuario : (int?)null, tx);
                     using var c = new SqlCommand("UPDATE TOP (1) dbo.Pagos SET Propina = ISNULL(Propina, 0) + @prop"
                         + (porForma && p.PropinaPorForma ? ", PropinaPorForma = 1" : "")
                         + " WHERE IdVenta = @v AND IdFormaPago = @fp", cnn, tx);
