@@ -178,7 +178,7 @@ namespace IxriZo.Configuracion
             }
         }
 
-        private static bool EsSecretoIni(string seccion, string clave)
+        internal static bool EsSecretoIni(string seccion, string clave)
         {
             if (string.Equals(clave, "Password", StringComparison.OrdinalIgnoreCase))
                 return string.Equals(seccion, SecBaseDatos, StringComparison.OrdinalIgnoreCase)

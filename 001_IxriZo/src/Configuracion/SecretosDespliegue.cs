@@ -176,7 +176,7 @@ namespace IxriZo.Configuracion
 
         /// <summary>
         /// Todos los secretos de despliegue que traen el prefijo: los de la configuración del sistema (global y por
-        /// alcance) y los de <c>ConfigCorreo</c>.
+        /// alcance), los de <c>ConfigCorreo</c> y los del propio <c>conexion.ini</c>.
         /// </summary>
         private static IEnumerable<Localizado> Localizar()
         {
@@ -186,7 +186,17 @@ namespace IxriZo.Configuracion
             lock (_fallasInventario) _fallasInventario.Clear();
             foreach (var o in DeConfiguracionSistema()) yield return o;
             foreach (var o in DeConfigCorreo()) yield return o;
+            foreach (var o in DelIni()) yield return o;
         }
+
+        /// <summary>Los secretos cifrados del <c>conexion.ini</c> que protege <see cref="AppConfig.CifrarSecretosEnPlano"/>.</summary>
+        private static IEnumerable<Localizado> DelIni() =>
+            from e in AppConfig.Ini.Entradas()
+            where AppConfig.EsSecretoIni(e.Seccion, e.Clave)
+            let valor = AppConfig.Ini.Read(e.Seccion, e.Clave, string.Empty)
+            where EsCifrado(valor)
+            select new Localizado("conexion.ini: [" + e.Seccion + "] " + e.Clave, valor,
+                v => { AppConfig.Ini.Write(e.Seccion, e.Clave, v); AppConfig.Ini.Save(); });
 
         private static void Falla(string donde, Exception ex)
         {

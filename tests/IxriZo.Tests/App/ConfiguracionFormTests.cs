@@ -339,6 +339,31 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: CFG-08 Hybrid mode and secrets migration: la contraseña de [BaseDatos] sigue legible después de cambiar la llave
+        [Fact]
+        public void CambiarLaLlaveConservaLaContrasenaDelIni()
+        {
+            string ini = AppConfig.GetIniPath();
+            bool existia = System.IO.File.Exists(ini);
+            AppConfig.Ini.Write("General", SecretosDespliegue.CLAVE_INI, "vieja");
+            AppConfig.Ini.Write("BaseDatos", "Password", IxriZo.Helpers.SecretProtector.Protect("S3creta"));
+            AppConfig.Ini.Save();
+            try
+            {
+                var servicio = (ConfigService)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ConfigService));
+                servicio.MigrarSecretos("nueva");
+                Assert.Equal("nueva", SecretosDespliegue.LlaveActual());
+                Assert.Equal("S3creta", AppConfig.PasswordDB);
+            }
+            finally
+            {
+                AppConfig.Ini.Remove("General", SecretosDespliegue.CLAVE_INI);
+                AppConfig.Ini.Remove("BaseDatos", "Password");
+                if (existia) AppConfig.Ini.Save(); else System.IO.File.Delete(ini);
+                foreach (var f in System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(ini), "conexion.ini.bak-secretos-*")) System.IO.File.Delete(f);
+            }
+        }
+
         // Job: POS-29 Configure system settings, under Mono: la pestaña Caja se arma (la sangría usa LogicalToDeviceUnits, que Mono no trae)
         [Fact]
         public void PestanaCajaSeArmaEnMono()
