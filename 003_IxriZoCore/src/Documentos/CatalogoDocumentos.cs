@@ -39,7 +39,7 @@ public static class CatalogoDocumentos
         {
             Clave = "Pedido", Nombre = "Pedido", Series = L("P"), Fuente = FuenteDocumento.Encabezado,
             Tabla = "Pedidos", ColFolio = L("Folio"), ColLlave = L("IdPedido"),
-            TablasPartidas = L("PedidosDetalle", "DetallePedidos"), ColPartidaLlave = L("IdPedido"), ColPartidaArticulo = L("IdArticulo"),
+            TablasPartidas = L("DetailPedidos", "DetallePedidos", "PedidosDetalle"), ColPartidaLlave = L("IdPedido"), ColPartidaArticulo = L("IdArticulo"),
             OrigenesKardex = L("Pedido"), Contraparte = Contraparte.Cliente, ColCliente = L("IdCliente"), ColTienda = L("IdTienda"),
             ColAlmacen = L("IdAlmacen"), ColCaja = L("IdCaja"), ColUsuario = L("IdUsuario"), ColVendedor = L("IdVendedor"),
             ColFecha = L("Fecha"), ColEstado = L("Estatus", "Estado"), ColCancelada = L("Cancelada"), ColSubtotal = L("Subtotal"),

@@ -1,3 +1,5 @@
+using IxriZo.Consultas.Documento;
+using IxriZo.Core.Documentos;
 using IxriZo.Core.Reportes;
 using Xunit;
 using Entrada = IxriZo.Core.Reportes.PromedioVentasArticulo.Entrada;
@@ -52,6 +54,20 @@ namespace IxriZo.Tests.Core
             Assert.Equal(new DateTime(2024, 6, 5), desde); // 9–12 jun son 4 días -> 5–8 jun
             Assert.Equal(new DateTime(2024, 6, 8), hasta);
             Assert.Equal(2, PromedioVentasArticulo.DiasDelPeriodo(new DateTime(2024, 3, 1, 23, 0, 0), new DateTime(2024, 3, 2, 1, 0, 0)));
+        }
+
+        // Issue 27: «Reporte por documento» lee las partidas del pedido donde PedidosService las escribe; en una base
+        // nueva están DetailPedidos (MainScript) y PedidosDetalle (catálogo), y va la primera
+        [Fact]
+        public void PartidasDelPedidoDondeSeEscriben()
+        {
+            var pedido = CatalogoDocumentos.Todos.Single(t => t.Clave == "Pedido");
+            Assert.Equal(new[] { "DetailPedidos", "DetallePedidos", "PedidosDetalle" }, pedido.TablasPartidas);
+            var tablas = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase)
+                { ["PedidosDetalle"] = new(), ["DetailPedidos"] = new() };
+            var esq = (EsquemaDocumentos)Activator.CreateInstance(typeof(EsquemaDocumentos),
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { tablas }, null);
+            Assert.Equal("DetailPedidos", esq.TablaDe(pedido.TablasPartidas));
         }
     }
 }
