@@ -36,6 +36,9 @@ CREATE TABLE dbo.Clientes (
     RazonSocial   NVARCHAR(250) NULL,
     Telefono      NVARCHAR(50)  NULL,
     Email         NVARCHAR(100) NULL,
+    Correo        NVARCHAR(100) NULL,
+    CodigoPostal  NVARCHAR(10)  NULL,
+    Domicilio     NVARCHAR(500) NULL,
     IdListaPrecio INT           NULL,
     Activo        BIT           NOT NULL DEFAULT 1
 );
@@ -139,8 +142,8 @@ GO
 -- sin efecto: cotizaciones, pedidos y las partidas de pedido DetailPedidos
 -- (CrearTablasCotizacionesPedidos), artículos, existencias y movimientos de inventario
 -- (CrearTablasArticulos; más IdFamilia, IdSubfamilia y CodigoBarras, que el código lee y nadie
--- agrega), ventas (CrearTablasVentas) y facturas con sus partidas
--- (AsegurarCamposCFDI40).
+-- agrega), ventas (CrearTablasVentas; más Serie e IdRazonSocial, que la contabilidad lee) y
+-- facturas con sus partidas (AsegurarCamposCFDI40).
 IF OBJECT_ID(N'dbo.Cotizaciones', N'U') IS NULL
 CREATE TABLE dbo.Cotizaciones (
     IdCotizacion    INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -263,7 +266,9 @@ CREATE TABLE dbo.Ventas (
     IVA            DECIMAL(18,2) NOT NULL DEFAULT 0,
     Total          DECIMAL(18,2) NOT NULL DEFAULT 0,
     SaldoPendiente DECIMAL(18,2) NOT NULL DEFAULT 0,
-    Cancelada      BIT           NOT NULL DEFAULT 0
+    Cancelada      BIT           NOT NULL DEFAULT 0,
+    Serie          NVARCHAR(10)  NULL,
+    IdRazonSocial  INT           NULL
 );
 GO
 
