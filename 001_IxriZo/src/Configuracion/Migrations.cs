@@ -1430,6 +1430,21 @@ IF OBJECT_ID(N'dbo.ClasificacionControlados', N'U') IS NOT NULL
    AND COL_LENGTH('dbo.ClasificacionControlados', 'IdGrupo') IS NULL
     ALTER TABLE dbo.ClasificacionControlados ADD IdGrupo INT NULL;";
 
+    /// <summary>Lo que corre la versión FraccionesLgs: la columna que liga cada clasificación con su grupo.</summary>
+    internal static readonly string[] LotesFraccionesLgs = { DdlColumnaGrupoClasificacion };
+
+    /// <summary>
+    /// La tasa y el plazo que la venta congela en cada pago (VentaGuardadoService.SellarComisionBancaria)
+    /// y la categoría contable de la tienda (CategoriaTiendaRepo): ningún creador las arma.
+    /// </summary>
+    internal const string SqlV748 = @"
+IF OBJECT_ID(N'dbo.Pagos', N'U') IS NOT NULL AND COL_LENGTH('dbo.Pagos','TasaComisionBancaria') IS NULL
+    ALTER TABLE dbo.Pagos ADD TasaComisionBancaria DECIMAL(18,4) NULL;
+IF OBJECT_ID(N'dbo.Pagos', N'U') IS NOT NULL AND COL_LENGTH('dbo.Pagos','PlazoMesesSinIntereses') IS NULL
+    ALTER TABLE dbo.Pagos ADD PlazoMesesSinIntereses INT NULL;
+IF OBJECT_ID(N'dbo.Tiendas', N'U') IS NOT NULL AND COL_LENGTH('dbo.Tiendas','IdCategoriaTienda') IS NULL
+    ALTER TABLE dbo.Tiendas ADD IdCategoriaTienda INT NULL;";
+
     internal const string VersionImportacionPolizas = "1.9.320.191";
 
     /// <summary>

@@ -285,6 +285,25 @@ namespace IxriZo.Tests.App
                 Migrations.VersionPermisosAccionContabilidad }.Except(lista.Select(m => m.Version)));
         }
 
+        // Issue 27: cada columna que el código lee sin revisar la arma una base nueva: MainScript donde crea su tabla,
+        // si no un lote que corre la lista de migraciones (el sql o los sqls que lleva cada entrada)
+        [Fact]
+        public void ColumnasQueElCodigoLeeLasArmaUnaBaseNueva()
+        {
+            var ruta = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(DatabaseSetup).Assembly.Location), "MainScript.sql");
+            var lotes = DatabaseSetup.SplitSqlBatches(System.IO.File.ReadAllText(ruta));
+            var lista = (List<MigrationEntry>)typeof(MigrationRunner).GetMethod("ArmarLista",
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+            var migradas = lista.Select(m => Campo<System.Delegate>(m, "_sql").Target).Where(c => c != null)
+                .SelectMany(c => c.GetType().GetFields().Select(f => f.GetValue(c)))
+                .SelectMany(v => v as IEnumerable<string> ?? new[] { v as string }).Where(s => s != null).ToList();
+            foreach (var (tabla, col) in new[] { ("Clientes", "CodigoPostal"), ("Clientes", "Correo"), ("Clientes", "Domicilio"),
+                ("Pagos", "TasaComisionBancaria"), ("Pagos", "PlazoMesesSinIntereses"), ("Tiendas", "IdCategoriaTienda"),
+                ("Ventas", "Serie"), ("Ventas", "IdRazonSocial"), ("ClasificacionControlados", "IdGrupo") })
+                Assert.True(lotes.Any(l => System.Text.RegularExpressions.Regex.IsMatch(l, $@"CREATE TABLE dbo\.{tabla} \([^;]*\n\s+{col}\s"))
+                    || migradas.Any(s => s.Contains($"ALTER TABLE dbo.{tabla} ADD {col} ")), tabla + "." + col);
+        }
+
         // Job: POS-29 Configure system settings: «Guardar» captura lo que carga cada pestaña construida (aquí Punto de venta), no solo unas cuantas
         [Fact]
         public void GuardarCapturaLoQueCargaLaPestana()
