@@ -14,6 +14,7 @@ namespace DevExpress.XtraGrid.Columns
         private int _visibleIndex = -1;
         private string _caption = string.Empty;
         private int _sortIndex = -1;
+        private int _groupIndex = -1;
         private ColumnSortOrder _sortOrder;
 
         public string Name { get; set; } = string.Empty;
@@ -24,7 +25,8 @@ namespace DevExpress.XtraGrid.Columns
         public int Width { get; set; } = 75;
         public int MinWidth { get; set; } = 20;
         public int MaxWidth { get; set; }
-        public int GroupIndex { get; set; } = -1;
+        /// <summary>Nivel de agrupación (-1 sin agrupar): la vista ordena primero por las agrupadas y, como la real, las oculta.</summary>
+        public int GroupIndex { get => _groupIndex; set { _groupIndex = value; View?.FilasCambiadas(); } }
         /// <summary>Lugar de la columna entre las que ordenan la vista; al cambiar, la vista se reordena.</summary>
         public int SortIndex { get => _sortIndex; set { _sortIndex = value; View?.FilasCambiadas(); } }
         public ColumnSortOrder SortOrder { get => _sortOrder; set { _sortOrder = value; View?.FilasCambiadas(); } }

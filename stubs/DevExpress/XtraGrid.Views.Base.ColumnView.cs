@@ -95,7 +95,7 @@ namespace DevExpress.XtraGrid.Views.Base
 
         /// <summary>Filas visibles (tras el filtro).</summary>
         public int RowCount => Filas().Count;
-        /// <summary>Filas de datos (igual a RowCount: la suplente no agrupa).</summary>
+        /// <summary>Filas de datos (igual a RowCount: la suplente no dibuja filas de grupo).</summary>
         public int DataRowCount => Filas().Count;
         public int SelectedRowsCount => GetSelectedRows().Length;
 
@@ -134,7 +134,10 @@ namespace DevExpress.XtraGrid.Views.Base
         }
 
         public GridColumnReadOnlyCollection VisibleColumns
-            => new GridColumnReadOnlyCollection(Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex).ToList());
+            => new GridColumnReadOnlyCollection(Columns.Where(c => c.Visible && (c.GroupIndex < 0 || !OcultaAgrupadas)).OrderBy(c => c.VisibleIndex).ToList());
+
+        /// <summary>Si las columnas agrupadas se ocultan (la vista de tabla, salvo con ShowGroupedColumns).</summary>
+        internal virtual bool OcultaAgrupadas => false;
 
         public object? GetRow(int rowHandle)
         {
@@ -554,7 +557,7 @@ namespace DevExpress.XtraGrid.Views.Base
 
         private IList? Lista() => _lista ??= GridControl?.ListaDeDatos();
 
-        /// <summary>Filas del origen que pasan el filtro activo y la búsqueda, en el orden de SortInfo y de las columnas ordenadas.</summary>
+        /// <summary>Filas del origen que pasan el filtro activo y la búsqueda, en el orden de las columnas agrupadas, de SortInfo y de las ordenadas.</summary>
         private List<object> Filas()
         {
             if (_filas != null) return _filas;
@@ -586,10 +589,12 @@ namespace DevExpress.XtraGrid.Views.Base
             return _filas = orden?.ToList() ?? filas;
         }
 
-        /// <summary>Por qué columnas se ordena: las de SortInfo y luego las que tienen SortOrder, por su SortIndex.</summary>
+        /// <summary>Por qué columnas se ordena: las agrupadas por su GroupIndex, las de SortInfo y luego las que tienen SortOrder, por su SortIndex.</summary>
         private List<(GridColumn Columna, ColumnSortOrder Sentido)> Orden()
         {
-            var orden = SortInfo.Where(s => s.Column != null && s.SortOrder != ColumnSortOrder.None).Select(s => (s.Column, s.SortOrder)).ToList();
+            var orden = Columns.Where(c => c.GroupIndex >= 0).OrderBy(c => c.GroupIndex)
+                .Select(c => (c, c.SortOrder == ColumnSortOrder.Descending ? c.SortOrder : ColumnSortOrder.Ascending)).ToList();
+            orden.AddRange(SortInfo.Where(s => s.Column != null && s.SortOrder != ColumnSortOrder.None && orden.All(o => o.Item1 != s.Column)).Select(s => (s.Column, s.SortOrder)));
             orden.AddRange(Columns.Where(c => c.SortOrder != ColumnSortOrder.None && orden.All(o => o.Item1 != c))
                 .OrderBy(c => c.SortIndex).Select(c => (c, c.SortOrder)));
             return orden;

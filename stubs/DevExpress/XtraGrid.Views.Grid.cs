@@ -139,6 +139,8 @@ namespace DevExpress.XtraGrid.Views.Grid
         public object? GetGroupRowValue(int rowHandle) => null;
         public object? GetGroupRowValue(int rowHandle, GridColumn column) => null;
 
+        internal override bool OcultaAgrupadas => !OptionsView.ShowGroupedColumns;
+
         internal override void ClicEnCelda(DataGridViewCellMouseEventArgs e)
         {
             if (e.RowIndex < 0) return;

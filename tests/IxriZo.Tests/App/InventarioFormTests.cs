@@ -91,6 +91,28 @@ namespace IxriZo.Tests.App
             Assert.Equal($"Entran {7m:N4} al destino · {1m:N4} declaradas perdidas · {0m:N4} regresan al origen · {2m:N4} seguirían en camino.", resumen.Text);
         }
 
+        // Job: POS-24 Record and consult warehouse movements, kardex (KardexFrm): agrupado, los renglones de cada artículo quedan juntos
+        [Fact]
+        public void KardexAgrupadoJuntaCadaArticulo()
+        {
+            using var frm = new KardexFrm();
+            var vista = Campo<GridView>(frm, "viewKardex");
+            Campo<GridControl>(frm, "gridKardex").DataSource = Kardex(("Tornillo", "A-1", 1m), ("Clavo", "B-1", 2m), ("Tornillo", "A-2", 3m));
+            Llamar(frm, "AplicarVistaAgrupada", true);
+            Assert.Equal(new object[] { "B-1", "A-1", "A-2" }, Enumerable.Range(0, vista.RowCount).Select(h => vista.GetRowCellValue(h, "Documento")));
+            Assert.DoesNotContain(vista.Columns["Articulo"], vista.VisibleColumns);
+        }
+
+        private static DataTable Kardex(params (string Articulo, string Documento, decimal Entradas)[] renglones)
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("Articulo", typeof(string));
+            dt.Columns.Add("Documento", typeof(string));
+            dt.Columns.Add("Entradas", typeof(decimal));
+            foreach (var r in renglones) dt.Rows.Add(r.Articulo, r.Documento, r.Entradas);
+            return dt;
+        }
+
         // Job: POS-24 Record warehouse movements (FrmMovimientoInventario): tipo y almacén antes de guardar
         [Fact]
         public void MovimientoAlmacenPideTipoYAlmacen()
