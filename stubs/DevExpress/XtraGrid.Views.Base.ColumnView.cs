@@ -830,6 +830,9 @@ namespace DevExpress.XtraGrid.Views.Base
 
         internal virtual void ClicEnCelda(DataGridViewCellMouseEventArgs e) { }
 
+        /// <summary>Resúmenes al pie (los calcula y muestra la vista de tabla).</summary>
+        internal virtual void ActualizarPie() { }
+
         /// <summary>El usuario cambió el ancho de una columna en la rejilla.</summary>
         internal void AnchoCambiado(DataGridViewColumnEventArgs e)
         {

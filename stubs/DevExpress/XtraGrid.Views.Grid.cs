@@ -114,7 +114,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public void ExpandMasterRow(int rowHandle) { }
         public void CollapseMasterRow(int rowHandle) { }
         public void ClearGrouping() { foreach (var c in Columns) c.GroupIndex = -1; }
-        public void UpdateTotalSummary() { }
+        public void UpdateTotalSummary() => ActualizarPie();
         public void UpdateGroupSummary() { }
         public void UpdateSummary() { }
         public void InvalidateRow(int rowHandle) => RefreshRow(rowHandle);
@@ -140,6 +140,50 @@ namespace DevExpress.XtraGrid.Views.Grid
         public object? GetGroupRowValue(int rowHandle, GridColumn column) => null;
 
         internal override bool OcultaAgrupadas => !OptionsView.ShowGroupedColumns;
+
+        /// <summary>Calcula los resúmenes al pie de las columnas visibles sobre las filas visibles (tras la búsqueda y el filtro)
+        /// y, con ShowFooter, los muestra en una línea bajo la rejilla.</summary>
+        internal override void ActualizarPie()
+        {
+            if (GridControl == null || GridControl.MainView != this) return;
+            var textos = new List<string>();
+            if (OptionsView.ShowFooter)
+                foreach (var c in VisibleColumns)
+                    foreach (var s in c.Summary.Where(s => s.SummaryType != SummaryItemType.None))
+                    {
+                        s.SummaryValue = Resumir(s, s.FieldName.Length > 0 ? s.FieldName : c.FieldName);
+                        textos.Add(c.GetCaption() + ": " + s.GetDisplayText(s.SummaryValue));
+                    }
+            GridControl.Pie.Text = string.Join("   ·   ", textos);
+            GridControl.Pie.Visible = textos.Count > 0;
+        }
+
+        /// <summary>Suma, cuenta, promedio o máximo del campo; el Custom lo da CustomSummaryCalculate (Start, Calculate por fila, Finalize).</summary>
+        private object? Resumir(GridSummaryItem s, string campo)
+        {
+            if (s.SummaryType == SummaryItemType.Custom)
+            {
+                var e = new CustomSummaryEventArgs(GridControl.InvalidRowHandle, CustomSummaryProcess.Start, s, null);
+                CustomSummaryCalculate?.Invoke(this, e);
+                for (int h = 0; h < RowCount; h++)
+                {
+                    e.SummaryProcess = CustomSummaryProcess.Calculate; e.RowHandle = h; e.Row = GetRow(h); e.FieldValue = GetRowCellValue(h, campo);
+                    CustomSummaryCalculate?.Invoke(this, e);
+                }
+                e.SummaryProcess = CustomSummaryProcess.Finalize;
+                CustomSummaryCalculate?.Invoke(this, e);
+                return e.TotalValue;
+            }
+            var valores = Enumerable.Range(0, RowCount).Select(h => GetRowCellValue(h, campo)).Where(v => v != null && v is not DBNull).ToList();
+            return s.SummaryType switch
+            {
+                SummaryItemType.Sum => valores.Sum(v => Convert.ToDecimal(v)),
+                SummaryItemType.Count => RowCount,
+                SummaryItemType.Average => valores.Count > 0 ? valores.Average(v => Convert.ToDecimal(v)) : null,
+                SummaryItemType.Max => valores.OrderBy(v => v, Comparer<object?>.Create(CompararValores)).LastOrDefault(),
+                _ => null,
+            };
+        }
 
         internal override void ClicEnCelda(DataGridViewCellMouseEventArgs e)
         {

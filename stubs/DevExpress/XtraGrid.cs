@@ -19,6 +19,8 @@ namespace DevExpress.XtraGrid
         internal readonly DataGridView Rejilla;
         /// <summary>Caja de búsqueda sobre la rejilla; se ve con OptionsFind.AlwaysVisible de la vista principal.</summary>
         internal readonly TextBox Buscador = new TextBox { Dock = DockStyle.Top, Visible = false };
+        /// <summary>Línea bajo la rejilla con los resúmenes al pie; se ve con OptionsView.ShowFooter de la vista principal.</summary>
+        internal readonly Label Pie = new Label { Dock = DockStyle.Bottom, Visible = false };
         private object? _dataSource;
         private string _dataMember = string.Empty;
         private BaseView? _mainView;
@@ -38,7 +40,9 @@ namespace DevExpress.XtraGrid
             };
             Controls.Add(Rejilla);
             Controls.Add(Buscador);
+            Controls.Add(Pie);
             Buscador.TextChanged += (s, e) => (MainView as ColumnView)?.ApplyFindFilter(Buscador.Text);
+            Rejilla.Paint += (s, e) => (MainView as ColumnView)?.ActualizarPie();
             Rejilla.ColumnWidthChanged += (s, e) => (MainView as ColumnView)?.AnchoCambiado(e);
             Rejilla.CellValueNeeded += (s, e) => (MainView as ColumnView)?.ValorParaCelda(e);
             Rejilla.CellValuePushed += (s, e) => (MainView as ColumnView)?.ValorDesdeCelda(e);

@@ -103,6 +103,18 @@ namespace IxriZo.Tests.App
             Assert.DoesNotContain(vista.Columns["Articulo"], vista.VisibleColumns);
         }
 
+        // Job: POS-24 Record and consult warehouse movements, kardex (KardexFrm): el pie suma las entradas de los renglones a la vista
+        [Fact]
+        public void KardexSumaAlPieLoQueSeVe()
+        {
+            using var frm = Mostrar(new KardexFrm());
+            var grid = Campo<GridControl>(frm, "gridKardex");
+            grid.DataSource = Kardex(("Tornillo", "Compra 1", 5m), ("Tornillo", "Ajuste 2", 4m), ("Tornillo", "Compra 3", 2.5m));
+            Campo<GridView>(frm, "viewKardex").ApplyFindFilter("Compra");
+            System.Windows.Forms.Application.DoEvents();
+            Assert.Contains($"Entradas: {7.5m:#,##0.####}   ", grid.Controls.OfType<System.Windows.Forms.Label>().Single().Text);
+        }
+
         private static DataTable Kardex(params (string Articulo, string Documento, decimal Entradas)[] renglones)
         {
             var dt = new DataTable();
