@@ -427,6 +427,8 @@ namespace DevExpress.XtraEditors
         public new RepositoryItemMemoEdit Properties => (RepositoryItemMemoEdit)base.Properties;
 
         public string[] Lines { get => MaskBox.Lines; set => EditValue = string.Join(Environment.NewLine, value); }
+        /// <summary>Mono devuelve el TextBox a su alto inicial al crear su ventana: se acomoda de nuevo para que llene el editor.</summary>
+        protected override void OnCreateControl() { base.OnCreateControl(); PerformLayout(); }
 
         public override void AplicarPropiedades()
         {

@@ -15,5 +15,14 @@ namespace IxriZo.Tests.App
             Assert.StartsWith("CONTRATO DE LICENCIA DE USO DE IXRIZO\r\nVersión 1.0", Campo<DevExpress.XtraEditors.MemoEdit>(frm, "memContrato").Text);
             Assert.True(Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardarCopia").Enabled);
         }
+
+        // Issue 26.2: el texto del memo llena el editor y se lee como página, no en una sola línea
+        [Fact]
+        public void ContratoSeLeeComoPagina()
+        {
+            using var frm = Mostrar(new FrmContratoLicencia());
+            var memo = Campo<DevExpress.XtraEditors.MemoEdit>(frm, "memContrato");
+            Assert.True(memo.MaskBox.Height > 10 * memo.Font.Height, memo.MaskBox.Size + " " + memo.MaskBox.AutoSize);
+        }
     }
 }
