@@ -420,7 +420,8 @@ namespace DevExpress.XtraGrid.Views.Base
         public void MakeRowVisible(int rowHandle, bool invalidate) { }
         public void ShowCustomization() { }
         public void HideCustomization() { }
-        public void OpenColumnChanger() { }
+        /// <summary>Lista de las columnas para mostrar u ocultar cada una.</summary>
+        public void OpenColumnChanger() => ElegirColumnas.Abrir(GridControl, "Columnas", Columns.Where(c => c.OptionsColumn.ShowInCustomizationForm), c => c.GetCaption(), c => c.Visible, (c, v) => c.Visible = v);
         public void ShowFilterEditor(GridColumn? defaultColumn) { }
         public void ShowFilterPopup(GridColumn? column) { }
 

@@ -57,7 +57,8 @@ namespace DevExpress.XtraPivotGrid
         public void EndUpdate() { if (_actualizando > 0) _actualizando--; Calcular(); }
         public void RefreshData() => Calcular();
         public void BestFit() { }
-        public void FieldsCustomization() { }
+        /// <summary>Lista de los campos para mostrar u ocultar cada uno; la tabla se vuelve a calcular.</summary>
+        public void FieldsCustomization() => ElegirColumnas.Abrir(this, "Campos", Fields.Where(f => f.Options.ShowInCustomizationForm), f => f.ToString(), f => f.Visible, (f, v) => { f.Visible = v; Calcular(); });
         public void FieldsCustomization(Control parentControl) { }
         public void DestroyCustomization() { }
         /// <summary>Libro de Excel con la tabla que muestra: encabezados, renglones y totales; las celdas con su valor resumido.</summary>

@@ -99,7 +99,8 @@ namespace DevExpress.XtraTreeList
         public void BeginSort() { }
         public void EndSort() { }
         public void BestFitColumns() { }
-        public void ColumnsCustomization() { }
+        /// <summary>Lista de las columnas para mostrar u ocultar cada una.</summary>
+        public void ColumnsCustomization() => ElegirColumnas.Abrir(this, "Columnas", Columns.Where(c => c.OptionsColumn.ShowInCustomizationForm), c => c.GetCaption(), c => c.Visible, (c, v) => c.Visible = v);
         public void ExpandAll() => Recorrer(Nodes, n => n.Expanded = true);
         public void CollapseAll() => Recorrer(Nodes, n => n.Expanded = false);
         public void ExpandToLevel(int level) => Recorrer(Nodes, n => n.Expanded = n.Level < level);

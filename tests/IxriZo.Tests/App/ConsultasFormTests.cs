@@ -421,6 +421,29 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Presiona el botón aunque la ventana no se vea y devuelve las casillas de la lista de columnas o campos que abre.
+        private static CheckedListBox ListaQueAbre(Control boton)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(boton, new object[] { EventArgs.Empty });
+            return Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<CheckedListBox>()).Single();
+        }
+
+        // Issue 26, punto 3: «Columnas» abre la lista de columnas; la que se desmarca se oculta y «Guardar Vista» la guarda oculta
+        [Fact]
+        public void ColumnasOcultaLaColumnaQueGuardarVistaGuarda()
+        {
+            var dt = new DataTable();
+            foreach (var c in new[] { "Articulo", "Familia", "Importe" }) dt.Columns.Add(c);
+            using var frm = new TopArticulosVendidosFrm();
+            Campo<GridControl>(frm, "gridControl1").DataSource = dt;
+            var gv = Campo<GridView>(frm, "gridView1");
+            var lista = ListaQueAbre(Todos(frm).Single(b => b.Name == "pnlGuardarVistaHelper_Columnas"));
+            try { lista.SetItemChecked(lista.Items.IndexOf("Familia"), false); }
+            finally { lista.FindForm().Close(); }
+            Assert.Equal(new[] { "Articulo", "Importe" }, gv.VisibleColumns.Select(c => c.FieldName));
+            Assert.Contains("Campo=\"Familia\" Indice=\"-1\"", ConsultaVistasLayoutHelper.LayoutParaGuardar(gv));
+        }
+
         // Ventas de marzo y abril de dos familias para la tabla dinámica de ventas cruzadas.
         private static DataTable VentasCruzadas()
         {
