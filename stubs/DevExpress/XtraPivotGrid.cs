@@ -95,10 +95,10 @@ namespace DevExpress.XtraPivotGrid
             var posR = Posiciones(ejeR);
             var posC = Posiciones(ejeC);
 
-            // Cada fila del origen entra en su celda y en las de los totales que la abarcan.
+            // Cada fila del origen entra en su celda y en las de los totales que la abarcan; el renglón -1 junta las de cada columna.
             var celdas = new Dictionary<(int, int), List<int>>();
             for (int i = 0; i < filas.Count; i++)
-                foreach (int r in Prefijos(claveR[i], posR))
+                foreach (int r in Prefijos(claveR[i], posR).Append(-1))
                     foreach (int c in Prefijos(claveC[i], posC))
                     {
                         if (!celdas.TryGetValue((r, c), out var enCelda)) celdas[(r, c)] = enCelda = new List<int>();
@@ -132,6 +132,12 @@ namespace DevExpress.XtraPivotGrid
                             var campoR = r.Length > 0 ? renglones[r.Length - 1] : null;
                             var campoC = c.Length > 0 ? columnas[c.Length - 1] : null;
                             object? valor = Resumir(d, filas, indices, campoR, campoC);
+                            // Porcentaje de su columna: la fracción del total de la columna.
+                            if (d.SummaryDisplayType == PivotSummaryDisplayType.PercentOfColumn && valor != null)
+                            {
+                                decimal total = Convert.ToDecimal(Resumir(d, filas, celdas[(-1, posC[c])], null, campoC));
+                                valor = total == 0 ? null : Convert.ToDecimal(valor) / total;
+                            }
                             _tabla[columna, renglon].Value = d.CellFormat.GetDisplayText(valor);
                             _celdas[(renglon, columna)] = (d, valor, indices.ToArray());
                         }

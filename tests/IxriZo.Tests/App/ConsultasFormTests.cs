@@ -480,6 +480,25 @@ namespace IxriZo.Tests.App
             Assert.Equal("$ 200.00", Convert.ToString(tabla[tabla.Columns.Count - 2, ultimo].Value));
         }
 
+        // Issue 26, punto 4: «Participación %», encendida en «Campos…», es la parte de cada renglón en el total de su columna
+        [Fact]
+        public void VentasCruzadasParticipacionEsDelTotalDeSuColumna()
+        {
+            using var frm = new FrmVentasCruzadas();
+            var dt = VentasCruzadas();
+            dt.Rows.Add(new DateTime(2026, 3, 3), "Abarrotes", "Granos", 95.50m, 1m);
+            dt.Rows.Add(new DateTime(2026, 3, 4), "Bebidas", "Refrescos", 160m, 1m);
+            Llamar(frm, "Mostrar", dt, false);
+            var lista = ListaQueAbre(Campo<SimpleButton>(frm, "btnCampos"));
+            try { lista.SetItemChecked(lista.Items.IndexOf("Participación %"), true); }
+            finally { lista.FindForm().Close(); }
+
+            var tabla = Campo<PivotGridControl>(frm, "pivot").Controls.OfType<DataGridView>().Single();
+            int marzo = tabla.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText.Contains("Marzo") && c.HeaderText.Contains("Participación %")).Index;
+            int abarrotes = tabla.Rows.Cast<DataGridViewRow>().Single(r => Equals(r.Cells[0].Value, "Abarrotes")).Index;
+            Assert.Equal("57.70 %", tabla[marzo, abarrotes].Value);
+        }
+
         // Issue 22: «Exportar» de ventas cruzadas (tras su cuadro de guardar) escribe la tabla que muestra, con las sumas como números
         [Fact]
         public void VentasCruzadasExportaLaTablaQueMuestra()
