@@ -421,6 +421,29 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Presiona el botón aunque la ventana no se vea y devuelve las casillas de la lista de columnas o campos que abre.
+        private static CheckedListBox ListaQueAbre(Control boton)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(boton, new object[] { EventArgs.Empty });
+            return Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<CheckedListBox>()).Single();
+        }
+
+        // Issue 26, punto 3: «Columnas» abre la lista de columnas; la que se desmarca se oculta y «Guardar Vista» la guarda oculta
+        [Fact]
+        public void ColumnasOcultaLaColumnaQueGuardarVistaGuarda()
+        {
+            var dt = new DataTable();
+            foreach (var c in new[] { "Articulo", "Familia", "Importe" }) dt.Columns.Add(c);
+            using var frm = new TopArticulosVendidosFrm();
+            Campo<GridControl>(frm, "gridControl1").DataSource = dt;
+            var gv = Campo<GridView>(frm, "gridView1");
+            var lista = ListaQueAbre(Todos(frm).Single(b => b.Name == "pnlGuardarVistaHelper_Columnas"));
+            try { lista.SetItemChecked(lista.Items.IndexOf("Familia"), false); }
+            finally { lista.FindForm().Close(); }
+            Assert.Equal(new[] { "Articulo", "Importe" }, gv.VisibleColumns.Select(c => c.FieldName));
+            Assert.Contains("Campo=\"Familia\" Indice=\"-1\"", ConsultaVistasLayoutHelper.LayoutParaGuardar(gv));
+        }
+
         // Ventas de marzo y abril de dos familias para la tabla dinámica de ventas cruzadas.
         private static DataTable VentasCruzadas()
         {
@@ -455,6 +478,25 @@ namespace IxriZo.Tests.App
             Assert.Equal("4", Celda(Renglon("Bebidas"), "Marzo", "Cantidad"));
             Assert.Equal("$ 170.00", Celda(ultimo, "Marzo", "Importe"));
             Assert.Equal("$ 200.00", Convert.ToString(tabla[tabla.Columns.Count - 2, ultimo].Value));
+        }
+
+        // Issue 26, punto 4: «Participación %», encendida en «Campos…», es la parte de cada renglón en el total de su columna
+        [Fact]
+        public void VentasCruzadasParticipacionEsDelTotalDeSuColumna()
+        {
+            using var frm = new FrmVentasCruzadas();
+            var dt = VentasCruzadas();
+            dt.Rows.Add(new DateTime(2026, 3, 3), "Abarrotes", "Granos", 95.50m, 1m);
+            dt.Rows.Add(new DateTime(2026, 3, 4), "Bebidas", "Refrescos", 160m, 1m);
+            Llamar(frm, "Mostrar", dt, false);
+            var lista = ListaQueAbre(Campo<SimpleButton>(frm, "btnCampos"));
+            try { lista.SetItemChecked(lista.Items.IndexOf("Participación %"), true); }
+            finally { lista.FindForm().Close(); }
+
+            var tabla = Campo<PivotGridControl>(frm, "pivot").Controls.OfType<DataGridView>().Single();
+            int marzo = tabla.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText.Contains("Marzo") && c.HeaderText.Contains("Participación %")).Index;
+            int abarrotes = tabla.Rows.Cast<DataGridViewRow>().Single(r => Equals(r.Cells[0].Value, "Abarrotes")).Index;
+            Assert.Equal("57.70 %", tabla[marzo, abarrotes].Value);
         }
 
         // Issue 22: «Exportar» de ventas cruzadas (tras su cuadro de guardar) escribe la tabla que muestra, con las sumas como números
