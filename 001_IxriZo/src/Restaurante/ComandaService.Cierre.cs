@@ -79,8 +79,8 @@ public sealed partial class ComandaService
                 foreach (PagoVenta p in (pagos ?? new List<PagoVenta>()).Where(p => p.Propina > 0m))
                 {
                     var vale = (p.Referencia ?? "").StartsWith("MONEDERO:", StringComparison.Ordinal)
-                        ? IxriZo.Clientes.MonederoService.BuscarPorCodigo(p.Referencia!.Substring("MONEDERO:".Length), tx) : null;
-                    if (vale != null)
+                        ? IxriZo.Clientes.MonederoService.BuscarPorCodigo(p.Referencia!.Substring("MONEDERO:".Length).Trim(), tx) : null;
+                    if (vale is { Activo: true })
                         IxriZo.Clientes.MonederoService.AplicarMovimiento(vale.IdMonedero, "Consumo", -p.Propina, idVenta, folio,
                             "Propina de la comanda " + idComanda, idUsuario, tx, validarNoNegativo: true);
                     else if (IxriZo.Cajas.FormasPagoFlags.EsCreditoClientes(p.IdFormaPago))
