@@ -25,7 +25,7 @@ namespace DevExpress.XtraGrid.Columns
         public int Width { get; set; } = 75;
         public int MinWidth { get; set; } = 20;
         public int MaxWidth { get; set; }
-        /// <summary>Nivel de agrupación (-1 sin agrupar): la vista ordena primero por las agrupadas y, como la real, las oculta.</summary>
+        /// <summary>Nivel de agrupación (-1 sin agrupar): la vista ordena primero por las agrupadas y, como no dibuja filas de grupo, las deja a la vista.</summary>
         public int GroupIndex { get => _groupIndex; set { _groupIndex = value; View?.FilasCambiadas(); } }
         /// <summary>Lugar de la columna entre las que ordenan la vista; al cambiar, la vista se reordena.</summary>
         public int SortIndex { get => _sortIndex; set { _sortIndex = value; View?.FilasCambiadas(); } }

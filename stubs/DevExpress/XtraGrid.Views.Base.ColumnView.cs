@@ -134,10 +134,7 @@ namespace DevExpress.XtraGrid.Views.Base
         }
 
         public GridColumnReadOnlyCollection VisibleColumns
-            => new GridColumnReadOnlyCollection(Columns.Where(c => c.Visible && (c.GroupIndex < 0 || !OcultaAgrupadas)).OrderBy(c => c.VisibleIndex).ToList());
-
-        /// <summary>Si las columnas agrupadas se ocultan (la vista de tabla, salvo con ShowGroupedColumns).</summary>
-        internal virtual bool OcultaAgrupadas => false;
+            => new GridColumnReadOnlyCollection(Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex).ToList());
 
         public object? GetRow(int rowHandle)
         {

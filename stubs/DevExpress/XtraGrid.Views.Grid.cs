@@ -139,8 +139,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public object? GetGroupRowValue(int rowHandle) => null;
         public object? GetGroupRowValue(int rowHandle, GridColumn column) => null;
 
-        internal override bool OcultaAgrupadas => !OptionsView.ShowGroupedColumns;
-
         /// <summary>Calcula los resúmenes al pie de las columnas visibles sobre las filas visibles (tras la búsqueda y el filtro)
         /// y, con ShowFooter, los muestra en una línea bajo la rejilla.</summary>
         internal override void ActualizarPie()

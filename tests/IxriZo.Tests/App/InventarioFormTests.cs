@@ -91,7 +91,7 @@ namespace IxriZo.Tests.App
             Assert.Equal($"Entran {7m:N4} al destino · {1m:N4} declaradas perdidas · {0m:N4} regresan al origen · {2m:N4} seguirían en camino.", resumen.Text);
         }
 
-        // Job: POS-24 Record and consult warehouse movements, kardex (KardexFrm): agrupado, los renglones de cada artículo quedan juntos
+        // Job: POS-24 Record and consult warehouse movements, kardex (KardexFrm): agrupado, los renglones de cada artículo quedan juntos y el artículo sigue a la vista
         [Fact]
         public void KardexAgrupadoJuntaCadaArticulo()
         {
@@ -100,7 +100,7 @@ namespace IxriZo.Tests.App
             Campo<GridControl>(frm, "gridKardex").DataSource = Kardex(("Tornillo", "A-1", 1m), ("Clavo", "B-1", 2m), ("Tornillo", "A-2", 3m));
             Llamar(frm, "AplicarVistaAgrupada", true);
             Assert.Equal(new object[] { "B-1", "A-1", "A-2" }, Enumerable.Range(0, vista.RowCount).Select(h => vista.GetRowCellValue(h, "Documento")));
-            Assert.DoesNotContain(vista.Columns["Articulo"], vista.VisibleColumns);
+            Assert.Contains(vista.Columns["Articulo"], vista.VisibleColumns);
         }
 
         // Job: POS-24 Record and consult warehouse movements, kardex (KardexFrm): el pie suma las entradas de los renglones a la vista
