@@ -129,8 +129,9 @@ WHERE ZaltanexTxnId = @txn",
                 Mensaje = "La terminal no confirmó la cancelación: consulte el estatus del cobro." };
 
         var confirmada = r.ResponseCode == "00";
+        // «CANCELADA» es una espera abandonada, sin confirmar; la cancelación confirmada queda «ANULADA».
         if (confirmada && cobro is not null)
-            Actualizar(cobro.ZaltanexTxnId, "CANCELADA", r.ResponseCode, r.Message);
+            Actualizar(cobro.ZaltanexTxnId, "ANULADA", r.ResponseCode, r.Message);
         return new NetPayCancelacionResult
         {
             Estado = confirmada ? EstadoCancelacionNetPay.Confirmada : EstadoCancelacionNetPay.Rechazada,
@@ -186,7 +187,7 @@ WHERE ZaltanexTxnId = @txn",
 
     /// <summary>True si el cobro de ese orderId/folio ya quedó cancelado en NetPay.</summary>
     public static bool EstaCancelado(string ordenOFolio)
-        => string.Equals(Localizar(ordenOFolio)?.Estatus?.Trim(), "CANCELADA", StringComparison.OrdinalIgnoreCase);
+        => string.Equals(Localizar(ordenOFolio)?.Estatus?.Trim(), "ANULADA", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Folio con que NetPay conoce el cobro de ese orderId (o el mismo texto si ya es folio).</summary>
     public static string FolioDe(string ordenOFolio)
