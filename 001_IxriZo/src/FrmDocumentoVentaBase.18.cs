@@ -76,7 +76,7 @@ namespace IxriZo
                     // result, so a charged line can be identified by it.
                     resultado.OrderId = IxriZo.Bancario.CobroTerminal.GenerarOrderId(Program.IdCaja);
                     IxriZo.Bancario.ResultadoPago pago =
-                        IxriZo.Bancario.CobroTerminal.Cobrar(this, monto, resultado.OrderId, null, ReferenciaCobroTerminal(), 0m);
+                        IxriZo.Bancario.CobroTerminal.Cobrar(this, monto, resultado.OrderId, null, ReferenciaCobroTerminal(), 0m, _ordenesTerminalAprobadas);
                     resultado.Aprobada = pago.Aprobado;
                     resultado.AuthCode = pago.Autorizacion ?? "";
                     resultado.Mensaje = pago.Mensaje ?? "";

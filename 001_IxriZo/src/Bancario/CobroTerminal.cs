@@ -102,17 +102,18 @@ namespace IxriZo.Bancario
         }
 
         public static ResultadoPago Cobrar(IWin32Window owner, decimal monto,
-            string orderId, int? idVenta = null, string referencia = null, decimal propina = 0m)
+            string orderId, int? idVenta = null, string referencia = null, decimal propina = 0m,
+            System.Collections.Generic.ICollection<string> tomados = null)
         {
             // The provider comes from the factory, not from RutaActiva.
             var esNetPay = TerminalFactory.ProveedorActivo() == TerminalProveedor.NetPay;
 
             // Con una referencia, en NetPay, primero se resuelven los cobros
             // anteriores de esa venta: uno sin confirmar detiene el cobro y uno
-            // ya aprobado por ese monto se devuelve como resultado.
+            // ya aprobado por ese monto, que no haya tomado otra línea, se devuelve como resultado.
             if (!string.IsNullOrWhiteSpace(referencia) && esNetPay)
             {
-                if (!FrmCobroNetPay.ResolverCobrosAnteriores(owner, monto, referencia, out var aprobado))
+                if (!FrmCobroNetPay.ResolverCobrosAnteriores(owner, monto, referencia, out var aprobado, tomados))
                     return ResultadoPago.Rechazo(
                         "No se cobró: esta venta tiene un cobro con tarjeta sin confirmar.",
                         "CANCELADA");

@@ -67,6 +67,7 @@ public sealed class FrmCobroNetPay : XtraForm
     /// <summary>
     /// Revisa los cobros anteriores de la referencia: false si alguno sigue sin confirmar;
     /// uno ya aprobado por el monto pedido (con su propina) y no tomado por otra línea se devuelve en <paramref name="aprobado"/>.
+    /// Una línea lo tomó si <paramref name="tomados"/> trae su ZaltanexTxnId, su OrderId de NetPay o su folio.
     /// </summary>
     public static bool ResolverCobrosAnteriores(IWin32Window owner, decimal monto, string referencia, out NetPayCobroResult? aprobado, ICollection<string>? tomados = null)
     {
@@ -83,7 +84,7 @@ FROM dbo.PagosNetPay WHERE Referencia = @referencia ORDER BY FechaAlta DESC", ne
         if (cobros.Any(c => !c.Aprobado && NetPayDespacho.EsSinConfirmar(c.Estatus)))
             return false;
         aprobado = cobros.FirstOrDefault(c => c.Aprobado && c.MontoSolicitado + (c.PropinaSolicit ?? 0m) == monto
-            && tomados?.Contains(c.ZaltanexTxnId.ToString("N")) != true)?.ComoResultado();
+            && tomados?.Intersect(new[] { c.ZaltanexTxnId.ToString("N"), c.OrderId, c.Folio }).Any() != true)?.ComoResultado();
         return true;
     }
 }
