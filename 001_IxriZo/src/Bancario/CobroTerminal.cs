@@ -103,7 +103,7 @@ namespace IxriZo.Bancario
 
         public static ResultadoPago Cobrar(IWin32Window owner, decimal monto,
             string orderId, int? idVenta = null, string referencia = null, decimal propina = 0m,
-            System.Collections.Generic.ICollection<string> tomados = null)
+            ICollection<string> tomados = null)
         {
             // The provider comes from the factory, not from RutaActiva.
             var esNetPay = TerminalFactory.ProveedorActivo() == TerminalProveedor.NetPay;
