@@ -171,6 +171,7 @@ namespace IxriZo.Articulos
                 // step undoes the whole item.
                 using var conn = Helpers.SqlConnectionFactory.OpenNew("GuardarArticulo");
                 using var tx = conn.BeginTransaction();
+                bool confirmado = false;
                 try
                 {
                     // Insert and update branches both call GuardarLimitesExistenciaAlmacen, so
@@ -240,6 +241,7 @@ namespace IxriZo.Articulos
                     // Only after the commit are the form state and caches updated; a rollback
                     // leaves them untouched.
                     tx.Commit();
+                    confirmado = true;
                     ArticuloId = idArticulo;
                     // El catalogo de proveedor del articulo precargado se renueva con lo que el guardado acaba de grabar.
                     if (catalogoProveedorRegenerado != null)
@@ -332,10 +334,17 @@ namespace IxriZo.Articulos
                     DialogResult = DialogResult.OK;
                     Close();
                 }
-                catch
+                catch (Exception exPost)
                 {
-                    // Any failure rolls back the transaction and the exception is rethrown to the
-                    // handlers below.
+                    // A failure before the commit rolls back the transaction and the exception is
+                    // rethrown to the handlers below; after the commit the item stays saved.
+                    if (confirmado)
+                    {
+                        Diagnostico.ErroresUi.Mostrar(this, "AltaRapidaArticuloFrm.GuardarArticulo",
+                            "El artículo SÍ se guardó, pero falló un paso posterior al guardado.",
+                            exPost, $"Clave «{txtSKU.Text.Trim()}», id {ArticuloId}");
+                        return;
+                    }
                     tx.Rollback();
                     throw;
                 }
