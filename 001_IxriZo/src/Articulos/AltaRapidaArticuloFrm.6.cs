@@ -218,7 +218,7 @@ namespace IxriZo.Articulos
             SetIfExists(cols, _colsArticulos, new[] { "RelacionCompraVenta", "relacion_compra_venta", "RelacionUnidadCompraVenta", "relacion_unidad_compra_venta", "FactorConversion", "factor_conversion", "FactorUnidadAuxiliar", "factor_unidad_auxiliar" }, relacionCompraVenta);
             SetIfExists(cols, _colsArticulos, new[] { "ManejaTara", "maneja_tara", "UsaTara", "usa_tara" }, chkManejaTara.Checked);
             // An empty tare editor is stored as 0, not as NULL.
-            SetIfExists(cols, _colsArticulos, new[] { "TaraDefault", "tara_default", "Tara", "tara" }, Convert.ToDecimal(txtTaraDefault.EditValue ?? 0m));
+            SetIfExists(cols, _colsArticulos, new[] { "TaraDefault", "tara_default", "Tara", "tara" }, Convert.ToDecimal(string.IsNullOrWhiteSpace(Convert.ToString(txtTaraDefault.EditValue)) ? 0m : txtTaraDefault.EditValue));
             SetIfExists(cols, _colsArticulos, new[] { "Activo", "activo" }, chkActivo.Checked);
             // On insert the creation and update stamps both come from HorarioSistema, so a new row
             // starts with both dates set.
@@ -324,7 +324,7 @@ namespace IxriZo.Articulos
             SetIfExists(cols, _colsArticulos, new[] { "UnidadAuxiliar", "unidad_auxiliar" }, ObtenerNombreUnidadAuxiliar());
             SetIfExists(cols, _colsArticulos, new[] { "RelacionCompraVenta", "relacion_compra_venta", "RelacionUnidadCompraVenta", "relacion_unidad_compra_venta", "FactorConversion", "factor_conversion", "FactorUnidadAuxiliar", "factor_unidad_auxiliar" }, relacionCompraVenta);
             SetIfExists(cols, _colsArticulos, new[] { "ManejaTara", "maneja_tara", "UsaTara", "usa_tara" }, chkManejaTara.Checked);
-            SetIfExists(cols, _colsArticulos, new[] { "TaraDefault", "tara_default", "Tara", "tara" }, Convert.ToDecimal(txtTaraDefault.EditValue ?? 0m));
+            SetIfExists(cols, _colsArticulos, new[] { "TaraDefault", "tara_default", "Tara", "tara" }, Convert.ToDecimal(string.IsNullOrWhiteSpace(Convert.ToString(txtTaraDefault.EditValue)) ? 0m : txtTaraDefault.EditValue));
             SetIfExists(cols, _colsArticulos, new[] { "Activo", "activo" }, chkActivo.Checked);
             // Only the update stamp is set on an update, so the original creation date is kept.
             SetIfExists(cols, _colsArticulos, new[] { "updated_at", "FechaActualizacion", "fecha_actualizacion" }, HorarioSistema.Ahora());
