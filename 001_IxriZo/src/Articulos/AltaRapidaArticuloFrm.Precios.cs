@@ -177,7 +177,7 @@ ORDER BY NivelPrecio ASC, [{colCantidad}] ASC", cn))
             _dtPrecios.Clear();
             // The positional values are level 1, the price from the base field, and a minimum
             // quantity of 0.001.
-            _dtPrecios.Rows.Add(1, Convert.ToDecimal(txtPrecioBase.EditValue ?? 0m), 0.001m);
+            _dtPrecios.Rows.Add(1, txtPrecioBase.EditValue == null || txtPrecioBase.EditValue == DBNull.Value ? 0m : Convert.ToDecimal(txtPrecioBase.EditValue), 0.001m);
             MarcarFilaBasePrecios();
             // The default row has no stored margin, so all derived columns are calculated here.
             RecalcularMargenRealTodas();
