@@ -21,6 +21,7 @@ namespace IxriZo.Articulos
   public partial class AltaRapidaArticuloFrm : DevExpress.XtraEditors.XtraForm
   {
     private DevExpress.XtraTab.XtraTabPage _tabCamposAdic;
+    private bool _camposAdicSinLeer;
 
     // ====== Columnas del layout de la página General ======
     private const int GEN_LBL_IZQ = 20;
@@ -351,11 +352,19 @@ namespace IxriZo.Articulos
     {
       // Nothing is loaded for a new article (id zero or below) or when no fields are defined. The
       // editors then keep their current contents.
+      _camposAdicSinLeer = false;
       if (_camposAdic.Count == 0 || idArticulo <= 0) return;
       try
       {
-        bool disponible;
-        var valores = CamposArticuloRepo.Valores(idArticulo, out disponible);
+        bool fallo;
+        var valores = CamposArticuloRepo.Valores(idArticulo, out fallo);
+        if (fallo)
+        {
+          // Stored values could not be read: the editors are left as they are and nothing is saved.
+          _camposAdicSinLeer = true;
+          AppLogger.Debug("[CamposAdicionales] cargar: no se pudieron leer los valores guardados.");
+          return;
+        }
         foreach (var campo in _camposAdic)
         {
           // Only fields that have an editor are filled. A definition whose editor was never
@@ -392,7 +401,7 @@ namespace IxriZo.Articulos
       valores = new Dictionary<int, string>();
       // With no fields defined, validation passes with an empty dictionary, and
       // GuardarCamposAdicionales then writes nothing.
-      if (_camposAdic.Count == 0) return true;
+      if (_camposAdic.Count == 0 || _camposAdicSinLeer) return true;
       foreach (var campo in _camposAdic)
       {
         if (!_editoresCampoAdic.TryGetValue(campo.Id, out var ed)) continue;
