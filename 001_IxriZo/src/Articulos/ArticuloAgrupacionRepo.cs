@@ -44,9 +44,10 @@ namespace IxriZo.Articulos
             catch (Exception ex)
             {
                 AppLogger.Debug("[ArticuloAgrupacionRepo] " + ex.Message);
+                return fila;
             }
 
-            // A failed read is cached as all-null too and stays until Invalidar.
+            // A successful read is cached and stays until Invalidar.
             lock (_lock) _cache[idArticulo] = fila;
             return fila;
         }
@@ -85,7 +86,7 @@ namespace IxriZo.Articulos
                         // exists wins.
                         if (Convert.ToInt32(cmd.ExecuteScalar() ?? 0) == 1) return "a.[" + c + "]";
                     }
-                    catch { /* columna ausente: probar siguiente candidato */ }
+                    catch { /* error de consulta: se propaga sin fijar el SELECT */ throw; }
                 }
                 // A missing column becomes a typed NULL, so the result always has three columns
                 // and the indexes 0, 1, 2 stay fixed.
