@@ -169,7 +169,7 @@ namespace IxriZo.Articulos
                     object? r = cmd.ExecuteScalar();
                     if (r != null && r != DBNull.Value) return c;
                 }
-                catch { /* probar la siguiente */ }
+                catch { throw; }
             }
             return null;
         }
@@ -234,7 +234,7 @@ namespace IxriZo.Articulos
                         cmd.Parameters.AddWithValue("@id", idArticulo);
                         if (Convert.ToInt32(cmd.ExecuteScalar() ?? 0) == 1) motivos.Add("existencia distinta de cero");
                     }
-                    catch { }
+                    catch { motivos.Add("existencias (no se pudo verificar)"); }
                 }
 
                 // El artículo es componente de un artículo compuesto o forma parte de un combo: borrarlo
@@ -263,7 +263,7 @@ namespace IxriZo.Articulos
                 cmd.Parameters.AddWithValue("@id", idArticulo);
                 return Convert.ToInt32(cmd.ExecuteScalar() ?? 0) == 1;
             }
-            catch { return false; }
+            catch { throw; }
         }
     }
 }
