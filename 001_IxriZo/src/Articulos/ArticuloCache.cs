@@ -393,6 +393,7 @@ namespace IxriZo.Articulos
             NoPermiteDescuento = s.NoPermiteDescuento,
             FactorPuntos = s.FactorPuntos,
             NoDaPuntos = s.NoDaPuntos,
+            CostoActual = s.CostoActual,
             ManejaUnidadAuxiliar = s.ManejaUnidadAuxiliar,
             UnidadAuxiliar = s.UnidadAuxiliar,
             FactorConversion = s.FactorConversion,
