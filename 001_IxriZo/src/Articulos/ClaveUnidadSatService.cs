@@ -115,7 +115,7 @@ SELECT a.[{esq.PkArticulo}]                       AS IdArticulo,
        ISNULL(u.[{esq.ClaveSatUnidad}], '')       AS ClaveUni
   FROM dbo.[{esq.TablaArticulos}] a
   LEFT JOIN dbo.[{esq.TablaUnidades}] u ON u.[{esq.PkUnidad}] = {esq.LlaveUnidad}
- ORDER BY {claveArtSelect}", cnn) { CommandTimeout = 120 };
+ ORDER BY ClaveArticulo", cnn) { CommandTimeout = 120 };
         using var rd = cmd.ExecuteReader();
         while (rd.Read())
         {
