@@ -49,6 +49,7 @@ public sealed class FrmActualizarPreciosMasivo : XtraForm
     private SimpleButton btnAplicar = null!;
 
     private DataTable _preview = new();
+    private int _idListaPreview;
 
     public FrmActualizarPreciosMasivo()
     {
@@ -110,6 +111,7 @@ public sealed class FrmActualizarPreciosMasivo : XtraForm
             return;
         }
         int idLista = Convert.ToInt32(_lkpLista.EditValue);
+        _idListaPreview = idLista;
         // An empty family becomes DBNull, which the query treats as all families.
         int? idFam = _lkpFamilia.EditValue is null || _lkpFamilia.EditValue is DBNull ? null : Convert.ToInt32(_lkpFamilia.EditValue);
 
@@ -171,7 +173,7 @@ ORDER BY a.Clave", cnn);
         decimal nuevo = esPct ? actual * (1m + valor / 100m) : actual + valor;   // decrease: valor < 0
         // A decrease larger than the price floors at zero. Aplicar then skips zero prices, so
         // those items keep their stored price.
-        if (nuevo < 0) nuevo = 0;
+        if (nuevo <= 0) return 0m;
 
         // The cases follow the order of the items in _cmbRedondeo, so reordering that list changes
         // which rule applies.
@@ -243,8 +245,8 @@ ORDER BY a.Clave", cnn);
         // read; otherwise the last edit would be lost.
         _view.CloseEditor();
         _view.UpdateCurrentRow();
-        // The list id is read from the selector at apply time, not stored with the preview.
-        int idLista = Convert.ToInt32(_lkpLista.EditValue);
+        // The list id is the one the preview was generated for, not the selector's current value.
+        int idLista = _idListaPreview;
 
         if (XtraMessageBox.Show($"Se actualizarán los precios de {_preview.Rows.Count} artículo(s) en la lista seleccionada.\n¿Continuar?",
             "Confirmar", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
