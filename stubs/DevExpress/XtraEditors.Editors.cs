@@ -595,6 +595,14 @@ namespace DevExpress.XtraEditors
             return l;
         }
 
+        internal CheckedListBoxItemCollection ElementosMarcados()
+        {
+            var marcados = Marcados();
+            var c = new CheckedListBoxItemCollection();
+            foreach (var i in Elementos()) c.Add(new CheckedListBoxItem(i.Value, i.Description, marcados.Contains(Convert.ToString(i.Value)) ? CheckState.Checked : CheckState.Unchecked));
+            return c;
+        }
+
         private string[] Marcados() => (Convert.ToString(EditValue) ?? "").Split(Properties.SeparatorChar).Select(v => v.Trim()).Where(v => v.Length > 0).ToArray();
 
         protected override void PintarValor()

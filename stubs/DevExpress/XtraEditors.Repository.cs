@@ -368,6 +368,8 @@ namespace DevExpress.XtraEditors.Repository
         public int DropDownRows { get; set; } = 7;
         public bool IncrementalSearch { get; set; }
         public EditValueTypeCollection EditValueType { get; set; }
+        /// <summary>Elementos con su marca: los de Items o, si hay DataSource, uno por renglón.</summary>
+        public CheckedListBoxItemCollection GetItems() => (OwnerEdit as CheckedComboBoxEdit)?.ElementosMarcados() ?? Items;
     }
 
     public enum EditValueTypeCollection { CSV = 0, List = 1 }

@@ -159,8 +159,9 @@ public sealed class FrmAsignarPuntosArticulos : XtraForm
         var list = new List<string>();
         try
         {
-            if (_cboTipo.Properties.Items is null) return list;
-            foreach (var item in _cboTipo.Properties.Items)
+            var items = _cboTipo.Properties.GetItems();
+            if (items is null) return list;
+            foreach (var item in items)
                 if (item is DevExpress.XtraEditors.Controls.CheckedListBoxItem { CheckState: CheckState.Checked } ci
                     && ci.Value is not null)
                     list.Add(ci.Value.ToString() ?? string.Empty);
