@@ -105,6 +105,10 @@ public partial class FrmGenerarVariantes : XtraForm
             }
 
             _idBase = r.IdArticulo;
+            // A new base invalidates any earlier preview, so creating requires a fresh one.
+            _plan = null;
+            _dt.Rows.Clear();
+            btnCrear.Enabled = false;
             // If the lookup returns no canonical key, the text the operator typed is used as the
             // key prefix.
             _claveBase = string.IsNullOrWhiteSpace(r.Clave) ? captura : r.Clave;
