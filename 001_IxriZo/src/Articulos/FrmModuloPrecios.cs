@@ -1072,7 +1072,7 @@ WHERE {MatchAny("", _colsArt, "@a")} AND {MatchAny("", _colsLista, "@l")} {wNive
 
             using (var upd = new SqlCommand($@"
 UPDATE dbo.Precios SET {string.Join(", ", sets)}
-WHERE {MatchAny("", _colsArt, "@a")} AND {MatchAny("", _colsLista, "@l")} {wNivel}", cnn, trx))
+WHERE {MatchAny("", _colsArt, "@a")} AND {MatchAny("", _colsLista, "@l")} {wNivel} {FiltroCantMin()}", cnn, trx))
             {
                 upd.Parameters.AddWithValue("@p", baseNueva);
                 upd.Parameters.AddWithValue("@a", idArticulo);
@@ -1340,7 +1340,21 @@ ORDER BY b.Fecha DESC, b.Id DESC";
                     {
                         // A null margin with margenVacio false leaves the Margen column alone, so
                         // the restore rewrites only the price, Activo and the date.
-                        UpsertPrecio(cnn, tx, idArt, idLista, nivel, anterior, null);
+                        if (anterior == 0m)
+                        {
+                            // Sin precio anterior, se retira la fila que dejó el lote.
+                            using var quitar = new SqlCommand(
+                                (_hayActivo ? "UPDATE dbo.Precios SET Activo = 0" : "DELETE FROM dbo.Precios")
+                                + $" WHERE {MatchAny("", _colsArt, "@a")} AND {MatchAny("", _colsLista, "@l")} "
+                                + (string.IsNullOrEmpty(_colNivel) ? "" : "AND ISNULL([" + _colNivel + "],1) = @n ")
+                                + FiltroCantMin(), cnn, tx);
+                            quitar.Parameters.AddWithValue("@a", idArt);
+                            quitar.Parameters.AddWithValue("@l", idLista);
+                            if (!string.IsNullOrEmpty(_colNivel)) quitar.Parameters.AddWithValue("@n", nivel);
+                            quitar.ExecuteNonQuery();
+                        }
+                        else
+                            UpsertPrecio(cnn, tx, idArt, idLista, nivel, anterior, null);
                         // The undo log entry records the prices in reverse order: "before" is what
                         // the batch left and "after" is the restored value.
                         InsertarBitacora(cnn, tx, loteDeshacer, idArt, r["Clave"]?.ToString(), idLista, nivel, nuevo, anterior, "Deshacer");
@@ -1425,6 +1439,17 @@ ORDER BY b.Fecha DESC, b.Id DESC";
             return "(" + string.Join(" OR ", cols.Select(c => $"{pre}[{c}] = {param}")) + ")";
         }
 
+        /// <summary>Limita a la fila de cantidad minima que leen Cargar y LeerBaseActual.</summary>
+        private string FiltroCantMin()
+        {
+            if (!_hayCantMin) return "";
+            string qNivel = !string.IsNullOrEmpty(_colNivel) ? "AND ISNULL(q.[" + _colNivel + "],1) = @n" : "";
+            string qActivo = _hayActivo ? "AND ISNULL(q.Activo,1) = 1" : "";
+            return "AND ISNULL(CantidadMinima,1) = ISNULL((SELECT TOP 1 ISNULL(q.CantidadMinima,1) FROM dbo.Precios q "
+                + $"WHERE {MatchAny("q", _colsArt, "@a")} AND {MatchAny("q", _colsLista, "@l")} {qNivel} {qActivo} "
+                + "ORDER BY ABS(ISNULL(q.CantidadMinima,1) - 1), q.CantidadMinima), 1)";
+        }
+
         static decimal ToDec(object o) =>
             o != null && o != DBNull.Value ? Convert.ToDecimal(o) : 0m;
 
@@ -1432,9 +1457,10 @@ ORDER BY b.Fecha DESC, b.Id DESC";
         {
             s = (s ?? "").Trim().Replace("$", "").Replace(" ", "");
             // Amounts are tried first with the invariant culture, then with the user's culture.
-            // Because thousands separators are allowed, "1,50" is read as 150 on the first try and
-            // never reaches the second.
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return true;
+            // Thousands separators are allowed on the first try only when there is a dot, so "1,50"
+            // reaches the second.
+            NumberStyles estiloInv = s.IndexOf('.') >= 0 ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
+            if (decimal.TryParse(s, estiloInv, CultureInfo.InvariantCulture, out v)) return true;
             if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out v)) return true;
             return false;
         }
