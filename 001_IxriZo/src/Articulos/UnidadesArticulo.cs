@@ -271,11 +271,12 @@ namespace IxriZo.Articulos
                     return _nombresUnidad;
                 }
                 var dic = new Dictionary<int, string>();
+                bool sinRespuesta = false;
                 try
                 {
                     // Se prueba primero la vista y luego la tabla de unidades; se usa la primera que exista.
                     DataTable tabla = null;
-                    // A source that fails is skipped; if neither source works the map stays empty.
+                    // A source that fails is skipped; if neither source exists the map stays empty.
                     string[] fuentes = { "SELECT * FROM vw_unidades", "SELECT * FROM Unidades" };
                     foreach (var sql in fuentes)
                     {
@@ -287,9 +288,14 @@ namespace IxriZo.Articulos
                             // whenever both exist.
                             new SqlDataAdapter(cmd).Fill(dt);
                             tabla = dt;
+                            sinRespuesta = false;
                             break;
                         }
-                        catch { /* esta fuente no existe en la base; se intenta la siguiente */ }
+                        catch (Exception ex)
+                        {
+                            /* esta fuente no existe en la base; se intenta la siguiente */
+                            sinRespuesta |= !(ex is SqlException se && se.Number == 208);
+                        }
                     }
 
                     if (tabla != null)
@@ -316,7 +322,12 @@ namespace IxriZo.Articulos
                 {
                     AppLogger.Debug("[UnidadesArticulo.Nombres] " + ex.Message);
                 }
-                // An empty map is cached too, so a failed load is not retried until Limpiar.
+                // A source that failed for a reason other than not existing leaves nothing cached,
+                // so the next call retries; otherwise an empty map is cached too.
+                if (sinRespuesta)
+                {
+                    throw new InvalidOperationException("No se pudieron leer los nombres de unidad.");
+                }
                 _nombresUnidad = dic;
                 return dic;
             }
