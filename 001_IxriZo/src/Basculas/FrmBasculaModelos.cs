@@ -234,8 +234,17 @@ public partial class FrmBasculaModelos : DevExpress.XtraEditors.XtraForm
                     idModelo);
             }
 
-            // Reload so the grid shows the row as deleted or as Activo = 0, matching the database.
-            Cargar();
+            // Update only this row so the grid shows it as deleted or as Activo = 0, matching the
+            // database, while other pending edits stay in the grids.
+            if (enUso > 0)
+            {
+                fila["Activo"] = false;
+            }
+            else
+            {
+                fila.Delete();
+                fila.AcceptChanges();
+            }
         }
         catch (Exception ex)
         {
