@@ -154,6 +154,7 @@ ELSE
                 if (!tieneColumnaFolioComplemento)
                 {
                     sqlInsert = sqlInsert
+                        .Replace("@Folio, ", string.Empty)
                         .Replace("Folio, ", string.Empty);
                 }
                 // The column name and its literal value are removed together, so the column list
