@@ -81,6 +81,7 @@ namespace IxriZo.CFDI
                         tipoOrigen);
 
                 var excedentes = new List<string>();
+                var pedidos = new Dictionary<int, decimal>();
                 foreach (NotaCreditoDetalleInput item in detalleParcial)
                 {
                     // Lines with no article or with a zero or negative quantity are skipped
@@ -90,6 +91,8 @@ namespace IxriZo.CFDI
                     // 0. Any positive request for an article the document never moved is then
                     // reported as excess.
                     porRegresar.TryGetValue(item.IdArticulo, out decimal queda);
+                    pedidos.TryGetValue(item.IdArticulo, out decimal previo);
+                    queda -= previo;
 
                     // Se exige lo que el CLIENTE está devolviendo (CantidadDevolver), no el remanente: si lo
                     // ya regresado deja menos de lo pedido, NO se genera la nota con media mercancía callada.
@@ -103,9 +106,9 @@ namespace IxriZo.CFDI
                         continue;
                     }
 
-                    // Repartir spreads the requested quantity over the available lots, so each
-                    // movement keeps its own lot line.
-                    regresar.AddRange(ReversaInventarioPlan.Repartir(disponibles, item.IdArticulo, item.CantidadDevolver));
+                    // The accepted quantity is accumulated per article and spread over the lots
+                    // once, after every line has been checked.
+                    pedidos[item.IdArticulo] = previo + item.CantidadDevolver;
                 }
 
                 // Throws before any AsentarReversa call, so a single excess line blocks the whole
@@ -117,6 +120,11 @@ namespace IxriZo.CFDI
                         string.Join("\n", excedentes) +
                         "\n\nNO se generó la nota de crédito. Ajuste las cantidades, o genérela sin la casilla " +
                         "\"Regresar artículos al inventario\".");
+
+                // Repartir spreads the requested quantity over the available lots, so each
+                // movement keeps its own lot line.
+                foreach (KeyValuePair<int, decimal> p in pedidos)
+                    regresar.AddRange(ReversaInventarioPlan.Repartir(disponibles, p.Key, p.Value));
             }
 
             // Falls back to user id 1 when there is no current user.
