@@ -240,8 +240,8 @@ internal sealed partial class CfdiService
             if (!veredicto.Procede)
                 return new TimbradoResult { Exitoso = false, UUID = uuidActual, Error = veredicto.Motivo };
 
-            // Every check above runs on its own connection, so nothing holds the invoice between
-            // the checks and the stamping call.
+            // The invoice lock that TimbrarFactura takes before calling this method is held from
+            // the checks through the stamping call, so a second request is turned away meanwhile.
             var result = await _timbradoFiscal.TimbrarFactura(idFactura);
             if (!result.Exitoso)
             {
