@@ -85,9 +85,12 @@ public static class CobrosVentaSql
             // 'Pago'.
             var filtroTipo = Columna(cnn, "Pagos", "Tipo") ? " AND ISNULL(p.Tipo,'Pago') = 'Pago'" : string.Empty;
             var join = tieneFormaPago ? " LEFT JOIN FormasPago fp ON fp.IdFormaPago = p.IdFormaPago" : string.Empty;
+            var grupo = "p.IdVenta"
+                        + (tieneFormaPago ? ", " + claveSat : string.Empty)
+                        + (creditoDbl != "0" ? ", " + creditoDbl : string.Empty);
 
-            // The grouping key must repeat the selected expressions exactly. Rows within each sale
-            // are ordered by amount, largest first.
+            // The grouping key must repeat the selected expressions exactly, leaving out constants.
+            // Rows within each sale are ordered by amount, largest first.
             using var cmd = new SqlCommand($@"
 SELECT p.IdVenta,
        {claveSat} AS ClaveSat,
@@ -95,7 +98,7 @@ SELECT p.IdVenta,
        {creditoDbl} AS EsCredito
 FROM Pagos p{join}
 WHERE p.IdVenta IN ({string.Join(",", ids)}){filtroTipo}
-GROUP BY p.IdVenta, {claveSat}, {creditoDbl}
+GROUP BY {grupo}
 ORDER BY p.IdVenta, 3 DESC", cnn) { CommandTimeout = 60 };
 
             using var rd = cmd.ExecuteReader();
