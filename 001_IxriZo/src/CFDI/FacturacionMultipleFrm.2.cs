@@ -169,8 +169,16 @@ FROM (
         btn.Click += (s, x) => cargar();
         // The key press is suppressed so Enter only runs the search.
         txtQ.KeyDown += (s, x) => { if (x.KeyCode == Keys.Enter) { x.SuppressKeyPress = true; btn.PerformClick(); } };
-        grid.DoubleClick += (s, x) => frm.Close();
-        grid.KeyDown += (s, x) => { if (x.KeyCode == Keys.Enter) frm.Close(); };
+        Action elegir = () => {
+            if (grid.CurrentRow?.DataBoundItem is DataRowView drv && drv["IdCliente"] != DBNull.Value)
+            {
+                _clienteIdSeleccionado = Convert.ToInt32(drv["IdCliente"]);
+                CargarDatosClienteSeleccionado();
+            }
+            frm.Close();
+        };
+        grid.DoubleClick += (s, x) => elegir();
+        grid.KeyDown += (s, x) => { if (x.KeyCode == Keys.Enter) { x.SuppressKeyPress = true; elegir(); } };
 
         cargar();
         frm.ShowDialog(this);
