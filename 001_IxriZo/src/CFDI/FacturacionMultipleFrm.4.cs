@@ -521,7 +521,7 @@ ORDER BY dv.Linea";
                     f.PrecioUnitario,
                     f.Descuento,
                     baseRenglon,
-                    f.IvaDetalle > 0m ? Math.Round(f.IvaDetalle, 6) : (string.Equals(objImp, "02", StringComparison.OrdinalIgnoreCase) ? Math.Round(baseRenglon * tasa, 6) : 0m),
+                    f.IvaDetalle > 0m ? Math.Round(f.IvaDetalle, 6) : (string.Equals(objImpSAT, "02", StringComparison.OrdinalIgnoreCase) ? Math.Round(baseRenglon * tasa, 6) : 0m),
                     objImpSAT,
                     tasa,
                     f.Linea));
