@@ -77,11 +77,12 @@ internal static class FormaPagoSat
             if (colClave == null) return mapa;   // sin columna de clave en esta base
             var soloNoCredito = Columna(cnn, trx, "FormasPago", "CreditoClientes")
                 ? " AND ISNULL(CreditoClientes, 0) = 0" : string.Empty;
+            var soloActivas = Columna(cnn, trx, "FormasPago", "Activo") ? " AND ISNULL(Activo, 1) = 1" : string.Empty;
             // Grouping on the trimmed key merges " 03" and "03". MIN then picks the lowest id, so
             // ids 4 and 9 give 4.
             var sql =
                 "\r\nSELECT LTRIM(RTRIM([" + colClave + "])) AS Clave, MIN(IdFormaPago) AS IdFormaPago\r\n" +
-                "FROM dbo.FormasPago\r\nWHERE ISNULL(Activo, 1) = 1 AND ISNULL(LTRIM(RTRIM([" + colClave + "])), '') <> ''" + soloNoCredito + "\r\n" +
+                "FROM dbo.FormasPago\r\nWHERE ISNULL(LTRIM(RTRIM([" + colClave + "])), '') <> ''" + soloActivas + soloNoCredito + "\r\n" +
                 "GROUP BY LTRIM(RTRIM([" + colClave + "]))";
             using var cmd = trx == null ? new SqlCommand(sql, cnn) : new SqlCommand(sql, cnn, trx);
             using var rd = cmd.ExecuteReader();
