@@ -181,9 +181,13 @@ namespace IxriZo.CFDI
             }
             catch (Exception ex)
             {
-                // Any load failure is only logged. The form stays open with whatever the fields
-                // held.
+                // Any load failure is logged and the client fields are cleared, so data from a
+                // previously selected client cannot be saved over this one.
                 AppLogger.Debug($"[FrmDatosReceptorCfdi.CargarDatosCliente] {ex.Message}");
+                _txtNombre.Text = string.Empty;
+                _txtRFC.Text = string.Empty;
+                _txtEmail.Text = string.Empty;
+                _txtCP.Text = string.Empty;
             }
         }
 
