@@ -406,7 +406,10 @@ namespace IxriZo.CFDI
                         regimenCliente, usoCliente, txtEmail.Text, null);
                     // The flag is reset before applying, so a freshly loaded client never goes
                     // through the restore branch with a stale code.
+                    // The box is made editable again here, since the restore branch is skipped.
                     _cpPuestoPorGenerico = false;
+                    txtCP.Properties.ReadOnly = false;
+                    txtCP.ToolTip = string.Empty;
                     AplicarCodigoPostalDelGenerico();
                 }
                 else
