@@ -55,6 +55,7 @@ namespace IxriZo.CFDI
                 {
                     int id = Convert.ToInt32(grid.CurrentRow.Cells["IdCliente"].Value);
                     _clienteIdSeleccionado = id;
+                    CargarDatosCliente();
                     frm.Close();
                 }
             };
@@ -69,6 +70,7 @@ namespace IxriZo.CFDI
                     {
                         int id = Convert.ToInt32(grid.CurrentRow.Cells["IdCliente"].Value);
                         _clienteIdSeleccionado = id;
+                        CargarDatosCliente();
                     }
                     frm.Close();
                 }
