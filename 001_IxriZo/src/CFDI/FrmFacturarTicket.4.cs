@@ -87,14 +87,25 @@ namespace IxriZo.CFDI
                 // queda pendiente de complemento.
                 try
                 {
-                    // Pending payments are registered only when a real ticket id is selected. Any
-                    // exception is swallowed so the success path still reaches the e-mail offer
-                    // and returns true.
+                    // Pending payments are registered only when a real ticket id is selected. A
+                    // failure is logged and shown, and the success path still reaches the
+                    // e-mail offer and returns true.
                     if (_ventaIdSeleccionada.HasValue && _ventaIdSeleccionada.Value > 0)
-                        _cfdiService.RegistrarPagosTicketParaComplementoPpd(
+                    {
+                        // The service returns its failures instead of throwing them.
+                        var ppd = await _cfdiService.RegistrarPagosTicketParaComplementoPpd(
                             idFactura, _ventaIdSeleccionada.Value);
+                        if (!ppd.Exitoso) throw new InvalidOperationException(ppd.Error);
+                    }
                 }
-                catch { /* no impide reportar el timbrado exitoso */ }
+                catch (Exception exPpd)
+                {
+                    /* no impide reportar el timbrado exitoso */
+                    Diagnostico.ErroresUi.Registrar("FrmFacturarTicket.TimbrarFacturaAsync", exPpd);
+                    XtraMessageBox.Show(
+                        "La factura se timbró correctamente, pero no se pudo dejar pendiente de complemento de pago:\n" + exPpd.Message,
+                        "Complemento de pago", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
 
                 // Ofrece enviar el XML + PDF por correo.
                 await CFDI.CfdiCorreoUi.OfrecerEnviarAsync(this, CFDI.CfdiCorreoUi.TipoCfdi.Factura, idFactura);
