@@ -94,14 +94,14 @@ namespace IxriZo.CFDI
             if (_idFacturaPrecargada <= 0) return;
             try
             {
-                _cmbFactura.EditValue = _idFacturaPrecargada;
                 // Validar que la factura precargada exista y NO esté cancelada (no timbrar NC
                 // contra factura cancelada ni facturas con UUID pendiente).
-                if (_cmbFactura.EditValue == null || !int.TryParse(_cmbFactura.EditValue.ToString(), out var idSel) || idSel != _idFacturaPrecargada)
+                if (!(_cmbFactura.Properties.DataSource is DataTable disponibles) || disponibles.Select($"IdFactura = {_idFacturaPrecargada}").Length == 0)
                 {
                     _lblEstado.Text = $"La factura {_idFacturaPrecargada} del ticket devuelto no está disponible para NC (¿cancelada?).";
                     return;
                 }
+                _cmbFactura.EditValue = _idFacturaPrecargada;
                 // Unchecked and locked because the return already put the goods back. Leaving it
                 // on would add the same stock a second time.
                 _chkRegresarArticulos.Checked = false; // el regreso a inventario ya lo hizo la devolución
