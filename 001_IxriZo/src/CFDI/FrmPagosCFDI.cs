@@ -112,6 +112,7 @@ namespace IxriZo.CFDI
             {
                 AsegurarClienteEnCombo(g.IdCliente, g.ClienteNombre);
                 _cmbCliente.EditValue = g.IdCliente > 0 ? (object)g.IdCliente : null;
+                _clienteAnterior = _cmbCliente.EditValue;
                 _dtFechaComprobante.EditValue = g.FechaComprobante;
             }
             finally { _suprimirCambioCliente = false; }
@@ -379,6 +380,7 @@ namespace IxriZo.CFDI
         private readonly DataTable _facturasCliente = new();
         private bool _preseleccionAplicada;
         private bool _suprimirCambioCliente;
+        private object? _clienteAnterior;
 
         /// <summary>
         /// Caso normal: se abre el complemento y se captura lo que entró (una o varias facturas por pago).
@@ -541,7 +543,7 @@ ORDER BY Nombre", cnn);
         /// </summary>
         private void CambioDeCliente()
         {
-            // Only the load of a saved complement sets this flag.
+            // The load of a saved complement and the restore of the previous client set this flag.
             if (_suprimirCambioCliente) return;
 
             if (_pagos.Count > 0)
@@ -550,11 +552,18 @@ ORDER BY Nombre", cnn);
                     "Va a cambiar de cliente y ya hay pagos capturados.\n\nUn complemento ampara a UN solo " +
                     "cliente, así que esos pagos se descartan. ¿Continuar?",
                     "Complemento de pago", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (r != DialogResult.Yes) return;
+                if (r != DialogResult.Yes)
+                {
+                    _suprimirCambioCliente = true;
+                    try { _cmbCliente.EditValue = _clienteAnterior; }
+                    finally { _suprimirCambioCliente = false; }
+                    return;
+                }
                 // Discarding the payments happens only after the user says yes.
                 _pagos.Clear();
             }
 
+            _clienteAnterior = _cmbCliente.EditValue;
             CargarFacturasCliente();
             Refrescar();
         }
