@@ -212,8 +212,8 @@ WHERE f.IdFactura = @id", cnn, trx))
             // "not stamped". A row that does not exist gives NULL, which also ends up as an empty
             // string.
             using var cmd = new Microsoft.Data.SqlClient.SqlCommand(@"
-SELECT CASE WHEN COL_LENGTH('dbo.PagosCFDI','UUID') IS NULL THEN ''
-            ELSE (SELECT TOP 1 ISNULL(UUID,'') FROM dbo.PagosCFDI WHERE IdPagoCFDI = @id) END", cnn);
+IF COL_LENGTH('dbo.PagosCFDI','UUID') IS NULL SELECT ''
+ELSE EXEC sp_executesql N'SELECT TOP 1 ISNULL(UUID,'''') FROM dbo.PagosCFDI WHERE IdPagoCFDI = @id', N'@id int', @id = @id", cnn);
             cmd.Parameters.AddWithValue("@id", idPagoCfdi);
             string uuid = (cmd.ExecuteScalar()?.ToString() ?? string.Empty).Trim();
             // The PEND- prefix is compared without regard to case. For example "pend-123" counts
