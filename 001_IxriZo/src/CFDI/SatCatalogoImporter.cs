@@ -48,7 +48,7 @@ public static class SatCatalogoImporter
                 if (string.IsNullOrWhiteSpace(clave)) continue;
                 // The row is treated as a header only while no row has been accepted, so a later
                 // data row whose key is literally "clave" is still kept.
-                if (count == 0 && clave.Equals("clave", StringComparison.OrdinalIgnoreCase)) continue;
+                if (count == 0 && campos[0].Trim().Equals("clave", StringComparison.OrdinalIgnoreCase)) continue;
                 // A decimals field that is missing, non-numeric or outside 0–6 defaults to 2, e.g.
                 // "9" gives 2.
                 int dec = campos.Length > 2 && int.TryParse(campos[2], out int d) && d is >= 0 and <= 6 ? d : 2;
@@ -125,7 +125,7 @@ public static class SatCatalogoImporter
                 var clave = Trunc(campos[0], maxClave);
                 var desc  = Trunc(campos[1], maxDesc);
                 if (string.IsNullOrWhiteSpace(clave)) continue;
-                if (count == 0 && clave.Equals("clave", StringComparison.OrdinalIgnoreCase)) continue; // saltar encabezado
+                if (count == 0 && campos[0].Trim().Equals("clave", StringComparison.OrdinalIgnoreCase)) continue; // saltar encabezado
                 dt.Rows.Add(clave, desc);
                 count++;
             }
