@@ -414,7 +414,7 @@ SELECT
                 alerta.Nivel = NivelAlerta.Ok;
                 alerta.Mensaje = dif == 0 ? "Caja cuadrada" : $"Diferencia tolerable: {dif:C}";
             }
-            else if (absDif <= 100m || pct <= 2m)
+            else if (absDif <= 100m || (efectivoEsperado != 0 && pct <= 2m))
             {
                 alerta.Nivel = NivelAlerta.Aviso;
                 alerta.Mensaje = $"Diferencia notable: {dif:C} ({pct:0.##}%). Recuente recomendado.";
