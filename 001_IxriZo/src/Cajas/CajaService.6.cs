@@ -32,9 +32,8 @@ namespace IxriZo.Cajas
             var comprasTieneHora = ColumnaExiste("Compras", "Hora");
 
             var totales = new TotalesCaja();
-            // The float is read with the idCaja argument as passed, not with the resolved caja
-            // used everywhere else.
-            var fondo = ObtenerFondoInicialConForma(tienda, idCaja);
+            // The float is read with the resolved caja used everywhere else.
+            var fondo = ObtenerFondoInicialConForma(tienda, caja);
             totales.FondoInicial = fondo.Item1;
             totales.FondoConForma = fondo;
 
