@@ -280,6 +280,7 @@ HAVING ISNULL(SUM(mc.monto), 0) > 0", cnn, trx))
             catch (Exception ex)
             {
                 AppLogger.Debug("[CajaService.ObtenerReintegradoPorDocumento] " + ex.Message);
+                throw;
             }
             finally { cnnLocal?.Dispose(); }
 
