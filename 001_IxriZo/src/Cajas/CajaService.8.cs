@@ -355,10 +355,10 @@ namespace IxriZo.Cajas
                 cmdCierre.Parameters.AddWithValue("@EfectivoReal", efectivoReal);
                 cmdCierre.Parameters.AddWithValue("@Diferencia", diferencia);
 
-                // The max-ID snapshots are written only when the folio-range columns also exist.
-                // If an IdVentaAlCerrar or IdPedidoAlCerrar column exists without them, its
-                // parameter is never added and the UPDATE fails for lack of it.
-                if (tieneRangosFolios)
+                // The max-ID snapshots and folio ranges are added whenever any of their columns
+                // exist. Parameters the UPDATE text does not reference are ignored, so each
+                // column gets its value whether or not the others were migrated.
+                if (tieneRangosFolios || tieneIdVentaAlCerrar || tieneIdPedidoAlCerrar)
                 {
                     if (tieneIdVentaAlCerrar)
                         cmdCierre.Parameters.AddWithValue("@IdVentaAlCerrar", MaxIdVentaActual(cnn, trx));
