@@ -414,6 +414,7 @@ namespace IxriZo.Cajas
             string joinFp = colFormaPago
                 ? "LEFT JOIN dbo.FormasPago fp ON fp.IdFormaPago = mc.id_forma_pago"
                 : string.Empty;
+            string agrupar = colFormaPago ? "GROUP BY " + nombre : string.Empty;
 
             using var cmd = new SqlCommand($@"
 SELECT {nombre} AS FormaPago,
@@ -423,7 +424,7 @@ FROM dbo.movimientos_caja mc
 {joinFp}
 WHERE mc.origen_documento = @origen
   AND {filtro}
-GROUP BY {nombre}
+{agrupar}
 ORDER BY 1", cnn, trx);
             cmd.Parameters.AddWithValue("@origen", origen);
             parametros(cmd);
@@ -462,6 +463,7 @@ ORDER BY 1", cnn, trx);
             string selNombre = colFormaPago
                 ? "LTRIM(RTRIM(ISNULL(NULLIF(LTRIM(RTRIM(fp.Nombre)), ''), '')))" : "''";
             string joinFp = colFormaPago ? "LEFT JOIN dbo.FormasPago fp ON fp.IdFormaPago = mc.id_forma_pago" : string.Empty;
+            string agrupar = colFormaPago ? "GROUP BY " + selIdForma + ", " + selNombre : "HAVING COUNT(*) > 0";
             using var cmd = new SqlCommand($@"
 SELECT {selIdForma} AS IdFormaPago,
        {selNombre} AS Nombre,
@@ -470,7 +472,7 @@ SELECT {selIdForma} AS IdFormaPago,
 FROM dbo.movimientos_caja mc
 {joinFp}
 WHERE mc.id_documento = @doc AND mc.origen_documento = @origen
-GROUP BY {selIdForma}, {selNombre}", cnn, trx);
+{agrupar}", cnn, trx);
             cmd.Parameters.AddWithValue("@doc", idDocumento);
             // A blank origin defaults to Compra.
             cmd.Parameters.AddWithValue("@origen", string.IsNullOrWhiteSpace(origen) ? "Compra" : origen);
