@@ -80,6 +80,7 @@ SELECT CASE WHEN COL_LENGTH('dbo.movimientos_caja', @c) IS NULL THEN 0 ELSE 1 EN
             string selectFp = hayFp ? "mc.id_forma_pago" : "CAST(NULL AS INT)";
             string nombreFp = hayFp ? "LTRIM(RTRIM(ISNULL(fp.Nombre, '')))" : "''";
             string joinFp = hayFp ? "LEFT JOIN dbo.FormasPago fp ON fp.IdFormaPago = mc.id_forma_pago" : string.Empty;
+            string groupFp = hayFp ? $"{selectFp}, {nombreFp}" : "mc.origen_documento";
             // Neteo de ingresos y devoluciones en SQL, por forma de pago.
             string sqlIngresos = $@"
 SELECT {selectFp} AS IdFormaPago, {nombreFp} AS Nombre,
@@ -88,7 +89,7 @@ SELECT {selectFp} AS IdFormaPago, {nombreFp} AS Nombre,
 FROM dbo.movimientos_caja mc
 {joinFp}
 WHERE mc.id_documento = @f AND mc.origen_documento = @o
-GROUP BY {selectFp}, {nombreFp}";
+GROUP BY {groupFp}";
 
             using var cmd = new SqlCommand(sqlIngresos, cnn, trx);
             cmd.Parameters.AddWithValue("@f", idFactura);
