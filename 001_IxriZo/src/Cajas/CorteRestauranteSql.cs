@@ -218,6 +218,10 @@ WHERE  EXISTS (SELECT 1 FROM dbo.Pagos px WHERE px.IdVenta = p.IdVenta AND ISNUL
                     string selPers = hPers ? "mc.NumPersonas" : "CAST(0 AS INT)";
                     string selMesa = hMesa ? "mc.IdMesa" : "CAST(NULL AS INT)";
                     string selMes = hMes ? "mc.IdMesero" : "CAST(NULL AS INT)";
+                    // Only real columns go into GROUP BY; constant substitutes are left out.
+                    string grpCte = (hMes ? ", mc.IdMesero" : string.Empty)
+                        + (hMesa ? ", mc.IdMesa" : string.Empty)
+                        + (hPers ? ", mc.NumPersonas" : string.Empty);
 
                     // The CTE first sums sales per comanda so Cuentas counts comandas, not sale
                     // lines, and guests are taken once per comanda before summing per waiter.
@@ -231,7 +235,7 @@ WHERE  EXISTS (SELECT 1 FROM dbo.Pagos px WHERE px.IdVenta = p.IdVenta AND ISNUL
     FROM   dbo.Ventas v
     JOIN   dbo.MaestroComandas mc ON mc.IdComanda = v.IdComanda
     WHERE  v.IdComanda IS NOT NULL{filtroVentas}{filtMonitor}{filtroCaja}
-    GROUP BY mc.IdComanda, {selMes}, {selMesa}, {selPers})
+    GROUP BY mc.IdComanda{grpCte})
 SELECT x.IdMesero,
        {selNombre} AS Mesero,
        COUNT(*) AS Cuentas,
