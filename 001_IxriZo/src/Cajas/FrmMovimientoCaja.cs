@@ -1580,9 +1580,11 @@ ORDER BY Nombre", cn);
             catch (Exception ex)
             {
                 AppLogger.Debug("[FrmMovimientoCaja] gastos: " + ex.Message);
-                // On any failure, gastos are switched off, so EsTipoGasto stays false even if
-                // "Gasto" was already added to the combo.
+                // On any failure, gastos are switched off and "Gasto" is taken back out of the
+                // combo if it was already added.
                 _gastosDisponibles = false;
+                if (cmbTipoMovimiento.Properties.Items.Contains(TipoGasto))
+                    cmbTipoMovimiento.Properties.Items.Remove(TipoGasto);
             }
         }
 
