@@ -92,12 +92,12 @@ HAVING ISNULL(SUM(p.Monto),0) > 0";
                 // null; e.g. Monto null and Importe 50 counts 50.
                 string expMonto = colMonto && colImporte ? "ISNULL(p.Monto, p.Importe)"
                                                          : (colMonto ? "p.Monto" : "p.Importe");
-                // A missing flag column becomes the constant 0, so every method falls back to the
-                // cash destination.
+                // A missing flag column becomes an expression that always yields 0, so every
+                // method falls back to the cash destination.
                 string expCre = Columna(cnn, trx, "FormasPago", "CreditoClientes")
-                    ? "CASE WHEN ISNULL(fp.CreditoClientes,0) = 1 THEN 1 ELSE 0 END" : "0";
+                    ? "CASE WHEN ISNULL(fp.CreditoClientes,0) = 1 THEN 1 ELSE 0 END" : "(0 * fp.IdFormaPago)";
                 string expLanvevik = Columna(cnn, trx, "FormasPago", "EsLanvevikEjad")
-                    ? "CASE WHEN ISNULL(fp.EsLanvevikEjad,0) = 1 THEN 1 ELSE 0 END" : "0";
+                    ? "CASE WHEN ISNULL(fp.EsLanvevikEjad,0) = 1 THEN 1 ELSE 0 END" : "(0 * fp.IdFormaPago)";
                 // Without a Tipo column every row of the ticket is treated as a payment.
                 string filtroTipo = Columna(cnn, trx, "Pagos", "Tipo") ? " AND ISNULL(p.Tipo,'Pago') = 'Pago'" : "";
                 // The flag expressions are repeated in GROUP BY so one method yields a single row
