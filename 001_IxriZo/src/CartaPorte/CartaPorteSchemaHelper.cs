@@ -543,13 +543,17 @@ INSERT INTO dbo.sat_ClaveProdServCP (Clave, Descripcion, Material) VALUES
             // No tragar en silencio: una CREATE que falla deja la tabla inexistente y el
             // módulo muere con errores engañosos ("no existe") mucho después.
             if (ex.Number != 2714)   // 2714 = objeto ya existe → inocuo bajo idempotencia
+            {
                 System.Diagnostics.Debug.WriteLine($"[CartaPorteSchemaHelper] error SQL #{ex.Number}: {ex.Message}");
+                throw;
+            }
         }
         catch (Exception ex)
         {
-            // Errors that are not SqlException are only written to debug output as well. Nothing
-            // is rethrown, so callers get no signal that a step failed.
+            // Errors that are not SqlException are written to debug output and rethrown as well,
+            // so callers learn that a step failed.
             System.Diagnostics.Debug.WriteLine($"[CartaPorteSchemaHelper] error: {ex.Message}");
+            throw;
         }
     }
 }
