@@ -692,6 +692,7 @@ WHERE cp.IdCartaPorte=@Id", cnn))
                         ValorMercancia    = r["ValorMercancia"] as decimal?,
                         Moneda            = r["Moneda"] as string ?? "MXN",
                         FraccionArancelaria = r["FraccionArancelaria"] as string,
+                        UUIDComercioExt   = r["UUIDComercioExt"] as string,
                         Sequencia         = (int)r["Sequencia"]
                     });
             }
@@ -881,11 +882,11 @@ DELETE FROM dbo.CartaPorte WHERE IdCartaPorte=@Id;", cnn, trx))
                 new XAttribute("Exportacion",      "01"),
                 new XAttribute("LugarExpedicion",  PrimerCpOrigen(full)));
 
-            // The declaration says UTF-8, but StringWriter saves in its own UTF-16 encoding.
+            // The declaration says UTF-8, and the writer reports UTF-8, so Save keeps it.
             // ExportarXmlBytes is what actually produces UTF-8 bytes.
             var doc = new XDocument(new XDeclaration("1.0", "UTF-8", null), comprobante);
             CartaPorteXmlBuilder.AgregarComplemento(doc, full);
-            using var sw = new StringWriter();
+            using var sw = new Utf8StringWriter();
             doc.Save(sw);
             return sw.ToString();
         }
@@ -1258,6 +1259,12 @@ WHERE IdCartaPorte=@Id", cnn);
                 if (string.Equals(rd.GetName(i), nombre, StringComparison.OrdinalIgnoreCase))
                     return true;
             return false;
+        }
+
+        // StringWriter que se anuncia como UTF-8.
+        private sealed class Utf8StringWriter : StringWriter
+        {
+            public override Encoding Encoding => new UTF8Encoding(false);
         }
     }
 }
