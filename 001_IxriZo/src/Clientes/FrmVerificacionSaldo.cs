@@ -811,6 +811,8 @@ ORDER BY
                 dlg.DialogResult = DialogResult.OK; };
             btnCancel.Click    += (_, _) =>
                 { dlg.DialogResult = DialogResult.Cancel; };
+            // The grid starts with no rows selected, so only rows the cashier picks count.
+            dlg.Shown          += (_, _) => gv.ClearSelection();
 
             // Docked controls are laid out from the last added to the first. Adding the Fill grid
             // first makes it take only the space left by the bottom panel and the top label.
