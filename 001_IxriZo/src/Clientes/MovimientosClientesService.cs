@@ -388,7 +388,7 @@ namespace IxriZo.Clientes
                 {(hasUsuario ? "LEFT JOIN Usuarios u ON u.IdUsuario = m.IdUsuario" : "")}
                 WHERE m.IdCliente = @id
                   AND ISNULL(m.Activo, 1) = 1
-                  AND ISNULL(m.Concepto, '') NOT IN ('VentaContado', 'PagoContado')
+                  {(hasConcepto ? "AND ISNULL(m.Concepto, '') NOT IN ('VentaContado', 'PagoContado')" : "")}
                 ORDER BY m.IdMovimientoCliente DESC";
 
             using var cnn = SqlConnectionFactory.OpenNew();
