@@ -171,7 +171,7 @@ WHERE c.[{colIdCliente}] = @IdCliente", cnn, trx);
         {
             // An unchanged value returns before any connection is opened, so saving a form without
             // edits costs no round trip.
-            if (idCliente <= 0 || anterior == nuevo) return 0m;
+            if (idCliente <= 0 || anterior == nuevo || !SeAsientaAqui) return 0m;
             using var cnn = SqlConnectionFactory.OpenNew(nameof(AplicarEdicionDeFicha));
             using var trx = cnn.BeginTransaction();
             try
