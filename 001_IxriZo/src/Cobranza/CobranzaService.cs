@@ -788,15 +788,15 @@ public sealed class CobranzaService
             sw.WriteLine("RFC:," + edo.RFC);
             if (!string.IsNullOrEmpty(edo.TipoCliente)) sw.WriteLine("Tipo de cliente:," + edo.TipoCliente);
             sw.WriteLine($"Fecha de Corte:,{edo.FechaCorte:dd/MM/yyyy}");
-            sw.WriteLine($"Saldo Anterior:,{edo.SaldoAnterior:N2}");
+            sw.WriteLine($"Saldo Anterior:,{edo.SaldoAnterior:F2}");
             sw.WriteLine();
             sw.WriteLine("Fecha,Tipo,Folio,Cargo,Abono,Saldo Acumulado,Moneda,Referencia");
             foreach (var m in edo.Movimientos)
-                sw.WriteLine($"{m.Fecha:dd/MM/yyyy},{m.TipoDoc},{m.Folio},{m.Cargo:N2},{m.Abono:N2},{m.SaldoAcumulado:N2},{m.Moneda},{m.Referencia}");
+                sw.WriteLine($"{m.Fecha:dd/MM/yyyy},{m.TipoDoc},{m.Folio},{m.Cargo:F2},{m.Abono:F2},{m.SaldoAcumulado:F2},{m.Moneda},{m.Referencia}");
             sw.WriteLine();
-            sw.WriteLine($"Total Cargos:,{edo.TotalCargos:N2}");
-            sw.WriteLine($"Total Abonos:,{edo.TotalAbonos:N2}");
-            sw.WriteLine($"Saldo Actual:,{edo.SaldoActual:N2}");
+            sw.WriteLine($"Total Cargos:,{edo.TotalCargos:F2}");
+            sw.WriteLine($"Total Abonos:,{edo.TotalAbonos:F2}");
+            sw.WriteLine($"Saldo Actual:,{edo.SaldoActual:F2}");
 
             return archivo;
         });
