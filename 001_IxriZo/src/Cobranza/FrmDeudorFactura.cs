@@ -131,7 +131,7 @@ namespace IxriZo.Cobranza
             explicacion.Dock = DockStyle.Top;
             explicacion.AutoSizeMode = LabelAutoSizeMode.Vertical;
             explicacion.Width = 570;
-            explicacion.Appearance.TextOptions.WordWrap = WordWrap.NoWrap;
+            explicacion.Appearance.TextOptions.WordWrap = WordWrap.Wrap;
 
             btnComprador = new SimpleButton();
             pieComprador = new LabelControl();
@@ -139,7 +139,7 @@ namespace IxriZo.Cobranza
             pieComprador.AutoSizeMode = LabelAutoSizeMode.Vertical;
             pieComprador.Width = 570;
             pieComprador.Text = "   La factura solo va a nombre de alguien más (la empresa, el patrón). El estado de cuenta no cambia.";
-            pieComprador.Appearance.TextOptions.WordWrap = WordWrap.NoWrap;
+            pieComprador.Appearance.TextOptions.WordWrap = WordWrap.Wrap;
             pieComprador.Appearance.ForeColor = System.Drawing.SystemColors.GrayText;
 
             btnReceptor = new SimpleButton();
@@ -147,7 +147,7 @@ namespace IxriZo.Cobranza
             pieReceptor.Dock = DockStyle.Top;
             pieReceptor.AutoSizeMode = LabelAutoSizeMode.Vertical;
             pieReceptor.Width = 570;
-            pieReceptor.Appearance.TextOptions.WordWrap = WordWrap.NoWrap;
+            pieReceptor.Appearance.TextOptions.WordWrap = WordWrap.Wrap;
             pieReceptor.Appearance.ForeColor = System.Drawing.SystemColors.GrayText;
 
             pie = new System.Windows.Forms.FlowLayoutPanel();
