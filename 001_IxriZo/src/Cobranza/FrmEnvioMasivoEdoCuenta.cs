@@ -386,7 +386,7 @@ public sealed class FrmEnvioMasivoEdoCuenta : XtraForm
         tlpEstado.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
         tlpEstado.ColumnCount = 2;
         tlpEstado.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize, 100F));
-        tlpEstado.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute));
+        tlpEstado.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
         tlpEstado.Controls.Add(lblEstado, 0, 0);
         tlpEstado.Controls.Add(progressBar, 0, 1);
         tlpEstado.Controls.Add(lblContador, 1, 1);
@@ -395,7 +395,7 @@ public sealed class FrmEnvioMasivoEdoCuenta : XtraForm
         tlpEstado.Padding = new System.Windows.Forms.Padding(10, 8, 10, 4);
         tlpEstado.RowCount = 2;
         tlpEstado.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 44F));
-        tlpEstado.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute));
+        tlpEstado.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
         tlpEstado.TabIndex = 0;
         // 
         // lblEstado
