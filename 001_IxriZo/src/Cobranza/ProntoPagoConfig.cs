@@ -108,9 +108,10 @@ namespace IxriZo.Cobranza
             {
                 string v = (new ConfigService().Get(clave) ?? string.Empty).Trim();
                 if (v.Length == 0) return 0;
-                // Invariant culture means the decimal separator is a dot: "0.05" is 5%, while
-                // "0,05" is read as 5 (group separator), so the percentage must be a fraction.
-                return decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal d) && d > 0 ? d : 0;
+                // A comma is taken as the decimal separator, so "0.05" and "0,05" are both 5%;
+                // the percentage must be a fraction below 1, otherwise it yields 0.
+                v = v.Replace(',', '.');
+                return decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal d) && d > 0 && d < 1 ? d : 0;
             }
             catch (Exception ex)
             {
