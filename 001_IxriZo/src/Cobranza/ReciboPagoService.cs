@@ -373,7 +373,7 @@ ORDER BY m.[{c.ColPk}] DESC", cnn, tx);
         // so both subqueries apply exactly the same conditions as the outer count.
         var filtro = (ColumnaExiste(c.Tabla, "Activo", tx) ? " AND ISNULL(m.Activo, 1) = 1" : "")
             + (ColumnaExiste(c.Tabla, "Concepto", tx)
-                ? " AND ISNULL(m.Concepto, N'') <> N'" + SaldoFavorRecibido + "'"
+                ? " AND ISNULL(m.Concepto, N'') NOT IN (N'" + SaldoFavorEnviado + "', N'" + SaldoFavorRecibido + "')"
                 : "");
 
         using var cmd = new SqlCommand($@"
