@@ -246,8 +246,8 @@ SELECT ISNULL(NULLIF(c.Folio, N''), CAST(c.IdCompra AS NVARCHAR(20))) AS Folio,
         {
             using var ext = new SqlCommand(@"
 IF OBJECT_ID(N'dbo.ImportacionesCFDI','U') IS NOT NULL
-   AND NOT EXISTS (SELECT 1 FROM dbo.ImportacionesCFDI WHERE UUID = @u)
-    EXEC sys.sp_executesql N'INSERT INTO dbo.ImportacionesCFDI (UUID, Fecha, IdProveedor, IdCompra, RfcEmisor, NombreEmisor, TotalCFDI, IdUsuario, Observaciones)
+    EXEC sys.sp_executesql N'IF NOT EXISTS (SELECT 1 FROM dbo.ImportacionesCFDI WHERE UUID = @u)
+                             INSERT INTO dbo.ImportacionesCFDI (UUID, Fecha, IdProveedor, IdCompra, RfcEmisor, NombreEmisor, TotalCFDI, IdUsuario, Observaciones)
                              VALUES (@u, @f, @prov, @id, @rfc, @nom, @tot, @usr, @obs)',
         N'@u NVARCHAR(36), @f DATETIME, @prov INT, @id INT, @rfc NVARCHAR(13), @nom NVARCHAR(200), @tot DECIMAL(18,2), @usr INT, @obs NVARCHAR(500)',
         @u = @u, @f = @f, @prov = @prov, @id = @id, @rfc = @rfc, @nom = @nom, @tot = @tot, @usr = @usr, @obs = @obs;", cnn, trx);
