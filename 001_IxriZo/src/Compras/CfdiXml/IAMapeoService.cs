@@ -341,8 +341,8 @@ internal sealed class IAMapeoService
 
     /// <summary>
     /// Verifica conectividad básica con ping a la API de Anthropic antes de llamar a la IA.
-    /// Devuelve false si el ping no tiene éxito; si el ping lanza (hay firewalls que bloquean ICMP)
-    /// devuelve true para no abortar.
+    /// Devuelve false si el ping no tiene éxito por un motivo distinto de tiempo agotado; si el ping
+    /// lanza o agota el tiempo (hay firewalls que bloquean ICMP) devuelve true para no abortar.
     /// </summary>
     private static async Task<bool> HayConectividadAsync(CancellationToken cancellation)
     {
@@ -354,9 +354,10 @@ internal sealed class IAMapeoService
             // argument is what bounds the ping.
             cts.CancelAfter(2_000);
             var reply = await ping.SendPingAsync("api.anthropic.com", 2_000);
-            // Any status other than Success, including TimedOut, makes the caller skip the AI
+            // Any status other than Success or TimedOut makes the caller skip the AI
             // call.
-            return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
+            return reply.Status == System.Net.NetworkInformation.IPStatus.Success
+                || reply.Status == System.Net.NetworkInformation.IPStatus.TimedOut;
         }
         catch
         {
