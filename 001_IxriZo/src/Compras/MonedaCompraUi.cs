@@ -155,7 +155,7 @@ internal sealed class MonedaCompraUi
             if (t.Length == 0) return null;
             // The invariant culture is tried second so "17.25" is still accepted where the local
             // decimal separator is a comma.
-            return decimal.TryParse(t, NumberStyles.Number, CultureInfo.CurrentCulture, out var v)
+            return decimal.TryParse(t, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var v)
                 || decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out v)
                    ? v : null;
         }
