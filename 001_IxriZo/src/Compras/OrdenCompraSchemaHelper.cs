@@ -121,8 +121,8 @@ IF OBJECT_ID('dbo.OrdenesCompra','U') IS NOT NULL
                      AND object_id = OBJECT_ID('dbo.OrdenesCompra'))
 BEGIN
     -- Solo crear si NO hay duplicados previos (si los hubiera, no romper el arranque).
-    IF NOT EXISTS (SELECT Folio FROM dbo.OrdenesCompra WHERE Folio <> '' GROUP BY Folio HAVING COUNT(*) > 1)
-        CREATE UNIQUE INDEX UX_OrdenesCompra_Folio ON dbo.OrdenesCompra(Folio) WHERE Folio <> '';
+    EXEC(N'IF NOT EXISTS (SELECT Folio FROM dbo.OrdenesCompra WHERE Folio <> '''' GROUP BY Folio HAVING COUNT(*) > 1)
+        CREATE UNIQUE INDEX UX_OrdenesCompra_Folio ON dbo.OrdenesCompra(Folio) WHERE Folio <> '''';');
 END", cnn);
             cmd.ExecuteNonQuery();
         }
