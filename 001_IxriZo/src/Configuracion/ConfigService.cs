@@ -201,7 +201,7 @@ ELSE
 
     private string GetConContexto(string clave, int? idTienda, int? idCaja)
     {
-        string llave = $"{clave}|{idTienda}|{idCaja}";
+        string llave = $"{_connectionString}|{clave}|{idTienda}|{idCaja}";
         if (_cache.TryGetValue(llave, out var enCache) && Environment.TickCount64 < enCache.ExpirationTicks)
             return enCache.Value;
 

@@ -371,7 +371,7 @@ namespace IxriZo.Tests.App
             object Cache(string nombre) => typeof(IxriZo.Configuracion.ConfigService).GetField(nombre, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             var esquema = (System.Collections.Concurrent.ConcurrentDictionary<string, bool>)Cache("_esquemaListo");
             bool revisada = !esquema.TryAdd(IxriZo.Sincronizacion.ConexionRouter.CadenaActiva(), true);
-            ((System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)>)Cache("_cache"))[$"REST_PEDIR_CANTIDAD|{tienda}|{caja}"] = ("TRUE", long.MaxValue);
+            ((System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)>)Cache("_cache"))[$"{IxriZo.Sincronizacion.ConexionRouter.CadenaActiva()}|REST_PEDIR_CANTIDAD|{tienda}|{caja}"] = ("TRUE", long.MaxValue);
             try
             {
                 using var frm = new FrmComanda(0, 12, "Para llevar") { MeseroIdentificado = new IdentidadMesero.Mesero(4, "Luis", null) };
