@@ -426,6 +426,16 @@ END", cn))
                     // open connection, one after the other. If this call throws, the seed batch
                     // never runs and the flag stays false, so the next call starts again from the
                     // schema.
+                    using (var cmdCols = new SqlCommand(@"
+IF OBJECT_ID(N'[dbo].[ConfiguracionSistemaScope]', N'U') IS NOT NULL
+   AND COL_LENGTH('dbo.ConfiguracionSistemaScope', 'IdTienda') IS NULL
+    ALTER TABLE [dbo].[ConfiguracionSistemaScope] ADD [IdTienda] INT NULL;
+IF OBJECT_ID(N'[dbo].[ConfiguracionSistemaScope]', N'U') IS NOT NULL
+   AND COL_LENGTH('dbo.ConfiguracionSistemaScope', 'IdCaja') IS NULL
+    ALTER TABLE [dbo].[ConfiguracionSistemaScope] ADD [IdCaja] INT NULL;", cn))
+                    {
+                        cmdCols.ExecuteNonQuery();
+                    }
                     cmd.ExecuteNonQuery();
 
                     // ================================================================
