@@ -179,7 +179,7 @@ namespace IxriZo.Configuracion
                 using var cnn = new SqlConnection(BuildConnectionString(NombreBaseDatos));
                 cnn.Open();
 
-                // The procedure is created and then run in the same batch. Each column is added
+                // The procedure is created in one batch and then run in a second one. Each column is added
                 // only when its table exists and the column is missing, so running it again
                 // changes nothing.
                 const string sql = @"
@@ -203,12 +203,13 @@ BEGIN
     IF OBJECT_ID('dbo.Pedidos', 'U') IS NOT NULL
        AND COL_LENGTH('dbo.Pedidos', 'Observaciones') IS NULL
         ALTER TABLE [dbo].[Pedidos] ADD [Observaciones] NVARCHAR(1000) NULL;
-END;
-
-EXEC [dbo].[spAsegurarCamposObservacionesDocumento];";
+END;";
                 using var cmd = new SqlCommand(sql, cnn);
                 cmd.CommandTimeout = 120;
                 cmd.ExecuteNonQuery();
+                using var cmdExec = new SqlCommand("EXEC [dbo].[spAsegurarCamposObservacionesDocumento];", cnn);
+                cmdExec.CommandTimeout = 120;
+                cmdExec.ExecuteNonQuery();
                 Log("Procedimiento de observaciones verificado/creado.");
             }
             catch (Exception ex)
