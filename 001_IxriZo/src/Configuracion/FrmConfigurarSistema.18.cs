@@ -599,7 +599,7 @@ namespace IxriZo.Configuracion
             }
             // Tries invariant culture first, then the current culture, so values saved with a
             // local decimal comma still read.
-            if (!decimal.TryParse(valor, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal parsed))
+            if (!decimal.TryParse(valor, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal parsed))
             {
                 if (!decimal.TryParse(valor, out parsed))
                 {
