@@ -268,9 +268,8 @@ namespace IxriZo.Configuracion
             lc.Controls.AddRange(new Control[] { _chkDevExigeTicket, _chkDevRequiereCliente, _chkMovSolicitarMotivo, _chkMovPermitirNegativo,
                 _chkMovSalidaCaducidadPeps,
                 _chkMovConciliarConteo, _chkInvHabilitaUnidadEntrada, _chkConteoHabilitaUnidadEntrada,
-                _cmbMovMetodoCosto, _chkInvCostoPonderado, _chkInvCostoPropaga, _chkInvCostoReceta,
-                _chkInvEtiquetasEntrada, _spnInvEtiquetasTope,
-                _chkInvDesglosaImpuestos, _chkIepsEsCosto, _chkInvTraspasoCosto, _chkInvTraspasoTransito, _chkInvSoloAlmacenCaja, _lblInvSoloAlmacenCaja,
+                _cmbMovMetodoCosto, _chkInvCostoPonderado,
+                _chkInvSoloAlmacenCaja, _lblInvSoloAlmacenCaja,
                 _chkInvCapturaRapida, _chkComprasCapturaRapida, _lblCapturaRapida,
                 _chkInvSurtidoRecorrido, _chkInvDocUbicacion, _chkInvDocFamilia, _lblInvDocExtras, _chkInvExistenciasAux,
                 _chkConteoDoble, _chkConteoDobleTodo, _chkConteoDobleOtro, _txtConteoDobleTol, _lblConteoDoble,
@@ -410,6 +409,10 @@ namespace IxriZo.Configuracion
                         + "donde de verdad se perdio." + Environment.NewLine + Environment.NewLine
                         + "Los traspasos ANTERIORES no cambian: quedan como estan y no se reciben.",
             };
+
+            lc.Controls.AddRange(new Control[] { _chkInvCostoPropaga, _chkInvCostoReceta,
+                _chkInvEtiquetasEntrada, _spnInvEtiquetasTope,
+                _chkInvDesglosaImpuestos, _chkIepsEsCosto, _chkInvTraspasoCosto, _chkInvTraspasoTransito });
 
             // These two items belong to the legacy group. Adding them here rather than next to the
             // inventory items does not affect their position, because each group keeps its own
