@@ -149,7 +149,7 @@ SELECT i.type, i.is_unique, i.has_filter, i.is_disabled,
                         // The index-level flags repeat on every row, so overwriting them on each
                         // pass leaves the same values.
                         existe = true;
-                        cluster = Convert.ToInt32(r.GetValue(0)) == 2;
+                        cluster = Convert.ToInt32(r.GetValue(0)) == 1;
                         unico = r.GetBoolean(1);
                         filtrado = r.GetBoolean(2);
                         deshabilitado = r.GetBoolean(3);
