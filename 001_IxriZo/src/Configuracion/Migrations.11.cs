@@ -58,7 +58,7 @@ END");
             // The UNIQUE constraint is added only when no (Serie, Folio) pair already repeats;
             // otherwise the ALTER would fail and abort the whole transaction, so with duplicates
             // present the step is skipped silently and repeats on every run until the data is
-            // cleaned. Rows with NULL Folio are left out of the duplicate check.
+            // cleaned. Rows with NULL Folio count in the duplicate check, as the constraint treats NULLs as equal.
             Exec(c, tx, @"
 IF OBJECT_ID('dbo.Facturas','U') IS NOT NULL
    AND COL_LENGTH('dbo.Facturas','Serie') IS NOT NULL
@@ -69,7 +69,6 @@ IF OBJECT_ID('dbo.Facturas','U') IS NOT NULL
          AND name = 'UQ_Facturas_SerieFolio')
    AND NOT EXISTS (
        SELECT 1 FROM dbo.Facturas
-       WHERE Folio IS NOT NULL
        GROUP BY Serie, Folio
        HAVING COUNT(*) > 1)
 BEGIN
@@ -353,8 +352,8 @@ IF OBJECT_ID(N'dbo.FormasPago', N'U') IS NOT NULL AND COL_LENGTH('dbo.FormasPago
             // The filtered unique index is created only if no store/register already has more than
             // one 'Abierta' cut, otherwise CREATE would fail inside the transaction. Without an
             // IdCaja column the rule narrows to one open cut per store. EXEC defers compiling the
-            // CREATE, so a reference to IdCaja is not resolved in the branch where the column is
-            // missing.
+            // duplicate check and the CREATE, so a reference to IdCaja is not resolved in the branch
+            // where the column is missing.
             Exec(c, tx, @"
 IF OBJECT_ID(N'dbo.CorteCaja', N'U') IS NOT NULL
    AND COL_LENGTH('dbo.CorteCaja','Estatus') IS NOT NULL
@@ -364,10 +363,10 @@ IF OBJECT_ID(N'dbo.CorteCaja', N'U') IS NOT NULL
 BEGIN
     IF COL_LENGTH('dbo.CorteCaja','IdCaja') IS NOT NULL
     BEGIN
-        IF NOT EXISTS (SELECT 1 FROM dbo.CorteCaja
-                       WHERE Estatus = 'Abierta'
+        EXEC('IF NOT EXISTS (SELECT 1 FROM dbo.CorteCaja
+                       WHERE Estatus = ''Abierta''
                        GROUP BY IdTienda, IdCaja HAVING COUNT(*) > 1)
-            EXEC('CREATE UNIQUE INDEX UX_CorteCaja_AbiertaUnica
+            CREATE UNIQUE INDEX UX_CorteCaja_AbiertaUnica
                   ON dbo.CorteCaja(IdTienda, IdCaja) WHERE Estatus = ''Abierta''');
     END
     ELSE
