@@ -378,7 +378,7 @@ IF OBJECT_ID('dbo.FormasDePago','U') IS NOT NULL AND COL_LENGTH('dbo.FormasDePag
 IF OBJECT_ID('dbo.FormasPago','U') IS NOT NULL
    AND COL_LENGTH('dbo.FormasPago','UsaTerminal') IS NOT NULL
    AND COL_LENGTH('dbo.FormasPago','EsTarjeta')   IS NOT NULL
-    UPDATE dbo.FormasPago SET UsaTerminal = 1 WHERE ISNULL(EsTarjeta,0) = 1 AND UsaTerminal = 0;");
+    EXEC sp_executesql N'UPDATE dbo.FormasPago SET UsaTerminal = 1 WHERE ISNULL(EsTarjeta,0) = 1 AND UsaTerminal = 0;';");
 
             // The UPDATE goes through sp_executesql so that its references to UsaTerminal and
             // EsTarjeta are compiled only after the guard has confirmed both columns exist.
