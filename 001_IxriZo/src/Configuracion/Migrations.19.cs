@@ -13,10 +13,12 @@ namespace IxriZo.Configuracion
         private static bool CentinelaEscrito(SqlConnection c, SqlTransaction? tx, string clave)
         {
 			using (var ky = new SqlCommand(@"
-SELECT CASE WHEN OBJECT_ID(N'dbo.ConfiguracionSistema', N'U') IS NOT NULL
-             AND EXISTS (SELECT 1 FROM dbo.ConfiguracionSistema
-                          WHERE Clave = @k)
-            THEN 1 ELSE 0 END", c, tx))
+IF OBJECT_ID(N'dbo.ConfiguracionSistema', N'U') IS NULL
+    SELECT 0;
+ELSE
+    SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.ConfiguracionSistema
+                              WHERE Clave = @k)
+                THEN 1 ELSE 0 END;", c, tx))
 			{
 				ky.Parameters.AddWithValue("@k", clave);
 				// ExecuteScalar returns null only if there is no row; the CASE always yields one,
