@@ -562,12 +562,12 @@ IF COL_LENGTH('dbo.Cotizaciones', 'IdVendedor') IS NULL
 IF COL_LENGTH('dbo.Cotizaciones', 'IdVendedor') IS NOT NULL
    AND COL_LENGTH('dbo.Cotizaciones', 'IdUsuario') IS NOT NULL
    AND COL_LENGTH('dbo.Usuarios', 'IdVendedor') IS NOT NULL
-    UPDATE co
+    EXEC(N'UPDATE co
        SET co.IdVendedor = u.IdVendedor
       FROM dbo.Cotizaciones co
       JOIN dbo.Usuarios u ON u.IdUsuario = co.IdUsuario
      WHERE co.IdVendedor IS NULL
-       AND u.IdVendedor IS NOT NULL;");
+       AND u.IdVendedor IS NOT NULL;');");
         }
 
         /// <summary>
