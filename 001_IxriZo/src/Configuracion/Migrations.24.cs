@@ -218,14 +218,16 @@ WHERE NOT EXISTS (SELECT 1 FROM dbo.{formasPago} WHERE Nombre = N'Cargo a habita
         if (!TablaExisteMig(c, tx, "Pagos") || !TablaExisteMig(c, tx, "CorteCaja"))
             return;
 
-        // Matches a payment by date to the most recently opened caja whose open period covers it;
-        // an open caja with no FechaCierreReal takes every later payment. Wrapped in EXEC so the
+        // Matches a payment by date to the most recently opened caja of the sale's tienda whose open
+        // period covers it; an open caja with no FechaCierreReal takes every later payment of that
+        // tienda. Wrapped in EXEC so the
         // batch still compiles when the columns are absent, since the IF alone does not stop name
         // resolution.
         Exec(c, tx, @"
 IF COL_LENGTH('dbo.Pagos','AperturaId') IS NOT NULL
    AND COL_LENGTH('dbo.Pagos','Fecha') IS NOT NULL
    AND COL_LENGTH('dbo.CorteCaja','FechaAperturaReal') IS NOT NULL
+   AND COL_LENGTH('dbo.Ventas','IdTienda') IS NOT NULL
 EXEC(N'
 UPDATE p SET p.AperturaId = x.IdCorteCaja
   FROM dbo.Pagos p
@@ -235,6 +237,7 @@ UPDATE p SET p.AperturaId = x.IdCorteCaja
          WHERE cc.FechaAperturaReal IS NOT NULL
            AND p.Fecha >= cc.FechaAperturaReal
            AND (cc.FechaCierreReal IS NULL OR p.Fecha <= cc.FechaCierreReal)
+           AND EXISTS (SELECT 1 FROM dbo.Ventas v WHERE v.IdVenta = p.IdVenta AND v.IdTienda = cc.IdTienda)
          ORDER BY cc.FechaAperturaReal DESC) x
  WHERE p.AperturaId IS NULL AND p.Fecha IS NOT NULL');");
 
