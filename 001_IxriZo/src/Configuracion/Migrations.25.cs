@@ -375,10 +375,10 @@ IF NOT EXISTS (SELECT 1 FROM dbo.VistasPersonalizadas WHERE nombre_vista=N'Gasto
         Exec(c, tx, @"
 IF COL_LENGTH('dbo.VistasPersonalizadas','permiso') IS NOT NULL
 BEGIN
-    UPDATE dbo.VistasPersonalizadas SET permiso = N'FUNC_RPT_CAJA'
-     WHERE nombre_vista = N'GastosReporte'   AND (permiso IS NULL OR LTRIM(RTRIM(permiso))='');
-    UPDATE dbo.VistasPersonalizadas SET permiso = N'FUNC_CFG_FORMAS_PAGO'
-     WHERE nombre_vista = N'GastosCategorias' AND (permiso IS NULL OR LTRIM(RTRIM(permiso))='');
+    EXEC(N'UPDATE dbo.VistasPersonalizadas SET permiso = N''FUNC_RPT_CAJA''
+     WHERE nombre_vista = N''GastosReporte''   AND (permiso IS NULL OR LTRIM(RTRIM(permiso))='''');');
+    EXEC(N'UPDATE dbo.VistasPersonalizadas SET permiso = N''FUNC_CFG_FORMAS_PAGO''
+     WHERE nombre_vista = N''GastosCategorias'' AND (permiso IS NULL OR LTRIM(RTRIM(permiso))='''');');
 END");
     }
 }
