@@ -358,7 +358,8 @@ UPDATE dbo.VistasPersonalizadas
 
         // The view is dropped only when no active menu entry still names it. After the update
         // above, that is normally the case.
-        Exec(c, tx, @"
+        if (TablaExisteMig(c, tx, "VistasPersonalizadas"))
+            Exec(c, tx, @"
 IF OBJECT_ID(N'dbo.vw_cajeros', N'V') IS NOT NULL
    AND NOT EXISTS (SELECT 1 FROM dbo.VistasPersonalizadas
                     WHERE activo = 1 AND nombre_vista = N'vw_cajeros')
