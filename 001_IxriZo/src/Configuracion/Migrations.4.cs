@@ -450,6 +450,8 @@ IF OBJECT_ID(N'dbo.ArticulosTienda', N'U') IS NOT NULL
         ON dbo.ArticulosTienda (IdTienda, IdArticulo)
         WHERE Disponible = 0;");
         // VistasPersonalizadas: la pantalla nueva en Artículos.
+        if (!TablaExisteMig(c, tx, "VistasPersonalizadas"))
+            return;
         Exec(c, tx, @"
 IF NOT EXISTS (SELECT 1 FROM dbo.VistasPersonalizadas
                WHERE modulo = N'Artículos' AND nombre_item = N'Catálogo por tienda')
@@ -463,19 +465,19 @@ IF NOT EXISTS (SELECT 1 FROM dbo.VistasPersonalizadas
         // Permiso, subgrupo e icono: sólo si no trae uno.
         Exec(c, tx, @"
 IF COL_LENGTH('dbo.VistasPersonalizadas','permiso') IS NOT NULL
-    UPDATE dbo.VistasPersonalizadas SET permiso = N'FUNC_ART_EDITAR'
-     WHERE modulo = N'Artículos' AND nombre_item = N'Catálogo por tienda'
-       AND ISNULL(permiso, N'') = N'';");
+    EXEC(N'UPDATE dbo.VistasPersonalizadas SET permiso = N''FUNC_ART_EDITAR''
+     WHERE modulo = N''Artículos'' AND nombre_item = N''Catálogo por tienda''
+       AND ISNULL(permiso, N'''') = N''''');");
         Exec(c, tx, @"
 IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
-    UPDATE dbo.VistasPersonalizadas SET subgrupo = N'Artículos'
-     WHERE modulo = N'Artículos' AND nombre_item = N'Catálogo por tienda'
-       AND subgrupo IS NULL;");
+    EXEC(N'UPDATE dbo.VistasPersonalizadas SET subgrupo = N''Artículos''
+     WHERE modulo = N''Artículos'' AND nombre_item = N''Catálogo por tienda''
+       AND subgrupo IS NULL');");
         Exec(c, tx, @"
 IF COL_LENGTH('dbo.VistasPersonalizadas','icono') IS NOT NULL
-    UPDATE dbo.VistasPersonalizadas SET icono = N'dx:svgimages/icon builder/shopping_store.svg'
-     WHERE modulo = N'Artículos' AND nombre_item = N'Catálogo por tienda'
-       AND ISNULL(icono, N'') = N'';");
+    EXEC(N'UPDATE dbo.VistasPersonalizadas SET icono = N''dx:svgimages/icon builder/shopping_store.svg''
+     WHERE modulo = N''Artículos'' AND nombre_item = N''Catálogo por tienda''
+       AND ISNULL(icono, N'''') = N''''');");
     }
 
     // ========================================================================
