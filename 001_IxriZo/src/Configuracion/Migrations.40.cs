@@ -100,9 +100,9 @@ END
                 // so running it again changes nothing.
                 using var cmd = new SqlCommand(@"
 IF COL_LENGTH('dbo.VistasPersonalizadas','icono') IS NOT NULL
-    UPDATE dbo.VistasPersonalizadas
+    EXEC sp_executesql N'UPDATE dbo.VistasPersonalizadas
        SET icono = @bueno
-     WHERE icono = @roto;", c, tx);
+     WHERE icono = @roto;', N'@bueno NVARCHAR(4000), @roto NVARCHAR(4000)', @bueno, @roto;", c, tx);
                 cmd.Parameters.AddWithValue("@roto",  "dx:svgimages/" + sep + "/" + roto);
                 cmd.Parameters.AddWithValue("@bueno", "dx:svgimages/" + sep + "/" + bueno);
                 cmd.ExecuteNonQuery();
