@@ -129,14 +129,14 @@ IF OBJECT_ID('dbo.VistasPersonalizadas','U') IS NOT NULL
         // those columns.
         Exec(c, tx, @"
 IF COL_LENGTH('dbo.VistasPersonalizadas','permiso') IS NOT NULL
-    UPDATE dbo.VistasPersonalizadas SET permiso = N'FUNC_RPT_VENTAS'
-     WHERE modulo = N'Ventas' AND nombre_item = N'Promedio de ventas por artículo'
-       AND (permiso IS NULL OR LTRIM(RTRIM(permiso)) = N'');");
+    EXEC(N'UPDATE dbo.VistasPersonalizadas SET permiso = N''FUNC_RPT_VENTAS''
+     WHERE modulo = N''Ventas'' AND nombre_item = N''Promedio de ventas por artículo''
+       AND (permiso IS NULL OR LTRIM(RTRIM(permiso)) = N'''')');");
         Exec(c, tx, @"
 IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
-    UPDATE dbo.VistasPersonalizadas SET subgrupo = N'Notas de venta'
-     WHERE modulo = N'Ventas' AND nombre_item = N'Promedio de ventas por artículo'
-       AND subgrupo IS NULL;");
+    EXEC(N'UPDATE dbo.VistasPersonalizadas SET subgrupo = N''Notas de venta''
+     WHERE modulo = N''Ventas'' AND nombre_item = N''Promedio de ventas por artículo''
+       AND subgrupo IS NULL');");
     }
 
     // V602: promociones de consumo (DV-118).
