@@ -73,7 +73,10 @@ END");
         // that have a creada_por value are left alone. When the creada_por column does not exist,
         // the guard treats every row as eligible. The accent-insensitive collation makes the
         // stored N'Catálogos' match the N'Catalogos' checks in the other steps.
-        Exec(c, tx, @"
+        string filtroCreadaPor = EscalarBool(c, tx,
+            "SELECT CASE WHEN COL_LENGTH('dbo.VistasPersonalizadas','creada_por') IS NULL THEN 0 ELSE 1 END;")
+            ? "\r\n   AND v.creada_por IS NULL" : "";
+        Exec(c, tx, $@"
 IF NOT EXISTS (SELECT 1 FROM dbo.VistasPersonalizadas
                 WHERE modulo COLLATE Latin1_General_CI_AI = N'Catalogos'
                   AND nombre_item COLLATE Latin1_General_CI_AI = N'Tallas')
@@ -81,8 +84,7 @@ UPDATE v SET modulo = N'Catálogos'
   FROM dbo.VistasPersonalizadas v
  WHERE ISNULL(v.activo, 1) = 1
    AND v.modulo COLLATE Latin1_General_CI_AI = N'Articulos'
-   AND v.nombre_item COLLATE Latin1_General_CI_AI = N'Tallas'
-   AND (COL_LENGTH('dbo.VistasPersonalizadas','creada_por') IS NULL OR v.creada_por IS NULL);");
+   AND v.nombre_item COLLATE Latin1_General_CI_AI = N'Tallas'{filtroCreadaPor};");
         // This runs right after the move. If Catálogos now has the row and Artículos has none
         // left, it inserts an inactive Artículos row. That row is the tombstone the DatabaseSetup
         // seeder looks for, and without it the seeder would recreate Tallas under Artículos. It is
