@@ -37,9 +37,11 @@ IF OBJECT_ID('dbo.VistasPersonalizadas','U') IS NOT NULL
             // existed still gets its permission; a permission already set by hand is left alone.
             using (var cmd = new SqlCommand(@"
 IF COL_LENGTH('dbo.VistasPersonalizadas','permiso') IS NOT NULL
-    UPDATE dbo.VistasPersonalizadas SET permiso = @permiso
+    EXEC sp_executesql N'UPDATE dbo.VistasPersonalizadas SET permiso = @permiso
      WHERE modulo = @modulo AND nombre_item = @item
-       AND (permiso IS NULL OR LTRIM(RTRIM(permiso)) = N'');", c, tx))
+       AND (permiso IS NULL OR LTRIM(RTRIM(permiso)) = N'''');',
+        N'@permiso nvarchar(max), @modulo nvarchar(max), @item nvarchar(max)',
+        @permiso, @modulo, @item;", c, tx))
             {
                 cmd.Parameters.AddWithValue("@permiso", permiso);
                 cmd.Parameters.AddWithValue("@modulo", modulo);
@@ -53,9 +55,11 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','permiso') IS NOT NULL
             // blank or whitespace value counts as empty.
             using (var cmd = new SqlCommand(@"
 IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
-    UPDATE dbo.VistasPersonalizadas SET subgrupo = @subgrupo
+    EXEC sp_executesql N'UPDATE dbo.VistasPersonalizadas SET subgrupo = @subgrupo
      WHERE modulo = @modulo AND nombre_item = @item
-       AND (subgrupo IS NULL OR LTRIM(RTRIM(subgrupo)) = N'');", c, tx))
+       AND (subgrupo IS NULL OR LTRIM(RTRIM(subgrupo)) = N'''');',
+        N'@subgrupo nvarchar(max), @modulo nvarchar(max), @item nvarchar(max)',
+        @subgrupo, @modulo, @item;", c, tx))
             {
                 cmd.Parameters.AddWithValue("@subgrupo", subgrupo);
                 cmd.Parameters.AddWithValue("@modulo", modulo);
