@@ -521,7 +521,7 @@ BEGIN
     BEGIN
         DECLARE @sqlBackfill NVARCHAR(MAX) = N'
             UPDATE p
-            SET p.IdCaja = vp.' + QUOTENAME(@colCaja) + N'
+            SET p.IdCaja = vp.IdCaja
             FROM dbo.Pagos p
             INNER JOIN (
                 SELECT ' + QUOTENAME(@colVenta) + N' AS IdVenta, MAX(' + QUOTENAME(@colCaja) + N') AS IdCaja
