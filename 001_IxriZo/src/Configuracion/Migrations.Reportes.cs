@@ -140,12 +140,13 @@ RETURNS TABLE AS RETURN
     (@FechaInicio DATETIME, @IdTienda INT, @IdCategoria INT, @IdFamilia INT, @IdSubfamilia INT)
 RETURNS TABLE AS RETURN
 (
-    SELECT a.Clave AS Clave, a.Nombre AS Nombre, SUM(ISNULL(e.Existencia,0)) AS Existencia,
+    SELECT a.Clave AS Clave, a.Nombre AS Nombre,
+           ISNULL((SELECT SUM(ex.Existencia) FROM dbo.Existencias ex JOIN dbo.Articulos ax ON ex.IdArticulo = ax.IdArticulo
+                   WHERE ax.Clave = a.Clave AND ax.Nombre = a.Nombre), 0) AS Existencia,
            MAX(CASE WHEN ISNULL(v.Cancelada,0)=0 THEN v.Fecha END) AS UltimaVenta
     FROM dbo.Articulos a
-    LEFT JOIN dbo.Existencias e ON a.IdArticulo = e.IdArticulo
     LEFT JOIN dbo.DetalleVentas dv ON a.IdArticulo = dv.IdArticulo
-    LEFT JOIN dbo.Ventas v ON dv.IdVenta = v.IdVenta
+    LEFT JOIN dbo.Ventas v ON dv.IdVenta = v.IdVenta AND (@IdTienda IS NULL OR v.IdTienda = @IdTienda)
     WHERE (@IdTienda IS NULL OR v.IdTienda = @IdTienda OR v.IdVenta IS NULL)
       AND (@IdCategoria IS NULL OR a.IdCategoria = @IdCategoria)
       AND (@IdFamilia IS NULL OR a.IdFamilia = @IdFamilia)
