@@ -954,6 +954,8 @@ SELECT UPPER(LTRIM(RTRIM(i.UUID))), N''BITACORA'',
   FROM dbo.ImportacionesCFDI i
   LEFT JOIN dbo.Compras c ON c.IdCompra = i.IdCompra
  WHERE NULLIF(LTRIM(RTRIM(i.UUID)), N'''') IS NOT NULL
+   AND NOT EXISTS (SELECT 1 FROM dbo.ImportacionesCFDI i2
+                    WHERE UPPER(LTRIM(RTRIM(i2.UUID))) = UPPER(LTRIM(RTRIM(i.UUID))) AND i2.IdImportacion < i.IdImportacion)
    AND NOT EXISTS (SELECT 1 FROM dbo.CfdiRecibidos r WHERE r.Uuid = UPPER(LTRIM(RTRIM(i.UUID))));';
     ELSE
         EXEC sys.sp_executesql N'
@@ -963,6 +965,8 @@ SELECT UPPER(LTRIM(RTRIM(i.UUID))), N''BITACORA'',
        i.TotalCFDI, i.IdUsuario, ISNULL(i.Fecha, dbo.fn_HoraLocal())
   FROM dbo.ImportacionesCFDI i
  WHERE NULLIF(LTRIM(RTRIM(i.UUID)), N'''') IS NOT NULL
+   AND NOT EXISTS (SELECT 1 FROM dbo.ImportacionesCFDI i2
+                    WHERE UPPER(LTRIM(RTRIM(i2.UUID))) = UPPER(LTRIM(RTRIM(i.UUID))) AND i2.IdImportacion < i.IdImportacion)
    AND NOT EXISTS (SELECT 1 FROM dbo.CfdiRecibidos r WHERE r.Uuid = UPPER(LTRIM(RTRIM(i.UUID))));';
 END";
 
