@@ -62,8 +62,8 @@ namespace IxriZo.Configuracion
         private static string FiltroTienda(int? idTienda) => idTienda.HasValue && idTienda.Value > 0 ? " AND ISNULL(IdTienda,0)=@t" : string.Empty;
 
         /// <summary>
-        /// Counts go through the decimal path and are rounded back, so a failed query yields 0
-        /// rather than an exception.
+        /// Counts go through the decimal path and are rounded back, so a failed query is logged
+        /// and rethrown like any other.
         /// </summary>
         private static int EscalarInt(string sql, DateTime fecha, int? idTienda) => (int)Math.Round(EscalarDec(sql, fecha, idTienda));
 
@@ -84,10 +84,10 @@ namespace IxriZo.Configuracion
             }
             catch (Exception ex)
             {
-                // Any query error is logged and reported as 0, so a snapshot can be written with
+                // Any query error is logged and rethrown, so no snapshot is written with
                 // zero totals when the database is unreachable.
                 IxriZo.Helpers.AppLogger.Error("SincronizacionService.Escalar", ex);
-                return 0;
+                throw;
             }
         }
     }
