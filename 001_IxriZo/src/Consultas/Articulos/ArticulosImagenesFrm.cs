@@ -251,7 +251,7 @@ namespace IxriZo.Consultas.Articulos
 
             // When the Costo column is missing from the row, S returns an empty string, TryParse
             // fails, and the label stays blank.
-            string costo = S(row, "Costo");
+            string costo = IxriZo.Inventario.CostosVisibles.Permitido() ? S(row, "Costo") : string.Empty;
             if (decimal.TryParse(costo, out decimal c))
                 lblCostoValor.Text = c.ToString("$#,##0.00");
             else lblCostoValor.Text = costo;
