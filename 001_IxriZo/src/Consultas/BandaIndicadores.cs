@@ -99,9 +99,9 @@ namespace IxriZo.Consultas {
                 if (i >= indicadores.Count) { Activar(i, false); continue; }
                 var ind = indicadores[i];
                 _titulos[i].Text = ind.Titulo;
-                // The value is formatted with InvariantCulture, so its separators do not follow
+                // The value is formatted with CurrentCulture, so its separators follow
                 // the user's regional settings.
-                _valores[i].Text = string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                _valores[i].Text = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                     FormatoColumna.FormatoCompuesto(ind.Naturaleza, typeof(decimal)), ind.Valor);
                 _variaciones[i].Text = ind.TextoVariacion;
                 // El color de la variación sale del juicio del indicador (bueno / malo / neutro).
