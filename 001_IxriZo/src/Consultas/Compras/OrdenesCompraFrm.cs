@@ -288,7 +288,7 @@ namespace IxriZo.Consultas.Compras
 
             // When the folio is missing, the order id is used in the messages instead.
             var folio = viewOrdenes.GetFocusedRowCellValue("Folio")?.ToString() ?? id.ToString();
-            var estatus = viewOrdenes.GetFocusedRowCellValue("Estatus")?.ToString() ?? "";
+            var estatus = RecepcionOrdenCompra.Normalizar(viewOrdenes.GetFocusedRowCellValue("Estatus")?.ToString()) ?? "";
 
             // Status checks come before the permission prompt, so the user is never asked to
             // authorize cancelling an order that cannot be cancelled.
