@@ -58,7 +58,7 @@ public static partial class ConsultaVistasLayoutHelper
         Agregar("pnlGuardarVistaHelper_Preview", "Vista Previa", () => MostrarVistaPrevia(form, gridView));
 
         Agregar("pnlGuardarVistaHelper_GVista", "Guardar Vista",
-            () => GuardarVistaUsuario(gridView, vistasService!, usuarioId, formulario));
+            () => { try { GuardarVistaUsuario(gridView, vistasService!, usuarioId, formulario); } catch (Exception ex) { AvisarFalla?.Invoke(null, "No fue posible guardar la vista.", ex); } });
 
         // Contador de renglones de la grid.
         var lblRegistros = new LabelControl
