@@ -30,6 +30,7 @@ namespace IxriZo.Consultas.Estadisticas
     {
         private DataTable? _dtActual;
         private bool _conVistaPiezas;
+        private bool _hayCosto;
         private LookUpEdit _lkpAlmacen = null!;
         private CheckedComboBoxEdit _lkpTiendas = null!;
         private DevExpress.XtraEditors.ComboBoxEdit _cboMetodoCosto = null!;
@@ -728,6 +729,7 @@ namespace IxriZo.Consultas.Estadisticas
                 CargarGrafica(dt);
 
                 // Cuadre con el cierre del negocio: utilidad bruta menos gastos del periodo.
+                _hayCosto = r.HayCosto;
                 ActualizarUtilidadNeta(dt, desde, hasta);
 
                 // The range counts both ends: 01/03 to 31/03 gives 30 days + 1 = 31.
@@ -1301,6 +1303,14 @@ ORDER BY 2";
                 // and the gross profit share the same base where possible.
                 var venta = VentaParaMargenNeto(dtArticulos);
                 var utilidadBruta = SumarColumna(dtArticulos, "Utilidad");
+
+                // Without cost the Utilidad column only holds sales without taxes, so no profit is shown.
+                if (!_hayCosto)
+                {
+                    _lblCierre!.Text = "Utilidad bruta: no disponible (sin costo)   ·   Utilidad NETA: no disponible";
+                    _lblDesgloseGastos!.Text = $"Esta base no tiene costo de lo vendido; venta neta del periodo: {venta:C2}.";
+                    return;
+                }
 
                 // Without the expense module the panel still shows the gross profit and stops
                 // before reading expenses, so the report keeps working on older databases.
