@@ -223,7 +223,7 @@ namespace DevExpress.XtraCharts
 
     public enum DateTimeGridAlignment { Day }
 
-    public enum NumericFormat { General, Currency, Percent }
+    public enum NumericFormat { General, Currency, Percent, Number }
 
     public enum AxisAlignment { Near, Far }
 

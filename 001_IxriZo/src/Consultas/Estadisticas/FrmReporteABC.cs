@@ -723,7 +723,8 @@ public sealed partial class FrmReporteABC : XtraForm
             {
                 Alignment = DevExpress.XtraCharts.AxisAlignment.Far
             };
-            ejeSec.NumericOptions.Format = DevExpress.XtraCharts.NumericFormat.Percent;
+            ejeSec.NumericOptions.Format = DevExpress.XtraCharts.NumericFormat.Number;
+            ejeSec.NumericOptions.Precision = 0;
             ejeSec.WholeRange.SetMinMaxValues(0, 100);
             xy.SecondaryAxesY.Add(ejeSec);
             if (s2.View is DevExpress.XtraCharts.XYDiagramSeriesViewBase xyv)
