@@ -125,8 +125,8 @@ namespace IxriZo.Consultas.Estadisticas
         {
             using (var cnn = Abrir())
             using (var cmd = new SqlCommand(@"
-SELECT CASE WHEN OBJECT_ID('dbo.MetasVentas','U') IS NULL THEN 0
-            WHEN EXISTS (SELECT 1 FROM dbo.MetasVentas WHERE TipoPeriodo = @tp) THEN 1 ELSE 0 END", cnn))
+IF OBJECT_ID('dbo.MetasVentas','U') IS NULL SELECT 0
+ELSE SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.MetasVentas WHERE TipoPeriodo = @tp) THEN 1 ELSE 0 END", cnn))
             {
                 cmd.Parameters.AddWithValue("@tp", tipoPeriodo);
                 // Returns false when the table does not exist, so the query does not fail.
