@@ -263,7 +263,7 @@ ExistArt AS (
         string tickets = conVista
             ? "COUNT(DISTINCT CASE WHEN pv.EnCombo = 0 THEN dv.[" + s.DetalleVentaIdCol + "] END)"
             : "COUNT(DISTINCT dv.[" + s.DetalleVentaIdCol + "])";
-        string ultimaVenta = $"MAX(v.[{s.VentasFechaCol}])";
+        string ultimaVenta = $"MAX({fechaCol})";
         // The HAVING clause drops articles with no quantity sold, so returns or zero lines do not
         // take up a rank.
         string haberVenta = conVista && criterioExpr == "SUM(pv.Piezas)"
