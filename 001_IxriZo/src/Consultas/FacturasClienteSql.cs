@@ -464,6 +464,12 @@ internal static class FacturasClienteSql
                     : "N'(sin nombre)'";
         string precio = a.Precio ? "ISNULL(dv.PrecioUnitario, 0)" : "CAST(0 AS DECIMAL(18,4))";
         string descuento = a.Descuento ? "ISNULL(dv.Descuento, 0)" : "CAST(0 AS DECIMAL(18,2))";
+        // Constant expressions are left out of GROUP BY and ORDER BY, where SQL Server rejects them.
+        string? claveCol = unir ? clave : null;
+        string? articuloCol = a.Descripcion || unir ? articulo : null;
+        string? precioCol = a.Precio ? precio : null;
+        string agrupar = string.Concat(new[] { claveCol, articuloCol, precioCol }.Where(x => x != null).Select(x => ", " + x));
+        string ordenar = string.Concat(new[] { articuloCol, claveCol, precioCol }.Where(x => x != null).Select(x => ", " + x));
 
         // DISTINCT on (IdFactura, IdVenta) keeps a pair linked twice from doubling quantities and
         // amounts.
@@ -478,8 +484,8 @@ SELECT lv.IdFactura,
   FROM (SELECT DISTINCT lg.IdFactura, lg.IdVenta FROM {tablaLigas} lg) lv
   JOIN dbo.DetalleVentas dv ON dv.IdVenta = lv.IdVenta{joinArticulos}
  WHERE lv.IdFactura IN ({IdsFacturas(where)})
- GROUP BY lv.IdFactura, {clave}, {articulo}, {precio}
- ORDER BY lv.IdFactura, {articulo}, {clave}, {precio}";
+ GROUP BY lv.IdFactura{agrupar}
+ ORDER BY lv.IdFactura{ordenar}";
     }
 
     internal static string Facturas(Esquema e, string where)
