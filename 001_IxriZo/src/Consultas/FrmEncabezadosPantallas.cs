@@ -130,6 +130,9 @@ public partial class FrmEncabezadosPantallas : XtraForm
         }
         catch (Exception ex)
         {
+            _columnas = new BindingList<Columna>();
+            gridColumnas.DataSource = null;
+            gridBitacora.DataSource = null;
             ConsultaVistasLayoutHelper.AvisarFalla(this, "No se pudieron leer las columnas de la pantalla.", ex);
         }
     }
