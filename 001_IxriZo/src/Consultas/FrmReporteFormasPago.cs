@@ -184,7 +184,7 @@ namespace IxriZo.Consultas
                                  CAST(SUM(CASE WHEN p.Tipo='Devuelto' THEN p.Monto ELSE 0 END) AS decimal(18,2)) AS Devuelto
                           FROM dbo.Pagos p
                           JOIN dbo.Ventas v ON v.IdVenta = p.IdVenta
-                          JOIN dbo.FormasPago fp ON fp.IdFormaPago = p.IdFormaPago
+                          LEFT JOIN dbo.FormasPago fp ON fp.IdFormaPago = p.IdFormaPago
                           WHERE ISNULL(v.Cancelada,0)=0 AND CAST(ISNULL(p.Fecha, v.Fecha) AS date) BETWEEN @desde AND @hasta" + candado + filtroCajas + @"
                           GROUP BY fp.Nombre
                           ORDER BY Recibido DESC";
