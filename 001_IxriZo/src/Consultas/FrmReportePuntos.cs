@@ -151,7 +151,7 @@ public sealed class FrmReportePuntos : DevExpress.XtraEditors.XtraForm
             return new Resultado(true, new DataTable(), false, 0, null);
         }
 
-        // The balance is not aggregated, so the same expression must also appear in GROUP BY.
+        // The balance is not aggregated, so when it comes from the column the same expression must also appear in GROUP BY.
         // HAVING reuses it so "Solo con saldo" filters on the current balance and not on ledger
         // totals.
         var saldoExpr = conSaldo ? "ISNULL(c.PuntosAcumulados,0)" : "0";
@@ -178,7 +178,7 @@ public sealed class FrmReportePuntos : DevExpress.XtraEditors.XtraForm
                         FROM dbo.Clientes c
                         LEFT JOIN dbo.PuntosClientes pc ON pc.IdCliente = c.IdCliente
                         WHERE 1=1{tipoWhere}
-                        GROUP BY c.IdCliente, c.Nombre, {saldoExpr}{TipoClienteReporte.GroupByComa("c.TipoCliente")}
+                        GROUP BY c.IdCliente, c.Nombre{(conSaldo ? ", " + saldoExpr : "")}{TipoClienteReporte.GroupByComa("c.TipoCliente")}
                         {(soloSaldo ? "HAVING " + saldoExpr + " > 0" : "")}
                         ORDER BY Saldo DESC";
         }
