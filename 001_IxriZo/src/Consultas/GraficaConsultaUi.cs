@@ -338,11 +338,19 @@ internal static class GraficaConsultaUi
 
             // La gráfica vuelve a nacer en cuanto la grilla cambia: llegó el resultado,
             // se re‑ordenó, se filtró o se borró.
-            gridView.RowCountChanged += (_, __) => Redibujar();
+            EventHandler alCambiarFilas = (_, __) => Redibujar();
             // A new DataSource can bring other columns, so the combos are rebuilt before
             // redrawing.
-            gridView.DataSourceChanged += (_, __) => { ReArmarValores(); Redibujar(); };
-            gridView.ColumnFilterChanged += (_, __) => Redibujar();
+            EventHandler alCambiarOrigen = (_, __) => { ReArmarValores(); Redibujar(); };
+            gridView.RowCountChanged += alCambiarFilas;
+            gridView.DataSourceChanged += alCambiarOrigen;
+            gridView.ColumnFilterChanged += alCambiarFilas;
+            Disposed += (_, __) =>
+            {
+                gridView.RowCountChanged -= alCambiarFilas;
+                gridView.DataSourceChanged -= alCambiarOrigen;
+                gridView.ColumnFilterChanged -= alCambiarFilas;
+            };
 
             // Changing the category re-suggests the type, which replaces a type the user chose
             // earlier.
