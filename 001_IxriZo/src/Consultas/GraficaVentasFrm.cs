@@ -84,11 +84,12 @@ namespace IxriZo.Consultas
 
         private void EjecutarConsulta()
         {
-            using var cn = SqlConnectionFactory.OpenNew("EjecutarConsulta", "C:\\ixrizo-inst\\IxriZo\\Consultas\\GraficaVentasFrm.cs");
+            SqlConnection cn = null;
 
             // Inicializar esquema en caso de que CargarFiltros no lo haya hecho
             try
             {
+                cn = SqlConnectionFactory.OpenNew("EjecutarConsulta", "C:\\ixrizo-inst\\IxriZo\\Consultas\\GraficaVentasFrm.cs");
                 // The schema is built only if the load step did not manage it. A connection
                 // failure here aborts the query with a message instead of continuing with no
                 // schema.
@@ -97,10 +98,12 @@ namespace IxriZo.Consultas
             }
             catch (Exception ex)
             {
+                cn?.Dispose();
                 XtraMessageBox.Show("Error de conexión: " + ex.Message, "Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
+            using var cnUso = cn;
 
             // Only the date part is kept, so the range runs from the start of Desde through the
             // whole of Hasta regardless of any time the editors hold.
