@@ -197,8 +197,8 @@ namespace IxriZo.Consultas
         public static string SqlVistaConCandadoAlmacen(SqlConnection cnn, string viewName)
         {
             // Brackets quote the view name, and any ']' inside it is doubled so the name cannot
-            // close the identifier early. This plain SELECT is also the fallback whenever the lock
-            // cannot be applied.
+            // close the identifier early. This plain SELECT is also returned whenever no lock
+            // applies.
             string simple = "SELECT * FROM [" + viewName?.Replace("]", "]]") + "]";
             try
             {
@@ -221,7 +221,11 @@ namespace IxriZo.Consultas
                 // checking whether it is the first condition.
                 return "SELECT * FROM (" + simple + ") _v WHERE 1=1" + cla;
             }
-            catch { return simple; }
+            catch
+            {
+                var (restringido, _) = FranquiciaReportGuard.AlcanceAlmacenes();
+                return restringido ? "SELECT * FROM (" + simple + ") _v WHERE 1=0" : simple;
+            }
         }
 
         public static void CargarProveedores(CheckedComboBoxEdit combo)
