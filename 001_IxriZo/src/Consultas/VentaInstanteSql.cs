@@ -44,7 +44,7 @@ internal static class VentaInstanteSql
     public static string Where(string alias, bool tieneHora)
         => $@"
   AND {alias}.Fecha >= CAST({ParamDesde} AS date)
-  AND {alias}.Fecha <= CAST({ParamHasta} AS date)
+  AND {alias}.Fecha <  DATEADD(DAY, 1, CAST({ParamHasta} AS date))
   AND {Expresion(alias, tieneHora)} >= {ParamDesde}
   AND {Expresion(alias, tieneHora)} <  {ParamHasta}";
 
