@@ -167,7 +167,7 @@ namespace IxriZo.Consultas.Ventas
                     string whereTiendaF = TiendaSeleccionada().HasValue && tieneTienda ? " AND Tienda = @IdTienda" : "";
                     // With "all stores" selected, the clause from FranquiciaReportGuard takes over
                     // the filter, so a franchisee still sees only their own stores.
-                    if (TiendaSeleccionada() == null && tieneTienda) whereTiendaF = FranquiciaReportGuard.ClausulaTiendaIn("Tienda");
+                    if (TiendaSeleccionada() == null) whereTiendaF = FranquiciaReportGuard.ClausulaTiendaIn("Tienda");
                     string filtroFecha = string.Empty;   // ventas desde la apertura
                     string filtroPago  = string.Empty;   // pagos desde la apertura
                     // Only one time filter is applied. If Pagos has a date, payments are compared
@@ -297,7 +297,7 @@ namespace IxriZo.Consultas.Ventas
     LEFT  JOIN Cajas c ON c.IdCaja = a.IdCaja
     {joinTiendaA}
     {joinFormaMov}
-    GROUP BY a.IdCaja, {colNumCaja}, {colDescCaja}, a.IdTienda, {colNomTienda}, {colMovTipo}, {colFormaMovNom}" : string.Empty;
+    GROUP BY a.IdCaja, {colNumCaja}, {colDescCaja}, a.IdTienda, {colNomTienda}, {colMovTipo}{(movTieneFormaPago ? ", " + colFormaMovNom : string.Empty)}" : string.Empty;
 
                     // Efectivo neto de los movimientos de caja del turno.
                     string colEfectivoCaja = tieneAnyMov
