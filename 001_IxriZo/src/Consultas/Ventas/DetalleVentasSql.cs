@@ -159,7 +159,7 @@ internal static class DetalleVentasSql
         // Nombre. Otherwise the article's own UnidadNombre is used, or ''.
         bool useUni = e.TieneIdUnidad && e.TieneUnidades;
         string uNom = useUni ? "MAX(ISNULL(un.[Nombre],''))" : e.TieneUniNombre ? "MAX(ISNULL(a.[UnidadNombre],''))" : "''";
-        string unJ  = useUni ? "\nLEFT JOIN [dbo].[Unidades] un ON a.[IdUnidad] = un.[IdUnidad]" : "";
+        string unJ  = useUni ? $"\nLEFT JOIN [dbo].[Unidades] un ON a.[IdUnidad] = un.[{e.UniPk}]" : "";
         string man  = e.TieneManeja   ? "ISNULL(a.[ManejaUnidadAuxiliar],0)" : "0";
         string fac  = e.TieneFactor   ? "ISNULL(a.[FactorConversion],1)"     : "1";
         string un2  = e.TieneUniAux   ? "ISNULL(a.[UnidadAuxiliar],'')"       : "''";
@@ -235,7 +235,7 @@ internal static class DetalleVentasSql
 
         bool useUni = e.TieneIdUnidad && e.TieneUnidades;
         string uNom = useUni ? "MAX(ISNULL(un.[Nombre],''))" : e.TieneUniNombre ? "MAX(ISNULL(a.[UnidadNombre],''))" : "''";
-        string unJ  = useUni ? "\nLEFT JOIN [dbo].[Unidades] un ON a.[IdUnidad] = un.[IdUnidad]" : "";
+        string unJ  = useUni ? $"\nLEFT JOIN [dbo].[Unidades] un ON a.[IdUnidad] = un.[{e.UniPk}]" : "";
         string man  = e.TieneManeja   ? "ISNULL(a.[ManejaUnidadAuxiliar],0)" : "0";
         string fac  = e.TieneFactor   ? "ISNULL(a.[FactorConversion],1)"     : "1";
         string un2  = e.TieneUniAux   ? "ISNULL(a.[UnidadAuxiliar],'')"       : "''";
