@@ -155,24 +155,24 @@ namespace IxriZo.Consultas.Ventas
             // Se quitan las notas canceladas según la columna que traiga el origen de datos.
             if (dt.Columns.Contains("Cancelada"))
             {
-                // ISNULL makes a null Cancelada count as not cancelled. The rows are collected
-                // with Select before any Delete, and AcceptChanges then takes them out of the
+                // A null Cancelada counts as not cancelled. The rows are collected with ToList
+                // before any Delete, and AcceptChanges then takes them out of the
                 // table.
-                foreach (DataRow row in dt.Select("ISNULL(Cancelada, 0) <> 0"))
+                foreach (DataRow row in dt.AsEnumerable().Where(r => r["Cancelada"] != DBNull.Value && Convert.ToBoolean(r["Cancelada"])).ToList())
                     row.Delete();
                 dt.AcceptChanges();
             }
             else if (dt.Columns.Contains("Estatus"))
             {
-                // The text is compared in upper case, so "Cancelada" and "CANCELADA" are both
+                // The text is compared without regard to case, so "Cancelada" and "CANCELADA" are both
                 // removed. A null status is treated as empty and stays.
-                foreach (DataRow row in dt.Select("UPPER(ISNULL(Estatus, '')) = 'CANCELADA'"))
+                foreach (DataRow row in dt.AsEnumerable().Where(r => string.Equals(Convert.ToString(r["Estatus"]), "CANCELADA", StringComparison.OrdinalIgnoreCase)).ToList())
                     row.Delete();
                 dt.AcceptChanges();
             }
             else if (dt.Columns.Contains("Estado"))
             {
-                foreach (DataRow row in dt.Select("UPPER(ISNULL(Estado, '')) = 'CANCELADA'"))
+                foreach (DataRow row in dt.AsEnumerable().Where(r => string.Equals(Convert.ToString(r["Estado"]), "CANCELADA", StringComparison.OrdinalIgnoreCase)).ToList())
                     row.Delete();
                 dt.AcceptChanges();
             }
