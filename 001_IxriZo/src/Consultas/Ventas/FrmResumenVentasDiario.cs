@@ -275,9 +275,11 @@ namespace IxriZo.Consultas.Ventas
             Esquema esq = f.Esquema ?? LeerEsquema(cnn);
             // The caja and vendedor expressions are repeated in the GROUP BY because SQL Server
             // does not accept SELECT aliases there. Any change to them must keep both places
-            // identical.
-            string cajaSel = esq.Caja ? $"ISNULL({esq.CajaNombreCol}, N'—')" : "N'—'";
-            string cajaJoin = esq.Caja ? "LEFT JOIN dbo.Cajas cj ON cj.IdCaja = v.IdCaja" : "";
+            // identical. The constant caja used without the Cajas table is left out of the GROUP
+            // BY, where SQL Server rejects a constant.
+            bool cajas = esq.Caja && ReporteFiltros.TablaExiste(cnn, "Cajas");
+            string cajaSel = cajas ? $"ISNULL({esq.CajaNombreCol}, N'—')" : "N'—'";
+            string cajaJoin = cajas ? "LEFT JOIN dbo.Cajas cj ON cj.IdCaja = v.IdCaja" : "";
             string vendSel = esq.Vendedor ? "ISNULL(vd.Nombre, N'—')" : "N'—'";
             string vendJoin = esq.Vendedor ? "LEFT JOIN dbo.Vendedores vd ON vd.IdVendedor = v.IdVendedor" : "";
             string ieps = esq.Ieps ? "ISNULL(v.IEPS,0)" : "CAST(0 AS decimal(18,2))";
@@ -317,7 +319,7 @@ WHERE ISNULL(v.Cancelada,0) = 0
   {fCaja}
   AND (@IdCajero IS NULL OR v.IdUsuario = @IdCajero)
   {fVend}
-GROUP BY CAST(v.Fecha AS date), ISNULL(t.Nombre, N'—'), {cajaSel}, ISNULL(u.Nombre, N'—'), {vendSel}
+GROUP BY CAST(v.Fecha AS date), ISNULL(t.Nombre, N'—'), {(cajas ? cajaSel + ", " : "")}ISNULL(u.Nombre, N'—'), {vendSel}
 ORDER BY Fecha DESC, Tienda, Caja";
 
             using var cmd = new SqlCommand(sql, cnn);
