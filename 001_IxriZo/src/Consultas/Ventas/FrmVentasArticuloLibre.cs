@@ -195,11 +195,13 @@ public sealed partial class FrmVentasArticuloLibre : XtraForm
         // Caja: si la tabla tiene IdCaja, el filtro es independiente —se aplica
         // sobre val.IdCaja—, paralelo al de usuarios. La columna Caja se muestra
         // directo; no hay nombre de caja por JOIN.
-        string filCaja = ReporteFiltros.ColExiste(conn, "VentasArticuloLibre", "IdCaja")
+        bool hayCaja = ReporteFiltros.ColExiste(conn, "VentasArticuloLibre", "IdCaja");
+        string filCaja = hayCaja
             ? ReporteFiltros.InClause("val.IdCaja", f.Cajas)
             : "";
 
         string filCajero = ReporteFiltros.InClause("val.IdUsuario", f.Cajeros);
+        string cajaSelect = hayCaja ? "val.IdCaja" : "CAST(NULL AS INT)";
 
         // Tienda is always selected, as '' when there is no IdTienda. The grid column then always
         // exists and is only hidden later.
@@ -218,7 +220,7 @@ SELECT
     val.Total                                   AS Total,
     {usSelect}                                AS Usuario,
     {tiendaSelect}                                 AS Tienda,
-    val.IdCaja                                  AS Caja
+    {cajaSelect}                                  AS Caja
 FROM dbo.VentasArticuloLibre val
 {usJoin}
 {tiendaJoin}
