@@ -342,7 +342,13 @@ WHERE ISNULL(v.Cancelada,0) = 0{VentaInstanteSql.Where("v", e.Hora)}
   {whereAlm}
   {f.WhereTipo}";
 
-            var cobrado = SumaPagosDeLaVenta("v");
+            // A sale with no Tipo='Pago' rows but with its own form counts as fully paid under that
+            // form, the same rule the payments query follows.
+            var cobrado = e.IdFormaPagoVenta
+                ? "CASE WHEN NOT EXISTS (SELECT 1 FROM dbo.Pagos p3 WHERE p3.IdVenta = v.IdVenta AND ISNULL(p3.Tipo,'Pago') = 'Pago') " +
+                  "AND EXISTS (SELECT 1 FROM dbo.FormasPago fp3 WHERE fp3.IdFormaPago = v.IdFormaPago) " +
+                  $"THEN ISNULL(v.Total,0) ELSE {SumaPagosDeLaVenta("v")} END"
+                : SumaPagosDeLaVenta("v");
             // Credit is Total minus the payments, never negative. Total 500.00 with payments of
             // 300.00 gives 200.00 on credit. Payments of 650.00 give 0, not −150.00.
             var colCredito = $@"CASE WHEN ISNULL(v.Total,0) - {cobrado} > 0
