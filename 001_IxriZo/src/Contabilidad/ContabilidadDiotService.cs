@@ -152,7 +152,7 @@ SELECT a.IdDocumento AS IdCompra, SUM(a.ImporteAplicado) AS Pagado, SUM({vuelto}
             // this filter out would add it to its compra a second time.
             string vifApl = tApl ? "AND NOT EXISTS (SELECT 1 FROM dbo.PagosProveedoresAplicaciones a WHERE a.IdPagoProveedor = p.IdPagoProveedor)" : "";
             using var pd = new SqlCommand($@"
-SELECT p.IdCompra, SUM({EnPesos("p", "p.Monto")}) AS Pagado
+SELECT p.IdCompra, SUM(p.Monto) AS Pagado, SUM({EnPesos("p", "p.Monto")}) AS PagadoTc
   FROM dbo.PagosProveedores p
  WHERE p.IdCompra IS NOT NULL
    AND CAST(p.Fecha AS DATE) BETWEEN @desde AND @hasta
@@ -161,7 +161,11 @@ SELECT p.IdCompra, SUM({EnPesos("p", "p.Monto")}) AS Pagado
  GROUP BY p.IdCompra", cnn, trx);
             Rango(pd, desde, hasta);
             using var r = pd.ExecuteReader();
-            while (r.Read()) Sumar(pagado, Convert.ToInt32(r["IdCompra"]), Dec(r["Pagado"]));
+            while (r.Read())
+            {
+                Sumar(pagado, Convert.ToInt32(r["IdCompra"]), Dec(r["Pagado"]));
+                Sumar(pagadoTc, Convert.ToInt32(r["IdCompra"]), Dec(r["PagadoTc"]));
+            }
         }
 
         // Pagos del periodo con saldo sin aplicar a una compra: no se declaran, van a
