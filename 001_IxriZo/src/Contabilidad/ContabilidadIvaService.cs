@@ -100,7 +100,8 @@ SELECT p.IdPoliza, ISNULL(p.Folio, N'') AS Folio, p.Fecha, d.Cuenta,
         // Returns nothing when any required table or column is missing, because the join from
         // expense to journal entry needs Origen and IdDocumento.
         if (cuentas.Count == 0 || !Tabla(cnn, "Gastos") || !Col(cnn, "Gastos", "EsCredito")
-            || !Col(cnn, "Polizas", "Origen") || !Col(cnn, "Polizas", "IdDocumento")) return L;
+            || !Col(cnn, "Polizas", "Origen") || !Col(cnn, "Polizas", "IdDocumento")
+            || !Col(cnn, "Polizas", "Modulo")) return L;
 
         string filtroRazon = PolizaLibroSql.FiltroRazon("p", Col(cnn, "Polizas", "IdRazonSocial"));
 
