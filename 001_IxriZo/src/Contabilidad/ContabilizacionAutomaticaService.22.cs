@@ -158,7 +158,7 @@ public static partial class ContabilizacionAutomaticaService
         /// Referencia visible del ticket: el folio de la venta o, si no trae
         /// uno, la llave del kardex.
         /// </summary>
-        public string FolioVisible => Folio!.Length > 0 ? Folio : $"K{IdPrimero}";
+        public string FolioVisible => Folio is { Length: > 0 } ? Folio : $"K{IdPrimero}";
     }
 
     /// <summary>
