@@ -243,9 +243,8 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
                 var v = venta[ids[0]];
                 rs = rc.DeVenta(cnn, ids[0], v.idCfdi, v.Tienda, v.Fecha);
                 tienda = n.IdTienda ?? v.Tienda;
-                // This is n.Total multiplied by the number of tickets. For example, a 100 note
-                // over 3 tickets gives 300.
-                notaTotal = ids.Sum(x => n.Total);
+                // This is n.Total taken once, however many tickets the note spans.
+                notaTotal = n.Total;
                 // Pieces are grouped by IdMovimiento, and that key is looked up in venta,
                 // renglones and componentes as a sale id.
                 tickt = mercancia.TryGetValue(n.IdFactura, out var sal) ? sal.GroupBy(x => x.IdMovimiento)
