@@ -32,7 +32,7 @@ namespace IxriZo.Contabilidad
             // The last day of the month. For example, a date of 15 Feb 2024 gives 1 Feb to 29 Feb.
             DateTime fin = primero.AddMonths(1).AddDays(-1);
             Balanza balanza = ContabilidadService.ArmarBalanza(cnn, trx, ejercicio, primero, fin,
-                CierreEnBalanza.Excluir, idRazonSocial);
+                CierreEnBalanza.Excluir, rs);
             // Accumulated rows are left out, so only the month's own movements enter the taxed and
             // exempt sales.
             VentasPorClaseIva ventas = ProporcionIvaDiot.DeMovimientos(balanza.Renglones
