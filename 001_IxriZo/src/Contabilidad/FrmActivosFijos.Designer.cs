@@ -122,6 +122,8 @@ namespace IxriZo.Contabilidad
             _chkActivo.Checked = Bool(Celda(h, "Activo"));
             if (_idEnEdicion.HasValue && _razonDe.TryGetValue(_idEnEdicion.Value, out int rs))
                 _lkpRazon.EditValue = rs;
+            else
+                _lkpRazon.EditValue = null;
             int estado = (int)Dec(Celda(h, "Estado"));
             int meses = (int)Dec(Celda(h, "MesesCorridos"));
             decimal acum = Dec(Celda(h, "DepreciacionAcumulada"));
