@@ -529,6 +529,7 @@ public class FrmCategoriasTienda : XtraForm
         vistaCategorias.OptionsBehavior.Editable = false;
         vistaCategorias.OptionsView.ShowGroupPanel = false;
         vistaCategorias.DoubleClick += VistaCategorias_DoubleClick;
+        vistaCategorias.FocusedRowChanged += (_, _) => RecargarCuentas();
 
         pagCuentas.Name = "pagCuentas";
         pagCuentas.Size = new System.Drawing.Size(878, 360);
