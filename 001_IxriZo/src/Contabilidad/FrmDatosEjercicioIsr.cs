@@ -132,8 +132,12 @@ public partial class FrmDatosEjercicioIsr : XtraForm
             // A table borrowed from another year is shown with a note in the label. The label only
             // ever grows, since Load runs once per window.
             if (ejercicioOrigen is { } origen && origen != Ejercicio)
+            {
                 lblResico.Text += $" El ejercicio {Ejercicio} no tiene tabla propia: se enseña la de {origen}; " +
                     "al guardar queda como la de " + Ejercicio + ".";
+                // A borrowed table has no snapshot, so saving writes it as this year's own.
+                _tablaOriginal = "";
+            }
 
             // Nombres y formatos de las columnas del grid.
             var colLimite = viewResico.Columns["LimiteSuperior"];
