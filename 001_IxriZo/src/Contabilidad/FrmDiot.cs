@@ -365,8 +365,8 @@ public sealed class FrmDiot : FrmReporteContableBase
         if (entrada.Trim().Length > 0)
         {
             // Se acepta con coma o con punto (el cuadro se abre con el formato de esta cultura).
-            if (!decimal.TryParse(entrada.Trim().TrimEnd('%').Trim(), NumberStyles.Number, enCastellano, out decimal en)
-                && !decimal.TryParse(entrada.Trim().TrimEnd('%').Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out en))
+            if (!decimal.TryParse(entrada.Trim().TrimEnd('%').Trim().Replace(',', '.'), NumberStyles.Number, enCastellano, out decimal en)
+                && !decimal.TryParse(entrada.Trim().TrimEnd('%').Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out en))
             {
                 XtraMessageBox.Show(this, "Escriba el porcentaje con número (por ejemplo, 87.53), o déjelo vacío.", TituloReporte, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
