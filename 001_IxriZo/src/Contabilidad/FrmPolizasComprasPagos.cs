@@ -37,6 +37,8 @@ public class FrmPolizasComprasPagos : DevExpress.XtraEditors.XtraForm
     private DevExpress.XtraEditors.LabelControl _lblEstado = null;
 
     private Dictionary<int, int> _comprasYaContabilizadas = new Dictionary<int, int>();
+    private DateTime _desdeConsultado;
+    private DateTime _hastaConsultado;
     private System.Windows.Forms.FlowLayoutPanel _piezaInicio = null;
     private DevExpress.XtraEditors.LabelControl _lblInicio = null;
     private DevExpress.XtraEditors.DateEdit _dtInicio = null;
@@ -198,6 +200,8 @@ public class FrmPolizasComprasPagos : DevExpress.XtraEditors.XtraForm
             _lblEstado.Text = "El rango está al revés: «Hasta» es anterior a «Desde».";
             return;
         }
+        _desdeConsultado = desde;
+        _hastaConsultado = hasta;
         try
         {
             Cursor = Cursors.WaitCursor;
@@ -381,7 +385,7 @@ public class FrmPolizasComprasPagos : DevExpress.XtraEditors.XtraForm
             return;
         }
         // These counts come from the last preview and are used only in the confirmation text. The
-        // actual posting below runs again over the dates in the editors at click time.
+        // actual posting below runs again over the dates of that same preview.
         var porCompra = ComprasRegistrables().ToList();
         var porPago = _pagos?.Pagos.Count(x => x.Registrable) ?? 0;
         var porAnulacion = _pagos?.Anulaciones.Count ?? 0;
@@ -403,7 +407,7 @@ public class FrmPolizasComprasPagos : DevExpress.XtraEditors.XtraForm
             // The cancellation reasons are collected into motivosNoDisponibles, but this form does
             // not show them.
             var tEnvio = ComprasPagosContables.Contabilizar(
-                _dtDesde.DateTime.Date, _dtHasta.DateTime.Date, true, motivosNoDisponibles);
+                _desdeConsultado, _hastaConsultado, true, motivosNoDisponibles);
 
             // Builds one report section per document type from the rows returned by Contabilizar.
             // A type with no rows at all adds no line.
