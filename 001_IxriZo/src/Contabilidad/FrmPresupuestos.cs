@@ -52,6 +52,9 @@ public class FrmPresupuestos : XtraForm
     private bool _cambios;
     private bool _cargando;
     private bool _listo;
+    private object? _razonCargada;
+    private object? _ejercicioCargado;
+    private object? _versionCargada;
     private Dictionary<string, string> _nombres = new(StringComparer.OrdinalIgnoreCase);
 
     private IContainer? components = null;
@@ -266,6 +269,9 @@ public class FrmPresupuestos : XtraForm
 
     private void CargarRenglones()
     {
+        _razonCargada = lkpRazon.EditValue;
+        _ejercicioCargado = spnEjercicio.EditValue;
+        _versionCargada = lkpVersion.EditValue;
         _todo.Clear();
         try
         {
@@ -409,6 +415,11 @@ public class FrmPresupuestos : XtraForm
         // reloaded.
         if (!PuedeDescartar())
         {
+            _cargando = true;
+            lkpRazon.EditValue = _razonCargada;
+            spnEjercicio.EditValue = _ejercicioCargado;
+            lkpVersion.EditValue = _versionCargada;
+            _cargando = false;
             return;
         }
 
