@@ -268,10 +268,11 @@ SELECT d.ClaveOrigen
 
             // Serializa el antimporte: sin candado, dos corridas a la vez
             // importarian la misma poliza dos veces.
-            using (var cmd = new SqlCommand("EXEC sp_getapplock @Resource = @r, @LockMode = 'Exclusive', @LockOwner = 'Transaction', @LockTimeout = 15000", cnn, trx))
+            using (var cmd = new SqlCommand("DECLARE @s INT; EXEC @s = sp_getapplock @Resource = @r, @LockMode = 'Exclusive', @LockOwner = 'Transaction', @LockTimeout = 15000; SELECT @s;", cnn, trx))
             {
                 cmd.Parameters.AddWithValue("@r", Recurso);
-                cmd.ExecuteNonQuery();
+                if (Convert.ToInt32(cmd.ExecuteScalar()) < 0)
+                    throw new InvalidOperationException("No se importó nada: otra importación de pólizas está en curso. Intente de nuevo en un momento.");
             }
 
             // The plan is recomputed here, after the lock and inside the transaction, rather than
