@@ -728,7 +728,7 @@ SELECT COUNT(*) AS Recargas, ISNULL(SUM(ISNULL(r.Monto, 0)), 0) AS Monto
                 if (impuesto != 0m) { sinClasificar++; montoSinClasificar += Math.Abs(impuesto); }
                 return;
         }
-        if (impuesto == 0m && clave == 0m && bas == 0m) return;
+        if (impuesto == 0m && clave == 0m) return;
         destino.TryGetValue(clave, out decimal sumado);
         destino[clave] = sumado + impuesto;
     }
