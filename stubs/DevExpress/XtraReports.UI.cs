@@ -222,7 +222,7 @@ namespace DevExpress.XtraReports.UI
         { var b = new XRBinding(propertyName, dataSource, dataMember, formatString); Add(b); return b; }
     }
 
-    public enum PageBreak { None = 0, AfterBand = 2 }
+    public enum PageBreak { None = 0, BeforeBand = 1, AfterBand = 2 }
 
     /// <summary>Banda del informe.</summary>
     public partial class Band : XRControl

@@ -227,7 +227,7 @@ internal sealed class PolizaReport : XtraReport
         var gh = new GroupHeaderBand
         {
             Name = "ghPoliza", Level = 1, RepeatEveryPage = true,
-            PageBreak = PageBreak.AfterBand, HeightF = 160
+            PageBreak = PageBreak.BeforeBand, HeightF = 160
         };
         // Grouping is by IdPoliza with no sorting. Rows print in the order they were added, and a
         // new group starts whenever IdPoliza changes. Two pólizas passed with the same IdPoliza
