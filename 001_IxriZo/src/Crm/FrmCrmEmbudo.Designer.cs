@@ -258,7 +258,7 @@ namespace IxriZo.Crm
 			this.tileView1.OptionsTiles.IndentBetweenGroups = 12;
 			this.tileView1.OptionsTiles.IndentBetweenItems = 8;
 			this.tileView1.OptionsTiles.ItemSize = new System.Drawing.Size(248, 112);
-			this.tileView1.OptionsTiles.LayoutMode = DevExpress.XtraGrid.Views.Tile.TileViewLayoutMode.List;
+			this.tileView1.OptionsTiles.LayoutMode = DevExpress.XtraGrid.Views.Tile.TileViewLayoutMode.Kanban;
 			this.tileView1.OptionsTiles.Orientation = System.Windows.Forms.Orientation.Horizontal;
 			this.tileView1.CustomDrawTile += new System.EventHandler<DevExpress.XtraGrid.Views.Tile.TileViewItemCustomDrawEventArgs>(this.tileView1_CustomDrawTile);
 			this.tileView1.CustomDrawEmptyForeground += new DevExpress.XtraGrid.Views.Base.CustomDrawEventHandler(this.tileView1_CustomDrawEmptyForeground);
