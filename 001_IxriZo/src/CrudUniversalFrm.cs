@@ -586,7 +586,7 @@ ORDER BY c.column_id;";
                 string sqlType = col.SqlType.ToLowerInvariant();
                 if (sqlType == "bit")
                 {
-                    return new CheckBox { Width = 24, Height = 24 };
+                    return new CheckBox { Width = 24, Height = 24, ThreeState = col.IsNullable };
                 }
 
                 if (sqlType == "datetime" || sqlType == "datetime2" || sqlType == "smalldatetime" || sqlType == "date")
@@ -595,6 +595,7 @@ ORDER BY c.column_id;";
                     {
                         Format = DateTimePickerFormat.Custom,
                         CustomFormat = "yyyy-MM-dd HH:mm:ss",
+                        ShowCheckBox = col.IsNullable,
                         Width = 360
                     };
                     return dtp;
@@ -606,6 +607,7 @@ ORDER BY c.column_id;";
                     {
                         Format = DateTimePickerFormat.Time,
                         ShowUpDown = true,
+                        ShowCheckBox = col.IsNullable,
                         Width = 180
                     };
                 }
@@ -623,6 +625,8 @@ ORDER BY c.column_id;";
             {
                 if (value == null || value == DBNull.Value)
                 {
+                    if (control is CheckBox ncb && ncb.ThreeState) ncb.CheckState = CheckState.Indeterminate;
+                    if (control is DateTimePicker ndtp && ndtp.ShowCheckBox) ndtp.Checked = false;
                     return;
                 }
 
@@ -635,7 +639,7 @@ ORDER BY c.column_id;";
 
                 if (control is DateTimePicker dtp)
                 {
-                    dtp.Value = Convert.ToDateTime(value, System.Globalization.CultureInfo.InvariantCulture);
+                    dtp.Value = value is TimeSpan ts ? DateTime.Today.Add(ts) : Convert.ToDateTime(value, System.Globalization.CultureInfo.InvariantCulture);
                     return;
                 }
 
@@ -665,11 +669,13 @@ ORDER BY c.column_id;";
 
                 if (control is CheckBox cb)
                 {
+                    if (cb.CheckState == CheckState.Indeterminate) return null;
                     return cb.Checked;
                 }
 
                 if (control is DateTimePicker dtp)
                 {
+                    if (dtp.ShowCheckBox && !dtp.Checked) return null;
                     return dtp.Value;
                 }
 
