@@ -553,7 +553,7 @@ ORDER BY c.Fecha, c.IdCompra",cnn){CommandTimeout=30};
             IxriZo.Proveedores.MovimientosProveedoresService.RegistrarMovimiento(
                 idProveedor,"SaldoFavorRecibido",importe,a.IdCompra,null,folio,
                 $"Saldo a favor {origenEs}, registrado en otra tienda.",
-                null,idPago,trx,null,null,false,idTiendaOrigen,null,null,null,null,null,null);
+                null,idPago,trx,null,null,false,idTiendaCompra,null,null,null,null,null,null);
         }
         /// <summary>
         /// Transactional version of the balance listing. Every source is read with UPDLOCK, so the
