@@ -376,21 +376,21 @@ BEGIN
         );
     END
 
-    IF NOT EXISTS (SELECT 1 FROM dbo.EsquemasImpuesto WHERE Clave = N'IVA16')
+    EXEC(N'IF NOT EXISTS (SELECT 1 FROM dbo.EsquemasImpuesto WHERE Clave = N''IVA16'')
     BEGIN
         INSERT INTO dbo.EsquemasImpuesto
         (Clave, Nombre, ObjetoImp, TasaIVA, TasaIEPS, TasaRetencionISR, TasaRetencionIVA, Activo)
         VALUES
-        (N'IVA16', N'IVA 16% traslado', N'02', 0.160000, NULL, NULL, NULL, 1);
-    END
+        (N''IVA16'', N''IVA 16% traslado'', N''02'', 0.160000, NULL, NULL, NULL, 1);
+    END');
 
-    IF NOT EXISTS (SELECT 1 FROM dbo.EsquemasImpuesto WHERE Clave = N'EXENTO')
+    EXEC(N'IF NOT EXISTS (SELECT 1 FROM dbo.EsquemasImpuesto WHERE Clave = N''EXENTO'')
     BEGIN
         INSERT INTO dbo.EsquemasImpuesto
         (Clave, Nombre, ObjetoImp, TasaIVA, TasaIEPS, TasaRetencionISR, TasaRetencionIVA, Activo)
         VALUES
-        (N'EXENTO', N'Exento / No objeto', N'01', NULL, NULL, NULL, NULL, 1);
-    END
+        (N''EXENTO'', N''Exento / No objeto'', N''01'', NULL, NULL, NULL, NULL, 1);
+    END');
 END
 
 IF OBJECT_ID('dbo.Articulos','U') IS NOT NULL
