@@ -391,9 +391,16 @@ BEGIN
     DECLARE @delta DECIMAL(18,4) = CASE WHEN @es_entrada = 1 THEN @cantidad ELSE -@cantidad END;
     DECLARE @existencia_nueva DECIMAL(18,4);
 
+    DECLARE @tran_local BIT = 0;
+    IF @@TRANCOUNT = 0
+    BEGIN
+        BEGIN TRANSACTION;
+        SET @tran_local = 1;
+    END
+    BEGIN TRY
     -- Leer con bloqueo para evitar race condition
     SELECT @existencia_anterior = ISNULL(Existencia, 0)
-    FROM Existencias WITH (UPDLOCK, ROWLOCK)
+    FROM Existencias WITH (UPDLOCK, HOLDLOCK, ROWLOCK)
     WHERE IdArticulo=@id_articulo AND IdAlmacen=@id_almacen;
     SET @existencia_anterior = ISNULL(@existencia_anterior, 0);
     SET @existencia_nueva = @existencia_anterior + @delta;
@@ -417,7 +424,7 @@ BEGIN
     BEGIN
         DECLARE @ex_destino_anterior DECIMAL(18,4);
         SELECT @ex_destino_anterior = ISNULL(Existencia, 0)
-        FROM Existencias WITH (UPDLOCK, ROWLOCK)
+        FROM Existencias WITH (UPDLOCK, HOLDLOCK, ROWLOCK)
         WHERE IdArticulo = @id_articulo AND IdAlmacen = @id_almacen_destino;
         SET @ex_destino_anterior = ISNULL(@ex_destino_anterior, 0);
         DECLARE @ex_destino_nueva DECIMAL(18,4) = @ex_destino_anterior + @cantidad;
@@ -434,6 +441,15 @@ BEGIN
         INSERT INTO movimientos_inventario(fecha,tipo_movimiento,id_articulo,id_almacen,id_almacen_destino,cantidad,existencia_anterior,existencia_nueva,id_documento,origen_documento,usuario_id,observaciones)
         VALUES(dbo.fn_HoraLocal(),@tipo_movimiento,@id_articulo,@id_almacen_destino,@id_almacen,@cantidad,@ex_destino_anterior,@ex_destino_nueva,@id_documento,@origen_documento,@usuario_id,@observaciones);
     END
+
+    IF @tran_local = 1
+        COMMIT TRANSACTION;
+    END TRY
+    BEGIN CATCH
+        IF @tran_local = 1 AND @@TRANCOUNT > 0
+            ROLLBACK TRANSACTION;
+        THROW;
+    END CATCH
 END";
                 // For type X with a destination, the source is first debited. The destination is
                 // then credited with the same quantity, and a second movimientos_inventario row is
