@@ -109,8 +109,9 @@ IF OBJECT_ID(N'[dbo].[spActualizarInventarioPedido]', N'P') IS NOT NULL
 ");
                 // CREATE PROCEDURE must be the only statement in its batch, so it runs as its own
                 // call after the drop. The procedure is recreated on every startup, so a changed
-                // body takes effect next launch. It reads lines only from DetailPedidos. If the
-                // order is missing or has a NULL IdUsuario, user 1 is used. The warehouse is the
+                // body takes effect next launch. It reads lines from the first accepted detail table
+                // that exists (DetailPedidos, DetallePedidos, PedidosDetalle). If the order is
+                // missing or has a NULL IdUsuario, user 1 is used. The warehouse is the
                 // lowest IdAlmacen, or 1 when Almacenes has no rows. Each line registers one 'T'
                 // movement with the order id as document. An order without lines registers
                 // nothing.
@@ -124,10 +125,20 @@ BEGIN
     DECLARE @IdUsuario INT = ISNULL((SELECT TOP 1 IdUsuario FROM Pedidos WHERE IdPedido = @IdPedido), 1);
     DECLARE @IdAlmacen INT = ISNULL((SELECT TOP 1 IdAlmacen FROM Almacenes ORDER BY IdAlmacen), 1);
 
+    DECLARE @Lineas TABLE (IdArticulo INT, Cantidad DECIMAL(18,4));
+    IF OBJECT_ID(N'[dbo].[DetailPedidos]', N'U') IS NOT NULL
+        INSERT INTO @Lineas (IdArticulo, Cantidad)
+        SELECT dp.IdArticulo, dp.Cantidad FROM DetailPedidos dp WHERE dp.IdPedido = @IdPedido;
+    ELSE IF OBJECT_ID(N'[dbo].[DetallePedidos]', N'U') IS NOT NULL
+        INSERT INTO @Lineas (IdArticulo, Cantidad)
+        SELECT dp.IdArticulo, dp.Cantidad FROM DetallePedidos dp WHERE dp.IdPedido = @IdPedido;
+    ELSE IF OBJECT_ID(N'[dbo].[PedidosDetalle]', N'U') IS NOT NULL
+        INSERT INTO @Lineas (IdArticulo, Cantidad)
+        SELECT dp.IdArticulo, dp.Cantidad FROM PedidosDetalle dp WHERE dp.IdPedido = @IdPedido;
+
     DECLARE c CURSOR LOCAL FAST_FORWARD FOR
-    SELECT dp.IdArticulo, dp.Cantidad
-    FROM DetailPedidos dp
-    WHERE dp.IdPedido = @IdPedido;
+    SELECT l.IdArticulo, l.Cantidad
+    FROM @Lineas l;
 
     DECLARE @IdArticulo INT;
     DECLARE @Cantidad DECIMAL(18,4);
