@@ -573,6 +573,8 @@ BEGIN
         [IdFormaPago] INT NULL,
         [Referencia] NVARCHAR(120) NULL,
         [Observaciones] NVARCHAR(500) NULL,
+        [Concepto] NVARCHAR(50) NULL,
+        [IdUsuario] INT NULL,
         [Estatus] NVARCHAR(20) NOT NULL CONSTRAINT [DF_MovimientosClientes_Estatus] DEFAULT('Aplicado'),
         [Activo] BIT NOT NULL CONSTRAINT [DF_MovimientosClientes_Activo] DEFAULT(1)
     )
@@ -629,6 +631,8 @@ BEGIN
         [IdFormaPago] INT NULL,
         [Referencia] NVARCHAR(120) NULL,
         [Observaciones] NVARCHAR(500) NULL,
+        [Concepto] NVARCHAR(50) NULL,
+        [IdUsuario] INT NULL,
         [Estatus] NVARCHAR(20) NOT NULL CONSTRAINT [DF_MovimientosProveedores_Estatus] DEFAULT('Aplicado'),
         [Activo] BIT NOT NULL CONSTRAINT [DF_MovimientosProveedores_Activo] DEFAULT(1)
     )
