@@ -165,9 +165,9 @@ namespace IxriZo.Dispositivos
                         return null;
 
                 // Primero un número con decimales; si no hay, solo dígitos.
-                var match = System.Text.RegularExpressions.Regex.Match(response, @"\d+[.,]\d+");
+                var match = System.Text.RegularExpressions.Regex.Match(response, @"-?\d+[.,]\d+");
                 if (!match.Success)
-                    match = System.Text.RegularExpressions.Regex.Match(response, @"\d+");
+                    match = System.Text.RegularExpressions.Regex.Match(response, @"-?\d+");
                 if (!match.Success)
                     return null;
 
