@@ -31,6 +31,9 @@ public sealed class CatalogoComplemento
     /// <summary>Estado leído de la base con <see cref="Mostrar"/>, para comparar al guardar con lo que hay ahora en la tabla.</summary>
     private readonly Dictionary<string, object?> _cargados = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Si la última lectura por id falló: los editores no reflejan la fila y no se guardan.</summary>
+    private bool _lecturaFallida;
+
     private CatalogoComplemento(CatalogoEsquema esquema)
     {
         _esquema = esquema;
@@ -103,6 +106,7 @@ public sealed class CatalogoComplemento
     /// <summary>Carga los valores de la fila en los editores y recuerda cuáles eran (el punto de referencia del «antes» y del «después»).</summary>
     public void Mostrar(DataRow? row)
     {
+        _lecturaFallida = false;
         foreach (var campo in _campos)
         {
             // A missing column or a null row both load as null, so the editor shows empty instead
@@ -136,6 +140,7 @@ public sealed class CatalogoComplemento
         {
             AppLogger.Debug($"[CatalogoComplemento] leer {_esquema.Tabla}#{id}: {ex.Message}");
             Mostrar(null);
+            _lecturaFallida = true;
         }
     }
 
@@ -143,12 +148,17 @@ public sealed class CatalogoComplemento
     /// Guarda aparte las columnas de estos complementos: el formulario principal guarda lo suyo en su UPDATE.
     /// Sin nada que guardar no abre conexión.
     /// </summary>
-    /// <returns>Si se guardó; si no, <paramref name="error"/> trae el mensaje de la excepción.</returns>
+    /// <returns>Si se guardó; si no, <paramref name="error"/> trae el motivo.</returns>
     public bool Guardar(int id, out string? error)
     {
         error = null;
         // Returns true with nothing to save, so callers cannot tell "saved" from "no columns".
         if (_campos.Count == 0) return true;
+        if (_lecturaFallida)
+        {
+            error = "No se pudieron leer los otros datos del registro; no se guardan.";
+            return false;
+        }
         try
         {
             using var cnn = SqlConnectionFactory.OpenNew();
