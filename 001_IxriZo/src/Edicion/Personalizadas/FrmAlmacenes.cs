@@ -74,8 +74,8 @@ _colEsCentral = ResolverColumnaOpcional(_tabla, "EsCentral", "es_central");
 if (string.IsNullOrWhiteSpace(_colDescripcion))
 {
     // With no description column, description reads and writes go to the key column. Both the
-    // UPDATE and INSERT then name that column twice; the UPDATE writes the trimmed key first and
-    // the description second, and AgregarColumna keeps only the key value on insert.
+    // UPDATE and INSERT then write that column once with the trimmed key: the UPDATE skips the
+    // description set, and AgregarColumna keeps only the key value on insert.
     _colDescripcion = _colClave;
 }
 
@@ -178,7 +178,7 @@ using var conn = SqlConnectionFactory.OpenNew("Guardar");
 using var cmd = new SqlCommand { Connection = conn };
 
 if (!string.IsNullOrWhiteSpace(_colClave)) { sets.Add($"[{_colClave}] = @Clave"); cmd.Parameters.AddWithValue("@Clave", clave); }
-if (!string.IsNullOrWhiteSpace(_colDescripcion)) { sets.Add($"[{_colDescripcion}] = @Descripcion"); cmd.Parameters.AddWithValue("@Descripcion", descripcion); }
+if (!string.IsNullOrWhiteSpace(_colDescripcion) && !string.Equals(_colDescripcion, _colClave, StringComparison.OrdinalIgnoreCase)) { sets.Add($"[{_colDescripcion}] = @Descripcion"); cmd.Parameters.AddWithValue("@Descripcion", descripcion); }
 if (!string.IsNullOrWhiteSpace(_colIdTienda)) { sets.Add($"[{_colIdTienda}] = @IdTienda"); cmd.Parameters.AddWithValue("@IdTienda", lookUpTienda.EditValue ?? DBNull.Value); }
 if (!string.IsNullOrWhiteSpace(_colActivo)) { sets.Add($"[{_colActivo}] = @Activo"); cmd.Parameters.AddWithValue("@Activo", chkActivo.Checked); }
 if (!string.IsNullOrWhiteSpace(_colEsCentral)) { sets.Add($"[{_colEsCentral}] = @EsCentral"); cmd.Parameters.AddWithValue("@EsCentral", chkEsCentral.Checked); }
