@@ -212,14 +212,14 @@ namespace IxriZo.Edicion.Personalizadas
             dateFechaCreacion.EditValue = LeerFecha(dr, _colFechaCreacion);
             dateFechaModificacion.EditValue = LeerFecha(dr, _colFechaModificacion);
             // DiasCredito is read by its literal name only when ExisteColumna found it. A NULL
-            // leaves the spin at its previous value.
-            if (_tieneDiasCredito && dr["DiasCredito"] != DBNull.Value)
-                _spinDiasCredito.Value = Convert.ToDecimal(dr["DiasCredito"]);
+            // shows 0, the same as a new record.
+            if (_tieneDiasCredito)
+                _spinDiasCredito.Value = dr["DiasCredito"] == DBNull.Value ? 0 : Convert.ToDecimal(dr["DiasCredito"]);
         }
 
         /// <summary>
         /// Returns the saved id, or null when validation fails or the INSERT yields no identity.
-        /// Name and Clave are both required even when the Clave column does not exist.
+        /// Name is always required; Clave is required only when its column exists.
         /// </summary>
         private int? Guardar()
         {
@@ -232,7 +232,7 @@ namespace IxriZo.Edicion.Personalizadas
             }
 
             string clave = txtClave.Text.Trim();
-            if (string.IsNullOrWhiteSpace(clave))
+            if (_colClave.Length > 0 && string.IsNullOrWhiteSpace(clave))
             {
                 XtraMessageBox.Show("Ingrese la clave del proveedor.", "Validación", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 txtClave.Focus();
