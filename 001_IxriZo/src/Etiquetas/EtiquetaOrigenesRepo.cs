@@ -70,6 +70,7 @@ namespace IxriZo.Etiquetas
 
             // La tienda del Empleado va por su Usuario (Usuarios.IdTienda). No todas las
             // bases tienen Usuarios/Tiendas: se resuelve al vuelo para no romper sobre una base vieja.
+            bool conUsuarios = Existe(cnn, tx, "Usuarios");
             string tienda = Existe(cnn, tx, "Usuarios", "IdTienda") && Existe(cnn, tx, "Tiendas")
                 ? "ISNULL((SELECT t.Nombre FROM dbo.Tiendas t WHERE t.IdTienda = u.IdTienda), N'')"
                 : "N''";
@@ -83,11 +84,11 @@ SELECT e.IdEmpleado AS Id,
        ISNULL(e.Puesto, N'') AS Puesto, ISNULL(e.RFC, N'') AS RFC,
        ISNULL(e.CURP, N'')   AS CURP,   ISNULL(e.NSS, N'') AS NSS,
        e.FechaIngreso        AS FechaIngreso,
-       ISNULL(u.Usuario, N'') AS Usuario,
+       {(conUsuarios ? "ISNULL(u.Usuario, N'')" : "N''")} AS Usuario,
        {tienda}               AS Tienda,
        {(conFoto ? "CAST(CASE WHEN e.Foto IS NULL THEN 0 ELSE 1 END AS BIT)" : "CAST(0 AS BIT)")} AS TieneFoto
   FROM dbo.Empleados e
-  LEFT JOIN dbo.Usuarios u ON u.IdUsuario = e.IdUsuario
+  {(conUsuarios ? "LEFT JOIN dbo.Usuarios u ON u.IdUsuario = e.IdUsuario" : "")}
  WHERE (@SoloActivos = 0 OR ISNULL(e.Activo, 1) = 1)
  ORDER BY e.Nombre, e.Apellidos, e.IdEmpleado;";
             return Llenar(cnn, tx, sql, soloActivos);
