@@ -709,6 +709,14 @@ namespace IxriZo.Etiquetas
                         finally { _cargando = false; }
                     }
                 }
+                else if (sender == _cmbCampo && _chkSinImpuestos.Checked
+                    && Array.Exists(Campos, c => c.Campo == Campos[i].Campo && c.SinImpuestos))
+                {
+                    // Elegir la entrada con impuestos de un precio desmarca la casilla.
+                    _cargando = true;
+                    try { _chkSinImpuestos.Checked = false; }
+                    finally { _cargando = false; }
+                }
             }
             el.Texto = _txtTexto.Text;
             el.Prefijo = _txtPrefijo.Text;
@@ -891,7 +899,12 @@ namespace IxriZo.Etiquetas
             // The printer combo is reloaded under _cargando. Otherwise its SelectedIndexChanged
             // would run GuardarImpresora and overwrite the newly selected template's printer with
             // the value being loaded.
-            try { CargarMedidas(); CargarImpresoras(); }
+            try
+            {
+                CargarMedidas(); CargarImpresoras();
+                _chkRollo.Checked = !string.IsNullOrWhiteSpace(_cfg.PlantillaRollo)
+                    && string.Equals(_cfg.PlantillaRollo.Trim(), _plantilla.Nombre?.Trim(), StringComparison.OrdinalIgnoreCase);
+            }
             finally { _cargando = false; }
             SincronizarLista();
             CargarPropiedades();
