@@ -335,7 +335,7 @@ ORDER BY Valor";
             {
                 // Levels are taken only from the main list when there is one, so the combo does
                 // not offer levels that exist only in other lists.
-                string filtroLista = _idListaPrecio.HasValue ? " AND ISNULL(ListaPrecioId,0)=@L" : "";
+                string filtroLista = _tieneLista && _idListaPrecio.HasValue ? " AND ISNULL(ListaPrecioId,0)=@L" : "";
                 using var cmd = new Microsoft.Data.SqlClient.SqlCommand(
                     "SELECT DISTINCT ISNULL(NivelPrecio,1) AS N FROM dbo.Precios WHERE ISNULL(Activo,1)=1"
                     + filtroLista + " ORDER BY 1", cnn);
@@ -475,9 +475,9 @@ ORDER BY Valor";
             string precioSelEt, precioMayoreoSel, cantMinMayoreoSel;
             if (_tienePrecios)
             {
-                string antiJoinPrincipal = _idListaPrecio.HasValue
+                string antiJoinPrincipal = _tieneLista && _idListaPrecio.HasValue
                     ? " AND ISNULL(pr.ListaPrecioId,0)=@IdLista" : "";
-                string antiJoin2 = _idListaPrecio.HasValue
+                string antiJoin2 = _tieneLista && _idListaPrecio.HasValue
                     ? " AND ISNULL(pr2.ListaPrecioId,0)=@IdLista" : "";
                 string nivelExpr = _tieneNivel
                     ? " AND ISNULL(pr.NivelPrecio,1)=@Nivel" : string.Empty;
@@ -563,7 +563,7 @@ ORDER BY a.Nombre";
                 // Parameters are added only when the matching SQL fragment was included. @Nivel
                 // and @IdLista appear only inside the Precios subqueries.
                 if (_tieneNivel)            cmd.Parameters.AddWithValue("@Nivel", nivel);
-                if (_idListaPrecio.HasValue) cmd.Parameters.AddWithValue("@IdLista", _idListaPrecio.Value);
+                if (_tieneLista && _idListaPrecio.HasValue) cmd.Parameters.AddWithValue("@IdLista", _idListaPrecio.Value);
             }
 
             using var da = new Microsoft.Data.SqlClient.SqlDataAdapter(cmd);
