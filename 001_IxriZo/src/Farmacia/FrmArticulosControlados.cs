@@ -288,7 +288,17 @@ namespace IxriZo.Farmacia
             // Only an article that already has a control record loads its values into the form.
             // Otherwise only the id and the label change, and the other fields keep what they
             // held.
-            var existente = await _svc.ObtenerControlPorArticuloAsync(_idArticuloSeleccionado);
+            ArticuloControlado? existente;
+            try
+            {
+                existente = await _svc.ObtenerControlPorArticuloAsync(_idArticuloSeleccionado);
+            }
+            catch (Exception ex)
+            {
+                XtraMessageBox.Show("Error al cargar datos:\n" + ex.Message,
+                    "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             if (existente != null)
             {
                 _actual = existente;
