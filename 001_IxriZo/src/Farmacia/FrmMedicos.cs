@@ -266,6 +266,7 @@ public sealed class FrmMedicos : XtraForm
             return;
         }
 
+        _btnGuardar.Enabled = false;
         try
         {
             // If no record was opened, the data is treated as a new doctor instead of failing on
@@ -325,6 +326,13 @@ public sealed class FrmMedicos : XtraForm
             _ = ErroresUi.Mostrar(this, "FrmMedicos.Guardar",
                 "No se pudo guardar el médico. Lo capturado sigue en la ficha: vuelva a intentarlo.",
                 ex, $"IdMedico={_medico?.IdMedico ?? 0}");
+        }
+        finally
+        {
+            if (!IsDisposed)
+            {
+                _btnGuardar.Enabled = true;
+            }
         }
     }
 
