@@ -169,10 +169,19 @@ namespace IxriZo.Farmacia
             // Re-reads the prescription to get its items. If it comes back null, the detail grid
             // is cleared and dispensing is disabled. Only PENDIENTE and SURTIDA_PARCIAL can be
             // dispensed.
-            var det = await _svc.ObtenerRecetaAsync(r.IdReceta);
-            _gridDetCons.DataSource = det?.Detalle;
-            _btnSurtir.Enabled = det != null &&
-                (det.Estado == "PENDIENTE" || det.Estado == "SURTIDA_PARCIAL");
+            try
+            {
+                var det = await _svc.ObtenerRecetaAsync(r.IdReceta);
+                _gridDetCons.DataSource = det?.Detalle;
+                _btnSurtir.Enabled = det != null &&
+                    (det.Estado == "PENDIENTE" || det.Estado == "SURTIDA_PARCIAL");
+            }
+            catch (Exception ex)
+            {
+                _gridDetCons.DataSource = null;
+                _btnSurtir.Enabled = false;
+                XtraMessageBox.Show("Error al cargar la receta:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void ViewCons_RowStyle(object sender, DevExpress.XtraGrid.Views.Grid.RowStyleEventArgs e)
@@ -207,12 +216,19 @@ namespace IxriZo.Farmacia
 
             // Loads a fresh copy for the dialog instead of the grid row. The search only reruns on
             // OK, so cancelling leaves the list as it was.
-            var receta = await _svc.ObtenerRecetaAsync(r.IdReceta);
-            if (receta == null) return;
+            try
+            {
+                var receta = await _svc.ObtenerRecetaAsync(r.IdReceta);
+                if (receta == null) return;
 
-            using var frmSurt = new FrmSurtirReceta(receta);
-            if (frmSurt.ShowDialog(this) == DialogResult.OK)
-                await BuscarRecetasAsync();
+                using var frmSurt = new FrmSurtirReceta(receta);
+                if (frmSurt.ShowDialog(this) == DialogResult.OK)
+                    await BuscarRecetasAsync();
+            }
+            catch (Exception ex)
+            {
+                XtraMessageBox.Show("Error al abrir la receta:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         // ========== Alertas ==========
