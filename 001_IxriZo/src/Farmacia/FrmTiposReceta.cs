@@ -123,6 +123,7 @@ namespace IxriZo.Farmacia
                     }
                 }
                 using var trans = cn.BeginTransaction();
+                int? idPrevio = _id;
                 try
                 {
                     using (var cmd = new SqlCommand { Connection = cn, Transaction = trans })
@@ -181,6 +182,7 @@ namespace IxriZo.Farmacia
                     // A failing rollback is only logged so the user still sees the original save
                     // error, not the rollback one.
                     try { trans.Rollback(); } catch (Exception ex2) { AppLogger.Debug("[FrmTiposReceta] rollback: " + ex2.Message); }
+                    _id = idPrevio;
                     XtraMessageBox.Show("No se pudo guardar el tipo de receta:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return null;
                 }
