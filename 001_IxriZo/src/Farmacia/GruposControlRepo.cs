@@ -358,7 +358,8 @@ namespace IxriZo.Farmacia {
 
             // A null result means the chosen group was deleted; a subgroup without a group gets
             // the default regime instead, so it never reaches this message.
-            GruposControlSanitario.Regimen? regimenNuevo = RegimenDeGrupo(cnn, trx, s.IdGrupo);
+            bool conGrupos = GruposDisponibles(cnn, trx);
+            GruposControlSanitario.Regimen? regimenNuevo = RegimenDeGrupo(cnn, trx, conGrupos ? s.IdGrupo : null);
             if (regimenNuevo == null) {
                 motivo = "El grupo elegido ya no existe: otra caja lo borró. Cierre la pantalla y vuelva a abrirla.";
                 return null;
@@ -371,7 +372,7 @@ namespace IxriZo.Farmacia {
                 // Grupo y régimen se releen bajo candado: entre abrir la ficha y guardar pudo cambiar.
                 int? grupoActual;
                 using (SqlCommand cmd = new(
-                    "SELECT IdGrupo, 1 FROM dbo.ClasificacionControlados WITH (UPDLOCK, HOLDLOCK) WHERE IdClasificacion = @id",
+                    $"SELECT {(conGrupos ? "IdGrupo" : "CAST(NULL AS INT)")}, 1 FROM dbo.ClasificacionControlados WITH (UPDLOCK, HOLDLOCK) WHERE IdClasificacion = @id",
                     cnn, trx)) {
                     Param(cmd, "@id", SqlDbType.Int, s.IdClasificacion);
                     using SqlDataReader rd = cmd.ExecuteReader();
@@ -405,7 +406,7 @@ namespace IxriZo.Farmacia {
                                          : "";
                 using SqlCommand upd = new($@"
                     UPDATE dbo.ClasificacionControlados
-                       SET Clave = @clave, Nombre = @nombre, IdGrupo = @idGrupo, NormaAplicable = @norma, Descripcion = @desc,
+                       SET Clave = @clave, Nombre = @nombre{(conGrupos ? ", IdGrupo = @idGrupo" : "")}, NormaAplicable = @norma, Descripcion = @desc,
                            Activo = @activo{setGrupos}
                      WHERE IdClasificacion = @id;", cnn, trx);
                 ParamsSubgrupo(upd, s, deLey);
@@ -418,9 +419,9 @@ namespace IxriZo.Farmacia {
                 $@"
                 INSERT INTO dbo.ClasificacionControlados
                     (Clave, Nombre, Grupo, RequiereTipoReceta{(porId ? ", IdTipoRecetaRequerida" : "")}, MaxUnidadesPorReceta,
-                     NormaAplicable, Descripcion, Activo, IdGrupo)
+                     NormaAplicable, Descripcion, Activo{(conGrupos ? ", IdGrupo" : "")})
                 OUTPUT inserted.IdClasificacion
-                VALUES (@clave, @nombre, @lista, @tipoClave{(porId ? ", @idTipo" : "")}, @max, @norma, @desc, @activo, @idGrupo);",
+                VALUES (@clave, @nombre, @lista, @tipoClave{(porId ? ", @idTipo" : "")}, @max, @norma, @desc, @activo{(conGrupos ? ", @idGrupo" : "")});",
                 cnn, trx);
             ParamsSubgrupo(ins, s, deLey);
             return Convert.ToInt32(ins.ExecuteScalar());
