@@ -51,9 +51,10 @@ namespace IxriZo.Farmacia
             DateTime? caducidad = null,
             string registroSanitario = "")
         {
-            // Zero or negative quantities are never logged, so a SALIDA must be passed as a
-            // positive amount. A null transaction or connection also makes this a silent no-op.
-            if (trx?.Connection == null || idArticulo <= 0 || cantidad <= 0) return;
+            // Negative quantities are never logged, and zero is logged only for an AJUSTE, so a
+            // SALIDA must be passed as a positive amount. A null transaction or connection also
+            // makes this a silent no-op.
+            if (trx?.Connection == null || idArticulo <= 0 || cantidad < 0 || (cantidad == 0 && tipoMovimiento != "AJUSTE")) return;
             if (!IxriZo.Configuracion.ModulosConfig.ManejaFarmacia) return;
 
             try
@@ -176,8 +177,7 @@ namespace IxriZo.Farmacia
                     }
 
                     decimal existencia = ObtenerExistenciaFisica(trx, idArticulo);
-                    // Zero or negative stock would not be written anyway, because
-                    // RegistrarSiControlado ignores non-positive quantities.
+                    // Zero or negative stock is not seeded.
                     if (existencia <= 0) { trx.Rollback(); return; }
 
                     // The AJUSTE records the whole physical stock as the new balance, which opens
