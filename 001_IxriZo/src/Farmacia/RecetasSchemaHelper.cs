@@ -204,12 +204,12 @@ END";
 IF OBJECT_ID('dbo.ArticulosControlados','U') IS NOT NULL
    AND OBJECT_ID('dbo.Articulos','U') IS NOT NULL
    AND COL_LENGTH('dbo.Articulos','RequiereReceta') IS NOT NULL
-    UPDATE a
+    EXEC('UPDATE a
     SET a.RequiereReceta = 1
     FROM dbo.Articulos a
     JOIN dbo.ArticulosControlados ac ON ac.IdArticulo = a.IdArticulo
     WHERE ISNULL(ac.RequiereReceta, 1) = 1
-      AND ISNULL(a.RequiereReceta, 0) = 0;";
+      AND ISNULL(a.RequiereReceta, 0) = 0;');";
 
         // ── DDL: Artículos controlados ────────────────────────────────────────
         private static string CrearTablaArticulosControlados() => @"
