@@ -137,12 +137,12 @@ WHERE p.IdPagoCFDI = @id";
 
             // Compatibilidad con el builder actual: usa los campos del primer documento.
             var docPrincipal = docs[0];
-            // Monto is the sum of the per-document ImpPagado values after capping, not the stored
-            // p.Monto. For example, 1000 recorded against a prior balance of 800 contributes 800.
+            // Monto is the sum of the per-document ImpPagado values after capping, each divided by
+            // its EquivalenciaDR, not the stored p.Monto. For example, 1000 recorded against a
+            // prior balance of 800 contributes 800 (at an EquivalenciaDR of 1).
             decimal montoTotalPago = 0m;
             foreach (var dr in docs)
             {
-                montoTotalPago += dr.ImpPagado;
                 // EquivalenciaDR = tipo de cambio de la moneda del docto a la moneda del pago (1 si coinciden)
                 var monDr = string.IsNullOrWhiteSpace(dr.MonedaDR) ? "MXN" : dr.MonedaDR;
                 // Matching currencies give 1. An MXN document paid in a foreign currency gives the
@@ -153,6 +153,7 @@ WHERE p.IdPagoCFDI = @id";
                                         : (string.Equals(monDr, "MXN", StringComparison.OrdinalIgnoreCase) && !string.Equals(monedaP, "MXN", StringComparison.OrdinalIgnoreCase)
                                               ? tipoCambioP
                                               : 1m);
+                montoTotalPago += dr.ImpPagado / dr.EquivalenciaDR;
             }
             // P1-#10: bloque de pagos (solo si el pago tiene detalle multi-factura leido).
             List<PagoComplementoPago> pagos = LeerPagosComplemento(idPagoCfdi, docs, monedaP);
@@ -248,7 +249,7 @@ ORDER BY Orden, IdPagoCFDIPago";
                     while (rdPago.Read())
                     {
                         // A null currency inherits the header currency; a blank one becomes MXN.
-                        string monPago = rdPago["Moneda"]?.ToString() ?? monedaEncabezado;
+                        string monPago = rdPago["Moneda"] == DBNull.Value ? monedaEncabezado : rdPago["Moneda"].ToString();
                         if (string.IsNullOrWhiteSpace(monPago)) monPago = "MXN";
                         // A null TipoCambio becomes 1 and a null Monto becomes 0. Other values are
                         // taken as read, without the header's positive-rate check.
@@ -390,9 +391,9 @@ ORDER BY d.IdPagoCFDIDetalle";
             if (docs.Count == 0)
             {
                 decimal montoPago = ObtenerMontoPrincipalPagoCfdi(idPagoCfdi);
-                // This path always reports the document as MXN and uses the header PagosCFDI.Monto
-                // as the amount paid.
-                docs.Add(CalcularDocumentoRelacionado(idPagoCfdi, idFacturaFallback, uuidFacturaFallback, "MXN", montoPago));
+                // This path reports the document in the invoice currency (MXN when unavailable) and
+                // uses the header PagosCFDI.Monto as the amount paid.
+                docs.Add(CalcularDocumentoRelacionado(idPagoCfdi, idFacturaFallback, uuidFacturaFallback, ObtenerMonedaFactura(idFacturaFallback), montoPago));
             }
 
             return docs;
@@ -406,6 +407,16 @@ ORDER BY d.IdPagoCFDIDetalle";
             // ExecuteScalar returns null when the row does not exist, which maps to 0. ISNULL
             // already covers a NULL column.
             return Convert.ToDecimal(cmd.ExecuteScalar() ?? 0m);
+        }
+
+        private static string ObtenerMonedaFactura(int idFactura)
+        {
+            if (!ColumnaExiste("dbo.Facturas", "Moneda"))
+                return "MXN";
+            using SqlConnection cn = SqlConnectionFactory.OpenNew("ObtenerMonedaFactura");
+            using SqlCommand cmd = new("SELECT ISNULL(Moneda,'MXN') FROM dbo.Facturas WHERE IdFactura = @IdFactura", cn);
+            cmd.Parameters.AddWithValue("@IdFactura", idFactura);
+            return cmd.ExecuteScalar()?.ToString() ?? "MXN";
         }
 
         /// <summary>
