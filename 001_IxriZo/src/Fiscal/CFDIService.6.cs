@@ -264,8 +264,8 @@ namespace IxriZo.Fiscal
                 return lista;
             try
             {
-                // Any failure, including a missing table, yields an empty or partial list because
-                // the catch below swallows errors.
+                // A missing table yields an empty list; any read failure is logged and rethrown
+                // by the catch below.
                 if (!TablaExiste("dbo.RelacionCFDI")) return lista;
                 using var conn = Helpers.SqlConnectionFactory.OpenNew("LeerUuidsRelacionados");
                 // A UUID stored in the relation row wins; otherwise the origin invoice's UUID is
@@ -286,8 +286,10 @@ ORDER BY rc.IdRelacionCFDI", conn);
                         lista.Add(u.Trim());
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Helpers.AppLogger.Error($"[CFDIService.LeerUuidsRelacionados] factura {idFactura}: no se leyeron los UUID relacionados", ex);
+                throw;
             }
             return lista;
         }
@@ -297,7 +299,7 @@ ORDER BY rc.IdRelacionCFDI", conn);
         {
             try
             {
-                // Unlike the related-UUID reader, this one logs and rethrows failures, so a read
+                // Like the related-UUID reader, this one logs and rethrows failures, so a read
                 // error stops the caller instead of silently dropping the substitution.
                 if (!ColumnaExiste("Facturas", "UuidSustituye")) return string.Empty;
                 using var conn = Helpers.SqlConnectionFactory.OpenNew("LeerUuidSustituye");
