@@ -128,15 +128,24 @@ internal sealed partial class CFDIService
                     // Si la firma local falla, se guarda un XML de diagnóstico y se reintenta
                     // enviando el XML sin sello al PAC.
                     var rutaXmlError = GuardarXmlDiagnostico(factura, xmlSinSello, "error_sin_sello");
+                    var uuidPreSello = string.Empty;
                     try
                     {
                         var pacPreSello = await _pacService.TimbrarAsync(xmlSinSello);
+                        uuidPreSello = pacPreSello.UUID ?? string.Empty;
                         var carpetaPreSelloXml = ObtenerCarpetaSalida(factura.Fecha, _config.RutaXml);
                         var carpetaPreSelloPdf = ObtenerCarpetaSalida(factura.Fecha, _config.RutaPdf);
                         var nombreArchivoBaseFactura = factura.Serie + factura.Folio + "_" + pacPreSello.UUID;
                         var rutaXmlFactura = Path.Combine(carpetaPreSelloXml, nombreArchivoBaseFactura + ".xml");
                         var rutaPdfFactura = Path.Combine(carpetaPreSelloPdf, nombreArchivoBaseFactura + ".pdf");
-                        File.WriteAllText(rutaXmlFactura, pacPreSello.XmlTimbrado, Encoding.UTF8);
+                        try
+                        {
+                            File.WriteAllText(rutaXmlFactura, pacPreSello.XmlTimbrado, Encoding.UTF8);
+                        }
+                        catch (Exception ioEx)
+                        {
+                            AppLogger.Warn($"[CFDIService] Timbrado OK (UUID {pacPreSello.UUID}) pero no se pudo guardar el XML en '{rutaXmlFactura}': {ioEx.Message}");
+                        }
                         // The PDF column starts empty; the PDF bytes are written afterwards by
                         // ActualizarPdfTimbradoFactura once the template render succeeds.
                         PersistirTimbrado(
@@ -150,8 +159,15 @@ internal sealed partial class CFDIService
                             idCartaPorteLigada,
                             pacPreSello.UUID,
                             pacPreSello.XmlTimbrado);
-                        var pdf = GenerarPdfFacturaConPlantilla(rutaPdfFactura, factura.IdFactura);
-                        ActualizarPdfTimbradoFactura(factura.IdFactura, pdf);
+                        try
+                        {
+                            var pdf = GenerarPdfFacturaConPlantilla(rutaPdfFactura, factura.IdFactura);
+                            ActualizarPdfTimbradoFactura(factura.IdFactura, pdf);
+                        }
+                        catch (Exception pdfEx)
+                        {
+                            AppLogger.Warn($"[CFDIService] Timbrado OK (UUID {pacPreSello.UUID}) pero no se pudo generar/guardar el PDF: {pdfEx.Message}");
+                        }
                         return new CFDIProcessResult
                         {
                             Exitoso = true,
@@ -169,6 +185,24 @@ internal sealed partial class CFDIService
                             "[CFDIService] Firma falló y el reintento PAC sin sello también. " +
                             $"Firma: {exFirma.Message} | PAC: {exSinSello.Message} | Diagnóstico: {rutaXmlError}",
                             exSinSello);
+                        // Como en el camino principal: el duplicado y la doble asignación ya traen su aviso.
+                        if (exSinSello is CfdiUuidDuplicadoException or IxriZo.Core.Fiscal.TimbradoAmbiguoException) throw;
+                        if (uuidPreSello.Length > 0)
+                        {
+                            // El PAC ya timbró: se trata como timbrado posible, con su UUID.
+                            throw new IxriZo.Core.Fiscal.TimbradoAmbiguoException(
+                                $"El PAC timbró {factura.Serie + factura.Folio} (UUID {uuidPreSello}), pero no se completó el guardado: {exSinSello.Message}. " +
+                                "NO lo vuelva a timbrar; avise a soporte con el UUID.",
+                                uuidPreSello,
+                                exSinSello);
+                        }
+                        if (IxriZo.Core.Fiscal.TimbradoAmbiguo.EsAmbiguo(exSinSello))
+                        {
+                            throw new IxriZo.Core.Fiscal.TimbradoAmbiguoException(
+                                IxriZo.Core.Fiscal.TimbradoAmbiguo.MensajeSinRespuesta(factura.Serie + factura.Folio, exSinSello.Message),
+                                null,
+                                exSinSello);
+                        }
                         throw new InvalidOperationException(
                             "No se pudo timbrar la factura: falló la firma del XML y el reintento con el PAC. " +
                             "Se guardó un XML de diagnóstico para soporte. Verifique el certificado (CSD) y la conexión con el PAC.",
