@@ -409,7 +409,7 @@ internal sealed partial class PACService
 
         // Plain-text success is checked before JSON parsing. A bare "OK" or "Cancelado" is
         // accepted even though it is not JSON.
-        if (EsTextoExitosoCancelacion(raw))
+        if (EsTextoExitosoCancelacion(raw) && !TieneIndicadorFalloJson(raw))
         {
             return ResultadoCancelacion(null, null, raw, raw);
         }
@@ -463,6 +463,19 @@ internal sealed partial class PACService
         {
             throw new InvalidOperationException(
                 $"El PAC no devolvió una confirmación válida de cancelación para UUID {uuid}. Respuesta: {Limitar(raw)}");
+        }
+    }
+
+    private static bool TieneIndicadorFalloJson(string raw)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(raw);
+            return TryGetBool(doc.RootElement, out var ok, "success", "ok", "exitoso", "resultado", "isSuccess") && !ok;
+        }
+        catch (JsonException)
+        {
+            return false;
         }
     }
 
