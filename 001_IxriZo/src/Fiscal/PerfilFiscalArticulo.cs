@@ -73,12 +73,12 @@ namespace IxriZo.Fiscal
         private readonly decimal _ivaDefault;
 
         /// <summary>
-        /// With no argument the fallback IVA rate is 0, not 0.16, so an article with no TasaIVA in
-        /// its own row or its scheme gets taxed at 0 unless the caller passes a default.
+        /// With no argument the fallback IVA rate is 0.16, so an article with no TasaIVA in
+        /// its own row or its scheme gets taxed at 0.16 unless the caller passes a default.
         /// </summary>
         public PerfilFiscalService(decimal? ivaDefault = null)
         {
-            _ivaDefault = ivaDefault ?? 0m;
+            _ivaDefault = ivaDefault ?? 0.16m;
         }
 
         /// <summary>Perfil por omisión: 02 gravado con la tasa de IVA por omisión, sin IEPS.</summary>
