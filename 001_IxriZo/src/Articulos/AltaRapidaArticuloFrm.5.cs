@@ -44,7 +44,7 @@ namespace IxriZo.Articulos
             decimal.TryParse(txtCosto.Text, System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.CurrentCulture, out decimal costoUnitario);
             // An empty price editor counts as 0 rather than throwing.
-            decimal precioBase = Convert.ToDecimal(txtPrecioBase.EditValue ?? 0m);
+            decimal precioBase = txtPrecioBase.EditValue == null || txtPrecioBase.EditValue == DBNull.Value ? 0m : Convert.ToDecimal(txtPrecioBase.EditValue);
 
             // Stocks de INVENTARIO sí son para este almacén
             decimal.TryParse(txtStockMinimo.Text, out decimal stockMin);
