@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Reflection;
 using DevExpress.XtraEditors;
 using IxriZo.Articulos;
+using IxriZo.Core.Articulos;
 using IxriZo.Fiscal;
 using Xunit;
 using static IxriZo.Tests.App.Ventanas;
@@ -70,6 +72,49 @@ namespace IxriZo.Tests.App
             Assert.Equal(0m, Nuevo(100m));
             valor.EditValue = 5m;
             Assert.Equal(105m, Nuevo(100m));
+        }
+
+        // Job: ADM-19 Maintain price lists and update prices (FrmActualizarPreciosMasivo): un artículo sin precio no recibe centavos del redondeo
+        [Fact]
+        public void RedondeoNoLeDaPrecioAUnArticuloSinPrecio()
+        {
+            using var frm = new FrmActualizarPreciosMasivo();
+            Campo<RadioGroup>(frm, "_rgTipo").EditValue = "PCT";
+            Campo<SpinEdit>(frm, "_spnValor").EditValue = 10m;
+            Campo<ComboBoxEdit>(frm, "_cmbRedondeo").SelectedIndex = 2;
+            Assert.Equal(0m, (decimal)Llamar(frm, "CalcularNuevo", 0m));
+        }
+
+        // Job: ADM-19 Maintain price lists and update prices (FrmModuloPrecios): el archivo importado con coma decimal, como la del usuario
+        [Fact]
+        public void ImportarPreciosLeeLaComaDecimal()
+        {
+            var antes = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+            try
+            {
+                var args = new object[] { "1,50", null };
+                var ok = (bool)typeof(FrmModuloPrecios).GetMethod("TryDec", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+                Assert.True(ok);
+                Assert.Equal(1.50m, (decimal)args[1]);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = antes; }
+        }
+
+        // Job: ADM-16 Maintain the article master (AltaRapidaArticuloFrm): campos adicionales que no se pudieron leer no se guardan en blanco
+        [Fact]
+        public void CamposAdicionalesSinLeerNoSeGuardanEnBlanco()
+        {
+            // Sin servidor la ficha no se construye: sólo se arman sus campos adicionales.
+            var frm = (AltaRapidaArticuloFrm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(AltaRapidaArticuloFrm));
+            System.GC.SuppressFinalize(frm);
+            Poner(frm, "_camposAdic", new List<DefinicionCampoArticulo> { new DefinicionCampoArticulo { Id = 7, Nombre = "Color", Activo = true } });
+            Poner(frm, "_editoresCampoAdic", new Dictionary<int, BaseEdit> { [7] = new TextEdit() });
+
+            Llamar(frm, "CargarCamposAdicionales", 5);
+            var args = new object[] { null };
+            Assert.True((bool)Llamar(frm, "ValidarCamposAdicionales", args));
+            Assert.Empty((Dictionary<int, string>)args[0]);
         }
     }
 }
