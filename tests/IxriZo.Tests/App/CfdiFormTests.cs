@@ -139,5 +139,42 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Elija el cliente de la factura.", "Capture al menos un concepto.", "La clave de producto o servicio «8011160» debe tener 8 dígitos.", null },
                 new[] { sinCliente, sinConceptos, claveCorta, Validar() });
         }
+
+        // Job: POS-19 Issue payment complements (REP): con pagos capturados, responder «No» a cambiar de cliente deja al cliente de esos pagos
+        [Fact]
+        public void ComplementoConPagosQueNoCambiaDeClienteConservaAlCliente()
+        {
+            using var frm = Mostrar(new FrmPagosCFDI());
+            var cliente = Campo<LookUpEdit>(frm, "_cmbCliente");
+            // Elegir al cliente 3 lee sus facturas, y sin base eso falla después de recordarlo.
+            Avisos(() => { try { cliente.EditValue = 3; } catch (Exception) { } });
+            Campo<List<CfdiService.ComplementoPagoInput>>(frm, "_pagos").Add(new CfdiService.ComplementoPagoInput { Monto = 100m });
+
+            var avisos = Avisos(() => cliente.EditValue = 8);
+
+            Assert.Equal(new[] { "Complemento de pago: Va a cambiar de cliente y ya hay pagos capturados.\n\nUn complemento ampara a UN solo " +
+                "cliente, así que esos pagos se descartan. ¿Continuar?" }, avisos);
+            Assert.Equal(3, cliente.EditValue);
+            Assert.Single(Campo<List<CfdiService.ComplementoPagoInput>>(frm, "_pagos"));
+        }
+
+        // Job: POS-17 Invoice tickets: si los datos del cliente recién elegido no se leen, no quedan los del anterior para guardarse sobre él
+        [Fact]
+        public void ReceptorQueNoSeLeeNoConservaLosDatosDelClienteAnterior()
+        {
+            FrmDatosReceptorCfdi frm = null;
+            Avisos(() => frm = Mostrar(new FrmDatosReceptorCfdi(null, "Facturar en partidas")));
+            using var _ = frm;
+            // Los datos que dejó el cliente 4; luego se elige al 9, que sin base no se puede leer.
+            Campo<TextEdit>(frm, "_txtNombre").Text = "Cliente Cuatro";
+            Campo<TextEdit>(frm, "_txtRFC").Text = "CUCU800101AB1";
+            Campo<TextEdit>(frm, "_txtEmail").Text = "cuatro@ejemplo.mx";
+            Campo<TextEdit>(frm, "_txtCP").Text = "44100";
+            Poner(frm, "_idCliente", (int?)9);
+
+            Llamar(frm, "CargarDatosCliente");
+
+            Assert.Equal(new[] { "", "", "", "" }, new[] { "_txtNombre", "_txtRFC", "_txtEmail", "_txtCP" }.Select(c => Campo<TextEdit>(frm, c).Text));
+        }
     }
 }
