@@ -445,7 +445,7 @@ VALUES (NULL, @IdFormaPago, @IdUsuario, @Monto, N'MXN', @Referencia, @Tipo,
             var saldo = new SaldoCaja();
 
             // El fondo inicial de la caja, solo si hay fondo registrado.
-            var fondo = ObtenerFondoInicialConForma(tienda, idCaja);
+            var fondo = ObtenerFondoInicialConForma(tienda, caja);
             saldo.FondoInicial = fondo.EsEfectivo ? fondo.Monto : 0m;
 
             // ─ 1) Ventas a contado en efectivo ─
