@@ -419,6 +419,9 @@ WHERE c.object_id = OBJECT_ID(@t) AND c.name = @c", cnn))
                     string filtroCaja = FiltroCaja(cnn, "Ventas", "v", idCaja, idTienda);
                     bool tieneTasaLinea = ColExisteRep(cnn, "DetalleVentas", "TasaIvaLinea");
                     string exprTasa = tieneTasaLinea ? "dv.TasaIvaLinea" : "CAST(NULL AS decimal(5,2))";
+                    // SQL Server refuses to group or order by a constant: without the column, the single
+                    // "no rate" row comes from the aggregate alone.
+                    string agruparTasa = tieneTasaLinea ? "GROUP BY dv.TasaIvaLinea" : "HAVING COUNT(*) > 0";
 
                     // When the line subtotal is null, the base is the line total minus its VAT.
                     // For example, a total of 116 with VAT of 16 gives a base of 100.
@@ -431,8 +434,8 @@ SELECT Tasa = {exprTasa},
 FROM Ventas v
 INNER JOIN DetalleVentas dv ON dv.IdVenta = v.IdVenta
 WHERE ISNULL(v.Cancelada, 0) = 0{FiltroPeriodoVentas(ColExisteRep(cnn, "Ventas", "Hora"), "v")}{filtroCaja}
-GROUP BY {exprTasa}
-ORDER BY {exprTasa}", cnn))
+{agruparTasa}
+{(tieneTasaLinea ? "ORDER BY dv.TasaIvaLinea" : string.Empty)}", cnn))
                     {
                         AddParamsPeriodo(cmd, desde, hasta);
                         AddParamsCaja(cmd, idCaja, idTienda);
@@ -473,7 +476,7 @@ WHERE mi.tipo_movimiento = 'D'
   AND ISNULL(mi.origen_documento,'') = 'Devolucion'
   AND mi.fecha BETWEEN @desde AND @hasta{CorteAgrupadorSql.FiltroCajaLibro(cnn, "mi", idCaja, idTienda)}
   AND ISNULL(dv.Cantidad, 0) <> 0
-GROUP BY {exprTasa}";
+{agruparTasa}";
                     try
                     {
                         using (var cmd = new SqlCommand(sqlDev, cnn) { CommandTimeout = 60 })
