@@ -77,6 +77,15 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { ("Efectivo", 1350m), ("Tarjeta", 300m) }, r.Filas.Select(f => (f.Nombre, f.Total)));
         }
 
+        // Job: POS-05 Z cut (arqueo del cierre: la diferencia sin efectivo esperado)
+        [Fact]
+        public void DiferenciaGrandeSinEfectivoEsperadoEsCritica()
+        {
+            // Sin efectivo esperado no hay porcentaje: 500 de diferencia pesan por su monto.
+            var alerta = CajaInsights.EvaluarDiferencia(0m, 500m);
+            Assert.Equal(CajaInsights.NivelAlerta.Critico, alerta.Nivel);
+        }
+
         // Job: POS-07 Charge the sale (cash, card terminal, vouchers, credit...)
         [Fact]
         public void CobroDaCambioSoloEnEfectivo()
