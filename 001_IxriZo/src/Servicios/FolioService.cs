@@ -1172,7 +1172,6 @@ WHERE object_id = OBJECT_ID('dbo.Facturas','U') AND name = 'UQ_Facturas_SerieFol
             using (var cmd = new SqlCommand(@"
 SELECT COUNT(*) FROM (
     SELECT 1 AS Uno FROM dbo.Facturas
-    WHERE Folio IS NOT NULL
     GROUP BY Serie, Folio
     HAVING COUNT(*) > 1) d", cnn))
             {
