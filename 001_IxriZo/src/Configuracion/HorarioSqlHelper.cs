@@ -56,12 +56,26 @@ BEGIN
             SET @p2 = @pos + 6;
             WHILE @p2 <= LEN(@def) AND SUBSTRING(@def, @p2, 1) IN (N' ', CHAR(9), CHAR(10), CHAR(13))
                 SET @p2 = @p2 + 1;
+            IF @p2 > @pos + 6 AND UPPER(SUBSTRING(@def, @p2, 2)) = N'OR'
+               AND SUBSTRING(@def, @p2 + 2, 1) IN (N' ', CHAR(9), CHAR(10), CHAR(13))
+            BEGIN
+                SET @p2 = @p2 + 2;
+                WHILE @p2 <= LEN(@def) AND SUBSTRING(@def, @p2, 1) IN (N' ', CHAR(9), CHAR(10), CHAR(13))
+                    SET @p2 = @p2 + 1;
+                IF UPPER(SUBSTRING(@def, @p2, 5)) = N'ALTER'
+                   AND SUBSTRING(@def, @p2 + 5, 1) IN (N' ', CHAR(9), CHAR(10), CHAR(13))
+                BEGIN
+                    SET @p2 = @p2 + 5;
+                    WHILE @p2 <= LEN(@def) AND SUBSTRING(@def, @p2, 1) IN (N' ', CHAR(9), CHAR(10), CHAR(13))
+                        SET @p2 = @p2 + 1;
+                END
+            END
             IF @p2 > @pos + 6 AND UPPER(SUBSTRING(@def, @p2, LEN(@kw))) = @kw SET @ok = 1;
             ELSE SET @desde = @pos + 6;
         END
         IF @ok = 1
         BEGIN
-            SET @def = STUFF(@def, @pos, 6, N'CREATE OR ALTER');
+            SET @def = STUFF(@def, @pos, @p2 - @pos, N'CREATE OR ALTER ');
             SET @def = REPLACE(@def COLLATE Latin1_General_CI_AS, N'GETDATE()', N'dbo.fn_HoraLocal()');
             EXEC sp_executesql @def;
         END
