@@ -396,6 +396,29 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: CFG-08 Hybrid mode: dos bases abiertas a la vez leen cada una su valor de la caché de la configuración
+        [Fact]
+        public void CacheDeLaConfiguracionEsDeCadaBase()
+        {
+            var cache = (System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)>)typeof(ConfigService)
+                .GetField("_cache", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            ConfigService Servicio(string cadena)
+            {
+                var s = (ConfigService)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ConfigService));
+                Poner(s, "_connectionString", cadena);
+                return s;
+            }
+            const string baseA = "Data Source=matriz.invalid;Initial Catalog=Matriz", baseB = "Data Source=matriz.invalid;Initial Catalog=Sucursal";
+            cache[baseA + "|POS_TASA_IVA|1|2"] = ("16", long.MaxValue);
+            cache[baseB + "|POS_TASA_IVA|1|2"] = ("8", long.MaxValue);
+            try
+            {
+                Assert.Equal("16", Servicio(baseA).GetScoped("POS_TASA_IVA", 1, 2));
+                Assert.Equal("8", Servicio(baseB).GetScoped("POS_TASA_IVA", 1, 2));
+            }
+            finally { ConfigService.InvalidarCache(); }
+        }
+
         private static IEnumerable<System.Windows.Forms.Control> Todos(System.Windows.Forms.Control c) =>
             c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
     }
