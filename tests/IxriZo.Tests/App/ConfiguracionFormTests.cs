@@ -400,14 +400,7 @@ namespace IxriZo.Tests.App
         [Fact]
         public void CacheDeLaConfiguracionEsDeCadaBase()
         {
-            var cache = (System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)>)typeof(ConfigService)
-                .GetField("_cache", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
-            ConfigService Servicio(string cadena)
-            {
-                var s = (ConfigService)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ConfigService));
-                Poner(s, "_connectionString", cadena);
-                return s;
-            }
+            var cache = CacheDeConfiguracion();
             const string baseA = "Data Source=matriz.invalid;Initial Catalog=Matriz", baseB = "Data Source=matriz.invalid;Initial Catalog=Sucursal";
             cache[baseA + "|POS_TASA_IVA|1|2"] = ("16", long.MaxValue);
             cache[baseB + "|POS_TASA_IVA|1|2"] = ("8", long.MaxValue);
@@ -417,6 +410,40 @@ namespace IxriZo.Tests.App
                 Assert.Equal("8", Servicio(baseB).GetScoped("POS_TASA_IVA", 1, 2));
             }
             finally { ConfigService.InvalidarCache(); }
+        }
+
+        // Job: POS-29 Configure system settings: un valor guardado con coma decimal se lee con la cultura local, no diez veces mayor
+        [Fact]
+        public void ValorConComaDecimalSeLeeConLaCulturaLocal()
+        {
+            using var frm = new FrmConfigurarSistema();
+            const string cadena = "Data Source=matriz.invalid;Initial Catalog=Matriz";
+            Poner(frm, "_configServiceLazy", Servicio(cadena));
+            var (tienda, caja) = ConfigService.ContextoScope();
+            CacheDeConfiguracion()[$"{cadena}|PUNTOS_PESOS_POR_PUNTO|{tienda}|{caja}"] = ("1,5", long.MaxValue);
+            var cultura = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+            try
+            {
+                Assert.Equal(1.5m, (decimal)Llamar(frm, "LeerDecimalConfig", "PUNTOS_PESOS_POR_PUNTO", 10m));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = cultura;
+                ConfigService.InvalidarCache();
+            }
+        }
+
+        // La caché de valores de ConfigService y un servicio sobre una cadena dada, sin pedir la base al construirse.
+        private static System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)> CacheDeConfiguracion() =>
+            (System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)>)typeof(ConfigService)
+                .GetField("_cache", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+
+        private static ConfigService Servicio(string cadena)
+        {
+            var s = (ConfigService)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ConfigService));
+            Poner(s, "_connectionString", cadena);
+            return s;
         }
 
         private static IEnumerable<System.Windows.Forms.Control> Todos(System.Windows.Forms.Control c) =>
