@@ -546,5 +546,89 @@ namespace IxriZo.Tests.App
             finally { reloj.Stop(); reloj.Dispose(); }
             Assert.Equal(2, partidas);
         }
+
+        // Job: ADM-14 Article images (ArticulosImagenesFrm): sin el permiso de costos el detalle no muestra el costo
+        [Fact]
+        public void ImagenesDeArticulosSinPermisoDeCostosNoMuestranElCosto()
+        {
+            // Un usuario sin FUNC_INV_COSTOS (su caché de permisos, como la dejaría la base).
+            var antes = Program.UsuarioActual;
+            Program.UsuarioActual = new UsuarioActual { IdUsuario = 903, Usuario = "mostrador" };
+            var cache = (System.Collections.IDictionary)typeof(IxriZo.Security.RoleGuard)
+                .GetField("_cachePorUsuario", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            cache[903] = new HashSet<string>();
+            try
+            {
+                using var frm = new IxriZo.Consultas.Articulos.ArticulosImagenesFrm();
+                var dt = new DataTable();
+                dt.Columns.Add("IdArticulo", typeof(int));
+                foreach (var c in new[] { "Clave", "Nombre" }) dt.Columns.Add(c, typeof(string));
+                foreach (var c in new[] { "PrecioVenta", "Costo" }) dt.Columns.Add(c, typeof(decimal));
+                dt.Rows.Add(3, "A3", "Azúcar", 25m, 18.5m);
+                Campo<GridControl>(frm, "gridArticulos").DataSource = dt;
+                Campo<GridView>(frm, "viewArticulos").PopulateColumns();
+                Avisos(() => Llamar(frm, "ActualizarDetalle"));
+
+                Assert.Equal("Azúcar", Campo<LabelControl>(frm, "lblNombreValor").Text);
+                Assert.Equal("", Campo<LabelControl>(frm, "lblCostoValor").Text);
+            }
+            finally
+            {
+                IxriZo.Security.RoleGuard.InvalidarCache();
+                Program.UsuarioActual = antes;
+            }
+        }
+
+        // Job: POS-25 Purchase orders (OrdenesCompraFrm): una orden recibida no se cancela aunque su estatus venga en mayúsculas
+        [Fact]
+        public void OrdenRecibidaNoSeCancelaConEstatusEnMayusculas()
+        {
+            using var frm = new IxriZo.Consultas.Compras.OrdenesCompraFrm();
+            var dt = new DataTable();
+            dt.Columns.Add("IdOrdenCompra", typeof(int));
+            dt.Columns.Add("Folio", typeof(string));
+            dt.Columns.Add("Estatus", typeof(string));
+            dt.Rows.Add(12, "OC-12", "RECIBIDA");
+            Campo<GridControl>(frm, "gridOrdenes").DataSource = dt;
+            Campo<GridView>(frm, "viewOrdenes").PopulateColumns();
+
+            var avisos = Avisos(() => Llamar(frm, "AnularOrden"));
+            Assert.Equal(new[] { "Cancelar Orden: No se puede cancelar una orden ya recibida." }, avisos);
+        }
+
+        // Job: ADM-37 Design custom views (FrmEncabezadosPantallas): si no se leen las columnas de otra pantalla,
+        // las de la anterior ya no quedan para guardarse con la clave nueva
+        [Fact]
+        public void EncabezadosSinColumnasLeidasNoConservanLasDeOtraPantalla()
+        {
+            using var frm = new FrmEncabezadosPantallas();
+            var columnas = Campo<System.Collections.IList>(frm, "_columnas");
+            columnas.Add(Activator.CreateInstance(columnas.GetType().GetGenericArguments()[0], true));
+            Campo<GridControl>(frm, "gridColumnas").DataSource = columnas;
+            Poner(frm, "_clave", "OtraPantalla");
+
+            // Sin base la lectura de las columnas de la otra pantalla falla.
+            var avisos = Avisos(() => Llamar(frm, "CargarDetalle"));
+
+            Assert.NotEmpty(avisos);
+            Assert.Empty(Campo<System.Collections.IList>(frm, "_columnas"));
+            Assert.Null(Campo<GridControl>(frm, "gridColumnas").DataSource);
+        }
+
+        // Job: ADM-26 Profitability (EstadisticaUtilVentasFrm): sin costo en la base la venta no se presenta como utilidad
+        [Fact]
+        public void UtilidadSinCostoNoSePresentaComoUtilidad()
+        {
+            using var frm = new EstadisticaUtilVentasFrm();
+            var dt = new DataTable();
+            foreach (var c in new[] { "VentaNeta", "Costo", "Utilidad" }) dt.Columns.Add(c, typeof(decimal));
+            dt.Rows.Add(1000m, 0m, 1000m);
+            Poner(frm, "_hayCosto", false);
+
+            Avisos(() => Llamar(frm, "ActualizarUtilidadNeta", dt, Hoy.AddDays(-14), Hoy));
+
+            Assert.Equal("Utilidad bruta: no disponible (sin costo)   ·   Utilidad NETA: no disponible",
+                Campo<LabelControl>(frm, "_lblCierre").Text);
+        }
     }
 }
