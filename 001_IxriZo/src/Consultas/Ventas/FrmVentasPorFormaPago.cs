@@ -302,8 +302,8 @@ namespace IxriZo.Consultas.Ventas
             // ── Documentos ───────────────────────────────────────────────────────────────
             // Una fila por VENTA no cancelada. El Total es el importe de la venta; lo que sus
             // abonos no cubren queda «a crédito».
-            var colCaja = e.Caja ? $"ISNULL({e.CajaNombreCol}, N'—')" : "N'—'";
-            var joinCaja = e.Caja ? "LEFT JOIN dbo.Cajas cj ON cj.IdCaja = v.IdCaja" : "";
+            var colCaja = e.Caja && e.TablaCajas ? $"ISNULL({e.CajaNombreCol}, N'—')" : "N'—'";
+            var joinCaja = e.Caja && e.TablaCajas ? "LEFT JOIN dbo.Cajas cj ON cj.IdCaja = v.IdCaja" : "";
             var whereCaja = e.Caja ? "AND (@IdCaja IS NULL OR v.IdCaja = @IdCaja) " : "";
 
             var candadoTienda = f.CandadoTienda;
