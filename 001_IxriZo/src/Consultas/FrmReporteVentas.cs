@@ -929,14 +929,14 @@ WHERE UPPER(ISNULL(f.Serie,'')) LIKE 'NC%'
             : " AND (@IdTienda IS NULL OR f.IdTienda = @IdTienda)" + ReporteFiltros.CandadoFranquicia("f.IdTienda", null, null, null, false);
 
         private string ColTienda => _tieneTienda ? "ISNULL(t.Nombre,'—')" : "'—'";
-        private string ColCaja => _tieneCaja ? "ISNULL(" + _cajaNombreCol + ",'—')" : "'—'";
+        private string ColCaja => _tieneCaja && _tablaCajas ? "ISNULL(" + _cajaNombreCol + ",'—')" : "'—'";
         private string ColSubtotal => _tieneSubtotal ? "ISNULL(v.Subtotal,0)" : "0";
         private string ColIva => _tieneIva ? "ISNULL(v.IVA,0)" : "0";
         private string ColEstatus => _tieneSaldo
             ? "CASE WHEN ISNULL(v.SaldoPendiente,0) > 0 THEN 'Con saldo' ELSE 'Pagada' END"
             : "'Vigente'";
         private string JoinTienda => _tieneTienda ? "LEFT JOIN dbo.Tiendas t ON t.IdTienda = v.IdTienda" : "";
-        private string JoinCaja => _tieneCaja ? "LEFT JOIN dbo.Cajas cj ON cj.IdCaja = v.IdCaja" : "";
+        private string JoinCaja => _tieneCaja && _tablaCajas ? "LEFT JOIN dbo.Cajas cj ON cj.IdCaja = v.IdCaja" : "";
         private string ColUsuario => "ISNULL(uu.Nombre,'—')";
         private string ColVendedor => _tieneVendedor ? "ISNULL(vd.Nombre,'—')" : "'—'";
         private string JoinUsuario => "LEFT JOIN dbo.Usuarios uu ON uu.IdUsuario = v.IdUsuario";
