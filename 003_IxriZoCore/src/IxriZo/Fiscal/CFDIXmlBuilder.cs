@@ -225,17 +225,19 @@ public sealed class CFDIXmlBuilder
             .Where(d => d != null && !string.IsNullOrWhiteSpace(d.UuidFacturaRelacionada))
             .ToList();
 
-        // The payment amount is the sum of ImpPagado, e.g. 300 + 200 = 500. If that sum is zero or
+        // The payment amount is the sum of ImpPagado, each divided by its EquivalenciaDR when the
+        // document is in another currency, e.g. 300 + 200 = 500. If that sum is zero or
         // negative, the payment's own Monto is used. It is set before the null return, so the out
         // value always holds a number.
-        montoDelPago = docs.Sum(d => d.ImpPagado);
+        var monedaDelPago = string.IsNullOrWhiteSpace(pg.MonedaP) ? "MXN" : pg.MonedaP;
+        montoDelPago = docs.Sum(d => string.Equals(string.IsNullOrWhiteSpace(d.MonedaDR) ? "MXN" : d.MonedaDR, monedaDelPago, StringComparison.OrdinalIgnoreCase)
+            || d.EquivalenciaDR <= 0m ? d.ImpPagado : d.ImpPagado / d.EquivalenciaDR);
         if (montoDelPago <= 0m)
             montoDelPago = pg.Monto;
 
         if (docs.Count == 0)
             return null;
 
-        var monedaDelPago = string.IsNullOrWhiteSpace(pg.MonedaP) ? "MXN" : pg.MonedaP;
         var docsXml = new List<XElement>();
         var trasBase = new Dictionary<(string impuesto, string tipoFactor, decimal tasa), decimal>();
         var trasImp = new Dictionary<(string impuesto, string tipoFactor, decimal tasa), decimal>();
