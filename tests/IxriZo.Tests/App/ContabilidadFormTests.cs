@@ -136,6 +136,22 @@ namespace IxriZo.Tests.App
             Assert.Equal(((DestinoCobro?)null, false, "sin forma de pago", (string)null, (string)null), De(0, MetodoPuntos.Descuento));
         }
 
+        // Job: CNT-02 Automatic accounting: un renglón con base y sin IEPS no agrega tasa de IEPS (ni pide su cuenta)
+        [Fact]
+        public void RenglonSinIepsNoAgregaTasaCeroDeIeps()
+        {
+            var acumular = typeof(PolizaPeriodoService).GetMethod("Acumular", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            var ieps = new System.Collections.Generic.Dictionary<decimal, decimal>();
+            var args = new object[] { ieps, 100m, 0m, new[] { 0m, 0.08m, 0.16m }, null, 0, 0m };
+
+            acumular.Invoke(null, args);
+            args[1] = 50m; args[2] = 4m;   // 50 al 8 %
+            acumular.Invoke(null, args);
+
+            Assert.Equal(new[] { 0.08m }, ieps.Keys);
+            Assert.Equal(0, (int)args[5]);
+        }
+
         // Job: CNT-04 Financial statements: el periodo del reporte va dentro de un ejercicio y en orden
         [Fact]
         public void PeriodoDelReporteContableDentroDelEjercicio()

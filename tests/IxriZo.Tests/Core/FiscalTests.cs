@@ -75,6 +75,32 @@ public class FiscalTests
         Assert.Equal("05", (string)comp.Element(Cfdi + "InformacionGlobal")!.Attribute("Meses")!); // mes de la fecha
     }
 
+    [Fact]
+    public void CFDIXmlBuilder_PagoEnDolaresDeFacturaEnPesosVaEnDolares()
+    {
+        var pago = new ComplementoPagoFiscalData
+        {
+            Folio = "7", FechaComprobante = new DateTime(2024, 5, 10, 12, 0, 0), LugarExpedicion = "64000",
+            ReceptorRFC = "ABC010101AB1", ReceptorNombre = "CLIENTE", ReceptorCP = "06600", ReceptorRegimen = "601",
+            FechaPago = new DateTime(2024, 5, 10, 12, 0, 0), MonedaP = "USD", TipoCambioP = 17.5m,
+            DocumentosRelacionados =
+            {
+                new ComplementoPagoDocumentoRelacionado
+                {
+                    UuidFacturaRelacionada = "6F1C2B3A-0000-4000-8000-000000000001", MonedaDR = "MXN",
+                    ImpSaldoAnt = 1750m, ImpPagado = 1750m, NumParcialidad = 1, EquivalenciaDR = 17.5m,
+                },
+            },
+        };
+
+        var xml = XDocument.Parse(new CFDIXmlBuilder(new EmisorCfdi("EMI010101AAA", "EMISOR", "601"))
+            .GenerarXmlComplementoPago(pago, "30001000000400002434", "QUJD"));
+        XNamespace pago20 = "http://www.sat.gob.mx/Pagos20";
+
+        Assert.Equal("100.00", (string)xml.Descendants(pago20 + "Pago").Single().Attribute("Monto")!);              // 1750 / 17.5
+        Assert.Equal("1750.00", (string)xml.Descendants(pago20 + "Totales").Single().Attribute("MontoTotalPagos")!); // 100 x 17.5
+    }
+
     // Job #21: CFDI tax engine (per-concept taxes and document totals)
     [Fact]
     public void MotorImpuestos_IvaIepsYRetencionesDelComprobante()
@@ -268,6 +294,19 @@ public class FiscalTests
 
         Assert.Equal(esperado, d);
         Assert.Equal(esperado == ConfirmacionCancelacionCfdi.Desenlace.Firme, ConfirmacionCancelacionCfdi.Libera(d));
+    }
+
+    [Fact]
+    public void CancelacionPac_RespuestaJsonConSuccessFalsoNoCancela()
+    {
+        // PACService es interna (los InternalsVisibleTo de 001 no se generan): se llega por su tipo.
+        var validar = typeof(PerfilFiscalService).Assembly.GetType("IxriZo.Fiscal.PACService")!
+            .GetMethod("ValidarRespuestaCancelacionRest", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+
+        var ex = Assert.Throws<System.Reflection.TargetInvocationException>(() =>
+            validar.Invoke(null, new object[] { "{\"success\": false, \"message\": \"UUID no encontrado\"}", "U1" }));
+
+        Assert.Equal("PAC cancelación rechazada: UUID no encontrado", ex.InnerException!.Message);
     }
 
     // Job #27: Decide whether/how a sale ticket is invoiced (and its receivable plan)
