@@ -150,6 +150,31 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: ADM (menú de Administración) CRUD Universal: editar un renglón con hora y con nulos abre la ficha y los nulos siguen nulos
+        [Fact]
+        public void EditorDelCrudAceptaHoraYConservaNulos()
+        {
+            var tipo = typeof(CrudUniversalFrm);
+            var meta = tipo.GetNestedType("ColumnMeta", System.Reflection.BindingFlags.NonPublic);
+            var columnas = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(meta));
+            foreach (var (nombre, sqlType) in new[] { ("Entrada", "time"), ("Activo", "bit"), ("Baja", "datetime") })
+            {
+                var c = Activator.CreateInstance(meta, true);
+                meta.GetProperty("Name").SetValue(c, nombre);
+                meta.GetProperty("SqlType").SetValue(c, sqlType);
+                meta.GetProperty("IsNullable").SetValue(c, true);
+                columnas.Add(c);
+            }
+            var renglon = new Dictionary<string, object> { ["Entrada"] = new TimeSpan(9, 30, 0), ["Activo"] = null, ["Baja"] = null };
+            var editorTipo = tipo.GetNestedType("CrudRecordEditorForm", System.Reflection.BindingFlags.NonPublic);
+            using var editor = (Form)Activator.CreateInstance(editorTipo, "Turnos", columnas, renglon);
+            Llamar(editor, "CapturarValores");
+            var valores = (Dictionary<string, object>)editorTipo.GetProperty("Values").GetValue(editor);
+            Assert.Equal(new TimeSpan(9, 30, 0), ((DateTime)valores["Entrada"]).TimeOfDay);
+            Assert.Null(valores["Activo"]);
+            Assert.Null(valores["Baja"]);
+        }
+
         /// <summary>Renglones del menú (modulo, nombre_item, formulario_consulta), como los lee RefrescarMenu.</summary>
         private static DataTable Renglones(params (string Modulo, string Item, string Formulario)[] renglones)
         {
