@@ -221,9 +221,16 @@ BEGIN
     DECLARE @delta_aux DECIMAL(18,4) = CASE WHEN @cantidad_auxiliar IS NULL THEN NULL
                                             WHEN @es_entrada = 1 THEN @cantidad_auxiliar ELSE -@cantidad_auxiliar END;
 
+    DECLARE @tran_local BIT = 0;
+    IF @@TRANCOUNT = 0
+    BEGIN
+        BEGIN TRANSACTION;
+        SET @tran_local = 1;
+    END
+    BEGIN TRY
     DECLARE @ex_ant DECIMAL(18,4) = 0, @aux_ant DECIMAL(18,4) = 0;
     SELECT @ex_ant = ISNULL(Existencia,0), @aux_ant = ISNULL(ExistenciaAuxiliar,0)
-    FROM dbo.Existencias WITH (UPDLOCK, ROWLOCK)
+    FROM dbo.Existencias WITH (UPDLOCK, HOLDLOCK, ROWLOCK)
     WHERE IdArticulo=@id_articulo AND IdAlmacen=@id_almacen;
     SET @ex_ant = ISNULL(@ex_ant,0); SET @aux_ant = ISNULL(@aux_ant,0);
     DECLARE @ex_nueva DECIMAL(18,4) = @ex_ant + @delta;
@@ -248,7 +255,7 @@ BEGIN
     BEGIN
         DECLARE @exd_ant DECIMAL(18,4) = 0, @auxd_ant DECIMAL(18,4) = 0;
         SELECT @exd_ant = ISNULL(Existencia,0), @auxd_ant = ISNULL(ExistenciaAuxiliar,0)
-        FROM dbo.Existencias WITH (UPDLOCK, ROWLOCK)
+        FROM dbo.Existencias WITH (UPDLOCK, HOLDLOCK, ROWLOCK)
         WHERE IdArticulo=@id_articulo AND IdAlmacen=@id_almacen_destino;
         SET @exd_ant = ISNULL(@exd_ant,0); SET @auxd_ant = ISNULL(@auxd_ant,0);
         DECLARE @exd_nueva DECIMAL(18,4) = @exd_ant + @cantidad;
@@ -267,6 +274,15 @@ BEGIN
         INSERT INTO dbo.movimientos_inventario(fecha,tipo_movimiento,id_articulo,id_almacen,id_almacen_destino,cantidad,existencia_anterior,existencia_nueva,id_documento,origen_documento,usuario_id,observaciones,cantidad_auxiliar,existencia_aux_anterior,existencia_aux_nueva)
         VALUES(GETDATE(),@tipo_movimiento,@id_articulo,@id_almacen_destino,@id_almacen,@cantidad,@exd_ant,@exd_nueva,@id_documento,@origen_documento,@usuario_id,@observaciones,@cantidad_auxiliar,@auxd_ant,@auxd_nueva);
     END
+
+    IF @tran_local = 1
+        COMMIT TRANSACTION;
+    END TRY
+    BEGIN CATCH
+        IF @tran_local = 1 AND @@TRANCOUNT > 0
+            ROLLBACK TRANSACTION;
+        THROW;
+    END CATCH
 END");
         Exec(c, tx, "IF OBJECT_ID(N'dbo.spRegistrarMovimientoInventario','P') IS NOT NULL DROP PROCEDURE dbo.spRegistrarMovimientoInventario;");
         // This maps the text movement names to the one-letter codes of
