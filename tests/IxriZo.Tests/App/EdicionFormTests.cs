@@ -33,6 +33,8 @@ namespace IxriZo.Tests.App
         public void ProveedorSinClaveOExtranjeroSinNumeroFiscalNoSeGuarda()
         {
             using var frm = new FrmProveedores();
+            // La columna de clave la halla Load en la base; aquí se da por existente.
+            typeof(FrmProveedores).GetField("_colClave", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, "Clave");
             Campo<TextEdit>(frm, "txtNombre").Text = "Distribuidora del Norte";
             Assert.Equal(new[] { "Validación: Ingrese la clave del proveedor." }, Avisos(() => Llamar(frm, "Guardar")));
 
@@ -42,6 +44,18 @@ namespace IxriZo.Tests.App
             Campo<LookUpEdit>(frm, "lueResidenciaFiscal").EditValue = "usa";
             var aviso = Assert.Single(Avisos(() => Llamar(frm, "Guardar")));
             Assert.StartsWith("Validación: Un proveedor extranjero necesita su número de identificación fiscal", aviso);
+        }
+
+        // Job: ADM-07 Maintain suppliers (una base sin columna de clave oculta el campo: no se pide clave)
+        [Fact]
+        public void ProveedorEnBaseSinColumnaClaveNoPideClave()
+        {
+            using var frm = new FrmProveedores();
+            typeof(FrmProveedores).GetField("_colResidencia", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(frm, "ResidenciaFiscal");
+            Campo<TextEdit>(frm, "txtNombre").Text = "Distribuidora del Norte";
+            Campo<LookUpEdit>(frm, "lueResidenciaFiscal").EditValue = "usa";
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "Guardar")));
+            Assert.StartsWith("Validación: Un proveedor extranjero", aviso);
         }
     }
 }
