@@ -501,12 +501,14 @@ Reglas estrictas:
             // The timeout is 2000 ms, so the connectivity check adds at most about two seconds
             // before the API call.
             var resp = await ping.SendPingAsync("api.anthropic.com", 2000);
-            return resp.Status == System.Net.NetworkInformation.IPStatus.Success;
+            return resp.Status == System.Net.NetworkInformation.IPStatus.Success
+                || resp.Status == System.Net.NetworkInformation.IPStatus.TimedOut;
         }
         catch
         {
-            // Only an exception counts as "unknown" and lets the call proceed. A completed ping
-            // with a non-success status returns false and sends the caller to the local fallback.
+            // An exception or a timed-out ping (firewalls that drop ICMP) counts as "unknown" and
+            // lets the call proceed. Any other non-success status returns false and sends the
+            // caller to the local fallback.
             return true; // si no se puede verificar, intentar de todas formas
         }
     }
