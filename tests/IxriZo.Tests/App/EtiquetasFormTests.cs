@@ -33,5 +33,24 @@ namespace IxriZo.Tests.App
             modo.EditValue = "Personalizada";
             Assert.Equal(new[] { 2, 2 }, Copias());
         }
+
+        // Job: ADM-18 Print shelf / product labels (FrmDisenioEtiqueta): el precio que cobra la caja en lugar del sin impuestos
+        [Fact]
+        public void ElegirPrecioConImpuestosDesmarcaSinImpuestos()
+        {
+            using var frm = new FrmDisenioEtiqueta();
+            var plantilla = Campo<EtiquetaPlantilla>(frm, "_plantilla");
+            var el = EtiquetaElemento.Nuevo(EtiquetaCampo.Precio, 0, 0, 30);
+            el.PrecioSinImpuestos = true;
+            plantilla.Elementos.Add(el);
+            var lienzo = Campo<LienzoEtiqueta>(frm, "_lienzo");
+            lienzo.Plantilla = plantilla;
+            lienzo.Seleccionar(el);
+            Assert.True(Campo<CheckEdit>(frm, "_chkSinImpuestos").Checked);
+
+            Campo<ComboBoxEdit>(frm, "_cmbCampo").SelectedIndex = 3;   // «Precio (lo que cobra la caja)»
+            Assert.Equal(EtiquetaCampo.Precio, el.Campo);
+            Assert.False(el.PrecioSinImpuestos);
+        }
     }
 }
