@@ -103,7 +103,7 @@ namespace IxriZo.Franquicias
                 // Solo con la lista YA leída de la BD se habilita el guardado: si la lectura
                 // falló, la tabla queda vacía y un clic aquí guardaría DESMARCADO TODO por
                 // accidente; en ese caso el diálogo queda de solo lectura.
-                btnGuardar.Enabled = true;
+                btnGuardar.Enabled = _dt.Rows.Count > 0;
             }
             catch (Exception ex)
             {
