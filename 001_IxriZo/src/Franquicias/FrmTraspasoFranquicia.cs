@@ -27,8 +27,11 @@ public sealed partial class FrmTraspasoFranquicia : XtraForm
     private readonly DataTable _dt = new DataTable();
 
     // Llave de idempotencia de ESTA captura: nace al escribirse el primer renglón y se manda del mismo modo en cada registro. Un reintento
-    // tras un fallo de red devuelve el mismo traspaso en vez de generar un duplicado.
+    // tras un fallo de red devuelve el mismo traspaso en vez de generar un duplicado, mientras origen, destino y renglones no cambien.
     private string? _idemKey;
+
+    // Contenido (origen, destino y renglones) con el que se mandó _idemKey la última vez.
+    private string? _idemFirma;
 
     private void ConfigurarUi()
     {
@@ -177,6 +180,9 @@ ELSE
         if (lineas.Count == 0)
         { XtraMessageBox.Show(this, "Capture cantidades mayores que cero.", Titulo, MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
 
+        string firma = $"{idOrigen}|{idDestino}|" + string.Join(";", lineas.ConvertAll(l => $"{l.IdArticulo}:{l.Cantidad}:{l.TasaIva}"));
+        if (_idemFirma is not null && _idemFirma != firma) _idemKey = Guid.NewGuid().ToString("N");
+        _idemFirma = firma;
         TraspasoFranquiciaService.Resultado res;
         // On failure the method returns before the rows are cleared, so the grid and the key both
         // stay in place for the retry.
@@ -202,6 +208,7 @@ ELSE
         // Clearing happens only after a successful registration.
         _dt.Rows.Clear();
         _idemKey = null;   // este traspaso ya quedó cerrado: el siguiente parte una llave nueva
+        _idemFirma = null;
     }
 
     /// <summary>
