@@ -577,10 +577,14 @@ ELSE SELECT CAST(NULL AS INT);",
                 if (v != null && v != DBNull.Value && Convert.ToDecimal(v) > 0) return Convert.ToDecimal(v);
                 using var c2 = new SqlCommand("SELECT ISNULL(Costo,0) FROM dbo.Articulos WHERE IdArticulo=@ar", cnn);
                 c2.Parameters.AddWithValue("@ar", idArticulo);
-                // The catalog cost is the final fallback. Any read error below yields cost 0.
+                // The catalog cost is the final fallback. Any read error below fails the operation.
                 return Convert.ToDecimal(c2.ExecuteScalar() ?? 0m);
             }
-            catch { return 0m; }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException(
+                    $"No se pudo leer el costo real del artículo {idArticulo}; no se registró el traspaso.", ex);
+            }
         }
 
         private static string GenerarFolio(SqlConnection cnn, SqlTransaction? trx = null)
