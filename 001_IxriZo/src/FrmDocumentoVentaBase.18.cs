@@ -158,7 +158,15 @@ namespace IxriZo
             // the cashier sees.
             try { gridViewPagos.CloseEditor(); gridViewPagos.UpdateCurrentRow(); } catch { }
 
-            HashSet<int> idsTarjeta = ObtenerFormasConTerminal();
+            HashSet<int> idsTarjeta;
+            try { idsTarjeta = ObtenerFormasConTerminal(); }
+            catch (Exception)
+            {
+                DevExpress.XtraEditors.XtraMessageBox.Show(
+                    "No se pudieron leer las formas de pago con terminal.\nLa venta no se grabó. Intente de nuevo.",
+                    "Terminal bancaria", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
+            }
             // This is true when no payment method is linked to the terminal, or when no live card
             // line has an amount above zero.
             bool haySoloEfectivo = !(idsTarjeta.Count > 0 && dtPagos.Rows.Cast<DataRow>().Any(fp =>
@@ -250,12 +258,12 @@ namespace IxriZo
         }
 
         /// <summary>IDs de FormasPago (o FormasDePago) con UsaTerminal=1; vacío si no hay ninguna
-        /// marcada, la columna no existe o la lectura falla.</summary>
+        /// marcada o la columna no existe; si la lectura falla, relanza la excepción.</summary>
         private static HashSet<int> ObtenerFormasConTerminal()
         {
             var usa = new HashSet<int>();
-            // Any failure here is logged and gives an empty set, which makes the caller treat the
-            // sale as having no card lines and save it directly.
+            // Any failure here is logged and rethrown, so the caller does not treat the sale as
+            // having no card lines.
             try
             {
                 // FormasPago is checked first and FormasDePago second. If neither has a
@@ -271,7 +279,7 @@ namespace IxriZo
                 using (var rd = cmd.ExecuteReader())
                     while (rd.Read()) { if (rd[0] != DBNull.Value) usa.Add(Convert.ToInt32(rd[0])); }
             }
-            catch (Exception exForm) { IxriZo.Helpers.AppLogger.Debug("[VentasFrm] formas con terminal: " + exForm.Message, null); }
+            catch (Exception exForm) { IxriZo.Helpers.AppLogger.Debug("[VentasFrm] formas con terminal: " + exForm.Message, null); throw; }
             return usa; // vacío = nadie marcado
         }
         #endregion
