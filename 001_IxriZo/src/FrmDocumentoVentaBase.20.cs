@@ -31,15 +31,15 @@ namespace IxriZo
                 string chunk = _serialEscaner.ReadExisting();
                 if (string.IsNullOrEmpty(chunk)) return;
 
-                string codigo;
+                var codigos = new List<string>();
                 // DataReceived runs on a serial-port worker thread. The lock keeps appends and
                 // removals on the shared buffer from interleaving between events.
                 lock (_escanerLock)
                 {
                     _escanerBuffer.Append(chunk);
                     string b = _escanerBuffer.ToString();
-                    // A read may hold part of a code or several codes. Only the first complete
-                    // line is taken per event, and anything after its terminator stays buffered
+                    // A read may hold part of a code or several codes. Every complete line is
+                    // taken per event, and anything after the last terminator stays buffered
                     // for the next event.
                     int eol = b.IndexOfAny(new[] { '\r', '\n' });
                     if (eol < 0)
@@ -50,20 +50,28 @@ namespace IxriZo
                         if (_escanerBuffer.Length > 256) _escanerBuffer.Clear();
                         return;
                     }
-                    codigo = b.Substring(0, eol).Trim();
-                    int finBloque = eol;
-                    while (finBloque < b.Length && (b[finBloque] == '\r' || b[finBloque] == '\n')) finBloque++;
-                    _escanerBuffer.Remove(0, finBloque);
+                    while (eol >= 0)
+                    {
+                        codigos.Add(b.Substring(0, eol).Trim());
+                        int finBloque = eol;
+                        while (finBloque < b.Length && (b[finBloque] == '\r' || b[finBloque] == '\n')) finBloque++;
+                        _escanerBuffer.Remove(0, finBloque);
+                        b = _escanerBuffer.ToString();
+                        eol = b.IndexOfAny(new[] { '\r', '\n' });
+                    }
                 }
 
-                if (string.IsNullOrWhiteSpace(codigo)) return;
+                foreach (string codigo in codigos)
+                {
+                    if (string.IsNullOrWhiteSpace(codigo)) continue;
 
-                // TextBox work must happen on the UI thread. BeginInvoke queues it without
-                // blocking the serial thread.
-                if (InvokeRequired)
-                    BeginInvoke(new System.Action(() => ProcesarCodigoEscaner(codigo)));
-                else
-                    ProcesarCodigoEscaner(codigo);
+                    // TextBox work must happen on the UI thread. BeginInvoke queues it without
+                    // blocking the serial thread.
+                    if (InvokeRequired)
+                        BeginInvoke(new System.Action(() => ProcesarCodigoEscaner(codigo)));
+                    else
+                        ProcesarCodigoEscaner(codigo);
+                }
             }
             catch (Exception ex) { IxriZo.Helpers.AppLogger.Debug("[FrmDocumentoVentaBase] " + ex.Message); }
         }
