@@ -143,14 +143,15 @@ namespace IxriZo
         {
             // A sale without a real client or a saved id records nothing.
             if (idCliente <= 0 || idVenta <= 0) return;
-            foreach (DataRow fila in dtPagos.Rows)
+            // The planner takes cash change off, so only the amount kept is recorded.
+            var (_, _, _, _, totalVenta) = CalcularTotalesDocumento();
+            var cobrosCliente = IxriZo.Cajas.CalculadoraCambio.RepartirConCambio(
+                ConstruirLineasPago(0), totalVenta);
+            foreach (var cobro in cobrosCliente)
             {
-                if (fila.RowState == DataRowState.Deleted) continue;
-                decimal monto = fila["Monto"] == DBNull.Value ? 0m : Convert.ToDecimal(fila["Monto"]);
+                decimal monto = cobro.monto;
                 if (monto <= 0) continue;
-                int idFormaPago = fila["IdFormaPago"] == DBNull.Value
-                    ? 0
-                    : Convert.ToInt32(fila["IdFormaPago"]);
+                int idFormaPago = cobro.idFormaPago;
                 // A missing form of payment maps to 0 here and is passed on as null, not as the
                 // default form.
                 if (EsFormaPagoCreditoClientes(idFormaPago)) continue;
