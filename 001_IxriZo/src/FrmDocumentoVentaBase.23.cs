@@ -548,6 +548,9 @@ namespace IxriZo
             // is dropped. Otherwise it would overwrite the discount value in the dictionary.
             if (!string.IsNullOrWhiteSpace(colDescuentoPropio) && string.Equals(colDescuentoPropio, colDescuento, StringComparison.OrdinalIgnoreCase))
                 colDescuentoPropio = null;
+            // The same applies when the total maps to the subtotal column.
+            if (!string.IsNullOrWhiteSpace(colTotal) && string.Equals(colTotal, colSubtotal, StringComparison.OrdinalIgnoreCase))
+                colTotal = null;
             if (!string.IsNullOrWhiteSpace(colLinea)) valores[colLinea] = linea;
             if (!string.IsNullOrWhiteSpace(colPrecio)) valores[colPrecio] = precioUnitario;
             if (!string.IsNullOrWhiteSpace(colDescuento)) valores[colDescuento] = descuento;
