@@ -518,6 +518,11 @@ namespace IxriZo
                 return;
             }
             // Si ya hay un canje aplicado, se quita antes de recalcular el total.
+            var canjePrevio = new System.Collections.Generic.List<object[]>();
+            foreach (DataRow r in dtPagos.Rows)
+                if (r.RowState != DataRowState.Deleted && r["IdFormaPago"] != DBNull.Value
+                    && Clientes.PuntosClientesService.EsFormaPorPuntos(Convert.ToInt32(r["IdFormaPago"])))
+                    canjePrevio.Add(r.ItemArray);
             QuitarCanjePuntosPrevio();
             // The total is taken again because the earlier redemption was just removed.
             totalVenta = CalculateSaleTotals().Total;
@@ -532,6 +537,7 @@ namespace IxriZo
                     ? "No hay ninguna forma de pago marcada «Por puntos».\n\nMárquela en Catálogos → Formas de pago y capture cuánto vale un punto."
                     : "La forma de pago «Por puntos» no tiene capturado cuánto vale un punto.\n\nCaptúrelo en Catálogos → Formas de pago → «Valor del punto al canjear».",
                     "Puntos", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                RestaurarCanjePuntosPrevio(canjePrevio);
                 return;
             }
             decimal valorPuntoEf = valorPunto.Value;
@@ -543,10 +549,11 @@ namespace IxriZo
             {
                 XtraMessageBox.Show($"El total de la venta no alcanza para canjear el mínimo ({minimo:N0} puntos).",
                     "Puntos", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                RestaurarCanjePuntosPrevio(canjePrevio);
                 return;
             }
 
-            if (!PedirPuntosACanjear(saldo, minimo, maxPuntos, valorPuntoEf, out decimal puntosCanjear)) return;
+            if (!PedirPuntosACanjear(saldo, minimo, maxPuntos, valorPuntoEf, out decimal puntosCanjear)) { RestaurarCanjePuntosPrevio(canjePrevio); return; }
 
             decimal pesos = Core.Clientes.PuntosCalculo.PuntosAPesos(puntosCanjear, valorPuntoEf);
 
@@ -583,6 +590,15 @@ namespace IxriZo
             }
             _puntosCanjeadosCantidad = 0m;
             _puntosCanjeadosPesos = 0m;
+        }
+
+        // Vuelve a poner las líneas de puntos que había antes cuando no se aplica un canje nuevo.
+        private void RestaurarCanjePuntosPrevio(System.Collections.Generic.List<object[]> previos)
+        {
+            if (previos == null || previos.Count == 0) return;
+            foreach (object[] valores in previos) dtPagos.Rows.Add(valores);
+            RecalcularCanjeDesdePagos();
+            ActualizarTotales();
         }
 
         private bool PedirPuntosACanjear(decimal saldo, decimal minimo, decimal maxPuntos, decimal valorPunto, out decimal puntos)
