@@ -777,7 +777,10 @@ ORDER BY alc.IdAsignacionListaCliente DESC", cn))
             // null discount read as 0.
             var descuentos = new List<decimal>(origen.Rows.Count);
             foreach (DataRow row in origen.Rows)
-                descuentos.Add(row["Descuento"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Descuento"]));
+            {
+                var version = row.RowState == DataRowState.Deleted ? DataRowVersion.Original : DataRowVersion.Default;
+                descuentos.Add(row["Descuento", version] == DBNull.Value ? 0m : Convert.ToDecimal(row["Descuento", version]));
+            }
             return descuentos;
         }
     }
