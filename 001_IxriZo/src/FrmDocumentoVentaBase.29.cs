@@ -411,8 +411,8 @@ namespace IxriZo
             }
         }
         /// <summary>
-        /// Errors are only logged and an empty set is returned, which makes every caller treat the
-        /// sale as having no Lanvevik payments.
+        /// Errors are logged and rethrown, so no caller treats the sale as having no Lanvevik
+        /// payments when the lookup failed.
         /// </summary>
         private static HashSet<int> ObtenerFormasLanvevik()
         {
@@ -428,7 +428,7 @@ ELSE IF OBJECT_ID('dbo.FormasDePago','U') IS NOT NULL AND COL_LENGTH('dbo.Formas
                 using var r = cmd.ExecuteReader();
                 while (r.Read()) set.Add(Convert.ToInt32(r[0]));
             }
-            catch (Exception ex) { AppLogger.Debug("[Lanvevik] formas: " + ex.Message); }
+            catch (Exception ex) { AppLogger.Debug("[Lanvevik] formas: " + ex.Message); throw; }
             return set;
         }
         private void AsegurarColumnasLanvevik()
