@@ -697,10 +697,10 @@ namespace IxriZo
                         if (pag == null) return;
                         Helpers.AppLogger.Info($"[PageChanged] Page={(pag.Name??"(sin-nombre)")}");
 
-                        bool enCaptura = pag.Name == "tabPCaptura";
+                        bool enCaptura = pag == xtraTabPagePagos;
                         Helpers.AppLogger.Info($"[PageChanged] Captura={enCaptura}");
 
-                        // The code box is enabled and focusable only on the capture page; on any
+                        // The code box is enabled and focusable only on the payments page; on any
                         // other page it is disabled and any pending search is cancelled.
                         _txtClaveForma.Enabled = enCaptura;
                         _txtClaveForma.EnterMoveNextControl = !enCaptura;
