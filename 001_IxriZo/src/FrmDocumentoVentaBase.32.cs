@@ -711,10 +711,10 @@ namespace IxriZo
             if (dtPagos.Rows.Count == 0) AgregarFilaPago();
 
             // After the flag is set, the next key starts a new amount instead of appending to the
-            // shown one. The flag is cleared so later keys append again.
+            // shown one; backspace edits the shown one. The flag is cleared so later keys append again.
             if (_montoTouchReemplazar)
             {
-                _capturaMontoTouch = string.Empty;
+                if (d != "⌫") _capturaMontoTouch = string.Empty;
                 _montoTouchReemplazar = false;
             }
 
@@ -726,6 +726,10 @@ namespace IxriZo
                 // "." followed by "5" gives "0.5".
                 if (_capturaMontoTouch.Length == 0) _capturaMontoTouch = "0";
                 _capturaMontoTouch += ".";
+            }
+            else if (d == "⌫")
+            {
+                if (_capturaMontoTouch.Length > 0) _capturaMontoTouch = _capturaMontoTouch.Substring(0, _capturaMontoTouch.Length - 1);
             }
             else if (_capturaMontoTouch.Length < 12)
             {
