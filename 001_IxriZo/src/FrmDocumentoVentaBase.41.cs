@@ -111,6 +111,14 @@ namespace IxriZo
             }
             void Regresar()
             {
+                var fila = grid.CurrentRow;
+                object vid = fila?.Cells["id"].Value;
+                if (fila != null && vid != null && vid != DBNull.Value)
+                {
+                    _clienteIdSeleccionado = Convert.ToInt32(vid);
+                    txtClienteNombre.Text = Convert.ToString(fila.Cells["Nombre"].Value);
+                    frm.DialogResult = DialogResult.OK;
+                }
                 frm.Close();
             }
 
@@ -233,9 +241,9 @@ namespace IxriZo
             frm.Controls.Add(txtQ);
             frm.Controls.Add(lblBuscarC);
             frm.Controls.Add(pnlNuevo);
+            frm.Controls.Add(btnEditar);
 
-            // Regresar only closes the form and never sets DialogResult, so this branch depends on
-            // a result set somewhere else.
+            // Regresar stores the highlighted client and sets DialogResult to OK before closing.
             if (frm.ShowDialog(this) == DialogResult.OK)
             {
                 // Inventory notes show the destination name instead of assigning a client.
