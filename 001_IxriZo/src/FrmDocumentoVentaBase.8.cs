@@ -65,16 +65,20 @@ namespace IxriZo
             try { 
             int idArticulo = row["ArticuloId"] != DBNull.Value ? Convert.ToInt32(row["ArticuloId"]) : 0;
 
+            // Sin derecho a descuento la partida conserva su oferta, promoción y combo.
+            bool sinDescuentoArt = EsArticuloSinDescuento(idArticulo);
+            bool descuentoAutorizado = !sinDescuentoArt && PermiteDescuentoIndividual() && AutorizarDescuentoLinea();
+
             // Un descuento capturado a mano manda: se limpian la oferta y la promoción AxB de la partida.
-            if (row.Table.Columns.Contains("OfertaId"))
+            if (descuentoAutorizado && row.Table.Columns.Contains("OfertaId"))
                 row["OfertaId"] = 0;
-            if (row.Table.Columns.Contains("PromoAxB"))
+            if (descuentoAutorizado && row.Table.Columns.Contains("PromoAxB"))
                 row["PromoAxB"] = false;
 
             // Si la partida llevaba un COMBO, el descuento propio no se suma al del combo: se saca
             // del combo y, si el descuento se tecleó en %, el monto se recalcula contra el precio
             // que le quedó.
-            bool habiaComboDecision = SacarDelComboPorDecisionPropia(row, idArticulo);
+            bool habiaComboDecision = descuentoAutorizado && SacarDelComboPorDecisionPropia(row, idArticulo);
             // Taking the line out of the combo changes its price, so a discount typed as a
             // percentage is worked out again against the new price. A discount typed as an amount
             // is kept as typed.
@@ -88,17 +92,26 @@ namespace IxriZo
             // Artículo sin descuento: el monto se fuerza a 0 y se avisa. Si el documento no permite
             // descuentos individuales o no se autorizó el de la línea, el monto queda en 0 sin aviso.
             // En otro caso el monto se acota al subtotal y al tope por artículo.
-            if (EsArticuloSinDescuento(idArticulo))
+            if (sinDescuentoArt)
             {
                 row["Descuento"] = 0m;
                 row["DescPropioLinea"] = 0m;
                 XtraMessageBox.Show("Este artículo no permite descuento.", "Descuento",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            else if (!PermiteDescuentoIndividual() || !AutorizarDescuentoLinea())
+            else if (!descuentoAutorizado)
             {
-                row["Descuento"] = 0m;
-                row["DescPropioLinea"] = 0m;
+                // Una partida con oferta, promoción o combo conserva su descuento: DescPropioLinea
+                // aún lo guarda y RecalcularDetalleConTasa rehace Descuento desde él.
+                bool conPromocion =
+                    (row.Table.Columns.Contains("OfertaId") && row["OfertaId"] != DBNull.Value && Convert.ToInt32(row["OfertaId"]) > 0)
+                    || (row.Table.Columns.Contains("PromoAxB") && row["PromoAxB"] != DBNull.Value && Convert.ToBoolean(row["PromoAxB"]))
+                    || (row.Table.Columns.Contains("ComboId") && row["ComboId"] != DBNull.Value && Convert.ToInt32(row["ComboId"]) > 0);
+                if (!conPromocion || row["DescPropioLinea"] == DBNull.Value)
+                {
+                    row["Descuento"] = 0m;
+                    row["DescPropioLinea"] = 0m;
+                }
             }
             else
             {
