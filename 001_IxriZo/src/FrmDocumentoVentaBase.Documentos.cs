@@ -621,7 +621,7 @@ WHERE c.IdCotizacion = @IdCotizacion", conn);
                     // Only a positive value parsed in the invariant culture is kept. Anything else
                     // leaves 0.
                     if (escalar != null && escalar != DBNull.Value
-                        && decimal.TryParse(escalar.ToString(), NumberStyles.Any,
+                        && decimal.TryParse(Convert.ToString(escalar, CultureInfo.InvariantCulture), NumberStyles.Any,
                                             CultureInfo.InvariantCulture, out decimal v)
                         && v > 0m)
                         pctOtorgado = v;
