@@ -26,14 +26,16 @@ namespace IxriZo.Helpers
             var v = ventana ?? VentanaDefault;
             var ahora = DateTime.UtcNow;
             // A key whose timestamp is older than the window is overwritten with the current time.
-            // Returning prev signals that the key is still busy.
-            var clave = _inFlight.AddOrUpdate(key,
-                addValueFactory: _ => ahora,
-                updateValueFactory: (_, prev) => (ahora - prev) < v ? prev : ahora
-            );
-            // The check compares timestamps, so two callers that arrive in the same tick could
-            // both see their own time and both pass.
-            return clave == ahora;
+            // A key still inside the window is busy.
+            // Only the caller whose TryAdd or TryUpdate succeeds passes, so two callers that
+            // arrive in the same tick cannot both pass.
+            while (true)
+            {
+                if (_inFlight.TryAdd(key, ahora)) return true;
+                if (!_inFlight.TryGetValue(key, out var prev)) continue;
+                if ((ahora - prev) < v) return false;
+                if (_inFlight.TryUpdate(key, ahora, prev)) return true;
+            }
         }
 
         /// <summary>Baja el candado para la key (al terminar acción OK o error).</summary>
