@@ -207,14 +207,30 @@ ALTER DATABASE [{bdSql}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
 RESTORE DATABASE [{bdSql}] FROM DISK = @ruta WITH REPLACE, RECOVERY;
 ALTER DATABASE [{bdSql}] SET MULTI_USER;";
 
-            // If RESTORE fails, the batch may stop before MULTI_USER runs and leave the database
-            // in single-user mode.
+            // If RESTORE fails, the batch may stop before MULTI_USER runs, so MULTI_USER is set
+            // again in a separate command before the error reaches the caller.
             using var cnn = new SqlConnection(cnnMaster);
             cnn.Open();
             // Thirty minutes, since a restore can run longer than a backup.
             using var cmd = new SqlCommand(sql, cnn) { CommandTimeout = 1800 };
             cmd.Parameters.AddWithValue("@ruta", rutaBak);
-            cmd.ExecuteNonQuery();
+            try
+            {
+                cmd.ExecuteNonQuery();
+            }
+            catch
+            {
+                try
+                {
+                    using var multi = new SqlCommand($"ALTER DATABASE [{bdSql}] SET MULTI_USER;", cnn);
+                    multi.ExecuteNonQuery();
+                }
+                catch (Exception ex2)
+                {
+                    AppLogger.Warn("[BackupService] no se pudo regresar a MULTI_USER: " + ex2.Message);
+                }
+                throw;
+            }
 
             // Written only after the restore succeeds, with Critical severity; it goes into the
             // database that was just restored.
