@@ -66,10 +66,9 @@ namespace IxriZo.Helpers
         public static decimal GetDecimal(string clave, decimal defecto = 0m)
         {
             var v = Get(clave);
-            // The invariant culture is tried first, so "1.5" reads as 1.5. With NumberStyles.Any
-            // the comma is a thousands separator there, so "1,5" reads as 15 and never reaches the
-            // current-culture attempt.
-            if (decimal.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var d)) return d;
+            // The invariant culture is tried first, so "1.5" reads as 1.5. Thousands separators are
+            // not accepted there, so "1,5" goes on to the current-culture attempt.
+            if (decimal.TryParse(v, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d)) return d;
             if (decimal.TryParse(v, NumberStyles.Any, CultureInfo.CurrentCulture, out d)) return d;
             return defecto;
         }
