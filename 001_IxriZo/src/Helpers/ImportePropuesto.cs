@@ -37,13 +37,13 @@ namespace IxriZo.Helpers
                 // throws, the same document is not proposed again.
                 _documento = claveDocumento;
 
-                // A numeric editor is left as it is when the balance is zero or negative; only
-                // text fields are emptied.
+                // When the balance is zero or negative, a numeric editor is set to zero and a
+                // text field is emptied.
                 if (saldo <= 0m)
                 {
-                    // Documento ya liquidado o saldo ilegible: se limpia, pero solo si no es
-                    // un numerico.
-                    if (!EsNumerico(campo)) campo.EditValue = null;
+                    // Documento ya liquidado o saldo ilegible: se limpia; a un numerico se le
+                    // pone cero.
+                    campo.EditValue = EsNumerico(campo) ? (object)0m : null;
                     return;
                 }
 
