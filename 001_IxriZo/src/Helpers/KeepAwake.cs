@@ -16,6 +16,7 @@ public static class KeepAwake
     private const uint ES_DISPLAY_REQUIRED = 0x00000002;
 
     private static int _refs;
+    private static ManualResetEventSlim? _liberado;
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern uint SetThreadExecutionState(uint esFlags);
@@ -24,7 +25,20 @@ public static class KeepAwake
     {
         // Only the first acquirer calls the API; nested callers just raise the count.
         if (Interlocked.Increment(ref _refs) == 1)
-            try { SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED); } catch { }
+        {
+            // The request belongs to a thread, so one dedicated thread sets it and clears it.
+            var liberado = new ManualResetEventSlim(false);
+            _liberado = liberado;
+            var hilo = new Thread(() =>
+            {
+                try { SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED); } catch { }
+                liberado.Wait();
+                // SOLO ES_CONTINUOUS, sin los bits: limpiar deja el sistema dormible otra vez.
+                try { SetThreadExecutionState(ES_CONTINUOUS); } catch { }
+                liberado.Dispose();
+            }) { IsBackground = true };
+            hilo.Start();
+        }
     }
 
     public static void Liberar()
@@ -36,8 +50,8 @@ public static class KeepAwake
             // This write is not atomic with the decrement; a concurrent Adquirir between the two
             // can be lost.
             _refs = 0;
-            // SOLO ES_CONTINUOUS, sin los bits: limpiar deja el sistema dormible otra vez.
-            try { SetThreadExecutionState(ES_CONTINUOUS); } catch { }
+            // The thread that set the request clears it.
+            Interlocked.Exchange(ref _liberado, null)?.Set();
         }
     }
 }
