@@ -91,7 +91,9 @@ internal sealed class SegundoPlanoUi
                 }
                 if (_ventana.IsHandleCreated)
                 {
-                    _ventana.BeginInvoke(new Action(StepUno));
+                    // Queued first, so the Disposed handler can still deliver it if the posted call is dropped.
+                    _pendientes.Enqueue(StepUno);
+                    _ventana.BeginInvoke(new Action(Recoger));
                     return;
                 }
             }
