@@ -323,7 +323,9 @@ public sealed class TecladoDobleClic : IMessageFilter
     /// comma-decimal system.
     /// </summary>
     private static bool LeerNumero(string texto, out decimal n) =>
-        decimal.TryParse(texto.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out n)
+        decimal.TryParse(texto.Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out n)
+        || decimal.TryParse(texto.Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out n)
+        || decimal.TryParse(texto.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out n)
         || decimal.TryParse(texto.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out n);
 
     private static string Titulo(Control campo, bool mascara, bool numerico)
