@@ -76,7 +76,7 @@ public static class UiReflujo
 
         var celda = new CampoPanel
         {
-            Size   = new Size(anchoRotulo + anchoEditor + 8, alto),
+            Size   = new Size(anchoRotulo + (anchoEditor > 0 ? anchoEditor : editor.Width) + 8, alto),
             Margin = new Padding(0, 3, 12, 3)
         };
 
@@ -141,6 +141,7 @@ public static class UiReflujo
         foreach (Control c in celda.Controls)
             if (c is not LabelControl) c.SizeChanged += Seguir;
         celda.ControlAdded += Seguir2;
+        Reajustar();
     }
 
     /// <summary>
@@ -323,10 +324,10 @@ public static class UiReflujo
             }
             int necesario = ventana.Padding.Vertical + arriba + abajo + altoMinimoCuerpo;
             // When everything fits, a zero minimum turns scrolling off. Otherwise the scroll area
-            // covers the top padding, the top bands and the minimum body.
+            // covers the padding, the top and bottom bands and the minimum body.
             var minimo = new Size(0, necesario <= ventana.ClientSize.Height
                                      ? 0
-                                     : ventana.Padding.Top + arriba + altoMinimoCuerpo);
+                                     : necesario);
             // Setting AutoScrollMinSize triggers layout again, which calls back into this method;
             // the equality check and the flag stop the loop.
             if (ventana.AutoScrollMinSize == minimo) return;
