@@ -116,12 +116,11 @@ public sealed class ComplementoPagoCFDIReport : XtraReport
         };
         detail.Controls.Add(timbre);
 
-        // The QR sits right of the 700-wide body at x 720; its 200 width plus 720 reaches 920,
-        // beyond the printable width of 757.
+        // The QR sits below the timbre label at y 514, inside the printable width of 757.
         XRBarCode qr = new()
         {
             Name = "qrSat",
-            BoundsF = new RectangleF(720, 10, 200, 200),
+            BoundsF = new RectangleF(0, 514, 200, 200),
             AutoModule = true,
             ShowText = false,
             Symbology = new QRCodeGenerator
@@ -136,7 +135,7 @@ public sealed class ComplementoPagoCFDIReport : XtraReport
         XRLabel qrTexto = new()
         {
             Name = "lblQrTexto",
-            BoundsF = new RectangleF(720, 216, 210, 240),
+            BoundsF = new RectangleF(0, 720, 210, 240),
             Font = new Font("Segoe UI", 7),
             Multiline = true,
             CanGrow = true
