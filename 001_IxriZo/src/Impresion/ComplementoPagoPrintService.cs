@@ -850,12 +850,11 @@ ORDER BY d.IdPagoCFDIDetalle";
                 data.CadenaOriginal = $"||1.1|{data.UuidComplemento}|{(data.FechaTimbrado.HasValue ? data.FechaTimbrado.Value.ToString("yyyy-MM-ddTHH:mm:ss") : string.Empty)}|{data.RfcPac}|{data.SelloCfdi}|{noCertSat}||";
             }
 
-            if (data.DocumentosRelacionados.Count > 0)
+            if (data.Monto <= 0m && data.DocumentosRelacionados.Count > 0)
             {
-                // This overrides the Monto read from the first Pago above. The list is never empty
-                // at this point, because LeerDocumentosRelacionados always adds a placeholder, so
-                // the printed Monto always becomes this sum. Zero and negative ImpPagado values
-                // are left out: 1000.00, 500.00 and -20.00 give 1500.00.
+                // This fills in Monto only when neither the first Pago nor the database gave a
+                // positive amount, so the stamped Pago amount is kept. Zero and negative ImpPagado
+                // values are left out: 1000.00, 500.00 and -20.00 give 1500.00.
                 data.Monto = data.DocumentosRelacionados.Sum(d => d.ImpPagado > 0 ? d.ImpPagado : 0m);
             }
         }
