@@ -30,7 +30,7 @@ public sealed class ConstanciaAnualPrintService
 
         // With no directory part in the path, the temp folder is created instead, and the export
         // still writes to the path as given.
-        Directory.CreateDirectory(Path.GetDirectoryName(rutaPdf) ?? Path.GetTempPath());
+        Directory.CreateDirectory(Path.GetDirectoryName(rutaPdf) is { Length: > 0 } dir ? dir : Path.GetTempPath());
         reporte.ExportToPdf(rutaPdf);
         // The file is read back after export, so the bytes returned are exactly what was written
         // to disk.
