@@ -788,13 +788,16 @@ public sealed class MovimientoAlmacenReport : XtraReport
                 // Las columnas con parte fija toman esa fracción del ancho; la de ancho
                 // libre (el artículo) se queda con el sobrante, mínimo el 20%.
                 float totalClaseadaPct = cols.Sum(x => x.parte * util);
+                float escala = 1F;
                 // Example with width 300 and the auxiliary and discount columns hidden: fixed
                 // parts 0.69 give 207 pt, and the item keeps 93 pt.
                 float sobrante = Math.Max(util * 0.2F, util - totalClaseadaPct);
+                if (totalClaseadaPct > 0F && totalClaseadaPct + sobrante > util)
+                    escala = (util - sobrante) / totalClaseadaPct;
                 float xx = 0;
                 foreach (var (parte, ctrl) in cols)
                 {
-                    float wPct = parte > 0 ? parte * util : sobrante;
+                    float wPct = parte > 0 ? parte * util * escala : sobrante;
                     ctrl!.LeftF = xx;
                     ctrl.WidthF = wPct;
                     // Solo la clave parte renglón; las demás columnas fijas van en una línea.
@@ -890,6 +893,10 @@ public sealed class MovimientoAlmacenReport : XtraReport
                 Esconder(val);
                 continue;
             }
+            et.Visible = true;
+            val.Visible = true;
+            et.HeightF = 15F;
+            val.HeightF = 15F;
             et.TopF = y.Value;
             val.TopF = y.Value;
             y += RenglonTotales;
