@@ -775,7 +775,7 @@ namespace IxriZo.Impresion
                 g.MeasureString(
                     texto,
                     font,
-                    new SizeF(Math.Max(0.1f, w * 0.90f / 100f), 1000f),
+                    new SizeF(Math.Max(0.1f, w * 0.90f * 72f / 100f), 1000f),
                     StringFormat.GenericDefault,
                     out int _,
                     out int lineas);
