@@ -123,7 +123,7 @@ namespace IxriZo.Impresion
 
             // Partes
             detail.Controls.Add(Fijo("BENEFICIARIO", 0F, y, AnchoColumna, 9F, true, false));
-            y = SiguienteRenglon(y);
+            y += 22F;
             detail.Controls.Add(Texto("[Parameters.BeneficiarioNombre]", 0F, y, AnchoColumna, 9F, true, false, true, 18F));
             y += 20F;
             detail.Controls.Add(Texto("'RFC: ' + [Parameters.BeneficiarioRFC]", 0F, y, AnchoColumna, 8.5F, false, false, false, 20F));
@@ -132,17 +132,17 @@ namespace IxriZo.Impresion
             y += EsAngosto ? 50F : 40F;
 
             // On wide paper the debtor heading sits in the right column beside the beneficiary
-            // block, so it is moved back up by 114, the height the beneficiary block took (30 + 20
-            // + 20 + 40 = 110, plus spacing); on narrow paper it simply follows below.
-            detail.Controls.Add(Fijo("SUSCRIPTOR (deudor)", EsAngosto ? 0F : Col2, EsAngosto ? y : y - (EsAngosto ? 0F : 114F), AnchoColumna, 9F, true, false));
+            // block, so it is moved back up by 102, the height the beneficiary block took (22 + 20
+            // + 20 + 40 = 102); on narrow paper it simply follows below.
+            detail.Controls.Add(Fijo("SUSCRIPTOR (deudor)", EsAngosto ? 0F : Col2, EsAngosto ? y : y - (EsAngosto ? 0F : 102F), AnchoColumna, 9F, true, false));
             if (EsAngosto)
             {
                 y += 22F;
             }
-            // The debtor's name starts 94 above the current y on wide paper, 20 below its heading
-            // (114 - 94), lining it up with the beneficiary name; on narrow paper it follows the
+            // The debtor's name starts 80 above the current y on wide paper, 22 below its heading
+            // (102 - 80), lining it up with the beneficiary name; on narrow paper it follows the
             // heading after the 22 added above.
-            float yDer = EsAngosto ? y : y - 94F;
+            float yDer = EsAngosto ? y : y - 80F;
             float xDer = EsAngosto ? 0F : Col2;
             detail.Controls.Add(Texto("[Parameters.SuscriptorNombre]", xDer, yDer, AnchoColumna, 9F, true, false, true, 18F));
             yDer += 20F;
