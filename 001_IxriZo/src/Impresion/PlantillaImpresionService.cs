@@ -854,6 +854,7 @@ ORDER BY CASE WHEN ISNULL(id_caja, 0) = ISNULL(@idCaja, 0) THEN 0 ELSE 1 END,
         public static XtraReport CrearReporteBase(string tipoDocumento)
         {
             if (EsTipo(tipoDocumento, TipoDocumentoCotizacion)) return new CotizacionReport();
+            if (EsTipo(tipoDocumento, TipoDocumentoCotizacionPropuesta)) return new CotizacionPropuestaReport();
             if (EsTipo(tipoDocumento, TipoDocumentoFactura)) return new FacturaCFDIReport();
             if (EsTipo(tipoDocumento, TipoDocumentoComplementoPago)) return new ComplementoPagoCFDIReport();
             if (EsTipo(tipoDocumento, TipoDocumentoMovimientoAlmacen)) return new MovimientoAlmacenReport();
@@ -862,8 +863,8 @@ ORDER BY CASE WHEN ISNULL(id_caja, 0) = ISNULL(@idCaja, 0) THEN 0 ELSE 1 END,
             if (EsTipo(tipoDocumento, TipoDocumentoTraspasoCaja)) return new TraspasoCajaReport(FormatoImpresion.Para("FORMATO_IMPRESION_TRASPASO_CAJA"));
             if (EsTipo(tipoDocumento, TipoDocumentoReciboPago)) return new ReciboPagoReport(ReciboPagoPrintService.FormatoDelRecibo(IxriZo.Core.Cobranza.ParteRecibo.Cliente));
             if (EsTipo(tipoDocumento, TipoDocumentoCheque)) return new ChequeReport();
-            // Any type not listed above falls back to TicketVenta. This covers NOTA_VENTA, PEDIDO,
-            // COTIZACION_PROPUESTA and unknown keys.
+            // Any type not listed above falls back to TicketVenta. This covers NOTA_VENTA, PEDIDO
+            // and unknown keys.
             return new TicketVenta();
         }
 
