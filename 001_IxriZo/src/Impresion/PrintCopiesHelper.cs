@@ -45,13 +45,12 @@ namespace IxriZo.Impresion
             if (printTool.Report is XtraReport reportePreparado && idDocumento != null)
             {
                 OpcionesDocumento.Aplicar(reportePreparado, idDocumento);
+                // The extra feed enlarges the last band before the document is rebuilt, so the
+                // preview shows it too.
+                AplicarAvanceFinal(reportePreparado, idDocumento);
                 try { reportePreparado.CreateDocument(); }
                 catch (Exception ex) { AppLogger.Debug("[PrintCopiesHelper] regenerar opciones: " + ex.Message); }
             }
-
-            // The extra feed enlarges the last band before the preview check, so the preview shows
-            // it too.
-            AplicarAvanceFinal(printTool.Report as XtraReport, idDocumento);
 
             if (printTool.Report is XtraReport vistaPrevia && MostrarPrevia(idDocumento))
             {
