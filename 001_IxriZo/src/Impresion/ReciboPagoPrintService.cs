@@ -523,7 +523,7 @@ namespace IxriZo.Impresion
 
         private static int Lineas(string texto, float ancho, float fontSize, bool bold = true)
         {
-            // Only thermal rolls are measured with GDI+: the probe uses millimetre page units, and
+            // Only thermal rolls are measured with GDI+: the probe uses inch page units, and
             // the box is (ancho - 6) / 100, as if layout widths were hundredths of an inch. A
             // measured count under one becomes 1. Any failure falls through to the character
             // estimate below.
@@ -534,7 +534,7 @@ namespace IxriZo.Impresion
                     using (var probe = new Bitmap(1, 1))
                     using (var g = Graphics.FromImage(probe))
                     {
-                        g.PageUnit = GraphicsUnit.Millimeter;
+                        g.PageUnit = GraphicsUnit.Inch;
                         using (var f = new Font("Tahoma", fontSize, bold ? FontStyle.Bold : FontStyle.Regular))
                         {
                             g.MeasureString(texto ?? string.Empty, f,
