@@ -1314,8 +1314,8 @@ namespace IxriZo.Impresion
         /// <summary>
         /// Tries three parses in a fixed order, and the first one that accepts the text wins. The
         /// current culture goes first, so the same text can give different values on machines with
-        /// different regional settings. For example, "1.234" read by a culture that uses a comma
-        /// for decimals and a dot for thousands yields 1234, not 1.234. Empty or whitespace text
+        /// different regional settings. Thousands separators are not accepted by the first two
+        /// parses, so a comma is never taken as grouping there. Empty or whitespace text
         /// returns false with 0.
         /// </summary>
         private static bool TryParseDecimalFlexible(string? value, out decimal parsed)
@@ -1328,11 +1328,11 @@ namespace IxriZo.Impresion
             }
 
             // Intento cultura actual.
-            if (decimal.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out parsed))
+            if (decimal.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed))
                 return true;
 
             // Intento invariante (punto decimal).
-            if (decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out parsed))
+            if (decimal.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsed))
                 return true;
 
             // Fallback explícito para XML timbrado que a veces usa coma decimal.
