@@ -15,6 +15,7 @@ internal static class AlertasStockSchemaHelper
 {
     private static readonly object _sync = new();
     private static bool _ready;
+    private static string? _errorColumnas;
 
     /// <summary>
     /// Mensaje del último intento fallido (null si todo resultó bien).
@@ -37,12 +38,13 @@ internal static class AlertasStockSchemaHelper
             // alertas y pedidos lo necesitan.
             HorarioSqlHelper.AsegurarFuncionSiFalta();
             // Runs before the SPs are built because their text reads StockMinimo, StockMaximo,
-            // LeadTime and IdCategoria from Articulos. Its result is not checked, so a failure
-            // here shows up as a failure of the SPs that follow.
+            // LeadTime and IdCategoria from Articulos. A failure here is reported in UltimoError
+            // and keeps the routine from being marked ready.
             AgregarColumnasArticulos();
             // Each SP is attempted even if an earlier one failed, so a single run collects every
             // error rather than stopping at the first.
             var fallos = new System.Collections.Generic.List<string>();
+            if (_errorColumnas != null) fallos.Add("Articulos: " + _errorColumnas);
             var f1 = CrearSPAlertasStock();
             if (f1 != null) fallos.Add("SP_AlertasStock: " + f1);
             var f2 = CrearSPStockOCItems();
@@ -53,7 +55,7 @@ internal static class AlertasStockSchemaHelper
             if (f4 != null) fallos.Add("SP_ArticulosRelacionados: " + f4);
             // Solo se da por lista la rutina si quedaron los dos SPs que dependen de las
             // columnas nuevas de Articulos. Los otros dos son accesorios del diálogo.
-            if (f1 == null && f2 == null) _ready = true;
+            if (_errorColumnas == null && f1 == null && f2 == null) _ready = true;
             // Joined with CRLF, one line per SP that failed, each prefixed with the SP name.
             if (fallos.Count > 0) UltimoError = string.Join("\r\n", fallos);
         }
@@ -66,7 +68,7 @@ internal static class AlertasStockSchemaHelper
     /// </summary>
     private static void AgregarColumnasArticulos()
     {
-        Exec(@"
+        _errorColumnas = Exec(@"
 IF COL_LENGTH('dbo.Articulos','StockMinimo') IS NULL
     ALTER TABLE dbo.Articulos ADD StockMinimo DECIMAL(18,4) NOT NULL CONSTRAINT DF_Articulos_StockMinimo DEFAULT 0;
 IF COL_LENGTH('dbo.Articulos','StockMaximo') IS NULL
