@@ -65,15 +65,18 @@ namespace IxriZo.Inventario
             var actualBd = existenciaActual ?? InventarioService.ObtenerExistencia(idArticulo, idAlmacen);
             // Movements dated exactly at fechaCaptura are not counted (the query uses fecha >
             // @Desde), so they are treated as already reflected in the count.
-            var neto = MovimientoNetoDesde(idArticulo, idAlmacen, fechaCaptura);
+            var neto = MovimientoNetoDesde(idArticulo, idAlmacen, fechaCaptura, true);
             return ConteoConciliacion.CalcularConNeto(cantidadContada, actualBd, neto, concil);
         }
 
         /// <summary>Σ (existencia_nueva − existencia_anterior) de movimientos posteriores a <paramref name="desde"/>.</summary>
         public static decimal MovimientoNetoDesde(int idArticulo, int idAlmacen, DateTime desde)
+            => MovimientoNetoDesde(idArticulo, idAlmacen, desde, false);
+
+        private static decimal MovimientoNetoDesde(int idArticulo, int idAlmacen, DateTime desde, bool propagarError)
         {
-            // This method is also public and never throws; a read error and "no movements" both
-            // give 0.
+            // The public overload never throws; there a read error and "no movements" both
+            // give 0. With propagarError the read error is passed on to the caller.
             try
             {
                 using (var cnn = SqlConnectionFactory.OpenNew())
@@ -94,6 +97,7 @@ namespace IxriZo.Inventario
             catch (Exception ex)
             {
                 AppLogger.Debug("[ConteoConciliacionService] " + ex.Message);
+                if (propagarError) throw;
                 // With a net of 0, the adjustment is calculated as if nothing had moved since the
                 // capture.
                 return 0m;   // ante duda, neto cero (conservador)
