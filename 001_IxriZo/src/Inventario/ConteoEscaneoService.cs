@@ -660,13 +660,13 @@ namespace IxriZo.Inventario
         }
 
         /// <summary>
-        /// Marca una captura como inactiva y fija el acumulado del renglón en <paramref name="acumuladoNuevo"/>.
+        /// Marca una captura como inactiva y descuenta su cantidad del acumulado del renglón; si no queda nada positivo se escribe <paramref name="acumuladoNuevo"/> (null deja la columna en NULL).
         /// Conserva el registro en la bitácora — nada se borra físicamente.
         /// </summary>
         public static void Deshacer(long idCaptura, int idDetalle, decimal? acumuladoNuevo, bool esAuxiliar = false, int pasada = 1)
         {
-            // The new total is computed by the caller and written as given, not subtracted here.
-            // Null clears the column.
+            // The capture's quantity is subtracted from the current total in the same statement.
+            // When nothing positive remains, the caller's value is written; null clears the column.
             using var cnn = SqlConnectionFactory.OpenNew();
             // No schema check is made here. With pasada 2 or auxiliar on a layout without those
             // columns, the UPDATE fails and the transaction rolls back.
@@ -686,12 +686,14 @@ namespace IxriZo.Inventario
 
                 // This runs only after a capture was actually deactivated, so a repeated undo
                 // never touches the total.
+                string restado = "ISNULL(" + colq + ", 0) - (SELECT Cantidad FROM dbo.ConteoInventarioCaptura WHERE IdCaptura = @id)";
                 using (var upd = new SqlCommand(
-                    "UPDATE dbo.ConteoInventarioDetalle SET " + colq + " = @q" + InvalidarVerificacionSql(cnn, tx, esAuxiliar, pasada) + " WHERE IdDetalle = @d", cnn, tx))
+                    "UPDATE dbo.ConteoInventarioDetalle SET " + colq + " = CASE WHEN " + restado + " > 0 THEN " + restado + " ELSE @q END" + InvalidarVerificacionSql(cnn, tx, esAuxiliar, pasada) + " WHERE IdDetalle = @d", cnn, tx))
                 {
                     upd.Parameters.Add("@q", System.Data.SqlDbType.Decimal).Value =
                         acumuladoNuevo.HasValue ? (object)acumuladoNuevo.Value : DBNull.Value;
                     upd.Parameters.AddWithValue("@d", idDetalle);
+                    upd.Parameters.AddWithValue("@id", idCaptura);
                     upd.ExecuteNonQuery();
                 }
 
