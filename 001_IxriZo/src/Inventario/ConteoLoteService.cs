@@ -44,9 +44,8 @@ namespace IxriZo.Inventario
         /// <summary>Lotes vigentes (CantidadActual > 0) de un artículo en un almacén.</summary>
         public static List<LoteConteoLinea> ObtenerLotesParaConteo(int idArticulo, string almacenNombre)
         {
-            // Any failure is only logged at debug level and an empty or partial list is returned.
-            // Because of that, a database error looks exactly like "no active lots" to callers
-            // such as TieneLotes.
+            // Any failure is logged at debug level and rethrown, so a database error is never
+            // mistaken for "no active lots" by callers such as TieneLotes.
             var lista = new List<LoteConteoLinea>();
             try
             {
@@ -80,7 +79,7 @@ namespace IxriZo.Inventario
                     });
                 }
             }
-            catch (Exception ex) { AppLogger.Debug($"[ConteoLoteService] ObtenerLotesParaConteo: {ex.Message}"); }
+            catch (Exception ex) { AppLogger.Debug($"[ConteoLoteService] ObtenerLotesParaConteo: {ex.Message}"); throw; }
             return lista;
         }
 
@@ -183,8 +182,8 @@ namespace IxriZo.Inventario
         /// </summary>
         public static List<LoteConteoLinea> ObtenerLineasCapturadas(int idConteo, int idArticulo)
         {
-            // Errors are only logged and return an empty list, which a caller cannot tell apart
-            // from a count with no lines captured per lot.
+            // Errors are logged and rethrown, so a caller never confuses them with a count that
+            // has no lines captured per lot.
             var lista = new List<LoteConteoLinea>();
             try
             {
@@ -210,7 +209,7 @@ namespace IxriZo.Inventario
                     });
                 }
             }
-            catch (Exception ex) { AppLogger.Debug($"[ConteoLoteService] ObtenerLineasCapturadas: {ex.Message}"); }
+            catch (Exception ex) { AppLogger.Debug($"[ConteoLoteService] ObtenerLineasCapturadas: {ex.Message}"); throw; }
             return lista;
         }
 
