@@ -345,6 +345,7 @@ public static class CostoSnapshotService
         {
             return 0m;
         }
+        var consumido = false;
         try
         {
             if (!CapasExiste(cnn, trx))
@@ -394,6 +395,7 @@ WHERE IdCapa = @id", cnn, trx);
                     upd.Parameters.AddWithValue("@cant", cap.Cantidad);
                     upd.Parameters.AddWithValue("@id", cap.IdCapa);
                     upd.ExecuteNonQuery();
+                    consumido = true;
                 }
                 // An incomplete plan is only logged; the uncovered quantity still returns the
                 // plan's unit cost.
@@ -409,7 +411,13 @@ WHERE IdCapa = @id", cnn, trx);
         catch (Exception ex)
         {
             AppLogger.Debug("[CostoSnapshotService.CostearPeps] " + ex.Message);
-            // Any error yields 0, the same value as having no layers.
+            // Once layers have been decremented, the error propagates so the caller's
+            // transaction is not committed with partial consumption.
+            if (consumido)
+            {
+                throw;
+            }
+            // Any other error yields 0, the same value as having no layers.
             return 0m;
         }
     }
