@@ -330,9 +330,9 @@ WHERE IdArticuloComponente = @IdComponente", cnn, t))
                 while (r.Read())
                 {
                     int id = Convert.ToInt32(r["IdArticuloCompuesto"]);
-                    // Parents already visited are filtered here, and line 302 marks each parent
-                    // before it recurses. A parent reachable by two paths is therefore processed
-                    // once.
+                    // Parents already on the current path are filtered here, so a cycle stops the
+                    // walk. A parent reachable by two paths is processed once per path, so it ends
+                    // with the latest cost of every input.
                     if (id > 0 && !visitados.Contains(id)) padres.Add(id);
                 }
             }
@@ -340,8 +340,8 @@ WHERE IdArticuloComponente = @IdComponente", cnn, t))
             // se compra a costo y NO se deriva de su receta.
             foreach (int padre in padres)
             {
-                // The parent is marked visited even when it is not a finished product, so it is
-                // never queried again in this walk.
+                // The parent stays on the current path while its own parents are walked, and
+                // leaves it afterwards so another path can recalculate it again.
                 visitados.Add(padre);
                 if (IxriZo.Core.Inventario.CostoCompuesto.SeDerivaDeLaReceta(EsProductoTerminado(cnn, t, padre)))
                 {
@@ -350,6 +350,7 @@ WHERE IdArticuloComponente = @IdComponente", cnn, t))
                     RecalcularCostoCompuestoInterno(cnn, t, padre, idAlmacen, movidos);
                     PropagarCostoACompuestos(cnn, t, padre, idAlmacen, visitados, movidos);
                 }
+                visitados.Remove(padre);
             }
         }
 
