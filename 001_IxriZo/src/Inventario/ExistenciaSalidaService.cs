@@ -60,7 +60,7 @@ public static class ExistenciaSalidaService
 
             IReadOnlyList<FaltanteExistencia> todos = ExistenciaSalida.Faltantes(
                 reqs,
-                (id, talla) => existencias.TryGetValue((id, talla), out decimal d) ? d : 0m,
+                (id, talla) => existencias.TryGetValue((id, ExistenciasTieneTalla(con, null) ? talla : null), out decimal d) ? d : 0m,
                 id => ExistenciaSalidaConfig.Decidir(id),
                 soloReqs);
 
