@@ -110,8 +110,8 @@ public sealed class FrmConteoCiclicoRapido : XtraForm
 	}
 
 	/// <summary>
-	/// Builds the table from the batch lines. Existence and cost are always loaded, and visibility
-	/// is decided later in ConfigurarColumnas.
+	/// Builds the table from the batch lines. Existence is always loaded and cost only when it may be
+	/// shown; visibility is decided later in ConfigurarColumnas.
 	/// </summary>
 	private void ArmarTabla(IReadOnlyList<ConteoCiclicoPosService.RenglonRapido> renglones,
 		bool muestraExistencia, bool muestraCosto)
@@ -132,7 +132,7 @@ public sealed class FrmConteoCiclicoRapido : XtraForm
 			row[ColClave] = r.Clave;
 			row[ColNombre] = r.Nombre;
 			row[ColExistencia] = r.ExistenciaSistema;
-			row[ColCosto] = r.CostoPromedio ?? (object)DBNull.Value;
+			row[ColCosto] = muestraCosto ? r.CostoPromedio ?? (object)DBNull.Value : DBNull.Value;
 			// A count saved earlier is shown again; otherwise the cell starts blank.
 			row[ColCantidad] = r.CantidadContada ?? (object)DBNull.Value;
 			_dt.Rows.Add(row);
