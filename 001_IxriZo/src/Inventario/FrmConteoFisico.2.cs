@@ -465,19 +465,23 @@ namespace IxriZo.Inventario
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
 
-            // The count header is inserted before its lines and outside a transaction, so a
-            // failure while adding lines leaves an open count with only some items.
+            // The count header and its lines are inserted in one transaction, so a failure while
+            // adding lines leaves no count behind.
             int idAlmacen = Convert.ToInt32(lueAlmacen.EditValue);
             try
             {
                 using var cn = SqlConnectionFactory.OpenNew("btnNuevoConteo_Click");
                 string folio = GenerarFolioConteo(null, null);
+                // Size support is detected on the live schema; without it the detail insert omits
+                // the size columns.
+                bool hayTallas = EsquemaTallasDisponible(cn);
+                using var tx = cn.BeginTransaction();
 
                 int idConteo;
                 using (var cmdAlta = new SqlCommand(@"
                     INSERT INTO ConteosInventario (Folio, IdAlmacen, IdUsuario, Estado)
                     VALUES (@Folio, @IdAlmacen, @IdUsuario, 'Abierto');
-                    SELECT SCOPE_IDENTITY();", cn))
+                    SELECT SCOPE_IDENTITY();", cn, tx))
                 {
                     cmdAlta.Parameters.AddWithValue("@Folio", folio);
                     cmdAlta.Parameters.AddWithValue("@IdAlmacen", idAlmacen);
@@ -486,9 +490,6 @@ namespace IxriZo.Inventario
                     idConteo = Convert.ToInt32(cmdAlta.ExecuteScalar());
                 }
 
-                // Size support is detected on the live schema; without it the detail insert omits
-                // the size columns.
-                bool hayTallas = EsquemaTallasDisponible(cn);
                 bool hayUbicaciones = UbicacionesService.Disponible();
 
                 string filtrosSql = @"
@@ -567,7 +568,7 @@ namespace IxriZo.Inventario
                 bool traeArticulos = traerPorFiltros || porCiclo;
                 if (traeArticulos)
                 {
-                    using var cmdArt = new SqlCommand(sqlArticulos, cn);
+                    using var cmdArt = new SqlCommand(sqlArticulos, cn, tx);
                     cmdArt.Parameters.AddWithValue("@IdAlmacen", idAlmacen);
                     cmdArt.Parameters.AddWithValue("@IdFamilia", idFamilia);
                     cmdArt.Parameters.AddWithValue("@IdSubfamilia", idSubfamilia);
@@ -590,7 +591,7 @@ namespace IxriZo.Inventario
                     INSERT INTO ConteoInventarioDetalle
                         (IdConteo, IdArticulo, Clave, Nombre, ExistenciaSistema)
                     VALUES
-                        (@IdConteo, @IdArticulo, @Clave, @Nombre, @Existencia)", cn))
+                        (@IdConteo, @IdArticulo, @Clave, @Nombre, @Existencia)", cn, tx))
                 {
                     // Parameters are created once and only their values change per row, so each
                     // detail insert reuses one prepared command shape.
@@ -621,6 +622,8 @@ namespace IxriZo.Inventario
                         cmdDet.ExecuteNonQuery();
                     }
                 }
+
+                tx.Commit();
 
                 // In-memory state is set only after every detail row is inserted, so a failure
                 // leaves the form on the previous count.
