@@ -216,9 +216,17 @@ namespace IxriZo.Inventario
             string nombre = row["Nombre"]?.ToString() ?? string.Empty;
 
             // Typed quantities are saved first because a confirmed roll dialog reloads the detail
-            // and would otherwise drop them; a failed save is only logged so the roll dialog still
-            // opens.
-            try { GuardarCantidades(); } catch (Exception ex) { AppLogger.Debug("[FrmConteoFisico.Rollos] guardar antes del conteo por rollo: " + ex.Message); }
+            // and would otherwise drop them; a failed save is reported and the roll dialog does not
+            // open, so the typed values stay in the grid.
+            try { GuardarCantidades(); }
+            catch (Exception ex)
+            {
+                AppLogger.Debug("[FrmConteoFisico.Rollos] guardar antes del conteo por rollo: " + ex.Message);
+                XtraMessageBox.Show("No se pudieron guardar las cantidades: " + ex.Message +
+                    "\n\nNo se abrió el conteo por rollo.", "Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
 
             using (var frm = new IxriZo.Trazabilidad.FrmConteoRollos(_idConteoActual.Value, idArt, clave, nombre,
                        AlmacenNombreActual(), Convert.ToInt32(lueAlmacen.EditValue), total, true))
