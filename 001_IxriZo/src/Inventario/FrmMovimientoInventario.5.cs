@@ -530,6 +530,7 @@ namespace IxriZo.Inventario
          var lineas = new List<Core.Ventas.VentaCalculo.LineaInput>();
          foreach (System.Data.DataRow r in _dtDetalle.Rows)
          {
+            if (r.RowState == DataRowState.Deleted) continue;
             int idArt = r["IdArticulo"] == DBNull.Value ? 0 : Convert.ToInt32(r["IdArticulo"]);
             decimal cant = r["Cantidad"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Cantidad"]);
             decimal costo = r["Costo"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Costo"]);
