@@ -295,6 +295,9 @@ namespace IxriZo.Inventario
                         rowL["LoteTono"]           = lc.Tono;
                         rowL["LoteAncho"]          = lc.Ancho;
                         rowL["LoteEsPieza"]        = lc.EsPieza;
+                        // Talla sin asignar (diferida): queda pendiente de asignar antes de guardar.
+                        if (_asignacionDiferida && idArticuloTallaMov == 0)
+                            rowL["PendienteAsignar"] = true;
                         // InsertAt with insertadas++ puts the lot rows at the top in the order
                         // they were captured, instead of reversing them as repeated inserts at 0
                         // would.
