@@ -232,9 +232,23 @@ namespace IxriZo.Inventario
 
                     // La impresión es post-commit (no decide el guardado); a una transferencia NO se le
                     // emiten etiquetas de almacén aquí (es movimiento entre almacenes, no entrada nueva).
-                    ImprimirMovimiento("Transferencia", resTransf.Folio, lueAlmacenOrigen.Text, lueAlmacenDestino.Text, observ,
-                        null, null, 0, 0m, 0m, 0m, false, 0m, 0m, refDoc, 0);
-                    CerrarTrasGuardar(resTransf.Folio, "Transferencia", resTransf.TotalLineas, UnidadesCapturadas(), idAlmacen, new List<string>(), false);
+                    try
+                    {
+                        ImprimirMovimiento("Transferencia", resTransf.Folio, lueAlmacenOrigen.Text, lueAlmacenDestino.Text, observ,
+                            null, null, 0, 0m, 0m, 0m, false, 0m, 0m, refDoc, 0);
+                    }
+                    catch (Exception exImp) { AvisarFallaPostGuardado(resTransf.Folio, exImp); }
+                    try
+                    {
+                        CerrarTrasGuardar(resTransf.Folio, "Transferencia", resTransf.TotalLineas, UnidadesCapturadas(), idAlmacen, new List<string>(), false);
+                    }
+                    catch (Exception exCierre)
+                    {
+                        AvisarFallaPostGuardado(resTransf.Folio, exCierre);
+                        _cerrandoTrasGuardar = true;
+                        DialogResult = DialogResult.OK;
+                        Close();
+                    }
                     // The transfer path ends here. It never falls through to the generic save
                     // below.
                     return; // GUARDA: cierra el formulario con DialogResult OK
@@ -400,13 +414,27 @@ namespace IxriZo.Inventario
                     _avisosLotePeps.Clear();
                 }
                 // Printing and the follow-up offers run only after the commit. A failure in them
-                // goes to the catches below with the movement already saved.
-                ImprimirMovimiento(res.TipoMovimiento, res.Folio, lueAlmacenOrigen.Text, null, observ,
-                    null, null, 0, 0m, 0m, 0m, hayValeDevol, 0m, 0m, refDoc, 0);
-                OfrecerNotaCreditoPorDevolucion(tipo, lineas);
-                OfrecerImprimirEtiquetasDeLote(tipo);                         // entrada desde un lote → re-etiquetar
-                OfrecerImprimirEtiquetasDeEntrada(tipo, CodigoRolloConfig.Habilitado); // entrada manual → etiquetar
-                CerrarTrasGuardar(res.Folio, tipo, res.TotalLineas, res.TotalUnidades, idAlmacen, avisos, hayAdvertencia);
+                // is reported as a notice and the form still closes, since the movement is saved.
+                try
+                {
+                    ImprimirMovimiento(res.TipoMovimiento, res.Folio, lueAlmacenOrigen.Text, null, observ,
+                        null, null, 0, 0m, 0m, 0m, hayValeDevol, 0m, 0m, refDoc, 0);
+                    OfrecerNotaCreditoPorDevolucion(tipo, lineas);
+                    OfrecerImprimirEtiquetasDeLote(tipo);                         // entrada desde un lote → re-etiquetar
+                    OfrecerImprimirEtiquetasDeEntrada(tipo, CodigoRolloConfig.Habilitado); // entrada manual → etiquetar
+                }
+                catch (Exception exPost) { AvisarFallaPostGuardado(res.Folio, exPost); }
+                try
+                {
+                    CerrarTrasGuardar(res.Folio, tipo, res.TotalLineas, res.TotalUnidades, idAlmacen, avisos, hayAdvertencia);
+                }
+                catch (Exception exCierre)
+                {
+                    AvisarFallaPostGuardado(res.Folio, exCierre);
+                    _cerrandoTrasGuardar = true;
+                    DialogResult = DialogResult.OK;
+                    Close();
+                }
             }
             catch (InvalidOperationException invOpEx)
             {
@@ -496,6 +524,13 @@ namespace IxriZo.Inventario
             _cerrandoTrasGuardar = true; // el cierre es por guardado: no se pregunta el descarte de lo capturado
             DialogResult = DialogResult.OK;
             Close();
+        }
+
+        private void AvisarFallaPostGuardado(string folio, Exception ex)
+        {
+            AppLogger.Debug("[FrmMovimientoInventario] " + ex.Message, null);
+            XtraMessageBox.Show($"El movimiento {folio} ya quedó guardado, pero falló un paso posterior:\n\n{ex.Message}",
+                "Movimiento guardado", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
