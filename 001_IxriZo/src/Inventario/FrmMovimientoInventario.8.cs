@@ -491,13 +491,20 @@ namespace IxriZo.Inventario
                     });
                 }
 
-                if (_cfdiImportado != null && _mapeosImportados != null && PredominaImpuestosXml())
+                try
                 {
-                    // Si el precio lo decide la central solo se avisa; si no, los impuestos de los artículos se actualizan desde el XML.
-                    if (RepreciarConfig.LoDecideLaCentral)
-                        AvisarPrecioDeLaCentral();
-                    else
-                        ActualizarImpuestosArticulosDesdeXml(_mapeosImportados);
+                    if (_cfdiImportado != null && _mapeosImportados != null && PredominaImpuestosXml())
+                    {
+                        // Si el precio lo decide la central solo se avisa; si no, los impuestos de los artículos se actualizan desde el XML.
+                        if (RepreciarConfig.LoDecideLaCentral)
+                            AvisarPrecioDeLaCentral();
+                        else
+                            ActualizarImpuestosArticulosDesdeXml(_mapeosImportados);
+                    }
+                }
+                catch (Exception exImpuestos)
+                {
+                    AppLogger.Warn("[FrmMovimientoInventario] Impuestos desde XML: " + exImpuestos.Message);
                 }
                 _avisoPrecioCentralDado = false;
             }
