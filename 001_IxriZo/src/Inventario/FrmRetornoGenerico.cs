@@ -123,7 +123,10 @@ namespace IxriZo.Inventario
 
         private void LueHacia_EditValueChanged(object sender, EventArgs e)
         {
-            Recalcular();
+            if (_reversa != null)
+                btnAplicar.Enabled = IdDe(lueHacia) > 0;
+            else
+                Recalcular();
         }
 
         private void SpnCantidad_EditValueChanged(object sender, EventArgs e)
