@@ -91,7 +91,7 @@ namespace IxriZo.Inventario
                     MessageParameters parametros = new MessageParameters
                     {
                         Model = string.IsNullOrWhiteSpace(_modelo) ? "claude-sonnet-5" : _modelo,
-                        MaxTokens = 3000,
+                        MaxTokens = 8192,
                         Stream    = false,
                         Temperature = 0m,   // determinista: niveles estables entre corridas
                         System    = new List<SystemMessage>
