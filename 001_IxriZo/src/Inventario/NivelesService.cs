@@ -73,14 +73,13 @@ namespace IxriZo.Inventario
                                       WHERE ex.IdArticulo = a.IdArticulo
                                         AND (@IdAlmacen IS NULL OR ex.IdAlmacen = @IdAlmacen){(tieneAlmacenTienda ? " AND (@IdTienda IS NULL OR al.IdTienda = @IdTienda)" : "")})";
 
-                // ConsumoDiario divides by the span between first and last sale, not by 90. For
-                // example, 30 units sold between day 1 and day 11 gives 3 per day. A single sale
-                // day gives a span of 0, so NULLIF/ISNULL turns it into 0.
+                // ConsumoDiario divides the units sold by the whole 90-day window. For example,
+                // 90 units sold in the window gives 1 per day, however the sales are spread.
                 var sql = $@"
 ;WITH V AS (
     SELECT vd.[{colArtVD}] AS IdArticulo,
            SUM(vd.[{colCant}]) AS Vendido90,
-           ISNULL(SUM(vd.[{colCant}]) / NULLIF(DATEDIFF(DAY, MIN(v.Fecha), MAX(v.Fecha)), 0), 0) AS ConsumoDiario,
+           ISNULL(SUM(CAST(vd.[{colCant}] AS DECIMAL(18,4))) / 90.0, 0) AS ConsumoDiario,
            COUNT(DISTINCT CAST(v.Fecha AS DATE)) AS DiasConVenta
     FROM dbo.{tablaVD} vd
     INNER JOIN dbo.Ventas v ON vd.[{colVentaVD}] = v.IdVenta
