@@ -230,13 +230,13 @@ public static class ProduccionService
 
     /// <summary>
     /// Lista los componentes de la fórmula (BOM) de un producto terminado, con su clave, nombre y la
-    /// cantidad por unidad. Devuelve una lista vacía si no tiene fórmula o si la consulta falla.
+    /// cantidad por unidad. Devuelve una lista vacía si no tiene fórmula; si la consulta falla, propaga la excepción.
     /// </summary>
     public static List<ComponenteInfo> ObtenerComponentesPT(int idProductoTerminado)
     {
         var lista = new List<ComponenteInfo>();
-        // Any failure, including a missing table or column, is swallowed and yields an empty list,
-        // so the caller cannot tell "no formula" from an error.
+        // Any failure, including a missing table or column, propagates to the caller, so an error
+        // is never mistaken for "no formula".
         try
         {
             using var cnn = SqlConnectionFactory.OpenNew();
@@ -264,6 +264,7 @@ public static class ProduccionService
         }
         catch (Exception)
         {
+            throw;
         }
         return lista;
     }
