@@ -50,10 +50,11 @@ public static class SugerenciaResurtidoRepo
                 if (r.Read())
                 {
                     // Every selected column is wrapped in ISNULL or is the literal 0; GetDecimal
-                    // then relies on those columns having a decimal SQL type.
+                    // relies on the stock column having a decimal SQL type, while minimum and
+                    // maximum are converted because they may be the integer literal 0.
                     existencia = r.GetDecimal(0);
-                    minimo = r.GetDecimal(1);
-                    maximo = r.GetDecimal(2);
+                    minimo = Convert.ToDecimal(r.GetValue(1));
+                    maximo = Convert.ToDecimal(r.GetValue(2));
                 }
             }
 
