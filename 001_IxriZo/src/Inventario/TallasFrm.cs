@@ -582,32 +582,32 @@ namespace IxriZo.Inventario
             // btnNuevaTalla
             // 
             this.btnNuevaTalla.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            this.btnNuevaTalla.Location = new System.Drawing.Point(270, 432);
-            this.btnNuevaTalla.Size = new System.Drawing.Size(110, 28);
+            this.btnNuevaTalla.Location = new System.Drawing.Point(384, 432);
+            this.btnNuevaTalla.Size = new System.Drawing.Size(80, 28);
             this.btnNuevaTalla.Text = "Nueva";
             this.btnNuevaTalla.Click += new System.EventHandler(this.btnNuevaTalla_Click);
             // 
             // btnEditarTalla
             // 
             this.btnEditarTalla.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            this.btnEditarTalla.Location = new System.Drawing.Point(386, 432);
-            this.btnEditarTalla.Size = new System.Drawing.Size(110, 28);
+            this.btnEditarTalla.Location = new System.Drawing.Point(470, 432);
+            this.btnEditarTalla.Size = new System.Drawing.Size(80, 28);
             this.btnEditarTalla.Text = "Editar";
             this.btnEditarTalla.Click += new System.EventHandler(this.btnEditarTalla_Click);
             // 
             // btnActivarTalla
             // 
             this.btnActivarTalla.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            this.btnActivarTalla.Location = new System.Drawing.Point(502, 432);
-            this.btnActivarTalla.Size = new System.Drawing.Size(128, 28);
+            this.btnActivarTalla.Location = new System.Drawing.Point(556, 432);
+            this.btnActivarTalla.Size = new System.Drawing.Size(120, 28);
             this.btnActivarTalla.Text = "Activar / Desactivar";
             this.btnActivarTalla.Click += new System.EventHandler(this.btnActivarTalla_Click);
             // 
             // btnEliminarTalla
             // 
             this.btnEliminarTalla.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            this.btnEliminarTalla.Location = new System.Drawing.Point(636, 432);
-            this.btnEliminarTalla.Size = new System.Drawing.Size(104, 28);
+            this.btnEliminarTalla.Location = new System.Drawing.Point(682, 432);
+            this.btnEliminarTalla.Size = new System.Drawing.Size(62, 28);
             this.btnEliminarTalla.Text = "Eliminar";
             this.btnEliminarTalla.Click += new System.EventHandler(this.btnEliminarTalla_Click);
             //
