@@ -441,6 +441,7 @@ WHERE (ISNULL(e.Existencia,0) - rec.Reg) <> 0 {filtAlmAnc}";
         private static string SqlAnclasMalFechadas(SqlConnection cnn, SqlTransaction trx, string whereAlm)
         {
             string exprFecha = ExprFechaSaldoInicial(cnn, trx);
+            string joinTal = HayTalla(cnn, trx) ? " AND ISNULL(e.IdArticuloTalla,0) = ISNULL(m.id_articulo_talla,0)" : "";
             // La fecha de respaldo sale de la existencia/artículo, nunca de la fecha actual del ancla.
             return $@"
 ;WITH Otros AS (
@@ -457,7 +458,7 @@ Cand AS (
                 THEN DATEADD(SECOND, -1, ot.PrimeraOtra)
                 ELSE {exprFecha} END                  AS FechaPropuesta
     FROM dbo.movimientos_inventario m
-    JOIN dbo.Existencias e ON e.IdArticulo = m.id_articulo AND e.IdAlmacen = m.id_almacen
+    JOIN dbo.Existencias e ON e.IdArticulo = m.id_articulo AND e.IdAlmacen = m.id_almacen{joinTal}
     JOIN dbo.Articulos   a ON a.IdArticulo = m.id_articulo
     LEFT JOIN Otros ot     ON ot.id_articulo = m.id_articulo AND ot.id_almacen = m.id_almacen
     WHERE m.tipo_movimiento = 'I'
