@@ -731,6 +731,24 @@ namespace IxriZo
             }
 
             AuditLogService.LoginExitoso(usuario.IdUsuario, usuario.Usuario + " " + metodo);
+
+            // Cambio de contraseña forzado: el usuario debe cambiarla antes de entrar.
+            // Si cancela, no se le da acceso.
+            if (usuario.PasswordResetRequired)
+            {
+                using var frmCambio = new FrmCambioPasswordForzado(usuario.IdUsuario, usuario.Usuario);
+                if (frmCambio.ShowDialog(this) != DialogResult.OK)
+                {
+                    XtraMessageBox.Show(
+                        "Debe cambiar la contraseña para poder ingresar.",
+                        "Cambio de contraseña requerido",
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Warning);
+                    return;
+                }
+                usuario.PasswordResetRequired = false;
+            }
+
             Program.UsuarioActual = usuario;
             Program.UsuarioActual.IdTienda = idTienda;
             AlinearCajaSesionConCajaEnUso();
