@@ -80,6 +80,7 @@ namespace IxriZo.Lanvevik
                     return new LanvevikDevolucionResultado(true, 0, 0m, avisos);
                 }
 
+                decimal? restante = montoADevolver;
                 foreach (LanvevikCargoLocal cargo in aplicados)
                 {
                     try
@@ -110,8 +111,9 @@ namespace IxriZo.Lanvevik
                         }
 
                         // El monto se PLANEA (y valida) antes de llamar al remoto.
+                        if (restante <= 0m) continue;
                         LanvevikDevolucion plan = LanvevikDevolucionPlan.Planear(
-                            totalActual, yaDevuelto, montoADevolver ?? totalActual, devolvible, true);
+                            totalActual, yaDevuelto, restante ?? totalActual, devolvible, true);
 
                         if (plan.Accion == LanvevikDevolucionAccion.NadaQueHacer)
                         {
@@ -136,6 +138,7 @@ namespace IxriZo.Lanvevik
                             TransaccionLanvevikRepo.MarcarDevuelto(cargo.Id, plan.Monto);
                             devueltos++;
                             montoDevuelto += plan.Monto;
+                            restante -= plan.Monto;
                         }
                         else
                         {
