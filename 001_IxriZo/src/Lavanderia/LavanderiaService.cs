@@ -870,7 +870,7 @@ SELECT IdOrden, IdFormaPago, Monto, Activo
 
                     // Si la orden ya se cobró, el dinero del anticipo se aplicó a la venta.
                     using (SqlCommand cmd = new SqlCommand(
-                        "SELECT IdVenta FROM dbo.LavOrdenes WHERE IdOrden = @id", cnn, trx))
+                        "SELECT IdVenta FROM dbo.LavOrdenes WITH (UPDLOCK, HOLDLOCK) WHERE IdOrden = @id", cnn, trx))
                     {
                         cmd.Parameters.AddWithValue("@id", idOrden);
                         object v = cmd.ExecuteScalar();
