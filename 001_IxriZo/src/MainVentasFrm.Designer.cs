@@ -149,7 +149,7 @@ namespace IxriZo
 			// mnuCorteCaja
 			// 
 			this.mnuCorteCaja.Name = "mnuCorteCaja";
-			this.mnuCorteCaja.ShortcutKeys = ((System.Windows.Forms.Keys)((System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.C)));
+			this.mnuCorteCaja.ShortcutKeys = ((System.Windows.Forms.Keys)(((System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Shift) | System.Windows.Forms.Keys.C)));
 			this.mnuCorteCaja.Text = "Corte de caja";
 			this.mnuCorteCaja.Click += new System.EventHandler(this.mnuCorteCaja_Click);
 			// 
