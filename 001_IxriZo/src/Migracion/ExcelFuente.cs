@@ -3,7 +3,7 @@ using OfficeOpenXml;
 namespace IxriZo.Migracion;
 
 /// <summary>
-/// Parser para Excel (.xlsx y .xls). Reutiliza EPPlus.
+/// Parser para Excel (.xlsx y .xlsm). Reutiliza EPPlus.
 /// La primera hoja con contenido se usa como datos. La primera fila = encabezados.
 /// </summary>
 public sealed class ExcelFuente : IFuenteMigracion
@@ -11,7 +11,7 @@ public sealed class ExcelFuente : IFuenteMigracion
     public bool Soporta(string ruta)
     {
         var ext = Path.GetExtension(ruta).ToLowerInvariant();
-        return ext == ".xlsx" || ext == ".xls" || ext == ".xlsm";
+        return ext == ".xlsx" || ext == ".xlsm";
     }
 
     public DatosArchivo Leer(string ruta)
