@@ -204,9 +204,10 @@ namespace IxriZo.Migracion
                 // produced.
                 _idLote = res.IdLote;
                 _tabla = res.Tabla;
-                // Binding the DataTable regenerates the grid columns. ConfigurarColumnas must run
-                // after it, or the captions and order are lost.
+                // Binding the DataTable and repopulating regenerates the grid columns.
+                // ConfigurarColumnas must run after it, or the captions and order are lost.
                 _grid.DataSource = _tabla;
+                _view.PopulateColumns();
                 ConfigurarColumnas();
                 ActualizarResumen(res.TuvoIA);
             }
@@ -244,6 +245,8 @@ namespace IxriZo.Migracion
                 // Committed rows are already inserted. Bulk approval must never move them back
                 // into the commit set.
                 if ((string)fila["_Estado"] == "Comprometida") continue;
+                // Rejected rows keep the user's decision and are not bulk-approved.
+                if ((string)fila["_Estado"] == "Rechazada") continue;
                 // In "high confidence only" mode, rows with _Confianza below 0.9 keep their
                 // current state. For example, 0.85 is skipped and 0.9 is approved.
                 if (soloAlta && Convert.ToDouble(fila["_Confianza"]) < 0.9) continue;
