@@ -296,9 +296,6 @@ public static class MigracionService
                 cmd.CommandText = $"INSERT INTO {tabla_} ({string.Join(",", cols)}) VALUES ({string.Join(",", prms)})";
                 cmd.ExecuteNonQuery();
                 cmd.Dispose();
-                // The row state changes before commit. After a rollback, the DataTable may still
-                // show "Comprometida" for rows already processed.
-                r[CEstado] = "Comprometida";
                 count++;
             }
 
@@ -309,6 +306,8 @@ public static class MigracionService
                 u.ExecuteNonQuery();
             }
             trx.Commit();
+            // The row state changes only after commit, so a rollback leaves the rows as they were.
+            foreach (var r in aprobadas) r[CEstado] = "Comprometida";
             return (count, null);
         }
         catch (Exception ex)
