@@ -263,7 +263,11 @@ public partial class FrmEmpleadoConceptos : XtraForm
             return;
         }
 
-        _grid.EndEdit();
+        if (!_grid.EndEdit())
+        {
+            return;
+        }
+
         try
         {
             if (_grid.DataSource is not DataTable t)
