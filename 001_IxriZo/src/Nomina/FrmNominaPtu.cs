@@ -332,8 +332,18 @@ public class FrmNominaPtu : XtraForm
         var enfLinea = IdDetalleElegido();
         // Si se cambió una PTU de años anteriores se pide la razón antes de
         // guardar; si no se da, no se guarda nada.
-        var leido = NominaPtuService.ListarDetalle(_idRepartoSel)
-            .ToDictionary(l => l.IdDetallePtu, l => l.IdEmpleado);   // el leído para comparar viene de la BD, no del grid
+        Dictionary<int, int> leido;
+        try
+        {
+            leido = NominaPtuService.ListarDetalle(_idRepartoSel)
+                .ToDictionary(l => l.IdDetallePtu, l => l.IdEmpleado);   // el leído para comparar viene de la BD, no del grid
+        }
+        catch (Exception ex)
+        {
+            ErroresUi.Mostrar(this, "FrmNominaPtu.GuardarAjustesYRecalcular",
+                "No se pudo consultar el detalle del reparto de PTU.", ex, $"IdReparto={_idRepartoSel}");
+            return;
+        }
 
         // Los cambios reales se sacan del grid antes de pedir la razón.
         var cambiadas = new List<(int IdEmpleado, int Ejercicio, decimal? Monto)>();
