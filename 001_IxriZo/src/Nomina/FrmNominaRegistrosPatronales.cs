@@ -139,6 +139,10 @@ public partial class FrmNominaRegistrosPatronales : DevExpress.XtraEditors.XtraF
         {
             lkpRazon.EditValue = Convert.ToInt32(fila["IdRazonSocial"]);
         }
+        else if (lkpRazon.Visible)
+        {
+            lkpRazon.EditValue = null;
+        }
     }
 
     private void LimpiarForm()
