@@ -210,6 +210,15 @@ public static class NominaAjusteAnualService
         // The open-period check runs inside the same transaction, before anything is read or
         // written, so a closed period rolls back with no changes.
         NominaPeriodoService.ExigirPeriodoAbiertoDelRecibo(cnn, tx, idRecibo);
+        // The balance is read again under a row lock, so concurrent applications of the same
+        // adjustment are serialized and each one sees the balance left by the previous one.
+        using (var lk = new Microsoft.Data.SqlClient.SqlCommand(
+            "SELECT SaldoPendienteAplicar FROM dbo.NominaAjustesAnuales WITH (UPDLOCK, ROWLOCK) WHERE IdAjuste=@id", cnn, tx))
+        {
+            lk.Parameters.AddWithValue("@id", idAjuste);
+            saldo = Convert.ToDecimal(lk.ExecuteScalar());
+        }
+        if (saldo <= 0) { tx.Commit(); return 0m; }
         // Idempotencia: ya se aplicó este ajuste a este recibo.
         using (var chk = new Microsoft.Data.SqlClient.SqlCommand(
             "SELECT 1 FROM dbo.NominaAjustesAnualesAplicaciones WHERE IdAjuste=@a AND IdRecibo=@r", cnn, tx))
