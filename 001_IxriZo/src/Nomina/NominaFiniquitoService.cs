@@ -339,7 +339,7 @@ namespace IxriZo.Nomina
                 using var rd = cmdPrevio.ExecuteReader();
                 while (rd.Read())
                     previo.Add(new FiniquitoDuplicado.Linea(
-                        rd.GetString(0), rd.GetDecimal(1), rd.GetDecimal(2)));
+                        rd.IsDBNull(0) ? "" : rd.GetString(0), rd.GetDecimal(1), rd.GetDecimal(2)));
             }
 
             // This DELETE reuses the same FROM/WHERE as the read above. The audit snapshot in
