@@ -195,6 +195,17 @@ namespace IxriZo.Nomina
                     // El periodo se vuelve a validar dentro de cada transacción.
                     NominaPeriodoService.ExigirPeriodoAbiertoDelRecibo(cn, tran, idRecibo);
 
+                    // Saldo vigente, bloqueado hasta el fin de la transacción; si ya no está activo, se omite.
+                    decimal saldoActual;
+                    using (var lk = new SqlCommand(
+                        "SELECT SaldoPendiente FROM dbo.NominaPrestamos WITH (UPDLOCK, ROWLOCK) WHERE IdPrestamo=@p AND Estado=N'Activo'", cn, tran))
+                    {
+                        lk.Parameters.AddWithValue("@p", p.IdPrestamo);
+                        var sv = lk.ExecuteScalar();
+                        if (sv == null || sv == DBNull.Value) { tran.Commit(); continue; }
+                        saldoActual = Convert.ToDecimal(sv);
+                    }
+
                     // ¿ya aplicado en este recibo?
                     using (var chk = new SqlCommand(
                         "SELECT 1 FROM dbo.NominaPrestamosAplicaciones WHERE IdPrestamo=@p AND IdRecibo=@r", cn, tran))
@@ -207,7 +218,7 @@ namespace IxriZo.Nomina
                         if (chk.ExecuteScalar() != null) { tran.Commit(); continue; }
                     }
 
-                    var monto = Core.Nomina.PrestamoCalculo.CalcularMontoAplicar(p.SaldoPendiente, p.MontoParcialidad);
+                    var monto = Core.Nomina.PrestamoCalculo.CalcularMontoAplicar(saldoActual, p.MontoParcialidad);
                     // A zero amount, such as a loan with no saldo left, writes nothing and does
                     // not count as applied.
                     if (monto <= 0) { tran.Commit(); continue; }
@@ -249,10 +260,9 @@ namespace IxriZo.Nomina
                     }
 
                     // Saldo + aplicación (clave única: segunda aplicación = violación = rollback)
-                    var nuevoSaldo = p.SaldoPendiente - monto;
-                    // Uses the saldo read by Listar before the loop, not a fresh read inside this
-                    // transaction. The unique key on applications rolls back a concurrent second
-                    // apply before its saldo update can commit.
+                    var nuevoSaldo = saldoActual - monto;
+                    // Uses the saldo read and locked inside this transaction. The unique key on
+                    // applications rolls back a concurrent second apply before its saldo update can commit.
                     using (var upd = new SqlCommand(@"
                         UPDATE dbo.NominaPrestamos SET SaldoPendiente=@s, Estado = CASE WHEN @s <= 0 THEN N'Liquidado' ELSE Estado END
                         WHERE IdPrestamo=@p", cn, tran))
