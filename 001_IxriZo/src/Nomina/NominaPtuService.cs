@@ -248,7 +248,7 @@ OUTPUT INSERTED.IdReparto VALUES (@e, @m, N'Borrador', @rz, @ca)", cnn, trx))
         // reparto.
         foreach (var e in Fichas(cnn, trx, principal)
             .Where(f => f.RazonSocial == rz //  SÓLO los de su empresa
-                && (f.Activo || (f.FechaBaja.HasValue && f.FechaBaja.Value.Year == ejercicio))
+                && (f.Activo || (f.FechaBaja.HasValue && f.FechaBaja.Value.Year >= ejercicio))
                 && f.FechaIngreso.Year <= ejercicio))
         {
             var (dias, salario) = SugerirBase(cnn, trx, e.IdEmpleado, e.FechaIngreso, e.FechaBaja, ejercicio);
