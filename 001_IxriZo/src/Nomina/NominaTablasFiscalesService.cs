@@ -50,7 +50,7 @@ namespace IxriZo.Nomina
             using var conn = SqlConnectionFactory.OpenNew("ListarRiesgoImss");
             var dt = new DataTable();
             using var adapter = new SqlDataAdapter(
-                @"SELECT r.Clave, ISNULL(c.descripcion,'') AS Descripcion,
+                @"SELECT c.clave AS Clave, ISNULL(c.descripcion,'') AS Descripcion,
                         r.PorcentajeCuotaPatronal, ISNULL(r.Notas,'') AS Notas
                   FROM dbo.NominaTablaRiesgoImss r
                   RIGHT JOIN dbo.sat_nom_riesgo_puesto c ON c.clave = r.Clave
@@ -333,9 +333,9 @@ namespace IxriZo.Nomina
         private static bool TryParseDecimalFlexible(string texto, out decimal valor)
         {
             texto = texto.Trim();
-            // This is tried first with the invariant culture, where '.' is the decimal point and
-            // ',' groups thousands, so "1,234.56" gives 1234.56.
-            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor)) return true;
+            // Unless the text has a ',' and no '.', this is tried first with the invariant culture,
+            // where '.' is the decimal point and ',' groups thousands, so "1,234.56" gives 1234.56.
+            if (!(texto.Contains(',') && !texto.Contains('.')) && decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor)) return true;
             // Reintento: si trae coma como separador decimal y punto como separador de miles.
             return decimal.TryParse(texto.Replace(".", "").Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valor);
         }
