@@ -38,6 +38,8 @@ namespace IxriZo.Nomina
         private bool _tablasLeidas;
         private bool _riesgoLeido;
         private bool _valoresLeidos;
+        // Vigencia cuyas tablas se muestran en las rejillas.
+        private string _vigenciaCargada;
 
         public FrmNominaTablasFiscales()
         {
@@ -139,6 +141,7 @@ namespace IxriZo.Nomina
                 // Saving is enabled only after both tables are read, so a failed query never lets
                 // empty grids overwrite the stored ones.
                 _tablasLeidas = true;
+                _vigenciaCargada = vigencia;
                 grpIsr.Text = TituloIsr;
                 grpSubsidio.Text = TituloSubsidio;
             }
@@ -310,6 +313,14 @@ namespace IxriZo.Nomina
             {
                 XtraMessageBox.Show(this, "La tarifa ISR y el subsidio de esta vigencia no se pudieron consultar, así que no se guarda nada encima: guardar las tablas vacías BORRARÍA la tarifa. Cierre y vuelva a abrir esta ventana cuando el servidor responda.",
                     Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            if (vigencia != _vigenciaCargada)
+            {
+                XtraMessageBox.Show(this, "Las tablas mostradas no son de la vigencia " + vigencia + ": se cargan las de esa vigencia. Revíselas y vuelva a guardar.",
+                    Titulo, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                CargarTablas();
                 return;
             }
 
