@@ -357,7 +357,17 @@ namespace IxriZo.Notificaciones
         /// </summary>
         private void Reintentar()
         {
-            int re = AlertasService.ReintentarFallidas();
+            int re;
+            try
+            {
+                re = AlertasService.ReintentarFallidas();
+            }
+            catch (Exception ex)
+            {
+                Diagnostico.ErroresUi.Mostrar(this, "FrmAlertasDueno.Reintentar",
+                    "No se pudieron reintentar las alertas fallidas.", ex);
+                return;
+            }
 
             XtraMessageBox.Show(this,
                 re == 0
