@@ -85,10 +85,10 @@ WHERE p.Estatus = 'APROBADA' AND ISNULL(v.Cancelada, 0) = 0
         }
         catch (Exception ex)
         {
-            // Any failure, including a timeout, is only logged and reported as 0, so callers
-            // cannot tell an error from a period with no charges.
+            // Any failure, including a timeout, is logged and rethrown, so callers can tell an
+            // error from a period with no charges.
             AppLogger.Debug("[NetPayConciliacion] aprobado: " + ex.Message, null);
-            return decimal.Zero;
+            throw;
         }
     }
 
@@ -105,7 +105,7 @@ WHERE p.Estatus = 'APROBADA' AND ISNULL(v.Cancelada, 0) = 0
         catch (Exception ex)
         {
             AppLogger.Debug("[NetPayConciliacion] sin resolver: " + ex.Message, null);
-            return 0;
+            throw;
         }
     }
 }
