@@ -79,14 +79,14 @@ namespace IxriZo.Pagos
             var puertosDisponibles = System.IO.Ports.SerialPort.GetPortNames();
             if (puertosDisponibles.Length == 0)
             {
-                Notificar("No se detectaron puertos seriales. Usando modo simulación.");
-                return SimularRespuestaTerminal(monto, tipoTarjeta);
+                Notificar("No se detectaron puertos seriales.");
+                return Fallo("No se detectaron puertos seriales. Verifique la conexión de la terminal.");
             }
 
             if (!Array.Exists(puertosDisponibles, p => p.Equals(_puerto, StringComparison.OrdinalIgnoreCase)))
             {
-                Notificar("Puerto " + _puerto + " no disponible. Usando modo simulación.");
-                return SimularRespuestaTerminal(monto, tipoTarjeta);
+                Notificar("Puerto " + _puerto + " no disponible.");
+                return Fallo("Puerto " + _puerto + " no disponible. Verifique la conexión de la terminal.");
             }
 
             using var serialPort = new System.IO.Ports.SerialPort(_puerto, _baudRate,
