@@ -551,10 +551,8 @@ FROM x
             // A Total of zero or NULL falls back to the sum of quantity times unit price from the
             // detail table. Missing quantities or prices count as 0.
             string importe = Col(cnn, "Pedidos", "Total")
-                ? $"ISNULL(NULLIF(p.Total, 0), (SELECT ISNULL(SUM(ISNULL(d.Cantidad,0) * ISNULL(d.PrecioUnitario,0)), 0)\r\n" +
-                  $"                                                  FROM dbo.{ctx.TablaDetalle} d WHERE d.IdPedido = p.IdPedido))"
-                : $"(SELECT ISNULL(SUM(ISNULL(d.Cantidad,0) * ISNULL(d.PrecioUnitario,0)), 0)\r\n" +
-                  $"                       FROM dbo.{ctx.TablaDetalle} d WHERE d.IdPedido = p.IdPedido)";
+                ? "ISNULL(NULLIF(p.Total, 0), det.SumaDetalle)"
+                : "det.SumaDetalle";
 
             var cmd = new SqlCommand($@"
 SELECT pr.IdUsuario   AS IdRepartidor,
@@ -563,6 +561,8 @@ SELECT pr.IdUsuario   AS IdRepartidor,
        SUM({importe}) AS Importe
 FROM dbo.PedidoRepartidor pr
 INNER JOIN dbo.Pedidos p ON p.IdPedido = pr.IdPedido
+OUTER APPLY (SELECT ISNULL(SUM(ISNULL(d.Cantidad,0) * ISNULL(d.PrecioUnitario,0)), 0) AS SumaDetalle
+             FROM dbo.{ctx.TablaDetalle} d WHERE d.IdPedido = p.IdPedido) det
 {joinU}
 WHERE {string.Join(" AND ", cond)}
 GROUP BY pr.IdUsuario, {exprNombre}", cnn)
