@@ -674,10 +674,10 @@ UPDATE dbo.Pedidos
         //    columna todavía.
         using (var cmd = new SqlCommand(@"
 IF COL_LENGTH('dbo.Pedidos','Vendida') IS NOT NULL
-    UPDATE dbo.Pedidos
+    EXEC sp_executesql N'UPDATE dbo.Pedidos
        SET Vendida = 1,
            IdEstatusPedido = CASE WHEN @cierra = 1 THEN @est ELSE IdEstatusPedido END
-     WHERE IdPedido = @id", cnn, trx))
+     WHERE IdPedido = @id', N'@id INT, @est INT, @cierra INT', @id = @id, @est = @est, @cierra = @cierra", cnn, trx))
         {
             cmd.Parameters.AddWithValue("@id", idPedido);
             cmd.Parameters.AddWithValue("@est", (object?)idEstatusCierre ?? DBNull.Value);
