@@ -316,7 +316,7 @@ VALUES (@t, @id, @est, @u, @nota)", cnn, trx))
                 int stagingId = Convert.ToInt32(r["Id"]);
                 try
                 {
-                    int idCot = ImportarUno(stagingId, r["NumeroPedidoWeb"]?.ToString(), r["Payload"]?.ToString() ?? "");
+                    int idCot = ImportarUno(stagingId, r.IsNull("NumeroPedidoWeb") ? null : r["NumeroPedidoWeb"].ToString(), r["Payload"]?.ToString() ?? "");
                     ok++;
                     sb.AppendLine($"#{stagingId} → cotización {idCot}");
                 }
