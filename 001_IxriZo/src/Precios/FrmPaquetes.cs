@@ -274,7 +274,7 @@ public class FrmPaquetes : XtraForm
                         var solo = r["SoloLectura"];
                         // SoloLectura can come as bool or as a number; any nonzero value means
                         // read-only. DBNull would make Convert fail.
-                        var soloLectura = solo is bool bol ? bol : Convert.ToInt32(solo ?? 0) != 0;
+                        var soloLectura = solo is bool bol ? bol : solo != DBNull.Value && Convert.ToInt32(solo ?? 0) != 0;
                         r["Acceso"] = soloLectura ? "Solo consulta" : string.Empty;
                     }
                 }
