@@ -224,8 +224,9 @@ namespace IxriZo.Precios
 
 		private static bool Sondear(SqlConnection cnn, SqlTransaction trx, string clave, string sql, params (string n, string v)[] ps)
 		{
-			// Results are cached by key only, without server or database, so the first
-			// connection's answer is used for every later connection in the process.
+			// Results are cached per server, database and key, so different databases reached
+			// from one process keep separate answers.
+			clave = cnn.DataSource + "|" + cnn.Database + "|" + clave;
 			if (_existe.TryGetValue(clave, out var value))
 			{
 				return value;
