@@ -117,10 +117,12 @@ namespace IxriZo.Produccion
                         o.TiempoEstandarMin, (object?)o.TiempoRealMin ?? DBNull.Value,
                         o.Eficiencia == 0 ? (object)DBNull.Value : o.Eficiencia,
                         o.CostoMO, wip[i].WipAcumulado, o.Estado);
-                    totalEst += o.TiempoEstandarMin;
-                    // Only operations with recorded real time add to totalReal, while every
-                    // operation adds to totalEst.
-                    if (o.TiempoRealMin.HasValue) totalReal += o.TiempoRealMin.Value;
+                    // Only operations with recorded real time add to totalEst and totalReal.
+                    if (o.TiempoRealMin.HasValue)
+                    {
+                        totalEst += o.TiempoEstandarMin;
+                        totalReal += o.TiempoRealMin.Value;
+                    }
                 }
                 _grid.DataSource = dt;
 
