@@ -28,6 +28,18 @@ namespace IxriZo.Produccion
         }
 
         private bool _verCostos;
+        private readonly Font _fuenteNegrita = new Font("Segoe UI", 10f, FontStyle.Bold);
+
+        // Quita las columnas del tablero y las libera cuando termina el evento en curso, porque
+        // quien llama puede ser un control de esas mismas columnas.
+        private void LimpiarTablero()
+        {
+            var viejos = pnlTablero.Controls.Cast<System.Windows.Forms.Control>().ToArray();
+            pnlTablero.Controls.Clear();
+            if (viejos.Length == 0) { return; }
+            if (IsHandleCreated) { BeginInvoke(new Action(() => { foreach (var c in viejos) { c.Dispose(); } })); }
+            else { foreach (var c in viejos) { c.Dispose(); } }
+        }
 
         private void FrmTrackerProduccion_Load(object sender, EventArgs e) => Refrescar();
 
@@ -46,7 +58,7 @@ namespace IxriZo.Produccion
         private void Refrescar()
         {
             pnlTablero.SuspendLayout();
-            pnlTablero.Controls.Clear();
+            LimpiarTablero();
             try
             {
                 // When the stage tables do not exist, only the notice is shown. Returning here
@@ -98,7 +110,7 @@ namespace IxriZo.Produccion
                 string folio = IxriZo.Diagnostico.ErroresUi.Registrar("FrmTrackerProduccion.Refrescar", ex);
                 // Columns that were already added before the failure are removed, so stale and
                 // partial data is never shown next to the error.
-                pnlTablero.Controls.Clear();
+                LimpiarTablero();
                 pnlTablero.Controls.Add(new LabelControl
                 {
                     Text = "No se pudo leer el tablero de producción; lo que se ve no son las órdenes de hoy. " +
@@ -120,7 +132,7 @@ namespace IxriZo.Produccion
             var col = new System.Windows.Forms.Panel { Location = new Point(x, 4), Size = new Size(236, alto), BackColor = Color.FromArgb(236, 239, 243), BorderStyle = BorderStyle.None };
             var header = new System.Windows.Forms.Panel { Dock = DockStyle.Top, Height = 34, BackColor = color };
             var lbl = new LabelControl { Text = $"{nombre}  ({cards.Count})", Location = new Point(8, 8), AutoSizeMode = LabelAutoSizeMode.None, Size = new Size(220, 18) };
-            lbl.Appearance.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
+            lbl.Appearance.Font = _fuenteNegrita;
             lbl.Appearance.ForeColor = LuminanciaTexto(color);
             lbl.Appearance.Options.UseFont = true;
             lbl.Appearance.Options.UseForeColor = true;
@@ -140,9 +152,9 @@ namespace IxriZo.Produccion
                 body.Controls.Add(CrearTarjeta(t, color));
             }
             col.Controls.Add(body);
-            // The header is moved to child index 0 after the body is added. The header and the
-            // Fill body are docked according to this z-order.
-            col.Controls.SetChildIndex(header, 0);
+            // The body is moved to child index 0 after it is added, so it docks last and the Fill
+            // body only takes the space below the header.
+            col.Controls.SetChildIndex(body, 0);
             return col;
         }
 
@@ -191,7 +203,7 @@ namespace IxriZo.Produccion
             card.Controls.Add(new System.Windows.Forms.Panel { BackColor = colorEtapa, Location = new Point(0, 0), Size = new Size(5, 130) });
 
             var lblFolio = new LabelControl { Text = t.Folio, Location = new Point(12, 6), AutoSizeMode = LabelAutoSizeMode.None, Size = new Size(CardAncho - 20, 18) };
-            lblFolio.Appearance.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
+            lblFolio.Appearance.Font = _fuenteNegrita;
             lblFolio.Appearance.Options.UseFont = true;
             card.Controls.Add(lblFolio);
 
@@ -398,6 +410,7 @@ namespace IxriZo.Produccion
         {
             if (disposing && components != null) { components.Dispose(); }
             base.Dispose(disposing);
+            if (disposing) { _fuenteNegrita.Dispose(); }
         }
 
         private void InitializeComponent()
