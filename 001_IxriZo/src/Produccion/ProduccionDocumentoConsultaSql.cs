@@ -99,7 +99,7 @@ namespace IxriZo.Produccion {
         // El costo de insumos de cada orden y, con documento, lo que se excluye porque los insumos
         // salieron de lo producido dentro del mismo documento: todo el costo cuando lo consumido no
         // pasa de lo producido, y la parte proporcional cuando sí.
-        private static string CostoNetoDelDocumento(bool hayDocumentos)
+        private static string CostoNetoDelDocumento(bool hayDocumentos, string where)
         {
             // This is the input cost of each single order. SeleccionCostoNeto sums it over all
             // orders grouped into the row.
@@ -117,18 +117,21 @@ OUTER APPLY (SELECT SUM(ISNULL(i.CostoTotal, 0)) AS Total
             // × 4 / 10 = 20 excluded. Articles consumed but never produced inside the document are
             // never excluded.
             string parcel = $@"
+CROSS APPLY (SELECT o.IdDocumentoProduccion AS IdDocumento) od
 OUTER APPLY (SELECT SUM(CASE WHEN c.Consumido <= p.Producido THEN c.Costo
                              ELSE c.Costo * p.Producido / c.Consumido END) AS Excluido
                FROM (SELECT i.IdArticuloInsumo AS IdArticulo,
                             SUM(ISNULL(i.CantidadConsumida, 0)) AS Consumido, SUM(ISNULL(i.CostoTotal, 0)) AS Costo
                        FROM dbo.OrdenProduccionInsumos i
-                       JOIN dbo.OrdenesProduccion oc ON oc.IdOrden = i.IdOrden
-                      WHERE oc.IdDocumentoProduccion = o.IdDocumentoProduccion
+                       JOIN dbo.OrdenesProduccion o ON o.IdOrden = i.IdOrden
+                       LEFT JOIN dbo.DocumentosProduccion d ON d.IdDocumentoProduccion = o.IdDocumentoProduccion
+                      WHERE o.IdDocumentoProduccion = od.IdDocumento AND {Aplicada}{where ?? string.Empty}
                       GROUP BY i.IdArticuloInsumo) c
-               JOIN (SELECT op.IdArticuloPT AS IdArticulo, SUM(ISNULL(op.CantidadProducida, 0)) AS Producido
-                       FROM dbo.OrdenesProduccion op
-                      WHERE op.IdDocumentoProduccion = o.IdDocumentoProduccion
-                      GROUP BY op.IdArticuloPT) p ON p.IdArticulo = c.IdArticulo
+               JOIN (SELECT o.IdArticuloPT AS IdArticulo, SUM(ISNULL(o.CantidadProducida, 0)) AS Producido
+                       FROM dbo.OrdenesProduccion o
+                       LEFT JOIN dbo.DocumentosProduccion d ON d.IdDocumentoProduccion = o.IdDocumentoProduccion
+                      WHERE o.IdDocumentoProduccion = od.IdDocumento AND {Aplicada}{where ?? string.Empty}
+                      GROUP BY o.IdArticuloPT) p ON p.IdArticulo = c.IdArticulo
               WHERE c.Consumido > 0) ex";
 
             return cost_total + parcel;
@@ -187,7 +190,7 @@ OUTER APPLY (SELECT SUM(CASE WHEN c.Consumido <= p.Producido THEN c.Costo
             string cajero   = hayDocumentos ? "COALESCE(d.IdUsuario, o.IdUsuario)" : "o.IdUsuario";
             string costoSel = verCostos ? $@"
        {SeleccionCostoNeto(hayDocumentos)} AS Costo,"        : "";
-            string costoJoin = verCostos ? CostoNetoDelDocumento(hayDocumentos) : "";
+            string costoJoin = verCostos ? CostoNetoDelDocumento(hayDocumentos, where) : "";
 
             return $@"
 SELECT {clave}                                          AS Clave,
