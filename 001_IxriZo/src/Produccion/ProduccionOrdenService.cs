@@ -827,9 +827,15 @@ ORDER BY o.FechaFin DESC", cnn);
                         ObservacionKardex("Producción", folio, folioDocumento, "consumo excedente de insumos"),
                         trx, idOrden, null, null, false, folio, "OrdenProduccion", false);
                 if (sobrante.Count > 0)
+                {
+                    InventarioService.RegistrarMovimiento("Ajuste Salida", almWip,
+                        Nombrados(cnn, trx, sobrante.Select(l => new InventarioService.LineaMovimiento { IdArticulo = l.IdArticulo, Cantidad = l.Cantidad, CostoUnitario = l.CostoUnitario }).ToList()),
+                        ObservacionKardex("Producción", folio, folioDocumento, "salida de sobrante de proceso/WIP"),
+                        trx, idOrden, null, null, false, folio, "OrdenProduccion", false);
                     InventarioService.RegistrarMovimiento("Ajuste Entrada", idAlmIns, Nombrados(cnn, trx, sobrante),
                         ObservacionKardex("Producción", folio, folioDocumento, "retorno de sobrante de proceso/WIP"),
                         trx, idOrden, null, null, false, folio, "OrdenProduccion", false);
+                }
             }
 
             // Entrada del producto terminado y de los subproductos.
