@@ -429,9 +429,9 @@ namespace IxriZo.Produccion
             // on to RecetaNodo.
             if (cab.RendimientoBase <= 0)
                 throw new RecetaInvalidaException("El rendimiento base debe ser mayor que cero.");
-            // Only the line count is checked here. Lines that are later discarded as empty still
-            // let validation pass.
-            if (cab.Lineas.Count == 0)
+            // Only lines that the save keeps are counted here. Lines that are later discarded as
+            // empty do not let validation pass.
+            if (!cab.Lineas.Any(l => ((l.EsSubReceta && l.IdRecetaSub > 0) || l.IdArticuloInsumo > 0) && l.Cantidad > 0))
                 throw new RecetaInvalidaException("La receta debe tener al menos un insumo.");
         }
 
