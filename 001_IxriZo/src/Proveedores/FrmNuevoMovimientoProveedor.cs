@@ -311,7 +311,8 @@ namespace IxriZo.Proveedores
             {
                 _lueCompra.Properties.DataSource = RebajaProveedorService.ComprasDelProveedor(_idProveedor);
             }
-            else if (LlevaIva)
+
+            if (LlevaIva)
                 CargarTasasIva();
         }
 
