@@ -387,7 +387,9 @@ namespace IxriZo.Proveedores
             {
                 // Sin esto la ventana se cierra sin dejar rastro y el usuario no sabe si el pago se aplicó.
                 IxriZo.Diagnostico.ErroresUi.Mostrar(this, "FrmPagosProveedor.BtnRegistrarPago_Click",
-                    "No se registró el pago: ni la cuenta del proveedor ni la caja cambiaron.", ex);
+                    resultadoPago == null
+                        ? "No se registró el pago: ni la cuenta del proveedor ni la caja cambiaron."
+                        : "El pago SÍ quedó registrado, pero no se pudo actualizar la pantalla. No lo registre de nuevo.", ex);
             }
 
             // FUERA del try: el pago YA quedó registrado; el recibo se imprime después. SI.26-IV.
