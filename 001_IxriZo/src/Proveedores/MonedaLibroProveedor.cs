@@ -108,7 +108,7 @@ SELECT CASE WHEN COL_LENGTH('dbo.MovimientosProveedores','Moneda') IS NOT NULL
         // The ledger amount wins over the one derived from the purchase; with neither, the
         // fragment is a typed NULL.
         return fromLibro.Length > 0 && fromCompra.Length > 0
-            ? $"CAST(COALESCE({fromLibro}, {fromCompra}) AS DECIMAL(18,2))"
+            ? $"CAST(COALESCE({fromLibro}, CASE WHEN NULLIF(RTRIM({mp}.Moneda), N'') IS NULL OR RTRIM({mp}.Moneda) = RTRIM({AliasCompra}.Moneda) THEN {fromCompra} END) AS DECIMAL(18,2))"
             : fromLibro.Length > 0 ? $"CAST({fromLibro} AS DECIMAL(18,2))"
             : fromCompra.Length > 0 ? $"CAST({fromCompra} AS DECIMAL(18,2))" : "CAST(NULL AS DECIMAL(18,2))";
     }
