@@ -110,15 +110,16 @@ SELECT ISNULL(SUM(CASE WHEN Concepto = N'CancelacionDevolucion' THEN -Monto ELSE
    AND Concepto IN (N'DevolucionMercancia', N'CancelacionDevolucion',
                     N'Descuento', N'Bonificacion')", idCompra);
         // Las NC se cuentan por la APLICACI&Oacute;N, que es la fuente comprobable del v&iacute;nculo.
-        decimal ncs = Escalar(cnn, trx, @"
+        string filtroCancelado = MovimientosProveedoresService.ColumnaExiste("NotasCreditoProveedor", "Cancelado", trx)
+            ? " AND ISNULL(n.Cancelado, 0) = 0" : "";
+        decimal ncs = Escalar(cnn, trx, $@"
 IF OBJECT_ID(N'dbo.NotasCreditoProveedorAplicaciones', N'U') IS NULL OR OBJECT_ID(N'dbo.NotasCreditoProveedor', N'U') IS NULL
     SELECT CAST(0 AS DECIMAL(18,2))
 ELSE EXEC sp_executesql N'
 SELECT ISNULL(SUM(ISNULL(a.ImporteAplicado, 0)), 0)
   FROM dbo.NotasCreditoProveedorAplicaciones a
  INNER JOIN dbo.NotasCreditoProveedor n ON n.IdNotaCredito = a.IdNotaCredito
- WHERE a.TipoDocumento = N''COMPRA'' AND a.IdDocumento = @v
-   AND (COL_LENGTH(''dbo.NotasCreditoProveedor'', ''Cancelado'') IS NULL OR ISNULL(n.Cancelado, 0) = 0)',
+ WHERE a.TipoDocumento = N''COMPRA'' AND a.IdDocumento = @v{filtroCancelado}',
  N'@v INT', @v = @v", idCompra);
         // The note query runs through sp_executesql, so it is only compiled when both tables
         // exist; otherwise notes add 0. Cancelled notes are excluded only when the Cancelado
