@@ -168,6 +168,8 @@ namespace IxriZo.Recargas
             var visible = !string.IsNullOrWhiteSpace(msg);
             _pnlMensaje.Visible = visible;
             _lblMensaje.Text = visible ? msg : string.Empty;
+            _pnlDetalle.Top = visible ? _pnlMensaje.Bottom : _pnlMensaje.Top;
+            _pnlDetalle.Height = ClientSize.Height - _pnlDetalle.Top;
         }
 
         private void BuildUI()
@@ -219,8 +221,9 @@ namespace IxriZo.Recargas
             _lblMensaje.Appearance.ForeColor = System.Drawing.Color.FromArgb(100, 60, 0);
             _pnlMensaje.Controls.Add(_lblMensaje);
             Controls.Add(_pnlMensaje);
-            // The message strip lies over the top of the content panels, which start at the same
-            // y. BringToFront keeps it visible above them.
+            // The message strip lies over the top of the category and carrier panels, which start
+            // at the same y; the detail panel moves below it while it shows. BringToFront keeps it
+            // visible above them.
             _pnlMensaje.BringToFront();
         }
 
