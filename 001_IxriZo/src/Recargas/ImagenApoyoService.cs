@@ -93,7 +93,8 @@ public sealed class ImagenApoyoService
             var datos = await DescargarAsync(u, ct).ConfigureAwait(false);
             if (datos == null)
             {
-                // Every null result, whether from a status code, size, non-image content or
+                if (ct.IsCancellationRequested) return null;
+                // Every other null result, whether from a status code, size, non-image content or
                 // timeout, marks the address and blocks retries for MinutosSinInsistir minutes.
                 _fallidas[u] = DateTime.UtcNow;
                 return null;
