@@ -42,9 +42,10 @@ internal static class GridViewHelper
         // valid row always counts as new.
         int ultimo = int.MinValue;
 
-        // Focus changes, including programmatic ones, only record the handle here and never call
-        // cargar.
-        view.FocusedRowChanged += (_, e) => ultimo = e.FocusedRowHandle;
+        // Focus changes, including programmatic ones, only record the focused handle here. They
+        // never call cargar and leave the loaded handle untouched.
+        int enfocado = int.MinValue;
+        view.FocusedRowChanged += (_, e) => enfocado = e.FocusedRowHandle;
 
         view.RowClick += (_, _) =>
         {
