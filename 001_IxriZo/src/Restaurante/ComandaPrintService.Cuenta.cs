@@ -249,7 +249,7 @@ namespace IxriZo.Restaurante
                     decimal importe = comandas.ImporteSinDescuento(c.IdArticulo, c.Cantidad, c.PrecioUnitario, c.Descuento, c.Total, esPlataforma);
                     subtotal += importe;
                     items.Add((c.IdDetalle, c.Cantidad, c.Articulo, c.PrecioUnitario, importe,
-                               ObtenerModificadoresLineaTexto(c.IdDetalle), c.Notas, c.Categoria));
+                               ObtenerModificadoresLineaTexto(c.IdDetalle, cnn, txExterna), c.Notas, c.Categoria));
                 }
                 if (porCategoria)
                     items = items.OrderBy(l => l.Categoria, StringComparer.CurrentCultureIgnoreCase).ToList();
@@ -359,7 +359,7 @@ namespace IxriZo.Restaurante
                     {
                         // ObtenerComponentesKit returns an empty list on error, so a failed read
                         // prints the item without its components.
-                        foreach (var (slot, nombre) in ObtenerComponentesKit(it.IdDetalle))
+                        foreach (var (slot, nombre) in ObtenerComponentesKit(it.IdDetalle, cnn, txExterna))
                         {
                             string componente = string.IsNullOrEmpty(slot) ? "   · " + nombre : "   · " + slot + ": " + nombre;
                             foreach (string r in Envolver(componente, w, "     "))
@@ -746,18 +746,17 @@ namespace IxriZo.Restaurante
             }
         }
 
-        private string ObtenerModificadoresLineaTexto(int idDetalle)
+        private string ObtenerModificadoresLineaTexto(int idDetalle, SqlConnection cnn, SqlTransaction tx)
         {
-            // This opens its own connection, outside any transaction the caller holds. Unlike the
+            // This reads through the bill's connection and transaction. Unlike the
             // kit reader, an error here is not caught, so it stops the bill.
-            using (var cnn = Abrir())
             using (var cmd = new SqlCommand(@"
                 SELECT CASE Tipo WHEN 1 THEN 'SIN '
                                 WHEN 3 THEN '+ '
                                 ELSE 'con ' END + NombreSnapshot AS Txt
                 FROM   dbo.DetalleComandaModificadores
                 WHERE  IdDetalleComanda = @id
-                ORDER  BY IdDetalleComandaModif", cnn))
+                ORDER  BY IdDetalleComandaModif", cnn, tx))
             {
                 cmd.Parameters.AddWithValue("@id", idDetalle);
                 var textos = new List<string>();
@@ -770,17 +769,16 @@ namespace IxriZo.Restaurante
             }
         }
 
-        private List<(string Slot, string Nombre)> ObtenerComponentesKit(int idDetalle)
+        private List<(string Slot, string Nombre)> ObtenerComponentesKit(int idDetalle, SqlConnection cnn, SqlTransaction tx)
         {
             var componentes = new List<(string Slot, string Nombre)>();
             try
             {
-                using (var cnn = Abrir())
                 using (var cmd = new SqlCommand(@"
                     SELECT EtiquetaSlot, NombreSnapshot
                     FROM   dbo.DetalleComandaKitItems
                     WHERE  IdDetalleComanda = @id
-                    ORDER  BY IdDetalleComandaKitItem", cnn))
+                    ORDER  BY IdDetalleComandaKitItem", cnn, tx))
                 {
                     cmd.Parameters.AddWithValue("@id", idDetalle);
                     using (var rd = cmd.ExecuteReader())
