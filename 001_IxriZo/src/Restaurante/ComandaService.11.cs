@@ -70,6 +70,7 @@ public sealed partial class ComandaService
 
         var aEnviar = partidas
             .Where(c => IxriZo.Core.Restaurante.TiemposOrdenado.SeEnvia(cat, conTiempos, c.Tiempo, corte))
+            .OrderBy(c => cat.Rango(c.Tiempo))
             .ToList();
         // Nothing in this course's cutoff is pending. It returns before any stock read or
         // transaction.
