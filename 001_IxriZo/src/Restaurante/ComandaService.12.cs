@@ -258,7 +258,7 @@ public sealed partial class ComandaService
                                 SELECT IdDetalleComanda,
                                        ROW_NUMBER() OVER (ORDER BY Linea, IdDetalleComanda) AS rn
                                 FROM   dbo.DetalleComandas
-                                WHERE  IdComanda = @o AND Status <> 5)
+                                WHERE  IdComanda = @o AND ISNULL(Status, 1) <> 5)
                             UPDATE d
                                SET d.IdComanda = @d, d.Linea = @base + x.rn
                             FROM dbo.DetalleComandas d
