@@ -309,11 +309,13 @@ namespace IxriZo.Restaurante
 
                 // 1. Mover la comanda a la nueva mesa
                 using (var cmd1 = new SqlCommand(
-                    "UPDATE dbo.MaestroComandas SET IdMesa = @nueva WHERE IdComanda = @id", cnn, tx))
+                    "UPDATE dbo.MaestroComandas SET IdMesa = @nueva WHERE IdComanda = @id AND Status NOT IN (5,6) AND ISNULL(IdMesa, 0) = @actual", cnn, tx))
                 {
                     cmd1.Parameters.AddWithValue("@nueva", idMesaNueva);
                     cmd1.Parameters.AddWithValue("@id",    idComanda);
-                    cmd1.ExecuteNonQuery();
+                    cmd1.Parameters.AddWithValue("@actual", idMesaActual);
+                    if (cmd1.ExecuteNonQuery() == 0)
+                        throw new InvalidOperationException("La cuenta ya no está abierta o ya cambió de mesa.");
                 }
 
                 // 1b. El tiempo de preparación (si existe) sigue a la comanda.
