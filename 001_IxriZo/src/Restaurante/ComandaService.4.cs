@@ -99,14 +99,15 @@ namespace IxriZo.Restaurante
 
                 // Insertar la línea nueva con la cantidad partida.
                 int idNuevo;
-                // The new line is inserted with Status 1 whatever the status of the original line.
+                // The new line is inserted with the same Status as the original line.
                 // Notas and PrecioUnitario are copied unchanged, because the unit price does not
                 // depend on quantity.
                 using (var cmd = new SqlCommand(@"
                     INSERT INTO dbo.DetalleComandas
                         (IdComanda, IdArticulo, Linea, Cantidad, PrecioUnitario, Descuento,
                          Subtotal, IVA, Total, Status, Notas, NumLugar)
-                    VALUES (@c, @a, @l, @cant, @p, @d, @s, @iva, @t, 1, @n, @lugar);
+                    VALUES (@c, @a, @l, @cant, @p, @d, @s, @iva, @t,
+                            (SELECT Status FROM dbo.DetalleComandas WHERE IdDetalleComanda = @orig), @n, @lugar);
                     SELECT CAST(SCOPE_IDENTITY() AS INT);", cnn, tx))
                 {
                     cmd.Parameters.AddWithValue("@c", idComanda);
@@ -120,6 +121,7 @@ namespace IxriZo.Restaurante
                     cmd.Parameters.AddWithValue("@t", totalMover);
                     cmd.Parameters.AddWithValue("@n", notas);
                     cmd.Parameters.AddWithValue("@lugar", nuevoLugar);
+                    cmd.Parameters.AddWithValue("@orig", idDetalleComanda);
                     idNuevo = Convert.ToInt32(cmd.ExecuteScalar());
                 }
 
