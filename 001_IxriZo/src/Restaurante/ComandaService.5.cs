@@ -484,15 +484,15 @@ namespace IxriZo.Restaurante
         private (string tipo, decimal tasa) ResolverIepsComanda(int idArticulo)
         {
             if (idArticulo <= 0) return ("", 0m);
-            // The cache also keeps the empty result for articles without IEPS or whose lookup
-            // failed, so a failed lookup is not retried for the life of this instance.
+            // The cache also keeps the empty result for articles without IEPS; a failed lookup
+            // is not cached, so a later call retries it.
             if (_cacheIepsComanda.TryGetValue(idArticulo, out var c)) return c;
 
             var r = ("", 0m);
-            // A fiscal-profile error is logged at debug level and the article is cached as having
-            // no IEPS.
+            // A fiscal-profile error is logged at debug level and the article is reported as
+            // having no IEPS for this call only.
             try { r = IepsDePerfil(new IxriZo.Fiscal.PerfilFiscalService().Resolver(idArticulo)); }
-            catch (Exception ex) { IxriZo.Helpers.AppLogger.Debug("[ComandaService] IEPS: " + ex.Message); }
+            catch (Exception ex) { IxriZo.Helpers.AppLogger.Debug("[ComandaService] IEPS: " + ex.Message); return r; }
             _cacheIepsComanda[idArticulo] = r;
             return r;
         }
