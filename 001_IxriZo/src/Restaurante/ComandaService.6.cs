@@ -538,6 +538,7 @@ namespace IxriZo.Restaurante
                 // Promotions are reconciled before the order totals are recalculated, and both
                 // happen before the commit so the order is never left with stale totals.
                 ReconciliarPromocionesEnTx(idComanda, cnn, tx);
+                ReaplicarDescuentoVigente(idComanda, cnn, tx);
                 RecalcularTotalesComanda(idComanda, cnn, tx);
                 tx.Commit();
             }
