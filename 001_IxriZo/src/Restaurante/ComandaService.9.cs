@@ -409,9 +409,10 @@ public sealed partial class ComandaService
             }
             catch (Exception ex)
             {
-                // If the basic insert also fails, the error is only logged. The close goes on
-                // without a payment row.
+                // If the basic insert also fails, the error is logged and rethrown, so the close
+                // does not commit without a payment row.
                 Helpers.AppLogger.Debug($"[ComandaService] {ex.Message}");
+                throw;
             }
         }
     }
