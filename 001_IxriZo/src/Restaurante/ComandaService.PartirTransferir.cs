@@ -46,7 +46,7 @@ public sealed partial class ComandaService
             // rewritten.
             using (var cmd = new SqlCommand(
                 "SELECT IdComanda, IdArticulo, Cantidad, PrecioUnitario, ISNULL(Descuento,0), " +
-                "       Subtotal, IVA, Total, ISNULL(Notas,'') " +
+                "       Subtotal, IVA, Total, ISNULL(Notas,''), ISNULL(Status,1) " +
                 "FROM dbo.DetalleComandas WITH (UPDLOCK, HOLDLOCK) " +
                 "WHERE IdDetalleComanda = @id", cnn, tx))
             {
@@ -54,6 +54,8 @@ public sealed partial class ComandaService
                 using var r = cmd.ExecuteReader();
                 if (!r.Read())
                     throw new InvalidOperationException("La partida ya no existe.");
+                if (Convert.ToInt32(r[9]) == 5)
+                    throw new InvalidOperationException("La partida está cancelada.");
 
                 idComanda = Convert.ToInt32(r[0]);
                 idArticulo = Convert.ToInt32(r[1]);
