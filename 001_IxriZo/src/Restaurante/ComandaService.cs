@@ -405,6 +405,7 @@ namespace IxriZo.Restaurante
                     descuento = Math.Round(descuento / linea.Cantidad * nuevaCantidad, 2, MidpointRounding.AwayFromZero);
 
                 ReescribirLineaEnTx(cnn, tx, idDetalle, linea.IdArticulo, nuevaCantidad, precio, descuento, tasaIva);
+                ActualizarImporteNoCobradoEnTx(cnn, tx, idDetalle, linea.IdArticulo, nuevaCantidad, precio, tasaIva);
 
                 // Tras corregir el precio, el PrecioDeLista viejo ya no sirve como
                 // referencia: se pone en cero.
