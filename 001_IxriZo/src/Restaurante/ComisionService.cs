@@ -59,10 +59,10 @@ namespace IxriZo.Restaurante
                             Convert.ToBoolean(r["Activo"]),
                             r["NivelPrecio"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["NivelPrecio"])));
             }
-            catch (Exception ex) { AppLogger.Debug("[Comisiones] " + ex.Message); }
+            catch (Exception ex) { AppLogger.Debug("[Comisiones] " + ex.Message); throw; }
             finally { if (propia) c.Dispose(); }
-            // Errors are logged and swallowed, so the list may be empty or partial. Callers then
-            // calculate with fewer rules instead of failing.
+            // Errors are logged and rethrown, so callers never calculate with an empty or partial
+            // list of rules.
             return reglas;
         }
 
@@ -318,10 +318,12 @@ namespace IxriZo.Restaurante
                 // El mesero y cuanto se le habia atribuido en total.
                 int idMesero = 0;
                 decimal devengadoTotal = 0m;
+                DateTime fechaVenta = HorarioSistema.Ahora();
                 // Only the waiter with the largest positive net on the sale is picked. Every
                 // reversal from a return goes to that one waiter.
                 using (var cmd = new SqlCommand(@"
-                    SELECT TOP 1 IdMesero, SUM(Importe) AS Neto
+                    SELECT TOP 1 IdMesero, SUM(Importe) AS Neto,
+                           MIN(CASE WHEN EsReversa = 0 THEN Fecha END) AS FechaVenta
                     FROM   dbo.ComisionesDevengadas
                     WHERE  Activo = 1 AND IdDocumento = @d AND OrigenDocumento = N'Venta'
                     GROUP  BY IdMesero
@@ -334,6 +336,7 @@ namespace IxriZo.Restaurante
                         {
                             idMesero = Convert.ToInt32(r["IdMesero"]);
                             devengadoTotal = Convert.ToDecimal(r["Neto"]);
+                            if (r["FechaVenta"] != DBNull.Value) fechaVenta = Convert.ToDateTime(r["FechaVenta"]);
                         }
                 }
 
@@ -358,8 +361,8 @@ namespace IxriZo.Restaurante
 
                 // Comision que corresponde a lo devuelto, calculada con las mismas reglas.
                 decimal aDescontar = ComisionCalculo.CalcularDocumento(aRevertir, idMesero,
-                                        HorarioSistema.Ahora(), reglas).Item1;
-                // A return that earns no commission under the current rules changes nothing.
+                                        fechaVenta, reglas).Item1;
+                // A return that earns no commission under the rules of the sale date changes nothing.
                 if (aDescontar <= 0m) { if (propia) prop.Commit(); return 0m; }
 
                 // No se puede revertir mas de lo devengado que hay (puede haber reglas por
