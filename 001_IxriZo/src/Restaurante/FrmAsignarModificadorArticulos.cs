@@ -87,6 +87,8 @@ namespace IxriZo.Restaurante
             {
                 XtraMessageBox.Show("No se pudieron cargar los artículos:\n" + ex.Message,
                     "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                btnGuardar.Enabled = false;
+                AcceptButton = null;
             }
         }
 
