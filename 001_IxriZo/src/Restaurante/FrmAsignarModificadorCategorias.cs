@@ -80,6 +80,7 @@ namespace IxriZo.Restaurante
             catch (Exception ex)
             {
                 XtraMessageBox.Show(ex.Message, "Modificadores", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Close();
             }
         }
 
