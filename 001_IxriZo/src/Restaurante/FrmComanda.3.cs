@@ -242,9 +242,9 @@ namespace IxriZo.Restaurante
             try
             {
                 var (tabla, colId, familias, _) = Agrup();
-                // Cached photos are disposed and the cache emptied so PrecargarFotos fills it
-                // fresh for this group set.
-                foreach (var img in _fotoCat.Values) img?.Dispose();
+                // Cached photos are set aside and the cache emptied so PrecargarFotos fills it
+                // fresh for this group set; the old photos are disposed once their buttons are gone.
+                var fotosViejas = _fotoCat.Values.ToList();
                 _fotoCat.Clear();
 
                 using var cnn = new SqlConnection(ConexionRouter.CadenaActiva());
@@ -267,6 +267,7 @@ namespace IxriZo.Restaurante
                 // Old buttons are disposed here, and their context menus go with them through the
                 // Disposed handler.
                 ControlesUi.VaciarYLiberar(flowCategorias, this);
+                foreach (var img in fotosViejas) img?.Dispose();
 
                 // Botones fijos al inicio: Frecuentes y Todas.
                 flowCategorias.Controls.Add(CrearBotonCategoria(-2, "⭐  Frecuentes", Paleta.Naranja, null));
