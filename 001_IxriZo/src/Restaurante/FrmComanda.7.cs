@@ -85,7 +85,7 @@ namespace IxriZo.Restaurante
             pnlIzq.Width = 530;
 
             pnlCategoriasWrap.Dock = DockStyle.Top;
-            pnlCategoriasWrap.Height = 150;
+            pnlCategoriasWrap.Height = 6 + AireTexto + 190 + 4;
             pnlCategoriasWrap.Padding = new Padding(6, 4, 6, 4);
 
             lblCategoriaTitulo.Text = "Categorías";
