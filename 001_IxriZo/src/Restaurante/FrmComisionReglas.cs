@@ -160,9 +160,16 @@ public sealed class FrmComisionReglas : XtraForm
                     $"Esta tarifa ya pagó {usos} comisión(es) y no se puede borrar: el reporte de esos " +
                     "pagos dejaría de poder explicar con qué se calcularon.\n\n¿Desactivarla?",
                     "No se puede eliminar", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-                // This reuses the toggle, so the rule's Activo value is flipped rather than forced
-                // to 0.
-                if (r == System.Windows.Forms.DialogResult.Yes) AlternarActivo();
+                // The rule's Activo value is forced to 0, so an already inactive rule stays
+                // inactive.
+                if (r == System.Windows.Forms.DialogResult.Yes)
+                {
+                    using var off = new SqlCommand(
+                        "UPDATE dbo.ComisionReglas SET Activo = 0 WHERE IdReglaComision = @id", cn);
+                    off.Parameters.AddWithValue("@id", id);
+                    off.ExecuteNonQuery();
+                    Cargar();
+                }
                 // A used rule is never deleted, whatever the user answers.
                 return;
             }
