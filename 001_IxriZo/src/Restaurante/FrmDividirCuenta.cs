@@ -297,6 +297,7 @@ namespace IxriZo.Restaurante
         private void CargarLineas()
         {
             // The schema is rebuilt on every load because this method also runs after each split.
+            _dtLineas.Rows.Clear();
             _dtLineas.Columns.Clear();
             _dtLineas.Columns.Add("IdDetalle", typeof(int));
             _dtLineas.Columns.Add("Articulo", typeof(string));
