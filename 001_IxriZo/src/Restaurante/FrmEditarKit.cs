@@ -245,6 +245,7 @@ namespace IxriZo.Restaurante
             // and 5 become 5 and 3, and every other slot keeps its value.
             int o1  = Convert.ToInt32(_view.GetRowCellValue(r, "Orden"));
             int o2  = Convert.ToInt32(_view.GetRowCellValue(r2, "Orden"));
+            if (o1 == o2) o2 = o1 + delta;
             try
             {
                 using (var cn = new SqlConnection(ConexionRouter.CadenaActiva()))
