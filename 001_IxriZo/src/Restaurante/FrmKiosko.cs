@@ -1100,7 +1100,7 @@ namespace IxriZo.Restaurante
         private void PintarCarrito()
         {
             _flowCarrito.SuspendLayout();
-            _flowCarrito.Controls.Clear();
+            ControlesUi.VaciarYLiberar(_flowCarrito, this);
 
             // Un renglón por ítem, con las cantidades y el monto del importe.
             int anchoRenglon = Math.Max(200, _flowCarrito.ClientSize.Width - _flowCarrito.Padding.Horizontal
