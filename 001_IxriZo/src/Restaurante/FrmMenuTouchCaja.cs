@@ -512,7 +512,7 @@ ORDER  BY ISNULL(ac.Orden, 999999), a.Nombre");
                     string tablaCaja = s.TablaCaja;
                     string llave     = s.Llave;
                     // ArticulosCaja no lleva color.
-                    string colorOrig = tablaCaja == "ArticulosCaja" ? "" : ", ColorBoton";
+                    string colorOrig = tablaCaja == "ArticulosCaja" || !ColumnaExiste(cnn, tablaCaja, "ColorBoton", tx) ? "" : ", ColorBoton";
 
                     // The destination's rows are deleted before the source's are inserted, inside
                     // one transaction, so a failure leaves the destination as it was. The source's
@@ -556,11 +556,11 @@ ORDER  BY ISNULL(ac.Orden, 999999), a.Nombre");
             // counted and saved.
             foreach (var s in Solapas()) { s.Vista.PostEditor(); s.Vista.UpdateCurrentRow(); }
 
-            // El color o la imagen que queda escrito en el catálogo se ve en TODAS las
+            // El color, la imagen o la visibilidad que queda escrito en el catálogo se ve en TODAS las
             // cajas, no solo en la que está abierta. Es cambiar el catálogo, que los
             // permisos de artículos ya cubren.
             int enCatalogo = CambiosDeCatalogo();
-            if (enCatalogo > 0 && !RoleGuard.RequirePermission(this, "FUNC_ART_EDITAR", "Cambiar el color o la imagen de un botón en todas las cajas"))
+            if (enCatalogo > 0 && !RoleGuard.RequirePermission(this, "FUNC_ART_EDITAR", "Cambiar el color, la imagen o la visibilidad de un botón en todas las cajas"))
                 return;
 
             try
@@ -611,7 +611,7 @@ ORDER  BY ISNULL(ac.Orden, 999999), a.Nombre");
             }
         }
 
-        // Cuántos cambios tocan el catálogo: color movido o imagen cambiada.
+        // Cuántos cambios tocan el catálogo: color movido, imagen cambiada o visibilidad global cambiada.
         private int CambiosDeCatalogo()
         {
             // Every pending image counts, including removals.
@@ -621,7 +621,11 @@ ORDER  BY ISNULL(ac.Orden, 999999), a.Nombre");
                 var dt = s.Datos();
                 if (s.ConClave || !dt.Columns.Contains("ColorTodasOrig")) continue;
                 foreach (DataRow r in dt.Rows)
+                {
                     if (ColorDeCatalogo(r["ColorTodas"]) != ColorDeCatalogo(r["ColorTodasOrig"])) n++;
+                    if (r.RowState == DataRowState.Modified &&
+                        !Equals(r["EnCatalogo", DataRowVersion.Original], r["EnCatalogo"])) n++;
+                }
             }
             return n;
         }
