@@ -79,10 +79,13 @@ public sealed class FrmMonederoMovimiento : XtraForm
             if (texto is null) return 0m; // canceló
 
             string limpio = texto.Trim().Replace("$", string.Empty);
-            // The text is read with the current culture first, then with the invariant culture. So
-            // "12.50" is still read when the current culture rejects it.
-            bool leido = decimal.TryParse(limpio, estilo, System.Globalization.CultureInfo.CurrentCulture, out decimal importe)
-                      || decimal.TryParse(limpio, estilo, System.Globalization.CultureInfo.InvariantCulture, out importe);
+            // The text is read without group separators first, with the current culture and then
+            // with the invariant culture, so "12.50" is read as 12.50. Only after that is it read
+            // with the current culture's group separators.
+            const System.Globalization.NumberStyles sinMiles = estilo & ~System.Globalization.NumberStyles.AllowThousands;
+            bool leido = decimal.TryParse(limpio, sinMiles, System.Globalization.CultureInfo.CurrentCulture, out decimal importe)
+                      || decimal.TryParse(limpio, sinMiles, System.Globalization.CultureInfo.InvariantCulture, out importe)
+                      || decimal.TryParse(limpio, estilo, System.Globalization.CultureInfo.CurrentCulture, out importe);
 
             // Zero is never accepted. Negative amounts are only accepted when permiteNegativo is
             // true, so 0 can safely mean "cancelled" to callers.
