@@ -422,7 +422,7 @@ public sealed class FrmPuntoCuentaCajas : XtraForm {
         //
         // lblExplica
         //
-        this.lblExplica.Appearance.TextOptions.WordWrap = DevExpress.Utils.WordWrap.NoWrap;
+        this.lblExplica.Appearance.TextOptions.WordWrap = DevExpress.Utils.WordWrap.Wrap;
         this.lblExplica.Appearance.Options.UseTextOptions = true;
         this.lblExplica.AutoSizeMode = DevExpress.XtraEditors.LabelAutoSizeMode.Vertical;
         this.lblExplica.Dock = System.Windows.Forms.DockStyle.Top;
