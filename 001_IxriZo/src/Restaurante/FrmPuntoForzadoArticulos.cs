@@ -411,7 +411,7 @@ public sealed class FrmPuntoForzadoArticulos : DevExpress.XtraEditors.XtraForm
 
     private void chkSoloForzados_CheckedChanged(object? sender, EventArgs e)
     {
-        if (!chkSoloForzados.Checked)
+        if (!chkSoloForzados.Checked || !_dt.Columns.Contains("IdArticulo"))
         {
             _dt.DefaultView.RowFilter = string.Empty;
             return;
