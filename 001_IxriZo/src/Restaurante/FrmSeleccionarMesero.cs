@@ -168,7 +168,7 @@ namespace IxriZo.Restaurante
             //
             // lblAviso
             //
-            lblAviso.Appearance.TextOptions.WordWrap = DevExpress.Utils.WordWrap.NoWrap;
+            lblAviso.Appearance.TextOptions.WordWrap = DevExpress.Utils.WordWrap.Wrap;
             lblAviso.Appearance.Options.UseTextOptions = true;
             lblAviso.AutoSizeMode = LabelAutoSizeMode.Vertical;
             lblAviso.Dock = System.Windows.Forms.DockStyle.Top;
