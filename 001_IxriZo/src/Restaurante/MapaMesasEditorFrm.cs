@@ -277,7 +277,8 @@ namespace IxriZo.Restaurante
                     Zona      = m.Zona,
                     Capacidad = m.Capacidad,
                     Status    = m.Status,
-                    Location  = new Point(m.PosX, m.PosY),
+                    Location  = new Point(m.PosX + pnlLienzo.AutoScrollPosition.X,
+                                          m.PosY + pnlLienzo.AutoScrollPosition.Y),
                     Size      = new Size(Math.Max(40, m.Ancho), Math.Max(40, m.Alto)),
                     Forma     = m.Forma,
                     ColorHex  = m.Color,
@@ -362,7 +363,7 @@ namespace IxriZo.Restaurante
             // Si vino de un arrastre, lo ignora (no selecciona por error).
             if (_moved)
             {
-                _moved = false;
+                if (_dragging == null) _moved = false;
                 return;
             }
 
@@ -400,16 +401,18 @@ namespace IxriZo.Restaurante
             // Uses the screen cursor, not e.Location, because this handler is also wired to each
             // table, whose MouseEventArgs are in that table's own coordinates.
             var pos = pnlLienzo.PointToClient(Cursor.Position);
+            var scroll = pnlLienzo.AutoScrollPosition;
             // The grab offset keeps the table from jumping so its corner sits under the pointer;
             // clamped at 0 so a table can never be dragged off the top or left edge.
-            int x = Math.Max(0, SnapTo(pos.X - _dragOffset.X));
-            int y = Math.Max(0, SnapTo(pos.Y - _dragOffset.Y));
+            int x = Math.Max(0, SnapTo(pos.X - scroll.X - _dragOffset.X));
+            int y = Math.Max(0, SnapTo(pos.Y - scroll.Y - _dragOffset.Y));
+            var destino = new Point(x + scroll.X, y + scroll.Y);
 
             // Location is set and _moved raised only when the snapped cell changes, so jitter
             // inside one 20-pixel cell is neither a move nor a save.
-            if (_dragging.Location != new Point(x, y))
+            if (_dragging.Location != destino)
             {
-                _dragging.Location = new Point(x, y);
+                _dragging.Location = destino;
                 _moved = true;
             }
         }
@@ -433,7 +436,9 @@ namespace IxriZo.Restaurante
         {
             try
             {
-                MesasTiendaService.GuardarPosicion(s.IdMesa, s.Location.X, s.Location.Y);
+                MesasTiendaService.GuardarPosicion(s.IdMesa,
+                    s.Location.X - pnlLienzo.AutoScrollPosition.X,
+                    s.Location.Y - pnlLienzo.AutoScrollPosition.Y);
                 _posicionPendiente.Remove(s.IdMesa);
             }
             catch (Exception ex)
@@ -685,7 +690,8 @@ namespace IxriZo.Restaurante
                 // Saves every table on the canvas with its size, so this also retries any position
                 // that failed while dragging.
                 MesasTiendaService.GuardarDiseno(
-                    _shapes.Select(s => (s.IdMesa, s.Location.X, s.Location.Y, s.Width, s.Height)).ToList());
+                    _shapes.Select(s => (s.IdMesa, s.Location.X - pnlLienzo.AutoScrollPosition.X,
+                                         s.Location.Y - pnlLienzo.AutoScrollPosition.Y, s.Width, s.Height)).ToList());
                 // Only cleared after the save succeeded; on failure the pending list and the close
                 // warning stay.
                 _posicionPendiente.Clear();
@@ -737,7 +743,8 @@ namespace IxriZo.Restaurante
             try
             {
                 MesasTiendaService.GuardarDiseno(
-                    _shapes.Select(s => (s.IdMesa, s.Location.X, s.Location.Y, s.Width, s.Height)).ToList());
+                    _shapes.Select(s => (s.IdMesa, s.Location.X - pnlLienzo.AutoScrollPosition.X,
+                                         s.Location.Y - pnlLienzo.AutoScrollPosition.Y, s.Width, s.Height)).ToList());
                 _posicionPendiente.Clear();
             }
             catch (Exception ex)
