@@ -817,7 +817,7 @@ WHERE  m.IdMesa = @id", cnn, tx);
 
             using var cnn = Abrir();
             using var tx  = cnn.BeginTransaction();
-            bool cols = false; string nombreTda = "";
+            bool cols = false; string nombreTda = ""; string nombreAnterior = "";
             try
             {
                 cols = ColumnasDisponibles(cnn, tx);
@@ -828,12 +828,13 @@ WHERE  m.IdMesa = @id", cnn, tx);
                 if (f.IdZona is int id)
                 {
                     using var que = new SqlCommand(
-                        $"SELECT Activa{(cols ? ", IdTienda" : "")} FROM dbo.Zonas WITH (UPDLOCK, HOLDLOCK) WHERE IdZona = @id", cnn, tx);
+                        $"SELECT Activa, Nombre{(cols ? ", IdTienda" : "")} FROM dbo.Zonas WITH (UPDLOCK, HOLDLOCK) WHERE IdZona = @id", cnn, tx);
                     que.Parameters.AddWithValue("@id", id);
                     using var qr = que.ExecuteReader();
                     if (!qr.Read()) throw new InvalidOperationException("La zona ya no existe.");
                     bool activaActual = qr["Activa"] != DBNull.Value && Convert.ToBoolean(qr["Activa"]);
                     int? tndActual    = cols && qr["IdTienda"] != DBNull.Value ? Convert.ToInt32(qr["IdTienda"]) : null;
+                    nombreAnterior    = qr["Nombre"]?.ToString() ?? "";
                     qr.Close();
 
                     // Una zona con mesas no se pasa a otra tienda.
@@ -893,6 +894,14 @@ WHERE  m.IdMesa = @id", cnn, tx);
                         using var remesa = new SqlCommand("UPDATE dbo.Mesas SET Zona = @n WHERE IdZona = @id AND CAST(Zona AS VARBINARY(200)) <> CAST(@n AS VARBINARY(200))", cnn, tx);
                         remesa.Parameters.AddWithValue("@n", nombre);
                         remesa.Parameters.AddWithValue("@id", idZona);
+                        remesa.ExecuteNonQuery();
+                    }
+                    else
+                    {
+                        // Sin columnas de tienda las mesas se ligan por el nombre anterior.
+                        using var remesa = new SqlCommand("UPDATE dbo.Mesas SET Zona = @n WHERE Zona = @v", cnn, tx);
+                        remesa.Parameters.AddWithValue("@n", nombre);
+                        remesa.Parameters.AddWithValue("@v", nombreAnterior);
                         remesa.ExecuteNonQuery();
                     }
                 }
