@@ -1532,9 +1532,9 @@ ORDER BY q.Tienda, PromMin DESC",
                 // De 0 hasta el maximo de la matriz: la misma escala para todas las columnas.
                 var escala = new FormatConditionRule2ColorScale
                 {
-                    MinimumType = DevExpress.XtraEditors.FormatConditionValueType.Automatic,
+                    MinimumType = DevExpress.XtraEditors.FormatConditionValueType.Number,
                     Minimum = 0m,
-                    MaximumType = DevExpress.XtraEditors.FormatConditionValueType.Automatic,
+                    MaximumType = DevExpress.XtraEditors.FormatConditionValueType.Number,
                     Maximum = maximo,
                     // Del color de la superficie al naranja de la paleta.
                     MinimumColor = Paleta.Superficie,
