@@ -421,13 +421,14 @@ namespace IxriZo.Restaurante
             DateTime? fin;
             int? idDetalleExistente, idArticulo;
             TarifaTiempo tarifa;
+            bool activo;
             // UPDLOCK with HOLDLOCK keeps the row locked until the transaction ends. Two registers
             // stopping the same period therefore run one after the other, and the second one sees
             // the order line the first one wrote.
             using (var cmd = new SqlCommand(@"
                 SELECT IdComanda, IdMesa, FechaInicio, FechaFin, IdDetalleComanda, IdArticuloServicio,
                        TarifaFraccion, MinutosFraccion, MinutosMinimo, ToleranciaMinutos,
-                       MinutosMaximo, ModoRedondeo
+                       MinutosMaximo, ModoRedondeo, Activo
                 FROM   dbo.ComandaTiempos WITH (UPDLOCK, HOLDLOCK)
                 WHERE  IdComandaTiempo = @id", cnn, tx))
             {
@@ -439,6 +440,7 @@ namespace IxriZo.Restaurante
                 fin               = dr.IsDBNull(3) ? (DateTime?)null : dr.GetDateTime(3);
                 /* IdDetalleComanda */ idDetalleExistente = dr.IsDBNull(4) ? (int?)null : dr.GetInt32(4);
                 /* IdArticuloServicio */ idArticulo = dr.IsDBNull(5) ? (int?)null : dr.GetInt32(5);
+                activo            = dr.IsDBNull(12) || Convert.ToBoolean(dr.GetValue(12));
                 // When a column is null, the defaults are a rate of 0, a 60-minute fraction, 0
                 // minimum, 0 tolerance, 0 cap and rounding mode 1. The same defaults are used in
                 // LeerTarifa and LeerPeriodo; keep all three the same or preview and charge will
@@ -454,6 +456,8 @@ namespace IxriZo.Restaurante
             // A period already stopped and already added to the order returns an empty charge, so
             // stopping it again adds no second line. A period with an end time but no order line
             // still falls through and is charged against its stored end.
+            if (!activo)   // cancelado: no se cobra
+                return new CobroTiempo(0, 0, 0m, 0m, false, false, "");
             if (fin.HasValue && idDetalleExistente.HasValue)   // ya estaba parado y cobrado
                 return new CobroTiempo(0, 0, 0m, 0m, false, false, "");
 
