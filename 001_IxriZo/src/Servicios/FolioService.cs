@@ -850,18 +850,18 @@ IF OBJECT_ID('dbo.Facturas','U') IS NULL
     SELECT CAST('' AS NVARCHAR(10)) AS Serie, 0 AS Folio, 0 AS Repeticiones, '' AS IdsFactura WHERE 1=0;
 ELSE
     SELECT
-        ISNULL(Serie,'')                                          AS Serie,
-        Folio                                                     AS Folio,
+        f1.SerieN                                                 AS Serie,
+        f1.Folio                                                  AS Folio,
         COUNT(*)                                                  AS Repeticiones,
         STUFF((
             SELECT ',' + CAST(f2.IdFactura AS NVARCHAR(20))
             FROM dbo.Facturas f2
-            WHERE ISNULL(f2.Serie,'') = ISNULL(f1.Serie,'')
+            WHERE ISNULL(f2.Serie,'') = f1.SerieN
               AND f2.Folio = f1.Folio
             FOR XML PATH('')), 1, 1, '')                          AS IdsFactura
-    FROM dbo.Facturas f1
-    WHERE Folio IS NOT NULL
-    GROUP BY ISNULL(Serie,''), Folio
+    FROM (SELECT ISNULL(Serie,'') AS SerieN, Folio FROM dbo.Facturas) f1
+    WHERE f1.Folio IS NOT NULL
+    GROUP BY f1.SerieN, f1.Folio
     HAVING COUNT(*) > 1
     ORDER BY Serie, Folio;", cnn) { CommandTimeout = 60 };
                 new SqlDataAdapter(cmd).Fill(dt);
