@@ -274,10 +274,10 @@ ELSE SELECT CAST(NULL AS NVARCHAR(10)), CAST(NULL AS DATETIME), CAST(1 AS BIT);"
         public static bool EsErrorDeRed(Exception ex)
         {
             var m = ex.Message.ToLowerInvariant();
-            // This is a substring match on the lowercased message in English and Spanish. "red"
-            // and "host" also match inside unrelated words, so a non-network message can still be
-            // classified as a network error.
-            return m.Contains("network") || m.Contains("red") || m.Contains("timeout") || m.Contains("tiempo de espera")
+            // This is a substring match on the lowercased message in English and Spanish; "red"
+            // must be a whole word. "host" also matches inside unrelated words, so a non-network
+            // message can still be classified as a network error.
+            return m.Contains("network") || System.Text.RegularExpressions.Regex.IsMatch(m, @"\bred\b") || m.Contains("timeout") || m.Contains("tiempo de espera")
                 || m.Contains("server was not found") || m.Contains("no se encontr") || m.Contains("transport")
                 || m.Contains("pipe") || m.Contains("socket") || m.Contains("host");
         }
