@@ -169,8 +169,8 @@ FROM sys.change_tracking_databases WHERE database_id = DB_ID()", cn))
                 // automáticamente.
                 foreach (var pista in new[] { "Ventas", "CorteCaja", "movimientos_inventario" })
                     using (var chkHist = new SqlCommand(
-                        $"SELECT CASE WHEN OBJECT_ID(N'dbo.{pista}','U') IS NULL THEN 0 " +
-                        $"ELSE (SELECT COUNT(*) FROM (SELECT TOP 1 1 AS x FROM dbo.[{pista}]) q) END", cn))
+                        $"IF OBJECT_ID(N'dbo.{pista}','U') IS NULL SELECT 0 " +
+                        $"ELSE SELECT COUNT(*) FROM (SELECT TOP 1 1 AS x FROM dbo.[{pista}]) q", cn))
                     {
                         if (Convert.ToInt32(chkHist.ExecuteScalar() ?? 0) > 0)
                         {
