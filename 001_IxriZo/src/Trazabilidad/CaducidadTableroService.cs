@@ -84,6 +84,7 @@ public static class CaducidadTableroService
         bool hayAlmacenLote = ReporteFiltros.ColExiste(cnn, "Lotes", "Almacen");
         string costo = hayCosto ? "ISNULL(a.Costo,0)" : "0";
         string marca = hayMarca ? "ISNULL(a.Marca,'')" : "''";
+        string almacenCol = hayAlmacenLote ? "l.Almacen" : "''";
 
         // Almacén del lote: `Almacen` (texto) en cualquier sistema; si ni
         // eso existe (versión muy vieja), `IdAlmacen`; si tampoco, NULL.
@@ -111,7 +112,7 @@ SELECT l.IdLote, l.IdArticulo,
        DATEDIFF(DAY, CAST({HorarioSistema.SqlAhora()} AS DATE), l.FechaCaducidad) AS DiasRestantes,
        l.CantidadActual    AS Cantidad,
        {costo}          AS Costo,
-       l.Almacen,
+       {almacenCol} AS Almacen,
        {sqlAlmacen} AS IdAlmacenLote,
        l.IdProveedor,
        ISNULL(p.Nombre,'') AS Proveedor
