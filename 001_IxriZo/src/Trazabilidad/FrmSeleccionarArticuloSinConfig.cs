@@ -70,27 +70,26 @@ internal sealed class FrmSeleccionarArticuloSinConfig : XtraForm
         // "llanta 4270" y "4270 llanta" encuentran lo mismo.
         var partes = TextoBusqueda.Partes(_search.Text);
 
-        // Builds one condition per field: every word must appear in that same field, compared in
-        // upper case so matching ignores case. "llanta 4270" matches only if both words are in
-        // Clave, or both in Nombre.
-        DevExpress.Data.Filtering.CriteriaOperator Columna(string campo) =>
-            DevExpress.Data.Filtering.CriteriaOperator.And(
-                partes.Select(p => new DevExpress.Data.Filtering.FunctionOperator(
-                    DevExpress.Data.Filtering.FunctionOperatorType.Contains,
-                    new DevExpress.Data.Filtering.FunctionOperator(
-                        DevExpress.Data.Filtering.FunctionOperatorType.Upper,
-                        new DevExpress.Data.Filtering.OperandProperty(campo)),
-                    new DevExpress.Data.Filtering.OperandValue(p.ToUpperInvariant()))));
+        // Builds the condition for one word in one field, compared in upper case so matching
+        // ignores case.
+        DevExpress.Data.Filtering.CriteriaOperator Columna(string campo, string p) =>
+            new DevExpress.Data.Filtering.FunctionOperator(
+                DevExpress.Data.Filtering.FunctionOperatorType.Contains,
+                new DevExpress.Data.Filtering.FunctionOperator(
+                    DevExpress.Data.Filtering.FunctionOperatorType.Upper,
+                    new DevExpress.Data.Filtering.OperandProperty(campo)),
+                new DevExpress.Data.Filtering.OperandValue(p.ToUpperInvariant()));
 
         _gridView.ActiveFilter.Clear();
         // Clearing first means an empty or all-space search shows every row again; with no words,
         // And over an empty set would be meaningless, so it returns here before building a
         // criteria.
         if (partes.Count == 0) return;
-        // Or of the two field conditions: a row passes when either Clave or Nombre holds all the
-        // words. A row with one word only in Clave and the other only in Nombre does not match.
-        _gridView.ActiveFilterCriteria = DevExpress.Data.Filtering.CriteriaOperator.Or(
-            Columna("Clave"), Columna("Nombre"));
+        // And over the words, each an Or of the two fields: a row passes when every word is in
+        // Clave or in Nombre, so one word may be in Clave and another in Nombre.
+        _gridView.ActiveFilterCriteria = DevExpress.Data.Filtering.CriteriaOperator.And(
+            partes.Select(p => DevExpress.Data.Filtering.CriteriaOperator.Or(
+                Columna("Clave", p), Columna("Nombre", p))));
     }
 
     private void BtnOk_Click(object? s, EventArgs e)
