@@ -113,13 +113,13 @@ public sealed class FrmSeleccionarLote : XtraForm
         if (leido.EsRollo)
         {
             // Clearing the box re-enters this handler with empty text, which resets the grid to
-            // the full _lotes list. That is why the index from _lotes below matches the grid row
-            // handle.
+            // the full _lotes list. That is why the index from _lotes below matches the grid's data
+            // source index.
             txtBuscar.Text = string.Empty;
             // The search is against the full list, not the filtered one, so a scanned piece is
             // found even if a text filter was active before the scan.
             var i = _lotes.FindIndex(l => l.IdLote == leido.IdLote);
-            if (i >= 0) gridView.FocusedRowHandle = i;
+            if (i >= 0) gridView.FocusedRowHandle = gridView.GetRowHandle(i);
             else
                 lblAviso.Text = $"La pieza escaneada (#{leido.IdLote}) no está en esta lista: "
                     + "ya se tomó o no tiene existencia.";
