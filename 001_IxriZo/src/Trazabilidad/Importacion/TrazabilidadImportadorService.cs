@@ -866,7 +866,7 @@ public sealed class TrazabilidadImportadorService
                     CantidadActual = CantidadActual + @Cant,
                     CantidadInicial = CantidadInicial + @Cant,
                     FechaCaducidad = ISNULL(@FCad, FechaCaducidad),
-                    Observaciones = ISNULL(@Obs, Observaciones)
+                    Observaciones = ISNULL(NULLIF(@Obs, ''), Observaciones)
                 WHERE IdArticulo=@Art
                   AND UPPER(LTRIM(RTRIM(NumeroLote)))=UPPER(LTRIM(RTRIM(@Lote)))
                   AND UPPER(LTRIM(RTRIM(Almacen)))=UPPER(LTRIM(RTRIM(@Alm)))", cn);
