@@ -520,11 +520,10 @@ SELECT l.IdLote, l.IdArticulo, l.NumeroLote, l.FechaEntrada, l.FechaCaducidad,
 
                 // Quién autorizó la pérdida queda asentado en el movimiento, no solo
                 // como texto en Observaciones.
-                using (var cmd = new SqlCommand(@"
+                bool conAutoriza = ColumnaExiste(cnn, "dbo.MovimientosLote", "IdUsuarioAutoriza", tx);
+                using (var cmd = new SqlCommand($@"
 UPDATE TOP (1) m
-   SET m.TipoMovimiento = 'MERMA'
-     , m.IdUsuarioAutoriza = CASE WHEN COL_LENGTH('dbo.MovimientosLote','IdUsuarioAutoriza') IS NULL
-                                  THEN m.IdUsuarioAutoriza ELSE @aut END
+   SET m.TipoMovimiento = 'MERMA'{(conAutoriza ? ", m.IdUsuarioAutoriza = @aut" : string.Empty)}
   FROM dbo.MovimientosLote m
  WHERE m.IdLote = @id AND m.TipoDocumento = 'MERMA' AND m.TipoMovimiento = 'SALIDA';", cnn, tx))
                 {
@@ -836,7 +835,7 @@ SELECT TOP 1 IdLote FROM dbo.Lotes
             if (v.Length == 0) return 0m;
             // Values are read with the invariant culture, so "0.5" means half and "0,5" is not
             // read as half. Negative or unreadable values become 0.
-            return decimal.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) && d > 0m ? d : 0m;
+            return decimal.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && d > 0m ? d : 0m;
         }
 
         private static bool EsVerdadero(string v)
