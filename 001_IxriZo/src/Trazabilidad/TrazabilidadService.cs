@@ -218,7 +218,7 @@ namespace IxriZo.Trazabilidad
                 // warehouse, so " l-7 " and "L-7" in "Centro " hit the same row. New lots are
                 // stored trimmed and upper-cased below, so later lookups line up either way.
                 const string sqlBuscar = """
-                    SELECT IdLote, CantidadActual FROM Lotes
+                    SELECT IdLote, CantidadActual FROM Lotes WITH (UPDLOCK, ROWLOCK)
                     WHERE IdArticulo = @Art
                       AND UPPER(LTRIM(RTRIM(NumeroLote))) = UPPER(LTRIM(RTRIM(@Lote)))
                       AND UPPER(LTRIM(RTRIM(Almacen)))    = UPPER(LTRIM(RTRIM(@Alm)))
@@ -243,8 +243,8 @@ namespace IxriZo.Trazabilidad
                         $"\"{dto.Almacen.Trim()}\" (le quedan {saldoAnterior:N2}). Una pieza es una sola: " +
                         "capture otro número para la que está llegando.");
 
-                // This sum is the value written, not an increment in SQL. It relies on this
-                // transaction's isolation to keep the read and the write consistent.
+                // This sum is the value written, not an increment in SQL. It relies on the
+                // UPDLOCK taken by the lookup to keep the read and the write consistent.
                 var saldoNuevo = saldoAnterior + dto.Cantidad;
                 // El saldo se suma, pero la CADUCIDAD no es un cálculo: es una lectura.
                 // El lote viejo conserva la suya.
