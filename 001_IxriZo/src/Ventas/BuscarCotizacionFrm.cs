@@ -555,6 +555,11 @@ namespace IxriZo.Ventas
                         // pointing at a removed quote. Each table is guarded by OBJECT_ID so the
                         // script runs whatever subset of detail tables exists.
                         const string sql = @"
+IF NOT EXISTS (SELECT 1 FROM dbo.Cotizaciones WITH (UPDLOCK, HOLDLOCK)
+               WHERE IdCotizacion = @IdCotizacion
+                 AND ISNULL(Estado, 'Vigente') <> 'Convertida')
+    RETURN;
+
 IF OBJECT_ID('dbo.DetalleCotizaciones',  'U') IS NOT NULL
     DELETE FROM dbo.DetalleCotizaciones  WHERE IdCotizacion = @IdCotizacion;
 
@@ -576,7 +581,7 @@ WHERE IdCotizacion = @IdCotizacion
                             tran.Commit();
 
                             // The count is the sum of rows affected by every statement in the
-                            // batch, and zero means nothing matched the id and status.
+                            // batch, and zero or less means nothing matched the id and status.
                             if (rows <= 0)
                             {
                                 XtraMessageBox.Show("No se pudo eliminar la cotización seleccionada.", "Aviso",
