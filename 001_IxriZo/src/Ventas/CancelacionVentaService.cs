@@ -145,8 +145,9 @@ WHERE v.IdVenta = @Id";
 
             // Qué se le devolvería al cliente, por forma de pago: quien cancela tiene que saber el monto antes de tocar nada.
             var reintegroPrevisto = new List<CancelacionVentaReintegro>();
-            foreach (var (idForma, forma, monto) in VentasPagosHelper.ObtenerPagosPorVenta(cnn, idVenta))
-                reintegroPrevisto.Add(new CancelacionVentaReintegro { IdFormaPago = idForma, FormaPago = forma, Monto = monto });
+            foreach (var reg in CalcularReintegro(idVenta, VentasPagosHelper.ObtenerPagosPorVenta(cnn, idVenta)))
+                if (reg.Falta > 0m)
+                    reintegroPrevisto.Add(new CancelacionVentaReintegro { IdFormaPago = reg.IdFormaPago, FormaPago = reg.Nombre, Monto = reg.Falta });
 
             // Si NO se puede cancelar completo (p. ej. una recarga ya aprobada). En Cancelar la transacción lo VUELVE a
             // comprobar bajo su propio candado, así que este campo es sólo el aviso.
