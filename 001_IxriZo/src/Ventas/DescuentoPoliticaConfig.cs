@@ -71,7 +71,8 @@ namespace IxriZo.Ventas
 			string text = valor.Trim().Replace("%", "").Trim();
 			// Invariant culture is tried first so "10.5" means 10.5 whatever the machine locale;
 			// the last attempt turns a decimal comma into a point.
-			if (!decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var result) && !decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out result) && !decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out result))
+			NumberStyles estilo = NumberStyles.Number & ~NumberStyles.AllowThousands;
+			if (!decimal.TryParse(text, estilo, CultureInfo.InvariantCulture, out var result) && !decimal.TryParse(text, estilo, CultureInfo.CurrentCulture, out result) && !decimal.TryParse(text.Replace(',', '.'), estilo, CultureInfo.InvariantCulture, out result))
 			{
 				return 0m;
 			}
