@@ -60,12 +60,13 @@ namespace IxriZo.Ventas
             // mano sin que quede el desglose que lo respalda.
             txtMontoInicial.Properties.ReadOnly = true;
             // Starts at 0.00 until a form is chosen; the double-click handler does nothing until
-            // the chosen form is cash.
+            // the chosen form is cash or no payment-form catalog loaded (handled as cash).
             txtMontoInicial.Text = "0.00";
             txtMontoInicial.ToolTip = "Seleccione primero la forma de pago del fondo.";
             txtMontoInicial.DoubleClick += (_, _) =>
             {
-                if (_formaSeleccionadaEsEfectivo)
+                if (_formaSeleccionadaEsEfectivo
+                    || !(_lueFormaPago?.Properties.DataSource is System.Data.DataTable dtF && dtF.Rows.Count > 0))
                     CapturarDesgloseApertura();
             };
 
