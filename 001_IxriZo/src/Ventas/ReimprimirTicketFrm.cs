@@ -50,7 +50,7 @@ namespace IxriZo.Ventas
             // The handler is attached only after the first fill, so setting the initial store does
             // not reload the registers a second time.
             lkeTienda.EditValueChanged += (_, __) => CargarCajasCombo();
-            btnBuscar_Click(this, EventArgs.Empty);
+            Shown += (_, __) => btnBuscar_Click(this, EventArgs.Empty);
         }
 
         // El form tolera el esquema nuevo (vwVentas/Ventas con IdCaja) y el
