@@ -1425,7 +1425,7 @@ VALUES (@VentaId, @IdFormaPago, @Importe, @CajaId, @Fecha)", trx.Connection, trx
 
         /// <summary>
         /// Every positive payment that is not on client credit is recorded as a client movement.
-        /// Deleted rows are not skipped here.
+        /// Deleted rows are skipped.
         /// </summary>
         private static void RegistrarMovimientosClienteAbonosVenta(SqlTransaction trx, int idCliente, int idVenta, string referencia, decimal saldoPendiente, VentaPorGuardar venta, ContextoCaja ctx)
         {
@@ -1436,6 +1436,7 @@ VALUES (@VentaId, @IdFormaPago, @Importe, @CajaId, @Fecha)", trx.Connection, trx
 
             foreach (DataRow filaPago in venta.Pagos.Rows)
             {
+                if (filaPago.RowState == DataRowState.Deleted) continue;
                 decimal montoPago = filaPago["Monto"] == DBNull.Value
                     ? 0m
                     : Convert.ToDecimal(filaPago["Monto"]);
