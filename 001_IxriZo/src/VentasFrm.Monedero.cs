@@ -97,10 +97,10 @@ namespace IxriZo
                 // Ya tiene el vale y el importe no se pasó de su saldo: ni se toca.
                 int idMonederoActual = LeerEnteroColumna(row, ColMonederoId);
                 decimal topeActual = LeerDecimalColumna(row, ColMonederoTope);
-                // When the row already has a voucher and the amount fits within the recorded cap,
-                // it is not asked for again. If the amount goes over the cap, the voucher is
-                // validated again.
-                if (idMonederoActual > 0 && monto <= topeActual) return;
+                // When the row already has a voucher and the amount, plus what other rows set aside
+                // from the same voucher, fits within the recorded cap, it is not asked for again. If
+                // it goes over the cap, the voucher is validated again.
+                if (idMonederoActual > 0 && monto + ApartadoEnOtrosPagos(row, idMonederoActual) <= topeActual) return;
 
                 _procesandoMonedero = true;
                 try
@@ -153,8 +153,8 @@ namespace IxriZo
                     row["Monto"] = frm.Monto;
                     row[ColMonederoId] = vale.IdMonedero;
                     row[ColMonederoCodigo] = vale.Codigo;
-                    // The balance is saved as the cap, so later edits up to that amount do not
-                    // reopen the dialog.
+                    // The balance is saved as the cap, so later edits that keep this voucher's
+                    // rows within that amount do not reopen the dialog.
                     row[ColMonederoTope] = vale.Saldo;
                 }
                 finally
@@ -310,6 +310,19 @@ ELSE IF OBJECT_ID('dbo.FormasDePago','U') IS NOT NULL AND COL_LENGTH('dbo.Formas
             Asegurar(ColMonederoId, typeof(int));
             Asegurar(ColMonederoCodigo, typeof(string));
             Asegurar(ColMonederoTope, typeof(decimal));
+        }
+
+        private decimal ApartadoEnOtrosPagos(DataRow row, int idMonedero)
+        {
+            decimal total = 0m;
+            foreach (DataRow r in dtPagos.Rows)
+            {
+                if (ReferenceEquals(r, row)) continue;
+                if (r.RowState == DataRowState.Deleted) continue;
+                if (LeerEnteroColumna(r, ColMonederoId) != idMonedero) continue;
+                total += r["Monto"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Monto"]);
+            }
+            return total;
         }
 
         private static void LimpiarMarcasMonedero(DataRow row)
