@@ -195,9 +195,14 @@ namespace LormeVan
                         EnableSsl = true, UseDefaultCredentials = false, Host = host, Port = Int32.Parse(puerto), Credentials = new System.Net.NetworkCredential(DE, PASS)
                     };
 
-                    smtp.Send(Email);
-
-                    smtp.Dispose();
+                    try
+                    {
+                        smtp.Send(Email);
+                    }
+                    finally
+                    {
+                        smtp.Dispose();
+                    }
 
                     return true;
 
@@ -206,6 +211,13 @@ namespace LormeVan
                 {
                     error = "Ocurrio un error: " + ex.Message;
                     return false;
+                }
+                finally
+                {
+                    if (Email != null)
+                    {
+                        Email.Dispose();
+                    }
                 }
             }
         }
