@@ -75,7 +75,7 @@ public static class CampoLibreArticulo
                 // point; only if that fails is the current culture tried, which lets "1234,50"
                 // through where the comma is decimal. The stored form is always invariant, so
                 // "1234,50" is stored as "1234.50".
-                if (!decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out var numero) &&
+                if (!decimal.TryParse(v, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var numero) &&
                     !decimal.TryParse(v, NumberStyles.Number, CultureInfo.CurrentCulture, out numero))
                     return new DictamenCampo(
                         false,
