@@ -98,7 +98,9 @@ public static class TipoCambioBanxico
             // a string, DateTime or decimal before that.
             using var doc = JsonDocument.Parse(json);
             var raiz = doc.RootElement;
-            if (!raiz.TryGetProperty("bmx", out var bmx) ||
+            if (raiz.ValueKind != JsonValueKind.Object ||
+                !raiz.TryGetProperty("bmx", out var bmx) ||
+                bmx.ValueKind != JsonValueKind.Object ||
                 !bmx.TryGetProperty("series", out var series) ||
                 series.ValueKind != JsonValueKind.Array)
             {
