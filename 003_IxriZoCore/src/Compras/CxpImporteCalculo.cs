@@ -48,7 +48,7 @@ public static class CxpImporteCalculo
         // El acreditable es el encabezado del SAT. Sólo se deduce si el XML venía sin él.
         var trasladadosFinal = trasladados > 0m
             ? trasladados
-            : Math.Max(0m, Math.Round(totalCfdi - subTotal + descuento, 2));
+            : Math.Max(0m, Math.Round(totalCfdi - subTotal + descuento + retenidos, 2));
 
         // Example: 100 - 0 + 16 - 0 = 116 against Total 116 differs by 0, within the default 0.05.
         var identidadValida = Math.Abs(
