@@ -392,35 +392,37 @@ namespace IxriZo.Ventas
                 string data = _serial.ReadExisting();
                 if (string.IsNullOrEmpty(data)) return;
 
-                string? completo = null;
+                var completos = new System.Collections.Generic.List<string>();
                 lock (_serialLock)
                 {
                     _serialBuffer.Append(data);
                     string actual = _serialBuffer.ToString();
-                    // Only the first terminated code is taken per event. Any text after the
+                    // Every terminated code is taken per event. Any text after the last
                     // terminator stays in the buffer for the next event.
                     int idx = actual.IndexOfAny(new[] { '\r', '\n' });
-                    if (idx >= 0)
-                    {
-                        completo = actual.Substring(0, idx).Trim();
-                        int hasta = idx;
-                        while (hasta < actual.Length && (actual[hasta] == '\r' || actual[hasta] == '\n')) hasta++;
-                        _serialBuffer.Remove(0, hasta);
-                    }
-                    else if (_serialBuffer.Length > 256)
+                    if (idx < 0 && _serialBuffer.Length > 256)
                     {
                         _serialBuffer.Clear();
                     }
+                    while (idx >= 0)
+                    {
+                        completos.Add(actual.Substring(0, idx).Trim());
+                        int hasta = idx;
+                        while (hasta < actual.Length && (actual[hasta] == '\r' || actual[hasta] == '\n')) hasta++;
+                        _serialBuffer.Remove(0, hasta);
+                        actual = _serialBuffer.ToString();
+                        idx = actual.IndexOfAny(new[] { '\r', '\n' });
+                    }
                 }
 
-                if (string.IsNullOrWhiteSpace(completo)) return;
-
-                // The code is copied into a local so the lambda captures a fixed value.
-                string codigo = completo;
-                // DataReceived is raised off the UI thread. BeginInvoke queues the lookup on the
-                // form's thread without blocking the reader.
-                if (InvokeRequired) BeginInvoke(new Action(() => Procesar(codigo)));
-                else Procesar(codigo);
+                foreach (string codigo in completos)
+                {
+                    if (string.IsNullOrWhiteSpace(codigo)) continue;
+                    // DataReceived is raised off the UI thread. BeginInvoke queues the lookup on the
+                    // form's thread without blocking the reader.
+                    if (InvokeRequired) BeginInvoke(new Action(() => Procesar(codigo)));
+                    else Procesar(codigo);
+                }
             }
             catch (Exception ex)
             {
