@@ -1424,8 +1424,8 @@ VALUES (@VentaId, @IdFormaPago, @Importe, @CajaId, @Fecha)", trx.Connection, trx
         }
 
         /// <summary>
-        /// Every positive payment that is not on client credit is recorded as a client movement.
-        /// Deleted rows are skipped.
+        /// Every positive payment that is not on client credit is recorded as a client movement,
+        /// net of cash change. Deleted rows are skipped.
         /// </summary>
         private static void RegistrarMovimientosClienteAbonosVenta(SqlTransaction trx, int idCliente, int idVenta, string referencia, decimal saldoPendiente, VentaPorGuardar venta, ContextoCaja ctx)
         {
@@ -1434,21 +1434,18 @@ VALUES (@VentaId, @IdFormaPago, @Importe, @CajaId, @Fecha)", trx.Connection, trx
                 return;
             }
 
-            foreach (DataRow filaPago in venta.Pagos.Rows)
+            // The change planner takes cash change off, so only the amount kept is recorded.
+            foreach (var cobro in IxriZo.Cajas.CalculadoraCambio.RepartirConCambio(
+                ConstruirLineasPago(venta.IdFormaPagoPrincipal, venta.Pagos, venta.EsEfectivoPorForma), venta.Total))
             {
-                if (filaPago.RowState == DataRowState.Deleted) continue;
-                decimal montoPago = filaPago["Monto"] == DBNull.Value
-                    ? 0m
-                    : Convert.ToDecimal(filaPago["Monto"]);
+                decimal montoPago = cobro.monto;
 
                 if (montoPago <= 0)
                 {
                     continue;
                 }
 
-                int idFormaPago = filaPago["IdFormaPago"] == DBNull.Value
-                    ? 0
-                    : Convert.ToInt32(filaPago["IdFormaPago"]);
+                int idFormaPago = cobro.idFormaPago;
 
                 if (EsFormaPagoCreditoClientes(idFormaPago))
                 {
