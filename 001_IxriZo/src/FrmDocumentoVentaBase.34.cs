@@ -298,7 +298,7 @@ WHERE p.IdPedido = @IdPedido", cn))
 					cmd.Parameters.AddWithValue("@Id", idPedido);
 					object res = cmd.ExecuteScalar();
 					if (res != null && res != DBNull.Value &&
-						decimal.TryParse(res.ToString(),
+						decimal.TryParse(Convert.ToString(res, System.Globalization.CultureInfo.InvariantCulture),
 							System.Globalization.NumberStyles.Any,
 							System.Globalization.CultureInfo.InvariantCulture,
 							out decimal v) && v > 0)
