@@ -142,11 +142,12 @@ internal sealed class AuthService
         int? idCajaUsuario;
         int? idVendedorUsuario;
         string nombreTienda;
+        bool resetReq;
 
         using (var cnn = SqlConnectionFactory.OpenNew("LoginPorIdUsuario"))
         {
             var sql = $@"
-                SELECT u.IdUsuario, u.Usuario, u.Nombre,
+                SELECT u.IdUsuario, u.Usuario, u.Nombre, u.PasswordResetRequired,
                        ISNULL(u.IdTienda, 1) AS IdTienda,
                        {ColUsuarioOExpr("IdCaja")} AS IdCajaUsuario,
                        {ColUsuarioOExpr("IdVendedor")} AS IdVendedorUsuario,
@@ -168,6 +169,7 @@ internal sealed class AuthService
                     idCajaUsuario = LeerIntNullable(dr, "IdCajaUsuario");
                     idVendedorUsuario = LeerIntNullable(dr, "IdVendedorUsuario");
                     nombreTienda = dr["NombreTienda"]?.ToString() ?? string.Empty;
+                    resetReq = dr["PasswordResetRequired"] != DBNull.Value && Convert.ToBoolean(dr["PasswordResetRequired"]);
                     dr.Close();
 
                     // These are the same local-configuration overrides that Login applies, so both
@@ -200,7 +202,8 @@ internal sealed class AuthService
             Roles = roles,
             IdTienda = idTienda,
             NombreTienda = nombreTienda,
-            IdVendedor = idVendedorUsuario
+            IdVendedor = idVendedorUsuario,
+            PasswordResetRequired = resetReq
         };
 
         if (!soloIdentificar)
