@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using DevExpress.XtraEditors;
 using IxriZo.Franquicias;
 using Xunit;
@@ -19,6 +23,33 @@ namespace IxriZo.Tests.App
             var avisos = Avisos(() => Campo<SimpleButton>(frm, "btnGuardar").PerformClick());
 
             Assert.Equal(new[] { "Franquiciatarios: Capture el nombre del franquiciatario." }, avisos);
+        }
+
+        // Job: ADM-46 Franchise operations: sin catálogo de reportes no se guarda (borraría la lista de la tienda)
+        [Fact]
+        public void ReportesPermitidosSinCatalogoNoSeGuardan()
+        {
+            var guardia = typeof(FranquiciaReportGuard);
+            var catalogo = (List<FranquiciaReportGuard.ReporteInfo>)guardia.GetField("_catalogo", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var antes = catalogo.ToList();
+            catalogo.Clear();
+            // La lista guardada de la tienda 5, como la dejaría la base.
+            guardia.GetField("_cacheWlTienda", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 5);
+            guardia.GetField("_cacheWl", BindingFlags.Static | BindingFlags.NonPublic)
+                .SetValue(null, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Rpt_Ventaspordia" });
+            try
+            {
+                using var frm = new FrmReportesPermitidosTienda(5, "Centro");
+                var avisos = Avisos(() => Mostrar(frm));
+
+                Assert.Contains(avisos, a => a.StartsWith("Reportes permitidos: Todavía no hay reportes en el catálogo"));
+                Assert.False(Campo<SimpleButton>(frm, "btnGuardar").Enabled);
+            }
+            finally
+            {
+                catalogo.AddRange(antes);
+                FranquiciaReportGuard.InvalidarCache();
+            }
         }
     }
 }

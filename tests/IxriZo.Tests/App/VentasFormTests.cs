@@ -137,6 +137,26 @@ namespace IxriZo.Tests.App
             Assert.Equal((130m, 10m, 0m, 0m, 120m), totales);
         }
 
+        // Job: POS-07 Charge the sale: sin poder leer qué formas van por terminal, la venta con tarjeta no se graba sin cobrar
+        [Fact]
+        public void CobroConTarjetaNoSigueSinLeerLasFormasConTerminal()
+        {
+            using var frm = new VentasFrm();
+            var pagos = Campo<DataTable>(frm, "dtPagos");
+            var r = pagos.NewRow();
+            r["IdFormaPago"] = 4;
+            r["FormaPago"] = "Tarjeta";
+            r["Monto"] = 250m;
+            pagos.Rows.Add(r);
+
+            // Sin base no se sabe si la forma 4 va por terminal: no se sigue a grabar la venta.
+            object sigue = null;
+            var avisos = Avisos(() => sigue = Llamar(frm, "CobrarTarjetasEnTerminal"));
+
+            Assert.Equal(false, sigue);
+            Assert.Contains("Terminal bancaria: No se pudieron leer las formas de pago con terminal.\nLa venta no se grabó. Intente de nuevo.", avisos);
+        }
+
         // Job: POS-09 Create customer orders (pedidos) with advance payments
         [Fact]
         public void AnticipoPideFormaDePago()
