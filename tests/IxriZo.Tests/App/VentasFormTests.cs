@@ -157,6 +157,31 @@ namespace IxriZo.Tests.App
             Assert.Contains("Terminal bancaria: No se pudieron leer las formas de pago con terminal.\nLa venta no se grabó. Intente de nuevo.", avisos);
         }
 
+        // Job: POS-06 Ring up a sale: un descuento tecleado sin derecho a él no le quita a la partida su oferta
+        [Fact]
+        public void DescuentoSinDerechoConservaLaOferta()
+        {
+            using var frm = new VentasFrm();
+            var detalle = Campo<DataTable>(frm, "dtDetalle");
+            var r = detalle.NewRow();
+            r["Cantidad"] = 1m;
+            r["PrecioUnitario"] = 100m;
+            r["OfertaId"] = 3;
+            r["DescPropioLinea"] = 10m;
+            r["Descuento"] = 10m;
+            detalle.Rows.Add(r);
+            var vista = Campo<DevExpress.XtraGrid.Views.Grid.GridView>(frm, "gridViewDetalle");
+            // El descuento se aplica con BeginInvoke: la ventana necesita su handle.
+            Assert.NotEqual(IntPtr.Zero, frm.Handle);
+
+            // Sin base no se permite el descuento por partida: el cajero teclea 25 y no se le autoriza.
+            r["Descuento"] = 25m;
+            Avisos(() => Llamar(frm, "GridViewDetalle_CellValueChanged", vista,
+                new DevExpress.XtraGrid.Views.Base.CellValueChangedEventArgs(vista.GetRowHandle(0), vista.Columns["Descuento"], 25m)));
+
+            Assert.Equal((3, 10m), (Convert.ToInt32(r["OfertaId"]), Convert.ToDecimal(r["Descuento"])));
+        }
+
         // Job: POS-09 Create customer orders (pedidos) with advance payments
         [Fact]
         public void AnticipoPideFormaDePago()
