@@ -73,9 +73,10 @@ namespace IxriZo.Impresion
         {
             using (XtraReport report = CrearReporte(LeerDatos(idRecibo)))
             {
-                // GetDirectoryName returns null for a root path. In that case the temp folder is
-                // created instead, but the export still writes to rutaPdf as given.
-                Directory.CreateDirectory(Path.GetDirectoryName(rutaPdf) ?? Path.GetTempPath());
+                // GetDirectoryName returns null for a root path and empty for a bare file name. In
+                // both cases the temp folder is created instead, but the export still writes to
+                // rutaPdf as given.
+                Directory.CreateDirectory(Path.GetDirectoryName(rutaPdf) is { Length: > 0 } dir ? dir : Path.GetTempPath());
                 report.ExportToPdf(rutaPdf);
                 // The returned bytes are read back from the file just written, so the caller gets
                 // exactly what is on disk.
