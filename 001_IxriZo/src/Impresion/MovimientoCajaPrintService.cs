@@ -894,7 +894,7 @@ namespace IxriZo.Impresion
 
                 float charPt = pt.Width / n;
                 // Only 95 % of the width is filled, leaving slack so the row does not wrap.
-                float utilPt = w * 0.95f / 100f;
+                float utilPt = w * 0.95f * 72f / 100f;
 
                 // At least 10 dashes are always returned, even for very narrow widths.
                 return Math.Max(10, (int)Math.Floor(utilPt / charPt));
