@@ -502,7 +502,7 @@ namespace IxriZo.Impresion
                 using (var probe = new Bitmap(1, 1))
                 using (var g = Graphics.FromImage(probe))
                 {
-                    g.PageUnit = GraphicsUnit.Millimeter;
+                    g.PageUnit = GraphicsUnit.Inch;
                     using (var f = new Font("Tahoma", 8f))
                     {
                         float anchoUno = g.MeasureString(new string('-', 100), f, int.MaxValue, StringFormat.GenericTypographic).Width;
