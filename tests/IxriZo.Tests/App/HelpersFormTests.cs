@@ -14,5 +14,18 @@ namespace IxriZo.Tests.App
             var ex = Assert.Throws<ArgumentException>(() => BackupService.CrearBackup("  "));
             Assert.Equal("rutaCompleta", ex.ParamName);
         }
+
+        // Job: ADM-05 Run customer receivables (manual charges/credits): el importe propuesto no pasa de un documento a otro
+        [Fact]
+        public void ImportePropuestoDeDocumentoSaldadoNoConservaElAnterior()
+        {
+            using var monto = new DevExpress.XtraEditors.SpinEdit();
+            var propuesto = new ImportePropuesto();
+
+            propuesto.Proponer(monto, "V1", 250m);
+            propuesto.Proponer(monto, "V2", 0m);
+
+            Assert.Equal(0m, monto.Value);
+        }
     }
 }
