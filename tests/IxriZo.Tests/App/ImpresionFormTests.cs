@@ -36,6 +36,23 @@ namespace IxriZo.Tests.App
             Assert.Equal("$10.00\r\n-$5.00\r\n$2.50", TicketPrintService.ConSigno("10.00\n-5.00\n$2.50"));
         }
 
+        // Job: POS-07 Charge the sale and print the ticket (ReportDataSetFactory): el renglón con coma decimal no se infla
+        [Fact]
+        public void DetalleConComaDecimalSeLeeComoDecimal()
+        {
+            var detalle = new DataTable();
+            detalle.Columns.Add("Cantidad", typeof(string));
+            detalle.Columns.Add("Total", typeof(string));
+            detalle.Rows.Add("1,5", "150,75");
+            var cultura = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-MX");
+            try { ReportDataSetFactory.NormalizarDetalleParaTicket(detalle); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = cultura; }
+
+            Assert.Equal(1.5m, detalle.Rows[0]["det_cantidad"]);
+            Assert.Equal(150.75m, detalle.Rows[0]["det_total"]);
+        }
+
         // Job: POS-06 Ring up a sale, gifts (TicketRegalo): el ticket de regalo no lleva importes
         [Fact]
         public void TicketDeRegaloSinImportesConPlazoDeCambio()
