@@ -147,16 +147,14 @@ IF COL_LENGTH('dbo.Articulos','IdCategoria') IS NULL
         // de un artículo cuenta lo que se vendió suelto más lo que se despachó dentro de un
         // combo. Sin vista, el SP conserva el cálculo de antes.
         bool usarVista = UsaVista(s, conVista, tablaDetVenta, colArtVenta, colVentaId, colCantVenta);
-        // ConsumoDiario divides units by the days between the first and last sale in the window,
-        // not by 90. For example, 60 units sold between day 10 and day 40 gives 60 / 30 = 2 per
-        // day. If every sale fell on one day, DATEDIFF is 0, NULLIF yields NULL and the rate
-        // becomes 0.
+        // ConsumoDiario divides the units sold by the whole 90-day window. For example, 90 units
+        // sold in the window gives 1 per day, however the sales are spread.
         string cte = usarVista
             ? $@"        -- Con dbo.vw_PiezasVendidas: lo que salió suelto más lo que salió dentro de un combo (no el renglón del combo)
         SELECT
             pv.IdArticulo AS IdArticulo,
             ISNULL(
-                SUM(pv.Piezas) / NULLIF(DATEDIFF(DAY, MIN(v.[{colFechaVenta}]), MAX(v.[{colFechaVenta}])), 0),
+                SUM(CAST(pv.Piezas AS DECIMAL(18,4))) / 90.0,
                 0
             ) AS ConsumoDiario,
             COUNT(DISTINCT CAST(v.[{colFechaVenta}] AS DATE)) AS DiasConVenta,
@@ -172,7 +170,7 @@ IF COL_LENGTH('dbo.Articulos','IdCategoria') IS NULL
             : $@"        SELECT
             vd.[{colArtVenta}] AS IdArticulo,
             ISNULL(
-                SUM(vd.[{colCantVenta}]) / NULLIF(DATEDIFF(DAY, MIN(v.[{colFechaVenta}]), MAX(v.[{colFechaVenta}])), 0),
+                SUM(CAST(vd.[{colCantVenta}] AS DECIMAL(18,4))) / 90.0,
                 0
             ) AS ConsumoDiario,
             COUNT(DISTINCT CAST(v.[{colFechaVenta}] AS DATE)) AS DiasConVenta,
@@ -354,7 +352,7 @@ END;";
         SELECT
             pv.IdArticulo AS IdArticulo,
             ISNULL(
-                SUM(pv.Piezas) / NULLIF(DATEDIFF(DAY, MIN(v.[{colFechaVenta}]), MAX(v.[{colFechaVenta}])), 0),
+                SUM(CAST(pv.Piezas AS DECIMAL(18,4))) / 90.0,
                 0
             ) AS ConsumoDiario,
             SUM(CASE WHEN pv.EnCombo = 1 THEN pv.Piezas ELSE 0 END) AS PiezasEnCombos
@@ -368,7 +366,7 @@ END;";
             : $@"        SELECT
             vd.[{colArtVenta}] AS IdArticulo,
             ISNULL(
-                SUM(vd.[{colCantVenta}]) / NULLIF(DATEDIFF(DAY, MIN(v.[{colFechaVenta}]), MAX(v.[{colFechaVenta}])), 0),
+                SUM(CAST(vd.[{colCantVenta}] AS DECIMAL(18,4))) / 90.0,
                 0
             ) AS ConsumoDiario
         FROM dbo.{tablaDetVenta} vd
