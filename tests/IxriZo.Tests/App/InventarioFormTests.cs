@@ -137,6 +137,28 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Validación: Seleccione el almacén origen." }, Avisos(() => Llamar(frm, "btnGuardar_Click", null, System.EventArgs.Empty)));
         }
 
+        // Job: POS-24 Record warehouse movements (FrmMovimientoInventario): un renglón borrado de la compra no tumba su total
+        [Fact]
+        public void CompraConRenglonBorradoSumaLoQueQueda()
+        {
+            using var frm = new FrmMovimientoInventario();
+            Llamar(frm, "InicializarGridDetalle");
+            var det = Campo<DataTable>(frm, "_dtDetalle");
+            foreach (var (cant, costo) in new[] { (2m, 10m), (1m, 5m) })
+            {
+                var r = det.NewRow();
+                r["IdArticulo"] = 0;
+                r["Cantidad"] = cant;
+                r["Costo"] = costo;
+                det.Rows.Add(r);
+            }
+            det.AcceptChanges();
+            det.Rows[1].Delete();
+            var totales = new object[5];
+            Llamar(frm, "CalcularDesgloseCompra", totales);
+            Assert.Equal(20m, (decimal)totales[4]);
+        }
+
         // Job: POS-11 Undo a sale, refund of a merchandise return (FrmDevolucionReembolso): sin cliente no hay abono y la forma de pago se pide
         [Fact]
         public void ReembolsoSinClienteNiFormaNoSeAcepta()
