@@ -140,6 +140,7 @@ public partial class FrmComanda : XtraForm
     private bool AbrirSubfamilias(int idFamilia, string nombreFamilia)
     {
         DataTable subfams;
+        Image[] fotosViejas;
         try
         {
             // A fresh connection is opened per call and disposed at the end of the try, after the
@@ -156,8 +157,9 @@ public partial class FrmComanda : XtraForm
             }
 
             // Los tiles de este nivel usan las fotos de subfamilia; se
-            // recargan aqui. Se reusa el mismo diccionario para evitar fugas.
-            foreach (Image imgVieja in _fotoCat.Values) imgVieja?.Dispose();
+            // recargan aqui. Se reusa el mismo diccionario; las fotos viejas se
+            // liberan cuando ya no hay tiles que las pinten.
+            fotosViejas = _fotoCat.Values.ToArray();
             _fotoCat.Clear();
             PrecargarFotos(conn, "Subfamilias", "IdSubfamilia", "Imagen", subfams.Rows
                 .Cast<DataRow>().Select(r => Convert.ToInt32(r["Id"])), _fotoCat, "");
@@ -182,6 +184,7 @@ public partial class FrmComanda : XtraForm
         // Vacia Y LIBERA los tiles de categoria: reentrar a esta vista repite
         // el proceso y dejar los viejos colgados acumularia controles.
         IxriZo.Helpers.ControlesUi.VaciarYLiberar(flowCategorias, this);
+        foreach (Image imgVieja in fotosViejas) imgVieja?.Dispose();
 
         // Boton para regresar a la lista de familias. Va primero y lleva el
         // centinela en Tag, no un id que CargarArticulos pudiera confundir
