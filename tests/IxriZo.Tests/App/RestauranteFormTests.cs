@@ -435,6 +435,25 @@ namespace IxriZo.Tests.App
             Assert.Contains("Modificador a categorías", pantallas);
         }
 
+        // Job: RST-07 Set up the menu (sin la lista leída, guardar borraría todas las asignaciones)
+        [Fact]
+        public void ModificadorAArticulosSinListaLeidaNoSeGuarda()
+        {
+            using var frm = Nueva("FrmAsignarModificadorArticulos", 7);
+            var aviso = Assert.Single(Avisos(() => Llamar(frm, "Cargar")));
+            Assert.StartsWith("Error: No se pudieron cargar los artículos:", aviso);
+            Assert.False(Campo<SimpleButton>(frm, "btnGuardar").Enabled);
+        }
+
+        // Job: RST-07 Set up the menu (sin la lista leída, guardar borraría todas las asignaciones)
+        [Fact]
+        public void ModificadorACategoriasSinListaLeidaSeCierra()
+        {
+            using var frm = Nueva("FrmAsignarModificadorCategorias", 7);
+            Assert.Single(Avisos(() => Llamar(frm, "Cargar")));
+            Assert.True(frm.IsDisposed);
+        }
+
         /// <summary>Una forma de pago del catálogo.</summary>
         internal static IxriZo.Cajas.FormasPagoFlags.Flags Forma(int id, string nombre, Action<IxriZo.Cajas.FormasPagoFlags.Flags> casillas)
         {
