@@ -152,6 +152,22 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Recargar monedero: «abc» no es un importe válido mayor que cero." }, avisos);
         }
 
+        // Job: RST-09 Customer wallets (monedero): con coma decimal en la estación, «12.50» sigue siendo 12.50
+        [Fact]
+        public void ImporteDelMonederoConPuntoEnEstacionConComaDecimal()
+        {
+            var antes = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+            try
+            {
+                using var frm = new FrmMonederoMovimiento(5);
+                object importe = null;
+                Contestando(new[] { "12.50" }, () => importe = Llamar(frm, "PedirImporte", null, "Recargar monedero", false));
+                Assert.Equal(12.50m, importe);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = antes; }
+        }
+
         // Job: RST-10 Record kitchen waste
         [Fact]
         public void MermaPideArticuloYCantidadPositiva()
