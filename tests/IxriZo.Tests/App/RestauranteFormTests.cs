@@ -168,6 +168,34 @@ namespace IxriZo.Tests.App
             finally { System.Threading.Thread.CurrentThread.CurrentCulture = antes; }
         }
 
+        // Job: plano de mesas: una mesa arrastrada y soltada sobre sí misma (Click llega antes que MouseUp)
+        // no pierde su nueva posición: se guarda o queda pendiente
+        [Fact]
+        public void MesaArrastradaNoPierdeSuPosicionPorElClic()
+        {
+            MapaMesasEditorFrm frm = null;
+            Avisos(() => frm = Mostrar(new MapaMesasEditorFrm()));   // sin base, la carga avisa y sigue
+            using var cerrar = frm;
+            var lienzo = Campo<Panel>(frm, "pnlLienzo");
+            var mesa = new MesaShape { IdMesa = 7, Numero = "7", Location = new System.Drawing.Point(0, 0), Size = new System.Drawing.Size(60, 60) };
+            lienzo.Controls.Add(mesa);
+            Application.DoEvents();
+
+            Llamar(frm, "Shape_MouseDown", mesa, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+            Cursor.Position = lienzo.PointToScreen(new System.Drawing.Point(125, 85));
+            Llamar(frm, "pnlLienzo_MouseMove", mesa, new MouseEventArgs(MouseButtons.Left, 0, 5, 5, 0));
+            Assert.Equal(new System.Drawing.Point(120, 80), mesa.Location);
+
+            // WinForms levanta Click y después MouseUp al soltar sobre la misma mesa.
+            Avisos(() =>
+            {
+                Llamar(frm, "Shape_Click", mesa, EventArgs.Empty);
+                Llamar(frm, "pnlLienzo_MouseUp", mesa, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+            });
+            // Sin base la posición no se graba, pero queda pendiente en lugar de perderse.
+            Assert.StartsWith("⚠ 1 posición(es) sin guardar", Campo<LabelControl>(frm, "lblPie").Text);
+        }
+
         // Job: RST-10 Record kitchen waste
         [Fact]
         public void MermaPideArticuloYCantidadPositiva()
