@@ -88,6 +88,17 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Tablas fiscales (ISR/IMSS): Capture la vigencia y la periodicidad." }, avisos);
         }
 
+        // Job: NOM-03 Payroll concepts, ISR/IMSS tables: una tarifa con coma decimal y punto y coma se lee con sus decimales
+        [Fact]
+        public void TarifaCsvConComaDecimalConservaLosDecimales()
+        {
+            var rangos = NominaTablasFiscalesService.ParsearCsvTarifa("0,01;746,04;0,00;1,92\n746,05;6332,05;14,32;6,40");
+
+            Assert.Equal(2, rangos.Count);
+            Assert.Equal((0.01m, (decimal?)746.04m, 0m, 1.92m), rangos[0]);
+            Assert.Equal((746.05m, (decimal?)6332.05m, 14.32m, 6.40m), rangos[1]);
+        }
+
         // Job: NOM-04 ISR annual adjustment: sin empleado no se calcula
         [Fact]
         public void AjusteAnualSinEmpleadoNoSeCalcula()
