@@ -33,6 +33,18 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Etapas de producción: Escriba el nombre de la etapa." }, avisos);
         }
 
+        // Job: PRD-02 Recipes/BOM (RecetasProduccionService): renglones vacíos o en cero no cuentan como insumo,
+        // así la versión activa no se cambia por una sin insumos
+        [Fact]
+        public void RecetaSinInsumosValidosNoSeGuarda()
+        {
+            var cab = new RecetasProduccionService.RecetaCabecera { IdArticuloPT = 7, RendimientoBase = 1m };
+            cab.Lineas.Add(new RecetasProduccionService.RecetaLinea { IdArticuloInsumo = 0, Cantidad = 2m });
+            cab.Lineas.Add(new RecetasProduccionService.RecetaLinea { IdArticuloInsumo = 15, Cantidad = 0m });
+            var ex = Assert.Throws<RecetasProduccionService.RecetaInvalidaException>(() => RecetasProduccionService.GuardarReceta(cab));
+            Assert.Equal("La receta debe tener al menos un insumo.", ex.Message);
+        }
+
         // Job: PRD-03 Plan production (FrmSugerenciaProduccion): la sugerencia pide los dos almacenes
         [Fact]
         public void SugerenciaPideAlmacenes()
