@@ -206,10 +206,10 @@ ORDER BY f.Fecha ASC", cnn) { CommandTimeout = 30 });
         private static bool EsErrorDeRed(string? error)
         {
             var msg = (error ?? string.Empty).ToLowerInvariant();
-            // Matching is done on substrings of the lower-cased message in Spanish and English, so
-            // a business error whose text holds a word like "host" or "red " is also treated as a
-            // network error.
-            return msg.Contains("conexi") || msg.Contains("red ") || msg.Contains("network")
+            // Matching is done on substrings of the lower-cased message in Spanish and English;
+            // "red" must be a whole word. A business error whose text holds a word like "host" is
+            // also treated as a network error.
+            return msg.Contains("conexi") || System.Text.RegularExpressions.Regex.IsMatch(msg, @"\bred\b") || msg.Contains("network")
                 || msg.Contains("timeout") || msg.Contains("tiempo de espera") || msg.Contains("host")
                 || msg.Contains("ssl") || msg.Contains("socket") || msg.Contains("dns")
                 || msg.Contains("httprequest") || msg.Contains("no such") || msg.Contains("unreachable");
