@@ -1477,7 +1477,7 @@ ORDER BY p.IdPuntoCliente DESC", cnn);
                 string v = new IxriZo.Configuracion.ConfigService().Get(key);
                 // Invariant culture first, so "1.5" reads the same on any machine. Then the local
                 // culture, and on failure the default.
-                if (decimal.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var d)) return d;
+                if (decimal.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
                 if (decimal.TryParse(v, out d)) return d;
             }
             catch { }
