@@ -45,6 +45,16 @@ namespace IxriZo.Tests.Core
             Assert.False(ProrrateoCompra.Repartir(new[] { new Linea(0, 0m, 0m) }, 200m, CriterioProrrateo.PorImporte).Aplica);
         }
 
+        [Fact]
+        public void ImpuestosDelXml_SinTrasladoEnEncabezadoSumaLasRetenciones()
+        {
+            // 1000 + IVA 160 - IVA retenido 106.67 = 1053.33; el XML no traía el total trasladado.
+            var r = CxpImporteCalculo.Calcular(1000m, 0m, 0m, 106.67m, 1053.33m);
+
+            Assert.Equal(160m, r.Trasladados);
+            Assert.True(r.IdentidadValida);
+        }
+
         // Job #50: Repricing after purchase and margin base (markup/markdown)
         [Fact]
         public void RepreciarConservaElMargen()
