@@ -65,6 +65,19 @@ namespace IxriZo.Tests.Core
             Assert.True(VariantesArticulo.Planear(" ", "A", new[] { new EjeVariante("X", new[] { "1" }) }, null).Bloqueado);
         }
 
+        [Fact]
+        public void CampoNumericoConComaDecimalNoSeGuardaCienVecesMayor()
+        {
+            var antes = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+            try
+            {
+                var campo = new DefinicionCampoArticulo { Nombre = "Peso", Tipo = TipoCampoArticulo.Numero };
+                Assert.Equal("1234.50", CampoLibreArticulo.Revisar(campo, "1234,50").Valor);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = antes; }
+        }
+
         // Job: ADM-19 Lista con costo: las listas marcadas van como parámetros, no en el texto
         [Fact]
         public void ListaConCosto_ListasComoParametros()
