@@ -434,6 +434,13 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: POS-29 Configure system settings: un porcentaje de descuento con coma decimal no se lee diez veces mayor
+        [Fact]
+        public void PorcentajeDeDescuentoConComaDecimalNoSeLeeDiezVecesMayor()
+        {
+            Assert.Equal(10.5m, IxriZo.Ventas.DescuentoPoliticaConfig.Porcentaje("10,5"));
+        }
+
         // La caché de valores de ConfigService y un servicio sobre una cadena dada, sin pedir la base al construirse.
         private static System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)> CacheDeConfiguracion() =>
             (System.Collections.Concurrent.ConcurrentDictionary<string, (string, long)>)typeof(ConfigService)
