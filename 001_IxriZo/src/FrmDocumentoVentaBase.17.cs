@@ -532,16 +532,9 @@ namespace IxriZo
                 // En compra no se cobra a nadie.
                 if (EsCompra) return true;
 
-                HashSet<int> tarjetas;
                 // A failed read does not pass as "no card lines": the sale is not saved.
-                try { tarjetas = ObtenerFormasConTerminal(); }
-                catch (Exception)
-                {
-                    DevExpress.XtraEditors.XtraMessageBox.Show(
-                        "No se pudieron leer las formas de pago con terminal.\nLa venta no se grabó. Intente de nuevo.",
-                        "Terminal bancaria", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return false;
-                }
+                var tarjetas = FormasConTerminalOAviso();
+                if (tarjetas == null) return false;
                 // Deleted rows, rows with no method and rows with an amount of zero or less are
                 // ignored. If no line qualifies, the sale is saved with no terminal step at all.
                 hayEnTerminal = tarjetas.Count > 0 && dtPagos.Rows.Cast<DataRow>().Any(fp =>

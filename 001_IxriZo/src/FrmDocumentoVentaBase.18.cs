@@ -158,15 +158,8 @@ namespace IxriZo
             // the cashier sees.
             try { gridViewPagos.CloseEditor(); gridViewPagos.UpdateCurrentRow(); } catch { }
 
-            HashSet<int> idsTarjeta;
-            try { idsTarjeta = ObtenerFormasConTerminal(); }
-            catch (Exception)
-            {
-                DevExpress.XtraEditors.XtraMessageBox.Show(
-                    "No se pudieron leer las formas de pago con terminal.\nLa venta no se grabó. Intente de nuevo.",
-                    "Terminal bancaria", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
-                return;
-            }
+            HashSet<int> idsTarjeta = FormasConTerminalOAviso();
+            if (idsTarjeta == null) return;
             // This is true when no payment method is linked to the terminal, or when no live card
             // line has an amount above zero.
             bool haySoloEfectivo = !(idsTarjeta.Count > 0 && dtPagos.Rows.Cast<DataRow>().Any(fp =>
@@ -255,6 +248,20 @@ namespace IxriZo
                 return;
             }
             GuardarDocumentoActual();
+        }
+
+        /// <summary>Las formas con terminal; si no se pudieron leer avisa que la venta no se grabó
+        /// y devuelve null.</summary>
+        private HashSet<int> FormasConTerminalOAviso()
+        {
+            try { return ObtenerFormasConTerminal(); }
+            catch (Exception)
+            {
+                DevExpress.XtraEditors.XtraMessageBox.Show(
+                    "No se pudieron leer las formas de pago con terminal.\nLa venta no se grabó. Intente de nuevo.",
+                    "Terminal bancaria", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return null;
+            }
         }
 
         /// <summary>IDs de FormasPago (o FormasDePago) con UsaTerminal=1; vacío si no hay ninguna
