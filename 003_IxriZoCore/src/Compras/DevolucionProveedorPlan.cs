@@ -250,6 +250,7 @@ public static class DevolucionProveedorPlan
         var renglones = new List<RenglonDevuelto>();
         var descartes = new List<Descarte>();
         decimal importe = 0m;
+        var planeado = new Dictionary<int, decimal>();
 
         foreach (var d in aDevolver)
         {
@@ -278,6 +279,7 @@ public static class DevolucionProveedorPlan
             // reads as nothing left rather than a negative remainder.
             decimal quedaPorDevolver = l.Comprado > l.YaDevuelto
                 ? l.Comprado - l.YaDevuelto : 0m;
+            quedaPorDevolver = Math.Max(0m, quedaPorDevolver - planeado.GetValueOrDefault(d.IdArticulo));
             if (quedaPorDevolver <= 0m)
             {
                 descartes.Add(new Descarte(d.IdArticulo, d.Cantidad,
@@ -315,6 +317,7 @@ public static class DevolucionProveedorPlan
             renglones.Add(new RenglonDevuelto(
                 d.IdArticulo, cantidad, l.CostoUnitario, importeRenglon));
             importe += importeRenglon;
+            planeado[d.IdArticulo] = planeado.GetValueOrDefault(d.IdArticulo) + cantidad;
         }
 
         // Every requested line was rejected. The discards are still returned so the screen can
