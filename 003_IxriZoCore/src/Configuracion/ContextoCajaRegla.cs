@@ -309,6 +309,7 @@ namespace IxriZo.Core.Configuracion
                     $"{suya} no tiene tienda asignada. Complete la tienda y el almacén en " +
                     "Catálogos → Cajas.",
                 EstadoCaja.AlmacenDeOtraTienda => $"{suya} usa un almacén de otra tienda. {r.Motivo}",
+                EstadoCaja.ReinicioPendiente => r.Motivo,
                 _ =>
                     $"{suya} no tiene almacén asignado. Complete la tienda y el almacén en " +
                     "Catálogos → Cajas.",
