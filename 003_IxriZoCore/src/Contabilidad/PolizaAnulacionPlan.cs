@@ -152,7 +152,7 @@ public static class PolizaAnulacionPlan
             // The search starts from today, not from the policy's date, so the reversal never
             // lands in a period earlier than needed for today.
             var abierto = PrimerPeriodoAbierto(periodos!, hoy.Date);
-            if (abierto is null)
+            if (abierto is null || abierto.Value.Date < poliza.Fecha.Date)
                 return new PlanAnulacion(Array.Empty<PartidaIngreso>(), default, "", 0m, 0m, false,
                     $"El periodo de la póliza ({fecha:MM/yyyy}) está CERRADO y no hay ningún periodo " +
                     "abierto donde asentar el contra-asiento.\n\n" +
