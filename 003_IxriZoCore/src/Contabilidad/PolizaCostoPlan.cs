@@ -142,9 +142,9 @@ public static class PolizaCostoPlan
         // Costo neto del periodo: lo vendido menos lo devuelto (importe
         // negativo). Si ahí queda negativo, fue más lo que se devolvió que lo
         // que se vendió, y la partida se voltea: el costo vuelve a inventario.
-        decimal total = Math.Round(
-            porAlmacen.Values.Sum() + SinAlmacen,
-            2, MidpointRounding.AwayFromZero);
+        decimal total =
+            porAlmacen.Values.Sum(v => Math.Round(v, 2, MidpointRounding.AwayFromZero))
+            + Math.Round(SinAlmacen, 2, MidpointRounding.AwayFromZero);
 
         // Reaching here with a zero total but some nonzero warehouse means warehouses cancel each
         // other (e.g. +50 in 1, −50 in 2); the entry still moves cost between inventory accounts
@@ -175,9 +175,8 @@ public static class PolizaCostoPlan
         // cuenta 115-x; las líneas sin almacén van a "Inventarios".
         foreach (var (idAlm, soloCosto) in porAlmacen)
         {
-            // Each warehouse is rounded on its own, so the credits can differ from the rounded
-            // total by a cent; e.g. 10.005 + 10.005 gives 10.01 + 10.01 = 20.02 against a total of
-            // 20.01.
+            // Each warehouse is rounded on its own, the same way the total above adds them, so the
+            // credits add up to the debit; e.g. 10.005 + 10.005 gives 10.01 + 10.01 = 20.02.
             decimal monto = Math.Round(soloCosto, 2, MidpointRounding.AwayFromZero);
             // A warehouse that nets to zero after rounding adds no line, which avoids entries with
             // both sides at zero.
@@ -211,8 +210,8 @@ public static class PolizaCostoPlan
         decimal totalCargos = Math.Round(partidas.Sum(p => p.Cargo), 2);
         decimal totalAbonos = Math.Round(partidas.Sum(p => p.Abono), 2);
 
-        // El redondeo por almacén puede dejar un centavo de diferencia respecto
-        // del total de origen. Si se excede la tolerancia hay algo raro y no se
+        // El total ya suma el costo redondeado de cada almacén, así que cargos y
+        // abonos deben coincidir. Si se excede la tolerancia hay algo raro y no se
         // registra hasta revisar.
         if (Math.Abs(totalCargos - totalAbonos) >= 0.005m)
             return Vacio(descartes,
