@@ -118,7 +118,7 @@ public static class PolizaCreditoProveedorPlan
             return Falla("Falta la cuenta contable de PROVEEDORES. Captúrela en el catálogo.");
 
         // El concepto y la cuenta que se acredita: por CLASE.
-        bool esDescuento = c.Clase is ClaseCreditoProveedor.Descuento or ClaseCreditoProveedor.Bonificacion;
+        bool esDescuento = c.Clase is ClaseCreditoProveedor.Descuento or ClaseCreditoProveedor.Bonificacion or ClaseCreditoProveedor.Rebaja;
         string cuentaOtros = esDescuento ? cuentas.DescuentosCompras : cuentas.Inventarios;
         if (string.IsNullOrWhiteSpace(cuentaOtros))
             return Falla(esDescuento
