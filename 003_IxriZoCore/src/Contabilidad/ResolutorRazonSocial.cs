@@ -127,7 +127,7 @@ public sealed class ResolutorRazonSocial
         {
             // La que NO se va a saber su libro: la que timbra con un RFC que no está dado de alta. La que no timbra
             // (sin RFC) no se anota aquí — se irá con la principal.
-            var rfc = RfcDeCaja(c.IdCaja);
+            var rfc = RazonSocialContable.NormalizarRfc(RfcDeCaja(c.IdCaja));
             // An empty RFC is skipped: those registers fall to the principal book instead of being
             // reported.
             if (rfc.Length > 0 && !rfcsConocidos.Contains(rfc)) sin.Add($"{c.Nombre} timbra con {rfc}");
@@ -155,6 +155,7 @@ public sealed class ResolutorRazonSocial
     private int? DeRfcSinFecha(string rfc)
     {
         if (_razones.Count <= 1) return Principal;
+        rfc = RazonSocialContable.NormalizarRfc(rfc);
         if (rfc.Length == 0) return Principal;
         var libros = _razones.Where(x => RazonSocialContable.NormalizarRfc(x.Rfc) == rfc).ToList();
         // Two books sharing an RFC count as unknown, the same as no match.
