@@ -111,10 +111,19 @@ public static class DevolucionReintegroPlan
                 sinRastro += repartidos[i];
                 if (ordenados[i].Destino == DestinoReintegro.Externo)
                 {
-                    aExterno = Redondear(aExterno + repartidos[i]);
-                    // External shares go only into the notice and the external total. They never
-                    // reach the detail or the previous-refund netting.
-                    avisos.Add($"{repartidos[i]:N2} regresan al saldo de {NombreDe(ordenados[i])} (lo devuelve su plataforma).");
+                    int idExterno = ordenados[i].IdFormaPago;
+                    decimal yaExterno = Redondear((yaReintegrado ?? sinPrevios)
+                        .Where(r => r is not null && r.Monto > 0m && r.IdFormaPago == idExterno)
+                        .Sum(r => r.Monto));
+                    decimal netoExterno = Redondear(repartidos[i] - yaExterno);
+                    // External shares go only into the notice and the external total, net of what
+                    // earlier returns already sent back through that platform. They never reach
+                    // the detail.
+                    if (netoExterno > 0m)
+                    {
+                        aExterno = Redondear(aExterno + netoExterno);
+                        avisos.Add($"{netoExterno:N2} regresan al saldo de {NombreDe(ordenados[i])} (lo devuelve su plataforma).");
+                    }
                 }
                 else
                 {
