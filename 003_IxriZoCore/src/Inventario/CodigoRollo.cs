@@ -108,9 +108,9 @@ public static class CodigoRollo
         //    prefijo y el DV.
         string prefijo = string.IsNullOrWhiteSpace(prefijoEan13) ? PrefijoEan13 : prefijoEan13.Trim();
         if (prefijo.Length == 0 || !c.All(char.IsDigit)) return CodigoRolloLeido.No();
-        // The expected length follows the given prefix, but the check digit below always uses the
-        // first 12 characters.
-        if (c.Length != prefijo.Length + DigitosClaveEan13 + DigitosRolloEan13 + 1) return CodigoRolloLeido.No();
+        // The code must have 13 digits and the given prefix must fit that length; the check digit
+        // below uses the first 12 characters.
+        if (c.Length != 13 || c.Length != prefijo.Length + DigitosClaveEan13 + DigitosRolloEan13 + 1) return CodigoRolloLeido.No();
         if (!c.StartsWith(prefijo, StringComparison.Ordinal)) return CodigoRolloLeido.No();
         // Rejects a digit string of the right shape whose check digit does not match, with a
         // message asking for a rescan.
@@ -141,9 +141,10 @@ public static class CodigoRollo
         string db = new(b.Where(char.IsDigit).ToArray()); db = db.TrimStart('0');
         // If either key has no digits the loose comparison cannot decide and accepts.
         if (da.Length == 0 || db.Length == 0) return true;   // clave alfanumérica, no se decide
-        // Compares at most five trailing digits: "34567" matches "1234567" because both end in
+        // Compares the last five digits, zero-padded: "34567" matches "1234567" because both end in
         // "34567".
-        int n = Math.Min(Math.Min(da.Length, db.Length), 5);
+        int n = 5;
+        da = da.PadLeft(n, '0'); db = db.PadLeft(n, '0');
         return da.Substring(da.Length - n) == db.Substring(db.Length - n);
     }
 
