@@ -122,6 +122,7 @@ public sealed class CFDINominaXmlBuilder
                 new XAttribute("Descripcion", "Pago de nómina"),
                 new XAttribute("ValorUnitario", ToSatDecimal(subTotal, 2)),
                 new XAttribute("Importe", ToSatDecimal(subTotal, 2)),
+                new XAttribute("Descuento", ToSatDecimal(descuento, 2)),
                 new XAttribute("ObjetoImp", "01")));
 
         var comprobante = new XElement(cfdi + "Comprobante",
