@@ -46,7 +46,7 @@ public static class CfdiMotorMapper
         // IEPS by rate needs an explicit line rate; the configuration's IEPS switch is not
         // consulted here.
         bool incluirIepsTraslado = objeta && c.TasaTrasladoIeps.HasValue;
-        bool esCuota = string.Equals(c.IepsTipoFactor, "Cuota", StringComparison.OrdinalIgnoreCase)
+        bool esCuota = string.Equals(c.IepsTipoFactor?.Trim(), "Cuota", StringComparison.OrdinalIgnoreCase)
                        && (c.IepsCuota ?? 0m) > 0m;
 
         // For Cuota the real quantity is kept so the per-unit amount multiplies units; e.g. 10
