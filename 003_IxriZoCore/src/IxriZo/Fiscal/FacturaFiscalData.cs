@@ -303,7 +303,7 @@ public sealed class CfdiImpuestosConfig
         var clean = value.Trim().Replace('%', ' ').Trim();
         // Invariant culture is tried first so "0.16" is read the same on any machine; the current
         // culture is only a fallback for formats like "0,16".
-        if (decimal.TryParse(clean, System.Globalization.NumberStyles.Any,
+        if (decimal.TryParse(clean, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
             System.Globalization.CultureInfo.InvariantCulture, out var inv))
         {
             return inv;
