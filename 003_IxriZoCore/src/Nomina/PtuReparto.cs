@@ -122,7 +122,8 @@ namespace IxriZo.Core.Nomina
                 DiasTrabajadosEjercicio     = Math.Max(0, t.Dias),
                 SalarioDevengadoEjercicio   = bases[t.Id].Base,
             }).ToList())
-               .ToDictionary(r => r.IdEmpleado);
+               .GroupBy(r => r.IdEmpleado)
+               .ToDictionary(g => g.Key, g => g.Last());
 
             var lineas = new List<LineaPtu>();
             var sinTope = 0;
