@@ -118,9 +118,9 @@ public static class FormatoColumna
 
     private static bool EsPorcentaje(string n)
     {
-        // "cuota" contains "pje"-like fragments of no concern, but it is excluded because it
-        // otherwise never counts as a percentage.
-        if (n.Contains("cuota", StringComparison.Ordinal)) return false;
+        // A name holding "cuota", such as "tasaocuota", may be a fixed fee and is not a
+        // percentage; only "alicuota", itself a percentage word, still counts.
+        if (n.Contains("cuota", StringComparison.Ordinal) && !n.Contains("alicuota", StringComparison.Ordinal)) return false;
         foreach (var x in PorcentajeContiene)
         {
             if (n.Contains(x, StringComparison.Ordinal)) return true;
