@@ -215,7 +215,9 @@ public static class GraficaResultados
             usados.Add(new PuntoGrafica
             {
                 Etiqueta = EtiquetaOtros,
-                Valor = juntados.Sum(p => p.Valor),
+                Valor = promedia
+                    ? juntados.Sum(p => acumulado[p.Etiqueta].Suma) / juntados.Sum(p => p.Renglones)
+                    : juntados.Sum(p => p.Valor),
                 Renglones = juntados.Sum(p => p.Renglones),
                 EsOtros = true,
             });
@@ -249,7 +251,9 @@ public static class GraficaResultados
         return new PlanGrafica
         {
             Puntos = usados,
-            Total = usados.Sum(p => p.Valor),
+            Total = promedia
+                ? acumulado.Values.Sum(v => v.Suma) / acumulado.Values.Sum(v => v.Renglones)
+                : usados.Sum(p => p.Valor),
             Promedia = promedia,
             CategoriasJuntadas = cuantasJuntadas,
             RenglonesSinValor = sinValor,
