@@ -97,7 +97,8 @@ public static class RepartoPropinaCalculo
                 else
                 {
                     var pct = listaReglas[i].Porcentaje;
-                    bolsas[i] = RedondearCentavo(totalPropina * pct / 100m);
+                    bolsas[i] = Math.Min(
+                        RedondearCentavo(totalPropina * pct / 100m), totalPropina - asignadoAnterior);
                     asignadoAnterior += bolsas[i];
                 }
             }
