@@ -51,12 +51,12 @@ public static class TecladoEnPantalla
                 ? TipoTeclado.ClaveNumerica
                 : TipoTeclado.Alfanumerico;
 
-        // The decimals are worked out before the numeric check, but they are only used in the
-        // final choice.
+        // The decimals are worked out before the numeric check, which also uses them, and
+        // again in the final choice.
         int? decimales = c.Mascara is null ? null : DecimalesDeMascara(c.Mascara);
 
-        // Any mask, even one that yields no decimals, makes the field count as numeric.
-        bool esNumerico = c.EsEditorNumerico || c.Mascara is not null;
+        // A numeric mask, even one that yields no decimals, makes the field count as numeric.
+        bool esNumerico = c.EsEditorNumerico || decimales is not null;
         if (!esNumerico)
             return TipoTeclado.Alfanumerico;
 
