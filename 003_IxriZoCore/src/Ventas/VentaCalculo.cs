@@ -68,17 +68,17 @@ public static class VentaCalculo
         foreach (var ln in lineas)
         {
             // A line with a captured final amount skips the line discount, the general discount
-            // and the cap. Its amount goes straight into the gross subtotal and the total, and its
-            // taxes are taken out backwards.
+            // and the cap. Its base goes into the gross subtotal, its amount straight into the total,
+            // and its taxes are taken out backwards.
             if (ln.ImporteObjetivo is { } objetivo && objetivo > 0)
             {
                 // Importe final capturado con impuestos: se extraen los impuestos hacia atrás y el
                 // importe se suma tal cual al total.
-                var (_, ivaObjetivo, iepsObjetivo) = ExtraerDeBruto(objetivo, ln.Cantidad, ln.TasaIva, ln.IepsTipoFactor, ln.IepsValor);
+                var (baseObjetivo, ivaObjetivo, iepsObjetivo) = ExtraerDeBruto(objetivo, ln.Cantidad, ln.TasaIva, ln.IepsTipoFactor, ln.IepsValor);
                 objetivoTotal += objetivo;
                 objetivoIva += ivaObjetivo;
                 objetivoIeps += iepsObjetivo;
-                bruto += objetivo;
+                bruto += baseObjetivo;
                 continue;
             }
             var precioUnit = ln.PrecioUnitario;
