@@ -117,7 +117,7 @@ public static class VolumenAgrupado
         foreach (var r in rs)
         {
             var unidad = NormalizarUnidad(r.Unidad);
-            var cantidad = rs.Where(x => x.IdArticulo == r.IdArticulo).Sum(x => Max0(x.Cantidad));
+            var cantidad = rs.Where(x => x.IdArticulo == r.IdArticulo && NormalizarUnidad(x.Unidad) == unidad).Sum(x => Max0(x.Cantidad));
             // Cada candidato suma los renglones de la misma unidad normalizada cuyo artículo
             // comparte el grupo, incluido el propio renglón. Por ejemplo, 3 PZA del artículo A y 4
             // PIEZAS del artículo B en el grupo 7 dan una suma de 7 para ambos. 2 CAJA de B quedan
