@@ -44,6 +44,7 @@ namespace IxriZo.Core.Compras
             var renglones = new List<RenglonCancelado>();
             var descartes = new List<DevolucionProveedorPlan.Descarte>();
             decimal cargo = 0m;
+            var planeado = new Dictionary<int, decimal>();
             foreach (var l in aCancelar)
             {
                 // Zero or negative quantities are recorded as discards rather than rejecting the
@@ -67,6 +68,7 @@ namespace IxriZo.Core.Compras
                 }
                 // A negative already-returned amount is treated as nothing returned.
                 decimal devuelto = enCompra.YaDevuelto > 0m ? enCompra.YaDevuelto : 0m;
+                devuelto = Math.Max(0m, devuelto - planeado.GetValueOrDefault(l.IdArticulo));
                 if (devuelto <= 0m)
                 {
                     descartes.Add(new DevolucionProveedorPlan.Descarte(
@@ -102,6 +104,7 @@ namespace IxriZo.Core.Compras
                 decimal importe = Math.Round(aplica * enCompra.CostoUnitario, 2, MidpointRounding.AwayFromZero);
                 renglones.Add(new RenglonCancelado(l.IdArticulo, aplica, enCompra.CostoUnitario, importe));
                 cargo += importe;
+                planeado[l.IdArticulo] = planeado.GetValueOrDefault(l.IdArticulo) + aplica;
             }
 
             // Every capture was discarded. The plan does not apply, and the message lists the
