@@ -195,6 +195,21 @@ namespace IxriZo.Tests.Core
         }
 
         [Fact]
+        public void DevolucionAlProveedor_ElMismoArticuloEnDosRenglonesNoPasaDeLoQueQueda()
+        {
+            var compra = new[] { new DevolucionProveedorPlan.LineaComprada(1, 10m, 4m, 25m) };   // quedan 6
+
+            var plan = DevolucionProveedorPlan.Planear(compra, new[]
+            {
+                new DevolucionProveedorPlan.LineaADevolver(1, 5m),
+                new DevolucionProveedorPlan.LineaADevolver(1, 5m),
+            });
+
+            Assert.Equal(6m, plan.Renglones.Sum(r => r.Cantidad));   // 5 + 1, no 5 + 5
+            Assert.Equal(150m, plan.ImporteAbono);                    // 6 * 25
+        }
+
+        [Fact]
         public void NotaDeCreditoDelProveedor_ProporcionalYValidacion()
         {
             var compra = new[] { new LineaFiscalCompra(1, 100m, 16m, 0m, 116m), new LineaFiscalCompra(2, 50m, 0m, 0m, 50m) };
