@@ -107,6 +107,19 @@ public class ContabilidadTests
         Assert.Equal(3, v.Impedimentos.Count);                     // periodo cerrado + mayor + descuadre
     }
 
+    [Fact]
+    public void PolizaAnulacionPlan_ContraAsientoNoSeFechaAntesDeLaPoliza()
+    {
+        var poliza = new PolizaParaAnular(7, "Ventas", "Venta", "V-7", new DateTime(2024, 3, 10), "Venta",
+            "Registrada", false, new[] { new PartidaIngreso("101", "Caja", 116m, 0m), new PartidaIngreso("401", "Ventas", 0m, 116m) });
+        var periodos = new[] { new PeriodoContable(2024, 1, EstadoPeriodo.Abierto), new PeriodoContable(2024, 3, EstadoPeriodo.Cerrado) };
+
+        // Marzo cerrado y solo enero abierto: el 31/01 quedaría antes de la póliza que anula.
+        var p = PolizaAnulacionPlan.Calcular(poliza, periodos, "Venta duplicada", new DateTime(2024, 5, 15));
+
+        Assert.False(p.Emite);
+    }
+
     // Job #3: Sales-side journal entries (income, cost of sales, returns, credit notes, discounts)
     [Fact]
     public void PolizaCostoPlan_CostoPorAlmacenYLineaSinCostoFuera()
