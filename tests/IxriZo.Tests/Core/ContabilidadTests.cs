@@ -143,6 +143,19 @@ public class ContabilidadTests
     }
 
     [Fact]
+    public void PolizaCostoPlan_RedondeoPorAlmacenCuadraConElCargo()
+    {
+        var p = PolizaCostoPlan.Construir(new[]
+        {
+            new LineaCosto(1, "V1", 1, 10.005m, true, 20m),
+            new LineaCosto(2, "V2", 2, 10.005m, true, 20m),
+        }, new CuentasCosto("501", "115"));
+
+        Assert.True(p.Emite);
+        Assert.Equal(20.02m, p.Partidas[0].Cargo); // 10.01 + 10.01, igual que los abonos
+    }
+
+    [Fact]
     public void PolizaCostoPlan_SinCuentaDeInventariosNoEmite()
     {
         var p = PolizaCostoPlan.Construir(new[] { new LineaCosto(1, "V1", null, 10m, true, 20m) },
