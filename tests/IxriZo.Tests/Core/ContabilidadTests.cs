@@ -218,6 +218,18 @@ public class ContabilidadTests
         Assert.Equal(0m, IvaPendienteCompra.Acreditado(16m, 116m, -10m));   // pago negativo: nada
     }
 
+    [Fact]
+    public void PolizaCreditoProveedorPlan_RebajaVaADescuentosSobreCompras()
+    {
+        var c = new CreditoProveedorContable(ClaseCreditoProveedor.Rebaja, 5, "DSP-5", new DateTime(2024, 3, 10), "Prov",
+            new[] { new ParteCreditoCompra(1, "C-1", new IxriZo.Core.Compras.DesgloseCredito(100m, 16m, 0m), new EfectoIvaCompra(0, 0m, 0m, 16m), null) });
+
+        var p = PolizaCreditoProveedorPlan.Construir(c, new CuentasCreditoProveedor("201", "115", "503-01", "118", "119", ""));
+
+        Assert.Equal(100m, p.Partidas.Single(x => x.Cuenta == "503-01").Abono); // la rebaja no toca el inventario
+        Assert.DoesNotContain(p.Partidas, x => x.Cuenta == "115");
+    }
+
     // Job #6: Cash, treasury and tips journal entries
     [Fact]
     public void PolizaTesoreriaPlan_DepositoDeCajaAlBanco()
