@@ -86,6 +86,18 @@ namespace IxriZo.Tests.Core
         }
 
         [Fact]
+        public void RepartoPropinaPorPuestoConPorcentajesSobreCienNoRebasaLaPropina()
+        {
+            var presentes = new[] { new RepartoPropinaCalculo.Presente(1, 10), new RepartoPropinaCalculo.Presente(2, 20), new RepartoPropinaCalculo.Presente(3, 30) };
+            var reglas = new[] { new RepartoPropinaCalculo.ReglaPuesto(10, 80m), new RepartoPropinaCalculo.ReglaPuesto(20, 60m), new RepartoPropinaCalculo.ReglaPuesto(30, 20m) };
+
+            var r = RepartoPropinaCalculo.Calcular(100m, RepartoPropinaCalculo.ModoPorPuesto, presentes, reglas);
+
+            // 80 + 60 + 20 = 160: el puesto 20 solo recibe lo que queda (20), no 60
+            Assert.Equal(new[] { 80m, 20m }, r.Importes.Select(i => i.Importe));
+        }
+
+        [Fact]
         public void Propina_IgualitariaAlPisoYSugeridaConMinimo()
         {
             var presentes = new[] { new RepartoPropinaCalculo.Presente(1, null), new RepartoPropinaCalculo.Presente(2, null), new RepartoPropinaCalculo.Presente(3, null) };
