@@ -238,6 +238,8 @@ public sealed class CFDIXmlBuilder
         if (docs.Count == 0)
             return null;
 
+        var esMxn = string.Equals(monedaDelPago, "MXN", StringComparison.OrdinalIgnoreCase);
+        var tc = esMxn ? 1m : (pg.TipoCambioP > 0m ? pg.TipoCambioP : 1m);
         var docsXml = new List<XElement>();
         var trasBase = new Dictionary<(string impuesto, string tipoFactor, decimal tasa), decimal>();
         var trasImp = new Dictionary<(string impuesto, string tipoFactor, decimal tasa), decimal>();
@@ -286,9 +288,9 @@ public sealed class CFDIXmlBuilder
                             new XAttribute("TasaOCuotaDR", ToSatDecimal(item.TasaOCuota, 6)),
                             new XAttribute("ImporteDR", ToSatDecimal(item.Importe, 2))));
                         // Each withholding is added twice: to this payment's ImpuestosP and to the
-                        // receipt-wide totals.
-                        retImp[item.Impuesto] = retImp.GetValueOrDefault(item.Impuesto) + item.Importe;
-                        retImpTotal[item.Impuesto] = retImpTotal.GetValueOrDefault(item.Impuesto) + item.Importe;
+                        // receipt-wide totals, converted to the payment currency and to pesos.
+                        retImp[item.Impuesto] = retImp.GetValueOrDefault(item.Impuesto) + item.Importe / equivDR;
+                        retImpTotal[item.Impuesto] = retImpTotal.GetValueOrDefault(item.Impuesto) + item.Importe / equivDR * tc;
                     }
                     xImpuestosDR.Add(xRetencionesDR);
                 }
@@ -315,10 +317,10 @@ public sealed class CFDIXmlBuilder
                         // The rate is rounded to 6 decimals before grouping, so 0.1600001 and 0.16
                         // fall into the same key.
                         var key = (item.Impuesto, item.TipoFactor, Math.Round(item.TasaOCuota, 6));
-                        trasBase[key] = trasBase.GetValueOrDefault(key) + item.Base;
-                        trasImp[key] = trasImp.GetValueOrDefault(key) + item.Importe;
-                        trasBaseTotal[key] = trasBaseTotal.GetValueOrDefault(key) + item.Base;
-                        trasImpTotal[key] = trasImpTotal.GetValueOrDefault(key) + item.Importe;
+                        trasBase[key] = trasBase.GetValueOrDefault(key) + item.Base / equivDR;
+                        trasImp[key] = trasImp.GetValueOrDefault(key) + item.Importe / equivDR;
+                        trasBaseTotal[key] = trasBaseTotal.GetValueOrDefault(key) + item.Base / equivDR * tc;
+                        trasImpTotal[key] = trasImpTotal.GetValueOrDefault(key) + item.Importe / equivDR * tc;
                     }
                     xImpuestosDR.Add(xTrasladosDR);
                 }
@@ -330,8 +332,6 @@ public sealed class CFDIXmlBuilder
         }
 
         var fechaPago = pg.FechaPago.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-        var esMxn = string.Equals(monedaDelPago, "MXN", StringComparison.OrdinalIgnoreCase);
-        var tc = esMxn ? 1m : (pg.TipoCambioP > 0m ? pg.TipoCambioP : 1m);
 
         var xPago = new XElement(pago20 + "Pago",
             new XAttribute("FechaPago", fechaPago),
