@@ -227,7 +227,7 @@ internal sealed partial class CFDIService
                 c.ObjetoImp = "02";
             }
 
-            bool ieps = string.Equals(c.IepsTipoFactor, "Cuota", StringComparison.OrdinalIgnoreCase)
+            bool ieps = string.Equals(c.IepsTipoFactor?.Trim(), "Cuota", StringComparison.OrdinalIgnoreCase)
                 && (c.IepsCuota ?? 0m) > 0m;
             // A rate that is not active becomes 0, so the extraction below removes no IVA for it.
             decimal tIva = globalIvaActivo ? tTras : 0m;
@@ -270,7 +270,7 @@ internal sealed partial class CFDIService
 
             subtotal += importe;
 
-            bool tieneIeps = string.Equals(c.IepsTipoFactor, "Cuota", StringComparison.OrdinalIgnoreCase)
+            bool tieneIeps = string.Equals(c.IepsTipoFactor?.Trim(), "Cuota", StringComparison.OrdinalIgnoreCase)
                 && (c.IepsCuota ?? 0m) > 0m;
             decimal calcIeps = gravable
                 ? (tieneIeps
