@@ -575,7 +575,7 @@ ELSE
         private static decimal ToDecimal(string value)
         {
             if (string.IsNullOrWhiteSpace(value)) return 0m;
-            if (decimal.TryParse(value.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal d)) return d;
+            if (decimal.TryParse(value.Trim(), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out decimal d)) return d;
             if (decimal.TryParse(value.Trim(), out d)) return d;
             return 0m;
         }
