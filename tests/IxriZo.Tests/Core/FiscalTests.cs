@@ -101,6 +101,38 @@ public class FiscalTests
         Assert.Equal("1750.00", (string)xml.Descendants(pago20 + "Totales").Single().Attribute("MontoTotalPagos")!); // 100 x 17.5
     }
 
+    [Fact]
+    public void CFDIXmlBuilder_PagoEnDolaresConvierteImpuestosPYTotales()
+    {
+        ComplementoPagoDocumentoRelacionado Docto(string uuid, string moneda, decimal pagado, decimal equiv, decimal baseIva) => new()
+        {
+            UuidFacturaRelacionada = uuid, MonedaDR = moneda, ImpSaldoAnt = pagado, ImpPagado = pagado, NumParcialidad = 1, EquivalenciaDR = equiv,
+            Impuestos = { new ImpuestoComplementoDR { TasaOCuota = 0.16m, Base = baseIva, Importe = baseIva * 0.16m } },
+        };
+        var pago = new ComplementoPagoFiscalData
+        {
+            Folio = "8", FechaComprobante = new DateTime(2024, 5, 10, 12, 0, 0), LugarExpedicion = "64000",
+            ReceptorRFC = "ABC010101AB1", ReceptorNombre = "CLIENTE", ReceptorCP = "06600", ReceptorRegimen = "601",
+            FechaPago = new DateTime(2024, 5, 10, 12, 0, 0), MonedaP = "USD", TipoCambioP = 20m,
+            DocumentosRelacionados =
+            {
+                Docto("6F1C2B3A-0000-4000-8000-000000000002", "USD", 58m, 1m, 50m),     // factura en dólares
+                Docto("6F1C2B3A-0000-4000-8000-000000000003", "MXN", 1160m, 20m, 1000m), // factura en pesos
+            },
+        };
+
+        var xml = XDocument.Parse(new CFDIXmlBuilder(new EmisorCfdi("EMI010101AAA", "EMISOR", "601"))
+            .GenerarXmlComplementoPago(pago, "30001000000400002434", "QUJD"));
+        XNamespace pago20 = "http://www.sat.gob.mx/Pagos20";
+        var trasladoP = xml.Descendants(pago20 + "TrasladoP").Single();
+        var totales = xml.Descendants(pago20 + "Totales").Single();
+
+        Assert.Equal("100.00", (string)trasladoP.Attribute("BaseP")!);    // 50 + 1000 / 20, en dólares
+        Assert.Equal("16.00", (string)trasladoP.Attribute("ImporteP")!);  // 8 + 160 / 20
+        Assert.Equal("2000.00", (string)totales.Attribute("TotalTrasladosBaseIVA16")!);     // 100 x 20, en pesos
+        Assert.Equal("320.00", (string)totales.Attribute("TotalTrasladosImpuestoIVA16")!);  // 16 x 20
+    }
+
     // Job #21: CFDI tax engine (per-concept taxes and document totals)
     [Fact]
     public void MotorImpuestos_IvaIepsYRetencionesDelComprobante()
