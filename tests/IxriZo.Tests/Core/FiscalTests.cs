@@ -225,6 +225,24 @@ public class FiscalTests
         Assert.NotNull(TotalesPercepcionesNomina.MotivoNoTimbrable(new[] { "039" }, true)); // la jubilación no se cubre
     }
 
+    [Fact]
+    public void CFDINominaXmlBuilder_ConceptoLlevaElDescuentoDeLasDeducciones()
+    {
+        var d = new NominaFiscalData
+        {
+            Serie = "N", Folio = "1", Fecha = new DateTime(2024, 5, 15, 12, 0, 0), LugarExpedicion = "64000",
+            ReceptorRFC = "XAXX010101000", ReceptorNombre = "EMPLEADO", EmpleadoCurp = "XEXX010101HNEXXXA4",
+            Percepciones = { new NominaPercepcionFiscalData { TipoPercepcion = "001", Clave = "001", Concepto = "Sueldo", ImporteGravado = 10000m } },
+            Deducciones = { new NominaDeduccionFiscalData { TipoDeduccion = "002", Clave = "002", Concepto = "ISR", Importe = 1500m } },
+        };
+
+        var comp = XDocument.Parse(new CFDINominaXmlBuilder(new EmisorCfdi("EMI010101AAA", "EMISOR", "601"))
+            .ConstruirXmlConXDocument(d, "30001000000400002434", "QUJD")).Root!;
+
+        Assert.Equal("1500.00", (string)comp.Attribute("Descuento")!);
+        Assert.Equal("1500.00", (string)comp.Element(Cfdi + "Conceptos")!.Element(Cfdi + "Concepto")!.Attribute("Descuento")!); // igual al del comprobante
+    }
+
     // Job #23: CFDI XSD validation and printed representation
     [Fact]
     public void CfdiRepresentacionImpresa_LeeTotalesEImpuestosDelXml()
