@@ -185,6 +185,19 @@ namespace IxriZo.Tests.Core
             Assert.True(CodigoRollo.ClaveCoincide("34567", "ART1234567"));            // últimos 5 dígitos
         }
 
+        [Fact]
+        public void ClaveDeRolloCortaNoCoincideConOtraQueTermineIgual()
+        {
+            Assert.False(CodigoRollo.ClaveCoincide("ART1", "ART21"));   // el 1 no es el 21
+            Assert.True(CodigoRollo.ClaveCoincide("42", "ART100042"));  // del EAN-13 "00042" se lee "42"
+        }
+
+        [Fact]
+        public void EtiquetaConPrefijoEanDeUnDigitoNoSeLee()
+        {
+            Assert.False(CodigoRollo.Leer("200042001230", "2").EsRollo);   // 12 dígitos: no es un EAN-13
+        }
+
         // Job #63: Inventory movement correction, import, reversal and size split
         [Fact]
         public void ReversaDeVentaCancelada()
