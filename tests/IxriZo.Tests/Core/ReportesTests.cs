@@ -56,6 +56,16 @@ namespace IxriZo.Tests.Core
             Assert.Equal(2, PromedioVentasArticulo.DiasDelPeriodo(new DateTime(2024, 3, 1, 23, 0, 0), new DateTime(2024, 3, 2, 1, 0, 0)));
         }
 
+        [Fact]
+        public void GraficaPromediadaPromediaOtrosYElPie()
+        {
+            var filas = new[] { new FilaGrafica("A", null, 10m), new FilaGrafica("A", null, 20m), new FilaGrafica("B", null, 30m), new FilaGrafica("C", null, 60m) };
+            var plan = GraficaResultados.Planear(filas, NaturalezaDato.Texto, promedia: true, tope: 2);
+
+            Assert.Equal(20m, plan.Puntos[1].Valor);   // «Otros» = B y A: (30 + 10 + 20) / 3
+            Assert.Equal(30m, plan.Total);             // 120 / 4 renglones
+        }
+
         // Issue 27: «Reporte por documento» lee las partidas del pedido donde PedidosService las escribe; en una base
         // nueva están DetailPedidos (MainScript) y PedidosDetalle (catálogo), y va la primera
         [Fact]
