@@ -66,6 +66,13 @@ namespace IxriZo.Tests.Core
             Assert.Equal(30m, plan.Total);             // 120 / 4 renglones
         }
 
+        [Fact]
+        public void AlicuotaEsPorcentaje()
+        {
+            Assert.Equal(NaturalezaDato.Porcentaje, FormatoColumna.Detectar("Alicuota", typeof(decimal)));
+            Assert.NotEqual(NaturalezaDato.Porcentaje, FormatoColumna.Detectar("IepsTasaOCuota", typeof(decimal))); // puede ser cuota fija
+        }
+
         // Issue 27: «Reporte por documento» lee las partidas del pedido donde PedidosService las escribe; en una base
         // nueva están DetailPedidos (MainScript) y PedidosDetalle (catálogo), y va la primera
         [Fact]
