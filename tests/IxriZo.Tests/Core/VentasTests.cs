@@ -58,6 +58,17 @@ namespace IxriZo.Tests.Core
             Assert.Equal(16m, r.Iva);                // el IVA no se toca
         }
 
+        [Fact]
+        public void ImporteObjetivoConIva_ElDesgloseSeparaSubtotalEIva()
+        {
+            var linea = new VentaCalculo.LineaInput(1m, 100m, 0m, 0.16m, "Tasa", 0m, false, ImporteObjetivo: 116m);
+            var d = VentaCalculo.Desglose(VentaCalculo.Calcular(new[] { linea }));
+
+            Assert.Equal(100m, d.Subtotal);          // 116 / 1.16
+            Assert.Equal(16m, d.Iva);
+            Assert.Equal(116m, d.Total);
+        }
+
         [Theory]
         [InlineData(ModoRedondeo.Cercano, 125)]      // 123.40/5 = 24.68 -> 25 -> 125
         [InlineData(ModoRedondeo.Abajo, 120)]        // 24 -> 120
