@@ -80,7 +80,7 @@ namespace IxriZo.Tests.App
             // Sin mostrarlas: al abrir preguntan a la base; lo que se revisa al guardar no la toca.
             using (var deposito = new FrmCapturaTesoreria(IxriZo.Core.Bancos.DocumentoTesoreria.Deposito))
             {
-                Campo<DateEdit>(deposito, "_dtFecha").EditValue = DateTime.Today;
+                Campo<DateEdit>(deposito, "_dtFecha").EditValue = IxriZo.Configuracion.HorarioSistema.Ahora().Date;
                 avisos.AddRange(Avisos(() => Llamar(deposito, "BtnGuardar_Click", null, EventArgs.Empty)));
                 Campo<CalcEdit>(deposito, "_calcImporte").EditValue = 1500m;
                 avisos.AddRange(Avisos(() => Llamar(deposito, "BtnGuardar_Click", null, EventArgs.Empty)));
