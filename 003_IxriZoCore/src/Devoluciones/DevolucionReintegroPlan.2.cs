@@ -63,6 +63,14 @@ public static class DevolucionReintegroPlan
         decimal sinRastro = 0m;
         var enDetalle = new List<ReintegroForma>();
 
+        // Lo que el cliente ya se llevó en devoluciones anteriores del mismo
+        // ticket, desglosado por forma de pago. Sin esto, dos devoluciones
+        // parciales entregarían el mismo dinero dos veces.
+        var yaReintegradoPorForma = (yaReintegrado ?? sinPrevios)
+            .Where(r => r is not null && r.Monto > 0m)
+            .GroupBy(r => r.IdFormaPago)
+            .ToDictionary(g => g.Key, g => Redondear(g.Sum(r => r.Monto)));
+
         if (paraCajas > 0m && totalEnCajas > 0m)
         {
             // Reparto proporcional por lo que realmente se le cobró al cliente en
@@ -111,10 +119,7 @@ public static class DevolucionReintegroPlan
                 sinRastro += repartidos[i];
                 if (ordenados[i].Destino == DestinoReintegro.Externo)
                 {
-                    int idExterno = ordenados[i].IdFormaPago;
-                    decimal yaExterno = Redondear((yaReintegrado ?? sinPrevios)
-                        .Where(r => r is not null && r.Monto > 0m && r.IdFormaPago == idExterno)
-                        .Sum(r => r.Monto));
+                    decimal yaExterno = yaReintegradoPorForma.GetValueOrDefault(ordenados[i].IdFormaPago);
                     decimal netoExterno = Redondear(repartidos[i] - yaExterno);
                     // External shares go only into the notice and the external total, net of what
                     // earlier returns already sent back through that platform. They never reach
@@ -143,14 +148,6 @@ public static class DevolucionReintegroPlan
                 ? $"No hay cobros registrados en el ticket: quedan {faltante:N2} sin forma de pago a la cual reintegrar."
                 : $"Las formas de pago del ticket no alcanzan a cubrir {faltante:N2}.");
         }
-
-        // Lo que el cliente ya se llevó en devoluciones anteriores del mismo
-        // ticket, desglosado por forma de pago. Sin esto, dos devoluciones
-        // parciales entregarían el mismo dinero dos veces.
-        var yaReintegradoPorForma = (yaReintegrado ?? sinPrevios)
-            .Where(r => r is not null && r.Monto > 0m)
-            .GroupBy(r => r.IdFormaPago)
-            .ToDictionary(g => g.Key, g => Redondear(g.Sum(r => r.Monto)));
 
         // Earlier credit already applied is subtracted only from the credit part, and the result
         // never goes below zero.
