@@ -1184,7 +1184,7 @@ IF OBJECT_ID(N'dbo.NotasCreditoProveedor','U') IS NOT NULL
     EXEC sp_executesql N'CREATE UNIQUE INDEX UX_NotasCreditoProveedor_Devolucion
         ON dbo.NotasCreditoProveedor (IdMovimientoDevolucion) WHERE IdMovimientoDevolucion IS NOT NULL';";
 
-    // Copia repetida: GrupoMenuCrm y VersionRbacCompleto ya están en Migrations.7.cs y Migrations.9.cs (mismo valor).
+    // Copia repetida: GrupoMenuCrm y VersionRbacCompleto ya están en Migrations.CrmYEsquemaBase.cs y Migrations.FiscalYRbac.cs (mismo valor).
 #if COPIA_REPETIDA
     internal const string GrupoMenuCrm = "Prospectos";
     internal const string VersionRbacCompleto = "1.7.5";
