@@ -6,7 +6,7 @@ namespace IxriZo.Configuracion;
 
 internal static partial class Migrations
 {
-    /// <summary>Migración V637: Activos fijos y su depreciación (vol.5 §6.1.6).</summary>
+    /// <summary>Migración V637: Activos fijos y su depreciación.</summary>
     internal static void V637_ActivosFijos(SqlConnection c, SqlTransaction tx)
     {
         // El CATÁLOGO del bien, con lo que ya sabe ANTES de haber depreciado uno: la tasa fiscal y
@@ -103,7 +103,7 @@ IF OBJECT_ID(N'dbo.DepreciacionActivo','U') IS NOT NULL
     CREATE NONCLUSTERED INDEX IX_DepreciacionActivo_Periodo
         ON dbo.DepreciacionActivo (Ejercicio, Mes) INCLUDE (IdActivo, Importe, IdPoliza);");
 
-        // La tabla del INPC para las Cedulas Anuales de Ajuste por Inflacion (vol.5 §6.1.5).
+        // La tabla del INPC para las Cedulas Anuales de Ajuste por Inflacion.
         Exec(c, tx, @"
 IF OBJECT_ID(N'dbo.Inpc','U') IS NULL
 CREATE TABLE dbo.Inpc (
@@ -340,7 +340,7 @@ IF OBJECT_ID('dbo.DetalleCompras','U') IS NOT NULL AND COL_LENGTH('dbo.DetalleCo
     }
 
     /// <summary>
-    /// V662 (Anticipo Fase C): la devolución de anticipos del POS. Solo donde existe
+    /// V662: la devolución de anticipos del POS. Solo donde existe
     /// la tabla de anticipos.
     /// </summary>
     internal static void V662_AnticipoDevolucion(SqlConnection c, SqlTransaction tx)
@@ -352,7 +352,7 @@ IF OBJECT_ID('dbo.DetalleCompras','U') IS NOT NULL AND COL_LENGTH('dbo.DetalleCo
     }
 
     /// <summary>
-    /// V663 (Anticipo Fase C): marca como «Es aplicación de anticipo» la forma de pago
+    /// V663: marca como «Es aplicación de anticipo» la forma de pago
     /// configurada en LAV_FORMA_ANTICIPO, salvo que sea efectivo, tarjeta, transferencia
     /// o crédito a clientes, y deja constancia en la bitácora de auditoría.
     /// </summary>
@@ -455,7 +455,7 @@ IF COL_LENGTH('dbo.FormasPago','EsAplicacionAnticipo') IS NULL
     }
 
     /// <summary>
-    /// V685 (Fase 4b): la <b>REFERENCIA</b> del anticipo — el folio del boleto o la
+    /// V685: la <b>REFERENCIA</b> del anticipo — el folio del boleto o la
     /// reserva que el POS pregunta al cobrarlo.
     /// </summary>
     internal static void V685_AnticipoReferencia(SqlConnection c, SqlTransaction tx)

@@ -11,17 +11,17 @@ namespace IxriZo.Configuracion;
 /// </summary>
 internal static partial class Migrations
 {
-    /// <summary>v738: devolución a proveedor sin factura/CFDI (Fase 1.A, Prompt 62).</summary>
+    /// <summary>v738: devolución a proveedor sin factura/CFDI.</summary>
     internal static void V738_DevolucionProveedorCredito(SqlConnection c, SqlTransaction tx)
     {
         foreach (var lote in LotesDevolucionProveedorCredito) Exec(c, tx, lote);
     }
 
-    /// <summary>V737: neto de devoluciones en Vista de Margen (Prompt 62b rev.2).</summary>
+    /// <summary>V737: neto de devoluciones en Vista de Margen.</summary>
     internal static void V737_DevolucionRenglones(SqlConnection c, SqlTransaction tx)
         => V476_UtilidadPeriodoNetaDevoluciones(c, tx);
 
-    /// <summary>V736: devolución de venta sin ticket (Fase 1.A, Prompt 62).</summary>
+    /// <summary>V736: devolución de venta sin ticket.</summary>
     internal static void V736_DevolucionSinTicket(SqlConnection c, SqlTransaction tx)
         => Exec(c, tx, SqlDevolucionSinTicket);
 
@@ -303,7 +303,7 @@ SELECT TOP 1 1 FROM dbo.VistasPersonalizadas
         Sembrar("Lo que cobró el estacionamiento", "EstCobro", "EstBoletos", FormularioEstCobro,
             "Tarifas e ingresos", 310, "dx:svgimages/icon builder/business_money.svg", "FUNC_EST_REPORTE");
     }
-    /// <summary>Prompt 69: estados financieros de flujos de efectivo y variaciones en el capital contable.</summary>
+    /// <summary>Estados financieros de flujos de efectivo y variaciones en el capital contable.</summary>
     internal static void V673_EstadosFinancierosNif(SqlConnection c, SqlTransaction tx)
     {
         SembrarReporteContable(c, tx, "Estado de flujos de efectivo",
@@ -312,7 +312,7 @@ SELECT TOP 1 1 FROM dbo.VistasPersonalizadas
             "Contabilidad.FrmVariacionesCapital", 334);
     }
 
-    /// <summary>Prompt 70: renglón de menú del reporte «IVA del mes».</summary>
+    /// <summary>Renglón de menú del reporte «IVA del mes».</summary>
     internal static void V674_IvaDelMes(SqlConnection c, SqlTransaction tx)
     {
         SembrarReporteContable(c, tx, "IVA del mes", "Contabilidad.FrmIvaDelMes", 428,

@@ -5,7 +5,7 @@ namespace IxriZo.Configuracion;
 
 internal static partial class Migrations
 {
-    // ── #V287: Etapas de producción (Fase 1) ────────────────────────────────
+    // ── #V287: Etapas de producción ────────────────────────────────
     // Catálogo EtapasProduccion (área de trabajo / WIP, separada de Centros de Trabajo) + columna
     // IdEtapa en RecetaOperaciones y OrdenProduccionOperaciones. Idempotente y nulable.
     internal static void V287_ProduccionEtapas(SqlConnection c, SqlTransaction tx)
@@ -65,7 +65,7 @@ INSERT INTO dbo.EtapasProduccion (Clave, Nombre, Orden, Color, Activo) VALUES
     ALTER TABLE dbo.OrdenProduccionInsumos ADD IdEtapa INT NULL;");
     }
 
-    // ── V289: Fase 2 de Franquicias — almacén/franquiciatario unificados y CxC por franquiciatario ────
+    // ── V289: Franquicias — almacén/franquiciatario unificados y CxC por franquiciatario ────
     // Cada Almacen con Tipo=FRANQUICIA referencia un Franquiciatario (Almacenes.IdFranquiciatario)
     // y la cobranza se concentra en el cliente espejo (Franquiciatarios.IdClienteEspejo).
     //
@@ -336,7 +336,7 @@ BEGIN
       AND ISNULL(a.PrecioVenta,0) > 0;
 END");
     }
-    // ── V293: Franquicias Fase 3 — sucursal-franquicia = tienda comercial ──────
+    // ── V293: Franquicias — sucursal-franquicia = tienda comercial ──────
     // Las sucursales franquicia se marcan en el catálogo Tiendas con el flag EsFranquicia
     // (DEFAULT 0); TiendaReportesPermitidos guarda los reportes permitidos por tienda.
     internal static void V293_TiendaFranquiciaReportes(SqlConnection c, SqlTransaction tx)
@@ -375,7 +375,7 @@ CREATE TABLE dbo.TiendaReportesPermitidos (
     ALTER TABLE dbo.Franquiciatarios ADD PermiteReportesAgrupados BIT NOT NULL CONSTRAINT DF_Franq_RepAgrup DEFAULT(0);");
     }
 
-    // ── #V295: Identidad de franquiciatario por usuario (Fase 3) ──────
+    // ── #V295: Identidad de franquiciatario por usuario ──────
     // Usuarios.IdFranquiciatario liga al usuario con su franquiciatario. Nace NULL para
     // NO cambiar el comportamiento de los usuarios actuales. Idempotente (COL_LENGTH NULL).
     internal static void V295_UsuarioFranquiciatario(SqlConnection c, SqlTransaction tx)

@@ -257,7 +257,7 @@ IF COL_LENGTH('dbo.Ventas','Observaciones') IS NULL
     }
 
     /// <summary>
-    /// v3.87 — Menú de Producción catalogado (cero hardcodeo, v3.7).
+    /// v3.87 — Menú de Producción catalogado (cero hardcodeo).
     ///
     /// Registra las diez ventanas del módulo en <c>VistasPersonalizadas</c> para que respondan al
     /// Configurador de Menús. El permiso se siembra <b>solo si llega vacío</b>, para no pisar nada
@@ -346,7 +346,7 @@ IF COL_LENGTH('dbo.MaestroComandas','IdMotivoAjuste') IS NOT NULL
     }
 
     /// <summary>
-    /// v3.89 — Menú de Nómina catalogado (cero hardcodeo, v3.7).
+    /// v3.89 — Menú de Nómina catalogado (cero hardcodeo).
     ///
     /// Registra las 8 ventanas del módulo en <c>VistasPersonalizadas</c> para que se puedan
     /// desactivar y tengan permiso. El permiso se siembra <b>solo si llega vacío</b>, para no pisar
@@ -505,7 +505,7 @@ CREATE TABLE dbo.KitSlotCambios (
 );");
         }
 
-        // 5) Menú catalogado (cero hardcodeo, v3.7). El permiso se siembra solo si llega vacío.
+        // 5) Menú catalogado (cero hardcodeo). El permiso se siembra solo si llega vacío.
         if (TablaExisteMig(c, tx, "VistasPersonalizadas") && TablaExisteMig(c, tx, "MaestroComandas"))
         {
             // This requires MaestroComandas as well as VistasPersonalizadas, so the screen appears

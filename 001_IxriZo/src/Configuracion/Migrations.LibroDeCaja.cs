@@ -336,7 +336,7 @@ END;");
         }
 
         /// <summary>
-        /// V430 -- FASE 1 DEL LIBRO ÚNICO DE CAJA. Crea el catálogo <c>TiposMovimientoCaja</c>, lo
+        /// V430 -- LIBRO ÚNICO DE CAJA. Crea el catálogo <c>TiposMovimientoCaja</c>, lo
         /// siembra, y agrega a <c>Pagos</c> las columnas IdTipoMovimiento, AperturaId, Motivo e
         /// IdTienda, con la llave foránea hacia el catálogo.
         ///

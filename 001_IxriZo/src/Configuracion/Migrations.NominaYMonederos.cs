@@ -5,7 +5,7 @@ namespace IxriZo.Configuracion
     internal static partial class Migrations
     {
         // =====================================================================
-        // V336 — Reparto de propinas por puesto (Fase 5.1)
+        // V336 — Reparto de propinas por puesto
         // =====================================================================
         internal static void V336_RepartoPropinas(SqlConnection c, SqlTransaction tx)
         {

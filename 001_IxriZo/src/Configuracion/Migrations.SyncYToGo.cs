@@ -151,7 +151,7 @@ UPDATE dbo.CorteCaja
         }
 
         /// <summary>
-        /// V3.2.4 — Árbitro de modo operativo (Hito 2): tabla maestra de modo
+        /// V3.2.4 — Árbitro de modo operativo: tabla maestra de modo
         /// por tienda. El modo por defecto es <c>Azure</c>.
         /// </summary>
         internal static void V324_ModoTiendaArbitro(SqlConnection c, SqlTransaction tx)
