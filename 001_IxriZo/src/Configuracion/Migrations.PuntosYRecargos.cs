@@ -139,7 +139,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
        AND subgrupo IS NULL');");
     }
 
-    // V602: promociones de consumo (DV-118).
+    // V602: promociones de consumo.
     internal static void V602_PromocionesConsumo(SqlConnection c, SqlTransaction tx)
     {
         // Each script runs as its own command because CREATE TABLE and the index creation that
@@ -152,7 +152,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','subgrupo') IS NOT NULL
         }
     }
 
-    // V643: la propina se cobra por cada forma de pago (DV-143).
+    // V643: la propina se cobra por cada forma de pago.
     // Marca nullable: las filas anteriores se quedan en NULL, que es la conducta
     // de siempre.
     internal static void V643_PropinaPorForma(SqlConnection c, SqlTransaction tx) =>
@@ -161,18 +161,18 @@ IF OBJECT_ID(N'dbo.Pagos', N'U') IS NOT NULL
    AND COL_LENGTH('dbo.Pagos', 'PropinaPorForma') IS NULL
     ALTER TABLE dbo.Pagos ADD PropinaPorForma BIT NULL;");
 
-    // V692: proporción por documento (DV-194).
+    // V692: proporción por documento.
     internal static void V692_ProporcionDocumento(SqlConnection c, SqlTransaction tx) =>
         Exec(c, tx, SqlProporcionDocumento);
 
-    // V676: proveedor con país y NIF extranjero (DV-167).
+    // V676: proveedor con país y NIF extranjero.
     internal static void V676_ProveedorExtranjero(SqlConnection c, SqlTransaction tx)
     {
         Exec(c, tx, DdlProveedorExtranjeroPais);
         Exec(c, tx, DdlProveedorExtranjeroNif);
     }
 
-    // V698: tasa PTU propia (DV-176).
+    // V698: tasa PTU propia.
     internal static void V698_PtuReglas(SqlConnection c, SqlTransaction tx) =>
         Exec(c, tx, SqlPtuReglas);
 
@@ -370,7 +370,7 @@ IF OBJECT_ID('dbo.PuntosVentaDetalle','U') IS NOT NULL
         ADD PorUnidad BIT NOT NULL CONSTRAINT DF_PuntosVentaDet_PorUnidad DEFAULT(0);");
     }
 
-    // V601 — reparación de DV-157: reversa de puntos que reactiva los originales.
+    // V601 — reparación: reversa de puntos que reactiva los originales.
     // Sin límite de tiempo porque puede recorrer todo el historial.
     internal static void V601_PuntosReversaReactivarOriginales(SqlConnection c, SqlTransaction tx)
     {
@@ -381,7 +381,7 @@ IF OBJECT_ID('dbo.PuntosVentaDetalle','U') IS NOT NULL
         cmd.ExecuteNonQuery();
     }
 
-    // V658: Razones sociales (DV-160), con su entrada de menú en Contabilidad.
+    // V658: Razones sociales, con su entrada de menú en Contabilidad.
     internal static void V658_RazonesSociales(SqlConnection c, SqlTransaction tx)
     {
         Exec(c, tx, SqlRazonesSociales);
@@ -416,7 +416,7 @@ UPDATE dbo.VistasPersonalizadas SET subgrupo = N''Catálogos''
    AND (subgrupo IS NULL OR LTRIM(RTRIM(subgrupo)) = N'''');");
     }
 
-    // V720: rebajas de facturación por cliente (DV-039).
+    // V720: rebajas de facturación por cliente.
     internal static void V720_RebajasCliente(SqlConnection c, SqlTransaction tx)
     {
         foreach (var raw in LotesRebajasCliente) Exec(c, tx, raw);
