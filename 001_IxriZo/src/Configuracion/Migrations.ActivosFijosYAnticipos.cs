@@ -411,21 +411,21 @@ OUTPUT INSERTED.IdFormaPago, ISNULL(INSERTED.Nombre, N'''') INTO @marcadas
         // Each ALTER checks for its column by itself. A partial rerun only adds what is missing.
         // All the new columns are NULL, so existing advances are left with no order, cash
         // movement, store or till.
-        const string coladoPedido = @"
+        const string colPedido = @"
 IF COL_LENGTH('dbo.Anticipos','IdPedido') IS NULL
     ALTER TABLE dbo.Anticipos ADD IdPedido INT NULL;";
-        const string coladoMov = @"
+        const string colMovimientoCaja = @"
 IF COL_LENGTH('dbo.Anticipos','IdMovimientoCaja') IS NULL
     ALTER TABLE dbo.Anticipos ADD IdMovimientoCaja INT NULL;";
         // Dónde se creó el anticipo: la tienda y la caja.
-        const string colaTienda = @"
+        const string colTienda = @"
 IF COL_LENGTH('dbo.Anticipos','IdTienda') IS NULL
     ALTER TABLE dbo.Anticipos ADD IdTienda INT NULL;";
-        const string colaCaja = @"
+        const string colCaja = @"
 IF COL_LENGTH('dbo.Anticipos','IdCaja') IS NULL
     ALTER TABLE dbo.Anticipos ADD IdCaja INT NULL;";
         // The filtered index only covers advances with Cancelado = 0, so it needs the Cancelado
-        // column to exist. It runs after coladoPedido, so on a database without IdPedido that
+        // column to exist. It runs after colPedido, so on a database without IdPedido that
         // column has already been created before the check.
         const string indice = @"
 IF COL_LENGTH('dbo.Anticipos','IdPedido') IS NOT NULL
@@ -440,10 +440,10 @@ IF COL_LENGTH('dbo.Anticipos','IdPedido') IS NOT NULL
         // below is still added, because it only depends on FormasPago.
         if (TablaExisteMig(c, tx, "Anticipos"))
         {
-            Exec(c, tx, coladoPedido);
-            Exec(c, tx, coladoMov);
-            Exec(c, tx, colaTienda);
-            Exec(c, tx, colaCaja);
+            Exec(c, tx, colPedido);
+            Exec(c, tx, colMovimientoCaja);
+            Exec(c, tx, colTienda);
+            Exec(c, tx, colCaja);
             Exec(c, tx, indice);
         }
         // La casilla que marca la forma de pago que aplica anticipos.

@@ -27,7 +27,7 @@ namespace IxriZo.Configuracion
             // When creada_por exists, rows with a non-null creada_por are left alone, so entries a
             // user created keep whatever subgroup they have (or none). Without that column the
             // filter is empty and every matching row with no subgroup is updated.
-            string antiBrote = EscalarBool(c, tx,
+            string filtroCreadaPor = EscalarBool(c, tx,
                     "SELECT CASE WHEN COL_LENGTH('dbo.VistasPersonalizadas','creada_por') IS NULL THEN 0 ELSE 1 END;")
                 ? " AND v.creada_por IS NULL"
                 : string.Empty;  // sin columna creada_por: cuentan todas las filas
@@ -44,7 +44,7 @@ UPDATE v
      OR v.formulario_consulta COLLATE Latin1_General_CI_AI LIKE N'%.' + @k COLLATE Latin1_General_CI_AI
      OR v.nombre_vista        COLLATE Latin1_General_CI_AI = @k COLLATE Latin1_General_CI_AI
      OR v.nombre_item         COLLATE Latin1_General_CI_AI = @k COLLATE Latin1_General_CI_AI)
-" + antiBrote + ";";
+" + filtroCreadaPor + ";";
             // Each tuple runs its own UPDATE; the subgrupo IS NULL condition makes the first match
             // win, so if two tuples could match the same row, the earlier one in this list decides
             // its subgroup. Rerunning the migration changes nothing already set, which keeps it
@@ -184,7 +184,7 @@ UPDATE v
                 return;  // esquema sin columna subgrupo
             // Same rule as V420: only rows not created by a user are touched when creada_por
             // exists.
-            string antiBrote = EscalarBool(c, tx,
+            string filtroCreadaPor = EscalarBool(c, tx,
                     "SELECT CASE WHEN COL_LENGTH('dbo.VistasPersonalizadas','creada_por') IS NULL THEN 0 ELSE 1 END;")
                 ? " AND v.creada_por IS NULL"
                 : string.Empty;  // sin columna creada_por: cuentan todas las filas
@@ -200,7 +200,7 @@ UPDATE v
      OR v.formulario_consulta COLLATE Latin1_General_CI_AI = @k COLLATE Latin1_General_CI_AI
      OR v.formulario_consulta COLLATE Latin1_General_CI_AI LIKE N'%.' + @k COLLATE Latin1_General_CI_AI
      OR v.nombre_item         COLLATE Latin1_General_CI_AI = @k COLLATE Latin1_General_CI_AI)
-" + antiBrote + ";";
+" + filtroCreadaPor + ";";
             // Module, subgroup and key are compared accent- and case-insensitively, so
             // «Produccion» in the data still matches «Producción» here. The LIKE '%.' + key branch
             // lets a formulario_consulta stored with a namespace prefix, e.g.
