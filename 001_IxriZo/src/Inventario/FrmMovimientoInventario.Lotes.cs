@@ -340,7 +340,7 @@ namespace IxriZo.Inventario
             var tipoAlta = esTransferencia ? "TRASPASO" : tipo.ToUpperInvariant();
 
             // Almacen e identidad del proveedor que viajan al lote: el inventario se rehace
-            // desde ellos (v62). Sin esto una compra deja el lote en 0/[principal] y el stock
+            // desde ellos. Sin esto una compra deja el lote en 0/[principal] y el stock
             // del dia queda mal en vivo. Las transferencias no los fijan aqui — no saben de
             // que proveedor es la mercancia — y el esquema los llena despues.
             var idAlmacen = lueAlmacenOrigen.EditValue is not null && lueAlmacenOrigen.EditValue != DBNull.Value
@@ -364,7 +364,7 @@ namespace IxriZo.Inventario
                     Peps = tienePeps && r["LotePeps"] != DBNull.Value && Convert.ToBoolean(r["LotePeps"]),
 
                     // Rollo como pieza completa y el dato de su tela. Sin estos dos no sobrevive
-                    // dentro del reparto a almacenes (v150).
+                    // dentro del reparto a almacenes.
                     Pieza = tieneTela && r["LoteEsPieza"] != DBNull.Value && Convert.ToBoolean(r["LoteEsPieza"]),
                     Tono = tieneTela ? r["LoteTono"]?.ToString() ?? string.Empty : string.Empty,
                     Ancho = tieneTela && r["LoteAncho"] != DBNull.Value ? Convert.ToDecimal(r["LoteAncho"]) : 0m
