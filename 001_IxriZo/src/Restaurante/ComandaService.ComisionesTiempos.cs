@@ -232,7 +232,7 @@ public sealed partial class ComandaService
             $"Canje de {puntos:N0} puntos en cuenta {folio}", idUsuario, tx);
     }
 
-    #region Modificadores (etapa 1)
+    #region Modificadores
 
     /// <summary>
     /// Costea los modificadores de una línea que afectan inventario

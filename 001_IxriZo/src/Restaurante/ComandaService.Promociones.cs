@@ -13,7 +13,7 @@ namespace IxriZo.Restaurante
 {
     public sealed partial class ComandaService
     {
-        // Anexa observaciones/alerta a la cuenta DENTRO de la transacción que la graba (v204),
+        // Anexa observaciones/alerta a la cuenta DENTRO de la transacción que la graba,
         // con el candado UPDLOCK de la revisión de estado: si la cuenta ya se cerró o se
         // canceló, se avisa con una excepción en vez de anexarse en silencio.
         internal static string GuardarObservacionesComandaEnTx(SqlConnection cnn, SqlTransaction tx,
@@ -51,7 +51,7 @@ namespace IxriZo.Restaurante
                 "UPDATE dbo.MaestroComandas SET Observaciones = LEFT(@o, 500)" +
                 " WHERE IdComanda = @id AND Status BETWEEN 1 AND 4", cnn, tx))
             {
-                cmd.Parameters.Add("@o", SqlDbType.NVarChar, 500).Value = nuevo;   // tope de la columna (v204)
+                cmd.Parameters.Add("@o", SqlDbType.NVarChar, 500).Value = nuevo;   // tope de la columna
                 cmd.Parameters.Add("@id", SqlDbType.Int).Value = idComanda;
                 cmd.ExecuteNonQuery();
             }
@@ -395,7 +395,7 @@ ORDER BY d.Linea", cnn, tx);
         private static string Huella(List<PartidaPromo> ps)
         {
             // Huella ordenada de las partidas: el id de un regalo no cuenta (se recrea),
-            // solo su contenido. Se forma con cultura invariante (v194).
+            // solo su contenido. Se forma con cultura invariante.
             return string.Join("|", ps.Select(p => string.Create(CultureInfo.InvariantCulture,
                 $"{(p.IdPromoRegalo > 0 ? 0 : p.Id)};{p.IdArticulo};{p.Status};{p.Cantidad:0.####};{p.Precio:0.####};{p.Descuento:0.##};{p.IdPromoRegalo};{p.IdOrigen};{p.EsRegalo}"))
                 .OrderBy(s => s, System.StringComparer.Ordinal));
