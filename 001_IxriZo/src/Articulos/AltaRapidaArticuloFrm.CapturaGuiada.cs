@@ -53,11 +53,11 @@ namespace IxriZo.Articulos
 
                 // y is the running top edge in pixels. Each section adds its own spacing, so
                 // moving a block means changing only the increments around it.
-                int y = 12;
+                int y = GEN_FILA0;
 
                 // ══ Identificación ══
                 Seccion(tabGeneral, "Identificación", y);
-                y += 28;
+                y += GEN_TITULO;
                 MoverIzq(lblSKU, txtSKU, y);
                 MoverDer(lblCodigoBarras, txtCodigoBarras, y);
                 y += GEN_DFILA;
@@ -72,17 +72,17 @@ namespace IxriZo.Articulos
                 // ══ Costo y precio ══
                 y += 44;
                 Seccion(tabGeneral, "Costo y precio", y);
-                y += 28;
-                Mover(lblCosto, txtCosto, 20, y, 125, 150, 150);
+                y += GEN_TITULO;
+                Mover(lblCosto, txtCosto, GEN_LBL_IZQ, y, GEN_LBL_ANCHO, GEN_ED_IZQ, 150);
 
                 // El IEPS va a la derecha del IVA.
-                Mover(lblIva, txtIVA, 490, y, 60, 555, 90);
+                Mover(lblIva, txtIVA, GEN_LBL_DER, y, 60, 555, 90);
                 txtIVA.Properties.DisplayFormat.FormatType = DevExpress.Utils.FormatType.Numeric;
                 txtIVA.Properties.DisplayFormat.FormatString = "N2";
 
                 Mover(_lblIeps, _txtIeps, 665, y, 65, 735, 90);
                 y += GEN_DFILA;
-                Mover(lblPrecioVenta, txtPrecioVenta, 20, y, 125, 150, 140);
+                Mover(lblPrecioVenta, txtPrecioVenta, GEN_LBL_IZQ, y, GEN_LBL_ANCHO, GEN_ED_IZQ, 140);
                 Mover(lblMargenVenta, txtMargenVenta, 300, y, 65, 370, 85);
 
                 // La opción de precio con impuestos se coloca en la página, a la derecha del precio de venta.
@@ -104,8 +104,8 @@ namespace IxriZo.Articulos
                 // ══ Almacén y existencia ══
                 y += 44;
                 Seccion(tabGeneral, "Almacén y existencia", y);
-                y += 28;
-                Mover(_lblExistenciaInicial, txtExistenciaInicial, 20, y, 125, 150, 150);
+                y += GEN_TITULO;
+                Mover(_lblExistenciaInicial, txtExistenciaInicial, GEN_LBL_IZQ, y, GEN_LBL_ANCHO, GEN_ED_IZQ, 150);
                 if (_lblExistenciaInicial != null)
                 {
                     _lblExistenciaInicial.Appearance.TextOptions.WordWrap = DevExpress.Utils.WordWrap.Wrap;
@@ -157,7 +157,7 @@ namespace IxriZo.Articulos
                     _lblDescuentoMaximo.Text = "Descuento máximo %";
                 }
 
-                Mover(_lblDescuentoMaximo, _spnDescuentoMaximo, 20, y, 128, 150, 150);
+                Mover(_lblDescuentoMaximo, _spnDescuentoMaximo, GEN_LBL_IZQ, y, 128, GEN_ED_IZQ, 150);
 
                 // Activo va en el mismo renglón, a la derecha del descuento máximo.
                 chkActivo.Parent = tabGeneral;
@@ -309,17 +309,17 @@ namespace IxriZo.Articulos
 
         private void MoverIzq(LabelControl etiqueta, Control editor, int y)
         {
-            Mover(etiqueta, editor, 20, y, 125, 150, GEN_ED_ANCHO);
+            Mover(etiqueta, editor, GEN_LBL_IZQ, y, GEN_LBL_ANCHO, GEN_ED_IZQ, GEN_ED_ANCHO);
         }
 
         private void MoverDer(LabelControl etiqueta, Control editor, int y)
         {
-            Mover(etiqueta, editor, 490, y, 125, GEN_ED_DER, GEN_ED_DER_ANCHO);
+            Mover(etiqueta, editor, GEN_LBL_DER, y, GEN_LBL_DER_ANCHO, GEN_ED_DER, GEN_ED_DER_ANCHO);
         }
 
         private void MoverLargo(LabelControl etiqueta, Control editor, int y)
         {
-            Mover(etiqueta, editor, 20, y, 125, 150, GEN_ED_LARGO);
+            Mover(etiqueta, editor, GEN_LBL_IZQ, y, GEN_LBL_ANCHO, GEN_ED_IZQ, GEN_ED_LARGO);
         }
 
         /// <summary>Coloca etiqueta y editor en su renglón y en el ancho indicado.</summary>

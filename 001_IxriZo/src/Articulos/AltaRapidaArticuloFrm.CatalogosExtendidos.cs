@@ -263,7 +263,7 @@ namespace IxriZo.Articulos
         {
             var subgrupo = _arbolControl?.Subgrupos.FirstOrDefault(x => x.IdClasificacion == idClasificacion);
             // Null means the subgroup is not in the tree; 0 means it exists but has no group.
-            return subgrupo == null ? (int?)null : subgrupo.IdGrupo ?? 0;
+            return subgrupo == null ? (int?)null : subgrupo.IdGrupo ?? IdSinGrupo;
         }
 
         // Dos listas que se gobiernan una a la otra.
@@ -290,8 +290,8 @@ namespace IxriZo.Articulos
             // o ya es el grupo elegido.
             bool hayHuerfanos = _arbolControl.Subgrupos
                 .Any(s => s.IdGrupo == null && (s.Activo || s.IdClasificacion == elegidoSubgrupo));
-            if (hayHuerfanos && (soloRecetados || elegidoGrupo == 0))
-                vistos.Rows.Add(0, "(Sin grupo — controlado de ley)");
+            if (hayHuerfanos && (soloRecetados || elegidoGrupo == IdSinGrupo))
+                vistos.Rows.Add(IdSinGrupo, "(Sin grupo — controlado de ley)");
 
             _filtrandoControl = true;
             try
@@ -308,7 +308,7 @@ namespace IxriZo.Articulos
                 var elegido = elegidoGrupo ?? (previo is int pv ? pv : (int?)null);
                 // With no groups everything hangs under row 0, so that row is forced as the
                 // selection.
-                if (!_conGruposControl) elegido = 0;   // sin grupos todo queda en el renglón sin grupo
+                if (!_conGruposControl) elegido = IdSinGrupo;   // sin grupos todo queda en el renglón sin grupo
                 bool casa = elegido != null && vistos.AsEnumerable().Any(r => r.Field<int>("IdGrupo") == elegido.Value);
                 lkpGrupoControl.EditValue = casa ? elegido : null;
             }
@@ -329,7 +329,7 @@ namespace IxriZo.Articulos
             {
                 // Without groups every subgroup passes the group filter; with groups, no group
                 // chosen shows no subgroups.
-                bool casaGrupo = _conGruposControl ? (grupo != null && (s.IdGrupo ?? 0) == grupo.Value) : true;
+                bool casaGrupo = _conGruposControl ? (grupo != null && (s.IdGrupo ?? IdSinGrupo) == grupo.Value) : true;
                 if (!casaGrupo) continue;
                 // An inactive subgroup stays listed only while it is the current selection, so an
                 // existing article does not lose it.
@@ -377,7 +377,7 @@ namespace IxriZo.Articulos
                 _filtrandoControl = true;
                 // Clearing the subgroup clears the group too, or returns it to row 0 when there
                 // are no groups, so the full list is offered again.
-                try { lkpGrupoControl.EditValue = _conGruposControl ? null : (object)0; }
+                try { lkpGrupoControl.EditValue = _conGruposControl ? null : (object)IdSinGrupo; }
                 finally { _filtrandoControl = false; }
                 RefiltrarSubgruposControl();
             }

@@ -217,7 +217,7 @@ namespace IxriZo.Articulos
                     {
                         // Five image slots; slot numbers sent to the service start at 1, so slot i
                         // is stored as i + 1.
-                        for (int i = 0; i < 5; i++)
+                        for (int i = 0; i < IMG_SLOTS; i++)
                         {
                             if (!_slotModificado[i]) continue;
                             var bin = _slotBytes[i];
