@@ -237,10 +237,10 @@ namespace IxriZo.Restaurante
                         yFilaTit += 60;
                     }
                     b.Location = new Point(xBot, yFilaTit);
-                    xBot += b.Width + 8;
+                    xBot += b.Width + SepBoton;
                     // xBot has already added the 8 px gap after this button, so the gap is taken
                     // back out to get the true right edge of the row.
-                    if (xBot - 8 > maxAncho) maxAncho = xBot - 8;
+                    if (xBot - SepBoton > maxAncho) maxAncho = xBot - SepBoton;
                 }
 
                 // The box width is clamped between AnchoMinBoton and anchoMaxCaja, so even a box
