@@ -73,7 +73,7 @@ namespace IxriZo.Restaurante
 
             int anchoModo = RepartoPantallaComanda.AnchoModo(_escala);
             int altoModo  = RepartoPantallaComanda.AltoModo(_escala);
-            int paso2     = RepartoPantallaComanda.PasoModo(_escala);
+            int pasoModo  = RepartoPantallaComanda.PasoModo(_escala);
             int x         = RepartoPantallaComanda.InicioModo(_escala);
 
             lblCategoriaTitulo.Appearance.Font = fuenteTit;
@@ -89,7 +89,7 @@ namespace IxriZo.Restaurante
                 b.Location = new Point(x, 2);
                 // Buttons go left to right from InicioModo, one PasoModo apart, independent of
                 // anchoModo.
-                x += paso2;
+                x += pasoModo;
             }
         }
 
