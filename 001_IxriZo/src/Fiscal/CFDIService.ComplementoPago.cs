@@ -44,7 +44,7 @@ namespace IxriZo.Fiscal
             string rfcEmisorCtaBenExpr = ColumnaExiste("dbo.PagosCFDI", "RfcEmisorCtaBen") ? "ISNULL(p.RfcEmisorCtaBen,'')" : "''";
             string ctaBeneficiarioExpr = ColumnaExiste("dbo.PagosCFDI", "CtaBeneficiario") ? "ISNULL(p.CtaBeneficiario,'')" : "''";
 
-            // P1-#10: columnas de cuenta bancaria ordenante/beneficiaria.
+            // Columnas de cuenta bancaria ordenante/beneficiaria.
             string sql = @"
 SELECT TOP 1
     p.IdPagoCFDI,
@@ -121,7 +121,7 @@ WHERE p.IdPagoCFDI = @id";
             // the related-document reads, which open their own connections.
             rd.Close();
 
-            // 2026-05-29 (Fase 9): leer documentos relacionados del detalle multi-factura.
+            // Leer documentos relacionados del detalle multi-factura.
             // Si no existe la tabla PagosCFDIDetalle (BD vieja), caer al cálculo de 1 sola factura.
             List<ComplementoPagoDocumentoRelacionado> docs = LeerDocumentosRelacionadosComplemento(idPagoCfdi, idFactura, uuid);
             if (docs.Count == 0)
@@ -155,7 +155,7 @@ WHERE p.IdPagoCFDI = @id";
                                               : 1m);
                 montoTotalPago += dr.ImpPagado / dr.EquivalenciaDR;
             }
-            // P1-#10: bloque de pagos (solo si el pago tiene detalle multi-factura leido).
+            // Bloque de pagos (solo si el pago tiene detalle multi-factura leido).
             List<PagoComplementoPago> pagos = LeerPagosComplemento(idPagoCfdi, docs, monedaP);
 
             var data = new ComplementoPagoFiscalData
@@ -297,7 +297,7 @@ ORDER BY Orden, IdPagoCFDIPago";
                         resultado[idx].DocumentosRelacionados.Add(documentos[i]);
                 }
 
-                // Codex 2026-05-30 (#7): no emitir un pago del bloque con cero documentos
+                // No emitir un pago del bloque con cero documentos
                 // (generaría un complemento inválido). Filtramos pagos vacíos antes de exponerlos.
                 int antesFiltro = resultado.Count;
                 // Payments with no documents are removed. If one or none remains, the block is
@@ -322,7 +322,7 @@ ORDER BY Orden, IdPagoCFDIPago";
         }
 
         /// <summary>
-        /// 2026-05-29 (Fase 9): lee los documentos relacionados del complemento de pago.
+        /// Lee los documentos relacionados del complemento de pago.
         /// Si la tabla <c>dbo.PagosCFDIDetalle</c> existe (BD migrada) y tiene filas, retorna
         /// los documentos en orden de inserción. Si no, retorna un único doc derivado del
         /// encabezado (compatibilidad con BDs viejas y pagos legacy de 1 factura).
@@ -381,7 +381,7 @@ ORDER BY d.IdPagoCFDIDetalle";
                 {
                     var doc = CalcularDocumentoRelacionado(
                         idPagoCfdi, r.IdFactura, r.UUID, r.MonedaDR, r.Monto,
-                        // P#6: pasar los valores de parcialidad y saldo persistidos en el detalle.
+                        // Pasar los valores de parcialidad y saldo persistidos en el detalle.
                         r.NumParcialidad, r.ImpSaldoAnt, r.ImpSaldoInsoluto);
                     docs.Add(doc);
                 }
@@ -420,10 +420,10 @@ ORDER BY d.IdPagoCFDIDetalle";
         }
 
         /// <summary>
-        /// 2026-05-29 (Fase 9): calcula los impuestos a reportar por documento relacionado.
+        /// Calcula los impuestos a reportar por documento relacionado.
         /// Los impuestos se prorratean proporcionalmente al monto pagado vs total de la factura.
         ///
-        /// P#6: si <paramref name="parcialidadFija"/> y <paramref name="saldoAntFijo"/> vienen
+        /// Si <paramref name="parcialidadFija"/> y <paramref name="saldoAntFijo"/> vienen
         /// poblados (BD migrada), se usan directamente sin recalcular; lo mismo aplica a
         /// <paramref name="saldoInsolutoFijo"/>. Si vienen null, se calcula contra los pagos
         /// previos (path legacy de BD vieja).
@@ -447,7 +447,7 @@ ORDER BY d.IdPagoCFDIDetalle";
             }
             else
             {
-                // 2026-05-30 (Codex F6/#3): delega a ComplementoPagoPlan el cálculo del saldo anterior.
+                // Delega a ComplementoPagoPlan el cálculo del saldo anterior.
                 var (parcial, total) = ObtenerPagosPreviosFactura(idPagoCfdi, idFactura);
                 parcialidad = parcial;
                 // Without stored values, the instalment number and the amount paid before come
@@ -466,7 +466,7 @@ ORDER BY d.IdPagoCFDIDetalle";
             decimal saldoInsoluto = saldoInsolutoFijo.HasValue
                 ? Math.Max(0m, saldoInsolutoFijo.Value)
                 : Math.Max(0m, saldoAnterior - impPagado);
-            // Codex 2026-06-01 #3: usar el XML timbrado original como fuente de los impuestos
+            // Usar el XML timbrado original como fuente de los impuestos
             // si existe. Solo cae a la reconstrucción desde la BD si el XML no tiene
             // impuestos parseables.
             var impuestos = ProrratearImpuestosFactura(LeerXmlTimbradoFactura(idFactura), impPagado, totalFactura);
@@ -475,7 +475,7 @@ ORDER BY d.IdPagoCFDIDetalle";
             if (impuestos.Count == 0)
                 impuestos = ReconstruirImpuestosFacturaSeparados(idFactura, impPagado, totalFactura, monedaDr);
 
-            // Codex #5: mismo criterio que la factura — un IVA trasladado 0% (Tasa=0.000000)
+            // Mismo criterio que la factura — un IVA trasladado 0% (Tasa=0.000000)
             // es válido y debe llegar al builder de pagos para la rama Tasa/IVA 0.
             foreach (ImpuestoComplementoDR imp in impuestos)
             {
@@ -543,7 +543,7 @@ ORDER BY d.IdPagoCFDIDetalle";
             return (0m, 0m, 0m);
         }
 
-        // P1-#13: la lógica de prorrateo vive en CfdiAgregacion.
+        // La lógica de prorrateo vive en CfdiAgregacion.
         // Se conserva el nombre para los llamadores existentes.
         internal static List<ImpuestoComplementoDR> ProrratearImpuestosFactura(string xmlFactura, decimal impPagado, decimal totalFactura)
             => CfdiAgregacion.ProrratearImpuestosFactura(xmlFactura, impPagado, totalFactura);
