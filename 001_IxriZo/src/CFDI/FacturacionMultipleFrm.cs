@@ -348,7 +348,7 @@ namespace IxriZo.CFDI
                 using var adapter = new SqlDataAdapter(cmd);
                 adapter.Fill(_dtVentas);
 
-                // F-030: una venta con recarga se factura EXCLUYENDO la recarga (su monto
+                // Una venta con recarga se factura EXCLUYENDO la recarga (su monto
                 // es del proveedor y no debe viajar a la factura); solo tickets sin
                 // renglones facturables se quitan de la lista.
                 var (recargasOmitidas, recargasTotal) = AjustarListaPorRecargas(cn);
@@ -425,7 +425,7 @@ namespace IxriZo.CFDI
         }
 
         /// <summary>
-        /// F-030: ajusta la lista a los tickets FACTURABLES (recarga EXCLUIDA).
+        /// Ajusta la lista a los tickets FACTURABLES (recarga EXCLUIDA).
         /// Un ticket SIN más renglones que la recarga se quita; a los demás se les
         /// restan en memoria los montos de la recarga. Devuelve: (tickets que NO se listan
         /// por traer solo recargas, suma de las recargas).
