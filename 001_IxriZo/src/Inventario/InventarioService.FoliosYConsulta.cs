@@ -44,7 +44,7 @@ namespace IxriZo.Inventario
             }
         }
 
-        // La serie del folio se deriva del tipo con un mapa cerrado (ADR-0006); un tipo que
+        // La serie del folio se deriva del tipo con un mapa cerrado; un tipo que
         // no está en el mapa usa la serie "I".
         internal static string SerieFolioDeTipo(string tipoMovimiento)
         {
@@ -210,7 +210,7 @@ namespace IxriZo.Inventario
                     consulta.Fecha = rd["Fecha"] == System.DBNull.Value
                         ? IxriZo.Configuracion.HorarioSistema.Ahora()
                         : System.Convert.ToDateTime(rd["Fecha"]);
-                    // Hora del momento del movimiento, si la traen la fila y la columna (ADR-0022).
+                    // Hora del momento del movimiento, si la traen la fila y la columna.
                     if (rd["Fecha"] != System.DBNull.Value && rd["Hora"] is System.TimeSpan hora)
                         consulta.Fecha = consulta.Fecha.Date + hora;
                     consulta.Capturo = rd["Capturo"] == System.DBNull.Value ? null : rd["Capturo"]?.ToString();
