@@ -10,7 +10,7 @@ namespace IxriZo.Cajas
 {
     public static partial class CajaService
     {
-        #region Apartado del turno (CS100)
+        #region Apartado del turno
 
         internal static SaldoCajaForma ObtenerSaldoPorForma(SqlConnection cnn, SqlTransaction trx,
             int idFormaPago, int idTienda, int idCaja)
@@ -176,7 +176,7 @@ SELECT ISNULL(SUM(Monto), 0)
 
         #endregion
 
-        #region Pago a proveedor y caja (CS126)
+        #region Pago a proveedor y caja
 
         public static void AplicarPagoProveedorEnCaja(
             int idTienda,
