@@ -244,16 +244,16 @@ IF OBJECT_ID(N'dbo.CartaPorte', N'U') IS NOT NULL
                 cmd.Parameters.AddWithValue("@id", idFactura);
                 using var rd = cmd.ExecuteReader();
                 if (!rd.Read()) return null;
-                decimal sereAbono = Convert.ToDecimal(rd.GetValue(0));
+                decimal totalGuardado = Convert.ToDecimal(rd.GetValue(0));
                 string folioNota = rd.GetString(1);
 
                 // Cuadra si coincide el total, o el total más las retenciones.
-                if (Math.Abs(Math.Abs(totalNota) - sereAbono) <= 0.01m) return null;
+                if (Math.Abs(Math.Abs(totalNota) - totalGuardado) <= 0.01m) return null;
                 // This covers the case where the stored amount is before withholdings. For
                 // example, an XML Total of 1000 with 160 withheld matches a stored 1160.
-                if (retenido > 0 && Math.Abs(Math.Abs(totalNota) + retenido - sereAbono) <= 0.01m) return null;
+                if (retenido > 0 && Math.Abs(Math.Abs(totalNota) + retenido - totalGuardado) <= 0.01m) return null;
 
-                return $"No se timbra la nota de crédito {folioNota}: armada desde los conceptos de su factura saldría por {FormatoMoneda(Math.Abs(totalNota))} ante el SAT, pero se guardó —y se abonó al cliente— por {FormatoMoneda(sereAbono)}. " +
+                return $"No se timbra la nota de crédito {folioNota}: armada desde los conceptos de su factura saldría por {FormatoMoneda(Math.Abs(totalNota))} ante el SAT, pero se guardó —y se abonó al cliente— por {FormatoMoneda(totalGuardado)}. " +
                     "Timbrarla dejaría el estado de cuenta distinto del CFDI. Cancele esta nota (aún no está timbrada) y vuelva a generarla; si se repite, avise a soporte con este folio.";
             }
             catch (Exception ex)

@@ -354,7 +354,7 @@ ORDER BY IdFactura DESC";
                 if (TablaExiste("dbo.FacturasVentas") && ColumnaExiste("Facturas", "Cancelada"))
                 {
                     // Global invoices are excluded from the join lookup when the column exists.
-                    string fljf = ColumnaExiste("Facturas", "EsFacturaGlobal") ? "\n  AND ISNULL(f.EsFacturaGlobal, 0) = 0" : string.Empty;
+                    string filtroNoGlobal = ColumnaExiste("Facturas", "EsFacturaGlobal") ? "\n  AND ISNULL(f.EsFacturaGlobal, 0) = 0" : string.Empty;
                     string qFv = @"
 SELECT TOP 1 f.UUID
 FROM dbo.Facturas f
@@ -363,7 +363,7 @@ WHERE fv.IdVenta = @IdVenta
   AND f.IdFactura <> @IdFacturaNueva
   AND ISNULL(f.Cancelada, 0) = 1
   AND f.UUID NOT LIKE 'PEND-%'
-  AND f.UUID <> ''" + fljf + flt.Replace("TipoComprobante", "f.TipoComprobante") + @"
+  AND f.UUID <> ''" + filtroNoGlobal + flt.Replace("TipoComprobante", "f.TipoComprobante") + @"
 ORDER BY f.IdFactura DESC";
                     using var c2 = Helpers.SqlConnectionFactory.OpenNew("BuscarUuidCanceladoParaSustitucion");
                     using var cm2 = new SqlCommand(qFv, c2);

@@ -229,7 +229,7 @@ internal sealed partial class CFDIService
             // The stamp is saved by ResguardarTimbre right after the PAC answers and before any
             // database write, so its path can be quoted in the ambiguous-stamp message if
             // PersistirTimbrado fails below.
-            var uuiePath = ResguardarTimbre(factura.IdFactura, documento, response);
+            var rutaResguardo = ResguardarTimbre(factura.IdFactura, documento, response);
             var tieneTimbre = IxriZo.Core.Fiscal.TimbradoAmbiguo.TieneTimbreFiscal(response.XmlTimbrado);
 
             var carpetaXml = ObtenerCarpetaSalida(factura.Fecha, _config.RutaXml);
@@ -256,7 +256,7 @@ internal sealed partial class CFDIService
                 // El PAC ya timbró pero no se pudo guardar en la BD: se trata como timbrado posible,
                 // con el aviso reconocible del resguardo que sí se logró escribir.
                 throw new IxriZo.Core.Fiscal.TimbradoAmbiguoException(
-                    IxriZo.Core.Fiscal.TimbradoAmbiguo.MensajeTimbradoSinGuardar(documento, response.UUID, uuiePath, exPer.Message),
+                    IxriZo.Core.Fiscal.TimbradoAmbiguo.MensajeTimbradoSinGuardar(documento, response.UUID, rutaResguardo, exPer.Message),
                     response.UUID,
                     exPer);
             }
