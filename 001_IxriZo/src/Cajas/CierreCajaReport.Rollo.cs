@@ -267,12 +267,12 @@ public sealed partial class CierreCajaReport : XtraReport
 
         // Sales total comes from the shared calculation, not from the operations list below, so
         // both sections can show different sums when the list is partial.
-        var totalVentasV3 = d.Calculo.TotalCobrado;
+        var totalCobrado = d.Calculo.TotalCobrado;
         var devueltoRetiros = d.TotalDevuelto;
 
-        y = AddPair(header, "Total de ventas", Money(totalVentasV3), y, false);
+        y = AddPair(header, "Total de ventas", Money(totalCobrado), y, false);
         y = AddPair(header, "Total de devoluciones", Money(devueltoRetiros), y, false);
-        y = AddPair(header, "= Ventas - Devoluciones", Money(totalVentasV3 - devueltoRetiros), y, true);
+        y = AddPair(header, "= Ventas - Devoluciones", Money(totalCobrado - devueltoRetiros), y, true);
 
         y = AddSeparator(header, y);
 
@@ -291,7 +291,7 @@ public sealed partial class CierreCajaReport : XtraReport
             var trasRec = d.Calculo.TraspasosRecibidosTotal;
             y = AddSeparator(header, y);
             y = AddText(header, "TOTALES DE OPERACIONES:", y, true);
-            y = AddPair(header, "  Ventas", Money(totalVentasV3), y, false);
+            y = AddPair(header, "  Ventas", Money(totalCobrado), y, false);
             // Outflows are forced negative for display regardless of the sign stored in the
             // source, so the column reads as income minus expenses.
             y = AddPair(header, "  Devoluciones", Money(-Math.Abs(devueltoRetiros)), y, false);
@@ -302,17 +302,17 @@ public sealed partial class CierreCajaReport : XtraReport
             if (trasRec != 0m) y = AddPair(header, "  Traspasos recibidos", Money(trasRec), y, false);
             // Las compras pagadas como retiro ya van en RetirosTotal: sólo reduce el
             // neto lo que exceda al neto de los retiros por compras.
-            decimal netoComprasV3 = 0;
+            decimal netoRetirosCompras = 0;
             if (d.RetirosCompras != null)
                 foreach (DataRow r in d.RetirosCompras.Rows)
-                    netoComprasV3 += ToDec(r["Neto"]);
+                    netoRetirosCompras += ToDec(r["Neto"]);
             // Example: purchases of 1,500 with 1,200 net already paid out as purchase withdrawals
             // leaves 300 to subtract here; if the withdrawals cover all of it or more, Math.Max
             // keeps this at zero instead of adding money back.
-            decimal comprasQueReducen = Math.Max(0m, Math.Abs(eg) - Math.Abs(netoComprasV3));
+            decimal comprasQueReducen = Math.Max(0m, Math.Abs(eg) - Math.Abs(netoRetirosCompras));
             // Outflows go through Math.Abs so the net is the same whether the source stores them
             // as positive or negative; increments and received transfers are added as they come.
-            var neto2 = totalVentasV3 - Math.Abs(devueltoRetiros) - comprasQueReducen
+            var neto2 = totalCobrado - Math.Abs(devueltoRetiros) - comprasQueReducen
                 - Math.Abs(retiros2) - Math.Abs(trasEnv) + inc2 + trasRec;
             y = AddPair(header, "  = Neto", Money(neto2), y, true);
         }
