@@ -184,7 +184,7 @@ namespace IxriZo.Inventario
                 var compPorPadreMut = new Dictionary<int, List<ComponenteReceta>>();
                 // Flag for the finished-product lookup. The root article is added to that lookup
                 // only on the first wave, so its own finished-product flag is read exactly once.
-                bool llT1 = false; // el artículo raíz entra una sola vez a la consulta de producto terminado
+                bool raizConsultada = false; // el artículo raíz entra una sola vez a la consulta de producto terminado
                 while (olaBfs.Count > 0)
                 {
                     var nuevosHijos = new List<int>();
@@ -222,7 +222,7 @@ namespace IxriZo.Inventario
                     var sigue = new List<int>(hijosDeEstaOla);
                     // The root is never a child of itself in the component rows, so this is the
                     // only point where it enters the finished-product query.
-                    if (!llT1) { sigue.Add(idArticulo); llT1 = true; }
+                    if (!raizConsultada) { sigue.Add(idArticulo); raizConsultada = true; }
                     // Productos terminados de los artículos de esta ola (1 SELECT por ola).
                     if (existeEsPt && sigue.Count > 0)
                     {

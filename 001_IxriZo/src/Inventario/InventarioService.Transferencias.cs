@@ -45,7 +45,7 @@ public static partial class InventarioService
             && TransitoTraspasoService.EsquemaDisponible(cnn, trx);
         // The destination counter is only advanced when the goods actually enter the destination;
         // a transfer to transit uses no consecutive number.
-        string folioDestinoM7 = aTransito
+        string folioDestino = aTransito
             ? string.Empty
             : FolioDestino(trx, idAlmacenDestino);
 
@@ -127,7 +127,7 @@ public static partial class InventarioService
                             origenDocumento: sellado, idUsuario: idUsuario, observaciones: motivoCosto,
                             trx: trx,
                             folio: folio, referencia: referencia,
-                            folioDestino: folioDestinoM7);
+                            folioDestino: folioDestino);
                     }
 
                     CostosService.AplicarCostoAlDestino(cnn, trx, planCusto);
@@ -164,7 +164,7 @@ public static partial class InventarioService
                             existDest, existDest + item.Cantidad,
                             null, sellado, idUsuario, motivoCosto, trx,
                             stampDestino.Item1, stampDestino.Item2, stampDestino.Item3,
-                            folio: folio, referencia: referencia, folioDestino: folioDestinoM7);
+                            folio: folio, referencia: referencia, folioDestino: folioDestino);
                     }
                 }
 
