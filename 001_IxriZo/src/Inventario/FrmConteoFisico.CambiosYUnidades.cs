@@ -588,7 +588,7 @@ namespace IxriZo.Inventario
         /// <summary>
         /// Returns null both when the column is absent and when the cell is DBNull.
         /// </summary>
-        internal static decimal? gcm(DataRow f, string col) => f.Table.Columns.Contains(col) && f[col] != DBNull.Value ? Convert.ToDecimal(f[col]) : (decimal?)null;
-        internal static int? gcn(DataRow f, string col) => f.Table.Columns.Contains(col) && f[col] != DBNull.Value ? Convert.ToInt32(f[col]) : (int?)null;
+        internal static decimal? DecimalDeColumna(DataRow f, string col) => f.Table.Columns.Contains(col) && f[col] != DBNull.Value ? Convert.ToDecimal(f[col]) : (decimal?)null;
+        internal static int? EnteroDeColumna(DataRow f, string col) => f.Table.Columns.Contains(col) && f[col] != DBNull.Value ? Convert.ToInt32(f[col]) : (int?)null;
     }
 }

@@ -460,17 +460,17 @@ namespace IxriZo.Inventario
                 {
                     if (r.RowState == DataRowState.Deleted) continue;
                     int idArt = Convert.ToInt32(r["IdArticulo"]);
-                    int? idTalla = gcn(r, "IdArticuloTalla");
+                    int? idTalla = EnteroDeColumna(r, "IdArticuloTalla");
                     string clave = r["Clave"]?.ToString() ?? "";
                     string nombre = r["Nombre"]?.ToString() ?? "";
-                    decimal sistema = gcm(r, "ExistenciaSistema") ?? 0m;
+                    decimal sistema = DecimalDeColumna(r, "ExistenciaSistema") ?? 0m;
 
                     var linea = new LineaDobleConteo(
-                        new MagnitudConteo(sistema, gcm(r, "CantidadContada"), gcm(r, "CantidadContada2")),
+                        new MagnitudConteo(sistema, DecimalDeColumna(r, "CantidadContada"), DecimalDeColumna(r, "CantidadContada2")),
                         r.Table.Columns.Contains("CantidadContadaAuxiliar")
-                            ? new MagnitudConteo(gcm(r, "ExistenciaSistemaAuxiliar") ?? 0m, gcm(r, "CantidadContadaAuxiliar"), gcm(r, "CantidadContada2Auxiliar"))
+                            ? new MagnitudConteo(DecimalDeColumna(r, "ExistenciaSistemaAuxiliar") ?? 0m, DecimalDeColumna(r, "CantidadContadaAuxiliar"), DecimalDeColumna(r, "CantidadContada2Auxiliar"))
                             : (MagnitudConteo?)null,
-                        gcn(r, "IdUsuarioConteo1"), gcn(r, "IdUsuarioConteo2"));
+                        EnteroDeColumna(r, "IdUsuarioConteo1"), EnteroDeColumna(r, "IdUsuarioConteo2"));
                     VeredictoDobleConteo v = ConteoDobleCaptura.Evaluar(linea, pol);
                     if (!v.SeAplica)
                     {
