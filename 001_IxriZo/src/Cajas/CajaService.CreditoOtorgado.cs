@@ -441,8 +441,8 @@ WHERE x.Total - x.Cobrado > 0";
 
         internal static decimal EgresosComprasEfectivo(int idTienda, DateTime? desde, DateTime? hasta)
         {
-            bool tablaDetCompExiste  = ColumnaExiste("Compras", "Hora");
-            return ObtenerEgresosCompras(idTienda, desde, tablaDetCompExiste, hasta).Item1;
+            bool comprasTieneHora  = ColumnaExiste("Compras", "Hora");
+            return ObtenerEgresosCompras(idTienda, desde, comprasTieneHora, hasta).Item1;
         }
 
     }
