@@ -167,11 +167,10 @@ namespace IxriZo.Fiscal
                 IxriZo.Helpers.AppLogger.Debug("[CFDIService.ReconstruirImpuestosFacturaSeparados] motor: " + ex.Message);
                 return resultado;
             }
-            decimal ttotalP = totalFactura;
             // Each tax summary is scaled by the share of the invoice total being paid. For
             // example, a total of 1160 and a payment of 580 give a factor of 0.5, so IVA 160
             // becomes 80.
-            decimal factor  = impPagado / ttotalP;
+            decimal factor  = impPagado / totalFactura;
             if (factor <= 0m) return resultado;
 
             // Traslados
