@@ -147,8 +147,8 @@ namespace IxriZo.Inventario
             {
                 // The reader owns a connection only when no transaction is given; with a
                 // transaction it borrows trx.Connection and must not dispose it.
-                using var intcnn = trx == null ? SqlConnectionFactory.OpenNew("LeerExistencia") : null;
-                var linkedCnn = trx?.Connection ?? intcnn!;
+                using var cnnPropia = trx == null ? SqlConnectionFactory.OpenNew("LeerExistencia") : null;
+                var linkedCnn = trx?.Connection ?? cnnPropia!;
                 using var cmd = new SqlCommand(@"
                     SELECT ISNULL(SUM(Existencia), 0)
                     FROM Existencias
