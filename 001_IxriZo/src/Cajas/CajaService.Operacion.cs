@@ -360,7 +360,7 @@ SELECT ISNULL(SUM(Monto), 0)
         public static bool HayLibroDeGastos => TablaExiste("Gastos") && TablaExiste("CategoriasGastos");
 
         public static List<MovimientoReimprimible> BuscarMovimientosReimprimibles(
-            TipoBusquedaMovimiento tipo, string where, Action<SqlCommand>? cmdParametros, int tope = 500)
+            TipoBusquedaMovimiento tipo, string where, Action<SqlCommand>? cmdParametros, int tope = TopeBusquedaReimpresion)
         {
             // An empty list means no matches; errors are logged and thrown again, never turned
             // into an empty list.
