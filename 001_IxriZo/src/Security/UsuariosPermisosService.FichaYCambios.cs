@@ -12,7 +12,7 @@ namespace IxriZo.Security;
 /// </summary>
 public static partial class UsuariosPermisosService
 {
-    // Segunda declaración de FichaUsuario: la completa está en UsuariosPermisosService.6.cs; esta queda fuera de la compilación.
+    // Segunda declaración de FichaUsuario: la completa está en UsuariosPermisosService.Historial.cs; esta queda fuera de la compilación.
 #if COPIA_REPETIDA
     /// <summary>
     /// Una ficha completa de un usuario: datos generales, roles, puesto,
