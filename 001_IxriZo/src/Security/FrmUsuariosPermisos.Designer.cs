@@ -7,7 +7,7 @@ using DevExpress.XtraTab;
 
 namespace IxriZo.Security
 {
-    // Los controles que crea InitializeComponent (FrmUsuariosPermisos.5.cs).
+    // Los controles que crea InitializeComponent (FrmUsuariosPermisos.Diseno.cs).
     public partial class FrmUsuariosPermisos
     {
         private System.ComponentModel.IContainer components = null;
