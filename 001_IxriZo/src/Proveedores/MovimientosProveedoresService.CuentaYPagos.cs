@@ -18,7 +18,7 @@ using Microsoft.Data.SqlClient;
 
 namespace IxriZo.Proveedores
 {
-    // FASE 4.9.1: administración real de la cuenta de proveedores
+    // Administración real de la cuenta de proveedores
     //   - Estado de cuenta: Cargos (compras a crédito) y Abonos (pagos) con saldo acumulado.
     //   - Registro y cancelación de pagos por su ID.
     //   - Verificador y recalculador de saldo.
@@ -73,7 +73,7 @@ namespace IxriZo.Proveedores
             concepto == "CompraContado" || concepto == "PagoContado";
 
         /// <summary>
-        /// AGREGADO EN FASE 16.10.3: registra el movimiento en <c>MovimientosProveedores</c> y, en la MISMA
+        /// Registra el movimiento en <c>MovimientosProveedores</c> y, en la MISMA
         /// transacción, reduce el saldo pendiente de la compra relacionada. Si algo falla no se
         /// registra el movimiento ni se reduce la cuenta: la operación nunca queda parcial.
         /// </summary>
@@ -88,7 +88,7 @@ namespace IxriZo.Proveedores
             int? idUsuario = null,
             int? idPagoProveedor = null,
             SqlTransaction trx = null,
-            // AGREGADO EN FASE 17.7.2C: histórico. Modo normal = now.
+            // Histórico. Modo normal = now.
             DateTime? fecha = null,
             DesgloseCredito? desglose = null,
             bool reducirSaldoCompra = true,
@@ -125,7 +125,7 @@ namespace IxriZo.Proveedores
 
             try
             {
-                // AGREGADO EN FASE 16.10.3: serializa movimientos por proveedor para que el saldo calculado y la
+                // Serializa movimientos por proveedor para que el saldo calculado y la
                 // actualización de la cuenta no mezclen operaciones concurrentes.
                 BloquearProveedor(idProveedor, trx!);
 
@@ -162,7 +162,7 @@ namespace IxriZo.Proveedores
                 if (tieneTienda) { sbCols.Append(", IdTienda"); sbVals.Append(", @IdTienda"); }
                 if (tieneIdPagoProv) { sbCols.Append(", IdPagoProveedor"); sbVals.Append(", @IdPagoProveedor"); }
 
-                // AGREGADO EN FASE 4.9.2: columnas de desglose (base/IVA/IEPS) sólo si existen.
+                // Columnas de desglose (base/IVA/IEPS) sólo si existen.
                 bool tieneDesglose = desglose.HasValue &&
                     ColumnaExiste(Tabla, "ImporteBase", trx) &&
                     ColumnaExiste(Tabla, "ImporteIva", trx) &&
@@ -257,7 +257,7 @@ namespace IxriZo.Proveedores
                 // supplier.
                 ActualizarSaldoProveedor(idProveedor, saldoNuevo, trx);
 
-                // AGREGADO EN FASE 16.10.3: reducción atómica del saldo pendiente de la compra (nunca negativo).
+                // Reducción atómica del saldo pendiente de la compra (nunca negativo).
                 if (reducirSaldoCompra && tipo == "Abono" && idCompra.HasValue && idCompra.Value > 0)
                 {
                     var (antesCxp, quitadoCxp) = ReducirSaldoPendienteCompra(idCompra.Value, monto, trx!);
@@ -304,7 +304,7 @@ namespace IxriZo.Proveedores
             string moneda = "MXN",
             string concepto = "Pago",
             SqlTransaction trx = null,
-            // AGREGADO EN FASE 17.7.2C: histórico; NULL = now.
+            // Histórico; NULL = now.
             DateTime? fecha = null,
             bool alCapturarLaCompra = false,
             // La partida de caja del pago; el llamador arma el plan y aquí sólo se escribe.
@@ -361,7 +361,7 @@ namespace IxriZo.Proveedores
                 // was recorded.
                 var pesosAplicados = aplicacion?.PesosHistoricos ?? pesosCaptura;
 
-                // AGREGADO EN FASE 16.10.6 (C-2): tope de lo SOLICITADO, con la fila bloqueada.
+                // Tope de lo SOLICITADO, con la fila bloqueada.
                 if (!alCapturarLaCompra && idCompra.HasValue && idCompra.Value > 0 && !EsContadoProv(concepto))
                     RevisarTopeCompra(idCompra.Value, pesosAplicados, trx);
 
@@ -597,7 +597,7 @@ namespace IxriZo.Proveedores
         /// cancelado (Cancelado = 1) y registra los movimientos compensatorios (Cargo) que restauran el saldo.
         /// </summary>
         /// <remarks>
-        /// <para><b>FASE 16.10.3.</b> Se repone exactamente el importe que en su día disminuyó cada factura,
+        /// <para>Se repone exactamente el importe que en su día disminuyó cada factura,
         /// tomado de PagosProveedoresAplicaciones, y se acota por su total.</para>
         /// <para>Es transaccional y hace commit de una sola vez con todo el procedimiento.</para>
         /// </remarks>
@@ -674,7 +674,7 @@ namespace IxriZo.Proveedores
                         avisoCaja = "Este pago parece haberse registrado antes de que el retiro de caja quedara ligado al pago (hay un retiro de esa compra por el mismo importe), así que no se regresó dinero al cajón automáticamente. Si ese pago salió del cajón, registre el INCREMENTO a mano con la misma forma de pago.";
                 }
 
-                // AGREGADO EN FASE 16.10.4: lo devuelto a cada compra se lee de la aplicación del pago.
+                // Lo devuelto a cada compra se lee de la aplicación del pago.
                 if (TablaExiste("PagosProveedoresAplicaciones", trx) && TablaExiste("Compras", trx) && ColumnaExiste("Compras", "SaldoPendiente", trx))
                 {
                     // Each purchase gets back exactly the ImporteAplicado recorded for this
@@ -701,7 +701,7 @@ namespace IxriZo.Proveedores
                     cmdCan.ExecuteNonQuery();
                 }
 
-                // FASE 20.11: el cheque del pago se cancela junto con él.
+                // El cheque del pago se cancela junto con él.
                 ChequeService.CancelarDelPagoEnTx(
                     trx!.Connection, trx, idPagoProveedor, motivo, idUsuario);
 
