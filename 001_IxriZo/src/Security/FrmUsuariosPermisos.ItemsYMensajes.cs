@@ -5,7 +5,7 @@ using DevExpress.XtraGrid.Columns;
 namespace IxriZo.Security
 {
     /// <summary>
-    /// Pantalla de gestión de usuarios y permisos (T0-0-3).
+    /// Pantalla de gestión de usuarios y permisos.
     /// </summary>
     public partial class FrmUsuariosPermisos : XtraForm
     {
