@@ -439,11 +439,11 @@ namespace IxriZo.Consultas
 
                 // el lector del adjunto quiere ver que era la consulta completa: los
                 // renglones que la rejilla filtró de pantalla no viajan y van anotados
-                int conPantala = gridView.DataRowCount;
+                int enPantalla = gridView.DataRowCount;
                 // Rows hidden by the filter count in the total but not in what was exported.
                 // Without a DataController, the total equals the visible rows.
-                int total = gridView.DataController?.ListSourceRowCount ?? conPantala;
-                string conteo = IxriZo.Core.Reportes.ConteoRegistros.Texto(conPantala, total);
+                int total = gridView.DataController?.ListSourceRowCount ?? enPantalla;
+                string conteo = IxriZo.Core.Reportes.ConteoRegistros.Texto(enPantalla, total);
 
                 var cfg = IxriZo.Configuracion.CorreoService.ObtenerConfig();
                 if (cfg == null || !cfg.EsValido)
