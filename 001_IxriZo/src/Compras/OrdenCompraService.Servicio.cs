@@ -311,11 +311,11 @@ WHERE   oc.IdOrdenCompra = @Id";
                 using (var ck = new SqlCommand(
                     "SELECT CASE WHEN COL_LENGTH('dbo.Proveedores','Email')  IS NULL THEN 0 ELSE 1 END, " +
                     "       CASE WHEN COL_LENGTH('dbo.Proveedores','Correo') IS NULL THEN 0 ELSE 1 END", cnn))
-                using (var ex = ck.ExecuteReader())
+                using (var columnas = ck.ExecuteReader())
                 {
-                    ex.Read();
-                    hayEmail  = ex.GetInt32(0) == 1;
-                    hayCorreo = ex.GetInt32(1) == 1;
+                    columnas.Read();
+                    hayEmail  = columnas.GetInt32(0) == 1;
+                    hayCorreo = columnas.GetInt32(1) == 1;
                 }
 
                 using var cmd = new SqlCommand(SqlEncabezado(hayEmail, hayCorreo), cnn);
