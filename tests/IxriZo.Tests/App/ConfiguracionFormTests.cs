@@ -261,7 +261,7 @@ namespace IxriZo.Tests.App
             }
         }
 
-        // Issue 17: MainScript.sql va junto a IxriZo.exe y, partido por el separador del programa, crea las tablas base
+        // MainScript.sql va junto a IxriZo.exe y, partido por el separador del programa, crea las tablas base
         [Fact]
         public void MainScriptCreaLasTablasBase()
         {
@@ -274,7 +274,7 @@ namespace IxriZo.Tests.App
                 "Ventas", "Facturas", "FacturasDetalle" }.Except(creadas));
         }
 
-        // Issue 17: el motor de migraciones toma también las versiones con sus lotes en campos static readonly
+        // El motor de migraciones toma también las versiones con sus lotes en campos static readonly
         [Fact]
         public void MigracionesConLotesEnCamposEntranALaLista()
         {
@@ -285,7 +285,7 @@ namespace IxriZo.Tests.App
                 Migrations.VersionPermisosAccionContabilidad }.Except(lista.Select(m => m.Version)));
         }
 
-        // Issue 27: cada columna que el código lee sin revisar la arma una base nueva: MainScript donde crea su tabla,
+        // Cada columna que el código lee sin revisar la arma una base nueva: MainScript donde crea su tabla,
         // si no un lote que corre la lista de migraciones (el sql o los sqls que lleva cada entrada)
         [Fact]
         public void ColumnasQueElCodigoLeeLasArmaUnaBaseNueva()

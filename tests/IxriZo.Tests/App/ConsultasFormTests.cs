@@ -389,7 +389,7 @@ namespace IxriZo.Tests.App
             Assert.Equal(new object[] { 4713, 4711, 4712 }, cmd.Parameters.Cast<Microsoft.Data.SqlClient.SqlParameter>().Select(p => p.Value));
         }
 
-        // Issue 22, punto 3: la vista guardada, al abrir la pantalla otra vez, trae la columna movida, su ancho y la oculta
+        // La vista guardada, al abrir la pantalla otra vez, trae la columna movida, su ancho y la oculta
         [Fact]
         public void VistaGuardadaConservaLaColumnaMovida()
         {
@@ -428,7 +428,7 @@ namespace IxriZo.Tests.App
             return Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<CheckedListBox>()).Single();
         }
 
-        // Issue 26, punto 3: «Columnas» abre la lista de columnas; la que se desmarca se oculta y «Guardar Vista» la guarda oculta
+        // «Columnas» abre la lista de columnas; la que se desmarca se oculta y «Guardar Vista» la guarda oculta
         [Fact]
         public void ColumnasOcultaLaColumnaQueGuardarVistaGuarda()
         {
@@ -460,7 +460,7 @@ namespace IxriZo.Tests.App
             return dt;
         }
 
-        // Issue 22, punto 4: ventas cruzadas suman importe y cantidad por familia y categoría (renglones) y por año y mes (columnas)
+        // Ventas cruzadas suman importe y cantidad por familia y categoría (renglones) y por año y mes (columnas)
         [Fact]
         public void VentasCruzadasSumanPorRenglonYColumna()
         {
@@ -480,7 +480,7 @@ namespace IxriZo.Tests.App
             Assert.Equal("$ 200.00", Convert.ToString(tabla[tabla.Columns.Count - 2, ultimo].Value));
         }
 
-        // Issue 26, punto 4: «Participación %», encendida en «Campos…», es la parte de cada renglón en el total de su columna
+        // «Participación %», encendida en «Campos…», es la parte de cada renglón en el total de su columna
         [Fact]
         public void VentasCruzadasParticipacionEsDelTotalDeSuColumna()
         {
@@ -499,7 +499,7 @@ namespace IxriZo.Tests.App
             Assert.Equal("57.70 %", tabla[marzo, abarrotes].Value);
         }
 
-        // Issue 22: «Exportar» de ventas cruzadas (tras su cuadro de guardar) escribe la tabla que muestra, con las sumas como números
+        // «Exportar» de ventas cruzadas (tras su cuadro de guardar) escribe la tabla que muestra, con las sumas como números
         [Fact]
         public void VentasCruzadasExportaLaTablaQueMuestra()
         {
@@ -519,7 +519,7 @@ namespace IxriZo.Tests.App
             finally { File.Delete(xlsx); }
         }
 
-        // Issue 22: doble clic en una celda de ventas cruzadas abre el detalle con las partidas que la forman
+        // Doble clic en una celda de ventas cruzadas abre el detalle con las partidas que la forman
         [Fact]
         public void VentasCruzadasDetalleDeCeldaMuestraSusPartidas()
         {

@@ -130,7 +130,7 @@ namespace IxriZo.Tests.App
             return frm;
         }
 
-        // Issue 22, punto 1: «Exportar» a Excel y a CSV escribe las columnas visibles y las filas como se ven
+        // «Exportar» a Excel y a CSV escribe las columnas visibles y las filas como se ven
         [Fact]
         public void RopaSinRecogerSeExportaConSusFilas()
         {
@@ -159,7 +159,7 @@ namespace IxriZo.Tests.App
             finally { File.Delete(xlsx); File.Delete(csv); }
         }
 
-        // Issue 22, punto 2: la orden más demorada va arriba (la rejilla ordena por «Dias») y la caja de búsqueda deja las que traen lo tecleado
+        // La orden más demorada va arriba (la rejilla ordena por «Dias») y la caja de búsqueda deja las que traen lo tecleado
         [Fact]
         public void RopaSinRecogerOrdenaYBusca()
         {

@@ -16,7 +16,7 @@ namespace IxriZo.Tests.App
             Assert.True(Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardarCopia").Enabled);
         }
 
-        // Issue 26.2: el texto del memo llena el editor y se lee como página, no en una sola línea
+        // El texto del memo llena el editor y se lee como página, no en una sola línea
         [Fact]
         public void ContratoSeLeeComoPagina()
         {

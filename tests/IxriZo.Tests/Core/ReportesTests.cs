@@ -73,7 +73,7 @@ namespace IxriZo.Tests.Core
             Assert.NotEqual(NaturalezaDato.Porcentaje, FormatoColumna.Detectar("IepsTasaOCuota", typeof(decimal))); // puede ser cuota fija
         }
 
-        // Issue 27: «Reporte por documento» lee las partidas del pedido donde PedidosService las escribe; en una base
+        // «Reporte por documento» lee las partidas del pedido donde PedidosService las escribe; en una base
         // nueva están DetailPedidos (MainScript) y PedidosDetalle (catálogo), y va la primera
         [Fact]
         public void PartidasDelPedidoDondeSeEscriben()
