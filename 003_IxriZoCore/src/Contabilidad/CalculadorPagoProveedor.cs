@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace IxriZo.Core.Contabilidad;
 
-/// <summary>#19 — Un pago real para asentar en contabilidad. <paramref name="Destino"/>
+/// <summary>Un pago real para asentar en contabilidad. <paramref name="Destino"/>
 /// se resuelve <i>al pagar</i>, no al comprar (INFO §3.14.4): que la misma compra
 /// pueda liquidarse luego de distinta manera solo se expresa si el pago —no el
 /// recibo— decide qué <i>capa de ingreso</i> se ejecuta.</summary>
@@ -20,7 +20,7 @@ public sealed record PagoProveedorParaAsentar(
     string?                          NombreCuentaBancaria  = null,
     int?                             NumeroCheque          = null);
 
-/// <summary>#19 — Las cuentas del catálogo contable con las que se asienta un pago.
+/// <summary>Las cuentas del catálogo contable con las que se asienta un pago.
 /// Las produce <c>CatalogoPolizas.ResolverPagoProveedor</c> por <i>rol</i>; el asiento
 /// nunca toma un número de cuenta escrito a mano.</summary>
 public sealed record CuentasPagoProveedor(
@@ -36,7 +36,7 @@ public sealed record CuentasPagoProveedor(
     string? IsrRetenidoOtros         = null,
     string? LocalRetenido            = null);
 
-/// <summary>#19 — El descuadre menor a <c>0.01</c> se absorbe en la cuenta de
+/// <summary>El descuadre menor a <c>0.01</c> se absorbe en la cuenta de
 /// diferencias cambiarias (Manual §16.1.16).</summary>
 /// <param name="Fluctuacion">Neto del asiento: positivo si pagamos en menos MXN de
 /// los que costó lo que se ha pagado (utilidad cambiaria), negativo si en más
@@ -57,9 +57,9 @@ public sealed record PlanPolizaPago(
     /// o nulo si el plan no emite o esa cuenta no existe en el catálogo.</summary>
     public string? CuentaDinero { get; init; }
 
-    /// <summary>#19 — (TotalCargos − TotalAbonos), redondeado a 4 decimales.</summary>
+    /// <summary>(TotalCargos − TotalAbonos), redondeado a 4 decimales.</summary>
     public decimal Descuadre => Math.Round(TotalCargos - TotalAbonos, 4);
 
-    /// <summary>#19 — Si el plan cuadra dentro de la absorción de 0.01.</summary>
+    /// <summary>Si el plan cuadra dentro de la absorción de 0.01.</summary>
     public bool Cuadra => Math.Abs(Descuadre) < 0.005m;
 }
