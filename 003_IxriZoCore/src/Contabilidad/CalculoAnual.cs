@@ -38,7 +38,7 @@ public sealed record EntradaCalculoAnual(
     decimal TasaPersonaMoral = 0.30m);
 
 /// <summary>
-/// Resultado de la declaración anual, fase por fase ( AUDIT Estado de Resultados).
+/// Resultado de la declaración anual, fase por fase.
 /// Es la lupa del reporte, con el motivo en prosa cuando no se puede declarar.
 /// </summary>
 public sealed record ResultadoCalculoAnual(

@@ -46,7 +46,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.MovimientosProveedores','U') IS NULL OR COL_LENG
     private static string Ids(string idsCsv) =>
         new string((idsCsv ?? string.Empty).Where(ch => char.IsLetterOrDigit(ch) || ch == '@' || ch == '_' || ch == ',' || char.IsWhiteSpace(ch)).ToArray());
 
-    /// <summary>Matiz #2: descuento y bonificación son rebajas de precio.</summary>
+    /// <summary>Descuento y bonificación son rebajas de precio.</summary>
     public static bool EsRebaja(string concepto)
     {
         // A null concept counts as empty, and surrounding spaces are trimmed. The comparison is

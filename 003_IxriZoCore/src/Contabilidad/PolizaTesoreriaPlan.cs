@@ -121,7 +121,7 @@ public static class PolizaTesoreriaPlan
 }
 
 /// <summary>
-/// Encabezado contable de un traspaso entre tiendas (MOD-16). Es lo que ve el plan
+/// Encabezado contable de un traspaso entre tiendas. Es lo que ve el plan
 /// contable: de dónde a dónde, cuánto, a qué valor de referencia.
 /// </summary>
 public sealed record TraspasoAlmacenContable(
@@ -135,14 +135,14 @@ public sealed record TraspasoAlmacenContable(
     /// </summary>
     bool SinCostoCongelado = false,
     /// <summary>
-    /// True cuando es una PÉRDIDA (baja de mercancía, MOD-14 fase 2): la cantidad se pierde, no llega a
+    /// True cuando es una PÉRDIDA (baja de mercancía): la cantidad se pierde, no llega a
     /// una cuenta de inventario — el destino es la cuenta "deterioro, caducidad, obsolescencia y merma"
     /// (tag LMB_BAJA_MERMA). Va implícito sinCostoCongelado.
     /// </summary>
     bool EsPerdida = false,
     /// <summary>
-    /// True cuando la mercancía llega pero NO sale del origen (reencuadre de renglones del Informático,
-    /// MOD-19 M5): entra al destino sin crear capa de salida. §18.
+    /// True cuando la mercancía llega pero NO sale del origen (reencuadre de renglones del Informático):
+    /// entra al destino sin crear capa de salida.
     /// </summary>
     bool SinSalida = false);
 
