@@ -10,7 +10,7 @@ namespace IxriZo.Core.Compras;
 /// re-empacado, flete prorrateado, SINIVA dividido) llegan aquí como renglones comunes.
 /// El resolvedor por Id decide qué hacer con un artículo del proveedor equivocado: marcarlo, no
 /// colarlo — que era lo que el SQL no veía, porque `comprasordenescompradetalles.IdProveedor` y el
-/// `idproveedor` del artículo vienen del mismo sitio; nunca se cruzan (DED-081).
+/// `idproveedor` del artículo vienen del mismo sitio; nunca se cruzan.
 /// </summary>
 public sealed class ArticuloConsolidado
 {

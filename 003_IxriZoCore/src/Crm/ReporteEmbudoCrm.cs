@@ -5,7 +5,7 @@ using System.Linq;
 namespace IxriZo.Core.Crm
 {
     /// <summary>
-    /// PEND-MENMAY-039 — reporte de embudo por etapa o por producto.
+    /// Reporte de embudo por etapa o por producto.
     ///
     /// <para>El cálculo de cada grupo se delega en
     /// <see cref="EmbudoCrm.Calcular"/>, de modo que el reporte y el embudo de

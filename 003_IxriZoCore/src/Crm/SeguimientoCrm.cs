@@ -4,7 +4,7 @@ using System.Globalization;
 namespace IxriZo.Core.Crm
 {
     /// <summary>
-    /// PEND-MENMAY-035 — clasificación del seguimiento de una oportunidad,
+    /// Clasificación del seguimiento de una oportunidad,
     /// COMPARTIDA por todas las pantallas CRM.
     ///
     /// <para>Solo decide con datos (sin acceso a BD ni a la pantalla).</para>

@@ -5,17 +5,17 @@ using System.Linq;
 namespace IxriZo.Core.Lavanderia;
 
 /// <summary>
-/// QA-110 — qué imprime cada papel de la orden de lavandería, y el recibo al ENTREGAR.
+/// Qué imprime cada papel de la orden de lavandería, y el recibo al ENTREGAR.
 ///
 /// En una lavandería la orden recorre dos papeles físicos: el ticket de taller que acompaña a la prenda
-/// (<see cref="IxriZo.Core.Lavanderia.TicketLavanderiaBuilder"/>) y el recibo de caja con todo el total
-/// (bloque FP-6). Antes el recibo de cobro traía fechas, estado de las prendas, ubicación y el carnet del
+/// (<see cref="IxriZo.Core.Lavanderia.TicketLavanderiaBuilder"/>) y el recibo de caja con todo el total.
+/// Antes el recibo de cobro traía fechas, estado de las prendas, ubicación y el carnet del
 /// pendiente, y el ticket de taller, si acaso, el folio: doble papeleo y el cliente daba vueltas pidiendo
 /// la ficha para reclamar. Esta configuración reparte la información y deja que cada comercio decida qué
 /// va en cada hoja.
 ///
 /// Vive aparte en este archivo para cerrar el ciclo igual que <see cref="FichaRecepcion"/> y
-/// <see cref="PapelFichaRecepcion"/> (QA-098/FP-8): lo no leído es detectable, una casilla nueva no rompe la
+/// <see cref="PapelFichaRecepcion"/>: lo no leído es detectable, una casilla nueva no rompe la
 /// instalación que ya tiene el archivo hecho, y la pantalla va por <see cref="DeFabrica"/> aunque el
 /// negocio nunca llegue a guardar.
 ///
