@@ -24,15 +24,15 @@ public readonly struct TramoTarifa
 //   Maximo   Techo del tiempo cobrado (0 = sin máximo): más allá no se cobra más
 //              tiempo.
 //   Modo    Forma de redondear el tiempo cobrable a fracciones del tramo. Por
-//              default FraccionIniciada (PR-282), que replica el motor de la versión
+//              default FraccionIniciada, que replica el motor de la versión
 //              anterior del cliente. NO cambiar este default.
 //   TopeDiario  La tarifa máxima del día: lo que se cobra por un día no sube de
-//              aquí. 0 = sin tope diario. (PR-285.)
-//   ImporteBoletoExtraviado / ModoExtraviado  PR-286. Cómo se junta con el cobro
+//              aquí. 0 = sin tope diario.
+//   ImporteBoletoExtraviado / ModoExtraviado  Cómo se junta con el cobro
 //              por tiempo depende del modo; en Mayor manda el más alto de los dos.
 //              0 = sin cargo.
 //   ToleranciaSalidaMinutos  Holgura entre la fecha límite que se le dice al cliente
-//              y lo que realmente se le cobra (WISHLIST-E3M4V8). Solo se usa en el
+//              y lo que realmente se le cobra. Solo se usa en el
 //              adaptador; el cálculo sigue recibiendo una salida ya decidida.
 public sealed class TarifaEstacionamiento
 {
@@ -77,8 +77,8 @@ public sealed class TarifaEstacionamiento
 }
 
 // Un renglón del cargo, en el formato de GO (sp_GO_desglosaImporteEstacionamiento),
-// para que la factura y el reporte lo muestren igual que en el cliente actual
-// (SIN PR-287). Cantidad x ValorUnitario = Importe.
+// para que la factura y el reporte lo muestren igual que en el cliente actual.
+// Cantidad x ValorUnitario = Importe.
 public readonly struct RenglonCobro
 {
         public string Concepto { get; }
@@ -88,13 +88,13 @@ public readonly struct RenglonCobro
           public int MinutosFraccion { get; }
 
         // A qué día corresponde el renglón. Una estancia que pasa de medianoche
-          // aparece partida en renglones, uno por día (WISHLIST-E3M4V8, PR-305).
+          // aparece partida en renglones, uno por día.
           public DateTime Dia { get; }
 
-        // El renglón es el tope de la tarifa diaria (PR-285), con el importe del tope.
+        // El renglón es el tope de la tarifa diaria, con el importe del tope.
           public bool EsTopeDiario { get; }
 
-        // El cargo por boleto extraviado, como renglón propio (PR-286).
+        // El cargo por boleto extraviado, como renglón propio.
           public bool EsBoletoExtraviado { get; }
 
         public RenglonCobro(string concepto, decimal cantidad, decimal valorUnitario, decimal importe,
@@ -156,7 +156,7 @@ public readonly struct CobroEstacionamiento
 //   el piso de tiempo es el mínimo;
 //   luego se cobra por la escalera de tramos, fracción por fracción, con el modo de
 //   redondeo (FraccionIniciada = toda fracción empezada se cobra — el default);
-//   el techo de tiempo; el tope diario; y el boleto extraviado (PR-286).
+//   el techo de tiempo; el tope diario; y el boleto extraviado.
 public static class EstacionamientoTarifaCalculo
 {
         // Decimales con que se guardan las fracciones prorrateadas.
