@@ -3,10 +3,10 @@ using System.Globalization;
 namespace IxriZo.Core.Estadisticas;
 
 // Qué meta vale para un periodo que terminó, dado cuándo se daba por buena
-   // esa meta (DECIDIR-KBMIL7 / WISHLIST-KBW5JO PR-298).
+   // esa meta.
    //
    // La pregunta para atrás es "qué meta valía". Las metas dadas de baja
-   // quedan en la base con Activo = 0. PR-298 guarda FechaBaja; esta clase la
+   // quedan en la base con Activo = 0. Hoy se guarda FechaBaja; esta clase la
    // lee, y para las bajas viejas, que no la guardaban, toma la decisión
    // honesta: no la adivina.
 public static class MetaVentasVigencia
@@ -54,7 +54,7 @@ public static class MetaVentasVigencia
         if (meta.Activo)
             return new MetaResuelta(EstadoMeta.Hay, meta.Monto, string.Empty);
 
-        // Sin fecha de baja y dada de baja: fue antes de PR-298 y no quedó dicho
+        // Sin fecha de baja y dada de baja: fue antes de guardarse la fecha y no quedó dicho
         // cuándo. No se adivina.
         return new MetaResuelta(
             EstadoMeta.NoSeSabe, 0m,
@@ -66,7 +66,7 @@ public static class MetaVentasVigencia
     // `momento` y para las tiendas que la consulta veía.
     //
     // Todas las tiendas usan la meta de la cadena. Si no, se suman las de cada
-    // tienda; una sin meta hace que no se sume ninguna y la consulta diga por qué (PR-181).
+    // tienda; una sin meta hace que no se sume ninguna y la consulta diga por qué.
     public static MetaResuelta DeLaConsulta(
         IEnumerable<MetaRegistrada> metas, IReadOnlyCollection<int> tiendas, bool todasLasTiendas,
         string tipoPeriodo, DateTime momento, Func<int, string> nombreTienda)
@@ -116,7 +116,7 @@ public static class MetaVentasVigencia
     public static (DateTime Inicio, DateTime Fin) PeriodoDelRenglon(string tipoPeriodo, DateTime clave)
         => MetaVentasCalculo.ResolverPeriodo(tipoPeriodo, clave);
 
-        // De una mezcla de renglones con meta y renglones sin ella (SIN PR-290):
+        // De una mezcla de renglones con meta y renglones sin ella:
     // cuánto facturaron los que tienen meta —para el cumplimiento—, cuánto
     // sumaron las metas y cuántos no tenían.
     public static (decimal MetaTotal, decimal FacturadoConMeta, int SinMeta)
