@@ -5,7 +5,7 @@ namespace IxriZo.Core.Bancario;
 
 /// <summary>
 /// Arma el comprobante lógico de una operación NetPay aprobada o cancelada
-/// (spec §9.6 y §14.1, plan Fase N10). Función pura: lee el
+/// (spec §9.6 y §14.1). Función pura: lee el
 /// <see cref="NetPayResultado"/> del módulo <c>bancomer-net-pay</c>
 /// v1.2.13 —cada dato NetPay vive en la bolsa
 /// <see cref="NetPayResultado.Campos"/>— y produce la secuencia

@@ -4,9 +4,9 @@ using System.Text.Json;
 namespace IxriZo.Core.Bancario;
 
 /// <summary>
-/// Despacho NetPay (plan Fase N1c): las decisiones puras del carril HTTP,
+/// Despacho NetPay: las decisiones puras del carril HTTP,
 /// sin red ni cliente — se prueban completas (§16.2). El cliente que usa
-/// estas funciones vive en <c>IxriZo</c> (plan §7).
+/// estas funciones vive en <c>IxriZo</c>.
 ///
 /// El módulo no responde con el resultado de la operación, de modo que
 /// la clasificación no se puede hacer por HTTP solo (spec v1.7 §14.1.2
@@ -37,7 +37,7 @@ public static class NetPayDespacho
     public const int EsperaMaximaSeg = 600;
 
     /// <summary>
-    /// Margen de seguridad de la vida del token OAuth (plan Fase N1c):
+    /// Margen de seguridad de la vida del token OAuth:
     /// se renueva antes de que caduque, para no aceptar un token que el
     /// preflight de §14.1.2 #2 rechazaría.
     /// </summary>
