@@ -1,14 +1,14 @@
 namespace IxriZo.Core.Compras;
 
 /// <summary>
-/// El folio fiscal (UUID) de la factura de una compra 43 - UUID en XML: hoy el
+/// El folio fiscal (UUID) de la factura de una compra: hoy el
 /// UUID de una compra importada de un XML llega dentro de la bitácora y no se
 /// puede ligar a la compra, con lo que pierde utilidad: no se busca una factura
 /// por su folio fiscal, no se ve en la compra y no se reconoce cuando llega otra
-/// vez. Este paso planta UN lugar para guardarlo y trae, de la propia factura,
+/// vez. Aquí se planta UN lugar para guardarlo y trae, de la propia factura,
 /// los datos que la ligan al proveedor correcto.
 ///
-/// La regla del alcance que lo delimita el paso 39: se MUESTRA el UUID de lo
+/// La regla del alcance: se MUESTRA el UUID de lo
 /// guardado y no se valida contra el SAT. Lo que sí se hace es revisarlo de
 /// FORMA y que su RFC coincida con el del proveedor del documento.
 /// </summary>
