@@ -353,7 +353,7 @@ public static class EstacionamientoTarifaCalculo
                                         else if (tarifa.Modo == ModoRedondeo.Exacto)
                                         {
                                                           // Exacto: el tiempo se reparte día por día y se cobra a la hora del día
-                                                          // que lo gane; el tope se aplica día por día. (R31.)
+                                                          // que lo gane; el tope se aplica día por día.
                                                           PartirProrrateoPorDia(piezas, entrada, inicio, minutosEnTramo, tramos[i]);
                                         }
                                         else
@@ -390,7 +390,7 @@ public static class EstacionamientoTarifaCalculo
                       }
         }
 
-        // Prorrateo fino (modo Exacto, R31) con las medianoches que cruza la estancia:
+        // Prorrateo fino (modo Exacto) con las medianoches que cruza la estancia:
         // una pieza por día con los minutos que le tocan.
         private static void PartirProrrateoPorDia(List<Pieza> piezas, DateTime entrada, int inicio,
                   int minutosEnTramo, TramoTarifa tramo)
