@@ -1,8 +1,8 @@
 namespace IxriZo.Core.Restaurante;
 
 /// <summary>
-/// El modo «credenciales por cuenta» (supportBeep.md §7.30): apagado, la
-/// clave se teclea para ENTRAR al sistema y basta en todo (37) — una sola
+/// El modo «credenciales por cuenta»: apagado, la
+/// clave se teclea para ENTRAR al sistema y basta en todo — una sola
 /// terminal es de un mesero y los demás le entran por ella.
 ///
 /// <para>
@@ -15,9 +15,9 @@ namespace IxriZo.Core.Restaurante;
 ///
 /// <para>
 /// El CRITERIO es el mismo para el boton de atribuir y para el de hacerla
-/// activa (93: el de atribuir exigía sesión y el de retomar, no, y dos
+/// activa (el de atribuir exigía sesión y el de retomar, no, y dos
 /// botones para una misma decisión es el bug de siempre). El ROSTRO de cada
-/// uno se queda donde está (§7.40): el mesero sigue entrando por la misma
+/// uno se queda donde está: el mesero sigue entrando por la misma
 /// puerta.
 /// </para>
 /// </summary>
@@ -48,15 +48,15 @@ public static class ClavePorCuenta
     /// <summary>
     /// ¿Pide clave para atribuir la cuenta? Encendido, SIEMPRE: la cuenta es
     /// de un mesero distinto de quien está en la caja, y la clave es lo que
-    /// decide a quién se le descuenta (supportBeep.md §7.30). Apagado, la
+    /// decide a quién se le descuenta. Apagado, la
     /// caja es del que abrió la sesión y la pide sólo cuando no lo es: lo
-    /// que la 37 exige, que cualquiera atribuya a la primera.
+    /// que se exige, que cualquiera atribuya a la primera.
     /// </summary>
     public static bool PideClaveAlAtribuir(bool encendida, bool sesionEsMesero)
         => encendida || !sesionEsMesero;
 
     /// <summary>¿Pide clave para HACER ACTIVA una cuenta de la mesa? Lo
-    /// mismo que atribuir (93): encendido, todas; apagado, sólo las de otro
+    /// mismo que atribuir: encendido, todas; apagado, sólo las de otro
     /// mesero.</summary>
     public static bool PideClaveAlRetomar(bool encendida, bool cuentaEsDeLaSesion)
         => encendida || !cuentaEsDeLaSesion;

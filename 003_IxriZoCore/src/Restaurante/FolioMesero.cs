@@ -6,12 +6,11 @@ namespace IxriZo.Core.Restaurante;
 /// El folio por mesero y por DÍA de una cuenta de comanda: reinicia cada
 /// día, arranca en 1 y avanza a la siguiente venta que el mesero abra
 /// ese día. Es el número que el mesero comunica a caja, y el sistema es
-/// quien lo calcula (supportBeep.md §7.34).
+/// quien lo calcula.
 /// </summary>
 public static class FolioMesero
 {
-    /// <summary>La clave del catálogo de configuración
-    /// (supportBeep.md §7.34).</summary>
+    /// <summary>La clave del catálogo de configuración.</summary>
     public const string Clave = "REST_FOLIO_MESERO";
 
     /// <summary>El folio de un mesero cuyo mayor folio del día es
@@ -21,7 +20,7 @@ public static class FolioMesero
         => mayorDelDia is > 0 ? mayorDelDia.Value + 1 : 1;
 
     /// <summary>El rótulo de la comanda: el número "por mesero", que es el
-    /// que el mesero le comunica a caja (supportBeep.md §7.34). Vacío si la
+    /// que el mesero le comunica a caja. Vacío si la
     /// cuenta no trae folio, y "del mesero" si no se conoce su
     /// nombre.</summary>
     public static string Rotulo(int? folioMesero, string? mesero)

@@ -4,7 +4,7 @@ namespace IxriZo.Core.Restaurante;
 
 /// <summary>
 /// Lo que la pantalla de la comanda decide mirando dos o más cosas reunidas
-/// (supportBeep.md §7.40: la pantalla no debe "recordar a quién atiende");
+/// (la pantalla no debe "recordar a quién atiende");
 /// juntarlas vive en el core, donde se prueba sin el WinForm ni la base. La
 /// cabecera siempre DICE el mesero/supervisor de lo que se está mirando,
 /// para que no se edite la cuenta de otro pensando que es de uno.
@@ -13,18 +13,18 @@ public static class PantallaComanda
 {
     /// <summary>Clave del catálogo de configuración para mostrar el almacén
     /// en la pantalla de la comanda: encendida le dice a la persona en qué
-    /// almacén trabaja (supportBeep.md §7.41).</summary>
+    /// almacén trabaja.</summary>
     public const string ClaveAlmacen = "REST_MUESTRA_ALMACEN";
 
     /// <summary>Cuántos dígitos teclea la persona en la caja para entrar
-    /// (supportBeep.md §7.41). 0 (o no configurado) significa que no se
+    /// 0 (o no configurado) significa que no se
     /// configuró.</summary>
     public const string ClaveDigitosClave = "REST_CLAVE_DIGITOS";
 
     /// <summary>La cabecera de la comanda dice, siempre, a quién se le está
     /// levantando esta mesa: el mesero o el supervisor que entró, y, si entró
-    /// un supervisor, lo dice. Lo mismo en «Mis comandas» (supportBeep.md
-    /// §7.30): un solo significado para la misma advertencia, no dos cadenas
+    /// un supervisor, lo dice. Lo mismo en «Mis comandas»:
+    /// un solo significado para la misma advertencia, no dos cadenas
     /// que puedan volver a divergir.</summary>
     public static string TextoAtiende(
         string? mesero, bool entroSupervisor, int? folioMesero, string? almacen,
@@ -52,10 +52,9 @@ public static class PantallaComanda
 
     /// <summary>
     /// El aviso de que la lista de precios de UNA CUENTA ya no coincide con
-    /// la de la mesa de DESTINO, o <c>null</c> si coinciden
-    /// (supportBeep.md §7.47).
+    /// la de la mesa de DESTINO, o <c>null</c> si coinciden.
     ///
-    /// La lista se captura a nivel de CUENTA (§7.41): mover la cuenta a otra
+    /// La lista se captura a nivel de CUENTA: mover la cuenta a otra
     /// mesa no cambia sus precios. Es un aviso, no una decisión; una lista
     /// sin id positivo cuenta como la lista de la caja.
     /// </summary>
@@ -117,7 +116,7 @@ public static class PantallaComanda
     }
 
     /// <summary>Clave del catálogo de configuración para pedirle el cliente a
-    /// quien aplica un descuento a la cuenta (supportBeep.md §7.40). Apagada,
+    /// quien aplica un descuento a la cuenta. Apagada,
     /// el descuento se aplica como siempre.</summary>
     public const string ClaveDescuentoPideCliente = "REST_DESCUENTO_PIDE_CLIENTE";
 
