@@ -120,10 +120,10 @@ public sealed record TipoDocumento
     public IReadOnlyList<string> ColEstado { get; init; } = Nada;
 
     /// <summary>
-    /// Estados ENUMERADOS («1=Pausado», «1=Pausado;3=Entregado») — OUTPUT_4486.
+    /// Estados ENUMERADOS («1=Pausado», «1=Pausado;3=Entregado»).
     /// En <c>VENTAS_P</c> la columna guarda el código y Zaltanex muestra el NOMBRE: sin
     /// esto un documento PAUSADO salía como «Cerrada» en la nube y el móvil NO podía
-    /// retomarlo (ERRORES_SESION §55.18).
+    /// retomarlo.
     /// </summary>
     public IReadOnlyDictionary<int, string>? EstadosNumericos { get; init; }
 
