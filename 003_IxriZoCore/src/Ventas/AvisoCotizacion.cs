@@ -3,7 +3,7 @@ using IxriZo.Core.Inventario;
 namespace IxriZo.Core.Ventas;
 
 /// <summary>
-/// La advertencia de las cotizaciones pendientes <see href="docs/asegurar/errores-de-la-version-anterior.md">e127</see>: que NADIE se entere
+/// La advertencia de las cotizaciones pendientes: que NADIE se entere
 /// que uno de sus pedidos se le venció por no saberlo.
 ///
 /// <para>

@@ -6,7 +6,7 @@ namespace IxriZo.Core.Ventas;
 public readonly record struct VeredictoCaja(bool SePuede, string Motivo);
 
 /// <summary>
-/// Caja de quedarse en cotizaciones <see href="docs/asegurar/errores-de-la-version-anterior.md">e66</see>: una terminal que solo
+/// Caja de quedarse en cotizaciones: una terminal que solo
 /// arma cotizaciones y NO cobra.
 ///
 /// <para>
