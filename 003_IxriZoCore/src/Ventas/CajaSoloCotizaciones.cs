@@ -17,7 +17,7 @@ public readonly record struct VeredictoCaja(bool SePuede, string Motivo);
 /// <para>
 /// <b>Qué se puede y qué no.</b> Una caja de cotizaciones:
 /// <list type="bullet">
-///   <item><b>No puede cobrar</b> — es el e66: que no maneje dinero de ventas.</item>
+///   <item><b>No puede cobrar</b> — que no maneje dinero de ventas.</item>
 ///   <item><b>Sí puede cerrar turno</b> — una caja que no puede cerrar no puede cuadrar.</item>
 ///   <item><b>Sí puede meter y sacar dinero</b> — hay que poder retirar el fondo.</item>
 /// </list>

@@ -3,8 +3,8 @@ using System.Globalization;
 namespace IxriZo.Core.Ventas;
 
 /// <summary>
-/// El NO a cancelar un ticket EN SU TOTAL cuando ya hay recarga de tiempo aire aprobada o devolución entregada en vale
-/// (e75), igual que <see cref="CancelacionOrden"/>.
+/// El NO a cancelar un ticket EN SU TOTAL cuando ya hay recarga de tiempo aire aprobada o devolución entregada en vale,
+/// igual que <see cref="CancelacionOrden"/>.
 ///
 /// <para>
 /// <b>Por qué no se puede deshacer la recarga.</b> Una recarga de tiempo aire o un pago de servicio aprobado ya se
