@@ -83,14 +83,13 @@ public static class CalculoAnualIsr
 
         // Any regime not listed, including an unexpected value, is calculated as individual
         // RESICO.
-        ResultadoCalculoAnual r = e.Regimen switch
+        return e.Regimen switch
         {
             RegimenPagoProvisional.PersonaMoralGeneral            => PersonaMoral(e),
             RegimenPagoProvisional.PersonaFisicaEmpresarial       => DeFlujo(e, true),
             RegimenPagoProvisional.ResicoPersonaMoral             => DeFlujo(e, false),
             _                                                     => ResicoPf(e),
         };
-        return r;
     }
 
     /// <summary>Persona moral: contable — conciliación — fiscal — ISR a la tasa de persona moral — PTU.</summary>
