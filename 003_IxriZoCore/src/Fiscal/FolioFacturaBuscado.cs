@@ -122,11 +122,9 @@ public static class FolioFacturaBuscado
             // Solo el folio («846», «00846»): se manda sin serie; los ceros de adelante no cuentan.
             if (TodoCifras(solo))
             {
-                Resultado tuyo = Numero(solo) is long n
+                return Numero(solo) is long n
                     ? new Resultado { Texto = lo, SoloNumero = n }
                     : new Resultado { Texto = lo, Motivo = DemasiadoLargo(lo) };
-
-                return tuyo;
             }
 
             // Pegados («A846»): el folio es lo que va al final. Se busca dónde empiezan las
