@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace IxriZo.Security;
 
 /// <summary>
-/// Hashing de contraseñas de la fase T0 (PBKDF2-SHA256).
+/// Hashing de contraseñas (PBKDF2-SHA256).
 /// </summary>
 internal static class PasswordHasher
 {

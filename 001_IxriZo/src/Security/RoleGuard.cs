@@ -7,7 +7,7 @@ using Microsoft.Data.SqlClient;
 using DevExpress.XtraEditors;
 using IxriZo.Helpers;
 using IxriZo.Core.Ayuda;
-using IxriZo.Core.Security;              // Fase C · AreasPermiso  
+using IxriZo.Core.Security;              // AreasPermiso  
 
 namespace IxriZo.Security;
 
@@ -19,8 +19,8 @@ namespace IxriZo.Security;
 internal static class RoleGuard
 {
     // ---------------------------------------------------------------
-    //  PASO 48 (Fase C2) — AMBITO DE ACTOR
-    //  Fase C2: HasAny / EsAdmin evaluan el usuario actual. Si un
+    //  AMBITO DE ACTOR
+    //  HasAny / EsAdmin evaluan el usuario actual. Si un
     //  servicio necesita evaluar otro usuario diferente al logueado,
     //  puede envolver la llamada con ComoActor(otroUsuario) y dejar
     //  que el using libere: la evaluacion vuelve a usar Program.UsuarioActual.
@@ -31,7 +31,7 @@ internal static class RoleGuard
     /// <summary>¿El usuario MOSTRADO (actor indicado o sesión vigente) tiene al menos uno de los roles?</summary>
     public static bool HasAny(params string[] roles)
     {
-        // PASO 48 — UsuarioEvaluado en vez de Program.UsuarioActual: si un servicio abrió
+        // UsuarioEvaluado en vez de Program.UsuarioActual: si un servicio abrió
         // un ambito ComoActor(...) las pantallas ven el mismo actor. Sin ambito = idéntico a antes.
         var u = UsuarioEvaluado;
         // No evaluated user means no roles, so every role check fails closed.
@@ -45,13 +45,13 @@ internal static class RoleGuard
     }
 
     // ---------------------------------------------------------------
-    //  Pocas015 — Camino B: admin por CLAVE, no por nombre (FUNC_PERMISOS §3.3, PASO 36).
+    //  Admin por CLAVE, no por nombre.
     //  "Es admin" = El usuario tiene un rol cuya clave es ADMIN (o el heredado de
     //  nombre, por compatibilidad).
     // ---------------------------------------------------------------
     public static bool EsAdmin()
     {
-        // PASO 48: solo se usa la prueba booleana de clave de rol.
+        // Solo se usa la prueba booleana de clave de rol.
         var u = UsuarioEvaluado;
         // Without a user there is no admin; HasPermission then falls through to its id check and
         // denies.
@@ -70,8 +70,8 @@ internal static class RoleGuard
     public static UsuarioActual? UsuarioEvaluado => _actor ?? Program.UsuarioActual;
 
     // ---------------------------------------------------------------
-    //  PASO 48 (Fase C2) — AMBITO DE ACTOR
-    //  Fase C2: HasAny / EsAdmin evaluan el usuario actual. Si un servicio necesita
+    //  AMBITO DE ACTOR
+    //  HasAny / EsAdmin evaluan el usuario actual. Si un servicio necesita
     //  evaluar otro usuario diferente al logueado, puede envolver la llamada con
     //  ComoActor(otroUsuario) y dejar que el using libere: La evaluacion vuelve a usar
     //  Program.UsuarioActual. El ambito es por llamada, no por hilo ni por sesion.
@@ -94,7 +94,7 @@ internal static class RoleGuard
     public static void LimpiarActor() => _actor = null;
 
     // ---------------------------------------------------------------
-    //  Pocas018, Fase 3 — Motor de permisos (FUNC_PERMISOS §3.2 / §3.3).
+    //  Motor de permisos.
     //  HasPermission y RequirePermission consultan rol y marcas efectivas.
     //
     //  Modelo DENY-WINS: si un administrador marca explícitamente la negativa de una 
@@ -156,7 +156,7 @@ internal static class RoleGuard
     /// Se calcula en dos fases para poder aplicar deny-wins correctamente:
     ///   1. Acumula rol y marcas activas de negativa por separado.
     ///   2. Resuelve con 'Efectivo' del núcleo: la negativa explícita gana al rol.
-    /// Compatibilidad Fases 2-6: si RolPermisos o Autorizaciones no existen, conjunto vacío.
+    /// Compatibilidad: si RolPermisos o Autorizaciones no existen, conjunto vacío.
     /// </summary>
     private static HashSet<string> CargarPermisosEfectivos(int idUsuario, SqlConnection cnn)
     {
@@ -239,7 +239,7 @@ END;";
         // Administrador: acceso total, sin consultar la base.
         if (EsAdmin()) return true;
 
-        // PASO 48 — actor del ambito (si hay) o usuario de la sesión.
+        // Actor del ambito (si hay) o usuario de la sesión.
         var idUsuario = UsuarioEvaluado?.IdUsuario ?? 0;
         // An id of 0 or below means no logged-in user or an unsaved one; deny without querying.
         if (idUsuario <= 0) return false;
@@ -324,7 +324,7 @@ END;";
         return (idAut != null, idAut);
     }
 
-    /// <summary>PASO 44: Flujo de apertura confirmado por permiso.</summary>
+    /// <summary>Flujo de apertura confirmado por permiso.</summary>
     internal static bool RequirePermissionAlAbrir(Form owner, string permiso, string? descripcion = null)
     {
         // A form opened under an already-confirmed permission skips a second prompt. The match
@@ -341,11 +341,11 @@ END;";
         return RequirePermission(owner, permiso, descripcion);
     }
 
-    /// <summary>PASO 46, Fase 2 — Alias explícito de RequirePermission: permiso o autorización por supervisor.</summary>
+    /// <summary>Alias explícito de RequirePermission: permiso o autorización por supervisor.</summary>
     public static bool RequirePermissionOSupervisor(Form owner, string permiso, string? descripcion = null)
         => RequirePermission(owner, permiso, descripcion);
 
-    /// <summary>PASO 46, Fase 2 — Autorización estricta: solo el permiso propio resuelve, sin supervisor.</summary>
+    /// <summary>Autorización estricta: solo el permiso propio resuelve, sin supervisor.</summary>
     public static bool RequirePermissionEstricto(Form owner, string permiso, string? descripcion = null)
     {
         // Only the user's own permission counts; no supervisor dialog is offered.
@@ -479,7 +479,7 @@ ELSE SELECT CASE WHEN EXISTS(
     }
 
     // ---------------------------------------------------------------
-    //  PASO 48 (Fase C2) — helper IDisposable del ambito.
+    //  Helper IDisposable del ambito.
     //  Restaura al actor original al liberarse. Soporta anidado (apila sobre _actor
     //  y restaura el previo).
     // ---------------------------------------------------------------
@@ -528,13 +528,13 @@ public static class Roles
     public const string Cajero       = "Cajero";
     public const string Vendedor     = "Vendedor";
 
-    // ---- Pocas016, Item 5 — roles que faltaban -------------------------
+    // ---- Roles que faltaban -------------------------
     public const string Almacenista  = "Almacenista";
     public const string Facturista   = "Facturista";
     public const string Contador     = "Contador";
     public const string Mesero       = "Mesero";
 
-    // ---- Pocas015 — Claves estables de rol (FUNC_PERMISOS §3.3, PASO 36) ----
+    // ---- Claves estables de rol ----
     // El administrador redacta el Nombre como quiere; la prueba de poder depende de
     // la clave: ADMIN, GERENTE, CAJERO, VENDEDOR, ALMACENISTA, FACTURISTA, CONTADOR, MESERO.
     // Si mañana renombra el rol, la prueba sobrevive.
@@ -581,7 +581,7 @@ public static class Roles
 }
 
 /// <summary>
-/// PASO 46 Fase 3 — Garantía de acceso de administrador.
+/// Garantía de acceso de administrador.
 /// El usuario admin se vincula al rol Admin en cada arranque mientras no haya ningún administrador activo.
 /// Además, renombra el viejo rol Administrador a Admin y asegura que exista el rol Admin.
 /// </summary>
