@@ -18,7 +18,7 @@ namespace IxriZo.Ventas
         public CapturarPesoFrm(Func<decimal?> leerBascula)
         {
             _leerBascula = leerBascula;
-            // v1.3.49 #66 — auto-aceptar si el cajero activó bit en Settings.
+            // Auto-aceptar si el cajero activó bit en Settings.
             // Si está ON: al obtener lectura válida cerrar el dialog directamente.
             try
             {
@@ -48,7 +48,7 @@ namespace IxriZo.Ventas
             }
         }
 
-        // v1.3.1 — auto-leer la báscula al abrir el dialog. Sin esto el cajero
+        // Auto-leer la báscula al abrir el dialog. Sin esto el cajero
         // tenía que presionar "Leer báscula" aunque ya viera la balanza conectada.
         protected override void OnShown(System.EventArgs e)
         {
@@ -71,7 +71,7 @@ namespace IxriZo.Ventas
             // thread again, so the controls below can be updated. A thrown exception leaves peso
             // null and falls through to manual entry.
             try   { peso = await Task.Run(() => _leerBascula()); }
-            // v1.3.37 — exception exposure: log the message for diagnostics.
+            // Exception exposure: log the message for diagnostics.
             catch (Exception ex) { AppLogger.Debug("[CapturarPesoFrm] " + ex.Message); }
             finally
             {

@@ -7,7 +7,7 @@ namespace IxriZo.Ventas
     {
         private System.ComponentModel.IContainer components = null;
         private LabelControl    lblPeso;
-        // v1.3.49 #27 — _txtPeso ahora es SpinEdit (permite editar manual además de báscula).
+        // _txtPeso ahora es SpinEdit (permite editar manual además de báscula).
         private SpinEdit        _txtPeso;
         private LabelControl    _lblEstado;
         private SimpleButton    _btnLeer;

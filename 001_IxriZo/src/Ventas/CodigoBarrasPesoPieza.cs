@@ -5,13 +5,13 @@ using System.Text.RegularExpressions;
 namespace IxriZo.Ventas
 {
     /// <summary>
-    /// v1.5.19 (#10) — Decodifica el código de barras EAN-13 puro con peso/piezas
+    /// Decodifica el código de barras EAN-13 puro con peso/piezas
     /// embebidos. Soporta N prefijos simultáneos para peso y N prefijos para piezas
     /// (cada uno con su propio número de decimales). Defaults vendrían de Config.
     /// </summary>
     public static class CodigoBarrasPeso
     {
-        // v1.5.19 (#10), corregido v1.5.20 — configurable desde Config.
+        // Configurable desde Config.
         private static int _longTotal = 13;
         private static int _longClave = 5;
 
@@ -21,14 +21,14 @@ namespace IxriZo.Ventas
         // Grupo piezas (1..N códigos, cero decimales por defecto).
         private static GrupoPrefijos _grupoPiezas = new GrupoPrefijos(Array.Empty<string>(), 0, TipoCantidadEmbebida.Piezas);
 
-        // v1.5.21 (#4) — Grupo monto: la " cantidad" es el TOTAL $ de la partida.
+        // Grupo monto: la " cantidad" es el TOTAL $ de la partida.
         private static GrupoPrefijos _grupoMonto = new GrupoPrefijos(Array.Empty<string>(), 2, TipoCantidadEmbebida.Monto);
 
-        // v1.5.21 — flag "0.00 = pieza": si el monto decodificado == 0, tratar como Piezas(1)
+        // Flag "0.00 = pieza": si el monto decodificado == 0, tratar como Piezas(1)
         // en lugar de error. Lo pone ConfigurarDesdeConfig.
         private static bool _montoCeroEsPieza;
 
-        // v1.5.22 (#11) — Cuando true, clave incluye prefijo completo (sin strip de 0).
+        // Cuando true, clave incluye prefijo completo (sin strip de 0).
         // Precisión: usar cuando ambos "25" y "26" tienen PLUs válidos.
         private static bool _claveIncluyePrefijo;
 
@@ -104,7 +104,7 @@ namespace IxriZo.Ventas
             }
         }
 
-        // v1.5.21/#3 — Construye un GrupoPrefijos a partir de un CSV y parámetros.
+        // Construye un GrupoPrefijos a partir de un CSV y parámetros.
         private static GrupoPrefijos CrearGrupo(string csvPrefijos, int decimales, TipoCantidadEmbebida tipo)
         {
             // An empty or blank CSV gives a group with no prefixes, which DecodificarConGrupo
@@ -177,7 +177,7 @@ namespace IxriZo.Ventas
             string clavePura = cb.Substring(inicioClave, _longClave);
             string cantPura  = cb.Substring(inicioNumero, longCantidad);
 
-            // v1.5.22 (#11) — Modo precisión: clave completa con prefijo (sin strip de 0).
+            // Modo precisión: clave completa con prefijo (sin strip de 0).
             // Útil cuando "25"+PLU y "26"+PLU son ambos PLUs válidos distintos.
             string claveCodigo;
             if (_claveIncluyePrefijo)
@@ -205,7 +205,7 @@ namespace IxriZo.Ventas
             decimal divisor  = (decimal)Math.Pow(10, grupo.Decimales);
             decimal cantidad = cantRaw / divisor;
 
-            // v1.5.21 (#4) — Monto: 0.00 → opcionalmente tratar como pieza (hay proveedores que
+            // Monto: 0.00 → opcionalmente tratar como pieza (hay proveedores que
             // imprimen 0.00 porque la partida no está cobrada). Si no, el código no se toma como monto.
             if (grupo.Tipo == TipoCantidadEmbebida.Monto && cantidad == 0m)
             {
@@ -224,7 +224,7 @@ namespace IxriZo.Ventas
             return new ResultadoCodigoPeso(true, claveCodigo, clavePura, cantidad, grupo.Tipo);
         }
 
-        // v1.5.21 (#3) — reemplaza los campos PrefPeso/PrefPiezas por grupos con metadata propia.
+        // Reemplaza los campos PrefPeso/PrefPiezas por grupos con metadata propia.
         private sealed class GrupoPrefijos
         {
             public string[] Prefijos { get; }
@@ -276,7 +276,7 @@ namespace IxriZo.Ventas
         /// <summary>True si el código tiene prefijo de piezas/unidades.</summary>
         public bool EsPiezas  => TipoCantidad == TipoCantidadEmbebida.Piezas;
 
-        /// <summary>True si el código tiene prefijo de monto $ (v1.5.21).</summary>
+        /// <summary>True si el código tiene prefijo de monto $.</summary>
         public bool EsMonto   => TipoCantidad == TipoCantidadEmbebida.Monto;
 
         internal ResultadoCodigoPeso(bool es, string codigo, string codigoRaw,

@@ -6,7 +6,7 @@ using IxriZo.Helpers;
 namespace IxriZo.Ventas
 {
     /// <summary>
-    /// v1.9.348 (feat) — Helper de configuración y lectura del código de barras del ROLLO.
+    /// Helper de configuración y lectura del código de barras del ROLLO.
     /// Lee de la configuración:
     ///   - CBROLLO_HABILITADO   (bool)
     ///   - CBROLLO_PREFIJO_C128 (string, default "RLL")

@@ -12,7 +12,7 @@ using IxriZo.Helpers;
 namespace IxriZo.Ventas
 {
     /// <summary>Herramienta de recuperación: mueve una cotización o una venta (con su saldo y sus
-    /// puntos) a otro cliente (ACC-002 S2). Es Dialog bloqueante modal.</summary>
+    /// puntos) a otro cliente. Es Dialog bloqueante modal.</summary>
     internal sealed class FrmReasignarCliente : XtraForm
     {
         private readonly ReasignacionClientePlan.TipoDocumento _tipo;
@@ -92,7 +92,7 @@ namespace IxriZo.Ventas
                 + $"   ·   ${_ctx.Total:N2}\r\n"
                 + $"Hoy está a nombre de: {(_ctx.ClienteActual.Length > 0 ? _ctx.ClienteActual : "(sin cliente)")}";
 
-            // ACC-002 F5: en una cotización mover al cliente es mover la cotización entera —no hay cuenta por cobrar ni "otro paga".
+            // En una cotización mover al cliente es mover la cotización entera —no hay cuenta por cobrar ni "otro paga".
             if (_tipo == ReasignacionClientePlan.TipoDocumento.Cotizacion)
             {
                 // A quote has no accounts receivable, so its scope is fixed to the whole document
@@ -182,7 +182,7 @@ namespace IxriZo.Ventas
             return nombre.Length > 0 ? nombre : "el cliente elegido";
         }
 
-        /// <summary>Alcance elegido en las opciones. Una cotización siempre es DocumentoEntero (ACC-002 F5).</summary>
+        /// <summary>Alcance elegido en las opciones. Una cotización siempre es DocumentoEntero.</summary>
         private ReasignacionClientePlan.Alcance AlcanceElegido()
         {
             // Any value that is not an Alcance falls back to moving the whole document, which is

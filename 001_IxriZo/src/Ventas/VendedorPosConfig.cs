@@ -7,7 +7,7 @@ using IxriZo.Helpers;
 namespace IxriZo.Ventas;
 
 /// <summary>
-/// Políticas del POS sobre el vendedor (dueño 2026-09-30): si la venta exige
+/// Políticas del POS sobre el vendedor: si la venta exige
 /// vendedor asignado y cuál es el vendedor por default. Las llaves viven en
 /// CONFIGURACION con default SEGURO: exige=false (nadie lo obliga a elegir),
 /// defaultId=0 (sin default). Es una política del cajero, no de la importación.
