@@ -129,7 +129,7 @@ namespace IxriZo.Clientes
             }
             else if (EsRebaja)
             {
-                // Rebaja (#247): aquí no hay dinero ni forma de pago, y la "venta" es el ticket al que se le
+                // Rebaja: aquí no hay dinero ni forma de pago, y la "venta" es el ticket al que se le
                 // baja el saldo. Esta rama va antes que la de los demás conceptos, que retiran el documento.
                 altoRetirado += OcultarRenglon(RenglonFormaPago, lblFP, _lueFP);
                 lblVenta.Text = "Ticket:";
@@ -147,7 +147,7 @@ namespace IxriZo.Clientes
                 _chkImprimir.Text = LeyendaReciboMovimiento.HuboDinero(Concepto)
                     ? "Imprimir comprobante de pago"
                     : "Imprimir comprobante del ajuste (no acredita un pago)";
-                // #253 Req. 6: la impresión es opcional; un pago real sale marcado para imprimirse
+                // La impresión es opcional; un pago real sale marcado para imprimirse
                 // y un ajuste no.
                 _chkImprimir.Checked = Concepto == "Pago";
             }
@@ -159,7 +159,7 @@ namespace IxriZo.Clientes
 
             _btnGuardar.Appearance.BackColor = System.Drawing.Color.FromArgb(0, 122, 204);
 
-            // #253: los renglones ocultos sobraban. Se le devuelve su alto al formato para que no
+            // Los renglones ocultos sobraban. Se le devuelve su alto al formato para que no
             // quede aire al pie.
             ClientSize = new System.Drawing.Size(ClientSize.Width, ClientSize.Height - altoRetirado);
         }
@@ -186,7 +186,7 @@ namespace IxriZo.Clientes
                 _lueVenta.Properties.DataSource = MovimientosClientesService.ObtenerVentasPendientesCliente(_idCliente);
                 return;
             }
-            // #247: la rebaja busca sus tickets aparte — no son documentos de cobro pendientes, son
+            // La rebaja busca sus tickets aparte — no son documentos de cobro pendientes, son
             // ventas del cliente.
             if (EsRebaja)
             {
@@ -371,7 +371,7 @@ namespace IxriZo.Clientes
                 return;
             }
 
-            // Pendiente del documento (#215): el tope del monto y la propuesta al elegirlo.
+            // Pendiente del documento: el tope del monto y la propuesta al elegirlo.
             if (_lueVenta.Properties.DataSource is DataTable dtSel)
             {
                 // The id is a parsed int, so the filter text holds only digits.
@@ -431,7 +431,7 @@ namespace IxriZo.Clientes
                 return;
             }
 
-            // #253: un vale no se puede aplicar a un documento facturado, porque su pago se registra con
+            // Un vale no se puede aplicar a un documento facturado, porque su pago se registra con
             // el complemento de pago. Se avisa antes de pedir el código, y después de las validaciones de
             // monto y forma de pago.
             if (FormaEsVale())
@@ -483,7 +483,7 @@ namespace IxriZo.Clientes
                 return;
             }
 
-            // Rebaja (#247): el ticket es lo que da la base del IVA — sin él no hay de dónde descontar.
+            // Rebaja: el ticket es lo que da la base del IVA — sin él no hay de dónde descontar.
             if (EsRebaja)
             {
                 if (_lueVenta.EditValue == null || _lueVenta.EditValue is DBNull
@@ -511,7 +511,7 @@ namespace IxriZo.Clientes
                 // succeeds, so the caller records no movement of its own.
                 if (MovimientosClientesService.VentaEsFactura(idVentaSel))
                 {
-                    // Facturada (#120): el pago no se registra aquí sino con el timbrado del complemento
+                    // Facturada: el pago no se registra aquí sino con el timbrado del complemento
                     // de pago. Si se timbra, el formulario se cierra sin devolver un movimiento; si no,
                     // se queda abierto para volver a intentarlo.
                     int idFpComp = _lueFP.EditValue != null && _lueFP.EditValue is not DBNull &&

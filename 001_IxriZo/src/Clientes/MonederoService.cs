@@ -54,7 +54,7 @@ VALUES (@c, @cli, 0, 1)", cnn, trx);
         }
 
         /// <summary>
-        /// S034 — Emite el vale de devolución dentro de la transacción de la propia devolución,
+        /// Emite el vale de devolución dentro de la transacción de la propia devolución,
         /// de modo que vale y venta de devolución se confirman juntos o no se confirma ninguno.
         /// Si no se indica código, genera uno único y legible. Devuelve id y código.
         /// </summary>
@@ -62,7 +62,7 @@ VALUES (@c, @cli, 0, 1)", cnn, trx);
             decimal importe, int? idCliente, string? referencia, string? observaciones, int? idUsuario,
             SqlTransaction? trx = null,
             string? codigo = null,
-            // S054 — la venta de devolución que "da forma" al crédito; queda a la vista en el movimiento.
+            // La venta de devolución que "da forma" al crédito; queda a la vista en el movimiento.
             int? idVentaDevolucion = null,
             // V444 — id de la fila de ventas.DevolucionesVenta; queda vinculado al movimiento del monedero.
             long? idDevolucion = null)
@@ -199,7 +199,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
         }
 
         /// <summary>
-        /// S034 — Monederos de un cliente. En modo tolerante ante el esquema aún no actualizado;
+        /// Monederos de un cliente. En modo tolerante ante el esquema aún no actualizado;
         /// el fallo se comunica al llamador para no ocultar que el listado puede estar incompleto.
         /// </summary>
         public static System.Collections.Generic.List<MonederoRow> BuscarPorCliente(int idCliente, out bool falloConsulta, SqlTransaction? trx = null)
@@ -231,7 +231,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
                         Convert.ToInt32(rd["IdMonedero"]),
                         rd["Codigo"]?.ToString() ?? "",
                         rd["IdCliente"] is DBNull ? null : Convert.ToInt32(rd["IdCliente"]),
-                        Convert.ToDecimal(rd["Saldo"]),           // S033: ISNULL(Saldo,0) en SQL, así que nunca es NULL acá.
+                        Convert.ToDecimal(rd["Saldo"]),           // ISNULL(Saldo,0) en SQL, así que nunca es NULL acá.
                         Convert.ToBoolean(rd["Activo"]),
                         Convert.ToDateTime(rd["FechaAlta"])
                     ));
@@ -280,7 +280,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
             if (motivoNoAbono != null)
                 throw new InvalidOperationException(motivoNoAbono);
 
-            // S038 — Solo lo que el plan asienta entra a la caja. El contexto de caja se exige
+            // Solo lo que el plan asienta entra a la caja. El contexto de caja se exige
             // antes de abrir la transacción y solo si hay algo que asentar, para no exigir
             // un turno que ningún movimiento de caja necesita.
             var planCaja = IxriZo.Core.Cajas.MonederoCaja.Planear(importe, idFormaPago, hayCatalogoFormas: true);
@@ -307,7 +307,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
                     var idTienda = ctx.IdTienda!.Value;
                     var idCaja = ctx.IdCaja!.Value;
                     var idApertura = IxriZo.Cajas.CajaService.ObtenerAperturaEnTrx(cnn, tx, idTienda, idCaja);
-                    // S010: la recarga de monedero es un ingreso de efectivo a la caja; se registra
+                    // La recarga de monedero es un ingreso de efectivo a la caja; se registra
                     // como 'Incremento' con el origen 'MonederoRecarga'.
                     IxriZo.Cajas.CajaService.InsertarMovimientoCajaEnTrx(
                         cnn, tx,
@@ -351,7 +351,7 @@ ORDER  BY Fecha DESC, IdMovimiento DESC", cnn);
         }
 
         /// <summary>
-        /// S034 — Lectura de un vale para cobrarlo como método de pago. SOLO lectura: no modifica el saldo.
+        /// Lectura de un vale para cobrarlo como método de pago. SOLO lectura: no modifica el saldo.
         /// Null si el código no existe; el motivo lo informa el llamador.
         /// </summary>
         public static IxriZo.Core.Clientes.ValeLeido? LeerParaPago(string? codigo)
@@ -375,7 +375,7 @@ WHERE  m.Codigo = @c", cnn);
         }
 
         /// <summary>
-        /// S034 — Descuenta de un vale lo cobrado de la deuda de la cuenta corriente, dentro de la
+        /// Descuenta de un vale lo cobrado de la deuda de la cuenta corriente, dentro de la
         /// transacción del abono. El vale se lee bajo bloqueo y se valida con ValeAbonoPlan;
         /// si no procede, se lanza excepción y el llamador revierte la transacción entera.
         /// </summary>
@@ -425,7 +425,7 @@ WHERE  m.IdMonedero = @id", trx.Connection!, trx))
             dr["Cliente"]?.ToString() ?? "");
 
         /// <summary>
-        /// S033 — Restituye saldo al monedero cuando se cancela la venta que lo aplicó.
+        /// Restituye saldo al monedero cuando se cancela la venta que lo aplicó.
         /// Siempre se ejecuta dentro de la transacción del flujo de cancelación.
         /// </summary>
         internal static decimal RestituirPorCancelacion(int idMonedero, decimal importe, int idVenta, string folio, int? idUsuario, SqlTransaction trx)
@@ -491,7 +491,7 @@ WHERE  m.IdMonedero = @id", trx.Connection!, trx))
             SqlTransaction? trx,
             bool validarNoNegativo = false,
             int? idMonederoContraparte = null,
-            // S037: vínculo opcional al abono de cliente que originó el crédito/cargo del monedero.
+            // Vínculo opcional al abono de cliente que originó el crédito/cargo del monedero.
             long? idMovimientoCliente = null,
             // V444: vínculo opcional a ventas.DevolucionesVenta.IdDevolucion.
             long? idDevolucion = null)
