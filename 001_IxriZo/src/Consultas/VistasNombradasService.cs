@@ -8,7 +8,7 @@ using Microsoft.Data.SqlClient;
 
 namespace IxriZo.Consultas
 {
-    /// <summary>Escritura de las dos tablas de la Fase 5 (Lote 3). Una vista se "crea"
+    /// <summary>Escritura de las dos tablas de las vistas nombradas. Una vista se "crea"
     /// con tres pasos que deben ser uno solo: da de alta la entidad, la publica en cada
     /// caja y, si arranca de una existente, copia el renglón del menú. Se dejan los tres
     /// en una transacción: si algo falla a la mitad, ninguna caja recibe una vista que
@@ -19,7 +19,7 @@ namespace IxriZo.Consultas
         internal const string AccionDesactivarVista = "DesactivarVista";
         internal const string AccionReactivarVista = "ReactivarVista";
 
-        /// <summary>Escritura de la entidad: F5 no solo INSERTa esta tabla, PUBLICA la
+        /// <summary>Escritura de la entidad: no solo INSERTa esta tabla, PUBLICA la
         /// vista en cada caja, así que es escritura a VPA de todas las cajas.</summary>
         public (int IdVistaNombrada, int? IdRenglonMenu) Crear(
             string claveBase,

@@ -16,11 +16,7 @@ namespace IxriZo.Consultas.Documento
     ///
     /// Las LEYENDAS son calco literal de DetalleDocumentoConsulta.vb del SAE
     /// (`Me.ltxtTitulo.Text = tipoTransaccion & " " & Folio ...`); las reglas
-    /// OPERATIVAS propias van en el panel amarillo y en Hechos, con su letrero
-    /// (Feedback del usuario, v1.9.347: "le falta mucho nuestra parte, nosotros
-    /// tenemos muchos puntos del flujo de venta y logica operativa que no
-    /// solo necesitamos los paneles de hechos sino que otras tablas... eso
-    /// nos hacia verdaderamente mejores que el DetalleDocumentoConsulta").
+    /// OPERATIVAS propias van en el panel amarillo y en Hechos, con su letrero.
     /// Inmutable: lo arma DocumentoService con la BD y lo pinta
     /// WinFormsDocumentoReporte.
     /// </summary>
@@ -36,9 +32,7 @@ namespace IxriZo.Consultas.Documento
         public string? AvisoFactura { get; init; }
 
         /// <summary>
-        /// IdFactura de esa factura, cuando la hay (v1.9.347, Feedback del
-        /// usuario: "ademas nos falto que la factura que liquida sea un link
-        /// a la factura"). La tabla de contraparte lo pinta como enlace que
+        /// IdFactura de esa factura, cuando la hay. La tabla de contraparte lo pinta como enlace que
         /// salta a la factura (`g:registrar-consulta:{Tipo;IdFactura}`),
         /// igual que el texto del aviso (`g:registrar-consulta-factura:{...}`).
         /// </summary>
@@ -74,7 +68,7 @@ namespace IxriZo.Consultas.Documento
         /// REF_CLIENTE=REFERENCIA=FACT_CONOC de la factura ("FACT_CONOC") —
         /// la misma vara de ConsultaFacturaForm.GetFactorRows, sin Nombre de
         /// Cliente (SAE no la consolida). Null si el receptor no es factor o
-        /// sin match. Rotulo por filas (v1.9.305): "Factor" / "Banco" /
+        /// sin match. Rotulo por filas: "Factor" / "Banco" /
         /// "Metodo de Pago".
         /// </summary>
         public DataTable? EstadoCuenta { get; init; }
@@ -83,7 +77,7 @@ namespace IxriZo.Consultas.Documento
         public ComisionDocumento? Comision { get; init; }
 
         /// <summary>
-        /// Avisos y excepciones del documento (Fase 2): "Renglon con status n",
+        /// Avisos y excepciones del documento: "Renglon con status n",
         /// "Cancelada" (tacha del visor), "No tiene
         /// impuestos"... Mismo patron que el panel amarillo del listado de
         /// facturas (InlayhintLeft reusable de ConsultaFacturaForm).
@@ -101,7 +95,7 @@ namespace IxriZo.Consultas.Documento
 
         /// <summary>
         /// Identidad fiscal-comercial de la FACTURA FINAL ligada al
-        /// documento (v1.9.327, Feedback 1.9.325): Nombre, RFC, Dirección,
+        /// documento: Nombre, RFC, Dirección,
         /// Servicio y Uso CFDI, Forma y Método de Pago — contraparte
         /// SECUNDARIA a través de la liga (el "a quien" que pidio el usuario
         /// "abra la factura") sin retirar la contraparte DIRECTA de SAE
@@ -112,7 +106,7 @@ namespace IxriZo.Consultas.Documento
 
         /// <summary>
         /// Partidas exactas del KARDEX: renglon, unidades, articulo, modelo
-        /// (descripcion), CODIGO DEL ALMACEN del renglon (v1.9.327: el servicio
+        /// (descripcion), CODIGO DEL ALMACEN del renglon (el servicio
         /// aras + la forma del SAE añaden las columnas Codigo y Total sin
         /// caja — un ingreso AJUSTE no viaja almacen y se queda en blanco),
         /// precio FINAL (PRECIO_UNI con DESCUENTO_VALOR restado —
@@ -122,11 +116,11 @@ namespace IxriZo.Consultas.Documento
         public DataTable Partidas { get; init; } = new DataTable();
 
         /// <summary>
-        /// Los columnas de las partidas con su etiqueta FIJA del SAE (v1.3.337
-        /// — la tabla rotulada): viajan DIRECTAMENTE al aspx aras (sin
+        /// Los columnas de las partidas con su etiqueta FIJA del SAE
+        /// (la tabla rotulada): viajan DIRECTAMENTE al aspx aras (sin
         /// diccionario propio en Editor.js) y son el orden de las columnas del
         /// grid local. Es el REPORTE quien manda que "fecha" y "costo" no se
-        /// despliegan en la partida de una FACTURA de cliente (v1.9.276): aqui
+        /// despliegan en la partida de una FACTURA de cliente: aqui
         /// solo viajan las columnas que si le corresponden.
         /// </summary>
         public IReadOnlyList<ColumnaPartida> ColumnasPartidas { get; init; } = System.Array.Empty<ColumnaPartida>();

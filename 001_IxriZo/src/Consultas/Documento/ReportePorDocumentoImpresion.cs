@@ -26,7 +26,7 @@ namespace IxriZo.Consultas.Documento
 
         /// <summary>
         /// El renglon de hallazgo del documento: "la linea es el hallazgo"
-        /// (feedback del gerente, v1.9.272) y las reglas operativas del panel
+        /// y las reglas operativas del panel
         /// amarillo ya dicen POR QUE (solo avisos) — Hechos lleva los mismos
         /// Avisos MAS el hallazgo de cada panel ("deposito finalizado",
         /// "abonado sin corte"...), asi que ES el panel traducido a una linea:

@@ -20,8 +20,7 @@ namespace IxriZo.Consultas.Documento
     /// del KARDEX) y, si hay razon para sospecharlo, una factura candidata
     /// (folio numerico que no cuadro con nada — el documento quiza vive en
     /// facturacion). La busqueda solo SUGIERE; abrir la requisicion del
-    /// maestro facturas integrado arranca con el usuario (hallazgo 8/Feedback2:
-    /// "hacer que suceda la sustitucion de una factura a otra" deliberadamente).
+    /// maestro facturas integrado arranca con el usuario, deliberadamente.
     /// </summary>
     internal sealed record ResultadoBusqueda(
         IReadOnlyList<DocumentoEncontrado> Documentos, string? Aviso, FacturaBuscada? SugerirFactura);

@@ -41,10 +41,10 @@ public sealed partial class FrmReporteABC : XtraForm
     private const string FormatoCostoUnitario = "$#,##0.0000";
 
     /// <summary>
-    /// Se enseña la vista enriquecida de piezas vendidas cuando existe y sus dos columnas
-    /// (#257): el cálculo de la clase, el % acumulado y la cobertura descuentan las piezas
-    /// que se vendieron como parte de un combo, y la fecha de última venta las incluye
-    /// (#246). El resto del reporte no cambia; la nota del pie aclara la diferencia.
+    /// Se enseña la vista enriquecida de piezas vendidas cuando existe y sus dos columnas:
+    /// el cálculo de la clase, el % acumulado y la cobertura descuentan las piezas
+    /// que se vendieron como parte de un combo, y la fecha de última venta las incluye.
+    /// El resto del reporte no cambia; la nota del pie aclara la diferencia.
     /// Se decide al construir la consulta ( _conVistaPiezas refleja lo que realmente corrió).
     /// </summary>
     private bool _conVistaPiezas;
@@ -119,7 +119,7 @@ public sealed partial class FrmReporteABC : XtraForm
             // controls after that would fail.
             if (IsDisposed) return;
 
-            // Franquicias (capa pura, #368): dentro de una tienda la lista
+            // Franquicias (capa pura): dentro de una tienda la lista
             // de tiendas se acota a su propia fila; la matriz de las cadenas
             // sigue con todas y el filtro incremental soporta marcas masivas.
             if (c.Tiendas != null)
@@ -823,7 +823,7 @@ public sealed partial class FrmReporteABC : XtraForm
 
     /// <summary>
     /// Nota al pie cuando se usó la vista enriquecida y el periodo trae piezas que
-    /// salieron dentro de combos (#246, #257).
+    /// salieron dentro de combos.
     /// </summary>
     private static string NotaDeCombos(bool conVistaPiezas, bool porUnidades, DataTable dt)
     {

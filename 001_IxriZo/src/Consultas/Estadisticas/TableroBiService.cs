@@ -9,7 +9,7 @@ using IxriZo.Inventario;
 namespace IxriZo.Consultas.Estadisticas
 {
     /// <summary>
-    /// Calcula los KPIs, tendencias y rankings del nuevo «Tablero BI» (MACROEXCEL §9.1):
+    /// Calcula los KPIs, tendencias y rankings del nuevo «Tablero BI»:
     /// margen bruto, valor de inventario, rotación anual, tendencia y top de artículos.
     ///
     /// Reutiliza <see cref="EstadisticasSchemaHelper"/> para el mapeo Venta/DetalleVenta/
@@ -19,7 +19,7 @@ namespace IxriZo.Consultas.Estadisticas
     ///
     /// Notas de cálculo:
     ///  - <b>Margen / COGS</b> usan el costo congelado por línea (<c>CostoPromedioSnap</c> /
-    ///    <c>CostoUltimoSnap</c>, §6.1) cuando existe, con respaldo al costo de existencias y a
+    ///    <c>CostoUltimoSnap</c>) cuando existe, con respaldo al costo de existencias y a
     ///    <c>Articulos.Costo</c>.
     ///  - <b>Valor de inventario</b> y <b>rotación</b> usan las existencias actuales
     ///    (<c>Existencias</c>) y su costo promedio; la rotación usa COGS anualizado /
@@ -116,7 +116,7 @@ namespace IxriZo.Consultas.Estadisticas
 
         /// <summary>
         /// KPIs del periodo. El costo se congela por línea en <c>CostoPromedioSnap</c> /
-        /// <c>CostoUltimoSnap</c> (PARTE 6 §6.1), pero las ventas anteriores a esa entrega
+        /// <c>CostoUltimoSnap</c>, pero las ventas anteriores a esa entrega
         /// llegan sin lineaje —NULL o en 0—. Se toma el primer snap distinto de cero y solo
         /// si no hay ninguno se cae al costo de existencias y del catálogo. Valor de inventario y
         /// rotación siguen usando el costo promedio actual de <c>Existencias</c>, que sí es
@@ -219,8 +219,8 @@ LEFT JOIN (
                     ? $"ISNULL(ec.Costo, ISNULL(a.[{colCostoArt}],0))"
                     : "ISNULL(ec.Costo,0)");
 
-            // El costo congelado por línea (CostoPromedioSnap / CostoUltimoSnap / CostoPepsSnap,
-            // PARTE 6 §6.1) tiene prioridad: el 0 legado se trata como "sin dato" y solo
+            // El costo congelado por línea (CostoPromedioSnap / CostoUltimoSnap / CostoPepsSnap)
+            // tiene prioridad: el 0 legado se trata como "sin dato" y solo
             // entonces se cae al costo unitario y al de existencias/catálogo.
             string xCosto = costoCat;
             // El snap preferido es el del método de costeo vigente (CosteoService).

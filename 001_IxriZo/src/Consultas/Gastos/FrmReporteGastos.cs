@@ -17,7 +17,7 @@ using Microsoft.Data.SqlClient;
 namespace IxriZo.Consultas.Gastos
 {
     /// <summary>
-    /// Reporte de gastos (issue #24): lo gastado por periodo, tienda, caja,
+    /// Reporte de gastos: lo gastado por periodo, tienda, caja,
     /// categoría, cajero y forma de pago — con el total de utilidad y el que
     /// solo sale de bóveda.
     /// </summary>
@@ -90,7 +90,7 @@ namespace IxriZo.Consultas.Gastos
         }
 
         /// <summary>
-        /// Los gastos cancelados se ven tachados y atenuados: siguen en la consulta (#9),
+        /// Los gastos cancelados se ven tachados y atenuados: siguen en la consulta,
         /// que se requiere para probar que el reverso cuadró y para reimprimir su comprobante.
         /// </summary>
         private void View_RowStyle(object sender, RowStyleEventArgs e)
@@ -123,7 +123,7 @@ namespace IxriZo.Consultas.Gastos
             btnCancelarGasto.Enabled = !_consultando && row != null
                 && row.Table.Columns.Contains("Estado")
                 && string.Equals(row["Estado"]?.ToString(), "Vigente", StringComparison.Ordinal);
-            // El folio fiscal y la nota de crédito aplican a cualquier gasto enfocado (#46).
+            // El folio fiscal y la nota de crédito aplican a cualquier gasto enfocado.
             btnFolioFiscal.Enabled = !_consultando && row != null;
             btnNotaCredito.Enabled = !_consultando && row != null;
         }
@@ -221,11 +221,11 @@ namespace IxriZo.Consultas.Gastos
         }
 
         /// <summary>
-        /// Columnas de los retenidos y del UUID (#22), que son opcionales y dependen de
+        /// Columnas de los retenidos y del UUID, que son opcionales y dependen de
         /// que ya se haya corrido «Verificar/Reparar tablas»: sin ellas el reporte las
         /// muestra en cero o vacías.
         /// </summary>
-        /// <param name="notas">Columna «Notas de crédito» (#46): False si la tabla no existe.</param>
+        /// <param name="notas">Columna «Notas de crédito»: False si la tabla no existe.</param>
         private static string SqlGastos(string where, bool retencion, bool uuid, bool isr, bool local,
             bool notas = false)
         {
@@ -308,11 +308,11 @@ ORDER BY g.Fecha DESC, g.IdGasto DESC";
         {
             grid.DataSource = dt;
 
-            // IdGasto viaja para saber qué gasto se cancela (#9); no es información para el usuario.
+            // IdGasto viaja para saber qué gasto se cancela; no es información para el usuario.
             DevExpress.XtraGrid.Columns.GridColumn colId = view.Columns["IdGasto"];
             // The null checks allow for a grid built before the data source brought these columns.
             if (colId != null) colId.Visible = false;
-            // FolioFiscal lleva el nombre técnico de la columna; en pantalla dice qué es (#22).
+            // FolioFiscal lleva el nombre técnico de la columna; en pantalla dice qué es.
             DevExpress.XtraGrid.Columns.GridColumn colUuid = view.Columns["FolioFiscal"];
             if (colUuid != null) colUuid.Caption = "Folio fiscal (UUID)";
             DevExpress.XtraGrid.Columns.GridColumn colIvaRet = view.Columns["IvaRetenido"];
@@ -375,7 +375,7 @@ ORDER BY g.Fecha DESC, g.IdGasto DESC";
         private static string Pesos(decimal v) => v.ToString("$#,##0.00");
 
         // ──────────────────────────────────────────────────────────────
-        //  UUID del CFDI del proveedor (#41)
+        //  UUID del CFDI del proveedor
         // ──────────────────────────────────────────────────────────────
 
         private const string TituloFolio = "Folio fiscal del gasto";
