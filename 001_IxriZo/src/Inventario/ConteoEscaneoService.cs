@@ -17,7 +17,7 @@ namespace IxriZo.Inventario
     internal static class ConteoEscaneoService
     {
         // ───────────────────────────────────────────────────────────────────
-        // ESQUEMA: ¿la BD trae las columnas de las Funciones v4.6?
+        // ESQUEMA: ¿la BD trae las columnas opcionales del conteo?
         // Cachea por proceso — el esquema no cambia corriendo la app.
         // ───────────────────────────────────────────────────────────────────
 
@@ -383,8 +383,8 @@ namespace IxriZo.Inventario
         }
 
         /// <summary>
-        /// Capturas activas de un conteo, con la ubicación con la que se capturaron
-        /// (v4.6). Alimenta el carril lateral: localizar artículos por ubicación es el sentido del conteo.
+        /// Capturas activas de un conteo, con la ubicación con la que se capturaron.
+        /// Alimenta el carril lateral: localizar artículos por ubicación es el sentido del conteo.
         /// </summary>
         public static List<CapturaEscaneo> ObtenerCapturasDelConteo(int idConteo)
         {

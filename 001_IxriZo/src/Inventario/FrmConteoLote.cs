@@ -9,7 +9,7 @@ using IxriZo.Ventas;
 namespace IxriZo.Inventario
 {
     /// <summary>
-    /// #595 Captura física por lote dentro del conteo. Muestra la captura ya guardada
+    /// Captura física por lote dentro del conteo. Muestra la captura ya guardada
     /// de ese artículo (incluyendo lotes nuevos) y los lotes vigentes del almacén con
     /// su existencia del sistema. Guarda con <see cref="ConteoLoteService"/>.
     /// </summary>
@@ -20,7 +20,7 @@ namespace IxriZo.Inventario
         private readonly string _almacenNombre;
         private readonly bool _editable;
         private readonly DataTable _dt = new DataTable();
-        // #622 true solo si la consulta de lo ya capturado por lote respondió sin error.
+        // True solo si la consulta de lo ya capturado por lote respondió sin error.
         // Si la lectura falla no se guarda ni se agregan lotes: al guardar se reemplaza toda
         // la captura por lote de ese artículo, y guardar lo que se ve sin haber sabido qué
         // había capturado borraría en silencio los conteos de lote ya guardados antes.
@@ -65,7 +65,7 @@ namespace IxriZo.Inventario
         }
 
         /// <summary>
-        /// #622 Las acciones nacen bloqueadas y solo se liberan cuando la consulta de lo ya
+        /// Las acciones nacen bloqueadas y solo se liberan cuando la consulta de lo ya
         /// capturado termina sin error. Capturar un lote nuevo reemplaza toda la captura por
         /// lote de este artículo, así que no debe ser posible mientras esa lectura siga sin
         /// confirmarse; cada reapertura consulta de nuevo y no conserva un estado anterior.

@@ -29,7 +29,7 @@ public static class KardexService
     public const string ValuadoSinCosto = "Sin costo";
 
     // ------------------------------------------------------------------
-    // Signo según TIPO DE MOVIMIENTO [OS-0004 §terminología].
+    // Signo según TIPO DE MOVIMIENTO.
     //   C/D/P/E/I       = entran
     //   V/T/F/S/M/W     = salen
     //   X               = positivo o negativo según signo del ajuste
@@ -45,7 +45,6 @@ public static class KardexService
 
     // Literales reutilizados en el CASE de movimientos compuestos (un solo
     // punto de definición: si cambia un origen, no se desfasa el filtro).
-    // [ST-BACK-014-0022 §criterio-sin-subreporte]
     public const string ConceptoSalidaCompuesto = "Salida por compuesto";
     public const string ConceptoMermaCompuesto = "Merma por compuesto";
     public const string ConceptoRegresoCompuesto = "Regreso por compuesto";
@@ -78,7 +77,7 @@ public static class KardexService
         var traET = EtiquetaOrigen("Transferencia", true);
         var traS = EtiquetaOrigen("Transferencia", false);
 
-        // Producción por columna, nunca por letra [ST-BACK-026-0030 §2.1].
+        // Producción por columna, nunca por letra.
         var esProd = IxriZo.Core.Inventario.OrigenProduccion
             .CondicionSql("m.origen_documento");
         // Quotes are doubled so the label stays a single N'...' literal inside the generated CASE.
@@ -155,7 +154,7 @@ public static class KardexService
             SalidaExpr = "CASE WHEN (" + EsSalida + ") OR " + XSale + " THEN m.cantidad ELSE 0 END",
         };
 
-        // [ST-BACK-046-0100-v2] Una franquicia solo ve sus almacenes.
+        // Una franquicia solo ve sus almacenes.
         var (topAlm, miraAlm) = FranquiciaReportGuard.AlcanceAlmacenes();
         var sufAlm = "";
         // When the franchise scope applies, the warehouse list is appended to the WHERE. An empty
@@ -219,7 +218,7 @@ public static class KardexService
     /// <summary>
     /// Expresiones de costo útil. Prefiere el SNAPSHOT del movimiento y solo usa el costo actual del
     /// artículo cuando el movimiento no trae costo (NULL o 0).
-    /// Así un ajuste con costo histórico se valoriza con ese costo y no con el costo de hoy [OS-0004].
+    /// Así un ajuste con costo histórico se valoriza con ese costo y no con el costo de hoy.
     /// </summary>
     private static Costeo ArmarCosteo(SqlConnection cnn)
     {
@@ -227,7 +226,6 @@ public static class KardexService
         var hasU = ColExiste(cnn, "Existencias", "CostoUltimo");
         var hasP = ColExiste(cnn, "Existencias", "CostoPromedio");
 
-        // [ST-BACK-033-0052 P5]
         var costoUlt = "CAST(NULL AS DECIMAL(18,4))";
         var costoProm = "CAST(NULL AS DECIMAL(18,4))";
         // The today-cost join is added only when Existencias has at least one of the two cost
@@ -335,8 +333,8 @@ public static class KardexService
         e.Almacen = hasAlmN ? "ISNULL(alm.Nombre, N'')" : "CAST(m.id_almacen AS NVARCHAR(20))";
         e.JoinAlmacen = hasAlmN ? "\nLEFT JOIN dbo.Almacenes alm ON alm.IdAlmacen = m.id_almacen" : "";
 
-        // TALLA: el movimiento al detalle de ARTÍCULO-TALLA lleva id_articulo_talla
-        // [BT §B2.2.08]. Todo degrada a NULL/'' si no aplica (sin inventar talla).
+        // TALLA: el movimiento al detalle de ARTÍCULO-TALLA lleva id_articulo_talla.
+        // Todo degrada a NULL/'' si no aplica (sin inventar talla).
         var hasMovTalla = ColExiste(cnn, "movimientos_inventario", "id_articulo_talla");
         // The size text needs the whole chain movement → ArticulosTalla → Tallas. If any column is
         // missing, the id may still be shown but the text stays empty.
@@ -365,7 +363,7 @@ public static class KardexService
     /// Documento del Kardex con SALDO INICIAL: el saldo anterior de cada
     /// artículo–almacén–variante sale de la existencia del último movimiento
     /// previo al periodo, seguido de los movimientos del periodo. El motor puro
-    /// es IxriZo.Core.Inventario.KardexValorizado [AZ-REQ-007].
+    /// es IxriZo.Core.Inventario.KardexValorizado.
     /// </summary>
     public static DocumentoKardex ObtenerDocumentoValorizado(
         int? idArticulo, TipoAgrupador? tipoAgr, int idAgrupador,
@@ -538,8 +536,8 @@ ORDER BY {ordenArt}CASE WHEN m.tipo_movimiento = 'I' THEN 0 ELSE 1 END, m.fecha,
 
     /// <summary>
     /// Resumen de movimientos por tipo de documento (Venta, Resurtido,
-    /// Devolución, Ajuste…) en el rango de fechas
-    /// [DOC-09b; OS-0004 §terminología]. Usa el MISMO CASE compartido que
+    /// Devolución, Ajuste…) en el rango de fechas.
+    /// Usa el MISMO CASE compartido que
     /// el Kardex (CaseTipoMov).
     /// </summary>
     public static System.Data.DataTable ObtenerResumenMovimientos(
@@ -591,7 +589,6 @@ ORDER BY {ordenArt}CASE WHEN m.tipo_movimiento = 'I' THEN 0 ELSE 1 END, m.fecha,
             // `f` incluye f.WhereAlmacen: el resumen respeta los almacenes que
             // el equipo puede ver. `caseTipo`, `joinCosto` y `orderBy` se arman
             // de literales, no de valores del usuario: no hay inyección.
-            // [ST-ALERTAS-ADICIONALES-746 BD-04]
             var sql =
 $@"
 SELECT
@@ -774,13 +771,13 @@ ORDER BY {exprNombre}";
 
     /// <summary>
     /// Kardex de un artículo por un rango de fechas. El costo se toma primero del movimiento y, cuando no
-    /// trae, del costo actual del artículo [OS-0005 §C].
+    /// trae, del costo actual del artículo.
     /// </summary>
     public static System.Data.DataTable ObtenerKardex(int idArticulo, int? idAlmacen,
                                                         DateTime fechaInicio, DateTime fechaFin)
         => ObtenerKardex(idArticulo, idAlmacen, fechaInicio, fechaFin, CostosVisibles.Permitido());
 
-    /// <param name="incluirValores">false = OPERADOR sin permiso de costos [AZ-REQ-001..007]:
+    /// <param name="incluirValores">false = OPERADOR sin permiso de costos:
     /// solo unidades del artículo, sin costo ni valor (cero accesos a Existencias).</param>
     public static System.Data.DataTable ObtenerKardex(int idArticulo, int? idAlmacen,
                                                         DateTime fechaInicio, DateTime fechaFin,
@@ -849,7 +846,7 @@ ORDER BY {exprNombre}";
 
             // Columnas de valores: SOLO si el operador puede ver costos ($). Sin ese
             // permiso no se calcula ni se expone ningún costo ni monto; el Kardex
-            // queda en unidades [AZ-REQ-001/002]. El filtro
+            // queda en unidades. El filtro
             // de movimientos y la lógica de los signos son idénticos en ambos casos.
             string selValores = "", joinCosto = "";
             if (incluirValores)

@@ -9,7 +9,7 @@ using IxriZo.Helpers;
 namespace IxriZo.Inventario
 {
     /// <summary>
-    /// Movimientos de inventario por talla (F2-b).
+    /// Movimientos de inventario por talla.
     /// Toda transacción documental de un artículo que maneja tallas registra
     /// el movimiento OBLIGATORIAMENTE con la talla: registrar una entrada/salida
     /// solo por artículo (sin talla) sobre un artículo con tallas corrompería la
@@ -36,7 +36,7 @@ namespace IxriZo.Inventario
             int? idUsuario = null, string? observaciones = null,
             SqlTransaction? trx = null, string? referencia = null)
         {
-            // Regla F2-b: talla obligatoria si el artículo maneja tallas.
+            // Regla: talla obligatoria si el artículo maneja tallas.
             bool manejaTallas = ArticulosTallaService.ArticuloManejaTallas(idArticulo, trx);
             // A movement without a size on a sized article would change aggregate stock with no
             // size row behind it, so it is rejected before anything is written.
@@ -203,7 +203,7 @@ namespace IxriZo.Inventario
             string valFolio = (tieneFolio ? ", @folio" : "") + (tienePrecio ? ", @precio_venta" : "")
                             + (tieneRef ? ", @referencia" : "") + (tieneDest ? ", @folio_destino" : "");
 
-            // Snapshot de costo igual que el flujo simple (contrato F1-b).
+            // Snapshot de costo igual que el flujo simple.
             if (MovimientosTieneColumna(trx, "CostoUltimoSnap")
                 && MovimientosTieneColumna(trx, "CostoPromedioSnap")
                 && ExistenciasTieneColumnasCosto(trx))

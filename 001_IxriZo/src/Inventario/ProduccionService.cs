@@ -56,12 +56,12 @@ public static class ProduccionService
 
     /// <summary>
     /// Resuelve el producto terminado del texto escaneado o escrito, con TODAS las formas en que un
-    /// artículo puede identificarse (ISSUE-117): la <b>clave</b> y el <b>código de barras</b>, primero
+    /// artículo puede identificarse: la <b>clave</b> y el <b>código de barras</b>, primero
     /// sobre <c>dbo.Articulos</c>, y —si no hay coincidencia directa— la tabla de <c>Equivalencias</c>,
     /// que va del código alterno al artículo. Antes solo miraba <c>Articulos</c>, así que un código
     /// alterno configurado en equivalencias —el caso normal de un puesto sin lector— no se encontraba
     /// ni aparecía en la sugerencia: no se podía escribir. Ahora resuelve por las equivalencias, con el
-    /// factor de conversión de cada código (ISSUE-121). Devuelve el estado del intento.
+    /// factor de conversión de cada código. Devuelve el estado del intento.
     /// </summary>
     public static BusquedaProductoTerminado ResolverProductoTerminado(string texto)
     {
@@ -86,7 +86,7 @@ public static class ProduccionService
             // This lookup opens its own access instead of reusing cnn, so it sees committed data
             // independently of this connection.
             var equivalente = Articulos.EquivalentesService.BuscarPorCodigo(t);
-            // ISSUE-111: el código pertenece a un artículo desactivado. Antes se resolvía igual y la
+            // El código pertenece a un artículo desactivado. Antes se resolvía igual y la
             // producción se registraba con un código retirado; el consumo sí lo bloqueaba. Ahora este
             // panel informa del desactivado (ya no del «no es un producto terminado», que no aplica).
             if (equivalente != null && !equivalente.Activo)
@@ -214,7 +214,7 @@ public static class ProduccionService
 
     /// <summary>
     /// Lee un producto terminado por su id (compatibilidad). Usa la misma regla de negocio que el resto
-    /// del sistema (ISSUE-111): <c>EsCompuesto = 1 AND EsProductoTerminado = 1</c>. Por eso
+    /// del sistema: <c>EsCompuesto = 1 AND EsProductoTerminado = 1</c>. Por eso
     /// devuelve la clave y el nombre, no solo el nombre: la confirmación los necesita para mostrar
     /// «clave + nombre». Devuelve <c>null</c> si el artículo no existe o no está activo.
     /// </summary>

@@ -28,7 +28,7 @@ public static class RecorridoConfig
     /// <summary>Si el conteo de inventarios se hace por recorrido (default TRUE).</summary>
     public static bool PorRecorrido
     {
-        // VF-2026-156 N4-20: leer bajo el mismo lock que invalida Refrescar, para no leer un valor
+        // Leer bajo el mismo lock que invalida Refrescar, para no leer un valor
         // obsoleto si guardan la pantalla de config en el otro hilo a la vez.
         get { lock (_lock) { return _activo ?? (_activo = Leer()) ?? true; } }
     }

@@ -17,15 +17,15 @@ public sealed class RepartoPendiente
 }
 
 /// <summary>
-/// Reparto de existencia sin clasificar (id talla NULL) en las tallas vendibles del artículo
-/// (ISSUE-130 b). Mueve la existencia dentro del almacén: salida del renglón NULL + entradas a
+/// Reparto de existencia sin clasificar (id talla NULL) en las tallas vendibles del artículo.
+/// Mueve la existencia dentro del almacén: salida del renglón NULL + entradas a
 /// cada id de talla con IdArticuloTalla y TallaDeArticulo, un solo movimiento por lado.
 /// Tolera el esquema ausente (sin ManejaTallas / IdArticuloTalla / ArticulosTalla: sin
 /// pendientes), así no se rompe hasta aplicar las migraciones.
 /// </summary>
 public static class RepartoTallaService
 {
-    /// <summary>Sonda del esquema: ¿existen ManejaTallas, IdArticuloTalla y ArticulosTalla? (VF-2026-159 N4-5).</summary>
+    /// <summary>Sonda del esquema: ¿existen ManejaTallas, IdArticuloTalla y ArticulosTalla?</summary>
     internal static ResultadoSonda SondearEsquema()
     {
         const string sql = @"
@@ -73,7 +73,7 @@ public static class RepartoTallaService
                     Existencia = rd["Existencia"] == DBNull.Value ? 0 : Convert.ToDecimal(rd["Existencia"]),
                 });
         }
-        // VF-2026-148 N4-9: la excepción se registra y sube al llamador. Esta pantalla es
+        // La excepción se registra y sube al llamador. Esta pantalla es
         // solo lectura y reintentable desde el botón Actualizar; el llamador (frmRepartoTalla)
         // avisa al usuario — no dejar nada vacío silencioso.
         catch (Exception ex)
