@@ -7,7 +7,7 @@ using IxriZo.Helpers;
 namespace IxriZo.Produccion;
 
 /// <summary>
-/// ADR-024b · Lectura e importación MASIVA de recetas existentes en
+/// Lectura e importación MASIVA de recetas existentes en
 /// <c>ArticulosCompuestos</c>, vinculando cada receta con el artículo marcado
 /// «Es producto terminado» cuya lista de insumos coincida.
 /// REUTILIZA el servicio de recetas: NO escribe SQL propio de recetas ni

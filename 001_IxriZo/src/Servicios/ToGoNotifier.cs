@@ -9,7 +9,7 @@ using IxriZo.Helpers;
 
 namespace IxriZo.Servicios
 {
-    /// <summary>ADR 0116 (ciclo 3): avisa al cloud que hay datos nuevos sin
+    /// <summary>Avisa al cloud que hay datos nuevos sin
     /// bloquear el punto de venta y sin tragarse el error en silencio.
     ///
     /// <para>Diagnostica con <see cref="AppLogger"/>, limita (una ráfaga de

@@ -12,7 +12,7 @@ using IxriZo.Core.Ventas;
 
 namespace IxriZo.Servicios
 {
-    /// <summary>ADR 0073 deuda #2: el cálculo del verificador de precios vive
+    /// <summary>El cálculo del verificador de precios vive
     /// fuera de la ventana WinForms. Esta clase reúne la LÓGICA: consulta el
     /// artículo y sus precios (neto por nivel y por volumen), normaliza la
     /// cantidad escaneada y detecta la promoción/oferta que aplica.
@@ -31,7 +31,7 @@ namespace IxriZo.Servicios
         }
 
         // Precio por cantidad: desde N piezas cada una baja al precio que
-        // indique PreciosVolumen (ZMPOS-097).
+        // indique PreciosVolumen.
         public sealed class VolumenInfo
         {
             public decimal CantidadMinima;
@@ -48,20 +48,20 @@ namespace IxriZo.Servicios
             public string Unidad = "";
             public List<NivelInfo> Niveles = new List<NivelInfo>();
             public List<VolumenInfo> Volumen = new List<VolumenInfo>();
-            // ZMPOS-100: cantidad/total codificados en el código de barras
+            // Cantidad/total codificados en el código de barras
             public decimal CantidadEmbebida;
             public bool EsMonto;
             public decimal MontoEmbebido;
             public decimal? CantidadEscaneada;
             public decimal? TotalEscaneado;
-            // ZMPOS-196: factor de conversión del código (EAN de empaque).
+            // Factor de conversión del código (EAN de empaque).
             public decimal FactorEquivalente = 1m;
-            // ADR 0220: descripción del artículo desactivado que el código
+            // Descripción del artículo desactivado que el código
             // resolvió, para avisarlo.
             public string AvisoDesactivado = "";
             // Promoción (oferta) que aplica a este artículo, si la hay.
             public string Oferta;
-            // Promoción A×B (lleva X paga Y, ADR 0133 ciclo 11): aviso aparte de la
+            // Promoción A×B (lleva X paga Y): aviso aparte de la
             // oferta de descuento.
             public string Promocion;
         }
@@ -94,7 +94,7 @@ namespace IxriZo.Servicios
                 CargarNiveles(cnn, r, Neto);
                 CargarVolumen(cnn, r, Neto);
 
-                // Precio por cantidad [ZMPOS-097] y código trae cantidad/monto [ZMPOS-100]
+                // Precio por cantidad y código trae cantidad/monto
                 var precioBaseNivel1 = r.Niveles.Count > 0 ? r.Niveles[0].PrecioNeto : 0m;
                 // An amount-type barcode gives the total directly; its embedded amount is not
                 // multiplied by a price.
@@ -124,7 +124,7 @@ namespace IxriZo.Servicios
                 var nivelOferta = r.Niveles.Count > 0 ? r.Niveles[0].Nivel : 1;
                 // Levels of zero or below are passed to the offer engine as level 1.
                 if (nivelOferta <= 0) nivelOferta = 1;
-                // ZMPOS-194: el candado del artículo.
+                // El candado del artículo.
                 bool noDescuento = false;
                 // If the article sheet cannot be read, discounts are assumed allowed.
                 try { noDescuento = ArticuloCache.Obtener(r.IdArticulo).NoPermiteDescuento; }
@@ -166,8 +166,8 @@ namespace IxriZo.Servicios
                 }
 
                 // Promoción A×B: el beneficio es por CANTIDAD del producto (lleva 4,
-                // paga 3), así que el aviso no depende del precio neto (ZMPOS-210,
-                // paridad con el carrito en venta).
+                // paga 3), así que el aviso no depende del precio neto (paridad
+                // con el carrito en venta).
                 if (!noDescuento && !hayOfertaMas && OfertasCajaConfig.AplicaPromociones)
                 {
                     try
@@ -202,7 +202,7 @@ namespace IxriZo.Servicios
             ArticuloBuscadorPos.Resolver(cnn, codigo, res);
             if (!res.Encontrado)
             {
-                // ADR 0220: código inactivo — el verificador no tiene qué
+                // Código inactivo — el verificador no tiene qué
                 // mostrar como precio, pero avisa de qué artículo es.
                 if (res.EquivalenteDesactivado)
                     r.AvisoDesactivado = CodigoEquivalente.AvisoDesactivado(
