@@ -8,8 +8,8 @@ using IxriZo.Core.Inventario;
 namespace IxriZo.Trazabilidad
 {
     /// <summary>
-    /// Revisión + diálogo de la caducidad escrita por **persona** (ACF 33,
-    /// BUGFIX-09): en el POS por lote (doble clic) y en producción del PT.
+    /// Revisión + diálogo de la caducidad escrita por **persona**:
+    /// en el POS por lote (doble clic) y en producción del PT.
     /// La regla y los mensajes viven en Core.Inventario.CaducidadCapturada;
     /// aquí solo el cableado a XtraMessageBox. El operador siempre tiene la
     /// última palabra: confirmar, corregir o aceptar.

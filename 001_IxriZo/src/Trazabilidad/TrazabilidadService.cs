@@ -406,7 +406,7 @@ namespace IxriZo.Trazabilidad
                 throw new InvalidOperationException($"Saldo insuficiente en el lote. Disponible: {saldoAnterior}, solicitado: {dto.Cantidad}.");
 
             // Actualizar saldo. Con "AGOTADO" se cierra: el lote sale del kardex y
-            // del candado sin borrarlo (§7 — no se borran registros).
+            // del candado sin borrarlo (no se borran registros).
             var saldoNuevo = saldoAnterior - dto.Cantidad;
             // The balance is re-checked inside the UPDATE itself (CantidadActual >= @Cant), so the
             // row only changes if the stock is still there at write time. The CASE order matters.
@@ -487,7 +487,7 @@ namespace IxriZo.Trazabilidad
                                         default(TipoSalidaLote), 0m, null).Cubierto;
         }
 
-        // §7.13 Ola 2 — la salida por lote diferido rebajaba PRIMERO los lotes
+        // La salida por lote diferido rebajaba PRIMERO los lotes
         // CADUCADO. Ahora el Core manda: primero lo VIGENTE y los que vencen hoy,
         // y un caducado sale SOLO con autorizante y con su razón — que queda en
         // el kardex y en la auditoría, no en la memoria del que capturó.
@@ -765,9 +765,9 @@ namespace IxriZo.Trazabilidad
         }
 
         // ─── Bloquear / desbloquear lote ──────────────────────────
-        // Con autorización y registrada (§7). Ya NO es un toggle directo.
+        // Con autorización y registrada. Ya NO es un toggle directo.
         // Devuelve null si quedó, o el motivo por el que no se puede.
-        // Ola 2 — la RAZÓN viaja: sin ella un lote amanece BLOQUEADO y la primera
+        // La RAZÓN viaja: sin ella un lote amanece BLOQUEADO y la primera
         // pregunta es "¿por qué?". Queda en la auditoría.
         public Task<string?> BloquearLoteAsync(int idLote, int? idAutoriza, string motivo)
             => Task.Run(() => CambiarBloqueo(idLote, idAutoriza, motivo, bloquear: true));
@@ -817,7 +817,7 @@ namespace IxriZo.Trazabilidad
                 // Al desbloquear NO se regresa siempre a ACTIVO: un lote que tenía
                 // caducidad vencida volvería a estar blanco y el candado no lo vería.
                 // El estado anterior se lee del EVENTO del bloqueo: un lote ya
-                // caducado sigue caducado (ADDENDUM §A.2).
+                // caducado sigue caducado.
                 var estadoNuevo = bloquear
                     ? "BLOQUEADO"
                     : BloqueoLote.EstadoAlDesbloquear(saldo, EstadoAntesDelBloqueo(cnn, tx, idLote));
@@ -853,7 +853,7 @@ namespace IxriZo.Trazabilidad
         }
 
         // El estado que tenía el lote ANTES de su último bloqueo, leído de su
-        // historial — NO de la fecha (ADDENDUM §A.2).
+        // historial — NO de la fecha.
         private static string? EstadoAntesDelBloqueo(SqlConnection cnn, SqlTransaction tx, int idLote)
         {
             // The most recent LoteBloqueado event by Fecha is taken. If events share a timestamp,
@@ -1054,7 +1054,7 @@ namespace IxriZo.Trazabilidad
         }
 
         // ─── Vista: Lotes próximos a caducar ─────────────────────
-        // Ola 2: ya no devuelve la lista pelada. Con candado, la lectura lleva
+        // Ya no devuelve la lista pelada. Con candado, la lectura lleva
         // el motivo por el que no hay cifras.
         public async Task<LecturaLotes<AlertaCaducidad>> ObtenerAlertasCaducidadAsync(
             CandadoLotes candado, int diasRango = 30)
@@ -1095,7 +1095,7 @@ namespace IxriZo.Trazabilidad
                         FechaCaducidad = r.IsDBNull(5) ? null : r.GetDateTime(5),
                         DiasRestantes = dias,
                         CantidadActual = r.GetDecimal(7), Almacen = r.GetString(8),
-                        // Una sola definición de semáforo — §7.10.
+                        // Una sola definición de semáforo.
                         Semaforo = Lote.SemaforoDe(LoteCaducado.Clasificar(dias, 7, 30))
                     });
                 }
