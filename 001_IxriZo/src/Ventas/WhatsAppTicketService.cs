@@ -14,12 +14,12 @@ using Microsoft.Data.SqlClient;
 namespace IxriZo.Ventas
 {
     /// <summary>
-    /// Arma y envía el ticket de venta por WhatsApp (ACF 30, oferta de envío tras el ticket).
+    /// Arma y envía el ticket de venta por WhatsApp (oferta de envío tras el ticket).
     ///
     /// Pasos:
     ///   1. cabecera de la venta (folio, fecha, cliente y su teléfono);
     ///   2. detalle: artículo, cantidad, precio, total por línea;
-    ///   3. textos de componentes de KIT EXPLOSIONADO (ACF 29) — un texto por
+    ///   3. textos de componentes de KIT EXPLOSIONADO — un texto por
     ///      línea, una sola llamada;
     ///   4. armado del mensaje por línea (artículo, precio, componentes) y pie;
     ///   5. envío (FrmEnviarTicketWhatsApp).
@@ -259,7 +259,7 @@ ORDER BY dv.Linea", cnn);
             sb.Append($"\n💲 *Total: ${Num(t.Total)}*\n\n");
             sb.Append("¡Gracias por su preferencia!");
 
-            // Mismo texto al final del ticket impreso (ACF 30).
+            // Mismo texto al final del ticket impreso.
             var pie = ObtenerPieTicketConfigurado();
             if (!string.IsNullOrWhiteSpace(pie))
                 sb.Append("\n\n" + pie.Trim());
@@ -269,7 +269,7 @@ ORDER BY dv.Linea", cnn);
         }
 
         /// <summary>
-        /// Pie del ticket (ACF 30): el valor de Configuración TICKET_FOOTER, el mismo
+        /// Pie del ticket: el valor de Configuración TICKET_FOOTER, el mismo
         /// que usa el ticket impreso. Vacío si no se puede leer.
         /// </summary>
         internal static string ObtenerPieTicketConfigurado()
