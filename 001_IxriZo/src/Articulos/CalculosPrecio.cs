@@ -115,7 +115,7 @@ namespace IxriZo.Articulos
         /// Gross Profit: costo ÷ (1 − %/100) — 100% deja el costo como precio (denominador 0 ⇒
         /// origen, costo ÷ 1). Si el resultado excedería decimal(18,2) (precio enorme: 991.8 ⇒
         /// 112,112 con costo 112) ⇒ null y el caller avisa y pide otro % — en producción esos
-        /// errores ya reventaban el proceso, ahora son recuperables (DOC-11 #9).
+        /// errores ya reventaban el proceso, ahora son recuperables.
         /// </summary>
         public static decimal? MargenParaGuardar(decimal capturado, BaseMargen metodo)
         {

@@ -4,9 +4,9 @@ using IxriZo.Helpers;
 
 namespace IxriZo.Articulos;
 
-// ARTICULO_REVALIDAR_INTERVALO.md §5/§6: the revalidation window is configurable from the app
+// The revalidation window is configurable from the app
 // (ConfigService → dbo.ProgramaOpcion, see _2026-07-05_PosArticuloRevalidarSegundos.sql) and is ON by
-// default with a 2 s window (ARTICULO_REVALIDAR_INTERVALO.md §11.1, decision 2026-07-05).
+// default with a 2 s window.
 // The value is cached and invalidated with Refrescar, without a per-lookup round-trip.
 public static class FrescuraCatalogoConfig
 {

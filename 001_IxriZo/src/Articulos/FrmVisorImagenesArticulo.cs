@@ -7,7 +7,7 @@ using static IxriZo.Articulos.ArticulosImagenesService;
 namespace IxriZo.Articulos;
 
 /// <summary>
-/// Mini visor de las fotos de un artículo (ME-0031 M3). Maximizable, con miniaturas y navegación.
+/// Mini visor de las fotos de un artículo. Maximizable, con miniaturas y navegación.
 /// </summary>
 public sealed class FrmVisorImagenesArticulo : XtraForm
 {

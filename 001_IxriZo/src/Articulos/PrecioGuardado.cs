@@ -7,7 +7,7 @@ namespace IxriZo.Articulos;
 
 /// <summary>
 /// Convierte entre el precio que se guarda en <c>PrecioBase</c> y el neto (con impuestos) o la base que se
-/// muestran y capturan, según si los precios se guardan con impuestos (MEJORAS/ME-0033).
+/// muestran y capturan, según si los precios se guardan con impuestos.
 /// </summary>
 public static class PrecioGuardado
 {
