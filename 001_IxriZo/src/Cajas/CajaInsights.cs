@@ -8,11 +8,11 @@ namespace IxriZo.Cajas
 {
     /// <summary>
     /// Mejoras de inteligencia de caja:
-    /// #3 Estadísticas enriquecidas del corte y #5 Alerta de sobrante/faltante.
+    /// Estadísticas enriquecidas del corte y Alerta de sobrante/faltante.
     /// </summary>
     public static class CajaInsights
     {
-        // ==================== #3 ESTADÍSTICAS DEL CORTE ====================
+        // ==================== ESTADÍSTICAS DEL CORTE ====================
 
         public class EstadisticasCorte
         {
@@ -384,7 +384,7 @@ SELECT
             return dt;
         }
 
-        // ==================== #5 ALERTA DE DIFERENCIA ====================
+        // ==================== ALERTA DE DIFERENCIA ====================
 
         public enum NivelAlerta { Ok, Aviso, Critico }
 
@@ -430,7 +430,7 @@ SELECT
         // ==================== REASIGNACIÓN DE FORMA DE PAGO ====================
 
         /// <summary>
-        /// #6 Corrección: reasigna un pago a otra forma (ej. fue débito y se cobró como efectivo),
+        /// Corrección: reasigna un pago a otra forma (ej. fue débito y se cobró como efectivo),
         /// para que caiga en el concepto correcto de la caja. Solo Admin/Gerente, con motivo obligatorio.
         /// </summary>
         public static bool ReasignarFormaPago(int idPago, int nuevaFormaPago, string motivo)

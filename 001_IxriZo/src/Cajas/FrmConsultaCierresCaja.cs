@@ -18,7 +18,7 @@ using System.Windows.Forms;
 namespace IxriZo.Cajas
 {
     /// <summary>
-    /// IL-04: repetir el Corte Z/X de cualquier caja ya cerrada. Es
+    /// Repetir el Corte Z/X de cualquier caja ya cerrada. Es
     /// de solo lectura sobre la venta: no cambia una sola venta, un solo producto
     /// ni un solo peso; reimprime con los datos guardados en la base.
     ///
@@ -284,7 +284,7 @@ namespace IxriZo.Cajas
                 int? idCaja = MovimientosSinFormaService.AperturaDelCierre(idCierre);
                 if (idCaja == null)
                 {
-                    // Los cierres anteriores a IL-31 no guardaron con qué corte se
+                    // Los cierres más viejos no guardaron con qué corte se
                     // hizo cada movimiento: no hay forma honesta de saber cuáles eran
                     // suyos, y adivinar sí metería dinero ajeno.
                     if (avisarSiNoHay)
