@@ -27,7 +27,7 @@ namespace IxriZo.Cobranza
 
             public bool FueraDeTurno { get; init; }
 
-            // C228 · V2.2 — Ejercidos: se saben, pero no entran a caja
+            // Ejercidos: se saben, pero no entran a caja
             public string Formas     { get; init; } = string.Empty;
             public string NoEntra    { get; init; } = string.Empty;
 
@@ -36,7 +36,7 @@ namespace IxriZo.Cobranza
 
             public int     IdFormaElegida    { get; set; }
 
-            // V2.3: entra lo que SÍ se puede; lo pendiente lleva su forma elegida
+            // Entra lo que SÍ se puede; lo pendiente lleva su forma elegida
             public bool PuedeEntrar => Importe > 0m || (RequiereForma && ImportePendiente > 0m);
 
             /// <summary>
@@ -80,7 +80,7 @@ namespace IxriZo.Cobranza
 
             public bool SinSelloDeDocumento { get; set; }
 
-            // ─── BLOQUE 5 (C228): la mitad del problema ───
+            // ─── La mitad del problema ───
             // Las de arriba se GUARDARON pero sin movimiento de caja. Estas de abajo no
             // se guardaron siquiera: el botón «Guardar complementos» no las alcanza.
             public int SinTimbrar { get; set; }
@@ -252,7 +252,7 @@ namespace IxriZo.Cobranza
                 if (c == null || c.IdPagoCFDI <= 0) continue;
                 try
                 {
-                    // V2.3: el pendiente lleva la forma que se eligió
+                    // El pendiente lleva la forma que se eligió
                     if (c.RequiereForma && c.IdFormaElegida > 0)
                     {
                         var fij = FijarFormaDelPago(c.IdPagoCFDI, c.IdFormaElegida);
