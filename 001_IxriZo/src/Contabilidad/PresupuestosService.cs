@@ -11,7 +11,7 @@ using IxriZo.Helpers;
 namespace IxriZo.Contabilidad;
 
 /// <summary>
-/// Capa de datos del presupuesto contable (Fase 3C). Convive con los presupuestos
+/// Capa de datos del presupuesto contable. Convive con los presupuestos
 /// "informales" de <c>PuntoDeVentaService</c> (otra cosa, reordenamiento de productos):
 /// remiten al mismo libro entre sí, aquí con el nombre propio "presupuesto contable".
 /// </summary>
@@ -334,7 +334,7 @@ INSERT INTO dbo.PresupuestoRenglones (IdPresupuesto, Cuenta, IdCentroCosto, Mes,
     /// se convierten al SIGNO ECONÓMICO de la fila del EdR —un ingreso en positivo, un
     /// costo o un gasto en negativo, sea cual sea su movimiento de crédito o débito: un
     /// descuento sobre ventas resta al ingreso y una devolución de compra abona al costo
-    /// (PR2 review 2026-06) — y se restringen al estado de resultados del
+    /// — y se restringen al estado de resultados del
     /// día: es lo que el presupuesto compara, la facturación diaria del POS es otra fuente y
     /// aún no va a la contabilidad formal.
     /// </summary>
@@ -387,7 +387,7 @@ INSERT INTO dbo.PresupuestoRenglones (IdPresupuesto, Cuenta, IdCentroCosto, Mes,
             // un costo de venta el efecto es negativo, así que sin esta conversión su real
             // salía negativo y se comparaba contra su propio presupuesto con el signo
             // cambiado, haciendo más el consumo de presupuesto y la utilización de una
-            // empresa mayorista (PR2 review 2026-06).
+            // empresa mayorista.
             decimal importe = EstadosFinancieros.SumaAIngresos(rubro, c.Naturaleza) ? efecto : -efecto;
 
             // Zero results are left out, just as Guardar drops zero amounts, so neither side of

@@ -11,7 +11,6 @@ namespace IxriZo.Etiquetas
     /// V59.35c: TODAS las consultas son por SqlCommand explícito sobre la transacción o la
     /// conexión. La detección de columnas a través de ExecuteQuery (wrapper sobre Dapper)
     /// se colgaba; el SqlCommand directo responde de inmediato.
-    /// Es el mismo patrón ya probado de OT540/EtiquetaPrecioRepo.
     /// </summary>
     internal static class EtiquetaOrigenesRepo
     {

@@ -12,7 +12,7 @@ namespace IxriZo.Inventario
 {
     // ─────────────────────────────────────────────────────────────────────
     // FrmPreviewOrdenCompra — Vista previa editable de OCs antes de guardar
-    // RF-IA1: Panel IA expandible
+    // Panel IA expandible
     // Proveedores + CantidadFinal pre-cargada por IA. Editable antes de guardar.
     // ─────────────────────────────────────────────────────────────────────
     internal sealed class FrmPreviewOrdenCompra : DevExpress.XtraBars.Ribbon.RibbonForm
@@ -392,7 +392,7 @@ namespace IxriZo.Inventario
             e.Appearance.ForeColor = fore;
         }
 
-        // RF-IA1: Muestra IA por encima de grids, iniciando expandido
+        // Muestra IA por encima de grids, iniciando expandido
         private void MostrarPanelIA(bool tuvoIA, AnalisisStockIA? analisis)
         {
             // tuvoIA true with no analysis means AI is configured but produced nothing. tuvoIA

@@ -273,7 +273,7 @@ WHERE v.[{s.VentasFechaCol}] >= @desde AND v.[{s.VentasFechaCol}] < DATEADD(DAY,
                     if (r.VentasNetas > 0 && r.Cogs > 0)
                         r.UtilidadCostoPct = Math.Round((r.VentasNetas - r.Cogs) / r.Cogs * 100m, 2);
 
-                    // Una sola definición de beneficio neto (CU3): si existe la función de
+                    // Una sola definición de beneficio neto: si existe la función de
                     // utilidad del periodo, el tablero toma de ella la venta neta y el costo.
                     try
                     {
