@@ -9,7 +9,7 @@ using IxriZo.Helpers;
 namespace IxriZo.Contabilidad
 {
     /// <summary>
-    /// Fase 4 del plan de DIOT (V689): la proporción del IVA de un mes. Lee la proporción sugerida del
+    /// La proporción del IVA de un mes (V689). Lee la proporción sugerida del
     /// libro IVA (<see cref="ProporcionMesDiot"/>) y la guarda con su trazabilidad.
     /// </summary>
     public static class DiotProporcionService

@@ -10,7 +10,7 @@ using Microsoft.Data.SqlClient;
 namespace IxriZo.Contabilidad;
 
 /// <summary>
-/// Acceso a la Fase 14: el catálogo de <i>Razones sociales</i>, la fecha de separación, y la resolución
+/// Acceso al catálogo de <i>Razones sociales</i>, la fecha de separación, y la resolución
 /// de qué razón social le corresponde a cada caja. Cada póliza y cada documento viaja con la razón social
 /// que le corresponde — y <b>sin mezclarse</b> con la otra.
 ///
@@ -28,7 +28,7 @@ public static class RazonesSocialesService
             "SELECT CASE WHEN OBJECT_ID(N'dbo.RazonesSociales','U') IS NULL THEN 0 ELSE 1 END");
 
     /// <summary>
-    /// Si el catálogo existe, o sea que la Fase 14 se instaló en esta base. El formulario lo consulta antes
+    /// Si el catálogo existe, o sea que su migración se instaló en esta base. El formulario lo consulta antes
     /// que nada, porque las bases se migran en escalera y este módulo no es el primero ni el último.
     /// </summary>
     public static bool EsquemaDisponible()
@@ -81,7 +81,7 @@ public static class RazonesSocialesService
     {
         using var cnn = SqlConnectionFactory.OpenNew();
 
-        // El uso se cuenta SOLO donde la columna existe. En una base sin la Fase 14 cerrada no había esta
+        // El uso se cuenta SOLO donde la columna existe. En una base sin esa migración no había esta
         // columna en Pólizas, y la grilla no abría — y con ella, no se podía correr la migración.
         bool hayPolizas = HayColumna(cnn, null, "Polizas", "IdRazonSocial");
         bool hayActivos = HayColumna(cnn, null, "ActivosFijos", "IdRazonSocial");
