@@ -20,8 +20,8 @@ namespace IxriZo.Farmacia
     {
         /// <summary>
         /// Columnas nuevas de LogCOFEPRIS (CedulaMedico, DomicilioPaciente, Lote,
-        /// FechaCaducidad y RegistroSanitario) se incorporaron con la migración
-        /// FASE 1. Si la BD aún no ha corrido esa migración, el INSERT debe
+        /// FechaCaducidad y RegistroSanitario) se incorporaron con una migración.
+        /// Si la BD aún no ha corrido esa migración, el INSERT debe
         /// caer al set anterior de columnas en lugar de fallar entero.
         /// </summary>
         private static HashSet<string>? _colsOpcionales;
@@ -87,7 +87,7 @@ namespace IxriZo.Farmacia
                 string periodo = IxriZo.Configuracion.HorarioSistema.Ahora().ToString("yyyy-MM", CultureInfo.InvariantCulture);
 
                 // Columnas obligatorias/siempre presentes + opcionales nuevas
-                // (FASE 1) que se añaden solo si la BD ya tiene su migración,
+                // que se añaden solo si la BD ya tiene su migración,
                 // para no romper el INSERT en BDs aún sin actualizar.
                 var opc = ColumnasOpcionales(trx);
                 // The cols and vals lists are kept position-aligned. Each optional column appends
@@ -270,7 +270,7 @@ namespace IxriZo.Farmacia
 
         /// <summary>
         /// Determina en una sola vez qué columnas de enriquecimiento existen en
-        /// LogCOFEPRIS (migración FASE 1 aplicada). El resultado se cachea: la
+        /// LogCOFEPRIS (migración aplicada). El resultado se cachea: la
         /// estructura de la tabla no cambia en caliente, y así se evita una
         /// consulta por columna en cada movimiento.
         /// </summary>

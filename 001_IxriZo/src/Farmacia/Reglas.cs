@@ -106,7 +106,7 @@ namespace IxriZo.Farmacia
         public string UsuarioAlta { get; set; } = "";
         // Tope legal de la clasificación para el tope efectivo del artículo.
         public int? MaxUnidadesClasificacion { get; set; }
-        // Regla de prescripción del artículo (FASE 2), heredada de la
+        // Regla de prescripción del artículo, heredada de la
         // clasificación a menos que se sobreescriba por artículo.
         public int? IdTipoRecetaRequerida { get; set; }
 
@@ -284,7 +284,7 @@ namespace IxriZo.Farmacia
         /// The period uses the "yyyy-MM" format written by RegistrarSiControlado.
         /// </summary>
         public string PeriodoReporte { get; set; } = "";
-        // ---- Campos enriquecidos para el archivo electrónico COFEPRIS (FASE 1) ----
+        // ---- Campos enriquecidos para el archivo electrónico COFEPRIS ----
         public string CedulaMedico { get; set; } = "";
         public string DomicilioPaciente { get; set; } = "";
         public string Lote { get; set; } = "";

@@ -6,7 +6,7 @@
     {
         /// <summary>
         /// CRUD de Franquiciatarios + consulta de si existe la tabla (para que
-        /// arrancar la app sobre una BD sin la migración de Fase 1 no se caiga).
+        /// arrancar la app sobre una BD sin la migración no se caiga).
         /// </summary>
         public static class FranquiciatariosService
         {
