@@ -22,7 +22,7 @@ namespace IxriZo.Restaurante
         // La lista de tiendas sale de MesasTiendaService: la MISMA que usa
         // el mapa de mesas.
 
-        // Tienda efectiva (Fase 4.4) — ver TiendaRestauranteUi / TiendaRestaurante.
+        // Tienda efectiva — ver TiendaRestauranteUi / TiendaRestaurante.
         private IxriZo.Core.Restaurante.TiendaRestaurante.Alcance _alcanceTienda;
         private readonly ComisionService _service = new ComisionService();
         private readonly List<MesasTiendaService.OpcionTienda> _tiendas = new List<MesasTiendaService.OpcionTienda>();
@@ -61,7 +61,7 @@ namespace IxriZo.Restaurante
         }
 
         // ═════════════════════════════════════════════════════════════════════
-        //  ALCANCE POR TIENDA (Fase 4.4)
+        //  ALCANCE POR TIENDA
         // ═════════════════════════════════════════════════════════════════════
         private void CargarTiendas()
         {

@@ -15,7 +15,7 @@ using Microsoft.Data.SqlClient;
 namespace IxriZo.Restaurante
 {
     /// <summary>
-    /// Operación para la encargada del restaurante (issue #15): revisar los
+    /// Operación para la encargada del restaurante: revisar los
     /// kits y los slots de cada uno. Barra de botones arriba y la lista debajo.
     ///
     /// La edición de slots se hace desde aquí sin tocar código.
@@ -182,8 +182,8 @@ namespace IxriZo.Restaurante
         ///
         /// La condición que SÍ importa es «ya se vendió». Si el kit ya pasó por
         /// caja, las líneas guardan IdKitSlot y un borrado duro dejaría inválidas
-        /// las referencias FK que sostienen la atribución y las devoluciones
-        /// (#15). En ese caso se desactivan los huecos en vez de borrarlos.
+        /// las referencias FK que sostienen la atribución y las devoluciones.
+        /// En ese caso se desactivan los huecos en vez de borrarlos.
         /// Todo va en una transacción: si algo falla, no se deja a medias.
         /// </summary>
         private void DesmarcarKit()

@@ -8,7 +8,7 @@ namespace IxriZo.Restaurante;
 /// <summary>
 /// Meseros del restaurante.
 ///
-/// Modelo V246 (Fase 3) — un mesero y un usuario son la MISMA persona:
+/// Modelo V246 — un mesero y un usuario son la MISMA persona:
 ///   • <c>Usuarios</c> guarda la credencial (login, PIN del restaurante)
 ///   • <c>Meseros</c> guarda lo de la operación
 ///
@@ -1250,7 +1250,7 @@ WHERE  IdMesero = @id", cnn, tx))
 
     /// <summary>
     /// El alta en una base donde los meseros todavía viven en su propia tabla. Mismo
-    /// comportamiento de antes de la Fase 3 — una ficha con su PIN en <c>Codigo</c>.
+    /// comportamiento de antes de V246 — una ficha con su PIN en <c>Codigo</c>.
     /// </summary>
     private static int GuardarMeseroLegado(SqlConnection cnn, SqlTransaction tx, DatosMesero d, string nombre, string apellidos)
     {
