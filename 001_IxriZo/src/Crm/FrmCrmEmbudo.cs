@@ -20,13 +20,13 @@ using Tarjeta = IxriZo.Core.Crm.TableroCrm.Tarjeta;
 namespace IxriZo.Crm;
 
 /// <summary>
-/// El embudo de ventas: una columna por etapa, una tarjeta por prospecto
-/// (1.5.23 §5.4). Se arrastran de una etapa a otra; el lugar donde se
+/// El embudo de ventas: una columna por etapa, una tarjeta por prospecto.
+/// Se arrastran de una etapa a otra; el lugar donde se
 /// suelta solo decide la etapa.
 ///
 /// <para>Presentación pura: trae lo que pinta y ordena, y reconsulta tras
 /// toda acción; el motor decide si procede y los permisos los cobra el
-/// servicio (1.9.354).</para>
+/// servicio.</para>
 /// </summary>
 public sealed partial class FrmCrmEmbudo : XtraForm
 {
@@ -42,7 +42,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
         ConfigurarUi();
     }
 
-    /// <summary>El camino del escritorio: 1.9.355.</summary>
+    /// <summary>El camino del escritorio.</summary>
     private void ConfigurarUi()
     {
         tileView1.TileTemplate.Clear();
@@ -82,7 +82,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
                          ctx.VerTodos ? "(todos)" : "(los míos)");
         });
         // Ver a todos es un permiso aparte: sin él, el vendedor filtra su
-        // propio embudo por giro y no elige dueño (1.9.344 §10).
+        // propio embudo por giro y no elige dueño.
         lblVendedor.Visible = lueVendedor.Visible = ctx.VerTodos;
         // Until this point, EditValueChanged from filling the lookups does not schedule queries.
         _listo = true;
@@ -152,8 +152,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
     }
 
     /// <summary>Una columna por etapa activa o con tarjetas, en su orden;
-    /// lo que no tiene etapa —un prospecto de alta anterior a 1.9.337—
-    /// queda en «Sin etapa».</summary>
+    /// lo que no tiene etapa queda en «Sin etapa».</summary>
     private void ArmarColumnas(IReadOnlyList<Tarjeta> tarjetas)
     {
         var porEtapa = tarjetas
@@ -176,7 +175,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
                     e.Nombre + (e.Activo ? "" : " (desactivada)"),
                     porEtapa.GetValueOrDefault(e.Id))
             };
-            // Cabe meter un prospecto sin oportunidad directo aquí — 1.9.349.
+            // Cabe meter un prospecto sin oportunidad directo aquí.
             if (e.Activo && !EtapaCrm.EsCerrada(e))
             {
                 grupo.FooterButton.Visible = DevExpress.Utils.DefaultBoolean.True;
@@ -195,7 +194,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
     }
 
     /// <summary>«Prospecto   3  ·  $120,000»; el monto lo ponen sobre todo las
-    /// oportunidades que resumió el servicio (1.9.343).</summary>
+    /// oportunidades que resumió el servicio.</summary>
     internal static string TituloColumna(string nombre, List<Tarjeta>? tarjetas)
     {
         // A null or empty list gives the name alone. Three cards worth 50,000, 40,000 and 30,000
@@ -275,7 +274,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
     }
 
     // ------------------------------------------------------------------
-    // Mover de verdad (1.5.23 §5.4.b)
+    // Mover de verdad
     // ------------------------------------------------------------------
 
     /// <summary>Una oportunidad se mueve directo; con varias se pregunta
@@ -400,7 +399,7 @@ public sealed partial class FrmCrmEmbudo : XtraForm
     }
 
     /// <summary>El botón del pie de la columna crea el prospecto en esa
-    /// etapa (1.9.349): tarjetas y columna siguen a los datos.</summary>
+    /// etapa: tarjetas y columna siguen a los datos.</summary>
     private void tileView1_GroupFooterButtonClick(object sender,
         GroupFooterButtonClickEventArgs e)
     {

@@ -14,7 +14,7 @@ using DevExpress.XtraEditors;
 
 namespace IxriZo.Crm;
 
-/// <summary>El reporte de embudo (fase 4): para dirección Y para el vendedor — cada
+/// <summary>El reporte de embudo: para dirección Y para el vendedor — cada
 /// quien ve lo suyo con el contexto que traiga. Conteo y monto de lo abierto / ganado
 /// / perdido, la tasa de cierre, y el PONDERADO: lo que el embudo vale en serio, no en
 /// promesa. Solo lectura — las oportunidades se mueven en la ficha del prospecto.</summary>

@@ -11,8 +11,8 @@ using IxriZo.Helpers;
 namespace IxriZo.Estacionamiento
 {
     /// <summary>
-    /// Acceso a datos del cobro de boletos de estacionamiento (Fase B del
-    /// plan). Todo el anclaje de fechas y la tarifa única salen de aquí, y
+    /// Acceso a datos del cobro de boletos de estacionamiento.
+    /// Todo el anclaje de fechas y la tarifa única salen de aquí, y
     /// todo se calcula con la hora del servidor.
     /// </summary>
     public sealed class EstacionamientoService
@@ -477,7 +477,7 @@ VALUES (@b, ISNULL((SELECT MAX(Linea) FROM dbo.EstBoletoConceptos WHERE IdBoleto
         /// transacción (anclaje actualizado y único, sin carrera con otra
         /// caja), recalcula, y genera una venta normal — folio de
         /// FolioService.GenerarFolio, renglones en DetalleVentas y pago —
-        /// bajo el flujo común de cajas de la Fase A.
+        /// bajo el flujo común de cajas.
         /// </summary>
         public int CerrarBoleto(int idBoleto, int idFormaPago, int idTienda, int idCaja,
                                 int idUsuario, out decimal importeCobrado,
@@ -713,7 +713,7 @@ WHERE  IdBoleto = @id AND ISNULL(Activo,1) = 1 ORDER BY Linea, IdConcepto";
         }
 
         /// <summary>
-        /// Pago al corriente: con el esquema por caja de la Fase A en base se
+        /// Pago al corriente: con el esquema por caja en base se
         /// expresa igual que VentaService; si no, queda el INSERT mínimo de
         /// siempre para no romper el cobro.
         /// </summary>
