@@ -9,7 +9,7 @@ namespace IxriZo.Ventas;
 /// NO altera funcionalidad: sólo entrega fuente, colores, botones con tamaño mínimo
 /// táctil y el color guardado (ArgbColor) usado por artículos y grupos.
 ///
-/// 1.9.345: se agrega una paleta FORMAL (azules serios + grises neutros) en lugar del
+/// Se agrega una paleta FORMAL (azules serios + grises neutros) en lugar del
 /// negro / verde neón / naranja saturado del tema oscuro anterior.
 ///  - Acento / Exito / Peligro mantienen semántica pero pasan a colores corporativos.
 ///  - El color GUARDADO de cada artículo y grupo (tile, línea de ticket, subtotal) NO
@@ -146,7 +146,7 @@ public static class TemaTouch
     }
 
     // ------------------------------------------------------------------
-    // 1.9.347 — Acciones del POS tradicional.
+    // Acciones del POS tradicional.
     //
     // Cobrar como acción principal, devolución con texto rojo-peligro y
     // botones neutros. Antes la gran mayoría usaba Estilo(...) con color FIJO,
