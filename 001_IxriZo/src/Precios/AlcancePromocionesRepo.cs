@@ -10,7 +10,7 @@ using System.Linq;
 namespace IxriZo.Precios;
 
 /// <summary>
-/// Acceso al alcance de las promociones (Sección 3.18.5): el UsuarioPromociones de la sesión
+/// Acceso al alcance de las promociones: el UsuarioPromociones de la sesión
 /// en curso y la lectura y escritura de las tablas de alcance por tiendas, almacenes y niveles de precio.
 ///
 /// En una base anterior a las migraciones el escribir exige que la tabla exista cuando el documento
@@ -159,7 +159,7 @@ public static class AlcancePromocionesRepo
     }
 
     /// <summary>
-    /// Reemplaza los niveles de precio a los que aplica un documento (Secciones 3.18.5 y 3.28). Va por
+    /// Reemplaza los niveles de precio a los que aplica un documento. Va por
     /// separado del alcance de tiendas. Vacio = todos los niveles. El caller verifica
     /// <see cref="ExigirPuedeGuardar"/> dentro de la transaccion.
     /// </summary>
@@ -263,7 +263,7 @@ public static class AlcancePromocionesRepo
     // ---------------- Lo que ve cada tienda ----------------
 
     /// <summary>
-    /// Propiedad de cada registro de una tabla para el usuario (Sección 3.18.5, Qué ve cada tienda).
+    /// Propiedad de cada registro de una tabla para el usuario (qué ve cada tienda).
     /// Devuelve null si la sesion no tiene restriccion.
     /// </summary>
     public static Dictionary<int, PropiedadPromocion>? Propiedades(TablaAlcance t, UsuarioPromociones usuario)

@@ -5,7 +5,7 @@ using Microsoft.Data.SqlClient;
 namespace IxriZo.Precios;
 
 /// <summary>
-/// 3.18.4 — AsegurarTablas: crea las tablas de combos si no existen.
+/// AsegurarTablas: crea las tablas de combos si no existen.
 /// </summary>
 public static class ComboSchemaHelper
 {
@@ -62,8 +62,7 @@ BEGIN
     )
 END");
 
-        // Niveles de precio en los que aplica cada combo. Sin filas = todos
-        // (Secciones 3.18.5 y 3.28).
+        // Niveles de precio en los que aplica cada combo. Sin filas = todos.
         EjecutarDDL(@"
 IF OBJECT_ID('dbo.CombosNivel','U') IS NULL
 BEGIN

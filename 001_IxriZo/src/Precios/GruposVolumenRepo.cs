@@ -9,7 +9,7 @@ using IxriZo.Helpers;
 namespace IxriZo.Precios
 {
     /// <summary>
-    /// v1.9.320.100. Grupo con nombre visible y miembros (catálogo dbo.GruposVolumen /
+    /// Grupo con nombre visible y miembros (catálogo dbo.GruposVolumen /
     /// dbo.GruposVolumenMiembro). La unión de los miembros de los grupos activos es la
     /// "clave" de agrupado de <see cref="VolumenAgrupado"/>: Clave(artículo, tipo) devuelve
     /// el Id del grupo, de forma que todo artículo del mismo grupo cae en el mismo tramo.
@@ -29,7 +29,7 @@ namespace IxriZo.Precios
         public List<VolumenAgrupado.Miembro> Miembros { get; set; } = new();
     }
 
-    // v1.9.320.105. Traslape entre grupos: la configuración
+    // Traslape entre grupos: la configuración
     // POS_VOLUMEN_TRASLAPE decide qué pasa si un artículo está en dos grupos activos:
     // 'Programa' lo deja al programa, 'Permitir' lo deja acumular en
     // los dos grupos (la compra cuenta en ambos tramos), 'Error' rechaza.
@@ -177,7 +177,7 @@ namespace IxriZo.Precios
                 .GroupBy(m => (m.Ambito, m.IdAmbito, Texto: VolumenAgrupado.NormalizarTexto(m.Texto)))
                 .Select(x => x.First()).ToList();             // sin duplicados
 
-            // v1.9.320.105. Criterio de traslape: un artículo en dos grupos con miembros que
+            // Criterio de traslape: un artículo en dos grupos con miembros que
             // sí existen y el grupo activo. Solo el grupo que se arma (o se reactiva) revisa
             // contra los demás; si hay traslape, el criterio manda. Se consulta la base ANTES
             // de guardar: un grupo ya traslapado nunca se guarda en la política Error.
@@ -282,7 +282,7 @@ namespace IxriZo.Precios
         }
 
         /// <summary>
-        /// v1.9.320.105. Grupos ACTIVOS distintos de <paramref name="idGrupo"/> que comparten
+        /// Grupos ACTIVOS distintos de <paramref name="idGrupo"/> que comparten
         /// al menos un artículo con los miembros dados (resuelto contra
         /// <see cref="AgrupadorArticulosRepo.ArticulosDe"/>). String vacío si no hay traslape.
         /// Solo se mira el criterio Error; en Programa y Permitir el programa trata el traslape

@@ -7,7 +7,7 @@ namespace IxriZo.Precios;
 /// Helper para crear o actualizar las tablas de Ofertas en la BD.
 /// Llamar una sola vez al arrancar (CreateAll en Program.cs).
 ///
-/// v1.9.331.110 — Reescrito. Versiones anteriores de este archivo contenían SQL
+/// Reescrito. Versiones anteriores de este archivo contenían SQL
 /// casi idéntico al de <see cref="FrmOfertas.ActualizarTablaOfertas"/> (alineación
 /// con TipoDescuento / MontoDescuento). Se unifica aquí para que FrmOfertas se
 /// quede sólo como pantalla de captura.
@@ -17,11 +17,11 @@ namespace IxriZo.Precios;
 ///   • dbo.OfertasAlcance      — qué sucursales/almacenes recibe la oferta
 ///                                (IdTienda/IdAlmacen, ambos NULL = todas)
 ///   • dbo.OfertasDetalle      — qué artículos están en la oferta (TODOS OBLIG.
-///                                APLICAN, v1.9.321.103; toda oferta las tiene)
+///                                APLICAN; toda oferta las tiene)
 ///   • dbo.OfertasNivel        — sobreposición del precio de venta a un nivel
 ///   • Columnas opcionales que se rebicieron en versiones internas:
 ///       TipoDescuento            ('P' = porcentaje, 'M' = monto en pesos)
-///       MontoDescuento           (neto con impuestos por unidad, v1.9.320.167)
+///       MontoDescuento           (neto con impuestos por unidad)
 ///       NivelPrecioDestino       (1..N, override de nivel de precio)
 ///       RespetaPrecioMejor       (no rebaja por debajo del nivel real)
 /// </summary>
@@ -79,7 +79,7 @@ IF OBJECT_ID('dbo.Ofertas','U') IS NOT NULL AND COL_LENGTH('dbo.Ofertas','Respet
         // 3) OfertasAlcance — qué sucursal y/o almacén se afecta por oferta.
         //    Si una oferta tiene 0 filas en OfertasAlcance, aplica a TODAS.
         //    Se combina con OfertasDetalle (artículos): la oferta aplica si TODA
-        //    su condición se cumple. v1.9.319.104.
+        //    su condición se cumple.
         EjecutarDDL(@"
 IF OBJECT_ID('dbo.OfertasAlcance','U') IS NULL
 BEGIN
