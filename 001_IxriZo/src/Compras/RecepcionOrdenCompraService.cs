@@ -4,7 +4,7 @@ using System.Linq;
 namespace IxriZo.Compras
 {
     /// <summary>
-    /// Trae recibido y pendiente de órdenes de compra (v1.9.320.62).
+    /// Trae recibido y pendiente de órdenes de compra.
     ///
     /// En persistencia, porque `CompraArticulos` sigue quedando una sola vez por
     /// artículo y todo lo demás lee esta tabla por renglón del detalle; sumar para llegar

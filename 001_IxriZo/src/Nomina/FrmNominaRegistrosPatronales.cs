@@ -6,7 +6,7 @@ using DevExpress.XtraGrid.Views.Base;
 namespace IxriZo.Nomina;
 
 /// <summary>
-/// Configuración de los registros patronales ante el IMSS (nómina/02-Plan §7.1): el registro
+/// Configuración de los registros patronales ante el IMSS: el registro
 /// <c>NRP</c> que el SAT pide en el complemento <c>nomina12:Emisor</c> del CFDI de nómina, y la
 /// prima de riesgo / ISN propios de ese registro cuando la empresa tiene varios.
 /// </summary>
@@ -37,7 +37,7 @@ public partial class FrmNominaRegistrosPatronales : DevExpress.XtraEditors.XtraF
     private void FrmNominaRegistrosPatronales_Load(object? sender, EventArgs e)
     {
         // El selector de la razón social sólo aparece cuando la nómina factura con distintas
-        // razones sociales (nómina/02-Plan §8.4).
+        // razones sociales.
         Contabilidad.SelectorRazonSocial.Cargar(lkpRazon, tlpCeldaRazon, true);
         // The selector is loaded before the list so its visibility is known when a row is
         // selected.

@@ -36,8 +36,7 @@ WHERE p.Estatus = 'APROBADA' AND ISNULL(v.Cancelada, 0) = 0
     }
 
     /// <summary>Excluye el cobro con respuesta de cancelación aprobada: por
-    /// la propia clave ZALTANEX o, como paquetes viejos, por la orden que lleva el cobro
-    /// (Tarea 10).</summary>
+    /// la propia clave ZALTANEX o, como paquetes viejos, por la orden que lleva el cobro.</summary>
     internal static string SqlSinCancelar(bool hayRespuestas)
     {
         // An empty OrderId never matches by order, so only the ZaltanexTxnId key can exclude such a
