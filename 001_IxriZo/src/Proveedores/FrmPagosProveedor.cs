@@ -397,7 +397,7 @@ namespace IxriZo.Proveedores
                 ReciboPagoProveedorUi.ImprimirTrasPago(this, resultadoPago.IdPagoProveedor, resultadoPago.Folio);
         }
 
-        /// <summary>31-M F3: si el pago dejó un saldo residual bajo el máximo, se ofrece cancelarlo. Nunca
+        /// <summary>Si el pago dejó un saldo residual bajo el máximo, se ofrece cancelarlo. Nunca
         /// automático: el usuario decide y el saldo queda asentado en el estado de cuenta con su motivo.</summary>
         private void OfrecerCancelarSaldoResidual(int idCompra)
         {
