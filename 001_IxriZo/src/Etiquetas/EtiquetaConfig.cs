@@ -57,7 +57,7 @@ namespace IxriZo.Etiquetas
         public float FuentePrecio { get; set; } = 10f;
         public float FuenteCodigoBarras { get; set; } = 6f;
 
-        // --- Nuevos campos (V59.11) ------------------------------------------------
+        // --- Nuevos campos ------------------------------------------------
         public bool MostrarFamilia { get; set; } = false;
         public bool MostrarProveedor { get; set; } = false;
         public bool MostrarPrecioMayoreo { get; set; } = false;
@@ -212,7 +212,7 @@ namespace IxriZo.Etiquetas
         }
 
         /// <summary>
-        /// V59.36b: vuelve a reflejar la plantilla activa en las propiedades planas: medidas,
+        /// Vuelve a reflejar la plantilla activa en las propiedades planas: medidas,
         /// impresora, hoja y, por cada campo, si se dibuja y con qué tamańo de letra.
         /// </summary>
         private void EspejarLegacy()
@@ -277,7 +277,7 @@ namespace IxriZo.Etiquetas
             // too.
             c.GarantizarAlguna();
 
-            // Migración (V59.25): normaliza las medidas de todas las plantillas cargadas.
+            // Migración: normaliza las medidas de todas las plantillas cargadas.
             foreach (EtiquetaPlantilla p in c.Plantillas) EtiquetaLayout.NormalizarTodos(p);
 
             return c;

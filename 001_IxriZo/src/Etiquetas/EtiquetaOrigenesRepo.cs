@@ -6,9 +6,9 @@ using IxriZo.Helpers;
 namespace IxriZo.Etiquetas
 {
     /// <summary>
-    /// Consultas de Empleados y Usuarios para el marco de identificaciones (V59.34).
+    /// Consultas de Empleados y Usuarios para el marco de identificaciones.
     ///
-    /// V59.35c: TODAS las consultas son por SqlCommand explícito sobre la transacción o la
+    /// TODAS las consultas son por SqlCommand explícito sobre la transacción o la
     /// conexión. La detección de columnas a través de ExecuteQuery (wrapper sobre Dapper)
     /// se colgaba; el SqlCommand directo responde de inmediato.
     /// </summary>
@@ -94,7 +94,7 @@ SELECT e.IdEmpleado AS Id,
         }
 
         /// <summary>
-        /// Usuarios como persona (V59.35d). Un Usuario no tiene expediente, así que Puesto, RFC,
+        /// Usuarios como persona. Un Usuario no tiene expediente, así que Puesto, RFC,
         /// CURP, NSS y fecha de ingreso se toman del Empleado ligado, si lo hay.
         /// </summary>
         public static DataTable Usuarios(SqlConnection cnn, SqlTransaction tx, bool soloActivos)

@@ -30,7 +30,7 @@ namespace IxriZo.Etiquetas
         /// <param name="impresora">Nombre elegido por el cajero (o vacío = predeterminada).</param>
         /// <param name="error">Motivo si no se pudo imprimir.</param>
         /// <param name="avisos">
-        /// V59.30: avisos no bloqueantes que la impresión haya generado al traducir el diseńo
+        /// Avisos no bloqueantes que la impresión haya generado al traducir el diseńo
         /// a comandos. Fail-soft.
         /// </param>
         public static bool Imprimir(EtiquetaPlantilla plantilla, IReadOnlyList<EtiquetaDatos> cola,
@@ -40,7 +40,7 @@ namespace IxriZo.Etiquetas
             if (plantilla == null) { error = "No hay plantilla de etiqueta."; return false; }
             if (cola == null || cola.Count == 0) { error = "No hay etiquetas que imprimir."; return false; }
 
-            // V59.29: enrutar al lenguaje de la plantilla. Si es comandos, NO se usa
+            // Enrutar al lenguaje de la plantilla. Si es comandos, NO se usa
             // PrintDocument: se manda por la MISMA cola RAW que los tickets.
             if (plantilla.Lenguaje != EtiquetaLenguaje.WindowsDriver)
             {
@@ -48,7 +48,7 @@ namespace IxriZo.Etiquetas
                 // unchanged.
                 EtiquetaTrabajo tb = EtiquetaComandos.Generar(plantilla, cola, new EtiquetaRasterizadorGdi());
                 if (!tb.Ok) { error = tb.Motivo; return false; }
-                // V59.30: lo que el lenguaje de comandos omite se expone como aviso
+                // Lo que el lenguaje de comandos omite se expone como aviso
                 // en vez de omitirlo en silencio.
                 avisos?.AddRange(tb.Avisos);
                 // An empty printer name is passed straight to the raw sender here, without
@@ -68,7 +68,7 @@ namespace IxriZo.Etiquetas
 
             if (plantilla.ModoHoja)
             {
-                // V59.11: cantidad de etiquetas calculada con los márgenes reales.
+                // Cantidad de etiquetas calculada con los márgenes reales.
                 (cols, rows) = plantilla.CalcularColumnasFilas();
 
                 // El papel es la hoja completa.
