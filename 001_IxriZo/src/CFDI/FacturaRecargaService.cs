@@ -8,7 +8,7 @@ using IxriZo.Helpers;
 namespace IxriZo.CFDI
 {
     /// <summary>
-    /// E021: calcular si un ticket se factura completo o se deja como Nota de remisión.
+    /// Calcular si un ticket se factura completo o se deja como Nota de remisión.
     /// </summary>
     internal static class FacturaRecargaService
     {

@@ -156,7 +156,7 @@ namespace IxriZo.Inventario
         /// <summary>
         /// Al capturar la PRIMERA pasada de una magnitud, la verificación se invalida: si había una
         /// segunda guardada para la misma magnitud, deja de coincidir y hay que volver a verificar —
-        /// porque esa segunda captura se hizo sobre la cifra anterior, no sobre la nueva (B10.4).
+        /// porque esa segunda captura se hizo sobre la cifra anterior, no sobre la nueva.
         /// </summary>
         private static string InvalidarVerificacionSql(SqlConnection cnn, SqlTransaction? tx, bool esAuxiliar, int pasada)
         {
@@ -611,7 +611,7 @@ namespace IxriZo.Inventario
         }
 
         /// <summary>
-        /// Anula todas las capturas activas de un renglón (B10.1): las marca inactivas y
+        /// Anula todas las capturas activas de un renglón: las marca inactivas y
         /// deja en NULL el acumulado de la ficha. Conserva la bitácora — nada se borra físicamente. Devuelve
         /// cuántas capturas se anularon.
         /// </summary>

@@ -21,7 +21,7 @@ public partial class FrmRecetasProduccion : XtraForm
     private int _idPT;
     private readonly DataTable _dt = new();
 
-    // N213 / N214 — etapa de producción de cada componente (catálogo EtapasProduccion).
+    // Etapa de producción de cada componente (catálogo EtapasProduccion).
     private List<EtapasProduccionService.Etapa> _etapas = new();
 
     public FrmRecetasProduccion()
@@ -52,7 +52,7 @@ public partial class FrmRecetasProduccion : XtraForm
 
     private void FrmRecetasProduccion_Load(object? sender, EventArgs e)
     {
-        // N182 (punto 44) — la columna «Etapa» de la grilla lee el catálogo EtapasProduccion.
+        // La columna «Etapa» de la grilla lee el catálogo EtapasProduccion.
         try
         {
             // The table is probed first so a missing stage catalog leaves _etapas empty without an
@@ -84,7 +84,7 @@ public partial class FrmRecetasProduccion : XtraForm
         using var dlg = new FrmImportarRecetasPT();
         dlg.ShowDialog(this);
 
-        // N258 — si la receta del producto que está en pantalla acaba de
+        // Si la receta del producto que está en pantalla acaba de
         // importarse, la pantalla NO se queda con la versión vieja: se recarga
         // y se avisa cuál quedó visible (la importación crea una versión nueva).
         if (_idPT > 0 && dlg.Importados.Contains(_idPT))
@@ -190,7 +190,7 @@ public partial class FrmRecetasProduccion : XtraForm
         if (grid.Columns["MermaPct"] != null)
             grid.Columns["MermaPct"].HeaderText = "% Merma";
 
-        // N213 / N214 — la columna «Etapa» tiene que ser un combo de las etapas
+        // La columna «Etapa» tiene que ser un combo de las etapas
         // del catálogo (si es una caja de texto, la captura se hace a ciegas).
         // La columna autogenerada se reemplaza por un combo ya configurado.
         if (grid.Columns["IdEtapa"] is { } columna && columna is not DataGridViewComboBoxColumn)

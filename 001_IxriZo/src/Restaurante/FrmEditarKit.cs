@@ -72,7 +72,7 @@ namespace IxriZo.Restaurante
                 using (var cn = new SqlConnection(ConexionRouter.CadenaActiva()))
                 {
                     cn.Open();
-                    // Las columnas Zaltanex-only llegan condicionadas (00-C13b-amarre-fijo-zaltanex).
+                    // Las columnas Zaltanex-only llegan condicionadas.
                     bool zaltanex = KitHuecosService.HayColumna(cn, null, "KitSlots", "IdArticuloFijo");
                     // Activo es de KitHuecosZZ: en la Zaltanex vieja no existe y todo el
                     // kit cuenta.
