@@ -957,7 +957,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);", cn))
         }
 
         /// <summary>
-        /// Código de pin CIFRADO con la clave de esta instalación (V717, M4): no se guarda en claro.
+        /// Código de pin CIFRADO con la clave de esta instalación (V717): no se guarda en claro.
         /// Cifrado y no hasheado: reimprimir lo necesita en claro, y quien abre la base
         /// sigue sin poder leerlo — la clave vive fuera de ella.
         /// </summary>
@@ -965,7 +965,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);", cn))
             => string.IsNullOrWhiteSpace(pin) ? (object)DBNull.Value : IxriZo.Helpers.SecretProtector.Protect(pin.Trim());
 
         /// <summary>
-        /// El mensaje de respuesta VIENE de la red (M4): se acomoda a la columna SIEMPRE y se redacta
+        /// El mensaje de respuesta VIENE de la red: se acomoda a la columna SIEMPRE y se redacta
         /// el dato sensible que pueda traer antes de archivarlo.
         /// </summary>
         internal static object MensajeSinCodigo(string mensaje)
@@ -1040,7 +1040,7 @@ SELECT r.TerminalId, r.InvoiceNo, r.Telefono, r.Pin, ISNULL(r.ResponseMessage, N
         }
 
         /// <summary>
-        /// Mensajes de las recargas APROBADAS de la venta, para el cliente (V731, M4).
+        /// Mensajes de las recargas APROBADAS de la venta, para el cliente (V731).
         /// </summary>
         /// <remarks>
         /// El mensaje también puede traer el código, así que se marca si el código de la recarga
