@@ -239,7 +239,7 @@ namespace IxriZo.Precios
 				sqlCommand.Parameters.AddWithValue(n, v);
 			}
 			// A null scalar is read as 0, so that object is treated as missing.
-			bool flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? ((object)0)) == 1;
+			bool flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
 			_existe[clave] = flag;
 			return flag;
 		}

@@ -153,7 +153,7 @@ namespace IxriZo.Ventas
             {
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH('dbo.Ventas','IdVendedor') IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 // The null guard turns a missing scalar into 0, which skips the update.
-                if (Convert.ToInt32(sqlCommand.ExecuteScalar() ?? ((object)(int)0)) != 0)
+                if (Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) != 0)
                 {
                     using SqlCommand sqlCommand2 = new SqlCommand("UPDATE dbo.Ventas SET IdVendedor=@v WHERE IdVenta=@id", trx.Connection, trx);
                     sqlCommand2.Parameters.AddWithValue("@v", idVendedor);
@@ -180,7 +180,7 @@ namespace IxriZo.Ventas
             {
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@t,'IEPS') IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 sqlCommand.Parameters.AddWithValue("@t", "dbo." + tabla);
-                if (Convert.ToInt32(sqlCommand.ExecuteScalar() ?? ((object)(int)0)) == 1)
+                if (Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1)
                 {
                     using SqlCommand sqlCommand2 = new SqlCommand($"UPDATE dbo.[{tabla.Replace("]", "]]")}] SET IEPS = @ieps WHERE [{columnaId.Replace("]", "]]")}] = @id", trx.Connection, trx);
                     sqlCommand2.Parameters.AddWithValue("@ieps", ieps);
@@ -237,7 +237,7 @@ namespace IxriZo.Ventas
             {
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@t,'IEPS') IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 sqlCommand.Parameters.AddWithValue("@t", "dbo." + tabla);
-                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? ((object)(int)0)) == 1;
+                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
             }
             catch (Exception ex)
             {
@@ -284,7 +284,7 @@ namespace IxriZo.Ventas
             {
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@t,'CantidadAuxiliar') IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 sqlCommand.Parameters.AddWithValue("@t", "dbo." + tabla);
-                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? ((object)(int)0)) == 1;
+                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
             }
             catch (Exception ex)
             {
@@ -334,7 +334,7 @@ namespace IxriZo.Ventas
             {
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@t,'IdArticuloTalla') IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 sqlCommand.Parameters.AddWithValue("@t", "dbo." + tabla);
-                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? ((object)(int)0)) == 1;
+                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
             }
             catch (Exception ex)
             {

@@ -80,7 +80,7 @@ WHERE p.Estatus = 'APROBADA' AND ISNULL(v.Cancelada, 0) = 0
             comando.Parameters.AddWithValue("@h", hasta);
             // The result is 2 when @d is Monday 00:00 and @h is Tuesday 00:00: the range includes
             // @d but not @h, so a sale stamped exactly at @h is left out.
-            return Convert.ToDecimal(comando.ExecuteScalar() ?? ((object)decimal.Zero));
+            return Convert.ToDecimal(comando.ExecuteScalar() ?? decimal.Zero);
         }
         catch (Exception ex)
         {
@@ -99,7 +99,7 @@ WHERE p.Estatus = 'APROBADA' AND ISNULL(v.Cancelada, 0) = 0
             using SqlConnection sqlConnection = SqlConnectionFactory.OpenNew("ContarSinResolver");
             var (hayRegistro, conFolio, hayRespuestas) = Sondear(sqlConnection);
             using var comando = new SqlCommand(SqlContarSinResolver(hayRegistro, conFolio, hayRespuestas), sqlConnection);
-            return Convert.ToInt32(comando.ExecuteScalar() ?? ((object)0));
+            return Convert.ToInt32(comando.ExecuteScalar() ?? 0);
         }
         catch (Exception ex)
         {
