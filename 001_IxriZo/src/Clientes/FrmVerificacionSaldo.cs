@@ -419,9 +419,9 @@ ORDER BY
                 // Selection can include negative handles for non-data rows. Those have no
                 // IdCliente and are skipped.
                 if (r < 0) continue;
-                int    id   = Convert.ToInt32((object)gridView.GetRowCellValue(r, "IdCliente"));
-                decimal sc  = Convert.ToDecimal((object)gridView.GetRowCellValue(r, "SaldoCalculado"));
-                decimal dif = Convert.ToDecimal((object)gridView.GetRowCellValue(r, "Diferencia"));
+                int    id   = Convert.ToInt32(gridView.GetRowCellValue(r, "IdCliente"));
+                decimal sc  = Convert.ToDecimal(gridView.GetRowCellValue(r, "SaldoCalculado"));
+                decimal dif = Convert.ToDecimal(gridView.GetRowCellValue(r, "Diferencia"));
 
                 // En "todos" se repara todo; en "seleccionados" solo las filas con diferencia real
                 if (!todos && Math.Abs(dif) <= 0.005m) continue;
