@@ -20,9 +20,9 @@ namespace IxriZo.Precios
 
 		public static (string Join, string Expr) Fragmentos(SqlConnection cnn, string aliasArticulo, int? idCaja, int? idTienda, SqlTransaction trx = null, bool conRespaldo = true, string alias = "prVig")
 		{
-			string text = (Identificador(alias) ? alias : "prVig");
-			string arg = Expresion(cnn, aliasArticulo, idCaja, idTienda, trx, conRespaldo);
-			return ("\nOUTER APPLY (SELECT CAST(" + arg + " AS DECIMAL(18,4)) AS Precio) " + text, text + ".Precio");
+			string aliasSeguro = (Identificador(alias) ? alias : "prVig");
+			string expresion = Expresion(cnn, aliasArticulo, idCaja, idTienda, trx, conRespaldo);
+			return ("\nOUTER APPLY (SELECT CAST(" + expresion + " AS DECIMAL(18,4)) AS Precio) " + aliasSeguro, aliasSeguro + ".Precio");
 		}
 
 		public static string DesempatePrecios(SqlConnection cnn, SqlTransaction trx, string alias)
@@ -94,20 +94,20 @@ namespace IxriZo.Precios
 			{
 				return result;
 			}
-			string text = (Identificador(aliasArticulo) ? aliasArticulo : "a");
+			string aliasArt = (Identificador(aliasArticulo) ? aliasArticulo : "a");
 			try
 			{
 				if (!Tabla(cnn, trx, "Precios"))
 				{
 					return result;
 				}
-				string text2 = (Columna(cnn, trx, "Precios", "NivelPrecio") ? "ISNULL(p.NivelPrecio,1)" : "1");
-				string text3 = (Columna(cnn, trx, "Precios", "CantidadMinima") ? ", ISNULL(p.CantidadMinima,1) DESC" : "");
-				string text4 = (Columna(cnn, trx, "Precios", "FechaUltimaModificacion") ? ", p.FechaUltimaModificacion DESC" : "");
-				string text5 = $"(SELECT CASE WHEN f.Precio > 0 THEN f.Precio END FROM (\r\n    SELECT TOP 1 p.Precio FROM dbo.Precios p\r\n    WHERE p.ListaPrecioId = {idListaForzada.Value.ToString(CultureInfo.InvariantCulture)} AND p.ArticuloId = {text}.IdArticulo AND ISNULL(p.Activo, 1) = 1{FiltroCantidad(cnn, trx, "p")}\r\n    ORDER BY {text2} ASC{text3}{text4}{DesempatePrecios(cnn, trx, "p")}) f)";
+				string ordenNivel = (Columna(cnn, trx, "Precios", "NivelPrecio") ? "ISNULL(p.NivelPrecio,1)" : "1");
+				string ordenCantidad = (Columna(cnn, trx, "Precios", "CantidadMinima") ? ", ISNULL(p.CantidadMinima,1) DESC" : "");
+				string ordenFecha = (Columna(cnn, trx, "Precios", "FechaUltimaModificacion") ? ", p.FechaUltimaModificacion DESC" : "");
+				string precioForzado = $"(SELECT CASE WHEN f.Precio > 0 THEN f.Precio END FROM (\r\n    SELECT TOP 1 p.Precio FROM dbo.Precios p\r\n    WHERE p.ListaPrecioId = {idListaForzada.Value.ToString(CultureInfo.InvariantCulture)} AND p.ArticuloId = {aliasArt}.IdArticulo AND ISNULL(p.Activo, 1) = 1{FiltroCantidad(cnn, trx, "p")}\r\n    ORDER BY {ordenNivel} ASC{ordenCantidad}{ordenFecha}{DesempatePrecios(cnn, trx, "p")}) f)";
 				// The forced list comes before every other source, and when it yields nothing the
 				// normal expression still decides.
-				return $"COALESCE({text5}, {result})";
+				return $"COALESCE({precioForzado}, {result})";
 			}
 			catch (Exception ex)
 			{
@@ -118,89 +118,89 @@ namespace IxriZo.Precios
 
 		public static string Expresion(SqlConnection cnn, string aliasArticulo, int? idCaja, int? idTienda, SqlTransaction trx = null, bool conRespaldo = true)
 		{
-			string text = (Identificador(aliasArticulo) ? aliasArticulo : "a");
+			string aliasArt = (Identificador(aliasArticulo) ? aliasArticulo : "a");
 			// With conRespaldo false the final fallback is NULL, so callers can tell "no price
 			// found" apart from a base price of zero.
-			string text2 = (conRespaldo ? ("ISNULL(" + text + ".PrecioVenta, 0)") : "NULL");
+			string respaldo = (conRespaldo ? ("ISNULL(" + aliasArt + ".PrecioVenta, 0)") : "NULL");
 			try
 			{
 				if (!Tabla(cnn, trx, "Precios"))
 				{
-					return text2;
+					return respaldo;
 				}
-				List<string> list = new List<string>();
+				List<string> fuentes = new List<string>();
 				if (Tabla(cnn, trx, "PreciosVolumen"))
 				{
 					// Volume prices are matched for a quantity of one, and the highest
 					// CantidadMinima wins; for example tiers at minimum 0 and 1 both match, and
 					// the tier at 1 is picked.
-					list.Add($"(SELECT CASE WHEN v.Precio > 0 THEN v.Precio END FROM (\r\n    SELECT TOP 1 pv.Precio FROM dbo.PreciosVolumen pv\r\n    WHERE pv.IdArticulo = {text}.IdArticulo AND pv.Activo = 1\r\n      AND 1 >= pv.CantidadMinima AND (1 <= ISNULL(pv.CantidadMaxima, 1))\r\n    ORDER BY pv.CantidadMinima DESC{DesempateVolumen(cnn, trx, "pv")}) v)");
+					fuentes.Add($"(SELECT CASE WHEN v.Precio > 0 THEN v.Precio END FROM (\r\n    SELECT TOP 1 pv.Precio FROM dbo.PreciosVolumen pv\r\n    WHERE pv.IdArticulo = {aliasArt}.IdArticulo AND pv.Activo = 1\r\n      AND 1 >= pv.CantidadMinima AND (1 <= ISNULL(pv.CantidadMaxima, 1))\r\n    ORDER BY pv.CantidadMinima DESC{DesempateVolumen(cnn, trx, "pv")}) v)");
 				}
-				bool flag = Columna(cnn, trx, "Precios", "FechaUltimaModificacion");
+				bool hayFecha = Columna(cnn, trx, "Precios", "FechaUltimaModificacion");
 				string filtroCantidad = FiltroCantidad(cnn, trx, "p");
 				// FechaUltimaModificacion is added without checking it exists, which is why the
-				// register and store branches below require flag.
-				string text3 = ((!Columna(cnn, trx, "Precios", "NivelPrecio")) ? string.Empty : "ISNULL(p.NivelPrecio,1) ASC, ") + ((!Columna(cnn, trx, "Precios", "CantidadMinima")) ? string.Empty : "ISNULL(p.CantidadMinima,1) DESC, ") + "p.FechaUltimaModificacion DESC" + DesempatePrecios(cnn, trx, "p");
+				// register and store branches below require hayFecha.
+				string orden = ((!Columna(cnn, trx, "Precios", "NivelPrecio")) ? string.Empty : "ISNULL(p.NivelPrecio,1) ASC, ") + ((!Columna(cnn, trx, "Precios", "CantidadMinima")) ? string.Empty : "ISNULL(p.CantidadMinima,1) DESC, ") + "p.FechaUltimaModificacion DESC" + DesempatePrecios(cnn, trx, "p");
 				// The order in which sources are added is the COALESCE priority: volume price,
 				// then register list, then store list, then PreciosArticulo, then the fallback.
-				if (flag && idCaja.HasValue && idCaja.Value > 0 && Tabla(cnn, trx, "AsignacionListaCaja"))
+				if (hayFecha && idCaja.HasValue && idCaja.Value > 0 && Tabla(cnn, trx, "AsignacionListaCaja"))
 				{
-					list.Add($"(SELECT CASE WHEN c.Precio > 0 THEN c.Precio END FROM (\r\n    SELECT TOP 1 p.Precio\r\n    FROM dbo.AsignacionListaCaja alc\r\n    INNER JOIN dbo.Precios p ON p.ListaPrecioId = alc.IdListaPrecio\r\n    WHERE alc.IdCaja = {idCaja.Value.ToString(CultureInfo.InvariantCulture)} AND alc.Activo = 1\r\n      AND p.ArticuloId = {text}.IdArticulo AND ISNULL(p.Activo,1) = 1{filtroCantidad}\r\n    ORDER BY {text3}) c)");
+					fuentes.Add($"(SELECT CASE WHEN c.Precio > 0 THEN c.Precio END FROM (\r\n    SELECT TOP 1 p.Precio\r\n    FROM dbo.AsignacionListaCaja alc\r\n    INNER JOIN dbo.Precios p ON p.ListaPrecioId = alc.IdListaPrecio\r\n    WHERE alc.IdCaja = {idCaja.Value.ToString(CultureInfo.InvariantCulture)} AND alc.Activo = 1\r\n      AND p.ArticuloId = {aliasArt}.IdArticulo AND ISNULL(p.Activo,1) = 1{filtroCantidad}\r\n    ORDER BY {orden}) c)");
 				}
-				if (flag && idTienda.HasValue && idTienda.Value > 0 && Tabla(cnn, trx, "AsignacionListaTienda"))
+				if (hayFecha && idTienda.HasValue && idTienda.Value > 0 && Tabla(cnn, trx, "AsignacionListaTienda"))
 				{
-					list.Add($"(SELECT CASE WHEN t.Precio > 0 THEN t.Precio END FROM (\r\n    SELECT TOP 1 p.Precio\r\n    FROM dbo.AsignacionListaTienda alt\r\n    INNER JOIN dbo.Precios p ON p.ListaPrecioId = alt.IdListaPrecio\r\n    WHERE alt.IdTienda = {idTienda.Value.ToString(CultureInfo.InvariantCulture)} AND alt.Activo = 1\r\n      AND p.ArticuloId = {text}.IdArticulo AND ISNULL(p.Activo,1) = 1{filtroCantidad}\r\n    ORDER BY {text3}) t)");
+					fuentes.Add($"(SELECT CASE WHEN t.Precio > 0 THEN t.Precio END FROM (\r\n    SELECT TOP 1 p.Precio\r\n    FROM dbo.AsignacionListaTienda alt\r\n    INNER JOIN dbo.Precios p ON p.ListaPrecioId = alt.IdListaPrecio\r\n    WHERE alt.IdTienda = {idTienda.Value.ToString(CultureInfo.InvariantCulture)} AND alt.Activo = 1\r\n      AND p.ArticuloId = {aliasArt}.IdArticulo AND ISNULL(p.Activo,1) = 1{filtroCantidad}\r\n    ORDER BY {orden}) t)");
 				}
 				// The PreciosArticulo path needs all four tables, even though only
 				// AsignacionListaCaja or AsignacionListaTienda is joined in a given branch.
 				if (Tabla(cnn, trx, "PreciosArticulo") && Tabla(cnn, trx, "AsignacionListaCliente") && Tabla(cnn, trx, "AsignacionListaCaja") && Tabla(cnn, trx, "AsignacionListaTienda"))
 				{
-					List<string> list2 = new List<string>();
+					List<string> listasArticulo = new List<string>();
 					if (idCaja.HasValue && idCaja.Value > 0)
 					{
-						list2.Add($"(SELECT TOP 1 pa.Precio FROM dbo.AsignacionListaCaja alc2\r\n    INNER JOIN dbo.PreciosArticulo pa ON pa.IdListaPrecio = alc2.IdListaPrecio\r\n    WHERE alc2.IdCaja = {idCaja.Value.ToString(CultureInfo.InvariantCulture)} AND alc2.Activo = 1\r\n      AND pa.IdArticulo = {text}.IdArticulo)");
+						listasArticulo.Add($"(SELECT TOP 1 pa.Precio FROM dbo.AsignacionListaCaja alc2\r\n    INNER JOIN dbo.PreciosArticulo pa ON pa.IdListaPrecio = alc2.IdListaPrecio\r\n    WHERE alc2.IdCaja = {idCaja.Value.ToString(CultureInfo.InvariantCulture)} AND alc2.Activo = 1\r\n      AND pa.IdArticulo = {aliasArt}.IdArticulo)");
 					}
 					if (idTienda.HasValue && idTienda.Value > 0)
 					{
-						list2.Add($"(SELECT TOP 1 pa.Precio FROM dbo.AsignacionListaTienda alt2\r\n    INNER JOIN dbo.PreciosArticulo pa ON pa.IdListaPrecio = alt2.IdListaPrecio\r\n    WHERE alt2.IdTienda = {idTienda.Value.ToString(CultureInfo.InvariantCulture)} AND alt2.Activo = 1\r\n      AND pa.IdArticulo = {text}.IdArticulo)");
+						listasArticulo.Add($"(SELECT TOP 1 pa.Precio FROM dbo.AsignacionListaTienda alt2\r\n    INNER JOIN dbo.PreciosArticulo pa ON pa.IdListaPrecio = alt2.IdListaPrecio\r\n    WHERE alt2.IdTienda = {idTienda.Value.ToString(CultureInfo.InvariantCulture)} AND alt2.Activo = 1\r\n      AND pa.IdArticulo = {aliasArt}.IdArticulo)");
 					}
-					if (list2.Count > 0)
+					if (listasArticulo.Count > 0)
 					{
-						string text4 = ((list2.Count == 1) ? list2[0] : ("COALESCE(" + string.Join(", ", list2) + ")"));
+						string precioLista = ((listasArticulo.Count == 1) ? listasArticulo[0] : ("COALESCE(" + string.Join(", ", listasArticulo) + ")"));
 						// As in every other source, a price of zero or less turns into NULL so the
 						// COALESCE moves on to the next source.
-						list.Add("(SELECT CASE WHEN lg.Precio > 0 THEN lg.Precio END FROM (SELECT " + text4 + " AS Precio) lg)");
+						fuentes.Add("(SELECT CASE WHEN lg.Precio > 0 THEN lg.Precio END FROM (SELECT " + precioLista + " AS Precio) lg)");
 					}
 				}
-				if (list.Count == 0)
+				if (fuentes.Count == 0)
 				{
-					return text2;
+					return respaldo;
 				}
-				return "COALESCE(" + string.Join(", ", list) + ", " + text2 + ")";
+				return "COALESCE(" + string.Join(", ", fuentes) + ", " + respaldo + ")";
 			}
 			catch (Exception ex)
 			{
 				// Any failure while probing the schema falls back to the base price expression
 				// alone, so a query is still built.
 				AppLogger.Debug("[PrecioVigenteSql] " + ex.Message);
-				return text2;
+				return respaldo;
 			}
 		}
 
 		private static string FiltroCantidad(SqlConnection cnn, SqlTransaction trx, string alias)
 		{
-			string text = string.Empty;
+			string filtro = string.Empty;
 			// Each bound is added only if its column exists, and a NULL bound counts as 1, so rows
 			// without limits still match a quantity of one.
 			if (Columna(cnn, trx, "Precios", "CantidadMinima"))
 			{
-				text = text + " AND 1 >= ISNULL(" + alias + ".CantidadMinima, 1)";
+				filtro = filtro + " AND 1 >= ISNULL(" + alias + ".CantidadMinima, 1)";
 			}
 			if (Columna(cnn, trx, "Precios", "CantidadMaxima"))
 			{
-				text = text + " AND 1 <= ISNULL(" + alias + ".CantidadMaxima, 1)";
+				filtro = filtro + " AND 1 <= ISNULL(" + alias + ".CantidadMaxima, 1)";
 			}
-			return text;
+			return filtro;
 		}
 
 		private static bool Identificador(string s)
@@ -232,16 +232,16 @@ namespace IxriZo.Precios
 				return value;
 			}
 			using SqlCommand sqlCommand = new SqlCommand(sql, cnn, trx);
-			(string, string)[] array = ps;
-			for (int i = 0; i < array.Length; i++)
+			(string, string)[] pares = ps;
+			for (int i = 0; i < pares.Length; i++)
 			{
-				var (n, v) = array[i];
+				var (n, v) = pares[i];
 				sqlCommand.Parameters.AddWithValue(n, v);
 			}
 			// A null scalar is read as 0, so that object is treated as missing.
-			bool flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
-			_existe[clave] = flag;
-			return flag;
+			bool existe = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
+			_existe[clave] = existe;
+			return existe;
 		}
 	}
 }
