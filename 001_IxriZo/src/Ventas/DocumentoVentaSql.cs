@@ -46,12 +46,12 @@ namespace IxriZo.Ventas
                 sqlCommand.Parameters.AddWithValue("@c", columna);
                 object resultado = sqlCommand.ExecuteScalar();
                 // COL_LENGTH returns NULL for a missing table or column, which arrives as DBNull.
-                bool flag = resultado != null && resultado != DBNull.Value;
-                if (flag)
+                bool existe = resultado != null && resultado != DBNull.Value;
+                if (existe)
                 {
                     _columnaExisteEnTrx[key] = true;
                 }
-                return flag;
+                return existe;
             }
             catch (Exception ex)
             {
@@ -77,37 +77,37 @@ namespace IxriZo.Ventas
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@Tabla, @Columna) IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 sqlCommand.Parameters.AddWithValue("@Tabla", "dbo." + tabla);
                 sqlCommand.Parameters.AddWithValue("@Columna", columna);
-                bool flag = Convert.ToInt32(sqlCommand.ExecuteScalar()) == 1;
-                if (flag)
+                bool existeEnTrx = Convert.ToInt32(sqlCommand.ExecuteScalar()) == 1;
+                if (existeEnTrx)
                 {
                     _columnaExisteEnTrx[key] = true;
                 }
-                return flag;
+                return existeEnTrx;
             }
-            string key2 = tabla + "." + columna;
-            if (_cacheColumnaExiste.TryGetValue(key2, out var value))
+            string clave = tabla + "." + columna;
+            if (_cacheColumnaExiste.TryGetValue(clave, out var value))
             {
                 return value;
             }
             using SqlConnection sqlConnection = SqlConnectionFactory.OpenNew("ColumnaExiste");
-            using SqlCommand sqlCommand2 = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@Tabla, @Columna) IS NULL THEN 0 ELSE 1 END", sqlConnection);
-            sqlCommand2.Parameters.AddWithValue("@Tabla", "dbo." + tabla);
-            sqlCommand2.Parameters.AddWithValue("@Columna", columna);
-            bool flag2 = Convert.ToInt32(sqlCommand2.ExecuteScalar()) == 1;
-            _cacheColumnaExiste[key2] = flag2;
-            return flag2;
+            using SqlCommand cmdSinTrx = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@Tabla, @Columna) IS NULL THEN 0 ELSE 1 END", sqlConnection);
+            cmdSinTrx.Parameters.AddWithValue("@Tabla", "dbo." + tabla);
+            cmdSinTrx.Parameters.AddWithValue("@Columna", columna);
+            bool existe = Convert.ToInt32(cmdSinTrx.ExecuteScalar()) == 1;
+            _cacheColumnaExiste[clave] = existe;
+            return existe;
         }
 
         internal static string ObtenerColumnaObservaciones(string tabla, SqlTransaction trx)
         {
             // Checked in this order; the first existing name wins. Null means the table has none
             // of them.
-            string[] array = new string[5] { "Observaciones", "Comentario", "Comentarios", "Notas", "Nota" };
-            foreach (string text in array)
+            string[] candidatas = new string[5] { "Observaciones", "Comentario", "Comentarios", "Notas", "Nota" };
+            foreach (string columna in candidatas)
             {
-                if (ColumnaExiste(tabla, text, trx))
+                if (ColumnaExiste(tabla, columna, trx))
                 {
-                    return text;
+                    return columna;
                 }
             }
             return null;
@@ -155,10 +155,10 @@ namespace IxriZo.Ventas
                 // The null guard turns a missing scalar into 0, which skips the update.
                 if (Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) != 0)
                 {
-                    using SqlCommand sqlCommand2 = new SqlCommand("UPDATE dbo.Ventas SET IdVendedor=@v WHERE IdVenta=@id", trx.Connection, trx);
-                    sqlCommand2.Parameters.AddWithValue("@v", idVendedor);
-                    sqlCommand2.Parameters.AddWithValue("@id", idVenta);
-                    sqlCommand2.ExecuteNonQuery();
+                    using SqlCommand cmdActualizar = new SqlCommand("UPDATE dbo.Ventas SET IdVendedor=@v WHERE IdVenta=@id", trx.Connection, trx);
+                    cmdActualizar.Parameters.AddWithValue("@v", idVendedor);
+                    cmdActualizar.Parameters.AddWithValue("@id", idVenta);
+                    cmdActualizar.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)
@@ -182,10 +182,10 @@ namespace IxriZo.Ventas
                 sqlCommand.Parameters.AddWithValue("@t", "dbo." + tabla);
                 if (Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1)
                 {
-                    using SqlCommand sqlCommand2 = new SqlCommand($"UPDATE dbo.[{tabla.Replace("]", "]]")}] SET IEPS = @ieps WHERE [{columnaId.Replace("]", "]]")}] = @id", trx.Connection, trx);
-                    sqlCommand2.Parameters.AddWithValue("@ieps", ieps);
-                    sqlCommand2.Parameters.AddWithValue("@id", id);
-                    sqlCommand2.ExecuteNonQuery();
+                    using SqlCommand cmdActualizar = new SqlCommand($"UPDATE dbo.[{tabla.Replace("]", "]]")}] SET IEPS = @ieps WHERE [{columnaId.Replace("]", "]]")}] = @id", trx.Connection, trx);
+                    cmdActualizar.Parameters.AddWithValue("@ieps", ieps);
+                    cmdActualizar.Parameters.AddWithValue("@id", id);
+                    cmdActualizar.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)
@@ -232,19 +232,19 @@ namespace IxriZo.Ventas
             {
                 return value;
             }
-            bool flag = false;
+            bool existe = false;
             try
             {
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@t,'IEPS') IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 sqlCommand.Parameters.AddWithValue("@t", "dbo." + tabla);
-                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
+                existe = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
             }
             catch (Exception ex)
             {
                 AppLogger.Debug("[DocumentoVentaSql] COL_LENGTH IEPS " + tabla + ": " + ex.Message);
             }
-            _cacheColIeps[tabla] = flag;
-            return flag;
+            _cacheColIeps[tabla] = existe;
+            return existe;
         }
 
         internal static void GuardarCantidadAuxiliarDetalle(SqlTransaction trx, int idVenta, int linea, decimal cantidadAuxiliar)
@@ -279,19 +279,19 @@ namespace IxriZo.Ventas
             {
                 return value;
             }
-            bool flag = false;
+            bool existe = false;
             try
             {
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@t,'CantidadAuxiliar') IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 sqlCommand.Parameters.AddWithValue("@t", "dbo." + tabla);
-                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
+                existe = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
             }
             catch (Exception ex)
             {
                 AppLogger.Debug("[DocumentoVentaSql] COL_LENGTH CantidadAuxiliar " + tabla + ": " + ex.Message);
             }
-            _cacheColCantAux[tabla] = flag;
-            return flag;
+            _cacheColCantAux[tabla] = existe;
+            return existe;
         }
 
         /// <summary>
@@ -327,21 +327,21 @@ namespace IxriZo.Ventas
             {
                 return value;
             }
-            bool flag = false;
+            bool existe = false;
             // Same caching as the IEPS check: a false result, from an error or a missing column,
             // lasts for the process lifetime.
             try
             {
                 using SqlCommand sqlCommand = new SqlCommand("SELECT CASE WHEN COL_LENGTH(@t,'IdArticuloTalla') IS NULL THEN 0 ELSE 1 END", trx.Connection, trx);
                 sqlCommand.Parameters.AddWithValue("@t", "dbo." + tabla);
-                flag = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
+                existe = Convert.ToInt32(sqlCommand.ExecuteScalar() ?? 0) == 1;
             }
             catch (Exception ex)
             {
                 AppLogger.Debug("[DocumentoVentaSql] COL_LENGTH IdArticuloTalla " + tabla + ": " + ex.Message);
             }
-            _cacheColTallaDet[tabla] = flag;
-            return flag;
+            _cacheColTallaDet[tabla] = existe;
+            return existe;
         }
 
         /// <summary>
@@ -360,27 +360,27 @@ namespace IxriZo.Ventas
             }
             try
             {
-                bool flag = ColumnaDetVtaExisteCache(trx, "NivelPrecio");
-                bool flag2 = ColumnaDetVtaExisteCache(trx, "IdListaPrecio");
-                if (!flag && !flag2)
+                bool hayNivel = ColumnaDetVtaExisteCache(trx, "NivelPrecio");
+                bool hayLista = ColumnaDetVtaExisteCache(trx, "IdListaPrecio");
+                if (!hayNivel && !hayLista)
                 {
                     return;
                 }
-                List<string> list = new List<string>();
-                if (flag)
+                List<string> asignaciones = new List<string>();
+                if (hayNivel)
                 {
-                    list.Add("NivelPrecio = @nivel");
+                    asignaciones.Add("NivelPrecio = @nivel");
                 }
-                if (flag2)
+                if (hayLista)
                 {
-                    list.Add("IdListaPrecio = @lista");
+                    asignaciones.Add("IdListaPrecio = @lista");
                 }
-                using SqlCommand sqlCommand = new SqlCommand("UPDATE dbo.DetalleVentas SET " + string.Join(", ", list) + " WHERE IdVenta = @id AND Linea = @linea", trx.Connection, trx);
-                if (flag)
+                using SqlCommand sqlCommand = new SqlCommand("UPDATE dbo.DetalleVentas SET " + string.Join(", ", asignaciones) + " WHERE IdVenta = @id AND Linea = @linea", trx.Connection, trx);
+                if (hayNivel)
                 {
                     sqlCommand.Parameters.AddWithValue("@nivel", nivelPrecio ?? ((object)DBNull.Value));
                 }
-                if (flag2)
+                if (hayLista)
                 {
                     sqlCommand.Parameters.AddWithValue("@lista", idListaPrecio ?? ((object)DBNull.Value));
                 }
@@ -405,9 +405,9 @@ namespace IxriZo.Ventas
             {
                 return value;
             }
-            bool flag = ColumnaExisteTrx(trx, "DetalleVentas", columna);
-            _cacheColNivelLista[key] = flag;
-            return flag;
+            bool existe = ColumnaExisteTrx(trx, "DetalleVentas", columna);
+            _cacheColNivelLista[key] = existe;
+            return existe;
         }
 
         /// <summary>
