@@ -5,7 +5,7 @@ namespace IxriZo.Contabilidad;
 
 public static partial class ContabilizacionAutomaticaService
 {
-    // Las lecturas y escrituras de la pasada de cobros de clientes (.14), en la forma en que las llama.
+    // Las lecturas y escrituras de la pasada de cobros de clientes (.CobrosClientes), en la forma en que las llama.
 
     /// Folio, fecha y cancelación de las facturas directas dadas (las que aún no tienen póliza).
     private static string FacturasSinLibroSql(ContabilizacionAutomaticaSql.OpcionesFacturasDirectas o, string facturas)

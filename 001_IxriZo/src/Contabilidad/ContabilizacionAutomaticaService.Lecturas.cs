@@ -6,7 +6,7 @@ namespace IxriZo.Contabilidad;
 public static partial class ContabilizacionAutomaticaService
 {
     // Las lecturas por tienda y por documento de cada pasada, en la forma en que las llaman;
-    // el trabajo lo hacen, donde las hay, las de estado por ref (.21).
+    // el trabajo lo hacen, donde las hay, las de estado por ref (.Auxiliares).
 
     /// ¿La venta del documento del anticipo ya está en el libro?
     private static bool DocEnLibro(SqlConnection cnn, ContabilizacionAutomaticaSql.OpcionesAnticipos o, string sello, int doc)
@@ -59,7 +59,7 @@ public static partial class ContabilizacionAutomaticaService
         ContabilizarTanda(sql, perdida, ref e);
     }
 
-    /// Cuentas de la tienda para el traspaso entre almacenes, leídas una vez por tienda (.22).
+    /// Cuentas de la tienda para el traspaso entre almacenes, leídas una vez por tienda (.Tipos).
     private static (string?, string?, string?, string?) CuentasTiendaTraspaso(int? tienda, SqlConnection cnn, Resultado r,
         Dictionary<int, (string?, string?, string?, string?)> cache)
     {

@@ -170,7 +170,7 @@ public static partial class ContabilizacionAutomaticaService
         var metodoPuntos = ContabilidadPuntosConfig.Lector();
         var factorCanje = ContabilidadPuntosConfig.LectorCanje();
         // El dinero de cada devolución (caja, abono a cuenta o vale) y el libro de la cuenta de
-        // sus ventas, con los lectores de .23.
+        // sus ventas, con los lectores de .LecturaDevoluciones.
         DevolucionLeida? DeVenta(SqlDataReader rd) => DevolucionDeVenta(porVenta, Convert.ToInt32(rd["IdVenta"]), Convert.ToDateTime(rd["Fecha"]));
         if (o.CajaMovs)
             PorLotes(cnn, idVentas, ContabilizacionAutomaticaSql.ReintegrosCaja,
