@@ -1,6 +1,0 @@
-namespace IxriZo.Contabilidad
-{
-    public static partial class ContabilizacionAutomaticaService
-    {
-    }
-}
