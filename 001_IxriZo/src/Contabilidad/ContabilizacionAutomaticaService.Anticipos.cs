@@ -15,7 +15,7 @@ namespace IxriZo.Contabilidad
 {
     public static partial class ContabilizacionAutomaticaService
     {
-        // ── 17. El anticipo de cliente ──────────────────────────────
+        // ── El anticipo de cliente ──────────────────────────────
         private static void AnticiposDeClientes(DateTime desde, DateTime hasta, bool escribir, Resultado r, RazonSocialDeDocumentos rc)
         {
             using var cnn = SqlConnectionFactory.OpenNew("AnticiposDeClientes");
