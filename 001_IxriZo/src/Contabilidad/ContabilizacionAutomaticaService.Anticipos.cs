@@ -92,7 +92,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                 { r.Renglones.Add(new RenglonLote(origen, cap.IdMov, folio, cap.Fecha.Date, cap.Monto, ResultadoRenglon.Fallido, "El renglón de caja del anticipo no dice de qué pedido u orden es: no se sabe qué parte es IVA. Capture la póliza a mano.", IdTienda: cap.IdTienda)); continue; }
                 int idDoc = cap.IdDocumento.Value;
 
-                string a1 = "";
+                string notaVentaEnLibro = "";
 
                 decimal alicVal;
                 decimal cuotaVal;
@@ -101,7 +101,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                     // Si la venta del documento está en el libro, la póliza de
                     // ella causó el IVA: no se causa otra vez por el apartado
                     // y el anticipo entra entero sin IVA.
-                    if (DocEnLibro(cnn, o, cap.Sello, idDoc)) { alicVal = 0m; cuotaVal = 0m; a1 = " La venta de su documento ya estaba en el libro y causó su IVA: el anticipo entra sin IVA."; }
+                    if (DocEnLibro(cnn, o, cap.Sello, idDoc)) { alicVal = 0m; cuotaVal = 0m; notaVentaEnLibro = " La venta de su documento ya estaba en el libro y causó su IVA: el anticipo entra sin IVA."; }
                     else
                     {
                         // Any warning from the document's proportion blocks the row, so no entry
@@ -156,7 +156,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                 string tag = cap.Sello == "AnticipoPedido" ? $"del pedido {idDoc}" : $"de la orden de lavandería {idDoc}";
                 string concepto = (devolucion ? $"Devolución del anticipo {tag}" : $"Anticipo {tag}") + $" ({cap.Fecha:dd/MM/yyyy})" + rc.EnConcepto(rs.IdRazonSocial, cap.Fecha);
                 var regMov = new List<(int IdMov, string Folio, decimal Importe, string Partidas)> { (cap.IdMov, folio, ContabilizacionAutomatica.Importe(poliza.Partidas), ContabilizacionAutomatica.Serializar(poliza.Partidas)) };
-                int anticipoLn0 = r.Renglones.Count;
+                int primerRenglon = r.Renglones.Count;
                 // The folio gets the legal-entity suffix, so the same movement id under different
                 // entities does not collide. Refunds are expense entries and advances are income
                 // entries.
@@ -164,7 +164,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.movimientos_caja','U') IS NULL OR COL_LENGTH('db
                 // RegistrarGrupo may add several rows. The note about the sale already being in
                 // the ledger goes on every row it added, counted from the row count taken before
                 // the call.
-                if (a1.Length > 0) for (int i = anticipoLn0; i < r.Renglones.Count; i++) r.Renglones[i] = r.Renglones[i] with { Motivo = r.Renglones[i].Motivo + a1 };
+                if (notaVentaEnLibro.Length > 0) for (int i = primerRenglon; i < r.Renglones.Count; i++) r.Renglones[i] = r.Renglones[i] with { Motivo = r.Renglones[i].Motivo + notaVentaEnLibro };
                 // The recorded receipt joins the cached list that later refunds for the same
                 // document read, so a refund can split by an advance posted earlier in this run.
                 // This is why advances are processed before withdrawals.

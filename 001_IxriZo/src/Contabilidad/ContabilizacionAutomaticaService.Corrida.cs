@@ -353,8 +353,8 @@ public static partial class ContabilizacionAutomaticaService
             }
 
             // Traspasos entre tiendas.
-            var corteTraspaso2 = FechasInicioContables.Leer("TRASPASOS_INVENTARIO");
-            if (!corteTraspaso2.HasValue)
+            var corteTraspasoTiendas = FechasInicioContables.Leer("TRASPASOS_INVENTARIO");
+            if (!corteTraspasoTiendas.HasValue)
             {
                 r.Avisos.Add("Traspasos entre tiendas: no se contabilizan solos hasta capturar su fecha de inicio "
                     + "(botón «Fechas por tipo…»). Mientras tanto, si las tiendas llevan su Inventarios en cuentas "
@@ -363,9 +363,9 @@ public static partial class ContabilizacionAutomaticaService
             else
             {
                 if (razon == null) razon = RazonSocialDeDocumentos.Leer();
-                var traspasos2Desde = desde < corteTraspaso2.Value ? corteTraspaso2.Value : desde;
-                if (hasta >= traspasos2Desde)
-                    TraspasosEntreTiendas(traspasos2Desde, hasta, escribir, r, razon);
+                var traspasosTiendasDesde = desde < corteTraspasoTiendas.Value ? corteTraspasoTiendas.Value : desde;
+                if (hasta >= traspasosTiendasDesde)
+                    TraspasosEntreTiendas(traspasosTiendasDesde, hasta, escribir, r, razon);
             }
 
             // Existencia inicial y «Carga masiva de inventario»: por su propio corte.
@@ -380,9 +380,9 @@ public static partial class ContabilizacionAutomaticaService
             else
             {
                 if (razon == null) razon = RazonSocialDeDocumentos.Leer();
-                var ap2Desde = desde < corteAp.Value ? corteAp.Value : desde;
-                if (hasta >= ap2Desde)
-                    MermasYDiferencias(ap2Desde, hasta, escribir, r, razon, apertura: true);
+                var aperturaDesde = desde < corteAp.Value ? corteAp.Value : desde;
+                if (hasta >= aperturaDesde)
+                    MermasYDiferencias(aperturaDesde, hasta, escribir, r, razon, apertura: true);
             }
 
             // Propinas.

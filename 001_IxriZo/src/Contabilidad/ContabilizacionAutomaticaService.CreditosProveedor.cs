@@ -89,10 +89,10 @@ namespace IxriZo.Contabilidad
                 int? idPolizaCr = a.IdAplicacion is > 0 and <= int.MaxValue ? (int)a.IdAplicacion : (int?)null;
                 // Always invariant culture, so this reference reads the same whatever the
                 // machine's locale.
-                string pdrCr = "ACR-" + a.IdAplicacion.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                string folioCr = "ACR-" + a.IdAplicacion.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 if (a.Ya)
                 {
-                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
+                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, folioCr, a.Fecha.Date, a.Aplicado,
                         IxriZo.Core.Contabilidad.ResultadoRenglon.YaEstaba, "Ya contabilizada."));
                     continue;
                 }
@@ -100,21 +100,21 @@ namespace IxriZo.Contabilidad
                 // su póliza: se asienta a mano.
                 if (idPolizaCr == null)
                 {
-                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", null, pdrCr, a.Fecha.Date, a.Aplicado,
+                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", null, folioCr, a.Fecha.Date, a.Aplicado,
                         IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido,
                         "El número de la aplicación del crédito no cabe en la clave con que se liga una póliza a su documento: capture su póliza a mano."));
                     continue;
                 }
                 if (!compra.TryGetValue(a.IdCompra, out var compraAp))
                 {
-                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
+                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, folioCr, a.Fecha.Date, a.Aplicado,
                         IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido, $"No se encontró la compra {a.IdCompra.ToString(CultureInfo.InvariantCulture)} que este crédito cubrió."));
                     continue;
                 }
                 if (compraAp.Cancelada)
                 {
                     // El contra-asiento de la compra cancelada ya revierte su IVA pendiente.
-                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
+                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, folioCr, a.Fecha.Date, a.Aplicado,
                         IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
                         $"La compra {compraAp.Folio} está CANCELADA: el contra-asiento de su póliza ya revierte su IVA pendiente, así que lo que el crédito le pagó no se acredita aparte.", IdTienda: compraAp.IdTienda));
                     continue;
@@ -123,7 +123,7 @@ namespace IxriZo.Contabilidad
                 // later run once the purchase has its entry.
                 if (compraAp.IdPoliza == null && inicioPagos != null && compraAp.Fecha.Date >= inicioPagos.Value.Date)
                 {
-                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
+                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, folioCr, a.Fecha.Date, a.Aplicado,
                         IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
                         $"La compra {compraAp.Folio} todavía no tiene su póliza: se asienta después de ella (su IVA pendiente sale de ahí).", IdTienda: compraAp.IdTienda));
                     continue;
@@ -148,7 +148,7 @@ namespace IxriZo.Contabilidad
                     if (porCuenta)
                         foreach (var rol in new[] { ("IVA_ACREDITABLE", "IVA ACREDITABLE"), ("IVA_PENDIENTE_ACREDITAR", "IVA PENDIENTE") })
                             Nombrar(rol);
-                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, a.Aplicado,
+                    r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, folioCr, a.Fecha.Date, a.Aplicado,
                         porCuenta ? IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido : IxriZo.Core.Contabilidad.ResultadoRenglon.Omitido,
                         plan.Motivo, IdTienda: compraAp.IdTienda));
                     continue;
@@ -166,7 +166,7 @@ namespace IxriZo.Contabilidad
                     RazonSocialDeDocumentos.Avisar(r.Avisos, dsCr);
                     if (!dsCr.Resuelta)
                     {
-                        r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, pdrCr, a.Fecha.Date, importeTot,
+                        r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("CreditoProveedorAplicado", idPolizaCr, folioCr, a.Fecha.Date, importeTot,
                             IxriZo.Core.Contabilidad.ResultadoRenglon.Fallido, dsCr.Error, IdTienda: compraAp.IdTienda));
                         continue;
                     }
@@ -176,13 +176,13 @@ namespace IxriZo.Contabilidad
                     "Crédito de la devolución ", a.FolioDevolucion, $" aplicado a la compra {compraAp.Folio} ({a.Fecha:dd/MM/yyyy})" + rc.EnConcepto(idRaCr, a.Fecha.Date));
                 var sobreCr = new List<(int IdCompra, string Pdr, decimal Importe, string Partidas)>
                 {
-                    (idPolizaCr.Value, pdrCr, importeTot,
+                    (idPolizaCr.Value, folioCr, importeTot,
                      IxriZo.Core.Contabilidad.ContabilizacionAutomatica.Serializar(plan.Partidas)),
                 };
                 // The entry's reference carries the business-name suffix, while the document link
                 // in sobreCr keeps the bare reference. The after-write callback does nothing.
                 RegistrarGrupo(r, escribir, "CreditoProveedorAplicado", "Proveedores", "CreditoProveedorAplicado",
-                    IxriZo.Core.Contabilidad.TipoPoliza.Diario, pdrCr + rc.Sufijo(idRaCr, a.Fecha.Date), conCr, plan.Partidas, a.Fecha.Date, compraAp.IdTienda, sobreCr,
+                    IxriZo.Core.Contabilidad.TipoPoliza.Diario, folioCr + rc.Sufijo(idRaCr, a.Fecha.Date), conCr, plan.Partidas, a.Fecha.Date, compraAp.IdTienda, sobreCr,
                     () => { }, idRaCr);
             }
 

@@ -29,10 +29,10 @@ public static partial class ContabilizacionAutomaticaService
         var rebajas = new List<(long Id, string Proveedor, int IdCompra, DateTime Fecha, bool Cancelacion,
             bool Rebaja, decimal Monto, DesgloseCredito? Desglose, bool Ya, CanalCreditoProveedor? Canal, int? IdFormaPagoReintegro)>();
 
-        string sqlT4 = PolizaCreditoProveedorSql.Devoluciones(opciones);
+        string sqlDevoluciones = PolizaCreditoProveedorSql.Devoluciones(opciones);
         // An empty SQL text means the options exclude this source, so the query is skipped and the
         // list stays empty.
-        if (sqlT4.Length > 0) using (var cmd = new Microsoft.Data.SqlClient.SqlCommand(sqlT4, cnn))
+        if (sqlDevoluciones.Length > 0) using (var cmd = new Microsoft.Data.SqlClient.SqlCommand(sqlDevoluciones, cnn))
         {
             cmd.Parameters.AddWithValue("@tD", "DevolucionProveedor");
             cmd.Parameters.AddWithValue("@tC", "CancelacionDevolucionProveedor");
