@@ -269,10 +269,10 @@ namespace IxriZo.Configuracion
                         // Escáner: lee crudo del puerto con el sufijo configurado.
                         using var reader = new SerialPort(puerto, baud)
                         {
-                            Parity = tieneValorParidad(cPar.EditValue) ? tieneParidadParse(cPar.EditValue) : Parity.None,
+                            Parity = EsParidadValida(cPar.EditValue) ? LeerParidad(cPar.EditValue) : Parity.None,
                             DataBits = (dbits >= 5 && dbits <= 8) ? dbits : 8,
                             StopBits = int.TryParse(cStop.EditValue?.ToString(), out int sv) && sv == 2 ? StopBits.Two : StopBits.One,
-                            Handshake = tieneValorHandshake(cHs.EditValue) ? tieneHandshakeParse(cHs.EditValue) : Handshake.None,
+                            Handshake = EsHandshakeValido(cHs.EditValue) ? LeerHandshake(cHs.EditValue) : Handshake.None,
                             ReadTimeout = timeout <= 0 ? 2000 : timeout
                         };
                         // An empty or absent suffix text falls back to a carriage return as the terminator.

@@ -11,10 +11,10 @@ namespace IxriZo.Configuracion
         /// <summary>La prueba de báscula toma una lectura sin punto decimal como gramos.</summary>
         private const bool ReconocimientoGramajePorModelo = true;
 
-        private static bool tieneValorParidad(object valor) => Enum.TryParse(valor?.ToString(), true, out Parity _);
-        private static Parity tieneParidadParse(object valor) => (Parity)Enum.Parse(typeof(Parity), valor.ToString(), true);
-        private static bool tieneValorHandshake(object valor) => Enum.TryParse(valor?.ToString(), true, out Handshake _);
-        private static Handshake tieneHandshakeParse(object valor) => (Handshake)Enum.Parse(typeof(Handshake), valor.ToString(), true);
+        private static bool EsParidadValida(object valor) => Enum.TryParse(valor?.ToString(), true, out Parity _);
+        private static Parity LeerParidad(object valor) => (Parity)Enum.Parse(typeof(Parity), valor.ToString(), true);
+        private static bool EsHandshakeValido(object valor) => Enum.TryParse(valor?.ToString(), true, out Handshake _);
+        private static Handshake LeerHandshake(object valor) => (Handshake)Enum.Parse(typeof(Handshake), valor.ToString(), true);
 
         /// <summary>Los bytes ASCII de un texto.</summary>
         private static byte[] Bytes(string texto) => Encoding.ASCII.GetBytes(texto);
