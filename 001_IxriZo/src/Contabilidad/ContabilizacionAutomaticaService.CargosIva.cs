@@ -122,7 +122,7 @@ public static partial class ContabilizacionAutomaticaService
             }
 
             // Documento: la razón social del documento que generó el cargo.
-            var rs = rc.Rs.DeDocumento(f.IdRazonSocial, (int?)null, f.Tienda, c.Fecha);
+            var rs = rc.Rs.DeDocumento(f.IdRazonSocial, null, f.Tienda, c.Fecha);
             RazonSocialDeDocumentos.Avisar(r.Avisos, rs);
             if (!rs.Resuelta)
             {

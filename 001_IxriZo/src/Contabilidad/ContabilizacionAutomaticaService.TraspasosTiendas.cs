@@ -126,7 +126,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Transferencias','U') IS NULL OR OBJECT_ID('dbo.m
             bool sinEntrada = leido.SinEntrada;
             bool sinSalida = leido.SinSalida;
             // Ids above int.MaxValue are clamped so the row can still be reported.
-            int id = (int)Math.Min(t.Id, 2147483647L);
+            int id = (int)Math.Min(t.Id, int.MaxValue);
             string folio = t.EsPerdida ? PolizaTraspasoAlmacenPlan.FolioPerdida(t.Id) : PolizaTraspasoAlmacenPlan.FolioEntrada(t.Id);
 
             // A loss with no entry, or a transfer missing both sides, counts as already posted and
@@ -137,8 +137,8 @@ SELECT CASE WHEN OBJECT_ID('dbo.Transferencias','U') IS NULL OR OBJECT_ID('dbo.m
                 continue;
             }
 
-            ResolucionRazonSocial origen = rc.Rs.DeDocumento((int?)null, (int?)t.IdAlmacenOrigen, t.IdTiendaOrigen, t.Fecha);
-            ResolucionRazonSocial destino = rc.Rs.DeDocumento((int?)null, (int?)t.IdAlmacenDestino, t.IdTiendaDestino, t.Fecha);
+            ResolucionRazonSocial origen = rc.Rs.DeDocumento(null, t.IdAlmacenOrigen, t.IdTiendaOrigen, t.Fecha);
+            ResolucionRazonSocial destino = rc.Rs.DeDocumento(null, t.IdAlmacenDestino, t.IdTiendaDestino, t.Fecha);
             RazonSocialDeDocumentos.Avisar(r.Avisos, origen);
             RazonSocialDeDocumentos.Avisar(r.Avisos, destino);
 
@@ -164,7 +164,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Transferencias','U') IS NULL OR OBJECT_ID('dbo.m
                     0m,
                     ResultadoRenglon.Fallido,
                     error,
-                    (int?)null,
+                    null,
                     1,
                     t.EsPerdida ? t.IdTiendaOrigen : t.IdTiendaDestino));
                 continue;
@@ -214,7 +214,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.Transferencias','U') IS NULL OR OBJECT_ID('dbo.m
                         0m,
                         ResultadoRenglon.Fallido,
                         plan.Motivo,
-                        (int?)null,
+                        null,
                         1,
                         t.EsPerdida ? t.IdTiendaOrigen : t.IdTiendaDestino));
                 }
@@ -259,13 +259,13 @@ SELECT CASE WHEN OBJECT_ID('dbo.Transferencias','U') IS NULL OR OBJECT_ID('dbo.m
         {
             r.Renglones.Add(new RenglonLote(
                 "TraspasoAlmacen",
-                (int?)null,
+                null,
                 ContabilizacionAutomatica.FolioDia("TRA", dia.Key.Fecha, dia.Key.Tienda),
                 dia.Key.Fecha,
                 0m,
                 ResultadoRenglon.Omitido,
                 $"{dia.Count()} renglón(es) de traspaso entre tiendas ya contabilizado(s).",
-                (int?)null,
+                null,
                 dia.Count(),
                 dia.Key.Tienda));
         }
