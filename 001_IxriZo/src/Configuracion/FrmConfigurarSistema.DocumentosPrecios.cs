@@ -152,7 +152,7 @@ public partial class FrmConfigurarSistema : XtraForm
                       + "WhatsApp» de la consulta de cotizaciones funciona sin encenderla."
         };
 
-        ((Control)layout).Controls.AddRange(new System.Windows.Forms.Control[] { _chkCotizacionPreguntaCorreo, _chkCotizacionPreguntaWhatsApp, _chkCotizacionOfreceAnticipo, _chkCotizacionVenderSoloUnaVez, _cmbCotizacionCliente, _chkCotizacionCondicion, _chkCotizacionSinExistencia, _chkPedidoSinExistencia });
+        layout.Controls.AddRange(new System.Windows.Forms.Control[] { _chkCotizacionPreguntaCorreo, _chkCotizacionPreguntaWhatsApp, _chkCotizacionOfreceAnticipo, _chkCotizacionVenderSoloUnaVez, _cmbCotizacionCliente, _chkCotizacionCondicion, _chkCotizacionSinExistencia, _chkPedidoSinExistencia });
 
         // The valid-for days are a whole number from 0 to 3650, and 0 means the quotation never
         // expires. The last day still counts, so a 30-day quote written on the 1st can still be
@@ -169,7 +169,7 @@ public partial class FrmConfigurarSistema : XtraForm
                                          + "Con un plazo capturado, la cotizacion vencida AVISA y ofrece cobrar a los precios de hoy. Nunca "
                                          + "se cambia sola: el cliente puede traer el papel con el precio anterior.\r\n\r\n"
                                          + "0 = no vence nunca (como siempre). El ultimo dia del plazo todavia vale.";
-        ((Control)layout).Controls.Add(_spnCotizacionVigencia);
+        layout.Controls.Add(_spnCotizacionVigencia);
         cotizaciones.AddItem("Vigencia de la cotizacion (dias, 0 = no vence)", _spnCotizacionVigencia);
 
         // The checkboxes carry their own Text, so their layout caption is hidden and would
@@ -202,7 +202,7 @@ public partial class FrmConfigurarSistema : XtraForm
             AutoSizeMode = LabelAutoSizeMode.None
         };
         texto.Appearance.TextOptions.WordWrap = WordWrap.Wrap;
-        ((Control)layout).Controls.Add(texto);
+        layout.Controls.Add(texto);
         LayoutControlItem itemTexto = propuesta.AddItem(string.Empty, texto);
         itemTexto.TextVisible = false;
         itemTexto.SizeConstraintsType = SizeConstraintsType.Custom;
@@ -225,7 +225,7 @@ public partial class FrmConfigurarSistema : XtraForm
             + "al final, marcado. Ninguna partida se omite.\r\n\r\n"
             + "«Tipo» es la clasificacion libre de la ficha del articulo; los otros tres salen de "
             + "sus catalogos. Sin agrupar, la tabla sale corrida.";
-        ((Control)layout).Controls.Add(_cmbPropuestaAgrupador);
+        layout.Controls.Add(_cmbPropuestaAgrupador);
         propuesta.AddItem("Agrupar la tabla por", _cmbPropuestaAgrupador);
 
         // ---- Imprimir o no los impuestos por renglón ----
@@ -241,7 +241,7 @@ public partial class FrmConfigurarSistema : XtraForm
                       + "impuesto: el pie es lo que se cobra.\r\n\r\n"
                       + "Nace APAGADA."
         };
-        ((Control)layout).Controls.Add(_chkPropuestaImporteConImpuestos);
+        layout.Controls.Add(_chkPropuestaImporteConImpuestos);
         propuesta.AddItem(string.Empty, _chkPropuestaImporteConImpuestos).TextVisible = false;
 
         // One editor is built for each text block of the formal letter, keyed by block in
@@ -266,7 +266,7 @@ public partial class FrmConfigurarSistema : XtraForm
             // The same block key is used as the label, as the tooltip source, and as the lookup
             // for the factory text, so all three stay in step.
             _edPropuesta[b] = edit;
-            ((Control)layout).Controls.Add(edit);
+            layout.Controls.Add(edit);
             LayoutControlItem item = propuesta.AddItem(IxriZo.Core.Impresion.PropuestaEconomica.Etiqueta(b), edit);
             if (IxriZo.Core.Impresion.PropuestaEconomica.EsParrafo(b))
             {
@@ -290,7 +290,7 @@ public partial class FrmConfigurarSistema : XtraForm
             foreach (var par in _edPropuesta)
                 par.Value.EditValue = IxriZo.Core.Impresion.PropuestaEconomica.DeFabrica(par.Key);
         };
-        ((Control)layout).Controls.Add(_btnPropuestaFabrica);
+        layout.Controls.Add(_btnPropuestaFabrica);
         propuesta.AddItem(string.Empty, _btnPropuestaFabrica).TextVisible = false;
 
         // With the box on, one ticket in the batch that still owes anything makes the whole
