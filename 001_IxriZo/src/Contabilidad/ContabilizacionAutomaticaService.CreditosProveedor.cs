@@ -298,8 +298,7 @@ namespace IxriZo.Contabilidad
             // One row per entry, so an entry is voided only once even if several rows point to it.
             foreach (var lote in porLote.GroupBy(x => x.Item3).Select(g => g.First()))
             {
-                string z = "#" + lote.Item3.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                string detalle = $"La nota de crédito {lote.Item2} del proveedor se canceló: se anula su póliza {z}";
+                string detalle = $"La nota de crédito {lote.Item2} del proveedor se canceló: se anula su póliza #{lote.Item3.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 if (!escribir)
                 {
                     r.Renglones.Add(new IxriZo.Core.Contabilidad.RenglonLote("NotaCreditoProveedor", lote.Item1,
