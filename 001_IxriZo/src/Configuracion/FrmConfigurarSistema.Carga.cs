@@ -579,8 +579,7 @@ namespace IxriZo.Configuracion
             }
             if (Toca(Pestana.TicketsYFormatos))
             {
-            var preguntaImpresoras = _systemConfigService.Get("POS_PREGUNTA_IMPRESORAS_AL_INICIAR");
-            _chkPreguntaImpresorasInicio.Checked = EsVerdadero(preguntaImpresoras);
+            _chkPreguntaImpresorasInicio.Checked = EsVerdadero(_systemConfigService.Get("POS_PREGUNTA_IMPRESORAS_AL_INICIAR"));
             }
 
             if (Toca(Pestana.CodigosConPeso))

@@ -141,8 +141,7 @@ public partial class FrmConfigurarSistema : global::DevExpress.XtraEditors.XtraF
                 {
                     var (migrados, llave) = await Task.Run(() =>
                     {
-                        var servicio = new ConfigService();
-                        return (servicio.MigrarSecretos(Convert.ToString(txtLlave.EditValue, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty), Cifrado.LlaveConfigurada());
+                        return (new ConfigService().MigrarSecretos(Convert.ToString(txtLlave.EditValue, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty), Cifrado.LlaveConfigurada());
                     });
                     MensajeService.Exito(migrados > 0
                         ? $"Secretos migrados: {migrados}. Ahora están cifrados con la llave indicada y cualquier caja que use la misma llave los puede leer."

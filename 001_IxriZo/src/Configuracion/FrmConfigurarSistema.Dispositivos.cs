@@ -199,8 +199,7 @@ namespace IxriZo.Configuracion
 
                     // Selector de Tipo de comando: al elegir un perfil precarga su comando de apertura.
                     // "Personalizado" deja el campo libre.
-                    var txtCmd = txtParametro;
-                    _cmbCajonTipoComando.SelectedIndexChanged += CrearPrellenadoCajon(txtCmd);
+                    _cmbCajonTipoComando.SelectedIndexChanged += CrearPrellenadoCajon(txtParametro);
 
                     layout.Controls.AddRange(new Control[] { _cmbCajonMetodo, _cmbCajonTipoComando });
                     grpTrad.AddItem("Método de apertura", _cmbCajonMetodo);
