@@ -408,7 +408,7 @@ namespace IxriZo
             string TransactionId,
             OrigenCobroRecarga Origen);
 
-#if false // CapturaFranjaEnCurso está completa en FrmDocumentoVentaBase.4.cs
+#if false // CapturaFranjaEnCurso está completa en FrmDocumentoVentaBase.CapturaFranja.cs
         private sealed class CapturaFranjaEnCurso
         {
             public Articulo Articulo;
