@@ -29,7 +29,7 @@ using IxriZo.Actualizacion;
 /// </summary>
 public partial class FrmDocumentoVentaBase
 {
-	#region Carga de Pedidos (Sprint de Pedidos)
+	#region Carga de Pedidos
 
 	/// <summary>
 	///     Lee la partida de un pedido y la pone en el grid del documento en curso

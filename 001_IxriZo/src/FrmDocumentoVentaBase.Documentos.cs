@@ -385,7 +385,7 @@ WHERE p.IdPago = (
                 newRow["ObjetoImpuesto"] = impRecibo > 0m ? "02" : "01";
                 newRow["EsPesable"] = false;
                 // Cargar una cotización de medicamento no la vuelve venta libre:
-                // exige la receta igual que la venta en caja (VEN003).
+                // exige la receta igual que la venta en caja.
                 EscribirRecetaEnFila(newRow,
                     RequiereRecetaAlCargar(Convert.ToInt32(row["ArticuloId"])), false, string.Empty, null);
 
@@ -515,7 +515,7 @@ WHERE p.IdPago = (
                 if (row["PrecioManual"] != DBNull.Value && Convert.ToBoolean(row["PrecioManual"]))
                 {
                     manuales++;
-                    continue; // precio negociado / de OC: no se toca (CMB011)
+                    continue; // precio negociado / de OC: no se toca
                 }
 
                 int id = row["ArticuloId"] == DBNull.Value ? 0 : Convert.ToInt32(row["ArticuloId"]);
@@ -532,7 +532,7 @@ WHERE p.IdPago = (
                     cant > 0 ? cant : 1m,
                     _nivelPrecioManual);
 
-                // Sin precio vigente no se toca: queda el cotizado (CMB013).
+                // Sin precio vigente no se toca: queda el cotizado.
                 if (!nuevo.HasValue || nuevo.Value <= 0m) { sinPrecio++; continue; }
 
                 decimal actual = PrecioEfectivoDe(row);

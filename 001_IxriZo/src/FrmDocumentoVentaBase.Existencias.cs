@@ -300,7 +300,7 @@ namespace IxriZo
             return true;
         }
 
-        #region "Despues del cobro / VAD202607"
+        #region "Despues del cobro"
 
         /// <summary>
         /// Empieza las listas de ofrecidos y avisos del cobro en curso.

@@ -362,7 +362,7 @@ namespace IxriZo
             }
         }
 
-        // ── #16 JuegoAxB: puente entre la grid y el Core ──
+        // ── JuegoAxB: puente entre la grid y el Core ──
         //
         // Un regalo es un renglón con `RegaloAxBId` (el id de la promoción) y su descuento propio por
         // el valor de las piezas regaladas.
