@@ -318,7 +318,7 @@ namespace IxriZo {
             lblVendedor.Appearance.Options.UseFont = true;
             lblVendedor.Location = new System.Drawing.Point(12, 50);
             lblVendedor.Name = "lblVendedor";
-            lblVendedor.Size = new System.Drawing.Size(SegundosRevisionExistencia, 16);
+            lblVendedor.Size = new System.Drawing.Size(60, 16);
             lblVendedor.TabIndex = 10;
             lblVendedor.Text = "Vendedor:";
             // 
@@ -416,7 +416,7 @@ namespace IxriZo {
             txtAlmacen.Properties.Buttons.AddRange(new DevExpress.XtraEditors.Controls.EditorButton[] { new DevExpress.XtraEditors.Controls.EditorButton(DevExpress.XtraEditors.Controls.ButtonPredefines.Combo) });
             txtAlmacen.Properties.TextEditStyle = DevExpress.XtraEditors.Controls.TextEditStyles.DisableTextEditor;
             txtAlmacen.Size = new System.Drawing.Size(120, 22);
-            txtAlmacen.TabIndex = GananciaMinimaBotonera;
+            txtAlmacen.TabIndex = 15;
             // 
             // lblDocumento
             // 
@@ -584,7 +584,7 @@ namespace IxriZo {
             txtDescuento.Name = "txtDescuento";
             txtDescuento.Properties.Appearance.Font = new System.Drawing.Font("Tahoma", 10F);
             txtDescuento.Properties.Appearance.Options.UseFont = true;
-            txtDescuento.Size = new System.Drawing.Size(SegundosRevisionExistencia, 22);
+            txtDescuento.Size = new System.Drawing.Size(60, 22);
             txtDescuento.TabIndex = 4;
             // 
             // txtImporteInput
@@ -851,7 +851,7 @@ namespace IxriZo {
             lblGeneral.Appearance.Options.UseFont = true;
             lblGeneral.Location = new System.Drawing.Point(563, 20);
             lblGeneral.Name = "lblGeneral";
-            lblGeneral.Size = new System.Drawing.Size(SegundosRevisionExistencia, 16);
+            lblGeneral.Size = new System.Drawing.Size(60, 16);
             lblGeneral.TabIndex = 0;
             lblGeneral.Text = "Artículos";
             // 
@@ -871,7 +871,7 @@ namespace IxriZo {
             lblUnidades.Appearance.Options.UseFont = true;
             lblUnidades.Location = new System.Drawing.Point(563, 46);
             lblUnidades.Name = "lblUnidades";
-            lblUnidades.Size = new System.Drawing.Size(SegundosRevisionExistencia, 16);
+            lblUnidades.Size = new System.Drawing.Size(60, 16);
             lblUnidades.TabIndex = 25;
             lblUnidades.Text = "Unidades";
             // 
@@ -1234,7 +1234,7 @@ namespace IxriZo {
             // 
             bbRetPagUltimo.Caption = "Último Art.";
             bbRetPagUltimo.Hint = "Selecciona último artículo";
-            bbRetPagUltimo.Id = GananciaMinimaBotonera;
+            bbRetPagUltimo.Id = 15;
             bbRetPagUltimo.ImageOptions.Image = (System.Drawing.Image)resources.GetObject("bbRetPagUltimo.ImageOptions.Image");
             bbRetPagUltimo.ImageOptions.LargeImage = (System.Drawing.Image)resources.GetObject("bbRetPagUltimo.ImageOptions.LargeImage");
             bbRetPagUltimo.ItemShortcut = new DevExpress.XtraBars.BarShortcut((System.Windows.Forms.Keys)(System.Windows.Forms.Keys.PageUp));

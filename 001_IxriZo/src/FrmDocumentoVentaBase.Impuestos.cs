@@ -567,7 +567,7 @@ WHERE IdCliente = @id
                 var btnCobrar = new SimpleButton { Text = "COBRAR", Size = new Size(240, 150), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right };
                 // The minimum x of 430 keeps the button to the right of the search button, which
                 // ends at 411, on narrow footers.
-                btnCobrar.Location = new Point(Math.Max(430, panelFooter.Width - 256), GananciaMinimaBotonera);
+                btnCobrar.Location = new Point(Math.Max(430, panelFooter.Width - 256), 15);
                 TemaTouch.Estilo(btnCobrar, TemaTouch.Exito, Color.White, 22F, bold: true);
                 btnCobrar.ToolTip = "Cobrar (Insert / Alt+C)";
                 btnCobrar.Click += (_, _) => bbInsertCobrar?.PerformClick();

@@ -87,7 +87,7 @@ namespace IxriZo
             int yPrecio = ofrecerCambioUnidad ? 102 : 62;
             int yDescuento = descEditable ? yPrecio + 40 : -1;
             int yLineAlto = descEditable ? yDescuento + 40 : yPrecio + 40;
-            int yBotonesAlto = yLineAlto + (idCombo > 0 ? 90 : IconoBarraGrandePx);
+            int yBotonesAlto = yLineAlto + (idCombo > 0 ? 90 : 32);
             using var frm = new DevExpress.XtraEditors.XtraForm
             {
                 Text = "Editar partida",
