@@ -557,7 +557,7 @@ namespace IxriZo
             // Same fingerprint and less than 60 seconds since the last good check: the database
             // query is skipped.
             if (huella == _huellaExistenciaRevisada
-                && (DateTime.UtcNow - _huellaExistenciaAl).TotalSeconds < 60)
+                && (DateTime.UtcNow - _huellaExistenciaAl).TotalSeconds < SegundosRevisionExistencia)
             {
                 return true;
             }
