@@ -311,7 +311,7 @@ namespace IxriZo
         /// <summary>
         /// Form dueño del diálogo: el activo o este mismo como respaldo.
         /// </summary>
-        private Form DuenoDeDialogo() => Form.ActiveForm ?? (Form)this;
+        private Form DuenoDeDialogo() => Form.ActiveForm ?? this;
 
         /// <summary>
         /// Quita la línea enfocada del detalle y recalcula los totales.

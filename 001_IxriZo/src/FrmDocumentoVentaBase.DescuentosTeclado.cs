@@ -460,7 +460,7 @@ public partial class FrmDocumentoVentaBase : DevExpress.XtraEditors.XtraForm,
         var active = ControlEnfocado();
 
         // Si el foco está en el código o en algún campo de captura → no interferir
-        if (active == (Control)txtArticuloCodigo || EsCampoDeCaptura(active))
+        if (active == txtArticuloCodigo || EsCampoDeCaptura(active))
             return;
 
         // Mover foco al txtArticuloCodigo y escribir el carácter ahí

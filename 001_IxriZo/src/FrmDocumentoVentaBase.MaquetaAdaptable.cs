@@ -437,7 +437,7 @@ namespace IxriZo
             Poner(lblPagadoValor, plan.ValorPagado, plan.PuntosFuente);
             Poner(lblCambio, plan.RotuloCambio, plan.PuntosFuente);
             Poner(lblCambioValor, plan.ValorCambio, plan.PuntosFuente);
-            Poner((Control)btnEliminarLinea, plan.Basurero);
+            Poner(btnEliminarLinea, plan.Basurero);
             Mostrar(lblGeneral, plan.RotuloArticulos, plan.MostrarContadores);
             Mostrar(lblItemCount, plan.ValorArticulos, plan.MostrarContadores);
             Mostrar(lblUnidades, plan.RotuloUnidades, plan.MostrarContadores);

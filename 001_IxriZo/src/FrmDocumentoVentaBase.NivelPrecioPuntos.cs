@@ -619,7 +619,7 @@ namespace IxriZo
                 spnP.Properties.MinValue = 0; spnP.Properties.MaxValue = maxPuntos; spnP.Properties.IsFloatValue = false; spnP.Properties.EditMask = "n0";
                 var lblEq = new LabelControl { Location = new Point(16, 84), AutoSizeMode = LabelAutoSizeMode.None, Width = 380, Height = 16 };
                 lblEq.Appearance.ForeColor = IxriZo.Ventas.TemaTouch.Exito;
-                void Act() => lblEq.Text = $"Equivale a: ${IxriZo.Core.Clientes.PuntosCalculo.PuntosAPesos((decimal)spnP.Value, valorPunto):N2}";
+                void Act() => lblEq.Text = $"Equivale a: ${IxriZo.Core.Clientes.PuntosCalculo.PuntosAPesos(spnP.Value, valorPunto):N2}";
                 // The label is filled once up front, so the equivalent in pesos shows before the
                 // first edit.
                 spnP.EditValueChanged += (_, __) => Act(); Act();
