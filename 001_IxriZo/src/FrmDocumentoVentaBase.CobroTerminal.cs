@@ -666,22 +666,22 @@ namespace IxriZo
         private void ReversarCobrosTerminalTrasFallo()
         {
             // Se juntan las órdenes aprobadas en este intento y las selladas en las líneas de pago.
-            var desquitadas = new System.Collections.Generic.Dictionary<string, bool>(); // orden → ¿la ruta es NetPay?
+            var ordenesPorReversar = new System.Collections.Generic.Dictionary<string, bool>(); // orden → ¿la ruta es NetPay?
             foreach (var oa in _ordenesTerminalAprobadas)
-                if (!string.IsNullOrEmpty(oa)) desquitadas[oa] = _terminalRutaNetPay;
+                if (!string.IsNullOrEmpty(oa)) ordenesPorReversar[oa] = _terminalRutaNetPay;
             if (dtPagos.Columns.Contains("OrderIdTerminal"))
                 foreach (DataRow p in dtPagos.Rows)
                 {
                     if (p.RowState == DataRowState.Deleted) continue;
                     string oa = LeerColTexto(p, "OrderIdTerminal");
                     if (!string.IsNullOrEmpty(oa))
-                        desquitadas[oa] = _terminalRutaNetPay || !string.IsNullOrEmpty(LeerColTexto(p, "TxnTerminal"));
+                        ordenesPorReversar[oa] = _terminalRutaNetPay || !string.IsNullOrEmpty(LeerColTexto(p, "TxnTerminal"));
                 }
-            if (desquitadas.Count == 0) return;
+            if (ordenesPorReversar.Count == 0) return;
 
             // Se registra el pendiente de reverso ANTES de empezar: si la aplicación se cierra o las reversas
             // fallan, queda anotado en el equipo.
-            IxriZo.Bancario.ReversosPendientes.Registrar(desquitadas.Select(kv =>
+            IxriZo.Bancario.ReversosPendientes.Registrar(ordenesPorReversar.Select(kv =>
                 new IxriZo.Bancario.ReversosPendientes.Pendiente(kv.Key, kv.Value,
                     RutaRecuperacion(kv.Key), "venta no guardada en el POS", IxriZo.Configuracion.HorarioSistema.AhoraDelServidorOLocal())));
 
@@ -701,7 +701,7 @@ namespace IxriZo
             {
                 // A failed order does not stop the loop. Every order gets its own attempt, and the
                 // failures are collected so they can be reported together.
-                foreach (var kv in desquitadas)
+                foreach (var kv in ordenesPorReversar)
                 {
                     if (ReversarUnaOrden(kv.Key, kv.Value))
                     {

@@ -112,9 +112,9 @@ namespace IxriZo
                 }
                 if (entrada.Count == 0) return false;
 
-                var benRepo = beneficios.ToDictionary(kv => kv.Key,
+                var beneficiosLimite = beneficios.ToDictionary(kv => kv.Key,
                     kv => new BeneficioLimite(kv.Value.IdCombo, kv.Value.LimiteArticulos));
-                IReadOnlyList<AccionCombo> acciones = ComboLimite.Planear(entrada, benRepo,
+                IReadOnlyList<AccionCombo> acciones = ComboLimite.Planear(entrada, beneficiosLimite,
                     enEstaCaja, fallo);
                 if (acciones.Count == 0) return false;
 

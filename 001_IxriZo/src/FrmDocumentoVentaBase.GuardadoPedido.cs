@@ -700,7 +700,7 @@ namespace IxriZo
             {
                 // Columns already added by the caller are excluded here, so this pass only adds
                 // columns and never overwrites a value chosen by the product.
-                var yaLasPensamos = new HashSet<string>(
+                var yaAgregadas = new HashSet<string>(
                     nombres.Select(n => n.Trim('[', ']')), StringComparer.OrdinalIgnoreCase);
 
                 var obligatorias = new List<(string Nombre, string Tipo)>();
@@ -723,7 +723,7 @@ SELECT c.name, t.name AS tipo
                     while (dr.Read())
                     {
                         string nombre = dr.GetString(0);
-                        if (!yaLasPensamos.Contains(nombre))
+                        if (!yaAgregadas.Contains(nombre))
                             obligatorias.Add((nombre, dr.GetString(1).ToLowerInvariant()));
                     }
                 }

@@ -647,7 +647,7 @@ namespace IxriZo
                     string.Equals(_configService.Get("POS_PREGUNTAR_IMPRESION_TRAS_ENVIO"), "TRUE",
                                   StringComparison.OrdinalIgnoreCase);
 
-                bool imprimirUnaSolaVezSeleccionSend = false;
+                bool ticketYaImpreso = false;
                 if (!imprimirEnvioYaConImpresion)
                 {
                     ImprimirTicketVentaGuardada(
@@ -660,14 +660,14 @@ namespace IxriZo
                         (saldoCredito > 0));
                     // The ticket is already printed, so the print step at the end is skipped and
                     // the send options are offered as actions after the wizard.
-                    imprimirUnaSolaVezSeleccionSend = true;
+                    ticketYaImpreso = true;
                 }
 
                 // Preguntar si el ticket va por WhatsApp y enviarlo.
                 if (string.Equals(_configService.Get("POS_PREGUNTAR_ENVIO_WHATSAPP"), "TRUE",
                                   StringComparison.OrdinalIgnoreCase))
                 {
-                    if (imprimirUnaSolaVezSeleccionSend)
+                    if (ticketYaImpreso)
                     {
                         // Ya impreso: la opción se ofrece pasado el asistente de cobro.
                         OfrecerDespuesDelCobro(
@@ -682,10 +682,10 @@ namespace IxriZo
 
                 // Ticket por correo.
                 whatsappYaResuelto |=
-                    OfrecerCorreoDelTicket(idVenta, imprimirUnaSolaVezSeleccionSend);
+                    OfrecerCorreoDelTicket(idVenta, ticketYaImpreso);
 
                 // Si el ticket se envió, solo se imprime bajo aprobación.
-                if (!imprimirUnaSolaVezSeleccionSend)
+                if (!ticketYaImpreso)
                 {
                     bool reimprimir = true;
                     if (whatsappYaResuelto && imprimirEnvioYaConImpresion)

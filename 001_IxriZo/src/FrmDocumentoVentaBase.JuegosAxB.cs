@@ -460,10 +460,10 @@ namespace IxriZo
                         Program.IdTienda,
                         ObtenerIdAlmacenSeleccionado(),
                         NivelPrecioPromosEfectivo(),
-                        out var promosDbcErr);
+                        out var falloPromos);
                     // If reading the promotions fails it leaves without touching the rows, keeping
                     // the gifts as they were.
-                    if (promosDbcErr)
+                    if (falloPromos)
                     {
                         return false;
                     }
@@ -518,10 +518,10 @@ namespace IxriZo
                 if (conTope && renglones.Count > 0)
                 {
                     var limite = PromocionesConsumoService.DisponibleAxB(
-                        renglones.Select(x => x.IdPromocion), out var topeDbcErr);
+                        renglones.Select(x => x.IdPromocion), out var falloTope);
                     // If the limit cannot be read it plans with no limit (null), not with zero
                     // availability.
-                    if (!topeDbcErr)
+                    if (!falloTope)
                     {
                         tope = limite;
                     }

@@ -174,10 +174,10 @@ namespace IxriZo
 
             // (orden, consecutivo, línea): lo que no tiene ubicación va al
             // final, en el orden en que se capturó.
-            var ordenadas = new System.Collections.Generic.List<(int Orden, int Ferra, IxriZo.Core.Impresion.LineaSurtido L)>();
+            var ordenadas = new System.Collections.Generic.List<(int Orden, int Consecutivo, IxriZo.Core.Impresion.LineaSurtido L)>();
             // Capture counter, incremented once per kept line, used only to break ties in the
             // route sort.
-            int ferrocarril = 0;
+            int consecutivo = 0;
             foreach (System.Data.DataRow row in dtDetalle.Rows)
             {
                 // Deleted rows still sit in Rows, and reading their columns would throw, so they
@@ -205,7 +205,7 @@ namespace IxriZo
 
                 // The same quantity is passed twice, as the quantity sold and as the quantity to
                 // pick.
-                ordenadas.Add((orden, ferrocarril++,
+                ordenadas.Add((orden, consecutivo++,
                     new IxriZo.Core.Impresion.LineaSurtido(ubicacion, sku, desc, cant, cant)));
             }
 
@@ -220,7 +220,7 @@ namespace IxriZo
                 // keep the order in which they were typed. List.Sort alone is not stable.
                 ordenadas.Sort((a, b) => a.Orden != b.Orden
                     ? a.Orden.CompareTo(b.Orden)
-                    : a.Ferra.CompareTo(b.Ferra));
+                    : a.Consecutivo.CompareTo(b.Consecutivo));
             }
 
             foreach (var o in ordenadas) salida.Add(o.L);

@@ -294,10 +294,10 @@ namespace IxriZo
             };
 
             // El par toma el nombre de su primer campo con nombre, o el del rótulo.
-            string filtroSesgo = campos.FirstOrDefault(c => c != null && !string.IsNullOrEmpty(c.Name))?.Name
+            string nombreCampo = campos.FirstOrDefault(c => c != null && !string.IsNullOrEmpty(c.Name))?.Name
                                  ?? rotulo?.Name;
             // A pair with no named control, and no label name, is left without a name.
-            if (!string.IsNullOrEmpty(filtroSesgo)) par.Name = "par_" + filtroSesgo;
+            if (!string.IsNullOrEmpty(nombreCampo)) par.Name = "par_" + nombreCampo;
 
             // The row height is the tallest field; a pair with no fields uses the scaled default
             // of 22.
