@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace IxriZo.Tests.App
 {
     /// <summary>
-    /// Los valores de <c>formulario_consulta</c> que el código de 001 siembra en dbo.VistasPersonalizadas
+    /// Los valores de <c>formulario_consulta</c> que el código de IxriZo siembra en dbo.VistasPersonalizadas
     /// (DatabaseSetup*.cs y Configuracion/Migrations*.cs), leídos del texto fuente: el literal en la
     /// posición de la columna de cada INSERT (sin los que entran con activo 0), el de cada
     /// <c>SET formulario_consulta = N'…'</c>, y, donde el INSERT lo toma de un parámetro, las cadenas C#
@@ -31,8 +31,8 @@ namespace IxriZo.Tests.App
         public static SortedDictionary<string, string> Formularios()
         {
             string raiz = Path.GetDirectoryName(typeof(MenuSembrado).Assembly.Location);
-            while (!Directory.Exists(Path.Combine(raiz, "001_IxriZo", "src"))) raiz = Path.GetDirectoryName(raiz.TrimEnd(Path.DirectorySeparatorChar));
-            string src = Path.Combine(raiz, "001_IxriZo", "src");
+            while (!Directory.Exists(Path.Combine(raiz, "IxriZo", "src"))) raiz = Path.GetDirectoryName(raiz.TrimEnd(Path.DirectorySeparatorChar));
+            string src = Path.Combine(raiz, "IxriZo", "src");
             var textos = Directory.GetFiles(src, "DatabaseSetup*.cs").Concat(Directory.GetFiles(Path.Combine(src, "Configuracion"), "Migrations*.cs"))
                 .OrderBy(f => f, StringComparer.Ordinal)
                 .ToDictionary(f => f.Substring(src.Length + 1), f => SinComentarios(File.ReadAllText(f)));
