@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): members that the Asistente files of 001_IxriZo call.
+// Stand-in for DevExpress (not served by any registry here): members that the Asistente files of IxriZo call.
 // Hyperlinks of the rich text editor: ranges of the text with their address; a click inside one raises HyperlinkClick.
 using System.Collections.Generic;
 using System.Drawing;

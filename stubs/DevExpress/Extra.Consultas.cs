@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): members that the query files of 001_IxriZo call.
+// Stand-in for DevExpress (not served by any registry here): members that the query files of IxriZo call.
 namespace DevExpress.Data
 {
     /// <summary>Controlador de datos de una vista: cuenta las filas del origen sin filtro.</summary>

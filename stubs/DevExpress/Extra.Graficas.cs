@@ -1,5 +1,5 @@
 // Stand-in for DevExpress (not served by any registry here): chart members that the composition chart of
-// 001_IxriZo (GraficaTajadas) calls. Panes and their axes are kept; nothing is drawn.
+// IxriZo (GraficaTajadas) calls. Panes and their axes are kept; nothing is drawn.
 using System.Collections.ObjectModel;
 using System.Drawing;
 using DevExpress.Utils;

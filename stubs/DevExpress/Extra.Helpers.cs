@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): members that the Helpers files of 001_IxriZo call.
+// Stand-in for DevExpress (not served by any registry here): members that the Helpers files of IxriZo call.
 using System;
 using DevExpress.Data.Filtering;
 using DevExpress.XtraGrid.Views.Base;

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): members that the printing and report files of 001_IxriZo call.
+// Stand-in for DevExpress (not served by any registry here): members that the printing and report files of IxriZo call.
 namespace DevExpress.XtraReports.UI
 {
     public partial class XtraReport

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+// Stand-in for DevExpress (not served by any registry here): only the types and members IxriZo calls.
 // Bars are plain ToolStrips on the form; items are ToolStrip buttons or menu items raising ItemClick.
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+// Stand-in for DevExpress (not served by any registry here): only the types and members IxriZo calls.
 namespace DevExpress.XtraEditors.Mask
 {
     public enum MaskType { None = 0, DateTime = 1, DateTimeAdvancingCaret = 2, Numeric = 3, RegEx = 4, Regular = 5, Simple = 6, Custom = 7, TimeSpan = 8 }

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+// Stand-in for DevExpress (not served by any registry here): only the types and members IxriZo calls.
 namespace DevExpress.XtraGrid.Localization
 {
     /// <summary>Textos de la rejilla; Active es el localizador en uso (el programa pone uno en español).</summary>

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+// Stand-in for DevExpress (not served by any registry here): only the types and members IxriZo calls.
 namespace DevExpress.XtraPivotGrid.Localization
 {
     /// <summary>Textos de la tabla dinámica; Active es el localizador en uso.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress (not served by any registry here): only the types and members 001_IxriZo calls.
+// Stand-in for DevExpress (not served by any registry here): only the types and members IxriZo calls.
 // The rich text editor is a RichTextBox; its document keeps text and merge fields.
 using System.IO;
 using System.Windows.Forms;

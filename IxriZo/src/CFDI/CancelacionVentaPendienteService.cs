@@ -164,7 +164,7 @@ SELECT COUNT(*) FROM dbo.CancelacionVentaPendiente p
         /// <summary>Quién pidió la cancelación, para los avisos.</summary>
         internal static string Quien(Pendiente p) => string.IsNullOrWhiteSpace(p.Solicito) ? "un usuario" : p.Solicito!.Trim();
 
-        /// <summary>La situación de la venta para decidir (la consulta de cancelación, en los términos de 003).</summary>
+        /// <summary>La situación de la venta para decidir (la consulta de cancelación, en los términos de IxriZo.Core).</summary>
         internal static (CancelacionDiferida.Situacion, CancelacionVentaConsulta?) LeerSituacion(int idVenta)
         {
             var c = CancelacionVentaService.Consultar(idVenta);

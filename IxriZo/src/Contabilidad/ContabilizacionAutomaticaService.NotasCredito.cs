@@ -81,7 +81,7 @@ SELECT pd.IdDocumento AS IdDocumento FROM dbo.PolizaDocumentos pd WHERE pd.TipoD
         var mercancia = new Dictionary<int, List<(int IdMovimiento, PiezaDevuelta Pieza, int? Tienda)>>();
         var esq = PolizaPeriodoService.LeerEsquema(cnn);
         // Las ventas, renglones, componentes, mercancía, libro y abonos de las notas los lee el
-        // contexto de las notas de crédito (.ContextosPorFlujo), con el SQL de 003.
+        // contexto de las notas de crédito (.ContextosPorFlujo), con el SQL de IxriZo.Core.
         var abono = new Dictionary<int, (decimal Abonado, DateTime Ultimo)>();
         var leer = new ContextoNotasCredito { cnn = cnn, r = r, od = od, o = o, esq = esq, venta = venta, renglones = renglones,
             componentes = componentes, mercancia = mercancia, libro = libro, abono = abono };

@@ -71,7 +71,7 @@ SELECT CASE WHEN OBJECT_ID('dbo.PuntosClientes','U') IS NOT NULL
             // Movements are read from the start date, not from desde, so classification sees the
             // earlier history a movement may depend on. Rows outside the requested range are
             // dropped later, in the loop.
-            // El libro de puntos de los clientes, leído con el contexto de .ContextosPorFlujo (LibroPuntos de 003).
+            // El libro de puntos de los clientes, leído con el contexto de .ContextosPorFlujo (LibroPuntos de IxriZo.Core).
             var ctx = new ContextoPuntos { activo = activo, conTienda = conTienda, conCaja = conCaja, libro = libro, hasta = hasta, inicio = inicio, metodo = metodo, cnn = cnn, r = r };
             PorLotes(cnn, clientes, ctx.SqlLibro, ctx.LeerMovimiento, ctx.Parametros);
             // Maps each movement id to whether it was already posted, so a reclassified movement

@@ -8,7 +8,7 @@ namespace IxriZo.Diagnostico;
 /// </summary>
 public static class RutaArchivoFuente
 {
-    /// <summary>Ejemplo: "C:\build\001_IxriZo\src\CFDI\Factura.cs" da "CFDI\Factura.cs".</summary>
+    /// <summary>Ejemplo: "C:\build\IxriZo\src\CFDI\Factura.cs" da "CFDI\Factura.cs".</summary>
     public static string Relativa([CallerFilePath] string archivo = "")
     {
         if (string.IsNullOrEmpty(archivo)) return "";

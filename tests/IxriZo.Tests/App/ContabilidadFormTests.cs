@@ -73,7 +73,7 @@ namespace IxriZo.Tests.App
         [Fact]
         public void CuentaNuevaPideCodigoYNombreYDiceDeQuienCuelga()
         {
-            // FrmCuentaEdicion es interna (los InternalsVisibleTo de 001 no se generan): se crea por su tipo.
+            // FrmCuentaEdicion es interna (los InternalsVisibleTo de IxriZo no se generan): se crea por su tipo.
             var tipo = typeof(FrmBalanza).Assembly.GetType("IxriZo.Contabilidad.FrmCuentaEdicion");
             using var frm = Mostrar((System.Windows.Forms.Form)Activator.CreateInstance(tipo, new object[] { null }));
             Campo<TextEdit>(frm, "_codigo").Text = "102-01-003";

@@ -18,7 +18,7 @@ namespace IxriZo.Tests.App
             "<cfdi:Complemento><tfd:TimbreFiscalDigital UUID=\"6F8E1C2A-1111-4222-8333-944455556666\" FechaTimbrado=\"2024-03-01T10:05:00\"/></cfdi:Complemento>" +
             "</cfdi:Comprobante>";
 
-        // GastosService y el lector de XML son internos de 001 (sus InternalsVisibleTo no se generan).
+        // GastosService y el lector de XML son internos de IxriZo (sus InternalsVisibleTo no se generan).
         private static ImportesGasto ImportesDelXml(string xml)
         {
             var a = typeof(IxriZo.Gastos.FrmCategoriasGastos).Assembly;

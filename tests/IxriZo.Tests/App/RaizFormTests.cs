@@ -8,7 +8,7 @@ using static IxriZo.Tests.App.Ventanas;
 
 namespace IxriZo.Tests.App
 {
-    /// <summary>Las ventanas sueltas en la raíz de 001 (catálogos de alta rápida, el menú de Administración).</summary>
+    /// <summary>Las ventanas sueltas en la raíz de IxriZo (catálogos de alta rápida, el menú de Administración).</summary>
     public class RaizFormTests
     {
         // Job: ST-07 Choose a module: al iniciar la sesión arrancan en segundo plano los avisos (hora de la caja, licencia, cajas y usuarios repetidos…)

@@ -569,7 +569,7 @@ namespace IxriZo.Tests.App
             return vistos;
         }
 
-        /// <summary>Una ventana interna de 001, por su nombre.</summary>
+        /// <summary>Una ventana interna de IxriZo, por su nombre.</summary>
         private static Form Nueva(string clase, params object[] args) =>
             (Form)Activator.CreateInstance(typeof(FrmKDS).Assembly.GetType("IxriZo.Restaurante." + clase, true),
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);

@@ -349,7 +349,7 @@ public class FiscalTests
     [Fact]
     public void CancelacionPac_RespuestaJsonConSuccessFalsoNoCancela()
     {
-        // PACService es interna (los InternalsVisibleTo de 001 no se generan): se llega por su tipo.
+        // PACService es interna (los InternalsVisibleTo de IxriZo no se generan): se llega por su tipo.
         var validar = typeof(PerfilFiscalService).Assembly.GetType("IxriZo.Fiscal.PACService")!
             .GetMethod("ValidarRespuestaCancelacionRest", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
 
