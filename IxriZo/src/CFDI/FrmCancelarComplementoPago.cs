@@ -230,11 +230,12 @@ namespace IxriZo.CFDI
                 DevExpress.XtraEditors.XtraMessageBox.Show(
                     "No se pudo consultar al SAT:\n" + ex.Message,
                     "Consulta", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                // Re-enabled only on the failure path. After a reload Cargar sets the button state
+                // itself, and leaves it disabled when the plan has blocks.
+                _btnCancelarCfdi.Enabled = true;
             }
             finally
             {
-                // Re-enabled on every path, including after a reload.
-                _btnCancelarCfdi.Enabled = true;
                 Cursor                   = Cursors.Default;
             }
         }

@@ -176,5 +176,25 @@ namespace IxriZo.Tests.App
 
             Assert.Equal(new[] { "", "", "", "" }, new[] { "_txtNombre", "_txtRFC", "_txtEmail", "_txtCP" }.Select(c => Campo<TextEdit>(frm, c).Text));
         }
+
+        // Job: POS-19 Issue payment complements (REP) and cancel them: tras «Consultar al SAT», la recarga que no deja cancelar deja el botón apagado
+        [Fact]
+        public void ConsultaAlSatQueRecargaSinPlanNoPrendeElBoton()
+        {
+            FrmCancelarComplementoPago frm = null;
+            Avisos(() => frm = Mostrar(new FrmCancelarComplementoPago(7)));
+            using var _ = frm;
+            // La cancelación quedó EN PROCESO; sin base el SAT no confirma y la recarga no lee ningún plan.
+            Poner(frm, "_enProceso", true);
+
+            Avisos(() =>
+            {
+                var consulta = (Task)Llamar(frm, "ConsultarAlSatAsync");
+                while (!consulta.IsCompleted) Application.DoEvents();
+            });
+
+            Assert.Equal("No se pudo leer el complemento.", Campo<LabelControl>(frm, "_lblEncabezado").Text);
+            Assert.False(Campo<SimpleButton>(frm, "_btnCancelarCfdi").Enabled);
+        }
     }
 }
