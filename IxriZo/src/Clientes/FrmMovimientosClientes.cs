@@ -454,7 +454,7 @@ namespace IxriZo.Clientes
                 decimal? saldoVale = null;
 
                 // Con asiento en caja, el movimiento se registra bajo el candado del corte.
-                using (planCaja.Asienta
+                using (var candadoCorte = planCaja.Asienta
                     ? IxriZo.Cajas.CajaService.AdquirirCandadoCorte(IxriZo.Cajas.CajaService.TiendaActual)
                     : null)
                 {
@@ -548,6 +548,10 @@ namespace IxriZo.Clientes
                             throw;
                         }
                     }
+
+                    // Ya confirmado, el candado del corte se suelta antes de la rejilla, los
+                    // avisos y la impresión, que no deben detener los cortes de la tienda.
+                    candadoCorte?.Dispose();
 
                     // The refresh runs only after a successful commit, so the grid shows the saved
                     // state.
