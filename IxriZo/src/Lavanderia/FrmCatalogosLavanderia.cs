@@ -83,7 +83,7 @@ namespace IxriZo.Lavanderia
                 columnas: new[] { ("Nombre", "Estatus", 200), ("Orden", "Orden", 70), ("EsInicial", "Inicial", 70),
                                   ("EsListo", "Listo", 70), ("EsEntregado", "Entregado", 80), ("EsCancelado", "Cancelado", 80),
                                   ("Color", "Color", 90), ("Activo", "Activo", 60) },
-                cargar: () => LavanderiaService.ObtenerEstatus(soloActivos: true),
+                cargar: () => LavanderiaService.ObtenerEstatus(soloActivos: false),
                 defaults: r =>
                 {
                     // The flag columns get explicit false values because Validar counts EsInicial
@@ -100,7 +100,7 @@ namespace IxriZo.Lavanderia
                          "EXEC sp_executesql N'SELECT @n = COUNT(*) FROM dbo.LavOrdenDefectos WHERE IdTipoPrenda = @id', " +
                          "N'@id INT, @n INT OUTPUT', @id = @id, @n = @n OUTPUT; SELECT @n;",
                 columnas: new[] { ("Nombre", "Prenda", 300), ("Activo", "Activo", 60) },
-                cargar: () => LavanderiaService.ObtenerTiposPrenda(soloActivos: true),
+                cargar: () => LavanderiaService.ObtenerTiposPrenda(soloActivos: false),
                 defaults: r => { r["Nombre"] = "Nueva prenda"; r["Activo"] = true; }));
 
             _hojas.Add(new Hoja(this,
@@ -110,7 +110,7 @@ namespace IxriZo.Lavanderia
                          "EXEC sp_executesql N'SELECT @n = COUNT(*) FROM dbo.LavOrdenDefectos WHERE IdDefecto = @id', " +
                          "N'@id INT, @n INT OUTPUT', @id = @id, @n = @n OUTPUT; SELECT @n;",
                 columnas: new[] { ("Nombre", "Defecto", 300), ("Activo", "Activo", 60) },
-                cargar: () => LavanderiaService.ObtenerDefectos(soloActivos: true),
+                cargar: () => LavanderiaService.ObtenerDefectos(soloActivos: false),
                 defaults: r => { r["Nombre"] = "Nuevo defecto"; r["Activo"] = true; }));
 
             _hojas.Add(new Hoja(this,
@@ -118,7 +118,7 @@ namespace IxriZo.Lavanderia
                 tabla: "dbo.LavUbicaciones", pk: "IdUbicacion",
                 sqlUsos: "SELECT COUNT(*) FROM dbo.LavOrdenes WHERE IdUbicacion = @id",
                 columnas: new[] { ("Nombre", "Ubicación", 300), ("Activo", "Activo", 60) },
-                cargar: () => LavanderiaService.ObtenerUbicaciones(soloActivos: true),
+                cargar: () => LavanderiaService.ObtenerUbicaciones(soloActivos: false),
                 defaults: r => { r["Nombre"] = "Nueva ubicación"; r["Activo"] = true; }));
 
             // The help labels share the muted text colour of the touch theme. UseForeColor must be
