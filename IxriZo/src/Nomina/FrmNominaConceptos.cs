@@ -267,10 +267,11 @@ public partial class FrmNominaConceptos : XtraForm
                 Activo = _chkActivo.Checked
             };
             NominaConceptosService.Guardar(c);
-            // After a successful save the form is cleared for a new capture and the grid is
-            // reloaded to show the stored row.
-            LimpiarForm();
+            // After a successful save the grid is reloaded to show the stored row, and only then
+            // the form is cleared for a new capture: the rebind selects the first row and fills
+            // the form (and _idSel) with it, which the next save would otherwise overwrite.
             Cargar();
+            LimpiarForm();
         }
         catch (Exception ex)
         {
