@@ -885,7 +885,7 @@ namespace IxriZo.Nomina
             try
             {
                 // Se consulta aparte por si el campo EsPercepcion que trae el grid está vacío o desfasado.
-                var conceptos = NominaConceptosService.Listar(soloActivos: true)
+                var conceptos = NominaConceptosService.Listar(soloActivos: false)
                     .ToDictionary(c => c.IdConcepto, c => c.EsPercepcion);
 
                 // Deleted rows and rows without a concept are left out. Since saving replaces the
