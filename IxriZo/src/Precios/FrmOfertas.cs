@@ -488,13 +488,14 @@ FROM   Ofertas WHERE IdOferta = @Id", conn);
 
                 string vigencia = rd["TipoVigencia"].ToString();
                 rgVigencia.EditValue = vigencia;
+                // La franja horaria vale con las dos vigencias y se guarda con ambas: se carga siempre.
+                tmeHoraInicio.EditValue = LeerHora(rd, "HoraInicio");
+                tmeHoraFin.EditValue = LeerHora(rd, "HoraFin");
                 if (vigencia == "F")
                 {
                     // Only the fields of the stored validity type are loaded. The fields of the
                     // other type keep whatever value they had before.
                     dtpFechaInicio.EditValue = rd["FechaInicio"] == DBNull.Value ? DBNull.Value : Convert.ToDateTime(rd["FechaInicio"]);
-                    tmeHoraInicio.EditValue = LeerHora(rd, "HoraInicio");
-                    tmeHoraFin.EditValue = LeerHora(rd, "HoraFin");
                     dtpFechaFin.EditValue = rd["FechaFin"] == DBNull.Value ? DBNull.Value : Convert.ToDateTime(rd["FechaFin"]);
                 }
                 else
