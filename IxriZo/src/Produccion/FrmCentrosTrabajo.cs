@@ -163,9 +163,10 @@ public partial class FrmCentrosTrabajo : XtraForm
             $"IdCentroTrabajo={_idSel}");
          return;
       }
-      // Clearing before reloading leaves _idSel at zero, so a second Guardar inserts rather than
-      // overwriting the last record; on failure the input stays for retry.
-      LimpiarForm();
+      // Clearing after reloading leaves _idSel at zero (the rebind selects and loads the first
+      // row), so a second Guardar inserts rather than overwriting that record; on failure the
+      // input stays for retry.
       Cargar();
+      LimpiarForm();
    }
 }
