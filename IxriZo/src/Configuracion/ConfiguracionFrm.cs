@@ -198,6 +198,7 @@ namespace IxriZo.Configuracion
                 return;
             }
             CargarBaseDatos();
+            CargarEmpresa();
             CargarCotizaciones();
             CargarTicketsFormatos();
             CargarModulos();
@@ -219,6 +220,15 @@ namespace IxriZo.Configuracion
                 "621 - Incorporación Fiscal",
                 "626 - Régimen Simplificado de Confianza"
             });
+        }
+
+        // ---- General ----
+
+        // El nombre de la empresa es la misma clave que «Razón social» de Generales.
+        private void CargarEmpresa()
+        {
+            try { txtEmpresa.Text = new IxriZo.Configuracion.ConfigService().Get("GEN_RAZON_SOCIAL"); }
+            catch (Exception ex) { AppLogger.Debug("[ConfiguracionFrm] " + ex.Message); }
         }
 
         // ---- Cotizaciones ----
@@ -678,6 +688,7 @@ namespace IxriZo.Configuracion
                 // of the settings below are saved and the error message is shown.
                 GuardarCadenaConexion();
                 var cfg = new IxriZo.Configuracion.ConfigService();
+                cfg.Set("GEN_RAZON_SOCIAL", txtEmpresa.Text.Trim());
                 cfg.Set("COTIZACIONES_VENDER_SOLO_UNA_VEZ", chkVenderSoloUnaVez.Checked ? "1" : "0");
 
                 // Only these four modules are written on Guardar. The rest are stored only by

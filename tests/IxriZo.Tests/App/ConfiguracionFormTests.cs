@@ -112,6 +112,28 @@ namespace IxriZo.Tests.App
             var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
             Assert.Equal(new[] { "Validación: Ingrese el nombre de la empresa." }, avisos);
         }
+        // Job: CFG-01 Set company/fiscal data (ConfiguracionFrm): el nombre de la empresa guardado se carga al abrir
+        [Fact]
+        public void ConfiguracionCargaElNombreDeLaEmpresa()
+        {
+            string cadena = IxriZo.Sincronizacion.ConexionRouter.CadenaActiva();
+            var (tienda, caja) = ConfigService.ContextoScope();
+            var listo = (System.Collections.Concurrent.ConcurrentDictionary<string, bool>)typeof(ConfigService)
+                .GetField("_esquemaListo", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            bool marcado = listo.TryAdd(cadena, true);
+            CacheDeConfiguracion()[$"{cadena}|GEN_RAZON_SOCIAL|{tienda}|{caja}"] = ("Abarrotes La Esperanza", long.MaxValue);
+            try
+            {
+                using var frm = Mostrar(new ConfiguracionFrm());
+                Assert.Equal("Abarrotes La Esperanza", Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtEmpresa").Text);
+            }
+            finally
+            {
+                if (marcado) listo.TryRemove(cadena, out _);
+                ConfigService.InvalidarCache();
+            }
+        }
+
         // Job: CFG-05 Configure e-mail (ConfigCorreoFrm): SMTP sin servidor no se guarda
         [Fact]
         public void CorreoSmtpPideElServidor()
