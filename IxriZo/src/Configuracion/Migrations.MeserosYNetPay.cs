@@ -220,15 +220,7 @@ IF COL_LENGTH('dbo.VistasPersonalizadas','icono') IS NOT NULL
 IF COL_LENGTH('dbo.Meseros', 'Codigo') IS NOT NULL
 BEGIN
     EXEC sp_executesql N'
-    -- 1) Una sola representación de «sin PIN». Donde la columna admitía nulos, el NULL era eso.
-    IF EXISTS (SELECT 1 FROM sys.columns
-               WHERE object_id = OBJECT_ID(''dbo.Meseros'') AND name = ''Codigo'' AND is_nullable = 1)
-    BEGIN
-        UPDATE dbo.Meseros SET Codigo = N'''' WHERE Codigo IS NULL;
-        ALTER TABLE dbo.Meseros ALTER COLUMN Codigo NVARCHAR(20) NOT NULL;
-    END;
-
-    -- 2) Fuera el ÚNICO no filtrado sobre (Codigo), se llame como se llame. Se buscan las dos formas
+    -- 1) Fuera el ÚNICO no filtrado sobre (Codigo), se llame como se llame. Se buscan las dos formas
     --    —constraint e índice suelto— porque una base armada a mano puede traer cualquiera de las dos.
     DECLARE @sql NVARCHAR(MAX) = N'''';
     SELECT @sql = @sql + N''ALTER TABLE dbo.Meseros DROP CONSTRAINT '' + QUOTENAME(kc.name) + N''; ''
@@ -253,6 +245,15 @@ BEGIN
                   WHERE ic.object_id = i.object_id AND ic.index_id = i.index_id AND col.name = ''Codigo'');
 
     IF LEN(@sql) > 0 EXEC sp_executesql @sql;
+
+    -- 2) Una sola representación de «sin PIN». Donde la columna admitía nulos, el NULL era eso. Va
+    --    después de quitar el único: con él, el cambio a NOT NULL no pasa y el vacío choca con otro vacío.
+    IF EXISTS (SELECT 1 FROM sys.columns
+               WHERE object_id = OBJECT_ID(''dbo.Meseros'') AND name = ''Codigo'' AND is_nullable = 1)
+    BEGIN
+        UPDATE dbo.Meseros SET Codigo = N'''' WHERE Codigo IS NULL;
+        ALTER TABLE dbo.Meseros ALTER COLUMN Codigo NVARCHAR(20) NOT NULL;
+    END;
 
     -- 3) El filtrado: dos PIN iguales siguen prohibidos; los que no tienen ninguno no cuentan.
     IF NOT EXISTS (SELECT 1 FROM sys.indexes
