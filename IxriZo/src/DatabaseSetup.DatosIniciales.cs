@@ -322,17 +322,18 @@ IF NOT EXISTS (SELECT 1 FROM dbo.FormasPago WHERE Nombre = N'Crédito')
         }
 
         /// <summary>
-        /// The order matters: the admin user must exist before its salesperson, and the store and
-        /// warehouse must be seeded before the register so the register's subqueries can find their
-        /// ids. An exception stops the remaining steps, and the catch only logs it.
+        /// The order matters: the store goes first so the admin user's store subquery finds its id,
+        /// the admin user must exist before its salesperson, and the store and warehouse must be
+        /// seeded before the register so the register's subqueries can find their ids. An exception
+        /// stops the remaining steps, and the catch only logs it.
         /// </summary>
         private static void AsegurarDatosInicialesVentas()
         {
             try
             {
+                AsegurarTiendaDefault();
                 AsegurarUsuarioAdmin();
                 AsegurarVendedorDefaultAdmin();
-                AsegurarTiendaDefault();
                 AsegurarAlmacenDefault();
                 AsegurarCajaDefault();
             }
