@@ -328,6 +328,16 @@ namespace IxriZo.Tests.App
             Assert.Equal(new[] { "Rango de fechas: La fecha inicial no puede ser posterior a la final." }, avisos);
         }
 
+        // Job: POS-26 Transfers (TransferenciasFrm): se filtra por fechas y almacenes; el vendedor, que el traspaso no lleva, no se ofrece
+        [Fact]
+        public void TraspasosNoOfrecenFiltroDeVendedor()
+        {
+            using var frm = Abrir<IxriZo.Consultas.Movimientos.TransferenciasFrm>();
+            var barra = Campo<FiltroMovimientosBar>(frm, "_filtros");
+            Assert.True(barra.Desde.Visible && barra.Hasta.Visible && barra.Almacenes.Visible);
+            Assert.False(barra.Vendedores.Visible);
+        }
+
         // Job: POS-20 Issue CFDI credit notes, consult (FrmConsultaNotasCredito): imprimir sin nota elegida
         [Fact]
         public void NotasDeCreditoPidenElegirUnaParaImprimir()

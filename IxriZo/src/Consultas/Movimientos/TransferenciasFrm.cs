@@ -51,7 +51,7 @@ namespace IxriZo.Consultas.Movimientos
             // Clearing resets the flags too, so the empty grid shows the initial prompt again
             // instead of the no-results or missing-tables text.
             _filtros.Limpiado += () => { gridControl1.DataSource = null; _yaConsulto = false; _aviso = null; };
-            _filtros.MostrarFiltros(tienda: false, almacen: true, caja: false, cajero: true);
+            _filtros.MostrarFiltros(tienda: false, almacen: true, caja: false, cajero: true, vendedor: false);
 
             gridView1.CustomDrawEmptyForeground += GridVacio_Dibujar;
             gridControl1.ViewRegistered += Grid_VistaRegistrada;
