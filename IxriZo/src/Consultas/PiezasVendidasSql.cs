@@ -200,11 +200,13 @@ namespace IxriZo.Consultas
         }
 
         /// <summary>
-        /// Pega solo la fila del renglón, sin las de sus componentes.
+        /// Pega solo la fila del renglón, sin las de sus componentes, midiendo en esta base si se usa
+        /// la vista.
         /// </summary>
-        public static string UnirRenglon(string idVenta, string linea, string idArticulo,
+        public static string UnirRenglon(SqlConnection c, SqlTransaction? tx,
+                                         string idVenta, string linea, string idArticulo,
                                          string cantidad, string alias = "pv")
-            => "CROSS APPLY (" + Propio(VistaHabilitada, idVenta, linea, idArticulo, cantidad, alias + "_k") + ") " + alias;
+            => "CROSS APPLY (" + Propio(UsarVista(c, tx), idVenta, linea, idArticulo, cantidad, alias + "_k") + ") " + alias;
 
         /// <summary>
         /// El origen que se le da a una fila de componente; cero para la fila del renglón.

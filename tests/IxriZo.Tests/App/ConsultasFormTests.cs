@@ -399,6 +399,27 @@ namespace IxriZo.Tests.App
             Assert.Equal(new object[] { 4713, 4711, 4712 }, cmd.Parameters.Cast<Microsoft.Data.SqlClient.SqlParameter>().Select(p => p.Value));
         }
 
+        // Job: POS-27 POS sales reports (piezas vendidas: con el respaldo forzado, la fila del renglón no lee la vista)
+        [Fact]
+        public void RenglonConRespaldoForzadoNoLeeLaVista()
+        {
+            bool habilitada = PiezasVendidasSql.VistaHabilitada, forzar = PiezasVendidasSql.ForzarRespaldo;
+            PiezasVendidasSql.VistaHabilitada = true;
+            PiezasVendidasSql.ForzarRespaldo = true;
+            try
+            {
+                using var cn = new Microsoft.Data.SqlClient.SqlConnection();
+                var sql = PiezasVendidasSql.UnirRenglon(cn, null, "dv.IdVenta", "dv.Linea", "dv.IdArticulo", "dv.Cantidad");
+                Assert.DoesNotContain("vw_PiezasVendidas", sql);
+                Assert.Contains("CAST(0 AS BIT) AS EsCombo", sql);
+            }
+            finally
+            {
+                PiezasVendidasSql.VistaHabilitada = habilitada;
+                PiezasVendidasSql.ForzarRespaldo = forzar;
+            }
+        }
+
         // La vista guardada, al abrir la pantalla otra vez, trae la columna movida, su ancho y la oculta
         [Fact]
         public void VistaGuardadaConservaLaColumnaMovida()
