@@ -189,10 +189,11 @@ namespace IxriZo
             txtPrecioEdit.EditValueChanged += (_, _) =>
             {
                 // While the price box is being filled in by code, its change does not count as
-                // typing. Otherwise the flag is recomputed against the manual base price each time
-                // the box changes.
+                // typing. Otherwise a change that moves the price away from the last preview marks
+                // it as typed; one that leaves its value as it was (a trailing point or zero) does
+                // not unmark it.
                 if (!suprimirPrecio && lineaVista.PrecioBase != decimal.Zero)
-                    precioTecleado = Math.Abs(lineaVista.PrecioBase
+                    precioTecleado |= Math.Abs(lineaVista.PrecioBase
                         - PrecioManualBaseDe(row, out _, out _)) > 0.0001m;
                 ActualizarVistaPrevia();
             };

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using DevExpress.XtraBars;
@@ -180,6 +181,42 @@ namespace IxriZo.Tests.App
                 new DevExpress.XtraGrid.Views.Base.CellValueChangedEventArgs(vista.GetRowHandle(0), vista.Columns["Descuento"], 25m)));
 
             Assert.Equal((3, 10m), (Convert.ToInt32(r["OfertaId"]), Convert.ToDecimal(r["Descuento"])));
+        }
+
+        // Job: POS-06 Ring up a sale: al teclear «15.5» en el precio de la partida, el punto no le devuelve el de lista
+        [Fact]
+        public void PrecioTecleadoConPuntoNoVuelveAlDeLista()
+        {
+            using var frm = new VentasFrm();
+            var detalle = Campo<DataTable>(frm, "dtDetalle");
+            var r = detalle.NewRow();
+            r["ArticuloId"] = 7;
+            r["Cantidad"] = 1m;
+            r["PrecioUnitario"] = 10m;
+            detalle.Rows.Add(r);
+            Assert.NotEqual(IntPtr.Zero, frm.Handle);
+
+            // El cajero teclea el precio en el cuadro «Editar partida», letra por letra, y cancela.
+            string visto = null;
+            var reloj = new System.Windows.Forms.Timer { Interval = 50 };
+            reloj.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    if (f.Text == "Editar partida" && visto == null)
+                    {
+                        var precio = Campo<TextEdit>(frm, "txtPrecioEdit");
+                        foreach (var texto in new[] { "1", "15", "15." }) precio.Text = texto;
+                        visto = precio.Text;
+                    }
+                    f.Close();
+                }
+            };
+            reloj.Start();
+            try { Llamar(frm, "EditarPartidaSeleccionada"); }
+            finally { reloj.Stop(); reloj.Dispose(); }
+
+            Assert.Equal("15.", visto);
         }
 
         // Job: POS-09 Create customer orders (pedidos) with advance payments
