@@ -106,7 +106,6 @@ namespace IxriZo.Edicion
                 if (esquema == null) return null;
                 CatalogoCrudService servicio = new CatalogoCrudService(esquema);
                 CatalogoComplemento complemento = CatalogoComplemento.Montar(form, esquema, yaCubiertas);
-                CatalogoCrudBar.OcultarBotonesPropios(botonesPropios);
                 CatalogoCrudBar barra = null;
                 // This stays null until the enganche is built below. A save that runs before that
                 // treats `EntregaAlGuardar` as false.
@@ -180,6 +179,8 @@ namespace IxriZo.Edicion
                 // The table holds the form weakly, so this entry does not keep a closed form
                 // alive. Mounting again on the same form replaces the earlier enganche.
                 _porFormulario.AddOrUpdate(form, enganche);
+                // Las botoneras propias se ocultan ya montada la barra: si algo falla antes, la pantalla conserva las suyas.
+                CatalogoCrudBar.OcultarBotonesPropios(botonesPropios);
                 return enganche;
             }
             catch (Exception ex)
