@@ -112,6 +112,7 @@ namespace IxriZo.Tests.App
             var avisos = Avisos(() => Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btnGuardar").PerformClick());
             Assert.Equal(new[] { "Validación: Ingrese el nombre de la empresa." }, avisos);
         }
+
         // Job: CFG-01 Set company/fiscal data (ConfiguracionFrm): el nombre de la empresa guardado se carga al abrir
         [Fact]
         public void ConfiguracionCargaElNombreDeLaEmpresa()
