@@ -794,11 +794,15 @@ UPDATE dbo.NominaPtuDetalle SET MontoPorDias=@pd, MontoPorSalario=@ps, MontoTota
     public static int AplicarLineaARecibo(int idDetallePtu, DateTime fechaPago)
     {
         using var cnn = IxriZo.Helpers.SqlConnectionFactory.OpenNew();
+        // Period, recibo, detail and link are written in one transaction. UPDLOCK holds the line
+        // until commit, so a second station applying it at the same time waits and then gets
+        // the recibo created by the first.
+        using var trx = cnn.BeginTransaction();
 
         int idEmpleado;
         decimal montoTotal;
         int? idReciboExistente;
-        using (var cmd = new SqlCommand("SELECT IdEmpleado, MontoTotal, IdRecibo FROM dbo.NominaPtuDetalle WHERE IdDetallePtu=@id", cnn))
+        using (var cmd = new SqlCommand("SELECT IdEmpleado, MontoTotal, IdRecibo FROM dbo.NominaPtuDetalle WITH (UPDLOCK, ROWLOCK) WHERE IdDetallePtu=@id", cnn, trx))
         {
             cmd.Parameters.AddWithValue("@id", idDetallePtu);
             using var dr = cmd.ExecuteReader();
@@ -821,10 +825,10 @@ UPDATE dbo.NominaPtuDetalle SET MontoPorDias=@pd, MontoPorSalario=@ps, MontoTota
 
         int idReciboNuevo;
         // Each PTU recibo gets its own period, with start, end and payment all on fechaPago.
-        int idPeriodo = NominaPeriodoService.CrearPeriodo(fechaPago, fechaPago, fechaPago, "99");
+        int idPeriodo = NominaPeriodoService.CrearPeriodo(cnn, trx, fechaPago, fechaPago, fechaPago, "99");
         using (var cmd = new SqlCommand(@"
                 INSERT INTO dbo.NominaRecibos (IdPeriodo, IdEmpleado, Estado)
-                OUTPUT INSERTED.IdRecibo VALUES (@p, @e, N'Borrador')", cnn))
+                OUTPUT INSERTED.IdRecibo VALUES (@p, @e, N'Borrador')", cnn, trx))
         {
             cmd.Parameters.AddWithValue("@p", idPeriodo);
             cmd.Parameters.AddWithValue("@e", idEmpleado);
@@ -832,7 +836,7 @@ UPDATE dbo.NominaPtuDetalle SET MontoPorDias=@pd, MontoPorSalario=@ps, MontoTota
         }
 
         var idConceptoPtu = ObtenerOCrearConceptoPtu();
-        NominaPeriodoService.GuardarDetalle(idReciboNuevo, new[]
+        NominaPeriodoService.GuardarDetalle(cnn, trx, idReciboNuevo, new[]
         {
             new NominaPeriodoService.LineaDetalle
             {
@@ -845,12 +849,13 @@ UPDATE dbo.NominaPtuDetalle SET MontoPorDias=@pd, MontoPorSalario=@ps, MontoTota
 
         // The link to the recibo is written last. From then on the line, and with it the whole
         // reparto, counts as having recibos.
-        using (var cmd = new SqlCommand("UPDATE dbo.NominaPtuDetalle SET IdRecibo=@r WHERE IdDetallePtu=@id", cnn))
+        using (var cmd = new SqlCommand("UPDATE dbo.NominaPtuDetalle SET IdRecibo=@r WHERE IdDetallePtu=@id", cnn, trx))
         {
             cmd.Parameters.AddWithValue("@r", idReciboNuevo);
             cmd.Parameters.AddWithValue("@id", idDetallePtu);
             cmd.ExecuteNonQuery();
         }
+        trx.Commit();
         return idReciboNuevo;
     }
 
