@@ -190,6 +190,14 @@ public class FiscalTests
     }
 
     [Fact]
+    public void CfdiImpuestosConfig_UnNoApagaElTrasladoDeIva()
+    {
+        var config = CfdiImpuestosConfig.Crear("NO", null, null, null, null, null, null, null);
+
+        Assert.False(config.TrasladoIvaActivo); // sin el "NO" se queda en su valor por omisión, activo
+    }
+
+    [Fact]
     public void CfdiAgregacion_ProrrateaImpuestosDeLaFacturaAlPagoParcial()
     {
         // Se paga la mitad de 316.40: factor 0.5 sobre las bases de la factura.

@@ -337,12 +337,17 @@ public sealed class CfdiImpuestosConfig
             return i != 0;
         }
 
-        // Unrecognized text such as "NO" falls back to the default rather than false, so it
-        // disables nothing that defaults to true.
+        // "SI"/"YES" and "NO" are read in any casing; other unrecognized text falls back to the
+        // default rather than false.
         if (clean.Equals("SI", System.StringComparison.OrdinalIgnoreCase)
             || clean.Equals("YES", System.StringComparison.OrdinalIgnoreCase))
         {
             return true;
+        }
+
+        if (clean.Equals("NO", System.StringComparison.OrdinalIgnoreCase))
+        {
+            return false;
         }
 
         return defaultValue;
