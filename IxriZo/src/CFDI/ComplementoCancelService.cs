@@ -47,7 +47,7 @@ internal static class ComplementoCancelService
             var d = LeerDatos(cnn, idPagoCfdi);
             if (d == null) return (null, null, $"no existe el complemento {idPagoCfdi}");
 
-            var cobros = LeerCobrosAsentados(cnn, idPagoCfdi);
+            var cobros = LeerCobrosAsentados(cnn, idPagoCfdi, d.Folio);
             var posteriores = LeerComplementosPosteriores(cnn, idPagoCfdi);
             var plan = CancelacionComplementoPlan.Planear(cobros, d.Timbrado, d.Cancelado, posteriores);
             return (plan, d, string.Empty);
@@ -175,7 +175,7 @@ SELECT @r;", cnn))
             // is read again here so that a withdrawal recorded by another till before the lock was
             // taken is subtracted and not repeated.
             using (var cnn2 = SqlConnectionFactory.OpenNew())
-                plan = CancelacionComplementoPlan.Planear(LeerCobrosAsentados(cnn2, idPagoCfdi), true, false, null);
+                plan = CancelacionComplementoPlan.Planear(LeerCobrosAsentados(cnn2, idPagoCfdi, datos.Folio), true, false, null);
         }
         catch (Exception ex)
         {
@@ -225,10 +225,10 @@ SELECT @r;", cnn))
         {
             try
             {
-                // Each movement is recorded with origin "CancelacionComplementoPago" and its
-                // document id, which is what LeerCobrosAsentados and PendientesDeContraAsiento
-                // subtract as already reversed; changing that text makes every later pass withdraw
-                // again.
+                // Each movement is recorded with origin "CancelacionComplementoPago", its document id
+                // and the reason naming the complement's folio, which is what LeerCobrosAsentados and
+                // PendientesDeContraAsiento subtract as already reversed; changing that text or the
+                // reason makes every later pass withdraw again.
                 CajaService.RegistrarMovimientoCaja("Retiro", mov.Importe, motivoRetiro, null, null,
                     mov.IdFormaPago, mov.IdPago, "CancelacionComplementoPago", false, null, false, null);
                 retirado += mov.Importe;
@@ -484,6 +484,14 @@ ORDER BY p.IdPagoCFDI", cnn)
     FROM dbo.PagosCFDI p
     WHERE ISNULL(p.Cancelada, 0) = 1";
 
+        // El retiro de la cancelación se reconoce además por su motivo, el de MotivoDelRetiro con el
+        // folio del complemento: el id de una cabecera puede ser el de la partida de otro complemento.
+        bool haySerie = Columna(cnn, "PagosCFDI", "Serie", trx);
+        bool hayFolio = Columna(cnn, "PagosCFDI", "Folio", trx);
+        string folio = haySerie && hayFolio
+            ? "ISNULL(pc.Serie,'') + ISNULL(CONVERT(NVARCHAR(30), pc.Folio),'')"
+            : hayFolio ? "ISNULL(CONVERT(NVARCHAR(30), pc.Folio),'')" : "''";
+
         using var cmd = new SqlCommand($@"
 SELECT TOP (@tope) x.IdPagoCFDI
 FROM ({joinDocs}) AS x(IdPagoCFDI, IdPago, Origen)
@@ -493,9 +501,15 @@ CROSS APPLY (
     WHERE mc.id_documento = x.IdPago AND mc.origen_documento = x.Origen
 ) AS a
 CROSS APPLY (
+    SELECT @motivoCanc + ISNULL(NULLIF(LTRIM(RTRIM({folio})), N''), N'(sin folio)') AS Motivo
+    FROM dbo.PagosCFDI pc
+    WHERE pc.IdPagoCFDI = x.IdPagoCFDI
+) AS m
+CROSS APPLY (
     SELECT ISNULL(SUM(CONVERT(DECIMAL(18,2), ISNULL(mc.monto,0))), 0) AS Reversado
     FROM dbo.movimientos_caja mc
     WHERE mc.id_documento = x.IdPago AND mc.origen_documento = @origenCanc
+      AND (mc.motivo = m.Motivo OR LEFT(mc.motivo, LEN(m.Motivo) + 1) = m.Motivo + N' ')
 ) AS r
 WHERE a.Asentado - r.Reversado > 0.005
 GROUP BY x.IdPagoCFDI
@@ -505,6 +519,7 @@ ORDER BY x.IdPagoCFDI", cnn, trx);
         cmd.Parameters.AddWithValue("@origenDet", "ComplementoPago");
         cmd.Parameters.AddWithValue("@origenHdr", "ComplementoPagoHdr");
         cmd.Parameters.AddWithValue("@origenCanc", "CancelacionComplementoPago");
+        cmd.Parameters.AddWithValue("@motivoCanc", "Cancelación de pago ");
         using var rd = cmd.ExecuteReader();
         while (rd.Read()) pendientes.Add(Convert.ToInt32(rd[0]));
         return pendientes;
@@ -528,7 +543,7 @@ ORDER BY x.IdPagoCFDI", cnn, trx);
         try
         {
             using var cnn = SqlConnectionFactory.OpenNew();
-            cobros = LeerCobrosAsentados(cnn, idPagoCfdi);
+            cobros = LeerCobrosAsentados(cnn, idPagoCfdi, datos.Folio);
         }
         catch (Exception ex)
         {
@@ -732,7 +747,7 @@ WHERE p.IdPagoCFDI = @Id", cnn);
         };
     }
 
-    private static List<CobroAsentado> LeerCobrosAsentados(SqlConnection cnn, int idPagoCfdi)
+    private static List<CobroAsentado> LeerCobrosAsentados(SqlConnection cnn, int idPagoCfdi, string folio)
     {
         var cobros = new List<CobroAsentado>();
         if (!Columna(cnn, "movimientos_caja", "id_documento")
@@ -750,6 +765,10 @@ WHERE p.IdPagoCFDI = @Id", cnn);
         if (documentos.Count == 0)
             documentos.Add((idPagoCfdi, "ComplementoPagoHdr"));
 
+        // El id de una cabecera puede ser el mismo número que el de la partida de otro complemento:
+        // el retiro de la cancelación se reconoce además por su motivo, que nombra el folio (solo o
+        // seguido del cliente).
+        string motivoCanc = CancelacionComplementoPlan.MotivoDelRetiro(folio);
         foreach (var (idDocumento, origen) in documentos)
         {
             using var cmd = new SqlCommand(@"
@@ -757,6 +776,7 @@ SELECT
     ISNULL(SUM(CASE WHEN mc.origen_documento = @origenCobro
                     THEN CONVERT(DECIMAL(18,2), ISNULL(mc.monto, 0)) ELSE 0 END), 0) AS Asentado,
     ISNULL(SUM(CASE WHEN mc.origen_documento = @origenCanc
+                     AND (mc.motivo = @motivoCanc OR LEFT(mc.motivo, LEN(@motivoCanc) + 1) = @motivoCanc + N' ')
                     THEN CONVERT(DECIMAL(18,2), ISNULL(mc.monto, 0)) ELSE 0 END), 0) AS Reversado,
     MAX(CASE WHEN mc.origen_documento = @origenCobro THEN mc.id_forma_pago END) AS IdFormaPago
 FROM dbo.movimientos_caja mc
@@ -765,6 +785,7 @@ WHERE mc.id_documento = @doc
             cmd.Parameters.AddWithValue("@doc", idDocumento);
             cmd.Parameters.AddWithValue("@origenCobro", origen);
             cmd.Parameters.AddWithValue("@origenCanc", "CancelacionComplementoPago");
+            cmd.Parameters.AddWithValue("@motivoCanc", motivoCanc);
             using var rd = cmd.ExecuteReader();
             if (!rd.Read()) continue;
             decimal asentado = rd.IsDBNull(0) ? 0m : Convert.ToDecimal(rd[0]);
