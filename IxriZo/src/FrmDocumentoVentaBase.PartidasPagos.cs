@@ -470,9 +470,11 @@ namespace IxriZo
 
         private void GridViewPagos_CellValueChanged(object sender, CellValueChangedEventArgs e)
         {
-            // Handles outside the table (the new-item row and group rows) are ignored. That also
-            // protects the Rows[e.RowHandle] access.
-            if (e.RowHandle < 0 || e.RowHandle >= dtPagos.Rows.Count) return;
+            // The grid handle follows the grid's order (it changes when a column is sorted), so it
+            // is turned into the table row index. Handles outside the table (the new-item row and
+            // group rows) give no index and are ignored. That also protects the Rows[fila] access.
+            int fila = gridViewPagos.GetDataSourceRowIndex(e.RowHandle);
+            if (fila < 0 || fila >= dtPagos.Rows.Count) return;
 
             if (e.Column.FieldName == "FormaPago")
             {
@@ -482,7 +484,7 @@ namespace IxriZo
                 // taken. A text with no dash is parsed whole, and a text that is not numeric
                 // leaves the id unchanged.
                 if (int.TryParse(separador > 0 ? s.Substring(0, separador).Trim() : s, out int id))
-                    dtPagos.Rows[e.RowHandle]["IdFormaPago"] = id;
+                    dtPagos.Rows[fila]["IdFormaPago"] = id;
             }
             else if (e.Column.FieldName == "Monto")
             {
@@ -492,13 +494,13 @@ namespace IxriZo
 
                 // En modo guiado el llenado de la fila siguiente lo decide el Enter en el Monto.
                 if (!PagosGuiadoHabilitado())
-                    AutocompletarMontoFaltante(e.RowHandle);
+                    AutocompletarMontoFaltante(fila);
             }
 
-            ProcesarLanvevikPorSeleccion(e.RowHandle);
-            ProcesarMonederoPorSeleccion(e.RowHandle);
-            ProcesarPuntosPorSeleccion(e.RowHandle);
-            ProcesarReferenciaPorSeleccion(e.RowHandle);
+            ProcesarLanvevikPorSeleccion(fila);
+            ProcesarMonederoPorSeleccion(fila);
+            ProcesarPuntosPorSeleccion(fila);
+            ProcesarReferenciaPorSeleccion(fila);
             AplicarDescuentoPorFormaPago();
             ActualizarTotales();
         }
@@ -573,7 +575,7 @@ namespace IxriZo
             var col = gridViewPagos.Columns["Monto"];
             if (col == null) return;
 
-            int rowHandle = gridViewPagos.FocusedRowHandle;
+            int rowHandle = gridViewPagos.GetDataSourceRowIndex(gridViewPagos.FocusedRowHandle);
             if (prellenarFaltante && rowHandle >= 0 && rowHandle < dtPagos.Rows.Count)
             {
                 decimal monto = dtPagos.Rows[rowHandle]["Monto"] == DBNull.Value

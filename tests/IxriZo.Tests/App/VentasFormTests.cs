@@ -158,6 +158,28 @@ namespace IxriZo.Tests.App
             Assert.Contains("Terminal bancaria: No se pudieron leer las formas de pago con terminal.\nLa venta no se grabó. Intente de nuevo.", avisos);
         }
 
+        // Job: POS-07 Charge the sale: con los pagos ordenados por una columna, cambiar la forma de pago de una fila no toca otra
+        [Fact]
+        public void FormaPagoCambiadaConPagosOrdenadosVaASuFila()
+        {
+            using var frm = new VentasFrm();
+            var pagos = Campo<DataTable>(frm, "dtPagos");
+            foreach (var (id, forma, monto) in new[] { (1, "1 - Efectivo", 100m), (4, "4 - Tarjeta", 50m) })
+            {
+                var r = pagos.NewRow();
+                r["IdFormaPago"] = id;
+                r["FormaPago"] = forma;
+                r["Monto"] = monto;
+                pagos.Rows.Add(r);
+            }
+            var vista = Campo<DevExpress.XtraGrid.Views.Grid.GridView>(frm, "gridViewPagos");
+            // El cajero ordena por monto: la tarjeta (50) queda arriba, y le cambia la forma a vales.
+            vista.Columns["Monto"].SortOrder = DevExpress.Data.ColumnSortOrder.Ascending;
+            Avisos(() => vista.SetRowCellValue(0, "FormaPago", "2 - Vales"));
+
+            Assert.Equal((1, 2), (Convert.ToInt32(pagos.Rows[0]["IdFormaPago"]), Convert.ToInt32(pagos.Rows[1]["IdFormaPago"])));
+        }
+
         // Job: POS-06 Ring up a sale: un descuento tecleado sin derecho a él no le quita a la partida su oferta
         [Fact]
         public void DescuentoSinDerechoConservaLaOferta()
