@@ -39,13 +39,14 @@ internal static class VentaInstanteSql
 
     /// <summary>
     /// Predicados AND para el WHERE: rango sargable por fecha más el rango del instante
-    /// [@desde, @hastaExcl).
+    /// [@desde, @hastaExcl). Sin columna de hora el instante es la medianoche del día, así que
+    /// @desde cuenta desde la medianoche de su día.
     /// </summary>
     public static string Where(string alias, bool tieneHora)
         => $@"
   AND {alias}.Fecha >= CAST({ParamDesde} AS date)
   AND {alias}.Fecha <  DATEADD(DAY, 1, CAST({ParamHasta} AS date))
-  AND {Expresion(alias, tieneHora)} >= {ParamDesde}
+  AND {Expresion(alias, tieneHora)} >= {(tieneHora ? ParamDesde : $"CAST(CAST({ParamDesde} AS date) AS datetime)")}
   AND {Expresion(alias, tieneHora)} <  {ParamHasta}";
 
     /// <summary>

@@ -399,6 +399,15 @@ namespace IxriZo.Tests.App
             Assert.Equal(new object[] { 4713, 4711, 4712 }, cmd.Parameters.Cast<Microsoft.Data.SqlClient.SqlParameter>().Select(p => p.Value));
         }
 
+        // Job: POS-27 POS sales reports (ventas por forma de pago: sin columna Hora, las ventas del día inicial entran aunque «Desde» traiga hora)
+        [Fact]
+        public void VentasSinColumnaHoraCuentanDesdeLaMedianocheDelDiaInicial()
+        {
+            var sql = VentaInstanteSql.Where("v", tieneHora: false);
+
+            Assert.Contains("CAST(CAST(v.Fecha AS date) AS datetime) >= CAST(CAST(@desde AS date) AS datetime)", sql);
+        }
+
         // Job: POS-27 POS sales reports (piezas vendidas: con el respaldo forzado, la fila del renglón no lee la vista)
         [Fact]
         public void RenglonConRespaldoForzadoNoLeeLaVista()
