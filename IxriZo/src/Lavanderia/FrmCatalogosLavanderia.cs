@@ -698,7 +698,8 @@ namespace IxriZo.Lavanderia
             /// De los estatus lo que el flujo no puede saltarse: siempre tiene que haber uno inicial y uno
             /// que entregue, porque de ahí toman las órdenes su punto de partida y su cierre.
             /// </summary>
-            private string Validar()
+            /// <param name="sin">Fila que se va a eliminar o desactivar: se valida el catálogo como quedaría sin ella.</param>
+            private string Validar(DataRow sin = null)
             {
                 // Only the status table has EsEntregado, so the rules below apply to that sheet
                 // alone. The other catalogues always pass.
@@ -710,7 +711,7 @@ namespace IxriZo.Lavanderia
                 int inicial = 0, entregado = 0, activos = 0;
                 foreach (DataRow r in _dt.Rows)
                 {
-                    if (r.RowState == DataRowState.Deleted || Txt(r["Nombre"]).Length == 0)
+                    if (r == sin || r.RowState == DataRowState.Deleted || Txt(r["Nombre"]).Length == 0)
                     {
                         continue;
                     }
@@ -785,6 +786,15 @@ namespace IxriZo.Lavanderia
                 }
 
                 int id = Convert.ToInt32(r[_pk]);
+
+                // Deleting and deactivating both take the row out of the flow, so the statuses must
+                // still pass the same rules Guardar applies.
+                string mal = Validar(r);
+                if (mal != null)
+                {
+                    XtraMessageBox.Show(_dueno, mal, "Revise el catálogo", OK, Warning);
+                    return;
+                }
 
                 // Con cambios pendientes en la hoja se pregunta antes de tocar la BD.
                 if (_dt.GetChanges() != null)

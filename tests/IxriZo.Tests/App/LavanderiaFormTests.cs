@@ -110,6 +110,32 @@ namespace IxriZo.Tests.App
             Assert.Null(Llamar(frm, "Validar"));
         }
 
+        // Job: LAV-05 Laundry services, tariffs and catalogues (eliminar el único estatus «Entregado» dejaría el flujo sin cierre)
+        [Fact]
+        public void EliminarElUnicoEstatusEntregadoSeRechaza()
+        {
+            using var admin = ComoAdministrador();
+            using var frm = new FrmCatalogosLavanderia();
+            var hoja = Campo<System.Collections.IList>(frm, "_hojas")[0];
+            var dt = new DataTable();
+            dt.Columns.Add("IdEstatus", typeof(int));
+            dt.Columns.Add("Nombre", typeof(string));
+            dt.Columns.Add("Orden", typeof(int));
+            foreach (var c in new[] { "EsInicial", "EsListo", "EsEntregado", "EsCancelado" }) dt.Columns.Add(c, typeof(bool));
+            dt.Columns.Add("Color", typeof(string));
+            dt.Columns.Add("Activo", typeof(bool));
+            dt.Rows.Add(1, "Recibida", 1, true, false, false, false, DBNull.Value, true);
+            dt.Rows.Add(2, "Entregada", 2, false, false, true, false, DBNull.Value, true);
+            dt.AcceptChanges();
+            Poner(hoja, "_dt", dt);
+            Poner(hoja, "_leido", true);
+            Campo<GridControl>(hoja, "_grid").DataSource = dt;
+            Campo<GridView>(hoja, "_view").FocusedRowHandle = 1;
+            var aviso = Assert.Single(Avisos(() => Llamar(hoja, "Eliminar")));
+            Assert.Equal("Revise el catálogo: Marque «Entregado» en el estatus final que cobra la orden.", aviso);
+            Assert.Equal(2, dt.Rows.Count);
+        }
+
         // Ropa sin recoger con tres órdenes listas hace 10, 40 y 3 días (en ese orden en la tabla).
         private static FrmRopaSinRecogerLavanderia RopaSinRecoger()
         {
