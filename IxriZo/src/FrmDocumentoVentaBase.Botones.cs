@@ -385,8 +385,9 @@ namespace IxriZo
 
             if (dtPagos.Rows.Count == 0) AgregarFilaPago();
 
-            // With no focused row, the amount goes into the first row.
-            int handle = gridViewPagos.FocusedRowHandle >= 0 ? gridViewPagos.FocusedRowHandle : 0;
+            // With no focused row, the amount goes into the first row. The focused handle follows
+            // the grid's order, so it is turned into the table row index.
+            int handle = gridViewPagos.FocusedRowHandle >= 0 ? gridViewPagos.GetDataSourceRowIndex(gridViewPagos.FocusedRowHandle) : 0;
             if (handle < 0 || handle >= dtPagos.Rows.Count) handle = 0;
             dtPagos.Rows[handle]["Monto"] = valor;
             ActualizarTotales();

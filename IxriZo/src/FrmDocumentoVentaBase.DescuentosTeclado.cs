@@ -597,7 +597,7 @@ public partial class FrmDocumentoVentaBase : DevExpress.XtraEditors.XtraForm,
             {
                 // The remaining amount is written only when it is positive, so an already covered
                 // sale leaves the amount the row was given.
-                decimal faltante = FaltantePago(gridViewPagos.FocusedRowHandle);
+                decimal faltante = FaltantePago(gridViewPagos.GetDataSourceRowIndex(gridViewPagos.FocusedRowHandle));
                 if (faltante > 0m) dtPagos.Rows[ultima]["Monto"] = faltante;
             }
             btnAplicarPago.PerformClick();

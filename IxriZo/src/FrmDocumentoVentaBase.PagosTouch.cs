@@ -177,9 +177,8 @@ namespace IxriZo
                 if (idx < 0 || idx >= gridViewPagos.RowCount) idx = gridViewPagos.RowCount - 1;
                 if (idx < 0) return;
                 gridControlPagos.Focus();
-                // The index is assigned directly as a row handle, so this assumes grid order
-                // matches table order.
-                gridViewPagos.FocusedRowHandle = idx;
+                // The table index is turned into the grid's handle, so a sorted grid focuses this row.
+                gridViewPagos.FocusedRowHandle = gridViewPagos.GetRowHandle(idx);
                 IrAMontoDeFilaActual(true);
             }
             catch (Exception ex)
@@ -642,9 +641,8 @@ namespace IxriZo
                 if (faltante > 0m) dtPagos.Rows[idx]["Monto"] = faltante;
             }
 
-            // The index is set directly as a focused handle, which relies on grid order matching
-            // table order.
-            if (idx >= 0 && idx < gridViewPagos.RowCount) gridViewPagos.FocusedRowHandle = idx;
+            // The table index is turned into the grid's handle, so a sorted grid focuses this row.
+            if (idx >= 0 && idx < gridViewPagos.RowCount) gridViewPagos.FocusedRowHandle = gridViewPagos.GetRowHandle(idx);
             // The display is synced before the method-specific processing, so those steps see the
             // current row focused.
             SincronizarDesdeFilaTouch();

@@ -158,7 +158,7 @@ namespace IxriZo.Tests.App
             Assert.Contains("Terminal bancaria: No se pudieron leer las formas de pago con terminal.\nLa venta no se grabó. Intente de nuevo.", avisos);
         }
 
-        // Job: POS-07 Charge the sale: con los pagos ordenados por una columna, cambiar la forma de pago de una fila no toca otra
+        // Job: POS-07 Charge the sale: con los pagos ordenados por una columna, cambiar la forma de pago o el monto de una fila no toca otra
         [Fact]
         public void FormaPagoCambiadaConPagosOrdenadosVaASuFila()
         {
@@ -178,6 +178,11 @@ namespace IxriZo.Tests.App
             Avisos(() => vista.SetRowCellValue(0, "FormaPago", "2 - Vales"));
 
             Assert.Equal((1, 2), (Convert.ToInt32(pagos.Rows[0]["IdFormaPago"]), Convert.ToInt32(pagos.Rows[1]["IdFormaPago"])));
+
+            // Con esa misma fila enfocada, el botón de $500 pone el monto en ella.
+            vista.FocusedRowHandle = 0;
+            Avisos(() => Llamar(frm, "btnDenominacion_Click", Campo<DevExpress.XtraEditors.SimpleButton>(frm, "btn500"), EventArgs.Empty));
+            Assert.Equal((100m, 500m), (Convert.ToDecimal(pagos.Rows[0]["Monto"]), Convert.ToDecimal(pagos.Rows[1]["Monto"])));
         }
 
         // Job: POS-06 Ring up a sale: un descuento tecleado sin derecho a él no le quita a la partida su oferta
