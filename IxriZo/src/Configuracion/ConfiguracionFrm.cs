@@ -202,6 +202,10 @@ namespace IxriZo.Configuracion
             CargarCotizaciones();
             CargarTicketsFormatos();
             CargarModulos();
+            // The CRM days are read here and not in CargarModulos, which also runs when a module
+            // change is undone and would drop a value typed but not yet saved.
+            try { spnCrmDiasSinActividad.Value = IxriZo.Core.Crm.SeguimientoCrm.LeerDiasAlerta(new IxriZo.Configuracion.ConfigService().Get("CRM_DIAS_SIN_ACTIVIDAD")); }
+            catch (Exception ex) { AppLogger.Debug("[ConfiguracionFrm] " + ex.Message); }
         }
 
 
@@ -697,6 +701,7 @@ namespace IxriZo.Configuracion
                 ModulosConfig.SetUsaRestaurante(_chkUsaRestaurante.Checked);
                 ModulosConfig.SetManejaFranquicias(_chkManejaFranquicias.Checked);
                 ModulosConfig.SetManejaAutoservicio(_chkManejaAutoservicio.Checked);
+                cfg.Set("CRM_DIAS_SIN_ACTIVIDAD", ((int)spnCrmDiasSinActividad.Value).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                 GuardarTicketsFormatos();
                 // The issuer cache is dropped after the other writes so its next read picks up the

@@ -135,6 +135,28 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: CFG-01 Set company/fiscal data (ConfiguracionFrm): los días sin actividad del CRM guardados se cargan al abrir
+        [Fact]
+        public void ConfiguracionCargaLosDiasSinActividadDelCrm()
+        {
+            string cadena = IxriZo.Sincronizacion.ConexionRouter.CadenaActiva();
+            var (tienda, caja) = ConfigService.ContextoScope();
+            var listo = (System.Collections.Concurrent.ConcurrentDictionary<string, bool>)typeof(ConfigService)
+                .GetField("_esquemaListo", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            bool marcado = listo.TryAdd(cadena, true);
+            CacheDeConfiguracion()[$"{cadena}|CRM_DIAS_SIN_ACTIVIDAD|{tienda}|{caja}"] = ("15", long.MaxValue);
+            try
+            {
+                using var frm = Mostrar(new ConfiguracionFrm());
+                Assert.Equal(15m, Campo<DevExpress.XtraEditors.SpinEdit>(frm, "spnCrmDiasSinActividad").Value);
+            }
+            finally
+            {
+                if (marcado) listo.TryRemove(cadena, out _);
+                ConfigService.InvalidarCache();
+            }
+        }
+
         // Job: CFG-05 Configure e-mail (ConfigCorreoFrm): SMTP sin servidor no se guarda
         [Fact]
         public void CorreoSmtpPideElServidor()
