@@ -6,6 +6,7 @@ using DevExpress.XtraGrid.Views.Grid;
 using IxriZo.Configuracion;
 using IxriZo.CFDI;
 using IxriZo.Core.Configuracion;
+using IxriZo.Core.Impresion;
 using IxriZo.Helpers;
 using IxriZo.Security;
 using Microsoft.Data.SqlClient;
@@ -862,6 +863,8 @@ namespace IxriZo.Configuracion
         // ===============================================================
         // PESTAÑA TICKETS/FORMATOS — encabezado de reportes PDF
         // ===============================================================
+        private const string TextoFuentePorDocumento = "(la de cada documento)";
+
         private void CargarTicketsFormatos()
         {
             try
@@ -889,6 +892,20 @@ namespace IxriZo.Configuracion
                 // an empty or unreadable value looks the same as a setting that was never changed.
                 panelColorFondo.BackColor = ParseHexColor(cfg.Get("RPT_COLOR_CABECERA_FONDO"), Color.FromArgb(46, 95, 163));
                 panelColorTexto.BackColor = ParseHexColor(cfg.Get("RPT_COLOR_CABECERA_TEXTO"), Color.White);
+
+                // The first font item stands for an empty RPT_FUENTE: each document keeps its own.
+                cmbRptFuente.Properties.Items.Add(TextoFuentePorDocumento);
+                cmbRptFuente.Properties.Items.AddRange(IxriZo.Reportes.EstiloImpreso.FamiliasInstaladas().ToArray());
+                string fuente = cfg.Get("RPT_FUENTE").Trim();
+                // A stored font that is not installed joins the list, so saving keeps it.
+                if (fuente.Length > 0 && !cmbRptFuente.Properties.Items.Contains(fuente)) cmbRptFuente.Properties.Items.Add(fuente);
+                cmbRptFuente.Text = fuente.Length == 0 ? TextoFuentePorDocumento : fuente;
+                cmbRptMarcaAguaTipo.Text = MarcaAguaImpresa.Guardar(MarcaAguaImpresa.LeerTipo(cfg.Get("RPT_MARCA_AGUA_TIPO")));
+                txtRptMarcaAguaTexto.Text = cfg.Get("RPT_MARCA_AGUA_TEXTO");
+                cmbRptMarcaAguaIntensidad.Text = MarcaAguaImpresa.Guardar(MarcaAguaImpresa.LeerIntensidad(cfg.Get("RPT_MARCA_AGUA_INTENSIDAD")));
+                txtRptFirmasPoliza.Text = cfg.Get("CONT_POLIZA_FIRMAS");
+                txtRptFirmasAcuse.Text = cfg.Get("INV_ACUSE_FIRMAS");
+                txtRptFirmasProduccion.Text = cfg.Get("PROD_DOC_FIRMAS");
             }
             catch (Exception ex) { AppLogger.Debug("[ConfiguracionFrm] " + ex.Message); }
         }
@@ -909,6 +926,13 @@ namespace IxriZo.Configuracion
             cfg.Set("RPT_COLOR_CABECERA_FONDO", ColorToHex(panelColorFondo.BackColor));
             cfg.Set("RPT_COLOR_CABECERA_TEXTO", ColorToHex(panelColorTexto.BackColor));
             cfg.Set("RPT_FORMATO_NATURALEZA", chkRptFormatoNaturaleza.Checked ? "1" : "0");
+            cfg.Set("RPT_FUENTE", cmbRptFuente.Text.Trim() == TextoFuentePorDocumento ? string.Empty : cmbRptFuente.Text.Trim());
+            cfg.Set("RPT_MARCA_AGUA_TIPO", MarcaAguaImpresa.Guardar(MarcaAguaImpresa.LeerTipo(cmbRptMarcaAguaTipo.Text)));
+            cfg.Set("RPT_MARCA_AGUA_TEXTO", MarcaAguaImpresa.LimpiarTexto(txtRptMarcaAguaTexto.Text));
+            cfg.Set("RPT_MARCA_AGUA_INTENSIDAD", MarcaAguaImpresa.Guardar(MarcaAguaImpresa.LeerIntensidad(cmbRptMarcaAguaIntensidad.Text)));
+            cfg.Set("CONT_POLIZA_FIRMAS", txtRptFirmasPoliza.Text.Trim());
+            cfg.Set("INV_ACUSE_FIRMAS", txtRptFirmasAcuse.Text.Trim());
+            cfg.Set("PROD_DOC_FIRMAS", txtRptFirmasProduccion.Text.Trim());
 
             // The report-format cache is refreshed after all the keys above are written, so report
             // output uses the new values.

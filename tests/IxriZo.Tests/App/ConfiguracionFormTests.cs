@@ -157,6 +157,46 @@ namespace IxriZo.Tests.App
             }
         }
 
+        // Job: CFG-01 Set company/fiscal data (ConfiguracionFrm): la letra, la marca de agua y las firmas guardadas se cargan al abrir
+        [Fact]
+        public void ConfiguracionCargaLaLetraLaMarcaDeAguaYLasFirmas()
+        {
+            string cadena = IxriZo.Sincronizacion.ConexionRouter.CadenaActiva();
+            var (tienda, caja) = ConfigService.ContextoScope();
+            var listo = (System.Collections.Concurrent.ConcurrentDictionary<string, bool>)typeof(ConfigService)
+                .GetField("_esquemaListo", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            bool marcado = listo.TryAdd(cadena, true);
+            var guardado = new Dictionary<string, string>
+            {
+                ["RPT_FUENTE"] = "Courier New", ["RPT_MARCA_AGUA_TIPO"] = "Texto", ["RPT_MARCA_AGUA_TEXTO"] = "COPIA",
+                ["RPT_MARCA_AGUA_INTENSIDAD"] = "Marcada", ["CONT_POLIZA_FIRMAS"] = "Hizo|Vio", ["INV_ACUSE_FIRMAS"] = "-",
+                ["PROD_DOC_FIRMAS"] = "Elaboró|Supervisó",
+            };
+            // Las claves que la pestaña lee antes, vacías, para que la carga llegue a las de arriba.
+            foreach (var clave in new[] { "RPT_NOMBRE_EMPRESA", "RPT_SUBTITULO", "RPT_DIRECCION", "RPT_TELEFONO", "RPT_LOGO_PATH", "RPT_PIE_PAGINA",
+                "RPT_INCLUIR_CAJA_TIENDA", "RPT_INCLUIR_USUARIO", "RPT_INCLUIR_FECHA_EXPORTACION", "RPT_FORMATO_NATURALEZA", "RPT_ORIENTACION",
+                "RPT_COLOR_CABECERA_FONDO", "RPT_COLOR_CABECERA_TEXTO" })
+                guardado[clave] = "";
+            foreach (var par in guardado)
+                CacheDeConfiguracion()[$"{cadena}|{par.Key}|{tienda}|{caja}"] = (par.Value, long.MaxValue);
+            try
+            {
+                using var frm = Mostrar(new ConfiguracionFrm());
+                Assert.Equal("Courier New", Campo<DevExpress.XtraEditors.ComboBoxEdit>(frm, "cmbRptFuente").Text);
+                Assert.Equal("Texto", Campo<DevExpress.XtraEditors.ComboBoxEdit>(frm, "cmbRptMarcaAguaTipo").Text);
+                Assert.Equal("COPIA", Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtRptMarcaAguaTexto").Text);
+                Assert.Equal("Marcada", Campo<DevExpress.XtraEditors.ComboBoxEdit>(frm, "cmbRptMarcaAguaIntensidad").Text);
+                Assert.Equal("Hizo|Vio", Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtRptFirmasPoliza").Text);
+                Assert.Equal("-", Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtRptFirmasAcuse").Text);
+                Assert.Equal("Elaboró|Supervisó", Campo<DevExpress.XtraEditors.TextEdit>(frm, "txtRptFirmasProduccion").Text);
+            }
+            finally
+            {
+                if (marcado) listo.TryRemove(cadena, out _);
+                ConfigService.InvalidarCache();
+            }
+        }
+
         // Job: CFG-05 Configure e-mail (ConfigCorreoFrm): SMTP sin servidor no se guarda
         [Fact]
         public void CorreoSmtpPideElServidor()
