@@ -64,7 +64,7 @@ internal static class CrmService
         => new(Program.UsuarioActual?.IdUsuario ?? 0, null, true, Program.IdTienda);
 
     /// <summary>Umbral de días sin actividad (configuración CRM_DIAS_SIN_ACTIVIDAD).</summary>
-    public static int DiasAlerta() => SeguimientoCrm.LeerDiasAlerta(ConfigCaja.Get(ClaveDiasAlerta));
+    public static int DiasAlerta() => SeguimientoCrm.LeerDiasAlerta(new ConfigService().Get(ClaveDiasAlerta));
 
     public static string Pesos(decimal monto) => PresentacionCrm.Pesos(monto);
 

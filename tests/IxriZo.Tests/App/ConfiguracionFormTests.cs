@@ -135,7 +135,7 @@ namespace IxriZo.Tests.App
             }
         }
 
-        // Job: CFG-01 Set company/fiscal data (ConfiguracionFrm): los días sin actividad del CRM guardados se cargan al abrir
+        // Job: CFG-01 Set company/fiscal data (ConfiguracionFrm): los días sin actividad del CRM guardados se cargan al abrir y el CRM los usa
         [Fact]
         public void ConfiguracionCargaLosDiasSinActividadDelCrm()
         {
@@ -149,6 +149,8 @@ namespace IxriZo.Tests.App
             {
                 using var frm = Mostrar(new ConfiguracionFrm());
                 Assert.Equal(15m, Campo<DevExpress.XtraEditors.SpinEdit>(frm, "spnCrmDiasSinActividad").Value);
+                // Y el CRM toma ese mismo umbral.
+                Assert.Equal(15, IxriZo.Crm.CrmService.DiasAlerta());
             }
             finally
             {
