@@ -557,7 +557,8 @@ ELSE
 
         /// <summary>
         /// Blank input returns the default. "true"/"TRUE" parse as booleans, any integer is true
-        /// when it is not 0, and anything else, such as "si", returns the default.
+        /// when it is not 0, "si"/"yes" and "no" are read in any casing, as the invoicing reads them,
+        /// and anything else returns the default.
         /// </summary>
         private static bool ToBool(string value, bool defaultValue)
         {
@@ -565,6 +566,8 @@ ELSE
             string v = value.Trim();
             if (bool.TryParse(v, out bool b)) return b;
             if (int.TryParse(v, out int i)) return i != 0;
+            if (v.Equals("SI", StringComparison.OrdinalIgnoreCase) || v.Equals("YES", StringComparison.OrdinalIgnoreCase)) return true;
+            if (v.Equals("NO", StringComparison.OrdinalIgnoreCase)) return false;
             return defaultValue;
         }
 

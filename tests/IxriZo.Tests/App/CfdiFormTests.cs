@@ -83,6 +83,17 @@ namespace IxriZo.Tests.App
             Assert.Contains("no está capturada", Campo<MemoEdit>(frm, "memoDiagnosticoSellos").Text);
         }
 
+        // Job: POS-31 Configure e-invoicing (CSD): un impuesto guardado como «NO» o «SI» se muestra como lo lee la facturación
+        [Fact]
+        public void ImpuestoGuardadoConPalabraSeMuestraComoLoLeeLaFacturacion()
+        {
+            FrmFacturaElectronicaConfig frm = null;
+            Avisos(() => frm = Mostrar(new FrmFacturaElectronicaConfig()));
+            using var _ = frm;
+
+            Assert.Equal((false, true), ((bool)Llamar(frm, "ToBool", "NO", true), (bool)Llamar(frm, "ToBool", "si", false)));
+        }
+
         // Job: POS-23 Look up invoices: «Facturar» en una factura pendiente abierta desde la consulta la timbra, sin pedir captura ni guardarla otra vez
         [Fact]
         public void FacturaPendienteAbiertaSeTimbraTalCual()
